@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.IO;
+using Microsoft.Office.Interop.Word;
+using RENNOTIX.Apps.Sweet.SweetDLL.Core;
+using TRC;
+using Object = System.Object;
+
+namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
+{
+    class WordScriptExporter : ScriptExporter
+    {
+        enum DialogHighlightStyle
+        {
+            Normal, 
+            Greyed,
+            Neutral,
+        };
+
+        private List<string> dialogLanguageCodes;
+
+        Microsoft.Office.Interop.Word.Application wordApp;
+        Microsoft.Office.Interop.Word.Document wordDoc;
+        object saveAsFile;
+
+        object oMissing = System.Reflection.Missing.Value;
+        object oTrue = true;
+        object oFalse = false;
+
+        string highlightRecordedLinesLanguageName;
+        string focusedActorName;
+        string focusedCharacterName;
+
+        bool grammarCheckState;
+        bool spellCheckState;
+
+        ScriptModel script;
+
+        bool isFirstExportedConversation = true;
+        
+        public WordScriptExporter(
+            ScriptModel script, 
+            string exportFilePath,
+            string actorName, 
+            string characterName,
+            string highlightRecordedLinesLanguageName,
+            IEnumerable<string> dialogLanguageCodes)
+            : base(exportFilePath)
+        {
+            this.dialogLanguageCodes = dialogLanguageCodes.ToList();
+            this.script = script;
+            this.saveAsFile = exportFilePath;
+            wordApp = new Microsoft.Office.Interop.Word.ApplicationClass();
+            // The user's as-you-type check settings are kept before being switched off, so they
+            // can be put back once the export ends.
+            grammarCheckState = wordApp.Options.CheckGrammarAsYouType;
+            spellCheckState = wordApp.Options.CheckSpellingAsYouType;
+            wordApp.Options.CheckGrammarAsYouType = false;
+            wordApp.Options.CheckSpellingAsYouType = false;
+
+            // The template must sit beside the executing assembly; the new document takes its
+            // styles from it.
+            object template = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\SweetTemplate.dotx";
+            wordDoc = wordApp.Documents.Add(ref template, ref oMissing, ref oMissing, ref oMissing);
+
+            focusedActorName = actorName;
+            this.highlightRecordedLinesLanguageName = highlightRecordedLinesLanguageName;
+
+            // The character focus is only set when no actor is given, so an actor name always wins
+            // over a character name.
+            if (String.IsNullOrEmpty(focusedActorName))
+            {
+                focusedCharacterName = characterName;
+            }
+        }
+
+        protected override bool DoBeginExport(IEnumerable<ConversationModel> conversations, out string errorMsg)
+        {
+            errorMsg = String.Empty;
+            // Typing must go into the main body, not a header or footer the template may open in.
+            wordApp.ActiveWindow.ActivePane.View.SeekView = WdSeekView.wdSeekMainDocument;
+
+            // Fixed script layout: single-spaced, left-aligned 12 pt Courier New with no paragraph
+            // spacing, set on the selection before any text is written.
+            wordApp.Selection.Font.Name = "Courier New";
+            wordApp.Selection.Font.Size = 12F;
+
+            wordApp.Selection.ParagraphFormat.LineSpacingRule = WdLineSpacing.wdLineSpaceSingle;
+            wordApp.Selection.ParagraphFormat.SpaceBefore = 0;
+            wordApp.Selection.ParagraphFormat.SpaceAfter = 0;
+            wordApp.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphLeft;
+
+            return true;
+        }
+
+        /// <summary>
+        /// Keeps only the actor whose name matches the focused actor exactly.
+        /// </summary>
+        bool AnnotationActorNameFilter(Actor actor) { return actor.Name == focusedActorName; }
+
+        protected override void DoExportDialogItem(DialogItemModel di)
+        {
+        }
+    }
+}

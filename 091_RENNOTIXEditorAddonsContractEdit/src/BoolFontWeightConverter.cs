@@ -1,0 +1,16 @@
+using System.Windows;
+using RENNOTIX.Editor.Addons.ContractEditor;
+using RENNOTIX.Tools.WPF.UIUtility;
+
+namespace RENNOTIX.Editor.Addons.ContractEditor
+{
+	/// <summary>
+	/// Exists as a concrete non-generic type so XAML can create it; it adds no logic of its own.
+	/// </summary>
+	public class BoolFontWeightConverter : BoolValueConverter<FontWeight>
+	{
+		public BoolFontWeightConverter()
+		{
+		}
+	}
+}

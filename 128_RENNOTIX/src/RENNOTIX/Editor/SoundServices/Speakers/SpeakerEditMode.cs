@@ -1,0 +1,28 @@
+using System.Drawing.Design;
+using RENNOTIX;
+using RENNOTIX.Editor.SoundControls;
+using RENNOTIX.Editor.SoundControls.Base;
+using RENNOTIX.Editor.SoundControls.Speakers;
+using RENNOTIX.Editor.SoundControls.Speakers.SpeakerModes;
+using RENNOTIX.Tools.SoundModel;
+using RENNOTIX.Tools.SoundModel.Base;
+using RENNOTIX.Tools.SoundModel.Speakers;
+using RENNOTIX.ToolsBase.Controls;
+
+namespace RENNOTIX.Editor.SoundServices.Speakers
+{
+	#region SpeakerEditMode
+
+	/// <summary>
+	/// Preset is 0, the default mode. Values follow declaration order, so appending keeps existing
+	/// numbers.
+	/// </summary>
+	internal enum SpeakerEditMode
+	{
+		Preset,
+		Manipulator,
+		Matrix,
+	}
+
+	#endregion
+}

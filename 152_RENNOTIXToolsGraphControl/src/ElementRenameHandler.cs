@@ -1,0 +1,7 @@
+namespace RENNOTIX.Tools.GraphControl
+{
+    /// <summary>
+    /// Called to apply a new name to an element.
+    /// </summary>
+    public delegate void ElementRenameHandler(IElement element, string name);
+}

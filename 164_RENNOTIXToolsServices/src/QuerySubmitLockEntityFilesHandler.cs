@@ -1,0 +1,4 @@
+namespace RENNOTIX.Tools.Services
+{
+  public delegate void QuerySubmitLockEntityFilesHandler(QuerySubmitLockEntityFilesEventArgs args);
+}
