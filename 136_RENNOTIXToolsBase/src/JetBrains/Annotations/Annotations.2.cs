@@ -2,14 +2,6 @@
 
 namespace JetBrains.Annotations
 {
-	public enum AssertionConditionType
-	{
-		IS_TRUE = 0,
-		IS_FALSE = 1,
-		IS_NULL = 2,
-		IS_NOT_NULL = 3,
-	} 
-
 	[Flags]
 	public enum ImplicitUseKindFlags
 	{
@@ -32,5 +24,42 @@ namespace JetBrains.Annotations
 		/// WithMembers combines both flags, giving 3.
 		/// </summary>
 		WithMembers = Itself | Members
+	}
+
+	/// <summary>The marked element's value is never null.</summary>
+	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Delegate | AttributeTargets.Field | AttributeTargets.Event)]
+	public sealed class NotNullAttribute : Attribute { }
+
+	/// <summary>The marked element's value may be null.</summary>
+	[AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Delegate | AttributeTargets.Field | AttributeTargets.Event)]
+	public sealed class CanBeNullAttribute : Attribute { }
+
+	/// <summary>The marked symbol is used implicitly (reflection, serialization) and is not unused.</summary>
+	[AttributeUsage(AttributeTargets.All)]
+	public sealed class UsedImplicitlyAttribute : Attribute
+	{
+		public UsedImplicitlyAttribute() : this(ImplicitUseKindFlags.Default, ImplicitUseTargetFlags.Default) { }
+		public UsedImplicitlyAttribute(ImplicitUseKindFlags useKindFlags) : this(useKindFlags, ImplicitUseTargetFlags.Default) { }
+		public UsedImplicitlyAttribute(ImplicitUseTargetFlags targetFlags) : this(ImplicitUseKindFlags.Default, targetFlags) { }
+		public UsedImplicitlyAttribute(ImplicitUseKindFlags useKindFlags, ImplicitUseTargetFlags targetFlags)
+		{
+			UseKindFlags = useKindFlags;
+			TargetFlags = targetFlags;
+		}
+		public ImplicitUseKindFlags UseKindFlags { get; private set; }
+		public ImplicitUseTargetFlags TargetFlags { get; private set; }
+	}
+
+	/// <summary>The marked symbol is part of the public API and is not unused.</summary>
+	[AttributeUsage(AttributeTargets.All, Inherited = false)]
+	public sealed class PublicAPIAttribute : Attribute { }
+
+	/// <summary>The marked method raises PropertyChanged for the property named by its argument.</summary>
+	[AttributeUsage(AttributeTargets.Method)]
+	public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+	{
+		public NotifyPropertyChangedInvocatorAttribute() { }
+		public NotifyPropertyChangedInvocatorAttribute(string parameterName) { ParameterName = parameterName; }
+		public string ParameterName { get; private set; }
 	}
 }
