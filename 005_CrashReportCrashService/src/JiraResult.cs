@@ -16,7 +16,8 @@ namespace CrashReport.CrashService
             /// Still defined so older callers that send or read this value keep working.
             /// </summary>
             [Obsolete("This value is deprecated (remains for backward compatibility)")]
-            LoginRequired
+            LoginRequired,
+            FatalException
         }
 
         public ResultCode Code { get; set; }

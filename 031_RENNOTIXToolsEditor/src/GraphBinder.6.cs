@@ -14,7 +14,7 @@ using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.DisposableUtil;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.GraphControl;
 using RENNOTIX.Tools.Editor.Model.Property;
 using RENNOTIX.Tools.Editor.Workspace;

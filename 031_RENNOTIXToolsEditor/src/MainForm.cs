@@ -85,7 +85,7 @@ using RENNOTIX.Tools.Editor.Views.SplashScreen;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.G2Utility.Threading;
 using RENNOTIX.Tools.Misc;
 using RENNOTIX.Tools.Resource;
@@ -1873,7 +1873,7 @@ namespace RENNOTIX.Tools.Editor
             commandLineToolsLauncher.LaunchResourceProducer(command, arguments, outIDs);
         }
 
-        public void RegisterEntityCategorySelector(string selectorName, Func<Entity, string> selector)
+        public void RegisterEntityCategorySelector(string selectorName, System.Func<Entity, string> selector)
         {
             DisposableSingleton<EntityCategoryManager>.Instance.RegisterEntityCategorySelector(selectorName, selector);
         }
@@ -2140,9 +2140,9 @@ namespace RENNOTIX.Tools.Editor
 
         private class LazyResourceChooser : IResourceChooser
         {
-            private readonly Func<IResourceChooser> chooserGetter;
+            private readonly System.Func<IResourceChooser> chooserGetter;
 
-            public LazyResourceChooser(Func<IResourceChooser> chooserGetter)
+            public LazyResourceChooser(System.Func<IResourceChooser> chooserGetter)
             {
                 this.chooserGetter = chooserGetter;
             }

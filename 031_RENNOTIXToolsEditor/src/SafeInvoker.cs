@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 
 namespace RENNOTIX.Tools.Editor
 {

@@ -7,7 +7,7 @@ namespace RENNOTIX.Apps.Editor.View.PinSignalLogging
 	using RENNOTIX.Editor.Services;
 	using RENNOTIX.Tools.ActionSystem;
 	using RENNOTIX.Tools.G2Utility;
-	using RENNOTIX.Tools.G2Utility.GenericDelegates;
+	using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 	using RENNOTIX.Tools.Services;
 	using RENNOTIX.Tools.Trace;
 	using RENNOTIX.ToolsBase.Model.PluginServices;

@@ -12,7 +12,7 @@ using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.EntityTemplate;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.UserDialog;
@@ -74,7 +74,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			string buildRobotSnapshotPath = GetBuildRobotSnapshotPath();
 			buildList = new BuildList(buildRobotSnapshotPath);
 			IPanelService serviceInstance = serviceManager.GetServiceInstance<IPanelService>();
-			serviceInstance.RegisterDockWindow(new Func<DockWindow>(GetViewInstance), "RuntimeResourceView");
+			serviceInstance.RegisterDockWindow(new System.Func<DockWindow>(GetViewInstance), "RuntimeResourceView");
 			serviceInstance.Closing += PanelServiceClosing;
 			serviceInstance.InitializationFinished += PanelServiceInitializationFinished;
 			IDOMService serviceInstance2 = serviceManager.GetServiceInstance<IDOMService>();

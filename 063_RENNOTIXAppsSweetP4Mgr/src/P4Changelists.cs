@@ -6,7 +6,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using RENNOTIX.Apps.Sweet.Utils;
 using P4API;
 
 #endregion

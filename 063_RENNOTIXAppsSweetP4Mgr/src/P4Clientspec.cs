@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using RENNOTIX.Apps.Sweet.Utils;
 using P4API;
 
 #endregion

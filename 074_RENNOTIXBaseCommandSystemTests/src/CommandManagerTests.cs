@@ -384,7 +384,7 @@ namespace RENNOTIX.Base.CommandSystem.Tests
 			[CanBeNull]
 			public override Command Execute()
 			{
-				currentLog.Append(Execute(CommandName));
+				currentLog.Append(CommandManagerTests.Execute(CommandName));
 				// For DoNothing, null is returned in place of the inverse.
 				return outcome == CommandOutcome.DoNothing ? null : inverseCommand;
 			}

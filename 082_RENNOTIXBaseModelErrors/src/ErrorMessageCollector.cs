@@ -24,9 +24,29 @@ namespace RENNOTIX.Base.Model.Errors
 			innerErrorContext.ReportMessage(sMessage);
 		}
 
+		public void ReportMessage(string message, IErrorMessageOrigin origin)
+		{
+			innerErrorContext.ReportMessage(message, origin);
+		}
+
+		public void ReportWarning(string sMessage)
+		{
+			innerErrorContext.ReportWarning(sMessage);
+		}
+
+		public void ReportWarning(string message, IErrorMessageOrigin origin)
+		{
+			innerErrorContext.ReportWarning(message, origin);
+		}
+
 		public void ReportError(string sMessage)
 		{
 			innerErrorContext.ReportError(sMessage);
+		}
+
+		public void ReportError(string message, IErrorMessageOrigin origin)
+		{
+			innerErrorContext.ReportError(message, origin);
 		}
 	}
 }

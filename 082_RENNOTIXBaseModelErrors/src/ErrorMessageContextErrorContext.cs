@@ -20,19 +20,44 @@ namespace RENNOTIX.Base.Model.Errors
 		
 		public void ReportMessage(string sMessage)
 		{
-			ReportError(sMessage, null);
+			ReportError(sMessage, (Severity?)null);
+		}
+
+		public void ReportMessage(string message, IErrorMessageOrigin origin)
+		{
+			ReportError(message, null, origin);
+		}
+
+		public void ReportWarning(string sMessage)
+		{
+			ReportError(sMessage, Severity.Warning);
+		}
+
+		public void ReportWarning(string message, IErrorMessageOrigin origin)
+		{
+			ReportError(message, Severity.Warning, origin);
 		}
 
 		public void ReportError(string sMessage)
 		{
 			ReportError(sMessage, Severity.Error);
 		}
+
+		public void ReportError(string message, IErrorMessageOrigin origin)
+		{
+			ReportError(message, Severity.Error, origin);
+		}
+
+		private void ReportError(string message, Severity? defaultSeverity)
+		{
+			ReportError(message, defaultSeverity, innerContext.DefaultOrigin);
+		}
 		
 		/// <summary>
 		/// A message with no severity prefix is dropped when no default is given, which is what
 		/// ReportMessage relies on. Help topic markup is removed before the prefix is checked.
 		/// </summary>
-		private void ReportError(string message, Severity? defaultSeverity)
+		private void ReportError(string message, Severity? defaultSeverity, IErrorMessageOrigin origin)
 		{
 			var helpTopics = HelpTopicParser.GetHelpTopics(message).ToList();
 			// Null is passed on rather than an empty list; the constructor turns it into an empty
@@ -46,7 +71,7 @@ namespace RENNOTIX.Base.Model.Errors
 				return;
 			
 			innerContext.ReportError(new ErrorMessage(message,
-				innerContext.DefaultOrigin, severity.Value, helpTopics));
+				origin, severity.Value, helpTopics));
 		}
 		
 		/// <summary>

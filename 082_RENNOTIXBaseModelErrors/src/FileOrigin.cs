@@ -1,3 +1,4 @@
+using RENNOTIX.Tools.G2Utility;
 using System.IO;
 
 namespace RENNOTIX.Base.Model.Errors

@@ -1,3 +1,5 @@
+using RENNOTIX.Tools.G2Utility;
+
 namespace RENNOTIX.Base.Model.Errors
 {
 	/// <summary>

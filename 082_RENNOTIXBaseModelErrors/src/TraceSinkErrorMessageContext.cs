@@ -1,3 +1,4 @@
+using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Trace;
 

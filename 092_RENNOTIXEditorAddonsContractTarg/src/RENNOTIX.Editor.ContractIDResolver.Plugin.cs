@@ -9,7 +9,7 @@ using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.EntityModel.EntityConnection;
 using RENNOTIX.Tools.Selection;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 
 
 namespace RENNOTIX.Editor.Addons.ContractTargetIDResolver

@@ -8,7 +8,7 @@ using RENNOTIX.Tools.Services;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.ToolsBase.Docking;
 using RENNOTIX.Editor.CombatConfigurationEditorUI;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 
 
 namespace RENNOTIX.Editor.CombatConfigurationEditor

@@ -6,7 +6,7 @@ using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.ToolsBase.Docking;

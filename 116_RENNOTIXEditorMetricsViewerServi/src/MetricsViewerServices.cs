@@ -1,5 +1,5 @@
 using System;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.Services;

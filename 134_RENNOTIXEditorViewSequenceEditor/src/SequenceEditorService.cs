@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.ToolsBase.Model.PluginServices;

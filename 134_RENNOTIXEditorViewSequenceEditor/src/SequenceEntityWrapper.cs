@@ -13,7 +13,7 @@ using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.SequenceEditorControl;
 using RENNOTIX.Tools.Trace;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Trace;
 

@@ -1,6 +1,6 @@
 using System;
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using JetBrains.Annotations;
 
 namespace RENNOTIX.Tools.CommandSystem {

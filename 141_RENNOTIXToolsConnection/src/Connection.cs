@@ -5,10 +5,10 @@ using System.Net.Sockets;
 using System.Threading;
 
 using RENNOTIX.Tools.Trace;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 
 namespace RENNOTIX.Tools.Connection
 {

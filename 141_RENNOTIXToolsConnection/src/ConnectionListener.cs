@@ -3,7 +3,7 @@ using System.Threading;
 using System.Linq;
 
 using RENNOTIX.Tools.Trace;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 

@@ -24,6 +24,8 @@ namespace RENNOTIX.Tools.Connection
 		private IDispatcher mainThreadDispatcher;
 		private readonly IDispatcher threadPoolDispatcher;
 		private readonly IDispatcher newThreadDispatcher;
+		private readonly IDispatcher inlineDispatcher = new InlineDispatcher();
+		private IDispatcher serialDispatcher;
 
 		/// <summary>
 		/// The remote site of the current incoming call.
@@ -194,7 +196,17 @@ namespace RENNOTIX.Tools.Connection
 		{
 			MainThread,
 			NewThread,
-			ThreadPool
+			ThreadPool,
+			/// <summary>Runs on the connection's receiving thread.</summary>
+			INLINE,
+			/// <summary>Runs one call at a time, in arrival order, on one worker thread.</summary>
+			SERIAL,
+			UIThread = MainThread,
+			CallOnBackgroundThread = NewThread,
+			PARALLEL = ThreadPool,
+			AnyThread = ThreadPool,
+			AnyOther = ThreadPool,
+			ConcurrentOnLocalThread = INLINE
 		}
 
 		public static void SetMainDispatcher(IDispatcher dispatcher)
@@ -587,8 +599,24 @@ namespace RENNOTIX.Tools.Connection
 				CallThreadPolicy.MainThread => Get_MainDispatcher(),
 				CallThreadPolicy.NewThread => this.newThreadDispatcher,
 				CallThreadPolicy.ThreadPool => this.threadPoolDispatcher,
+				CallThreadPolicy.INLINE => this.inlineDispatcher,
+				CallThreadPolicy.SERIAL => Get_SerialDispatcher(),
 				_ => Get_InvalidDispatcher(),
 			};
+
+			IDispatcher Get_SerialDispatcher()
+			{
+				lock (this.functionsLockObj)
+				{
+					if (this.serialDispatcher == null)
+					{
+						var dispatcher = new WorkerThreadDispatcher();
+						dispatcher.Start();
+						this.serialDispatcher = dispatcher;
+					}
+					return this.serialDispatcher;
+				}
+			}
 
 			// Local Functions
 			IDispatcher Get_MainDispatcher()
@@ -1490,7 +1518,7 @@ namespace RENNOTIX.Tools.Connection
 							new BinarySerializer.Settings
 							{
 								targetCharset = System.Runtime.InteropServices.CharSet.Ansi,
-								targetEndianness = G2Utility.Endianness.BigEndian,
+								targetEndianness = G2Utility.Endianness.Big,
 								includeRebasingInfo = true,
 								includeObjectIdentities = false
 							});
@@ -1498,7 +1526,7 @@ namespace RENNOTIX.Tools.Connection
 						this.serializer.RegisterCustomSerializer(new RENNOTIX.Tools.Exchange.ListToTArrayCustomSerializer());
 						this.serializer.RegisterCustomSerializer(new RENNOTIX.Tools.Exchange.StringToZStringCustomSerializer());
 						this.serializer.RegisterCustomSerializer(new RENNOTIX.Tools.Exchange.ObjectToZVariantCustomSerializer());
-						this.serializer.RegisterCustomSerializer(new RENNOTIX.Tools.Exchange.TypenameToTypeIDCustomSerializer(includeInheritedTypes: false));
+						this.serializer.RegisterCustomSerializer(new RENNOTIX.Tools.Exchange.TypenameToTypeIDCustomSerializer());
 						this.serializer.RegisterCustomSerializer(new RENNOTIX.Tools.Exchange.ResourceIDToStringCustomSerializer());
 						this.serializer.RegisterCustomSerializer(new RENNOTIX.Tools.Exchange.FailOnTypeCustomSerializer<SerializedValue>());
 						this.serializer.RegisterCustomSerializer(new RENNOTIX.Tools.Exchange.DictionaryToTwoArraysCustomSerializer());
@@ -1508,7 +1536,7 @@ namespace RENNOTIX.Tools.Connection
 							new BinarySerializer.Settings
 							{
 								targetCharset = System.Runtime.InteropServices.CharSet.Ansi,
-								targetEndianness = G2Utility.Endianness.BigEndian,
+								targetEndianness = G2Utility.Endianness.Big,
 								includeRebasingInfo = false,
 								includeObjectIdentities = false
 							});

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 
 namespace RENNOTIX.Tools.Connection
 {

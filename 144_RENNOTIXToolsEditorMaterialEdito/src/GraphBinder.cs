@@ -9,7 +9,7 @@ using System.Linq;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.MaterialEditor.GraphCommands;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 
 namespace RENNOTIX.Tools.Editor.MaterialEditor
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.TypeSystem;
 
 namespace RENNOTIX.Tools.EntityModel
@@ -251,7 +251,7 @@ namespace RENNOTIX.Tools.EntityModel
         /// The query is deferred, so the predicate runs only while the caller enumerates the
         /// result.
         /// </summary>
-        public IEnumerable<EntityData> FindEntities(Func<EntityData, bool> predicate)
+        public IEnumerable<EntityData> FindEntities(System.Func<EntityData, bool> predicate)
         {
             G2Debug.AssertNotNull(predicate);
 

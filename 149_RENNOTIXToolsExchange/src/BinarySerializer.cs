@@ -10,7 +10,7 @@ using System.Runtime.Serialization;
 
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DynamicCodeGeneration;
+using static RENNOTIX.Tools.G2Utility.DynamicCodeGeneration;
 
 
 namespace RENNOTIX.Tools.Exchange
@@ -66,13 +66,13 @@ namespace RENNOTIX.Tools.Exchange
 
       public bool SameEndiannessAsCurrentPlatform => localEndianness == targetEndianness;
 
-      public Endianness targetEndianness = Endianness.LittleEndian;
+      public Endianness targetEndianness = Endianness.Little;
       public
         CharSet targetCharset = CharSet.Ansi;
       public bool avoidDuplicates = true;
       public bool includeRebasingInfo = true;
 
-      readonly Endianness localEndianness = BitConverter.IsLittleEndian ? Endianness.LittleEndian : Endianness.BigEndian;
+      readonly Endianness localEndianness = BitConverter.IsLittleEndian ? Endianness.Little : Endianness.Big;
     }
 
     #endregion
@@ -1054,7 +1054,7 @@ namespace RENNOTIX.Tools.Exchange
 
       BinaryDataHeader.Flags flags = BinaryDataHeader.Flags.None;
 
-      if ( settings.targetEndianness == Endianness.BigEndian )
+      if ( settings.targetEndianness == Endianness.Big )
       {
         flags |= BinaryDataHeader.Flags.BigEndian;
       }
@@ -1140,8 +1140,8 @@ namespace RENNOTIX.Tools.Exchange
         }
 
         settings.targetEndianness = header.FlagIsSet( BinaryDataHeader.Flags.BigEndian )
-                                    ? Endianness.BigEndian
-                                    : Endianness.LittleEndian;
+                                    ? Endianness.Big
+                                    : Endianness.Little;
 
         var ignoreAlignment = header.FlagIsSet( BinaryDataHeader.Flags.NoAlignment );
         if ( settings.ignoreAlignment != ignoreAlignment ) // clear cache only if alignment settings is changed

@@ -1,3 +1,4 @@
+using RENNOTIX.Tools.Base;
 namespace RENNOTIX.Tools.G2Utility
 {
 	using System;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility
 {	

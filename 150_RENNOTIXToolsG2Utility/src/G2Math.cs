@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Collections.Generic;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility
 {
@@ -394,6 +395,19 @@ namespace RENNOTIX.Tools.G2Utility
 		public static bool Equals(float a, float b)
 		{
 			return Equals(a, b, FloatEpsilon);
+		}
+
+		/// <summary>
+		/// True when the values are equal or lie at most epsilon apart; NaN equals nothing.
+		/// </summary>
+		public static bool ApproximatelyEqual(float a, float b, float epsilon)
+		{
+			return a == b || Math.Abs(a - b) <= epsilon;
+		}
+
+		public static bool ApproximatelyEqual(double a, double b, double epsilon)
+		{
+			return a == b || Math.Abs(a - b) <= epsilon;
 		}
 
 		/// <summary>

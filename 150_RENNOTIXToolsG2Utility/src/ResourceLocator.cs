@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility
 {

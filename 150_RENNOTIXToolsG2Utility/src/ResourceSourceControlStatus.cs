@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Data;
 using System.Text.RegularExpressions;
+using RENNOTIX.Tools.Base;
 
 
 namespace RENNOTIX.Tools.G2Utility {

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Linq;
+using RENNOTIX.Tools.Base;
 
 
 namespace RENNOTIX.Tools.G2Utility {

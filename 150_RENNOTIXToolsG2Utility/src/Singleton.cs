@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility {
   public abstract class Singleton<T> where T : Singleton<T> {

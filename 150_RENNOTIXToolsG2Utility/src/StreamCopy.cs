@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility {
   public class StreamCopy {

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility
 {
@@ -678,6 +679,30 @@ namespace RENNOTIX.Tools.G2Utility
         public static void AppendLine(this StringBuilder sb, string format, params object[] args)
         {
             sb.AppendLine(string.Format(format, args));
+        }
+
+        /// <summary>
+        /// The longest start the strings share that is made of whole parts, each ending in the
+        /// separator ("A_B_" for "A_B_C" and "A_B_D"); "" when there is none.
+        /// </summary>
+        public static string GetCommonPrefix(IEnumerable<string> strings, char separator)
+        {
+            string prefix = null;
+            foreach (string s in strings)
+            {
+                if (prefix == null)
+                {
+                    prefix = s;
+                    continue;
+                }
+                int length = 0;
+                while (length < prefix.Length && length < s.Length && prefix[length] == s[length])
+                    length++;
+                prefix = prefix.Substring(0, length);
+            }
+            if (prefix == null)
+                return "";
+            return prefix.Substring(0, prefix.LastIndexOf(separator) + 1);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility
 {

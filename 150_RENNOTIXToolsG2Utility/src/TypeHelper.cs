@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using RENNOTIX.Tools.G2Utility.Collections;
 using System.Collections;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility {
   public static class UniqueStringGenerator {

@@ -124,8 +124,8 @@ namespace RENNOTIX.Tools.G2Utility
         [Test]
         [Sequential]
         public static void GetCanonicalRelativePathSuccessOnRelativePaths(
-            [Values(
-                new[] { @"1\..\..\2", @"..\2" })] 
+            [Values(new object[] {
+                new[] { @"1\..\..\2", @"..\2" } })] 
             string[] input)
         {
             // A leading ".." left after collapsing is kept in relative canonical form.
@@ -170,13 +170,12 @@ namespace RENNOTIX.Tools.G2Utility
         /// </summary>
         [Test]
         [Sequential]
-        [ExpectedException(typeof(System.ArgumentException))]
         public static void GetCanonicalAbsolutePathFailure(
-            [Values(
-                new[] { @"1\..\..\2", @"..\2" })] 
+            [Values(new object[] {
+                new[] { @"1\..\..\2", @"..\2" } })] 
             string[] input)
         {
-            Assert.That(PathUtil.GetCanonicalPath(input[0]), Is.EqualTo(input[1]));
+            Assert.Throws<System.ArgumentException>(() => PathUtil.GetCanonicalPath(input[0]));
         }
 
         private static void CheckRelativePath(string sourceDirectory, string destinationPath, 

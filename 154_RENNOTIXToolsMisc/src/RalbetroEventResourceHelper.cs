@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.Resource;
 
 namespace RENNOTIX.Tools.Misc {

@@ -27,7 +27,8 @@ namespace RENNOTIX.Tools.Trace
             Warning,
             Error,
             Print,
-            None
+            None,
+            Debug
         }
 
         private const string SEPARATOR = "\t";

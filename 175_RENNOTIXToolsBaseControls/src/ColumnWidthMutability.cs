@@ -7,5 +7,13 @@ namespace RENNOTIX.ToolsBase.Controls
     {
         Resizable,
         Fixed,
+        /// <summary>
+        /// Resizable by the user, and also widened to fill the space the other columns leave.
+        /// </summary>
+        Preferred,
+        /// <summary>
+        /// Resizable by the user (same as Resizable).
+        /// </summary>
+        Changeable = Resizable,
     }
 }

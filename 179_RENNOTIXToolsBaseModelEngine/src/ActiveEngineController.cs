@@ -11,7 +11,7 @@ using RENNOTIX.Tools.Connection;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.ToolsBase.Model.LiveDebug;
 

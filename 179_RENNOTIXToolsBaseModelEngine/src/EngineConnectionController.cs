@@ -5,7 +5,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
     using RENNOTIX.Base.Model.Errors;
     using RENNOTIX.ToolsBase.Model.EngineInterface;
     using RENNOTIX.Tools.G2Utility;
-    using RENNOTIX.Tools.G2Utility.GenericDelegates;
+    using static RENNOTIX.Tools.G2Utility.GenericDelegates;
     using RENNOTIX.Tools.Trace;
     using RENNOTIX.Tools.Base;
     using RENNOTIX.Tools.Connection;

@@ -9,7 +9,7 @@ using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.DisposableUtil;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 

@@ -7,7 +7,7 @@ using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.DisposableUtil;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.Tools.Trace;
 

@@ -27,7 +27,9 @@ namespace TelmeVex
         ToLine,
         FromLine,
         Double,
-        Long
+        Long,
+        SingleArrow = Simple,
+        DoubleArrow = Double
     }
 
     /// <summary>
@@ -42,7 +44,8 @@ namespace TelmeVex
         Down = 2,
         Focused = 4,
         MouseOver = 8,
-        Pushed = 16
+        Pushed = 16,
+        Pressed = Down
     }
 
     public enum NxButtonTextStyle
@@ -70,20 +73,6 @@ namespace TelmeVex
         Glass
     }
 
-    public enum NxPanelFrameType
-    {
-        None,
-        Single,
-        BevelIn,
-        BevelOut,
-        Ctrl3DIn,
-        Ctrl3DOut,
-        RoundedRect,
-        RoundedRectIn,
-        RoundedRectOut,
-        Box,
-        RoundedBox
-    }
 
     /// <summary>
     /// These values are not bit flags: Bottom is 3, which equals Left|Top, so never combine or mask

@@ -76,8 +76,9 @@ namespace StatServer
         /// </summary>
         public StatServer()
         {
-            masterDBConnectionString = string.Format(@"server={0};Trusted_Connection=yes", sqlServerName);
-            connectionString = string.Format(@"server={0};Trusted_Connection=yes;Initial Catalog={1}", sqlServerName, databaseName);
+            // StatServer.exe.config may name the SQL Server to use (here: the stand-in on loopback).
+            masterDBConnectionString = System.Configuration.ConfigurationManager.AppSettings["ConnectionString"] ?? string.Format(@"server={0};Trusted_Connection=yes", sqlServerName);
+            connectionString = string.Format(@"{0};Initial Catalog={1}", masterDBConnectionString, databaseName);
 
             // database definition
             sessionsTable = new TableDefinition(

@@ -48,7 +48,7 @@ namespace TraceSink
                 ProcessUtilities.GetHostName(),
                 string.Empty,
                 -1,
-                TraceMessage.TraceLevel.Info,
+                TraceMessage.TraceLevel.Information,
                 "TCPTraceReceiver",
                 "=== TRACE SINK STARTED ===");
             OnTraceMessageReceived(startupMessage);

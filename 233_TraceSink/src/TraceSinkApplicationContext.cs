@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
-using RENNOTIX.Tools.Base.Win32;
+using static RENNOTIX.Tools.Base.Win32;
 using RENNOTIX.Tools.G2Utility;
 
 namespace TraceSink {

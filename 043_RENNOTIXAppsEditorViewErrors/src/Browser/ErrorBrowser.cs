@@ -13,7 +13,7 @@ using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
 using RENNOTIX.Tools.G2Utility.DisposableUtil;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.Tools.Trace;

@@ -8,7 +8,7 @@ using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.CurveModel;
-using RENNOTIX.Tools.G2Utility.GenericDelegates;
+using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.SequenceEditorControl;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.ToolsBase.Controls;

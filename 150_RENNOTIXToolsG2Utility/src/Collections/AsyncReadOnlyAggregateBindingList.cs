@@ -3,6 +3,7 @@ using System.Collections;
 using System.ComponentModel;
 using System;
 using System.Linq;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility.Collections
 {

@@ -172,12 +172,12 @@ namespace RENNOTIX.Tools.G2Utility.Collections
             else if (rv < 0)
             {
                 // The closest node lies past lastElement, so step back until reaching a node not
-                // greater than it; hitting Begin() here returns an empty span even when the first
-                // item would be in range.
+                // greater than it; there is nothing to step back to from Begin().
                 do
                 {
+                    bool atBegin = end.Equals(Begin());
                     end.Decrement();
-                    if (end.Equals(Begin()) || end.Current.CompareTo(firstElement) < 0)
+                    if (atBegin || end.Current.CompareTo(firstElement) < 0)
                     {
                         end = begin = End();
                         return;

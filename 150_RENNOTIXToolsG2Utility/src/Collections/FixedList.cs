@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility.Collections {
     /// <summary>

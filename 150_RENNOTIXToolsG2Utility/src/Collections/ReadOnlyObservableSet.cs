@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility.Collections
 {

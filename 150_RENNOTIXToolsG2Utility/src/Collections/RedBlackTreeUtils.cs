@@ -1,4 +1,5 @@
 using System;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility.Collections
 {

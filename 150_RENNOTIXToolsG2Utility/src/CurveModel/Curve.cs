@@ -7,7 +7,7 @@ using System.Xml.Serialization;
 using System.Drawing;
 using System.ComponentModel;
 using System.Globalization;
-using G2Debug = RENNOTIX.Tools.G2Utility.G2Debug;
+using G2Debug = RENNOTIX.Tools.Base.G2Debug;
 
 namespace RENNOTIX.Tools.G2Utility.CurveModel
 {

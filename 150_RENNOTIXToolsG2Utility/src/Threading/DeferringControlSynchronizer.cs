@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using RENNOTIX.Tools.Trace;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility.Threading
 {

@@ -33,7 +33,6 @@ namespace RENNOTIX.Tools.G2Utility.Tests
         }
 
         [Test]
-        [ExpectedException(typeof(IOException))]
         public static void RepeatedTryExhaustion()
         {
             int attempts = 0;
@@ -45,18 +44,16 @@ namespace RENNOTIX.Tools.G2Utility.Tests
 
             try
             {
-                FlowUtil.RepeatedTry(actionToRepeat, 5, new[] { typeof(IOException) });
+                Assert.Throws<IOException>(() => FlowUtil.RepeatedTry(actionToRepeat, 5, new[] { typeof(IOException) }));
             }
             finally
             {
-                // The finally block runs while the exception propagates, so the attempt count is
-                // checked even though the test ends in the expected exception.
+                // The attempt count is checked after the expected exception as well.
                 Assert.That(attempts == 5);
             }
         }
 
         [Test]
-        [ExpectedException(typeof(UnauthorizedAccessException))]
         public static void RepeatedTryFailure()
         {
             int attempts = 0;
@@ -69,7 +66,7 @@ namespace RENNOTIX.Tools.G2Utility.Tests
                 throw new UnauthorizedAccessException("Failure");
             };
 
-            FlowUtil.RepeatedTry(actionToRepeat, 5, new[] { typeof(IOException) });
+            Assert.Throws<UnauthorizedAccessException>(() => FlowUtil.RepeatedTry(actionToRepeat, 5, new[] { typeof(IOException) }));
         }
     }
 }

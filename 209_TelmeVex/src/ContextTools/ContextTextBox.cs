@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Drawing;
+using TelmeVex.Values;
 
 namespace TelmeVex.ContextTools
 {

@@ -9,7 +9,7 @@ using System.Windows.Forms.Design;
 using System.Xml.Serialization;
 using System.ComponentModel.Design;
 using System.Collections;
-using TelmeVex.PropertyEditing;
+using TelmeVex.Values;
 
 namespace TelmeVex.ContextTools
 {

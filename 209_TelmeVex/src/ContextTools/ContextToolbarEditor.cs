@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Reflection;
 using System.Windows.Forms;
+using TelmeVex.Values;
 
 namespace TelmeVex.ContextTools
 {

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+
+namespace RENNOTIX.Tools.G2Utility
+{
+	/// <summary>
+	/// A hash set with range operations.
+	/// </summary>
+	public class Set<T> : HashSet<T>
+	{
+		public Set()
+		{
+		}
+
+		public Set(IEnumerable<T> items)
+			: base(items)
+		{
+		}
+
+		public bool IsEmpty
+		{
+			get { return Count == 0; }
+		}
+
+		public void AddRange(IEnumerable<T> items)
+		{
+			UnionWith(items);
+		}
+
+		public void RemoveRange(IEnumerable<T> items)
+		{
+			ExceptWith(items);
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace TelmeVex.TreeList
+{
+    /// <summary>
+    /// A node of a tree list as seen from other nodes (root, siblings).
+    /// </summary>
+    public interface INxTreeListNode
+    {
+    }
+}

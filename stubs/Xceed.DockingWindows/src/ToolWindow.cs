@@ -1,0 +1,110 @@
+// Stands in for Xceed.DockingWindows.ToolWindow (Xceed DockingWindows, not served): a dockable panel
+// identified by Key, shown by a DockLayoutManager as a tab of its host.
+using System;
+using System.Windows.Forms;
+
+namespace Xceed.DockingWindows
+{
+    public enum ToolWindowState
+    {
+        Normal,
+        Collapsed
+    }
+
+    public class ToolWindow : UserControl
+    {
+        private bool toolWindowVisible = true;
+        private bool clientAreaVisible;
+
+        public string Key { get; set; }
+
+        /// <summary>The manager holding this window, set when it is added to DockLayoutManager.ToolWindows.</summary>
+        internal DockLayoutManager DockLayoutManager { get; set; }
+
+        /// <summary>The tab group showing this window; null while the window is not part of the layout.</summary>
+        public ToolWindowGroup ParentGroup
+        {
+            get { return DockLayoutManager != null && toolWindowVisible ? DockLayoutManager.Group : null; }
+        }
+
+        public ToolWindowState State
+        {
+            get { return Collapsed ? ToolWindowState.Collapsed : ToolWindowState.Normal; }
+        }
+
+        /// <summary>A window that is in the layout but not the selected tab of its group.</summary>
+        public bool Collapsed
+        {
+            get { return ParentGroup != null && ParentGroup.SelectedToolWindow != this; }
+        }
+
+        /// <summary>Whether the window is part of the layout.</summary>
+        public bool ToolWindowVisible
+        {
+            get { return toolWindowVisible; }
+            set
+            {
+                if (toolWindowVisible == value)
+                {
+                    return;
+                }
+
+                toolWindowVisible = value;
+                if (DockLayoutManager != null)
+                {
+                    DockLayoutManager.UpdateLayout();
+                }
+
+                OnToolWindowVisibleChanged();
+            }
+        }
+
+        /// <summary>Whether the content of the window can be seen: in the layout and the selected tab.</summary>
+        public bool ToolWindowClientAreaVisible
+        {
+            get { return clientAreaVisible; }
+        }
+
+        /// <summary>Puts the window in the layout, selects it and makes it the active tool window.</summary>
+        public void Activate()
+        {
+            if (DockLayoutManager == null)
+            {
+                return;
+            }
+
+            ToolWindowVisible = true;
+            DockLayoutManager.Group.SelectedToolWindow = this;
+            DockLayoutManager.SetActiveToolWindow(this);
+            Focus();
+        }
+
+        internal void SetClientAreaVisible(bool value)
+        {
+            if (clientAreaVisible == value)
+            {
+                return;
+            }
+
+            clientAreaVisible = value;
+            OnToolWindowClientAreaVisibleChanged();
+        }
+
+        internal void Close()
+        {
+            OnClosed(EventArgs.Empty);
+        }
+
+        protected virtual void OnToolWindowVisibleChanged()
+        {
+        }
+
+        protected virtual void OnToolWindowClientAreaVisibleChanged()
+        {
+        }
+
+        protected virtual void OnClosed(EventArgs e)
+        {
+        }
+    }
+}

@@ -1,0 +1,113 @@
+using System;
+using System.Collections;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Principal;
+using System.Windows.Forms;
+using Metrics;
+using NUnit.Framework;
+using SqlServerStandIn;
+
+namespace Tests.Metrics
+{
+	// The editor reads bin/Metrics.config, which points at the SQL Server stand-in on 127.0.0.1:1433.
+	[TestFixture, Timeout(120000)]
+	public class MetricsEditorTests
+	{
+		SqlServer server;
+		string dataFolder, previousDirectory;
+		const string Login = "Data Source=127.0.0.1;User ID=test;Password=test";
+
+		[SetUp]
+		public void StartServer()
+		{
+			dataFolder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			server = new SqlServer(1433, dataFolder);
+			server.Start();
+			Run(Login, "CREATE DATABASE Metrics");
+			Run(Login + ";Initial Catalog=Metrics",
+				"CREATE TABLE UserPermissions (UserName NVARCHAR(128), ReadPermission BIT, WritePermission BIT)",
+				"CREATE TABLE Metadata (MetadataId varchar(50))",
+				"CREATE TABLE Kills (MetadataId varchar(50), SessionID bigint, Weapon varchar, Position varchar, Damage int)",
+				"EXEC sys.sp_addextendedproperty @name=N'MS_Description', @value=N'SVector3', @level0type=N'SCHEMA',@level0name=N'dbo', @level1type=N'TABLE',@level1name=N'Kills', @level2type=N'COLUMN',@level2name=N'Position'");
+			previousDirectory = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = TestContext.CurrentContext.TestDirectory;
+		}
+
+		[TearDown]
+		public void StopServer()
+		{
+			Environment.CurrentDirectory = previousDirectory;
+			SqlConnection.ClearAllPools();
+			server.Dispose();
+			Directory.Delete(dataFolder, true);
+		}
+
+		static void Run(string connectionString, params string[] statements)
+		{
+			using (var connection = new SqlConnection(connectionString))
+			{
+				connection.Open();
+				foreach (string sql in statements)
+				{
+					using (var command = new SqlCommand(sql, connection)) command.ExecuteNonQuery();
+				}
+			}
+		}
+
+		static void AllowReading(bool read)
+		{
+			using (var connection = new SqlConnection(Login + ";Initial Catalog=Metrics"))
+			using (var command = new SqlCommand("INSERT INTO UserPermissions (UserName, ReadPermission, WritePermission) VALUES (@user, @read, 0)", connection))
+			{
+				connection.Open();
+				command.Parameters.AddWithValue("@user", WindowsIdentity.GetCurrent().Name);
+				command.Parameters.AddWithValue("@read", read);
+				command.ExecuteNonQuery();
+			}
+		}
+
+		static object Get(object target, string name)
+		{
+			const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			FieldInfo field = target.GetType().GetField(name, all);
+			return field != null ? field.GetValue(target) : target.GetType().GetProperty(name, all).GetValue(target);
+		}
+
+		[Test]
+		public void EditorListsTheMetricTablesWithTemplateAndStatTypes()
+		{
+			AllowReading(true);
+			// Written through the editor's own back end, as a commit does.
+			DBConnection.Instance.ConnectionString = Login + ";Initial Catalog=Metrics";
+			DBConnection.Instance.CreateConnection();
+			DBConnection.Instance.AddTemplate("Kills", "Spatial");
+			DBConnection.Instance.CloseConnection();
+
+			using (var editor = new MetricsEditor())
+			{
+				var view = (DataGridView)Get(editor, "MetricView");
+				Assert.AreEqual(new[] { "Kills" }, view.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Value).ToArray());
+				Assert.AreEqual("Spatial", view.Rows[0].Cells[1].Value);
+
+				object metric = ((IList)Get(editor, "MetricList"))[0];
+				var stats = ((IEnumerable)Get(metric, "StatList")).Cast<object>()
+					.Select(s => Get(s, "Name") + ":" + Get(s, "DataType")).ToArray();
+				Assert.AreEqual(new[] { "Weapon:ZString", "Position:SVector3", "Damage:int32" }, stats);
+			}
+		}
+
+		[Test]
+		public void EditorWithoutReadPermissionListsNothing()
+		{
+			AllowReading(false);
+			using (var editor = new MetricsEditor())
+			{
+				Assert.AreEqual(0, ((DataGridView)Get(editor, "MetricView")).Rows.Count);
+				StringAssert.Contains("does not have read access", ((RichTextBox)Get(editor, "Output")).Text);
+			}
+		}
+	}
+}
