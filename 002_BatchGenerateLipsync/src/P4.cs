@@ -9,7 +9,7 @@ namespace BatchGenerateLipsync
 {
     internal static class P4
     {
-        private static readonly Server p4Server = new Server(new ServerAddress("perforce.example:1668"));
+        private static readonly Server p4Server = new Server(new ServerAddress(ProjectPath.GetSettingsString("Perforce", "Port") ?? "perforce.example:1668"));
         private static readonly Repository p4Repo = new Repository(p4Server);
         private static readonly Connection p4Connection = p4Repo.Connection;
 

@@ -40,7 +40,7 @@ namespace BatchGenerateLipsync
 		static int TasksPerChangeList { get; set; }
 		static string P4Root { get; set; }
 
-		static string FaceFxInstallPath { get { return @"C:\Program Files (x86)\FaceFX\FaceFX 2015\"; } }
+		static string FaceFxInstallPath { get { return RENNOTIX.Tools.G2Utility.ProjectPath.GetSettingsString("G2", "FaceFxInstallPath") ?? @"C:\Program Files (x86)\FaceFX\FaceFX 2015\"; } }
 		static string FaceFxStudioExe { get { return @"facefx-studio"; } }
 		static string AssemblyPath { get { return RENNOTIX.Tools.G2Utility.ProjectPath.GetSettingsString("G2", "AssemblyDataFolder"); } }
 		static string SoundInputPath { get { return RENNOTIX.Tools.G2Utility.ProjectPath.GetSettingsString("G2", "LipsyncSoundInput") + "/"; } }
@@ -188,7 +188,7 @@ namespace BatchGenerateLipsync
 			try
 			{
 				// copy the analysis actor over to the FaceFx Analysis Actors directory
-				string localPath = Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, AnalysisActorFilename.Replace("/", "\\").TrimStart('\\'));
+				string localPath = Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, AnalysisActorFilename.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar));
 				string destPath = Path.Combine(FaceFxInstallPath, "Analysis Actors", Path.GetFileName(localPath));
 				File.Copy(localPath, destPath, true);
 				var destFi = new FileInfo(destPath);
@@ -220,9 +220,9 @@ namespace BatchGenerateLipsync
 			}
 
 			// create source path we need to determine the p4 directory on the client
-			var adjustedProjectPath = (RENNOTIX.Tools.G2Utility.ProjectPath.Path.EndsWith(@"\")
+			var adjustedProjectPath = (RENNOTIX.Tools.G2Utility.ProjectPath.Path.EndsWith(Path.DirectorySeparatorChar.ToString())
 				? RENNOTIX.Tools.G2Utility.ProjectPath.Path
-				: RENNOTIX.Tools.G2Utility.ProjectPath.Path + "\\");
+				: RENNOTIX.Tools.G2Utility.ProjectPath.Path + Path.DirectorySeparatorChar);
 
 			// process results
 			Console.WriteLine("    building index...");
@@ -231,7 +231,7 @@ namespace BatchGenerateLipsync
 				if (!string.IsNullOrEmpty(stat.DepotPath.ToString()))
 				{
 					// add to (or insert) an animset update entry
-					var key = RENNOTIX.Tools.G2Utility.StringUtil.ReplaceCaseInsensitive(stat.DepotPath.ToString(), P4Root + SoundInputPath, "");
+					var key = RENNOTIX.Tools.G2Utility.StringUtil.Replace(stat.DepotPath.ToString(), P4Root + SoundInputPath, "", StringComparison.InvariantCultureIgnoreCase);
 					if (key.EndsWith(".wav", StringComparison.InvariantCultureIgnoreCase))
 						key = key.Substring(0, key.Length - 4);
 
@@ -257,7 +257,7 @@ namespace BatchGenerateLipsync
 					var updateInfo = new AnimSetUpdateInfo
 					{
 						AnimsetDepotPath = animsetDepotPath,
-						AnimsetFilePath = RENNOTIX.Tools.G2Utility.StringUtil.ReplaceCaseInsensitive(animsetDepotPath, P4Root, adjustedProjectPath).Replace('/', '\\'),
+						AnimsetFilePath = RENNOTIX.Tools.G2Utility.StringUtil.Replace(animsetDepotPath, P4Root, adjustedProjectPath, StringComparison.InvariantCultureIgnoreCase).Replace('/', Path.DirectorySeparatorChar),
 					};
 					if (!markedForDelete)
 						updateInfo.AudioFileStats.Add(stat);
@@ -519,7 +519,7 @@ namespace BatchGenerateLipsync
 			Action<object> action = (object obj) =>
 			{
 				var key = (string)obj;
-				var localOutputDirectory = Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, AnimationOutputPath.Replace("/", "\\").TrimStart('\\'));
+				var localOutputDirectory = Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, AnimationOutputPath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar));
 				try
 				{
 					foreach (var f in key.Split(';'))
@@ -539,12 +539,12 @@ namespace BatchGenerateLipsync
 				process.StartInfo.FileName = Path.Combine(FaceFxInstallPath, FaceFxStudioExe);
 				process.StartInfo.Arguments = " -nosplash -exec lipsyncgen.py -noautoexec";
 				// The generation script reads its batch of keys as a ';'-separated list of
-				// Windows-style relative paths from this variable.
-				process.StartInfo.EnvironmentVariables.Add("LIPSYNCGEN_FILES", key.Replace("/", "\\"));
-				process.StartInfo.EnvironmentVariables.Add("ASSEMBLY_PATH", Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, AssemblyPath.Replace("/", "\\").TrimStart('\\')));
-				process.StartInfo.EnvironmentVariables.Add("SOUND_LOCALIZATION", Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, SoundInputPath.Replace("/", "\\").TrimStart('\\')));
+				// relative paths, with this platform's separators, from this variable.
+				process.StartInfo.EnvironmentVariables.Add("LIPSYNCGEN_FILES", key.Replace('/', Path.DirectorySeparatorChar));
+				process.StartInfo.EnvironmentVariables.Add("ASSEMBLY_PATH", Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, AssemblyPath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar)));
+				process.StartInfo.EnvironmentVariables.Add("SOUND_LOCALIZATION", Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, SoundInputPath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar)));
 				process.StartInfo.EnvironmentVariables.Add("ANIMSET_LOCALIZATION", localOutputDirectory);
-				process.StartInfo.EnvironmentVariables.Add("ACTOR_FILENAME", Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, ActorFileName.Replace("/", "\\").TrimStart('\\')));
+				process.StartInfo.EnvironmentVariables.Add("ACTOR_FILENAME", Path.Combine(RENNOTIX.Tools.G2Utility.ProjectPath.Path, ActorFileName.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar)));
 				// Passes only the bare actor name, because the analysis actor was copied into
 				// FaceFX's own Analysis Actors folder beforehand.
 				process.StartInfo.EnvironmentVariables.Add("ANALYSIS_ACTOR", Path.GetFileNameWithoutExtension(AnalysisActorFilename));

@@ -44,7 +44,9 @@ namespace CrashReport.CrashReporter
             NoCrashingApp = -6,
             CrashReportFailed = -7,
             CrashDataFailed = -8,
-            CrashDataTimeout = -9
+            CrashDataTimeout = -9,
+            SubmitCrashFailed = -10,
+            Completed = 0
         }
 
         public App()

@@ -108,7 +108,7 @@ namespace CreateSushiBuild
             {
                 using (var fileToCheck = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
-                    MD5 md5CSP = new MD5CryptoServiceProvider();
+                    System.Security.Cryptography.MD5 md5CSP = new MD5CryptoServiceProvider();
                     byte[] hash = md5CSP.ComputeHash(fileToCheck);
                     fileToCheck.Close();
 

@@ -353,7 +353,7 @@ namespace CreateSushiBuild
             // Only the first build config is used, so every requested config shares one chunk
             // layout. The outFiles entries are search patterns, and they are written as target
             // paths unchanged, wildcards included.
-            IEnumerable<string> binaryFiles = arguments.BuildInfos[0].outFiles.Concat("gameinfo.txt").Concat("Runtime/packagedefinition.txt");
+            IEnumerable<string> binaryFiles = arguments.BuildInfos[0].outFiles.Concat(new[] { "gameinfo.txt", "Runtime/packagedefinition.txt" });
             string[] ResourcePackageFiles = Directory.GetFiles(Path.Combine(arguments.destPath, "Runtime"), String.Format("chunk*.{0}", PI_Orbis.resourceExtName));
             makeChunkDef(binaryFiles, ResourcePackageFiles, Path.Combine(arguments.destPath, "playgo-chunks.xml"));
 

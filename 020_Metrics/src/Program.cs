@@ -1,4 +1,5 @@
 using RENNOTIX.Tools.G2Utility;
+using System.Configuration;
 using System.Diagnostics;
 namespace Metrics
 {
@@ -12,7 +13,7 @@ namespace Metrics
             process.StartInfo.FileName = "TextTransform.exe";
             process.StartInfo.Arguments = "GenerateMetrics.tt";
             // The relative template name in Arguments is resolved against this folder.
-            process.StartInfo.WorkingDirectory = @"D:\hitman5\code\src\apps\Metrics\MetricsGenerator\";
+            process.StartInfo.WorkingDirectory = ConfigurationManager.AppSettings["MetricsGeneratorFolder"];
             process.Start();
             // Blocks here so the tool exits only after code generation has finished.
             process.WaitForExit();

@@ -148,7 +148,7 @@ namespace RENNOTIX.Apps.RepositoryMerge
 
 			var deltaYours			= RepositoryDiff.CalculateDelta(baseRepository, yours);
 			var deltaTheirs			= RepositoryDiff.CalculateDelta(baseRepository, theirs);
-			var operations			= RepositoryMerge.MergeDeltas(deltaYours, deltaTheirs);
+			var operations			= Tools.Repository.Core.RepositoryMerge.MergeDeltas(deltaYours, deltaTheirs);
 			operations.Run(op => log.ReportMessage(op.ToString()));
 			
 			// The merged operations are applied to the base repository in place, and that same

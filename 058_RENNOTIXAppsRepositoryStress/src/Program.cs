@@ -18,7 +18,7 @@ namespace RENNOTIX.Apps.RepositoryStress
                 return (int)Results.FAILURE_NO_ARGUMENTS;
             }
             int numRecordsToCreate;
-            if (!int.TryParse(args[0], out numRecordsToCreate))
+            if (!int.TryParse(app.Args[0], out numRecordsToCreate))
             {
                 Console.WriteLine("Stress testing the Repository FAILED: The first argument must be convertible to an integral number");
                 return (int)Results.FAILURE_ARGUMENT_FORMAT;

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Text.RegularExpressions;
+using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Base.CommandLineParser

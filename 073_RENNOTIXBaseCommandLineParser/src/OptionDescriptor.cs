@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Collections.Generic;
 
+using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Base.CommandLineParser
@@ -23,17 +24,16 @@ namespace RENNOTIX.Base.CommandLineParser
 		{
 			get
 			{
-				return GetNameForDocumentation(name, section);
+				return GetNameForDocumentation(section, name);
 			}
 		}
 
 		/// <summary>
-		/// The arguments are positional. The first argument appears in brackets and the second
-		/// follows it, so keep callers' argument order in step with the format.
+		/// The section in brackets, then the name, e.g. "[application] pauseAtEnd".
 		/// </summary>
 		public static string GetNameForDocumentation(string section, string name)
 		{
-			return string.Format("[{0}] {1}", name, section);
+			return string.Format("[{0}] {1}", section, name);
 		}
 
 		public string Description

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using JetBrains.Annotations;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.WikiHelp;
@@ -107,7 +108,7 @@ namespace RENNOTIX.Base.CommandLineParser
             var success = TryParse(new[] {destination}, out var items, context);
             // This overload rejects leftover non-switch arguments. It reports an error even when
             // parsing itself succeeded.
-            if (!items.IsEmpty())
+            if (items != null && !items.IsEmpty())
             {
                 context.ReportError("No non-switch arguments expected.");
                 return false;

@@ -97,7 +97,7 @@ namespace RENNOTIX.Base.Model.EntityValidation
 				}
 			}
 
-			if (!tempSet.IsEmpty())
+			if (!tempSet.IsEmpty)
 			{
 				Dictionary<ResourceID, string> tempErrorMessages;
 				var tempResults = getEntityTypes(tempSet, out tempErrorMessages);

@@ -45,7 +45,7 @@ namespace RENNOTIX.Base.Model.Errors
 			
 			hasher.AppendObject(obj.Subject);
 			
-			hasher.AppendObjects<HelpTopic>(obj.HelpTopics);
+			hasher.AppendObjects(obj.HelpTopics);
 			
 			foreach (var innerMessage in obj.InnerMessages)
 				hasher.Append(GetHashCode(innerMessage));

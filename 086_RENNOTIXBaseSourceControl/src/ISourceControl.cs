@@ -13,7 +13,11 @@ namespace RENNOTIX.Base.SourceControl
     {
         FailIfNotLatest,
         GetLatestIfNotLatest,
-        AllowNotLatest
+        AllowNotLatest,
+
+        // Names the callers use for GetLatestIfNotLatest.
+        GetLatestVersion = GetLatestIfNotLatest,
+        ForceGetLatestRevision = GetLatestIfNotLatest
     }
     #endregion
 

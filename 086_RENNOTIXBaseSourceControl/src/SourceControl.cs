@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 namespace RENNOTIX.Base.SourceControl
 {

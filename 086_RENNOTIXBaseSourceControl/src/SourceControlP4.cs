@@ -81,10 +81,18 @@ namespace RENNOTIX.Base.SourceControl
             StringBuilder longPath = new StringBuilder(260);
             // The path is upper-cased before shortening so that the casing passed in never reaches
             // the result; GetLongPathName then rebuilds the casing stored on disk.
-            if (0 == GetShortPathName(filePath.ToUpper(), longPath, longPath.Capacity))
+            try
             {
-                // Happens when the file path does not exist. In this case, we return the original path and hope 
-                // the caller can either create the needed file or catch and expect the exception:
+                if (0 == GetShortPathName(filePath.ToUpper(), longPath, longPath.Capacity))
+                {
+                    // Happens when the file path does not exist. In this case, we return the original path and hope 
+                    // the caller can either create the needed file or catch and expect the exception:
+                    return filePath;
+                }
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No Kernel32 outside Windows: paths there are case sensitive, so the given casing is the one on disk.
                 return filePath;
             }
 
@@ -1036,14 +1044,17 @@ namespace RENNOTIX.Base.SourceControl
 
         private static bool IsDepotPath(string depotPath)
         {
-            // A depot path starts with "//" and contains no local directory separator.
+            // A depot path starts with "//" and contains no local directory separator (where the
+            // local separator differs from the depot one).
             return depotPath.StartsWith(DEPOT_PATH_PREFIX) &&
-                   !depotPath.Contains(nonDepotDirectorySeparator);
+                   (nonDepotDirectorySeparator == DEPOT_DIRECTORY_SEPARATOR || !depotPath.Contains(nonDepotDirectorySeparator));
         }
 
         private static bool IsFilePath(string filePath)
         {
-            return !filePath.Contains(DEPOT_DIRECTORY_SEPARATOR);
+            return nonDepotDirectorySeparator == DEPOT_DIRECTORY_SEPARATOR
+                ? !filePath.StartsWith(DEPOT_PATH_PREFIX)
+                : !filePath.Contains(DEPOT_DIRECTORY_SEPARATOR);
         }
 
         /// <summary>

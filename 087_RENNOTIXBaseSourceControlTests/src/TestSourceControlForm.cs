@@ -33,6 +33,26 @@ namespace RENNOTIX.Base.SourceControl.Tests
       logTextBox.Text += string.Format("ERROR: {0}\r\n", sMessage);
     }
 
+    public void ReportMessage(string message, IErrorMessageOrigin origin)
+    {
+      ReportMessage(message);
+    }
+
+    public void ReportWarning(string sMessage)
+    {
+      logTextBox.Text += string.Format("WARNING: {0}\r\n", sMessage);
+    }
+
+    public void ReportWarning(string message, IErrorMessageOrigin origin)
+    {
+      ReportWarning(message);
+    }
+
+    public void ReportError(string message, IErrorMessageOrigin origin)
+    {
+      ReportError(message);
+    }
+
     #endregion
 
     /// <summary>
@@ -297,6 +317,56 @@ namespace RENNOTIX.Base.SourceControl.Tests
         return sb.ToString();
       }
       return result.ToString();
+    }
+
+    private void addButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("AddToSourceControl", SourceControl.Instance.AddToSourceControl);
+    }
+
+    private void checkOutButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("CheckOut", GetLatestAction.AllowNotLatest, SourceControl.Instance.CheckOut);
+    }
+
+    private void checkOutLatestButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("CheckOut", GetLatestAction.GetLatestIfNotLatest, SourceControl.Instance.CheckOut);
+    }
+
+    private void getLatestButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("GetLatest", SourceControl.Instance.GetLatest);
+    }
+
+    private void revertButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("Revert", SourceControl.Instance.Revert);
+    }
+
+    private void deleteButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("Delete", SourceControl.Instance.Delete);
+    }
+
+    private void lockButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("Lock", SourceControl.Instance.Lock);
+    }
+
+    private void unlockButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("Unlock", SourceControl.Instance.Unlock);
+    }
+
+    private void exLockButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("SetExclusiveLock", true, SourceControl.Instance.SetExclusiveLock);
+    }
+
+    private void exUnlockButton_Click(object sender, EventArgs e)
+    {
+      TestSimpleAction("SetExclusiveLock", false, SourceControl.Instance.SetExclusiveLock);
     }
   }
 }

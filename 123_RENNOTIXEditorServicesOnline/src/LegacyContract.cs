@@ -99,7 +99,7 @@ namespace RENNOTIX.Editor.Services.Online
     /// </summary>
     public static LegacyContract CreateInvalidContract(EditData editData)
     {
-      editData.AssertNotNull();
+      G2Debug.AssertNotNull(editData);
       // Only meant for edit data that already holds at least one issue.
       G2Debug.Assert(!editData.IsValid);
 
@@ -140,7 +140,7 @@ namespace RENNOTIX.Editor.Services.Online
     /// </summary>
     public static string FriendlyFileNameFrom(LegacyContract contract, string contractsFileExtension)
     {
-      contract.AssertNotNull();
+      G2Debug.AssertNotNull(contract);
       G2Debug.AssertHasValue(contractsFileExtension);
 
       return FriendlyFileNameFrom(contract.Metadata, contractsFileExtension);
@@ -152,7 +152,7 @@ namespace RENNOTIX.Editor.Services.Online
     /// </summary>
     public static string FriendlyFileNameFrom(Metadata metadata, string contractsFileExtension)
     {
-      metadata.AssertNotNull();
+      G2Debug.AssertNotNull(metadata);
       G2Debug.AssertHasValue(contractsFileExtension);
 
       string[] uninterestingFolders = { "entity", "scene" };
@@ -167,7 +167,7 @@ namespace RENNOTIX.Editor.Services.Online
 
       var titleParts = metadata.Title.Split(SCENE_PATH_SEPARATORS).Take(2); // Take 2 parts of the title, drop the rest.
 
-      string baseName = sceneParts.Concat(titleParts).Stringify("_");
+      string baseName = string.Join("_", sceneParts.Concat(titleParts));
       // The id keeps names unique when titles and scenes repeat.
       return string.Format("{0}_{1}{2}", baseName, metadata.Id, contractsFileExtension);
     }
@@ -175,7 +175,7 @@ namespace RENNOTIX.Editor.Services.Online
     /// <summary>Writes a Contract to file.</summary>
     public static VoidResult WriteContractToFile(LegacyContract contract, string contractsFilePathAbsolute)
     {
-      contract.AssertNotNull();
+      G2Debug.AssertNotNull(contract);
       G2Debug.AssertHasValue(contractsFilePathAbsolute);
 
       try

@@ -74,6 +74,32 @@ namespace RENNOTIX.Tools.Base
             return GetStackTrace(0, fNeedFileInfo);
         }
 
+        /// <summary>
+        /// A new instance made by the type's parameterless constructor, public or not.
+        /// </summary>
+        public static object CreateInstance(Type type)
+        {
+            return Activator.CreateInstance(type, true);
+        }
+
+        /// <summary>
+        /// The text of the property's [Category], or null when it has none.
+        /// </summary>
+        public static string GetCategory(System.Reflection.PropertyInfo property)
+        {
+            var attribute = (System.ComponentModel.CategoryAttribute)Attribute.GetCustomAttribute(property, typeof(System.ComponentModel.CategoryAttribute));
+            return attribute != null ? attribute.Category : null;
+        }
+
+        /// <summary>
+        /// The text of the property's [Description], or null when it has none.
+        /// </summary>
+        public static string GetDescription(System.Reflection.PropertyInfo property)
+        {
+            var attribute = (System.ComponentModel.DescriptionAttribute)Attribute.GetCustomAttribute(property, typeof(System.ComponentModel.DescriptionAttribute));
+            return attribute != null ? attribute.Description : null;
+        }
+
         private static Mutex _StackTraceMutex = new Mutex();
     }
 }

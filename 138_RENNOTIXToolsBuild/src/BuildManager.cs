@@ -199,7 +199,7 @@ namespace RENNOTIX.Tools.Build
             // The hash covers the rule XML after macro expansion, so one rule definition yields a
             // distinct ResourceID per platform, and any edit to the rule yields a new ID.
             string xmlStr = sb.ToString().ReplaceMacros(baseMacros);
-            MD5 = MD5.FromByteArray(System.Text.Encoding.ASCII.GetBytes(xmlStr));
+            MD5 = new MD5(System.Text.Encoding.ASCII.GetBytes(xmlStr));
 
             // For example, a rule named Texture gives applications:/buildrules/Texture.<hash>.xml;
             // the name is used as given, so it must be valid in a resource path.

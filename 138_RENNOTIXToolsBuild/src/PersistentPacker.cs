@@ -1,5 +1,5 @@
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.Base.Win32;
+using static RENNOTIX.Tools.Base.Win32;
 using RENNOTIX.Tools.Connection;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Trace;

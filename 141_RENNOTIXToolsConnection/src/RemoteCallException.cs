@@ -12,5 +12,10 @@ namespace RENNOTIX.Tools.Connection
             : base(message)
         {
         }
+
+        public RemoteCallException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
     }
 }

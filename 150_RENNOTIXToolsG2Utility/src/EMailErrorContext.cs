@@ -117,5 +117,21 @@ namespace RENNOTIX.Tools.G2Utility {
 		public void ReportError(string sMessage) {
 			this.messages.Enqueue(sMessage);
 		}
+
+		public void ReportMessage(string message, IErrorMessageOrigin origin) {
+			ReportMessage(message);
+		}
+
+		public void ReportWarning(string message) {
+			this.messages.Enqueue(message);
+		}
+
+		public void ReportWarning(string message, IErrorMessageOrigin origin) {
+			ReportWarning(message);
+		}
+
+		public void ReportError(string message, IErrorMessageOrigin origin) {
+			ReportError(message);
+		}
 	}
 }

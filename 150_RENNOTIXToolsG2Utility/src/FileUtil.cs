@@ -45,6 +45,14 @@ namespace RENNOTIX.Tools.G2Utility
 			return GetTempFileName(Path.GetTempPath());
 		}
 
+		/// <summary>
+		/// A new temp file path with the given extension (without the dot).
+		/// </summary>
+		public static string GetTempFileNameWithExtension(string extension)
+		{
+			return Path.ChangeExtension(GetTempFileName(), extension);
+		}
+
 		public static string GetTempFileName(string folder)
 		{						
 			// A GUID name makes a clash with an existing file practically impossible; nothing is

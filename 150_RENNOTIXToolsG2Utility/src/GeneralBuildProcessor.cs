@@ -7,7 +7,9 @@ namespace RENNOTIX.Tools.G2Utility
 	public enum Endianness
 	{
 		Big,
-		Little
+		Little,
+		BigEndian = Big,
+		LittleEndian = Little
 	}
 
 	/// <summary>
@@ -56,16 +58,6 @@ namespace RENNOTIX.Tools.G2Utility
 		TOP_RIGHT = 0x02,
 		BOTTOM_LEFT = 0x03,
 		BOTTOM_RIGHT = 0x04,
-	}
-
-	/// <summary>
-	/// The platforms a build can target.
-	/// </summary>
-	public enum TargetPlatformID
-	{
-		PC,
-		Durango,
-		PS4
 	}
 
 	public enum SpawnerType

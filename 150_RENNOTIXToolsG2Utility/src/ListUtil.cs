@@ -32,7 +32,7 @@ namespace RENNOTIX.Tools.G2Utility
 			return array;
 		}
 
-		public static void AddRange(IList list, IEnumerable items)
+		public static void AddRange(this IList list, IEnumerable items)
 		{
 			foreach (object item in items.Cast<object>().ToList())
 				list.Add(item);
@@ -47,7 +47,7 @@ namespace RENNOTIX.Tools.G2Utility
 		/// <summary>
 		/// The position of the first item that matches, or -1.
 		/// </summary>
-		public static int IndexOf<T>(IList<T> list, Predicate<T> match)
+		public static int IndexOf<T>(this IList<T> list, Predicate<T> match)
 		{
 			for (int i = 0; i < list.Count; i++)
 			{
@@ -77,6 +77,23 @@ namespace RENNOTIX.Tools.G2Utility
 				if (match(list[i]))
 					list.RemoveAt(i);
 			}
+		}
+
+		/// <summary>
+		/// Removes every item that matches, keeping the order of the others, and returns the removed
+		/// items in their former order.
+		/// </summary>
+		public static List<T> RemoveAndReturnWhere<T>(this List<T> list, Func<T, bool> match)
+		{
+			var removed = new List<T>();
+			list.RemoveAll(item =>
+			{
+				if (!match(item))
+					return false;
+				removed.Add(item);
+				return true;
+			});
+			return removed;
 		}
 
 		public static void RemoveWhere(IList list, Predicate<object> match)

@@ -121,11 +121,12 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 
 		/// <summary>
-		/// True when the path names an existing file.
+		/// True when the path names a file rather than a folder: it does not end in a separator and
+		/// is no existing folder. The file need not exist (yet).
 		/// </summary>
 		public static bool IsFile(string path)
 		{
-			return File.Exists(path);
+			return !string.IsNullOrEmpty(path) && !IsSeparator(path[path.Length - 1]) && !Directory.Exists(path);
 		}
 
 		/// <summary>

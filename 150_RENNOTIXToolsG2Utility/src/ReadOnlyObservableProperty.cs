@@ -29,6 +29,11 @@ namespace RENNOTIX.Tools.G2Utility
 			get { return typeof(T); }
 		}
 
+		public static implicit operator T(ReadOnlyObservableProperty<T> property)
+		{
+			return property.Value;
+		}
+
 		public event ValueChangedHandler<T> ValueChanged;
 
 		/// <summary>

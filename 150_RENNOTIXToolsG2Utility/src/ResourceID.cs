@@ -22,7 +22,7 @@ namespace RENNOTIX.Tools.G2Utility
 		/// </summary>
 		public static readonly ResourceID TypeID = new ResourceID("[modules:/runtime.resource.moduleinfo?ZRuntimeResourceID.class].pc_typeinfo");
 
-		private const string RESERVED = "[]()?:,/\\*\"|;";
+		private const string RESERVED = "[]()?:,/\\*\";";
 
 		private readonly string uri;
 
@@ -281,6 +281,22 @@ namespace RENNOTIX.Tools.G2Utility
 			}
 		}
 
+		/// <summary>
+		/// The type named by a type-info ID, "ZCurve" for
+		/// "[modules:/system._shared.moduleinfo?ZCurve.class].pc_typeinfo".
+		/// </summary>
+		public string TypeName
+		{
+			get
+			{
+				ResourceID inner = InnermostSourceResourceID;
+				string name = inner.RootParameters;
+				if (name.Length == 0)
+					name = inner.DisplayName;
+				return name.EndsWith(".class", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - ".class".Length) : name;
+			}
+		}
+
 		public bool IsLibrary
 		{
 			get { return IsDerived && SplitRoot(uri)[1] == null && PlatformNeutralExtension.EndsWith("lib", StringComparison.OrdinalIgnoreCase); }
@@ -453,7 +469,7 @@ namespace RENNOTIX.Tools.G2Utility
 		/// </summary>
 		public static string GetValidResourceIDSearchPattern(bool transitional)
 		{
-			string name = transitional ? @"[^\s\[\]()?:,/\\*""|;]+" : @"[^\s\[\]()?:,/\\*""|;<>]+";
+			string name = transitional ? @"[^\s\[\]()?:,/\\*"";]+" : @"[^\s\[\]()?:,/\\*"";<>]+";
 			string sep = transitional ? @"[/\\]" : "/";
 			string plain = @"[A-Za-z][A-Za-z0-9_]*:(?:" + sep + name + ")*(?:\\?" + sep + "?" + name + "(?:" + sep + name + ")*)?";
 			string suffix = @"\](?:\((?:[^()\s]|\((?:[^()\s])*\))*\))?\.[A-Za-z0-9_]+";

@@ -41,6 +41,21 @@ namespace RENNOTIX.Tools.G2Utility {
 			id = INVALID_RUNTIME_RESOURCE_ID;
 		}
 
+		/// <summary>
+		/// The id from its upper and lower 32 bits.
+		/// </summary>
+		public RuntimeResourceID(uint idHigh, uint idLow) {
+			id = ((ulong)idHigh << 32) | idLow;
+		}
+
+		public uint IDHigh {
+			get { return (uint)(id >> 32); }
+		}
+
+		public uint IDLow {
+			get { return (uint)id; }
+		}
+
 		public static RuntimeResourceID FromResourceID(ResourceID idResource) {
 
 			ulong newRuntimeResourceID;

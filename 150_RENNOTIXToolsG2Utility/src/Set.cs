@@ -30,5 +30,22 @@ namespace RENNOTIX.Tools.G2Utility
 		{
 			ExceptWith(items);
 		}
+
+		/// <summary>
+		/// Sets are equal when they hold the same items.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			Set<T> other = obj as Set<T>;
+			return other != null && SetEquals(other);
+		}
+
+		public override int GetHashCode()
+		{
+			int hash = 0;
+			foreach (T item in this)
+				hash ^= Comparer.GetHashCode(item);
+			return hash;
+		}
 	}
 }

@@ -251,7 +251,7 @@ namespace RENNOTIX.Tools.G2Utility
             return builder.ToString();
         }
 
-        public static string ReplaceMacros(string str, IDictionary<string, string> macros)
+        public static string ReplaceMacros(this string str, IDictionary<string, string> macros)
         {
             bool failedMacros;
             return ReplaceMacros(str, macros, out failedMacros);

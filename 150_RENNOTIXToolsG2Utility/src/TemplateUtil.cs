@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using RENNOTIX.Base.CodeAnalysis.Attributes;
-using RENNOTIX.Base.CodeAnalysis;
 
 namespace RENNOTIX.Tools.G2Utility
 {

@@ -54,6 +54,27 @@ namespace RENNOTIX.Tools.G2Utility
       AppendMessage(outputWriter, message);
     }
 
+    public void ReportMessage(string message, IErrorMessageOrigin origin)
+    {
+      ReportMessage(message);
+    }
+
+    public void ReportWarning(string message)
+    {
+      TraceMessage.TraceLevel level = ErrorContextUtil.ParseAndRemoveTraceLevel(ref message, TraceMessage.TraceLevel.Warning);
+      AppendMessage(errorWriter, string.Format("{0}: {1}", level, message));
+    }
+
+    public void ReportWarning(string message, IErrorMessageOrigin origin)
+    {
+      ReportWarning(message);
+    }
+
+    public void ReportError(string message, IErrorMessageOrigin origin)
+    {
+      ReportError(message);
+    }
+
     public void ReportError(string message)
     {
       // Removes the trace-level marker from the message, then writes the message prefixed with

@@ -17,7 +17,7 @@ namespace RENNOTIX.Tools.G2Utility
 
         public void ReportMessage(string message)
         {
-            this.ReportError(message, TraceMessage.TraceLevel.Message);
+            this.ReportError(message, TraceMessage.TraceLevel.Information);
         }
 
         public void ReportMessage(string message, IErrorMessageOrigin origin)

@@ -290,7 +290,7 @@ namespace RENNOTIX.Tools.Repository.Core
         }
 
         static IEnumerable<TItem> Add<TItem, TDeferee>(IEnumerable<TItem> itemsToAdd,
-            ISet<TItem> itemDestination, ICollection<TItem> itemsWithDuplicateId,
+            ObservableSet<TItem> itemDestination, ICollection<TItem> itemsWithDuplicateId,
             ICollection<TItem> orphanedItems, IEnumerable<TDeferee> deferees, Func<TItem, TDeferee, VoidResult> assignDeferee)
             where TItem : PropertyHolder
             where TDeferee : PropertyHolder
@@ -315,8 +315,19 @@ namespace RENNOTIX.Tools.Repository.Core
             return unadded;
         }
 
+        /// <summary>
+        /// Adds the item unless the set holds an equal one; true if it was added.
+        /// </summary>
+        static bool AddIfAbsent<TItem>(ObservableSet<TItem> itemDestination, TItem item)
+        {
+            if (itemDestination.Contains(item))
+                return false;
+            itemDestination.Add(item);
+            return true;
+        }
+
         static IEnumerable<TItem> AddWithoutAssigningDeferee<TItem>(IEnumerable<TItem> itemsToAdd,
-            ISet<TItem> itemDestination, ICollection<TItem> itemsWithDuplicateId)
+            ObservableSet<TItem> itemDestination, ICollection<TItem> itemsWithDuplicateId)
             where TItem : PropertyHolder
         {
             G2Debug.AssertNoneNull(itemsToAdd, itemDestination, itemsWithDuplicateId);
@@ -324,7 +335,7 @@ namespace RENNOTIX.Tools.Repository.Core
             // ISet.Add returns false when an equal item is already present. Those items are
             // returned to the caller and also kept in the duplicate-id list.
             var unadded = itemsToAdd
-                .Where(item => !itemDestination.Add(item))
+                .Where(item => !AddIfAbsent(itemDestination, item))
                 .ToList();
 
             CollectionUtil.AddRange(itemsWithDuplicateId, unadded);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Forms;
+using RENNOTIX.Tools.Base;
 
 using RENNOTIX.Tools.G2Utility;
 

@@ -7,5 +7,6 @@ namespace RENNOTIX.ToolsBase.Controls
     {
         Path,
         Node,
+        TreePath = Path,
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Aga.Controls.Tree;
+using RENNOTIX.Tools.Base;
 
 using RENNOTIX.Tools.G2Utility;
 

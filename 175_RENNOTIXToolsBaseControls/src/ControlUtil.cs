@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.ToolsBase.Controls
@@ -104,7 +105,7 @@ namespace RENNOTIX.ToolsBase.Controls
 			return bounds;
 		}
 
-		public static void SetWindowPos(this Control control, Point? location, Size? size, bool redraw)
+		public static void SetWindowPos(this Control control, Point? location, Size? size, bool redraw = true)
 		{
 			// If we don't have a handle, we should be able to set the properties ourselves.
 			if (!control.IsHandleCreated)

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
+using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 namespace RENNOTIX.ToolsBase.Controls
 {

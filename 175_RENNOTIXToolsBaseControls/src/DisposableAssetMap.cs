@@ -1,7 +1,7 @@
 using System;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 namespace RENNOTIX.ToolsBase.Controls
 {

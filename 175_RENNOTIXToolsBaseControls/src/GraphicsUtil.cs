@@ -26,11 +26,11 @@ namespace RENNOTIX.ToolsBase.Controls
         /// These overloads measure text that may be very long. Null or empty text gives a zero
         /// size.
         /// </summary>
-        public static SizeF SafeMeasureString(Graphics g, string text, Font font)
+        public static SizeF SafeMeasureString(this Graphics g, string text, Font font)
         {
             return SafeMeasureString(g, text, font, int.MaxValue, new StringFormat());
         }
-        public static SizeF SafeMeasureString(Graphics g, string text, Font font, PointF origin, StringFormat stringFormat)
+        public static SizeF SafeMeasureString(this Graphics g, string text, Font font, PointF origin, StringFormat stringFormat)
         {
             // Text up to 2046 characters is measured in one call. Longer text is measured in
             // pieces of at most 2046 characters and their sizes are added.
@@ -68,11 +68,11 @@ namespace RENNOTIX.ToolsBase.Controls
 
             return accumulatedSize;
         }
-        public static SizeF SafeMeasureString(Graphics g, string text, Font font, int width)
+        public static SizeF SafeMeasureString(this Graphics g, string text, Font font, int width)
         {
             return SafeMeasureString(g, text, font, width, new StringFormat());
         }
-        public static SizeF SafeMeasureString(Graphics g, string text, Font font, int width, StringFormat stringFormat)
+        public static SizeF SafeMeasureString(this Graphics g, string text, Font font, int width, StringFormat stringFormat)
         {
             const int unsafeLength = 2047; // 2048 Means the measurement will be wrong and too small!
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
+using RENNOTIX.Tools.Base;
 
 using RENNOTIX.Tools.G2Utility;
 

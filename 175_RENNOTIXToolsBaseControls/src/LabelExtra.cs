@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.ComponentModel;
+using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.ToolsBase.Controls

@@ -11,5 +11,6 @@ namespace RENNOTIX.ToolsBase.Controls
         Single,
         Bump,
         Inset,
+        NoFrame = None,
     }
 }

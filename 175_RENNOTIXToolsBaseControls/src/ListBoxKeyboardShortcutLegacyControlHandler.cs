@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using RENNOTIX.Tools.Base;
 
 using RENNOTIX.Tools.G2Utility;
 

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using RENNOTIX.Tools.Base;
 namespace RENNOTIX.ToolsBase.Controls
 {
     public static class ListItemTracker

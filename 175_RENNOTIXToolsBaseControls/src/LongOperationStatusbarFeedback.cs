@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.ToolsBase.Controls

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Security.Permissions;
 using System.Globalization;
+using RENNOTIX.Tools.Base;
 
 using RENNOTIX.Tools.G2Utility;
 

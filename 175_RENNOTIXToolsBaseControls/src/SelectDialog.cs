@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Linq;
+using RENNOTIX.Tools.Base;
 
 using RENNOTIX.Tools.G2Utility;
 

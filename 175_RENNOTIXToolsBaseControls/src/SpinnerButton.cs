@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using RENNOTIX.Tools.G2Utility;
 using TelmeVex;
 using CrashReport.CrashService;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.ToolsBase.Controls
 {
@@ -251,7 +252,7 @@ namespace RENNOTIX.ToolsBase.Controls
 			}
 			catch (System.Exception ex)
 			{
-				CrashHandler.HandleException(ex);
+				CrashHandler.CrashOnException(ex);
 			}
 		}
 

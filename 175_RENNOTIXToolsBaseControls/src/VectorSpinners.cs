@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Linq;
 using System.ComponentModel;
 using System.Text;
+using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.ToolsBase.Controls

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows.Forms;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.ActionSystem;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.ToolsBase.Controls
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 namespace RENNOTIX.ToolsBase.Controls
 {
@@ -18,7 +18,7 @@ namespace RENNOTIX.ToolsBase.Controls
         private ListViewEx listView;
         private IVirtualListViewDataBinding dataBinding;
         private IVirtualListViewSelectionManager selectionManager;
-        private readonly RENNOTIX.Tools.ActionSystem.SimpleCondition scrollLocked               = new RENNOTIX.Tools.ActionSystem.SimpleCondition();
+        private readonly RENNOTIX.Tools.ActionSystem.SimpleCondition scrollLocked               = new RENNOTIX.Tools.ActionSystem.SimpleCondition((string)null);
         private readonly RENNOTIX.Tools.G2Utility.Collections.Map<int, bool> viewedItemIndices = new RENNOTIX.Tools.G2Utility.Collections.Map<int, bool>();
         private readonly RENNOTIX.Tools.G2Utility.CounterSet<Object>  viewedItems              = new RENNOTIX.Tools.G2Utility.CounterSet<Object>();
         private readonly RENNOTIX.Tools.G2Utility.ObservableProperty<int> indexInList          = new RENNOTIX.Tools.G2Utility.ObservableProperty<int>(-1);

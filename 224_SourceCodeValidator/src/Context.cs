@@ -75,7 +75,7 @@ namespace SourceCodeValidator
             ignoredProjects = new HashSet<String>(iniFile.GetSplitValue("application", "IgnoreProjects"));
 
             // Read the project dependencies
-            String[] keys = iniFile.GetKeys("dependencies");
+            String[] keys = iniFile.GetKeys("dependencies").ToArray();
 
             foreach (String projectName in keys)
             {

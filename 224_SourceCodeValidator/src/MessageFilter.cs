@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using Microsoft.VisualStudio.OLE.Interop;
 
 namespace SourceCodeValidator
 {

@@ -88,7 +88,7 @@ namespace XMDConfigBatchTool
             {
                 StartInfo =
                 {
-                    FileName = "xmdtool.exe",
+                    FileName = Path.Combine(BuildPath.Path, "xmdtool.exe"),
 
                     WorkingDirectory = BuildPath.Path,
 
@@ -142,6 +142,22 @@ namespace XMDConfigBatchTool
             public void ReportError(string sMessage)
             {
                 ConsoleWriteColoredLine(sMessage, ConsoleColor.Red);
+            }
+            public void ReportMessage(string message, IErrorMessageOrigin origin)
+            {
+                ReportMessage(message);
+            }
+            public void ReportWarning(string sMessage)
+            {
+                ReportMessage(sMessage);
+            }
+            public void ReportWarning(string message, IErrorMessageOrigin origin)
+            {
+                ReportWarning(message);
+            }
+            public void ReportError(string message, IErrorMessageOrigin origin)
+            {
+                ReportError(message);
             }
         }
     }

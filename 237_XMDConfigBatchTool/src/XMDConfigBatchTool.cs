@@ -81,7 +81,7 @@ namespace XMDConfigBatchTool
                 // checkout can make an existing file writable before Save.
                 if (!SourceControl.Instance.IsUnderSourceControl(
                         xmdConfigFilename, 
-                        ref bUnderSourceControl,
+                        out bUnderSourceControl,
                         errorContext))
                 {
                     throw new XMDConfigBatchToolException("SourceControl 'IsUnderSourceControl' failed.");

@@ -42,7 +42,7 @@ namespace RENNOTIX.Tools.Exchange.CppTypes
 			m_pLast		=	m_pEnd;
 		}
 
-		public void Set(int offset, int totalLength)
+		public override void Set(int offset, int totalLength)
 		{
 			m_pStart	=	offset;
 
@@ -51,7 +51,7 @@ namespace RENNOTIX.Tools.Exchange.CppTypes
 			m_pLast		=	m_pEnd;
 		}
 
-		public Int32 GetOffset()
+		public override Int32 GetOffset()
 		{
 			// Offsets are written as 64-bit values but read back as 32-bit, so they must stay
 			// below Int32.MaxValue.

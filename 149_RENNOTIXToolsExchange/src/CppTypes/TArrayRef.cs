@@ -34,14 +34,14 @@ namespace RENNOTIX.Tools.Exchange.CppTypes
 			m_pEnd		=	m_pStart + totalLength;
 		}
 
-		public void Set(int offset, int totalLength)
+		public override void Set(int offset, int totalLength)
 		{
 			m_pStart	=	offset;
 
 			m_pEnd		=	m_pStart + totalLength;
 		}
 
-		public Int32 GetOffset()
+		public override Int32 GetOffset()
 		{
 			return (Int32)m_pStart;
 		}

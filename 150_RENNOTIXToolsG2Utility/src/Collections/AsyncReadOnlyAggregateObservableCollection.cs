@@ -155,7 +155,7 @@ namespace RENNOTIX.Tools.G2Utility.Collections
             lock (_aggregatedCollection)
                 _aggregatedCollection.CollectionChanged -= OnCollectionChanged;
             lock (_collectionList)
-                _collectionList.ForEach(c => c.CollectionChanged -= OnAggregatedCollectionChanged);
+                EnumerableUtil.ForEach(_collectionList, c => c.CollectionChanged -= OnAggregatedCollectionChanged);
 
             IsDisposed = true;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Globalization;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility.CurveModel
 {

@@ -81,7 +81,7 @@ namespace RENNOTIX.Tools.G2Utility.TypeIDs
         static Util()
         {
             // Lookups ignore case, so two IDs whose TypeName differs only in case share one entry.
-            m_typenameMapping = new Dictionary<string, ResourceID>(System.StringComparer.OrdinalIgnoreCase);
+            m_typenameMapping = new Dictionary<string, ResourceID>(global::System.StringComparer.OrdinalIgnoreCase);
 
             // BASE
 
@@ -154,7 +154,7 @@ namespace RENNOTIX.Tools.G2Utility.TypeIDs
 
         // helpers
 
-        private static void AddModule(System.Type type)
+        private static void AddModule(global::System.Type type)
         {
             // GetValue(null) reads static fields and runs the type initializer first. OfType drops
             // fields of other types and null values.

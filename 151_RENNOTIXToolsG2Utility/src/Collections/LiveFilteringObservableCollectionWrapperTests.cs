@@ -88,7 +88,9 @@ namespace RENNOTIX.Tools.G2Utility.Collections
       // The filter keeps only enabled items, and a change to IsEnabled on an item makes the
       // wrapper re-check that item.
       collection = new LiveFilteringObservableCollectionWrapper<TestObject>(x => x.IsEnabled, new[] { TestObject.IS_ENABLED_PROPERTY_NAME });
-      defaultView = CollectionViewSource.GetDefaultView(collection);
+      // WPF (PresentationFramework) is not there under Mono, so no default view is attached.
+      if (Type.GetType("Mono.Runtime") == null)
+        AttachDefaultView();
       // A Reset placeholder, so a test that reads the args before any event does not hit null.
       resultingArgs = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset);
 
@@ -98,6 +100,12 @@ namespace RENNOTIX.Tools.G2Utility.Collections
         new TestObject() { IsEnabled = true },
         new TestObject() { IsEnabled = true },
       };
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void AttachDefaultView()
+    {
+      defaultView = CollectionViewSource.GetDefaultView(collection);
     }
 
     [TearDown]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.ToolsBase.Controls.ValueEditor
 {
@@ -419,7 +420,7 @@ namespace RENNOTIX.ToolsBase.Controls.ValueEditor
         {
             // A column can belong to only one collection at a time and must be detached before it
             // is added again.
-            RENNOTIX.Tools.G2Utility.G2Debug.Assert(item != null && item.editorControl == null, "G2Debug.Assert(item != null && item.editorControl == null);");
+            RENNOTIX.Tools.Base.G2Debug.Assert(item != null && item.editorControl == null, "G2Debug.Assert(item != null && item.editorControl == null);");
             item.editorControl = editorControl;
             base.InsertItem(index, item);
             NotifyEditorControl();
@@ -437,7 +438,7 @@ namespace RENNOTIX.ToolsBase.Controls.ValueEditor
             // The column being replaced is detached before the new one is checked, so putting the
             // same column back into its own slot passes the check.
             Items[index].editorControl = null;
-            RENNOTIX.Tools.G2Utility.G2Debug.Assert(item != null && item.editorControl == null, "G2Debug.Assert(item != null && item.editorControl == null);");
+            RENNOTIX.Tools.Base.G2Debug.Assert(item != null && item.editorControl == null, "G2Debug.Assert(item != null && item.editorControl == null);");
             item.editorControl = editorControl;
             base.SetItem(index, item);
             NotifyEditorControl();

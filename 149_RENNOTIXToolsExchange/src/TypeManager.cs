@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Xml;
+using RENNOTIX.Tools.G2Utility;
+
+namespace RENNOTIX.Tools.Exchange
+{
+	/// <summary>
+	/// Maps .NET types to their G2 type names and back. The TypeInfoBase handlers of this assembly
+	/// are known from the start; ScanForTypes adds the handlers and the [G2Type] types of every
+	/// loaded assembly, RegisterRuntimeGeneratedType a type made at run time.
+	/// </summary>
+	public sealed class TypeManager
+	{
+		private static readonly TypeManager instance = new TypeManager();
+
+		private readonly object lockObj = new object();
+		private readonly Dictionary<string, TypeInfoBase> typeInfosByName = new Dictionary<string, TypeInfoBase>();
+		private readonly Dictionary<Type, TypeInfoBase> typeInfosByType = new Dictionary<Type, TypeInfoBase>();
+		private readonly HashSet<Assembly> scannedAssemblies = new HashSet<Assembly>();
+
+		private TypeManager()
+		{
+			foreach (Type type in typeof(TypeManager).Assembly.GetTypes().Where(IsTypeInfoHandler))
+			{
+				Register((TypeInfoBase)Activator.CreateInstance(type, true));
+			}
+		}
+
+		public static TypeManager Instance
+		{
+			get { return instance; }
+		}
+
+		public void ScanForTypes()
+		{
+			foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+			{
+				lock (lockObj)
+				{
+					if (assembly.IsDynamic || !scannedAssemblies.Add(assembly))
+					{
+						continue;
+					}
+				}
+
+				Type[] types;
+				try
+				{
+					types = assembly.GetTypes();
+				}
+				catch (ReflectionTypeLoadException ex)
+				{
+					types = ex.Types.Where(t => t != null).ToArray();
+				}
+
+				foreach (Type type in types)
+				{
+					if (type.Assembly != typeof(TypeManager).Assembly && IsTypeInfoHandler(type))
+					{
+						Register((TypeInfoBase)Activator.CreateInstance(type, true));
+					}
+					else if (GetG2TypeName(type) != null)
+					{
+						Register(new NamedTypeInfo(type, GetG2TypeName(type)));
+					}
+				}
+			}
+		}
+
+		public void RegisterRuntimeGeneratedType(Type type)
+		{
+			Register(new NamedTypeInfo(type, GetG2TypeName(type) ?? type.Name));
+		}
+
+		/// <summary>
+		/// Null when no type is known under the name.
+		/// </summary>
+		public TypeInfoBase GetTypeInfo(string typeName)
+		{
+			lock (lockObj)
+			{
+				TypeInfoBase result;
+				return typeInfosByName.TryGetValue(typeName, out result) ? result : null;
+			}
+		}
+
+		/// <summary>
+		/// Null when the type is not known.
+		/// </summary>
+		public TypeInfoBase GetTypeInfo(Type type)
+		{
+			lock (lockObj)
+			{
+				TypeInfoBase result;
+				return typeInfosByType.TryGetValue(type, out result) ? result : null;
+			}
+		}
+
+		/// <summary>
+		/// The G2 type name, or "unknown".
+		/// </summary>
+		public string GetTypeName(Type type)
+		{
+			TypeInfoBase typeInfo = GetTypeInfo(type);
+			return typeInfo != null ? typeInfo.TypeName : "unknown";
+		}
+
+		/// <summary>
+		/// Throws for a name that is not known.
+		/// </summary>
+		public Type GetTypeFromName(string typeName)
+		{
+			TypeInfoBase typeInfo = GetTypeInfo(typeName);
+			if (typeInfo == null)
+			{
+				throw new ArgumentException(String.Format("Unknown type name '{0}'", typeName), "typeName");
+			}
+			return typeInfo.Type;
+		}
+
+		private void Register(TypeInfoBase typeInfo)
+		{
+			lock (lockObj)
+			{
+				// The first type registered under a name keeps it.
+				if (!typeInfosByName.ContainsKey(typeInfo.TypeName))
+				{
+					typeInfosByName.Add(typeInfo.TypeName, typeInfo);
+				}
+				typeInfosByType[typeInfo.Type] = typeInfo;
+			}
+		}
+
+		private static bool IsTypeInfoHandler(Type type)
+		{
+			return typeof(TypeInfoBase).IsAssignableFrom(type) && !type.IsAbstract && type != typeof(NamedTypeInfo)
+				&& type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+		}
+
+		private static string GetG2TypeName(Type type)
+		{
+			var attribute = (G2TypeAttribute)type.GetCustomAttributes(typeof(G2TypeAttribute), false).FirstOrDefault();
+			return attribute != null ? attribute.G2TypeName : null;
+		}
+
+		/// <summary>
+		/// A type known by its name only; its XML is the serializer's own field-by-field form.
+		/// </summary>
+		private sealed class NamedTypeInfo : TypeInfoBase
+		{
+			public NamedTypeInfo(Type type, string typeName)
+				: base(type, typeName)
+			{
+			}
+
+			internal override bool HasOwnXmlForm
+			{
+				get { return false; }
+			}
+
+			public override object DeserializeXml(XmlNode node, G2XmlSerializer serializer)
+			{
+				throw new NotSupportedException(String.Format("{0} has no XML form of its own", TypeName));
+			}
+
+			public override void SerializeXml(object o, Type type, XmlWriter writer, G2XmlSerializer serializer)
+			{
+				throw new NotSupportedException(String.Format("{0} has no XML form of its own", TypeName));
+			}
+		}
+	}
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace RENNOTIX.Tools.G2Utility
+{
+	/// <summary>
+	/// Clipboard access that survives the clipboard being held by another process: the Safe
+	/// calls tell the user (owned by owner) and report failure, the SafeQuiet calls just fail.
+	/// </summary>
+	public static class ClipboardUtil
+	{
+		/// <summary>
+		/// Puts data on the clipboard (kept after exit when copy is true); false when the
+		/// clipboard could not be opened.
+		/// </summary>
+		public static bool SafeSetDataObject(IWin32Window owner, object data, bool copy)
+		{
+			try
+			{
+				Clipboard.SetDataObject(data, copy);
+				return true;
+			}
+			catch (ExternalException ex)
+			{
+				MessageBox.Show(owner, "The clipboard could not be written: " + ex.Message, "Clipboard", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// Whether the clipboard holds text; false when it could not be read.
+		/// </summary>
+		public static bool SafeQuietContainsText(IWin32Window owner)
+		{
+			try
+			{
+				return Clipboard.ContainsText();
+			}
+			catch (ExternalException)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// The clipboard's text, or defaultValue when it holds none or could not be read.
+		/// </summary>
+		public static string SafeQuietGetText(IWin32Window owner, string defaultValue)
+		{
+			try
+			{
+				return Clipboard.ContainsText() ? Clipboard.GetText() : defaultValue;
+			}
+			catch (ExternalException)
+			{
+				return defaultValue;
+			}
+		}
+	}
+}

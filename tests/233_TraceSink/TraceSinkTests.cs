@@ -1,0 +1,155 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using NUnit.Framework;
+using RENNOTIX.Tools.Trace;
+
+namespace Tests.TraceSinkProgram
+{
+    /// <summary>
+    /// Starts bin/TraceSink.exe (the test runs under xvfb-run), sends messages to it with
+    /// bin/TraceSinkStress.exe and reads them back from the sink's log file.
+    /// </summary>
+    [TestFixture]
+    public class TraceSinkTests
+    {
+        private static string BinFolder
+        {
+            get { return TestContext.CurrentContext.TestDirectory; }
+        }
+
+        private static Process StartMono(string exe, string arguments, bool redirectOutput = true)
+        {
+            var startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(BinFolder, exe) + "\" " + arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = redirectOutput,
+                RedirectStandardError = redirectOutput,
+                WorkingDirectory = BinFolder
+            };
+            return Process.Start(startInfo);
+        }
+
+        /// <summary>
+        /// Runs TraceSinkStress and returns its exit code and standard output. The output is read as
+        /// it comes, since the TraceSink the program starts keeps the inherited pipe open.
+        /// </summary>
+        private static int RunStress(string arguments, out string output, out int processId)
+        {
+            var text = new System.Text.StringBuilder();
+            using (var stress = StartMono("TraceSinkStress.exe", arguments))
+            {
+                stress.OutputDataReceived += (sender, e) => { lock (text) text.AppendLine(e.Data); };
+                stress.ErrorDataReceived += (sender, e) => { };
+                stress.BeginOutputReadLine();
+                stress.BeginErrorReadLine();
+                Assert.IsTrue(stress.WaitForExit(60000), "TraceSinkStress did not end");
+                Thread.Sleep(500);
+                lock (text) output = text.ToString();
+                processId = stress.Id;
+                return stress.ExitCode;
+            }
+        }
+
+        private static bool IsListening(int port)
+        {
+            try
+            {
+                using (var client = new TcpClient())
+                {
+                    client.Connect("127.0.0.1", port);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        private static void WaitUntil(Func<bool> condition, TimeSpan timeout)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (!condition() && stopwatch.Elapsed < timeout)
+            {
+                Thread.Sleep(200);
+            }
+        }
+
+        private Process sink;
+
+        /// <summary>
+        /// Every G2Application program (TraceSinkStress too) starts bin/TraceSink.exe when it finds
+        /// none running, and under Mono it never finds one (named mutexes are per process), so a
+        /// sink started that way by another test may already hold the ports; then that one is used.
+        /// The copies started while a sink holds the ports end at once.
+        /// </summary>
+        [OneTimeSetUp]
+        public void StartSink()
+        {
+            if (!IsListening(TraceSinkProtocol.WRITER_PORT))
+            {
+                sink = StartMono("TraceSink.exe", "", false);
+                WaitUntil(() => IsListening(TraceSinkProtocol.WRITER_PORT) || sink.HasExited, TimeSpan.FromSeconds(30));
+            }
+        }
+
+        [OneTimeTearDown]
+        public void StopSink()
+        {
+            if (sink == null)
+            {
+                return;
+            }
+
+            // Gives the sinks started by TraceSinkStress time to find the ports taken and end.
+            Thread.Sleep(3000);
+            if (!sink.HasExited)
+            {
+                sink.Kill();
+                sink.WaitForExit(10000);
+            }
+
+            sink.Dispose();
+        }
+
+        [Test]
+        public void StressMessages_AreWrittenToTheSinksLog()
+        {
+            Assert.IsTrue(IsListening(TraceSinkProtocol.WRITER_PORT), "No trace sink listens on port {0}", TraceSinkProtocol.WRITER_PORT);
+            Assert.IsTrue(IsListening(TraceSinkProtocol.READER_PORT), "No trace sink serves readers on port {0}", TraceSinkProtocol.READER_PORT);
+
+            string output;
+            int processId;
+            Assert.AreEqual(0, RunStress("50", out output, out processId));
+            StringAssert.StartsWith("Stress testing TraceSink succeeded. Sent 50 messages in ", output);
+
+            var pattern = new Regex(@"^Stress test message (\d+)$");
+            int[] received = new int[0];
+            WaitUntil(() =>
+            {
+                received = FileTraceLogger.LoadLogFiles(BinFolder)
+                    .Where(m => m.ProcessID == processId && pattern.IsMatch(m.Body))
+                    .Select(m => int.Parse(pattern.Match(m.Body).Groups[1].Value))
+                    .Distinct().ToArray();
+                return received.Length >= 50;
+            }, TimeSpan.FromSeconds(30));
+
+            CollectionAssert.AreEquivalent(Enumerable.Range(0, 50), received);
+        }
+
+        [TestCase(new string[0], -1, "Stress testing TraceSink FAILED: Usage: TraceSinkStress.exe <numMessagesToSend>")]
+        [TestCase(new[] { "many" }, -2, "Stress testing TraceSink FAILED: The first argument must be convertible to an integral number")]
+        public void StressWithoutACount_FailsWithItsExitCode(string[] args, int exitCode, string message)
+        {
+            string output;
+            int processId;
+            Assert.AreEqual(exitCode & 0xFF, RunStress(string.Join(" ", args), out output, out processId) & 0xFF);
+            StringAssert.StartsWith(message, output);
+        }
+    }
+}
