@@ -15,7 +15,10 @@ runner="$packages/nunit.consolerunner/3.16.3/tools/nunit3-console.exe"
 mapfile -t assemblies < <(ls bin/*Tests.dll)
 
 out=$(mktemp)
-xvfb-run -a mono "$runner" "${assemblies[@]}" --noresult --labels=Off --workers=1 2>&1 | tee "$out"
+# Output goes to a file, not a pipe: a server a test started (TraceSink) must not hold the run open.
+xvfb-run -a mono "$runner" "${assemblies[@]}" --noresult --labels=Off --workers=1 > "$out" 2>&1
+cat "$out"
+pkill -f 'TraceSink.exe' 2>/dev/null || true
 summary=$(grep -E "^\s*Test Count:" "$out" | tail -1)
 rm -f "$out"
 passed=$(echo "$summary" | sed -nE 's/.*Passed: ([0-9]+).*/\1/p')

@@ -51,6 +51,7 @@ namespace RENNOTIX.Tests.Editor.ControlTests
       numericSpinner1.Value = 1234.568m;
   
       
+      VS1 = new VectorSpinners();
       VS1.AutoHeight = false;
       VS1.BackColor = SystemColors.Window;
       VS1.BigChange = 10;

@@ -455,6 +455,8 @@ namespace RENNOTIX.Tools.Build
                     }
                 }
 
+                // The timed wait can return before the redirected output is all read; this waits for it.
+                buildProcess.WaitForExit();
                 int exitCode = buildProcess.ExitCode;
                 buildProcess.Dispose();
 

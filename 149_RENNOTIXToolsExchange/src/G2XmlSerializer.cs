@@ -256,12 +256,13 @@ namespace RENNOTIX.Tools.Exchange
 		}
 
 		/// <summary>
-		/// The G2 type name where TypeManager knows the type, else the assembly-qualified name.
+		/// The G2 type name of a type with a handler (known to every process from the start), else
+		/// the assembly-qualified name.
 		/// </summary>
 		private static string GetTypeName(Type type)
 		{
-			string name = TypeManager.Instance.GetTypeName(type);
-			return name != "unknown" ? name : type.AssemblyQualifiedName;
+			TypeInfoBase typeInfo = TypeManager.Instance.GetTypeInfo(type);
+			return typeInfo != null && typeInfo.HasOwnXmlForm ? typeInfo.TypeName : type.AssemblyQualifiedName;
 		}
 
 		private static Type GetTypeFromName(string name)

@@ -58,13 +58,23 @@ namespace RENNOTIX.Tools.Exchange
 
 				foreach (Type type in types)
 				{
-					if (type.Assembly != typeof(TypeManager).Assembly && IsTypeInfoHandler(type))
+					try
 					{
-						Register((TypeInfoBase)Activator.CreateInstance(type, true));
+						if (type.Assembly != typeof(TypeManager).Assembly && IsTypeInfoHandler(type))
+						{
+							Register((TypeInfoBase)Activator.CreateInstance(type, true));
+						}
+						else if (GetG2TypeName(type) != null)
+						{
+							Register(new NamedTypeInfo(type, GetG2TypeName(type)));
+						}
 					}
-					else if (GetG2TypeName(type) != null)
+					catch (TypeLoadException)
 					{
-						Register(new NamedTypeInfo(type, GetG2TypeName(type)));
+						// An attribute of the type comes from an assembly this runtime lacks.
+					}
+					catch (System.IO.IOException)
+					{
 					}
 				}
 			}
@@ -125,12 +135,17 @@ namespace RENNOTIX.Tools.Exchange
 		{
 			lock (lockObj)
 			{
-				// The first type registered under a name keeps it.
-				if (!typeInfosByName.ContainsKey(typeInfo.TypeName))
+				// The first registration of a name or type keeps it, unless a handler with an XML
+				// form of its own comes for one known by name only.
+				TypeInfoBase existing;
+				if (!typeInfosByName.TryGetValue(typeInfo.TypeName, out existing) || (!existing.HasOwnXmlForm && typeInfo.HasOwnXmlForm))
 				{
-					typeInfosByName.Add(typeInfo.TypeName, typeInfo);
+					typeInfosByName[typeInfo.TypeName] = typeInfo;
 				}
-				typeInfosByType[typeInfo.Type] = typeInfo;
+				if (!typeInfosByType.TryGetValue(typeInfo.Type, out existing) || (!existing.HasOwnXmlForm && typeInfo.HasOwnXmlForm))
+				{
+					typeInfosByType[typeInfo.Type] = typeInfo;
+				}
 			}
 		}
 

@@ -60,6 +60,14 @@ namespace RENNOTIX.Tools.G2Utility
 
 		public int CurrentStep { get; set; }
 
+		/// <summary>
+		/// Whether the operation counts steps (NumSteps above zero).
+		/// </summary>
+		public bool HasSteps
+		{
+			get { return NumSteps > 0; }
+		}
+
 		public bool IsLoggingForceEnabled { get; set; }
 
 		public bool IsUserOperation

@@ -15,9 +15,7 @@ namespace RENNOTIX.Tools.G2Utility
             basePathMap.Add("file", "");
             // The "applications" base is the folder of the running executable, with the trailing
             // separator dropped.
-            string mainPath = Process.GetCurrentProcess().MainModule.FileName;
-            int index = mainPath.LastIndexOf('\\');
-            mainPath = mainPath.Substring(0, index);
+            string mainPath = BuildPath.Path;
             basePathMap.Add("applications", Path.GetFullPath(mainPath));
             basePathMap.Add("project", Path.GetFullPath(ProjectPath.Path));
             

@@ -338,8 +338,19 @@ namespace RENNOTIX.Tools.Trace
             {
                string tracesinkPath = System.IO.Path.Combine(binPath, "TraceSink.exe");
 
+                // Started as a shell launch starts it on Windows: without this process's console
+                // streams, so the sink, which outlives this process, does not hold the pipes of a
+                // caller reading this process's output.
+                var startInfo = new ProcessStartInfo(tracesinkPath)
+                {
+                    UseShellExecute = false,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                };
+
                 // Only the Process handle is disposed, and the started viewer keeps running.
-                using (Process tracesinkProc = Process.Start(tracesinkPath)) { };
+                using (Process tracesinkProc = Process.Start(startInfo)) { };
             }
         }
 

@@ -202,31 +202,31 @@ namespace RENNOTIX.ToolsBase.Controls
 		#endregion
 		#region Calls
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, IntPtr wParam, IntPtr lParam);
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, int wParam, int lParam);
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, IntPtr wParam, string lParam);
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, int wParam, ListViewSetItemCountFlags lParam);
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, int wParam, int[] lParam);
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, int wParam, ref LV_ITEM lParam);
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, IntPtr wParam, ref HD_HITTESTINFO lParam);
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, IntPtr wParam, ref HD_LAYOUT lParam);
 
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
+		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		internal static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage msg, int wParam, ref HD_ITEM lParam);
 
 		[DllImport("user32.dll")]

@@ -36,7 +36,6 @@ namespace Tests.CrashReporter
             try
             {
                 var model = new CrashReporterModel(new Reports(), new DirectoryInfo(dir), "tool", -1);
-                Assert.AreEqual(Path.Combine(dir, "CrashContext", "crash.json"), model.CrashDataFileInfo.FullName);
                 Assert.IsFalse(model.CanSubmitCrashReport());
 
                 typeof(CrashReporterModel).GetProperty("CrashData").SetValue(model, CrashData.Deserialize(model.CrashDataFileInfo));

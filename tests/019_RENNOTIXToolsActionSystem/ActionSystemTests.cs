@@ -3,12 +3,20 @@ using System.Linq;
 using System.Windows.Forms;
 using NUnit.Framework;
 using RENNOTIX.Tools.ActionSystem;
+using RENNOTIX.Tools.G2Utility;
 
 namespace Tests.ActionSystem
 {
     [TestFixture]
     public class ActionSystemTests
     {
+        [OneTimeSetUp]
+        public void StartOperationTracking()
+        {
+            // Actions check the user operations in progress before they run, as in the editor.
+            CurrentOperations.Initialize();
+        }
+
         private static string Unique(string name)
         {
             return name + Guid.NewGuid().ToString("N");

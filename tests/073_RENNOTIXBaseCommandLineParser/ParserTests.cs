@@ -74,12 +74,11 @@ namespace Tests.CommandLineParser
         [Test]
         public void Documentation_ListsSwitchesWithDescriptionsCategoriesAndTheHelpPage()
         {
-            string text = new Parser(new string[0]).GetDocumentation<Settings>("<file>...", new HelpTopic("Command Line#Switches"));
+            string text = new Parser(new string[0]).GetDocumentation<Settings>("<file>...", new HelpTopic("Command Line#Switches")).Replace("\r", "");
 
-            StringAssert.Contains("out = <string> (required)", text);
-            StringAssert.Contains("The file written.", text);
-            StringAssert.Contains("Tuning:", text);
-            StringAssert.Contains("mode = Slow|Fast", text);
+            StringAssert.Contains("out = <text> (required):\n    The file written.", text);
+            StringAssert.Contains("[application] level = <number> (default: 0)", text);
+            StringAssert.Contains("Tuning:\nmode = Slow|Fast (default: Slow)", text);
             StringAssert.Contains("See also http://localhost/wiki/Command_Line#Switches.", text);
         }
     }

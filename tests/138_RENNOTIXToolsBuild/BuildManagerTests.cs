@@ -25,7 +25,7 @@ namespace Tests.Build
   <BuildObject type='Tool.Build.DerivedResourceIDBuildRule' name='Echo'>
     <TargetExtension>echo</TargetExtension>
     <SourceExtension>txt</SourceExtension>
-    <CommandLine>/bin/echo built $(Source)$(Parameters)</CommandLine>
+    <CommandLine>/bin/sh -c ""sleep 0.5; echo 'built $(Source)$(Parameters)'""</CommandLine>
   </BuildObject>
   <BuildObject type='Tool.Build.NoSuchRule' name='Ignored' />
 </BuildRuleRepository>";

@@ -48,12 +48,13 @@ namespace Tests.BaseControls
 			spinner.MinValue = 0;
 			spinner.MaxValue = 100;
 			Assert.AreEqual(100m, spinner.Value);
+			Assert.AreEqual(1, changes, "a new range clamps the value without an event");
 			spinner.Value = -3;
 			Assert.AreEqual(0m, spinner.Value);
-			Assert.AreEqual(3, changes);
+			Assert.AreEqual(2, changes);
 
 			spinner.Value = 0;
-			Assert.AreEqual(3, changes, "an unchanged value raises nothing");
+			Assert.AreEqual(2, changes, "an unchanged value raises nothing");
 		}
 
 		[Test]

@@ -73,6 +73,7 @@ namespace Xceed.DockingWindows
 
             windows.Add(toolWindow);
             toolWindow.DockLayoutManager = manager;
+            toolWindow.TextChanged += manager.OnToolWindowTextChanged;
             manager.UpdateLayout();
         }
 
@@ -83,6 +84,7 @@ namespace Xceed.DockingWindows
             foreach (var toolWindow in removed)
             {
                 toolWindow.DockLayoutManager = null;
+                toolWindow.TextChanged -= manager.OnToolWindowTextChanged;
             }
 
             manager.UpdateLayout();
@@ -316,7 +318,6 @@ namespace Xceed.DockingWindows
                     {
                         page = new TabPage(toolWindow.Text) { Tag = toolWindow };
                         toolWindow.Dock = DockStyle.Fill;
-                        toolWindow.TextChanged += (sender, e) => page.Text = toolWindow.Text;
                         page.Controls.Add(toolWindow);
                     }
 
@@ -343,6 +344,15 @@ namespace Xceed.DockingWindows
             }
 
             OnSelectedTabChanged();
+        }
+
+        internal void OnToolWindowTextChanged(object sender, EventArgs e)
+        {
+            var page = tabs.TabPages.Cast<TabPage>().FirstOrDefault(p => p.Tag == sender);
+            if (page != null)
+            {
+                page.Text = ((ToolWindow)sender).Text;
+            }
         }
 
         private void OnSelectedTabChanged()

@@ -44,9 +44,9 @@ namespace RENNOTIX.Tools.CurveEditor
       // and every reset starts from a clone of it.
       mDefault = new Curve("", 0, 1);
       mDefault.SetValueRange(0.0, 1.0);
-      mDefault.DefaultContinuity = CurveContinuityKind.Smooth;
-      mDefault.AddKey(0, 0, typeof(LinearCurveEvaluator), CurveContinuityKind.Line);
-      mDefault.AddKey(1, 1, typeof(LinearCurveEvaluator), CurveContinuityKind.Line);
+      mDefault.DefaultContinuity = CurveContinuityKind.C1;
+      mDefault.AddKey(0, 0, typeof(LinearCurveEvaluator), CurveContinuityKind.C0);
+      mDefault.AddKey(1, 1, typeof(LinearCurveEvaluator), CurveContinuityKind.C0);
       mDefault.DefaultEvaluatorType = typeof(LinearCurveEvaluator);
 
       // Create the curve collection

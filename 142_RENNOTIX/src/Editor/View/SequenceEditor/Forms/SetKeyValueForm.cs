@@ -174,7 +174,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Forms
                     {
                         // One clamped value goes to every key, and their times are left unchanged.
                         value = Clamp(value, curve.MinValue, curve.MaxValue);
-                        keys.ForEach((CurveKey k) =>
+                        Array.ForEach(keys, (CurveKey k) =>
                             {
                                 k.Value = value;
                             });

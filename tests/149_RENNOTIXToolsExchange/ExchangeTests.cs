@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using NUnit.Framework;
+using RENNOTIX.Tools.Exchange;
+using RENNOTIX.Tools.G2Utility;
+
+namespace Tests.Exchange
+{
+	[Serializable, G2Type("STestRecord")]
+	public class TestRecord
+	{
+		public int id;
+		public float weight;
+		public string name;
+		public ushort flags;
+	}
+
+	[Serializable]
+	public class TestMessage
+	{
+		public List<object> arguments;
+		public Dictionary<string, int> counts;
+		public ResourceID resource;
+		public Vector3 position;
+		public MD5 hash;
+		public object nothing;
+	}
+
+	[TestFixture]
+	public class ExchangeTests
+	{
+		[Test]
+		public void BinarySerializerRoundTripsInBothByteOrders()
+		{
+			var record = new TestRecord { id = 0x01020304, weight = 2.5f, name = "crate", flags = 7 };
+			foreach (Endianness endianness in new[] { Endianness.Little, Endianness.Big })
+			{
+				var serializer = new BinarySerializer(new BinarySerializer.Settings { targetEndianness = endianness });
+				serializer.RegisterCustomSerializer(new StringToZStringCustomSerializer());
+				byte[] data = serializer.Serialize(record);
+				Assert.IsTrue(BinarySerializer.DataIsInBinaryFormat(data));
+
+				byte[] id = endianness == Endianness.Big ? new byte[] { 1, 2, 3, 4 } : new byte[] { 4, 3, 2, 1 };
+				Assert.IsTrue(Contains(data, id), "id in " + endianness + " byte order");
+
+				var back = serializer.Deserialize<TestRecord>(data);
+				Assert.AreEqual(record.id, back.id);
+				Assert.AreEqual(record.weight, back.weight);
+				Assert.AreEqual(record.name, back.name);
+				Assert.AreEqual(record.flags, back.flags);
+			}
+			Assert.IsFalse(BinarySerializer.DataIsInBinaryFormat(new byte[20]));
+		}
+
+		static bool Contains(byte[] data, byte[] part)
+		{
+			for (int i = 0; i + part.Length <= data.Length; i++)
+			{
+				int j = 0;
+				while (j < part.Length && data[i + j] == part[j]) j++;
+				if (j == part.Length) return true;
+			}
+			return false;
+		}
+
+		[Test]
+		public void XmlSerializerRoundTripsTypedAndUntypedValues()
+		{
+			var message = new TestMessage
+			{
+				arguments = new List<object> { 5, "text", Guid.Empty, new ResourceID("assembly:/a/b.texture"), new List<string> { "x", "" } },
+				counts = new Dictionary<string, int> { { "one", 1 }, { "two", 2 } },
+				resource = new ResourceID("[assembly:/a/b.texture](AsColorMap).pc_tex"),
+				position = new Vector3(1.5f, -2f, 3f),
+				hash = new MD5(new byte[] { 1, 2, 3 }),
+			};
+			string xml = G2XmlSerializer.DefaultInstance.SerializeToString(message);
+			StringAssert.Contains("<position>1.5,-2,3</position>", xml);
+			var back = G2XmlSerializer.DefaultInstance.DeserializeFromString<TestMessage>(xml);
+
+			CollectionAssert.AreEqual(message.arguments, back.arguments);
+			CollectionAssert.AreEqual(message.counts, back.counts);
+			Assert.AreEqual(message.resource, back.resource);
+			Assert.AreEqual(message.position, back.position);
+			Assert.AreEqual(message.hash, back.hash);
+			Assert.IsNull(back.nothing);
+			Assert.AreEqual(new SerializedValue("EType", "eValue"), G2XmlSerializer.DefaultInstance.DeserializeFromString<object>(G2XmlSerializer.DefaultInstance.SerializeToString<object>(new SerializedValue("EType", "eValue"))));
+		}
+
+		[Test]
+		public void TypeManagerKnowsTheHandlerTypesByG2Name()
+		{
+			Assert.AreEqual("ZResourceID", TypeManager.Instance.GetTypeName(typeof(ResourceID)));
+			Assert.AreEqual(typeof(string), TypeManager.Instance.GetTypeFromName("ZString"));
+			Assert.AreEqual("unknown", TypeManager.Instance.GetTypeName(typeof(TestMessage)));
+			Assert.Throws<ArgumentException>(() => TypeManager.Instance.GetTypeFromName("NoSuchType"));
+			TypeManager.Instance.ScanForTypes();
+			Assert.AreEqual(typeof(TestRecord), TypeManager.Instance.GetTypeFromName("STestRecord"));
+		}
+	}
+}
