@@ -8,7 +8,7 @@ using System.Threading;
 using RENNOTIX.Tools.Connection;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Resource;
-using RENNOTIX.Tools.Resource.ResourceDatabase;
+using static RENNOTIX.Tools.Resource.ResourceDatabase;
 
 namespace CSRunpacker
 {

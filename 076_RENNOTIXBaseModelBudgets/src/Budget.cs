@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Base.Model.Budgets
 {

@@ -27,6 +27,7 @@ namespace RENNOTIX.Base.Model.Budgets
         /// <summary>
         /// <see cref="ScopeString"/>
         /// </summary>
+        [XmlIgnore]
         public ResourceID Scope { get { return scope; } set { scope = value; } }
     }
 }

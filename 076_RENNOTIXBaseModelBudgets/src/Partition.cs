@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Globalization;
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Base.Model.Budgets
 {

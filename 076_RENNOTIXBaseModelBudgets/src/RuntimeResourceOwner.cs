@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Base.Model.Budgets
 {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Xml;
 
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Base.Model.Budgets
 {

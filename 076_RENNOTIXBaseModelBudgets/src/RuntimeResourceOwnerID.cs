@@ -38,6 +38,36 @@ namespace RENNOTIX.Base.Model.Budgets
 		GraphicSystem = 170,
 		[RuntimeResourceOwner("Tools Code", "ToolsCode")]
 		CodeTools = 220,
+		[RuntimeResourceOwner("Core", "Core")]
+		Core = 230,
+		[RuntimeResourceOwner("Character Art 2D", "CharacterArt2D")]
+		CharacterArt2D = 21,
+		[RuntimeResourceOwner("Character Art 3D", "CharacterArt3D")]
+		CharacterArt3D = 22,
+		[RuntimeResourceOwner("Environment Art 2D", "EnvironmentArt2D")]
+		EnvironmentArt2D = 31,
+		[RuntimeResourceOwner("Environment Art 3D", "EnvironmentArt3D")]
+		EnvironmentArt3D = 32,
+		[RuntimeResourceOwner("Weapons 2D", "Weapons2D")]
+		Weapons2D = 41,
+		[RuntimeResourceOwner("Weapons 3D", "Weapons3D")]
+		Weapons3D = 42,
+		[RuntimeResourceOwner("Hero Animation Art", "AnimationArtHero")]
+		AnimationArtHero = 11,
+		[RuntimeResourceOwner("NPC Animation Art", "AnimationArtNPC")]
+		AnimationArtNPC = 12,
+		[RuntimeResourceOwner("Props and Vehicle Animation Art", "AnimationArtPropsAndVehicle")]
+		AnimationArtPropsAndVehicle = 13,
+		[RuntimeResourceOwner("Localization", "Localization")]
+		Localization = 71,
+		[RuntimeResourceOwner("Cutscenes", "Cutscenes")]
+		Cutscenes = 120,
+		[RuntimeResourceOwner("AI Code", "AICode")]
+		AICode = 180,
+		[RuntimeResourceOwner("Render Code", "RenderCode")]
+		RenderCode = 190,
+		[RuntimeResourceOwner("Physics Code", "PhysicsCode")]
+		PhysicsCode = 200,
 
 		/// <summary>
 		/// GetOwnerID returns this ID for empty or unmatched resources, so it must keep its

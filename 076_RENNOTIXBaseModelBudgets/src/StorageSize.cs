@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Base.Model.Budgets
 {

@@ -185,6 +185,21 @@ namespace RENNOTIX.Tools.Base
 			return result;
 		}
 
+		/// <summary>
+		/// Reads another ini file into this one when it exists, like an !include line; a missing
+		/// file is only noted among the referenced files.
+		/// </summary>
+		public bool TryInclude(string path)
+		{
+			if (!File.Exists(path))
+			{
+				this.nonExistingIncludes.Add(Path.GetFullPath(path));
+				return false;
+			}
+			this.ReadIniFile(path);
+			return true;
+		}
+
 		private void ReadIniFile(string path)
 		{
 			StreamReader reader;

@@ -29,6 +29,14 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 
 		/// <summary>
+		/// Puts text on the clipboard; false when the clipboard could not be opened.
+		/// </summary>
+		public static bool SafeSetText(this IWin32Window owner, string text)
+		{
+			return SafeSetDataObject(owner, text, true);
+		}
+
+		/// <summary>
 		/// Whether the clipboard holds text; false when it could not be read.
 		/// </summary>
 		public static bool SafeQuietContainsText(IWin32Window owner)

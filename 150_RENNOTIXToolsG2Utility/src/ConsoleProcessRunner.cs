@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Text;
 using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility
@@ -155,6 +158,75 @@ namespace RENNOTIX.Tools.G2Utility
                 process.Kill();
         }
 
+
+        /// <summary>
+        /// Runs a tool to its end (no time limit) and gives its exit code.
+        /// </summary>
+        public static Result<int> RunBlocking(string processPath, string commandLine)
+        {
+            return RunBlocking(processPath, commandLine, -1, null, null, null);
+        }
+
+
+        public static Result<int> RunBlocking(string processPath, string commandLine, int timeoutMs, List<string> outputLines)
+        {
+            return RunBlocking(processPath, commandLine, timeoutMs, outputLines, null, null);
+        }
+
+
+        public static Result<int> RunBlocking(string processPath, string commandLine, List<string> outputLines, Func<string, bool> isErrorLine, StringBuilder errorMessage)
+        {
+            return RunBlocking(processPath, commandLine, -1, outputLines, isErrorLine, errorMessage);
+        }
+
+
+        /// <summary>
+        /// Runs a tool and waits for it at most timeoutMs (negative: no limit). The path may be quoted
+        /// and hold %VARIABLES%. Every line of standard output and error goes to outputLines; lines
+        /// that isErrorLine picks out also go to errorMessage. Fails when the tool cannot be started
+        /// or is killed on timeout.
+        /// </summary>
+        public static Result<int> RunBlocking(string processPath, string commandLine, int timeoutMs, List<string> outputLines, Func<string, bool> isErrorLine, StringBuilder errorMessage)
+        {
+            string path = Environment.ExpandEnvironmentVariables(processPath).Trim().Trim('"');
+            var lines = new List<string>();
+            var runner = new ConsoleProcessRunner(path, commandLine);
+            OutputLineEmittedHandler collect = line => { lock (lines) lines.Add(line); };
+            runner.OutputLineEmitted += collect;
+            runner.ErrorLineEmitted += collect;
+
+            try
+            {
+                if (!runner.Start())
+                    return Result.Failure("Starting '{0}' FAILED.", path);
+            }
+            catch (Exception e)
+            {
+                return Result.Failure("Starting '{0}' FAILED: {1}", path, e.Message);
+            }
+
+            bool exited = runner.process.WaitForExit(timeoutMs < 0 ? int.MaxValue : timeoutMs);
+            if (!exited)
+            {
+                runner.Kill();
+                return Result.Failure("'{0} {1}' did not finish within {2} ms.", path, commandLine, timeoutMs);
+            }
+
+            // The parameterless wait returns once the redirected streams are drained.
+            runner.process.WaitForExit();
+            lock (lines)
+            {
+                foreach (string line in lines)
+                {
+                    if (outputLines != null)
+                        outputLines.Add(line);
+                    if (errorMessage != null && isErrorLine != null && isErrorLine(line))
+                        errorMessage.AppendLine(line);
+                }
+            }
+
+            return Result.Success(runner.process.ExitCode);
+        }
         #endregion
     }
 }

@@ -50,6 +50,12 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 		public long ConditionalSwap(long value) { return (long)ConditionalSwap((ulong)value); }
 
+		/// <summary>
+		/// The value with its byte order reversed.
+		/// </summary>
+		public static uint Swap(uint value) { return (value >> 24) | ((value >> 8) & 0xFF00) | ((value << 8) & 0xFF0000) | (value << 24); }
+		public static int Swap(int value) { return (int)Swap((uint)value); }
+
 		private byte[] Order(byte[] bytes)
 		{
 			if (swap)

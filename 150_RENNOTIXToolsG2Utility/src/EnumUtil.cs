@@ -19,6 +19,15 @@ namespace RENNOTIX.Tools.G2Utility
 			return Enum.GetValues(typeof(T)).Length;
 		}
 
+		/// <summary>
+		/// The attribute of type T on the enum member, or null.
+		/// </summary>
+		public static T GetAttribute<T>(this Enum value) where T : Attribute
+		{
+			var field = value.GetType().GetField(value.ToString());
+			return field == null ? null : (T)Attribute.GetCustomAttribute(field, typeof(T));
+		}
+
 		public static bool TryParse<T>(string text, out T value) where T : struct
 		{
 			return Enum.TryParse(text, out value);

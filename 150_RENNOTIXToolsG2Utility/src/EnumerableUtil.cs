@@ -7,6 +7,15 @@ namespace RENNOTIX.Tools.G2Utility
 {
 	public static class EnumerableUtil
 	{
+		/// <summary>
+		/// The number of items, without enumerating when the sequence is a collection.
+		/// </summary>
+		public static int GetCountFast<T>(this IEnumerable<T> enumerable)
+		{
+			var collection = enumerable as ICollection<T>;
+			return collection != null ? collection.Count : enumerable.Count();
+		}
+
 		public static bool IsEmpty(this IEnumerable enumerable)
 		{
 			IEnumerator enumerator = enumerable.GetEnumerator();

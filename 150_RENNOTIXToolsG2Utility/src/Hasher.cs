@@ -16,6 +16,14 @@ namespace RENNOTIX.Tools.G2Utility
 			get { return value; }
 		}
 
+		/// <summary>
+		/// Starts a new hash.
+		/// </summary>
+		public void Reset()
+		{
+			value = 17;
+		}
+
 		public void Append(int hash)
 		{
 			unchecked

@@ -101,6 +101,19 @@ namespace RENNOTIX.Tools.G2Utility
 			get { return pools; }
 		}
 
+		public Pool this[string name]
+		{
+			get
+			{
+				Pool pool;
+				if (!TryGetValue(name, out pool))
+				{
+					throw new KeyNotFoundException(string.Format("Unknown memory pool '{0}'.", name));
+				}
+				return pool;
+			}
+		}
+
 		public bool TryGetValue(string name, out Pool pool)
 		{
 			pool = pools.FirstOrDefault(p => p.Name == name);

@@ -404,16 +404,16 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 
 		/// <summary>
-		/// Derived: the source. Library item: its root. Otherwise the folder above,
+		/// Library item: its root. Derived: the source. Otherwise the folder above,
 		/// "assembly:/a/b.c" gives "assembly:/a", "assembly:/a" gives "assembly:", and that gives Empty.
 		/// </summary>
 		public ResourceID GetParentResourceID()
 		{
-			if (IsDerived)
-				return SourceResourceID ?? Empty;
 			string[] parts = SplitRoot(uri);
 			if (parts[1] != null)
 				return new ResourceID(parts[0]);
+			if (IsDerived)
+				return SourceResourceID ?? Empty;
 			int slash = uri.LastIndexOf('/');
 			if (slash < 0)
 				return Empty;

@@ -83,6 +83,18 @@ namespace RENNOTIX.Tools.G2Utility {
         }
       }
     }
+    // Adds the stored items to an existing collection, which keeps its own comparer.
+    public static void DeserializeIntoCollection<ElementType>(
+        Stream stream, ICollection<ElementType> collection, Func<Stream, ElementType> producer) {
+
+      int count = DeserializeInt(stream);
+
+      G2Debug.Assert(count < 1024 * 1024);
+
+      for (int i = 0; i < count; ++i) {
+        collection.Add(producer(stream));
+      }
+    }
     // T can be a List<ElementType> or any other ICollection<ElementType> that supports Add
     public static void DeserializeIntoCollection<ElementType, T>(
         Stream stream, out T collection, Func<Stream, ElementType> producer, bool useIgnoreCaseComparer = false) where T : ICollection<ElementType> {

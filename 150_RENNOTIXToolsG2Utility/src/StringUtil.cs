@@ -108,7 +108,7 @@ namespace RENNOTIX.Tools.G2Utility
             return Join(separator.ToString(), items);
         }
 
-        public static string Repeat(string s, int n)
+        public static string Repeat(this string s, int n)
         {
             // The capacity s.Length * n is only a size hint; a negative n throws here before the
             // loop runs.

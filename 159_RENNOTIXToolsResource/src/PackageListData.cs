@@ -122,7 +122,7 @@ namespace RENNOTIX.Tools.Resource
 			serializer.RegisterCustomSerializer(new FailOnTypeCustomSerializer<SerializedValue>());
 			BinarySerializer.Settings settings = new BinarySerializer.Settings();
 			settings.targetCharset = System.Runtime.InteropServices.CharSet.Ansi;
-			settings.targetEndianness = bLittleEndian ? Endianness.LITTLE_ENDIANNESS : Endianness.BIG_ENDIANNESS;
+			settings.targetEndianness = bLittleEndian ? Endianness.Little : Endianness.Big;
 			settings.includeRebasingInfo = true;
 			settings.includeObjectIdentities = false;
 			settings.ignoreAlignment = false;

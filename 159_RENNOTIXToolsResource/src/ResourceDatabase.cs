@@ -19,7 +19,14 @@ namespace RENNOTIX.Tools.Resource
 		public enum ConnectBehavior
 		{
 			ConnectToExisting,
-			SpawnIfNeeded
+			SpawnIfNeeded,
+			/// <summary>
+			/// For programs that hold their own connection to the resource server, registered as
+			/// the site "ResourceServer": the database opens none and calls over that site.
+			/// </summary>
+			OnlyAcceptIncomingConnections,
+			Immediate = OnlyAcceptIncomingConnections,
+			Create = ConnectToExisting
 		}
 
 		public static ConnectBehavior DefaultConnectBehavior = ConnectBehavior.SpawnIfNeeded;
@@ -50,6 +57,7 @@ namespace RENNOTIX.Tools.Resource
 			public const string Hostname = "localhost";
 			public const int DefaultPort = 15123;
 			public const int CreationTimeoutMS = 15000;
+			public const string SiteName = "ZResourceDatabase";
 		}
 
 		private const string ValidChars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ_ 0123456789";
@@ -82,6 +90,7 @@ namespace RENNOTIX.Tools.Resource
 		private Connection.Connection connection;
 		private object connectionCompleteLockObj = new object();
 		private readonly Thread mainThread;
+		private string remoteSiteName = Settings.SiteName;
 
 		public static void Shutdown()
 		{
@@ -108,9 +117,12 @@ namespace RENNOTIX.Tools.Resource
 					iniFile.TryInclude( "resourceserver.ini" );
 					int port = iniFile.GetValueInt( "resource-server", "localPort" ) ?? Settings.DefaultPort;
 
-					connection = ConnectionManager.Instance.CreateConnection( Settings.Hostname, port, Settings.CreationTimeoutMS );
+					if( DefaultConnectBehavior == ConnectBehavior.OnlyAcceptIncomingConnections )
+						this.remoteSiteName = "ResourceServer";
+					else
+						connection = ConnectionManager.Instance.CreateConnection( Settings.Hostname, port, Settings.CreationTimeoutMS );
 
-					if( connection == null )
+					if( connection == null && DefaultConnectBehavior != ConnectBehavior.OnlyAcceptIncomingConnections )
 					{
 						if( DefaultConnectBehavior == ConnectBehavior.ConnectToExisting )
 						{
@@ -139,14 +151,16 @@ namespace RENNOTIX.Tools.Resource
 						} while( connection == null );
 					}
 
-					connection.Disconnected += OnDisconnected;
+					if( connection != null )
+						connection.Disconnected += OnDisconnected;
 
-					RemoteCallManager.Instance.RegisterFunction( "OnResourceChange", new G2Utility.GenericDelegates.VoidFunc<int, int, ResourceID>( OnResourceChanged ) );
-					RemoteCallManager.Instance.RegisterFunction( "OnResourceNeedsReload", new G2Utility.GenericDelegates.VoidFunc<int, ResourceID>( OnResourceNeedsReloaded ) );
+					RemoteCallManager.Instance.RegisterFunction( "OnResourceChange", new G2Utility.GenericDelegates.VoidFunc<int, int, ResourceID>( OnResourceChanged ), "", RemoteCallManager.CallThreadPolicy.AnyThread );
+					RemoteCallManager.Instance.RegisterFunction( "OnResourceNeedsReload", new G2Utility.GenericDelegates.VoidFunc<int, ResourceID>( OnResourceNeedsReloaded ), "", RemoteCallManager.CallThreadPolicy.AnyThread );
 
 					try
 					{
-						RemoteCallManager.Instance.RegisterOutgoingRemoteSite( connection, "ZResourceDatabase" );
+						if( connection != null )
+							RemoteCallManager.Instance.RegisterOutgoingRemoteSite( connection, Settings.SiteName );
 					}
 					catch( RemoteCallException )
 					{
@@ -433,7 +447,7 @@ namespace RENNOTIX.Tools.Resource
 					this.reloadMonitors.Remove( monitorID );
 				this.reloadCallMutex.WaitOne();
 			}
-			using( new MutexLocker( this.reloadCallMutex ) )
+			using( new G2Utility.MutexLocker( this.reloadCallMutex ) )
 			{
 				//spin to make sure we release the reload monitor before we return from the function.
 			}
@@ -845,8 +859,8 @@ namespace RENNOTIX.Tools.Resource
 		/// </summary>
 		private void OnDisconnected()
 		{
-			RemoteCallManager.Instance.UnregisterFunction( "OnResourceNeedsReload" );
-			RemoteCallManager.Instance.UnregisterFunction( "OnResourceChange" );
+			RemoteCallManager.Instance.UnregisterFunction( "OnResourceNeedsReload", "" );
+			RemoteCallManager.Instance.UnregisterFunction( "OnResourceChange", "" );
 
 			ResourceDatabaseDisconnectedHandler copiedEvent;
 			lock( disconnectEventLockObj )
@@ -869,7 +883,7 @@ namespace RENNOTIX.Tools.Resource
 					return;
 				}
 			}
-			RemoteCallManager.Instance.BeginCall( "ZResourceDatabase", functionName, returnHandler, args );
+			RemoteCallManager.Instance.BeginCall( this.remoteSiteName, functionName, returnHandler, args );
 		}
 
 		/// <summary>
@@ -882,12 +896,12 @@ namespace RENNOTIX.Tools.Resource
 			{
 				using( Operation.Start( Origin.ResourceServer, "Communicating with resource server", 0 ) )
 				{
-					return RemoteCallManager.Instance.Call( "ZResourceDatabase", functionName, args );
+					return RemoteCallManager.Instance.Call( this.remoteSiteName, functionName, args );
 				}
 			}
 			else
 			{
-				return RemoteCallManager.Instance.Call( "ZResourceDatabase", functionName, args );
+				return RemoteCallManager.Instance.Call( this.remoteSiteName, functionName, args );
 			}
 		}
 
@@ -898,12 +912,12 @@ namespace RENNOTIX.Tools.Resource
 			{
 				using( Operation.Start( Origin.ResourceServer, "Communicating with resource server", 0 ) )
 				{
-					return RemoteCallManager.Instance.CallAsync( "ZResourceDatabase", functionName, args );
+					return RemoteCallManager.Instance.CallAsync( this.remoteSiteName, functionName, args );
 				}
 			}
 			else
 			{
-				return RemoteCallManager.Instance.CallAsync( "ZResourceDatabase", functionName, args );
+				return RemoteCallManager.Instance.CallAsync( this.remoteSiteName, functionName, args );
 			}
 		}
 
@@ -918,7 +932,7 @@ namespace RENNOTIX.Tools.Resource
 					return;
 				}
 			}
-			RemoteCallManager.Instance.CallNoReturn( "ZResourceDatabase", functionName, args );
+			RemoteCallManager.Instance.CallNoReturn( this.remoteSiteName, functionName, args );
 		}
 
 		/// <summary>

@@ -31,6 +31,7 @@ namespace RENNOTIX.Tools.Resource
 		public enum EResourceReferenceFlags: uint
 		{
 			NoFlags						= 0,
+			STANDARD_DEPENDENCY			= NoFlags,
 
 			// Flag bits
 			OffsetBits					= 0x00ffffff,

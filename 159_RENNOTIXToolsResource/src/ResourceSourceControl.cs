@@ -152,7 +152,7 @@ namespace RENNOTIX.Tools.Resource
             {
                 // This goes through SourceControl.Instance, not the sourceControl argument used
                 // for the status query above.
-                if (SourceControl.Instance.CheckOut(resID, GetLatestAction.NoGetLatest))
+                if (SourceControl.Instance.CheckOut(resID, GetLatestAction.AllowNotLatest))
                 {
                     var filePath = Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(resID);
 

@@ -113,7 +113,7 @@ namespace RENNOTIX.Tools.TraceViewer
             {
                 // Clears at or before the new end time are already covered by it: every message
                 // they hide is at or before the end as well.
-                this.messageBoardClearTimes.RemoveWhere(
+                CollectionUtil.RemoveWhere(this.messageBoardClearTimes,
                     id =>
                         id.Key.processKey == process &&
                         id.Value.timeStamp <= endTime);

@@ -84,7 +84,7 @@ namespace RENNOTIX.Tools.TraceViewer
             {
                 this.messages += delta;
             }
-            else if (message.Level == TraceMessage.TraceLevel.Output)
+            else if (message.Level == TraceMessage.TraceLevel.Print)
             {
                 this.prints += delta;
             }

@@ -6,7 +6,7 @@ namespace RENNOTIX.Tools.TraceViewer
     using System.Text;
     using System.Threading;
     using Base;
-    using G2Utility.DisposableUtil;
+    using static G2Utility.DisposableUtil;
     using Trace;
 
     /// <summary>

@@ -53,12 +53,12 @@ namespace RENNOTIX.Tools.TraceViewer
             }
 
             if (this.messages &&
-                message.Level == TraceMessage.TraceLevel.DebugMessage)
+                message.Level == TraceMessage.TraceLevel.Information)
             {
                 return true;
             }
 
-            if (this.prints && message.Level == TraceMessage.TraceLevel.DebugPrint)
+            if (this.prints && message.Level == TraceMessage.TraceLevel.Print)
             {
                 return true;
             }

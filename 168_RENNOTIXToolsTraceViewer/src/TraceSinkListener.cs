@@ -184,7 +184,7 @@ namespace RENNOTIX.Tools.TraceViewer
     {
       var packetType = Parser.ParseType( packet );
       // Packets other than messages are read and then dropped.
-      if (packetType != TraceType.MessagePacket)
+      if (packetType != TraceType.Message)
       {
         return;
       }

@@ -40,7 +40,7 @@ namespace RENNOTIX.Tools.TraceViewer
         filters = value;
         // Messages already collected that fail the new filters are removed. Messages rejected
         // earlier are not brought back.
-        messageCollection.RemoveWhere( message => !PassesFilter( message ) );
+        CollectionUtil.RemoveWhere( messageCollection, message => !PassesFilter( message ) );
       }
     }
     #endregion

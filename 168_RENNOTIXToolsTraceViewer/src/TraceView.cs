@@ -72,7 +72,7 @@ namespace RENNOTIX.Tools.TraceViewer
         public void LoadMessages(LoadMode loadMode, string logFileDirectoryAbsolutePath)
         {
             G2Debug.AssertHasValue(logFileDirectoryAbsolutePath);
-            var logMessages = SafeLoadMessages(() => FileTraceLogger.LoadLogFiles(logFileDirectoryAbsolutePath, FileTraceLogger.LoadMessageMode.ALL));
+            var logMessages = SafeLoadMessages(() => FileTraceLogger.LoadLogFiles(logFileDirectoryAbsolutePath, FileTraceLogger.LoadMessageMode.ALL_MESSAGES));
             PopulateWithMessages(loadMode, logMessages);
         }
 
@@ -146,6 +146,21 @@ namespace RENNOTIX.Tools.TraceViewer
         public bool HandleShortcutKey(Keys keys)
         {
             return actions.KeyboardGroup.HandleShortcut(keys);
+        }
+
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
         }
 
         public void Connect()

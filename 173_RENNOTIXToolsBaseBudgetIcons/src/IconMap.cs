@@ -38,21 +38,21 @@ namespace RENNOTIX.ToolsBase.BudgetIcons
         {           
             // Indexer assignment means a repeated id overwrites the earlier picture instead of
             // throwing.
-            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.SoundDesign ] = Properties.Resources.Owner_SoundDesign;
-            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.AnimationArt ] = Properties.Resources.Owner_AnimationArt;
+            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.SoundEffects ] = Properties.Resources.Owner_SoundDesign;
+            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.ArtAnimations ] = Properties.Resources.Owner_AnimationArt;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.CharacterArt2D ] = Properties.Resources.Owner_CharacterArt2D;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.EnvironmentArt2D ] = Properties.Resources.Owner_EnvironmentArt2D;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.EnvironmentArt3D ] = Properties.Resources.Owner_EnvironmentArt3D;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.Weapons2D ] = Properties.Resources.Owner_Weapons2D;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.Weapons3D ] = Properties.Resources.Owner_Weapons3D;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.LevelDesign ] = Properties.Resources.Owner_LevelDesign;
-            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.Effects ] = Properties.Resources.Owner_Effects;
+            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.VisualEffects ] = Properties.Resources.Owner_Effects;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.AICode ] = Properties.Resources.Owner_AICode;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.RenderCode ] = Properties.Resources.Owner_RenderCode;
-            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.ToolsCode ] = Properties.Resources.Owner_ToolsCode;
+            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.CodeTools ] = Properties.Resources.Owner_ToolsCode;
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.PhysicsCode ] = Properties.Resources.Owner_PhysicsCode;
-            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.Unknown ] = Properties.Resources.Owner_Unknown;
-			runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.Gui ] = Properties.Resources.Owner_GUI;
+            runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.Other ] = Properties.Resources.Owner_Unknown;
+			runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.GraphicalUserInterface ] = Properties.Resources.Owner_GUI;
 			runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.Localization ] = Properties.Resources.Owner_Localization;
 
             runtimeResourceOwnerIcons[ RuntimeResourceOwnerID.Cutscenes ] = Properties.Resources.Owner_Cutscenes;
@@ -81,12 +81,12 @@ namespace RENNOTIX.ToolsBase.BudgetIcons
 			// Platform resources are Icons. ToBitmap turns them into Bitmaps so both maps hold
 			// Image values.
 			targetPlatformIcons[ TargetPlatformID.PC ] = Properties.Resources.PC.ToBitmap();
-			targetPlatformIcons[ TargetPlatformID.PS3_PS3 ] = Properties.Resources.PS3.ToBitmap();
-			targetPlatformIcons[ TargetPlatformID.Xbox360_Xbox360 ] = Properties.Resources.Xbox360.ToBitmap();
-			// PS3_PSP and Xbox360_WindowsPhone reuse the PS3 and Xbox360 pictures, each as its own
-			// Bitmap.
-			targetPlatformIcons[ TargetPlatformID.PS3_PSP ] = Properties.Resources.PS3.ToBitmap();
-			targetPlatformIcons[ TargetPlatformID.Xbox360_WindowsPhone ] = Properties.Resources.Xbox360.ToBitmap();
+			targetPlatformIcons[ TargetPlatformID.PS4 ] = Properties.Resources.PS3.ToBitmap();
+			targetPlatformIcons[ TargetPlatformID.Durango ] = Properties.Resources.Xbox360.ToBitmap();
+			// The handheld/phone entries of the older platform list map onto the same consoles and
+			// overwrite them with their own Bitmap.
+			targetPlatformIcons[ TargetPlatformID.PS4 ] = Properties.Resources.PS3.ToBitmap();
+			targetPlatformIcons[ TargetPlatformID.Durango ] = Properties.Resources.Xbox360.ToBitmap();
         }
     }
 }

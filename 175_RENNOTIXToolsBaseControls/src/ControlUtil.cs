@@ -24,7 +24,9 @@ namespace RENNOTIX.ToolsBase.Controls
 			// Reads the list view's private field so the managed VirtualListSize can be kept in
 			// step with a count sent straight to the native control; it is null if the framework
 			// has no such field.
-			listViewVirtualListSizeField = typeof(ListView).GetField("virtualListSize", BindingFlags.NonPublic | BindingFlags.Instance);
+			// Mono's ListView names it virtual_list_size.
+			listViewVirtualListSizeField = typeof(ListView).GetField("virtualListSize", BindingFlags.NonPublic | BindingFlags.Instance)
+				?? typeof(ListView).GetField("virtual_list_size", BindingFlags.NonPublic | BindingFlags.Instance);
             G2Debug.Assert(listViewVirtualListSizeField != null, "System.Windows.Forms.ListView class no longer has a virtualListSize field.");
 		}
 

@@ -135,7 +135,17 @@ namespace RENNOTIX.ToolsBase.Controls
 
         private void checkActiveWindowTimer_Tick(object sender, EventArgs e)
         {
-            var hwnd = GetForegroundWindow();
+            IntPtr hwnd;
+            try
+            {
+                hwnd = GetForegroundWindow();
+            }
+            catch (EntryPointNotFoundException)
+            {
+                // No user32 on this platform (Mono on X11): the foreground window cannot be polled.
+                checkActiveWindowTimer.Stop();
+                return;
+            }
             // The process lookup runs only when the foreground window changes, keeping the timer
             // cheap when focus stays put.
             if(hwnd != lastActiveWindow)

@@ -1,4 +1,5 @@
 using RENNOTIX.Base.Model.Errors;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.ToolsBase.Model.ConsoleAutomation
 {

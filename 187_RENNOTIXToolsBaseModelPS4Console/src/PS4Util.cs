@@ -391,12 +391,12 @@ namespace RENNOTIX.ToolsBase.Model.PS4ConsoleAutomation
                 new NetworkSettings.Adapter[]
                 {
                     new NetworkSettings.Adapter(
-                        NetworkSettings.Adapter.Type.MainNetwork,
+                        NetworkSettings.Adapter.Type.DEVELOPMENT,
                         lPropertyValues[0],
                         lPropertyValues[1],
                         null),
                     new NetworkSettings.Adapter(
-                        NetworkSettings.Adapter.Type.GameLan,
+                        NetworkSettings.Adapter.Type.GAME,
                         lPropertyValues[2],
                         lPropertyValues[3],
                         null)

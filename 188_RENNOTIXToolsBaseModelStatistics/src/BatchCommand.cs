@@ -11,7 +11,7 @@ namespace RENNOTIX.ToolsBase.Model.StatisticsDB
     /// Uploads records by repeating one statement several times per command, so each round trip
     /// carries up to batchSize records within the given transaction.
     /// </summary>
-    public sealed class BatchCommand
+    public sealed class BatchCommand : IDisposable
     {
         public event UploadingRecordHandler UploadingRecord;
 
@@ -29,6 +29,15 @@ namespace RENNOTIX.ToolsBase.Model.StatisticsDB
 
         public CreateParametersHandler CreateParameters
         { get; set; }
+
+        /// <summary>
+        /// Each Submit disposes the commands it creates, so nothing is held between submits; the
+        /// upload listeners are let go.
+        /// </summary>
+        public void Dispose()
+        {
+            UploadingRecord = null;
+        }
 
         /// <summary>
         /// Full batches go first on one reused command, then at most one smaller command for the

@@ -110,7 +110,7 @@ public sealed class BuildDataCache : DataCacheBase
                     }
                     catch (OdbcException e)
                     {
-                        errors.Add(ErrorMessage.FromException(e));
+                        errors.Add(ErrorMessage.FromException(e, Severity.Error));
                         budgetConfig = new BudgetConfiguration();
                     }
                 }
@@ -143,7 +143,7 @@ public sealed class BuildDataCache : DataCacheBase
             }
             catch (OdbcException e)
             {
-                errors.Add(ErrorMessage.FromException(e));
+                errors.Add(ErrorMessage.FromException(e, Severity.Error));
 
                 data = new DataTable();
             }
@@ -173,7 +173,7 @@ public sealed class BuildDataCache : DataCacheBase
             }
             catch (OdbcException e)
             {
-                errors.Add(ErrorMessage.FromException(e));
+                errors.Add(ErrorMessage.FromException(e, Severity.Error));
 
                 data = new MetricMatrix();
             }
@@ -201,7 +201,7 @@ public sealed class BuildDataCache : DataCacheBase
             }
             catch (OdbcException e)
             {
-                errors.Add(ErrorMessage.FromException(e));
+                errors.Add(ErrorMessage.FromException(e, Severity.Error));
 
                 messages = new BuildMessages(buildLabel);
             }
@@ -226,7 +226,7 @@ public sealed class BuildDataCache : DataCacheBase
         }
         catch (OdbcException e)
         {
-            errors.Add(ErrorMessage.FromException(e));
+            errors.Add(ErrorMessage.FromException(e, Severity.Error));
         }
     }
 
@@ -262,7 +262,7 @@ public sealed class BuildDataCache : DataCacheBase
         }
         catch (OdbcException e)
         {
-            errors.Add(ErrorMessage.FromException(e));
+            errors.Add(ErrorMessage.FromException(e, Severity.Error));
             projectXMLBuffer = new byte[0];
         }
 
@@ -377,7 +377,7 @@ public sealed class BuildDataCache : DataCacheBase
         }
         catch (OdbcException e)
         {
-            errors.Add(ErrorMessage.FromException(e));
+            errors.Add(ErrorMessage.FromException(e, Severity.Error));
             return new BuildMessages(buildLabel);
         }
     }
@@ -387,7 +387,7 @@ public sealed class BuildDataCache : DataCacheBase
         var match = taskNamePattern.Match(taskName);
         if (!match.Success)
         {
-            targetPlatformID = TargetPlatformID.Null;
+            targetPlatformID = TargetPlatformID.Unknown;
             return false;
         }
 
@@ -395,7 +395,7 @@ public sealed class BuildDataCache : DataCacheBase
         // "x360" is mapped directly rather than looked up by alias in the TargetPlatformFactory.
         if (platformAlias == "x360")
         {
-            targetPlatformID = TargetPlatformID.Xbox360;
+            targetPlatformID = TargetPlatformID.Durango;
         }
         else
         {
@@ -494,9 +494,9 @@ public sealed class BuildDataCache : DataCacheBase
                 var sceneResourceID = ParseSceneNameOrResourceID((string)row["SceneName"]);
                 // Missing or null columns fall back to -1 for the autobuild ID and to 0 for the
                 // counts. The long values are narrowed to int.
-                var autobuildId = (int)row.GetFieldOrDefault<long>("AutobuildID", -1);
-                var errorCount = (int)row.GetFieldOrDefault<long>("ErrorCount", 0);
-                var warningCount = (int)row.GetFieldOrDefault<long>("WarningCount", 0);
+                var autobuildId = (int)row.GetValueOrDefault<long>("AutobuildID", -1);
+                var errorCount = (int)row.GetValueOrDefault<long>("ErrorCount", 0);
+                var warningCount = (int)row.GetValueOrDefault<long>("WarningCount", 0);
 
                 data.SetBuildInfo(targetPlatformId, sceneResourceID, autobuildId, errorCount, warningCount);
             }
@@ -505,7 +505,7 @@ public sealed class BuildDataCache : DataCacheBase
         }
         catch (OdbcException e)
         {
-            errors.Add(ErrorMessage.FromException(e));
+            errors.Add(ErrorMessage.FromException(e, Severity.Error));
             return new MetricMatrix();
         }
     }

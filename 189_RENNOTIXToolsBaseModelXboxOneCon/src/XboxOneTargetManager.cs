@@ -67,6 +67,48 @@ namespace RENNOTIX.ToolsBase.Model.XboxOneConsoleAutomation
 		#region ITargetManager
 
 		/// <summary>
+		/// Asks the XDK for the registered kits and keeps one target per kit: kits seen before keep
+		/// their target, vanished kits are disposed. The kit list fails as a whole or not at all.
+		/// </summary>
+		public Tools.Base.Result<bool, IEnumerable<Base.Model.Errors.ErrorMessage>> RefreshTargets()
+		{
+			var errors = new List<Base.Model.Errors.ErrorMessage>();
+			var devices = XBoxOneEnumeratedDevice.Enumerate();
+
+			if(devices.HasFailed)
+			{
+				errors.Add(new Base.Model.Errors.ErrorMessage(devices.Information.ToString(),
+					new ConsoleAutomation.TargetManagerOrigin(Type), Base.Model.Errors.Severity.Error));
+				return Tools.Base.Result.Success<bool, IEnumerable<Base.Model.Errors.ErrorMessage>>(false, errors);
+			}
+
+			lock(mutex)
+			{
+				foreach(var gone in targets.Keys.Except(devices.Payload).ToList())
+				{
+					var target = targets[gone] as XboxOneTarget;
+					targets.Remove(gone);
+					if(target != null) { target.Dispose(); }
+				}
+
+				foreach(var device in devices.Payload.Where(d => !targets.ContainsKey(d)))
+				{
+					targets.Add(device, new XboxOneTarget(device));
+				}
+
+				readTargets = targets.Values.ToArray();
+			}
+
+			foreach(var target in readTargets)
+			{
+				var refreshed = target.RefreshTargetInfo();
+				errors.AddRange(refreshed.Information ?? Enumerable.Empty<Base.Model.Errors.ErrorMessage>());
+			}
+
+			return Tools.Base.Result.Success<bool, IEnumerable<Base.Model.Errors.ErrorMessage>>(true, errors);
+		}
+
+		/// <summary>
 		/// Gets the targets that are being managed.
 		/// </summary>
 		public IEnumerable<ConsoleAutomation.ITarget> Targets
@@ -85,7 +127,7 @@ namespace RENNOTIX.ToolsBase.Model.XboxOneConsoleAutomation
 		/// </summary>
 		public ConsoleAutomation.TargetType Type
 		{
-			get { return ConsoleAutomation.TargetType.XBoxOne; }
+			get { return ConsoleAutomation.TargetType.XboxOne; }
 		}
 
 		/// <summary>

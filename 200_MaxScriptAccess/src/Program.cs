@@ -65,7 +65,7 @@ namespace MaxScriptAccess
       {
         // The property name resolves to "MorphemeRegistryKey64Bit_Primary" in the main settings
         // file; its value is a subkey path under HKEY_LOCAL_MACHINE.
-        RegistryKey regKeyResult = GetRegistryKeyFromSettingsProperty(ProjectPath.MainSettingsFilePath, registryKeyProperty + "_Primary");
+        RegistryKey regKeyResult = GetRegistryKeyFromSettingsProperty(Path.Combine(ProjectPath.Path, "settings.xml"), registryKeyProperty + "_Primary");
         if (regKeyResult == null)
         {
           //Throw error

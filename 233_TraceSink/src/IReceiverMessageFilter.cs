@@ -153,6 +153,12 @@ namespace TraceSink
                 }
                 return originalText;
             }
+            catch (InvalidOperationException)
+            {
+                // Mono's WCF has no named-pipe client channel, so there the resolver can never be
+                // reached: the text is kept as when the resolver is not running.
+                return originalText;
+            }
             catch (TimeoutException)
             {
                 if (resolver != null)

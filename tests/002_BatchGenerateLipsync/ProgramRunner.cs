@@ -41,7 +41,8 @@ namespace Tests
 					Assert.Fail("{0} did not end within {1} ms:\n{2}", exePath, timeoutMs, output);
 				}
 				output += error.Result;
-				return process.ExitCode;
+				// The exit status of a process holds one byte, so -1 reads back as 255.
+				return unchecked((sbyte)process.ExitCode);
 			}
 		}
 

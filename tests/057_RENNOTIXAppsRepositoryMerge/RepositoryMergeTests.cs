@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using NUnit.Framework;
 using RENNOTIX.Tools.Repository.Core;
 using Tests.RepositoryCore;
@@ -68,6 +72,77 @@ namespace Tests.RepositoryMerge
 			Assert.AreEqual(2, merged.Payload.Records.Count);
 			Assert.AreEqual("Old knife", merged.Payload.FindRecord(record.ID_).AccessProperty("Label").Payload.ValueAsString().Payload);
 			Assert.IsTrue(merged.Payload.Records.Any(r => r.Hint_ == "Axe" && r.MasterRecordType == "Weapon"), output);
+		}
+
+		/// <summary>
+		/// Receives one mail on 127.0.0.1:25 with plain SMTP and gives back what the client sent.
+		/// </summary>
+		private static Task<string> ReceiveOneMail(TcpListener listener)
+		{
+			return Task.Run(() =>
+			{
+				using (var client = listener.AcceptTcpClient())
+				using (var stream = client.GetStream())
+				{
+					client.ReceiveTimeout = 60000;
+					var reader = new System.IO.StreamReader(stream, Encoding.ASCII);
+					var writer = new System.IO.StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+					var received = new StringBuilder();
+					writer.WriteLine("220 localhost SMTP stand-in");
+					bool inData = false;
+					string line;
+					while ((line = reader.ReadLine()) != null)
+					{
+						received.AppendLine(line);
+						if (inData)
+						{
+							if (line == ".")
+							{
+								inData = false;
+								writer.WriteLine("250 OK");
+							}
+							continue;
+						}
+						string command = line.Length >= 4 ? line.Substring(0, 4).ToUpperInvariant() : line;
+						if (command == "DATA")
+						{
+							inData = true;
+							writer.WriteLine("354 End data with <CR><LF>.<CR><LF>");
+						}
+						else if (command == "QUIT")
+						{
+							writer.WriteLine("221 Bye");
+							break;
+						}
+						else
+						{
+							writer.WriteLine("250 OK");
+						}
+					}
+					return received.ToString();
+				}
+			});
+		}
+
+		[Test]
+		public void MailsTheLogToTheSmtpServerOfTheSetting()
+		{
+			Record record;
+			string path = Write("BaseRepo", StorageTests.CreateRepository(out record));
+			var listener = new TcpListener(IPAddress.Loopback, 25);
+			listener.Start();
+			try
+			{
+				var mail = ReceiveOneMail(listener);
+				string output;
+				Assert.AreEqual(0, Run(string.Format("\"{0}\" \"{0}\"", path), out output), output);
+				Assert.IsTrue(mail.Wait(60000), output);
+				Assert.That(mail.Result, Does.Contain("RCPT TO:<merge-reports@tools.example>").And.Contain("Arg: " + path).And.Contain("BaseRepo"));
+			}
+			finally
+			{
+				listener.Stop();
+			}
 		}
 
 		[Test]

@@ -93,6 +93,7 @@ namespace Tests.G2Utility
 			Assert.IsTrue(new ResourceID("assembly:").GetParentResourceID().IsEmpty);
 			Assert.AreEqual("assembly:/a/b.lib", new ResourceID("assembly:/a/b.lib?/c.d").GetParentResourceID().ToString());
 			Assert.AreEqual("assembly:/a/b.c", new ResourceID("[assembly:/a/b.c].pc_d").GetParentResourceID().ToString());
+			Assert.AreEqual("[assembly:/a/b.c].pc_resourcelib", new ResourceID("[assembly:/a/b.c].pc_resourcelib?12").GetParentResourceID().ToString());
 		}
 
 		[TestCase("assembly:/foo/bar.ext", true, true)]

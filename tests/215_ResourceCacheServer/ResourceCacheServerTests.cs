@@ -49,6 +49,8 @@ namespace Tests.ResourceCacheServer
 		public void Stop()
 		{
 			if (server != null && !server.HasExited) server.Kill();
+			server.WaitForExit(5000);
+			Directory.Delete(folder, true);
 		}
 
 		static ClientInfo Client(string version)
@@ -95,6 +97,15 @@ namespace Tests.ResourceCacheServer
 			var stored = ResourceCacheServerData.Deserialize(File.ReadAllBytes(Path.Combine(folder, result.QueryAvailableInfo.FilePath)));
 			Assert.AreEqual(Packed, stored[ResourceCacheServerData.ContentType.Resource]);
 			proxy.Disconnect(client);
+		}
+
+		[Test]
+		public void CacheDataWithALengthPastItsEndIsRefused()
+		{
+			byte[] data = ResourceCacheServerData.Serialize(new Dictionary<ResourceCacheServerData.ContentType, byte[]> { { ResourceCacheServerData.ContentType.TextOutput, new byte[] { 1, 2, 3 } } });
+			Assert.AreEqual(new byte[] { 1, 2, 3 }, ResourceCacheServerData.Deserialize(data)[ResourceCacheServerData.ContentType.TextOutput]);
+			Array.Resize(ref data, data.Length - 1);
+			Assert.Throws<ArgumentException>(() => ResourceCacheServerData.Deserialize(data));
 		}
 
 		[Test]

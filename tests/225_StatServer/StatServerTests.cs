@@ -46,8 +46,10 @@ namespace Tests.StatServer
 		public void Stop()
 		{
 			if (statServer != null && !statServer.HasExited) statServer.Kill();
+			statServer.WaitForExit(5000);
 			SqlConnection.ClearAllPools();
 			sqlServer.Dispose();
+			Directory.Delete(folder, true);
 		}
 
 		// Mono's net.tcp client channel serves one request, so each call takes a new channel.

@@ -12,7 +12,8 @@ namespace Tests.TraceSinkProgram
 {
     /// <summary>
     /// Starts bin/TraceSink.exe (the test runs under xvfb-run), sends messages to it with
-    /// bin/TraceSinkStress.exe and reads them back from the sink's log file.
+    /// bin/TraceSinkStress.exe and over its own connection, and reads them back from the sink's
+    /// log file (bin/logs/today.log).
     /// </summary>
     [TestFixture]
     public class TraceSinkTests
@@ -35,8 +36,7 @@ namespace Tests.TraceSinkProgram
         }
 
         /// <summary>
-        /// Runs TraceSinkStress and returns its exit code and standard output. The output is read as
-        /// it comes, since the TraceSink the program starts keeps the inherited pipe open.
+        /// Runs TraceSinkStress and returns its exit code and standard output, waiting at most a minute.
         /// </summary>
         private static int RunStress(string arguments, out string output, out int processId)
         {
@@ -91,10 +91,21 @@ namespace Tests.TraceSinkProgram
         [OneTimeSetUp]
         public void StartSink()
         {
-            if (!IsListening(TraceSinkProtocol.WRITER_PORT))
+            // A sink that lost the ports to another one ends; if that one ends too, start again.
+            var stopwatch = Stopwatch.StartNew();
+            while (!IsListening(TraceSinkProtocol.WRITER_PORT) && stopwatch.Elapsed < TimeSpan.FromSeconds(60))
             {
-                sink = StartMono("TraceSink.exe", "", false);
-                WaitUntil(() => IsListening(TraceSinkProtocol.WRITER_PORT) || sink.HasExited, TimeSpan.FromSeconds(30));
+                if (sink == null || sink.HasExited)
+                {
+                    if (sink != null)
+                    {
+                        sink.Dispose();
+                    }
+
+                    sink = StartMono("TraceSink.exe", "", false);
+                }
+
+                Thread.Sleep(200);
             }
         }
 
@@ -140,6 +151,50 @@ namespace Tests.TraceSinkProgram
             }, TimeSpan.FromSeconds(30));
 
             CollectionAssert.AreEquivalent(Enumerable.Range(0, 50), received);
+        }
+
+        private static void SendFramed(NetworkStream stream, byte[] buffer, int length)
+        {
+            Array.Copy(BitConverter.GetBytes(length), buffer, 4);
+            stream.Write(buffer, 0, length + 4);
+        }
+
+        [Test]
+        public void RuntimeResourceIds_AreReplacedFromTheMapsSentOnTheConnection()
+        {
+            Assert.IsTrue(IsListening(TraceSinkProtocol.WRITER_PORT), "No trace sink listens on port {0}", TraceSinkProtocol.WRITER_PORT);
+            var context = RENNOTIX.Tools.Trace.TraceSink.GetContext();
+            var info = context.ContextMessage;
+            string channel = "ResourceIdTest" + Guid.NewGuid().ToString("N");
+            Func<string, string, TraceMessage> message = (command, body) => new TraceMessage(
+                DateTime.UtcNow, 1, uint.MaxValue, command, info.ProcessID, info.ProcessName, info.PlatformName, info.HostName,
+                "test", 0, TraceMessage.TraceLevel.Information, channel, body);
+
+            var buffer = new byte[TraceSinkProtocol.MAXIMUM_PACKET_SIZE];
+            using (var client = new TcpClient("127.0.0.1", TraceSinkProtocol.WRITER_PORT))
+            {
+                var stream = client.GetStream();
+                stream.Write(BitConverter.GetBytes(TraceSinkProtocol.BYTE_ORDER_MARK), 0, 4);
+                SendFramed(stream, buffer, info.SerializeToBytes(buffer, 4));
+                SendFramed(stream, buffer, message("resourceidmap", "m1\n00000000000000AB=[assembly:/a/b.texture].pc_tex\n").SerializeToBytes(buffer, 4, context));
+                SendFramed(stream, buffer, message("", "load |00000000000000AB| |FFFFFFFFFFFFFFFF| |00000000000000CD|").SerializeToBytes(buffer, 4, context));
+                SendFramed(stream, buffer, message("clearresourceidmap", "m1").SerializeToBytes(buffer, 4, context));
+                SendFramed(stream, buffer, message("", "again |00000000000000AB|").SerializeToBytes(buffer, 4, context));
+            }
+
+            string[] bodies = new string[0];
+            WaitUntil(() =>
+            {
+                bodies = FileTraceLogger.LoadLogFiles(BinFolder).Where(m => m.Channel == channel).Select(m => m.Body).ToArray();
+                return bodies.Length >= 2;
+            }, TimeSpan.FromSeconds(30));
+
+            // The map commands are not logged; an unknown id stays as it is (no resolver service here).
+            Assert.AreEqual(new[]
+            {
+                "load [assembly:/a/b.texture].pc_tex |INVALID| |00000000000000CD|",
+                "again |00000000000000AB|"
+            }, bodies);
         }
 
         [TestCase(new string[0], -1, "Stress testing TraceSink FAILED: Usage: TraceSinkStress.exe <numMessagesToSend>")]

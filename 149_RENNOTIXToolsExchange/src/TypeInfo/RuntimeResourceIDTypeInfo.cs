@@ -24,7 +24,7 @@ namespace RENNOTIX.Tools.Exchange.TypeInfo {
             var high = Convert.ToUInt32(n.InnerText);
             n = node.SelectSingleNode("m_IDLow");
             var low = Convert.ToUInt32(n.InnerText);
-            return RuntimeResourceID.FromULong(((ulong)high << 32) | low);
+            return new RuntimeResourceID(high, low);
         }
 
         public override void SerializeXml(object o, Type type, XmlWriter writer, G2XmlSerializer serializer) {
@@ -35,10 +35,10 @@ namespace RENNOTIX.Tools.Exchange.TypeInfo {
             // Element names must match those read in DeserializeXml, and order high then low is
             // kept for readers expecting it.
             writer.WriteStartElement("m_IDHigh");
-            writer.WriteString(((uint)(data.AsULong >> 32)).ToString());
+            writer.WriteString(data.IDHigh.ToString());
             writer.WriteEndElement();
             writer.WriteStartElement("m_IDLow");
-            writer.WriteString(((uint)data.AsULong).ToString());
+            writer.WriteString(data.IDLow.ToString());
             writer.WriteEndElement();
         }
     }

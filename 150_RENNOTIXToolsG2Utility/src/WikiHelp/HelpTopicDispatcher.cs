@@ -30,6 +30,22 @@ namespace RENNOTIX.Tools.G2Utility.WikiHelp
 		}
 
 		/// <summary>
+		/// Opens the topic's wiki page in the default browser; a failure is shown to the user.
+		/// </summary>
+		public void Open(System.Windows.Forms.IWin32Window owner, HelpTopic topic)
+		{
+			string url = GetWikiURL(topic);
+			try
+			{
+				System.Diagnostics.Process.Start(url);
+			}
+			catch (System.Exception ex)
+			{
+				RENNOTIX.Tools.UserDialog.Dialog.ShowError(owner, string.Format("The help page {0} could not be opened: {1}", url, ex.Message));
+			}
+		}
+
+		/// <summary>
 		/// Whether the topic's page exists, or null while that is not known yet; the first ask
 		/// starts a check of the page in the background.
 		/// </summary>

@@ -22,7 +22,7 @@ namespace RENNOTIX.Tools.GraphControl.ActiveStates
 		{
 		}
 					
-		protected List<ElementCommentBox> CommentBoxes { get { return GraphControl.ContextElement.commentBoxes; } }
+		protected List<ElementCommentBox> CommentBoxes { get { return ((GVElement)GraphControl.ContextElement).commentBoxes; } }
 				
 		/// <summary>
 		/// Writes the box back into the list by index because the field holds its own value, and

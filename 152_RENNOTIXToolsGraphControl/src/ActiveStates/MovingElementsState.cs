@@ -46,7 +46,7 @@ namespace RENNOTIX.Tools.GraphControl.ActiveStates
 					if(!elementsMoved)
 					{
 						// ask if any element is read-only or so and abort
-				   		if(!this.CanModifyElements(new GVElement[] { GraphControl.ContextElement }.Concat(draggedElements)))
+				   		if(!this.CanModifyElements(new GVElement[] { (GVElement)GraphControl.ContextElement }.Concat(draggedElements)))
 						   	return;
 						
 						elementsMoved = true;

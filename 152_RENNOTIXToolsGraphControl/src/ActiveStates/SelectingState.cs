@@ -56,7 +56,7 @@ namespace RENNOTIX.Tools.GraphControl.ActiveStates
 			{
 				// The context element is excluded, and the list is copied so the selection changes
 				// do not alter the enumerated sequence.
-				foreach(ElementGadget c in GraphControl.Gadgets.OfType<ElementGadget>().Except(GraphControl.ContextElementGadget).ToList())
+				foreach(ElementGadget c in GraphControl.Gadgets.OfType<ElementGadget>().Except(GraphControl.ContextElementGadget.SingleValue()).ToList())
 				{
 					// if element is frozen don't select it
 					if(c.Element.IsFrozen) continue;

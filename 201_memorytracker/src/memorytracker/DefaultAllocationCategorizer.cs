@@ -46,7 +46,7 @@ namespace memorytracker {
 
 			int i = 0;
 
-			if (scopeMode != ScopeMode.Off) {
+			if (scopeMode != ScopeMode.None) {
 
 				if (scopeName != null)
 				{
@@ -97,6 +97,7 @@ namespace memorytracker {
 						while (idToReport.IsDerived)
 						{
 							names.Add(idToReport.DerivedSuffix);
+							idToReport = idToReport.SourceResourceID;
 						}
 						names.Add(idToReport.AsString());
 						names.Add("Resource");

@@ -291,7 +291,12 @@ namespace memorytracker
 		{
 			int offset = 0;
 			while (offset < size) {
-				offset += connection.Receive(buffer, offset, size - offset, SocketFlags.None);
+				int received = connection.Receive(buffer, offset, size - offset, SocketFlags.None);
+				if (received == 0) {
+					// The monitored application closed the connection.
+					throw new SocketException((int) SocketError.ConnectionReset);
+				}
+				offset += received;
 			}
 		}
 
@@ -300,7 +305,7 @@ namespace memorytracker
 			StringBuilder stringBuilder = new StringBuilder();
 			while (true) {
 				ReceiveAll(connection, buffer, 1);
-				char c = BitConverter.ToChar(buffer, 0);
+				char c = (char) buffer[0];
 				if (c == '\0') {
 					break;
 				}

@@ -312,9 +312,7 @@ namespace P4API
 
 		public P4Form Fetch_Form(string command, params string[] args)
 		{
-			P4Depot.Form form = null;
-			var result = new P4UnParsedRecordSet();
-			form = Session.FetchForm(command, args);
+			P4Depot.Form form = Session.FetchForm(command, args);
 			if (form == null)
 			{
 				throw new RunException(string.Format("{0} -o {1} failed.", command, string.Join(" ", args)));

@@ -105,6 +105,11 @@ namespace Aga.Controls.Tree
 	public delegate void SearchCallback(string searchPattern, IEnumerable<TreePath> currentResults, out bool cancelSearch);
 
 	/// <summary>
+	/// The same callback under the name the synchronous search models use.
+	/// </summary>
+	public delegate void SeachCallback(string searchPattern, IEnumerable<TreePath> currentResults, out bool cancelSearch);
+
+	/// <summary>
 	/// A model whose nodes can be searched by text.
 	/// </summary>
 	public interface ISearchTreeModel : ITreeModel

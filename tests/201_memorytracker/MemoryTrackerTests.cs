@@ -1,0 +1,109 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using memorytracker;
+using NUnit.Framework;
+
+namespace Tests.MemoryTracker
+{
+	/// <summary>
+	/// The tracker's Server and Processor receiving the stream of the game stand-in
+	/// (stubs/MemoryTrackedGame, bin/game.exe).
+	/// </summary>
+	[TestFixture, NonParallelizable]
+	public class MemoryTrackerTests
+	{
+		private const int PORT = 15471;
+
+		private sealed class Context : IMemoryTrackerContext
+		{
+			public volatile string Status = string.Empty;
+			public void SetTitle(string text) { }
+			public void SetStatusMessage(string text) { Status = text; }
+			public void SetReceived(int count, ulong bytes) { }
+			public void SetAvailableMemory(ulong[] available) { }
+			public void SetProcessed(int count) { }
+			public void OnDataChange() { }
+			public void Reset() { }
+			public void SuspendTree(AutoResetEvent evt) { }
+			public void ResumeTree(AutoResetEvent evt) { }
+			public bool AllowReset { get { return true; } }
+			public bool ProcessData { get { return true; } }
+			public string RemoteAddress { get { return "127.0.0.1"; } }
+			public void SetProcessing(bool p) { }
+		}
+
+		private static void RunGame(string arguments)
+		{
+			var start = new ProcessStartInfo("mono", "\"" + Path.Combine(TestContext.CurrentContext.TestDirectory, "game.exe") + "\" -port " + PORT + " " + arguments) { UseShellExecute = false };
+			using (var game = Process.Start(start))
+			{
+				Assert.IsTrue(game.WaitForExit(60000), "The game stand-in did not finish.");
+				Assert.AreEqual(0, game.ExitCode);
+			}
+		}
+
+		private static void WaitFor(Func<bool> condition)
+		{
+			var watch = Stopwatch.StartNew();
+			while (!condition() && watch.ElapsedMilliseconds < 30000)
+				Thread.Sleep(50);
+			Assert.IsTrue(condition(), "The tracker did not get there in time.");
+		}
+
+		[Test]
+		public void ServerTracksTheGameStreamAndDumpsSnapshotsOnStreamingStateChange()
+		{
+			string dumps = Path.Combine(Path.GetTempPath(), "memorytracker-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dumps);
+			var context = new Context();
+			var server = new Server(context, new DomainStatistics(), PORT,
+				new ProcessorStartupOptions { EnableDumpOnStreamingStateChange = true, AutoDumpPath = dumps });
+			try
+			{
+				server.Start();
+				RunGame("-allocations 300 -state Loaded");
+
+				// 300 allocations of 64..1024 bytes, every third one freed again.
+				string dump = Path.Combine(dumps, "state-Loaded-PC.mtsnapshot.gz");
+				WaitFor(() => File.Exists(dump) && server.Processor.Model.Root.Count == 200);
+				WaitFor(() => context.Status == "client disconnected");
+
+				var processor = server.Processor;
+				Assert.AreEqual("System", processor.Pools.Single().Name);
+				Assert.AreEqual("PC", processor.CurrentPlatform);
+				Assert.AreEqual("engine.dll!Scene::Load", processor.ResolveAddress(0x7FF600000210));
+				Assert.AreEqual("engine.dll+0x500", processor.ResolveAddress(0x7FF600000500));
+
+				// The tree: pool, then code domain (no rules configured: "Other"), then stack frames.
+				var root = processor.Model.Root;
+				var pool = root.Children.Single();
+				Assert.AreEqual("System", pool.Name);
+				var domain = pool.Children.Single();
+				Assert.AreEqual("Other", domain.Name);
+				Assert.AreEqual(root.Size, domain.Size);
+				Assert.AreEqual(new[] { "engine.dll!Physics::CreateBody", "engine.dll!Renderer::CreateTexture" },
+					domain.Children.Select(child => child.Name).OrderBy(name => name).ToArray());
+
+				ProcessState state = DiskStorage.LoadProcessStateFrom(dump);
+				Assert.AreEqual(200, state.AllocationMap.Count);
+				Assert.AreEqual(root.Size, (ulong)state.AllocationMap.Values.Sum(a => (long)a.SizeIncludingOverhead));
+				Assert.AreEqual("assembly:/Scenes/Level1/level1.entity", state.AppState["SceneResourceID"]);
+				Assert.AreEqual("Main Thread", state.ThreadName(1));
+				Assert.AreEqual(1, state.loadedResources.Count);
+
+				// Loading the snapshot back gives the same tree.
+				ulong size = root.Size;
+				processor.LoadSnapshot(dump);
+				WaitFor(() => processor.Model.Root.Count == 200 && processor.Model.Root.Size == size);
+			}
+			finally
+			{
+				server.Stop();
+				Directory.Delete(dumps, true);
+			}
+		}
+	}
+}
