@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
+using RENNOTIX.Tools.G2Utility;
+
 namespace G2RalbetroDataExporterAPI
 {
     /// <summary>

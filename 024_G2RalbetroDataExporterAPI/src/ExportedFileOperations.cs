@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 
+using RENNOTIX.Tools.G2Utility;
+
 namespace G2RalbetroDataExporterAPI
 {
     class ExportedFileOperations
@@ -92,13 +94,13 @@ namespace G2RalbetroDataExporterAPI
             GatherExportedFileDependencies(exportedFile, out ralbetroDependenciesHashes);
             
             //combine all those IDs into one reproducible MD5 hash for this exportable file.
-            ralbetroDependenciesHashes.Sort();
+            ralbetroDependenciesHashes.Sort((a, b) => string.CompareOrdinal(a.CompactStringRepresentation(), b.CompactStringRepresentation()));
 
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 foreach (var hash in ralbetroDependenciesHashes)
                 {
-                    var buffer = hash.ToByteArray();
+                    var buffer = hash.Bytes;
                     memoryStream.Write(buffer, 0, buffer.Length);
                 }
                 // Rewind so the MD5 is computed over everything written, not from the end of the
@@ -200,7 +202,7 @@ namespace G2RalbetroDataExporterAPI
                 fileStream.Write(versionStringBytes, 0, versionStringBytes.Length);
                 var rootObjectGuidBytes = exportedFile.rootObject.guid.ToByteArray();
                 fileStream.Write(rootObjectGuidBytes, 0, rootObjectGuidBytes.Length);
-                var allRalbetroDependenciesHashBytes = exportedFile.accumulatedHash.ToByteArray();
+                var allRalbetroDependenciesHashBytes = exportedFile.accumulatedHash.Bytes;
                 fileStream.Write(allRalbetroDependenciesHashBytes, 0, allRalbetroDependenciesHashBytes.Length);
                 // Length is the character count, which equals the byte count only because the text
                 // is encoded as ASCII, one byte per character.

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 
+using RENNOTIX.Tools.G2Utility;
+
 namespace G2RalbetroDataExporterAPI
 {
     public class RalbetroObject

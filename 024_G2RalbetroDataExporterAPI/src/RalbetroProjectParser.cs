@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
+using RENNOTIX.Tools.G2Utility;
+
 namespace G2RalbetroDataExporterAPI
 {
     internal class RalbetroProjectParser

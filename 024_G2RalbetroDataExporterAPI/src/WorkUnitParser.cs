@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 
+using RENNOTIX.Tools.G2Utility;
+
 namespace G2RalbetroDataExporterAPI
 {
     /// <summary>

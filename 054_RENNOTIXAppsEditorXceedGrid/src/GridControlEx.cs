@@ -25,9 +25,9 @@ namespace RENNOTIX.Apps.Editor.XceedGrid
 		private ToolTip toolTip;
 		private Cell hoveredCell;
         private readonly ScopeFlag newDataSourceChanging = new ScopeFlag();
-        private readonly ActionGroup treeActions = new ActionGroup();
-        private readonly SimpleCondition collapsedRowsSelected = new SimpleCondition();
-        private readonly SimpleCondition expandedRowsSelected = new SimpleCondition();
+        private readonly ActionGroup treeActions = new ActionGroup((string)null);
+        private readonly SimpleCondition collapsedRowsSelected = new SimpleCondition(null);
+        private readonly SimpleCondition expandedRowsSelected = new SimpleCondition(null);
         private readonly Action expandSelectedFully;
         private readonly Action expandSelected;
         private readonly Action collapseSelected;
@@ -225,6 +225,21 @@ namespace RENNOTIX.Apps.Editor.XceedGrid
                 default:
                     return TreeActions.HandleShortcut(keys);
             }
+        }
+
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
         }
 
 		protected override void Dispose( bool disposing )

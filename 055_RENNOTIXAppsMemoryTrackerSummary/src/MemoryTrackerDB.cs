@@ -305,7 +305,8 @@ namespace RENNOTIX.Apps.MemoryTrackerSummary
 				// LAST_INSERT_ID is tracked per connection, so this must run on the same
 				// connection right after the insert.
 				command.CommandText = "SELECT LAST_INSERT_ID()";
-				return (int)(long)command.ExecuteScalar();
+				// LAST_INSERT_ID() is an unsigned BIGINT, which ODBC may hand over as a decimal.
+				return (int)Convert.ToInt64(command.ExecuteScalar());
 			}
 		}
 

@@ -1,17 +1,11 @@
 using System.Xml;
 
 using RENNOTIX.Tools.Repository;
-using RENNOTIX.Tools.Repository.Exchange;
-using RENNOTIX.Tools.Repository.Resource;
-using RENNOTIX.Tools.Repository.Exchange.Loader;
 
 using RENNOTIX.Tools.TypeSystem;
 
 using RENNOTIX.Tools.G2Utility;
 
-using RENNOTIX.Tools.Repository.Resource.TextGraph;
-using RENNOTIX.Tools.Repository.Resource.ConvertionAction;
-using RENNOTIX.Tools.Repository.Resource.ConvertionAction.TemplatizeAction;
 
 namespace RENNOTIX.Tools.EntityModel
 {

@@ -153,5 +153,21 @@ namespace RENNOTIX.Tools.G2Utility
 			}
 			return counts.Keys.Count == 0;
 		}
+
+		/// <summary>
+		/// The items that are not null.
+		/// </summary>
+		public static IEnumerable<T> ExceptNull<T>(this IEnumerable<T> enumerable) where T : class
+		{
+			return enumerable.Where(item => item != null);
+		}
+
+		/// <summary>
+		/// Each item that occurs more than once, reported once.
+		/// </summary>
+		public static IEnumerable<T> Duplicates<T>(this IEnumerable<T> enumerable)
+		{
+			return enumerable.GroupBy(item => item).Where(group => group.Count() > 1).Select(group => group.Key);
+		}
 	}
 }

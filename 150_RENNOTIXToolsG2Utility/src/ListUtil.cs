@@ -57,6 +57,32 @@ namespace RENNOTIX.Tools.G2Utility
 			return -1;
 		}
 
+		/// <summary>
+		/// The first item that matches; false (and default(T)) when none does.
+		/// </summary>
+		public static bool TryGetValue<T>(this IList<T> list, out T value, Predicate<T> match)
+		{
+			int index = list.IndexOf(match);
+			value = index != -1 ? list[index] : default(T);
+			return index != -1;
+		}
+
+		/// <summary>
+		/// The first item that matches; throws KeyNotFoundException when none does.
+		/// </summary>
+		public static T GetValue<T>(this IList<T> list, Predicate<T> match)
+		{
+			T value;
+			if (!list.TryGetValue(out value, match))
+				throw new KeyNotFoundException();
+			return value;
+		}
+
+		public static bool Contains<T>(this IList<T> list, Predicate<T> match)
+		{
+			return list.IndexOf(match) != -1;
+		}
+
 		public static int IndexOf(IList list, Predicate<object> match)
 		{
 			for (int i = 0; i < list.Count; i++)

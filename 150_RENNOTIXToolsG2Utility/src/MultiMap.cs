@@ -8,7 +8,7 @@ namespace RENNOTIX.Tools.G2Utility
 	/// Maps each key to a list of values. Enumerates one pair per value; Count counts the pairs.
 	/// A key is dropped when its last value is removed.
 	/// </summary>
-	public class MultiMap<K, V> : IEnumerable<KeyValuePair<K, V>>
+	public class MultiMap<K, V> : ICollection<KeyValuePair<K, V>>
 	{
 		private readonly Dictionary<K, List<V>> map = new Dictionary<K, List<V>>();
 		private int count;
@@ -170,6 +170,19 @@ namespace RENNOTIX.Tools.G2Utility
 		{
 			map.Clear();
 			count = 0;
+		}
+
+		bool ICollection<KeyValuePair<K, V>>.IsReadOnly
+		{
+			get { return false; }
+		}
+
+		public void CopyTo(KeyValuePair<K, V>[] array, int arrayIndex)
+		{
+			foreach (KeyValuePair<K, V> pair in this)
+			{
+				array[arrayIndex++] = pair;
+			}
 		}
 
 		public IEnumerator<KeyValuePair<K, V>> GetEnumerator()

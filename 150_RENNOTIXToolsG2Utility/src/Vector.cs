@@ -110,6 +110,11 @@ namespace RENNOTIX.Tools.G2Utility
 			}
 		}
 
+		public int DimensionCount
+		{
+			get { return 3; }
+		}
+
 		public float Length
 		{
 			get { return (float)Math.Sqrt(x * x + y * y + z * z); }

@@ -46,6 +46,7 @@ namespace RENNOTIX.Tools.GraphControl
 		private string shownToolTip;
 		private Point mouseDownLocation;
 		private bool mouseDragged;
+		private TextBox renameEditor;
 
 		public GraphControl()
 		{
@@ -451,9 +452,10 @@ namespace RENNOTIX.Tools.GraphControl
 				ContextElementGadget.NotifyChildrenMoved(movedElements.Select(GetElementGadget).Where(g => g != null).ToList());
 		}
 
+		/// <summary>Whether an in-place edit (an element rename) is open, so keys belong to its editor.</summary>
 		public bool IsEditing
 		{
-			get { return activeState != null; }
+			get { return renameEditor != null; }
 		}
 
 		/// <summary>Asks for a new comment for the element and reports the change.</summary>
@@ -1079,7 +1081,7 @@ namespace RENNOTIX.Tools.GraphControl
 			UpdateHovering();
 			if (e.Button == MouseButtons.Middle)
 			{
-				StartState(new PanningState(this), "Pan");
+				StartState(new PanningState(this), "Pan view");
 				return;
 			}
 			if (e.Button != MouseButtons.Left)
@@ -1096,7 +1098,7 @@ namespace RENNOTIX.Tools.GraphControl
 			if (mouseOverObject is GVPin)
 			{
 				if (UserCanCreateConnections)
-					StartState(ConnectingStateBase.Create(this, mouseOverObject), "Connect");
+					StartState(ConnectingStateBase.Create(this, mouseOverObject), "Create connection");
 				return;
 			}
 			GVPinConnection connection = mouseOverObject as GVPinConnection;
@@ -1126,14 +1128,14 @@ namespace RENNOTIX.Tools.GraphControl
 				if (changed)
 					HandleSelectionChanged();
 				if (selectedElements.Contains(element) && !element.IsFrozen)
-					StartState(new MovingElementsState(this), "Move");
+					StartState(new MovingElementsState(this), "Move elements");
 				return;
 			}
 			ElementGadget context = ContextElementGadget;
 			if (context != null && (context.IsNearRightFrameEdge(abs) || context.IsNearLeftFrameEdge(abs)
 				|| context.IsNearBottomFrameEdge(abs) || context.IsNearTopFrameEdge(abs)))
 			{
-				StartState(new ResizingContextElementState(this), "Resize");
+				StartState(new ResizingContextElementState(this), "Resize element");
 				return;
 			}
 			if (MouseOverCmtBoxIdx >= 0)
@@ -1153,7 +1155,7 @@ namespace RENNOTIX.Tools.GraphControl
 			}
 			if ((ModifierKeys & Keys.Control) == 0)
 				ClearSelection();
-			StartState(new SelectingState(this), "Select");
+			StartState(new SelectingState(this), "Select elements");
 		}
 
 		protected override void OnMouseMove(MouseEventArgs e)
@@ -1258,8 +1260,67 @@ namespace RENNOTIX.Tools.GraphControl
 				AbortActiveState();
 				return;
 			}
+			if (e.KeyCode == Keys.F2 && e.Modifiers == Keys.None && selectedElements.Count == 1)
+			{
+				BeginRenameElement(selectedElements[0]);
+				return;
+			}
 			if (KeyDownEvent != null)
 				KeyDownEvent(e.KeyCode, e.Modifiers);
+		}
+
+		/// <summary>
+		/// Opens a text box over the element's header. Enter accepts a name that CheckElementName
+		/// allows, sets it and reports ElementRenamed; Escape or leaving the box cancels.
+		/// </summary>
+		private void BeginRenameElement(GVElement element)
+		{
+			if (element.IsReadOnly || (ElementRenaming != null && !ElementRenaming(new IElement[] { element })))
+				return;
+			EnsureLayout();
+			ElementGadget gadget = GetElementGadget(element);
+			if (gadget == null)
+				return;
+			PointF topLeft = ConvertAbsToView(gadget.FrameBounds.Location);
+			TextBox editor = new TextBox
+			{
+				Text = element.Header,
+				Bounds = new Rectangle(Point.Round(topLeft), new Size((int)Math.Max(80, gadget.FrameBounds.Width * viewScale), (int)(HeaderHeight * viewScale))),
+			};
+			bool done = false;
+			Action<bool> finish = accept =>
+			{
+				if (done)
+					return;
+				string name = editor.Text;
+				if (accept && name != element.Header && CheckElementName != null && !CheckElementName(element, name))
+				{
+					System.Media.SystemSounds.Beep.Play();
+					return;
+				}
+				done = true;
+				renameEditor = null;
+				Controls.Remove(editor);
+				editor.Dispose();
+				Focus();
+				if (!accept || name == element.Header)
+					return;
+				element.Header = name;
+				if (ElementRenamed != null)
+					ElementRenamed(element, name);
+			};
+			editor.KeyDown += (s, a) =>
+			{
+				if (a.KeyCode == Keys.Enter)
+					finish(true);
+				else if (a.KeyCode == Keys.Escape)
+					finish(false);
+			};
+			editor.LostFocus += (s, a) => finish(false);
+			renameEditor = editor;
+			Controls.Add(editor);
+			editor.SelectAll();
+			editor.Focus();
 		}
 
 		protected override void OnDragOver(DragEventArgs drgevent)
@@ -1401,6 +1462,12 @@ namespace RENNOTIX.Tools.GraphControl
 						g.FillEllipse(brush, p.X - 4, p.Y - 4, 8, 8);
 				}
 			}
+		}
+
+		protected override void OnFontChanged(EventArgs e)
+		{
+			base.OnFontChanged(e);
+			VisibilityChanged();
 		}
 
 		protected override void OnHandleCreated(EventArgs e)

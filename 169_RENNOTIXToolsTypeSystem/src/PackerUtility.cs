@@ -20,7 +20,7 @@ namespace RENNOTIX.Tools.TypeSystem
 			typeInfoID = typeInfoID.ReplaceExtension ("entitytypeinfo").ReplacePlatform ("pc");
 
 			// Load the resource.
-			using (Stream stream = ResourceDatabase.Instance.LoadResource (typeInfoID, ResourceDatabase.Type.Creator))
+			using (Stream stream = ResourceDatabase.Instance.LoadResource (typeInfoID, ResourceDatabase.HighestPriority))
 			{
 				// Make sure we actually got it.
 				if (stream == null)

@@ -35,7 +35,7 @@ namespace RENNOTIX.Tools.TypeSystem
 				// Added before loading, so ids that fail to load are still recorded as
 				// dependencies.
 				dynamicDependencies.Add(id);
-				var stream = ResourceDatabase.Instance.LoadResource(id, ResourceDatabase.Type.Creator);
+				var stream = ResourceDatabase.Instance.LoadResource(id, ResourceDatabase.HighestPriority);
 				if (stream != null)
 				{
 					try

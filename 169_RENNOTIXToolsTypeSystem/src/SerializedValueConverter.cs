@@ -127,10 +127,10 @@ namespace RENNOTIX.Tools.TypeSystem {
 
 			// The cache key is the full structural description, so two types with the same name
 			// but different members get separate generated types.
-			return typesCache.GetValueInterlocked(typeDescription, () => {
+			return typesCache.GetValue(typeDescription, () => {
 				// The hash of the description is appended to the name so types that share a name
 				// but differ in layout do not collide inside the module.
-				var typeDescriptionHash = MD5.FromByteArray(Encoding.ASCII.GetBytes(typeDescription)).GetULongHashCode();
+				var typeDescriptionHash = new MD5(Encoding.ASCII.GetBytes(typeDescription)).GetULongHashCode();
 				var typeName = string.Format("{0}_{1}", dynType.Name.Replace('.', '_'), typeDescriptionHash);
 
 				Type type;

@@ -914,6 +914,7 @@ namespace MetaDB
 				});
 
 			DisposableUtil.DisposeAndNull(ref this.scheduler);
+			base.Dispose(disposing);
 		}
 
 		const string dbReadyEventName = "ResourceScanner2_dbReady";

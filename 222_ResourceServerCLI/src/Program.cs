@@ -461,8 +461,8 @@ namespace ResourceServerCLI
     }
 
     /// <summary>
-    /// Always passes GetLatestAction.None, so a checkout through here never gets the latest version
-    /// first.
+    /// Always passes GetLatestAction.AllowNotLatest, so a checkout through here never gets the latest
+    /// version first.
     /// </summary>
     private static bool ExecuteCheckOutCommand(string command, List<string> items, Func<ResourceID, GetLatestAction, bool> execute)
     {
@@ -473,7 +473,7 @@ namespace ResourceServerCLI
       }
 
       ResourceID resourceID = ConvertArgumentToResourceID(items[1]);
-      bool result = execute(resourceID, GetLatestAction.None);
+      bool result = execute(resourceID, GetLatestAction.AllowNotLatest);
       return result;
     }
 

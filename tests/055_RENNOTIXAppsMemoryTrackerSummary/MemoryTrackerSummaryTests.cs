@@ -48,7 +48,7 @@ namespace Tests.MemoryTrackerSummary
 				if (input != null)
 					process.StandardInput.WriteLine(input);
 				process.StandardInput.Close();
-				Assert.IsTrue(process.WaitForExit(120000), exe + " did not finish.");
+				Assert.IsTrue(process.WaitForExit(60000), exe + " did not finish.");
 				return process.ExitCode;
 			}
 		}
@@ -89,7 +89,7 @@ namespace Tests.MemoryTrackerSummary
 			{
 				try
 				{
-					Assert.AreEqual(0, Run("MemoryTrackerSummary.exe", "\"" + root + "\" \"*-*/state-*.mtsnapshot.gz\"", null));
+					Assert.AreEqual(0, Run("MemoryTrackerSummary.exe", "-ao NonInteractiveMode true \"" + root + "\" \"*-*/state-*.mtsnapshot.gz\"", null));
 					Assert.AreEqual(1, Count("memtracker_data_set"));
 					// Two call sites (stacks), each with its symbols.
 					Assert.AreEqual(2, Count("memtracker_callsites"));
@@ -102,7 +102,7 @@ namespace Tests.MemoryTrackerSummary
 					Assert.AreEqual(0, Count("memtracker_data_set"));
 					Assert.AreEqual(0, Count("memtracker_callsites"));
 
-					Assert.AreEqual(1, Run("MemoryTrackerSummary.exe", "\"" + root + "\" \"*-*/nothing-*.gz\"", null));
+					Assert.AreEqual(1, Run("MemoryTrackerSummary.exe", "-ao NonInteractiveMode true \"" + root + "\" \"*-*/nothing-*.gz\"", null));
 				}
 				finally
 				{

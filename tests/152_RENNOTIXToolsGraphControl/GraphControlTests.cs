@@ -203,5 +203,51 @@ namespace Tests.GraphControlKit
 			Assert.IsNull(graph.FindElementFromTag("none"));
 			form.Refresh();
 		}
+
+		[Test]
+		public void F2RenamesTheSelectedElementOnlyWithAnAcceptedName()
+		{
+			var renamed = new List<string>();
+			graph.ElementRenamed += (e, name) => renamed.Add(name);
+			graph.CheckElementName += (e, name) => name != "bad";
+			graph.SetSelection(new[] { a });
+			graph.Key(Keys.F2);
+			TextBox editor = graph.Controls.OfType<TextBox>().Single();
+			Assert.IsTrue(graph.IsEditing);
+			Action<Keys> press = k => typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+				.Invoke(editor, new object[] { new KeyEventArgs(k) });
+			editor.Text = "bad";
+			press(Keys.Enter);
+			Assert.IsEmpty(renamed);
+			Assert.AreEqual(1, graph.Controls.OfType<TextBox>().Count());
+			editor.Text = "Renamed";
+			press(Keys.Enter);
+			CollectionAssert.AreEqual(new[] { "Renamed" }, renamed);
+			Assert.AreEqual("Renamed", a.Header);
+			Assert.IsFalse(graph.IsEditing);
+		}
+
+		[Test]
+		public void CommentBoxesMoveWithTheMouseAndEscapeRestoresAResize()
+		{
+			var box = new ElementCommentBox(new RectangleF(120, 250, 100, 60), "T", "text", Color.Khaki, Color.Black);
+			context.AddCommentBox(box);
+			int changes = 0;
+			graph.ElementCommentBoxesChanged += e => changes++;
+			form.Refresh();
+			graph.Drag(new Point(150, 270), new Point(180, 290));
+			Assert.AreEqual(new RectangleF(150, 270, 100, 60), context.CommentBoxes.Single().Bounds);
+			Assert.AreEqual(1, changes);
+
+			// The bottom-right corner resizes; Escape puts the size back.
+			graph.Move(new Point(248, 328));
+			graph.Down(new Point(248, 328));
+			graph.Move(new Point(290, 360), MouseButtons.Left);
+			Assert.AreEqual(142, context.CommentBoxes.Single().Bounds.Width, 1);
+			graph.Key(Keys.Escape);
+			graph.Up(new Point(290, 360));
+			Assert.AreEqual(new RectangleF(150, 270, 100, 60), context.CommentBoxes.Single().Bounds);
+			Assert.AreEqual(1, changes);
+		}
 	}
 }

@@ -514,19 +514,19 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
                 }
 
                 if (conversationModel.ConversationType == ConversationModel.ConversationTypeEnum.Script) {
-                    listView.SetEditorForColumn(ActionColumnName, SortedListView.SortedListView.EditorType.TextBox);
-                    listView.SetEditorForColumn(CharacterNameColumnName, SortedListView.SortedListView.EditorType.TextBox);
-                    listView.SetEditorForColumn(ParentheticalColumnName, SortedListView.SortedListView.EditorType.TextBox);
-                    listView.SetEditorForColumn(SoundFileColumnName, SortedListView.SortedListView.EditorType.ComboBox);
+                    listView.SetEditorForColumn(ActionColumnName, SortedListView.SortedListView.EditorType.Text);
+                    listView.SetEditorForColumn(CharacterNameColumnName, SortedListView.SortedListView.EditorType.Text);
+                    listView.SetEditorForColumn(ParentheticalColumnName, SortedListView.SortedListView.EditorType.Text);
+                    listView.SetEditorForColumn(SoundFileColumnName, SortedListView.SortedListView.EditorType.List);
                 }
 
                 foreach (KeyValuePair<string, string> kvp in conversationModel.ParentScript.SupportedLanguages) {
-                    listView.SetEditorForColumn("Dialog (" + kvp.Value + ")", SortedListView.SortedListView.EditorType.TextBox);
+                    listView.SetEditorForColumn("Dialog (" + kvp.Value + ")", SortedListView.SortedListView.EditorType.Text);
                 }
 
-                var editorType = SortedListView.SortedListView.EditorType.ComboBox;
+                var editorType = SortedListView.SortedListView.EditorType.List;
                 if (conversationModel.ConversationType == ConversationModel.ConversationTypeEnum.MenuText) {
-                    editorType = SortedListView.SortedListView.EditorType.TextBox;
+                    editorType = SortedListView.SortedListView.EditorType.Text;
                 }
                 listView.SetEditorForColumn(UniqueIdColumnName, editorType);
 
@@ -551,7 +551,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
         /// KeyNotFoundException. Any type other than CheckBox and ComboBox uses a text box.
         /// </summary>
         private void SetCustomColumEditorType(KeyValuePair<string, string> kvp) {
-            var editorType = SortedListView.SortedListView.EditorType.TextBox;
+            var editorType = SortedListView.SortedListView.EditorType.Text;
 
             switch (conversationModel.ParentScript.CustomColumnsTypes[kvp.Key]) {
                 case "CheckBox":

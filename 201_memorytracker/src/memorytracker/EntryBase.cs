@@ -23,6 +23,18 @@ namespace memorytracker
 
         public IMemNode Parent { get; private set; }
 
+        /// <summary>
+        /// The names from the root down to this node, separated by '/'.
+        /// </summary>
+        public string Path
+        {
+            get
+            {
+                var parent = Parent as EntryBase;
+                return parent == null ? Name : parent.Path + "/" + Name;
+            }
+        }
+
         protected IProcessor Processor { get; private set; }
 
         public ulong Size { get; private set; }

@@ -24,7 +24,14 @@ namespace memorytracker
         Plus,
         Changed,
         Equal,
-        Minus
+        Minus,
+        ResourceLoaded,
+        ResourceReloaded,
+        ResourceAddRef,
+        ResourceHeaderAddRef,
+        ResourceRelease,
+        ResourceHeaderRelease,
+        ResourceUnloaded
     }
 
     /// <summary>

@@ -25,6 +25,11 @@ namespace memorytracker
 
         public ulong PageSize { get; private set; }
 
+        public ulong EndAddress
+        {
+            get { return StartAddress + Length; }
+        }
+
         public bool Contains(ulong address)
         {
             return address >= StartAddress && address - StartAddress < Length;

@@ -426,12 +426,15 @@ namespace memorytracker
 
         private bool OnAllocation(AllocationEvent allocation)
         {
+            if (!Options.TrackAllocationState)
+                return false;
+
             Stack<uint> scopes;
             if (state.scopeStacks.TryGetValue(allocation.threadID, out scopes) && scopes.Count > 0)
                 allocation.scopeID = scopes.Peek();
 
             int poolIndex = -1;
-            if (state.FindPoolByAddress(allocation.address, ref poolIndex) != null)
+            if (Options.TrackAllocationHistory && state.FindPoolByAddress(allocation.address, ref poolIndex) != null)
                 state.GetPoolAllocationHistory(poolIndex).OnAllocation(allocation);
 
             if (state.AllocationMap.ContainsKey(allocation.address))
@@ -445,6 +448,9 @@ namespace memorytracker
 
         private bool OnDeallocation(DeallocationEvent deallocation)
         {
+            if (!Options.TrackAllocationState)
+                return false;
+
             // Plain free packets carry no stack.
             if (deallocation.stack == null)
                 deallocation.stack = GetCanonicalStackInstance(new ulong[0]);
@@ -454,7 +460,7 @@ namespace memorytracker
             {
                 state.AllocationMap.Remove(deallocation.address);
                 int poolIndex = -1;
-                if (state.FindPoolByAddress(deallocation.address, ref poolIndex) != null)
+                if (Options.TrackAllocationHistory && state.FindPoolByAddress(deallocation.address, ref poolIndex) != null)
                     state.GetPoolAllocationHistory(poolIndex).OnFree(deallocation, allocation);
             }
             return true;
@@ -462,6 +468,9 @@ namespace memorytracker
 
         private void PushScope(uint threadID, string scopeName)
         {
+            if (!Options.TrackAllocationScopes)
+                return;
+
             uint scopeID;
             if (!state.scopeIDs.TryGetValue(scopeName, out scopeID))
             {
@@ -493,14 +502,17 @@ namespace memorytracker
             ResourceRelatedUpdate update;
             int refCountChange = 0, headerRefCountChange = 0;
 
-            if (event_ is LoadResourceEvent) { rid = ((LoadResourceEvent)event_).rid; update = ResourceRelatedUpdate.Add; refCountChange = 1; }
-            else if (event_ is UnloadResourceEvent) { rid = ((UnloadResourceEvent)event_).rid; update = ResourceRelatedUpdate.Remove; }
-            else if (event_ is AddRefResourceEvent) { rid = ((AddRefResourceEvent)event_).rid; update = ResourceRelatedUpdate.RefCount; refCountChange = 1; }
-            else if (event_ is ReleaseResourceEvent) { rid = ((ReleaseResourceEvent)event_).rid; update = ResourceRelatedUpdate.RefCount; refCountChange = -1; }
-            else if (event_ is HeaderAddRefResourceEvent) { rid = ((HeaderAddRefResourceEvent)event_).rid; update = ResourceRelatedUpdate.RefCount; headerRefCountChange = 1; }
-            else if (event_ is HeaderReleaseResourceEvent) { rid = ((HeaderReleaseResourceEvent)event_).rid; update = ResourceRelatedUpdate.RefCount; headerRefCountChange = -1; }
+            if (event_ is LoadResourceEvent) { rid = ((LoadResourceEvent)event_).rid; update = state.loadedResources.ContainsKey(rid) ? ResourceRelatedUpdate.ResourceReloaded : ResourceRelatedUpdate.ResourceLoaded; refCountChange = 1; }
+            else if (event_ is UnloadResourceEvent) { rid = ((UnloadResourceEvent)event_).rid; update = ResourceRelatedUpdate.ResourceUnloaded; }
+            else if (event_ is AddRefResourceEvent) { rid = ((AddRefResourceEvent)event_).rid; update = ResourceRelatedUpdate.ResourceAddRef; refCountChange = 1; }
+            else if (event_ is ReleaseResourceEvent) { rid = ((ReleaseResourceEvent)event_).rid; update = ResourceRelatedUpdate.ResourceRelease; refCountChange = -1; }
+            else if (event_ is HeaderAddRefResourceEvent) { rid = ((HeaderAddRefResourceEvent)event_).rid; update = ResourceRelatedUpdate.ResourceHeaderAddRef; headerRefCountChange = 1; }
+            else if (event_ is HeaderReleaseResourceEvent) { rid = ((HeaderReleaseResourceEvent)event_).rid; update = ResourceRelatedUpdate.ResourceHeaderRelease; headerRefCountChange = -1; }
             else if (event_ is BeginInstallingResourceEvent || event_ is EndInstallingResourceEvent) { return true; }
             else { return false; }
+
+            if (!Options.TrackResourceMemory)
+                return true;
 
             LoadedResourceInfo info;
             if (!state.loadedResources.TryGetValue(rid, out info))
@@ -510,7 +522,7 @@ namespace memorytracker
             }
             info.refCount += refCountChange;
             info.headerRefCount += headerRefCountChange;
-            if (update == ResourceRelatedUpdate.Remove)
+            if (update == ResourceRelatedUpdate.ResourceUnloaded)
                 state.loadedResources.Remove(rid);
 
             var handler = ResourceRelatedUpdateEvent;

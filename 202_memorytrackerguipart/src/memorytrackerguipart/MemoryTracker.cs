@@ -3038,10 +3038,10 @@ namespace memorytrackerguipart
         private void UpdateScopeCheckboxes()
         {
             scopeNoneToolStripMenuItem.Checked = scopeMode == ScopeMode.None;
-            // ScopeMode.Group is the "Show all scopes" menu item.
-            scopeAllToolStripMenuItem.Checked = scopeMode == ScopeMode.Group;
-            scopeResourceSimplifiedToolStripMenuItem.Checked = scopeMode == ScopeMode.ResourceSimplified;
-            scopeResourceOwnersToolStripMenuItem.Checked = scopeMode == ScopeMode.ResourceOwner;
+            // ScopeMode.Raw is the "Show all scopes" menu item.
+            scopeAllToolStripMenuItem.Checked = scopeMode == ScopeMode.Raw;
+            scopeResourceSimplifiedToolStripMenuItem.Checked = scopeMode == ScopeMode.SimplifiedResources;
+            scopeResourceOwnersToolStripMenuItem.Checked = scopeMode == ScopeMode.ResourceOwners;
         }
 
         private void HandleSetUserSymbolPath()
@@ -3092,17 +3092,17 @@ namespace memorytrackerguipart
 
         private void scopeResourceSimplifiedToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            HandleSetScopeMode(ScopeMode.ResourceSimplified);
+            HandleSetScopeMode(ScopeMode.SimplifiedResources);
         }
 
         private void scopeResourceOwnersToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            HandleSetScopeMode(ScopeMode.ResourceOwner);
+            HandleSetScopeMode(ScopeMode.ResourceOwners);
         }
 
         private void scopeAllToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            HandleSetScopeMode(ScopeMode.Group);
+            HandleSetScopeMode(ScopeMode.Raw);
         }
 
         private void splitContainer1_Panel1_MouseClick(object sender, MouseEventArgs e)

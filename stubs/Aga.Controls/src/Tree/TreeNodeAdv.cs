@@ -231,6 +231,8 @@ namespace Aga.Controls.Tree
 		public string TooltipText { get; set; }
 		public HorizontalAlignment TextAlign { get; set; }
 		public SortOrder SortOrder { get; set; }
+		/// <summary>Whether clicking the header sorts by this column (the owner sorts).</summary>
+		public bool Sortable { get; set; }
 		public int MinColumnWidth { get; set; }
 		public int MaxColumnWidth { get; set; }
 

@@ -1,0 +1,290 @@
+// Stands in for Xceed.Grid.DetailGrid of the Xceed Grid for WinForms: a grid of data rows bound to
+// a data source, nested under a data row of its parent grid (the root grid has no parent).
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows.Forms;
+using Xceed.Grid.Collections;
+
+namespace Xceed.Grid
+{
+	public class DetailGrid : GridElement, ISupportInitialize
+	{
+		private readonly ColumnList columns;
+		private readonly RowList headerRows = new RowList();
+		private readonly DataRowList dataRows = new DataRowList();
+		private readonly DetailGridList detailGridTemplates = new DetailGridList();
+		private readonly FixedColumnSplitter fixedColumnSplitter;
+		private DataRow dataRowTemplate;
+		private GridControl gridControl;
+		private DetailGrid parentGrid;
+		private DataRow parentDataRow;
+		private object dataSource;
+		private bool collapsed = true;
+		private int initCount;
+
+		public DetailGrid()
+		{
+			columns = new ColumnList(this);
+			fixedColumnSplitter = new FixedColumnSplitter(this);
+			DataRowTemplate = new DataRow();
+		}
+
+		internal DetailGrid(GridControl gridControl)
+			: this()
+		{
+			this.gridControl = gridControl;
+			collapsed = false;
+		}
+
+		public event InitializingDetailGridEventHandler InitializingDetailGrid;
+
+		public event ColumnAddedEventHandler ColumnAdded;
+
+		public event EventHandler CollapsedChanged;
+
+		public override GridControl GridControl
+		{
+			get { return gridControl; }
+		}
+
+		public DetailGrid ParentGrid
+		{
+			get { return parentGrid; }
+		}
+
+		public DataRow ParentDataRow
+		{
+			get { return parentDataRow; }
+		}
+
+		public ColumnList Columns
+		{
+			get { return columns; }
+		}
+
+		public RowList HeaderRows
+		{
+			get { return headerRows; }
+		}
+
+		public DataRowList DataRows
+		{
+			get { return dataRows; }
+		}
+
+		public DetailGridList DetailGridTemplates
+		{
+			get { return detailGridTemplates; }
+		}
+
+		public FixedColumnSplitter FixedColumnSplitter
+		{
+			get { return fixedColumnSplitter; }
+		}
+
+		public DataRow DataRowTemplate
+		{
+			get { return dataRowTemplate; }
+			set
+			{
+				dataRowTemplate = value ?? new DataRow();
+				dataRowTemplate.parentGrid = this;
+				foreach (Column column in columns)
+				{
+					if (dataRowTemplate.Cells.Count <= column.Index)
+						dataRowTemplate.Cells.Add(new DataCell(column) { parentRow = dataRowTemplate });
+				}
+			}
+		}
+
+		public object DataSource
+		{
+			get { return dataSource; }
+			set
+			{
+				UnhookDataSource();
+				dataSource = value;
+				var bindingList = dataSource as IBindingList;
+				if (bindingList != null)
+					bindingList.ListChanged += DataSource_ListChanged;
+				Rebind();
+				if (gridControl != null && parentGrid == null)
+					gridControl.RaiseDataSourceChanged();
+			}
+		}
+
+		public bool Collapsed
+		{
+			get { return collapsed; }
+			set
+			{
+				if (collapsed == value)
+					return;
+				collapsed = value;
+				if (CollapsedChanged != null)
+					CollapsedChanged(this, EventArgs.Empty);
+				if (gridControl != null)
+					gridControl.LayoutChanged();
+			}
+		}
+
+		public void Expand()
+		{
+			Collapsed = false;
+		}
+
+		public void Collapse()
+		{
+			Collapsed = true;
+		}
+
+		public void BeginInit()
+		{
+			initCount++;
+		}
+
+		public void EndInit()
+		{
+			if (initCount > 0 && --initCount == 0)
+				Rebind();
+		}
+
+		/// <summary>
+		/// Gives every data row a detail grid for each of the detail grid templates.
+		/// </summary>
+		public void UpdateDetailGrids()
+		{
+			foreach (DataRow row in dataRows)
+				AddDetailGrids(row);
+			if (gridControl != null)
+				gridControl.LayoutChanged();
+		}
+
+		internal void Rebind()
+		{
+			if (initCount > 0 || (gridControl != null && gridControl.Initializing))
+				return;
+			IList list = dataSource == null ? null : ListBindingHelper.GetList(dataSource) as IList;
+			PropertyDescriptorCollection properties = dataSource == null ? null : ListBindingHelper.GetListItemProperties(dataSource);
+			if (properties != null)
+			{
+				foreach (PropertyDescriptor property in properties)
+				{
+					if (!property.IsBrowsable)
+						continue;
+					Column column = columns[property.Name];
+					if (column == null)
+					{
+						column = new Column(property.Name, property.PropertyType) { Title = property.DisplayName };
+						column.Property = property;
+						columns.Add(column);
+					}
+					else
+					{
+						column.Property = property;
+					}
+				}
+			}
+
+			var selected = gridControl == null ? null : gridControl.SelectedRows;
+			bool hadSelection = false;
+			foreach (DataRow old in dataRows)
+			{
+				if (selected != null && selected.Contains(old))
+				{
+					selected.RemoveSilently(old);
+					hadSelection = true;
+				}
+			}
+			dataRows.Clear();
+			if (list != null)
+			{
+				foreach (object item in list)
+				{
+					var row = new DataRow(this, item);
+					foreach (Cell templateCell in dataRowTemplate.Cells)
+					{
+						var cell = new DataCell(templateCell.ParentColumn)
+						{
+							parentRow = row,
+							mouseEnter = templateCell.mouseEnter,
+							mouseLeave = templateCell.mouseLeave,
+							CellViewerManager = templateCell.CellViewerManager,
+							CellEditorManager = templateCell.CellEditorManager
+						};
+						row.Cells.Add(cell);
+					}
+					row.ShowPlusMinus = dataRowTemplate.ShowPlusMinus;
+					dataRows.Add(row);
+					AddDetailGrids(row);
+				}
+			}
+			if (gridControl != null)
+			{
+				if (hadSelection)
+					gridControl.OnSelectionReset();
+				gridControl.LayoutChanged();
+			}
+		}
+
+		internal void OnColumnAdded(Column column)
+		{
+			column.parentGrid = this;
+			dataRowTemplate.Cells.Add(new DataCell(column) { parentRow = dataRowTemplate });
+			if (parentGrid == null && gridControl != null)
+				gridControl.RaiseColumnAdded(column);
+			else if (ColumnAdded != null)
+				ColumnAdded(this, new ColumnAddedEventArgs(column));
+		}
+
+		private void AddDetailGrids(DataRow row)
+		{
+			foreach (DetailGrid template in detailGridTemplates.Skip(row.DetailGrids.Count).ToList())
+			{
+				var detailGrid = new DetailGrid
+				{
+					gridControl = gridControl,
+					parentGrid = this,
+					parentDataRow = row
+				};
+				foreach (Row headerRow in template.HeaderRows)
+					detailGrid.HeaderRows.Add(headerRow.CloneForGrid());
+				foreach (DetailGrid nested in template.DetailGridTemplates)
+					detailGrid.DetailGridTemplates.Add(nested);
+				detailGrid.dataRowTemplate.ShowPlusMinus = template.DataRowTemplate.ShowPlusMinus;
+				foreach (Row headerRow in detailGrid.HeaderRows)
+					headerRow.parentGrid = detailGrid;
+				row.DetailGrids.Add(detailGrid);
+				detailGrid.dataSource = template.DataSource;
+
+				var args = new InitializingDetailGridEventArgs(detailGrid);
+				if (parentGrid == null && gridControl != null)
+					gridControl.RaiseInitializingDetailGrid(args);
+				else if (InitializingDetailGrid != null)
+					InitializingDetailGrid(this, args);
+				if (detailGrid.dataRows.Count == 0 && detailGrid.dataSource != null)
+					detailGrid.Rebind();
+			}
+		}
+
+		private void UnhookDataSource()
+		{
+			var bindingList = dataSource as IBindingList;
+			if (bindingList != null)
+				bindingList.ListChanged -= DataSource_ListChanged;
+		}
+
+		private void DataSource_ListChanged(object sender, ListChangedEventArgs e)
+		{
+			if (e.ListChangedType == ListChangedType.ItemChanged)
+			{
+				if (gridControl != null)
+					gridControl.Invalidate();
+				return;
+			}
+			Rebind();
+		}
+	}
+}

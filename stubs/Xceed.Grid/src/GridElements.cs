@@ -1,0 +1,422 @@
+// Stands in for the element classes of the Xceed Grid for WinForms (Xceed.Grid): rows, cells,
+// columns and the format infos handed to cell viewers.
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using Xceed.Grid.Collections;
+using Xceed.Grid.Editors;
+using Xceed.Grid.Viewers;
+
+namespace Xceed.Grid
+{
+	/// <summary>
+	/// Anything shown by a grid control.
+	/// </summary>
+	public abstract class GridElement
+	{
+		public abstract GridControl GridControl { get; }
+	}
+
+	public enum ShowPlusMinus
+	{
+		Show,
+		Hide
+	}
+
+	public enum ImageArea
+	{
+		Left,
+		Right,
+		Center
+	}
+
+	public enum AutoHeightMode
+	{
+		None,
+		AllContent
+	}
+
+	public class CellTextFormatInfo
+	{
+		public CellTextFormatInfo(Font font)
+		{
+			Font = font;
+		}
+
+		public Font Font { get; private set; }
+	}
+
+	public class CellImageFormatInfo
+	{
+		public CellImageFormatInfo(Size size)
+		{
+			Size = size;
+		}
+
+		public Size Size { get; private set; }
+	}
+
+	/// <summary>
+	/// A row of a grid. Rows made by a grid belong to its DetailGrid; header rows added by the user
+	/// get theirs when added.
+	/// </summary>
+	public class Row : GridElement, ISupportInitialize
+	{
+		internal DetailGrid parentGrid;
+
+		public DetailGrid ParentGrid
+		{
+			get { return parentGrid; }
+		}
+
+		public override GridControl GridControl
+		{
+			get { return parentGrid == null ? null : parentGrid.GridControl; }
+		}
+
+		public bool Visible { get; set; } = true;
+
+		public void BeginInit()
+		{
+		}
+
+		public void EndInit()
+		{
+		}
+
+		internal virtual Row CloneForGrid()
+		{
+			return (Row)Activator.CreateInstance(GetType());
+		}
+	}
+
+	/// <summary>
+	/// The row showing the column titles.
+	/// </summary>
+	public class ColumnManagerRow : Row
+	{
+	}
+
+	public class GroupByRow : Row
+	{
+	}
+
+	public class CellRow : Row
+	{
+		private readonly CellList cells = new CellList();
+
+		public CellList Cells
+		{
+			get { return cells; }
+		}
+	}
+
+	/// <summary>
+	/// A row showing one item of its grid's data source; the grid's DataRowTemplate is a data row
+	/// without an item.
+	/// </summary>
+	public class DataRow : CellRow
+	{
+		private readonly DetailGridList detailGrids = new DetailGridList();
+
+		public DataRow()
+		{
+			ShowPlusMinus = ShowPlusMinus.Show;
+		}
+
+		internal DataRow(DetailGrid grid, object item)
+			: this()
+		{
+			parentGrid = grid;
+			Item = item;
+		}
+
+		internal object Item { get; private set; }
+
+		public DetailGridList DetailGrids
+		{
+			get { return detailGrids; }
+		}
+
+		public ShowPlusMinus ShowPlusMinus { get; set; }
+
+		public AutoHeightMode AutoHeightMode { get; set; }
+
+		public bool IsSelected
+		{
+			get { return GridControl != null && GridControl.SelectedRows.Contains(this); }
+		}
+	}
+
+	public class Cell : GridElement
+	{
+		private readonly Column parentColumn;
+		internal Row parentRow;
+		private object value;
+
+		internal EventHandler mouseEnter;
+		internal EventHandler mouseLeave;
+
+		public Cell(Column parentColumn)
+		{
+			this.parentColumn = parentColumn;
+		}
+
+		public event EventHandler MouseEnter
+		{
+			add { mouseEnter += value; }
+			remove { mouseEnter -= value; }
+		}
+
+		public event EventHandler MouseLeave
+		{
+			add { mouseLeave += value; }
+			remove { mouseLeave -= value; }
+		}
+
+		public Row ParentRow
+		{
+			get { return parentRow; }
+		}
+
+		public Column ParentColumn
+		{
+			get { return parentColumn; }
+		}
+
+		public override GridControl GridControl
+		{
+			get { return parentRow == null ? null : parentRow.GridControl; }
+		}
+
+		public CellViewerManager CellViewerManager { get; set; }
+
+		public CellEditorManager CellEditorManager { get; set; }
+
+		/// <summary>
+		/// A data row's cell reads and writes the field of its row's item; other cells keep the value.
+		/// </summary>
+		public object Value
+		{
+			get
+			{
+				PropertyDescriptor property = Property;
+				return property != null ? property.GetValue(((DataRow)parentRow).Item) : value;
+			}
+			set
+			{
+				PropertyDescriptor property = Property;
+				if (property != null)
+				{
+					property.SetValue(((DataRow)parentRow).Item, value);
+				}
+				else
+				{
+					this.value = value;
+				}
+				if (GridControl != null)
+				{
+					GridControl.Invalidate();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Where the cell is shown in its grid control; empty while it is not shown.
+		/// </summary>
+		public Rectangle Bounds
+		{
+			get { return GridControl == null ? Rectangle.Empty : GridControl.GetCellBounds(this); }
+		}
+
+		internal CellViewerManager EffectiveViewer
+		{
+			get
+			{
+				if (CellViewerManager != null)
+					return CellViewerManager;
+				if (parentColumn.CellViewerManager != null)
+					return parentColumn.CellViewerManager;
+				CellViewerManager mapped;
+				if (GridControl != null && parentColumn.DataType != null && GridControl.CellViewerManagerMapping.TryGetValue(parentColumn.DataType, out mapped))
+					return mapped;
+				return null;
+			}
+		}
+
+		internal CellEditorManager EffectiveEditor
+		{
+			get { return CellEditorManager ?? parentColumn.CellEditorManager; }
+		}
+
+		internal string GetText(Font font)
+		{
+			object cellValue = Value;
+			CellViewerManager viewer = EffectiveViewer;
+			if (viewer != null)
+				return viewer.GetText(cellValue, new CellTextFormatInfo(font), this) ?? string.Empty;
+			return cellValue == null || cellValue is DBNull ? string.Empty : cellValue.ToString();
+		}
+
+		internal Image GetImage()
+		{
+			CellViewerManager viewer = EffectiveViewer;
+			return viewer == null ? null : viewer.GetImage(Value, new CellImageFormatInfo(viewer.ImageSize), this);
+		}
+
+		private PropertyDescriptor Property
+		{
+			get
+			{
+				var dataRow = parentRow as DataRow;
+				if (dataRow == null || dataRow.Item == null || parentColumn.Property == null)
+					return null;
+				return parentColumn.Property;
+			}
+		}
+	}
+
+	public class DataCell : Cell
+	{
+		public DataCell(Column parentColumn)
+			: base(parentColumn)
+		{
+		}
+
+		/// <summary>
+		/// The width the cell needs to show its text and image without cutting them off.
+		/// </summary>
+		public int GetFittedWidth()
+		{
+			GridControl grid = GridControl;
+			Font font = grid != null ? grid.Font : SystemFonts.DefaultFont;
+			int width = System.Windows.Forms.TextRenderer.MeasureText(GetText(font), font).Width + 2 * GridControl.CELL_PADDING;
+			CellViewerManager viewer = EffectiveViewer;
+			if (viewer != null && GetImage() != null)
+				width += viewer.ImageSize.Width + GridControl.CELL_PADDING;
+			return width;
+		}
+	}
+
+	public class Column : GridElement
+	{
+		internal DetailGrid parentGrid;
+		private int width = 80;
+
+		public Column(string fieldName)
+			: this(fieldName, typeof(object))
+		{
+		}
+
+		public Column(string fieldName, Type dataType)
+		{
+			FieldName = fieldName;
+			Title = fieldName;
+			DataType = dataType;
+			Visible = true;
+		}
+
+		internal PropertyDescriptor Property { get; set; }
+
+		public string FieldName { get; private set; }
+
+		public string Title { get; set; }
+
+		public Type DataType { get; private set; }
+
+		public bool Visible { get; set; }
+
+		public DetailGrid ParentGrid
+		{
+			get { return parentGrid; }
+		}
+
+		public override GridControl GridControl
+		{
+			get { return parentGrid == null ? null : parentGrid.GridControl; }
+		}
+
+		public int Index
+		{
+			get { return parentGrid == null ? -1 : parentGrid.Columns.IndexOf(this); }
+		}
+
+		public int VisibleIndex
+		{
+			get { return parentGrid == null ? -1 : parentGrid.Columns.GetVisibleIndex(this); }
+			set
+			{
+				if (parentGrid != null)
+				{
+					parentGrid.Columns.SetVisibleIndex(this, value);
+					if (GridControl != null)
+						GridControl.Invalidate();
+				}
+			}
+		}
+
+		public int Width
+		{
+			get { return width; }
+			set
+			{
+				width = Math.Max(0, value);
+				if (GridControl != null)
+					GridControl.Invalidate();
+			}
+		}
+
+		public CellViewerManager CellViewerManager { get; set; }
+
+		public CellEditorManager CellEditorManager { get; set; }
+	}
+
+	/// <summary>
+	/// The count of leading visible columns that stay in place.
+	/// </summary>
+	public class FixedColumnSplitter
+	{
+		private readonly DetailGrid grid;
+		private int position;
+
+		internal FixedColumnSplitter(DetailGrid grid)
+		{
+			this.grid = grid;
+		}
+
+		public int Position
+		{
+			get { return position; }
+			set
+			{
+				position = Math.Max(0, Math.Min(value, grid.Columns.Count));
+				if (grid.GridControl != null)
+					grid.GridControl.Invalidate();
+			}
+		}
+	}
+
+	public class ColumnAddedEventArgs : EventArgs
+	{
+		public ColumnAddedEventArgs(Column column)
+		{
+			Column = column;
+		}
+
+		public Column Column { get; private set; }
+	}
+
+	public delegate void ColumnAddedEventHandler(object sender, ColumnAddedEventArgs e);
+
+	public class InitializingDetailGridEventArgs : EventArgs
+	{
+		public InitializingDetailGridEventArgs(DetailGrid grid)
+		{
+			Grid = grid;
+		}
+
+		public DetailGrid Grid { get; private set; }
+	}
+
+	public delegate void InitializingDetailGridEventHandler(object sender, InitializingDetailGridEventArgs e);
+}
