@@ -132,6 +132,26 @@ namespace cspersistentpacker
                     errorBuilder.Append('\n');
                 }
             }
+
+            public void ReportMessage(string message, IErrorMessageOrigin origin)
+            {
+                ReportMessage(message);
+            }
+
+            public void ReportWarning(string message)
+            {
+                ReportMessage(message);
+            }
+
+            public void ReportWarning(string message, IErrorMessageOrigin origin)
+            {
+                ReportMessage(message);
+            }
+
+            public void ReportError(string message, IErrorMessageOrigin origin)
+            {
+                ReportError(message);
+            }
         }
     }
 }

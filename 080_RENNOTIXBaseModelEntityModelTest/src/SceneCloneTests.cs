@@ -20,7 +20,7 @@ namespace RENNOTIX.Base.Model.EntityModel.Tests
 		[TestCase]
 		public void LoadAndCloneAndCompare()
 		{
-			foreach (var path in Directory.GetFiles("TestData"))
+			foreach (var path in Directory.GetFiles(Path.Combine(TestContext.CurrentContext.TestDirectory, "TestData")))
 			{
 				ReadingContext readingContext = null;
 				var extension = Path.GetExtension(path);

@@ -18,5 +18,25 @@ namespace RENNOTIX.Tools.Resource
         {
             System.Console.Error.WriteLine(sMessage);
         }
+
+        public void ReportMessage(string message, IErrorMessageOrigin origin)
+        {
+            ReportMessage(message);
+        }
+
+        public void ReportWarning(string message)
+        {
+            ReportMessage(message);
+        }
+
+        public void ReportWarning(string message, IErrorMessageOrigin origin)
+        {
+            ReportMessage(message);
+        }
+
+        public void ReportError(string message, IErrorMessageOrigin origin)
+        {
+            ReportError(message);
+        }
     }
 }

@@ -7,7 +7,9 @@ namespace RENNOTIX.Tools.Resource
     /// 
     /// Defined here to avoid circular dependencies.
     /// </summary>
-    public interface IResourcePackerContext : IThreadSafeErrorContext
+    public interface IResourcePackerContext : IThreadSafeErrorContext, IErrorContext
     {
+        new void ReportMessage(string sMessage);
+        new void ReportError(string sMessage);
     }
 }

@@ -54,5 +54,37 @@ namespace RENNOTIX.Tools.Resource
                 this.innerContext.ReportError(sMessage);
             }
         }
+
+        public void ReportMessage(string message, IErrorMessageOrigin origin)
+        {
+            ReportMessage(message);
+        }
+
+        /// <summary>
+        /// A thread safe inner context has no warnings; they go to it as messages.
+        /// </summary>
+        public void ReportWarning(string message)
+        {
+            if (this.threadSafeInnerContext != null)
+            {
+                this.threadSafeInnerContext.ReportMessage(message);
+                return;
+            }
+
+            lock (this.lockObject)
+            {
+                this.innerContext.ReportWarning(message);
+            }
+        }
+
+        public void ReportWarning(string message, IErrorMessageOrigin origin)
+        {
+            ReportWarning(message);
+        }
+
+        public void ReportError(string message, IErrorMessageOrigin origin)
+        {
+            ReportError(message);
+        }
     }
 }

@@ -33,7 +33,7 @@ namespace RENNOTIX.Tools.SoundModel {
 
         public static IEnumerable<SoundDefinitionsMaster> LoadMasters(
             ResourceID masterModuleID) {
-            G2Debug.Require(!ResourceIDExtension.IsNullOrEmpty(masterModuleID));
+            G2Debug.Require(!G2Utility.ResourceIDExtension.IsNullOrEmpty(masterModuleID));
             ModuleInfo moduleInfo = GetModuleInfo(masterModuleID);
             if ((object) moduleInfo == null) {
                 throw new System.ArgumentException(

@@ -22,6 +22,7 @@ namespace Xceed.Grid
 		private DataRow parentDataRow;
 		private object dataSource;
 		private bool collapsed = true;
+		private bool bound;
 		private int initCount;
 
 		public DetailGrid()
@@ -69,9 +70,18 @@ namespace Xceed.Grid
 			get { return headerRows; }
 		}
 
+		/// <summary>
+		/// A detail grid reads its data source when its rows are first asked for, so nested data
+		/// is only read as far as it is shown.
+		/// </summary>
 		public DataRowList DataRows
 		{
-			get { return dataRows; }
+			get
+			{
+				if (!bound)
+					Rebind();
+				return dataRows;
+			}
 		}
 
 		public DetailGridList DetailGridTemplates
@@ -109,7 +119,9 @@ namespace Xceed.Grid
 				var bindingList = dataSource as IBindingList;
 				if (bindingList != null)
 					bindingList.ListChanged += DataSource_ListChanged;
-				Rebind();
+				bound = false;
+				if (parentGrid == null || !collapsed)
+					Rebind();
 				if (gridControl != null && parentGrid == null)
 					gridControl.RaiseDataSourceChanged();
 			}
@@ -166,6 +178,7 @@ namespace Xceed.Grid
 		{
 			if (initCount > 0 || (gridControl != null && gridControl.Initializing))
 				return;
+			bound = true;
 			IList list = dataSource == null ? null : ListBindingHelper.GetList(dataSource) as IList;
 			PropertyDescriptorCollection properties = dataSource == null ? null : ListBindingHelper.GetListItemProperties(dataSource);
 			if (properties != null)
@@ -264,8 +277,6 @@ namespace Xceed.Grid
 					gridControl.RaiseInitializingDetailGrid(args);
 				else if (InitializingDetailGrid != null)
 					InitializingDetailGrid(this, args);
-				if (detailGrid.dataRows.Count == 0 && detailGrid.dataSource != null)
-					detailGrid.Rebind();
 			}
 		}
 
