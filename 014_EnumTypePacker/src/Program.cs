@@ -14,7 +14,7 @@ namespace EnumTypePacker
         static int Main(string[] args)
         {
             // Initialize the G2 Framework
-            new G2Application(args, "Code-Core", true);
+            G2Application app = new G2Application(args, "Code-Core", true);
 
             // Set up the main thread
             Thread.CurrentThread.Name = "EnumTypePacker Main Thread";
@@ -25,9 +25,8 @@ namespace EnumTypePacker
 
             // Pack
             ConsoleResourcePackerContext context = new ConsoleResourcePackerContext();
-            // The first argument is the target and the second the source; the empty options lack
-            // "t", so packing throws here.
-            new EnumTypePacker().PackResource(context, new ResourceID(args[1]), new ResourceID(args[0]), new Dictionary<string, string>());
+            // The first argument is the target and the second the source; the platform is pc.
+            new EnumTypePacker().PackResource(context, new ResourceID(app.Args[1]), new ResourceID(app.Args[0]), new Dictionary<string, string> { { "t", "pc" } });
 
             return 0;
         }

@@ -14,6 +14,7 @@ namespace G2RalbetroDataExporterAPI
 
         private RalbetroProject project;
         private ExportedFileOperations fileOperations;
+        private List<string> filesToDelete = new List<string>();
 
         public static Exporter Instance
         {
@@ -49,6 +50,7 @@ namespace G2RalbetroDataExporterAPI
             toAddFiles = create;
             toEditFiles = modify;
             toDeleteFiles = delete;
+            filesToDelete = delete;
             if (usedPlugins == null)
             {
                 usedPlugins = new List<string>();
@@ -60,6 +62,15 @@ namespace G2RalbetroDataExporterAPI
             if (project == null)
             {
                 throw new InvalidOperationException("Exporter.Init must be called first.");
+            }
+            // Outdated files that source control has not removed already go now.
+            foreach (var path in filesToDelete)
+            {
+                if (File.Exists(path))
+                {
+                    File.SetAttributes(path, FileAttributes.Normal);
+                    File.Delete(path);
+                }
             }
             return fileOperations.WriteFiles();
         }

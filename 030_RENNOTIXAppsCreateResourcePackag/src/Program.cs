@@ -252,7 +252,7 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 		{
 			// The names look like "chunk0.rpkg" or "dlc2.rpkg", built from the partition type and
 			// index. The MD5 name swaps in the .md5 extension.
-			return string.Format("{0}{1}.rpkg", partition.Type == PackageDefinition.PartitionType.CHUNK ? "chunk" : "dlc", partition.Index);
+			return string.Format("{0}{1}.rpkg", partition.Type == PartitionType.Chunk ? "chunk" : "dlc", partition.Index);
 		}
 
 		static string GetPartitionMD5FileName(PackageDefinition.Partition partition)
@@ -466,7 +466,7 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 			{
 				// Create package partition including all references from each root node.
 
-				var partitionResourceCollection	= (partition.Type == PackageDefinition.PartitionType.CHUNK) ? graph.Chunks.ElementAt(partition.Index) : graph.DLCs.ElementAt(partition.Index);
+				var partitionResourceCollection	= (partition.Type == PartitionType.Chunk) ? graph.Chunks.ElementAt(partition.Index) : graph.DLCs.ElementAt(partition.Index);
 				var resources					= new HashSet<ResourceNode>();
 				foreach (var rootNode in partitionResourceCollection.RootNodes)
 				{
@@ -479,7 +479,7 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 				// chunks that came before it. The order of the partitions therefore decides which
 				// chunk owns a shared resource.
 				resources.ExceptWith(allResources);
-				if (partition.Type == PackageDefinition.PartitionType.CHUNK)
+				if (partition.Type == PartitionType.Chunk)
 				{
 					allResources.UnionWith(resources);
 				}

@@ -47,18 +47,18 @@ namespace RENNOTIX.Apps.RepositoryItemImport {
         {
             var app = new G2Application(args, Messages.APPLICATION_NAME, useResourceDB: false);
 
-            // Arguments are counted from app.Args but read from args below; one or two are
-            // accepted: the source path and an optional output path.
+            // One or two arguments are accepted (application options taken out): the source
+            // path and an optional output path.
             if (app.Args.Length <= 0 || app.Args.Length > 2) {
                 Console.WriteLine(Messages.USAGE);
                 return Results.FAILURE_WRONG_ARGUMENTS;
             }
 
-            var srcPath = args[0];
+            var srcPath = app.Args[0];
             // With no output path the source file is overwritten in place.
             var dstPath = srcPath;
-            if (args.Length == 2) {
-                dstPath = args[1];
+            if (app.Args.Length == 2) {
+                dstPath = app.Args[1];
             }
 
             // Must run before the repository is read, since it installs the service manager and

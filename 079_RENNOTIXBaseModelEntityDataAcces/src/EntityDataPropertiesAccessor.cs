@@ -27,7 +27,7 @@ namespace RENNOTIX.Base.Model.EntityDataAccess
             foreach (var propertyName in entityData.PropertyNames)
             {
                 yield return new FieldName(
-                    propertyName, propertyName.NameToDisplayName());
+                    propertyName, StringUtil.NameToDisplayName(propertyName));
             }
         }
 

@@ -786,7 +786,8 @@ namespace RENNOTIX.Tools.EntityModel
                 // entity has no scene yet, so setting ID touches no scene tables.
                 EntityData childDestination = new EntityData(entity.name, entity.typeResource)
                 {
-                    ID = entity.id
+                    ID = entity.id,
+                    ParentId = entity.ParentId
                 };
                 entity.CopyTo(sceneDestination, destination, childDestination);
                 destination.children.Add(childDestination);

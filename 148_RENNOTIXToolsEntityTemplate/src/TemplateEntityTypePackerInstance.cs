@@ -14,7 +14,7 @@ using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.EntityTemplate;
 using RENNOTIX.Tools.EntityModel.Serialization;
-using RENNOTIX.Tools.EntityModel.EntitySubsetUtil;
+using static RENNOTIX.Tools.EntityModel.EntitySubsetUtil;
 using RENNOTIX.Tools.Exchange;
 
 namespace RENNOTIX.Tools.EntityTemplate

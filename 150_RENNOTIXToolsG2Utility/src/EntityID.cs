@@ -13,7 +13,7 @@ namespace RENNOTIX.Tools.G2Utility
 		public const ulong SCENE_RUNTIME_ID = 0;
 
 		public static readonly EntityID Empty = new EntityID();
-		public static readonly EntityID SCENE_ENTITY_ID = new EntityID("Scene");
+		public static readonly EntityID SCENE_ENTITY_ID = new EntityID("SCENE");
 
 		private readonly string id;
 

@@ -188,6 +188,16 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 
 		/// <summary>
+		/// The value of an application option as a whole number; the default when it is not set or
+		/// is no number.
+		/// </summary>
+		public int GetApplicationOptionInt(string name, int defaultValue)
+		{
+			int value;
+			return int.TryParse(GetApplicationOption(name), out value) ? value : defaultValue;
+		}
+
+		/// <summary>
 		/// Waits for a key before the program ends, unless in non-interactive mode or when the
 		/// input is not a console.
 		/// </summary>

@@ -1,4 +1,3 @@
-using RENNOTIX.Tools.Base.GCObjectDisposer;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.MaterialEditorModel;
 using RENNOTIX.Tools.Resource;

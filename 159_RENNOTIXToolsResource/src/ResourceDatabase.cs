@@ -778,7 +778,7 @@ namespace RENNOTIX.Tools.Resource
 				{
 					return null;
 				}
-				FileInfo[] files = directoryInfo.GetFiles( fileName );
+				FileInfo[] files = fileName.Length == 0 ? new FileInfo[0] : directoryInfo.GetFiles( fileName );
 				if( files.Length > 0 )
 				{
 					return files[0].FullName;
@@ -797,12 +797,12 @@ namespace RENNOTIX.Tools.Resource
 			if( !resourceID.IsDerived )
 			{
 				string path = ResourceLocator.ConvertResourceIDToFilePath( resourceID );
-				path = path.Replace( '/', '\\' );
+				path = path.Replace( '/', Path.DirectorySeparatorChar );
 				return GetFilePathWithCorrectCase( path );
 			}
 			// Using string as return type since the relevant data can live outside the caches lifetime.
 			string filePath = (string)Call( "ConvertResourceIDToFilePath", resourceID );
-			filePath = filePath.Replace( '/', '\\' );
+			filePath = filePath.Replace( '/', Path.DirectorySeparatorChar );
 			return GetFilePathWithCorrectCase( filePath );
 		}
 

@@ -42,6 +42,15 @@ namespace RENNOTIX.Tools.Resource
 			MediaStreamed				= 0x40000000,
 			InstallDependency			= 0x80000000,
 			WeakReference				= 0x04000000,
+
+			// Names packers use for the bits above, and bits of their own
+			Mandatory					= STANDARD_DEPENDENCY,
+			IsStreamingReference		= StateStreamed,
+			IsInstallDependency			= InstallDependency,
+			IsUsedWhenInstalling		= InstallDependency,
+			IsExternal					= 0x02000000,
+			Language					= 0x08000000,	// one language's resource of a multi-language resource
+			Languages					= 0x01000000,	// one language's resource of a localized resource
 		};
 
 		private const uint INTEGER_RESOURCEID_BIT = 0x80000000;

@@ -152,7 +152,7 @@ namespace RENNOTIX.Tools.ResourceEditorHelpers
 				{
 					// On a successful check-out this method returns true without saving; the
 					// caller has to call Save again to write the file.
-					if (!ResourceSourceControl.CheckOut(SourceControl.Instance, currentID, GetLatestAction.DoNot))
+					if (!ResourceSourceControl.CheckOut(SourceControl.Instance, currentID, GetLatestAction.AllowNotLatest))
 					{
 						SaveAsQuestionDialog dialog = new SaveAsQuestionDialog("Checkout failed", "This checkout operation for this resource failed.", currentID);
 
@@ -230,7 +230,7 @@ namespace RENNOTIX.Tools.ResourceEditorHelpers
 				{
 					if (ResourceSourceControl.IsUnderSourceControl(SourceControl.Instance, id))
 					{
-						if (!ResourceSourceControl.CheckOut(SourceControl.Instance, id, GetLatestAction.DoNot))
+						if (!ResourceSourceControl.CheckOut(SourceControl.Instance, id, GetLatestAction.AllowNotLatest))
 						{
 							MessageBox.Show(string.Format("Could not check\n{0}\nout from source control.", id), "Check out failed");
 							return false;
@@ -351,7 +351,7 @@ namespace RENNOTIX.Tools.ResourceEditorHelpers
 		{
 			// The check-out result is ignored; success is decided by the lock status read
 			// afterwards.
-			ResourceSourceControl.CheckOut(SourceControl.Instance, currentID, GetLatestAction.DoNot);
+			ResourceSourceControl.CheckOut(SourceControl.Instance, currentID, GetLatestAction.AllowNotLatest);
 
 			ResourceSourceControlStatus status = ResourceSourceControl.GetStatus(SourceControl.Instance, currentID);
 			// A lock held by another user blocks editing, while our own lock counts as success.

@@ -140,8 +140,8 @@ namespace LocalizedResourcePacker
 
 			// Missing ini include files are also registered, so the resource repacks if one of
 			// them appears later.
-			EnumerableUtil.Run(ini.IncludeFilesRead, dependencyPresent => util.AddDynamicDependency(dependencyPresent, true));
-			EnumerableUtil.Run(ini.IncludeFilesMissing, dependencyMissing => util.AddDynamicDependency(dependencyMissing, false));
+			EnumerableUtil.Run(ini.LoadedIniFiles, dependencyPresent => util.AddDynamicDependency(dependencyPresent, true));
+			EnumerableUtil.Run(ini.ReferencedIniFiles.Except(ini.LoadedIniFiles), dependencyMissing => util.AddDynamicDependency(dependencyMissing, false));
 			EnumerableUtil.Run(resourceReferences.PackedResources, dependencyPresent => util.AddDynamicDependency(dependencyPresent, true));
 
 			foreach (var kvp in languageToResourceMap)

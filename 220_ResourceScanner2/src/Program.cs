@@ -63,6 +63,10 @@ namespace ResourceScanner2
 				// the loops below must keep pumping it.
 				RemoteCallManager.SetMainDispatcher( dispatcher );
 
+				// Set before the scanner first touches the resource database, which then calls over
+				// the connection below instead of opening its own.
+				ResourceDatabase.DefaultConnectBehavior = ResourceDatabase.ConnectBehavior.Immediate;
+
 				// The option is in microseconds; 1000000 times 10 ticks gives a one-second
 				// TimeSpan.
 				ResourceScanner2 scanner = new ResourceScanner2( true, buildRulesPath, new TimeSpan( discoverTraversalTime * 10L ) );
@@ -89,8 +93,6 @@ namespace ResourceScanner2
 						Console.Error.WriteLine( "Failed to connect to resourceserver : {0}", e.Message );
 						return -1;
 					}
-
-					ResourceDatabase.DefaultConnectBehavior = ResourceDatabase.ConnectBehavior.Immediate;
 
 					// Runs until the resource server drops the connection, pumping callbacks about
 					// once per millisecond.

@@ -119,12 +119,9 @@ namespace ResourceScanner2
 			Singleton<RemoteCallManager>.Instance.RegisterFunction("Unlock", new GenericDelegates.Func<bool, string>(Unlock), "", RemoteCallManager.CallThreadPolicy.AnyOther);
 
 			AddProtocol("file", "", false);
-			// Determine the path to the app folder.
-			string applicationPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-			// This strips the executable name so that only its folder remains. For example,
-			// "C:\tools\rs.exe" becomes "C:\tools".
-			int lastIndex = applicationPath.LastIndexOf('\\');
-			applicationPath = applicationPath.Substring(0, lastIndex);
+			// Determine the path to the app folder: the folder of the executable (under Mono the
+			// process's main module is the runtime, not this program).
+			string applicationPath = BuildPath.Path;
 
 			AddProtocol("applications", applicationPath, true);
 			AddProtocol("project", projectPath, true);
@@ -396,7 +393,7 @@ namespace ResourceScanner2
 			}
 
 			// When failIfNotLatest is false, the latest version is forced before checkout.
-			GetLatestAction action = failIfNotLatest ? GetLatestAction.FailIfNotLatest : GetLatestAction.ForceLatest;
+			GetLatestAction action = failIfNotLatest ? GetLatestAction.FailIfNotLatest : GetLatestAction.GetLatestIfNotLatest;
 			return SourceControlUtil.CheckOut(SourceControl.Instance, new []{filePath}, action);
 		}
 

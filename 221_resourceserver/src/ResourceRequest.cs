@@ -6,9 +6,7 @@ using RENNOTIX.Tools.Build;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.Trace;
 using RENNOTIX.Tools.G2Utility;
-using R2L = RENNOTIX.Tools.G2Utility.Resource2LocalPath;
 using RENNOTIX.Tools.Base;
-using JE = RENNOTIX.Tools.Base.JsonExtensions;
 
 namespace resourceserver
 {

@@ -45,7 +45,7 @@ namespace resourceserver
                         var id = new ResourceID(idStr);
                         // A DummyResourceRequester stands in for the caller, since a user command
                         // has no client to answer to. -1 is passed as the base priority.
-                        LoadResource(new DummyResourceRequester(), id, new ResourceID(), ResourceEmbeddingOptions.CreateRequest, -1);
+                        LoadResource(new DummyResourceRequester(), id, new ResourceID(), -1, -1, null);
                     }
                     else
                     {
@@ -71,7 +71,7 @@ namespace resourceserver
                         // Clearing first deletes the output and marks the request stale, so the
                         // load that follows rebuilds it instead of reusing it.
                         ClearResource(id);
-                        LoadResource(new DummyResourceRequester(), id, new ResourceID(), ResourceEmbeddingOptions.CreateRequest, -1);
+                        LoadResource(new DummyResourceRequester(), id, new ResourceID(), -1, -1, null);
                     }
                     else
                         tag.TraceError("invalid resource id: {0}", idStr);
@@ -219,8 +219,8 @@ namespace resourceserver
                         // Clears the whole registry, not only the entries for these two ids.
                         AtomicUnregisterAllRequests();
 
-                        LoadResource(requester, rootId, new ResourceID(), ResourceEmbeddingOptions.CreateRequest, -1);
-                        LoadResource(requester, id, new ResourceID(), ResourceEmbeddingOptions.CreateRequest, -1);
+                        LoadResource(requester, rootId, new ResourceID(), -1, -1, null);
+                        LoadResource(requester, id, new ResourceID(), -1, -1, null);
 
                         
                     }

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Build;
-using RENNOTIX.Tools.ConnectionHubServices;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.ResourceServerServices;
 using RENNOTIX.Tools.Trace;

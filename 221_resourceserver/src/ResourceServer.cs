@@ -20,16 +20,12 @@ namespace resourceserver
     internal sealed partial class ResourceServer : IResourceServer
     {
       #region Events
-      public delegate void UpdateJobStartedHandler();
       public event UpdateJobStartedHandler UpdateJobStarted;
 
-      public delegate void UpdateJobEndedHandler();
       public event UpdateJobEndedHandler UpdateJobEnded;
 
-      public delegate void UpdateQueuedResourceCount(int count);
       public event UpdateQueuedResourceCount ResourceCountEvent;
 
-      public delegate void StatusBarUpdate(ResourceServerMessageLevel level, string method, string message, params object[] args);
       public event StatusBarUpdate StatusBarUpdateEvent;
       #endregion
 

@@ -1,7 +1,6 @@
 using System;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Base;
-using JE = RENNOTIX.Tools.Base.JsonExtensions;
 
 namespace resourceserver
 {

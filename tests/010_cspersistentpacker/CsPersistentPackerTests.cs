@@ -13,7 +13,8 @@ namespace Tests.CsPersistentPacker
 {
 	/// <summary>
 	/// The resource server's side (138 PersistentPacker) starts cspersistentpacker and sends it
-	/// "PackResource" calls. The packer process finds the build folder as its project.
+	/// "PackResource" calls. The packer process finds the build folder as its project, whose assembly protocol names the
+	/// example project.
 	/// </summary>
 	[TestFixture, Timeout(120000)]
 	public class CsPersistentPackerTests
@@ -46,10 +47,24 @@ namespace Tests.CsPersistentPacker
 			try
 			{
 				string output, error;
-				Assert.IsTrue(Pack(packer, TextListPacker, "project:/example-project/assembly/texts/greetings.textlist",
+				Assert.IsTrue(Pack(packer, TextListPacker, "assembly:/texts/greetings.textlist",
 					"project:/" + folder + "/greetings.pc_textlist", out output, out error), error);
 				byte[] packed = File.ReadAllBytes(ResourceProgramRunner.BinPath(Path.Combine(folder, "greetings.pc_textlist")));
 				StringAssert.StartsWith("ILET", System.Text.Encoding.ASCII.GetString(packed));
+
+				// A derived target is created through the resource server, over the packer's own
+				// connection; the packer writes beside the path the server names.
+				string derivedPath = ResourceProgramRunner.BinPath(Path.Combine(folder, "derived.pc_textlist"));
+				RemoteCallManager.Instance.RegisterFunction("CreateResource", new GenericDelegates.Func<string, ResourceID>(id => derivedPath), "PersistenPacker_Test010", RemoteCallManager.CallThreadPolicy.AnyThread);
+				try
+				{
+					Assert.IsTrue(Pack(packer, TextListPacker, "assembly:/texts/greetings.textlist", "[assembly:/texts/greetings.textlist].pc_textlist", out output, out error), error);
+				}
+				finally
+				{
+					RemoteCallManager.Instance.UnregisterFunction("CreateResource", "PersistenPacker_Test010");
+				}
+				Assert.IsTrue(File.Exists(derivedPath + ".packer_output"));
 
 				Assert.IsFalse(Pack(packer, "TextListPacker.dll,TextListPacker.NoSuchPacker", "project:/a.x", "project:/b.y", out output, out error));
 				StringAssert.Contains("Unable to create packer component : TextListPacker.dll,TextListPacker.NoSuchPacker", error);

@@ -33,6 +33,8 @@ namespace Tests.XceedGridControls
         [SetUp]
         public void ShowGrid()
         {
+            // The application does this at start; actions run only inside it.
+            RENNOTIX.Tools.G2Utility.CurrentOperations.Initialize();
             form = new Form();
             grid = new GridControlEx { Dock = DockStyle.Fill };
             form.Controls.Add(grid);

@@ -54,7 +54,7 @@ namespace Tests.ResourceServerCLI
 					string path = Path.Combine(project, "assembly", "texts", "greetings.textlist");
 					StringAssert.Contains(path, output.Replace('\\', '/'));
 
-					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertFilePathToResourceID \"" + path.Replace('/', '\\') + "\"", out output), output);
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertFilePathToResourceID \"" + path + "\"", out output), output);
 					StringAssert.Contains(id, output);
 
 					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "GetResourceSourceControlStatus " + id, out output), output);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
-using RENNOTIX.Apps.Sweet.SweetDLL.Utilities;
+using static RENNOTIX.Apps.Sweet.SweetDLL.Core.Utilities;
 
 namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 {

@@ -24,7 +24,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
       this.AddRange(items);
     }
 
-    public ErrorList(bool logToTraceSink, TraceMessage.TraceLevel level = TraceMessage.TraceLevel.warning)
+    public ErrorList(bool logToTraceSink, TraceMessage.TraceLevel level = TraceMessage.TraceLevel.Warning)
       : this()
     {
       this.logToTraceSink = logToTraceSink;

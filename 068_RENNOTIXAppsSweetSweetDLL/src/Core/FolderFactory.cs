@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using RENNOTIX.Apps.Sweet.SweetDLL.Core.Utilities;
+using static RENNOTIX.Apps.Sweet.SweetDLL.Core.Utilities;
 using RENNOTIX.Apps.Sweet.SweetDLL.Models;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Trace;

@@ -198,10 +198,9 @@ namespace RENNOTIX.Tools.EntityModel.ToFromXML
                 throw new SerializationException("No project active. Entity data cannot be validated.");
             }
 
-            // NOTE: the "file:///" seems ridiculous, but is what I found after reading lots of XMl reader documentation.
-            //       the xsi:sch stuff in the file contains a relative URI to the XSD file.  this function will also be
+            // NOTE: the xsi:sch stuff in the file contains a relative URI to the XSD file.  this function will also be
             //       able to handle it as absolute so long as it has the proper header.
-            string baseUri = @"file:///" + projectPath.Replace('\\', '/') + @"/G2Dist/";
+            string baseUri = new Uri(projectPath.Replace('\\', '/') + @"/G2Dist/").AbsoluteUri;
 
             return baseUri;
         }

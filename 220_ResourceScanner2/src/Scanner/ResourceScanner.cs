@@ -196,7 +196,7 @@ namespace ResourceScanner2.Scanner
         private void Initialize()
         {
             //Scan build rules for scanners and cache their versions.
-            List<BuildRuleBase> scanRules = BuildManager.Instance.GetBuildRulesForTargetExtension("pc_scan");
+            List<BuildRuleBase> scanRules = BuildManager.Instance.GetBuildRulesForTargetExtension("pc_scan") ?? new List<BuildRuleBase>();
             foreach (var scanRule in scanRules)
             {
                 int scannerVersion = -1;
@@ -236,7 +236,7 @@ namespace ResourceScanner2.Scanner
             NotificationWindow notificationWindow = null;
             // Application.Run blocks, so the migration notice runs its message loop on its own
             // thread while the database upgrade runs here.
-            if (DisposableSingleton<MetaData2>.Instance.GetCreateMethod() == MetaData2.CreateMethod.Migrate)
+            if (DisposableSingleton<MetaData2>.Instance.GetCreateMethod() == MetaData2.CreateMethod.Upgrade)
             {
                 Thread notificationWindowThread = new Thread(
                     delegate ()
@@ -305,7 +305,7 @@ namespace ResourceScanner2.Scanner
         {
             switch (change)
             {
-                case FileSystemChangeType.Add:
+                case FileSystemChangeType.Added:
                     if (isDirectory)
                     {
                         AddNewJob(new UpdateDirectoryScanJob(id));
@@ -322,7 +322,7 @@ namespace ResourceScanner2.Scanner
                         }
                     }
                     break;
-                case FileSystemChangeType.Delete:
+                case FileSystemChangeType.Removed:
                     if (isDirectory)
                     {
                         AddNewJob(new UpdateDirectoryScanJob(id));
@@ -336,7 +336,7 @@ namespace ResourceScanner2.Scanner
                         }
                     }
                     break;
-                case FileSystemChangeType.Modify:
+                case FileSystemChangeType.Modified:
                     var info = GetScannerInfo(id);
                     if (!info.Exclude)
                     {
@@ -542,7 +542,7 @@ namespace ResourceScanner2.Scanner
                 {
                     DisposableSingleton<MetaData2>.Instance.CreateDirectory(folderID, GetParentResource(folderID));
 
-                    SendNotification(ResourceChange.ResourceAdded, folderID);
+                    SendNotification(ResourceChange.Added, folderID);
                 }
             }
             else
@@ -551,7 +551,7 @@ namespace ResourceScanner2.Scanner
                 {
                     DisposableSingleton<MetaData2>.Instance.DeleteResourceFile(folderID);
 
-                    SendNotification(ResourceChange.ResourceDeleted, folderID);
+                    SendNotification(ResourceChange.Removed, folderID);
                 }
             }
 
@@ -646,7 +646,7 @@ namespace ResourceScanner2.Scanner
                 dirsToCreate.Run(kvp =>
                                 {
                                     DisposableSingleton<MetaData2>.Instance.CreateDirectory(kvp.Key, kvp.Value.parentId);
-                                    SendNotification(ResourceChange.ResourceAdded, kvp.Key);
+                                    SendNotification(ResourceChange.Added, kvp.Key);
                                 });
             }
 
@@ -657,7 +657,7 @@ namespace ResourceScanner2.Scanner
                 itemsToRemove.Run(resourceFileToDelete =>
                                  {
                                     var deletedIDs = DisposableSingleton<MetaData2>.Instance.DeleteResourceFile(resourceFileToDelete);
-                                    deletedIDs.Run(deletedResource => SendNotification(ResourceChange.ResourceDeleted, deletedResource));
+                                    deletedIDs.Run(deletedResource => SendNotification(ResourceChange.Removed, deletedResource));
                                 });
             }
 
@@ -680,7 +680,7 @@ namespace ResourceScanner2.Scanner
                                      int nextFileIndex = DisposableSingleton<MetaData2>.Instance.AddResourceFile(resourceToAdd.Key, resourceToAdd.Value, 0, scanTime);
                                      DisposableSingleton<MetaData2>.Instance.AddResource(resourceToAdd.Key, resourceToAdd.Value, nextFileIndex, resourceToAdd.Key.Extension,
                                                                                                 null, null);
-                                     SendNotification(ResourceChange.ResourceAdded, resourceToAdd.Key);
+                                     SendNotification(ResourceChange.Added, resourceToAdd.Key);
                                  });
             }
 
@@ -758,7 +758,7 @@ namespace ResourceScanner2.Scanner
                 var resoucesToRemove = DisposableSingleton<MetaData2>.Instance.DeleteResourceFile(id);
                 foreach (ResourceID deletedResource in resoucesToRemove)
                 {
-                    SendNotification(ResourceChange.ResourceDeleted, deletedResource);
+                    SendNotification(ResourceChange.Removed, deletedResource);
                 }
             }
             if (scanData == null)
@@ -768,7 +768,7 @@ namespace ResourceScanner2.Scanner
                 int nextFileIndex = DisposableSingleton<MetaData2>.Instance.AddResourceFile(id, parent, 0, scanTime);
                 DisposableSingleton<MetaData2>.Instance.AddResource(id, parent, nextFileIndex, id.Extension,
                                                                            null, null);
-                SendNotification(ResourceChange.ResourceAdded, id);
+                SendNotification(ResourceChange.Added, id);
             }
             else
             {
@@ -777,13 +777,13 @@ namespace ResourceScanner2.Scanner
                 DisposableSingleton<MetaData2>.Instance.AddResource(id, parent, nextFileIndex, id.Extension,
                                                                            scanData.fileReferencedResources,
                                                                            scanData.fileProperties);
-                SendNotification(ResourceChange.ResourceAdded, id);
+                SendNotification(ResourceChange.Added, id);
 
                 // Sub-resources share the file index of their owning file.
                 foreach (SubResourceScanData subData in scanData.subResources)
                 {
                     DisposableSingleton<MetaData2>.Instance.AddResource(subData.id, subData.parent, nextFileIndex, subData.id.Extension, subData.referencedResources, subData.properties);
-                    SendNotification(ResourceChange.ResourceAdded, subData.id);
+                    SendNotification(ResourceChange.Added, subData.id);
                 }
             }
             // Counted for the scan-speed log whether or not scan data was present.
@@ -795,7 +795,7 @@ namespace ResourceScanner2.Scanner
             var resoucesToRemove = DisposableSingleton<MetaData2>.Instance.DeleteResourceFile(id);
             foreach (ResourceID deletedResource in resoucesToRemove)
             {
-                SendNotification(ResourceChange.ResourceDeleted, deletedResource);
+                SendNotification(ResourceChange.Removed, deletedResource);
             }
         }
 

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Windows.Markup;
+using System.Xml.Linq;
+
+namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
+{
+	// Helpers shared across Sweet: text matching for search/replace, paths, XML and XAML.
+	public static class Utilities
+	{
+		// Thrown when a file was written by a newer version of a Sweet model than this one knows.
+		public class XmlModelVersionTooNewException : Exception
+		{
+			public XmlModelVersionTooNewException(string message) : base(message)
+			{
+			}
+		}
+
+		public static string Fmt(string format, params object[] args)
+		{
+			return string.Format(format, args);
+		}
+
+		// True when text holds the searched value (or is it, with matchWholeValue); null text never
+		// matches.
+		public static bool CompareString(string text, string searchValue, bool matchCase, bool matchWholeValue)
+		{
+			if (text == null || searchValue == null)
+			{
+				return false;
+			}
+			var comparison = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+			if (matchWholeValue)
+			{
+				return string.Equals(text, searchValue, comparison);
+			}
+			return text.IndexOf(searchValue, comparison) >= 0;
+		}
+
+		// Replaces every occurrence of oldValue in text, comparing as given.
+		public static string Replace(string text, string oldValue, string newValue, StringComparison comparison)
+		{
+			if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(oldValue))
+			{
+				return text;
+			}
+			var options = (comparison == StringComparison.OrdinalIgnoreCase || comparison == StringComparison.CurrentCultureIgnoreCase
+				|| comparison == StringComparison.InvariantCultureIgnoreCase) ? RegexOptions.IgnoreCase : RegexOptions.None;
+			return Regex.Replace(text, Regex.Escape(oldValue), (newValue ?? string.Empty).Replace("$", "$$"), options);
+		}
+
+		// True when the conversation's logical folder lies below path and not below pathExclude
+		// (paths like \conversations\Test\).
+		public static bool IsWithinPath(string path, string pathExclude, ConversationModel conversation)
+		{
+			string folder = NormalizeLogicalPath(conversation.Subfolder);
+			if (!folder.StartsWith(NormalizeLogicalPath(path), StringComparison.OrdinalIgnoreCase))
+			{
+				return false;
+			}
+			return string.IsNullOrEmpty(pathExclude)
+				|| !folder.StartsWith(NormalizeLogicalPath(pathExclude), StringComparison.OrdinalIgnoreCase);
+		}
+
+		static string NormalizeLogicalPath(string path)
+		{
+			path = (path ?? string.Empty).Replace('/', '\\');
+			return path.EndsWith("\\") ? path : path + "\\";
+		}
+
+		public static Guid? ReadNullableGuidFromElement(XElement element)
+		{
+			if (element == null || string.IsNullOrWhiteSpace(element.Value))
+			{
+				return null;
+			}
+			return new Guid(element.Value);
+		}
+
+		public static string SerializeToXamlString(object value)
+		{
+			return XamlWriter.Save(value);
+		}
+
+		public static T ParseFromXaml<T>(string xaml)
+		{
+			return (T)XamlReader.Parse(xaml);
+		}
+
+		// Releases the COM wrappers of Office objects, innermost first.
+		public static void ClobberRuntimeCallableWrappers(params object[] comObjects)
+		{
+			foreach (var comObject in comObjects)
+			{
+				if (comObject != null && Marshal.IsComObject(comObject))
+				{
+					Marshal.FinalReleaseComObject(comObject);
+				}
+			}
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+		}
+	}
+}

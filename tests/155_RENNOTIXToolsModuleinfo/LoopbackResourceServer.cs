@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.IO;
+using NUnit.Framework;
+using RENNOTIX.Tools.Base;
+using RENNOTIX.Tools.Connection;
+using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Resource;
+
+namespace Tests.ResourceLoading
+{
+	// The resource database of this process talks to the port of the build folder's
+	// resource-config.ini; for the tests below this namespace, this answers its LoadResource and
+	// ConvertResourceIDToFilePath calls on 127.0.0.1 from files the tests add.
+	[SetUpFixture]
+	public class LoopbackResourceServer
+	{
+		static readonly Dictionary<ResourceID, string> files = new Dictionary<ResourceID, string>();
+		static string dir;
+		ConnectionListener listener;
+
+		static RemoteCallManager Manager { get { return Singleton<RemoteCallManager>.Instance; } }
+
+		public static void Add(ResourceID id, string text)
+		{
+			lock (files)
+			{
+				string path = Path.Combine(dir, files.Count + ".xml");
+				File.WriteAllText(path, text);
+				files[id] = path;
+			}
+		}
+
+		static string PathOf(ResourceID id)
+		{
+			lock (files)
+				return files.ContainsKey(id) ? files[id] : "[invalid-path]";
+		}
+
+		[OneTimeSetUp]
+		public void Start()
+		{
+			dir = Path.Combine(Path.GetTempPath(), "LoopbackResourceServer");
+			Directory.CreateDirectory(dir);
+			int port = new IniFile(Path.Combine(ProjectPath.Path, "resource-config.ini")).GetValueInt("resource-server", "localPort") ?? 15123;
+
+			RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
+			Manager.RegisterFunction("LoadResource", new GenericDelegates.Func<LoadResourceResult, ResourceID, int, ResourceID>(
+				(id, priority, ancestor) => new LoadResourceResult(PathOf(id), "", "")), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
+			Manager.RegisterFunction("ConvertResourceIDToFilePath", new GenericDelegates.Func<string, ResourceID>(PathOf), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
+			listener = new ConnectionListener();
+			string error;
+			Assert.IsTrue(listener.Start(port, out error), error);
+			ResourceDatabase.DefaultConnectBehavior = ResourceDatabase.ConnectBehavior.ConnectToExisting;
+		}
+
+		[OneTimeTearDown]
+		public void Stop()
+		{
+			listener.Stop();
+			Manager.UnregisterFunction("LoadResource", "");
+			Manager.UnregisterFunction("ConvertResourceIDToFilePath", "");
+			Directory.Delete(dir, true);
+		}
+	}
+}
