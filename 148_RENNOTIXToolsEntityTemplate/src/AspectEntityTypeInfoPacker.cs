@@ -6,8 +6,6 @@ using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.TypeSystem;
-using RENNOTIX.Tools.TypeSystem.BasicTypes;
-using RENNOTIX.Tools.Traces;
 namespace RENNOTIX.Tools.EntityTemplate
 {
 	/// <summary>
@@ -58,7 +56,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 											   .ReplacePlatform(platformString);
 					aspectIDs.Add(aspectTypeID);
 
-					// LoadEntityType loads with AssertImportance.Abort, so a missing aspect may
+					// LoadEntityType loads through the resource database, so a missing aspect may
 					// fail inside the load rather than by returning null here.
 					EntityType aspectType = LoadEntityType(aspectTypeID);
 					if (aspectType == null)
@@ -149,7 +147,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 
 		EntityType LoadEntityType(ResourceID id)
 		{
-			using(Stream stream = Singleton<ResourceDatabase>.Instance.LoadResource(id, AssertImportance.Abort))
+			using(Stream stream = Singleton<ResourceDatabase>.Instance.LoadResource(id))
 			{
 				return EntityType.Deserialize(stream);
 			}

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.EntityModel.Foundation;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.TypeSystem;
-using RENNOTIX.Tools.TypeSystem.BasicTypes;
-using RENNOTIX.Tools.Traces;
 
 
 namespace RENNOTIX.Tools.EntityTemplate
@@ -60,7 +57,7 @@ namespace RENNOTIX.Tools.EntityTemplate
                         // The entity-model form references each aspect's blueprint and adds no
                         // extra slot.
                         ResourceID aspectTypeID = new ResourceID(aspect).ReplacePlatform(platformString).ReplaceExtension("entityblueprint");
-                        int expectedIndex = resourceHeader.AddReferencedResource(aspectTypeID, ResourceHeader.EResourceReferenceFlags.StaticCanBeUnloaded);
+                        int expectedIndex = resourceHeader.AddReferencedResource(aspectTypeID, ResourceHeader.EResourceReferenceFlags.WeakReference);
                         Push(buffer, ref index, expectedIndex, littleEndian);
                     }
                 }
@@ -69,8 +66,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 				    // The legacy form needs the combined pc_entitytypeinfo to find the runtime
 				    // blueprint that fills the trailing slot.
 				    ResourceID gameplayType = targetID.ReplaceExtension("pc_entitytypeinfo");
-				    EntityType gameplayEntityType = EntityType.Deserialize(Singleton<ResourceDatabase>.Instance.LoadResource(gameplayType, 
-					                                AssertImportance.Abort));
+				    EntityType gameplayEntityType = EntityType.Deserialize(Singleton<ResourceDatabase>.Instance.LoadResource(gameplayType));
 				    if (gameplayEntityType == null)
 				    {
 					    throw new ApplicationException("Unable to load aspect entity type info.");
@@ -82,12 +78,12 @@ namespace RENNOTIX.Tools.EntityTemplate
                     foreach (string aspect in aspects)
                     {
                         ResourceID aspectTypeID = new ResourceID(aspect).ReplacePlatform(platformString);
-                        int expectedIndex = resourceHeader.AddReferencedResource(aspectTypeID, ResourceHeader.EResourceReferenceFlags.StaticCanBeUnloaded);
+                        int expectedIndex = resourceHeader.AddReferencedResource(aspectTypeID, ResourceHeader.EResourceReferenceFlags.WeakReference);
                         Push(buffer, ref index, expectedIndex, littleEndian);
                     }
                     // The runtime blueprint goes last and must be loaded, unlike the aspects,
                     // which can be unloaded.
-                    int expectedIndex2 = resourceHeader.AddReferencedResource(gameplayEntityType.RuntimeBlueprint, ResourceHeader.EResourceReferenceFlags.StaticMustBeLoaded);
+                    int expectedIndex2 = resourceHeader.AddReferencedResource(gameplayEntityType.RuntimeBlueprint, ResourceHeader.EResourceReferenceFlags.Mandatory);
                     Push(buffer, ref index, expectedIndex2, littleEndian);
                 }
                 using (Stream resource = Singleton<ResourceDatabase>.Instance.CreateResource(targetID))

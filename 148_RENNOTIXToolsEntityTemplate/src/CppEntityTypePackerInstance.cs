@@ -1,12 +1,10 @@
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.EntityModel.Foundation;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Moduleinfo;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.TypeSystem;
-using RENNOTIX.Tools.TypeSystem.BasicTypes;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -134,7 +132,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 				serializableObject = BuildEntity(template, idBlueprint);
 
 				//The blueprint is marked as a static resource
-				int iIDBlueprint = resourceHeader.AddReferencedResource(idBlueprint, ResourceHeader.EResourceReferenceFlags.StaticMustBeLoaded);
+				int iIDBlueprint = resourceHeader.AddReferencedResource(idBlueprint, ResourceHeader.EResourceReferenceFlags.Mandatory);
 				(serializableObject as CppEntity).blueprintIndexInResourceHeader = iIDBlueprint;
 			}
 			//Serialize the templateObject based on the reflected data in the EntityTemplate and CppEntity class.
@@ -248,10 +246,10 @@ namespace RENNOTIX.Tools.EntityTemplate
 					// Media-streamable takes precedence over streamable; when neither is set, the
 					// default flags are used.
 					ResourceHeader.EResourceReferenceFlags RResourceFlags = bMediaStreamable ?
-						ResourceHeader.EResourceReferenceFlags.StreamableFromMediaOnly :
+						ResourceHeader.EResourceReferenceFlags.MediaStreamed :
 						(
 							bStreamable ?
-							ResourceHeader.EResourceReferenceFlags.StaticStreamable : 
+							ResourceHeader.EResourceReferenceFlags.StateStreamed : 
 							default(ResourceHeader.EResourceReferenceFlags)
 						);
 

@@ -752,7 +752,7 @@ namespace RENNOTIX.Tools.EntityTemplate {
       var entityTypeResourceIDs = new HashSet<ResourceID>(entityDataToInfoMap.Values.Select(x => x.type));
       foreach (ResourceID typeResourceID in entityTypeResourceIDs) {
         var runTimeBlueprintResourceID = entityTypes[typeResourceID].RuntimeBlueprint;
-        header.AddReferencedResource(runTimeBlueprintResourceID, ResourceHeader.EResourceReferenceFlags.ERF_Required);
+        header.AddReferencedResource(runTimeBlueprintResourceID, ResourceHeader.EResourceReferenceFlags.Mandatory);
       }
       return true;
     }
@@ -763,7 +763,7 @@ namespace RENNOTIX.Tools.EntityTemplate {
       Func<ResourceID, ResourceID> entityTypeToRuntimeType = type => entityTypes[type].RuntimeType;
 
       foreach (EntityInfo info in entityDataToInfoMap.Values) {
-        header.AddReferencedResource(entityTypeToRuntimeType(info.type), ResourceHeader.EResourceReferenceFlags.ERF_Required);
+        header.AddReferencedResource(entityTypeToRuntimeType(info.type), ResourceHeader.EResourceReferenceFlags.Mandatory);
         foreach (EntityInfo.Property property in info.properties.Values) {
           var id = property.value as ResourceID;
           if (id != null && !property.IsExposed) {
@@ -779,9 +779,9 @@ namespace RENNOTIX.Tools.EntityTemplate {
             // Only valid derived resource IDs are referenced. Media-streamable takes precedence
             // over streamable.
             if (id.IsValid && id.IsDerived) {
-              if (property.info.MediaStreamable) header.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.ERF_WantedMediaStreamable);
-              else if (property.info.Streamable) header.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.ERF_WantedStreamable);
-              else header.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.ERF_Default);
+              if (property.info.MediaStreamable) header.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.MediaStreamed);
+              else if (property.info.Streamable) header.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.StateStreamed);
+              else header.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.Mandatory);
             }
           }
         }

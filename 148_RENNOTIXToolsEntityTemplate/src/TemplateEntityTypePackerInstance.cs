@@ -143,7 +143,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 				int index = sceneFile.entityTemplates.Count;
 				G2Debug.Assert(index == idToIndexMap[child.ID]);
 
-				EntitySubset subset = null;
+				Dictionary<string, EntitySubset> subset = null;
 				if (util.SubsetUtil.Subsets.TryGetValue(child, out subset))
 				{
 					sceneFile.entityTemplates.Add(CreateTemplateFromEntity(child, subset.Values, serializedValuesMap, dynamicTypes));
@@ -220,9 +220,9 @@ namespace RENNOTIX.Tools.EntityTemplate
 							if (!bOutputBlueprint && id != null && id.IsValid && id.IsDerived)
 							{
 								if (propInfo.MediaStreamable)
-									resourceHeader.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.AutoStreamable);
+									resourceHeader.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.MediaStreamed);
 								else if (propInfo.Streamable)
-									resourceHeader.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.Streamable);
+									resourceHeader.AddReferencedResource(id, ResourceHeader.EResourceReferenceFlags.StateStreamed);
 								else
 									resourceHeader.AddReferencedResource(id);
 							}
@@ -296,7 +296,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 			try
 			{
 				// parse entities
-				if (packType == TemplateEntityTypePacker.PackType.Entity)
+				if (packType == TemplateEntityTypePacker.PackType.Template)
 				{
 					readingContext = new SceneReadingContext();
 					EntityModelSerialization.ReadWithIncludes(source, readingContext);
@@ -341,7 +341,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 				root.TypeResource = new ResourceID("[modules:/runtime.entity.moduleinfo?ZSpatialEntity.class].entitytype");
 
 			var templateRoot = root as EntityData;
-			if (packType == TemplateEntityTypePacker.PackType.Entity)
+			if (packType == TemplateEntityTypePacker.PackType.Template)
 			{
 				// Without root parameters the template file must hold exactly one top-level
 				// entity.
@@ -526,7 +526,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 					// Each loaded brick is referenced as its derived entitytype; header indices
 					// are appended in brick order, matching externalSceneIndex.
 					var sceneResourceID = resourceID.CreateDerivedResourceID("entitytype", null, platform);
-					var sceneResourceIndex = resourceHeader.AddReferencedResource(sceneResourceID, ResourceHeader.EResourceReferenceFlags.Array);
+					var sceneResourceIndex = resourceHeader.AddReferencedResource(sceneResourceID, ResourceHeader.EResourceReferenceFlags.Mandatory);
 					(binaryTemplateEntity as TemplateEntityBlueprint).externalSceneTypeIndicesInResourceHeader.Add(sceneResourceIndex);
 				}
 			}
@@ -537,14 +537,14 @@ namespace RENNOTIX.Tools.EntityTemplate
 				var blueprintIdString = blueprintOverrideID != null ? blueprintOverrideID : target.SourceResourceID.CreateDerivedResourceID("entityblueprint");
 				binaryTemplateEntity = BuildEntity(sceneFile);
 
-				var blueprintIndex = resourceHeader.AddReferencedResource(blueprintIdString, ResourceHeader.EResourceReferenceFlags.Array);
+				var blueprintIndex = resourceHeader.AddReferencedResource(blueprintIdString, ResourceHeader.EResourceReferenceFlags.Mandatory);
 				(binaryTemplateEntity as TemplateEntity).blueprintIndexInResourceHeader = blueprintIndex;
 
 				// add the external scene references to the template entity
 				foreach (var resourceID in loadedBricks)
 				{
 					var sceneResourceID = resourceID.CreateDerivedResourceID("entitytype", null, platform);
-					var sceneResourceIndex = resourceHeader.AddReferencedResource(sceneResourceID, ResourceHeader.EResourceReferenceFlags.Array);
+					var sceneResourceIndex = resourceHeader.AddReferencedResource(sceneResourceID, ResourceHeader.EResourceReferenceFlags.Mandatory);
 					(binaryTemplateEntity as TemplateEntity).externalSceneTypeIndicesInResourceHeader.Add(sceneResourceIndex);
 				}
 			}
@@ -795,7 +795,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 			G2Debug.Assert(!entityTypes[entity.TypeResource].RuntimeType.IsNullOrEmpty());
 
 			var entityBindingResourceId = bOutputBlueprint ? entityTypes[entity.TypeResource].RuntimeBlueprint : entityTypes[entity.TypeResource].RuntimeType;
-			template.entityTypeResourceIndex = resourceHeader.AddReferencedResource(entityBindingResourceId, ResourceHeader.EResourceReferenceFlags.ArrayIndirection | ResourceHeader.EResourceReferenceFlags.Virtual);
+			template.entityTypeResourceIndex = resourceHeader.AddReferencedResource(entityBindingResourceId, ResourceHeader.EResourceReferenceFlags.Mandatory);
 
 			var exposedPropertyInfos = EntityModel.Util.GetExposedPropertyInfos(entity, entityTypes);
 			foreach (var propertyName in entity.PropertyNames)

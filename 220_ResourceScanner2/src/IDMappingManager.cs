@@ -112,6 +112,14 @@ namespace ResourceScanner2
 		}
 
 		/// <summary>
+		/// The names of all sites that hold mapped IDs.
+		/// </summary>
+		public List<string> GetAllSites()
+		{
+			return new List<string>( this.localToGlobalMap.Keys );
+		}
+
+		/// <summary>
 		/// Gets a set that contains all the global IDs that correspond to the given site.
 		/// </summary>
 		public Set<int> GetGlobalIDs( string siteName )

@@ -14,6 +14,8 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 
+using ResourceScanner2;
+
 namespace resourceserver
 {
 	/// <summary>
@@ -167,7 +169,7 @@ namespace resourceserver
 				OptionSaveBounds = iniFile.GetValueBool("resource-server", "saveBounds") ?? true;
 
 				ProcessPriorityClass processPriority = iniFile.GetValueEnum<ProcessPriorityClass>("resource-server", "processPriority") ?? ProcessPriorityClass.Normal;
-				Process.GetCurrentProcess().PriorityClass = processPriority;
+				System.Diagnostics.Process.GetCurrentProcess().PriorityClass = processPriority;
 
 				logger = new Logger(this, settings);
 
@@ -234,9 +236,7 @@ namespace resourceserver
 				AddProtocol("file", "", false);
 
 				{
-					string ptah = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-					int ix = ptah.LastIndexOf('\\');
-					ptah = ptah.Substring(0, ix);
+					string ptah = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 
 					AddProtocol("applications", ptah, true);
 				}

@@ -19,6 +19,8 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
+using ResourceScanner2;
+
 namespace resourceserver
 {
     internal sealed partial class ResourceServer : IResourceServer
@@ -380,7 +382,7 @@ namespace resourceserver
             DateTime now = DateTime.Now;
             ReadMD5CacheFile(legacyCacheFileName);
             ReadMD5CacheFile(serverCacheFileName);
-            logger.Log(TraceMessage.TraceLevel.Info, "Read info on {0} resources from persisted MD5 cache in {1}", md5Cache.Count, DateTime.Now - now);
+            logger.Log(TraceMessage.TraceLevel.Information, "Read info on {0} resources from persisted MD5 cache in {1}", md5Cache.Count, DateTime.Now - now);
             now = DateTime.Now;
 
 
@@ -413,7 +415,7 @@ namespace resourceserver
 
             G2Debug.Assert(md5Cache.Count(entry => !entry.Value.Value.Validated) == 0);
 
-            logger.Log(TraceMessage.TraceLevel.Info, "Validated all {0} entries in MD5 cache in {1}", md5Cache.Count, DateTime.Now - now);
+            logger.Log(TraceMessage.TraceLevel.Information, "Validated all {0} entries in MD5 cache in {1}", md5Cache.Count, DateTime.Now - now);
             lastCacheWriteTime = DateTime.Now;
 
             while (true)
@@ -477,7 +479,7 @@ namespace resourceserver
                             sw.Write(derivedCacheData.ToString());
                         }
                     }
-                    logger.Log(TraceMessage.TraceLevel.Info, "Saved MD5 of {0} resources to persisted cache files in {1}", md5Cache.Count, DateTime.Now - now);
+                    logger.Log(TraceMessage.TraceLevel.Information, "Saved MD5 of {0} resources to persisted cache files in {1}", md5Cache.Count, DateTime.Now - now);
                 }
                 catch (Exception ex)
                 {

@@ -378,7 +378,7 @@ namespace resourceserver
                     if (state.HasValue && brequest.BuildState != state.Value)
                         continue;
 
-                    logger.Log(TraceMessage.TraceLevel.Info, "PRINT: {0}", req);
+                    logger.Log(TraceMessage.TraceLevel.Information, "PRINT: {0}", req);
                 }
             }
         }
@@ -470,14 +470,14 @@ namespace resourceserver
                 else
                 {
                     doWork = false;
-                    logger.Log(TraceMessage.TraceLevel.Info, "[INFO] shutting down worker thread {0}", Thread.CurrentThread.Name);
+                    logger.Log(TraceMessage.TraceLevel.Information, "[INFO] shutting down worker thread {0}", Thread.CurrentThread.Name);
                 }
             }
         }
 
         void StartWorkerThreads()
         {
-            logger.Log(TraceMessage.TraceLevel.Info, "[INFO] Starting {0} Worker Thread(s)", settings.numberOfWorkerThreads);
+            logger.Log(TraceMessage.TraceLevel.Information, "[INFO] Starting {0} Worker Thread(s)", settings.numberOfWorkerThreads);
             for (var i = 0; i < settings.numberOfWorkerThreads; i++)
             {
                 var workerThread = new Thread(ResourceRequestWorkerThread) {Name = $"ResourceRequestWorker{i}"};
@@ -645,7 +645,7 @@ namespace resourceserver
             lock (workQueue)
                 workQueue.Enqueue(request.QueuesPriority, request);
             workSemaphore.Release();
-            logger.Log(TraceMessage.TraceLevel.Info, "[STEP] {1} ->;{0}", request, desc);
+            logger.Log(TraceMessage.TraceLevel.Information, "[STEP] {1} ->;{0}", request, desc);
         }
 
         /// <summary>
@@ -659,7 +659,7 @@ namespace resourceserver
             
             // after updating availability, we may be able to do more work
             StartRequestIfPossible();
-            logger.Log(TraceMessage.TraceLevel.Info, "[THROTTLE] Complete();{0}", request);
+            logger.Log(TraceMessage.TraceLevel.Information, "[THROTTLE] Complete();{0}", request);
         }
 
 
@@ -680,7 +680,7 @@ namespace resourceserver
 
             // after updating availability, we may be able to do more work
             StartRequestIfPossible();
-            logger.Log(TraceMessage.TraceLevel.Info, "[THROTTLE] Inactive();{0}", request);
+            logger.Log(TraceMessage.TraceLevel.Information, "[THROTTLE] Inactive();{0}", request);
         }
 
         /// <summary>
@@ -699,7 +699,7 @@ namespace resourceserver
             lock (throttling)
                 throttling.ClaimPacker(-1);
             
-            logger.Log(TraceMessage.TraceLevel.Info, "[THROTTLE] Active();{0}", request);
+            logger.Log(TraceMessage.TraceLevel.Information, "[THROTTLE] Active();{0}", request);
 
             request.Stats.onHoldTime.duration += Stopwatch.GetTimestamp() - request.onHoldStartTime;
             request.Stats.onHoldCount++;
@@ -743,7 +743,7 @@ namespace resourceserver
             var r = request as BuildableResourceRequest;
             if (r == null) return;
 
-            logger.Log(TraceMessage.TraceLevel.Info, "[STATS] {6}; ServingTime:{0}; History:{1,-11}; Success:{8,-9}; [done {2,-5} out of {3,-5} in aggregated {4}, average time to complete: {5:0.0}ms]; from pid:{7,-6}",
+            logger.Log(TraceMessage.TraceLevel.Information, "[STATS] {6}; ServingTime:{0}; History:{1,-11}; Success:{8,-9}; [done {2,-5} out of {3,-5} in aggregated {4}, average time to complete: {5:0.0}ms]; from pid:{7,-6}",
                 TimeSpanToString(timespan),
                 r.History,
                 requestsFulfilled, stats.RequestsReceived, TimeSpanToString(stats.TotalTimeToFullfillRequests),
@@ -769,7 +769,7 @@ namespace resourceserver
             lock (workQueue)
                 resourceRequest = workQueue.Dequeue();
 
-            logger.Log(TraceMessage.TraceLevel.Info, "[STEP] {1} ->;{0}", resourceRequest, resourceRequest.BuildState == BuildableResourceRequest.State.ReadyForPacking ? resourceRequest.NonReentrantPersistentPackerID != -1 ? "C" : "P" : "T");
+            logger.Log(TraceMessage.TraceLevel.Information, "[STEP] {1} ->;{0}", resourceRequest, resourceRequest.BuildState == BuildableResourceRequest.State.ReadyForPacking ? resourceRequest.NonReentrantPersistentPackerID != -1 ? "C" : "P" : "T");
             Process(resourceRequest);
         }
 
@@ -806,7 +806,7 @@ namespace resourceserver
             // throttling allows it.
             OnRequestEnqueued(request);
 
-            logger.Log(TraceMessage.TraceLevel.Info, "[STEP] {1} <-;{0}", request, queueName);
+            logger.Log(TraceMessage.TraceLevel.Information, "[STEP] {1} <-;{0}", request, queueName);
         }
 
         /// <summary>
@@ -842,7 +842,7 @@ namespace resourceserver
     #region State Machine
 
         /// <summary>
-        /// Runs one step of the state machine on a worker thread. Only a PartialProcessingApplied
+        /// Runs one step of the state machine on a worker thread. Only a ProcessFurther
         /// outcome re-queues the request. Waiting states should never be dequeued here, because
         /// they resume through their own callbacks.
         /// </summary>
@@ -863,7 +863,7 @@ namespace resourceserver
 
                 case BuildableResourceRequest.State.ExtractExistingDependencies:
                     // Blocks this worker thread until the async extraction completes.
-                    stepOutcome = ExtractExistingDependencies(request).Result;
+                    stepOutcome = SetupExtractDynamicDependencies(request).Result;
                     break;
                 case BuildableResourceRequest.State.AnalyzeExistingDependencies:
                     stepOutcome = AnalyzeExistingDependencies(request);
@@ -893,7 +893,7 @@ namespace resourceserver
                     break;
             }
 
-            if (stepOutcome == StepOutcome.PartialProcessingApplied)
+            if (stepOutcome == StepOutcome.ProcessFurther)
                 EnqueueForProcessing(request);
         }
     #endregion State Machine

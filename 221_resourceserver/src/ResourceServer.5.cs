@@ -61,7 +61,7 @@ namespace resourceserver
                     // Non-derived IDs are reduced to their Root, so all variants of a plain
                     // resource share one request. Derived IDs are kept as they are.
                     var resourceId = incommingResourceId.IsDerived ? incommingResourceId : incommingResourceId.Root;
-                    logger.Log(TraceMessage.TraceLevel.Info, "[LOAD] LoadResource({0}) from {1}", resourceId, requester.RequesterInfo);
+                    logger.Log(TraceMessage.TraceLevel.Information, "[LOAD] LoadResource({0}) from {1}", resourceId, requester.RequesterInfo);
 
                     // This starts as the caller's priority. When a live ancestor is found it is
                     // replaced with ancestor priority + 1, for example ancestor 5 gives 6.
@@ -129,7 +129,7 @@ namespace resourceserver
                         }
                         else
                         {
-                            logger.Log(TraceMessage.TraceLevel.Warn, "LoadResource({0}, ancestor: {1}) from [{2}], with ancestor request not existing, is this a Run'n'Break packer?", resourceId, ancestorId, requester.ToString());
+                            logger.Log(TraceMessage.TraceLevel.Warning, "LoadResource({0}, ancestor: {1}) from [{2}], with ancestor request not existing, is this a Run'n'Break packer?", resourceId, ancestorId, requester.ToString());
                         }
                     }
 
@@ -515,7 +515,7 @@ namespace resourceserver
             {
                 // The process name is only used to describe the requester. An exited or unknown
                 // process falls back to "Unknown process" and does not fail the batch.
-                var process = Process.GetProcessById((int)RemoteCallManager.GetCallingProcessID());
+                var process = System.Diagnostics.Process.GetProcessById((int)RemoteCallManager.GetCallingProcessID());
                 try
                 {
                     callingProcess = process.ProcessName;
@@ -691,7 +691,7 @@ namespace resourceserver
                 {
                     // Might be caused by Run'n'Break unpausing and starting a site with an already used monitor id,
                     //  but where the old monitor id has already been released.
-                    logger.Log(TraceMessage.TraceLevel.Warn, "AddMonitoredRuntimeResourceID thrown {0}", e.ToString());
+                    logger.Log(TraceMessage.TraceLevel.Warning, "AddMonitoredRuntimeResourceID thrown {0}", e.ToString());
                 }
             }
             finally
@@ -810,7 +810,7 @@ namespace resourceserver
                         Monitor.Exit(depRequest.finalizationLock);
                 }
 
-                logger.Log(TraceMessage.TraceLevel.Info, isRequestor ? "[STEP] NewDependency;{0}" : "[STEP] ExistingDependency;{0}", depRequest);
+                logger.Log(TraceMessage.TraceLevel.Information, isRequestor ? "[STEP] NewDependency;{0}" : "[STEP] ExistingDependency;{0}", depRequest);
                 var bdepRequest = depRequest as BuildableResourceRequest;
                 if (bdepRequest != null)
                 {
@@ -847,7 +847,7 @@ namespace resourceserver
                 request.BuildState = request.resumeState;
                 return StepOutcome.ProcessFurther;
             }
-            logger.Log(TraceMessage.TraceLevel.Info, "[STEP] WaitingDependencies;{0}", request);
+            logger.Log(TraceMessage.TraceLevel.Information, "[STEP] WaitingDependencies;{0}", request);
             // The wait start time is only stamped when the request really parks.
             request.dependencyWaitStartTime = Stopwatch.GetTimestamp();
             return StepOutcome.ShouldWait;

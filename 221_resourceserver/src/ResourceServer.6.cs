@@ -117,14 +117,14 @@ namespace resourceserver
                 }
                 while (Interlocked.CompareExchange(ref maxQueryTicks, max_new, max) != max);
 
-                // Outcomes other than Hit and Miss are counted as queries but belong to neither
+                // Outcomes other than Available and Unavailable are counted as queries but belong to neither
                 // the hit nor the miss total.
                 switch (queryOutcome)
                 {
-                    case ResourceCacheServer.QueryResult.Outcome.Hit:
+                    case ResourceCacheServer.QueryResult.Outcome.Available:
                         Interlocked.Increment(ref queryHits);
                         break;
-                    case ResourceCacheServer.QueryResult.Outcome.Miss:
+                    case ResourceCacheServer.QueryResult.Outcome.Unavailable:
                         Interlocked.Increment(ref queryMisses);
                         break;
                 }
@@ -365,7 +365,7 @@ namespace resourceserver
                     fullQueryDeps.Add(ResourceVersionID.Create(depId, depRequest.MD5));
                 }
 
-                logger.Log(TraceMessage.TraceLevel.Normal, "[STEP] QueryingCache;{0}", request);
+                logger.Log(TraceMessage.TraceLevel.Information, "[STEP] QueryingCache;{0}", request);
 
                 if (CouldQueryCacheForAvailability(request)) {
                     request.BuildState = BuildableResourceRequest.State.QueryingCache;
@@ -434,7 +434,7 @@ namespace resourceserver
                                 jobInfo.SetStopped(JobStatus.Downloaded,
                                     depInfo + request.GetRequesterInformation() + request.OutputMessage,
                                     request.ErrorMessage, TimeSpan.Zero, request.cacheState);
-                                logger.Log(TraceMessage.TraceLevel.Normal, "[STEP] Downloaded;{0}", request);
+                                logger.Log(TraceMessage.TraceLevel.Information, "[STEP] Downloaded;{0}", request);
                             }
                             else {
                                 var builder = new StringBuilder();
@@ -469,7 +469,7 @@ namespace resourceserver
                                 // A failed download falls back to local packing, not to a failed
                                 // request.
                                 request.BuildState = BuildableResourceRequest.State.ReadyForPacking;
-                                logger.Log(TraceMessage.TraceLevel.Normal, "[STEP] Download failed;{0}", request);
+                                logger.Log(TraceMessage.TraceLevel.Information, "[STEP] Download failed;{0}", request);
                             }
                             bo(jobInfo);
 
@@ -483,7 +483,7 @@ namespace resourceserver
                     }
                 );
 
-                logger.Log(TraceMessage.TraceLevel.Normal, "[STEP] BeginDownload;{0}", request);
+                logger.Log(TraceMessage.TraceLevel.Information, "[STEP] BeginDownload;{0}", request);
                 request.BuildState = BuildableResourceRequest.State.BeingDownloaded;
 
                 // The download runs on the download thread pool in the request's queue priority.
@@ -598,7 +598,7 @@ namespace resourceserver
                 using (new ScopeTimer(request.Stats.finalizeStepTime)) {
                     bool updateVersions;
                     lock (request.finalizationLock) { // Make sure parents don't add themselves right now, messing with our resumption logic.
-                        logger.Log(TraceMessage.TraceLevel.Normal, "STEP: Finalizing;{0}", request);
+                        logger.Log(TraceMessage.TraceLevel.Information, "STEP: Finalizing;{0}", request);
                         // A null Succeeded is treated as failure, so leftover output and
                         // build-info files are deleted and their cached MD5 entries are dropped.
                         if (!(request.Succeeded ?? false)) {
@@ -635,7 +635,7 @@ namespace resourceserver
                                 // state it was waiting in.
                                 bool lastDependency = parentRequest.NotifyNonPackingDependentRequestHasCompleted(request);
                                 if (lastDependency) {
-                                    logger.Log(TraceMessage.TraceLevel.Normal, "[STEP] Resumed;{0}", parentRequest);
+                                    logger.Log(TraceMessage.TraceLevel.Information, "[STEP] Resumed;{0}", parentRequest);
                                     switch (parentRequest.BuildState) {
                                         case BuildableResourceRequest.State.WaitingExistingDependencies:
                                             parentRequest.Stats.waitingForDynamicDependenciesTime.duration += Stopwatch.GetTimestamp() - parentRequest.dependencyWaitStartTime;

@@ -79,7 +79,7 @@ namespace resourceserver
                             // A mismatched ID is only logged and asserted, and the MD5 check below
                             // still runs.
                             if (buildInfo.ResourceVersionID.ID != request.resourceId) {
-                                logger.Log(TraceMessage.TraceLevel.WARNING, "Build info file {0} inconsistent", buildInfoFilePath);
+                                logger.Log(TraceMessage.TraceLevel.Warning, "Build info file {0} inconsistent", buildInfoFilePath);
                                 G2Debug.Assert(false);
                             }
                             var md5 = GetResourceMD5(request.resourceId);
@@ -94,7 +94,7 @@ namespace resourceserver
                             else
                             {
                                 logger.Log(
-                                    TraceMessage.TraceLevel.WARNING,
+                                    TraceMessage.TraceLevel.Warning,
                                     "Packed resource {0} actual MD5 different from MD5 stored in buildinfo file {1}",
                                     request.resourceId,
                                     buildInfoFilePath
@@ -106,7 +106,7 @@ namespace resourceserver
                     catch (Exception e)
                     {
                         logger.Log(
-                            TraceMessage.TraceLevel.ERROR,
+                            TraceMessage.TraceLevel.Error,
                             "Failed to read buildinfo file {0}: {1}.\nThis could be caused by an obsolete .buildinfo file. The resource will be repacked/downloaded and a new .buildinfo file written.",
                             buildInfoFilePath,
                             e.Message
@@ -118,8 +118,8 @@ namespace resourceserver
                         return SetupDependencyExtraction(
                             request,
                             request.ExistingDependencies,
-                            expectedState: BuildableResourceRequest.State.WaitingExistingDependencies,
-                            nextState: BuildableResourceRequest.State.AnalyzeExistingDependencies
+                            waitState: BuildableResourceRequest.State.WaitingExistingDependencies,
+                            completeState: BuildableResourceRequest.State.AnalyzeExistingDependencies
                         );
                     }
                 }
@@ -149,7 +149,7 @@ namespace resourceserver
 
         private void BeginPacking(BuildableResourceRequest request)
         {
-            logger.Log(TraceMessage.TraceLevel.DEBUG, "[STEP] BeginPacking;{0}", request);
+            logger.Log(TraceMessage.TraceLevel.Debug, "[STEP] BeginPacking;{0}", request);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace resourceserver
             {
                 string additionalInfo; // additional info string used with GetJobResult command
                 string brokenDown;       // breakdown of the status with potentially more info than additioninfo
-                logger.Log(TraceMessage.TraceLevel.DEBUG, "[STEP] PackingDone;{0}", request);
+                logger.Log(TraceMessage.TraceLevel.Debug, "[STEP] PackingDone;{0}", request);
                 brokenDown = stdOutput;
                 additionalInfo = errOutput;
                 // Both outputs are capped at 10 * 1024 * 1024 characters before being stored in
@@ -285,7 +285,7 @@ namespace resourceserver
                     }
                 }
                 request.jobInfo.SetStopped(
-                succeeded ? JobStatus.Completed : JobStatus.Failed,
+                succeeded ? JobStatus.Succeeded : JobStatus.Failed,
                 depInfo + request.GetRequesterInformation() + brokenDown,
                 additionalInfo,
                 packerIdleTime,
@@ -772,7 +772,7 @@ namespace resourceserver
                 }
                 catch (IOException ioe)
                 {
-                    logger.Log(TraceMessage.TraceLevel.ERROR, "[WARNING] unable to move {0} to {1} due to exception: {2}",
+                    logger.Log(TraceMessage.TraceLevel.Error, "[WARNING] unable to move {0} to {1} due to exception: {2}",
                         sourceFilename, targetFilename, ioe);
                     System.Threading.Thread.Sleep(msDelay);
                 }
@@ -792,7 +792,7 @@ namespace resourceserver
                 }
                 catch (IOException ioe)
                 {
-                    logger.Log(TraceMessage.TraceLevel.ERROR, "[WARNING] unable to delete {0} due to exception: {1}",
+                    logger.Log(TraceMessage.TraceLevel.Error, "[WARNING] unable to delete {0} due to exception: {1}",
                         filename, ioe);
                     System.Threading.Thread.Sleep(msDelay);
                 }
@@ -812,7 +812,7 @@ namespace resourceserver
                 }
                 catch (IOException ioe)
                 {
-                    logger.Log(TraceMessage.TraceLevel.ERROR, "[WARNING] unable to set write time for {0} due to exception: {1}",
+                    logger.Log(TraceMessage.TraceLevel.Error, "[WARNING] unable to set write time for {0} due to exception: {1}",
                         filename, ioe);
                     System.Threading.Thread.Sleep(msDelay);
                 }

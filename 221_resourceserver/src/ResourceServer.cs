@@ -65,7 +65,7 @@ namespace resourceserver
       private void AsyncUploadToCache(BuildableResourceRequest request)
     {
       if (request.IsOutOfDate) {
-        logger.Log(TraceMessage.TraceLevel.Info, "Dependencies for resource: \"{0}\" changed during of after the asset was build. Skipping upload.", request.resourceId);
+        logger.Log(TraceMessage.TraceLevel.Information, "Dependencies for resource: \"{0}\" changed during of after the asset was build. Skipping upload.", request.resourceId);
         return;
       }
 
@@ -82,14 +82,14 @@ namespace resourceserver
       }
 
       if (localFileInfo.Length > settings.cacheUploadMaxSize) {
-        logger.Log(TraceMessage.TraceLevel.Info, "Resource {0} is too big ({1}) to be cached. Skipping upload.", request.resourceId, localFileInfo.Length);
+        logger.Log(TraceMessage.TraceLevel.Information, "Resource {0} is too big ({1}) to be cached. Skipping upload.", request.resourceId, localFileInfo.Length);
         return;
       }
 
       var serializeDictionary = new Dictionary<ResourceCacheServerData.ContentType, byte[]>();
       try {
         using (var fs = localFileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read)) {
-          serializeDictionary[ResourceCacheServerData.ContentType.Data] = StreamUtil.ReadBytes(fs, fs.Length);
+          serializeDictionary[ResourceCacheServerData.ContentType.Resource] = StreamUtil.ReadBytes(fs, fs.Length);
         }
 
         using (var fs = buildInfoFileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read)) {
@@ -126,15 +126,15 @@ namespace resourceserver
       G2Debug.Assert(deps.Select(d => d.ID).Distinct().Count() == deps.Count);
 
       if (deps.Count > settings.cacheUploadMaxDependencies) {
-        logger.Log(TraceMessage.TraceLevel.Info, "Resource ({0}) has too many dependencies ({1}) to be cached. Skipping upload.", request.resourceId, deps.Count);
+        logger.Log(TraceMessage.TraceLevel.Information, "Resource ({0}) has too many dependencies ({1}) to be cached. Skipping upload.", request.resourceId, deps.Count);
         return;
       }
 
       // Build messages are encoded as ASCII, so any non-ASCII character is stored as '?'.
-      serializeDictionary[ResourceCacheServerData.ContentType.OutputMessage] = Encoding.ASCII.GetBytes(request.OutputMessage);
+      serializeDictionary[ResourceCacheServerData.ContentType.TextOutput] = Encoding.ASCII.GetBytes(request.OutputMessage);
       // The error message is stored only when the request has warnings.
       if (request.hasWarnings == true) {
-        serializeDictionary[ResourceCacheServerData.ContentType.ErrorMessage] = Encoding.ASCII.GetBytes(request.ErrorMessage);
+        serializeDictionary[ResourceCacheServerData.ContentType.ErrorOutput] = Encoding.ASCII.GetBytes(request.ErrorMessage);
       }
 
       var bytesToUpload = ResourceCacheServerData.Serialize(serializeDictionary);
@@ -142,7 +142,7 @@ namespace resourceserver
       // The out-of-date check runs again after reading and serializing, since a dependency can
       // change during that work and the files read may no longer match the recorded MD5s.
       if (request.IsOutOfDate) {
-        logger.Log(TraceMessage.TraceLevel.Info, "Dependencies for resource: \"{0}\" changed during or after the asset was build. Skipping upload.", request.resourceId);
+        logger.Log(TraceMessage.TraceLevel.Information, "Dependencies for resource: \"{0}\" changed during or after the asset was build. Skipping upload.", request.resourceId);
         return;
       }
 
@@ -157,9 +157,9 @@ namespace resourceserver
         this.resourceCacheServerProxy.ResourceUploaded(this.cacheClientGuid, uniqueId, request.resourceId, request.MD5, buildInfoMD5, deps);
         logger.Log(TraceMessage.TraceLevel.Debug, "[CACHE] Completed upload of {0}", request.resourceId);
       } catch (IOException e) {
-        logger.Log(TraceMessage.TraceLevel.Info, "[CACHE] IOException thrown while writing data to cache server for {0} during upload: {1}", request.resourceId, e);
+        logger.Log(TraceMessage.TraceLevel.Information, "[CACHE] IOException thrown while writing data to cache server for {0} during upload: {1}", request.resourceId, e);
       } catch (Exception e) {
-        logger.Log(TraceMessage.TraceLevel.Info, "[CACHE] Unknown exception thrown while uploading resource {0} to cache server: {1}", request.resourceId, e);
+        logger.Log(TraceMessage.TraceLevel.Information, "[CACHE] Unknown exception thrown while uploading resource {0} to cache server: {1}", request.resourceId, e);
       }
     }
       #endregion

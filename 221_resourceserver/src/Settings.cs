@@ -27,7 +27,7 @@ namespace resourceserver
 		
 		// internals
 		public string logFileName = "resourceserver.log";
-		public TraceMessage.TraceLevel logFileLevel = TraceMessage.TraceLevel.Log;
+		public TraceMessage.TraceLevel logFileLevel = TraceMessage.TraceLevel.Print;
 		public TraceMessage.TraceLevel traceSinkLevel = TraceMessage.TraceLevel.Warning;
 		
 		public HashSet<string> forbiddenCacheDownloadExtensions = new HashSet<string>();

@@ -355,6 +355,7 @@ namespace resourceserver
 
     public enum CacheState
     {
+        NotChecked,
         Inconclusive,
         CacheError,
         CacheUnrelatedError,

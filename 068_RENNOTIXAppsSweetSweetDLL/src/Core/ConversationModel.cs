@@ -604,7 +604,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
             }
         }
 
-        private XElement ToXml()
+        protected virtual XElement ToXml()
         {
             var utcNow = DateTime.UtcNow;
             var root = new XElement("Conversation", new XAttribute("Version", XmlModelVersion),

@@ -1,0 +1,6 @@
+namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
+{
+    public class FileOperationJournal
+    {
+    }
+}
