@@ -123,15 +123,15 @@ namespace RENNOTIX.Apps.Sweet.LoganImport
 
                     switch (result)
                     {
-                        case ImportResult.Success:
+                        case ImportState.Success:
                             Console.WriteLine("Import of '{0}' successful.", lang);
                             break;
-                        case ImportResult.Cancelled:
+                        case ImportState.Cancelled:
                             Console.WriteLine("Import of '{0}' cancelled!", lang);
                             // Cancelling stops the whole run, including languages not yet
                             // processed, and reports failure to the caller.
                             return false;
-                        case ImportResult.Error:
+                        case ImportState.Failure:
                             success = false;
                             Console.WriteLine("Encountered error(s) while importing '{0}':", lang);
                             foreach (var error in errors)

@@ -17,6 +17,12 @@ namespace RENNOTIX.Tools.Base
 			SingleQueue
 		}
 
+		public enum JoinPolicy
+		{
+			/// <summary>The threads end once every item queued before the Join has run.</summary>
+			WaitForAllCurrentlyOccupyingTasksToFinish
+		}
+
 		private readonly Thread[] threads;
 		private readonly Queue<Action> queue = new Queue<Action>();
 
@@ -32,6 +38,50 @@ namespace RENNOTIX.Tools.Base
 					CurrentUICulture = CultureInfo.InvariantCulture,
 					IsBackground = true
 				};
+			}
+		}
+
+		/// <summary>
+		/// Threads sharing one queue, started at once.
+		/// </summary>
+		public WorkerThreads(string name, int count)
+			: this(name, count, Option.SingleQueue)
+		{
+			Start();
+		}
+
+		public void SetPriority(ThreadPriority priority)
+		{
+			foreach (Thread thread in threads)
+			{
+				thread.Priority = priority;
+			}
+		}
+
+		/// <summary>
+		/// Signalled once the items queued before it have been taken and it is reached (with one
+		/// thread: once they have all run).
+		/// </summary>
+		public WaitHandle AddFence()
+		{
+			var fence = new ManualResetEvent(false);
+			Queue(() => fence.Set());
+			return fence;
+		}
+
+		public void Join(JoinPolicy policy)
+		{
+			lock (queue)
+			{
+				foreach (Thread thread in threads)
+				{
+					queue.Enqueue(null);
+				}
+				Monitor.PulseAll(queue);
+			}
+			foreach (Thread thread in threads)
+			{
+				thread.Join();
 			}
 		}
 
@@ -64,6 +114,10 @@ namespace RENNOTIX.Tools.Base
 						Monitor.Wait(queue);
 					}
 					work = queue.Dequeue();
+				}
+				if (work == null)
+				{
+					return;
 				}
 				work();
 			}

@@ -176,7 +176,16 @@ namespace RENNOTIX.Tools.Connection
 					return;
 				}
 
-				PostResult(this.site, this.callID, result);
+				// An INLINE function runs on the connection's receive thread, where Post may not be
+				// called; its result is posted from the thread pool, as the register ack is.
+				if (this.function.dispatcher is InlineDispatcher)
+				{
+					ThreadPoolHelper.QueueUserWorkItem(() => PostResult(this.site, this.callID, result));
+				}
+				else
+				{
+					PostResult(this.site, this.callID, result);
+				}
 
 				if (RemoteCallManager.Instance.settings.loggingEnabled)
 				{

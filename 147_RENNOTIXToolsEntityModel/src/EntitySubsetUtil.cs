@@ -60,6 +60,17 @@ namespace RENNOTIX.Tools.EntityModel
             public List<string> exposes = new List<string>(8);
             public List<string> exposesChildSet = new List<string>(8);
         }
+
+        /// <summary>
+        /// How an entity takes part in a subset; flags, combined per subset name.
+        /// </summary>
+        [Flags]
+        public enum EntitySubsetAccess : uint
+        {
+            Member = 1 << 0,
+            Exposed = 1 << 1,
+            ExposedChildSet = 1 << 2
+        }
         #endregion
 
         #region Public Methods

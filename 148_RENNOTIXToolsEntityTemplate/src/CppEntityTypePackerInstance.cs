@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using PropertyInfo = RENNOTIX.Tools.TypeSystem.PropertyInfo;
 
 namespace RENNOTIX.Tools.EntityTemplate
 {
@@ -139,7 +140,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 			BinarySerializationHelper.BinaryBulkSerializer instance = BinarySerializationHelper.GetStockBinaryBulkSerializer();
 			// The serializer writes into resourceHeader, so DataSize is set and the header written
 			// only after serialization.
-			byte[] data = instance.Serialize(serializableObject, littleEndian ? Endianness.LittleEndian : Endianness.BigEndian, resourceHeader);
+			byte[] data = instance.Serialize(serializableObject, littleEndian ? Endianness.Little : Endianness.Big, resourceHeader, null);
 			BinarySerializationHelper.ReleaseStockBinaryBulkSerializer(ref instance);
 			resourceHeader.DataSize = data.Length;
 

@@ -92,7 +92,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 					if (!properties.TryGetValue(property.Name, out first))
 						properties.Add(property.Name, new KeyValuePair<EntityType, ResourceID>(aspect, property.DataTypeID));
 					else if (!Equals(first.Value, property.DataTypeID))
-						conflicts.messages.Add(string.Format("property '{0}': {1} in {2}, {3} in {4}", property.Name, first.Value, first.Key.Name, property.DataTypeID, aspect.Name));
+						conflicts.messages.Add(string.Format("property '{0}': {1} in {2}, {3} in {4}", property.Name, first.Value, first.Key.TypeName, property.DataTypeID, aspect.TypeName));
 				}
 				foreach (var info in aspect.ExposedEntityInfos)
 				{
@@ -100,7 +100,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 					if (!exposed.TryGetValue(info.Name, out first))
 						exposed.Add(info.Name, new KeyValuePair<EntityType, string>(aspect, info.UpheldContract));
 					else if (first.Value != info.UpheldContract)
-						conflicts.messages.Add(string.Format("exposed entity '{0}': {1} in {2}, {3} in {4}", info.Name, first.Value, first.Key.Name, info.UpheldContract, aspect.Name));
+						conflicts.messages.Add(string.Format("exposed entity '{0}': {1} in {2}, {3} in {4}", info.Name, first.Value, first.Key.TypeName, info.UpheldContract, aspect.TypeName));
 				}
 			}
 			return conflicts.messages.Count == 0 ? null : conflicts;

@@ -505,7 +505,7 @@ namespace RENNOTIX.Tools.EntityTemplate {
         }
       }
 
-      foreach (PropertyInfo exposedProperty in entity.GetExposedPropertyInfos(entityTypes)) {
+      foreach (PropertyInfo exposedProperty in EntityModel.Util.GetExposedPropertyInfos(entity, entityTypes)) {
         // A name clash between a type property and an exposed property is fatal, because both
         // would share one key in the property table.
         if (entityInfo.properties.ContainsKey(exposedProperty.Name))
@@ -813,13 +813,13 @@ namespace RENNOTIX.Tools.EntityTemplate {
       PinInfo? result = entity.FindExposedInputPin(name);
       if (result.HasValue) {
         bool isPlaceholder = IsPinPlaceholder(entity, result.Value);
-        result = new PinInfo(name: result.Value.Name, displayName: result.Value.DisplayName, type: result.Value.DataTypeID, help: result.Value.HelpText, isPlaceholder: isPlaceholder);
+        result = new PinInfo(name: result.Value.Name, displayName: result.Value.DisplayName, type: result.Value.DataTypeID, helpText: result.Value.HelpText, isPlaceholder: isPlaceholder);
         if (!isPlaceholder) return result;
       }
       EntityType entityType;
       if (!entityTypes.TryGetValue(entity.TypeResource, out entityType)) return result;
       PinInfo x = default(PinInfo);
-      return entityType.TryGetInputPinInfo(name, ref x) ? x : result;
+      return entityType.TryGetInputPinInfo(name, out x) ? x : result;
     }
 
     public PinInfo? GetOutputPin(EntityData entity, string name) {
@@ -828,7 +828,7 @@ namespace RENNOTIX.Tools.EntityTemplate {
       EntityType entityType;
       if (!entityTypes.TryGetValue(entity.TypeResource, out entityType)) return default(PinInfo?);
       PinInfo x = default(PinInfo);
-      return entityType.TryGetOutputPinInfo(name, ref x) ? x : default(PinInfo?);
+      return entityType.TryGetOutputPinInfo(name, out x) ? x : default(PinInfo?);
     }
 
     public static EntityData FindTemplateRoot(EntityData templateSceneRoot, string subpath) {

@@ -433,7 +433,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 			var templateRootPath = sourceTemplate.RootParameters.IsNullOrEmpty()
 				? ""
 				: sourceTemplate.RootParameters.Substring(1, sourceTemplate.RootParameters.LastIndexOf('.') - 1);
-			EntityData templateRoot = readingContext.SceneRoot.FindTemplateRoot(templateRootPath);
+			EntityData templateRoot = EntityTemplateUtil.FindTemplateRoot(readingContext.SceneRoot, templateRootPath);
 			if (templateRoot == null)
 			{
 				if (this.ignoreTypeErrors)
@@ -453,7 +453,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 			}
 
 			// If this resource is an aspect, we need to replace the type that matches the template type with the template scene type
-			if (typeResource.IsAspectTypeResource())
+			if (AspectUtil.IsAspectTypeResource(typeResource))
 			{
 				// For a derived template, the aspect lists the resource it derives from, so that
 				// is what must be matched.
@@ -485,10 +485,10 @@ namespace RENNOTIX.Tools.EntityTemplate
 				// prims can't be templates
 				sourceTemplate = ResourceID.Empty;
 			}
-			else if (typeResource.IsAspectTypeResource())
+			else if (AspectUtil.IsAspectTypeResource(typeResource))
 			{
 				// get the template from the first type in the aspect type
-				sourceTemplate = GetTypeSourceTemplateFromTypeResourceId(typeResource.GetFirstType());
+				sourceTemplate = GetTypeSourceTemplateFromTypeResourceId(AspectUtil.GetFirstType(typeResource));
 			}
 			else if (!typeResource.InnermostSourceResourceID.Root.Extension.Equals("template", StringComparison.OrdinalIgnoreCase))
 			{
@@ -503,15 +503,15 @@ namespace RENNOTIX.Tools.EntityTemplate
 		/// </summary>
 		private ResourceID ReplaceTemplateResourceInAspectRecursive(ResourceID sourceId, ResourceID templateSourceResourceId, ResourceID templateSceneTypeResourceId)
 		{
-			if (sourceId.IsAspectTypeResource())
+			if (AspectUtil.IsAspectTypeResource(sourceId))
 			{
 				// The source id is an aspect, replace the children
-				var resourceToReplace = sourceId.GetTypeList(false)
+				var resourceToReplace = AspectUtil.GetTypeList(sourceId, false)
 					.Select(r => ReplaceTemplateResourceInAspectRecursive(r, templateSourceResourceId, templateSceneTypeResourceId)).ToList();
 
 				// Children are rebuilt in their original order, so the aspect keeps its type order
 				// with only the matching entry swapped.
-				return resourceToReplace.CreateAspectResourceID();
+				return AspectUtil.CreateAspectResourceID(resourceToReplace);
 			}
 			else if (sourceId.SourceResourceID == templateSourceResourceId)
 			{

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Moduleinfo;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.TypeSystem;

@@ -11,6 +11,7 @@ namespace RENNOTIX.Tools.G2Utility
         PC,
         Durango,
         PS4,
+        ConsoleEditor,
     }
     /// <summary>
     /// Immutable description of a platform; Name is lowercase and compared in the string indexer.

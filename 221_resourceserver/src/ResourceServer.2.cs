@@ -104,13 +104,13 @@ namespace resourceserver
 					throw new ApplicationException("Unable to open resource-config.ini. Check if the correct project is selected!", ex);
 				}
 
-				string RuntimeDirectory = projectPath.Replace("/", @"\") + @"\Runtime\";
+				string RuntimeDirectory = Path.Combine(projectPath, "Runtime") + Path.DirectorySeparatorChar;
 				EnsureDirectoryExists(RuntimeDirectory);
 
-				resourceServerDataFolder = projectPath.Replace("/", @"\") + @"\ResourceServerData\";
+				resourceServerDataFolder = Path.Combine(projectPath, "ResourceServerData") + Path.DirectorySeparatorChar;
 				EnsureDirectoryExists(resourceServerDataFolder);
 
-				temporaryFilesFolder = projectPath.Replace("/", @"\") + @"\Temp\";
+				temporaryFilesFolder = Path.Combine(projectPath, "Temp") + Path.DirectorySeparatorChar;
 				EnsureDirectoryExists(temporaryFilesFolder);
 
 				DataFolder = Path.Combine(RuntimeDirectory, dirPrefix);

@@ -376,8 +376,8 @@ namespace resourceserver
         {
             TimeSpan MinIntervalBetweenWrites = TimeSpan.FromMinutes(1);
 
-            string legacyCacheFileName = this.DataFolder + "\\derived_md5cache.gz"; // local cache
-            string serverCacheFileName = resourceServerDataFolder + "\\md5cache.gz";  // server upstream cache
+            string legacyCacheFileName = Path.Combine(this.DataFolder, "derived_md5cache.gz"); // local cache
+            string serverCacheFileName = Path.Combine(resourceServerDataFolder, "md5cache.gz");  // server upstream cache
 
             DateTime now = DateTime.Now;
             ReadMD5CacheFile(legacyCacheFileName);

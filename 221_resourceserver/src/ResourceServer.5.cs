@@ -921,36 +921,6 @@ namespace resourceserver
                 return StepOutcome.ProcessFurther;
             }
         }
-
-        private async Task<StepOutcome> ExtractExistingDependencies(BuildableResourceRequest request)
-        {
-            // The ancestry wait fields must be zero on entry because they are filled only by this
-            // step.
-            G2Debug.Assert(request.dependencyWaitForAncestryStart == 0, "dependencyWaitStartTime should have been reset before calling this step");
-            G2Debug.Assert(request.dependencyWaitForAncestryDuration == 0, "dependencyWaitDuration should have been reset before calling this step");
-
-            TimedScope timedScope = new TimedScope();
-            using (new ScopeTimer(timedScope))
-            {
-                using (new ScopeTimer(request.Stats.extractExistingDependenciesStepTime))
-                {
-                    request.dependencyWaitForAncestryStart = Stopwatch.GetTimestamp();
-                    // The await can suspend for a long time while existing dependencies are
-                    // collected, and this time is counted as ancestry wait.
-                    var dependencies = await packingDepMonitor.AddRequestTask(request);
-                    request.dependencyWaitForAncestryDuration += timedScope.duration;
-                    request.Stats.extractExistingDependenciesWaitTime.Increment(timedScope.duration);
-                    // The start stamp is reset to 0 once the wait is over, which marks the request
-                    // as no longer waiting on ancestry.
-                    request.dependencyWaitForAncestryStart = 0;
-
-                    request.existingDependencies = dependencies;
-                    request.Stats.existingDependencyCount += request.existingDependencies.Count;
-
-                    return SetupDependencyExtraction(request, request.existingDependencies, BuildableResourceRequest.State.WaitingExistingDependencies, BuildableResourceRequest.State.InformBuildRule);
-                }
-            }
-        }
         #endregion
     }
 }

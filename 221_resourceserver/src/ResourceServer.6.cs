@@ -551,7 +551,7 @@ namespace resourceserver
                     else {
                         // On failure the partial output is deleted. The build info is read only so
                         // that read errors get logged; its result is not used.
-                        RetryUtil.DeleteFile(requestFilePath, logger, backoffMs: 100, maxRetryCount: 5);
+                        RetryUtil.DeleteFile(requestFilePath, logger, msDelay: 100, retries: 5);
                         var temp = BuildInfo.ReadFromFileOrCreateErrorInfo(buildInfoFileName, buildInfoID, out string error);
                         if (error != null) {
                             logger.Log(TraceMessage.TraceLevel.Error, error);

@@ -291,7 +291,7 @@ namespace resourceserver
 				// single message.
 				pipeVS = new NamedPipeServerStream("ResourceServer.RuntimeResourceIDResolver", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
 			}
-			catch( IOException e )
+			catch( Exception e ) when( e is IOException || e is PlatformNotSupportedException )
 			{
 				TraceSink.TraceWarning( messageTag, "Couldn't create pipe for VSAddin, are you running multiple ResourceServer instances? The first instance will be resolving RIDs. Exception: {0}", e );
 				return false;

@@ -355,7 +355,6 @@ namespace resourceserver
 
     public enum CacheState
     {
-        NotChecked,
         Inconclusive,
         CacheError,
         CacheUnrelatedError,
@@ -369,6 +368,7 @@ namespace resourceserver
         NotInCacheUnknownReason, // precise reason could not be determined; no cache re-train
         Downloaded, // file was fetched from cache; no cache re-trin
         MD5Match,// build output hash of downloaded file equals build hash in build rule; do cache re-train
-        DownloadFailed // the build hash check for cache failed since it could not be downloaded
+        DownloadFailed, // the build hash check for cache failed since it could not be downloaded
+        NotChecked // the cache has not been asked yet
     }
 }

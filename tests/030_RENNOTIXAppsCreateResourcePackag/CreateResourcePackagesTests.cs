@@ -40,6 +40,8 @@ namespace Tests.CreateResourcePackages
 		public void TearDown()
 		{
 			listener.Stop();
+			Singleton<RemoteCallManager>.Instance.UnregisterFunction("LoadResource", "");
+			Singleton<RemoteCallManager>.Instance.UnregisterFunction("GetResourceMD5s", "");
 			Directory.Delete(project, true);
 		}
 

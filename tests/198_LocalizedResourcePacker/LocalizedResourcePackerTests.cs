@@ -29,15 +29,15 @@ namespace Tests.Packers
 				Assert.AreEqual(0, server.Pack(Packer, "assembly:/out/hello.pc_localized", "assembly:/loc/hello.localized", "-t:pc", out output), output);
 
 				byte[] packed = server.Packed("assembly/out/hello.pc_localized");
-				Assert.AreEqual("LOCR", Encoding.ASCII.GetString(packed, 0, 4));
-				// 1 category byte (Text) and 3 entries of language code and reference index; de uses en's reference.
+				Assert.AreEqual("RCOL", Encoding.ASCII.GetString(packed, 0, 4)); // "LOCR", written as a little-endian int
+				// 1 category byte (Text) and 3 entries of language code and reference index; de shares en's reference.
 				byte[] data = new byte[25];
 				System.Array.Copy(packed, packed.Length - 25, data, 0, 25);
 				Assert.AreEqual(1, data[0]);
 				Assert.AreEqual("en\0\0", Encoding.ASCII.GetString(data, 1, 4));
 				Assert.AreEqual("fr\0\0", Encoding.ASCII.GetString(data, 9, 4));
 				Assert.AreEqual("de\0\0", Encoding.ASCII.GetString(data, 17, 4));
-				Assert.AreEqual(new[] { 0, 1, 2 }, new[] { data[5], data[13], data[21] });
+				Assert.AreEqual(new byte[] { 0, 1, 0 }, new[] { data[5], data[13], data[21] });
 				CollectionAssert.Contains(server.Dependencies, "[assembly:/loc/hello_fr.textlist].pc_textlist");
 			}
 		}

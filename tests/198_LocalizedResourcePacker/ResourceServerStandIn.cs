@@ -24,7 +24,7 @@ namespace Tests.Packers
 		public readonly Dictionary<string, string> Files = new Dictionary<string, string>();
 		/// <summary>The dynamic dependencies the packer registered.</summary>
 		public readonly List<string> Dependencies = new List<string>();
-		static readonly string[] functions = { "LoadResource", "ConvertResourceIDToFilePath", "RegisterDynamicDependencies", "RegisterDynamicDependencyFiles" };
+		static readonly string[] functions = { "LoadResource", "ConvertResourceIDToFilePath", "RegisterDynamicDependencies", "RegisterDynamicDependencyFiles", "CreateResource" };
 		readonly string siteName = "ResourceServerStandIn_" + Guid.NewGuid().ToString("N");
 		readonly Socket socket;
 
@@ -47,6 +47,8 @@ namespace Tests.Packers
 				(ancestor, ids) => { lock (Dependencies) Dependencies.AddRange(ids.ConvertAll(id => id.ToString())); return true; }), siteName, RemoteCallManager.CallThreadPolicy.AnyThread);
 			RemoteCallManager.Instance.RegisterFunction("RegisterDynamicDependencyFiles", new GenericDelegates.Func<bool, ResourceID, List<string>>(
 				(ancestor, files) => { lock (Dependencies) Dependencies.AddRange(files); return true; }), siteName, RemoteCallManager.CallThreadPolicy.AnyThread);
+			RemoteCallManager.Instance.RegisterFunction("CreateResource", new GenericDelegates.Func<string, ResourceID>(
+				id => Path.Combine(Project, "derived", Uri.EscapeDataString(id.ToString()))), siteName, RemoteCallManager.CallThreadPolicy.AnyThread);
 			var server = new ServerConnection(socket);
 			new Thread(() =>
 			{
@@ -88,7 +90,20 @@ namespace Tests.Packers
 		/// <summary>Runs csrunpacker on the project: component, target, source, options.</summary>
 		public int Pack(string component, string target, string source, string options, out string output)
 		{
-			return ResourceProgramRunner.Run("csrunpacker.exe", "-ao ProjectPath \"" + Project + "\" " + component + " " + target + " " + source + " " + options, out output);
+			return Run("csrunpacker.exe", component + " " + target + " " + source + " " + options, out output);
+		}
+
+		/// <summary>Runs a program of bin/ on the project.</summary>
+		public int Run(string exeName, string arguments, out string output)
+		{
+			return ResourceProgramRunner.Run(exeName, "-ao ProjectPath \"" + Project + "\" " + arguments, out output);
+		}
+
+		/// <summary>What the packer wrote for a derived target (with ".packer_output" when written on a packer thread).</summary>
+		public byte[] PackedDerived(string id)
+		{
+			string path = Path.Combine(Project, "derived", Uri.EscapeDataString(id));
+			return File.ReadAllBytes(File.Exists(path) ? path : path + ".packer_output");
 		}
 
 		public byte[] Packed(string relativePath)

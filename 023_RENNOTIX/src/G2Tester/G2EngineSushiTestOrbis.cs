@@ -54,7 +54,7 @@ namespace G2Tester
             string orbisIp,
             string dumpParserPath,
             bool deploy = true) 
-            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.Win64, buildId, doMemTracking, runtimefolder, doCheckpointCycle, timeOut)
+            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC, buildId, doMemTracking, runtimefolder, doCheckpointCycle, timeOut)
         {
             this.orbisIp = orbisIp;
             this.dumpParserPath = dumpParserPath;

@@ -35,7 +35,7 @@ namespace G2Tester
         internal G2RemoteTest(string commandLineArguments, string appPath, ResourceID sceneId, string runtimeFolder,
                             uint? buildId, bool doMemTracking, bool doCheckpointCycle, bool doTestRendering, string remoteHost,
                             string psexecPath, string username, string password, int timeOut)
-            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.x86, buildId,
+            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC, buildId,
                    doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             this.remoteHost = remoteHost;

@@ -46,7 +46,7 @@ namespace G2Tester
         /// </summary>
         Regex rxExtractCoreDumpPath = new Regex("notifyAppCrash\\(\\).+coredumpPath=\\{(.+/)\\}.+coreFileName=\\{(.+orbisdmp)\\}", RegexOptions.Compiled | RegexOptions.Multiline | RegexOptions.IgnoreCase);
         public G2OrbisTester(string commandLineArguments, string appPath, ResourceID sceneId, string runtimefolder, uint? buildId, bool doMemTracking, bool doCheckpointCycle, int timeOut, string orbisIp, string dumpParserPath)
-            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.Orbis, buildId, doMemTracking, runtimefolder, doCheckpointCycle, timeOut)
+            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PS4, buildId, doMemTracking, runtimefolder, doCheckpointCycle, timeOut)
         {
             this.orbisIp = orbisIp;
             this.dumpParserPath = dumpParserPath;

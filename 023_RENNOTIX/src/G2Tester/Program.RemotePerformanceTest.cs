@@ -55,7 +55,7 @@ namespace G2Tester
         /// <param name="timeOut">Time out in millis</param>
         internal G2RemotePerformanceTest(string commandLineArguments, string appPath, ResourceID sceneId, string runtimeFolder, uint? buildId, bool doMemTracking, bool doCheckpointCycle, bool doTestRendering,
                                          string remoteHost, string psexecPath, string username, string password, int timeOut)
-            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.Orbis, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
+            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PS4, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             this.remoteHost = remoteHost;
             this.psexecPath = psexecPath;
@@ -153,7 +153,7 @@ namespace G2Tester
                         if (!msg.IsPinnedMessage)
                             Printer.PrintLine("[{0}] [{2}] {1}", msg.Level, msg.Body, msg.Channel);
 
-                        if (msg.Level == RENNOTIX.Tools.Trace.TraceMessage.TraceLevel.Info && msg.Channel.ToLowerInvariant() == "tcptracereceiver" &&
+                        if (msg.Level == RENNOTIX.Tools.Trace.TraceMessage.TraceLevel.Information && msg.Channel.ToLowerInvariant() == "tcptracereceiver" &&
                             !engineHasCrashed && msg.Body.ToLowerInvariant() == "connection closed.")
                         {
                             Printer.PrintError("TraceSink connection has terminated, engine likely died without a (stack-)trace");

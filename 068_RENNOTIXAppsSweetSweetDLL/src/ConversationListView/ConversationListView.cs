@@ -555,10 +555,10 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
 
             switch (conversationModel.ParentScript.CustomColumnsTypes[kvp.Key]) {
                 case "CheckBox":
-                    editorType = SortedListView.SortedListView.EditorType.CheckBox;
+                    editorType = SortedListView.SortedListView.EditorType.Checkbox;
                     break;
                 case "ComboBox":
-                    editorType = SortedListView.SortedListView.EditorType.DropDownList;
+                    editorType = SortedListView.SortedListView.EditorType.List;
                     List<string> enumValues;
                     // Choice values are registered only when the script defines a list for this
                     // column.

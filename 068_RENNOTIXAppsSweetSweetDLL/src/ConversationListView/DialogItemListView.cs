@@ -138,7 +138,7 @@ public class DialogItemListView
 		// created: script columns, then one per supported language, then Unique ID, then the
 		// visible custom columns.
 		int subItemIndex = 0;
-		if (conversationModel.ConversationType == ConversationType.Script)
+		if (conversationModel.ConversationType == ConversationModel.ConversationTypeEnum.Script)
 		{
 			item.SubItems[subItemIndex++].Text = model.Action;
 			item.SubItems[subItemIndex++].Text = model.CharacterName;

@@ -496,13 +496,13 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
             return database.ActorMixerHierarchy.GetItem(RalbetroActorMixerContainerGuid.Value) as RalbetroContainer;
         }
 
-        public RalbetroContainer GetRalbetroDialogItemEventsFolder(RalbetroDatabase database)
+        public VirtualFolder GetRalbetroDialogItemEventsFolder(RalbetroDatabase database)
         {
             if (RalbetroDialogItemEventsFolderGuid == null)
             {
                 return null;
             }
-            return database.Events.GetItem(RalbetroDialogItemEventsFolderGuid.Value) as RalbetroContainer;
+            return database.Events.GetItem(RalbetroDialogItemEventsFolderGuid.Value) as VirtualFolder;
         }
 
         public Event GetRalbetroPlayEvent(RalbetroDatabase database)

@@ -194,8 +194,8 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
       String[] addedLanguages = other.LanguageCodes.Except( LanguageCodes ).ToArray();
       String[] languagesToEdit = LanguageCodes.Except( removedLanguages ).Except( addedLanguages ).ToArray();
 
-      removedLanguages.ForEach( RemoveTranslation );
-      addedLanguages.ForEach( lang => AddTranslation( new DialogItemTranslation( other[lang] ) ) );
+      EnumerableUtil.ForEach( removedLanguages, RemoveTranslation );
+      EnumerableUtil.ForEach( addedLanguages, lang => AddTranslation( new DialogItemTranslation( other[lang] ) ) );
       foreach ( var lang in languagesToEdit )
       {
         translationLookup[lang].Text = other[lang].Text;
@@ -314,7 +314,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
     /// </summary>
     public void CommitDirtyTranslations( DateTime utcNow )
     {
-      this.ForEach( translation => CommitIfDirty( translation, utcNow ) );
+      EnumerableUtil.ForEach( this, translation => CommitIfDirty( translation, utcNow ) );
     }
 
     public bool Equals( DialogItemTranslations other )

@@ -704,8 +704,11 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
             return current as TemplateFolder;
         }
 
-        /// <summary>Makes the folder a target of the template (takes effect on reload).</summary>
-        public void SetTemplateLinkage(Template template, Folder folder, ErrorList issues)
+        /// <summary>
+        /// Makes the folder a target root of the template; the folder is replaced in the script by
+        /// its target root form, which is returned.
+        /// </summary>
+        public TemplateTargetRootFolder SetTemplateLinkage(Template template, Folder folder, ErrorList issues)
         {
             string path = GetLogicalPath(folder);
             if (!template.TargetPaths.Contains(path))
@@ -713,12 +716,22 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
                 template.TargetPaths.Add(path);
             }
             SaveTemplate(template, issues);
+            var targetRootFolder = new TemplateTargetRootFolder(folder.FolderPath, issues);
+            folders[folders.IndexOf(folder)] = targetRootFolder;
+            return targetRootFolder;
         }
 
-        public void RemoveTemplateLinkage(Template template, TemplateTargetRootFolder folder, ErrorList issues)
+        /// <summary>
+        /// Unlinks the target root from the template; it is replaced in the script by a plain
+        /// folder, which is returned.
+        /// </summary>
+        public Folder RemoveTemplateLinkage(Template template, TemplateTargetRootFolder folder, ErrorList issues)
         {
             template.TargetPaths.Remove(GetLogicalPath(folder));
             SaveTemplate(template, issues);
+            var plainFolder = new Folder(folder.FolderPath, issues);
+            folders[folders.IndexOf(folder)] = plainFolder;
+            return plainFolder;
         }
 
         private static void SaveTemplate(Template template, ErrorList issues)
@@ -740,6 +753,11 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
         public IEnumerable<ConversationModel> Conversations
         {
             get { return conversations; }
+        }
+
+        public ConversationModel this[int index]
+        {
+            get { return conversations[index]; }
         }
 
         public int ConversationCount

@@ -109,10 +109,12 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
         }
 
         /// <summary>
-        /// The folders in every target root that mirror the given template folder.
+        /// The items in every target root that mirror the given template folder or conversation.
         /// </summary>
-        public IEnumerable<ITemplateTargetItem> FindTargetItems(ScriptModel script, TemplateFolder templateFolder)
+        public IEnumerable<ITemplateTargetItem> FindTargetItems(ScriptModel script, ITemplateItem templateItem)
         {
+            var templateConversation = templateItem as ConversationModel;
+            var templateFolder = templateConversation != null ? script.GetParentFolder(templateConversation) : (Folder)templateItem;
             var templateChain = script.GetParentFoldersRecursive(templateFolder, true)
                 .TakeWhile(f => f is TemplateSubFolder).Reverse().ToList();
             foreach (var targetRoot in GetTargetRootFolders(script))
@@ -127,7 +129,16 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
                         break;
                     }
                 }
-                if (current is ITemplateTargetItem)
+                if (current != null && templateConversation != null)
+                {
+                    string name = targetRoot.GetChildObjectNameWithFolderSuffixAppended(templateConversation.Name);
+                    var conversation = script.GetChildConversations(current).FirstOrDefault(c => c.Name == name) as ITemplateTargetItem;
+                    if (conversation != null)
+                    {
+                        yield return conversation;
+                    }
+                }
+                else if (current is ITemplateTargetItem)
                 {
                     yield return (ITemplateTargetItem)current;
                 }

@@ -29,7 +29,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 
 			using (StreamWriter outputFile = new StreamWriter(path))
 			{
-				outputFile.Write(overview.ToString().NormalizeLineEndings());
+				outputFile.Write(StringUtil.NormalizeLineEndings(overview.ToString()));
 			}
 
 			// The cache holds counts from this run only, so it is emptied to make the next report

@@ -139,7 +139,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ExcelUtilities
       System.GC.Collect();
     }
 
-    public static EXL.Range GetLastCell(EXL.Worksheet ws) {
+    public static EXL.Range GetLastCell(this EXL.Worksheet ws) {
       EXL.Range rng = ws.Cells.SpecialCells(EXL.XlCellType.xlCellTypeLastCell, System.Type.Missing);
       return rng;
     }
@@ -265,7 +265,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ExcelUtilities
       };
       var ar = EXCEL_COLORS.Select(col =>GetCIE76Delta(FromInt( col), rgb)).ToArray();
       // Returns the 1-based ColorIndex of the closest palette entry; on ties the first match wins.
-      return ar.IndexOf(ar.Min()) + 1;
+      return EnumerableUtil.IndexOf(ar, ar.Min()) + 1;
     }
 
     /// <summary>

@@ -187,7 +187,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
                 // Values row 0 holds the first exported line, which sits on worksheet row 2 under
                 // the header, hence currentRow - 2. A dictionary key is a 0-based column, so a row
                 // that skips custom columns leaves those cells null.
-                dict.ForEach(kvp => { Values[currentRow - 2, kvp.Key] = kvp.Value; });
+                EnumerableUtil.ForEach(dict, kvp => { Values[currentRow - 2, kvp.Key] = kvp.Value; });
 
                 MarkOutOfDateTranslations(di);
 
@@ -246,7 +246,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
             // ToArray forces the lazy iterator once, so header cells are written a single time and
             // the array length fixes the column count of Values.
             var headerCells = CreateColumnHeaderCells(customColumns).ToArray();
-            headerCells.ForEach(SetCell);
+            EnumerableUtil.ForEach(headerCells, SetCell);
             return headerCells;
         }
 
@@ -342,7 +342,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
 
         private void AddDocumentProperties()
         {
-            DocumentProperties.ForEach(AddDocumentProperty);
+            EnumerableUtil.ForEach(DocumentProperties, AddDocumentProperty);
         }
 
         private void EnsureCellsAreReadable(double maxColumnWidth)

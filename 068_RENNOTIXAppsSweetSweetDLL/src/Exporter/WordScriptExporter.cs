@@ -103,5 +103,60 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
         protected override void DoExportDialogItem(DialogItemModel di)
         {
         }
+
+        /// <summary>
+        /// Starts each conversation on a new page with its name as a bold, centred heading.
+        /// </summary>
+        protected override void BeginExportConversation(ConversationModel conversation)
+        {
+            if (!isFirstExportedConversation)
+            {
+                object pageBreak = WdBreakType.wdPageBreak;
+                wordApp.Selection.InsertBreak(ref pageBreak);
+            }
+            isFirstExportedConversation = false;
+
+            wordApp.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphCenter;
+            wordApp.Selection.Font.Bold = 1;
+            wordApp.Selection.TypeText(conversation.Name);
+            wordApp.Selection.TypeParagraph();
+            wordApp.Selection.Font.Bold = 0;
+            wordApp.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphLeft;
+            wordApp.Selection.TypeParagraph();
+        }
+
+        /// <summary>
+        /// Saves the document to the export path, closes Word and puts the user's as-you-type
+        /// checks back.
+        /// </summary>
+        protected override bool DoEndExport(out string errorMsg)
+        {
+            errorMsg = String.Empty;
+            bool success = true;
+            try
+            {
+                wordDoc.SaveAs(ref saveAsFile, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing,
+                    ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing);
+            }
+            catch (IOException e)
+            {
+                errorMsg = e.Message;
+                success = false;
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                errorMsg = e.Message;
+                success = false;
+            }
+            finally
+            {
+                wordApp.Options.CheckGrammarAsYouType = grammarCheckState;
+                wordApp.Options.CheckSpellingAsYouType = spellCheckState;
+                wordDoc.Close(ref oFalse, ref oMissing, ref oMissing);
+                wordApp.Quit(ref oFalse, ref oMissing, ref oMissing);
+                Utilities.ClobberRuntimeCallableWrappers(wordDoc, wordApp);
+            }
+            return success;
+        }
     }
 }

@@ -13,5 +13,6 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Importer
         /// The import failed.
         /// </summary>
         Failure = 1,
+        Cancelled = 2,
     }
 }

@@ -151,7 +151,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
                 WorkUnit workUnit = item as WorkUnit;
 
                 // Standard work units are roots of the hierarchy.
-                if (workUnit.PersistMode == WorkUnit.WorkUnitPersistMode.Standard)
+                if (workUnit.PersistMode == WorkUnit.WorkUnitPersistMode.Standalone)
                 {
                     return null;
                 }

@@ -30,7 +30,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
                 return true;
             }
 
-            var exporter = Exporter.Instance;
+            var exporter = G2RalbetroDataExporterAPI.Exporter.Instance;
 
             // UnInit before Init so a previous session left open on the singleton does not carry
             // over into this project.

@@ -37,7 +37,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
 		/// <summary>
 		/// Informational messages are collected here and do not affect Succeeded.
 		/// </summary>
-		private ErrorList log = new ErrorList(true, TraceMessage.TraceLevel.Info);
+		private ErrorList log = new ErrorList(true, TraceMessage.TraceLevel.Information);
 
 		public ScriptModel Script { get { return script; } }
 		private ScriptModel script;
@@ -955,12 +955,12 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
 			// search the container for any existing container of the same name
 			RalbetroContainer container = parentContainer.ChildrenWithNames.OfType<RalbetroContainer>().FirstOrDefault(item => item.Name == name);
 
-			// Only a work unit whose persist mode is not Default is resolved to its nested work
+			// Only a work unit whose persist mode is not Standalone is resolved to its nested work
 			// unit. If that nested unit is missing, the stale reference is removed from the parent
 			// and a fresh container is created instead.
 			if (container is WorkUnit) {
 				var workUnit = (WorkUnit) container;
-				if (workUnit.PersistMode != WorkUnit.WorkUnitPersistMode.Default) {
+				if (workUnit.PersistMode != WorkUnit.WorkUnitPersistMode.Standalone) {
 					G2Debug.Assert(workUnit.PersistMode == WorkUnit.WorkUnitPersistMode.Reference, "work unit as a child of " + "another item must be Reference");
 					WorkUnit nestedWorkUnit = collection.GetNestedWorkUnit(workUnit);
 					if (nestedWorkUnit == null) {

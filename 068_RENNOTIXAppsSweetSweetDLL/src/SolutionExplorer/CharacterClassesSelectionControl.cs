@@ -135,7 +135,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
         // The query runs only when enumerated, so it reflects the checkboxes at that moment.
         // Filtering to CheckBox skips the hint label.
         var checkboxes = characterClassesGroupBox.Controls.
-          ToArray().
+          Cast<Control>().
           Where(control => control is CheckBox).
           Cast<CheckBox>();
 

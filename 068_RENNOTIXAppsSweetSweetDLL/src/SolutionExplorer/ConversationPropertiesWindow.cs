@@ -41,7 +41,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
             nameTextBox.Text = script.GetLogicalPath(conversation);
 
             // Init Ralbetro group box
-            if (conversation.ConversationType == ConversationType.Conversation)
+            if (conversation.ConversationType == ConversationModel.ConversationTypeEnum.Conversation)
             {
                 ralbetroGroupBox.Enabled = isEditable && !(conversation is TemplateTargetConversationModel);
 

@@ -1119,7 +1119,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
 
 					// Queued to run after this handler returns, so the sort happens once the
 					// renames and the icon refresh are done.
-					this.BeginInvoke((Action)(() =>
+					this.BeginInvoke((System.Action)(() =>
 					{
 						var parentNode = selectedNode.Parent;
 						SortChildren(parentNode);
@@ -1632,7 +1632,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
 			// An explicit stack is used instead of AllTreeNodes because nodes are removed during
 			// this walk. Only popped conversation nodes are removed, and none of their children
 			// are on the stack.
-			Stack<TreeNode> nodeToVisit = new Stack<TreeNode>(treeView.Nodes.AsEnumerableOf<TreeNode>());
+			Stack<TreeNode> nodeToVisit = new Stack<TreeNode>(treeView.Nodes.Cast<TreeNode>());
 			// Maps the displayed language name back to its code; an unmatched name falls back to
 			// an empty code.
 			string selectedItemCode = LoadedScript.SupportedLanguages
@@ -1651,7 +1651,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
 				// the filter empties them.
 				if (currentConv == null)
 				{
-					currentTNode.Nodes.AsEnumerableOf<TreeNode>()
+					currentTNode.Nodes.Cast<TreeNode>()
 							.Run(node => nodeToVisit.Push(node));
 					continue;
 				}
@@ -2465,7 +2465,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
 		private static void SortChildren(TreeNode parent)
 		{
 			// copy the array to leave the underlying one untouched
-			var items = new List<TreeNode>(parent.Nodes.AsEnumerableOf<TreeNode>());
+			var items = new List<TreeNode>(parent.Nodes.Cast<TreeNode>());
 
 			items.Sort((TreeNode a, TreeNode b) =>
 				{

@@ -282,8 +282,8 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ViewManager
 
         private void ReloadViews(IEnumerable<ConversationScriptWriterDockedView> scriptViews, IEnumerable<ConversationListView.ConversationListView> listViews)
         {
-            scriptViews.ForEach(v => v.View.ReloadData());
-            listViews.ForEach(v => v.ReloadData());
+            EnumerableUtil.ForEach(scriptViews, v => v.View.ReloadData());
+            EnumerableUtil.ForEach(listViews, v => v.ReloadData());
         }
 
         private void ConversationScriptViewDisposed(object sender, EventArgs e)

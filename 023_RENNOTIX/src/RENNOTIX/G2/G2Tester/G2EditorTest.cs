@@ -41,7 +41,7 @@ namespace RENNOTIX.G2.G2Tester
         private TraceSinkReader traceReader;
 
         public G2EditorTest(string commandLineArguments, string appPath, ResourceID sceneId, string runtimefolder,uint? buildId, bool doMemTracking, bool doCheckpointCycle, int timeOut, bool supressCrashDialogue)
-            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC_64, buildId, doMemTracking, runtimefolder, doCheckpointCycle, timeOut)
+            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC, buildId, doMemTracking, runtimefolder, doCheckpointCycle, timeOut)
         {
             this.supressCrashDialogue = supressCrashDialogue;
         }

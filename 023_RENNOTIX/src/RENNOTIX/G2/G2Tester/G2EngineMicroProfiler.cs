@@ -14,7 +14,7 @@ namespace RENNOTIX.G2.G2Tester
         private bool microProfileDumped;
         private string microProfilePath = "";
         internal G2EngineMicroProfiler(string commandLineArguments, string appPath, ResourceID sceneId, string runtimeFolder,uint? buildId, bool doMemTracking, bool doCheckpointCycle, int timeOut)
-            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC_64, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
+            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             // Argument text is appended directly after the caller's arguments, so those must end
             // in a space for the first -ao to parse as its own argument.

@@ -14,7 +14,7 @@ namespace RENNOTIX.G2.G2Tester
         private bool dialogTestDone;
         private string blockOpen = "";
         internal G2EngineSushiAudioTest(string commandLineArguments, string appPath, ResourceID sceneId, string runtimeFolder,uint? buildId, bool doMemTracking, bool doCheckpointCycle, int timeOut)
-            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC_64, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
+            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             // The format string is built by concatenation, so braces in the caller's arguments
             // would break string.Format.

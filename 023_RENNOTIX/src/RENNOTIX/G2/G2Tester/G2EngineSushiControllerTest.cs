@@ -26,7 +26,7 @@ namespace RENNOTIX.G2.G2Tester
         internal G2EngineSushiControllerTest(string commandLineArguments,
            string appPath, ResourceID sceneId,
            string runtimeFolder, uint? buildId,
-           bool doMemTracking, bool doCheckpointCycle, int timeOut, string controllerPath, string testDefinitionPath) : base(commandLineArguments, appPath, sceneId, TargetPlatformID.Win64,
+           bool doMemTracking, bool doCheckpointCycle, int timeOut, string controllerPath, string testDefinitionPath) : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC,
                buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             // Adds the scene and trace-print switches to the caller's arguments; Trim drops the

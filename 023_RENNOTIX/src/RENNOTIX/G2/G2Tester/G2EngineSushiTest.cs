@@ -19,7 +19,7 @@ namespace RENNOTIX.G2.G2Tester
 		internal G2EngineSushiTest(string commandLineArguments,
 						  string appPath, ResourceID sceneId,
 						  string runtimeFolder, uint? buildId,
-						  bool doMemTracking, bool doCheckpointCycle, bool doTestRendering, int timeOut) : base(commandLineArguments, appPath, sceneId, TargetPlatformID.Win64, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
+						  bool doMemTracking, bool doCheckpointCycle, bool doTestRendering, int timeOut) : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
 		{
 			// The bool values are formatted as "True" or "False".
 			CommandLineArguments = string.Format(@"{0} -ao SCENE_FILE ""{1}"" " +

@@ -34,7 +34,7 @@ namespace RENNOTIX.G2.G2Tester
         internal G2EngineSushiTestDurango(string commandLineArguments, string appPath, ResourceID sceneId,
             string runtimeFolder,
             uint? buildId, bool doMemTracking, bool doCheckpointCycle, bool doTestRendering, string XBoneIP, int timeOut)
-            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.Win64, buildId, doMemTracking, runtimeFolder,
+            : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC, buildId, doMemTracking, runtimeFolder,
                 doCheckpointCycle, timeOut)
         {
             // The first address of this host is passed as TRACE_SINK, so the order

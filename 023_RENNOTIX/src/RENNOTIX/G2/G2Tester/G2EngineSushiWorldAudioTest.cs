@@ -19,7 +19,7 @@ namespace RENNOTIX.G2.G2Tester
         private bool dialogTestDone = false;
 
         internal G2EngineSushiWorldAudioTest(string commandLineArguments, string appPath, ResourceID sceneId, string runtimeFolder, uint? buildId, bool doMemTracking, bool doCheckpointCycle, int timeOut)
-            : base(commandLineArguments, appPath, sceneId, Tools.G2Utility.TargetPlatformID.Win64, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
+            : base(commandLineArguments, appPath, sceneId, Tools.G2Utility.TargetPlatformID.PC, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             // SceneId is substituted into the existing arguments; a '{' or '}' in the original
             // arguments would break the format string.

@@ -20,7 +20,7 @@ namespace RENNOTIX.G2.G2Tester
         readonly bool doTestRendering;
 
         internal G2EngineTest(string commandLineArguments, string appPath, ResourceID sceneId, string runtimeFolder, uint? buildId, bool doMemTracking, bool doCheckpointCycle, bool doTestRendering, int timeOut)
-            : base(commandLineArguments, appPath, sceneId, Tools.G2Utility.TargetPlatformID.Win64, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
+            : base(commandLineArguments, appPath, sceneId, Tools.G2Utility.TargetPlatformID.PC, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             this.doTestRendering = doTestRendering;
         }

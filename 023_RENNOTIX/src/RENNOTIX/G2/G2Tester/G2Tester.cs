@@ -1195,7 +1195,7 @@ namespace RENNOTIX.G2.G2Tester
         timeout = timeout * 1000;
       }
 
-      G2EngineMicroProfiler test = new G2EngineMicroProfiler(commandLineArguments, directory, sceneId, runtime: "", buildId: 0, memoryTracker: false, cycleCheckpoints: false, timeout: timeout);
+      G2EngineMicroProfiler test = new G2EngineMicroProfiler(commandLineArguments, directory, sceneId, runtimeFolder: "", buildId: 0, doMemTracking: false, doCheckpointCycle: false, timeOut: timeout);
       test.Start();
     }
 

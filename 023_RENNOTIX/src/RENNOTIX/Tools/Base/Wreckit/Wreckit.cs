@@ -1,0 +1,3 @@
+namespace RENNOTIX.Tools.Base.Wreckit
+{
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+using RENNOTIX.Tools.G2Utility;
+
+namespace resourceserver
+{
+	static class Program
+	{
+		/// <summary>
+		/// Starts the resource server on the project (-ao ProjectPath "folder") and shows its window;
+		/// with -ao NonInteractiveMode 1 it serves without a window until it stops listening.
+		/// </summary>
+		[STAThread]
+		static int Main(string[] args)
+		{
+			Application.EnableVisualStyles();
+			Application.SetCompatibleTextRenderingDefault(false);
+
+			G2Application application = new G2Application(args, "Code-Core", false, false);
+			Environment.CurrentDirectory = BuildPath.Path;
+
+			ResourceServer server = ResourceServer.Instance;
+			if (!server.IsInitialized)
+				return -1;
+			server.Start();
+
+			if (application.NonInteractiveMode)
+			{
+				while (server.IsRunning())
+					Thread.Sleep(1000);
+			}
+			else
+			{
+				new Gui(server).Run();
+			}
+			server.Stop();
+			return 0;
+		}
+	}
+}
