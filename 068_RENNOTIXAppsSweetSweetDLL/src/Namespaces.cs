@@ -6,11 +6,3 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Models
 namespace RENNOTIX.Apps.Sweet.SweetDLL.Helpers
 {
 }
-
-namespace G2Tools
-{
-}
-
-namespace TRC
-{
-}

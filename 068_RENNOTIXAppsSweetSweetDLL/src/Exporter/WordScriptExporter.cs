@@ -5,7 +5,6 @@ using System.Reflection;
 using System.IO;
 using Microsoft.Office.Interop.Word;
 using RENNOTIX.Apps.Sweet.SweetDLL.Core;
-using TRC;
 using Object = System.Object;
 
 namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter

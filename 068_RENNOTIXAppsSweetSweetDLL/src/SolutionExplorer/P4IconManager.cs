@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using G2Tools;
 using RENNOTIX.Apps.Sweet.SweetDLL.Core;
 using RENNOTIX.Apps.Sweet.SweetDLL.Exporter;
 using RENNOTIX.Tools.Base;
