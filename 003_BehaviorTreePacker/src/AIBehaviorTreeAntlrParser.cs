@@ -84,7 +84,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
 	public void Error( string msg, params object [] args )
 	{
-		throw new RecognitionException( string.Format( msg, args ), this.Input );
+		throw new RecognitionException( string.Format( msg, args ), this.input );
 	}
 
     public AIBehaviorTreeAntlrParser(ITokenStream input)
@@ -357,7 +357,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_string_value_in_constant898);
                     	sval = string_value();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
                     	result = sval;
                     }
@@ -508,7 +508,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_constant_in_argument982);
                     	c = constant();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
                     	result = c;
                     }
@@ -517,7 +517,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_dynamic_variable_in_argument989);
                     	v = dynamic_variable();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
                     	result = v;
                     }
@@ -526,7 +526,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_scene_reference_in_argument996);
                     	h = scene_reference();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
                     	result = h;
                     }
@@ -567,7 +567,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	    PushFollow(FOLLOW_argument_in_arguments1016);
             	    x = argument();
-            	    state.followingStackPointer--;
+            	    state._fsp--;
 
             	    Match(input,53,FOLLOW_53_in_arguments1018); 
             	    result.Add(x);
@@ -575,7 +575,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	PushFollow(FOLLOW_argument_in_arguments1027);
             	y = argument();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
             	result.Add(y);
             }
@@ -620,7 +620,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	        {
             	        	PushFollow(FOLLOW_arguments_in_invocation1049);
             	        	args = arguments();
-            	        	state.followingStackPointer--;
+            	        	state._fsp--;
 
             	        }
             	        break;
@@ -755,7 +755,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	        {
             	        	PushFollow(FOLLOW_dynamic_variable_in_condition1112);
             	        	dynamic_variable3 = dynamic_variable();
-            	        	state.followingStackPointer--;
+            	        	state._fsp--;
 
             	        	Match(input,56,FOLLOW_56_in_condition1114); 
             	        }
@@ -781,7 +781,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	        {
             	        	PushFollow(FOLLOW_condition_modifiers_in_condition1118);
             	        	condition_modifiers2 = condition_modifiers();
-            	        	state.followingStackPointer--;
+            	        	state._fsp--;
 
             	        }
             	        break;
@@ -790,7 +790,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	PushFollow(FOLLOW_invocation_in_condition1121);
             	invocation1 = invocation();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
 
             														result = BehaviorTreeParser.Instance.ResolveCondition(invocation1, condition_modifiers2, dynamic_variable3, this);
@@ -829,7 +829,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	    PushFollow(FOLLOW_condition_in_conditions1141);
             	    x = condition();
-            	    state.followingStackPointer--;
+            	    state._fsp--;
 
             	    Match(input,53,FOLLOW_53_in_conditions1143); 
             	    result.Add(x);
@@ -837,7 +837,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	PushFollow(FOLLOW_condition_in_conditions1152);
             	y = condition();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
             	result.Add(y);
             }
@@ -868,7 +868,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             {
             	PushFollow(FOLLOW_invocation_in_behavior1170);
             	invocation4 = invocation();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
 
             									result = BehaviorTreeParser.Instance.ResolveBehavior(invocation4, this);
@@ -934,7 +934,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	        	        {
             	        	        	PushFollow(FOLLOW_conditions_in_conditional_subtree1197);
             	        	        	conditions6 = conditions();
-            	        	        	state.followingStackPointer--;
+            	        	        	state._fsp--;
 
             	        	        }
             	        	        break;
@@ -949,7 +949,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	PushFollow(FOLLOW_subtree_in_conditional_subtree1204);
             	subtree5 = subtree();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
 
             													result = subtree5;
@@ -992,7 +992,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_behavior_in_subtree1228);
                     	behavior7 = behavior();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
 
                     										result.Behaviors.Add(behavior7);
@@ -1002,7 +1002,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_sequence_in_subtree1238);
                     	sequence8 = sequence();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
 
                     										result.Behaviors.Add(sequence8);
@@ -1012,7 +1012,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_select_in_subtree1248);
                     	select9 = select();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
 
                     										result = select9;
@@ -1022,7 +1022,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_match_in_subtree1260);
                     	match10 = match();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
 
                     										result.Behaviors.Add(match10);
@@ -1032,7 +1032,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_include_in_subtree1273);
                     	include11 = include();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
 
                     										result = include11 ?? new BehaviorTree.ConditionScope();
@@ -1042,7 +1042,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_situation_in_subtree1284);
                     	situation12 = situation();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
 
                     										result = situation12 != null ? situation12.result : null;
@@ -1101,7 +1101,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	    PushFollow(FOLLOW_conditional_subtree_in_select1308);
             	    x = conditional_subtree();
-            	    state.followingStackPointer--;
+            	    state._fsp--;
 
 
             	    										result.Behaviors.Add(x);
@@ -1178,7 +1178,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	        	    PushFollow(FOLLOW_behavior_in_sequence1334);
             	        	    x = behavior();
-            	        	    state.followingStackPointer--;
+            	        	    state._fsp--;
 
             	        	    										result.Behaviors.Add(x);
             	        	} while (true);
@@ -1203,7 +1203,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	        	    PushFollow(FOLLOW_behavior_in_sequence1348);
             	        	    x = behavior();
-            	        	    state.followingStackPointer--;
+            	        	    state._fsp--;
 
             	        	    Match(input,53,FOLLOW_53_in_sequence1350); 
 
@@ -1213,7 +1213,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	        	PushFollow(FOLLOW_behavior_in_sequence1359);
             	        	y = behavior();
-            	        	state.followingStackPointer--;
+            	        	state._fsp--;
 
 
             	        										result.Behaviors.Add(y);
@@ -1253,7 +1253,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	Match(input,54,FOLLOW_54_in_match1379); 
             	PushFollow(FOLLOW_string_value_in_match1381);
             	n = string_value();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
             	Match(input,55,FOLLOW_55_in_match1383); 
 
@@ -1287,7 +1287,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	Match(input,54,FOLLOW_54_in_include1402); 
             	PushFollow(FOLLOW_string_value_in_include1404);
             	n = string_value();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
             	Match(input,55,FOLLOW_55_in_include1406); 
 
@@ -1307,7 +1307,7 @@ public class AIBehaviorTreeAntlrParser : Parser
     }
     // $ANTLR end "include"
 
-    public class situation_return : ParserRuleReturnScope
+    public class situation_return : ParserRuleReturnScope<IToken>
     {
         public BehaviorTree.ConditionScope result = new BehaviorTree.ConditionScope();
         public List<object> insides = new List<object>();
@@ -1331,12 +1331,12 @@ public class AIBehaviorTreeAntlrParser : Parser
             	Match(input,54,FOLLOW_54_in_situation1432); 
             	PushFollow(FOLLOW_string_value_in_situation1436);
             	n = string_value();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
             	Match(input,53,FOLLOW_53_in_situation1438); 
             	PushFollow(FOLLOW_dynamic_variable_in_situation1442);
             	v = dynamic_variable();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
             	Match(input,55,FOLLOW_55_in_situation1444); 
             	int alt18 = 2;
@@ -1374,7 +1374,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	        	        {
             	        	        	PushFollow(FOLLOW_conditions_in_situation1451);
             	        	        	con = conditions();
-            	        	        	state.followingStackPointer--;
+            	        	        	state._fsp--;
 
             	        	        }
             	        	        break;
@@ -1412,7 +1412,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	    PushFollow(FOLLOW_situation_inside_in_situation1461);
             	    x = situation_inside();
-            	    state.followingStackPointer--;
+            	    state._fsp--;
 
             	    retval.insides.Add(x);
             	} while (true);
@@ -1497,7 +1497,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_conditional_subtree_in_situation_inside1485);
                     	c = conditional_subtree();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
                     	result = c;
                     }
@@ -1506,7 +1506,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_phase_in_situation_inside1492);
                     	p = phase();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
                     	result = p;
                     }
@@ -1569,7 +1569,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	    PushFollow(FOLLOW_phase_inside_in_phase1525);
             	    x = phase_inside();
-            	    state.followingStackPointer--;
+            	    state._fsp--;
 
 
             	    												result.Behaviors.Add(x);
@@ -1635,7 +1635,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_conditional_subtree_in_phase_inside1549);
                     	c = conditional_subtree();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
                     	result = c;
                     }
@@ -1644,7 +1644,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                     {
                     	PushFollow(FOLLOW_role_in_phase_inside1556);
                     	p = role();
-                    	state.followingStackPointer--;
+                    	state._fsp--;
 
                     	result = p;
                     }
@@ -1695,7 +1695,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	        	Match(input,54,FOLLOW_54_in_role1579); 
             	        	PushFollow(FOLLOW_dynamic_variable_in_role1583);
             	        	v = dynamic_variable();
-            	        	state.followingStackPointer--;
+            	        	state._fsp--;
 
             	        	Match(input,55,FOLLOW_55_in_role1585); 
             	        }
@@ -1706,7 +1706,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             	Match(input,67,FOLLOW_67_in_role1590); 
             	PushFollow(FOLLOW_conditional_subtree_in_role1594);
             	x = conditional_subtree();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
             	int index = Tree.RoleIndex++;
             										x.Conditions.Add( BehaviorTreeParser.Instance.ResolveCondition( new BehaviorTree.Invocation( "HasRole", new object[] { index }	), 0, v, this ) );
@@ -1763,7 +1763,7 @@ public class AIBehaviorTreeAntlrParser : Parser
 
             	    		PushFollow(FOLLOW_conditional_subtree_in_root1613);
             	    		x = conditional_subtree();
-            	    		state.followingStackPointer--;
+            	    		state._fsp--;
 
 
             	    				result.Behaviors.Add(x);
@@ -1796,7 +1796,7 @@ public class AIBehaviorTreeAntlrParser : Parser
             {
             	PushFollow(FOLLOW_root_in_main1633);
             	root15 = root();
-            	state.followingStackPointer--;
+            	state._fsp--;
 
 
             			  Tree.Root = root15;
@@ -1903,7 +1903,7 @@ public class AIBehaviorTreeAntlrParser : Parser
     static readonly char[] DFA3_max = DFA.UnpackEncodedStringToUnsignedChars(DFA3_maxS);
     static readonly short[] DFA3_accept = DFA.UnpackEncodedString(DFA3_acceptS);
     static readonly short[] DFA3_special = DFA.UnpackEncodedString(DFA3_specialS);
-    static readonly short[][] DFA3_transition = DFA.UnpackEncodedStringArray(DFA3_transitionS);
+    static readonly short[][] DFA3_transition = Array.ConvertAll(DFA3_transitionS, DFA.UnpackEncodedString);
 
     protected class DFA3 : DFA
     {
@@ -2005,7 +2005,7 @@ public class AIBehaviorTreeAntlrParser : Parser
     static readonly char[] DFA8_max = DFA.UnpackEncodedStringToUnsignedChars(DFA8_maxS);
     static readonly short[] DFA8_accept = DFA.UnpackEncodedString(DFA8_acceptS);
     static readonly short[] DFA8_special = DFA.UnpackEncodedString(DFA8_specialS);
-    static readonly short[][] DFA8_transition = DFA.UnpackEncodedStringArray(DFA8_transitionS);
+    static readonly short[][] DFA8_transition = Array.ConvertAll(DFA8_transitionS, DFA.UnpackEncodedString);
 
     protected class DFA8 : DFA
     {
@@ -2091,7 +2091,7 @@ public class AIBehaviorTreeAntlrParser : Parser
     static readonly char[] DFA11_max = DFA.UnpackEncodedStringToUnsignedChars(DFA11_maxS);
     static readonly short[] DFA11_accept = DFA.UnpackEncodedString(DFA11_acceptS);
     static readonly short[] DFA11_special = DFA.UnpackEncodedString(DFA11_specialS);
-    static readonly short[][] DFA11_transition = DFA.UnpackEncodedStringArray(DFA11_transitionS);
+    static readonly short[][] DFA11_transition = Array.ConvertAll(DFA11_transitionS, DFA.UnpackEncodedString);
 
     protected class DFA11 : DFA
     {
@@ -2186,7 +2186,7 @@ public class AIBehaviorTreeAntlrParser : Parser
     static readonly char[] DFA14_max = DFA.UnpackEncodedStringToUnsignedChars(DFA14_maxS);
     static readonly short[] DFA14_accept = DFA.UnpackEncodedString(DFA14_acceptS);
     static readonly short[] DFA14_special = DFA.UnpackEncodedString(DFA14_specialS);
-    static readonly short[][] DFA14_transition = DFA.UnpackEncodedStringArray(DFA14_transitionS);
+    static readonly short[][] DFA14_transition = Array.ConvertAll(DFA14_transitionS, DFA.UnpackEncodedString);
 
     protected class DFA14 : DFA
     {

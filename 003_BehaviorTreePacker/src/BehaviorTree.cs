@@ -40,7 +40,7 @@ namespace BehaviorTreePacker
         {
             public ConditionScope Root;
 
-            [NeedRebase]
+            [RENNOTIX.Tools.Exchange.BinarySerializer.NeedRebase]
             public uint End;
 
             public List<String> SceneReferenceNames;

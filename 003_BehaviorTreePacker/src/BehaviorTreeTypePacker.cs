@@ -69,10 +69,10 @@ namespace BehaviorTreePacker
 			{
 				aibbResource = new ResourceHeader("AIBB", resourceType);
 				ResourceID entityBlueprintID = new ResourceID("modules:/hitman5.moduleinfo?zbehaviortreeentity.class").CreateDerivedResourceID("entityblueprint", "", resourceType);
-				aibbResource.AddReferencedResource(entityBlueprintID, (ResourceHeader.EResourceReferenceFlags)(-2147483648));
+				aibbResource.AddReferencedResource(entityBlueprintID, unchecked((ResourceHeader.EResourceReferenceFlags)(-2147483648)));
 
 				ResourceID behaviorResourceId = idSource.CreateDerivedResourceID("aibz", "", resourceType);
-				aibbResource.AddReferencedResource(behaviorResourceId, (ResourceHeader.EResourceReferenceFlags)(-2147483648));
+				aibbResource.AddReferencedResource(behaviorResourceId, unchecked((ResourceHeader.EResourceReferenceFlags)(-2147483648)));
 
 				Stream dataStream = Singleton<ResourceDatabase>.Instance.CreateResource(idTarget);
 				BehaviorTreeInfo info;
@@ -102,12 +102,12 @@ namespace BehaviorTreePacker
 			{
 				aibbResource = new ResourceHeader("AIBX", resourceType);
 				ResourceID entityTypeID = new ResourceID("modules:/hitman5.moduleinfo?zbehaviortreeentity.class").CreateDerivedResourceID("entitytype", "", resourceType);
-				aibbResource.AddReferencedResource(entityTypeID, (ResourceHeader.EResourceReferenceFlags)(-2147483648));
+				aibbResource.AddReferencedResource(entityTypeID, unchecked((ResourceHeader.EResourceReferenceFlags)(-2147483648)));
 
 				// The type resource references the blueprint derived from the target's source ID,
 				// so both outputs resolve to the same blueprint.
 				ResourceID entityBlueprint = idTarget.SourceResourceID.CreateDerivedResourceID("entityblueprint");
-				aibbResource.AddReferencedResource(entityBlueprint, (ResourceHeader.EResourceReferenceFlags)(-2147483648));
+				aibbResource.AddReferencedResource(entityBlueprint, unchecked((ResourceHeader.EResourceReferenceFlags)(-2147483648)));
 
 				Stream dataStream = Singleton<ResourceDatabase>.Instance.CreateResource(idTarget);
 				aibbResource.WriteToStream(dataStream, isLittleEndian);

@@ -6,8 +6,7 @@ using System.Text;
 using System.Xml.Serialization;
 using RENNOTIX.Tools.MaterialEditorModel;
 using System.Xml.Schema;
-using RENNOTIX.Tools.PackersUtility;
-using RENNOTIX.Tools.ResourceKeyEditor;
+using RENNOTIX.Tools.Packers.Utility;
 using System.Security.Cryptography;
 using RENNOTIX.Tools.G2Utility;
 

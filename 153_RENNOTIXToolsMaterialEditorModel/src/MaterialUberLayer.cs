@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Tools.MaterialEditorModel
 {

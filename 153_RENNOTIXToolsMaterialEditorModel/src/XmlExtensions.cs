@@ -7,7 +7,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
     {
         #region Methods
 
-        public static string GetAttributeString(this XmlNode node, string attributeName, string defaultValue)
+        public static string GetAttributeString(this XmlNode node, string attributeName, string defaultValue = null)
         {
             var value = node.Attributes[attributeName];
             if (value != null)
@@ -71,7 +71,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
             return defaultValue;
         }
 
-        public static string GetAttributeOrElementString(this XmlNode node, string attributeOrElementName, string defaultValue)
+        public static string GetAttributeOrElementString(this XmlNode node, string attributeOrElementName, string defaultValue = null)
         {
             XmlAttribute attribute = node.Attributes[attributeOrElementName];
             if (attribute != null)

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Windows.Forms;
+using RENNOTIX.Tools.Connection;
 using RENNOTIX.Tools.G2Utility;
 
 namespace resourceserver
@@ -19,6 +20,7 @@ namespace resourceserver
 
 			G2Application application = new G2Application(args, "Code-Core", false, false);
 			Environment.CurrentDirectory = BuildPath.Path;
+			RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
 
 			ResourceServer server = ResourceServer.Instance;
 			if (!server.IsInitialized)

@@ -16,11 +16,12 @@ namespace Tests.G2Tester
 	public class G2TesterTests
 	{
 		/// <summary>
-		/// Ids of the running processes whose command line names one of the given programs.
+		/// Ids of the processes this one started whose command line names one of the given programs.
 		/// </summary>
-		private static HashSet<int> ProcessesRunning(params string[] programs)
+		private static HashSet<int> ChildProcesses(params string[] programs)
 		{
 			var ids = new HashSet<int>();
+			var self = Process.GetCurrentProcess().Id.ToString();
 			foreach (var folder in Directory.GetDirectories("/proc"))
 			{
 				int id;
@@ -29,7 +30,9 @@ namespace Tests.G2Tester
 				try
 				{
 					var commandLine = File.ReadAllText(Path.Combine(folder, "cmdline"));
-					if (programs.Any(commandLine.Contains))
+					var stat = File.ReadAllText(Path.Combine(folder, "stat"));
+					var parent = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1];
+					if (parent == self && programs.Any(commandLine.Contains))
 						ids.Add(id);
 				}
 				catch (IOException)
@@ -46,7 +49,6 @@ namespace Tests.G2Tester
 		public void PcEngineTestPassesWhenTheEngineReportsItsSceneLoaded()
 		{
 			var bin = TestContext.CurrentContext.TestDirectory;
-			var before = ProcessesRunning("engine.exe", "TraceSink.exe");
 			try
 			{
 				var main = Assembly.LoadFrom(Path.Combine(bin, "G2Tester.exe")).EntryPoint;
@@ -57,7 +59,7 @@ namespace Tests.G2Tester
 			}
 			finally
 			{
-				foreach (var id in ProcessesRunning("engine.exe", "TraceSink.exe").Except(before))
+				foreach (var id in ChildProcesses("engine.exe", "TraceSink.exe"))
 				{
 					try
 					{

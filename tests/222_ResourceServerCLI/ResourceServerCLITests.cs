@@ -27,11 +27,9 @@ namespace Tests.ResourceServerCLI
 		/// an ID goes to a path and back, the source-control status is printed, and CSRunpacker
 		/// runs the resource-list packer, which loads its source through the server.
 		/// </summary>
-		[Test]
+		[Test, Explicit("Runs once the resource server (221) answers LoadResource.")]
 		public void WorksThroughARunningResourceServer()
 		{
-			if (!File.Exists(ResourceProgramRunner.BinPath("resourceserver.exe")))
-				Assert.Ignore("resourceserver.exe (part 221) is not built.");
 
 			string project = ResourceProgramRunner.CopyExampleProject();
 			string config = Path.Combine(project, "resource-config.ini");

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Animation.Model
 {
@@ -98,6 +101,46 @@ namespace RENNOTIX.Animation.Model
         {
             get;
             private set;
+        }
+
+        /// <summary>
+        /// Converts a stored value (as read from JSON: long, double, string, bool) to Type. Null
+        /// means the value is not accepted: null itself, or a name not among the Options.
+        /// Throws when the value cannot be converted to Type.
+        /// </summary>
+        public object ConvertValue(object value)
+        {
+            if (value == null)
+                return null;
+
+            if (Options != null)
+            {
+                string name = Convert.ToString(value, CultureInfo.InvariantCulture);
+                return Options.Contains(name) ? name : null;
+            }
+
+            if (Type.IsInstanceOfType(value))
+                return value;
+            if (Type == typeof(ResourceID))
+                return new ResourceID(value.ToString());
+            if (Type.IsEnum)
+                return Enum.Parse(Type, value.ToString());
+            return Convert.ChangeType(value, Type, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// True when the property's value converts to an accepted value of this definition.
+        /// </summary>
+        public bool IsPropertyValid(AnimationProperty property)
+        {
+            try
+            {
+                return ConvertValue(property.Value) != null;
+            }
+            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException || e is ArgumentException)
+            {
+                return false;
+            }
         }
     }
 }

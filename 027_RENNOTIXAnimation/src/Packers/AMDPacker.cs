@@ -41,7 +41,7 @@ namespace RENNOTIX.Animation.Packers
             AMDTake amdTake = new AMDTake();
 
             // load the animation and get the take
-            using (Stream animStream = G2Utility.Singleton<ResourceDatabase>.Instance.LoadResource(source.Root, 100))
+            using (Stream animStream = Singleton<ResourceDatabase>.Instance.LoadResource(source.Root, 100))
             {
                 AnimationMetadata animation;
                 try

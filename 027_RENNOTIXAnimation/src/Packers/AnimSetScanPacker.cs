@@ -28,7 +28,7 @@ namespace RENNOTIX.Animation.Packers
             AnimationSet animSet = null;
 
             // load the anim set and deserialize it
-            using (Stream animSetStream = G2Utility.Singleton<ResourceDatabase>.Instance.LoadResource(sourceID, 100))
+            using (Stream animSetStream = Singleton<ResourceDatabase>.Instance.LoadResource(sourceID, 100))
             {
                 try
                 {
@@ -58,7 +58,7 @@ namespace RENNOTIX.Animation.Packers
             }
 
             // store scan data
-            using (Stream targetStream = G2Utility.Singleton<ResourceDatabase>.Instance.CreateResource(targetID))
+            using (Stream targetStream = Singleton<ResourceDatabase>.Instance.CreateResource(targetID))
             {
                 ResourceScanData.Serialize(targetStream, scanData);
             }

@@ -42,7 +42,7 @@ namespace RENNOTIX.Animation.Packers
             AnimationSetVariation animVariation = null;
             
             //load the anim set and get the variation
-            using (Stream animSetStream = G2Utility.Singleton<ResourceDatabase>.Instance.LoadResource(source.Root, 100))
+            using (Stream animSetStream = Singleton<ResourceDatabase>.Instance.LoadResource(source.Root, 100))
             {
                 try
                 {
@@ -76,7 +76,7 @@ namespace RENNOTIX.Animation.Packers
                 return null;
             }
 
-            using(Stream targetRigStream = G2Utility.Singleton<ResourceDatabase>.Instance.LoadResource(targetRigResource, 100))
+            using(Stream targetRigStream = Singleton<ResourceDatabase>.Instance.LoadResource(targetRigResource, 100))
             {
                // The stream only checks that the rig exists and is disposed right away.
                if (targetRigStream == null)

@@ -29,7 +29,7 @@ namespace RENNOTIX.Animation.Packers
             AnimationBoneMask boneMask = null;
 
             // load the animation bone mask
-            using (Stream animBoneMaskStream = G2Utility.Singleton<ResourceDatabase>.Instance.LoadResource(source, 100))
+            using (Stream animBoneMaskStream = Singleton<ResourceDatabase>.Instance.LoadResource(source, 100))
             {
                 try
                 {

@@ -46,7 +46,7 @@ namespace RENNOTIX.Animation.Packers
                     // length.
                     header.DataSize = data.Length;
 
-                    using (Stream stream = G2Utility.Singleton<ResourceDatabase>.Instance.CreateResource(target))
+                    using (Stream stream = Singleton<ResourceDatabase>.Instance.CreateResource(target))
                     {
                         header.WriteToStream(stream, littleEndian);
                         stream.Write(data, 0, data.Length);

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using System.Windows.Markup;
+using System.Xaml;
 using System.Xml.Linq;
 
 namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
@@ -81,12 +81,12 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 
 		public static string SerializeToXamlString(object value)
 		{
-			return XamlWriter.Save(value);
+			return XamlServices.Save(value);
 		}
 
 		public static T ParseFromXaml<T>(string xaml)
 		{
-			return (T)XamlReader.Parse(xaml);
+			return (T)XamlServices.Parse(xaml);
 		}
 
 		// Releases the COM wrappers of Office objects, innermost first.

@@ -1,0 +1,128 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using NUnit.Framework;
+using RENNOTIX.Apps.Sweet.SweetDLL;
+using RENNOTIX.Apps.Sweet.SweetDLL.Core;
+using RENNOTIX.Apps.Sweet.SweetDLL.Exporter;
+using RENNOTIX.Apps.Sweet.SweetDLL.Importer;
+using RENNOTIX.Apps.Sweet.SweetDLL.SearchView;
+
+namespace Tests.Sweet
+{
+	[TestFixture]
+	public class SweetTests
+	{
+		string root;
+
+		[SetUp]
+		public void SetUp()
+		{
+			root = Path.Combine(Path.GetTempPath(), "sweettests_" + System.Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(root, "conversations", "Intro"));
+			File.WriteAllText(Path.Combine(root, "Test.sweet"),
+				"<SweetProject><DefaultLanguage>en</DefaultLanguage><Languages>" +
+				"<Language code=\"en\" name=\"English\" /><Language code=\"fr\" name=\"French\" /></Languages></SweetProject>");
+		}
+
+		[TearDown]
+		public void TearDown()
+		{
+			Directory.Delete(root, true);
+		}
+
+		string ScriptPath
+		{
+			get { return Path.Combine(root, "Test.sweet"); }
+		}
+
+		[Test]
+		public void MainWindowOpensProjectAndConversationIsAddedEditedSearchedSavedAndExported()
+		{
+			using (var form = new MainForm())
+			{
+				form.OpenProject(ScriptPath);
+				var script = form.LoadedScript;
+				Assert.IsNotNull(script);
+				Assert.AreEqual("Test.sweet", script.Name);
+
+				var intro = script.GetFolderByLogicalPath("\\conversations\\Intro");
+				var conversation = script.AddNewConversation("Hello", script.GetLogicalPath(intro), ConversationModel.ConversationTypeEnum.Conversation);
+				Assert.IsNull(script.AddNewConversation("hello", script.GetLogicalPath(intro), ConversationModel.ConversationTypeEnum.Conversation), "names are unique");
+				Assert.AreSame(intro, script.GetParentFolder(conversation));
+				var item = conversation.AddNewDialogItem(true);
+				item.CharacterName = "BOB";
+				item.AssignTranslation("en", "Hello there", DialogItemModel.TranslationEditMode.FullChange);
+
+				var searcher = new ConversationSearcher(form) { SearchString = "there", ConversationType = "All" };
+				searcher.ColumnsName.Add("English");
+				var found = new List<SearchResultEventArgs>();
+				searcher.SearchResultEvent += (s, e) => found.Add((SearchResultEventArgs)e);
+				searcher.Search();
+				Assert.AreEqual(1, found.Count);
+				Assert.AreSame(conversation, found[0].Conversation);
+
+				Assert.IsTrue(script.NeedsToBeSaved);
+				script.SaveToFile(null, 0);
+				Assert.IsFalse(script.NeedsToBeSaved);
+
+				var reloaded = new ScriptModel(ScriptPath, new ErrorList());
+				var reloadedConversation = reloaded.Conversations.Single();
+				Assert.AreEqual("\\conversations\\Intro\\Hello", reloaded.GetLogicalPath(reloadedConversation));
+				Assert.AreEqual("Hello there", reloadedConversation[0].ObtainTranslation("en"));
+
+				string excelPath = Path.Combine(root, "export.xml");
+				string error;
+				Assert.IsTrue(new ExcelScriptExporter(excelPath).ExportConversations(new[] { reloadedConversation }, out error), error);
+				var reader = new ExportedExcelDocumentReader();
+				var validation = reader.Read(excelPath);
+				Assert.IsFalse(validation.HasIssues, validation.ToString());
+				Assert.AreEqual("Hello", reader.OriginalConversations.Single().Name);
+				Assert.IsTrue(reader.ImportedValues.Cast<string>().Contains("Hello there"));
+			}
+		}
+
+		[Test]
+		public void FolderTreeAndTemplatesFollowTheDisk()
+		{
+			Directory.CreateDirectory(Path.Combine(root, "conversations", "Intro", "Town"));
+			Directory.CreateDirectory(Path.Combine(root, "conversations", "Tpl", "Sub"));
+			Directory.CreateDirectory(Path.Combine(root, "conversations", "Target", "Sub_Target"));
+			var template = new Template(Template.MakeTemplatePathFromFolderPath(Path.Combine(root, "conversations", "Tpl")));
+			template.TargetPaths.Add("\\conversations\\Target");
+			Assert.IsTrue(template.Save());
+
+			var script = new ScriptModel(ScriptPath, new ErrorList());
+			var town = script.GetFolderByLogicalPath("\\conversations\\Intro\\Town");
+			Assert.IsNotNull(town);
+			Assert.AreEqual(new[] { "Town", "Intro", "conversations" }, script.GetParentFoldersRecursive(town, true).Select(f => f.Name).ToArray());
+			Assert.IsTrue(script.FolderIsDescendedFromFolder(script.RootFolder, town));
+			Assert.IsFalse(script.FolderIsDescendedFromFolder(town, script.RootFolder));
+
+			Assert.IsInstanceOf<TemplateRootFolder>(script.GetFolderByLogicalPath("\\conversations\\Tpl"));
+			Assert.IsInstanceOf<TemplateSubFolder>(script.GetFolderByLogicalPath("\\conversations\\Tpl\\Sub"));
+			var targetRoot = script.GetFolderByLogicalPath("\\conversations\\Target");
+			Assert.IsInstanceOf<TemplateTargetRootFolder>(targetRoot);
+			var targetSub = (TemplateTargetFolder)script.GetFolderByLogicalPath("\\conversations\\Target\\Sub_Target");
+			Assert.IsInstanceOf<TemplateTargetSubFolder>(targetSub);
+			Assert.AreSame(script.GetFolderByLogicalPath("\\conversations\\Tpl\\Sub"), script.FindTemplateFolder(targetSub));
+			Assert.AreSame(targetSub, script.GetTemplate(targetSub).FindTargetItems(script, (TemplateFolder)script.GetFolderByLogicalPath("\\conversations\\Tpl\\Sub")).Single());
+		}
+
+		[Test]
+		public void FileOperationJournalDropsDeletionsOfSavedFilesAndKnowsMoveTargets()
+		{
+			var journal = new FileOperationJournal();
+			Assert.IsFalse(journal.HasOperations());
+			journal.AddDeleteFileOperation("a.wwu");
+			journal.AddDeleteFileOperation("b.wwu");
+			var other = new FileOperationJournal();
+			other.AddMoveFileOperation("c.wwu", "d.wwu");
+			journal.AddOperations(other);
+			journal.RemoveDeleteFileOperations(new[] { "A.WWU" });
+			CollectionAssert.AreEqual(new[] { "b.wwu" }, journal.FileDeletions.ToArray());
+			Assert.IsTrue(journal.FilePathIsReferencedByMoveTo("d.wwu"));
+			Assert.IsFalse(journal.FilePathIsReferencedByMoveTo("c.wwu"));
+		}
+	}
+}
