@@ -335,7 +335,7 @@ namespace RENNOTIX.Tools.G2Utility
 
             // The MD5 of the hash content is the report id. Crashes with the same exception types
             // in the same methods share it.
-            output.AppendFormat("Crash log ({0}):\n", MD5.FromByteArray(Encoding.ASCII.GetBytes(hashContent)).CompactStringRepresentation());
+            output.AppendFormat("Crash log ({0}):\n", new MD5(Encoding.ASCII.GetBytes(hashContent)).CompactStringRepresentation());
             output.Append(crashLog);
             return output.ToString();
         }

@@ -54,6 +54,10 @@ namespace RENNOTIX.Tools.G2Utility
 			lock (instanceLock)
 				instance = this;
 
+			// The thread that makes the application is the main thread of the operation stacks
+			// that crash reports and actions read.
+			CurrentOperations.Initialize();
+
 			if (useTraceSink)
 			{
 				string binPath = BuildPath.Path;

@@ -733,6 +733,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
 		}
 
 
+		[XmlIgnore]
 		public ResourceID FileID
 		{
 			get { return m_FileID; }

@@ -87,7 +87,34 @@ namespace resourceserver
 			int start = path.IndexOf(':') + 1;
 			int end = path.IndexOf('?');
 			path = path.Substring(start, (end == -1 ? path.Length : end) - start).TrimStart('/');
-			return path.Length == 0 ? BasePath : Path.Combine(BasePath, path.Replace('/', Path.DirectorySeparatorChar));
+			// An empty base (the file protocol) names the file system's root.
+			string root = BasePath.Length == 0 && Path.DirectorySeparatorChar == '/' ? "/" : BasePath;
+			return path.Length == 0 ? root : FindExistingCasing(root, path.Split('/'));
+		}
+
+		/// <summary>
+		/// Resource IDs ignore case: below the base folder each name takes the casing of an existing
+		/// entry that matches it, if there is one.
+		/// </summary>
+		private static string FindExistingCasing(string folder, string[] names)
+		{
+			foreach (string name in names)
+			{
+				string next = Path.Combine(folder, name);
+				if (!File.Exists(next) && !Directory.Exists(next) && Directory.Exists(folder))
+				{
+					foreach (string entry in Directory.EnumerateFileSystemEntries(folder))
+					{
+						if (string.Equals(Path.GetFileName(entry), name, StringComparison.OrdinalIgnoreCase))
+						{
+							next = entry;
+							break;
+						}
+					}
+				}
+				folder = next;
+			}
+			return folder;
 		}
 
 		public ResourceID GetResourceID(string filePath)

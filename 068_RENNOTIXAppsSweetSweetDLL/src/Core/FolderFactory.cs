@@ -52,7 +52,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
                         return new TemplateTargetRootFolder(folderPath, issues);
                     }
 
-                    if (template.IsFolderATargetOfThisTemplate(script, templateTargetRootFolder, Path.GetFileName(logicalFolderPath)))
+                    if (template.IsFolderATargetOfThisTemplate(script, templateTargetRootFolder, Path.GetFileName(folderPath)))
                     {
                         return new TemplateTargetSubFolder(folderPath, issues);
                     }

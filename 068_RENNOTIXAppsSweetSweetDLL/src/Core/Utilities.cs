@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using System.Xaml;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
@@ -79,14 +79,59 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 			return new Guid(element.Value);
 		}
 
+		// Object markup: an element named after the type, its simple public properties as
+		// attributes and the items of its collection properties as child elements (read back
+		// through the collection's Add, so get-only collections work).
 		public static string SerializeToXamlString(object value)
 		{
-			return XamlServices.Save(value);
+			return ObjectToElement(value).ToString();
 		}
 
 		public static T ParseFromXaml<T>(string xaml)
 		{
-			return (T)XamlServices.Parse(xaml);
+			return (T)ElementToObject(XElement.Parse(xaml), typeof(T));
+		}
+
+		static XElement ObjectToElement(object value)
+		{
+			var element = new XElement(value.GetType().Name);
+			foreach (var property in value.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
+			{
+				var propertyValue = property.GetValue(value);
+				if (propertyValue is string || (propertyValue != null && propertyValue.GetType().IsPrimitive))
+				{
+					element.SetAttributeValue(property.Name, propertyValue);
+				}
+				else if (propertyValue is System.Collections.IEnumerable)
+				{
+					element.Add(new XElement(property.Name, ((System.Collections.IEnumerable)propertyValue).Cast<object>().Select(ObjectToElement)));
+				}
+			}
+			return element;
+		}
+
+		static object ElementToObject(XElement element, Type type)
+		{
+			var value = Activator.CreateInstance(type);
+			foreach (var property in type.GetProperties().Where(p => p.GetIndexParameters().Length == 0))
+			{
+				var attribute = element.Attribute(property.Name);
+				var items = element.Element(property.Name);
+				if (attribute != null && property.CanWrite)
+				{
+					property.SetValue(value, Convert.ChangeType(attribute.Value, property.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
+				}
+				else if (items != null)
+				{
+					var list = (System.Collections.IList)property.GetValue(value);
+					var itemType = property.PropertyType.IsGenericType ? property.PropertyType.GetGenericArguments()[0] : typeof(object);
+					foreach (var item in items.Elements())
+					{
+						list.Add(ElementToObject(item, itemType));
+					}
+				}
+			}
+			return value;
 		}
 
 		// Releases the COM wrappers of Office objects, innermost first.

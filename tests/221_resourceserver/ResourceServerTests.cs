@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using NUnit.Framework;
+using Tests.Resource;
+
+namespace Tests.ResourceServer
+{
+	[TestFixture, Timeout(300000)]
+	public class ResourceServerTests
+	{
+		/// <summary>
+		/// The resource server, started on a copy of the example project (its own ports), builds a
+		/// derived resource through its build rule and cspersistentpacker, answers where it lies,
+		/// and fails a derived resource whose source does not exist.
+		/// </summary>
+		[Test]
+		public void BuildsDerivedResourcesThroughThePersistentPacker()
+		{
+			string project = ResourceProgramRunner.CopyExampleProject();
+			string config = Path.Combine(project, "resource-config.ini");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15173").Replace("15124", "15174"));
+			string projectOption = "-ao ProjectPath \"" + project + "\" ";
+			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption)
+			{
+				UseShellExecute = false,
+				WorkingDirectory = TestContext.CurrentContext.TestDirectory,
+			};
+			using (Process server = Process.Start(info))
+			{
+				try
+				{
+					WaitForPort(15173);
+					string output;
+					string id = "[assembly:/texts/greetings.textlist].pc_textlist";
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource " + id, out output), output);
+
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath " + id, out output), output);
+					string folder = Path.Combine(project, "Runtime", "Head");
+					string path = Array.Find(output.Split('\n'), line => line.StartsWith(folder));
+					Assert.IsNotNull(path, output);
+					string packed = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path.Trim()));
+					StringAssert.Contains("Hello", packed);
+					StringAssert.Contains("Good bye", packed);
+
+					Assert.AreNotEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource [assembly:/texts/missing.textlist].pc_textlist", out output), output);
+				}
+				finally
+				{
+					if (!server.HasExited)
+						server.Kill();
+					Directory.Delete(project, true);
+				}
+			}
+		}
+
+		static void WaitForPort(int port)
+		{
+			DateTime end = DateTime.Now.AddSeconds(60);
+			while (DateTime.Now < end)
+			{
+				try
+				{
+					using (var client = new TcpClient("127.0.0.1", port))
+						return;
+				}
+				catch (SocketException)
+				{
+					Thread.Sleep(250);
+				}
+			}
+			Assert.Fail("the resource server did not listen on port {0}", port);
+		}
+	}
+}
