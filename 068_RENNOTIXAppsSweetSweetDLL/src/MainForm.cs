@@ -54,7 +54,8 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 			Text = "Sweet";
 			Size = new Size(1200, 800);
 
-			var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 300 };
+			var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
+			Load += (s, e) => split.SplitterDistance = 300;
 			explorerDockPanel.Dock = DockStyle.Fill;
 			documentDockPanel.Dock = DockStyle.Fill;
 			split.Panel1.Controls.Add(explorerDockPanel);

@@ -27,6 +27,8 @@ namespace RENNOTIX.Tools.Exchange
 			{
 				Register((TypeInfoBase)Activator.CreateInstance(type, true));
 			}
+			// The type name of a null ZVariant (TypeID.VOID_TYPEID).
+			Register(new NamedTypeInfo(typeof(void), "void"));
 		}
 
 		public static TypeManager Instance

@@ -24,32 +24,6 @@ namespace resourceserver
 		public static readonly int CurrentVersion = 2;
 		public static readonly int MinSupportedVersion = 1;
 
-		/// <summary>
-		/// Reads the build info file; when it cannot be read, error tells why and the result is a
-		/// build info of the resource with no dependencies.
-		/// </summary>
-		public static BuildInfo ReadFromFileOrCreateErrorInfo(string filePath, ResourceID id, out string error)
-		{
-			error = null;
-			try
-			{
-				BuildInfo info = FromFileAsync(filePath).Result;
-				if (info != null)
-					return info;
-				error = $"Build info file {filePath} does not exist";
-			}
-			catch (AggregateException e)
-			{
-				error = $"Unable to read build info file {filePath}: {e.InnerException.Message}";
-			}
-			return new BuildInfo
-			{
-				Dependencies = new List<ResourceVersionID>(),
-				Version = CurrentVersion,
-				ResourceVersionID = ResourceVersionID.Create(id, MD5.EmptyMD5)
-			};
-		}
-
 		public static async Task<BuildInfo> FromFileAsync(string filePath)
 		{
 			try

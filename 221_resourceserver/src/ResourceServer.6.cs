@@ -527,45 +527,7 @@ namespace resourceserver
                 RetryUtil.DeleteFile(buildInfoFileName, logger, 1000, 5);
 
                 request.BuildRule.AsyncUpdateTarget(request.resourceId, (val) => PackResultHook(request, val), (succeeded, outputMessage, errorMessage) =>
-                {
-                    // Computation thread
-                    var packTime = TimeDiffTicks(Stopwatch.GetTimestamp(), packStartTime);
-                    request.Stats.packTime.duration += packTime;
-                    request.Stats.packCount++;
-
-                    if (succeeded) {
-                        // The file data has now arrived, but no other outcome processing may happen after this point because the request
-                        // could already have been finalized by the computation thread.
-                        request.SetSuccess(true, MD5.Null, TrimTextMessageIfLongerThan(outputMessage, 100000), TrimTextMessageIfLongerThan(errorMessage, 100000));
-                        request.History = BuildRequestHistory.Packed;
-
-                        request.BuildState = BuildableResourceRequest.State.ReadyForFinalization;
-                        bo(request.jobInfo);
-                        /*
-                         * Instead of directly returning via request.Succeed(), we enqueue it again for processing so that
-                         * this method can exit immediately.
-                         * This in turn allows this worker thread to get to its event loop to process other mesages.
-                         */
-                        EnqueueForProcessing(request);
-                    }
-                    else {
-                        // On failure the partial output is deleted. The build info is read only so
-                        // that read errors get logged; its result is not used.
-                        RetryUtil.DeleteFile(requestFilePath, logger, msDelay: 100, retries: 5);
-                        var temp = BuildInfo.ReadFromFileOrCreateErrorInfo(buildInfoFileName, buildInfoID, out string error);
-                        if (error != null) {
-                            logger.Log(TraceMessage.TraceLevel.Error, error);
-                        }
-                        request.SetSuccess(false, MD5.Null,
-                            TrimTextMessageIfLongerThan(outputMessage, 100000),
-                            TrimTextMessageIfLongerThan(errorMessage, 100000));
-                        bo(request.jobInfo);
-                        // Failed packs are also finalized, so waiting parents and requesters are
-                        // still released.
-                        request.BuildState = BuildableResourceRequest.State.ReadyForFinalization;
-                        EnqueueForProcessing(request);
-                    }
-                });
+                    PackingDone(succeeded, outputMessage, errorMessage, requestFilePath, buildInfoID, buildInfoFileName, depInfo, request, packStartTime));
                 return StepOutcome.ShouldWait;
             }
         }

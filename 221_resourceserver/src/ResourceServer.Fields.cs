@@ -106,11 +106,5 @@ namespace resourceserver
 			if (handler != null)
 				handler(jobInfo);
 		}
-
-		/// <summary>Time between two Stopwatch timestamps, in TimeSpan ticks.</summary>
-		private static long TimeDiffTicks(long end, long start)
-		{
-			return (long)((end - start) * ((double)TimeSpan.TicksPerSecond / Stopwatch.Frequency));
-		}
 	}
 }

@@ -20,13 +20,13 @@ namespace resourceserver
     internal sealed partial class ResourceServer : IResourceServer
     {
       #region Events
-      public event UpdateJobStartedHandler UpdateJobStarted;
+      public event UpdateJobStartedHandler UpdateJobStarted = delegate { };
 
-      public event UpdateJobEndedHandler UpdateJobEnded;
+      public event UpdateJobEndedHandler UpdateJobEnded = delegate { };
 
-      public event UpdateQueuedResourceCount ResourceCountEvent;
+      public event UpdateQueuedResourceCount ResourceCountEvent = delegate { };
 
-      public event StatusBarUpdate StatusBarUpdateEvent;
+      public event StatusBarUpdate StatusBarUpdateEvent = delegate { };
       #endregion
 
       #region Properties

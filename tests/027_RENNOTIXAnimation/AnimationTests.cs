@@ -146,7 +146,7 @@ namespace Tests.Animation
 			{
 				server.Write("assembly/_PRO/Animation/eventtypes.at2_config", "[{\"Name\":\"Step\",\"EventID\":5,\"HasDuration\":false},{\"Name\":\"NoId\",\"EventID\":0}]");
 				server.Write("assembly/_PRO/Animation/tracktypes.at2_config", "[{\"Name\":\"Steps\",\"RuntimeName\":\"footsteps\",\"IsSyncTrack\":true,\"AllowedEvents\":[\"Step\",\"NoId\"],\"Shortcuts\":[],\"AllowedResources\":[]}]");
-				server.Write("assembly/_PRO/Animation/taketypes.at2_config", "[{\"Name\":\"Default\",\"EventTracks\":[]}]");
+				server.Write("assembly/_PRO/Animation/taketypes.at2_config", "[{\"Name\":\"Default\",\"EventTracks\":[{\"TrackType\":\"Steps\",\"RequiredEvents\":[{\"EventType\":\"Step\",\"DefaultStartFraction\":0.5}]}]}]");
 				server.Write("assembly/anims/hero.xmd", "{\"Takes\":[{\"Name\":\"Walk\",\"TakeType\":\"Default\",\"Properties\":[],\"EventTracks\":[{\"TrackType\":\"Steps\",\"Events\":["
 					+ "{\"EventType\":\"Step\",\"StartFraction\":0.75,\"Duration\":0,\"Properties\":[]},{\"EventType\":\"Step\",\"StartFraction\":0.25,\"Duration\":0,\"Properties\":[]}]}]}],\"ReviewStatusEntries\":[]}");
 				const string target = "[assembly:/anims/hero.xmd?/walk.atmd].pc_atmd";
@@ -155,9 +155,10 @@ namespace Tests.Animation
 
 				byte[] packed = server.PackedDerived(target);
 				string hex = System.BitConverter.ToString(packed);
-				System.Console.WriteLine(hex);
 				Assert.AreEqual("DMTA", Encoding.ASCII.GetString(packed, 0, 4));
 				StringAssert.Contains("footsteps", Encoding.ASCII.GetString(packed));
+				int early = hex.IndexOf("05-00-00-00-00-00-80-3E"), late = hex.IndexOf("05-00-00-00-00-00-40-3F"); // event id 5 at 0.25 and at 0.75
+				Assert.IsTrue(early >= 0 && late > early, hex);
 			}
 		}
 	}

@@ -27,7 +27,7 @@ namespace Tests.ResourceServerCLI
 		/// an ID goes to a path and back, the source-control status is printed, and CSRunpacker
 		/// runs the resource-list packer, which loads its source through the server.
 		/// </summary>
-		[Test, Explicit("Runs once the resource server (221) answers LoadResource.")]
+		[Test]
 		public void WorksThroughARunningResourceServer()
 		{
 
