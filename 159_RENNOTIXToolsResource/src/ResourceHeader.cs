@@ -51,6 +51,7 @@ namespace RENNOTIX.Tools.Resource
 			IsExternal					= 0x02000000,
 			Language					= 0x08000000,	// one language's resource of a multi-language resource
 			Languages					= 0x01000000,	// one language's resource of a localized resource
+			IsDynamicTextListBlock		= Languages,	// a localized text list whose language block is picked when loaded (no flag bit is free)
 		};
 
 		private const uint INTEGER_RESOURCEID_BIT = 0x80000000;

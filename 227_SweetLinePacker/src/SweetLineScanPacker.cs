@@ -28,9 +28,7 @@ namespace SweetLinePacker
 
                 using (System.IO.Stream rawSweetScriptData = Singleton<ResourceDatabase>.Instance.LoadResource(source.Root, 100))
                 {
-                    // The messages file is not loaded, since only line IDs are needed for
-                    // scanning.
-                    var conversation = ConversationModelFactory.LoadFromStream(rawSweetScriptData, typeAndName.Item2, typeAndName.Item1, errorList, loadMessagesFile: false);
+                    var conversation = ConversationModelFactory.LoadFromStream(rawSweetScriptData, typeAndName.Item2, typeAndName.Item1, errorList);
                     if (conversation is null)
                     {
                         // The scan data is still written below, empty, and the method returns true
