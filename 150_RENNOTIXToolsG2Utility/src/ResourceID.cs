@@ -527,7 +527,7 @@ namespace RENNOTIX.Tools.G2Utility
 						return false;
 					pos++;
 					int start = pos;
-					while (pos < s.Length && (char.IsLetterOrDigit(s[pos]) || s[pos] == '_'))
+					while (pos < s.Length && (char.IsLetterOrDigit(s[pos]) || s[pos] == '_' || s[pos] == '-'))
 						pos++;
 					if (pos == start)
 						return false;

@@ -65,18 +65,13 @@ namespace resourceserver
 		}
 
 		/// <summary>
-		/// Creates an empty file for the resource unless one exists; returns its path, or "" on failure.
+		/// The path the caller writes the resource to, with its folder made; "" on failure.
 		/// </summary>
 		public string CreateResource(ResourceID id)
 		{
 			try
 			{
-				string path = CreateFilePathFromResourceID(id);
-				if (string.IsNullOrEmpty(path))
-					return "";
-				if (!File.Exists(path))
-					File.WriteAllBytes(path, new byte[0]);
-				return path;
+				return CreateFilePathFromResourceID(id) ?? "";
 			}
 			catch (IOException)
 			{

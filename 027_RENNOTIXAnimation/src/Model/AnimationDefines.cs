@@ -11,6 +11,7 @@ namespace RENNOTIX.Animation.Model
         Group,
         BlendSpace1D,
         BlendSpace2D,
+        Clip,
     }
 
     public enum AnimationFootstepsType

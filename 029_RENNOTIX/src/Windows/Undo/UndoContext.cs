@@ -141,4 +141,198 @@ namespace RENNOTIX.Windows.Undo
         private object _newValue;
         private UndoRedoCallback _callback;
     }
+
+    public class RemoveDetachableUndoOperation : UndoOperationBase
+    {
+        public RemoveDetachableUndoOperation(Animation.Model.IDetachable target, System.Collections.Generic.List<Animation.Model.IDetachable> dependencies, UndoRedoCallback callback = null)
+            : this(new Animation.Model.IDetachable[] { target }, dependencies, callback)
+        {
+        }
+
+        public RemoveDetachableUndoOperation(System.Collections.Generic.IEnumerable<Animation.Model.IDetachable> targets, System.Collections.Generic.List<Animation.Model.IDetachable> dependencies, UndoRedoCallback callback = null)
+        {
+            _targets = new System.Collections.Generic.List<Animation.Model.IDetachable>(targets);
+            _dependencies = dependencies;
+            _callback = callback;
+        }
+
+        public override string Name
+        {
+            get
+            {
+                return "Removed " + string.Join(", ", _targets);
+            }
+        }
+
+        public override void Undo()
+        {
+            // Targets come back first, then the objects that were detached along with them.
+            foreach (var target in _targets)
+            {
+                if (!target.Attach())
+                    throw new InvalidOperationException("Could not reattach object?");
+            }
+            foreach (var dep in _dependencies)
+            {
+                if (!dep.Attach())
+                    throw new InvalidOperationException("Could not reattach dependency?");
+            }
+
+            if (_callback != null)
+                _callback(this, UndoRedoAction.Undo);
+        }
+
+        public override void Redo()
+        {
+            _dependencies = new System.Collections.Generic.List<Animation.Model.IDetachable>();
+            foreach (var target in _targets)
+                target.Detach(_dependencies);
+
+            if (_callback != null)
+                _callback(this, UndoRedoAction.Redo);
+        }
+
+        private System.Collections.Generic.List<Animation.Model.IDetachable> _targets;
+        private System.Collections.Generic.List<Animation.Model.IDetachable> _dependencies;
+        private UndoRedoCallback _callback;
+    }
+
+    /// <summary>
+    /// The undo and redo stacks of one document. Operations added while a transaction is open go
+    /// into the innermost transaction; a transaction joins the stack when it ends, unless empty.
+    /// </summary>
+    public class UndoContext : System.ComponentModel.INotifyPropertyChanged
+    {
+        private System.Collections.Generic.List<UndoOperationBase> _undo = new System.Collections.Generic.List<UndoOperationBase>();
+        private System.Collections.Generic.List<UndoOperationBase> _redo = new System.Collections.Generic.List<UndoOperationBase>();
+        private System.Collections.Generic.List<UndoTransaction> _transactions = new System.Collections.Generic.List<UndoTransaction>();
+
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        public object Owner { get; set; }
+
+        public UndoOperationBase UndoTop
+        {
+            get { return _undo.Count > 0 ? _undo[_undo.Count - 1] : null; }
+        }
+
+        public UndoOperationBase RedoTop
+        {
+            get { return _redo.Count > 0 ? _redo[_redo.Count - 1] : null; }
+        }
+
+        public bool CanUndo
+        {
+            get { return _undo.Count > 0; }
+        }
+
+        public bool CanRedo
+        {
+            get { return _redo.Count > 0; }
+        }
+
+        public UndoTransaction InnerTransaction
+        {
+            get { return _transactions.Count > 0 ? _transactions[_transactions.Count - 1] : null; }
+        }
+
+        public void AddOperation(UndoOperationBase operation)
+        {
+            if (InnerTransaction != null)
+            {
+                InnerTransaction.Add(operation);
+                return;
+            }
+
+            operation.Context = this;
+            _undo.Add(operation);
+            _redo.Clear();
+            RaiseChanged();
+        }
+
+        public void BeginTransaction(UndoTransaction transaction)
+        {
+            _transactions.Add(transaction);
+        }
+
+        public void EndTransaction(UndoTransaction transaction)
+        {
+            if (InnerTransaction != transaction)
+                throw new InvalidOperationException("Transaction is not the innermost one!");
+
+            _transactions.RemoveAt(_transactions.Count - 1);
+            if (transaction.Count > 0)
+                AddOperation(transaction);
+        }
+
+        public void CheckBeginTransaction(ref UndoTransaction transaction, string name)
+        {
+            if (transaction == null)
+            {
+                transaction = new UndoTransaction(name);
+                BeginTransaction(transaction);
+            }
+        }
+
+        public void CheckEndTransaction(UndoTransaction transaction)
+        {
+            if (transaction != null)
+                EndTransaction(transaction);
+        }
+
+        public void Undo()
+        {
+            if (!CanUndo)
+                throw new InvalidOperationException("Nothing to undo!");
+
+            if (UndoTop.GlobalAction != null)
+                UndoTop.GlobalAction.Undo();
+            else
+                UndoInternal();
+        }
+
+        public void Redo()
+        {
+            if (!CanRedo)
+                throw new InvalidOperationException("Nothing to redo!");
+
+            if (RedoTop.GlobalAction != null)
+                RedoTop.GlobalAction.Redo();
+            else
+                RedoInternal();
+        }
+
+        public void Clear()
+        {
+            _undo.Clear();
+            _redo.Clear();
+            RaiseChanged();
+        }
+
+        internal void UndoInternal()
+        {
+            var op = UndoTop;
+            _undo.RemoveAt(_undo.Count - 1);
+            op.Undo();
+            _redo.Add(op);
+            RaiseChanged();
+        }
+
+        internal void RedoInternal()
+        {
+            var op = RedoTop;
+            _redo.RemoveAt(_redo.Count - 1);
+            op.Redo();
+            _undo.Add(op);
+            RaiseChanged();
+        }
+
+        private void RaiseChanged()
+        {
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("UndoTop"));
+            }
+        }
+    }
 }

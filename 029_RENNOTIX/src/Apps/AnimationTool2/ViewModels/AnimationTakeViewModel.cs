@@ -448,11 +448,11 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
                         {
                             // Find Event Type
                             string eventTypeStr;
-                            if (start && _model.FootstepsType == AnimationFootstepsType.Start)
+                            if (start && _model.FootstepsType == AnimationFootstepsType.Starting)
                                 eventTypeStr = "EFSE_START";
-                            else if (start && _model.FootstepsType == AnimationFootstepsType.Stop)
+                            else if (start && _model.FootstepsType == AnimationFootstepsType.Stopping)
                                 eventTypeStr = "EFSE_STOP";
-                            else if (start && _model.FootstepsType == AnimationFootstepsType.Slide)
+                            else if (start && _model.FootstepsType == AnimationFootstepsType.Sliding)
                                 eventTypeStr = "EFSE_SLIDE";
                             else if ((int)footstep.Foot == 0)
                                 eventTypeStr = "EFSE_LEFT";
