@@ -1,5 +1,5 @@
 using System;
-using G2Utility;
+using RENNOTIX.Tools.G2Utility;
 
 namespace G2RalbetroDataImportProcessing
 {

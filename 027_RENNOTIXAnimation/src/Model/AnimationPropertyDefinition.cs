@@ -104,6 +104,19 @@ namespace RENNOTIX.Animation.Model
         }
 
         /// <summary>
+        /// The values offered for choice: the Options, if any.
+        /// </summary>
+        public IReadOnlyList<string> StandardValues
+        {
+            get { return Options; }
+        }
+
+        public bool HasStandardValues
+        {
+            get { return Options != null; }
+        }
+
+        /// <summary>
         /// Converts a stored value (as read from JSON: long, double, string, bool) to Type. Null
         /// means the value is not accepted: null itself, or a name not among the Options.
         /// Throws when the value cannot be converted to Type.

@@ -512,7 +512,13 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
       /// This usually triggers translations to become "out of date", requiring
       /// verification from the writer. This is the default mode.
       /// </summary>
-      FullChange
+      FullChange,
+
+      /// <summary>
+      /// Used by importers for the text of lines that have never been recorded;
+      /// the translation is assigned like a full change.
+      /// </summary>
+      NeverRecord
     }
 
     /// <summary>

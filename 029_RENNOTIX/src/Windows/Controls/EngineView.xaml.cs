@@ -739,11 +739,11 @@ namespace RENNOTIX.Windows.Controls
             // register incoming remote functions
             RemoteCallManager.Instance.RegisterFunction("SurfaceDescChanged",
                 new GenericDelegates.VoidFunc<Int64, UInt32, UInt32>(OnSurfaceDescChanged), "",
-                RemoteCallManager.CallThreadPolicy.MAIN_THREAD);
+                RemoteCallManager.CallThreadPolicy.MainThread);
 
             RemoteCallManager.Instance.RegisterFunction("EntityPropertyChanged",
                 new GenericDelegates.VoidFunc<EntityID, string, object>(OnEntityPropertyChanged), "",
-                RemoteCallManager.CallThreadPolicy.MAIN_THREAD);
+                RemoteCallManager.CallThreadPolicy.MainThread);
 
             // create socket as server to which the child process connects
             Socket listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);

@@ -74,7 +74,7 @@ namespace RENNOTIX.Windows.MVVM
             Singleton<ViewModelService>.Instance.UnregisterMessageHandler(message, action);
         }
 
-        protected void SendMessage(string message, object data)
+        protected void SendMessage(string message, object data = null)
         {
             Singleton<ViewModelService>.Instance.SendMessage(message, data);
         }

@@ -198,6 +198,60 @@ namespace RENNOTIX.Windows.Undo
     }
 
     /// <summary>
+    /// Moves a detachable object from one parent to another: it is detached, its parent property
+    /// set, and attached again under the new parent.
+    /// </summary>
+    public class ChangeDetachableParentUndoOperation<T> : UndoOperationBase where T : class, Animation.Model.IDetachable
+    {
+        public ChangeDetachableParentUndoOperation(T oldParent, T newParent, T child, System.Reflection.PropertyInfo parentProperty, UndoRedoCallback callback = null)
+        {
+            _oldParent = oldParent;
+            _newParent = newParent;
+            _child = child;
+            _parentProperty = parentProperty;
+            _callback = callback;
+        }
+
+        public override string Name
+        {
+            get
+            {
+                return "Moved " + _child + " to " + _newParent;
+            }
+        }
+
+        public override void Undo()
+        {
+            SetParent(_oldParent);
+
+            if (_callback != null)
+                _callback(this, UndoRedoAction.Undo);
+        }
+
+        public override void Redo()
+        {
+            SetParent(_newParent);
+
+            if (_callback != null)
+                _callback(this, UndoRedoAction.Redo);
+        }
+
+        private void SetParent(T parent)
+        {
+            _child.Detach(null);
+            _parentProperty.SetValue(_child, parent);
+            if (!_child.Attach())
+                throw new InvalidOperationException("Could not reattach object?");
+        }
+
+        private T _oldParent;
+        private T _newParent;
+        private T _child;
+        private System.Reflection.PropertyInfo _parentProperty;
+        private UndoRedoCallback _callback;
+    }
+
+    /// <summary>
     /// The undo and redo stacks of one document. Operations added while a transaction is open go
     /// into the innermost transaction; a transaction joins the stack when it ends, unless empty.
     /// </summary>

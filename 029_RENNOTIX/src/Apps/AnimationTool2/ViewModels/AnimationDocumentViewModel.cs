@@ -1,11 +1,8 @@
 using ActiproSoftware.Windows.Controls.Docking;
 using RENNOTIX.Animation.Model;
-using RENNOTIX.Apps.AnimationTool2.Reports;
-using RENNOTIX.Apps.AnimationTool2.Services;
 using RENNOTIX.ComponentModel.Composition;
 using RENNOTIX.Windows.IO;
 using RENNOTIX.Windows.MVVM;
-using RENNOTIX.Windows.Report;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

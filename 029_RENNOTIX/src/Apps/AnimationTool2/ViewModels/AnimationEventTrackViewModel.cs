@@ -10,7 +10,6 @@ using System;
 using System.ComponentModel.Composition;
 using RENNOTIX.ComponentModel.Composition;
 using System.Windows.Media.Animation;
-using ActiproSoftware.Windows.Controls.Editors;
 using RENNOTIX.Windows.Undo;
 using System.Linq;
 

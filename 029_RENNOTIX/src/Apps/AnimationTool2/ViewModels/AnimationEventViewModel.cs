@@ -1,6 +1,5 @@
 using RENNOTIX.Windows.MVVM;
 using RENNOTIX.Animation.Model;
-using RENNOTIX.ComponentModel.TypeConverter;
 using System.ComponentModel;
 using System;
 using RENNOTIX.Tools.G2Utility;
@@ -9,7 +8,6 @@ using RENNOTIX.ComponentModel.Composition;
 using ActiproSoftware.Windows.Controls.PropertyGrid;
 using RENNOTIX.Windows.Undo;
 using System.Linq;
-using RENNOTIX.Tools.Resource.Math;
 using System.Text.RegularExpressions;
 using System.Windows;
 

@@ -546,7 +546,7 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
                 {
                     try
                     {
-                        pevt.ExtraDataProperties = modelService.ConstructEngineEventDataInstance(evt, ref pevt.ExtraDataTypeName);
+                        pevt.ExtraDataProperties = modelService.ConstructEngineEventDataInstance(evt, out pevt.ExtraDataTypeName);
                     }
                     catch(Exception ex)
                     {

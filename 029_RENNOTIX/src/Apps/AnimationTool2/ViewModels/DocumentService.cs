@@ -1,14 +1,10 @@
 using ActiproSoftware.Windows.Controls.PropertyGrid;
-using RENNOTIX.Animation.Core;
 using RENNOTIX.Animation.Model;
-using RENNOTIX.Animation.Model.Events;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Windows.MVVM;
 using RENNOTIX.Windows.Undo;
 using ActiproSoftware.Windows.Controls.PropertyGrid.Primitives;
-using ActiproSoftware.Windows.Controls.PropertyGrid.Utility;
-using RENNOTIX.Animation.NameManagement;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -489,7 +485,7 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
 
                                 // Checkout newest. 
                                 // Note: Don't use edit action, it can cause a dialog to popup.
-                                var action = GetLatestAction.Newest;
+                                var action = GetLatestAction.GetLatestIfNotLatest;
 
                                 // check out
                                 if (!ResourceSourceControl.CheckOut(SourceControl.Instance, rid, action) || Singleton<ResourceDatabase>.Instance.GetResourceInfo(rid).IsReadOnly)

@@ -1,3 +1,4 @@
+using RENNOTIX.ComponentModel.Composition;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Windows.IO;

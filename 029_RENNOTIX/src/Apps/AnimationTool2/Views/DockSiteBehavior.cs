@@ -1,4 +1,3 @@
-using ActiproSoftware.Windows;
 using ActiproSoftware.Windows.Controls.Docking;
 using ActiproSoftware.Windows.Controls.Docking.Serialization;
 using RENNOTIX.ComponentModel.Composition;

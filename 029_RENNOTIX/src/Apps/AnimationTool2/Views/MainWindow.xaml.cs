@@ -1,6 +1,5 @@
 namespace RENNOTIX.Apps.AnimationTool2.Views
 {
-    using RENNOTIX.IO;
     using System.Windows;
     using System.Windows.Controls;
 

@@ -1,7 +1,6 @@
 using RENNOTIX.Tools.G2Utility;
 using System.Windows;
 using System.Windows.Controls;
-using RENNOTIX.IO;
 
 namespace RENNOTIX.Apps.AnimationTool2.Views
 {

@@ -1,0 +1,4 @@
+namespace RENNOTIX.Windows.IO
+{
+    public delegate void FileChangedHandler(FileWatcherEx watcher);
+}
