@@ -63,8 +63,16 @@ namespace RENNOTIX.Tools.Trace
         {
             System.Threading.ThreadPool.QueueUserWorkItem(delegate(object _)
             {
-                StartTraceSink(binPath);
-                ConnectToTraceSink();
+                try
+                {
+                    StartTraceSink(binPath);
+                    ConnectToTraceSink();
+                }
+                catch (System.Reflection.TargetInvocationException e) when (e.InnerException is System.Threading.ThreadAbortException)
+                {
+                    // The process ended while this thread was loading the diagnostics settings for
+                    // Debug.Write; Mono reports that abort wrapped, which would fail the exit.
+                }
             }); 
         }
 
