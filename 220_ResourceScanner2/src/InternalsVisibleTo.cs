@@ -1,0 +1,2 @@
+// The resource server (221) uses the scanner's ID mapping and job processor.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("resourceserver")]
