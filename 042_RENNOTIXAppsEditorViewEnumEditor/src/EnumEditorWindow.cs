@@ -294,6 +294,21 @@ namespace RENNOTIX.Apps.Editor.View.EnumEditor
             return true;
         }
 
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+        }
+
         #endregion
 
         private void buttonAddLabel_Click(object sender, EventArgs e)
@@ -626,7 +641,7 @@ namespace RENNOTIX.Apps.Editor.View.EnumEditor
                     DialogQuestion.Yes);
             // Returns true when the caller may continue: either the save succeeded or the user
             // declined to save.
-            switch (Dialog.Ask(this, question))
+            switch (question.Buttons[Dialog.Ask(this, question)])
             {
                 case DialogQuestion.Yes:
                     return ValidateAndSave();
@@ -727,7 +742,7 @@ namespace RENNOTIX.Apps.Editor.View.EnumEditor
                     if (isInSourceControlButNotChecked)
                     {
                         DialogQuestion question = new DialogQuestion("Source Control", "Do you want to check out the enum?", DialogQuestion.YesNo, DialogQuestion.Yes);
-                        if (Dialog.Ask(this, question) == DialogQuestion.Yes)
+                        if (question.Buttons[Dialog.Ask(this, question)] == DialogQuestion.Yes)
                         {
                             ResourceSourceControl.CheckOutWithUserErrors(SourceControl.Instance, currentResourceID);
                         }
@@ -735,7 +750,7 @@ namespace RENNOTIX.Apps.Editor.View.EnumEditor
                     else
                     {
                         DialogQuestion question = new DialogQuestion("Source Control", "Do you want to add the enum to source control?", DialogQuestion.YesNo, DialogQuestion.Yes);
-                        if (Dialog.Ask(this, question) == DialogQuestion.Yes)
+                        if (question.Buttons[Dialog.Ask(this, question)] == DialogQuestion.Yes)
                         {
                             ResourceSourceControl.AddToSourceControl(SourceControl.Instance, currentResourceID);
                         }

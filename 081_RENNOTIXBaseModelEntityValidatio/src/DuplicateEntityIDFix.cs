@@ -44,7 +44,7 @@ namespace RENNOTIX.Base.Model.EntityValidation
 
                 // Everything except the owner gets a fresh ID. With three entities sharing ID 7,
                 // two are renamed and one keeps 7.
-                List<EntityData> entitiesToRename = entries.Except(ownerEntity).ToList();
+                List<EntityData> entitiesToRename = entries.Except(new[] { ownerEntity }).ToList();
                 foreach (EntityData entity in entitiesToRename)
                 {
                     // For duplicates, a new unique id is generated, replacing the duplicate.

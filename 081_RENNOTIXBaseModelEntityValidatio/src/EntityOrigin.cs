@@ -2,6 +2,7 @@ using System;
 
 using RENNOTIX.Base.Model.Errors;
 using RENNOTIX.Tools.EntityModel;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Base.Model.EntityValidation
 {

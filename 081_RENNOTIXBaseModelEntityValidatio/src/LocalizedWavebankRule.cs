@@ -43,7 +43,7 @@ namespace RENNOTIX.Base.Model.EntityValidation
                     continue;
                 }
 
-                if (!entityData.TryGetPropertyValue(propertyInfo.Name, ref value))
+                if (!entityData.TryGetPropertyValue(propertyInfo.Name, out value))
                 {
                     // Prop doesn't exist
                     continue;

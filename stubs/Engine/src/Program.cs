@@ -1,7 +1,8 @@
 // Stands in for the game engine (engine.exe) as G2Tester runs it: it connects to TraceSink on
 // 127.0.0.1:15200 as process "engine", traces the load of the scene given by "-ao SCENE <id>" (if any)
 // and "Scene initialization complete", then keeps running like the game until it is killed or the
-// process that started it ends.
+// process that started it ends. Started with "-ao CON_PORT <port>" (as bin/engine_lite.exe, the
+// engine the Animation Tool 2 embeds) it serves that tool instead: see EngineLite.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -22,6 +23,11 @@ namespace EngineStandIn
             for (int i = 0; i + 2 < args.Length; i++)
                 if (args[i] == "-ao" && args[i + 1].Equals("SCENE", StringComparison.OrdinalIgnoreCase))
                     scene = args[i + 2];
+                else if (args[i] == "-ao" && args[i + 1].Equals("CON_PORT", StringComparison.OrdinalIgnoreCase))
+                {
+                    var parent = ParentProcess();
+                    return EngineLite.Run(int.Parse(args[i + 2]), () => parent == null || !parent.HasExited);
+                }
 
             var context = new TraceMessageConverterContext(new TraceContextMessage(DateTime.Now,
                 Process.GetCurrentProcess().Id, "engine", "pc", Dns.GetHostName()));

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using NUnit.Framework;
+using RENNOTIX.Tools.Connection;
+using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Windows.Controls;
+
+namespace Tests.AnimationTool2
+{
+    /// <summary>
+    /// The engine view's link to engine_lite.exe (stubs/Engine): EngineView itself is a WPF control
+    /// that Mono cannot load, so its start-up (listen on loopback, start the engine with
+    /// "-ao CON_PORT", accept, register the "Engine" site) and its transmits are done here with the
+    /// same calls, for the animation player that EngineViewModel creates.
+    /// </summary>
+    [TestFixture, Timeout(60000)]
+    public class EngineViewEngineTests
+    {
+        private static Dictionary<string, ManagedPropertyDesc> Descs(IEnumerable<EngineViewItemProperty> properties)
+        {
+            return properties.ToDictionary(p => p.Name, p => new ManagedPropertyDesc { InitValue = p.InitValue, RuntimeValue = p.RuntimeValue, NofityChange = p.IsRuntimeObserved });
+        }
+
+        [Test]
+        public void EngineReportsSeekAndPlaybackOfTheAnimationPlayer()
+        {
+            var manager = RemoteCallManager.Instance;
+            if (RemoteCallManager.GetMainDispatcher() == null)
+                RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
+            var player = new EngineViewItem(new EntityID("AnimPlayer"), "AnimPlayer", new ResourceID(@"[modules:/runtime.morpheme.moduleinfo?ZAnimPlayerEntity.class].pc_entitytype"));
+            var playing = new EngineViewItemProperty(player, "m_bPlaying", false, false);
+            var time = new EngineViewItemProperty(player, "m_fAnimTime", 0.0, true);
+            player.Properties.Add(playing);
+            player.Properties.Add(time);
+            var reported = new List<double>();
+            manager.RegisterFunction("EntityPropertyChanged", new GenericDelegates.VoidFunc<EntityID, string, object>((id, name, value) =>
+            {
+                lock (reported) if (player.Id.Equals(id) && name == "m_fAnimTime") reported.Add((double)value);
+            }), "", RemoteCallManager.CallThreadPolicy.SERIAL);
+
+            var listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listenSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            listenSocket.Listen(1);
+            int port = ((IPEndPoint)listenSocket.LocalEndPoint).Port;
+            var engine = Process.Start(new ProcessStartInfo(Path.Combine(TestContext.CurrentContext.TestDirectory, "engine_lite.exe"), "-ao CON_PORT " + port) { UseShellExecute = false });
+            Connection connection = null;
+            try
+            {
+                connection = new ServerConnection(listenSocket).Accept();
+                manager.RegisterIncomingRemoteSite(connection, "Engine", TimeSpan.FromSeconds(30));
+                manager.CallNoReturn(connection, "CreateEntity", player.Id, player.Name, player.TypeId, Descs(player.Properties));
+
+                // A seek and then play, as EngineViewModel's CurrentTime and IsPlaying send them.
+                time.InitValue = 1.5;
+                manager.CallNoReturn(connection, "SetEntityProperties", player.Id, Descs(new[] { time }));
+                playing.InitValue = true;
+                manager.CallNoReturn(connection, "SetEntityProperties", player.Id, Descs(new[] { playing }));
+                for (int i = 0; i < 100; i++) { lock (reported) if (reported.Count > 3) break; Thread.Sleep(50); }
+
+                lock (reported)
+                {
+                    Assert.AreEqual(new[] { 0.0, 1.5 }, reported.Take(2).ToArray());
+                    Assert.Greater(reported.Last(), 1.5);
+                }
+            }
+            finally
+            {
+                if (connection != null)
+                    connection.Disconnect();
+                listenSocket.Close();
+                manager.UnregisterFunction("EntityPropertyChanged", "");
+                if (!engine.WaitForExit(10000))
+                    engine.Kill();
+            }
+        }
+    }
+}
