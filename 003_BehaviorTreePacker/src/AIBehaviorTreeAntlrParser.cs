@@ -1830,80 +1830,20 @@ public class AIBehaviorTreeAntlrParser : Parser
     	this.dfa14 = new DFA14(this);
 	}
 
-    const string DFA3_eotS =
-        "\x1D\xFFFF";
-    const string DFA3_eofS =
-        "\x1D\xFFFF";
-    const string DFA3_minS =
-        "\x01\x1B\x02\x1C\x01\xFFFF\x04\x1B\x0B\x1C\x01\xFFFF\x06\x1B\x06\x1C"+
-        "\x03\xFFFF";
-    const string DFA3_maxS =
-        "\x01\x33\x02\x34\x01\xFFFF\x04\x33\x0B\x34\x01\xFFFF\x06\x33\x06"+
-        "\x34\x03\xFFFF";
-    const string DFA3_acceptS =
-        "\x03\xFFFF\x01\x02\x10\xFFFF\x01\x01\x0A\xFFFF";
-    const string DFA3_specialS =
-        "\x1D\xFFFF}>";
-    static readonly string[] DFA3_transitionS = {
-            "\x01\x01\x05\xFFFF\x01\x02\x02\xFFFF\x01\x03\x01\xFFFF\x01"+
-            "\x01\x01\xFFFF\x0A\x02\x01\xFFFF\x01\x02\x02\xFFFF\x01\x02"+
-            "\x01\xFFFF\x05\x02",
-            "\x01\x01\x02\xFFFF\x0A\x04\x01\xFFFF\x02\x04\x01\xFFFF\x01"+
-            "\x04\x02\xFFFF\x01\x04\x01\xFFFF\x05\x04\x06\x02",
-            "\x01\x01\x02\xFFFF\x0A\x05\x01\xFFFF\x02\x05\x01\xFFFF\x01"+
-            "\x05\x01\xFFFF\x01\x03\x01\xFFFF\x01\x05\x01\xFFFF\x05\x05",
-            "",
-            "\x01\x01\x05\xFFFF\x01\x07\x02\xFFFF\x02\x06\x01\xFFFF\x01"+
-            "\x0A\x04\xFFFF\x01\x09\x01\x08",
-            "\x01\x0B\x06\xFFFF\x01\x0D\x02\xFFFF\x01\x0C\x01\x0F\x02\xFFFF"+
-            "\x01\x0E\x07\xFFFF\x01\x0C\x01\x0D",
-            "\x01\x01\x02\xFFFF\x0A\x11\x01\xFFFF\x02\x11\x01\xFFFF\x01"+
-            "\x11\x01\xFFFF\x01\x03\x01\xFFFF\x01\x11\x01\xFFFF\x05\x11",
-            "\x01\x14\x06\xFFFF\x02\x10\x02\xFFFF\x02\x14\x04\xFFFF\x02"+
-            "\x12",
-            "\x01\x18\x01\x19\x02\uFFFF\x02\x18\x06\uFFFF\x01\x15\x03"+
-            "\x16\x1A",
-            "\x01\x1B\x0A\uFFFF\x01\x17\x01\uFFFF\x02\x17\x01\uFFFF\x01"+
-            "\x1D",
-            "\x02\x17\x02\uFFFF\x01\x17\x08\uFFFF\x01\x1C\x01\x1E\x05"+
-            "\x17",
-            "\x01\x11\x02\uFFFF\x0A\x19\x01\uFFFF\x02\x19\x01\uFFFF\x01"+
-            "\x19\x01\uFFFF\x01\x03\x01\uFFFF\x01\x19\x01\uFFFF\x05\x19",
-            "\x01\x1B\x02\uFFFF\x0A\x1F\x01\uFFFF\x02\x1F\x01\uFFFF\x01"+
-            "\x1F\x01\uFFFF\x01\x05\x01\uFFFF\x01\x1F\x01\uFFFF\x05\x1F",
-            "\x01\x22\x06\uFFFF\x01\x21\x02\uFFFF\x01\x20\x01\x24\x07"+
-            "\uFFFF\x01\x20\x01\x21",
-            "\x01\x26\x0F\uFFFF\x01\x27\x01\x25\x02\uFFFF\x02\x26\x04"+
-            "\uFFFF\x02\x23",
-            "\x02\x23\x0B\uFFFF\x01\x24\x01\x27\x06\uFFFF\x05\x23",
-            "\x01\x1B\x02\uFFFF\x0A\x28\x01\uFFFF\x02\x28\x01\uFFFF\x01"+
-            "\x28\x01\uFFFF\x01\x03\x01\uFFFF\x01\x28\x01\uFFFF\x05\x28",
-            "\x01\x32\x06\uFFFF\x01\x30\x02\uFFFF\x01\x2F\x01\x31\x07"+
-            "\uFFFF\x01\x2F\x01\x30",
-            "\x01\x1B\x02\uFFFF\x0A\x34\x01\uFFFF\x02\x34\x01\uFFFF\x01"+
-            "\x34\x01\uFFFF\x01\x05\x01\uFFFF\x01\x34\x01\uFFFF\x05\x34",
-            "\x02\x2C\x02\uFFFF\x02\x2C\x06\uFFFF\x01\x37\x03\x38",
-            "\x01\x1B\x02\uFFFF\x0A\x35\x01\uFFFF\x02\x35\x01\uFFFF\x01"+
-            "\x35\x01\uFFFF\x01\x03\x01\uFFFF\x01\x35\x01\uFFFF\x05\x35",
-            "\x01\x3C\x06\uFFFF\x01\x3B\x02\uFFFF\x01\x3A\x01\x3E\x07"+
-            "\uFFFF\x01\x3A\x01\x3B",
-            "\x01\x40\x0F\uFFFF\x01\x41\x01\x3F\x07\uFFFF\x01\x3D\x09"+
-            "\uFFFF\x01\x41",
-            "\x01\x1B",
-            "\x01\x1C",
-            "",
-            "",
-            "",
-            ""
-    };
+    // The generated tables of these four decisions do not fit this grammar's token types (and
+    // cannot be unpacked), so each DFA predicts its decision from the rules it decides.
 
-    static readonly short[] DFA3_eot = DFA.UnpackEncodedString(DFA3_eotS);
-    static readonly short[] DFA3_eof = DFA.UnpackEncodedString(DFA3_eofS);
-    static readonly char[] DFA3_min = DFA.UnpackEncodedStringToUnsignedChars(DFA3_minS);
-    static readonly char[] DFA3_max = DFA.UnpackEncodedStringToUnsignedChars(DFA3_maxS);
-    static readonly short[] DFA3_accept = DFA.UnpackEncodedString(DFA3_acceptS);
-    static readonly short[] DFA3_special = DFA.UnpackEncodedString(DFA3_specialS);
-    static readonly short[][] DFA3_transition = Array.ConvertAll(DFA3_transitionS, DFA.UnpackEncodedString);
+    // Whether the invocation IDENTIFIER '(' ... ')' starting at LA(i) is followed by a ','; an
+    // argument holds no ')'.
+    static bool CommaAfterInvocation(IIntStream input, int i)
+    {
+        if (input.LA(i) != IDENTIFIER || input.LA(i + 1) != 54)
+            return false;
+        for (i += 2; input.LA(i) != 55; i++)
+            if (input.LA(i) == EOF)
+                return false;
+        return input.LA(i + 1) == 53;
+    }
 
     protected class DFA3 : DFA
     {
@@ -1911,14 +1851,13 @@ public class AIBehaviorTreeAntlrParser : Parser
         {
             this.recognizer = recognizer;
             this.decisionNumber = 3;
-            this.eot = DFA3_eot;
-            this.eof = DFA3_eof;
-            this.min = DFA3_min;
-            this.max = DFA3_max;
-            this.accept = DFA3_accept;
-            this.special = DFA3_special;
-            this.transition = DFA3_transition;
+        }
 
+        // Loops while a ',' follows the argument: a constant is one token, a '@' or '$' name two.
+        public override int Predict(IIntStream input)
+        {
+            int next = input.LA(1) == 51 || input.LA(1) == 52 ? 3 : 2;
+            return input.LA(next) == 53 ? 1 : 2;
         }
 
         override public string Description
@@ -1928,99 +1867,21 @@ public class AIBehaviorTreeAntlrParser : Parser
 
     }
 
-    const string DFA8_eotS =
-        "\x27\xFFFF";
-    const string DFA8_eofS =
-        "\x27\xFFFF";
-    const string DFA8_minS =
-        "\x01\x1B\x02\x1C\x01\xFFFF\x04\x1B\x02\x1C\x06\x1B\x01\x1D\x01"+
-        "\x1C\x01\x1D\x06\x1C\x01\x1D\x19\xFFFF";
-    const string DFA8_maxS =
-        "\x01\x33\x02\x34\x01\xFFFF\x04\x33\x02\x34\x06\x33\x01\x34\x01"+
-        "\x36\x01\x34\x06\x34\x01\x36\x19\xFFFF";
-    const string DFA8_acceptS =
-        "\x03\xFFFF\x01\x02\x28\xFFFF\x01\x01";
-    const string DFA8_specialS =
-        "\x27\xFFFF}>";
-    static readonly string[] DFA8_transitionS = {
-            "\x01\x01\x05\xFFFF\x01\x02\x02\xFFFF\x01\x03\x01\xFFFF\x01"+
-            "\x01\x01\xFFFF\x0A\x02\x01\xFFFF\x01\x02\x02\xFFFF\x01\x02"+
-            "\x01\xFFFF\x05\x02",
-            "\x01\x06",
-            "\x01\x01\x02\xFFFF\x0A\x05\x01\xFFFF\x02\x05\x01\xFFFF\x01"+
-            "\x05\x01\xFFFF\x01\x03\x01\xFFFF\x01\x05\x01\xFFFF\x05\x05",
-            "",
-            "\x01\x01\x05\xFFFF\x01\x07\x02\xFFFF\x02\x06\x01\xFFFF\x01"+
-            "\x0A\x04\xFFFF\x01\x09\x01\x08",
-            "\x01\x07",
-            "\x01\x08",
-            "\x01\x14\x06\xFFFF\x02\x10\x02\xFFFF\x02\x14\x04\xFFFF\x02"+
-            "\x12",
-            "\x01\x19\x01\x16\x02\uFFFF\x02\x19\x06\uFFFF\x01\x15\x03"+
-            "\x17",
-            "\x01\x18\x01\x1B\x02\uFFFF\x02\x18\x06\uFFFF\x01\x1A\x03"+
-            "\x1C",
-            "\x01\x1E\x06\uFFFF\x02\x10\x02\uFFFF\x02\x1E\x07\uFFFF\x02"+
-            "\x1D",
-            "\x01\x19\x01\x1F\x02\uFFFF\x02\x19\x06\uFFFF\x01\x15\x03"+
-            "\x17",
-            "\x01\x18\x01\x1B\x02\uFFFF\x02\x18\x06\uFFFF\x01\x1A\x03"+
-            "\x1C",
-            "\x01\x1E\x06\uFFFF\x02\x10\x02\uFFFF\x02\x1E\x07\uFFFF\x02"+
-            "\x1D",
-            "\x01\x19\x01\x1F\x02\uFFFF\x02\x19\x06\uFFFF\x01\x15\x03"+
-            "\x17",
-            "\x01\x18\x01\x1B\x02\uFFFF\x02\x18\x06\uFFFF\x01\x1A\x03"+
-            "\x1C",
-            "\x01\x1E\x06\uFFFF\x02\x10\x02\uFFFF\x02\x1E\x07\uFFFF\x02"+
-            "\x1D",
-            "\x02\x1D\x11\uFFFF\x01\x21\x03\uFFFF\x01\x1F\x07\uFFFF\x05"+
-            "\x1D",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "\x01#",
-            "\x01$",
-            "",
-            "",
-            "",
-            "",
-            "",
-            ""
-    };
-
-    static readonly short[] DFA8_eot = DFA.UnpackEncodedString(DFA8_eotS);
-    static readonly short[] DFA8_eof = DFA.UnpackEncodedString(DFA8_eofS);
-    static readonly char[] DFA8_min = DFA.UnpackEncodedStringToUnsignedChars(DFA8_minS);
-    static readonly char[] DFA8_max = DFA.UnpackEncodedStringToUnsignedChars(DFA8_maxS);
-    static readonly short[] DFA8_accept = DFA.UnpackEncodedString(DFA8_acceptS);
-    static readonly short[] DFA8_special = DFA.UnpackEncodedString(DFA8_specialS);
-    static readonly short[][] DFA8_transition = Array.ConvertAll(DFA8_transitionS, DFA.UnpackEncodedString);
-
     protected class DFA8 : DFA
     {
         public DFA8(BaseRecognizer recognizer)
         {
             this.recognizer = recognizer;
             this.decisionNumber = 8;
-            this.eot = DFA8_eot;
-            this.eof = DFA8_eof;
-            this.min = DFA8_min;
-            this.max = DFA8_max;
-            this.accept = DFA8_accept;
-            this.special = DFA8_special;
-            this.transition = DFA8_transition;
+        }
 
+        // Loops while a ',' follows the condition: ['@' name '='] modifiers invocation.
+        public override int Predict(IIntStream input)
+        {
+            int i = input.LA(1) == 51 ? 4 : 1;
+            while (input.LA(i) == NOT || input.LA(i) == ABORT || input.LA(i) == WEAK)
+                i++;
+            return CommaAfterInvocation(input, i) ? 1 : 2;
         }
 
         override public string Description
@@ -2030,83 +1891,34 @@ public class AIBehaviorTreeAntlrParser : Parser
 
     }
 
-    const string DFA11_eotS =
-        "\x25\xFFFF";
-    const string DFA11_eofS =
-        "\x01\xFFFF";
-    const string DFA11_minS =
-        "\x01\x0C\x01\x0D\x01\x00\x25\xFFFF";
-    const string DFA11_maxS =
-        "\x01\x32\x01\x38\x01\x00\x25\xFFFF";
-    const string DFA11_acceptS =
-        "\x03\xFFFF\x01\x04\x01\x06\x01\x01\x01\x02\x01\x03\x01\x05\x22"+
-        "\xFFFF";
-    const string DFA11_specialS =
-        "\x25\xFFFF}>";
-    static readonly string[] DFA11_transitionS = {
-            "\x01\x01\x01\x02\x04\uFFFF\x01\x05\x0A\uFFFF\x01\x03",
-            "\x01\x07",
-            "\x01\uFFFF\x03\uFFFF\x01\x03\x1C\uFFFF\x01\x04\x06\uFFFF\x01"+
-            "\x03\x01\uFFFF\x01\x03\x01\uFFFF\x01\x03\x01\x04\x01\uFFFF"+
-            "\x01\x03\x01\uFFFF\x01\x03\x02\uFFFF\x01\x03",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "\x01\"",
-            "\x01#",
-            "",
-            "",
-            "",
-            "",
-            ""
-    };
-
-    static readonly short[] DFA11_eot = DFA.UnpackEncodedString(DFA11_eotS);
-    static readonly short[] DFA11_eof = DFA.UnpackEncodedString(DFA11_eofS);
-    static readonly char[] DFA11_min = DFA.UnpackEncodedStringToUnsignedChars(DFA11_minS);
-    static readonly char[] DFA11_max = DFA.UnpackEncodedStringToUnsignedChars(DFA11_maxS);
-    static readonly short[] DFA11_accept = DFA.UnpackEncodedString(DFA11_acceptS);
-    static readonly short[] DFA11_special = DFA.UnpackEncodedString(DFA11_specialS);
-    static readonly short[][] DFA11_transition = Array.ConvertAll(DFA11_transitionS, DFA.UnpackEncodedString);
-
     protected class DFA11 : DFA
     {
         public DFA11(BaseRecognizer recognizer)
         {
             this.recognizer = recognizer;
             this.decisionNumber = 11;
-            this.eot = DFA11_eot;
-            this.eof = DFA11_eof;
-            this.min = DFA11_min;
-            this.max = DFA11_max;
-            this.accept = DFA11_accept;
-            this.special = DFA11_special;
-            this.transition = DFA11_transition;
+        }
 
+        // A keyword picks its alternative; an invocation with a ',' after it starts a sequence.
+        public override int Predict(IIntStream input)
+        {
+            switch (input.LA(1))
+            {
+            case IDENTIFIER:
+                return CommaAfterInvocation(input, 1) ? 2 : 1;
+            case 59:
+                return 3;
+            case 62:
+                return 2;
+            case 63:
+                return 4;
+            case 64:
+                return 5;
+            case 65:
+                return 6;
+            }
+            NoViableAlt(0, input);
+            return 0;
         }
 
         override public string Description
@@ -2116,92 +1928,18 @@ public class AIBehaviorTreeAntlrParser : Parser
 
     }
 
-    const string DFA14_eotS =
-        "\x21\xFFFF";
-    const string DFA14_eofS =
-        "\x21\xFFFF";
-    const string DFA14_minS =
-        "\x02\x0C\x01\xFFFF\x04\x0D\x08\x0C\x07\x0D\x01\xFFFF";
-    const string DFA14_maxS =
-        "\x02\x36\x01\xFFFF\x0A\x34\x07\x36\x01\xFFFF";
-    const string DFA14_acceptS =
-        "\x02\xFFFF\x01\x02\x11\xFFFF\x01\x01";
-    const string DFA14_specialS =
-        "\x21\xFFFF}>";
-    static readonly string[] DFA14_transitionS = {
-            "\x01\x01",
-            "\x01\x02",
-            "",
-            "\x01\x01\x01\x02\x01\xFFFF\x01\x01\x02\xFFFF\x01\x01\x1E\xFFFF"+
-            "\x01\x01\x01\xFFFF\x02\x01\x01\xFFFF\x01\x01\x02\xFFFF\x01"+
-            "\x01\x01\xFFFF\x05\x01",
-            "\x01\x01\x01\x02\x01\xFFFF\x01\x01\x02\xFFFF\x01\x01\x1E\xFFFF"+
-            "\x01\x01\x01\xFFFF\x02\x01\x01\xFFFF\x01\x01\x02\xFFFF\x01"+
-            "\x01\x01\xFFFF\x05\x01",
-            "\x01\x01\x01\x02\x01\xFFFF\x01\x01\x02\xFFFF\x01\x01\x1E\xFFFF"+
-            "\x01\x01\x01\xFFFF\x02\x01\x01\xFFFF\x01\x01\x02\xFFFF\x01"+
-            "\x01\x01\xFFFF\x05\x01",
-            "\x01\x01\x01\x02\x01\xFFFF\x01\x01\x02\xFFFF\x01\x01\x1E\xFFFF"+
-            "\x01\x01\x01\xFFFF\x02\x01\x01\xFFFF\x01\x01\x02\xFFFF\x01"+
-            "\x01\x01\xFFFF\x05\x01",
-            "\x01\x03\x06\xFFFF\x04\x03\x02\xFFFF\x04\x03\x01\uFFFF\x01"+
-            "\x05\x01\x07\x01\x06\x01\x09\x01\x08\x01\uFFFF\x03\x03",
-            "\x01\x03\x06\xFFFF\x04\x03\x02\xFFFF\x04\x03\x01\uFFFF\x01"+
-            "\x05\x01\x07\x01\x06\x01\x09\x01\x08\x01\uFFFF\x03\x03",
-            "\x01\x03\x06\xFFFF\x04\x03\x02\xFFFF\x04\x03\x01\uFFFF\x01"+
-            "\x05\x01\x07\x01\x06\x01\x09\x01\x08\x01\uFFFF\x03\x03",
-            "\x01\x03\x06\xFFFF\x04\x03\x02\xFFFF\x04\x03\x01\uFFFF\x01"+
-            "\x05\x01\x07\x01\x06\x01\x09\x01\x08\x01\uFFFF\x03\x03",
-            "\x01\x03\x06\xFFFF\x04\x03\x02\xFFFF\x04\x03\x01\uFFFF\x01"+
-            "\x05\x01\x07\x01\x06\x01\x09\x01\x08\x01\uFFFF\x03\x03",
-            "\x01\x03\x06\xFFFF\x04\x03\x02\xFFFF\x04\x03\x01\uFFFF\x01"+
-            "\x05\x01\x07\x01\x06\x01\x09\x01\x08\x01\uFFFF\x03\x03",
-            "\x01\x03\x06\xFFFF\x04\x03\x02\xFFFF\x04\x03\x01\uFFFF\x01"+
-            "\x05\x01\x07\x01\x06\x01\x09\x01\x08\x01\uFFFF\x03\x03",
-            "\x01\x03\x06\xFFFF\x04\x03\x02\xFFFF\x04\x03\x01\uFFFF\x01"+
-            "\x05\x01\x07\x01\x06\x01\x09\x01\x08\x01\uFFFF\x03\x03",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "",
-            "\x01\x1D",
-            "\x01\x1E",
-            "",
-            "",
-            "",
-            "",
-            "",
-            ""
-    };
-
-    static readonly short[] DFA14_eot = DFA.UnpackEncodedString(DFA14_eotS);
-    static readonly short[] DFA14_eof = DFA.UnpackEncodedString(DFA14_eofS);
-    static readonly char[] DFA14_min = DFA.UnpackEncodedStringToUnsignedChars(DFA14_minS);
-    static readonly char[] DFA14_max = DFA.UnpackEncodedStringToUnsignedChars(DFA14_maxS);
-    static readonly short[] DFA14_accept = DFA.UnpackEncodedString(DFA14_acceptS);
-    static readonly short[] DFA14_special = DFA.UnpackEncodedString(DFA14_specialS);
-    static readonly short[][] DFA14_transition = Array.ConvertAll(DFA14_transitionS, DFA.UnpackEncodedString);
-
     protected class DFA14 : DFA
     {
         public DFA14(BaseRecognizer recognizer)
         {
             this.recognizer = recognizer;
             this.decisionNumber = 14;
-            this.eot = DFA14_eot;
-            this.eof = DFA14_eof;
-            this.min = DFA14_min;
-            this.max = DFA14_max;
-            this.accept = DFA14_accept;
-            this.special = DFA14_special;
-            this.transition = DFA14_transition;
+        }
 
+        // Loops while a ',' follows the behavior.
+        public override int Predict(IIntStream input)
+        {
+            return CommaAfterInvocation(input, 1) ? 1 : 2;
         }
 
         override public string Description

@@ -454,7 +454,7 @@ namespace BehaviorTreePacker
                 if (!typesCache.TryGetValue(dynType.Name, out result))
                 {
                     // A type already registered with TypeManager wins over emitting a new one.
-                    result = TypeManager.Instance.GetTypeFromName(dynType.Name);
+                    result = TypeManager.Instance.GetTypeInfo(dynType.Name)?.Type;
 
                     if (result == null)
                     {

@@ -247,7 +247,7 @@ namespace G2materialpacker
 				return result;
 			}
 
-			Node endNode = GetEndNode(ShaderType.Vertex);
+			Node endNode = GetEndNode(ShaderType.VertexShader);
 
 			// A material without a vertex end node also yields an empty vertex shader.
 			// DumpTechnique then omits the VERTEX_SHADER line.
@@ -432,11 +432,11 @@ namespace G2materialpacker
 		{
 			switch (filterMode)
 			{
-				case FilterMode.Nearest:
+				case FilterMode.POINT:
 					return "FILTER_MIN_MAG_MIP_POINT";
-				case FilterMode.Linear:
+				case FilterMode.LINEAR:
 					return "FILTER_MIN_MAG_MIP_LINEAR";
-				case FilterMode.Anisotropic:
+				case FilterMode.ANISOTROPIC:
 					return "FILTER_MIN_MAG_MIP_ANISOTROPIC";
 				default:
 					G2Debug.Assert(false);
@@ -482,7 +482,7 @@ namespace G2materialpacker
 			textureFunction.AppendLine("{");
 			textureFunction.Append("\treturn map" + textureName + ".");
 			// GpuSelect uses Sample or SampleBias. Any other LOD mode uses SampleLevel.
-			if (samplerState.LodMode == LodMode.GpuSelect)
+			if (samplerState.LodMode == LodMode.BIAS)
 			{
 				if (bUseSampleOptimization)
 				{
@@ -512,7 +512,7 @@ namespace G2materialpacker
 
 			// The lod argument is added whenever bias is needed or the mode is Fixed. For example,
 			// a GpuSelect LOD of "0.5" gives SampleBias(sampler, uvw.xy, lod).
-			if (!bUseSampleOptimization || samplerState.LodMode == LodMode.Fixed)
+			if (!bUseSampleOptimization || samplerState.LodMode == LodMode.SELECT)
 			{
 				textureFunction.Append(", lod");
 			}
@@ -653,7 +653,7 @@ namespace G2materialpacker
 					{
 						if ((unnamedNode as INode).nodeTemplate != null)
 						{
-							if ((unnamedNode as INode).nodeTemplate.NodeType == NodeTemplate.eNODETYPE.Image)
+							if ((unnamedNode as INode).nodeTemplate.NodeType == NodeTemplate.eNODETYPE.SAMPLER)
 							{
 								// Differs for different nodes, need data from reference connector. Need to lookup
 								// reference table made by the inverse reference map.
@@ -705,7 +705,7 @@ namespace G2materialpacker
 						functionCode = functionCode.Replace("$Output", outputName);
 						functionCode = functionCode.Replace("$Name", functionName);
 						functionCode = functionCode.Replace("$Function", functionName);
-						if ((unnamedNode as INode).nodeTemplate.NodeType == NodeTemplate.eNODETYPE.Image)
+						if ((unnamedNode as INode).nodeTemplate.NodeType == NodeTemplate.eNODETYPE.SAMPLER)
 						{
 							string samplerName = unnamedNode.SamplerState.CalculateSamplerName();
 							functionCode = functionCode.Replace("$SamplerName", samplerName);

@@ -210,7 +210,7 @@ namespace G2materialpacker
             }
 
             //Find the node after the final node
-            Node outputNode = GetEndNode(ShaderType.Rasterizer);
+            Node outputNode = GetEndNode(ShaderType.PixelShader);
 
             //Given the final node find recursivly the node and connectors 
             List<INode> nodes = new List<INode>();
@@ -273,7 +273,7 @@ namespace G2materialpacker
             inputsUsed.Add("Normal");
 
             //Find the node after the final node
-            Node outputNode = GetEndNode(ShaderType.Rasterizer);
+            Node outputNode = GetEndNode(ShaderType.PixelShader);
 
             //Given the final node find recursivly the node and connectors 
             List<INode> nodes = new List<INode>();
@@ -474,7 +474,7 @@ namespace G2materialpacker
         {
             // Pruning requires the rasterizer end node. Other shader types with no end node start
             // from null, keep no nodes, and their connections are then dropped.
-            if (GetEndNode(ShaderType.Rasterizer) == null)
+            if (GetEndNode(ShaderType.PixelShader) == null)
             {
                 PrintError("No end-node (Rasterizer) in PruneUnused");
 
@@ -570,7 +570,7 @@ namespace G2materialpacker
                 nodeToHead[node] = routineHead;
             }
 
-            if (node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.TYPE_SubroutineEnd ||
+            if (node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.SUBROUTINE_END ||
                 IsEndNode(node))
             {
                 if (headToTail.ContainsKey(routineHead))
@@ -598,7 +598,7 @@ namespace G2materialpacker
                 if (traverseLeftToRight)
                 {
                     if (from != null &&
-                        from.ConnectorType == IConnector.Type.REFERENCE &&
+                        from.ConnectorType == IConnector.Type.Reference &&
                         from.Owner == node &&
                         !GatherSubroutinesRecursive(connectionElements, ref nodeToHead, ref headToTail,
                                                     connectionElements[i].To.Owner, routineHead,
@@ -610,7 +610,7 @@ namespace G2materialpacker
                 else
                 {
                     if (to != null &&
-                        to.ConnectorType == IConnector.Type.INPUT &&
+                        to.ConnectorType == IConnector.Type.Input &&
                         to.Owner == node &&
                         !GatherSubroutinesRecursive(connectionElements, ref nodeToHead, ref headToTail,
                                                     connectionElements[i].From.Owner, routineHead,
@@ -623,7 +623,7 @@ namespace G2materialpacker
                 // A subroutine-typed reference starts a new routine headed by its callee, walked
                 // left to right regardless of the current direction.
                 if (from != null &&
-                    from.ConnectorType == IConnector.Type.SUBROUTINE &&
+                    from.ConnectorType == IConnector.Type.Reference &&
                     from.Owner == node &&
                     from.ValueType == "subroutine" &&
                     !GatherSubroutinesRecursive(connectionElements, ref nodeToHead, ref headToTail,
@@ -718,7 +718,7 @@ namespace G2materialpacker
 
                 if (traverseLeftToRight)
                 {
-                    if (from != null && from.ConnectorType == IConnector.Type.REFERENCE &&
+                    if (from != null && from.ConnectorType == IConnector.Type.Reference &&
                         from.Owner == node)
                     {
                         PruneUnusedRecursive(connectionElements, to.Owner, ref newElements, traverseLeftToRight);
@@ -726,7 +726,7 @@ namespace G2materialpacker
                 }
                 else
                 {
-                    if (to != null && to.ConnectorType == IConnector.Type.INPUT &&
+                    if (to != null && to.ConnectorType == IConnector.Type.Input &&
                         to.Owner == node)
                     {
                         PruneUnusedRecursive(connectionElements, from.Owner, ref newElements, traverseLeftToRight);
@@ -734,7 +734,7 @@ namespace G2materialpacker
                 }
                 
                 // Subroutine callee
-                if (from != null && from.ConnectorType == IConnector.Type.SUBROUTINE &&
+                if (from != null && from.ConnectorType == IConnector.Type.Reference &&
                     from.Owner == node)
                 {
                     PruneUnusedRecursive(connectionElements, to.Owner, ref newElements, true);
@@ -763,7 +763,7 @@ namespace G2materialpacker
             for (int i = 0; i < doc.ConnectionElements.Count; i++)
             {
                 if (doc.ConnectionElements[i].To != null &&
-                    doc.ConnectionElements[i].To.ConnectorType == IConnector.Type.REFERENCE &&
+                    doc.ConnectionElements[i].To.ConnectorType == IConnector.Type.Reference &&
                     doc.ConnectionElements[i].To.Owner == thisNode)
                 {
                     TraverseRightToLeft(nodesDumped, inputsUsed, doc.ConnectionElements[i],
@@ -810,7 +810,7 @@ namespace G2materialpacker
             nodesDumped.Add(thisNode);
 
             sbfx.AppendLine();
-            if (thisNode.nodeTemplate.ShaderPrograms.Count != 0 || thisNode.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.TYPE_SubroutineStart)
+            if (thisNode.nodeTemplate.ShaderPrograms.Count != 0 || thisNode.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.SUBROUTINE_START)
             {
                 if (thisNode.inputConnectors.Count != 0)
                 {

@@ -6,6 +6,7 @@ using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Packers.Utility;
 using RENNOTIX.Tools.MaterialEditorModel;
 using RENNOTIX.Tools.Resource;
+using RENNOTIX.Tools.Base;
 
 namespace G2materialpacker
 {
@@ -46,7 +47,7 @@ namespace G2materialpacker
 
                 if (nodeConnection != null)
                 {
-                    if (nodeConnection.From.Owner.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.startNode)
+                    if (nodeConnection.From.Owner.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.VS_INPUT)
                     {
                         // inputsUsed records every vertex or pixel input field read, each name
                         // once, so the caller can see which IN members are referenced.
@@ -280,12 +281,12 @@ namespace G2materialpacker
                 return false;
             }
 
-            if (node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.startNode)
+            if (node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.VS_INPUT)
             {
                 return true;
             }
 
-            if (node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.startShaderNode)
+            if (node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.PS_INPUT)
             {
                 return true;
             }
@@ -314,7 +315,7 @@ namespace G2materialpacker
                 return true;
             }
 
-            if (node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.endNode)
+            if (node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.PS_OUTPUT)
             {
                 return true;
             }
@@ -413,7 +414,7 @@ namespace G2materialpacker
 
             foreach (INode node in doc.NodeElementsVS)
             {
-                if (node.nodeTemplate != null && node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.startNode)
+                if (node.nodeTemplate != null && node.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.VS_INPUT)
                 {
                     vsInputExists = true;
                     break;

@@ -93,7 +93,7 @@ namespace G2materialpacker
 			}
 
 			// determine valid surfaces/inputs override the use of the shader on the specified surface
-			Node pEndNodeDiscard = GetEndNode(ShaderType.Pixel);
+			Node pEndNodeDiscard = GetEndNode(ShaderType.PixelShader);
 			InputConnector pInputConnectorDiscard = pEndNodeDiscard.GetInputConnectorFromName("Discard");
 			NodeConnection pNodeConnectionDiscard = pDocument.GetNodeConnectionFromNodeInputConnector(pInputConnectorDiscard);
 			float fDiscardValue = 1.0f;
@@ -106,7 +106,7 @@ namespace G2materialpacker
 				m_bUsesDiscard = true;
 			}
 
-			Node pEndNodeAlpha = GetEndNode(ShaderType.Pixel);
+			Node pEndNodeAlpha = GetEndNode(ShaderType.PixelShader);
 			InputConnector pInputConnectorAlpha = pEndNodeAlpha.GetInputConnectorFromName("Alpha");
 			NodeConnection pNodeConnectionAlpha = pDocument.GetNodeConnectionFromNodeInputConnector(pInputConnectorAlpha);
 			float fAlphaValue = 1.0f;
@@ -119,7 +119,7 @@ namespace G2materialpacker
 			}
 
 
-			Node pEndNodeAlphaDecalNormal = GetEndNode(ShaderType.Pixel);
+			Node pEndNodeAlphaDecalNormal = GetEndNode(ShaderType.PixelShader);
 			InputConnector pInputConnectorAlphaDecalNormal = pEndNodeAlphaDecalNormal.GetInputConnectorFromName("AlphaDecalNormal");
 			NodeConnection pNodeConnectionAlphaDecalNormal = pDocument.GetNodeConnectionFromNodeInputConnector(pInputConnectorAlphaDecalNormal);
 			float fAlphaDecalNormalValue = 1.0f;
@@ -130,7 +130,7 @@ namespace G2materialpacker
 			}
 
 
-			Node pEndNodeAlphaDecalSpecularColor = GetEndNode(ShaderType.Pixel);
+			Node pEndNodeAlphaDecalSpecularColor = GetEndNode(ShaderType.PixelShader);
 			InputConnector pInputConnectorAlphaDecalSpecularColor = pEndNodeAlphaDecalSpecularColor.GetInputConnectorFromName("AlphaDecalSpecular");
 			NodeConnection pNodeConnectionAlphaDecalSpecularColor = pDocument.GetNodeConnectionFromNodeInputConnector(pInputConnectorAlphaDecalSpecularColor);
 			float fAlphaDecalSpecularColorValue = 1.0f;
@@ -141,7 +141,7 @@ namespace G2materialpacker
 			}
 
 
-			Node pEndNodeAlphaDecalSpecularPower = GetEndNode(ShaderType.Pixel);
+			Node pEndNodeAlphaDecalSpecularPower = GetEndNode(ShaderType.PixelShader);
 			InputConnector pInputConnectorAlphaDecalSpecularPower = pEndNodeAlphaDecalSpecularPower.GetInputConnectorFromName("AlphaDecalSpecularPower");
 			NodeConnection pNodeConnectionAlphaDecalSpecularPower = pDocument.GetNodeConnectionFromNodeInputConnector(pInputConnectorAlphaDecalSpecularPower);
 			float fAlphaDecalSpecularPowerValue = 1.0f;
@@ -152,7 +152,7 @@ namespace G2materialpacker
 			}
 
 
-			Node pEndNodeAlphaDecalEmissive = GetEndNode(ShaderType.Pixel);
+			Node pEndNodeAlphaDecalEmissive = GetEndNode(ShaderType.PixelShader);
 			InputConnector pInputConnectorAlphaDecalEmissive = pEndNodeAlphaDecalEmissive.GetInputConnectorFromName("AlphaDecalEmissive");
 			NodeConnection pNodeConnectionAlphaDecalEmissive = pDocument.GetNodeConnectionFromNodeInputConnector(pInputConnectorAlphaDecalEmissive);
 			float fAlphaDecalEmissiveValue = 1.0f;
@@ -169,7 +169,7 @@ namespace G2materialpacker
 			m_bUsesLightModelHair = CheckUsesHair(pDocument);
 
 
-			Node pEndNodeEmissive = GetEndNode(ShaderType.Pixel);
+			Node pEndNodeEmissive = GetEndNode(ShaderType.PixelShader);
 			InputConnector pInputConnectorEmissive = pEndNodeEmissive.GetInputConnectorFromName("Emissive");
 			NodeConnection pNodeConnectionEmissive = pDocument.GetNodeConnectionFromNodeInputConnector(pInputConnectorEmissive);
 			// This is an exact string compare, so a constant written as "0, 0, 0" or "0.0,0,0"
@@ -180,7 +180,7 @@ namespace G2materialpacker
 			}
 
 
-			Node pEndNodeTesselationHeight = GetEndNode(ShaderType.Pixel);
+			Node pEndNodeTesselationHeight = GetEndNode(ShaderType.PixelShader);
 			InputConnector pInputConnectorTesselationHeight = pEndNodeTesselationHeight.GetInputConnectorFromName("TesselationHeight");
 			NodeConnection pNodeConnectionTesselationHeight = pDocument.GetNodeConnectionFromNodeInputConnector(pInputConnectorTesselationHeight);
 			if (null != pNodeConnectionTesselationHeight)
@@ -193,7 +193,7 @@ namespace G2materialpacker
 			m_sbfx.AppendLine("#include \"common.fx\"");
 			m_sbfx.AppendLine("#include \"commongenerated.fx\"");
 			m_sbfx.AppendLine("#include \"commontessellation.fx\"");
-			if (m_eUsesSpriteParticleVS != ESpriteParticleMaterialType.None)
+			if (m_eUsesSpriteParticleVS != ESpriteParticleMaterialType.NotASpriteParticleMaterial)
 			{
 				m_sbfx.AppendLine("#include \"particles.fx\"");
 			}
@@ -235,7 +235,7 @@ namespace G2materialpacker
 				bool bIsParticle = false;
 				foreach (INode pNode in m_document.NodeElementsVS)
 				{
-					if (null != pNode.nodeTemplate && pNode.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.PrimitiveInput)
+					if (null != pNode.nodeTemplate && pNode.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.VS_INPUT)
 					{
 						string s = pNode.nodeTemplate.Name;
 						if ("VSInputStandardWeighted" == s) { m_primitiveClass = "StandardWeighted"; break; }
@@ -303,7 +303,7 @@ namespace G2materialpacker
 				m_sbfx.AppendLine("#endif //_VERTEX_SHADER");									
 		
 				// make sure we have end node
-				Node pEndNode = GetEndNode(ShaderType.Pixel);
+				Node pEndNode = GetEndNode(ShaderType.PixelShader);
 				if (null == pEndNode)
 				{
 					PrintError("No EndNode in BuildShader");

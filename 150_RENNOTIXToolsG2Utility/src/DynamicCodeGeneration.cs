@@ -84,10 +84,8 @@ namespace RENNOTIX.Tools.G2Utility
 				generator.Emit( OpCodes.Ldarg_0 );
 				if( fieldInfo.DeclaringType.IsValueType )
 				{
-					// Offsets the object reference by one pointer size to address the boxed
-					// value's data.
-					generator.Emit( OpCodes.Ldc_I4, IntPtr.Size );
-					generator.Emit( OpCodes.Add );
+					// Addresses the boxed value's data.
+					generator.Emit( OpCodes.Unbox, fieldInfo.DeclaringType );
 				}
 				generator.Emit( OpCodes.Ldarg_1 );
 				if( fieldInfo.FieldType.IsValueType )

@@ -28,7 +28,13 @@ namespace RENNOTIX.Tools.MaterialEditorModel
             SUBROUTINE_START,
             SUBROUTINE_END,
             UNKNOWN,
-            COMPOSITE
+            COMPOSITE,
+            topNode,
+            PostProcess,
+            PostProcessProgram,
+            Symbol,
+            TYPE_Default,
+            TYPE_SubroutineCall
         }
 
         #endregion

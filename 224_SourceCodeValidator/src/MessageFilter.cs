@@ -21,13 +21,26 @@ namespace SourceCodeValidator
             IOleMessageFilter oldFilter = null;
             // The previous filter is discarded, so Revoke restores no filter rather than the
             // earlier one.
-            CoRegisterMessageFilter(newFilter, out oldFilter);
+            try
+            {
+                CoRegisterMessageFilter(newFilter, out oldFilter);
+            }
+            catch (DllNotFoundException)
+            {
+                // No Ole32 (Mono): there are no COM calls to retry.
+            }
         }
 
         public static void Revoke()
         {
             IOleMessageFilter oldFilter = null;
-            CoRegisterMessageFilter(null, out oldFilter);
+            try
+            {
+                CoRegisterMessageFilter(null, out oldFilter);
+            }
+            catch (DllNotFoundException)
+            {
+            }
         }
 
         int IOleMessageFilter.HandleInComingCall(int dwCallType, System.IntPtr hTaskCaller, int dwTickCount, System.IntPtr lpInterfaceInfo)

@@ -94,7 +94,16 @@ namespace SourceCodeValidator
                 MessageFilter.Register();
 
                 // interop type for visual studio automation
-                Type type = Type.GetTypeFromProgID("VisualStudio.DTE.10.0", true);
+                Type type;
+                try
+                {
+                    type = Type.GetTypeFromProgID("VisualStudio.DTE.10.0", true);
+                }
+                catch (NotImplementedException)
+                {
+                    // No COM activation (Mono): the in-process Visual Studio stand-in (stubs/VisualStudio).
+                    type = typeof(VisualStudio.DevelopmentEnvironment);
+                }
 
                 // new instance of visual studio, hidden.
                 context.Message("Initializing VisualStudio...");

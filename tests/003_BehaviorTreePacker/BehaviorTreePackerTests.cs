@@ -1,8 +1,13 @@
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml;
 using NUnit.Framework;
+using RENNOTIX.Tools.Exchange;
+using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.TypeSystem;
 
@@ -68,6 +73,79 @@ namespace Tests.Packers
 					Assert.AreEqual("SELECT {\nIdle()\n}\n", new StreamReader(stream).ReadToEnd());
 				}
 				CollectionAssert.Contains(server.Dependencies, "[assembly:/ai/common.behaviortree].pc_aibt");
+			}
+		}
+
+		// Writes a type description where the packer looks up the module's type of that name.
+		static void WriteType(ResourceServerStandIn server, string module, DynamicType type)
+		{
+			string path = Path.Combine(server.Project, "types", type.Name + ".xml");
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			using (XmlWriter writer = XmlWriter.Create(path))
+				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), type, "root", writer);
+			server.Files["[modules:/" + module + "?" + type.Name + ".class].pc_typeinfo"] = path;
+		}
+
+		static StructureType Struct(string module, string name, params string[] goalMembers)
+		{
+			var members = goalMembers.ToDictionary(m => m, m => new PropertyInfo(m, new ResourceID("[modules:/" + module + "?EAIGoal.class].pc_typeinfo"), new Dictionary<string, string>()));
+			return new StructureType(name, members, "");
+		}
+
+		static EnumType Enum(string name, params string[] items)
+		{
+			return new EnumType(name, items.ToList(), items.Select((x, i) => (uint)i).ToList(), items.ToList(), true);
+		}
+
+		// The behaviour and condition types a tree names, in the module the parser reads them from.
+		static void WriteTreeTypes(ResourceServerStandIn server)
+		{
+			string module = Regex.Match(Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(TestContext.CurrentContext.TestDirectory, "BehaviorTreePacker.exe"))), @"\[modules:/(\w+\.moduleinfo)\?zbehaviortreeentity\.class\]").Groups[1].Value;
+			WriteType(server, module, Enum("EAIGoal", "Idle", "Hunt"));
+			WriteType(server, module, Enum("ECompiledBehaviorType", "BT_Idle", "BT_Attack"));
+			WriteType(server, module, Enum("ECompiledConditionType", "CT_IsAlert", "CT_IsArmed"));
+			WriteType(server, module, Enum("EDynamicVariableType", "DV_Leader"));
+			WriteType(server, module, Struct(module, "SBehavior_Idle"));
+			WriteType(server, module, Struct(module, "SBehavior_Attack", "m_eFirst", "m_eThen"));
+			WriteType(server, module, Struct(module, "SCondition_IsAlert"));
+			WriteType(server, module, Struct(module, "SCondition_IsArmed", "m_eGoal"));
+		}
+
+		[Test]
+		public void PacksTheCompiledTreeAndItsConditionMapIntoAnAibxResource()
+		{
+			using (var server = new ResourceServerStandIn())
+			{
+				WriteTreeTypes(server);
+				server.Write("assembly/ai/guard.behaviortree", "[ NOT IsAlert(), @Enemy = IsArmed(EAIGoal.Hunt) ] Attack(EAIGoal.Hunt, EAIGoal.Idle), Idle()\nSELECT {\n  [ IsAlert() ] Idle()\n}\n");
+
+				const string target = "[assembly:/ai/guard.behaviortree].pc_aibx";
+				string output;
+				Assert.AreEqual(0, server.Pack("BehaviorTreePacker.exe,BehaviorTreePacker.BehaviorTreeAndMapPacker", target, "assembly:/ai/guard.behaviortree", "-t:pc", out output), output);
+				var packer = System.Reflection.Assembly.LoadFrom(Path.Combine(TestContext.CurrentContext.TestDirectory, "BehaviorTreePacker.exe"));
+				var serializer = new BinarySerializer();
+				serializer.RegisterCustomSerializer(new ListToArrayCustomSerializer());
+				object container = serializer.Deserialize(packer.GetType("BehaviorTreePacker.SerializedBehaviorTreeContainer"), server.PackedDerived(target));
+				object map = container.GetType().GetField("Map").GetValue(container);
+				CollectionAssert.IsNotEmpty((byte[])container.GetType().GetField("SerializedBehaviorTree").GetValue(container));
+				CollectionAssert.AreEqual(new[] { "assembly:/ai/guard.behaviortree" }, ((IEnumerable)map.GetType().GetField("SourceFiles").GetValue(map)).Cast<object>().Select(x => x.ToString()).ToArray());
+				// Each condition is mapped to its name's line, column and length.
+				CollectionAssert.AreEquivalent(new[] { "1:6:7", "1:26:7", "3:4:7" }, ((IEnumerable)map.GetType().GetField("Entries").GetValue(map)).Cast<object>()
+					.Select(e => string.Join(":", new[] { "Line", "CharOffset", "Length" }.Select(f => e.GetType().GetField(f).GetValue(e)))).ToArray());
+			}
+		}
+
+		[Test]
+		public void ABehaviourTheModuleLacksFailsTheAibxPackAndIsNamed()
+		{
+			using (var server = new ResourceServerStandIn())
+			{
+				WriteTreeTypes(server);
+				server.Write("assembly/ai/guard.behaviortree", "Idle(), Flee()\n");
+
+				string output;
+				Assert.AreEqual(1, server.Pack("BehaviorTreePacker.exe,BehaviorTreePacker.BehaviorTreeAndMapPacker", "[assembly:/ai/guard.behaviortree].pc_aibx", "assembly:/ai/guard.behaviortree", "-t:pc", out output), output);
+				StringAssert.Contains("'SBehavior_Flee' is not defined", output);
 			}
 		}
 	}

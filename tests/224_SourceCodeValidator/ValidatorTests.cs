@@ -9,8 +9,8 @@ using SourceCodeValidator.Data;
 namespace Tests.SourceCodeValidator
 {
     /// <summary>
-    /// The validator's rules on a solution's projects and includes as the parser records them
-    /// (reading the solution itself needs Visual Studio), configured by a platform.validator.ini.
+    /// The validator's rules on a solution's projects and includes as the parser records them,
+    /// configured by a platform.validator.ini.
     /// </summary>
     [TestFixture]
     public class ValidatorTests

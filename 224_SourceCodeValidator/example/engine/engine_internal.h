@@ -1,0 +1,3 @@
+#pragma once
+
+extern int engine_frame;

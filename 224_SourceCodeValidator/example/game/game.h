@@ -1,0 +1,5 @@
+#pragma once
+
+#include "engine.h"
+
+void game_run();

@@ -1,0 +1,3 @@
+#pragma once
+
+#define GAME_VERSION 3

@@ -1,0 +1,3 @@
+#pragma once
+
+#define TEXT_HELLO "hello"

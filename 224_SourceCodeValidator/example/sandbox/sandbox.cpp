@@ -1,0 +1,3 @@
+#include "scratch.h"
+
+int sandbox_value = 1;
