@@ -57,6 +57,8 @@ namespace G2RalbetroDataImportProcessing
             Controls.AddRange(new Control[] { fileList, debugGroup, dataInputGroup, progressBar, logBox, buttons });
             AcceptButton = continueButton;
             CancelButton = cancelButton;
+            // Workers report to the window before it is shown, so its handle exists from the start.
+            CreateHandle();
         }
 
         public bool ShowDataInput

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
@@ -51,6 +52,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 		public MainForm()
 		{
 			mainForm = this;
+			PluginArguments = ReadPluginArguments(Environment.GetCommandLineArgs());
 			Text = "Sweet";
 			Size = new Size(1200, 800);
 
@@ -84,7 +86,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 			foreach (var plugin in SweetPluginFactory.Plugins)
 			{
 				var host = plugin;
-				var item = pluginsMenu.DropDownItems.Add(host.Name, null, (s, e) => host.Execute());
+				var item = pluginsMenu.DropDownItems.Add(host.Name, null, (s, e) => RunPlugin(host));
 				item.ToolTipText = host.Description;
 			}
 			var menu = new MenuStrip();
@@ -100,6 +102,42 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 		}
 
 		public ScriptModel LoadedScript { get; private set; }
+
+		/// <summary>
+		/// The arguments handed to argument plug-ins run from the menu: one entry for each
+		/// <c>-pluginArg="/name=value"</c> of the command line.
+		/// </summary>
+		public StringDictionary PluginArguments { get; private set; }
+
+		static StringDictionary ReadPluginArguments(string[] commandLine)
+		{
+			const string option = "-pluginArg=";
+			var arguments = new StringDictionary();
+			foreach (var arg in commandLine)
+			{
+				if (!arg.StartsWith(option, StringComparison.OrdinalIgnoreCase))
+				{
+					continue;
+				}
+				string pair = arg.Substring(option.Length).Trim('"').TrimStart('/');
+				int equals = pair.IndexOf('=');
+				if (equals > 0)
+				{
+					arguments[pair.Substring(0, equals)] = pair.Substring(equals + 1);
+				}
+			}
+			return arguments;
+		}
+
+		void RunPlugin(SweetPluginHost host)
+		{
+			var argumentPlugin = host.CastToArgumentPlugin();
+			if (argumentPlugin != null)
+			{
+				argumentPlugin.SetArguments(PluginArguments);
+			}
+			host.Execute();
+		}
 
 		public ViewManager.ViewManager ViewManager { get; private set; }
 

@@ -1,8 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using G2RalbetroDataImportProcessing;
 using NUnit.Framework;
+using RENNOTIX.Apps.Sweet.SweetDLL.Core;
+using RENNOTIX.Apps.Sweet.SweetDLL.Exporter;
 
 namespace Tests.WaveFileMetadata
 {
@@ -37,6 +42,7 @@ namespace Tests.WaveFileMetadata
 			writer.Write(4);
 			writer.Write(new byte[] { 1, 2, 3, 4 });
 			string path = Path.Combine(dir, name);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			File.WriteAllBytes(path, stream.ToArray());
 			return path;
 		}
@@ -64,6 +70,64 @@ namespace Tests.WaveFileMetadata
 			string path = WriteWave("music.wav");
 			Assert.IsTrue(new WaveFileMetadataProcessor().ProcessFiles(new[] { path, Path.Combine(dir, "notes.txt") }));
 			Assert.IsNull(WaveFileTagger.GetLastModifiedTimestamp(path));
+		}
+
+		[Test]
+		public void WindowStampsVoiceFilesWithTheTimesOfAnExportedSheet()
+		{
+			// A Sweet project with one spoken line, exported as Sweet's Excel sheet.
+			File.WriteAllText(Path.Combine(dir, "Test.sweet"), "<SweetProject><DefaultLanguage>en</DefaultLanguage><Languages><Language code=\"en\" name=\"English\" /></Languages></SweetProject>");
+			var script = new ScriptModel(Path.Combine(dir, "Test.sweet"), new ErrorList());
+			var conversation = script.AddNewConversation("Hello", "\\conversations", ConversationModel.ConversationTypeEnum.Dialog);
+			var line = conversation.AddNewDialogItem(true);
+			line.CharacterName = "BOB";
+			line.AssignTranslation("en", "Hello there", DialogItemModel.TranslationEditMode.FullChange);
+			script.SaveToFile(null, 0);
+			string sheet = Path.Combine(dir, "script.xml");
+			string error;
+			Assert.IsTrue(new ExcelScriptExporter(sheet).ExportConversations(new[] { conversation }, out error), error);
+			// bin/languages.ini names English "English(US)" in the audio project.
+			string voices = Path.Combine(dir, "Originals", "Voices");
+			string wave = WriteWave(Path.Combine(voices, "English(US)", line.SoundFile));
+
+			// Opens the sheet once the files are listed, then writes, then continues.
+			bool opened = false, written = false;
+			int ticks = 0;
+			using (var steps = new Timer { Interval = 100 })
+			{
+				steps.Tick += (s, e) =>
+				{
+					var form = Application.OpenForms.OfType<WaveFileMetadataProcessorForm>().SingleOrDefault();
+					if (form == null)
+					{
+						return;
+					}
+					var buttons = form.Controls.OfType<Control>().SelectMany(c => c.Controls.OfType<Button>()).ToList();
+					if (++ticks > 300)
+					{
+						form.Close();
+					}
+					else if (!opened && form.Controls.OfType<ListView>().Single().Items.Count == 1 && form.Controls.OfType<ListView>().Single().Enabled)
+					{
+						opened = true;
+						var handler = (Delegate)typeof(WaveFileMetadataProcessorForm).GetField("ExcelFileOpened", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+						handler.DynamicInvoke(form, Activator.CreateInstance(handler.GetType().GetGenericArguments()[0], sheet));
+					}
+					else if (!written && form.AllowMetadataWrites)
+					{
+						written = true;
+						buttons.Single(b => b.Text == "Write metadata").PerformClick();
+					}
+					else if (form.AllowContinue)
+					{
+						buttons.Single(b => b.Text == "Continue").PerformClick();
+					}
+				};
+				steps.Start();
+				WaveFileMetadataProcessor.Main(new[] { voices });
+			}
+			Assert.IsTrue(written, "the sheet gave the file a time to write");
+			Assert.AreEqual(line.Translations["en"].LastModificationTime.Value.ToUniversalTime(), WaveFileTagger.GetLastModifiedTimestamp(wave).Value.ToUniversalTime());
 		}
 	}
 }

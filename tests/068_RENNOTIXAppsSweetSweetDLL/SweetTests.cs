@@ -7,6 +7,7 @@ using RENNOTIX.Apps.Sweet.SweetDLL.Core;
 using RENNOTIX.Apps.Sweet.SweetDLL.Exporter;
 using RENNOTIX.Apps.Sweet.SweetDLL.Importer;
 using RENNOTIX.Apps.Sweet.SweetDLL.SearchView;
+using Speech = RENNOTIX.Apps.Sweet.SweetDLL.SpeechGeneration.SpeechGeneration;
 
 namespace Tests.Sweet
 {
@@ -80,6 +81,20 @@ namespace Tests.Sweet
 				Assert.AreEqual("Hello", reader.OriginalConversations.Single().Name);
 				Assert.IsTrue(reader.ImportedValues.Cast<string>().Contains("Hello there"));
 			}
+		}
+
+		[Test]
+		public void SpeechGenerationWritesAPlaceholderWaveForEachSpokenLine()
+		{
+			var script = new ScriptModel(ScriptPath, new ErrorList());
+			var conversation = script.AddNewConversation("Hello", "\\conversations\\Intro", ConversationModel.ConversationTypeEnum.Dialog);
+			var line = conversation.AddNewDialogItem(true);
+			line.CharacterName = "BOB";
+			line.AssignTranslation("en", "Hello there", DialogItemModel.TranslationEditMode.FullChange);
+			var voices = new Dictionary<string, Speech.VoiceSettings> { { "BOB", new Speech.VoiceSettings(Speech.GetVoices().First().Name) } };
+			var issues = new ErrorList();
+			Assert.IsTrue(Speech.GenerateSpeech(script, conversation, voices, root, issues), issues.AllIssues());
+			Assert.Greater(new FileInfo(Path.Combine(root, "Hello_BOB_001.wav")).Length, 44);
 		}
 
 		[Test]

@@ -207,8 +207,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
             ActorMixerRootWorkUnitName = (string)root.Element("ActorMixerRootWorkUnitName");
             ShouldPreemptivelyCheckoutOnFolderOrConversationChange = (bool?)root.Element("PreemptiveCheckout") ?? true;
             actors.AddRange(root.Elements("Actors").Elements().Select(e => new Actor(e)));
-            ConversationModel.ActorCollection.Clear();
-            ConversationModel.ActorCollection.AddRange(actors.Select(a => a.Name));
+            SetActorCollections();
         }
 
         private XElement ProjectFileToXml()
@@ -306,6 +305,10 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
                     }
                 }
             }
+            // The characters speaking in the script, for the character lists of the views and plug-ins.
+            CharacterCollection.Clear();
+            CharacterCollection.AddRange(conversations.SelectMany(c => c.DialogItems).Select(i => i.CharacterName)
+                .Where(name => !string.IsNullOrWhiteSpace(name)).Distinct());
         }
 
         public bool NeedsToBeSaved
@@ -397,12 +400,25 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
             return actors.FirstOrDefault(actor => actor.Characters.Contains(characterName));
         }
 
+        /// <summary>
+        /// Fills the actor list and the actor-to-characters map that the views and plug-ins read.
+        /// </summary>
+        private void SetActorCollections()
+        {
+            ConversationModel.ActorCollection.Clear();
+            ConversationModel.ActorCollection.AddRange(actors.Select(a => a.Name));
+            ConversationModel.ActorVSCharacterMapping.Clear();
+            foreach (var actor in actors)
+            {
+                ConversationModel.ActorVSCharacterMapping[actor.Name] = actor.Characters.ToList();
+            }
+        }
+
         public void UpdateActors(IEnumerable<Actor> newActors)
         {
             actors.Clear();
             actors.AddRange(newActors);
-            ConversationModel.ActorCollection.Clear();
-            ConversationModel.ActorCollection.AddRange(actors.Select(a => a.Name));
+            SetActorCollections();
             needsToBeSaved = true;
         }
 

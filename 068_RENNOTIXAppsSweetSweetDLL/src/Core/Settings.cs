@@ -13,7 +13,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 
 		static Settings()
 		{
-			LoganServerUrl = "http://127.0.0.1/logan";
+			LoganServerUrl = "http://127.0.0.1:15700/logan";
 			LoganDatabaseName = "logan";
 			LoganUsername = Environment.UserName;
 			LoganBatchDescription = string.Empty;
