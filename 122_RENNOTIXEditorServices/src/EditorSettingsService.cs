@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
 using RENNOTIX.Base.Model.Errors;
+using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 
 namespace RENNOTIX.Editor.Services

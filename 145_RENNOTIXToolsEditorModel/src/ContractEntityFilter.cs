@@ -64,15 +64,15 @@ namespace RENNOTIX.Tools.Editor.Model {
 
 		private void scene_HierarchyChanged(EntitySceneData.HierarchyChangeType changeType, Entity oldParent, Entity newParent, IEnumerable<Entity> entities) {
 			switch (changeType) {
-				case EntitySceneData.HierarchyChangeType.Added:
+				case EntitySceneData.HierarchyChangeType.Add:
 					scene_EntitiesAdded(entities);
 					break;
-				case EntitySceneData.HierarchyChangeType.Removed:
+				case EntitySceneData.HierarchyChangeType.Remove:
 					scene_EntitiesRemoved(oldParent, entities);
 					break;
 				// A move is handled as remove then add, so the subtree is re-evaluated; Changed
 				// can fire twice.
-				case EntitySceneData.HierarchyChangeType.Moved:
+				case EntitySceneData.HierarchyChangeType.Move:
 					scene_EntitiesRemoved(oldParent, entities);
 					scene_EntitiesAdded(entities);
 					break;

@@ -5,7 +5,7 @@ using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.TypeSystem;
-using Type = RENNOTIX.Tools.TypeSystem.Type;
+using Type = RENNOTIX.Tools.TypeSystem.DynamicType;
 
 namespace RENNOTIX.Tools.Editor.Model
 {

@@ -288,7 +288,7 @@ namespace RENNOTIX.Tools.Editor.Model
             UpdateFrozenChildrenCount(children, remove: true);
 
             var childrenData = children.Select(entity => entity.EntityData);
-            EntityData.RemoveChildren(childrenData, keepModificationBits: true);
+            EntityData.RemoveChildren(childrenData, raiseModifiedEvent: true);
 
             // File roots anywhere inside the removed subtrees are unregistered from their files,
             // and all affected files are marked modified.
@@ -309,7 +309,7 @@ namespace RENNOTIX.Tools.Editor.Model
             UpdateFrozenChildrenCount(children, remove: true);
 
             var childrenData = children.Select(entity => entity.EntityData);
-            EntityData.RemoveChildren(childrenData, keepModificationBits: false);
+            EntityData.RemoveChildren(childrenData, raiseModifiedEvent: false);
         }
 
 

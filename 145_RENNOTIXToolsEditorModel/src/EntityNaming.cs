@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using StringComparer = System.StringComparer;
 
-using RENNOTIX.ToolsBase.Model.Library;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.UserDialog;

@@ -240,9 +240,9 @@ namespace RENNOTIX.Tools.Editor.Model
                     if (r != null)
                     {
                         Entity target = FindEntityByID(r, context);
-                        // A property that is runtime-editable or constant after start gives a FIX
+                        // A property that is runtime-editable or constant after start gives a BREAKABLE
                         // edge. Any other property gives a RESYNC edge.
-                        references.AddReference(entity, target, property.IsRunTimeEditableOrConstAfterStart ? EReferenceType.FIX : EReferenceType.RESYNC);
+                        references.AddReference(entity, target, property.IsRunTimeEditableOrConstAfterStart ? EReferenceType.BREAKABLE : EReferenceType.RESYNC);
                     }
                 }
                 else if (propertyType.CLRType == typeof(List<EntityReference>))
@@ -255,7 +255,7 @@ namespace RENNOTIX.Tools.Editor.Model
                         foreach (EntityReference r in entities)
                         {
                             Entity target = FindEntityByID(r, context);
-                            references.AddReference(entity, target, property.IsRunTimeEditableOrConstAfterStart ? EReferenceType.FIX : EReferenceType.RESYNC);
+                            references.AddReference(entity, target, property.IsRunTimeEditableOrConstAfterStart ? EReferenceType.BREAKABLE : EReferenceType.RESYNC);
                         }
                     }
                 }

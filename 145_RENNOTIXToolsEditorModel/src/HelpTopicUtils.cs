@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RENNOTIX.Tools.Editor.Model.View;
 using RENNOTIX.Tools.G2Utility;
 using G2 = RENNOTIX.Tools.G2Utility;
 

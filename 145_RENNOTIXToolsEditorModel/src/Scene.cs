@@ -11,10 +11,7 @@ using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.Editor.Model.Issues;
 using System.Security.Permissions;
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.Editor.Model.Config;
-using RENNOTIX.Tools.Editor.Model.Stubbing;
 using RENNOTIX.Tools.Selection;
-using RENNOTIX.Tools.EngineIntegration;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Base.Model.Progress;
 

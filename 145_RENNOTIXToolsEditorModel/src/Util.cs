@@ -49,7 +49,7 @@ namespace RENNOTIX.Tools.Editor.Model
 		/// If provided with a null entityData argument it will instead just return null.  This is useful when unwrapping
 		/// an entity because it won't require a null test to be inserted prior to the unwrap.
 		/// </summary>
-		public static Entity TryWrap(EntityData entity)
+		public static Entity TryWrap(this EntityData entity)
 		{
 			return Entity.TryGetProxy(entity);
 		}
@@ -64,7 +64,7 @@ namespace RENNOTIX.Tools.Editor.Model
 		/// <summary>
 		/// Lazy: the list is enumerated and wrapped again each time the result is enumerated.
 		/// </summary>
-		public static IEnumerable<PinConnection> Wrap(IEnumerable<PinConnectionData> list)
+		public static IEnumerable<PinConnection> Wrap(this IEnumerable<PinConnectionData> list)
 		{
 			return list.Select(Wrap);
 		}

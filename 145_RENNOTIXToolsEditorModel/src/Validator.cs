@@ -53,8 +53,8 @@ namespace RENNOTIX.Tools.Editor.Model
 
 			// This holds the variant type ID despite its name, so mismatched types are accepted
 			// only when the to pin is a variant.
-			int intTypeID = TypeInfoManager.variantTypeID;
-			int voidTypeID = TypeInfoManager.voidTypeID;
+			ResourceID intTypeID = TypeInfoManager.variantTypeID;
+			ResourceID voidTypeID = TypeInfoManager.voidTypeID;
 
 			PinInfo fromPin;
 			if (!fromPins.TryGetValue(out fromPin, p => p.Name == pinConnection.FromPinName)) return false;

@@ -76,6 +76,14 @@ namespace RENNOTIX.Tools.G2Utility
 			}
 		}
 
+		/// <summary>
+		/// The MD5 of the URI, ignoring case like equality does.
+		/// </summary>
+		public MD5 Md5HashValue
+		{
+			get { return new MD5(Encoding.UTF8.GetBytes(LowerCaseURI)); }
+		}
+
 		public bool IsDerived
 		{
 			get { return uri.Length > 0 && uri[0] == '['; }

@@ -1,6 +1,7 @@
 using System;
 
 using RENNOTIX.Base.Model.Errors;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.ToolsBase.Model.EngineInterface
 {

@@ -164,7 +164,7 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints {
 
                 // The property key is passed both as the property name and as its label, because
                 // an obsolete property has no display name.
-                IIssue issue = context.IssueFactory.Create(
+                context.IssueFactory.Create(
                     IssueType.ObsoletePropertyIssue, IssueSeverity.INFO,
                     context.FromEntity, null, context.FromBrick, null,
                     ObsoletePropertyFixer.Instance, key, key, desc);
@@ -255,7 +255,7 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints {
 
             var propertyLabel = context.FromEntity.GetPropertyDisplayName(context.Property);
 
-            IIssue issue = context.IssueFactory.Create(
+            context.IssueFactory.Create(
                 IssueType.InvalidEntityReferenceIssue, IssueSeverity.ERROR,
                 context.FromEntity, toEntity, context.FromBrick, toBrick,
                 NoFix.Instance, context.Property, propertyLabel, message);
@@ -282,7 +282,7 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints {
 
                 var propertyLabel = context.FromEntity.GetPropertyDisplayName(context.Property);
 
-                IIssue issue = context.IssueFactory.Create(
+                context.IssueFactory.Create(
                     IssueType.ReferenceToUnknownEntityIssue, IssueSeverity.WARNING,
                     context.FromEntity, null, context.FromBrick, null,
                     NoFix.Instance, context.Property, propertyLabel, message);

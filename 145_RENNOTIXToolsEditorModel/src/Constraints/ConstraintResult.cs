@@ -143,7 +143,7 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints
             // resets only CheckFailed.
             IsAllowed = false;
             if (SendToTraceSink)
-                TraceSink.Trace(TraceMessage.TraceLevel.ERROR, "Constraint", reason);
+                TraceSink.Trace(TraceMessage.TraceLevel.Error, "Constraint", reason);
             ErrorContext.ReportMessage(reason);
             // Clearing both lists means that after a failure no partial set of checkouts or
             // removals survives, and the Add methods then ignore all further files.
@@ -163,7 +163,7 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints
             // Warnings never change IsAllowed and leave the file sets untouched.
             HasWarnings = true;
             if (SendToTraceSink)
-                TraceSink.Trace(TraceMessage.TraceLevel.WARNING, "Constraint", reason);
+                TraceSink.Trace(TraceMessage.TraceLevel.Warning, "Constraint", reason);
             WarningContext.ReportMessage(reason);
             RaiseWarning(this, reason);
         }

@@ -1,5 +1,4 @@
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.EntityModel.Component;
 using RENNOTIX.Tools.EntityModel.Serialization;
 using RENNOTIX.Tools.G2Utility;
 

@@ -2,6 +2,7 @@ using RENNOTIX.Tools.EntityModel.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Tools.Editor.Model.Files
 {

@@ -35,6 +35,42 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 		}
 
 		/// <summary>
+		/// Removes the nodes and every reference to them.
+		/// </summary>
+		public void RemoveRange(IEnumerable<T> nodes)
+		{
+			foreach (T node in nodes)
+			{
+				references.Remove(node);
+				foreach (ISet<T> targets in references.Values)
+					targets.Remove(node);
+			}
+		}
+
+		/// <summary>
+		/// Whether to can be reached from from by following references; a node reaches itself.
+		/// </summary>
+		public bool IsReachable(T from, T to)
+		{
+			var visited = new HashSet<T>();
+			var pending = new Stack<T>();
+			pending.Push(from);
+			while (pending.Count > 0)
+			{
+				T node = pending.Pop();
+				if (EqualityComparer<T>.Default.Equals(node, to))
+					return true;
+				ISet<T> targets;
+				if (visited.Add(node) && references.TryGetValue(node, out targets))
+				{
+					foreach (T target in targets)
+						pending.Push(target);
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
 		/// The edges that close a cycle, as met by a depth-first walk from the nodes in the order
 		/// they were added: each pair leads from a node back to one on the walk's current path.
 		/// </summary>
