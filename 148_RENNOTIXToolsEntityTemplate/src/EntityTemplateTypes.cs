@@ -67,7 +67,7 @@ namespace RENNOTIX.Tools.EntityTemplate
 	[Serializable]
 	public class EntityTemplate
 	{
-		public EntityTemplateReference logicalParent;
+		public EntityTemplateReference logicalParent = new EntityTemplateReference();
 		public int entityTypeResourceIndex;
 		public ulong entityId;
 		public string entityName;

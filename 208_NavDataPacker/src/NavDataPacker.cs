@@ -28,8 +28,7 @@ namespace NavDataPacker
             try
             {
                 var navPacker = new NavDataPackerInstance();
-                navPacker.PackResource(context, source, target, options);
-                return true;
+                return navPacker.PackResource(context, source, target, options);
             }
             catch (ApplicationException e)
             {
@@ -205,26 +204,26 @@ namespace NavDataPacker
                         if(entry.originalName == "m_eType")
                         {
                             object value = null;
-                            if (templateData.m_entityData.TryGetPropertyValue(entry.exposedName, ref value))
+                            if (templateData.m_entityData.TryGetPropertyValue(entry.exposedName, out value))
                                 pfBoxes[pfBoxCount + entry.referencedObjectIndex].boxType = ((SerializedValue)value).Content.ToString();
                         }
                         else if (entry.originalName == "m_eRegionMask")
                         {
                             object value = null;
-                            if (templateData.m_entityData.TryGetPropertyValue(entry.exposedName, ref value))
+                            if (templateData.m_entityData.TryGetPropertyValue(entry.exposedName, out value))
                                 pfBoxes[pfBoxCount + entry.referencedObjectIndex].regionMask = ((SerializedValue)value).Content.ToString();
                         }
                         else if (entry.originalName == "m_vGlobalSize")
                         {
                             object value = null;
-                            if (templateData.m_entityData.TryGetPropertyValue(entry.exposedName, ref value))
+                            if (templateData.m_entityData.TryGetPropertyValue(entry.exposedName, out value))
                                 pfBoxes[pfBoxCount + entry.referencedObjectIndex].size = (Vector3)value;
                         }
                     }
                     else if(entry.referencedObjectType == typeof(NavPrimitive).ToString())
                     {
                         object value = null;
-                        if (templateData.m_entityData.TryGetPropertyValue(entry.exposedName, ref value))
+                        if (templateData.m_entityData.TryGetPropertyValue(entry.exposedName, out value))
                             staticGeometry[origSize + entry.referencedObjectIndex].disablePhysics = (bool) value;
                     }
                 }
@@ -356,15 +355,15 @@ namespace NavDataPacker
                     continue;
                 
                 ResourceID wl2resource = new ResourceID();
-                if(util.TryGetPropertyValue<ResourceID>(physicsEntity, "m_CollisionResourceID", ref wl2resource))
+                if(util.TryGetPropertyValue<ResourceID>(physicsEntity, "m_CollisionResourceID", out wl2resource))
                 {
                     bool disableNavMeshExport = false;
-                    util.TryGetPropertyValue<bool>(physicsEntity, "m_bDisableNavmeshExport", ref disableNavMeshExport);
+                    util.TryGetPropertyValue<bool>(physicsEntity, "m_bDisableNavmeshExport", out disableNavMeshExport);
 
                     if(!disableNavMeshExport)
                     {
                         bool disablePhysics = false;
-                        util.TryGetPropertyValue<bool>(physicsEntity, "m_bRemovePhysics", ref disablePhysics);
+                        util.TryGetPropertyValue<bool>(physicsEntity, "m_bRemovePhysics", out disablePhysics);
 
                         Matrix43 trans = util.GetWorldTransformDirect(physicsEntity);
 
@@ -404,16 +403,16 @@ namespace NavDataPacker
 
                 // Boxes without m_vGlobalSize are left out completely, along with any exposings on
                 // them.
-                if (util.TryGetPropertyValue<Vector3>(boxEntity, "m_vGlobalSize", ref size))
+                if (util.TryGetPropertyValue<Vector3>(boxEntity, "m_vGlobalSize", out size))
                 {
                     //get box type
                     SerializedValue regionMask = default(SerializedValue), boxType = default(SerializedValue);
                     // An unset m_eType falls back to excluding mesh collision, and an unset region
                     // mask falls back to eRM_None.
-                    if (!util.TryGetPropertyValue<SerializedValue>(boxEntity, "m_eType", ref boxType))
+                    if (!util.TryGetPropertyValue<SerializedValue>(boxEntity, "m_eType", out boxType))
                         boxType = new SerializedValue("EPathFinderBoxType", "PFBT_EXCLUDE_MESH_COLLISION");
 
-                    if (!util.TryGetPropertyValue<SerializedValue>(boxEntity, "m_eRegionMask", ref regionMask))
+                    if (!util.TryGetPropertyValue<SerializedValue>(boxEntity, "m_eRegionMask", out regionMask))
                         regionMask = new SerializedValue("ERegionMask", "eRM_None");
      
 
@@ -446,7 +445,7 @@ namespace NavDataPacker
             foreach(var configEntity in configList)
             {
                 ResourceID navmesh = new ResourceID();
-                if(util.TryGetPropertyValue<ResourceID>(configEntity, "m_NavmeshResourceID", ref navmesh) && navmesh.IsValid)
+                if(util.TryGetPropertyValue<ResourceID>(configEntity, "m_NavmeshResourceID", out navmesh) && navmesh.IsValid)
                 {
                     m_navdata.config = new NavConfig(navmesh);
                 }
@@ -457,7 +456,7 @@ namespace NavDataPacker
             foreach (var entity in templateRoot.AllEntitiesRecursive)
             {
                 bool subtemplateDisableNavmeshExport = false;
-                util.TryGetPropertyValue<bool>(entity, "m_bDisableNavmeshExport", ref subtemplateDisableNavmeshExport);
+                util.TryGetPropertyValue<bool>(entity, "m_bDisableNavmeshExport", out subtemplateDisableNavmeshExport);
 
                 // A template instance that disables navmesh export contributes nothing, neither
                 // geometry nor exposings.

@@ -10,7 +10,7 @@ using RENNOTIX.Tools.EntityModel.Serialization;
 using RENNOTIX.Tools.EntityTemplate;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.ErrorContextUtil;
+using DummyErrorContext = RENNOTIX.Tools.G2Utility.ErrorContextUtil.DummyErrorContext;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.Trace;
@@ -56,8 +56,8 @@ namespace pathfindinginfopacker
 
 			// Types that failed to load are absent from allTypes; entities using them are dropped
 			// here so later lookups see only entities with a loaded type.
-			scene.GetMissingEntityTypes(allTypes);
-			scene.RemoveEntitiesWithMissingType(allTypes, errorContext);
+			EntityTemplateUtil.GetMissingEntityTypes(scene, allTypes);
+			EntityTemplateUtil.RemoveEntitiesWithMissingType(scene, allTypes, errorContext);
 
 			// These are not actually needed, since we don't care about the property info!
 			Set<ResourceID> typeResourcesToIgnore = new Set<ResourceID>();
