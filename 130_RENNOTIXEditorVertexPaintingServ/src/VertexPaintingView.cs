@@ -6,6 +6,8 @@ using System.Windows.Forms;
 using System.Drawing.Imaging;
 
 using RENNOTIX.Tools;
+using G2Utility = RENNOTIX.Tools.G2Utility;
+using Connection = RENNOTIX.Tools.Connection;
 using RENNOTIX.Editor.Services;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 
@@ -899,7 +901,7 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 		public void Shutdown()
 			{
 			// Removes the engine callback so it no longer reaches this view.
-			G2Utility.Singleton<Connection.RemoteCallManager>.Instance.UnregisterFunction("VertexPainting_TransmitVertexColor");
+			G2Utility.Singleton<Connection.RemoteCallManager>.Instance.UnregisterFunction("VertexPainting_TransmitVertexColor", "");
 			}
 
 		public override void OnToolWindowClientAreaVisibleChanged(bool newValue)
@@ -966,14 +968,14 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 			if (isConnected) {
 				// Clears any earlier registration of this name before adding the handler, so
 				// repeated connect notifications leave a single handler.
-				G2Utility.Singleton<Connection.RemoteCallManager>.Instance.UnregisterFunction("VertexPainting_TransmitVertexColor");
+				G2Utility.Singleton<Connection.RemoteCallManager>.Instance.UnregisterFunction("VertexPainting_TransmitVertexColor", "");
 				G2Utility.Singleton<Connection.RemoteCallManager>.Instance.RegisterFunction(
 					"VertexPainting_TransmitVertexColor",
 					new G2Utility.GenericDelegates.VoidFunc<uint, uint, uint, uint>(HandleTransmitVertexColor)
 					);
 				}
 			else {
-				G2Utility.Singleton<Connection.RemoteCallManager>.Instance.UnregisterFunction("VertexPainting_TransmitVertexColor");
+				G2Utility.Singleton<Connection.RemoteCallManager>.Instance.UnregisterFunction("VertexPainting_TransmitVertexColor", "");
 				}
 			}
 

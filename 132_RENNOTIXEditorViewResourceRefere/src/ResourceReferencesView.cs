@@ -204,6 +204,21 @@ namespace RENNOTIX.Editor.View.ResourceReferences
 			}
 		}
 
+		public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+		{
+			return HandleShortcutKey(keys);
+		}
+
+		public bool HandleShortcutKeyUp(Keys keys)
+		{
+			return false;
+		}
+
+		public KeyboardShortcutScopeEventType SupportedEvents
+		{
+			get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+		}
+
 		#endregion
 
 		#region Properties

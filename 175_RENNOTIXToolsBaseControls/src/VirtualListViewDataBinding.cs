@@ -32,9 +32,13 @@ namespace RENNOTIX.ToolsBase.Controls
 			listView.RetrieveVirtualItem += listView_RetrieveVirtualItem;
 		}
 
+		/// <summary>
+		/// A null source reads back as the empty list it shows, so the selection tracking can always
+		/// enumerate it.
+		/// </summary>
 		public IEnumerable DataSource
 		{
-			get { return dataSource; }
+			get { return dataSource ?? items; }
 			set
 			{
 				var notifying = dataSource as INotifyCollectionChanged;

@@ -333,6 +333,11 @@ namespace RENNOTIX.ToolsBase.Controls
 				return false;
 			}
 
+			if (CustomShortcuts != null && CustomShortcuts.HandleShortcut(keys))
+			{
+				return true;
+			}
+
 			switch (keys)
 			{
 				case Keys.Control | Keys.End:
@@ -360,6 +365,11 @@ namespace RENNOTIX.ToolsBase.Controls
 		{
 			return false;
 		}
+
+		/// <summary>
+		/// Shortcuts of these actions are tried before the list's own.
+		/// </summary>
+		public ActionGroup CustomShortcuts { get; set; }
 
 		public KeyboardShortcutScopeEventType SupportedEvents
 		{
