@@ -66,7 +66,7 @@ namespace RENNOTIX.Apps.Editor.View.Debug
 
                 // A removed object carries only snapshot values, so each property fills just the
                 // snapshot columns.
-                SnapshotEntryViewModel snapshotEntryViewModel = new SnapshotEntryViewModel(o, snapshotDifferent: true);
+                SnapshotEntryViewModel snapshotEntryViewModel = new SnapshotEntryViewModel(o, wasRemoved: true, wasAdded: false, propertiesChanged: false);
                 snapshotEntryViewModel.Properties.AddRange(properties.Select(CreateSnapshotPropertyDifference));
 
                 entries.Add(snapshotEntryViewModel);
@@ -79,7 +79,7 @@ namespace RENNOTIX.Apps.Editor.View.Debug
 
                 // An added object carries only current values, so each property leaves the
                 // snapshot name and value null.
-                SnapshotEntryViewModel snapshotEntryViewModel = new SnapshotEntryViewModel(o, currentDifferent: true);
+                SnapshotEntryViewModel snapshotEntryViewModel = new SnapshotEntryViewModel(o, wasRemoved: false, wasAdded: true, propertiesChanged: false);
                 snapshotEntryViewModel.Properties.AddRange(properties.Select(CreateCurrentPropertyDifference));
 
                 entries.Add(snapshotEntryViewModel);
@@ -93,7 +93,7 @@ namespace RENNOTIX.Apps.Editor.View.Debug
                 var snapshotEntry = snapshot[snapshotIdLookup[GetIdentifier(o)]].ToHashSet();
                 var currentEntry = current[currentIdLookup[GetIdentifier(o)]].ToHashSet();
 
-                SnapshotEntryViewModel snapshotEntryViewModel = new SnapshotEntryViewModel(o, entryDifferent: true);
+                SnapshotEntryViewModel snapshotEntryViewModel = new SnapshotEntryViewModel(o, wasRemoved: false, wasAdded: false, propertiesChanged: true);
 
                 var snapshotEntryPropertyNames = snapshotEntry.Select(p => p.Name).ToHashSet();
                 var currentEntryPropertyNames = currentEntry.Select(p => p.Name).ToHashSet();

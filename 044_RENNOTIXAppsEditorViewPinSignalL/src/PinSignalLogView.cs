@@ -13,6 +13,7 @@ using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Trace;
 using JetBrains.Annotations;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 
 namespace RENNOTIX.Apps.Editor.View.PinSignalLogging
 {

@@ -7,11 +7,12 @@ namespace RENNOTIX.Apps.Editor.View.PinSignalLogging
 	using RENNOTIX.Editor.Services;
 	using RENNOTIX.Tools.ActionSystem;
 	using RENNOTIX.Tools.G2Utility;
+	using RENNOTIX.Tools.Base;
 	using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 	using RENNOTIX.Tools.Services;
 	using RENNOTIX.Tools.Trace;
 	using RENNOTIX.ToolsBase.Model.PluginServices;
-	using RENNOTIX.Tools.G2Utility.DisposableUtil;
+	using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 	using RENNOTIX.Apps.Editor.Model.UserOptions;
 
 	using Action = RENNOTIX.Tools.ActionSystem.Action;
@@ -41,9 +42,9 @@ namespace RENNOTIX.Apps.Editor.View.PinSignalLogging
 
 		Condition clearOnPlayCondition;
 
-		readonly ActionGroup allActions = new ActionGroup();
-		readonly ActionGroup toolbarActions = new ActionGroup();
-		readonly ActionGroup contextMenuActions = new ActionGroup();
+		readonly ActionGroup allActions = new ActionGroup(null);
+		readonly ActionGroup toolbarActions = new ActionGroup(null);
+		readonly ActionGroup contextMenuActions = new ActionGroup(null);
 
 		readonly PinSignalLoggingUserOptions userOptions = new PinSignalLoggingUserOptions();
 

@@ -13,7 +13,7 @@ namespace RENNOTIX.Apps.Editor.View.PinSignalLogging
 		/// <summary>
 		/// Shared with the filter action's checked state, so it is read-only and never replaced.
 		/// </summary>
-		readonly SimpleCondition filterByContext = new SimpleCondition();
+		readonly SimpleCondition filterByContext = new SimpleCondition(null);
 
 		[DisplayName("Show context only")]
 		[Description("Show only pin signals to and from the context entity and its descendants.")]

@@ -6,6 +6,7 @@ namespace RENNOTIX.Apps.Editor.View.PinSignalLogging
 	using System.Reflection;
 
 	using RENNOTIX.Tools.G2Utility;
+	using RENNOTIX.Tools.Base;
 	using RENNOTIX.ToolsBase.Controls;
 
 	/// <summary>

@@ -100,6 +100,15 @@ namespace RENNOTIX.Tools.Base
             return attribute != null ? attribute.Description : null;
         }
 
+        /// <summary>
+        /// The text of the property's [DisplayName], or its name when it has none.
+        /// </summary>
+        public static string GetDisplayName(System.Reflection.PropertyInfo property)
+        {
+            var attribute = (System.ComponentModel.DisplayNameAttribute)Attribute.GetCustomAttribute(property, typeof(System.ComponentModel.DisplayNameAttribute));
+            return attribute != null ? attribute.DisplayName : property.Name;
+        }
+
         private static Mutex _StackTraceMutex = new Mutex();
     }
 }

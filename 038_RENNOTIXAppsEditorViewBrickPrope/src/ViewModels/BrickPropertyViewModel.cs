@@ -66,7 +66,7 @@ namespace RENNOTIX.Apps.Editor.View.BrickProperties.ViewModels
         {
           // The formatted value is cached on first read; later changes to PropertyValue are not
           // reflected.
-          if (propertyValueString == null) propertyValueString = this.PropertyValue.GetTypeConverter().ConvertToString(null, Culture.NeutralCulture, this.PropertyValue);
+          if (propertyValueString == null) propertyValueString = TypeConverters.GetTypeConverter(this.PropertyValue).ConvertToString(null, Culture.NeutralCulture, this.PropertyValue);
           return this.PropertyName + " = " + propertyValueString;
         }
         return null;

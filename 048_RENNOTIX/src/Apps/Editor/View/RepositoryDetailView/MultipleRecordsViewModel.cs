@@ -140,11 +140,11 @@ namespace RENNOTIX.Apps.Editor.View.RepositoryDetailView
         #region Private Functions
 
         /// <summary>
-        /// Columns follow the first record's DataProperties and keep their order.
+        /// Columns follow the first record's data properties (own, then inherited) and keep their order.
         /// </summary>
         private void CreateMasterProperties(PropertyHolder firstRecord)
         {
-            foreach (IDataBackedProperty prop in firstRecord.DataProperties)
+            foreach (IProperty prop in firstRecord.Properties)
             {
                 if (PROPERTY_NAMES_TO_OMIT.Contains(prop.Name))
                 {

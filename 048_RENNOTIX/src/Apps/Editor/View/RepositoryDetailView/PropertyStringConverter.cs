@@ -30,7 +30,7 @@ namespace RENNOTIX.Apps.Editor.View.RepositoryDetailView
                 return property.Value.ToString();
 
             // Example: a set {"A","B","C"} becomes three lines.
-            return payload.Payload.Stringify(Environment.NewLine);
+            return StringUtil.Join(Environment.NewLine, payload.Payload);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
