@@ -22,9 +22,15 @@ namespace Tests.AnimationTool2
     [TestFixture, Timeout(60000)]
     public class EngineViewEngineTests
     {
-        private static Dictionary<string, ManagedPropertyDesc> Descs(IEnumerable<EngineViewItemProperty> properties)
+        // Typed loosely on purpose: NUnit reads every method signature of Tests.dll while it explores it, and an
+        // EngineViewItemProperty there would load RENNOTIX.Apps.AnimationTool2 (WPF) into the test domain, where
+        // 027's CompositionHost then catalogs it for every AnimationMetadata.
+        private static object Descs(System.Collections.IEnumerable properties)
         {
-            return properties.ToDictionary(p => p.Name, p => new ManagedPropertyDesc { InitValue = p.InitValue, RuntimeValue = p.RuntimeValue, NofityChange = p.IsRuntimeObserved });
+            var descs = new Dictionary<string, ManagedPropertyDesc>();
+            foreach (EngineViewItemProperty p in properties)
+                descs.Add(p.Name, new ManagedPropertyDesc { InitValue = p.InitValue, RuntimeValue = p.RuntimeValue, NofityChange = p.IsRuntimeObserved });
+            return descs;
         }
 
         [Test]
