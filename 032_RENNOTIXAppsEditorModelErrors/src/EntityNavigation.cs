@@ -58,10 +58,10 @@ namespace RENNOTIX.Apps.Editor.Model.Errors
                 }
                 else
                 {
-                    // A missing entity is reported as Medium, so it is both shown to the user and
+                    // A missing entity is reported as Warning, so it is both shown to the user and
                     // logged as a warning.
                     ErrorManager.Instance.NonModalEventNotification(
-                        Severity.Medium,
+                        Severity.Warning,
                         "Error navigating to entity",
                         string.Format("Unable to navigate to entity {0} with ID {1}; entity no longer exists.", data.Path, data.ID));
                 }
@@ -69,7 +69,7 @@ namespace RENNOTIX.Apps.Editor.Model.Errors
             else
             {
                 ErrorManager.Instance.NonModalEventNotification(
-                    Severity.Medium,
+                    Severity.Warning,
                     "Error navigating to entity",
                     string.Format("Unable to navigate to error origin {0}; entity no longer exists.", origin));
             }

@@ -110,16 +110,16 @@ namespace RENNOTIX.Apps.Editor.Model.Errors
         /// <param name="msg">The error message to notify the error manager about.</param>
         public void NonModalEventNotification(ErrorMessage msg)
         {
-            // Low and any other severity are neither raised nor logged; only High and Medium reach
+            // Information is neither raised nor logged; only Error and Warning reach
             // listeners and the trace.
             switch (msg.Severity)
             {
-                case Severity.High:
+                case Severity.Error:
                     RaiseNonModalNotificationReceived(msg);
                     TraceSink.TraceError("Editor", "[{0}] {1}", msg.SubjectName, msg.Description);
                     break;
 
-                case Severity.Medium:
+                case Severity.Warning:
                     RaiseNonModalNotificationReceived(msg);
                     TraceSink.TraceWarning("Editor", "[{0}] {1}", msg.SubjectName, msg.Description);
                     break;

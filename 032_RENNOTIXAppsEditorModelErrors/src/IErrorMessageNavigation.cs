@@ -1,3 +1,4 @@
+using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Base.Model.Errors;
 
 namespace RENNOTIX.Apps.Editor.Model.Errors

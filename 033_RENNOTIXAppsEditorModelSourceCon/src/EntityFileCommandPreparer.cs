@@ -55,7 +55,7 @@ namespace RENNOTIX.Apps.Editor.Model.SourceControl
                 entityFile.UpdateResourceState();
             }
             
-            return filesWereCheckedOut == CheckoutState.Success;
+            return filesWereCheckedOut == CheckoutState.CheckedOut;
         }
     }
 }

@@ -1,13 +1,4 @@
 using RENNOTIX.Tools.Editor.Model.Files;
-using RENNOTIX.Tools.Editor.Model.Resources;
-using RENNOTIX.Tools.Editor.Model.Settings;
-using RENNOTIX.Tools.Editor.Model.Shell.Root;
-using RENNOTIX.Tools.Editor.Model.Solution;
-using RENNOTIX.Tools.Editor.Model.Solution.Entity;
-using RENNOTIX.Tools.Editor.Model.UserData;
-using RENNOTIX.Tools.Editor.Model.Solution.Providers;
-using RENNOTIX.Tools.Editor.Model.UserOptions;
-using RENNOTIX.Tools.Editor.Model.P4;
 using RENNOTIX.Tools.G2Utility;
 using System.Collections.Generic;
 using RENNOTIX.Base.SourceControl;

@@ -12,7 +12,7 @@ using RENNOTIX.Editor.Services;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.Tools.Trace;
@@ -25,6 +25,8 @@ using JetBrains.Annotations;
 
 namespace RENNOTIX.Apps.Editor.Model.SourceControl
 {
+	using SourceControl = RENNOTIX.Base.SourceControl.SourceControl;
+
 	/// <summary>
 	/// Implement source control services, through the resource server
 	/// </summary>
@@ -365,7 +367,7 @@ namespace RENNOTIX.Apps.Editor.Model.SourceControl
 			List<ResourceID> readOnlyResourceIDs = allResourceIDs.Where( IsFileReadOnly ).ToList();
 
 			if ( readOnlyResourceIDs.Count == 0 )
-				return CheckoutState.AllReadyChecked;
+				return CheckoutState.CheckedOut;
 
 			string[] answers = { "Check &Out", DialogQuestion.Cancel };
 
@@ -389,7 +391,7 @@ namespace RENNOTIX.Apps.Editor.Model.SourceControl
 				return CheckoutState.Failed;
 
 			if ( readOnlyResourceIDs.Count == 0 )
-				return CheckoutState.AllReadyChecked;
+				return CheckoutState.CheckedOut;
 
 			// When unlocked checkouts are allowed, the checkout may sync files not locked by us
 			// but must not overwrite writeable ones; otherwise it syncs nothing, so stale files
@@ -448,7 +450,7 @@ namespace RENNOTIX.Apps.Editor.Model.SourceControl
 				{
 					case CheckoutState.Failed:
 						return CheckoutState.Failed;
-					case CheckoutState.AllReadyChecked:
+					case CheckoutState.CheckedOut:
 						// Locking happens per file right after its checkout, so a failure stops
 						// the loop and earlier files stay checked out and possibly locked.
 						if ( lockingEnabled )
@@ -466,7 +468,7 @@ namespace RENNOTIX.Apps.Editor.Model.SourceControl
 				}
 			}
 
-			return CheckoutState.AllReadyChecked;
+			return CheckoutState.CheckedOut;
 		}
 
 		private bool TryEnsureResourceSubmitLocked( ResourceID resourceID )
@@ -596,7 +598,7 @@ namespace RENNOTIX.Apps.Editor.Model.SourceControl
 					return CheckoutState.Failed;
 				}
 
-				return CheckoutState.AllReadyChecked;
+				return CheckoutState.CheckedOut;
 			}
 		}
 

@@ -1,5 +1,3 @@
-using RENNOTIX.Tools.Editor.Model.UserOptions;
-using RENNOTIX.Tools.Editor.Model.Configuration.Enum;
 using RENNOTIX.Tools.G2Utility;
 using System.ComponentModel;
 using System.Linq;

@@ -17,7 +17,11 @@ namespace RENNOTIX.Base.SourceControl
 
         // Names the callers use for GetLatestIfNotLatest.
         GetLatestVersion = GetLatestIfNotLatest,
-        ForceGetLatestRevision = GetLatestIfNotLatest
+        ForceGetLatestRevision = GetLatestIfNotLatest,
+        GetRevisions = GetLatestIfNotLatest,
+        None = AllowNotLatest,
+        // Syncs a read-only file not locked by us; a writeable file is never synced over.
+        IfNotLockedByMeNoOverwriteIfWriteable
     }
     #endregion
 

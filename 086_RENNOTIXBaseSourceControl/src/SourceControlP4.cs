@@ -637,8 +637,13 @@ namespace RENNOTIX.Base.SourceControl
                 switch (getLatestAction)
                 {
                     case GetLatestAction.GetLatestIfNotLatest:
+                    case GetLatestAction.IfNotLockedByMeNoOverwriteIfWriteable:
                     case GetLatestAction.FailIfNotLatest:
                         ResourceSourceControlStatus status = GetStatus(filePath, errorContext);
+                        if (getLatestAction == GetLatestAction.IfNotLockedByMeNoOverwriteIfWriteable && status.ourLock)
+                        {
+                            break;
+                        }
                         // A haveRevision of -1 means the file is not synced or not in source
                         // control; it is treated like an out-of-date file.
                         if (status.haveRevision != status.headRevision || status.haveRevision == -1)

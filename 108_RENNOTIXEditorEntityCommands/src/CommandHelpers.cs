@@ -7,7 +7,7 @@ namespace RENNOTIX.Editor.EntityCommands
         /// <summary>
         /// For a pin connection this finds the composite entity containing it.        
         /// </summary>        
-        public static Entity GetCompositeEntity(PinConnection pinConnection, Scene scene)
+        public static Entity GetCompositeEntity(this PinConnection pinConnection, Scene scene)
         {
             var FromEntity = scene.FindEntity(pinConnection.FromEntity);
             var ToEntity = scene.FindEntity(pinConnection.ToEntity);

@@ -13,6 +13,7 @@ using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.UserDialog;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 
 namespace RENNOTIX.Editor.EntityCommands
 {
@@ -167,7 +168,7 @@ namespace RENNOTIX.Editor.EntityCommands
         var parent = entity.Parent;
         // Entities are grouped by old parent, so undo moves each group back under the parent it
         // came from.
-        oldParents[parent].Add(entity);
+        oldParents.Add(parent, entity);
 
         // Records an old and new transform only for entities whose local matrix would change, so
         // world position is kept after reparenting.
@@ -1358,7 +1359,7 @@ namespace RENNOTIX.Editor.EntityCommands
         // restores them all and undo deletes them again.
         foreach (var brick in entity.Scene.FindOverrideDeletingBricks(entity))
         {
-          brickOverrideDeleteMap[brick].Add(entity);
+          brickOverrideDeleteMap.Add(brick, entity);
         }
       }
       return new DelegateCommand(

@@ -16,6 +16,7 @@ using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.TypeSystem;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 
 namespace RENNOTIX.Editor.EntityCommands
 {

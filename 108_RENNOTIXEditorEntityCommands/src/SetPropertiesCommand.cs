@@ -3,7 +3,6 @@ using RENNOTIX.Apps.Editor.Model.SourceControl;
 using System.Collections.Generic;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.Editor.Model.Tools;
 using RENNOTIX.Tools.TypeSystem;
 using System;
 using RENNOTIX.Tools.Editor.Model;
@@ -11,9 +10,7 @@ using System.Linq;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.Editor.Model.Files;
-using RENNOTIX.Tools.Base.Model;
 using RENNOTIX.Tools.Editor.Model.Constraints;
-using RENNOTIX.Tools.Editor.Model.Links;
 
 namespace RENNOTIX.Editor.EntityCommands
 {

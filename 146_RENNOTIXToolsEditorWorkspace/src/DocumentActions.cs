@@ -98,9 +98,9 @@ namespace RENNOTIX.Tools.Editor.Workspace
 
       var document = Workspace.Instance.CurrentDocument;
 
-      // Insert leaves the originals in place, so only creation under every target parent and
+      // Copy leaves the originals in place, so only creation under every target parent and
       // document write access are checked.
-      if ( method == RENNOTIX.Editor.EntityCommands.CopyMethod.Insert )
+      if ( method == RENNOTIX.Editor.EntityCommands.CopyMethod.Copy )
       {
         constraintResult = EntityConstraints.CheckCreateEntityConstraint( newParents, constraintResult );
         constraintResult = document.TryEnsureModifiable( constraintResult );
@@ -144,14 +144,14 @@ namespace RENNOTIX.Tools.Editor.Workspace
                                          "Selection contains the following include roots:\r\n" + lines + "\r\nDo you want to delete them?",
                                          DialogQuestion.YesNo,
                                          DialogQuestion.Yes );
-      if ( Dialog.Ask( question ) == DialogQuestion.Yes )
+      if ( question.Buttons[Dialog.Ask( question )] == DialogQuestion.Yes )
       {
         var includeRoots = includeFilesToRemove.Select( i => i.RootEntity );
         return TryEnsureMergeIncludeFiles( document, includeRoots, result );
       }
       else
       {
-        result.Disallow( ConstraintCategory.Unspecified, "User canceled deletion of include roots." );
+        result.Disallow( ConstraintCategory.HARD, "User canceled deletion of include roots." );
         return result;
       }
     }

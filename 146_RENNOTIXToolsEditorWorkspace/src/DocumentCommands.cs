@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
-using RENNOTIX.Tools.Editor.Model.Commands;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.G2Utility;
 using Command = RENNOTIX.Tools.CommandSystem.Command;

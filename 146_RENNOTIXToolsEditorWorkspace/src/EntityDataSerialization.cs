@@ -6,20 +6,16 @@ using System.Windows.Forms;
 using Ex = RENNOTIX.Tools.Base.G2Exception;
 using G2 = RENNOTIX.Tools.Base;
 using EngineDataInterfaces = RENNOTIX.ToolsBase.Model.EngineInterface;
-using EngineInterface = RENNOTIX.ToolsBase.Model.Engine;
 
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.EntityModel.Serialization;
-using ToolSchema = RENNOTIX.Tools.Base.Schema;
 using RENNOTIX.Tools.EntityModel.ToFromXML;
 using EM = RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Resource;
 using EditorModel = RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Files;
-using RENNOTIX.Tools.MessageLog;
 using RENNOTIX.Tools.TypeSystem;
-using ToolsBase.View.EntityModelFixing;
 using RENNOTIX.Tools.G2Utility;
 using DisposableUtil = RENNOTIX.Tools.G2Utility.DisposableUtil;
 

@@ -8,10 +8,8 @@ using RENNOTIX.Base.Model.Progress;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.CommandSystem;
-using RENNOTIX.Tools.CommandSystem.Commands.ManipulatorCommands;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Constraints;
-using RENNOTIX.Tools.Editor.Model.Constraints.EntityConstraints;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.EntityModel.Serialization;
@@ -214,7 +212,7 @@ namespace RENNOTIX.Tools.Editor.Workspace
             MainFile.SetModified(true);
             RaisePropertyChanged("IsModified");
             RaiseEndedBulkChange();
-            DisposableSingleton<ErrorManager>.Instance.NonModalEventNotification(Severity.Informational, "Offline mode", "Current scene has changed to unsaved");
+            DisposableSingleton<ErrorManager>.Instance.NonModalEventNotification(Severity.Information, "Offline mode", "Current scene has changed to unsaved");
         }
 
         public void SaveModifiedFilesToRecovery()
@@ -584,14 +582,14 @@ namespace RENNOTIX.Tools.Editor.Workspace
 
         private static void Scene_HierarchyChanged(EntitySceneData.HierarchyChangeType changeType, Entity oldParent, Entity newParent, IEnumerable<Entity> entities)
         {
-            if (changeType == EntitySceneData.HierarchyChangeType.Removed)
+            if (changeType == EntitySceneData.HierarchyChangeType.Remove)
             {
                 // deselect all removed entities and their descendants
                 var removedEntities = new HashSet<Entity>(entities);
                 // Only the removed subtree roots are listed. Any selected entity with a removed
                 // ancestor, or that is itself removed, is dropped. The HashSet keeps the test for
                 // each ancestor cheap.
-                Singleton<SelectionManager>.Instance.RemoveWhere(entity => entity.AncestorsAndSelf.Any(removedEntities.Contains));
+                Singleton<SelectionManager>.Instance.RemoveWhere<Entity>(entity => entity.AncestorsAndSelf.Any(removedEntities.Contains));
             }
         }
 
@@ -838,7 +836,7 @@ namespace RENNOTIX.Tools.Editor.Workspace
 
             ISourceControlService sourceControlService = ServiceManager.Instance.GetServiceInstance<ISourceControlService>();
             CheckoutState checkoutResult = sourceControlService.TryEnsureResourcesCheckedOut(resources, "Check out files?", false);
-            if (checkoutResult != CheckoutState.PerformOperation)
+            if (checkoutResult != CheckoutState.CheckedOut)
                 return false;
 
             foreach (EntityFile file in AllFiles)

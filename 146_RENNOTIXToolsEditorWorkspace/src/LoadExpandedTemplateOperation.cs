@@ -1,6 +1,6 @@
 using RENNOTIX.Tools.EntityModel.Serialization;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Editor.Services;

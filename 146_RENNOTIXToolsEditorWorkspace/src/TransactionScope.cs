@@ -1,5 +1,5 @@
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 namespace RENNOTIX.Tools.Editor.Workspace
 {

@@ -11,7 +11,6 @@ namespace RENNOTIX.Tools.G2Utility
 	public class MultiMap<K, V> : ICollection<KeyValuePair<K, V>>
 	{
 		private readonly Dictionary<K, List<V>> map = new Dictionary<K, List<V>>();
-		private int count;
 
 		public MultiMap()
 		{
@@ -23,20 +22,25 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 
 		/// <summary>
-		/// The values of the key; an empty list (not stored) when the key is absent.
+		/// The values of the key, stored: an absent key gets an empty list that callers add to.
 		/// </summary>
 		public List<V> this[K key]
 		{
 			get
 			{
 				List<V> values;
-				return map.TryGetValue(key, out values) ? values : new List<V>();
+				if (!map.TryGetValue(key, out values))
+				{
+					values = new List<V>();
+					map.Add(key, values);
+				}
+				return values;
 			}
 		}
 
 		public int Count
 		{
-			get { return count; }
+			get { return map.Values.Sum(values => values.Count); }
 		}
 
 		public ICollection<K> Keys
@@ -69,7 +73,6 @@ namespace RENNOTIX.Tools.G2Utility
 				map.Add(key, values);
 			}
 			values.Add(value);
-			count++;
 		}
 
 		public void Add(KeyValuePair<K, V> pair)
@@ -113,7 +116,6 @@ namespace RENNOTIX.Tools.G2Utility
 			{
 				return false;
 			}
-			count -= values.Count;
 			return map.Remove(key);
 		}
 
@@ -127,7 +129,6 @@ namespace RENNOTIX.Tools.G2Utility
 			{
 				return false;
 			}
-			count--;
 			if (values.Count == 0)
 			{
 				map.Remove(key);
@@ -169,7 +170,6 @@ namespace RENNOTIX.Tools.G2Utility
 		public void Clear()
 		{
 			map.Clear();
-			count = 0;
 		}
 
 		bool ICollection<KeyValuePair<K, V>>.IsReadOnly

@@ -54,8 +54,10 @@ namespace Tests.G2Utility
 			Assert.That(map.Count, Is.EqualTo(3));
 			Assert.That(map["a"], Is.EqualTo(new[] { 1, 2 }));
 			Assert.That(map["missing"], Is.Empty);
+			map["c"].Add(4);
+			Assert.That(map["c"], Is.EqualTo(new[] { 4 }), "values added to a key's list are kept");
 
-			Assert.That(map.Remove("b", 3), Is.True);
+			Assert.That(map.Remove("b", 3) && map.Remove("c"), Is.True);
 			Assert.That(map.ContainsKey("b"), Is.False);
 			Assert.That(new MultiMap<string, int>(map).ToList(), Is.EquivalentTo(new[] { new KeyValuePair<string, int>("a", 1), new KeyValuePair<string, int>("a", 2) }));
 		}
