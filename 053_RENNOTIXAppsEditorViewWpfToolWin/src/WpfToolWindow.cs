@@ -80,11 +80,6 @@ namespace RENNOTIX.Apps.Editor.View.WpfToolWindow
             {
                 if( isShown != value )
                 {
-                    if( isShown )
-                    {
-                        Control.Hide();
-                    }
-
                     isShown = value;
 
                     if( isShown )
