@@ -407,14 +407,13 @@ namespace CreateModelViewer
 		{
 			foreach (string path in Singleton<ResourceDatabase>.Instance.GetPackedResourceDependencies(resourceId))
 			{
-				// Each dependency string is cut at its first and last space to pull out the
-				// resource ID between them; the Remove calls assume both spaces are present.
+				// Each dependency string ("s id md5" or "d id md5") is cut at its first and last
+				// space to pull out the resource ID between them; the Remove calls assume both
+				// spaces are present. The cut keeps a space on each side, which Trim drops.
 				int dotIndex = path.IndexOf(' ');
 				int lastDotIndex = path.LastIndexOf(' ');
-				// The second Remove uses an index taken from the untrimmed string, so it only
-				// lines up when the leading part is removed first and the indexes stay consistent.
 				string pathId = path.Remove(0, dotIndex).Remove(lastDotIndex);
-				var id = new ResourceID(pathId);
+				var id = new ResourceID(pathId.Trim());
 				// Do not add derived ResourceIDs (e.g. animationlistproxy, animlistcacheinfo, etc.), instead
 				// resolve their dependencies.
 				if (id.IsDerived)

@@ -246,13 +246,13 @@ namespace RENNOTIX.Apps.Editor.View.SceneIssues
 				// filter by severity
 				switch (issue.Severity)
 				{
-					case IssueSeverity.Error:
+					case IssueSeverity.ERROR:
 						show = ShowErrors;
 						break;
-					case IssueSeverity.Warning:
+					case IssueSeverity.WARNING:
 						show = ShowWarnings;
 						break;
-					case IssueSeverity.Info:
+					case IssueSeverity.INFO:
 						show = ShowInfo;
 						break;
 				}

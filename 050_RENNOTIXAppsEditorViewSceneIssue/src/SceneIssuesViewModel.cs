@@ -26,10 +26,10 @@ namespace RENNOTIX.Apps.Editor.View.SceneIssues
       private const int DEFAULT_OBSERVABLE_RESET_THRESHOLD = 1000;
 
       private readonly int observableResetThreshold;
-      private readonly SceneIssues sceneIssues;
+      private readonly RENNOTIX.Tools.Editor.Model.Issues.SceneIssues sceneIssues;
       private readonly ObservableCollectionViewList<SceneIssueViewModel> issueViewModels = new ObservableCollectionViewList<SceneIssueViewModel>();
 
-      public SceneIssuesViewModel( SceneIssues issues, int observableResetThreshold_ = DEFAULT_OBSERVABLE_RESET_THRESHOLD )
+      public SceneIssuesViewModel( RENNOTIX.Tools.Editor.Model.Issues.SceneIssues issues, int observableResetThreshold_ = DEFAULT_OBSERVABLE_RESET_THRESHOLD )
       {
          observableResetThreshold = observableResetThreshold_;
          sceneIssues = issues;

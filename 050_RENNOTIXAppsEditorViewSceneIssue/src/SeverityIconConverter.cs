@@ -40,11 +40,11 @@ namespace RENNOTIX.Apps.Editor.View.SceneIssues
          var severity = (IssueSeverity)value;
          switch ( severity )
          {
-            case IssueSeverity.Info:
+            case IssueSeverity.INFO:
                return InfoIconSource;
-            case IssueSeverity.Warning:
+            case IssueSeverity.WARNING:
                return WarningIconSource;
-            case IssueSeverity.Error:
+            case IssueSeverity.ERROR:
                return ErrorIconSource;
          }
 

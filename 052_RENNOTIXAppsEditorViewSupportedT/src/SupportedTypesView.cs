@@ -193,6 +193,21 @@ namespace RENNOTIX.Apps.Editor.View.SupportedTypes
             return false;
         }
 
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+        }
+
         private void UpdateView()
         {
             UpdateWindowTitle();

@@ -19,6 +19,8 @@ using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.ToolsBase.EngineResourceGraph.RuntimeResourceIO;
 using RENNOTIX.ToolsBase.Model.EngineResourceGraphFile;
+using EntityNode = RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.EntityNode;
+using ResourceReference = RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.ResourceReference;
 
 namespace RENNOTIX.Apps.PackResourceGraph
 {
@@ -609,7 +611,7 @@ namespace RENNOTIX.Apps.PackResourceGraph
                      {
                        ID = typeResource.ReplacePlatform(platform),
                        IsInstallTime = true,
-                       StreamingPolicy = StreamingPolicy.Preloaded
+                       StreamingPolicy = StreamingPolicy.NonStreamable
                      };
       }
 
@@ -624,7 +626,7 @@ namespace RENNOTIX.Apps.PackResourceGraph
                      {
                        ID = sceneResourceID.ReplaceRootParameters(sublevelResource).CreateDerivedResourceID("entitytemplate", null, platform),
                        IsInstallTime = true,
-                       StreamingPolicy = StreamingPolicy.ResourceBundle
+                       StreamingPolicy = StreamingPolicy.NonStreamable
                      };
       }
     }

@@ -22,6 +22,7 @@ namespace RENNOTIX.Apps.ResourceAnalyzer
 
     using System.Windows;
     using System.Windows.Controls;
+    using Condition = RENNOTIX.Tools.ActionSystem.Condition;
 
     /// <summary>
     /// View of resource tree.

@@ -9,7 +9,7 @@ namespace RENNOTIX.Apps.ResourceAnalyzer
     public partial class ChunkWindow : Window
     {
         /// <summary>
-        /// Plain window with no content or behaviour of its own.
+        /// Window around the ChunkViewControl; no behaviour of its own.
         /// </summary>
         public ChunkWindow()
         {

@@ -14,7 +14,7 @@ namespace RENNOTIX.Apps.ResourceAnalyzer
         {
             new ChunkWindow().Show();
 
-            (new App()).Run();
+            (new global::ResourceAnalyzer.App()).Run();
         }
     }
 }

@@ -14,6 +14,7 @@ using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
 using RENNOTIX.Tools.WPF.UIUtility;
 using RENNOTIX.ToolsBase.Model.PluginServices;
+using Condition = RENNOTIX.Tools.ActionSystem.Condition;
 
 namespace RENNOTIX.Apps.ResourceAnalyzer
 {

@@ -79,7 +79,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
         errorMessage.Append("\t").Append(node.ID);
         // The warning is tied to the base node, not to the node that was removed.
         errors.Add(new ErrorMessage(errorMessage.ToString(), new ResourceOrigin(baseNode.ID),
-                                    Severity.Warn));
+                                    Severity.Warning));
       }
 
       stack.Push(node.ID);

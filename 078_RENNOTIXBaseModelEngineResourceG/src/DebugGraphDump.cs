@@ -86,7 +86,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
         writer.WriteLine("  {0} -> {1}[color=\"{2}\"];",
                          GetGraphvizNodeID(reference.Source), GetGraphvizNodeID(reference.Target),
                          (reference.StreamingPolicy == StreamingPolicy.EntityType ? "yellow" :
-                          (reference.StreamingPolicy == StreamingPolicy.Allow ? "green" : "red")));
+                          (reference.StreamingPolicy == StreamingPolicy.Streamable ? "green" : "red")));
      }
     }
     private static void DumpNodeReferences(StreamWriter writer, IRuntimeResourceGraphNode node) {
@@ -94,7 +94,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
         writer.WriteLine("  {0} -> {1}[color=\"{2}\"];",
                          GetGraphvizNodeID(reference.Source), GetGraphvizNodeID(reference.Target),
                          (reference.StreamingPolicy == StreamingPolicy.EntityType ? "yellow" :
-                          (reference.StreamingPolicy == StreamingPolicy.Allow ? "green" : "red")));
+                          (reference.StreamingPolicy == StreamingPolicy.Streamable ? "green" : "red")));
      }
     }
 

@@ -7,7 +7,7 @@ using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 
 namespace RENNOTIX.Base.Model.EngineResourceGraph {

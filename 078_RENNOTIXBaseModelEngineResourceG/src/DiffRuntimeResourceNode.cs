@@ -6,7 +6,7 @@ using System.Threading;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.TypeSystem;
 
 

@@ -124,7 +124,8 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
                     globalResourceGraphState = value;
                     var change = new RuntimeResourceGraphNodeStateChange(
                         new BoolChange(oldHasNonStreamableUser, HasNonStreamableUser),
-                        new BoolChange(oldIsStateStreamable, IsStateStreamable)
+                        new BoolChange(oldIsStateStreamable, IsStateStreamable),
+                        null, null
                     );
                     // No event is raised when the new state leaves both flags unchanged.
                     if (!change.IsEmpty) {

@@ -14,7 +14,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
 	/// Holds path counters for one resource and derives its streaming, global and init-value flags
 	/// from them. It forwards state changes to users and reports metric changes to the list view.
 	/// </summary>
-	public abstract class RuntimeResourceNode : RuntimeResourceGraphNode, IRuntimeResourceNode
+	public abstract class RuntimeResourceNode : RuntimeResourceGraphNode, IRuntimeResourceNode, IRuntimeResourceListItem
 	{
 		#region Public constants
 

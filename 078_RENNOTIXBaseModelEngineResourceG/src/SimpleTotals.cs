@@ -55,7 +55,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
     protected override void tableChangeEventAdapter_TableChanged(object source,
                                                                  TableChangeEventArgs e) {
       switch (e.ChangeType) {
-        case TableChangeType.Row_Updated: {
+        case TableChangeType.Change: {
           if (visibleRows.Contains(e.Row)) {
             // An edit is applied as subtract-old then add-new, so the total moves by the
             // difference.
@@ -65,7 +65,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
           }
           break;
         }
-        case TableChangeType.Row_Removing: {
+        case TableChangeType.Remove: {
           if (visibleRows.Contains(e.Row)) {
             // The row is subtracted while its original version can still be read, before it leaves
             // the table.

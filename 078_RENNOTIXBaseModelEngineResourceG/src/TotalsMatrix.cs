@@ -49,7 +49,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
 
                 // A null global or owner means the totals are summed over all values.
                 IEnumerable<bool> globalCandidates = global.HasValue ? new[] { global.Value } : allGlobalValues;
-                IEnumerable<RuntimeResourceOwner> ownerCandidates = ownerID.HasValue ? new[] { Singleton<RuntimeResourceOwnerFactory>.Instance[ownerID.Value] } : Singleton<RuntimeResourceOwnerFactory>.Instance.All;
+                IEnumerable<RuntimeResourceOwner> ownerCandidates = ownerID.HasValue ? new[] { Singleton<RuntimeResourceOwnerFactory>.Instance[ownerID.Value] } : Singleton<RuntimeResourceOwnerFactory>.Instance.Owners;
                 foreach (var globalCandidate in globalCandidates)
                 {
                     foreach (var ownerCandidate in ownerCandidates)
@@ -112,8 +112,8 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
             switch (e.ChangeType)
             {
                 case RENNOTIX.Tools.BudgetModel.TableChangeType.Add:
-                case RENNOTIX.Tools.BudgetModel.TableChangeType.ChangeValue:
-                case RENNOTIX.Tools.BudgetModel.TableChangeType.Delete:
+                case RENNOTIX.Tools.BudgetModel.TableChangeType.Change:
+                case RENNOTIX.Tools.BudgetModel.TableChangeType.Remove:
                     // A change is applied as remove-old then add-new, so a changed value adjusts
                     // the totals by its difference.
                     if (e.OldVersion != null)
@@ -146,8 +146,8 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
                 return;
             }
 
-            var partitions = DataRowUtil.GetFieldOrDefault<IList<Partition>>(srcRow, RuntimeResourceNode.PARTITIONS.Name, version, RuntimeResourceList.defaultPartitionsValue);
-            var global = DataRowUtil.GetFieldOrDefault(srcRow, RuntimeResourceNode.GLOBAL.Name, version, false);
+            var partitions = DataRowUtil.GetValueOrDefault<IList<Partition>>(srcRow, RuntimeResourceNode.PARTITIONS.Name, version, RuntimeResourceList.defaultPartitionsValue);
+            var global = DataRowUtil.GetValueOrDefault(srcRow, RuntimeResourceNode.GLOBAL.Name, version, false);
 
             foreach (var partition in partitions)
             {
@@ -190,7 +190,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
             {
                 foreach (var platform in Singleton<TargetPlatformFactory>.Instance.All)
                 {
-                    foreach (var owner in Singleton<RuntimeResourceOwnerFactory>.Instance.All)
+                    foreach (var owner in Singleton<RuntimeResourceOwnerFactory>.Instance.Owners)
                     {
                         AddRow(platform.ID, partition, owner.ID, globalValue);
                     }
@@ -210,7 +210,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
             {
                 foreach (var platform in Singleton<TargetPlatformFactory>.Instance.All)
                 {
-                    foreach (var owner in Singleton<RuntimeResourceOwnerFactory>.Instance.All)
+                    foreach (var owner in Singleton<RuntimeResourceOwnerFactory>.Instance.Owners)
                     {
                         DeleteRow(platform.ID, partition, owner.ID, globalValue);
                     }

@@ -7,6 +7,7 @@ using RENNOTIX.Tools.Resource;
 using RENNOTIX.Base.Model.EngineResourceGraph;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.ToolsBase.Model.EngineResourceGraphFile;
+using ResourceReference = RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.ResourceReference;
 
 namespace RENNOTIX.Base.Model.GlobalResources
 {
@@ -62,7 +63,7 @@ namespace RENNOTIX.Base.Model.GlobalResources
                         // Entries are trimmed, so "a, b" gives the same IDs as "a,b".
                         var texturesBundleID = texturesBundle.Trim().AsResourceID().ReplacePlatform(platform);
 
-                        gedithResourcesIniNode.References.Add(new ResourceReference(texturesBundleID, isMandatory: true, streamingPolicy: StreamingPolicy.Installtime));
+                        gedithResourcesIniNode.References.Add(new ResourceReference(texturesBundleID, isMandatory: true, streamingPolicy: StreamingPolicy.NonStreamable));
                     }
 
                     iniFile.Close();

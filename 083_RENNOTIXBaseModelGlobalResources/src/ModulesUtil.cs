@@ -9,6 +9,7 @@ using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.ToolsBase.Model.EngineResourceGraphFile;
+using ResourceReference = RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.ResourceReference;
 using RENNOTIX.Tools.Moduleinfo;
 using RENNOTIX.Base.Model.EngineResourceGraph;
 
@@ -103,7 +104,7 @@ namespace RENNOTIX.Base.Model.GlobalResources
                                 {
                                     ID = id,
                                     IsInstallTime = true,
-                                    StreamingPolicy = StreamingPolicy.Installtime
+                                    StreamingPolicy = StreamingPolicy.NonStreamable
                                 };
 
                                 moduleNode.References.Add(reference);

@@ -41,7 +41,7 @@ namespace RENNOTIX.Editor.Addons.ContractEditor
                 },
                 EditData = new EditData
                 {
-                    Source = ContractSource.PROJECT,
+                    Source = ContractSource.ASSEMBLY,
                     ContractFilePath = @"C:\Some Directory\",
                     Issues = ((new[] {CONTRACT_ISSUE, CONTRACT_ISSUE, CONTRACT_ISSUE}).AsEnumerable())
                 }

@@ -138,13 +138,13 @@ namespace RENNOTIX.Editor.Conditions
             Entity oldParent, Entity newParent, IEnumerable<Entity> entities
             )
         {
-            // Deletes always recalculate. Attach only does so when Hierarchy is requested; other
-            // change types are ignored.
-            if (changeType == EntitySceneData.HierarchyChangeType.Delete)
+            // Removals always recalculate. Adds and moves (attaching to a parent) only do so when
+            // Hierarchy is requested.
+            if (changeType == EntitySceneData.HierarchyChangeType.Remove)
             {
                 Recalc();
             }
-            else if ((changeType == EntitySceneData.HierarchyChangeType.Attach) &&
+            else if ((changeType == EntitySceneData.HierarchyChangeType.Add || changeType == EntitySceneData.HierarchyChangeType.Move) &&
                 ((contentChangeMask & SelectionContentChangeMask.Hierarchy) != 0))
             {
                 Recalc();

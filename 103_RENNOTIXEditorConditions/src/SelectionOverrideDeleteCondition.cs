@@ -6,7 +6,6 @@ using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Files;
-using RENNOTIX.Tools.G2Utility.BaseExtensions;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.G2Utility;

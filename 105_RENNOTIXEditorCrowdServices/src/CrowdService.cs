@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using Action = RENNOTIX.Tools.ActionSystem.Action;
 
 namespace RENNOTIX.Editor.CrowdServices
 {
@@ -126,7 +127,7 @@ namespace RENNOTIX.Editor.CrowdServices
 				foreach (ResourceID mapFilename in mapFilenames)
 					if (sourceControlService.TryEnsureResourceCheckedOut(
 						mapFilename,
-						"The target resource for this tool needs to be checked out", false) != CheckoutState.Checkout)
+						"The target resource for this tool needs to be checked out", false) != CheckoutState.CheckedOut)
 						return;
 
 			try
@@ -144,7 +145,7 @@ namespace RENNOTIX.Editor.CrowdServices
 
 			// only add files to source control if they were newly created
 			if (sourceControlService != null)
-				sourceControlService.TryEnsureResourcesUnderSourceControl(mapFilenames.Where(ResourceDatabase.Instance.IsExistingFile), "'BuildCrowdMaps' completed. Add result(s) to source control?", ref addedToSourceControl);
+				sourceControlService.TryEnsureResourcesUnderSourceControl(mapFilenames.Where(ResourceDatabase.Instance.IsExistingFile), "'BuildCrowdMaps' completed. Add result(s) to source control?", out addedToSourceControl);
 		}
 
 		#endregion

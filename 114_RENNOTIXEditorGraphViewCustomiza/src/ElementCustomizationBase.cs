@@ -4,7 +4,6 @@ using RENNOTIX.Tools.Editor.Model;
 using System.Windows.Forms;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.SerializableDataBase;
 using G2Utility = RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Editor.GraphViewCustomization

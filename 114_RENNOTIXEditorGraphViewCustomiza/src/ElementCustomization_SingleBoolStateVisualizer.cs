@@ -5,7 +5,6 @@ using RENNOTIX.Tools.Editor.Model;
 using System.Windows.Forms;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.SerializableDataBase;
 using RENNOTIX.ToolsBase.Model.LiveDebug;
 using G2Utility = RENNOTIX.Tools.G2Utility;
 

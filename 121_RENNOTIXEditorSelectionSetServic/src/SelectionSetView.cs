@@ -45,6 +45,21 @@ namespace RENNOTIX.Editor.SelectionSetServices
             return Owner.actions.HandleShortcut(keys);
         }
       }
+
+      public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+      {
+        return HandleShortcutKey(keys);
+      }
+
+      public bool HandleShortcutKeyUp(Keys keys)
+      {
+        return false;
+      }
+
+      public KeyboardShortcutScopeEventType SupportedEvents
+      {
+        get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+      }
     }
 
     private readonly TreeModel model;

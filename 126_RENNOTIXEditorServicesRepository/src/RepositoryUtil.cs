@@ -24,7 +24,7 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 		/// should be handled.</param>
 		/// <returns>All property assignments that will be generated from the specified node set.</returns>
 		public static IEnumerable<PropertyAssignment> FindRequiredAssignments(IEnumerable<Entity> entities, ExistingValueHandling existingValueHandling) {
-			return CreateRequiredAssignments(entities, existingValueHandling, RepositoryService.GenerateUid);
+			return CreateRequiredAssignments(entities, existingValueHandling, RENNOTIX.Tools.Repository.Core.Repository.GenerateUID);
 		}
 
 
@@ -53,7 +53,7 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 		}
 
 		public static IEnumerable<Entity> FindEntitiesWithRepositoryIdProperty(IEnumerable<Entity> entities) {
-			return entities.Where(entity => RepositoryIdPropertyNames.ALL_NAMES.Any(name => entity.GetPropertyState(name).HasFlag(Entity.PropertyState.HasBit)));
+			return entities.Where(entity => RepositoryIdPropertyNames.ALL_NAMES.Any(name => entity.GetPropertyState(name).HasFlag(Entity.PropertyState.KNOWN_EXISTS)));
 		}
 		public static IEnumerable<RepositoryIdProperty> FindRepositoryIdProperties(Entity entity) {
 			// A null entity yields an empty sequence instead of throwing.
@@ -96,9 +96,9 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 			List<PropertyAssignment> result = new List<PropertyAssignment>();
 
 			foreach (Entity entity in entities) {
-				// Every entity uses the IfAnyAreNotValid mode; entities needing no id add no
+				// Every entity uses the same-value mode; entities needing no id add no
 				// entry.
-				PropertyAssignment propertyAssignment = CreateAssignmentIfNecessary(entity, existingValueHandling, MultiplePropertyAssignMode.IfAnyAreNotValid, generatorFunction);
+				PropertyAssignment propertyAssignment = CreateAssignmentIfNecessary(entity, existingValueHandling, MultiplePropertyAssignMode.SAME_VALUE, generatorFunction);
 				if (propertyAssignment != null) {
 					result.Add(propertyAssignment);
 				}
@@ -124,16 +124,16 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 			object propertyValue = entity.GetPropertyValue(propertyName, out propertyState);
 
 			// Properties the entity does not carry never need an id.
-			if (!propertyState.HasFlag(Entity.PropertyState.HasBit)) {
+			if (!propertyState.HasFlag(Entity.PropertyState.KNOWN_EXISTS)) {
 				return false;
 			}
 
 			// An id is needed when the stored value is an empty or whitespace string, or the state
-			// is exactly HasBit, or an existing value is present and the caller asked to replace
+			// is exactly KNOWN_EXISTS, or an existing value is present and the caller asked to replace
 			// it.
 			return IsEmptyStringValue(propertyValue)
-				|| propertyState == Entity.PropertyState.HasBit
-				|| (propertyState == Entity.PropertyState.HasMultipleValues && existingValueHandling == ExistingValueHandling.Replace);
+				|| propertyState == Entity.PropertyState.KNOWN_EXISTS
+				|| (propertyState == Entity.PropertyState.KNOWN_EXISTS_HAS_NONDEFAULT_VALUE && existingValueHandling == ExistingValueHandling.OVERWRITE_EXISTING_VALUE);
 		}
 
 

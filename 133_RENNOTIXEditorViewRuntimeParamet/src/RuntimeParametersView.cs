@@ -442,5 +442,20 @@ namespace RENNOTIX.Editor.View.RuntimeParameters
 				return false;
 			}
 		}
+
+		public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+		{
+			return HandleShortcutKey(keys);
+		}
+
+		public bool HandleShortcutKeyUp(Keys keys)
+		{
+			return false;
+		}
+
+		public KeyboardShortcutScopeEventType SupportedEvents
+		{
+			get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+		}
 	}
 }

@@ -77,6 +77,29 @@ namespace RENNOTIX.Tools.Base
             }
         }
 
+        [DllImport("kernel32.dll", EntryPoint = "CheckRemoteDebuggerPresent", SetLastError = true)]
+        private static extern bool NativeCheckRemoteDebuggerPresent(IntPtr hProcess, ref bool isDebuggerPresent);
+
+        /// <summary>
+        /// Tells whether a debugger is attached to the process (kernel32 CheckRemoteDebuggerPresent).
+        /// Where there is no kernel32 (not Windows) the check fails and false is returned.
+        /// </summary>
+        public static bool CheckRemoteDebuggerPresent(IntPtr hProcess, ref bool isDebuggerPresent)
+        {
+            try
+            {
+                return NativeCheckRemoteDebuggerPresent(hProcess, ref isDebuggerPresent);
+            }
+            catch (DllNotFoundException)
+            {
+                return false;
+            }
+            catch (EntryPointNotFoundException)
+            {
+                return false;
+            }
+        }
+
         [DllImport("kernel32.dll", EntryPoint = "FreeConsole", SetLastError = true)]
         private static extern bool NativeFreeConsole();
 

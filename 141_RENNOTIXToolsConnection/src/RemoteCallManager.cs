@@ -215,7 +215,10 @@ namespace RENNOTIX.Tools.Connection
 			PARALLEL = ThreadPool,
 			AnyThread = ThreadPool,
 			AnyOther = ThreadPool,
-			ConcurrentOnLocalThread = INLINE
+			ConcurrentOnLocalThread = INLINE,
+			Queue = SERIAL,
+			Off = MainThread,
+			On = ThreadPool
 		}
 
 		public static void SetMainDispatcher(IDispatcher dispatcher)
@@ -650,6 +653,12 @@ namespace RENNOTIX.Tools.Connection
 		public void RegisterFunction(string functionName, Delegate function, string siteName, CallThreadPolicy policy)
 		{
 			RegisterFunction(functionName, function, siteName, GetDispatcher(policy));
+		}
+
+		/// <summary>Registers the function for any site (empty site name), run on the main thread.</summary>
+		public void RegisterFunction(string functionName, Delegate function)
+		{
+			RegisterFunction(functionName, function, "", CallThreadPolicy.MainThread);
 		}
 
 		private void RegisterDirectHandler(string functionName, RemoteCallHandler handler, IDispatcher dispatcher)

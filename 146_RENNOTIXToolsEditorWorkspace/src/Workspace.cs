@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+
+using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Tools.Editor.Workspace
@@ -16,6 +19,33 @@ namespace RENNOTIX.Tools.Editor.Workspace
 		public EntityDocument CurrentDocument { get; private set; }
 
 		public FileRecovery FileRecovery { get; private set; }
+
+		/// <summary>
+		/// The folder a scene was last opened from or saved to; scene file dialogs start there.
+		/// </summary>
+		public string LastSceneFolder { get; set; }
+
+		/// <summary>
+		/// Raised when a property of a file of the current document changes.
+		/// </summary>
+		public event EntityFileChangedHandler FileChanged;
+
+		public delegate void DocumentSavedHandler(Scene scene, ResourceID resource, ResourceID originalResource, IEnumerable<ResourceID> filesSaved);
+
+		/// <summary>
+		/// Raised when another document becomes the current one.
+		/// </summary>
+		public event GenericDelegates.VoidFunc<EntityDocument> CurrentDocumentChanged;
+
+		/// <summary>
+		/// Raised when the content of a document changes.
+		/// </summary>
+		public event GenericDelegates.VoidFunc<EntityDocument> DocumentChanged;
+
+		/// <summary>
+		/// Raised after a document's scene was saved, with the files written.
+		/// </summary>
+		public event DocumentSavedHandler DocumentSaved;
 
 		/// <summary>
 		/// Writes the current document's modified files to the recovery folder; does nothing

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Xml.Linq;
 
 namespace RENNOTIX.Tools.G2Utility
 {
@@ -60,6 +61,30 @@ namespace RENNOTIX.Tools.G2Utility
 		{
 			foreach (K key in keys)
 				dictionary.Remove(key);
+		}
+
+		/// <summary>
+		/// The entries as &lt;rootName&gt;&lt;entry key=".." value=".." /&gt;...&lt;/rootName&gt;, the form
+		/// LoadFromXml reads (user settings keep string maps this way).
+		/// </summary>
+		public static string ToXmlString(this IDictionary<string, string> dictionary, string rootName)
+		{
+			var root = new XElement(rootName);
+			foreach (KeyValuePair<string, string> pair in dictionary)
+				root.Add(new XElement("entry", new XAttribute("key", pair.Key), new XAttribute("value", pair.Value ?? "")));
+			return root.ToString();
+		}
+
+		/// <summary>
+		/// Adds (or replaces) the entries written by ToXmlString under the given root element.
+		/// </summary>
+		public static void LoadFromXml(this IDictionary<string, string> dictionary, string xml, string rootName)
+		{
+			XElement root = XElement.Parse(xml);
+			if (root.Name.LocalName != rootName)
+				throw new FormatException(string.Format("Expected root element '{0}', found '{1}'", rootName, root.Name.LocalName));
+			foreach (XElement entry in root.Elements("entry"))
+				dictionary[(string)entry.Attribute("key")] = (string)entry.Attribute("value");
 		}
 	}
 }

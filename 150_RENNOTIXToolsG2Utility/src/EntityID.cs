@@ -7,7 +7,7 @@ namespace RENNOTIX.Tools.G2Utility
 	/// ToRuntimeID gives the 64-bit id the engine uses for it.
 	/// </summary>
 	[Serializable]
-	public sealed class EntityID : IComparable<EntityID>, IComparable, IEquatable<EntityID>
+	public sealed class EntityID : IComparable<EntityID>, IComparable, IEquatable<EntityID>, System.Xml.Serialization.IXmlSerializable
 	{
 		public const ulong INVALID_RUNTIME_ID = 0xFFFFFFFFFFFFFFFF;
 		public const ulong SCENE_RUNTIME_ID = 0;
@@ -15,7 +15,8 @@ namespace RENNOTIX.Tools.G2Utility
 		public static readonly EntityID Empty = new EntityID();
 		public static readonly EntityID SCENE_ENTITY_ID = new EntityID("SCENE");
 
-		private readonly string id;
+		// Set only by the constructors and by ReadXml while the XML serializer makes the instance.
+		private string id;
 
 		public EntityID()
 		{
@@ -76,6 +77,24 @@ namespace RENNOTIX.Tools.G2Utility
 		public int CompareTo(object obj)
 		{
 			return CompareTo(obj as EntityID);
+		}
+
+		/// <summary>
+		/// In XML an entity ID is the text of its element.
+		/// </summary>
+		System.Xml.Schema.XmlSchema System.Xml.Serialization.IXmlSerializable.GetSchema()
+		{
+			return null;
+		}
+
+		void System.Xml.Serialization.IXmlSerializable.ReadXml(System.Xml.XmlReader reader)
+		{
+			id = reader.ReadElementContentAsString();
+		}
+
+		void System.Xml.Serialization.IXmlSerializable.WriteXml(System.Xml.XmlWriter writer)
+		{
+			writer.WriteString(id);
 		}
 
 		public static bool operator ==(EntityID a, EntityID b)

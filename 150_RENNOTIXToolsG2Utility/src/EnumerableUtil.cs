@@ -54,6 +54,11 @@ namespace RENNOTIX.Tools.G2Utility
 			return enumerable.Take(2).Count() == 1;
 		}
 
+		public static bool IsSingle(this IEnumerable enumerable)
+		{
+			return enumerable.Cast<object>().IsSingle();
+		}
+
 		public static bool IsSingleOrEmpty<T>(this IEnumerable<T> enumerable)
 		{
 			return enumerable.Take(2).Count() <= 1;

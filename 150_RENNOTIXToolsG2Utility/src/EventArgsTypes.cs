@@ -85,18 +85,26 @@ namespace RENNOTIX.Tools.G2Utility
 namespace RENNOTIX.Tools.BudgetModel
 {
 	/// <summary>
-	/// The kind of change of a table, and the row it concerns (null for Reset).
+	/// The kind of change of a table, the row it concerns (null for Reset), and the row versions
+	/// that hold its values before and after the change (null where there is none: no old values
+	/// on Add, no new ones on Remove).
 	/// </summary>
 	public class TableChangeEventArgs : EventArgs
 	{
-		public TableChangeEventArgs(TableChangeType changeType, object row)
+		public TableChangeEventArgs(TableChangeType changeType, System.Data.DataRow row, System.Data.DataRowVersion? oldVersion, System.Data.DataRowVersion? newVersion)
 		{
 			ChangeType = changeType;
 			Row = row;
+			OldVersion = oldVersion;
+			NewVersion = newVersion;
 		}
 
 		public TableChangeType ChangeType { get; private set; }
 
-		public object Row { get; private set; }
+		public System.Data.DataRow Row { get; private set; }
+
+		public System.Data.DataRowVersion? OldVersion { get; private set; }
+
+		public System.Data.DataRowVersion? NewVersion { get; private set; }
 	}
 }

@@ -60,6 +60,55 @@ namespace RENNOTIX.Tools.G2Utility
 			return Path.Combine(folder, Guid.NewGuid().ToString());
 		}
 
+		/// <summary>
+		/// The Try methods below do a file operation and report an IO or access failure to the
+		/// context instead of throwing; they return whether it worked.
+		/// </summary>
+		public static bool TryCopy(string sourcePath, string destPath, bool overwrite, IErrorContext context)
+		{
+			return Try(() => File.Copy(sourcePath, destPath, overwrite), context, "Unable to copy {0} to {1}", sourcePath, destPath);
+		}
+
+		public static bool TryDeleteFile(string path, IErrorContext context)
+		{
+			return Try(() => File.Delete(path), context, "Unable to delete {0}", path);
+		}
+
+		/// <summary>
+		/// A folder that does not exist counts as deleted.
+		/// </summary>
+		public static bool TryDeleteDirectoryRecursive(string path, IErrorContext context)
+		{
+			return !Directory.Exists(path) || Try(() => Directory.Delete(path, true), context, "Unable to delete {0}", path);
+		}
+
+		public static bool TryCreateDirectory(string path, IErrorContext context)
+		{
+			return Try(() => Directory.CreateDirectory(path), context, "Unable to create {0}", path);
+		}
+
+		public static bool TryGetDirectoryFiles(string path, string searchPattern, SearchOption searchOption, out string[] files, IErrorContext context)
+		{
+			string[] found = null;
+			bool result = Try(() => found = Directory.GetFiles(path, searchPattern, searchOption), context, "Unable to list {0} in {1}", searchPattern, path);
+			files = found;
+			return result;
+		}
+
+		private static bool Try(Action action, IErrorContext context, string format, params object[] args)
+		{
+			try
+			{
+				action();
+				return true;
+			}
+			catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+			{
+				context.ReportError("{0}: {1}", string.Format(format, args), e.Message);
+				return false;
+			}
+		}
+
 		public static void CopyDirectory(string sourceDirectory, string targetDirectory, IErrorContext context)
 		{
 			DirectoryInfo diSource = new DirectoryInfo(sourceDirectory);

@@ -12,6 +12,8 @@ namespace RENNOTIX.Tools.G2Utility
         Durango,
         PS4,
         ConsoleEditor,
+        PS3,
+        XBOX360,
     }
     /// <summary>
     /// Immutable description of a platform; Name is lowercase and compared in the string indexer.

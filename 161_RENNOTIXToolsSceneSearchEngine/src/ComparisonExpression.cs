@@ -8,7 +8,6 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.EntityModel.Serialization;
 using RENNOTIX.Tools.EntityTemplate;

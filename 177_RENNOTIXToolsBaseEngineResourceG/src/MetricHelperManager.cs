@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using RENNOTIX.Base.Model.EngineResourceGraph;
 using RENNOTIX.Base.Model.Budgets;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Resource;
 using JetBrains.Annotations;
 

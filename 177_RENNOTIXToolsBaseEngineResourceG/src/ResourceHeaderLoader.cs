@@ -1,7 +1,7 @@
 using RENNOTIX.Base.Model.Budgets;
 using RENNOTIX.Base.Model.EngineResourceGraph;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Resource;
 using System;
 using System.Collections.Generic;

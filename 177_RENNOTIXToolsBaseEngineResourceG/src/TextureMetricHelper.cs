@@ -45,7 +45,7 @@ namespace RENNOTIX.ToolsBase.EngineResourceGraph.RuntimeResourceIO
 			metricValues[BITMAP_HEIGHT] = textureHeader.Height;
 			// A format value outside the enum has no name. In that case a typed null string is
 			// stored instead of a bare null.
-			metricValues[BITMAP_FORMAT] = Enum.GetName(typeof(TextureHeader.RenderFormat), textureHeader.Format) ?? TypedNull<string>.Value;
+			metricValues[BITMAP_FORMAT] = (object)Enum.GetName(typeof(TextureHeader.RenderFormat), textureHeader.Format) ?? TypedNull<string>.Value;
 			metricValues[BITMAP_SLICES] = textureHeader.NumSlices;
 			metricValues[BITMAP_MIP_LEVELS] = textureHeader.NumMipLevels;
 			return metricValues;

@@ -8,6 +8,8 @@ namespace RENNOTIX.ToolsBase.Model.ConsoleAutomation
     PS3,
     Xbox360,
     XboxOne,
-    PS4
+    PS4,
+    Pc,
+    Player
   }
 }

@@ -318,7 +318,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
         {
             // Wraps around: with 3 types and the current one at index 2, the next is index 0. If
             // the current type is missing, IndexOf gives -1, so the cycle starts at index 0.
-            int index = this.Owner.AvailableManipulatorEntityTypes.IndexOf(this.Owner.ManipulatorEntityType);
+            int index = EnumerableUtil.IndexOf(this.Owner.AvailableManipulatorEntityTypes, this.Owner.ManipulatorEntityType);
             this.Owner.ManipulatorEntityType = this.Owner.AvailableManipulatorEntityTypes.ElementAt(
                 (index + 1) % this.Owner.AvailableManipulatorEntityTypes.Count());
         }
@@ -498,7 +498,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
         private void Connection_EngineConnectionChanged(EngineController engine, EngineConnectionStatus connectionStatus)
         {
             G2Debug.Assert(engine == this);
-            if (connectionStatus == EngineConnectionStatus.Disconnected)
+            if (connectionStatus == EngineConnectionStatus.NotConnected)
             {
                 // The host loses the engine and the window handle is released before commands are
                 // cancelled, so nothing keeps drawing into a dead window.

@@ -28,6 +28,7 @@ using RENNOTIX.ToolsBase.Model.ConsoleAutomation;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.ToolsBase.Model.LiveDebug;
 using RENNOTIX.ToolsBase.Model.PluginServices;
+using WikiHelp = RENNOTIX.Tools.G2Utility.WikiHelp;
 
 namespace RENNOTIX.ToolsBase.Model.Engine
 {
@@ -77,6 +78,24 @@ namespace RENNOTIX.ToolsBase.Model.Engine
         /// engine.System.Process.Id property.</param>
         [DllImport("user32.dll")]
         static extern bool AllowSetForegroundWindow(Int32 processID);
+
+        /// <summary>
+        /// AllowSetForegroundWindow where there is a user32; elsewhere (not Windows) no foreground
+        /// lock exists, so there is nothing to allow.
+        /// </summary>
+        static void TryAllowSetForegroundWindow(Int32 processID)
+        {
+            try
+            {
+                AllowSetForegroundWindow(processID);
+            }
+            catch (DllNotFoundException)
+            {
+            }
+            catch (EntryPointNotFoundException)
+            {
+            }
+        }
 
         ManualResetEvent engineReadyEvent = new ManualResetEvent(false);
 
@@ -373,7 +392,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 			}
 
 			// Signal to application that it may take focus (this is needed because the engine has potentially been opening keyboard devices).
-			if (engineProcess != null) AllowSetForegroundWindow(engineProcess.Id);
+			if (engineProcess != null) TryAllowSetForegroundWindow(engineProcess.Id);
             
 			return newConnection;
 		}
@@ -439,7 +458,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
                     NetworkSettings networkSettings = target.CachedTargetInfo.NetworkSettings;
                     string desiredIP;
 
-                    if (networkSettings.Has(NetworkSettings.Adapter.Type.GameAdapter) && networkSettings.GameAdapter.IsValid)
+                    if (networkSettings.Has(NetworkSettings.Adapter.Type.GAME) && networkSettings.GameAdapter.IsValid)
                     {
                         // An editor address in the game adapter's subnet is preferred, as that is
                         // the address the target is most likely to reach.
@@ -638,10 +657,10 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 
             switch (target.CachedTargetInfo.Type)
             {
-                case TargetType.Durango:
+                case TargetType.XboxOne:
                     BuildFolderName += "durango/Layout/Release/Image/Loose/engine.exe";
                     break;
-                case TargetType.Orbis:
+                case TargetType.PS4:
                     BuildFolderName += "orbis/Release/engine.elf"; 
                     break;
                 default:

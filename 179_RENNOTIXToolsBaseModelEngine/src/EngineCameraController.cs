@@ -10,7 +10,7 @@ using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.G2Utility;
 using System.Collections.ObjectModel;
 using RENNOTIX.Tools.Exchange;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 namespace RENNOTIX.ToolsBase.Model.Engine
 {

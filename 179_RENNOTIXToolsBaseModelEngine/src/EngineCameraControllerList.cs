@@ -7,7 +7,7 @@ using System.ComponentModel;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Exchange;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 namespace RENNOTIX.ToolsBase.Model.Engine {
     /// <summary>
@@ -43,7 +43,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine {
         public EntityReference EditorCameraDropdown
         { get 
             {
-                if (this.list.PlayMode == PlayMode.Stop) 
+                if (this.list.PlayMode == PlayMode.Stopped) 
                 { 
                     return this.cameraSelectedInDropdownWhileStopped; 
                 } 
@@ -209,9 +209,9 @@ namespace RENNOTIX.ToolsBase.Model.Engine {
 
         internal void UpdatePlayModeDependentProperties()
         {
-            // Only PlayMode.Stop uses the stopped values. Every other play mode uses the
+            // Only PlayMode.Stopped uses the stopped values. Every other play mode uses the
             // not-stopped values.
-            if(this.list.PlayMode == PlayMode.Stop)
+            if(this.list.PlayMode == PlayMode.Stopped)
             {
                 this.isCameraProjectionTypePerspective.Value = this.CameraProjectionTypePerspectiveWhileStopped;
                 this.cameraSelectedInDropdownAsER64.Value = this.cameraSelectedInDropdownWhileStopped.ToER64();

@@ -485,7 +485,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
                 this.RaisePropertyChanged("IsConnected");
 
                 // Drop back to edit mode if the engine was playing
-                this.engine.Owner.PlayMode = PlayMode.Editing;
+                this.engine.Owner.PlayMode = PlayMode.Stopped;
             }
 
             // The status reaches disconnected before NotConnected is raised, so a handler can
@@ -665,7 +665,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
                 return false;
             }
 
-            Result<IDisposable> result = this.Target.Claim(ClaimMode.Normal);
+            Result<IDisposable> result = this.Target.Claim(ClaimMode.TRY);
             if (result.HasSucceeded)
             {
                 this.targetClaim = result.Payload;
@@ -679,7 +679,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
                 return false;
             }
 
-            result = this.Target.Claim(ClaimMode.Force);
+            result = this.Target.Claim(ClaimMode.FORCE_DISCONNECT_CLIENTS);
             if (result.HasSucceeded)
             {
                 this.targetClaim = result.Payload;
@@ -687,6 +687,11 @@ namespace RENNOTIX.ToolsBase.Model.Engine
             }
 
             return false;
+        }
+
+        internal void RegisterFunction(string functionName, Delegate function)
+        {
+            RegisterFunction(functionName, function, RemoteCallManager.CallThreadPolicy.MainThread);
         }
 
         internal void RegisterFunction(string functionName, Delegate function, RemoteCallManager.CallThreadPolicy callPolicy)

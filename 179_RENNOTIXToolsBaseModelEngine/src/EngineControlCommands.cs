@@ -1,10 +1,7 @@
 using System;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Exchange;
-using RENNOTIX.Tools.Exchange.OutgoingMessages;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.Assets;
-using RENNOTIX.Tools.G2Utility.UndoRedo;
 
 namespace RENNOTIX.ToolsBase.Model.Engine
 {

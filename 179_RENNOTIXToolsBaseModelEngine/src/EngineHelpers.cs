@@ -3,7 +3,6 @@ using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.ToolsBase.Controls;
-using RENNOTIX.ToolsBase.Controls.UICommands;
 using RENNOTIX.ToolsBase.Model.LiveDebug;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.ToolsBase.Model.PluginServices;

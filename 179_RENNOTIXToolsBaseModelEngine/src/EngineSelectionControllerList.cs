@@ -1,5 +1,5 @@
 using System.Collections.ObjectModel;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using System.Collections.Generic;
 using System.ComponentModel;

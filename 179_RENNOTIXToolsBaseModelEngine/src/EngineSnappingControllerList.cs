@@ -1,4 +1,4 @@
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.Tools.G2Utility;
 using System.ComponentModel;

@@ -344,7 +344,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 			foreach(PinConnection connection in connections)
 			{
 				bool hasPinConnectionError = false;
-				if(!Validator.ValidatePinConnection(connection, this.Scene, ref hasPinConnectionError) || hasPinConnectionError)
+				if(!Validator.ValidatePinConnection(connection, this.Scene, out hasPinConnectionError) || hasPinConnectionError)
 				{
 					AddConnectionToInvalidSet(connection);
 					continue;
@@ -897,7 +897,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 
 		private bool IsGameStarted()
 		{
-			return this.engineController.PlayMode != PlayMode.Edit;
+			return this.engineController.PlayMode != PlayMode.Stopped;
 		}
 
 		public void PrefetchEntityTypes(IEngineControllerList engines)
@@ -1835,7 +1835,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 					{
 						bool hasPinConnectionError = false;
 						// If this an invalid pinconnection, make sure we get a message out and don't try to set it
-						if(Validator.ValidatePinConnection(conn, this.Scene, ref hasPinConnectionError) && !hasPinConnectionError)
+						if(Validator.ValidatePinConnection(conn, this.Scene, out hasPinConnectionError) && !hasPinConnectionError)
 						{
 							SetPinConnection(addPinForwardBatch, createConnectionBatch, conn);
 						}

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using RENNOTIX.Base.Model.Errors;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.G2Utility.WikiHelp;
 using RENNOTIX.Tools.Trace;
 using RENNOTIX.ToolsBase.Model.ConsoleAutomation;

@@ -52,5 +52,10 @@ namespace RENNOTIX.ToolsBase.Model.EngineInterface
 		/// Doesn't cause anything to happen if there is no main active camera.
 		/// </summary>
 		Matrix43 MainActiveCameraWorldTransform { set; }
+
+		/// <summary>
+		/// Moves the view camera to the given world position.
+		/// </summary>
+		void MoveCameraToPosition(Vector3 pos);
 	}
 }

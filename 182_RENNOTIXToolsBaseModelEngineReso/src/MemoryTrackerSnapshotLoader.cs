@@ -153,7 +153,7 @@ namespace RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.MemoryTrackerAdapter
 			{
 				ID = node.ID,
 				IsInstallTime = false,
-				StreamingPolicy = StreamingPolicy.DoNotCare,
+				StreamingPolicy = StreamingPolicy.Streamable,
 			};
 		}
 
@@ -368,7 +368,7 @@ namespace RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.MemoryTrackerAdapter
 			List<KeyValuePair<string, StorageSize>> filteredStreamingStateSizes = totalSizes.Where(size => size.Value > StorageSize.Zero).ToList();
 			if (filteredStreamingStateSizes.Count < totalSizes.Count)
 			{
-				ErrorMessageContextUtil.ReportError(errorMessageContext, Severity.Info, new ResourceOrigin(node.ID), string.Format("Filtered out zero-size scopes: {0}.", FormatSizes(totalSizes.Where(size => size.Value == StorageSize.Zero))));
+				ErrorMessageContextUtil.ReportError(errorMessageContext, Severity.Information, new ResourceOrigin(node.ID), string.Format("Filtered out zero-size scopes: {0}.", FormatSizes(totalSizes.Where(size => size.Value == StorageSize.Zero))));
 			}
 			// If every state is zero, the resource is linked to every known state with zero size
 			// instead of to none. This keeps it in the document.
@@ -489,7 +489,7 @@ namespace RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.MemoryTrackerAdapter
 				// No break here, so if pools overlap, the last matching pool in the list decides.
 				// An address in no pool keeps the empty name, which maps to the platform's
 				// fallback pool.
-				if (poolInfo.CompareTo(address) == 0)
+				if (poolInfo.Contains(address))
 				{
 					name = poolInfo.Name;
 				}
@@ -540,7 +540,7 @@ namespace RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.MemoryTrackerAdapter
 
 		static String FormatSize(StorageSize size)
 		{
-			return size.ToString(2, StorageUnit.MiB, true);
+			return size.ToString(2, StorageUnit.MB, true);
 		}
 
 		/// <summary>

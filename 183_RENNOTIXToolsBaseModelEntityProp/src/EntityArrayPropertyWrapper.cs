@@ -193,7 +193,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                 newChild.UpdateValue(TargetEntities);
 
                 // create notification
-                RaiseNodesChanged(ValueNodeChangeType.Added, newChildIndex, 1);
+                RaiseNodesChanged(ValueNodeChangeType.Add, newChildIndex, 1);
             }
             catch (Exception ex)
             {
@@ -237,7 +237,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                 newChild.UpdateValue(TargetEntities);
 
                 // create notification
-                RaiseNodesChanged(ValueNodeChangeType.Added, index, 1);
+                RaiseNodesChanged(ValueNodeChangeType.Add, index, 1);
             }
             catch (Exception ex)
             {
@@ -277,7 +277,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                 ReadValues();
 
                 // create notification
-                RaiseNodesChanged(ValueNodeChangeType.Removed, index, 1);
+                RaiseNodesChanged(ValueNodeChangeType.Remove, index, 1);
             }
             catch (Exception ex)
             {
@@ -589,7 +589,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                 if (children.Count > 0)
                 {
                     children.Clear();
-                    RaiseNodesChanged(ValueNodeChangeType.Reconstructed, -1, -1);
+                    RaiseNodesChanged(ValueNodeChangeType.Replace, -1, -1);
                 }
             }
             else if (children.Count != count)
@@ -600,7 +600,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                     var child = CreateItemWrapper(i);
                     children.Add(child);
                 }
-                RaiseNodesChanged(ValueNodeChangeType.Reconstructed, -1, -1);
+                RaiseNodesChanged(ValueNodeChangeType.Replace, -1, -1);
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
@@ -78,7 +79,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                 {
                     // Only the first type of the current type resource is kept, and the chosen
                     // aspects are combined with it into a new resource ID.
-                    var resource = AspectUtil.CreateAspectResourceID(AspectUtil.GetFirstType(entity.TypeResource), newAspects);
+                    var resource = AspectUtil.CreateAspectResourceID(new[] { AspectUtil.GetFirstType(entity.TypeResource) }.Concat(newAspects));
                     result.Add(CoreEntityCommands.ReplaceEntityType(entity, resource));
                 }
 

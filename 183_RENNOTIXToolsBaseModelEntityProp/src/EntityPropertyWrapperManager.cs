@@ -12,7 +12,7 @@ using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.TypeSystem;
@@ -385,7 +385,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                 return false;
             if (!PropertyValueUtil.IsSameType(a.DataTypeID, b.DataTypeID, TypeInfoManager.GetDynamicType))
                 return false;
-            if (!PropertyValueUtil.PropertyValueEquals(Util.GetDefaultValue(a), Util.GetDefaultValue(b), a.DataTypeID, TypeInfoManager.GetDynamicType))
+            if (!PropertyValueUtil.PropertyValueEquals(a.GetDefaultValue(), b.GetDefaultValue(), a.DataTypeID, TypeInfoManager.GetDynamicType))
                 return false;
             if (!a.ParsedConstraintText.IsPermutationOf(b.ParsedConstraintText))
                 return false;
@@ -583,7 +583,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
         {
             switch (changeType)
             {
-                case EntitySceneData.HierarchyChangeType.BeforeRemove:
+                case EntitySceneData.HierarchyChangeType.Remove:
                 {
                     List<Entity> removedEntities = new List<Entity>();
                     foreach (Entity entity in entities)

@@ -6,7 +6,7 @@ using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.Tools.Trace;

@@ -6,7 +6,6 @@ using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.ExceptionUtil;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.Tools.Trace;
 using RENNOTIX.Tools.TypeSystem;

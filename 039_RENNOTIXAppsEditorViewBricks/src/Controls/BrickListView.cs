@@ -275,7 +275,7 @@ namespace RENNOTIX.Apps.Editor.View.Bricks.Controls
 		{   
 			if(AllowBricksDrag && Keyboard.Modifiers == ModifierKeys.None)
 			{
-				var dataGridCell = e.OriginalSource.FindVisualViaLogicalObject<DataGridCell>();
+				var dataGridCell = Extensions.FindVisualViaLogicalObject<DataGridCell>(e.OriginalSource);
 				
 				if(dataGridCell != null && dataGridCell.IsSelected)
 				{

@@ -12,8 +12,6 @@ namespace RENNOTIX.Apps.Editor.View.Errors.Browser
 	using RENNOTIX.Editor.Services;
 	using RENNOTIX.Apps.Editor.Model.Errors;
 	using RENNOTIX.ToolsBase.Controls;
-	using Xceed.Utils.Collections;
-	using Xceed.Utils.Misc;
 	using RENNOTIX.Tools.G2Utility;
 	using RENNOTIX.Base.Model.Errors;
 	using RENNOTIX.Apps.Editor.XceedGrid;
@@ -40,7 +38,7 @@ namespace RENNOTIX.Apps.Editor.View.Errors.Browser
 		
 		public const string ERROR_VIEW_SELECTION_CONTEXT_NAME = "Main";
 		
-		private readonly SimpleCondition showFirstLineOnly = new SimpleCondition();
+		private readonly SimpleCondition showFirstLineOnly = new SimpleCondition(null);
 		private readonly SimpleCondition errorsSelected = new SimpleCondition("ErrorView.ErrorsSelected");
 		private readonly ActionGroup shortCutGroup = new ActionGroup("ErrorView.ShortCutGroup");
 		private readonly ActionGroup gridContextMenuGroup = new ActionGroup("ErrorView.GridContextMenuGroup");
@@ -158,6 +156,21 @@ namespace RENNOTIX.Apps.Editor.View.Errors.Browser
 			return shortCutGroup.HandleShortcut(keys);
 		}
 
+		public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+		{
+			return HandleShortcutKey(keys);
+		}
+
+		public bool HandleShortcutKeyUp(Keys keys)
+		{
+			return false;
+		}
+
+		public KeyboardShortcutScopeEventType SupportedEvents
+		{
+			get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+		}
+
 		#endregion
 
 		#region Table settings load/save
@@ -248,7 +261,7 @@ namespace RENNOTIX.Apps.Editor.View.Errors.Browser
 
 		private void CreateActions()
 		{
-			ActionGroup gridTreeActions = new ActionGroup {IsSeparated = true};
+			ActionGroup gridTreeActions = new ActionGroup(null) {IsSeparated = true};
 			gridTreeActions.AddAction(messageGrid.TreeActions, true);
 
 			Action copyAction = new DelegateAction("ErrorView.CopySelectedErrors", "Copy selected errors", errorsSelected, OnCopySelectedErrors) { Shortcut = Keys.C | Keys.Control, Image = global::RENNOTIX.Apps.Editor.View.Errors.Properties.Resources.CopyHS };
@@ -454,8 +467,8 @@ namespace RENNOTIX.Apps.Editor.View.Errors.Browser
 		private void UpdateCaptionText()
 		{
 			StringBuilder buf = new StringBuilder();
-			int warningCount = errorBrowser.GetErrorCount(Severity.SeverityWarning);
-			int errorCount = errorBrowser.GetErrorCount(Severity.SeverityError);
+			int warningCount = errorBrowser.GetErrorCount(Severity.Warning);
+			int errorCount = errorBrowser.GetErrorCount(Severity.Error);
 			// With no errors and no warnings the caption stays plain "Errors" instead of showing
 			// zero counts.
 			if (errorCount == 0 && warningCount == 0)

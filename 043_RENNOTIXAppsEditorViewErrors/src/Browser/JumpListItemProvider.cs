@@ -1,6 +1,6 @@
 using System.Linq;
 using RENNOTIX.Editor.Services;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using System.Drawing;
 using System.Windows.Forms;
 using RENNOTIX.Tools.G2Utility;
@@ -14,7 +14,6 @@ using RENNOTIX.Tools.UserDialog;
 using RENNOTIX.Apps.Editor.View.Errors.Properties;
 using RENNOTIX.ToolsBase.Docking;
 using RENNOTIX.Tools.G2Utility.WikiHelp;
-using RENNOTIX.Tools.ActionSystem.GUI;
 
 namespace RENNOTIX.Apps.Editor.View.Errors.Browser {
 	/// <summary>

@@ -4,7 +4,7 @@ using RENNOTIX.Base.Model.Errors;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.Apps.Editor.Model.Errors;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Trace;
 
 namespace RENNOTIX.Apps.Editor.View.Errors.Dialogs {

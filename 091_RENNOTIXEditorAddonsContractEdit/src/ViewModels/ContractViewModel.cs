@@ -63,7 +63,7 @@ namespace RENNOTIX.Editor.Addons.ContractEditor.ViewModels
 
             // Only project contracts keep a file path, and such a contract must carry a non-empty
             // one.
-            if (model.EditData.Source == ContractSource.PROJECT)
+            if (model.EditData.Source == ContractSource.ASSEMBLY)
             {
                 this.contractFilePath = model.EditData.ContractFilePath;
                 G2Debug.AssertHasValue(this.contractFilePath);

@@ -17,7 +17,7 @@ namespace RENNOTIX.Editor.Addons.LoadoutEditor.ViewModels
 
         protected override Result<Record> TryGetModel(ItemRecordViewModel viewModel)
         {
-            return Result.Failure<Record>("Extracting model FAILED: ViewModel 'ItemRecordViewModel' does not support extracting its model.");
+            return Result.Failure("Extracting model FAILED: ViewModel 'ItemRecordViewModel' does not support extracting its model.");
         }
     }
 }

@@ -105,7 +105,7 @@ namespace RENNOTIX.Editor.Addons.LoadoutEditor.ViewModels {
 
             protected override Result<Entity> TryGetModel(RepositoryEntityViewModel viewModel)
             {
-                return Result.Failure<Entity>("Extracting model FAILED: ViewModel 'EntranceEntityViewModel' does not support extracting its model.");
+                return Result.Failure("Extracting model FAILED: ViewModel 'EntranceEntityViewModel' does not support extracting its model.");
             }
         }
     }

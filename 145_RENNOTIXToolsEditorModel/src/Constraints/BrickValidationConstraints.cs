@@ -59,6 +59,27 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints {
         }
 
         /// <summary>
+        /// Checks whether removing the references from one brick to the given
+        ///  bricks would lead to an invalid entity layout on the scene.
+        /// </summary>
+        public static ConstraintResult CheckRemoveBrickReferencesConstraint(
+                                            Scene scene,
+                                            IEnumerable<Entity> entitiesToCheck,
+                                            BrickFile from,
+                                            IEnumerable<BrickFile> to,
+                                            ConstraintResult result = null) {
+
+            var graph = new BrickGraph(scene);
+            ISet<BrickFile> references;
+            if (graph.References.TryGetValue(from, out references)) {
+                references.ExceptWith(to);
+            }
+
+            return CheckEntitiesValid(scene, entitiesToCheck,
+                                      null, graph, result);
+        }
+
+        /// <summary>
         /// Checks the structural validity of entities regarding the entity
         ///  tree layout and references between entities.
         /// </summary>

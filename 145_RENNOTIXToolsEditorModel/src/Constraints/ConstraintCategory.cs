@@ -16,6 +16,7 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints
 		/// HARD is 0, which makes it the default value of the type.
 		/// </summary>
 		HARD = 0,
-		SOFT
+		SOFT,
+		Editing
 	}
 }

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace RENNOTIX.Tools.G2Utility
@@ -32,6 +35,47 @@ namespace RENNOTIX.Tools.G2Utility
 				bytes[i] &= mask[i];
 			}
 			return new IPAddress(bytes);
+		}
+
+		/// <summary>
+		/// The IPv4 addresses of a host name or of an address written as text.
+		/// </summary>
+		public static IEnumerable<IPAddress> GetIPv4Addresses(string hostNameOrAddress)
+		{
+			IPAddress address;
+			if (IPAddress.TryParse(hostNameOrAddress, out address))
+			{
+				return new[] { address }.Where(a => a.AddressFamily == AddressFamily.InterNetwork);
+			}
+			return Dns.GetHostAddresses(hostNameOrAddress).Where(a => a.AddressFamily == AddressFamily.InterNetwork);
+		}
+
+		/// <summary>
+		/// The IPv4 addresses of this machine.
+		/// </summary>
+		public static IEnumerable<IPAddress> GetLocalHostIPv4Addresses()
+		{
+			return GetIPv4Addresses(Dns.GetHostName());
+		}
+
+		/// <summary>
+		/// This machine's IPv4 address in the subnet with the given network address; the first local
+		/// address when none of them is in it.
+		/// </summary>
+		public static IPAddress FindHostAddressInSubnet(IPAddress netAddress)
+		{
+			foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
+			{
+				foreach (UnicastIPAddressInformation unicast in networkInterface.GetIPProperties().UnicastAddresses)
+				{
+					if (unicast.Address.AddressFamily == AddressFamily.InterNetwork && unicast.IPv4Mask != null &&
+						netAddress.Equals(GetNetAddress(unicast.Address, unicast.IPv4Mask)))
+					{
+						return unicast.Address;
+					}
+				}
+			}
+			return GetLocalHostIPv4Addresses().FirstOrDefault();
 		}
 	}
 }

@@ -46,7 +46,7 @@ namespace ResourceGraphSearch
 		[STAThread]
 		static void Main(string[] args)
 		{
-			var myApplication = new RENNOTIX.Tools.G2Utility.G2Application(args, "ResourceGraphSearch", init: false);
+			var myApplication = new RENNOTIX.Tools.G2Utility.G2Application(args, "ResourceGraphSearch", false);
 
 			// Parse command line arguments
 			bool onlyReportMissingResources = false;
@@ -220,7 +220,7 @@ namespace ResourceGraphSearch
 				// the existence check.
 				if (printDiskPath || onlyReportMissingResources)
 				{
-					string path = ResourceIDExtension.GetFilePathFromResourceDatabase(resourceId);
+					string path = RENNOTIX.Tools.Resource.ResourceIDExtension.GetFilePathFromResourceDatabase(resourceId);
 					if (printDiskPath)
 						printId = path;
 

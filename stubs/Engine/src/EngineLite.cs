@@ -6,12 +6,20 @@
 // "EntityPropertyChanged". It draws nothing: "SurfaceDescChanged" reports the requested size with
 // no surface handle. Having no animation data, it neither wraps looping players at the clip's end
 // nor computes footsteps; view settings and pin signals are only written to the console.
+// Started by the editor (part 179, "-ao PASSIVE"), it registers the "Editor" site, reports
+// "EngineReady" with the handle of its (never shown) window, answers "GetProcessInfo", keeps the
+// entities of the main scope that "CreateEntities" / "SetManyProperties" / "DeleteEntities" /
+// "ResetScene" send, keeps "SetObjectToWorldMatrices" as their m_mTransform values and answers
+// "GetObjectToWorldMatrices" from them, answers
+// "SceneSynchronized" with "SceneSynchronizedComplete" and ends on "Quit". Scopes are not kept
+// apart; every other editor call is left unregistered (141 traces it and drops it).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using RENNOTIX.Tools.Connection;
 using RENNOTIX.Tools.G2Utility;
 
@@ -26,19 +34,23 @@ namespace EngineStandIn
         }
 
         readonly Dictionary<EntityID, Entity> entities = new Dictionary<EntityID, Entity>();
+        readonly Dictionary<ulong, Dictionary<string, object>> editorEntities = new Dictionary<ulong, Dictionary<string, object>>();
         Connection connection;
         bool updating = true;
+        bool quit;
         double playSpeed = 1.0;
 
         /// <summary>
         /// Serves the tool listening on the port until the connection drops or the parent ends.
         /// </summary>
-        public static int Run(int port, Func<bool> parentAlive)
+        public static int Run(int port, Func<bool> parentAlive, bool forEditor)
         {
             var engine = new EngineLite();
             // Calls from the tool are queued and run by the update loop on this thread, in order.
             var mainThread = new ManualDispatcher(Thread.CurrentThread);
             RemoteCallManager.SetMainDispatcher(mainThread);
+            if (forEditor)
+                return engine.RunForEditor(port, mainThread, parentAlive);
             engine.RegisterFunctions();
 
             engine.connection = Singleton<ConnectionManager>.Instance.CreateConnection("127.0.0.1", port);
@@ -61,6 +73,95 @@ namespace EngineStandIn
             }
             engine.connection.Disconnect();
             return 0;
+        }
+
+        int RunForEditor(int port, ManualDispatcher mainThread, Func<bool> parentAlive)
+        {
+            RegisterEditorFunctions();
+            connection = Singleton<ConnectionManager>.Instance.CreateConnection("127.0.0.1", port);
+            if (connection == null)
+            {
+                Console.Error.WriteLine("engine: no editor listening on 127.0.0.1:" + port);
+                return 1;
+            }
+            RemoteCallManager.Instance.RegisterOutgoingRemoteSite(connection, "Editor", TimeSpan.FromSeconds(30));
+            Console.WriteLine("engine: connected to the editor on port " + port);
+            using (var window = new Form { ShowInTaskbar = false })
+            {
+                RemoteCallManager.Instance.CallNoReturn(connection, "EngineReady", window.Handle.ToInt64());
+                while (connection.Connected && !quit && parentAlive())
+                {
+                    mainThread.Update();
+                    Thread.Sleep(20);
+                }
+            }
+            connection.Disconnect();
+            return 0;
+        }
+
+        void RegisterEditorFunctions()
+        {
+            var manager = RemoteCallManager.Instance;
+            var policy = RemoteCallManager.CallThreadPolicy.MainThread;
+            manager.RegisterFunction("SetupWindow", new GenericDelegates.VoidFunc<long>(host => Log("SetupWindow", host)), "", policy);
+            manager.RegisterFunction("GetProcessInfo", new Func<string>(() => "engine;" + Process.GetCurrentProcess().Id + ";" + System.Net.Dns.GetHostName()), "", policy);
+            manager.RegisterFunction("Quit", new GenericDelegates.VoidFunc(() => quit = true), "", policy);
+            manager.RegisterFunction("CreateEntities", new GenericDelegates.VoidFunc<List<ulong>, List<ResourceID>, List<ulong>, List<string>, List<ulong>>(CreateEntities), "", policy);
+            manager.RegisterFunction("SetManyProperties", new GenericDelegates.VoidFunc<List<ulong>, List<ulong>, List<uint>, List<string>, List<object>>(SetManyProperties), "", policy);
+            manager.RegisterFunction("DeleteEntities", new GenericDelegates.VoidFunc<List<ulong>, List<ulong>>((scope, ids) => ids.ForEach(id => editorEntities.Remove(id))), "", policy);
+            manager.RegisterFunction("ResetScene", new GenericDelegates.VoidFunc<bool>(freeResources => editorEntities.Clear()), "", policy);
+            manager.RegisterFunction("GetObjectToWorldMatrices", new Func<List<ulong>, List<Matrix43>>(GetObjectToWorldMatrices), "", policy);
+            manager.RegisterFunction("SetObjectToWorldMatrices", new GenericDelegates.VoidFunc<List<ulong>, List<Matrix43>>(SetObjectToWorldMatrices), "", policy);
+            manager.RegisterFunction("SceneSynchronized", new GenericDelegates.VoidFunc<ResourceID>(scene => RemoteCallManager.Instance.CallNoReturn(connection, "SceneSynchronizedComplete")), "", policy);
+        }
+
+        void CreateEntities(List<ulong> scopePath, List<ResourceID> types, List<ulong> ids, List<string> names, List<ulong> parents)
+        {
+            foreach (ulong id in ids)
+                editorEntities[id] = new Dictionary<string, object>();
+        }
+
+        /// <summary>
+        /// The names and values run on from one entity to the next; counts[i] of them belong to ids[i].
+        /// </summary>
+        void SetManyProperties(List<ulong> scopePath, List<ulong> ids, List<uint> counts, List<string> names, List<object> values)
+        {
+            int next = 0;
+            for (int i = 0; i < ids.Count; i++)
+            {
+                Dictionary<string, object> properties;
+                editorEntities.TryGetValue(ids[i], out properties);
+                for (uint n = 0; n < counts[i]; n++, next++)
+                    if (properties != null)
+                        properties[names[next]] = values[next];
+            }
+        }
+
+        void SetObjectToWorldMatrices(List<ulong> ids, List<Matrix43> matrices)
+        {
+            for (int i = 0; i < ids.Count; i++)
+            {
+                Dictionary<string, object> properties;
+                if (editorEntities.TryGetValue(ids[i], out properties))
+                    properties["m_mTransform"] = matrices[i];
+            }
+        }
+
+        /// <summary>
+        /// The m_mTransform of each entity; identity for one that has none.
+        /// </summary>
+        List<Matrix43> GetObjectToWorldMatrices(List<ulong> ids)
+        {
+            var matrices = new List<Matrix43>();
+            foreach (ulong id in ids)
+            {
+                Dictionary<string, object> properties;
+                object transform = null;
+                if (editorEntities.TryGetValue(id, out properties))
+                    properties.TryGetValue("m_mTransform", out transform);
+                matrices.Add(transform is Matrix43 ? (Matrix43)transform : Matrix43.Identity);
+            }
+            return matrices;
         }
 
         void RegisterFunctions()

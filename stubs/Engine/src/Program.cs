@@ -2,7 +2,9 @@
 // 127.0.0.1:15200 as process "engine", traces the load of the scene given by "-ao SCENE <id>" (if any)
 // and "Scene initialization complete", then keeps running like the game until it is killed or the
 // process that started it ends. Started with "-ao CON_PORT <port>" (as bin/engine_lite.exe, the
-// engine the Animation Tool 2 embeds) it serves that tool instead: see EngineLite.
+// engine the Animation Tool 2 embeds) it serves that tool instead, and with "-ao CON_PORT <port>
+// ... -ao PASSIVE 0|1" (as the editor's engine model, part 179, starts engine.exe) the editor: see
+// EngineLite.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -20,14 +22,20 @@ namespace EngineStandIn
         static int Main(string[] args)
         {
             var scene = "";
+            int conPort = -1;
+            bool forEditor = false;
             for (int i = 0; i + 2 < args.Length; i++)
                 if (args[i] == "-ao" && args[i + 1].Equals("SCENE", StringComparison.OrdinalIgnoreCase))
                     scene = args[i + 2];
                 else if (args[i] == "-ao" && args[i + 1].Equals("CON_PORT", StringComparison.OrdinalIgnoreCase))
-                {
-                    var parent = ParentProcess();
-                    return EngineLite.Run(int.Parse(args[i + 2]), () => parent == null || !parent.HasExited);
-                }
+                    conPort = int.Parse(args[i + 2]);
+                else if (args[i] == "-ao" && args[i + 1].Equals("PASSIVE", StringComparison.OrdinalIgnoreCase))
+                    forEditor = true;
+            if (conPort >= 0)
+            {
+                var parent = ParentProcess();
+                return EngineLite.Run(conPort, () => parent == null || !parent.HasExited, forEditor);
+            }
 
             var context = new TraceMessageConverterContext(new TraceContextMessage(DateTime.Now,
                 Process.GetCurrentProcess().Id, "engine", "pc", Dns.GetHostName()));

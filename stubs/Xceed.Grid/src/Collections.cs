@@ -44,6 +44,11 @@ namespace Xceed.Grid.Collections
 			items.Clear();
 		}
 
+		internal void Sort(Comparison<T> comparison)
+		{
+			items.Sort(comparison);
+		}
+
 		public IEnumerator<T> GetEnumerator()
 		{
 			return items.GetEnumerator();

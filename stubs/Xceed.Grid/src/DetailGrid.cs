@@ -45,6 +45,16 @@ namespace Xceed.Grid
 
 		public event EventHandler CollapsedChanged;
 
+		public event AddingDataRowEventHandler AddingDataRow;
+
+		public bool AllowCellNavigation { get; set; }
+
+		public Margin TopMargin { get; } = new Margin();
+
+		public Margin BottomMargin { get; } = new Margin();
+
+		public object Tag { get; set; }
+
 		public override GridControl GridControl
 		{
 			get { return gridControl; }
@@ -224,15 +234,25 @@ namespace Xceed.Grid
 							parentRow = row,
 							mouseEnter = templateCell.mouseEnter,
 							mouseLeave = templateCell.mouseLeave,
+							doubleClick = templateCell.doubleClick,
 							CellViewerManager = templateCell.CellViewerManager,
 							CellEditorManager = templateCell.CellEditorManager
 						};
 						row.Cells.Add(cell);
 					}
 					row.ShowPlusMinus = dataRowTemplate.ShowPlusMinus;
+					row.AutoHeightMode = dataRowTemplate.AutoHeightMode;
+					var adding = new AddingDataRowEventArgs(row);
+					if (parentGrid == null && gridControl != null)
+						gridControl.RaiseAddingDataRow(adding);
+					else if (AddingDataRow != null)
+						AddingDataRow(this, adding);
 					dataRows.Add(row);
 					AddDetailGrids(row);
 				}
+				Column sortColumn = columns.InVisibleOrder.FirstOrDefault(column => column.SortDirection != SortDirection.None);
+				if (sortColumn != null)
+					dataRows.Sort((a, b) => (sortColumn.SortDirection == SortDirection.Descending ? -1 : 1) * Comparer.Default.Compare(a.Cells[sortColumn.Index].Value, b.Cells[sortColumn.Index].Value));
 			}
 			if (gridControl != null)
 			{
@@ -267,6 +287,14 @@ namespace Xceed.Grid
 				foreach (DetailGrid nested in template.DetailGridTemplates)
 					detailGrid.DetailGridTemplates.Add(nested);
 				detailGrid.dataRowTemplate.ShowPlusMinus = template.DataRowTemplate.ShowPlusMinus;
+				detailGrid.AllowCellNavigation = template.AllowCellNavigation;
+				detailGrid.TopMargin.Height = template.TopMargin.Height;
+				detailGrid.BottomMargin.Height = template.BottomMargin.Height;
+				// A detail grid made from a template gets the handlers wired on the template.
+				detailGrid.CollapsedChanged = template.CollapsedChanged;
+				detailGrid.ColumnAdded = template.ColumnAdded;
+				detailGrid.AddingDataRow = template.AddingDataRow;
+				detailGrid.InitializingDetailGrid = template.InitializingDetailGrid;
 				foreach (Row headerRow in detailGrid.HeaderRows)
 					headerRow.parentGrid = detailGrid;
 				row.DetailGrids.Add(detailGrid);

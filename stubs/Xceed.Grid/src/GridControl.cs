@@ -61,6 +61,14 @@ namespace Xceed.Grid
 
 		public event InitializingDetailGridEventHandler InitializingDetailGrid;
 
+		public event AddingDataRowEventHandler AddingDataRow;
+
+		public event CollectionChangeEventHandler SelectedRowsChanged;
+
+		public Xceed.UI.UIStyle UIStyle { get; set; }
+
+		public RowSelectorPane RowSelectorPane { get; } = new RowSelectorPane();
+
 		public object DataSource
 		{
 			get { return rootGrid.DataSource; }
@@ -179,6 +187,14 @@ namespace Xceed.Grid
 		protected virtual void OnSelectedRowsChanged(CollectionChangeEventArgs e)
 		{
 			Invalidate();
+			if (SelectedRowsChanged != null)
+				SelectedRowsChanged(this, e);
+		}
+
+		internal void RaiseAddingDataRow(AddingDataRowEventArgs e)
+		{
+			if (AddingDataRow != null)
+				AddingDataRow(this, e);
 		}
 
 		internal void RaiseDataSourceChanged()
@@ -333,7 +349,7 @@ namespace Xceed.Grid
 					Color back = selected ? (Focused ? SystemColors.Highlight : InactiveSelectionBackColor) : BackColor;
 					Color fore = selected ? (Focused ? SystemColors.HighlightText : InactiveSelectionForeColor) : ForeColor;
 					var dataRow = line.row as DataRow;
-					if (dataRow != null && dataRow.DetailGrids.Count > 0 && dataRow.ShowPlusMinus != ShowPlusMinus.Hide)
+					if (dataRow != null && dataRow.DetailGrids.Count > 0 && dataRow.PlusMinusShown)
 						DrawPlusMinus(g, new Rectangle(x - INDENT + 4, top + (height - 9) / 2, 9, 9), dataRow.DetailGrids.Any(detail => detail.Collapsed));
 					foreach (Column column in VisibleColumns(line.grid))
 					{
@@ -460,7 +476,7 @@ namespace Xceed.Grid
 			if (!HitTest(e.Location, out line, out cell, out onPlusMinus))
 				return;
 			var dataRow = line.row as DataRow;
-			if (onPlusMinus && dataRow != null && dataRow.ShowPlusMinus != ShowPlusMinus.Hide && dataRow.DetailGrids.Count > 0)
+			if (onPlusMinus && dataRow != null && dataRow.PlusMinusShown && dataRow.DetailGrids.Count > 0)
 			{
 				bool expand = dataRow.DetailGrids.Any(detail => detail.Collapsed);
 				foreach (DetailGrid detailGrid in dataRow.DetailGrids.ToList())
@@ -494,7 +510,11 @@ namespace Xceed.Grid
 			Cell cell;
 			bool onPlusMinus;
 			if (HitTest(e.Location, out line, out cell, out onPlusMinus) && cell != null && !onPlusMinus)
+			{
+				if (cell.doubleClick != null)
+					cell.doubleClick(cell, EventArgs.Empty);
 				BeginEdit(cell);
+			}
 		}
 
 		protected override bool IsInputKey(Keys keyData)

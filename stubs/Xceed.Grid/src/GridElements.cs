@@ -20,7 +20,9 @@ namespace Xceed.Grid
 	public enum ShowPlusMinus
 	{
 		Show,
-		Hide
+		Hide,
+		NotVisible,
+		NotCollapsedForNewRow
 	}
 
 	public enum ImageArea
@@ -33,7 +35,16 @@ namespace Xceed.Grid
 	public enum AutoHeightMode
 	{
 		None,
-		AllContent
+		AllContent,
+		Fixed,
+		Automatic
+	}
+
+	public enum SortDirection
+	{
+		None,
+		Ascending,
+		Descending
 	}
 
 	public class CellTextFormatInfo
@@ -133,12 +144,22 @@ namespace Xceed.Grid
 
 		internal object Item { get; private set; }
 
+		public object SourceObject
+		{
+			get { return Item; }
+		}
+
 		public DetailGridList DetailGrids
 		{
 			get { return detailGrids; }
 		}
 
 		public ShowPlusMinus ShowPlusMinus { get; set; }
+
+		internal bool PlusMinusShown
+		{
+			get { return ShowPlusMinus != ShowPlusMinus.Hide && ShowPlusMinus != ShowPlusMinus.NotVisible; }
+		}
 
 		public AutoHeightMode AutoHeightMode { get; set; }
 
@@ -156,6 +177,7 @@ namespace Xceed.Grid
 
 		internal EventHandler mouseEnter;
 		internal EventHandler mouseLeave;
+		internal EventHandler doubleClick;
 
 		public Cell(Column parentColumn)
 		{
@@ -172,6 +194,12 @@ namespace Xceed.Grid
 		{
 			add { mouseLeave += value; }
 			remove { mouseLeave -= value; }
+		}
+
+		public event EventHandler DoubleClick
+		{
+			add { doubleClick += value; }
+			remove { doubleClick -= value; }
 		}
 
 		public Row ParentRow
@@ -355,16 +383,26 @@ namespace Xceed.Grid
 			}
 		}
 
+		public event EventHandler WidthChanged;
+
 		public int Width
 		{
 			get { return width; }
 			set
 			{
+				int old = width;
 				width = Math.Max(0, value);
 				if (GridControl != null)
 					GridControl.Invalidate();
+				if (old != width && WidthChanged != null)
+					WidthChanged(this, EventArgs.Empty);
 			}
 		}
+
+		/// <summary>
+		/// The order this column gives its grid's data rows; the rows are sorted when next bound.
+		/// </summary>
+		public SortDirection SortDirection { get; set; }
 
 		public CellViewerManager CellViewerManager { get; set; }
 
@@ -419,4 +457,32 @@ namespace Xceed.Grid
 	}
 
 	public delegate void InitializingDetailGridEventHandler(object sender, InitializingDetailGridEventArgs e);
+
+	public class AddingDataRowEventArgs : EventArgs
+	{
+		public AddingDataRowEventArgs(DataRow dataRow)
+		{
+			DataRow = dataRow;
+		}
+
+		public DataRow DataRow { get; private set; }
+	}
+
+	public delegate void AddingDataRowEventHandler(object sender, AddingDataRowEventArgs e);
+
+	/// <summary>
+	/// The blank space above or below a detail grid.
+	/// </summary>
+	public class Margin
+	{
+		public int Height { get; set; }
+	}
+
+	/// <summary>
+	/// The pane of row selectors at the left of a grid control.
+	/// </summary>
+	public class RowSelectorPane
+	{
+		public bool Visible { get; set; } = true;
+	}
 }

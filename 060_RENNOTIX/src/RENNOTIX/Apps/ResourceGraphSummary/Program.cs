@@ -185,7 +185,7 @@ namespace RENNOTIX.Apps.ResourceGraphSummary
                 TextWriter writer;
                 if (msg.TraceLevel == TraceMessage.TraceLevel.Warning) {
                     writer = Console.Error;
-                } else if (msg.TraceLevel == TraceMessage.TraceLevel.Message) {
+                } else if (msg.TraceLevel == TraceMessage.TraceLevel.Information) {
                     writer = Console.Out;
                 } else {
                     G2Debug.Fail(String.Format("Unsupported trace level {0}.", msg.TraceLevel));
@@ -213,7 +213,7 @@ namespace RENNOTIX.Apps.ResourceGraphSummary
                 // with the database ID and rewrites the child rows that use it.
                 long partitionDBID = (long)db.AddPartition(dataSetRow, partition, partition.GetFriendlyName(entityID => GetEntityName(entityNames, entityID)))["ID"];
 
-                foreach (RuntimeResourceOwner owner in Singleton<RuntimeResourceOwnerFactory>.Instance.All) {
+                foreach (RuntimeResourceOwner owner in Singleton<RuntimeResourceOwnerFactory>.Instance.Owners) {
                     var row = totals[targetPlatform.ID, partition, owner.ID, filterGlobals];
                     var dataPointRow = db.AddDataPoint(dataSetRow, partitionDBID, owner);
 

@@ -305,7 +305,7 @@ namespace RENNOTIX.Apps.ResourceGraphSummary
                     insertCommand.ExecuteNonQuery();
                     // The server assigns the ID for the insert just run on this connection, so
                     // this must directly follow ExecuteNonQuery.
-                    long id = (long)lastIDCommand.ExecuteScalar();
+                    long id = Convert.ToInt64(lastIDCommand.ExecuteScalar());
 
                     remap.Add((long)row["ID"], id);
                     // Setting ID here is tricky, because it's a primary key, and if your last insert ID matched any other insert ID after,

@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+
+using RENNOTIX.Tools.G2Utility;
+
+namespace RENNOTIX.Tools.Editor.Model
+{
+    /// <summary>
+    /// A named group of entities shown with its own text color and icon.
+    /// </summary>
+    public class EntityCategory
+    {
+        public EntityCategory(string name)
+        {
+            Name = name;
+            Color = Color.Empty;
+        }
+
+        public string Name { get; private set; }
+
+        public Color Color { get; set; }
+
+        public Image Icon { get; set; }
+    }
+
+    /// <summary>
+    /// Gives each entity its category. The editor and its plug-ins register selectors that name the
+    /// category of an entity; the first selector naming one decides.
+    /// </summary>
+    public class EntityCategoryManager : DisposableSingleton<EntityCategoryManager>
+    {
+        private readonly List<KeyValuePair<string, Func<Entity, string>>> selectors = new List<KeyValuePair<string, Func<Entity, string>>>();
+        private readonly Dictionary<string, EntityCategory> categories = new Dictionary<string, EntityCategory>(StringComparer.OrdinalIgnoreCase);
+
+        public void RegisterEntityCategorySelector(string selectorName, Func<Entity, string> selector)
+        {
+            UnRegisterEntityCategorySelector(selectorName);
+            selectors.Add(new KeyValuePair<string, Func<Entity, string>>(selectorName, selector));
+        }
+
+        public void UnRegisterEntityCategorySelector(string selectorName)
+        {
+            selectors.RemoveAll(entry => entry.Key == selectorName);
+        }
+
+        /// <summary>
+        /// The category of the entity, or null when no selector names one.
+        /// </summary>
+        public EntityCategory GetCategory(Entity entity)
+        {
+            foreach (var entry in selectors)
+            {
+                string name = entry.Value(entity);
+                if (!string.IsNullOrEmpty(name))
+                {
+                    EntityCategory category;
+                    if (!categories.TryGetValue(name, out category))
+                    {
+                        category = new EntityCategory(name);
+                        categories.Add(name, category);
+                    }
+                    return category;
+                }
+            }
+            return null;
+        }
+    }
+}

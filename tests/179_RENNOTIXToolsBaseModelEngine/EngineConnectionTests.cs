@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using System.Windows.Forms;
+using NUnit.Framework;
+using RENNOTIX.Tools.Connection;
+using RENNOTIX.Tools.Editor.Model;
+using RENNOTIX.Tools.TypeSystem;
+using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.ToolsBase.Model.Engine;
+using RENNOTIX.ToolsBase.Model.EngineInterface;
+
+namespace Tests.EngineModel
+{
+	/// <summary>
+	/// The editor's active engine against the engine stand-in (bin/engine.exe, stubs/Engine): the
+	/// connection attempt starts it with "-ao CON_PORT", it calls back, registers and reports ready.
+	/// The form plays the editor's main window (its thread is the main thread).
+	/// </summary>
+	[TestFixture, Timeout(150000)]
+	public class EngineConnectionTests
+	{
+		private sealed class EngineHostForm : Form, IEngineHost
+		{
+			public ActiveEngineController Engine { get; set; }
+		}
+
+		private static void PumpUntil(Func<bool> done, int timeoutMs)
+		{
+			var stopwatch = Stopwatch.StartNew();
+			while (!done() && stopwatch.ElapsedMilliseconds < timeoutMs)
+			{
+				Application.DoEvents();
+				Thread.Sleep(10);
+			}
+		}
+
+		[Test]
+		public void ActiveEngineIsStartedSynchronizedAndQuitOnDisconnect()
+		{
+			CurrentOperations.Initialize();
+			IDispatcher oldDispatcher = RemoteCallManager.GetMainDispatcher() ?? new ThreadPoolDispatcher();
+			var oldSynchronizer = SafeAsyncOperationManager.Synchronizer;
+			using (var host = new EngineHostForm())
+			{
+				IntPtr hostHandle = host.Handle;
+				SafeAsyncOperationManager.Synchronizer = host;
+				RemoteCallManager.SetMainDispatcher(new SynchronizedDispatcher(host));
+				var engines = new EngineControllerList(null);
+				try
+				{
+					var states = new List<EngineConnectionStatus>();
+					engines.ConnectActiveEngineToControl(host);
+					engines.Connection.ActiveEngineConnectionChanged += (engine, status) => states.Add(status);
+
+					engines.Connection.ConnectActive();
+					PumpUntil(() => states.Count > 0, 100000);
+
+					CollectionAssert.AreEqual(new[] { EngineConnectionStatus.Connected }, states);
+					EngineConnectionController connection = engines.ActiveEngine.Connection;
+					Assert.IsTrue(connection.IsConnected);
+					Assert.AreSame(engines.ActiveEngine, host.Engine);
+					Assert.AreEqual("engine", connection.ProcessName);
+					Process engineProcess = Process.GetProcessById(connection.ProcessID);
+
+					// A resync of a scene recreates the editor camera in the engine and keeps its
+					// transform; the engine answers the synchronization.
+					Scene scene = Scene.CreateScene();
+					var lampType = new EntityType("ZLamp");
+					lampType.SupportedTypes.Add("ZLamp");
+					scene.AddChild(Entity.CreateEntity(new ResourceID("[modules:/test.moduleinfo?ZLamp.class].entitytype"), lampType, "Lamp"));
+					var cameraTransform = new Matrix43(1, 2, 3);
+					engines.Camera.DefaultCameraWorldTransform = cameraTransform;
+					bool synchronized = false;
+					engines.SceneSynchronizedComplete += engine => synchronized = true;
+					using (new ResyncManager(engines, new ResourceID("[assembly:/scenes/test.entity].entitytemplate"), scene, new List<ulong>(), null))
+					{
+						PumpUntil(() => synchronized, 20000);
+						Assert.IsTrue(synchronized);
+						Assert.AreEqual(cameraTransform, engines.ActiveEngine.Scene.GetObjectToWorldMatrices(new[] { EngineControllerUtil.DEFAULT_CAMERA_ENTITYID })[0]);
+					}
+
+					Assert.IsTrue(engines.Connection.Disconnect());
+					PumpUntil(() => states.Count > 1, 20000);
+					CollectionAssert.AreEqual(new[] { EngineConnectionStatus.Connected, EngineConnectionStatus.NotConnected }, states);
+					Assert.IsTrue(engineProcess.WaitForExit(10000), "the engine quits");
+				}
+				finally
+				{
+					engines.Dispose();
+					RemoteCallManager.SetMainDispatcher(oldDispatcher);
+					SafeAsyncOperationManager.Synchronizer = oldSynchronizer;
+				}
+			}
+		}
+	}
+}
