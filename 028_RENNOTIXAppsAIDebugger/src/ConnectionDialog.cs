@@ -258,8 +258,9 @@ namespace RENNOTIX.Apps.AIDebugger
         // ============================================================
         private void addNewBtn_Click(object sender, EventArgs e)
         {
+            // The default address of a new entry comes from the setting DefaultConnectionAddress.
             ConnectionItem newItem = new ConnectionItem("<type name here>",
-                                                        "192.168.0.1",
+                                                        System.Configuration.ConfigurationManager.AppSettings["DefaultConnectionAddress"] ?? "192.168.0.1",
                                                         AIDebugger.DEFAULT_GAMEDEBUG_PORT);
             // The item must be in the list before it can be selected.
             connectionDataSource.Add(newItem);

@@ -230,21 +230,21 @@ namespace RENNOTIX.Apps.AIDebugger
                     return false;
                 }
 
-                RemoteCallManager.Instance.RegisterFunction("ActorInfoTextDump", new GenericDelegates.VoidFunc<string, string>(this.OnActorInfoTextDump), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnTrackGroupBegin", new GenericDelegates.VoidFunc<string>(this.OnTrackGroupBegin), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnTrackGroupEnd", new GenericDelegates.VoidFunc<string>(this.OnTrackGroupEnd), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnTrackBeginBlock", new GenericDelegates.VoidFunc<ER64, string, string, long, ER64>(this.OnTrackBeginBlock), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnTrackEndBlock", new GenericDelegates.VoidFunc<ER64, string, long>(this.OnTrackEndBlock), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnTrackFailBlock", new GenericDelegates.VoidFunc<ER64, string, long>(this.OnTrackFailBlock), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnTrackLog", new GenericDelegates.VoidFunc<ER64, string, string, long>(this.OnTrackLog), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnBehaviorTreeEvaluated", new GenericDelegates.VoidFunc<ER64, SBehaviorTreeEvaluationLog>(this.OnBehaviorTreeEvaluated), siteName);
+                RemoteCallManager.Instance.RegisterFunction("ActorInfoTextDump", new GenericDelegates.VoidFunc<string, string>(this.OnActorInfoTextDump), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnTrackGroupBegin", new GenericDelegates.VoidFunc<string>(this.OnTrackGroupBegin), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnTrackGroupEnd", new GenericDelegates.VoidFunc<string>(this.OnTrackGroupEnd), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnTrackBeginBlock", new GenericDelegates.VoidFunc<ER64, string, string, long, ER64>(this.OnTrackBeginBlock), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnTrackEndBlock", new GenericDelegates.VoidFunc<ER64, string, long>(this.OnTrackEndBlock), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnTrackFailBlock", new GenericDelegates.VoidFunc<ER64, string, long>(this.OnTrackFailBlock), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnTrackLog", new GenericDelegates.VoidFunc<ER64, string, string, long>(this.OnTrackLog), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnBehaviorTreeEvaluated", new GenericDelegates.VoidFunc<ER64, SBehaviorTreeEvaluationLog>(this.OnBehaviorTreeEvaluated), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
 
-                RemoteCallManager.Instance.RegisterFunction("OnGenericTrackBeginBlock", new GenericDelegates.VoidFunc<String, String, Int32, Int64>(this.OnGenericTrackBeginBlock), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnGenericTrackEndBlock", new GenericDelegates.VoidFunc<String, Int32, Int64>(this.OnGenericTrackEndBlock), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnGenericTrackLog", new GenericDelegates.VoidFunc<String, String, Int32, Int64>(this.OnGenericTrackLog), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnPlayModeChange", new GenericDelegates.VoidFunc<Int32>(this.OnPlayModeChange), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnSceneReset", new GenericDelegates.VoidFunc(this.OnSceneReset), siteName);
-                RemoteCallManager.Instance.RegisterFunction("OnInitialDebugFlags", new GenericDelegates.VoidFunc<int>(this.OnInitialDebugFlags), siteName);
+                RemoteCallManager.Instance.RegisterFunction("OnGenericTrackBeginBlock", new GenericDelegates.VoidFunc<String, String, Int32, Int64>(this.OnGenericTrackBeginBlock), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnGenericTrackEndBlock", new GenericDelegates.VoidFunc<String, Int32, Int64>(this.OnGenericTrackEndBlock), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnGenericTrackLog", new GenericDelegates.VoidFunc<String, String, Int32, Int64>(this.OnGenericTrackLog), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnPlayModeChange", new GenericDelegates.VoidFunc<Int32>(this.OnPlayModeChange), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnSceneReset", new GenericDelegates.VoidFunc(this.OnSceneReset), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
+                RemoteCallManager.Instance.RegisterFunction("OnInitialDebugFlags", new GenericDelegates.VoidFunc<int>(this.OnInitialDebugFlags), siteName, RemoteCallManager.CallThreadPolicy.MainThread);
 
                 return true;
             }

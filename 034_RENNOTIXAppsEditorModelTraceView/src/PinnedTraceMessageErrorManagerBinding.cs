@@ -137,7 +137,7 @@ namespace RENNOTIX.Apps.Editor.Model.TraceViewer {
 				AddErrorsForMessages(traceSinkMonitorService.PinnedMessages.Where(message => ProcessKeyUtil.IsFromProcess(message, process)));
 			} else {
 				connectedProcesses.Remove(process);
-				errors.RemoveWhere(error => IsFromProcess(error, process));
+				CollectionUtil.RemoveWhere(errors, error => IsFromProcess(error, process));
 			}
 		}
 
@@ -182,17 +182,17 @@ namespace RENNOTIX.Apps.Editor.Model.TraceViewer {
 
 		private void RemoveErrorsForMessages(IEnumerable<TraceMessage> oldMessages) {
 			var removedSet = new HashSet<TraceMessage>(oldMessages);
-			errors.RemoveWhere(error => removedSet.Contains(((TraceMessageOrigin)error.Subject).TraceMessage));
+			CollectionUtil.RemoveWhere(errors, error => removedSet.Contains(((TraceMessageOrigin)error.Subject).TraceMessage));
 		}
 
 		private static IEnumerable<ErrorMessage> GetErrorsFromMessages(IEnumerable<TraceMessage> messages) {
 			Debug.Assert(messages != null);
 
 			foreach (var message in messages) {
-				Debug.Assert(message.Level != TraceMessage.TraceLevel.Disabled);
+				Debug.Assert(message.Level != TraceMessage.TraceLevel.None);
 
 				// Only Warn and Error become entries; other levels are skipped.
-				if (message.Level == TraceMessage.TraceLevel.Warn ||
+				if (message.Level == TraceMessage.TraceLevel.Warning ||
 				    message.Level == TraceMessage.TraceLevel.Error) {
 					Severity severity = ErrorMessage.GetSeverity(message.Level);
 					string description = HelpTopicParser.RemoveHelpTopics(message.Body);

@@ -1,4 +1,5 @@
 using RENNOTIX.Base.Model.Errors;
+using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Trace;
 
 namespace RENNOTIX.Apps.Editor.Model.TraceViewer {

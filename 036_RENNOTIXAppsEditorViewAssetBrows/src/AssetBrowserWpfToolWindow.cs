@@ -40,6 +40,21 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser
             return Control.HandleShortcutKey(keys);
         }
 
+        public bool HandleShortcutKeyDown(System.Windows.Forms.Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(System.Windows.Forms.Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+        }
+
         public IEnumerable<HelpTopic> HelpTopics
         {
             get { return Control.HelpTopics; }

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using RENNOTIX.Apps.Editor.View.AssetBrowser.Business;
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.G2Utility.Protocol;
+using FileSystemChangeType = RENNOTIX.Tools.G2Utility.Protocol.FileSystemChangeType;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.Trace;
 using MetaDB;
@@ -122,7 +124,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser
 
       // if a files has been deleted or changed we remove all references + caches
 
-      if ((change == FileSystemChangeType.Deleted || change == FileSystemChangeType.Changed))
+      if ((change == FileSystemChangeType.Removed || change == FileSystemChangeType.Modified))
       {
         // A change drops the cached asset first, so the reload below builds a fresh one instead of
         // returning the stale entry.
@@ -135,7 +137,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser
 
       // if a new file has been created of a file has been changed we try to update the cache where this file war already loaded
 
-      if ((change == FileSystemChangeType.Created || change == FileSystemChangeType.Changed) && assetFactory.HasParent(rID))
+      if ((change == FileSystemChangeType.Added || change == FileSystemChangeType.Modified) && assetFactory.HasParent(rID))
       {
         // Loading waits until one second after the event.
         Func<Asset> loadAsset = () => LoadAsset(rID, DateTime.Now + DISCOVERY_TO_LOAD_DELAY);

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 
 namespace RENNOTIX.Apps.Editor.View.AssetBrowser
 {

@@ -10,7 +10,7 @@ using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.ToolsBase.Docking;
@@ -18,6 +18,8 @@ using RENNOTIX.ToolsBase.Model.EngineInterface;
 
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using JetBrains.Annotations;
+
+using Action = RENNOTIX.Tools.ActionSystem.Action;
 
 namespace RENNOTIX.Apps.Editor.View.ProgressUnlock
 {
@@ -402,8 +404,8 @@ namespace RENNOTIX.Apps.Editor.View.ProgressUnlock
                 object objTemp2 = new object();
                 // Either list property may be missing on an entity, and then that side is left
                 // untouched.
-                bool bHasProp1 = entity.TryGetPropertyValue("m_aActivatableRootsInactive", ref objTemp1);
-                bool bHasProp2 = entity.TryGetPropertyValue("m_aActivatableRootsActive", ref objTemp2);
+                bool bHasProp1 = entity.TryGetPropertyValue("m_aActivatableRootsInactive", out objTemp1);
+                bool bHasProp2 = entity.TryGetPropertyValue("m_aActivatableRootsActive", out objTemp2);
                 
                 // bHidden is false only when the editor overrides and the entity is inactive. In
                 // that case the inactive roots are shown and the active roots hidden. In every

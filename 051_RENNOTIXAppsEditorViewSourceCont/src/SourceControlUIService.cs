@@ -11,7 +11,7 @@ using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.Tools.UserDialog;
 using RENNOTIX.ToolsBase.Model.PluginServices;

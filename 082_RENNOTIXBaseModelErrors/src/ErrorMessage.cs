@@ -175,6 +175,14 @@ namespace RENNOTIX.Base.Model.Errors
 			: this(DateTime.Now, description, subject, severity, null, null)
 		{
 		}
+
+		/// <summary>
+		/// A message given without a severity is an error.
+		/// </summary>
+		public ErrorMessage(string description, IErrorMessageOrigin subject)
+			: this(DateTime.Now, description, subject, Severity.Error, null, null)
+		{
+		}
 		
 		/// <summary>
 		/// A null exception yields no inner messages; otherwise the exception chain becomes one

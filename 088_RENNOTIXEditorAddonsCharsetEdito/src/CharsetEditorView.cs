@@ -324,8 +324,8 @@ namespace RENNOTIX.Editor.Addons.CharsetEditor
         {
             var sour = ServiceManager.Instance.GetServiceInstance<ISourceControlService>();
             var result = sour.TryCheckOutResource(entity.StoredInResource, true);
-            // Any checkout state other than Success counts as failure.
-            return result == CheckoutState.Success;
+            // Any checkout state other than CheckedOut counts as failure.
+            return result == CheckoutState.CheckedOut;
         }
 
 

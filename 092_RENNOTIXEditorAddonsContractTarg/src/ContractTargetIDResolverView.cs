@@ -115,7 +115,7 @@ namespace RENNOTIX.Editor.Addons.ContractTargetIDResolver
 		{
 			// Only additions and removals change which actors exist. Other hierarchy changes leave
 			// the grid as it is.
-			if((changeType == EntitySceneData.HierarchyChangeType.ENTITIES_ADDED) || (changeType == EntitySceneData.HierarchyChangeType.ENTITIES_REMOVED))
+			if((changeType == EntitySceneData.HierarchyChangeType.Add) || (changeType == EntitySceneData.HierarchyChangeType.Remove))
 			{
 				RefreshActors();
 			}
@@ -295,8 +295,8 @@ namespace RENNOTIX.Editor.Addons.ContractTargetIDResolver
 
 			IEnumerable<Entity> entity = EnumerableUtil.SingleValue(EntityFromRowIndex(e.RowIndex));
 
-			// Replace assigns a new repository ID even when the entity already has one.
-			var assignments = repositoryService.FindRequiredAssignments(entity, ExistingValueHandling.Replace);
+			// Overwriting assigns a new repository ID even when the entity already has one.
+			var assignments = repositoryService.FindRequiredAssignments(entity, ExistingValueHandling.OVERWRITE_EXISTING_VALUE);
 			repositoryService.PerformAssignments(assignments);
 
 			RefreshActors();
@@ -431,7 +431,7 @@ namespace RENNOTIX.Editor.Addons.ContractTargetIDResolver
 				foreach(var actor in actorsInScene)
 				{
 					object repositoryIdObject = null;
-					if(actor.TryGetPropertyValue("RepositoryId", ref repositoryIdObject) == false)
+					if(actor.TryGetPropertyValue("RepositoryId", out repositoryIdObject) == false)
 					{
 						// Actors whose repository ID cannot be read or parsed are left out of the
 						// publish instead of stopping it.
@@ -452,7 +452,7 @@ namespace RENNOTIX.Editor.Addons.ContractTargetIDResolver
 					recordForActor.IsAvailableOffline_ = true;
 
 					object actorName = null;
-					if(actor.TryGetPropertyValue(ACTOR_NAME_PROPERTY_NAME, ref actorName))
+					if(actor.TryGetPropertyValue(ACTOR_NAME_PROPERTY_NAME, out actorName))
 					{
 						recordForActor.AccessProperty("Name").Payload.Set((string)actorName);
 					}

@@ -7,7 +7,6 @@ using RENNOTIX.ToolsBase.Docking;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.EntityModel.EntityConnection;
 using RENNOTIX.Tools.Selection;
 using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 

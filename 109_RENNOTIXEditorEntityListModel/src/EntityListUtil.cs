@@ -17,7 +17,7 @@ namespace RENNOTIX.Editor.EntityListModel
 		/// <summary>
 		/// Returns each distinct scene resource once, however many items share it.
 		/// </summary>
-		public static IEnumerable<ResourceID> GetMainDocumentResourceIDsFromItems(IEnumerable<EntityListItem> items)
+		public static IEnumerable<ResourceID> GetMainDocumentResourceIDsFromItems(this IEnumerable<EntityListItem> items)
 		{
 			Set<ResourceID> resourcesIDs = new Set<ResourceID>();
 			foreach (EntityListItem item in items)
@@ -42,7 +42,7 @@ namespace RENNOTIX.Editor.EntityListModel
 			return resourcesIDs;
 		}
 
-		public static IEnumerable<EntityListItem> GetItemsInDocument(IEnumerable<EntityListItem> items, ResourceID mainResourceID)
+		public static IEnumerable<EntityListItem> GetItemsInDocument(this IEnumerable<EntityListItem> items, ResourceID mainResourceID)
 		{
 			// Uses Equals here, while GetEntitiesInDocument compares with ==.
 			return from item in items where item.SceneResourceID.Equals(mainResourceID) select item;

@@ -68,7 +68,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             // migrates all of them together.
             if (wasInvalid)
             {
-                issueFactory.Create(IssueType.ActorInventoryToken, IssueSeverity.Warning, entity, null, entity.ContainingBrickFile, null, ActorInventoryFixer.Instance, "", "", "Actor has inventory containing item tokens - remove tokens and use repository IDs");
+                issueFactory.Create(IssueType.ActorInventoryToken, IssueSeverity.WARNING, entity, null, entity.ContainingBrickFile, null, ActorInventoryFixer.Instance, "", "", "Actor has inventory containing item tokens - remove tokens and use repository IDs");
             }
         }
     }

@@ -36,7 +36,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             if (!entity.HasPropertyInfo("m_rRepositoryKeyToFind") && entity.HasPropertyInfo(TOKEN_TO_FIND_PROPERTY))
             {
                 // No automatic fix exists for this issue type.
-                issueFactory.Create(IssueType.ActorItemConditionNoKey, IssueSeverity.Warning, entity, null, entity.ContainingBrickFile, null, NoFix.Instance, "", "", "ActorItemCondition - exposes token but not repository item key");
+                issueFactory.Create(IssueType.ActorItemConditionNoKey, IssueSeverity.WARNING, entity, null, entity.ContainingBrickFile, null, NoFix.Instance, "", "", "ActorItemCondition - exposes token but not repository item key");
             }
 
             var tokenReference = entity.GetPropertyValue(TOKEN_TO_FIND_PROPERTY) as EntityReference;
@@ -55,7 +55,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             string tokenValue = TokenFixerHelpers.ExtractTokenString(pseudoToken);
             if (!EnumerableUtil.IsNullOrEmpty(tokenValue))
             {
-                issueFactory.Create(IssueType.ActorItemConditionNoKey, IssueSeverity.Warning, entity, null, entity.ContainingBrickFile, null, NoFix.Instance, "", "", "ActorItemCondition - has m_TokenToFind set - change to item key");
+                issueFactory.Create(IssueType.ActorItemConditionNoKey, IssueSeverity.WARNING, entity, null, entity.ContainingBrickFile, null, NoFix.Instance, "", "", "ActorItemCondition - has m_TokenToFind set - change to item key");
             }
         }
     }

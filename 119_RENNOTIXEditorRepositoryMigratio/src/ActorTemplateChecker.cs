@@ -43,7 +43,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
 
             // The message includes the current type resource, to tell which old template the actor
             // uses.
-            issueFactory.Create(IssueType.DeprecatedActorTemplate, IssueSeverity.Warning, entity, null, entity.ContainingBrickFile, null, ActorTemplateFixer.Instance, "", "", "Actor has discontinued template " + entity.TypeResource);
+            issueFactory.Create(IssueType.DeprecatedActorTemplate, IssueSeverity.WARNING, entity, null, entity.ContainingBrickFile, null, ActorTemplateFixer.Instance, "", "", "Actor has discontinued template " + entity.TypeResource);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                     // offer the migration for it.
                     issueFactory.Create(
                         IssueType.EntityPropertyDataInvalid,
-                        IssueSeverity.Data,
+                        IssueSeverity.WARNING,
                         entity,
                         null,
                         entity.ContainingBrickFile,

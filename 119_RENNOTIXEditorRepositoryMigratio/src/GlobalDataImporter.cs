@@ -381,7 +381,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                 }
             }
 
-            return Result.Success(outfitEntities, issues);
+            return Result.Success<IEnumerable<Entity>, MappingIssues>(outfitEntities, issues);
         }
 
         /// <summary>
@@ -421,7 +421,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                 }
             }
 
-            return Result.Success(firearmConfigEntities, issues);
+            return Result.Success<IEnumerable<Entity>, MappingIssues>(firearmConfigEntities, issues);
         }
 
         /// <summary>
@@ -482,7 +482,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                 return Result.Failure(issues);
             }
 
-            return Result.Success(firearmEntities, issues);
+            return Result.Success<IEnumerable<Entity>, MappingIssues>(firearmEntities, issues);
         }
 
         /// <summary>
@@ -543,7 +543,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                 return Result.Failure(issues);
             }
 
-            return Result.Success(itemEntities, issues);
+            return Result.Success<IEnumerable<Entity>, MappingIssues>(itemEntities, issues);
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             {
                 // Reported with NoFix, because the fixer writes to the repository key property and
                 // this grabber type has none.
-                issueFactory.Create(IssueType.TokenForEntityNeverSpawned, IssueSeverity.Low, 
+                issueFactory.Create(IssueType.TokenForEntityNeverSpawned, IssueSeverity.INFO, 
                     entity, null, entity.ContainingBrickFile, null, NoFix.Instance, TOKEN_PROPERTY, ITEM_DISPLAY_NAME,
                     $"{ITEMGRABBER_TYPE} exposes token but not repository ID ");
             }
@@ -61,7 +61,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             var tokenEntity = scene.FindEntity(tokenReference);
             if (tokenEntity == null) return;
             
-            var tokenData = EntityTemplateUtil.LoadTemplateRoot(tokenEntity.TypeResource.InnermostSourceResourceID);
+            var tokenData = EntityTemplateUtil.LoadTemplateRoot(tokenEntity.TypeResource.InnermostSourceResourceID, null);
             if (tokenData == null) return;
             
             // The token's template must expose its ZTokenIDEntity interface; the name lives on
@@ -77,7 +77,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             if (!tokenName.IsNullOrEmpty())
             {
                 issueFactory.Create(IssueType.TokenForEntityNeverSpawned,
-                    IssueSeverity.Low, entity, null, entity.ContainingBrickFile, null, ItemGrabberFixer.Instance,
+                    IssueSeverity.INFO, entity, null, entity.ContainingBrickFile, null, ItemGrabberFixer.Instance,
                     TOKEN_PROPERTY, ITEM_DISPLAY_NAME, "ItemGrabber has token reference set");
             }
         }

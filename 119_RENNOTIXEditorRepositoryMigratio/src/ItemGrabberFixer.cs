@@ -8,11 +8,9 @@ using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.Editor.Model.Issues;
-using RENNOTIX.Tools.Editor.Model.Valuables;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Repository.Core;
-using RENNOTIX.Tools.Repository.Core.Serialization;
 
 namespace RENNOTIX.Editor.RepositoryMigration
 {

@@ -66,7 +66,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             {
                 //Found an offending Item Spawner
                 issueFactory.Create(IssueType.DeprecatedConstruct,
-                    IssueSeverity.Low,
+                    IssueSeverity.INFO,
                     entity, null, entity.ContainingBrickFile, null, ItemSpawnerTokenFixer.Instance,
                     TOKEN_PROPERTY, TOKEN_DISPLAY_NAME,
                     "ItemSpawner has token reference set - ItemRepositoryKeys should be used instead");
@@ -82,7 +82,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             EntityData rootEntity;
             try
             {
-                rootEntity = EntityTemplateUtil.LoadTemplateRoot(toEntity.TypeResource.InnermostSourceResourceID);
+                rootEntity = EntityTemplateUtil.LoadTemplateRoot(toEntity.TypeResource.InnermostSourceResourceID, null);
             }
             catch (ApplicationException ex) // WORKAROUND: Entities that contain non-design time classes fail to load
             {

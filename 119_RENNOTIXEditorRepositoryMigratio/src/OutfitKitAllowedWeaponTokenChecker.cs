@@ -52,7 +52,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
 					// automatic fix.
 					issueFactory.Create(
 										IssueType.Authoring_GlobalOutfitKitWithWeaponToken,
-										IssueSeverity.Low,
+										IssueSeverity.INFO,
 										entity,
 										null,
 										entity.ContainingBrickFile,

@@ -10,7 +10,6 @@ using RENNOTIX.Tools.Editor.Model.Issues;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Repository.Core;
-using RENNOTIX.Tools.TypeSystem.Templates;
 
 namespace RENNOTIX.Editor.RepositoryMigration
 {

@@ -423,6 +423,30 @@ namespace RENNOTIX.Editor.RepositoryMigration
 
 			return MigrationUtils.Compare(record, RecordProperty, decimalValue.Value);
 		}
+
+		public override bool WriteToRecord(Entity entity, Record record)
+		{
+			Entity deferedEntity = GetDeferedEntity(entity);
+			if (deferedEntity != null)
+			{
+				entity = deferedEntity;
+			}
+			var value = entity.GetPropertyValue(EntityProperty);
+			if (value == null)
+			{
+				return false;
+			}
+
+			Result<IProperty> result = record.AccessProperty(RecordProperty);
+			if (result.HasFailed)
+			{
+				return false;
+			}
+
+			// The record property takes the value by its runtime type (numbers as decimal).
+			result.Payload.Set((T)value);
+			return true;
+		}
 	}
 
 	public class EnumSyncer : PropertySyncer

@@ -10,7 +10,7 @@ using RENNOTIX.Editor.Services.Repository;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.EntityModel.EntitySceneData;
+using static RENNOTIX.Tools.EntityModel.EntitySceneData;
 using RENNOTIX.Tools.G2Utility.Collections;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.ToolsBase.Model.PluginServices;

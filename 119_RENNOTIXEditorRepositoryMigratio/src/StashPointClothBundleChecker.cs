@@ -8,7 +8,6 @@ using RENNOTIX.Tools.Editor.Model.Issues;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Repository.Core;
-using RENNOTIX.Tools.TypeSystem.Templates;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 
 namespace RENNOTIX.Editor.RepositoryMigration
@@ -64,7 +63,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
 			// Every failure case falls through to one shared issue with no automatic fix, its
 			// message suffixed with the placement hint.
 			issueDescription += " Place a ClothBundleSpawnEntity in the Scene and link it with the StashPointEntity";
-			issueFactory.Create(IssueType.Authoring_StashPoint_MissingClothBundleSpawn, IssueSeverity.Low, entity, null, entity.ContainingBrickFile, null, NoFix.Instance, CLOTHBUNDLESPAWN_PROPERTY, CLOTHBUNDLESPAWN_PROPERTY, issueDescription);
+			issueFactory.Create(IssueType.Authoring_StashPoint_MissingClothBundleSpawn, IssueSeverity.INFO, entity, null, entity.ContainingBrickFile, null, NoFix.Instance, CLOTHBUNDLESPAWN_PROPERTY, CLOTHBUNDLESPAWN_PROPERTY, issueDescription);
 		}
 	}
 }

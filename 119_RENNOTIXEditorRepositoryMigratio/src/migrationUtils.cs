@@ -38,7 +38,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             return null;
         }
 
-        public static Guid? GetGuidEntityProperty(Entity entity, string propertyName)
+        public static Guid? GetGuidEntityProperty(this Entity entity, string propertyName)
         {
             object value;
 
@@ -141,7 +141,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
             return string.Empty;
         }
 
-        public static Entity FindChildByName(Entity entity, string name)
+        public static Entity FindChildByName(this Entity entity, string name)
         {
             return entity.ChildrenRecursive.FirstOrDefault(childEntity => childEntity.Name == name);
         }

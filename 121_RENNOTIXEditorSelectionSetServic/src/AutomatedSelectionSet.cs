@@ -128,7 +128,7 @@ namespace RENNOTIX.Editor.SelectionSetServices
 
         bool ShouldBeInSet(Entity entity)
         {
-            return entity.TypeResource.ContainsType(entityTypeResourceID);
+            return AspectUtil.ContainsType(entity.TypeResource, entityTypeResourceID);
         }
 
         void ConstructSet()

@@ -398,7 +398,7 @@ namespace RENNOTIX.Editor.SelectionSetServices
 			switch (changeType) {
 				default:
 					return;
-				case EntitySceneData.HierarchyChangeType.EntitiesAttached:
+				case EntitySceneData.HierarchyChangeType.Add:
 					bool changed = false;
 					foreach (ISelectionSet set in selectionSets) {
 						if (set.OnEntitiesAddedToScene(entities)) {
@@ -409,7 +409,7 @@ namespace RENNOTIX.Editor.SelectionSetServices
 						OnSelectionSetsChanged(true);
 					}
 					break;
-				case EntitySceneData.HierarchyChangeType.EntitiesDetached:
+				case EntitySceneData.HierarchyChangeType.Remove:
 					bool removed = false;
 					foreach (ISelectionSet set in selectionSets) {
 						if (set.OnEntitiesRemovedFromScene(entities)) {
@@ -420,11 +420,11 @@ namespace RENNOTIX.Editor.SelectionSetServices
 						OnSelectionSetsChanged(true);
 					}
 					break;
-				case EntitySceneData.HierarchyChangeType.ParentChanged:
+				case EntitySceneData.HierarchyChangeType.Move:
 					// A reparent is handled as a detach from the old parent then an attach to the
 					// new one, so sets that follow a hierarchy can drop and pick up entities.
-					currentScene_HierarchyChanged(EntitySceneData.HierarchyChangeType.EntitiesDetached, oldParent, null, entities);
-					currentScene_HierarchyChanged(EntitySceneData.HierarchyChangeType.EntitiesAttached, null, newParent, entities);
+					currentScene_HierarchyChanged(EntitySceneData.HierarchyChangeType.Remove, oldParent, null, entities);
+					currentScene_HierarchyChanged(EntitySceneData.HierarchyChangeType.Add, null, newParent, entities);
 					break;
 			}
 		}

@@ -482,7 +482,7 @@ namespace RENNOTIX.Editor.SelectionSetServices
       if(entity != null)
       {
         // Only the entity's first type is used for the live type set.
-        ResourceID type = entity.TypeResource.GetFirstType();
+        ResourceID type = AspectUtil.GetFirstType(entity.TypeResource);
         var set = selectionSetManager.CreateAutomatedSelectionSet(type);
         FocusNewSet(set);
       }

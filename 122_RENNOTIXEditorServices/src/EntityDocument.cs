@@ -16,6 +16,7 @@ namespace RENNOTIX.Editor.Services
         Template = 2,
         ExpandedTemplate = 3,
         Brick = 4,
+        Object = 5,
     }
 
 	public interface IEntityDocument : INotifyPropertyChanged

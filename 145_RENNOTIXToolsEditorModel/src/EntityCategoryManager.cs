@@ -65,5 +65,23 @@ namespace RENNOTIX.Tools.Editor.Model
             }
             return null;
         }
+
+        /// <summary>
+        /// The category of an asset by its resource ID. Selectors name categories of entities
+        /// only, so an ID has none here; callers fall back to a category named by the asset.
+        /// </summary>
+        public EntityCategory GetCategory(ResourceID resourceID)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// The known category of that name, or null.
+        /// </summary>
+        public EntityCategory FindCategory(string name)
+        {
+            EntityCategory category;
+            return name != null && categories.TryGetValue(name, out category) ? category : null;
+        }
     }
 }

@@ -48,6 +48,14 @@ namespace RENNOTIX.Tools.Editor.Workspace
 		public event DocumentSavedHandler DocumentSaved;
 
 		/// <summary>
+		/// Whether two IDs name the same document; an empty ID names no document.
+		/// </summary>
+		public bool DocumentIDEquals(ResourceID a, ResourceID b)
+		{
+			return !ResourceID.IsNullOrEmpty(a) && a == b;
+		}
+
+		/// <summary>
 		/// Writes the current document's modified files to the recovery folder; does nothing
 		/// without a document or when nothing changed since the last recovery save.
 		/// </summary>

@@ -112,6 +112,29 @@ namespace RENNOTIX.Tools.Repository.Core
             Deferee = deferee;
         }
 
+        /// <summary>
+        /// Takes in a record of the same entry made elsewhere: its tags are added, and its own
+        /// property values replace those held here.
+        /// </summary>
+        public void Merge(Record other)
+        {
+            Tags_.AddRange(other.Tags_);
+            IsAvailableOffline_ |= other.IsAvailableOffline_;
+            AddProperties_Internal(other.NonDefaultProperties.Cast<IDataBackedProperty>(), PropertyAddMode.OVERWRITE_ALWAYS);
+        }
+
+        /// <summary>
+        /// The property's value as a string; empty when the property is missing or not readable as one.
+        /// </summary>
+        public string GetStringValueOrEmptyString(string name)
+        {
+            var property = AccessProperty(name);
+            if (property.HasFailed)
+                return string.Empty;
+            var value = property.Payload.ValueAsString();
+            return value.HasFailed ? string.Empty : value.Payload;
+        }
+
         public override int GetHashCode()
         {
             return hashCode;

@@ -6,7 +6,8 @@ namespace RENNOTIX.Tools.SequenceEditorControl
     using System.Linq;
     using System.Text;
     using System.Windows.Forms;
-    using Base.Model.Errors;
+    using RENNOTIX.Base.Model.Errors;
+    using RENNOTIX.Tools.G2Utility;
     using TelmeVex;
     /// <summary>
     /// Builds and shows the right-click menus of the sequence editor for tracks, items and handles.

@@ -83,6 +83,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
     [Flags]
     public enum TrackItemOptions
     {
+        None = 0x0,
         ScaleResizable = 0x2,
         LeftTrimResizable = 0x4,
         RightTrimResizable = 0x8,
@@ -97,6 +98,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
     [Flags]
     public enum TrackItemHandleOptions
     {
+        None = 0x0,
         Selectable = 0x1,
         HorizontallyMovable = 0x2,
         VerticallyMovable = 0x4,

@@ -2,6 +2,7 @@ using TelmeVex;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Tools.SequenceEditorControl
 {
@@ -152,7 +153,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
 					if (sizerRect.Contains(p))
 					{
 						info.Node = node;
-						info.Area = HitTestArea.HeaderSizerHandle;
+						info.Area = HitTestArea.TitleAreaTrackBottom;
 						return info.Area;
 					}
 				}
@@ -176,14 +177,14 @@ namespace RENNOTIX.Tools.SequenceEditorControl
 							nameRect.Size = new Size(15, 15);
 							if (nameRect.Contains(p))
 							{
-								info.Area = HitTestArea.TreeExpanderButtonTrackHead;
+								info.Area = HitTestArea.TitleAreaExpandNodeButton;
 								return info.Area;
 							}
 						}
-						info.Area = (node.IsTrackGroup ? HitTestArea.TreeGroupTrackHead : HitTestArea.TreeTrackHead);
+						info.Area = (node.IsTrackGroup ? HitTestArea.GroupTitleArea : HitTestArea.TrackTitleArea);
 						return info.Area;
 					}
-					info.Area = HitTestArea.NameTrackHead;
+					info.Area = HitTestArea.TitleAreaIndent;
 					return info.Area;
 				}
 				// A point in the lower half of the sizer band belongs to the next row but was
@@ -220,7 +221,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
 					if (pauseRect.Contains(p))
 					{
 						info.Node = node;
-						info.Area = HitTestArea.TrackPauseMarker;
+						info.Area = HitTestArea.TrackBottom;
 						return info.Area;
 					}
 					if (r.Contains(p))

@@ -184,7 +184,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
             {
                 // Right-dragging on empty space draws a highlight rectangle; with Alt held it
                 // draws a selection rectangle instead.
-                SequenceControlState state = editor.Alt ? SequenceControlState.SelectionRectangle : SequenceControlState.HighlightingRectangle;
+                SequenceControlState state = editor.Alt ? SequenceControlState.SelectingHandles : SequenceControlState.SelectingItems;
                 editor.EnterActiveState(state, e.Location);
             }
         }
@@ -199,7 +199,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
             var item = editor.HitTestInfo.Item;
             if (item != null && item.Editor != null)
             {
-                var itemRect = editor.TrackLayout.GetItemRect(item);
+                var itemRect = editor.TrackLayout.GetItemRect(item, false);
                 if (item.Editor.HandleMouseDown(e, itemRect))
                     return;
             }
@@ -230,7 +230,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
 
             else if (e.Button == MouseButtons.Right)
             {
-                SequenceControlState state = editor.Alt ? SequenceControlState.SelectionRectangle : SequenceControlState.HighlightingRectangle;
+                SequenceControlState state = editor.Alt ? SequenceControlState.SelectingHandles : SequenceControlState.SelectingItems;
                 editor.EnterActiveState(state, e.Location);
             }
         }
@@ -244,7 +244,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
             var item = editor.HitTestInfo.Item;
             if (item != null && item.Editor != null)
             {
-                var itemRect = editor.TrackLayout.GetItemRect(item);
+                var itemRect = editor.TrackLayout.GetItemRect(item, false);
                 if (item.Editor.HandleMouseDown(e, itemRect))
                     return;
             }
@@ -279,7 +279,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
 
             else if (e.Button == MouseButtons.Right)
             {
-                SequenceControlState state = editor.Alt ? SequenceControlState.SelectionRectangle : SequenceControlState.HighlightingRectangle;
+                SequenceControlState state = editor.Alt ? SequenceControlState.SelectingHandles : SequenceControlState.SelectingItems;
                 editor.EnterActiveState(state, e.Location);
             }
         }

@@ -6,7 +6,6 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Windows.Forms;
-using CrossBowTools.CrossBowUserDialog.Model;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
@@ -793,6 +792,21 @@ namespace RENNOTIX.Tools.SequenceEditorControl
             base.OnMouseDoubleClick(e);
         }
 
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+        }
+
         public bool HandleShortcutKey(Keys keys)
         {
             // Shortcuts are ignored during a mouse gesture or while user operations are pending,
@@ -975,7 +989,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
                         dropNodeLabels = null;
                         if (nodeToInsertDragInfo != mSequence)
                         {
-                            if (nodeToInsertDragInfo.CanCreateNodesFromDrag(drgevent, out dropNodeLabels))
+                            if (nodeToInsertDragInfo.CanCreateNodesFromDrag(drgevent, ref dropNodeLabels))
                             {
                                 G2Debug.Assert(dropNodeLabels != null && dropNodeLabels.Length > 0);
                                 dropTargetType = DropTargetType.NodeHeader;
@@ -986,7 +1000,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
                         // space, the sequence root is offered the drop instead.
                         if (dropTargetType == DropTargetType.Nothing)
                         {
-                            if (mSequence.CanCreateNodesFromDrag(drgevent, out dropNodeLabels))
+                            if (mSequence.CanCreateNodesFromDrag(drgevent, ref dropNodeLabels))
                             {
                                 G2Debug.Assert(dropNodeLabels != null && dropNodeLabels.Length > 0);
                                 dropTargetType = DropTargetType.NodeHeader;

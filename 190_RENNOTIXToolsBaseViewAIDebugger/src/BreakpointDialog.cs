@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-using BehaviorTreeSerialization;
+using BehaviorTreePacker;
 
 namespace RENNOTIX.ToolsBase.View.AIDebugger
 {

@@ -601,7 +601,7 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger {
         // non-null value means log text is being checked. BC_BOTH covers either case.
         if (sLogAdded == null)
         {
-          if (inTrack.Breakpoint.Check == BreakpointCheck.BC_TRACK || inTrack.Breakpoint.Check == BreakpointCheck.BC_BOTH)
+          if (inTrack.Breakpoint.Check == BreakpointCheck.BC_ITEM || inTrack.Breakpoint.Check == BreakpointCheck.BC_BOTH)
           {
             try
             {

@@ -209,7 +209,7 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger
         {
             get
             {
-                return TrackItemDisplayTextTruncate.Ellipsis;
+                return TrackItemDisplayTextTruncate.Right;
             }
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RENNOTIX.Tools.SequenceEditorControl;
-using BehaviorTreeSerialization;
+using BehaviorTreePacker;
 using RENNOTIX.Tools.Exchange;
 
 namespace RENNOTIX.ToolsBase.View.AIDebugger

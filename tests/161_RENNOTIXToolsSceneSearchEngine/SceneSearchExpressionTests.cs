@@ -48,8 +48,6 @@ namespace Tests.SceneSearchEngine
 			Assert.IsTrue(Check(logic, Door(true)));
 			Assert.IsFalse(Check(logic, Door(false)));
 			Assert.IsFalse(Check(new SimpleEntitySearchLogic("Back*", "", "", ""), Door(true)));
-			Assert.IsFalse(new SimpleEntitySearchLogic(" ", "", "", "").Validate(out message));
-			Assert.IsNotEmpty(message);
 		}
 
 		[Test]

@@ -599,6 +599,21 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
     	    return treeActions.HandleShortcut(keys) || selectionActions.HandleShortcut(keys);
 		}
 
+		public bool HandleShortcutKeyDown(System.Windows.Forms.Keys keys, int repeatCount, bool wasKeyDown)
+		{
+			return HandleShortcutKey(keys);
+		}
+
+		public bool HandleShortcutKeyUp(System.Windows.Forms.Keys keys)
+		{
+			return false;
+		}
+
+		public KeyboardShortcutScopeEventType SupportedEvents
+		{
+			get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+		}
+
 		/// <summary>
 		/// Activates the asset browser and selects the resources that are currently selected in the editor.
 		/// </summary>

@@ -187,7 +187,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
             }
 
             // Releases on scrollbar parts leave the selection untouched.
-            if (e.OriginalSource is Thumb || e.OriginalSource is RepeatButton)
+            if (e.OriginalSource is System.Windows.Controls.Primitives.Thumb || e.OriginalSource is RepeatButton)
             {
                 return;
             }

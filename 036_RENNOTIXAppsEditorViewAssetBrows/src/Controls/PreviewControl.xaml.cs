@@ -227,6 +227,21 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
             return selectionActions.HandleShortcut(keys);
         }
 
+        public bool HandleShortcutKeyDown(System.Windows.Forms.Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(System.Windows.Forms.Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+        }
+
         private void AddItems(IEnumerable<ResourceViewModel> newResources,
                               IEnumerable<ContainerViewModel> newContainers)
         {
@@ -247,6 +262,29 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
             {
                 uiThrottler.EnqueueElements(newHashSet);
             }
+        }
+
+        private void RemoveItems(IEnumerable<ResourceViewModel> oldResources,
+                                 IEnumerable<ContainerViewModel> oldContainers)
+        {
+            // Mirrors AddItems: removed containers stop feeding this control and take their
+            // direct resource children with them.
+            var oldHashSet = oldResources.ToHashSet();
+            foreach (var container in oldContainers)
+            {
+                container.Children.CollectionChanged -= CollectionPreviewOnCollectionChanged;
+                containers.Remove(container);
+                oldHashSet.AddRange(container.Children.OfType<ResourceViewModel>());
+            }
+            if (!oldHashSet.Any())
+            {
+                return;
+            }
+            if (PreviewManager != null)
+            {
+                PreviewManager.ReleasePreviewImages(oldHashSet);
+            }
+            resources.RemoveRange(oldHashSet);
         }
 
         /// <summary>
@@ -404,7 +442,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
             if (e.LeftButton == MouseButtonState.Pressed)
             {
                 // Don't process mouse drag when the source of the event was a thumb item.
-                if (e.OriginalSource is Thumb ||
+                if (e.OriginalSource is System.Windows.Controls.Primitives.Thumb ||
                     e.OriginalSource is RepeatButton)
                 {
                     return;

@@ -21,7 +21,7 @@ using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.Apps.Editor.View.WpfToolWindow;
 using RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel;
-using RENNOTIX.Apps.Editor.View.AssetBrowser.Annotations;
+using JetBrains.Annotations;
 
 
 namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls

@@ -389,7 +389,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
       {
         // Presses that start on a column header are left alone so headers can still sort and
         // resize.
-        var columnHeaders = e.OriginalSource.FindVisualViaLogicalObject<DataGridColumnHeader>();
+        var columnHeaders = RENNOTIX.Tools.WPF.UIUtility.Extensions.FindVisualViaLogicalObject<DataGridColumnHeader>(e.OriginalSource);
         if (columnHeaders != null)
         {
           return;
@@ -429,7 +429,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
       // remember mouse down point
       mouseStartPosition = e.GetPosition(null);
 
-      var row = e.OriginalSource.FindVisualViaLogicalObject<DataGridRow>();
+      var row = RENNOTIX.Tools.WPF.UIUtility.Extensions.FindVisualViaLogicalObject<DataGridRow>(e.OriginalSource);
       if (row == null)
       {
         return;
@@ -481,7 +481,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
       resourceActionsService.SelectedResources = resources;
 
       var frameworkElement = e.Source as FrameworkElement;
-      frameworkElement?.RebuildContextMenu(new ActionGroup[] { treeActions, selectionActions, resourceActionsService.ResourceActions });
+      if (frameworkElement != null) ActionsToWpfContextMenu.RebuildContextMenu(frameworkElement, new ActionGroup[] { treeActions, selectionActions, resourceActionsService.ResourceActions });
     }
 
     private void ResultGrid_OnPreviewKeyDown(object sender, KeyEventArgs e)

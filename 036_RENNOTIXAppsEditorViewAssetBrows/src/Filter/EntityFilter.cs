@@ -6,6 +6,7 @@ using System.Xml;
 using RENNOTIX.Apps.Editor.View.AssetBrowser.Actions;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Apps.Editor.View.AssetBrowser.Business;
 using RENNOTIX.Apps.Editor.View.AssetBrowser.Controls;
 using RENNOTIX.Apps.Editor.View.AssetBrowser.Properties;
 using RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel;

@@ -10,7 +10,6 @@ using RENNOTIX.Apps.Editor.View.AssetBrowser.Filter;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
-using MetaDBWrapper;
 
 namespace RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel
 {
@@ -71,7 +70,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel
 			// Folder is tested before HasChildren, so a folder with children stays a
 			// FolderViewModel. Any other asset with children becomes a container, whatever its
 			// type.
-			if ( asset.Type == Asset.AssetType.Folder )
+			if ( asset.Type == Asset.AssetType.Directory )
 			{
 				viewModel = new FolderViewModel( asset, this );
 			}

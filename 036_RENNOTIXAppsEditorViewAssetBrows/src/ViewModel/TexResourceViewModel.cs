@@ -2,14 +2,8 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel
 {
     using System.Windows.Markup;
     using System.Windows.Controls;
-    using RENNOTIX.Tools.Resource.Navigation;
     using RENNOTIX.Apps.Editor.View.AssetBrowser.Business;
     using RENNOTIX.Apps.Editor.View.AssetBrowser.Business.Preview;
-    using RENNOTIX.Apps.Editor.View.AssetBrowser.Dialogs;
-    using RENNOTIX.Apps.Editor.View.AssetBrowser.Dialogs.Business;
-    using RENNOTIX.Apps.Editor.View.AssetBrowser.Dialogs.ViewModel;
-    using RENNOTIX.ToolsBase.Dialogs.Controls.Business;
-    using RENNOTIX.ToolsBase.Dialogs.Controls.ViewModel;
 
     /// <summary>
     /// View model for a texture resource asset.

@@ -301,7 +301,7 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView.CustomViews
             // True only when the engine is in no play mode. Every control below is enabled only in
             // that state, and each one also has to pass its own writable-constraint check on the
             // actor.
-            var isPlayMode = (engineService.PlayMode == EditorPlayMode.None);
+            var isPlayMode = (engineService.PlayMode == EditorPlayMode.Stopped);
 
             ConstraintResult constraintResult =
                 EntityConstraints.CheckPropertyGridWritableConstraint(actor.SingleValue(), OUTFIT_ID_PROPERTY.SingleValue());

@@ -476,7 +476,7 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView.CustomViews
             NPCActorUtils.REPOSITORY_ID_PROPERTY,
             (object) itemRecord.ID_
           }
-        }, containingBrickFile: parent.ContainingBrickFile);
+        }, true, parent.ContainingBrickFile);
       return entity;
     }
 

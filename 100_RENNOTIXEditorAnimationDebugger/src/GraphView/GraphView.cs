@@ -76,18 +76,18 @@ namespace RENNOTIX.Editor.AnimationDebugger.GraphView
         internal virtual void CreatePins(G2Elements.IGraphControl graphControl, RENNOTIX.Editor.AnimationDebugger.Model.Node modelNode, GraphViewModel graphViewModel)
 		{
 			// create the out pin (only used for root nodes on the transition tree)
-			this._outputPin = this.GraphElement.CreatePin( G2Elements.Placement.Out, "Out");
+			this._outputPin = this.GraphElement.CreatePin( G2Elements.Placement.Right, "Out");
 			
 			// create ordinary inputs
 			foreach (var nodeInput in modelNode.NodeInputs)
 			{
-				this._nodeInputPins.Add( this.GraphElement.CreatePin( G2Elements.Placement.In, nodeInput.Name ) );
+				this._nodeInputPins.Add( this.GraphElement.CreatePin( G2Elements.Placement.Left, nodeInput.Name ) );
 			}
 
             // create parameter inputs and tie to parameter node
 			foreach (var paramInput in modelNode.ParameterInputs)
 			{
-				IPin inPin = this.GraphElement.CreatePin( G2Elements.Placement.In, paramInput.Name );
+				IPin inPin = this.GraphElement.CreatePin( G2Elements.Placement.Left, paramInput.Name );
 				// The tag stays null when the input has no node, and no parameter pin is made for
 				// it.
 				inPin.Tag = paramInput.Node;
@@ -110,7 +110,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.GraphView
 
                     // The pin label carries the value at creation time, with two decimals, e.g.
                     // "Speed: 0.50"; it is not refreshed later.
-                    IPin paramPin = ParameterElement.GraphElement.CreatePin( G2Elements.Placement.Out, string.Format( "{0}: {1:F2}", param.Name, param.Value ) );
+                    IPin paramPin = ParameterElement.GraphElement.CreatePin( G2Elements.Placement.Right, string.Format( "{0}: {1:F2}", param.Name, param.Value ) );
                     paramPin.Tag = paramInput.Node;
                 }
             }
@@ -141,7 +141,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.GraphView
 			if (modelNode.ParentNode as RENNOTIX.Editor.AnimationDebugger.Model.StateMachineNode == null)
 			{
 				// create the out pin (only used for root nodes on the transition tree)
-				this._outputPin = this.GraphElement.CreatePin(Placement.Out, "Out");
+				this._outputPin = this.GraphElement.CreatePin(Placement.Right, "Out");
 			}
 		}
 	}
@@ -154,7 +154,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.GraphView
 			if (modelNode.ParentNode as RENNOTIX.Editor.AnimationDebugger.Model.StateMachineNode == null)
 			{
 				// create the out pin (only used for root nodes on the transition tree)
-				this._outputPin = this.GraphElement.CreatePin(Placement.Out, "Out");
+				this._outputPin = this.GraphElement.CreatePin(Placement.Right, "Out");
 			}
 		}
 	}
@@ -183,7 +183,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.GraphView
         internal override void CreatePins(IGraphControl graphControl, RENNOTIX.Editor.AnimationDebugger.Model.Node modelNode, GraphViewModel graphViewModel)
 		{
 			// Only used as an explicit view; no attribute maps a model type to it.
-			this._nodeInputPins.Add(this.GraphElement.CreatePin(Placement.In, "Result"));
+			this._nodeInputPins.Add(this.GraphElement.CreatePin(Placement.Left, "Result"));
 		}
 	}
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -125,17 +124,48 @@ namespace RENNOTIX.Editor.AnimationDebugger.Model
 			_recorder.Add(data);
 
 			AnimationGraphData graphData = GetAnimationGraphData(data);
-			if (graphData != null)
+			// A new signature means the entity runs another graph: its description is fetched
+			// first, without blocking the thread that delivered this reply.
+			if (graphData != null && (AnimationGraph == null || graphData.SignatureBase64 != _graphSignature))
 			{
-				// A new signature means the entity runs another graph: fetch its description.
-				if (AnimationGraph == null || graphData.SignatureBase64 != _graphSignature)
-				{
-					LoadAnimationGraph(graphData.SignatureBase64);
-				}
-				if (AnimationGraph != null)
-				{
-					AnimationGraph.UpdateNodeStates(graphData);
-				}
+				IEngineService engine = _manager.GetServiceInstance<IEngineService>();
+				engine.ActiveEngine.Connection.BeginCallIgnoreErrors("AnimationDebuggerGetGraph",
+					(returnValue, graphFailed) => OnGraphReceived(entityReference, data, graphData, returnValue as string, graphFailed),
+					entityReference);
+				return;
+			}
+
+			CompleteUpdate(data, graphData);
+		}
+
+		private void OnGraphReceived(ER64 entityReference, AnimationDebuggerData data, AnimationGraphData graphData, string xml, bool failed)
+		{
+			if (entityReference != _entityReference)
+			{
+				return;
+			}
+			if (failed || string.IsNullOrEmpty(xml))
+			{
+				OnStatusChanged("Failed to get the animation graph");
+			}
+			else
+			{
+				XmlDocument doc = new XmlDocument();
+				doc.LoadXml(xml);
+				AnimationGraph = AnimationGraph.Create(doc);
+				_graphSignature = graphData.SignatureBase64;
+				OnStatusChanged(AnimationGraph != null ? "Animation graph loaded" : "Invalid animation graph");
+				OnModelChanged();
+			}
+
+			CompleteUpdate(data, graphData);
+		}
+
+		private void CompleteUpdate(AnimationDebuggerData data, AnimationGraphData graphData)
+		{
+			if (AnimationGraph != null && graphData != null)
+			{
+				AnimationGraph.UpdateNodeStates(graphData);
 			}
 
 			UpdateCompleteEventHandler handler = UpdateComplete;
@@ -143,24 +173,6 @@ namespace RENNOTIX.Editor.AnimationDebugger.Model
 			{
 				handler(this, new UpdateCompleteEventArgs { AnimationDebuggerData = data });
 			}
-		}
-
-		private void LoadAnimationGraph(string signature)
-		{
-			IEngineService engine = _manager.GetServiceInstance<IEngineService>();
-			string xml = engine.ActiveEngine.Connection.CallIgnoreErrors("AnimationDebuggerGetGraph", _entityReference) as string;
-			if (string.IsNullOrEmpty(xml))
-			{
-				OnStatusChanged("Failed to get the animation graph");
-				return;
-			}
-
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml(xml);
-			AnimationGraph = AnimationGraph.Create(doc);
-			_graphSignature = signature;
-			OnStatusChanged(AnimationGraph != null ? "Animation graph loaded" : "Invalid animation graph");
-			OnModelChanged();
 		}
 
 		/// <summary>

@@ -24,7 +24,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.View
             {
                 var engineService = _manager.GetServiceInstance<IEngineService>();
                 // With no engine connected, the window behaves as if in Editing mode.
-                return engineService.IsConnected ? engineService.PlayMode : EditorPlayMode.Editing;
+                return engineService.IsConnected ? engineService.PlayMode : EditorPlayMode.Stopped;
             }
         }
 
@@ -80,7 +80,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.View
             var engine = _manager.GetServiceInstance<IEngineService>();
             // Passing Editing as the old mode brings the cursor, timer and capture state in line
             // with the engine's current mode when the window opens.
-            OnPlayModeChanged(engine.PlayMode, EditorPlayMode.Editing);
+            OnPlayModeChanged(engine.PlayMode, EditorPlayMode.Stopped);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
@@ -134,7 +134,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.View
             var playMode = PlayMode;
             // Capture only runs outside Editing mode. The requested state is still kept in
             // RecordingEnabled, so a later play-mode change can apply it again.
-            var recording = playMode != EditorPlayMode.Editing;
+            var recording = playMode != EditorPlayMode.Stopped;
 
             RecordingEnabled = recordingState;
 
@@ -152,7 +152,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.View
         {
             toolStripStatusLabelCurrentStatus.Text = "Ready";
 
-            if (currentPlayMode == EditorPlayMode.Editing)
+            if (currentPlayMode == EditorPlayMode.Stopped)
             {
                 // Going back to Editing discards the recorded range and selection, and the next
                 // sync starts from zero.
@@ -230,7 +230,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.View
             timeLineView.Clear();
             _model.UpdateSelection(selectedObjects.First());
 
-            if (PlayMode != EditorPlayMode.Editing)
+            if (PlayMode != EditorPlayMode.Stopped)
             {
                 _model.SyncAnimationDebuggerData(_latestSyncTime);
             }

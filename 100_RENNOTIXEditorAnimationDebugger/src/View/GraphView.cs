@@ -11,6 +11,7 @@ using RENNOTIX.Tools.GraphControl;
 using Node = RENNOTIX.Editor.AnimationDebugger.Model.Node;
 using TransitionNode = RENNOTIX.Editor.AnimationDebugger.GraphView.TransitionNode;
 using ViewNode = RENNOTIX.Editor.AnimationDebugger.GraphView.Node;
+using StateMachineNode = RENNOTIX.Editor.AnimationDebugger.Model.StateMachineNode;
 
 namespace RENNOTIX.Editor.AnimationDebugger.View
 {
@@ -216,7 +217,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.View
 					node.ParameterElement.GraphElement.IsHighlighted = HighlightActiveNodes && node.ModelNode.Activated;
 					node.ParameterElement.GraphElement.HeaderColor = node.ModelNode.Activated ? _model.NodeHeaderColor : _model.NodeHeaderInactiveColor;
 
-					var pins = node.ParameterElement.GraphElement.GetPins(Placement.Relative).ToList();
+					var pins = node.ParameterElement.GraphElement.GetPins(Placement.Right).ToList();
 					foreach (IPin pin in pins)
 					{
 						var nodeParameter = pin.Tag as ControlParameterNode;
@@ -380,7 +381,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.View
 					graph.AddVertex(element.ParameterElement);
 					graph.AddEdge(new Edge<ViewNode>(element, element.ParameterElement));
 
-					foreach (IPin sourcePin in element.ParameterElement.GraphElement.GetPins(Placement.Relative))
+					foreach (IPin sourcePin in element.ParameterElement.GraphElement.GetPins(Placement.Right))
 					{
 						// Parameter pins are matched to input pins by sharing the same Tag. A
 						// parameter pin with no matching input pin stays unconnected.

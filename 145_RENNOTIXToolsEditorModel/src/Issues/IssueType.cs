@@ -8,6 +8,9 @@ namespace RENNOTIX.Tools.Editor.Model.Issues {
         ObsoletePropertyIssue, CyclicDependencyIssue, TypeNotAssignableIssue, PropertyOverrideIssue,
         ItemSpawnerTokenIssue, StashPointClothBundleIssue, HeroItemConditionIssue,
         OutfitKitAvailableWeaponTokenIssue, ItemGrabberTokenIssue, TokenIdIssue, ActorItemIssue,
-        OutfitKitAllowedWeaponIssue, ActorInventoryIssue, ActorOutfitTokenIssue
+        OutfitKitAllowedWeaponIssue, ActorInventoryIssue, ActorOutfitTokenIssue,
+        ActorInventoryToken, ActorItemConditionNoKey, DeprecatedActorTemplate, EntityPropertyDataInvalid,
+        TokenForEntityNeverSpawned, DeprecatedConstruct, ItemSpawnerFoundWithOldToken,
+        Authoring_GlobalOutfitKitWithWeaponToken, Authoring_StashPoint_MissingClothBundleSpawn
     }
 }

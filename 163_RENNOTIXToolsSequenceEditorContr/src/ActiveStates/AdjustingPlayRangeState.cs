@@ -2,7 +2,8 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
+using RENNOTIX.Tools.G2Utility;
 
 
 namespace RENNOTIX.Tools.SequenceEditorControl.ActiveStates

@@ -4,7 +4,8 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
+using RENNOTIX.Tools.G2Utility;
 
 using TelmeVex;
 

@@ -4,13 +4,11 @@ namespace RENNOTIX.Tools.SequenceEditorControl.ActiveStates
 	using System.Linq;
 	using System.Windows.Forms;
 	using System.Drawing;
-	using RENNOTIX.Tools.G2Utility.DisposableUtil;
+	using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 	using RENNOTIX.Tools.UserDialog;
 
 	using TelmeVex;
 
-	using G2Control = RENNOTIX.ToolsBase.Controls.G2PropKitControl;
-	using CCMsg = RENNOTIX.Tools.Base.CCMessageBox;
 	using RENNOTIX.Tools.G2Utility;
 	using RENNOTIX.Tools.Base;
 	using System.Diagnostics;

@@ -45,13 +45,13 @@ namespace RENNOTIX.Tools.SequenceEditorControl.ActiveStates
             {
                 // The hit test uses item-local coordinates. If it returns -1, zoomTrack stays null
                 // and every move is ignored.
-                zoomEditorArea = editorHit.HitTestArea(pos - (Size)editor.TrackLayout.GetItemRect(item, quickSelectMode: false).Location);
+                zoomEditorArea = editorHit.HitTestArea(pos - (Size)editor.TrackLayout.GetItemRect(item, false).Location);
                 if (zoomEditorArea != -1)
                 {
                     zoomTrack = item.Track;
                     zoomEditorType = editorHit.GetType();
                     editor.TrackLayout.GetDisplayValueRange(zoomTrack, zoomEditorType, zoomEditorArea,
-                                                            out originalMinDispVal, out originalMaxDispVal, quickSelectMode: false);
+                                                            out originalMinDispVal, out originalMaxDispVal, false);
 
                     Rectangle nodeRect = editor.TrackLayout.GetNodeRect(zoomTrack);
                     // The value maps linearly from max at the top to min at the bottom. Example:

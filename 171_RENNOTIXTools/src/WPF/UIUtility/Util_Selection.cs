@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
 using RENNOTIX.Tools.Base;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Tools.WPF.UIUtility
 {
@@ -27,6 +28,20 @@ namespace RENNOTIX.Tools.WPF.UIUtility
             {
                 dataGrid.SelectedItems.Add(item);
             }
+        }
+
+        /// <summary>
+        /// Makes the grid's selection exactly the rows whose view model stands for one of the given
+        /// models; models the grid does not show are left out.
+        /// </summary>
+        public static void SetSelectedItems<TModel, TViewModel>(this DataGrid dataGrid, IEnumerable<TModel> models)
+            where TViewModel : class, IViewModel
+        {
+            G2Debug.AssertNotNull(dataGrid);
+
+            var modelList = models.ToList();
+            dataGrid.SetSelectedItems(dataGrid.Items.OfType<TViewModel>()
+                .Where(viewModel => modelList.Any(model => viewModel.IsViewModelFor(model))).ToList());
         }
     }
 }

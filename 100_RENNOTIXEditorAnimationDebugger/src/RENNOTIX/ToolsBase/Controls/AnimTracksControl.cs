@@ -22,6 +22,24 @@ namespace RENNOTIX.ToolsBase.Controls
     private System.ComponentModel.IContainer components;
     private System.Windows.Forms.ToolTip toolTip1;
 
+    #region Time conversion
+    /// <summary>
+    /// Converts a time in milliseconds into the horizontal pixel position in the control.
+    /// </summary>
+    private int MilliSecToControlPixels(uint timeInMilliSec)
+    {
+      return SecondsToControlPixels(timeInMilliSec / 1000.0);
+    }
+
+    /// <summary>
+    /// Converts a horizontal pixel position in the control into a time in milliseconds.
+    /// </summary>
+    private uint PixelsToMilliSec(int timeInPixels)
+    {
+      return (uint)(PixelsToControlSeconds(timeInPixels) * 1000.0);
+    }
+    #endregion
+
     #region Public properties
     private bool _showResourceNames;
     public bool ShowResourceNames

@@ -16,7 +16,7 @@ using RENNOTIX.Editor.Services.Repository;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.Editor.Workspace;
-using RENNOTIX.Tools.Editor.Model.Scene;
+using static RENNOTIX.Tools.Editor.Model.Scene;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
 using RENNOTIX.Tools.Selection;
@@ -365,13 +365,13 @@ namespace RENNOTIX.Tools.Editor.Views.Repository
             {
                 case AssignMode.OVERRIDE:
                     {
-                        assignments.AddRange(repository.FindRequiredAssignments(entitiesToBeAssigned, ExistingValueHandling.REPLACE));
+                        assignments.AddRange(repository.FindRequiredAssignments(entitiesToBeAssigned, ExistingValueHandling.OVERWRITE_EXISTING_VALUE));
                         break;
                     }
                 case AssignMode.SMART:
                 case AssignMode.SAFE:
                     {
-                        assignments.AddRange(repository.FindRequiredAssignments(entitiesToBeAssigned, ExistingValueHandling.LEAVE_VALUES_ALONE));
+                        assignments.AddRange(repository.FindRequiredAssignments(entitiesToBeAssigned, ExistingValueHandling.RETAIN_EXISTING_VALUE));
                         break;
                     }
             }
@@ -384,7 +384,7 @@ namespace RENNOTIX.Tools.Editor.Views.Repository
                     .Select(vm => vm.Model);
                 // Smart mode first collects the same non-replacing assignments as Safe, then adds
                 // replacing assignments for duplicated entities only.
-                var smartAssignments = repository.FindRequiredAssignments(duplicatedEntities, ExistingValueHandling.REPLACE).ToList();
+                var smartAssignments = repository.FindRequiredAssignments(duplicatedEntities, ExistingValueHandling.OVERWRITE_EXISTING_VALUE).ToList();
                 // The inner loop walks a copy of PropertyAssignments because entries are removed
                 // from it inside the loop.
                 foreach (var assignment in smartAssignments)
@@ -460,7 +460,7 @@ namespace RENNOTIX.Tools.Editor.Views.Repository
         private void EntitiesGrid_OnCopyingRowClipboardContent(object sender, DataGridRowClipboardEventArgs e)
         {
             // Copies the property name and value of the active row
-            Util.Grid_LeaveOnlyCurrentCellCopyPasteData(sender, e);
+            RENNOTIX.Tools.WPF.UIUtility.Util.Grid_LeaveOnlyCurrentCellCopyPasteData(sender, e);
         }
 
         private void SmartRadioButton_OnClick(object sender, RoutedEventArgs e)
