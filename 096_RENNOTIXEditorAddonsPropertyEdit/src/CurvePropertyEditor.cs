@@ -14,7 +14,7 @@ namespace RENNOTIX.Editor.Addons.PropertyEditors
 		/// curve editor.
 		/// </summary>
 		public CurvePropertyEditor() : 
-			base(TextualPropertyEditor.Editing.ReadOnly)
+			base(TextualPropertyEditor.Editing.Readonly)
 		{ }
 
 		protected override string ConvertValueToString(object value, bool editing)

@@ -54,7 +54,7 @@ namespace RENNOTIX.Editor.Addons.PropertyEditors
 
 		public IPropertyEditorControl CreateInlinePropertyEditor()
 		{
-			return new TextualPropertyEditor(TextualPropertyEditor.Editing.Manual,
+			return new TextualPropertyEditor(TextualPropertyEditor.Editing.Writable,
 				ConvertGameTimeToString,
 				ConvertStringToGameTime);
 		}

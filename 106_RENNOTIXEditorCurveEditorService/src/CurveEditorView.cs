@@ -536,7 +536,7 @@ namespace RENNOTIX.Editor.CurveEditorServices
 
     private void Scene_HierarchyChanged(EntitySceneData.HierarchyChangeType changeType, Entity oldParent, Entity newParent, IEnumerable<Entity> entities)
     {
-      if(changeType != EntitySceneData.HierarchyChangeType.Removed)
+      if(changeType != EntitySceneData.HierarchyChangeType.Remove)
         return;
 
       bool changed = false;

@@ -129,6 +129,21 @@ namespace RENNOTIX.Editor.EntityListWindows
             return EntityListWindowActions.Actions.HandleShortcut(keys);
         }
 
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+        }
+
         #endregion
 
         #region IHasNonDefaultSelectionContext Members
@@ -1042,7 +1057,7 @@ namespace RENNOTIX.Editor.EntityListWindows
                 comments += string.Format("\nErrors:\n{0}", item.Errors);
             // Errors are joined with a bare newline, and the line endings are normalised so the
             // multiline text box shows them on separate lines.
-            return comments.NormalizeLineEndings();
+            return StringUtil.NormalizeLineEndings(comments);
         }
         #endregion
 

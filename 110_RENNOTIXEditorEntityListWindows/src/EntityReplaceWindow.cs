@@ -426,7 +426,7 @@ namespace RENNOTIX.Editor.EntityListWindows
 					"Undoing is not possible for changes made in external documents!\r\n" +
 					"Do you proceed with the replace anyway?",
 					DialogQuestion.YesNo, DialogQuestion.Yes );
-				if ( Dialog.Ask( question ) != DialogReply.Yes )
+				if ( question.Buttons[ Dialog.Ask( question ) ] != DialogQuestion.Yes )
 				{
 					return;
 				}
@@ -463,7 +463,7 @@ namespace RENNOTIX.Editor.EntityListWindows
 
 			// Try to check out all documents at once
 			var result = perforceService.TryEnsureEntityFilesCheckedOut( docIDs, "The following documents need to be checked out before replacing." );
-			return result == CheckoutState.Success;
+			return result == CheckoutState.CheckedOut;
 		}
 
 		private sealed class TargetWrapper

@@ -113,6 +113,21 @@ namespace RENNOTIX.Editor.SceneSearchService
             return false;
         }
 
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+        }
+
         #endregion
 
         #region Overrides

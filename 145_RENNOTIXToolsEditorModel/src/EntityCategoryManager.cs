@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Windows.Forms;
 
 using RENNOTIX.Tools.G2Utility;
 
@@ -22,6 +23,19 @@ namespace RENNOTIX.Tools.Editor.Model
         public Color Color { get; set; }
 
         public Image Icon { get; set; }
+
+        /// <summary>
+        /// Null keeps the font of the view showing the entity.
+        /// </summary>
+        public FontStyle? FontStyle { get; set; }
+
+        /// <summary>
+        /// The key of the category's icon in EntityCategoryManager.CategoryIcons.
+        /// </summary>
+        public string IconName
+        {
+            get { return Name; }
+        }
     }
 
     /// <summary>
@@ -32,6 +46,26 @@ namespace RENNOTIX.Tools.Editor.Model
     {
         private readonly List<KeyValuePair<string, Func<Entity, string>>> selectors = new List<KeyValuePair<string, Func<Entity, string>>>();
         private readonly Dictionary<string, EntityCategory> categories = new Dictionary<string, EntityCategory>(StringComparer.OrdinalIgnoreCase);
+        private readonly ImageList categoryIcons = new ImageList();
+
+        /// <summary>
+        /// The icons of the known categories, keyed by EntityCategory.IconName.
+        /// </summary>
+        public ImageList CategoryIcons
+        {
+            get
+            {
+                foreach (var category in categories.Values)
+                    AddIcon(category);
+                return categoryIcons;
+            }
+        }
+
+        private void AddIcon(EntityCategory category)
+        {
+            if (category.Icon != null && !categoryIcons.Images.ContainsKey(category.IconName))
+                categoryIcons.Images.Add(category.IconName, category.Icon);
+        }
 
         public void RegisterEntityCategorySelector(string selectorName, Func<Entity, string> selector)
         {
@@ -60,6 +94,7 @@ namespace RENNOTIX.Tools.Editor.Model
                         category = new EntityCategory(name);
                         categories.Add(name, category);
                     }
+                    AddIcon(category);
                     return category;
                 }
             }

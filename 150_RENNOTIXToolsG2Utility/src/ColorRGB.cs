@@ -51,5 +51,18 @@ namespace RENNOTIX.Tools.G2Utility
 		public float g;
 		public float b;
 		public float a;
+
+		public ColorRGBA(Color color)
+		{
+			r = color.R / 255f;
+			g = color.G / 255f;
+			b = color.B / 255f;
+			a = color.A / 255f;
+		}
+
+		public Color ToColor()
+		{
+			return Color.FromArgb(ColorRGB.ToByte(a), ColorRGB.ToByte(r), ColorRGB.ToByte(g), ColorRGB.ToByte(b));
+		}
 	}
 }

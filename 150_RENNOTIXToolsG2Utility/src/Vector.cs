@@ -67,7 +67,7 @@ namespace RENNOTIX.Tools.G2Utility
 	[Serializable]
 	[G2Type("SVector3")]
 	[TypeConverter(typeof(StructConverter<Vector3>))]
-	public struct Vector3 : IEquatable<Vector3>
+	public struct Vector3 : IEquatable<Vector3>, IVector
 	{
 		public static ResourceID typeID = new ResourceID("[modules:/base.moduleinfo?SVector3.class].pc_typeinfo");
 		public static readonly Vector3 Zero = new Vector3(0, 0, 0);
@@ -113,6 +113,17 @@ namespace RENNOTIX.Tools.G2Utility
 		public int DimensionCount
 		{
 			get { return 3; }
+		}
+
+		public float[] Values
+		{
+			get { return new[] { x, y, z }; }
+			set
+			{
+				x = value[0];
+				y = value[1];
+				z = value[2];
+			}
 		}
 
 		public float Length

@@ -42,7 +42,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
       this.addButton.Name = "addButton";
       this.addButton.Rounding = 0;
       this.addButton.Size = new System.Drawing.Size( 18, 18 );
-      this.addButton.Style = TelmeVex.TelmeVextyle.Material;
+      this.addButton.Style = TelmeVex.TelmeVextyle.Flat;
       this.addButton.TabIndex = 5;
       this.addButton.TabStop = false;
       this.addButton.Click += new System.EventHandler( this.addButton_Click );

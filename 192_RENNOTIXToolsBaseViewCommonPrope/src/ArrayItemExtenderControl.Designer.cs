@@ -54,7 +54,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
       this.actionsButton.Name = "actionsButton";
       this.actionsButton.Rounding = 0;
       this.actionsButton.Size = new System.Drawing.Size(18, 18);
-      this.actionsButton.Style = TelmeVex.TelmeVextyle.Material;
+      this.actionsButton.Style = TelmeVex.TelmeVextyle.Flat;
       this.actionsButton.TabIndex = 3;
       this.actionsButton.TabStop = false;
       this.actionsButton.Click += new System.EventHandler(this.actionsButton_Click);
@@ -68,7 +68,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
       this.deleteButton.Name = "deleteButton";
       this.deleteButton.Rounding = 0;
       this.deleteButton.Size = new System.Drawing.Size(18, 18);
-      this.deleteButton.Style = TelmeVex.TelmeVextyle.Material;
+      this.deleteButton.Style = TelmeVex.TelmeVextyle.Flat;
       this.deleteButton.TabIndex = 4;
       this.deleteButton.TabStop = false;
       this.deleteButton.Click += new System.EventHandler(this.deleteButton_Click);

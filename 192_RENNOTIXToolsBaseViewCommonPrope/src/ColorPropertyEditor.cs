@@ -43,7 +43,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
         {
             get
             {
-                return Model.PropertyGrid.PropertyImageClickBehavior.DialogButton;
+                return Model.PropertyGrid.PropertyImageClickBehavior.InvokeExternalEditor;
             }
         }
 
@@ -157,7 +157,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
             ToolsBase.View.ColorPickerDialog.ColorPickerDialogForm colorPickerForm =
                 new ToolsBase.View.ColorPickerDialog.ColorPickerDialogForm(color );
             colorPickerForm.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            colorPickerForm.DisplayName = target.GetDisplayName();
+            colorPickerForm.DisplayName = Model.PropertyGrid.PropertyWrapperUtil.GetDisplayName(target);
             EventHandler<ToolsBase.View.ColorPickerDialog.ColorPickerDialogForm.ColorEventArgs> cpf_colorChanged
                 = (sender, e) => target.Set(new RENNOTIX.Tools.G2Utility.ColorRGB(e.Color));
             colorPickerForm.ColorChanged += cpf_colorChanged;

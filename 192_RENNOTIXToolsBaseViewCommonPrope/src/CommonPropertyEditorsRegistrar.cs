@@ -11,7 +11,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
             var factoryManager = Singleton<DefaultFactoryManager>.Instance;
             // Binds the varValue type group to the shared array editor factory on the singleton
             // factory manager.
-            factoryManager.RegisterFactoryByDynamicTypeGroup( DynamicTypeGroup.varValue, Singleton<ArrayPropertyEditorFactory>.Instance );
+            factoryManager.RegisterFactoryByDynamicTypeGroup( DynamicTypeGroup.Array, Singleton<ArrayPropertyEditorFactory>.Instance );
 
         }
     }

@@ -161,7 +161,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
 
         #region UI event handlers
 
-        private void spinner_ValueChanged(VectorSpinners sender)
+        private void spinner_ValueChanged(VectorSpinners sender, int index)
         {
             if (sender == edRot)
             {
@@ -204,7 +204,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
             return changed;
         }
 
-        private void spinner_ValueChangesBegin(VectorSpinners sender)
+        private void spinner_ValueChangesBegin(VectorSpinners sender, int index)
         {
             // Begin and finish must alternate; a second begin without a finish trips the assert.
             G2Debug.Assert(!dragging);
@@ -212,7 +212,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
             RaiseValueChangesStarted();
         }
 
-        private void spinner_ValueChangesFinished(VectorSpinners sender)
+        private void spinner_ValueChangesFinished(VectorSpinners sender, int index)
         {
             G2Debug.Assert(dragging);
             dragging = false;
@@ -236,7 +236,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
 		{
 			var vector = new decimal[values.Length];
 			for (var i = 0; i < values.Length; i++)
-				vector[i] = values[i].ToClampedDecimal();
+				vector[i] = G2Math.ToClampedDecimal(values[i]);
 			return vector;
 		}
 

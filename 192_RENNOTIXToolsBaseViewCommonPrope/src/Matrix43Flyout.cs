@@ -174,7 +174,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
 					for(int vectorComponent = 0; vectorComponent < 3; vectorComponent++) {
 						Matrix43 value = default(Matrix43); 
 						Func<Matrix43, float> method = matrix => GetMatrixComponent(matrix, matrixComponent, vectorComponent);
-						bool singleValue = target.TryGetSingleValue(method.ToEqualityComparer(), out value);
+						bool singleValue = EntityPropertyGridUtility.TryGetSingleValue(target, method.ToEqualityComparer(), out value);
 						// The value is written only when all entities agree; otherwise the field
 						// keeps whatever it showed and is flagged undefined.
 						if (singleValue) {

@@ -167,11 +167,11 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
 
 		private void textBox_SizeChanged(object sender, EventArgs e)
 		{
-			Size clientSize = TextBox.ClientSize;
+			System.Drawing.Size clientSize = TextBox.ClientSize;
 			int halfWidth = clientSize.Width / 2;
 			// Tab stops put columns after the halfway point, 20 pixels apart; a 200 pixel wide box
 			// gives stops at 0, 100, 120, 140 and 160.
-			TextBox.SetTabStops(0, halfWidth, halfWidth + 20, halfWidth + 40, halfWidth + 60);
+			TextBox.SetTabStops(new[] { 0, halfWidth, halfWidth + 20, halfWidth + 40, halfWidth + 60 });
 			TextBox.Invalidate();
 		}
 

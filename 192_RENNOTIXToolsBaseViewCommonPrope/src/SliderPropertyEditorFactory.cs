@@ -96,7 +96,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
 		{
 			// The slider factory hands back the same spinner editor as the spinner factory; both
 			// names lead to one control.
-			return new SliderPropertyEditor();
+			return new SpinnerPropertyEditor();
 		}
 
 		/// <summary>

@@ -106,7 +106,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
 		public IPropertyEditorControl CreateInlinePropertyEditor()
 		{
 			// The inline text cannot be edited; changes go only through the dialog.
-			return new TextualPropertyEditor( TextualPropertyEditor.Editing.Readonly, ConvertStringArrayToString );
+			return new TextualPropertyEditor( TextualPropertyEditor.Editing.Readonly, ConvertStringArrayToString, null );
 		}
 
 		/// <summary>

@@ -157,7 +157,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
             this.UpdateControlValueFromTarget();
         }
 
-        private void control_ValueChanged(VectorSpinners sender)
+        private void control_ValueChanged(VectorSpinners sender, int index)
         {
             if (this.updating)
                 return;
@@ -182,14 +182,14 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
             this.UpdateFont();
         }
 
-        private static void control_ValueChangesStarted(VectorSpinners sender)
+        private static void control_ValueChangesStarted(VectorSpinners sender, int index)
         {
             // Every change between start and finish of one spinner gesture goes into this single
             // undoable command.
             CommandManager.BeginCommand("Updating property using property grid spinner");
         }
 
-        private static void control_ValueChangesFinished(VectorSpinners sender)
+        private static void control_ValueChangesFinished(VectorSpinners sender, int index)
         {
             CommandManager.EndNonEmptyCommand();
         }
@@ -243,7 +243,7 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
                     Func<IVector, float> getDimension = a => a[localDimension];
                     // Compares only this one component across the selection, so one component can
                     // show a shared value while another shows as undefined.
-                    bool hasValue = this.target.TryGetSingleValue(getDimension.ToEqualityComparer(), out value);
+                    bool hasValue = EntityPropertyGridUtility.TryGetSingleValue(this.target, getDimension.ToEqualityComparer(), out value);
                     if (hasValue)
                         this.control.SetValue(dimension, G2Math.ToClampedDecimal(value[dimension]));
                     this.control.SetUndefined(dimension, !hasValue);
