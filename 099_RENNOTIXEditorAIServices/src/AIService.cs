@@ -435,11 +435,11 @@ namespace RENNOTIX.Editor.AIServices
             if (aiDebugger == null)
                 return;
 
-            if (currentPlayMode == EditorPlayMode.PLAY_PLAYING)
+            if (currentPlayMode == EditorPlayMode.Playing)
             {
                 // Leaving pause resumes the existing recording. Entering play from any other mode
                 // starts a new one.
-                if (oldPlayMode == EditorPlayMode.PLAY_PAUSED)
+                if (oldPlayMode == EditorPlayMode.Paused)
                 {
                     aiDebugger.ResumeRecording();
                 }
@@ -448,7 +448,7 @@ namespace RENNOTIX.Editor.AIServices
                     aiDebugger.StartRecording(true);
                 }
             }
-            else if (currentPlayMode == EditorPlayMode.PLAY_PAUSED)
+            else if (currentPlayMode == EditorPlayMode.Paused)
             {
                 aiDebugger.PauseRecording();
             }
@@ -759,7 +759,7 @@ namespace RENNOTIX.Editor.AIServices
                         // The header is read only to move the stream past it, so the deserializer
                         // starts at the map data. Dropping this line would make deserialization
                         // start at the header bytes.
-                        ResourceHeader header = new ResourceHeader(resStream);
+                        ResourceHeader header = new ResourceHeader(resStream, true);
                         return resStream;
                     });
 
