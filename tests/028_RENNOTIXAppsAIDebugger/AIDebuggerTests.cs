@@ -22,6 +22,21 @@ namespace Tests.AIDebuggerApp
 		[Test]
 		public void Main_OpensTheWindowAndRecordsTheGamesTrackCalls()
 		{
+			// The program sets up its crash handler for a user at the screen (its asserts open a
+			// message box): it runs in a domain of its own, so later tests keep theirs.
+			var domain = AppDomain.CreateDomain("aidebugger", null, new AppDomainSetup { ApplicationBase = TestContext.CurrentContext.TestDirectory });
+			try
+			{
+				domain.DoCallBack(RunMainAndRecord);
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
+
+		static void RunMainAndRecord()
+		{
 			var actor = new ER64(7, "Sniper");
 			string title = null, menu = null, situation = null;
 			EventTrackItem item = null;
