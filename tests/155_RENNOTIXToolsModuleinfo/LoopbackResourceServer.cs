@@ -47,9 +47,20 @@ namespace Tests.ResourceLoading
 			Manager.RegisterFunction("LoadResource", new GenericDelegates.Func<LoadResourceResult, ResourceID, int, ResourceID>(
 				(id, priority, ancestor) => new LoadResourceResult(PathOf(id), "", "")), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
 			Manager.RegisterFunction("ConvertResourceIDToFilePath", new GenericDelegates.Func<string, ResourceID>(PathOf), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
+			// A resource server that a program under an earlier test spawned (SpawnIfNeeded, the
+			// build folder's project) may still hold the port: end it first.
+			using (var pkill = System.Diagnostics.Process.Start("pkill", "-f resourceserver.exe"))
+				pkill.WaitForExit();
 			listener = new ConnectionListener();
-			string error;
-			Assert.IsTrue(listener.Start(port, out error), error);
+			string error = null;
+			bool started = false;
+			for (int attempt = 0; attempt < 40 && !started; attempt++)
+			{
+				started = listener.Start(port, out error);
+				if (!started)
+					System.Threading.Thread.Sleep(500);
+			}
+			Assert.IsTrue(started, error);
 			ResourceDatabase.DefaultConnectBehavior = ResourceDatabase.ConnectBehavior.ConnectToExisting;
 		}
 
