@@ -37,6 +37,22 @@ namespace RENNOTIX.Tools.ActionSystem
             SetValue(newValue);
         }
 
+        /// <summary>
+        /// Holds while both conditions hold.
+        /// </summary>
+        public static Condition operator &(Condition a, Condition b)
+        {
+            return CompoundCondition.AND(a, b);
+        }
+
+        /// <summary>
+        /// Holds while either condition holds.
+        /// </summary>
+        public static Condition operator |(Condition a, Condition b)
+        {
+            return CompoundCondition.OR(a, b);
+        }
+
         private sealed class TrueCondition : Condition
         {
             public TrueCondition() : base(true) { }

@@ -188,7 +188,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
 					// name would throw here.
 					graph.SetTitle(dimension, p.ToString().Substring(0, 1));
 
-					tooltip += String.Format("\n{0}: {1}/{2} ({3})", p, totals[p].ToString(2, StorageUnit.Byte, true), budget[p].ToString(2, StorageUnit.Byte, true), percentOfBudget >= 0.0f ? String.Format("{0:P1}", percentOfBudget) : "?%");
+					tooltip += String.Format("\n{0}: {1}/{2} ({3})", p, totals[p].ToString(2, StorageUnit.Bytes, true), budget[p].ToString(2, StorageUnit.Bytes, true), percentOfBudget >= 0.0f ? String.Format("{0:P1}", percentOfBudget) : "?%");
 					++dimension;
 				}
 

@@ -157,7 +157,7 @@ internal sealed class EntityResourceReferences
         // resource ID.
         string path        = string.Format("/{0}.entitytemplate", node.Name);
         ResourceID targetResourceID = sceneResourceID.ReplaceRootParameters(path).CreateDerivedResourceID("entitytemplate");
-        return new TemporaryResourceReference(node, targetResourceID, INSTALL_TIME, StreamingPolicy.Install);
+        return new TemporaryResourceReference(node, targetResourceID, INSTALL_TIME, StreamingPolicy.NonStreamable);
     }
 
     /// <summary>
@@ -175,11 +175,11 @@ internal sealed class EntityResourceReferences
     }
 
     /// <summary>
-    /// Type references are always install-time and high-priority streamable.
+    /// Type references are always install-time entity-type references.
     /// </summary>
     internal static TemporaryResourceReference CreateTypeResourceReference(ResourceID resourceID, EntityNode node)
     {
-        return new TemporaryResourceReference(node, resourceID, INSTALL_TIME, StreamingPolicy.StreamableHighPriority);
+        return new TemporaryResourceReference(node, resourceID, INSTALL_TIME, StreamingPolicy.EntityType);
     }
     #endregion
 }

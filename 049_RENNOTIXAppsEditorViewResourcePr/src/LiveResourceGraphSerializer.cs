@@ -10,6 +10,7 @@ using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.ToolsBase.Model.EngineResourceGraphFile;
+using EntityNode = RENNOTIX.ToolsBase.Model.EngineResourceGraphFile.EntityNode;
 
 using RENNOTIX.Editor.Services;
 

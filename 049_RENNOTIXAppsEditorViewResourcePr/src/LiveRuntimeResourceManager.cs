@@ -293,7 +293,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
                     CycleFixer fixer = new CycleFixer(node, references);
                     foreach (ErrorMessage message in fixer.Errors)
                     {
-                        TraceSink.Trace(message.TraceLevel, "Resource Profiler", message.ToString(FormatFlags.Normal), new object[0]);
+                        TraceSink.Trace(message.TraceLevel, "Resource Profiler", message.ToString(FormatFlags.None), new object[0]);
                     }
                     foreach (ResourceID id3 in fixer.SafeReferences)
                     {

@@ -170,13 +170,13 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
                 if (this.packStart.HasValue)
                 {
                     bool flag = this.packEndTime.HasValue && this.success;
-                    return (flag ? LoadState.Reloading : LoadState.Pending);
+                    return (flag ? LoadState.Updating : LoadState.Loading);
                 }
                 if (this.packEndTime.HasValue)
                 {
                     return (this.success ? LoadState.Loaded : LoadState.Failed);
                 }
-                return LoadState.Idle;
+                return LoadState.NotLoaded;
             }
         }
     }

@@ -821,8 +821,8 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 		private static ResourceReference CreateDummyReference(IRuntimeResourceNode source)
 		{
 			// The diff item gives only nodes, so a placeholder reference wraps each one with fixed
-			// settings; the streaming policy shown for a root is therefore always Disk.
-			return new ResourceReference(source, null, false, StreamingPolicy.Disk);
+			// settings; the streaming policy shown for a root is therefore always NonStreamable.
+			return new ResourceReference(source, null, false, StreamingPolicy.NonStreamable);
 		}
 
 		private static void DisposeAll<T>(IEnumerable<T> items) where T : IDisposable

@@ -7,7 +7,6 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using Xceed.Editors;
 using Xceed.Grid;
 using Xceed.Grid.Collections;
 using Xceed.Grid.Viewers;
@@ -15,13 +14,11 @@ using Xceed.UI;
 using RENNOTIX.Apps.Editor.View.ResourceProfiler.CellViewerManagers;
 using RENNOTIX.Apps.Editor.XceedGrid;
 using RENNOTIX.Base.Model.Budgets;
-using RENNOTIX.Base.Model.Budgets.Visualization;
 using RENNOTIX.Base.Model.EngineResourceGraph;
 using RENNOTIX.ToolsBase.EngineResourceGraph.RuntimeResourceIO;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.Content.Builder;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Editor.Services;
@@ -41,7 +38,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
         /// </summary>
         private const int EXPAND_SELECTED_ROWS_THRESHOLD = 200;
 
-        public readonly SimpleCondition GridsSelected = new SimpleCondition();
+        public readonly SimpleCondition GridsSelected = new SimpleCondition(null);
 
         private IDOMService domService;
         private IResourceActionsService resourceActionsService;
@@ -65,7 +62,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
         private readonly Dictionary<ResourceID, ResourceProfilerNode> rootDrillDownNodes = new Dictionary<ResourceID, ResourceProfilerNode>();
         private readonly RuntimeResourceFilterProvider drillDownFilterProvider = new RuntimeResourceFilterProvider();
         private GridUserSettings columnSettings = new GridUserSettings();
-        private readonly SimpleCondition filterOtherStreamingStateUsers = new SimpleCondition();
+        private readonly SimpleCondition filterOtherStreamingStateUsers = new SimpleCondition(null);
 
         #endregion
 
@@ -352,7 +349,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
                     new LoadStateCellViewerManager());
                 rootGrid.CellViewerManagerMapping.Add(
                     typeof(StorageSize),
-                    new StorageSizeCellViewerManager(StorageUnit.MegaBytes));
+                    new StorageSizeCellViewerManager(StorageUnit.MB, false));
                 rootGrid.CellViewerManagerMapping.Add(
                     typeof(TargetPlatformID),
                     new TargetPlatformCellViewerManager(Singleton<TargetPlatformFactory>.Instance.All));
@@ -371,13 +368,13 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
 
                 // The selection totals row hides budgets; only the overall totals row compares
                 // against budgets, and UpdateTotalsRowFilter can turn that off too.
-                selectionTotalsRow = new TotalsRow("Sum (Selected Rows)", RuntimeResourceList.RESOURCE) {
+                selectionTotalsRow = new TotalsRow("Sum (Selected Rows)", RuntimeResourceList.ID) {
                     Font = selectionTotalsFont,
                     ShowBudgets = false
                 };
                 rootGrid.FixedFooterRows.Add(selectionTotalsRow);
 
-                viewTotalsRow = new TotalsRow("Sum (All)", RuntimeResourceList.RESOURCE) {
+                viewTotalsRow = new TotalsRow("Sum (All)", RuntimeResourceList.ID) {
                     Font = viewTotalsFont
                 };
                 rootGrid.FixedFooterRows.Add(viewTotalsRow);
@@ -912,7 +909,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
             } else if (column.DataType == typeof(LoadState)) {
                 // The error message field for the same version is shown only when that field
                 // exists in the row and holds a value.
-                if (cell.Value is LoadState && (LoadState)cell.Value == LoadState.LoadError) {
+                if (cell.Value is LoadState && (LoadState)cell.Value == LoadState.Failed) {
                     string errorMessageFieldName = DiffRuntimeResourceNode.GetVersionedFieldName(RuntimeResourceNode.ERROR_MESSAGE.Name, version);
                     if (row.Cells.IndexOf(errorMessageFieldName) != -1) {
                         object rawErrorMessage = row.Cells[errorMessageFieldName].Value;
@@ -980,7 +977,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
                         if (rrgNode != null) {
                             var sb = new StringBuilder();
                             if (isStreamingPolicyColumn) {
-                                sb.AppendFormat("Streaming Policy on Resource:\n{0}\n", StringUtil.Join(" and ", rrgNode.GetStreamingPolicies()));
+                                sb.AppendFormat("Streaming Policy on Resource:\n{0}\n", StringUtil.Join(" and ", RuntimeResourceGraphNode.GetStreamingPolicies(rrgNode)));
                             }
                             sb.AppendLine("Explanation:");
                             StreamabilityDiagnostics.PrintStreamabilityDiagnostics(rrgNode, service.FormatNodeID, service.FormatStreamingStateID, service.GetStreamingStateTrackerNode, 10, sb);
@@ -1017,7 +1014,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
         /// column, sorts after every listed group.
         /// </summary>
         private static readonly string[] columnGroupNameOrder = new[] {
-            DataColumnFactory.GetGroupName(RuntimeResourceList.RESOURCE),
+            DataColumnFactory.GetGroupName(RuntimeResourceList.ID),
             DataColumnFactory.GetGroupName(RuntimeResourceList.TARGET_PLATFORM),
             RuntimeResourceNode.LOAD_STATE.GroupName,
             DataColumnFactory.GetGroupName(RuntimeResourceList.OWNER),

@@ -10,7 +10,7 @@ using RENNOTIX.Base.Model.Budgets;
 using RENNOTIX.Base.Model.EngineResourceGraph;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.ToolsBase.BudgetIcons;
 using RENNOTIX.ToolsBase.Controls;
@@ -28,7 +28,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 		public const int SMALL_FILES_THRESHOLD =
 			0x200;
 
-		public event Action FilterChanged;
+		public event System.Action FilterChanged;
 
 		readonly ObservableProperty<Partition> selectedPartition =
 			new ObservableProperty<Partition>(
@@ -436,11 +436,11 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 					validColumns,
 					RuntimeResourceNode.LOAD_STATE.Name))
 			{
-				// Hides rows whose load was avoided.
+				// Hides rows whose resource was packed successfully.
 				filterBuilder.AppendFormat(
 					" AND [{0}] <> {1}",
 					RuntimeResourceNode.LOAD_STATE.Name,
-					(int) RuntimeResourceNodeLoadState.LoadAvoided);
+					(int) LoadState.Loaded);
 			}
 
 			if (filterModuleOnlyFiles.Value &&
@@ -611,7 +611,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			{
 				filterBuilder.AppendFormat(
 					" AND CONVERT([{0}], System.String) LIKE '*{1}*'",
-					RuntimeResourceList.RESOURCE,
+					RuntimeResourceList.ID,
 					EscapeColumnExpressionLikeString(
 						substringFilter));
 			}
@@ -676,7 +676,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 		{
 			DataVersion version;
 			return RuntimeResourceList.GetColumnPartition(column, out version).IsWildcardMatch(PartitionFilter)
-				&& version == DataVersion.Current;
+				&& version == DataVersion.New;
 		}
 
 		/// <summary>
@@ -688,7 +688,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			var partitionFilter = new Partition(EntityID.Empty, PartitionFilter.TemplateRootID);
 			DataVersion version;
 			return RuntimeResourceList.GetColumnPartition(column, out version).IsWildcardMatch(partitionFilter)
-				&& version == DataVersion.Current;
+				&& version == DataVersion.New;
 		}
 
 		#region GUI Control Initialization
@@ -704,7 +704,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			ownerSelector.DropDownItems.Add(anyOwner);
 
 			foreach (var runtimeResourceOwner in
-				Singleton<RuntimeResourceOwnerFactory>.Instance.All)
+				Singleton<RuntimeResourceOwnerFactory>.Instance.Owners)
 			{
 				var owner = runtimeResourceOwner;
 				var ownerItem =
@@ -834,7 +834,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 								column,
 								out version));
 
-				if (version == DataVersion.Current && !entityIDs.Contains(entityID))
+				if (version == DataVersion.New && !entityIDs.Contains(entityID))
 					entityIDs.Add(entityID);
 			}
 

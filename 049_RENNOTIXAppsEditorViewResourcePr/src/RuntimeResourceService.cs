@@ -588,7 +588,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 					// the cost grows with resources times users.
 					foreach (var resourceNode in DiffManager.GetVersionContents(version).Items)
 					{
-						foreach (var user in resourceNode.Users)
+						foreach (var user in ((IRuntimeResourceNode)resourceNode).Users)
 						{
 							var entityNode = user.Source as EntityNode;
 							if (entityNode != null && entityNode.ID == id)
@@ -769,7 +769,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			}
 
 			// Messages for partitions no longer in use are removed before the new pass.
-			validationErrors.RemoveWhere(message => !partitionsInUse.Contains(((BudgetOrigin)message.Subject).Partition));
+			CollectionUtil.RemoveWhere(validationErrors, message => !partitionsInUse.Contains(((BudgetOrigin)message.Subject).Partition));
 
 			// Load only global or local budget and pool usage
 			bool? globalOnly = !LiveManager.Budget.IncludeGlobalResources ? false : (bool?) null;
@@ -778,7 +778,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			{
 				foreach (TargetPlatform targetPlatform in TargetPlatformFactory.Instance.All)
 				{
-					foreach (RuntimeResourceOwner owner in RuntimeResourceOwnerFactory.Instance.All)
+					foreach (RuntimeResourceOwner owner in RuntimeResourceOwnerFactory.Instance.Owners)
 					{
 						var row = LiveManager.Totals[targetPlatform.ID, partition, owner.ID, globalOnly];
 						foreach (PoolID pool in targetPlatform.Pools)

@@ -24,6 +24,7 @@ using RENNOTIX.Tools.Services;
 using RENNOTIX.ToolsBase.BudgetIcons;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.ToolsBase.Model.EngineResourceGraphFile;
+using ResourceReference = RENNOTIX.Base.Model.EngineResourceGraph.ResourceReference;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 
 using Xceed.Grid;
@@ -610,6 +611,25 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			ClipboardUtil.SafeSetText(view, buf.ToString());
 		}
 
+		/// <summary>
+		/// Like OnCopyCurrentSelectionAsTabSeparated, but only the resource and the memory pool
+		/// columns are copied.
+		/// </summary>
+		void OnCopyMemoryOfCurrentSelectionAsTabSeparated(Action a)
+		{
+			DetailGrid currentGrid = this.view.CurrentGrid;
+			if (currentGrid == null)
+			{
+				return;
+			}
+
+			StringBuilder buf = new StringBuilder();
+			this.AppendVersionHeader(buf);
+			Pool pool;
+			this.AppendCurrentSelectionAsTabSeparated(buf, currentGrid, fieldName => fieldName == RuntimeResourceList.ID || Singleton<PoolFactory>.Instance.TryGetValue(fieldName, out pool));
+			ClipboardUtil.SafeSetText(view, buf.ToString());
+		}
+
 		void AppendCurrentSelectionAsTabSeparated(StringBuilder buf, DetailGrid currentGrid, Predicate<string> includeField)
 		{
 			IEnumerable<int> indices = GetVisibleColumnIndices(currentGrid, includeField);
@@ -707,7 +727,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 						{
 							buf.AppendFormat("\t<Pool Name=\"{0}\">\r\n", pool);
 
-							foreach (RuntimeResourceOwner owner in Singleton<RuntimeResourceOwnerFactory>.Instance.All)
+							foreach (RuntimeResourceOwner owner in Singleton<RuntimeResourceOwnerFactory>.Instance.Owners)
 							{
 								System.Data.DataRow fineData = totals[platform.ID, partition, owner.ID, includeResidual];
 

@@ -8,9 +8,10 @@ using RENNOTIX.Editor.Services;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.Editor.Model;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 using RENNOTIX.Tools.Trace;
 
 namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
@@ -350,7 +351,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
         void OnHierarchyChanged(EntitySceneData.HierarchyChangeType changeType, Entity oldParent, Entity newParent, IEnumerable<Entity> changedEntities) {
             IEnumerable<Entity> entities = Util.GetFullSubtreeInHierarchyChange(changedEntities);
             switch (changeType) {
-                case EntitySceneData.HierarchyChangeType.ObjectAdded:
+                case EntitySceneData.HierarchyChangeType.Add:
                     foreach (Entity entity in entities) {
                         AddEntityRuntimeResources(entity);
                     }
@@ -359,7 +360,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
                     break;
                 // Removal notifies the trackers before dropping references, the reverse of the add
                 // path, so the trackers still see registered entities.
-                case EntitySceneData.HierarchyChangeType.ObjectRemoved:
+                case EntitySceneData.HierarchyChangeType.Remove:
                     streamingStateTracker.OnEntitiesRemoved(entities);
                     templateRootTracker.OnHierarchyChanged(changeType, oldParent, newParent, changedEntities);
 
@@ -367,7 +368,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
                         RemoveEntityRuntimeResources(entity);
                     }
                     break;
-                case EntitySceneData.HierarchyChangeType.ObjectMoved:
+                case EntitySceneData.HierarchyChangeType.Move:
                     // Only moves into or out of the scene root change references, since those are
                     // built from the scene ID for direct children.
                     if (oldParent == this.Scene || newParent == this.Scene) {
@@ -449,15 +450,14 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
             }
 
             // Only scene IDs with the "entity" extension, compared case-insensitively, produce a
-            // reference, to the derived "entityTemplate" resource, install-time, with no explicit
-            // preload.
+            // reference, to the derived "entityTemplate" resource, install-time and non-streamable.
             if (!sceneResourceID.Extension.Equals("entity", StringComparison.OrdinalIgnoreCase)) {
                 return null;
             }
 
             ResourceID entityTemplateID = sceneResourceID.CreateDerivedResourceID("entityTemplate");
 
-            return new TemporaryResourceReference(null, entityTemplateID, true, StreamingPolicy.NoExplicitPreload);
+            return new TemporaryResourceReference(null, entityTemplateID, true, StreamingPolicy.NonStreamable);
         }
         /// <summary>
         /// Deferred resource changes go out before buffered node updates; the global graph state is

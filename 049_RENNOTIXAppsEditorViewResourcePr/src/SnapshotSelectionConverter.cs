@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Controls;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.ConversionUtil;
 using RENNOTIX.ToolsBase.Model.EngineResourceGraphFile;
 using JetBrains.Annotations;
 
@@ -100,13 +99,13 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
         /// </summary>
         private static BuildInfo CreateBuildInfo(IEnumerable<string> paths, out ValidationResult validationResult)
         {
-            // One match value is reused for every path and handed to AddMatch each time.
+            // Each path parses into its own match, which AddMatch keeps.
             SnapshotMatch match = new SnapshotMatch();
 
             BuildInfo buildInfo = null;
             foreach (string path in paths)
             {
-                bool parse = SnapshotMatch.TryParse(path, ref match);
+                bool parse = SnapshotMatch.TryParse(path, out match);
                 if (!parse)
                 {
                     validationResult = new ValidationResult(false, string.Format("\"{0}\" is not a valid snapshot path.", path));

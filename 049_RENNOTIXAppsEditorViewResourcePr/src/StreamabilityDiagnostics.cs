@@ -200,13 +200,13 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
 				// Root-generating users end the walk whether or not the reference is recorded;
 				// only references with no streaming policy are collected.
 				if (user.Source.IsRootReferenceGeneratingUser) {
-					if (user.StreamingPolicy == StreamingPolicy.None) {
+					if (user.StreamingPolicy == StreamingPolicy.NonStreamable) {
 						nonStreamablePathReferences.Add(user);
 						if (nonStreamablePathReferences.Count >= maxCount) {
 							return;
 						}
 					}
-				} else if (user.Source.IsAmbiguouslyInitValue && user.StreamingPolicy == StreamingPolicy.None) {
+				} else if (user.Source.IsAmbiguouslyInitValue && user.StreamingPolicy == StreamingPolicy.NonStreamable) {
 					nonStreamablePathReferences.Add(user);
 					if (nonStreamablePathReferences.Count >= maxCount) {
 						return;
@@ -230,7 +230,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
 			foreach (var user in runtimeResourceNode.Users) {
 				// An on-demand reference ends the walk on that path, so references above it are
 				// not reported.
-				if (user.StreamingPolicy == StreamingPolicy.StreamOnDemand) {
+				if (user.StreamingPolicy == StreamingPolicy.OnDemandStreamable) {
 					onDemandStreamableReferences.Add(user);
 					if (onDemandStreamableReferences.Count >= maxCount) {
 						return;

@@ -145,7 +145,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
         {
             // The finalizer only reports the missed Dispose. Event handlers stay attached on this
             // path.
-            ToolsBase.G2Debug.Fail("Dispose was not called.");
+            RENNOTIX.Tools.Base.G2Debug.Fail("Dispose was not called.");
             this.Dispose(false);
         }
 
@@ -182,7 +182,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 
         protected sealed override Xceed.Grid.Row CreateInstance()
         {
-            ToolsBase.G2Debug.Fail("Not designed to be duplicated.");
+            RENNOTIX.Tools.Base.G2Debug.Fail("Not designed to be duplicated.");
             return new TotalsRow(this);
         }
 

@@ -4,7 +4,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
   using System.Windows;
   using System.Windows.Controls;
 
-  using Model.Budgets;
+  using RENNOTIX.Base.Model.Budgets;
 
   /// <summary>
   /// Interaction logic for BuildSelectDialog.xaml

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using RENNOTIX.Base.Model.Budgets;
@@ -22,6 +24,11 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
 		public const string OWNER = "Owner";
 
 		/// <summary>
+		/// The group of the columns that tell whether a resource is part of a partition.
+		/// </summary>
+		public const string PARTITION_COLUMN_GROUP_NAME = "Partitions";
+
+		/// <summary>
 		/// Diff columns are named after their field with this suffix.
 		/// </summary>
 		private const string DIFF_FIELD_NAME_SUFFIX = " (diff)";
@@ -35,6 +42,10 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
 		private const string DESCRIPTION_PROPERTY = "Description";
 
 		private const string GROUP_NAME_PROPERTY = "GroupName";
+
+		private const string PARTITION_PROPERTY = "Partition";
+
+		private const string VERSION_PROPERTY = "Version";
 
 		/// <summary>
 		/// The partitions of a resource that has none: the default partition alone.
@@ -53,13 +64,21 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
 
 		private int initCount;
 
+		private readonly ObservableCollection<DataColumn> partitionColumns = new ObservableCollection<DataColumn>();
+
 		public RuntimeResourceList()
 		{
 			this.table.Columns.Add(ID, typeof(ResourceID));
 			this.table.Columns.Add(TARGET_PLATFORM, typeof(TargetPlatformID));
 			this.table.Columns.Add(OWNER, typeof(RuntimeResourceOwnerID));
 			this.totals = new TotalsMatrix(this.table, NON_DATA_COLUMN_COUNT);
+			this.table.Columns.CollectionChanged += table_Columns_CollectionChanged;
 		}
+
+		/// <summary>
+		/// Raised before a column leaves the table.
+		/// </summary>
+		public event CollectionChangeEventHandler DataColumnCollectionChanging;
 
 		public event NotifyCollectionChangedEventHandler CollectionChanged;
 
@@ -100,6 +119,14 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
 		public static object GetMetricValue<T>(T value)
 		{
 			return value != null ? (object)value : TypedNull<T>.Value;
+		}
+
+		/// <summary>
+		/// The value as a metric: a missing value is the typed null of its value type.
+		/// </summary>
+		public static object GetMetricValue<T>(T? value) where T : struct
+		{
+			return value.HasValue ? (object)value.Value : TypedNull<T>.Value;
 		}
 
 		public static void SetColumnMetric(DataColumn column, MetricDescription metricDescription)
@@ -235,6 +262,135 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph
 			}
 			this.totals.Dispose();
 			this.table.Dispose();
+		}
+
+		/// <summary>
+		/// The columns ahead of the metric columns: ID, target platform and owner.
+		/// </summary>
+		public int NonDataColumnCount
+		{
+			get { return NON_DATA_COLUMN_COUNT; }
+		}
+
+		/// <summary>
+		/// The columns of the table that stand for a partition (see SetColumnPartition), in the
+		/// order they were added; the collection raises CollectionChanged as they come and go.
+		/// </summary>
+		public IEnumerable<DataColumn> PartitionColumns
+		{
+			get { return new ReadOnlyObservableCollection<DataColumn>(this.partitionColumns); }
+		}
+
+		public static void SetColumnPartition(DataColumn column, Partition partition, DataVersion version)
+		{
+			column.ExtendedProperties[PARTITION_PROPERTY] = partition;
+			column.ExtendedProperties[VERSION_PROPERTY] = version;
+			SetColumnGroupName(column, PARTITION_COLUMN_GROUP_NAME);
+		}
+
+		/// <summary>
+		/// The partition the column stands for, with the data version it shows; null for any other
+		/// column.
+		/// </summary>
+		public static Partition GetColumnPartition(DataColumn column, out DataVersion version)
+		{
+			object versionValue = column.ExtendedProperties[VERSION_PROPERTY];
+			version = versionValue is DataVersion ? (DataVersion)versionValue : DataVersion.New;
+			return column.ExtendedProperties[PARTITION_PROPERTY] as Partition;
+		}
+
+		public static bool IsHidden(DataColumn column)
+		{
+			object hidden = column.ExtendedProperties[HIDDEN_PROPERTY];
+			return hidden is bool && (bool)hidden;
+		}
+
+		public static string GetColumnDescription(DataColumn column)
+		{
+			return column.ExtendedProperties[DESCRIPTION_PROPERTY] as string;
+		}
+
+		public static string GetColumnGroupName(DataColumn column)
+		{
+			return column.ExtendedProperties[GROUP_NAME_PROPERTY] as string;
+		}
+
+		public static bool IsDiffFieldName(string fieldName)
+		{
+			return fieldName.EndsWith(DIFF_FIELD_NAME_SUFFIX);
+		}
+
+		/// <summary>
+		/// A view over the table, owned by the caller.
+		/// </summary>
+		public DataView CreateView()
+		{
+			return new DataView(this.table);
+		}
+
+		/// <summary>
+		/// The number of items of the target platform.
+		/// </summary>
+		public int GetCount(TargetPlatformID platformID)
+		{
+			return this.table.Rows.Cast<DataRow>().Count(row => IsOfPlatform(row, platformID));
+		}
+
+		/// <summary>
+		/// The number of items of the target platform in the load state.
+		/// </summary>
+		public int GetCount(TargetPlatformID platformID, LoadState state)
+		{
+			return this.table.Rows.Cast<DataRow>().Count(row => IsOfPlatform(row, platformID) && IsInState(row, state));
+		}
+
+		/// <summary>
+		/// The number of items, of every target platform, in the load state.
+		/// </summary>
+		public int GetCount(LoadState state)
+		{
+			return this.table.Rows.Cast<DataRow>().Count(row => IsInState(row, state));
+		}
+
+		private static bool IsOfPlatform(DataRow row, TargetPlatformID platformID)
+		{
+			object platform = row[TARGET_PLATFORM];
+			return platform is TargetPlatformID && (TargetPlatformID)platform == platformID;
+		}
+
+		private bool IsInState(DataRow row, LoadState state)
+		{
+			int index = this.table.Columns.IndexOf(RuntimeResourceNode.LOAD_STATE.Name);
+			if (index == -1)
+			{
+				return false;
+			}
+			object value = row[index];
+			return value is LoadState && (LoadState)value == state;
+		}
+
+		private void table_Columns_CollectionChanged(object sender, CollectionChangeEventArgs e)
+		{
+			DataColumn column = e.Element as DataColumn;
+			if (e.Action == CollectionChangeAction.Add && column != null && column.ExtendedProperties.ContainsKey(PARTITION_PROPERTY))
+			{
+				this.partitionColumns.Add(column);
+			}
+			else if (e.Action == CollectionChangeAction.Remove && column != null)
+			{
+				this.partitionColumns.Remove(column);
+			}
+			else if (e.Action == CollectionChangeAction.Refresh)
+			{
+				this.partitionColumns.Clear();
+				foreach (DataColumn each in this.table.Columns)
+				{
+					if (each.ExtendedProperties.ContainsKey(PARTITION_PROPERTY))
+					{
+						this.partitionColumns.Add(each);
+					}
+				}
+			}
 		}
 
 		private IEnumerable<DataColumn> GetMetricColumns()

@@ -79,6 +79,14 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
     /// </summary>
     protected abstract void Update(DataRow srcRow, DataRowVersion version, bool add);
 
+    /// <summary>
+    /// The source columns are changing: the totals are summed again from the source rows.
+    /// </summary>
+    protected void InvalidateColumns() {
+      Reset();
+      RaiseChanged();
+    }
+
     protected void RaiseChanged() {
       if (Changed != null) {
         Changed();

@@ -20,7 +20,7 @@ namespace RENNOTIX.Editor.Addons.SituationView {
     using System.Windows.Forms;
     using Xceed.DockingWindows;
     using RENNOTIX.Editor.EntityCommands;
-    using RENNOTIX.Tools.Editor.Model.Scene;
+    using static RENNOTIX.Tools.Editor.Model.Scene;
 
     /// <summary>
     /// Node customization for act entities: header tint and background text follow the live
@@ -174,7 +174,7 @@ namespace RENNOTIX.Editor.Addons.SituationView {
                 // While the engine is paused the outline always stays in the waiting colour.
                 // Otherwise, if no situation is enabled it is drawn disabled, and if any situation
                 // is running it is drawn running.
-                if (this.engineService.PlayMode != EditorPlayMode.EnginePaused) {
+                if (this.engineService.PlayMode != EditorPlayMode.Paused) {
                     if (this.harvestingSituations.Find(harvest => harvest.isEnabled) == null) { pen = this.outlinePenHarvestingDisabled; } else if (this.harvestingSituations.Find(harvest => harvest.isRunning) != null) { pen = this.outlinePenHarvestingRunning; }
                 }
 

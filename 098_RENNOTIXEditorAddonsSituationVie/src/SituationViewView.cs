@@ -2573,7 +2573,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
         /// </summary>
         private void UpdateListViewsBasedOnKeywords()
         {
-            if (engineService.PlayMode == EditorPlayMode.Live)
+            if (engineService.PlayMode == EditorPlayMode.Playing)
             {
                 return;
             }
@@ -3231,7 +3231,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
             ListView situationListView = sender as ListView;
             ListViewItem hoverItem = situationListView.GetItemAt(e.X, e.Y);
 
-            if (hoverItem != null && engineService.PlayMode != EditorPlayMode.Live)
+            if (hoverItem != null && engineService.PlayMode != EditorPlayMode.Playing)
             {
                 Rectangle boundRect = hoverItem.Bounds;
 
@@ -3291,7 +3291,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
         private void SituationListView_DrawSubItem(object sender, DrawListViewSubItemEventArgs e)
         {
             ListView listView = sender as ListView;
-            if (engineService.PlayMode == EditorPlayMode.Live)
+            if (engineService.PlayMode == EditorPlayMode.Playing)
             {
                 e.SubItem.BackColor = e.Item.Selected ? (Parent.ContainsFocus ? SystemColors.Highlight : SystemColors.Control) : listView.BackColor;
                 e.SubItem.ForeColor = e.Item.Selected && Parent.ContainsFocus ? SystemColors.HighlightText : listView.ForeColor;

@@ -154,7 +154,7 @@ namespace RENNOTIX.Editor.SceneSearchService
                 }
                 else
                 {
-                    TypeConverter converter = fieldInfo.Value.GetTypeConverter();
+                    TypeConverter converter = TypeConverters.GetTypeConverter(fieldInfo.Value);
                     // An invariant-culture conversion keeps numbers and similar values independent
                     // of the user's locale, for example 1.5 rather than 1,5. Without a converter,
                     // ToString is used.

@@ -46,7 +46,7 @@ namespace RENNOTIX.Editor.SceneSearchService
         public SceneSearchWindow()
         {
             InitializeComponent();
-            Tag = new WikiHelp.HelpTopic("Scene Searching");
+            Tag = new Tools.G2Utility.WikiHelp.HelpTopic("Scene Searching");
             domService = ServiceManager.Instance.GetServiceInstance<IDOMService>();
 
             targetWindowCombo.BeginUpdate();
@@ -59,7 +59,7 @@ namespace RENNOTIX.Editor.SceneSearchService
             targetWindowCombo.EndUpdate();
 
             assemblyPath = Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(
-                ResourceIDExtension.AsResourceID("assembly:/"));
+                RENNOTIX.Tools.G2Utility.ResourceIDExtension.AsResourceID("assembly:/"));
 
             folderDialog = new FolderBrowserDialog {
                 Description = "Select an assembly folder to search inside",
@@ -211,7 +211,7 @@ namespace RENNOTIX.Editor.SceneSearchService
                         "Overwrite existing search setup \"" + existing + "\"?",
                         DialogQuestion.YesNo,
                         DialogQuestion.Yes);
-                    if (Dialog.Ask(dialog) != DialogQuestion.Yes)
+                    if (dialog.Buttons[Dialog.Ask(dialog)] != DialogQuestion.Yes)
                         return;
 
                     // The stored entry is removed under its old spelling, so a name that differs
@@ -239,13 +239,13 @@ namespace RENNOTIX.Editor.SceneSearchService
                 "Delete search setup \"" + setupName + "\"?",
                 DialogQuestion.YesNo,
                 DialogQuestion.Yes);
-            if (Dialog.Ask(dialog) != DialogQuestion.Yes) return;
+            if (dialog.Buttons[Dialog.Ask(dialog)] != DialogQuestion.Yes) return;
 
             searchSetups.Remove(setupName);
 
             // Found without regard to case, because the typed name may differ in case from the
             // stored item.
-            int index = ((IList)setupNameCombo.Items).IndexOf(item => item.ToString().Equals(setupName, StringComparison.InvariantCultureIgnoreCase));
+            int index = ListUtil.IndexOf(setupNameCombo.Items, item => item.ToString().Equals(setupName, StringComparison.InvariantCultureIgnoreCase));
             G2Debug.Assert(index >= 0);
 
             using (updating.Set())

@@ -17,6 +17,7 @@ namespace RENNOTIX.Editor.Services
         ExpandedTemplate = 3,
         Brick = 4,
         Object = 5,
+        Repository = 6,
     }
 
 	public interface IEntityDocument : INotifyPropertyChanged

@@ -50,7 +50,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
         {
             base.AddContextCommandsToList(editor, hitTestInfo, commands);
             // The toggles appear only when the menu opens on the track name.
-            if (hitTestInfo.Area == HitTestArea.TrackName)
+            if (hitTestInfo.Area == HitTestArea.TrackTitleArea)
             {
                 commands.Add(new ToolStripSeparator());
 

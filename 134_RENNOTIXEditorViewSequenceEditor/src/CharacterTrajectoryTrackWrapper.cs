@@ -31,7 +31,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
         public override void AddContextCommandsToList(SequenceEditorControl editor, HitTestInfo hitTestInfo, List<ToolStripItem> commands)
         {
             base.AddContextCommandsToList(editor, hitTestInfo, commands);
-            if (hitTestInfo.Area == HitTestArea.TimelineBar)
+            if (hitTestInfo.Area == HitTestArea.TrackBackground)
             {
                 // The check mark shows the value stored on the entity when the menu is built. A
                 // click writes the opposite of the value read at click time.
@@ -67,8 +67,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor
                 return false;
             }
             // Both kinds of track data are required. A resource missing either one is rejected.
-            var hasJiggleData = helper.ContainsTrackData(AnimationResourceHelper.ContentType.Position);
-            var hasTapeData = helper.ContainsTrackData(AnimationResourceHelper.ContentType.MotionTape);
+            var hasJiggleData = helper.ContainsTrackData(AnimationResourceHelper.ContentType.Bones);
+            var hasTapeData = helper.ContainsTrackData(AnimationResourceHelper.ContentType.Trajectory);
             if (!hasJiggleData)
             {
                 return false;

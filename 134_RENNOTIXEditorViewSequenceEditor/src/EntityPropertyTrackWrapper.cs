@@ -139,7 +139,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
         public override void AddContextCommandsToList(SequenceEditorControl editor, HitTestInfo hitTestInfo, List<ToolStripItem> commands)
         {
             base.AddContextCommandsToList(editor, hitTestInfo, commands);
-            if (hitTestInfo.Area != HitTestArea.TimelineBar)
+            if (hitTestInfo.Area != HitTestArea.TrackBackground)
             {
                 return;
             }
@@ -187,7 +187,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             {
                 return false;
             }
-            if (!helper.ContainsTrackData(AnimationResourceHelper.ContentType.FoV))
+            if (!helper.ContainsTrackData(AnimationResourceHelper.ContentType.Fov))
             {
                 return false;
             }

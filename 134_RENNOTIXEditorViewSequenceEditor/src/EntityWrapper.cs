@@ -195,7 +195,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             return false;
         }
 
-        public void InsertNode(ISequenceNode node, ISequenceNode insertBefore)
+        public void InsertNode(ISequenceNode node, ISequenceNode insertBefore = null)
         {
             // Detaching from the old parent also rewrites that parent's stored list. The cast
             // requires the old parent to be an EntityWrapper.

@@ -61,7 +61,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             return ((EntityWrapper)node).EntityInstance;
         }
 
-        public ISequenceNode CreateNodeFromEntity(Entity entityInstance, ISequenceNode parentNode)
+        public ISequenceNode CreateNodeFromEntity(Entity entityInstance, ISequenceNode parentNode = null)
         {
             foreach (EntityWrapperBinding binding in entityWrapperBindings)
             {
@@ -216,12 +216,12 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             CreateEntityWrapperBindings();
         }
 
-        public Entity CreateEntity(Entity parent, ResourceID typeResource, string entityName, bool exposeInGraph)
+        public Entity CreateEntity(Entity parent, ResourceID typeResource, string entityName, bool exposeInGraph = false)
         {
             return CreateEntity(parent, typeResource, entityName, null, exposeInGraph);
         }
 
-        public Entity CreateEntity(Entity parent, ResourceID typeResource, string entityName, Dictionary<string, object> properties, bool exposeInGraph)
+        public Entity CreateEntity(Entity parent, ResourceID typeResource, string entityName, Dictionary<string, object> properties, bool exposeInGraph = false)
         {
             // The requested name may change here so that it does not clash under the parent.
             entityName = Tools.Editor.Model.EntityNaming.GetUniqueEntityName(typeResource, parent, entityName);

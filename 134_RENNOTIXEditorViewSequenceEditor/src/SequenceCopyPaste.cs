@@ -33,13 +33,13 @@ namespace RENNOTIX.Editor.View.SequenceEditor
         public void CutSelection()
         {
             G2Debug.Require( !sequenceEditor.IsInsideActiveState );
-            CopySelectionToClipboard( CopyMethod.CUT );
+            CopySelectionToClipboard( CopyMethod.Cut );
         }
 
         public void CopySelection()
         {
             G2Debug.Require( !sequenceEditor.IsInsideActiveState );
-            CopySelectionToClipboard( CopyMethod.COPY );
+            CopySelectionToClipboard( CopyMethod.Copy );
         }
 
         public void Paste()
@@ -92,7 +92,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
                 if( !CheckForOverlappingItems( entityDataList, targetTrack, pasteOffset, pasteData.CopyMethod ) )
                     return;
 
-                string commandScopeName = pasteData.CopyMethod == CopyMethod.CUT ? "Cut/Paste" : "Paste";
+                string commandScopeName = pasteData.CopyMethod == CopyMethod.Cut ? "Cut/Paste" : "Paste";
                 // minTime and maxTime collect the pasted span so the view can scroll to it
                 // afterwards.
                 double minTime = double.MaxValue;
@@ -105,7 +105,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
                     // Ensure that all items are of a type that is handled by this editor. If not, the copy and paste will not work with
                     // a cut. That would destroy data.
-                    if( pasteData.CopyMethod == CopyMethod.CUT )
+                    if( pasteData.CopyMethod == CopyMethod.Cut )
                     {
                         foreach( global::RENNOTIX.Tools.Editor.Model.Entity entity in newEntities )
                         {
@@ -120,7 +120,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
                     // Only a copy replaces the selection with the new items. On a cut, the moved
                     // items keep their existing selection state.
-                    if( pasteData.CopyMethod == CopyMethod.COPY )
+                    if( pasteData.CopyMethod == CopyMethod.Copy )
                     {
                         sequenceEditor.Selection.Clear();
                     }
@@ -134,7 +134,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
                         // We can't just move the original item, since at this point the pasted entities are properly
                         // paired with their source and target tracks.
-                        if( pasteData.CopyMethod == CopyMethod.CUT )
+                        if( pasteData.CopyMethod == CopyMethod.Cut )
                         {
                             ItemBase newItem = ItemBase.GetItemFromEntity( newEntity );
                             ((TrackBase)newItem.Track).MoveItemToTrack( newItem, targetTrack, pasteStart );
@@ -165,7 +165,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
                 // A cut is cleared from the clipboard after pasting, so the same cut data cannot
                 // be pasted twice.
-                if( pasteData.CopyMethod == CopyMethod.CUT )
+                if( pasteData.CopyMethod == CopyMethod.Cut )
                 {
                     ClipboardUtil.SafeClear( sequenceEditor );
                 }
@@ -198,8 +198,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor
         private void CopySelectionToClipboard( CopyMethod copyMethod )
         {
             G2Debug.Require( !sequenceEditor.Selection.IsEmpty );
-            G2Debug.Require( sequenceEditor.Selection.Type != SelectionType.TRACK );
-            G2Debug.Require( sequenceEditor.Selection.Type != SelectionType.TRACK_HANDLE );
+            G2Debug.Require( sequenceEditor.Selection.Type != SelectionType.Node );
+            G2Debug.Require( sequenceEditor.Selection.Type != SelectionType.Handle );
 
             IEnumerable<ItemBase> items = sequenceEditor.Selection.TrackItems.Cast<ItemBase>();
 
@@ -393,7 +393,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
             // Don't compare with the data of entities that are being cut.
             List<EntityData> filteredEntityData;
-            if( copyMethod == CopyMethod.CUT )
+            if( copyMethod == CopyMethod.Cut )
             {
                 filteredEntityData = new List<EntityData>();
                 foreach( EntityData entityData in entityDataList )

@@ -13,7 +13,7 @@ using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.Editor.Workspace;
-using RENNOTIX.Tools.EntityModel.EntitySceneData;
+using static RENNOTIX.Tools.EntityModel.EntitySceneData;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.SequenceEditorControl;
@@ -218,6 +218,21 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 			return SequenceEditorViewActions.Actions.HandleShortcut(keys);
 		}
 
+		public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+		{
+			return HandleShortcutKey(keys);
+		}
+
+		public bool HandleShortcutKeyUp(Keys keys)
+		{
+			return false;
+		}
+
+		public KeyboardShortcutScopeEventType SupportedEvents
+		{
+			get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+		}
+
 		private void OnTrackItemChanged(ISequence sequence, ITrackItem item)
 		{
 			this.sequenceEditor.Invalidate();
@@ -323,7 +338,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
         private void SceneOnHierarchyChanged(HierarchyChangeType changeType, RENNOTIX.Tools.Editor.Model.Entity oldParent, RENNOTIX.Tools.Editor.Model.Entity newParent, IEnumerable<RENNOTIX.Tools.Editor.Model.Entity> entities)
         {
             // Deleting the shown sequence, or any of its ancestors, closes it in this view.
-            if (changeType == HierarchyChangeType.Delete && CurrentSequenceEntity != null && entities.Any(CurrentSequenceEntity.IsSelfOrDescendantOf))
+            if (changeType == HierarchyChangeType.Remove && CurrentSequenceEntity != null && entities.Any(CurrentSequenceEntity.IsSelfOrDescendantOf))
             {
                 CurrentSequenceEntity = null;
             }
@@ -560,7 +575,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
 			switch (selection.Type)
 			{
-				case SelectionType.Handles:
+				case SelectionType.Handle:
 					var time = selection.HeadHandle.Time;
 					// Edits apply only when exactly one handle is selected and the value actually
 					// differs. That avoids creating empty commands.
@@ -586,7 +601,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 					}
 					break;
 
-				case SelectionType.TrackItems:
+				case SelectionType.Item:
 					var startTime = selection.HeadTrackItem.Start;
 					if (selection.TrackItems.Count() == 1 && startTime != userInputTime)
 					{
@@ -635,7 +650,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
 			switch (selection.Type)
 			{
-				case SelectionType.Handles:
+				case SelectionType.Handle:
 					var handle = selection.HeadHandle.Value;
 					if (selection.Handles.Count() == 1 && handle != userInputValue)
 					{
@@ -657,7 +672,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 					}
 					break;
 
-				case SelectionType.TrackItems:
+				case SelectionType.Item:
 					var duration = selection.HeadTrackItem.Length;
 					if (selection.TrackItems.Count() == 1 && duration != userInputValue)
 					{
@@ -733,11 +748,11 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 				Selection selection = this.sequenceEditor.Selection;
 				switch (selection.Type)
 				{
-					case SelectionType.None:
+					case SelectionType.Empty:
 						sb.Append("None.");
 						break;
 
-					case SelectionType.Handles:
+					case SelectionType.Handle:
 						sb.Append("(Handles)");
 						foreach (var selectedHandle in selection.Handles)
 						{
@@ -745,7 +760,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 						}
 						break;
 
-					case SelectionType.TrackItems:
+					case SelectionType.Item:
 						sb.Append("(Items)");
 						foreach (var selectedTrackItem in selection.TrackItems)
 						{
@@ -753,7 +768,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 						}
 						break;
 
-					case SelectionType.Nodes:
+					case SelectionType.Node:
 						if (selection.HeadNode is ITrack)
 						{
 							sb.Append("(Tracks)");
@@ -788,7 +803,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 					double value = 0f;
 					switch (this.SequenceEditor.Selection.Type)
 					{
-						case SelectionType.Handles:
+						case SelectionType.Handle:
 							if (this.SequenceEditor.Selection.Handles.Count() == 1)
 							{
 								value = this.SequenceEditor.Selection.HeadHandle.Time;
@@ -796,7 +811,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 							}
 							break;
 
-						case SelectionType.TrackItems:
+						case SelectionType.Item:
 							if (this.SequenceEditor.Selection.TrackItems.Count() == 1)
 							{
 								value = this.SequenceEditor.Selection.HeadTrackItem.Start;
@@ -824,12 +839,12 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
 			        switch (this.SequenceEditor.Selection.Type)
 			        {
-			            case SelectionType.None:
-			            case SelectionType.Nodes:
+			            case SelectionType.Empty:
+			            case SelectionType.Node:
                             durationValueLabel.Text = "n/a";
 			                break;
 
-			            case SelectionType.Handles:
+			            case SelectionType.Handle:
                             durationValueLabel.Text = "Value:";
 			                if (this.SequenceEditor.Selection.Handles.Count() == 1)
 			                {
@@ -844,7 +859,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 			                durationValueNumericUpDownIsShowingTime = false;
 			                break;
 
-			            case SelectionType.TrackItems:
+			            case SelectionType.Item:
                             durationValueLabel.Text = "Duration:";
 			                if (this.SequenceEditor.Selection.TrackItems.Count() == 1)
 			                {
@@ -888,8 +903,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 					// timecode step by whole units.
 					numericUpDown.SmallChange = (decimal) this.sequenceEditor.Time.SnapStep;
 					break;
-				case TimeUnit.Frames:
-				case TimeUnit.Timecode:
+				case TimeUnit.Frames25FPS:
+				case TimeUnit.Frames30FPS:
 					numericUpDown.DecimalPlaces = 0;
 					numericUpDown.SmallChange = 1;
 					break;

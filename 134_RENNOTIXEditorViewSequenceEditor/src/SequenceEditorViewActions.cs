@@ -60,7 +60,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 			var itemSelected = new ItemSelectedCondition<ITrackItem>(sequenceEditor.Selection);
 
 			var soundEditorState = SequenceEditorStateCondition.Allow(sequenceEditor,
-				SequenceControlState.ENABLED);
+				new[] { SequenceControlState.Idle });
 			var itemSelectedAndSound = CompoundCondition.AND(soundEditorState, itemSelected);
 
 			// Paste is enabled when either a track item or a track is selected, whereas copy and
@@ -425,9 +425,9 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
 			var question = new DialogQuestion(questionCaption, questionText, possibleAnswers, defaultAnswer);
 			var result = Dialog.Ask(question);
-			// Only DialogResult.Ok counts as agreement; any other result is treated as "do not
+			// Only the first answer counts as agreement; any other result is treated as "do not
 			// add".
-			if (result != DialogResult.Ok)
+			if (result != 0)
 			{
 				return false;
 			}
@@ -504,7 +504,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 			if (SelectedSequence.HasCameraTrack())
 			{
 				engineService.Master.GameOutputEnabledWhileNotStopped = true;
-				engineService.Master.PlayMode = PlayMode.AllowOutputFocus;
+				engineService.Master.PlayMode = PlayMode.Stopped;
 			}
 
 			if (sequencePlayer.IsPlaying)
@@ -538,6 +538,49 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 		private static void Toggle2DAudio()
 		{
 			sequencePlayer.Force2DSounds = !sequencePlayer.Force2DSounds;
+		}
+
+		/// <summary>
+		/// Writes the audio items of the selected sequence that fall in its play range to a SubRip
+		/// (.srt) file chosen by the user: one entry per item, timed relative to the play start and
+		/// showing the item's text.
+		/// </summary>
+		private static void ExportSubtitles()
+		{
+			var sequence = SelectedSequence;
+			double playStart = sequence.PlayStart;
+			double playEnd = sequence.PlayEnd();
+			var items = sequence.GetSubNodesRecursive().OfType<AudioTrackWrapper>()
+				.SelectMany(track => track.Items)
+				.Where(item => item.Start < playEnd && item.Start + item.Length > playStart)
+				.OrderBy(item => item.Start)
+				.ToList();
+
+			using (var saveDialog = new SaveFileDialog { Filter = "SubRip subtitles (*.srt)|*.srt", FileName = sequence.Name + ".srt" })
+			{
+				if (saveDialog.ShowDialog(sequenceEditor) != System.Windows.Forms.DialogResult.OK)
+				{
+					return;
+				}
+
+				var text = new System.Text.StringBuilder();
+				for (int i = 0; i < items.Count; ++i)
+				{
+					double start = Math.Max(items[i].Start, playStart) - playStart;
+					double end = Math.Min(items[i].Start + items[i].Length, playEnd) - playStart;
+					text.AppendLine((i + 1).ToString());
+					text.AppendLine(FormatSubtitleTime(start) + " --> " + FormatSubtitleTime(end));
+					text.AppendLine(items[i].DisplayText);
+					text.AppendLine();
+				}
+				System.IO.File.WriteAllText(saveDialog.FileName, text.ToString());
+			}
+		}
+
+		private static string FormatSubtitleTime(double seconds)
+		{
+			var time = TimeSpan.FromMilliseconds(Math.Round(seconds * 1000));
+			return string.Format("{0:00}:{1:00}:{2:00},{3:000}", (int)time.TotalHours, time.Minutes, time.Seconds, time.Milliseconds);
 		}
 
 		private static void StartStopExportAudio()
@@ -599,13 +642,13 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 		{
 			switch (timeUnit)
 			{
-			case TimeUnit.SECOND:
+			case TimeUnit.Seconds:
 				return 1;
 
-			case TimeUnit.FRAME_25FPS:
+			case TimeUnit.Frames25FPS:
 				return 1.0 / 25;
 
-			case TimeUnit.FRAME_30FPS:
+			case TimeUnit.Frames30FPS:
 				return 1.0 / 30;
 			}
 			// An unhandled unit gives a step of 0, so stepping forward or backward leaves the time

@@ -256,7 +256,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
     {
       // Leaving any mode other than play testing pushes the player's current preview state back to
       // the engine again.
-      if (currentPlayMode != EditorPlayMode.PlayTesting)
+      if (currentPlayMode != EditorPlayMode.Playing)
       {
         // If there is no player, IsPreviewing is false, so preview is turned off.
         EnablePreview(IsPreviewing);

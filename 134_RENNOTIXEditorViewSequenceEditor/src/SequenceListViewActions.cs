@@ -54,22 +54,22 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             // Register Actions
             var resources = new ComponentResourceManager(typeof(SequenceListView));
             var createSequence = new DelegateAction(
-                id: SEQUENCE_LISTVIEW_CREATE_ID,
-                title: "Create new Sequence...",
+                qualifiedName: SEQUENCE_LISTVIEW_CREATE_ID,
+                displayName: "Create new Sequence...",
                 group: toolbarGroup,
                 condition: /* always */ null,
-                action: CreateSequence)
+                wrappedAction: CreateSequence)
             {
                 Image = (Image)resources.GetObject("mTSCreateSequence.Image"),
                 IsUserOperationStackAction = false,
             };
 
             var deleteSequence = new DelegateAction(
-                id: SEQUENCE_LISTVIEW_DELETE_ID,
-                title: "Delete Selected Sequence",
+                qualifiedName: SEQUENCE_LISTVIEW_DELETE_ID,
+                displayName: "Delete Selected Sequence",
                 group: toolbarGroup,
                 condition: new SequenceEntitySelectedCondition(),
-                action: DeleteSequence)
+                wrappedAction: DeleteSequence)
             {
                 Image = (Image)resources.GetObject("mTSDeleteSequence.Image"),
                 Shortcut = Keys.Delete,

@@ -42,7 +42,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             {
                 IEngineService engineService = ServiceManager.Instance.GetServiceInstance<IEngineService>();
                 // Preview is only enabled while the editor is in Edit mode.
-                IsPreviewing = (engineService.PlayMode == EditorPlayMode.Edit);
+                IsPreviewing = (engineService.PlayMode == EditorPlayMode.Stopped);
 
                 UpdateForce2DSoundState(force2DSounds);
             }
@@ -346,7 +346,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             IEngineService engineService = ServiceManager.Instance.GetServiceInstance<IEngineService>();
             if (engineService.IsConnected)
             {
-                engineService.SequenceSetPreviewPlayState(((SequenceEntityWrapper)sequence).EntityInstance.ID, playState);
+                engineService.SequenceSetPreviewPlayState(((SequenceEntityWrapper)sequence).EntityInstance.ID, (SequencePreviewState)playState);
             }
         }
 

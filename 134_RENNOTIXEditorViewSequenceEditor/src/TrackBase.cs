@@ -116,7 +116,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             // Add other commands
             switch (hitTestInfo.Area)
             {
-                case HitTestArea.TrackLHSGap:
+                case HitTestArea.TitleAreaIndent:
                     commands.Add(new ToolStripMenuItem((Enabled ? "Disable" : "Enable") + " this track", Properties.Resources.deny, (param0, param1) =>
                         {
                             Enabled = !Enabled;
@@ -129,7 +129,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
                         }));
                     break;
                 default:
-                    if (hitTestInfo.Area == HitTestArea.ItemArea)
+                    if (hitTestInfo.Area == HitTestArea.TrackItem)
                     {
                         var itemCommands = GetItemsContextCommands(editor, hitTestInfo);
                         commands.AddRange(itemCommands);

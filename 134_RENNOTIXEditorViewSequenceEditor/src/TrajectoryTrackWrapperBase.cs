@@ -6,7 +6,7 @@ using RENNOTIX.Editor.Services;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.Connection.RemoteCallManager;
+using static RENNOTIX.Tools.Connection.RemoteCallManager;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.G2Utility;
@@ -74,7 +74,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
             // The keep-value toggle is offered only when the tail of the track is hit, because
             // that is where the end text is drawn.
-            if (hitTestInfo.Area == HitTestArea.TrackTail)
+            if (hitTestInfo.Area == HitTestArea.TrackBackground)
             {
                 // Command for End properties.
                 ToolStripMenuItem commandKeepEndValue = new ToolStripMenuItem("Keep Value After End", null,
@@ -82,7 +82,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
                     {
                         // Check entity constraints.
                         var changeEntityResult = EntityConstraints.CheckChangeEntitiesConstraint(new[] { EntityInstance });
-                        changeEntityResult = G2Utility.DisposableSingleton<Workspace>.Instance.CurrentDocument.TryEnsureModifiableWithDialogOnError(changeEntityResult);
+                        changeEntityResult = DisposableSingleton<Workspace>.Instance.CurrentDocument.TryEnsureModifiableWithDialogOnError(changeEntityResult);
                         // A refused change leaves the property untouched and the menu closes
                         // without effect; the dialog has already told the user why.
                         if (!changeEntityResult.IsAllowed)

@@ -22,6 +22,13 @@ namespace RENNOTIX.Tools.Editor.Model
 
         public Color Color { get; set; }
 
+        /// <summary>
+        /// Header colors of the category's entities in the graph view; Empty keeps the default.
+        /// </summary>
+        public Color GraphViewHeaderColor { get; set; }
+
+        public Color GraphViewHeaderTextColor { get; set; }
+
         public Image Icon { get; set; }
 
         /// <summary>

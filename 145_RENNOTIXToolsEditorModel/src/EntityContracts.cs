@@ -31,6 +31,28 @@ namespace RENNOTIX.Tools.Editor.Model
 		}
 
 		/// <summary>
+		/// "Entity" and the contract X of every interface ZXEntity supported by an entity type loaded so far.
+		/// </summary>
+		public static IEnumerable<string> GetKnownContracts()
+		{
+			var contracts = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { EntityContractUtil.EntityContract };
+			foreach (EntityType entityType in EntityTypeManager.Instance.LoadedEntityTypes.Where(type => type != null))
+				foreach (string type in entityType.SupportedTypes)
+					if (type.Length > "ZEntity".Length && type.StartsWith("Z") && type.EndsWith("Entity"))
+						contracts.Add(type.Substring(1, type.Length - "ZEntity".Length));
+			return contracts;
+		}
+
+		/// <summary>
+		/// The loaded entity type of the contract's interface ZXEntity, or null when none is loaded.
+		/// </summary>
+		public static EntityType GetContract(string contract)
+		{
+			string interfaceName = EntityContractUtil.GetContractInterface(contract);
+			return EntityTypeManager.Instance.LoadedEntityTypes.FirstOrDefault(type => type != null && string.Equals(type.TypeName, interfaceName, StringComparison.OrdinalIgnoreCase));
+		}
+
+		/// <summary>
 		/// The C++ types an entity must support to uphold the contract.
 		/// </summary>
 		public static ICollection<string> TypesSupportedByContract(string contract)

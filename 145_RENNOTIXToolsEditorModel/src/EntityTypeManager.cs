@@ -31,6 +31,12 @@ namespace RENNOTIX.Tools.Editor.Model
 		{
 		}
 
+		// The entity types loaded so far.
+		internal List<EntityType> LoadedEntityTypes
+		{
+			get { lock (lockObj) return new List<EntityType>(entityTypeMap.Values); }
+		}
+
 
 		// Loads all listed entity types.
 		public Dictionary<ResourceID, EntityType> LoadEntityTypes(Set<ResourceID> ids)

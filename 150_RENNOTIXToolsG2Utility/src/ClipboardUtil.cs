@@ -29,6 +29,51 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 
 		/// <summary>
+		/// Puts a typed entry on the clipboard together with its text form; false when the clipboard
+		/// could not be opened.
+		/// </summary>
+		public static bool SafeSetData(IWin32Window owner, ClipboardData data, string text, bool copy = true)
+		{
+			DataObject dataObject = new DataObject();
+			dataObject.SetData(typeof(ClipboardData).FullName, data);
+			dataObject.SetData(DataFormats.Text, text);
+			return SafeSetDataObject(owner, dataObject, copy);
+		}
+
+		/// <summary>
+		/// The clipboard's data in the given format, or null when it holds none or could not be read.
+		/// </summary>
+		public static object SafeGetData(IWin32Window owner, string format)
+		{
+			try
+			{
+				return Clipboard.GetData(format);
+			}
+			catch (ExternalException ex)
+			{
+				MessageBox.Show(owner, "The clipboard could not be read: " + ex.Message, "Clipboard", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return null;
+			}
+		}
+
+		/// <summary>
+		/// Empties the clipboard; false when it could not be opened.
+		/// </summary>
+		public static bool SafeClear(IWin32Window owner)
+		{
+			try
+			{
+				Clipboard.Clear();
+				return true;
+			}
+			catch (ExternalException ex)
+			{
+				MessageBox.Show(owner, "The clipboard could not be cleared: " + ex.Message, "Clipboard", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				return false;
+			}
+		}
+
+		/// <summary>
 		/// Puts text on the clipboard; false when the clipboard could not be opened.
 		/// </summary>
 		public static bool SafeSetText(this IWin32Window owner, string text)

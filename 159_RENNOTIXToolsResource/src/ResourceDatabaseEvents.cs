@@ -3,12 +3,13 @@ using RENNOTIX.Tools.G2Utility;
 namespace RENNOTIX.Tools.Resource
 {
     /// <summary>
-    /// Values start at 1, so a default zero value is neither Added nor Removed.
+    /// Values start at 1, so a default zero value is neither Added, Removed nor Modified.
     /// </summary>
     public enum ResourceChange
     {
         Added = 1,
         Removed = 2,
+        Modified = 3,
     }
 
     /// <summary>

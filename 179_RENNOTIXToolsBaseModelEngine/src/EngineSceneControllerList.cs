@@ -258,6 +258,16 @@ namespace RENNOTIX.ToolsBase.Model.Engine
             foreach (var scene in Scenes) scene.SequenceSetPreviewTime(sequenceEntity, newTime, dueToLoop);
         }
 
+        public void SequenceSetForce2DSounds(EntityID sequenceEntity, bool enable)
+        {
+            foreach (var scene in Scenes) scene.SequenceSetForce2DSounds(sequenceEntity, enable);
+        }
+
+        public void SequenceSetPreviewPlayState(EntityID sequenceEntity, RENNOTIX.Editor.Services.SequencePreviewState state)
+        {
+            foreach (var scene in Scenes) scene.SequenceSetPreviewPlayState(sequenceEntity, state);
+        }
+
         public void SetProgressUnlock(EntityReference s, bool bOnlineOverride, bool bUnlocked)
         {
             foreach (var scene in Scenes) scene.SetProgressUnlock(s, bOnlineOverride, bUnlocked);

@@ -20,7 +20,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
         /// Default constructor.
         /// </summary>
         public AspectsPropertyEditor()
-            : base(Editing.HasFlyOutAndInlineProperty, TextualPropertyEditor.Alignment.Left, null, null)
+            : base(Editing.Writable, TextualPropertyEditor.Alignment.Left, null, null)
         {
             // The text is display only; aspects change through drag and drop or the external
             // dialog, so ConvertStringToValue is never reached.

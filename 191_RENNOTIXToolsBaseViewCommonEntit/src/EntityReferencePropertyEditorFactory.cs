@@ -66,8 +66,8 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
 		public IPropertyEditorControl CreateInlinePropertyEditor()
 		{
 			var editor = new TextualPropertyEditorWithDragAndDrop(
-				TextualPropertyEditor.Editing.Disabled,
-				TextualPropertyEditor.Alignment.Front,
+				TextualPropertyEditor.Editing.Readonly,
+				TextualPropertyEditor.Alignment.Left,
 				ConvertReferenceArrayToString,
 				null,
 				OnDragOver,

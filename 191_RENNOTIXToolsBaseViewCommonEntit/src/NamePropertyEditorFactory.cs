@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.ToolsBase.Controls.PropertyGrid;
 using RENNOTIX.ToolsBase.Model.PropertyGrid;
 
 namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors

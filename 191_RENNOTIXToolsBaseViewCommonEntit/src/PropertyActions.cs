@@ -17,7 +17,6 @@ using RENNOTIX.ToolsBase.Model.PropertyGrid;
 using RENNOTIX.ToolsBase.Controls.PropertyEditors;
 using RENNOTIX.ToolsBase.Controls.PropertyEditors.EditTypes;
 using RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.Constraints;
-using RENNOTIX.ToolsBase.Model.Types;
 
 namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
 {
@@ -208,7 +207,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
           return;
         }
 
-        if(!Util.ValidatePropertyName(dialog.NameField))
+        if(!RENNOTIX.Tools.EntityModel.Util.ValidatePropertyName(dialog.NameField))
         {
           Dialog.ShowError("Unable to create exposed property" + "\n" + "The name is illegal");
           continue;

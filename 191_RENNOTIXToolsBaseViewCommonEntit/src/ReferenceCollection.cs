@@ -8,7 +8,6 @@ using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Constraints;
-using RENNOTIX.Tools.Editor.Workspace.Documents;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Selection;

@@ -381,7 +381,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
                 case EntitySceneData.HierarchyChangeType.Add:
                     AddNewNodes( newParent, entityList );
                     break;
-                case EntitySceneData.HierarchyChangeType.Delete:
+                case EntitySceneData.HierarchyChangeType.Remove:
                     // The view closes when the collection reports the deleted entities as
                     // ancestors of what it edits.
                     if ( propertyValueCollection.AreEntityAncestors( entityList ) )

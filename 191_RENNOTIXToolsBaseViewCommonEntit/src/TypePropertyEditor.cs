@@ -8,7 +8,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
 	internal sealed class TypePropertyEditor : TextualPropertyEditor, INeedsUpdateSuppression, IPropertyCopyPaste
 	{
 		public TypePropertyEditor()
-			: base(Editing.Manual, Alignment.Right)
+			: base(Editing.Writable, Alignment.Right)
 		{
 		}
 

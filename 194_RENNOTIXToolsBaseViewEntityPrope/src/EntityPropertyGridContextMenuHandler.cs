@@ -111,7 +111,7 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
                     {
                         // For a single id, the value of GetFirstType is collected rather than the
                         // id itself.
-                        resourceIds.Add(resourceIdValue.GetFirstType());
+                        resourceIds.Add(AspectUtil.GetFirstType(resourceIdValue));
                     }
                     else if (resourceListValue != null)
                     {

@@ -611,6 +611,47 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
 				}
 				return false;
 			}
+
+			public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+			{
+				return HandleShortcutKey(keys);
+			}
+
+			public bool HandleShortcutKeyUp(Keys keys)
+			{
+				return false;
+			}
+
+			public KeyboardShortcutScopeEventType SupportedEvents
+			{
+				get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+			}
+
+			/// <summary>
+			/// Raised on a left click with Alt held, for the node under the mouse (null if none).
+			/// </summary>
+			public event TreeNodeEventHandler AltClickedNode;
+
+			/// <summary>
+			/// Reads every node's values again and repaints, so the column shows current values.
+			/// </summary>
+			public void RefreshColumn(ValueColumn column)
+			{
+				foreach (TreeNode node in TreeNodes.SelectMany(node => node.SubTree))
+				{
+					node.UpdateValues();
+				}
+				Invalidate(true);
+			}
+
+			protected override void OnMouseDown(MouseEventArgs e)
+			{
+				base.OnMouseDown(e);
+				if (e.Button == MouseButtons.Left && (ModifierKeys & Keys.Alt) == Keys.Alt && AltClickedNode != null)
+				{
+					AltClickedNode(this, MouseOverNode);
+				}
+			}
 		}
 
 		private bool settingsLoaded;
@@ -1782,7 +1823,7 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
 
 		#region GridControl DragDrop Events
 
-		private static void gridControl_TreeNodeStartDrag(ValueEditorControl sender, TreeNodeStartDragEventArgs e)
+		private void gridControl_TreeNodeStartDrag(ValueEditorControl sender, TreeNodeStartDragEventArgs e)
 		{
 			var prop = (EntityPropertyWrapper) e.Node.Data;
 			// Dragging is allowed only for items of an array wrapper with at least two items,

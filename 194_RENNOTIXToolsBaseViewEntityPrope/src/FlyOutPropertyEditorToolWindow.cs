@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using RENNOTIX.Editor.Controls.Common.ValueEditor;
 using RENNOTIX.Editor.EntityCommands;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Editor.Model;
@@ -58,7 +57,7 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
             this.FormBorderStyle = allowResize ? FormBorderStyle.FixedToolWindow : FormBorderStyle.SizableToolWindow;
 
             manager.TargetEntitiesChanged += manager_TargetEntitiesChanged;
-            manager.Wrappers.CollectionChanged += manager_WrapperCollectionChanged;
+            ((System.Collections.Specialized.INotifyCollectionChanged)manager.Wrappers).CollectionChanged += manager_WrapperCollectionChanged;
 
             // Only Dispose(true) removes the window from this list again.
             activeWindows.Add(this);
@@ -299,7 +298,7 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
                 if (this.Manager != null)
                 {
                     this.Manager.TargetEntitiesChanged -= this.manager_TargetEntitiesChanged;
-                    this.Manager.Wrappers.CollectionChanged -= this.manager_WrapperCollectionChanged;
+                    ((System.Collections.Specialized.INotifyCollectionChanged)this.Manager.Wrappers).CollectionChanged -= this.manager_WrapperCollectionChanged;
                     this.Manager.Dispose();
                     this.Manager = null;
                 }

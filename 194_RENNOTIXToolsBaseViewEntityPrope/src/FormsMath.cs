@@ -87,6 +87,11 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
             return new Size(a.Width - b.Width, a.Height - b.Height);
         }
 
+        private static int Clamp(this int a, int min, int max)
+        {
+            return G2Math.Clamp(a, min, max);
+        }
+
         /// <summary>
         /// Clamps the point to the range defined by the two extremum points.
         /// </summary>

@@ -51,7 +51,7 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
             this.externalEditorButton.Name = "externalEditorButton";
             this.externalEditorButton.Rounding = 0;
             this.externalEditorButton.Size = new System.Drawing.Size(21, DEFAULT_HEIGHT);
-            this.externalEditorButton.Style = TelmeVex.TelmeVextyle.Office2003Style;
+            this.externalEditorButton.Style = TelmeVex.TelmeVextyle.Flat;
             this.externalEditorButton.TabIndex = 2;
             this.externalEditorButton.TabStop = false;
             this.externalEditorButton.Text = "...";
@@ -65,7 +65,7 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
             this.flyOutButton.Name = "flyOutButton";
             this.flyOutButton.Rounding = 0;
             this.flyOutButton.Size = new System.Drawing.Size(21, DEFAULT_HEIGHT);
-            this.flyOutButton.Style = TelmeVex.TelmeVextyle.Office2003Style;
+            this.flyOutButton.Style = TelmeVex.TelmeVextyle.Flat;
             this.flyOutButton.TabIndex = 1;
             this.flyOutButton.TabStop = false;
             this.flyOutButton.Text = "^";

@@ -242,9 +242,9 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
             {
                 switch (drawableEditor.ImageClickBehavior)
                 {
-                    case PropertyImageClickBehavior.None:
+                    case PropertyImageClickBehavior.DoNothing:
                         break;
-                    case PropertyImageClickBehavior.ExternalViewer:
+                    case PropertyImageClickBehavior.InvokeExternalEditor:
                         // Acts only when the user could click the button themselves.
                         if (this.externalEditorButton.Visible && this.externalEditorButton.Enabled)
                         {

@@ -1,4 +1,7 @@
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
+using System.Threading;
 using System.Xml;
 using NUnit.Framework;
 using Tests.EntityModel;
@@ -12,7 +15,8 @@ namespace Tests.UpgradeSceneVersions
 		[Test]
 		public void UpgradeWritesTheCurrentVersionBesideAnOldScene()
 		{
-			// The program's ResourceDatabase starts the resource server (part 221) when none answers.
+			// The program talks to a resource server (part 221) of the project; one it spawned itself
+			// would keep the output pipe open, so the test starts it on a port of its own.
 			Assume.That(File.Exists(ResourceProgramRunner.BinPath("resourceserver.exe")), "resourceserver.exe is not built");
 			string project = ResourceProgramRunner.CopyExampleProject();
 			try
@@ -23,8 +27,26 @@ namespace Tests.UpgradeSceneVersions
 				Directory.CreateDirectory(Path.Combine(project, "G2Dist"));
 				File.Copy(ResourceProgramRunner.BinPath("G2Dist/EntitySceneVersion123.xsd"), Path.Combine(project, "G2Dist", "EntitySceneVersion123.xsd"));
 
+				string config = Path.Combine(project, "resource-config.ini");
+				File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15195").Replace("15124", "15196"));
+				string projectOption = "-ao ProjectPath \"" + project + "\" ";
 				string output;
-				int exitCode = ResourceProgramRunner.Run("UpgradeSceneVersions.exe", "-ao ProjectPath \"" + project + "\" findlowestversion upgrade", out output);
+				int exitCode;
+				var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption) { UseShellExecute = false };
+				using (Process server = Process.Start(info))
+				{
+					try
+					{
+						for (int attempt = 0; attempt < 240 && !Listening(15195); attempt++)
+							Thread.Sleep(250);
+						exitCode = ResourceProgramRunner.Run("UpgradeSceneVersions.exe", projectOption + "findlowestversion upgrade", out output);
+					}
+					finally
+					{
+						if (!server.HasExited)
+							server.Kill();
+					}
+				}
 				Assert.AreEqual(0, exitCode, output);
 				StringAssert.Contains("Lowest file version of entity files is 99", output);
 
@@ -36,6 +58,19 @@ namespace Tests.UpgradeSceneVersions
 			finally
 			{
 				Directory.Delete(project, true);
+			}
+		}
+
+		static bool Listening(int port)
+		{
+			try
+			{
+				using (new TcpClient("127.0.0.1", port))
+					return true;
+			}
+			catch (SocketException)
+			{
+				return false;
 			}
 		}
 

@@ -40,6 +40,8 @@ namespace Tests.EditorModel
 
 		static void StartApplication()
 		{
+			// No resource server is spawned for the temporary project: one would outlive the domain.
+			RENNOTIX.Tools.Resource.ResourceDatabase.DefaultConnectBehavior = RENNOTIX.Tools.Resource.ResourceDatabase.ConnectBehavior.OnlyAcceptIncomingConnections;
 			new G2Application(new[] { "-ao", "ProjectPath", Project }, "Tests", false, false, false);
 		}
 	}

@@ -20,19 +20,19 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler.CellViewerManagers
         {
             // These keys are LoadState values. The UI shows "Loading..." and "Updating..." with an
             // ellipsis because they are transient states.
-            names[LoadState.NOT_LOADED] = "Not loaded";
-            names[LoadState.LOADING]    = "Loading...";
-            names[LoadState.UPDATING]   = "Updating...";
-            names[LoadState.FAILED]     = "Failed";
-            names[LoadState.LOADED]     = "Loaded";
+            names[LoadState.NotLoaded] = "Not loaded";
+            names[LoadState.Loading]    = "Loading...";
+            names[LoadState.Updating]   = "Updating...";
+            names[LoadState.Failed]     = "Failed";
+            names[LoadState.Loaded]     = "Loaded";
 
             // Magenta is the colour key made transparent in these icons. The loaded icon below is
             // used without that step.
-            images[LoadState.NOT_LOADED] = MakeTransparent(Properties.Resources.LoadState_NotLoaded, System.Drawing.Color.Magenta);
-            images[LoadState.LOADING]    = MakeTransparent(Properties.Resources.LoadState_Loading,    System.Drawing.Color.Magenta);
-            images[LoadState.UPDATING]   = MakeTransparent(Properties.Resources.LoadState_Updating,   System.Drawing.Color.Magenta);
-            images[LoadState.LOADED]     = Properties.Resources.LoadState_Loaded2;
-            images[LoadState.FAILED]     = MakeTransparent(Properties.Resources.LoadState_Failed,     System.Drawing.Color.Magenta);
+            images[LoadState.NotLoaded] = MakeTransparent(Properties.Resources.LoadState_NotLoaded, System.Drawing.Color.Magenta);
+            images[LoadState.Loading]    = MakeTransparent(Properties.Resources.LoadState_Loading,    System.Drawing.Color.Magenta);
+            images[LoadState.Updating]   = MakeTransparent(Properties.Resources.LoadState_Updating,   System.Drawing.Color.Magenta);
+            images[LoadState.Loaded]     = Properties.Resources.LoadState_Loaded2;
+            images[LoadState.Failed]     = MakeTransparent(Properties.Resources.LoadState_Failed,     System.Drawing.Color.Magenta);
 
             // The state icon is drawn to the left of the text.
             ImageArea = ImageArea.Left;

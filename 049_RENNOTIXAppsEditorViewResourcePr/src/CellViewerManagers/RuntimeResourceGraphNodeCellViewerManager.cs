@@ -130,11 +130,11 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler.CellViewerManagers
                 // Text lookup is also where the cell's fore colour is set, because it runs for
                 // every cell that is drawn.
                 DataRow row = (DataRow)((Cell)(DataCell)gridElement).ParentRow;
-                IRuntimeResourceGraphNode oldNode = RuntimeResourceGrid.GetRowGraphNode(row, DataVersion.Main);
-                IRuntimeResourceGraphNode newNode = RuntimeResourceGrid.GetRowGraphNode(row, DataVersion.PreviousVersion);
+                IRuntimeResourceGraphNode oldNode = RuntimeResourceGrid.GetRowGraphNode(row, DataVersion.Old);
+                IRuntimeResourceGraphNode newNode = RuntimeResourceGrid.GetRowGraphNode(row, DataVersion.New);
                 
                 Color brightColor = SystemColors.ControlText;
-                // A node present only in Main is shown red. A node present only in PreviousVersion
+                // A node present only in Old is shown red. A node present only in New
                 // is shown green. All other nodes keep the normal text colour.
                 if (view.IsShowingDiff)
                 {

@@ -23,7 +23,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler.CellViewerManagers
         {
             // Every owner registered with the factory gets a name and an icon. An owner that is
             // not registered gets no entry.
-            foreach (var owner in Singleton<RuntimeResourceOwnerFactory>.Instance.All)
+            foreach (var owner in Singleton<RuntimeResourceOwnerFactory>.Instance.Owners)
             {
                 names[owner.ID] = owner.Name;
                 images[owner.ID] = Singleton<IconMap>.Instance[owner.ID];

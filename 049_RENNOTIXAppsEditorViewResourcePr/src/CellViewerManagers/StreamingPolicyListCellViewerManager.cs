@@ -45,17 +45,17 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler.CellViewerManagers
 
         static StreamingPolicyListCellViewerManager()
         {
-            names[StreamingPolicy.NON_STREAMABLE]       = "Non-streamable";
-            names[StreamingPolicy.STREAMABLE]           = "Streamable";
-            names[StreamingPolicy.ENTITY_TYPE]          = "Entity type";
-            names[StreamingPolicy.MEDIA_STREAMABLE]     = "Media streamable";
-            names[StreamingPolicy.ON_DEMAND_STREAMABLE] = "On-demand streamable";
+            names[StreamingPolicy.NonStreamable]       = "Non-streamable";
+            names[StreamingPolicy.Streamable]           = "Streamable";
+            names[StreamingPolicy.EntityType]          = "Entity type";
+            names[StreamingPolicy.MediaStreamable]     = "Media streamable";
+            names[StreamingPolicy.OnDemandStreamable] = "On-demand streamable";
 
-            images[StreamingPolicy.NON_STREAMABLE]       = Properties.Resources.StreamingPolicy_NonStreamable;
-            images[StreamingPolicy.STREAMABLE]           = Properties.Resources.StreamingPolicy_Streamable;
-            images[StreamingPolicy.ENTITY_TYPE]          = Properties.Resources.StreamingPolicy_EntityType;
-            images[StreamingPolicy.MEDIA_STREAMABLE]     = Properties.Resources.StreamingPolicy_MediaStreamable;
-            images[StreamingPolicy.ON_DEMAND_STREAMABLE] = Properties.Resources.StreamingPolicy_MediaStreamable;
+            images[StreamingPolicy.NonStreamable]       = Properties.Resources.StreamingPolicy_NonStreamable;
+            images[StreamingPolicy.Streamable]           = Properties.Resources.StreamingPolicy_Streamable;
+            images[StreamingPolicy.EntityType]          = Properties.Resources.StreamingPolicy_EntityType;
+            images[StreamingPolicy.MediaStreamable]     = Properties.Resources.StreamingPolicy_MediaStreamable;
+            images[StreamingPolicy.OnDemandStreamable] = Properties.Resources.StreamingPolicy_MediaStreamable;
         }
 
         public StreamingPolicyListCellViewerManager()

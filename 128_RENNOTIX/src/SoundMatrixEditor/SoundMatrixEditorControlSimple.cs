@@ -286,7 +286,7 @@ namespace SoundMatrixEditor
     protected bool GetEnumPropertyValue(Entity ent, string propertyName, EnumType enumType, out int outValue)
     {
       object value = null;
-      if (ent.TryGetPropertyValue(propertyName, ref value))
+      if (ent.TryGetPropertyValue(propertyName, out value))
       {
         var val = value as SerializedValue;
         try
@@ -384,7 +384,7 @@ namespace SoundMatrixEditor
     {
       // Only deletions matter. The entity is cleared when it is among the deleted ones or
       // IsSelfOrDescendantOf one of them.
-      if (changeType == EntitySceneData.HierarchyChangeType.Delete && entity != null)
+      if (changeType == EntitySceneData.HierarchyChangeType.Remove && entity != null)
       {
         if (!entities.Contains(entity) && !entities.Any(en => entity.IsSelfOrDescendantOf(en)))
         {

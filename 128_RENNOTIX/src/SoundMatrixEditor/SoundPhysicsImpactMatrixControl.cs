@@ -124,8 +124,8 @@ namespace SoundMatrixEditor
 			object listenerMaterialObj = null, colliderMaterialObj = null;
 			foreach (Entity entCell in ent.Children)
 			{
-				entCell.TryGetPropertyValue(CellRowPropertyName, ref listenerMaterialObj);
-				entCell.TryGetPropertyValue(CellColPropertyName, ref colliderMaterialObj);
+				entCell.TryGetPropertyValue(CellRowPropertyName, out listenerMaterialObj);
+				entCell.TryGetPropertyValue(CellColPropertyName, out colliderMaterialObj);
 				if (listenerMaterialObj == null || colliderMaterialObj == null)
 				{
 					TraceSink.TraceError("soundphysics", "Cell with property name [{0},{1}] does not exist, do you have an old format of the impact matrix?",
@@ -162,7 +162,7 @@ namespace SoundMatrixEditor
 					continue;
 
 				object o = null;
-				if (entCell.TryGetPropertyValue("m_fColliderWeight", ref o))
+				if (entCell.TryGetPropertyValue("m_fColliderWeight", out o))
 					m_Coeffs[listenerMaterialValue, colliderMaterialValue] = (float)o;
 			}
 		}

@@ -42,9 +42,9 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Constraints
 
             // The one-camera-track rule is checked first and returns at once; the sequence edit
             // check is then skipped.
-            if (ISequenceNodeExtensions.HasCameraTrack(sequenceNode))
+            if (sequenceNode.HasCameraTrack())
 			{				
-				results.Disallow(ConstraintCategory.Error, "A sequence can only have one camera track");
+				results.Disallow(ConstraintCategory.HARD, "A sequence can only have one camera track");
 				return results;
 			}
 
@@ -91,7 +91,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Constraints
                 // is refused rather than skipping it.
                 if (targetEntity == null)
                 {
-                    results.Disallow(ConstraintCategory.Error, "Some target entities could not be found");
+                    results.Disallow(ConstraintCategory.HARD, "Some target entities could not be found");
                     return results;
                 }
 

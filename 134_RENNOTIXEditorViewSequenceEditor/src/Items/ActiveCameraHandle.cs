@@ -34,7 +34,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
     {
       get
       {
-        TrackItemHandleOptions options = TrackItemHandleOptions.IsDraggableCenter;
+        TrackItemHandleOptions options = TrackItemHandleOptions.Clickable;
         return options;
       }
     }

@@ -20,7 +20,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 		public ActiveCameraItem(ITrack track, Entity entity) : base(track, entity)
 		{
 			mEditor = new ActiveCameraEditor(this);
-			Options = TrackItemOptions.Track;
+			Options = TrackItemOptions.None;
 		}
 		#endregion
 		#region Control

@@ -23,7 +23,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         {
             // Resizing is offered only while cropping is on and the length already matches, so
             // each resize keeps SkipFromEnd consistent with the resource.
-            get { return base.Options | (IsCropEnabled && IsLengthCorrect ? TrackItemOptions.Resizable : TrackItemOptions.None); }
+            get { return base.Options | (IsCropEnabled && IsLengthCorrect ? TrackItemOptions.ScaleResizable : TrackItemOptions.None); }
         }
 
         public override string DisplayText

@@ -88,9 +88,9 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         /// </summary>
         public override TrackItemHandleOptions Options {
             get {
-                        return  TrackItemHandleOptions.DeleteWithItem
-                                | TrackItemHandleOptions.DisallowTimeChange
-                                | TrackItemHandleOptions.NotKeyframe;
+                        return  TrackItemHandleOptions.Selectable
+                                | TrackItemHandleOptions.HorizontallyMovable
+                                | TrackItemHandleOptions.HandlesMouseOver;
             }
         }
 

@@ -3,11 +3,8 @@ using RENNOTIX.Tools.SequenceEditorControl;
 using RENNOTIX.Editor.EntityCommands;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Editor.Services;
-using RENNOTIX.Editor.Services.Enums;
-using RENNOTIX.Editor.View.Sequence;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Editor.Model.Errors;
 
 namespace RENNOTIX.Editor.View.SequenceEditor.Items
 {

@@ -41,7 +41,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 				OnEditorDataChanged();
 			}
 
-			Options = TrackItemOptions.Moveable | TrackItemOptions.Resizable | TrackItemOptions.Deletable;
+			Options = TrackItemOptions.ScaleResizable;
 		}
 
 		public override ITrackItemEditor Editor
@@ -57,14 +57,14 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 
 			switch (mode)
 			{
-				case ItemResizeMode.TrimStart:
-				case ItemResizeMode.TrimEnd:
+				case ItemResizeMode.TrimLeft:
+				case ItemResizeMode.TrimRight:
 					TrimResize(newLength, mode);
 					// Keyframes are trimmed and written to the entity before the base resize
 					// changes the length.
 					OnEditorDataChanged();
 					break;
-				case ItemResizeMode.None:
+				case ItemResizeMode.Scale:
 					break;
 				default:
 					G2Debug.Fail("Unsupported resize mode.");
@@ -84,7 +84,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 		{
 			double timeOffset = 0;
 
-			if (mode == ItemResizeMode.TrimStart)
+			if (mode == ItemResizeMode.TrimLeft)
 			{
 				// Trimming the start shifts every keyframe by the length change; shrinking from 4
 				// s to 3 s moves a keyframe at 2.5 s to 1.5 s.
@@ -110,7 +110,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 				}
 			}
 
-			if (mode == ItemResizeMode.TrimStart)
+			if (mode == ItemResizeMode.TrimLeft)
 			{
 				// The first keyframe is pinned back to 0 so the item still defines a value from
 				// its start.

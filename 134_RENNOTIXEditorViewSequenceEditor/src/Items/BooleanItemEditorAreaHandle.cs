@@ -53,8 +53,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
             get
             {
                 TrackItemHandleOptions options = 
-                      TrackItemHandleOptions.AllowClick 
-                    | TrackItemHandleOptions.AllowDoubleClick 
+                      TrackItemHandleOptions.Clickable 
+                    | TrackItemHandleOptions.DoubleClickable 
                     ;
 
                 return options;

@@ -28,10 +28,10 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         {
             get
             {
-                var options = TrackItemHandleOptions.Display | TrackItemHandleOptions.Move;
+                var options = TrackItemHandleOptions.Selectable | TrackItemHandleOptions.HorizontallyMovable;
                 // Only the first point lacks NoKeyFrame.
                 if ( controlPointIndex > 0 )
-                    options |= TrackItemHandleOptions.NoKeyFrame;
+                    options |= TrackItemHandleOptions.Deletable;
                 return options;
             }
         }

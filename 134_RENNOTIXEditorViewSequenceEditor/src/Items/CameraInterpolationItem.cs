@@ -26,7 +26,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         public CameraInterpolationItem(ITrack track, Entity entity)
             : base(track, entity)
         {
-            this.Options = TrackItemOptions.AllowDrag;
+            this.Options = TrackItemOptions.None;
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
     using RENNOTIX.Tools.G2Utility.CurveModel;
     using JetBrains.Annotations;
     using RENNOTIX.Tools.SequenceEditorControl;
-    using RENNOTIX.Tools.SequenceEditorControl.Messages;
 
     /// <summary>
     /// The color item
@@ -37,7 +36,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
             this.UpdateCurveFromProperty();
             this.mEditor = new ColorItemEditor(this, this.mCurve);
             this.mEditor.DataChange += this.OnDataChanged;
-            this.Options = TrackItemOptions.Cut | TrackItemOptions.Copy | TrackItemOptions.Delete;  
+            this.Options = TrackItemOptions.Cutable;  
         }
 
         /// <summary>
@@ -56,14 +55,14 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 
             switch (mode)
             {
-                case ItemResizeMode.ReCut:
-                case ItemResizeMode.ReTime:
+                case ItemResizeMode.TrimRight:
+                case ItemResizeMode.TrimLeft:
                     // curve modified
                     CurveItemUtility.TrimColorCurve(this.mCurve, this.Length, newLength, mode);
                     this.OnDataChanged(this, null);
                     break;
 
-                case ItemResizeMode.RePosition:
+                case ItemResizeMode.Scale:
                     // no curve modify (length was same)
                     break;
 

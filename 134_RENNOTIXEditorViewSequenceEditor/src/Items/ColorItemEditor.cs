@@ -10,7 +10,6 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
     using RENNOTIX.Tools.CommandSystem;
     using System.Windows.Forms;
     using RENNOTIX.Tools.SequenceEditorControl;
-    using RENNOTIX.Tools.SequenceEditorControl.Messages;
 
     /// <summary>
     /// Draws the gradient strip with one square handle per key and keeps handle indices aligned

@@ -4,7 +4,6 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
     using System.Drawing;
     using RENNOTIX.Tools.CommandSystem;
     using RENNOTIX.Tools.SequenceEditorControl;
-    using RENNOTIX.Tools.SequenceEditorControl.Messages;
 
     /// <summary>
     /// Drag handle for one colour key, addressed by controlPointIndex into the shared curve.
@@ -62,15 +61,15 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         {
             get
             {
-                TrackItemHandleOptions retval = TrackItemHandleOptions.Selectable | TrackItemHandleOptions.Draggable | TrackItemHandleOptions.Deletable |
-                       TrackItemHandleOptions.DoubleClick | TrackItemHandleOptions.MouseEnter | TrackItemHandleOptions.MouseLeave;
+                TrackItemHandleOptions retval = TrackItemHandleOptions.Selectable | TrackItemHandleOptions.ShowTipWhileDragging | TrackItemHandleOptions.Deletable |
+                       TrackItemHandleOptions.DoubleClickable | TrackItemHandleOptions.HandlesMouseOver;
 
                 // Only interior keys advertise horizontal movement; the end keys stay fixed at
                 // times 0 and 1.
                 if (this.controlPointIndex > 0 && this.controlPointIndex + 1 < this.mCurve.Count)
                 {
                     // only control points not in either end can be moved horizontally
-                    retval |= TrackItemHandleOptions.Horizontal;
+                    retval |= TrackItemHandleOptions.HorizontallyMovable;
                 }
 
                 return retval;
@@ -123,7 +122,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 
         public override bool CanMoveTo(Point location, MoveAxis onaxis)
         {
-            if ((onaxis & MoveAxis.Horizontal) == MoveAxis.None)
+            if ((onaxis & MoveAxis.X) == MoveAxis.None)
             {
                 // only horizontal move allowed
                 return false;
@@ -136,7 +135,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 
         public override void MoveTo(Point location, MoveAxis onaxis)
         {
-            if ((onaxis & MoveAxis.Horizontal) != MoveAxis.None)
+            if ((onaxis & MoveAxis.X) != MoveAxis.None)
             {
                 ColorKey key = this.mCurve[this.controlPointIndex];
                 // MoveTo itself does not check; it relies on the control having called CanMoveTo

@@ -10,7 +10,6 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
     using RENNOTIX.Tools.G2Utility.CurveModel;
     using JetBrains.Annotations;
     using RENNOTIX.Tools.SequenceEditorControl;
-    using RENNOTIX.Tools.SequenceEditorControl.Messages;
     using RENNOTIX.Tools.Base;
     using RENNOTIX.Tools.TypeSystem;
 
@@ -65,8 +64,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
             // RePosition and any other mode leave the curves unchanged and only update Length.
             switch (mode)
             {
-                case ItemResizeMode.ReCut:
-                case ItemResizeMode.ReTime:
+                case ItemResizeMode.TrimRight:
+                case ItemResizeMode.TrimLeft:
                     foreach (var curve in this.curves)
                     {
                         CurveItemUtility.TrimCurve(curve, this.Length, newLength, mode);
@@ -109,7 +108,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
             CurveItemEditorArea area = new CurveItemEditorArea(string.Empty);
             this.curveItemEditor.AddArea(area);            
             this.curveItemEditor.DataChanged += this.OnEditorDataChange;
-            this.Options = TrackItemOptions.Cut | TrackItemOptions.Copy | TrackItemOptions.Delete;
+            this.Options = TrackItemOptions.Cutable;
 
             List<double> startValues = new List<double>();
             List<double> endValues = new List<double>();
@@ -192,7 +191,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         {
             this.curves[curveIndex] = new Curve("Curve" + curveIndex);
             this.curves[curveIndex].DefaultEvaluatorType = evaluatorType;
-            this.curves[curveIndex].DefaultContinuity = CurveContinuityKind.CurveContinuity_1;
+            this.curves[curveIndex].DefaultContinuity = CurveContinuityKind.C1;
             this.curves[curveIndex].AddKey(this.CreateCurveKey(this.curves[curveIndex], 0d, startValue, evaluatorType));
             this.curves[curveIndex].AddKey(this.CreateCurveKey(this.curves[curveIndex], 1d, endValue, evaluatorType));
             this.IgnorePropertyChange = true;
@@ -223,7 +222,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
             CurveKey key = new CurveKey(
                 curve, 
                 new CurvePosition(time, value),
-                CurveContinuityKind.CurveContinuity_1,
+                CurveContinuityKind.C1,
                 curveEvaluatorType)
             {
                 ControlPoints = new[]

@@ -143,7 +143,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         {
             // Times outside the item are clamped to its ends, so for an item starting at 2 with
             // length 4, time 8 gives relative 1.5, which is evaluated at 1.0.
-            double relativeTime = ConvertTimeToRelativeItemTime(time).Clamp(0.0, 1.0);
+            double relativeTime = G2Math.Clamp(ConvertTimeToRelativeItemTime(time), 0.0, 1.0);
             return EditorCurves.Select(curve => curve.Curve.EvaluateAt(relativeTime)).ToArray();
         }
         public void SetKeyFrame(double time, double[] newValues)
@@ -396,15 +396,15 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 
             if (selectionContainsHandle)
             {
-                AddEvaluatorToContextMenu(contextMenu, "Constant", typeof(ConstantCurveEvaluator), CurveContinuityKind.None);
-                AddEvaluatorToContextMenu(contextMenu, "Linear", typeof(LinearCurveEvaluator), CurveContinuityKind.None);
-                AddEvaluatorToContextMenu(contextMenu, "Spline - Free form", typeof(SplineCurveEvaluator), CurveContinuityKind.None);
-                AddEvaluatorToContextMenu(contextMenu, "Spline - Constant direction in point", typeof(SplineCurveEvaluator), CurveContinuityKind.ConstDirection);
-                AddEvaluatorToContextMenu(contextMenu, "Spline - Constant speed in point", typeof(SplineCurveEvaluator), CurveContinuityKind.ConstSpeed);
+                AddEvaluatorToContextMenu(contextMenu, "Constant", typeof(ConstantCurveEvaluator), CurveContinuityKind.C0);
+                AddEvaluatorToContextMenu(contextMenu, "Linear", typeof(LinearCurveEvaluator), CurveContinuityKind.C0);
+                AddEvaluatorToContextMenu(contextMenu, "Spline - Free form", typeof(SplineCurveEvaluator), CurveContinuityKind.C0);
+                AddEvaluatorToContextMenu(contextMenu, "Spline - Constant direction in point", typeof(SplineCurveEvaluator), CurveContinuityKind.C1);
+                AddEvaluatorToContextMenu(contextMenu, "Spline - Constant speed in point", typeof(SplineCurveEvaluator), CurveContinuityKind.C2);
                 // Add custom evaluators
                 foreach (Type type in Singleton<CurveEvaluatorRegistry>.Instance.EvaluatorTypes)
                     if (!standardEvaluators.Contains(type))
-                        AddEvaluatorToContextMenu(contextMenu, Singleton<CurveEvaluatorRegistry>.Instance.GetDisplayName(type), type, CurveContinuityKind.None);
+                        AddEvaluatorToContextMenu(contextMenu, Singleton<CurveEvaluatorRegistry>.Instance.GetDisplayName(type), type, CurveContinuityKind.C0);
             }
 
             contextMenu.Add(new ToolStripSeparator());
@@ -499,7 +499,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
                 return false;
             Matrix43 clipboardMatrix;
             // Paste is enabled only when the clipboard text parses as a matrix.
-            return TypeConverters.TryParse(ClipboardUtil.SafeGetText(SeqEditor, string.Empty), out clipboardMatrix);
+            return TypeConverters.TryParse(ClipboardUtil.SafeQuietGetText(SeqEditor, string.Empty), out clipboardMatrix);
         }
 
         private void PasteValueAtSelectedTimeFromClipboard(object sender, EventArgs args)
@@ -509,7 +509,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
             Matrix43 clipboardMatrix;
             // The parse result is ignored because the check just above has already confirmed that
             // the clipboard text parses.
-            TypeConverters.TryParse(ClipboardUtil.SafeGetText(SeqEditor, string.Empty), out clipboardMatrix);
+            TypeConverters.TryParse(ClipboardUtil.SafeQuietGetText(SeqEditor, string.Empty), out clipboardMatrix);
             var timeRange = GetSelectedTimeRange();
             var item = timeRange.Items.Single() as CurveTrajectoryItem;
             if (item == null)

@@ -83,14 +83,14 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
     {
       get
       {
-        var options = TrackItemHandleOptions.DenyAboveLowerBound |
-          TrackItemHandleOptions.DenySelectAbove | TrackItemHandleOptions.DenyFixLowerBound |
-          TrackItemHandleOptions.DenyMoveOnTimeAxis | TrackItemHandleOptions.MainHandle;
+        var options = TrackItemHandleOptions.Selectable |
+          TrackItemHandleOptions.HorizontallyMovable | TrackItemHandleOptions.VerticallyMovable |
+          TrackItemHandleOptions.ShowTipWhileDragging | TrackItemHandleOptions.HandlesMouseOver;
 
         // Only inner keys may be deleted; the first and last keys fix the curve to 0 and 1.
         if (controlPointIndex > 0 && (controlPointIndex + 1) < curve.Count)
         {
-          options |= TrackItemHandleOptions.AllowDelete | TrackItemHandleOptions.DenyCopy;
+          options |= TrackItemHandleOptions.Deletable;
         }
 
         return options;
@@ -133,7 +133,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
     /// <param name="onaxis">The axis to move on.</param>
     public override bool CanMoveTo(Point location, MoveAxis onaxis)
     {
-      if ((onaxis & MoveAxis.RightLeft) != 0)
+      if ((onaxis & MoveAxis.X) != 0)
       {
         // Convert X position to a display time	like TimeCodeFormat.Frames.
         var newTime = this.LocalPixelXToNearestFrameTime(location.X);
@@ -173,14 +173,14 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
       var newTime = this.Time;
       var newValue = this.Value;
 
-      if ((onaxis & MoveAxis.RightLeft) != 0)
+      if ((onaxis & MoveAxis.X) != 0)
       {
         newTime = LocalPixelXToNearestFrameTime(location.X);
         this.MoveLinkedControlPoints(newTime);
       }
 
       // Values of disabled curves never change through dragging; only their time can move.
-      if ((onaxis & MoveAxis.UpDown) != 0 && editorCurve.Enabled == true)
+      if ((onaxis & MoveAxis.Y) != 0 && editorCurve.Enabled == true)
       {
         newValue = this.editorCurve.Owner.GetYValue(location.Y - this.editorCurve.Owner.Pos.Y);
         // Keeps the dragged value inside the range shown on screen.

@@ -23,9 +23,9 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
       var rescale = oldLength / newLength;
       var moveDistance = 0.0;
 
-      if (mode == ItemResizeMode.TrimTail)
+      if (mode == ItemResizeMode.TrimLeft)
       {
-        // In TrimTail mode keys keep their absolute offset from the item end. With lengths 2 to 4,
+        // In TrimLeft mode keys keep their absolute offset from the item end. With lengths 2 to 4,
         // moveDistance is 0.5, so relative time t becomes 0.5·t + 0.5.
         moveDistance = (newLength - oldLength) / newLength;
       }
@@ -59,7 +59,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
       var rescale = oldLength / newLength;
       var moveDistance = 0.0;
 
-      if (mode == ItemResizeMode.TrimTail)
+      if (mode == ItemResizeMode.TrimLeft)
       {
         moveDistance = (newLength - oldLength) / newLength;
       }

@@ -42,8 +42,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
 
         public override TrackItemHandleOptions Options {
             get {
-                TrackItemHandleOptions option = TrackItemHandleOptions.CanMoveXAxis | TrackItemHandleOptions.CanMoveYAxis | TrackItemHandleOptions.CanDragTime
-                    | TrackItemHandleOptions.AllowDisplayInTimeField;
+                TrackItemHandleOptions option = TrackItemHandleOptions.HorizontallyMovable | TrackItemHandleOptions.VerticallyMovable | TrackItemHandleOptions.Selectable
+                    | TrackItemHandleOptions.ShowTipWhileDragging;
 
                 return option;
             }
@@ -70,14 +70,14 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
             var newValue = cp.Value;
 
             // If we are moving on the X access, use the new location
-            if ((onaxis & MoveAxis.XAxis) != 0) {
+            if ((onaxis & MoveAxis.X) != 0) {
                 // The pixel is made local to the owning area before it is converted, because
                 // LocalPixelXToTime works in area-local pixels.
                 newTime = Editor.LocalPixelXToTime(location.X - editorCurve.Owner.Pos.X);
             }
 
             // If we are moving on the Y access, use the new location
-            if ((onaxis & MoveAxis.YAxis) != 0) {
+            if ((onaxis & MoveAxis.Y) != 0) {
                 newValue = editorCurve.Owner.GetYValue(location.Y - editorCurve.Owner.Pos.Y);
             }
 

@@ -52,7 +52,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
             // This will keep the curve in sync with the property.
             mEditor.DataChanged += OnEditorDataChange;
 
-            Options = TrackItemOptions.Expandable | TrackItemOptions.Draggable | TrackItemOptions.CanMove;
+            Options = TrackItemOptions.None;
         }
 
         public override bool Maximizable {
@@ -87,7 +87,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
             switch (mode)
             {
                 case ItemResizeMode.Scale:
-                case ItemResizeMode.Trim:
+                case ItemResizeMode.TrimLeft:
+                case ItemResizeMode.TrimRight:
                     foreach (var curve in rotationCurves)
                     {
                         CurveItemUtility.TrimCurve(curve, Length, newLength, mode);
@@ -96,11 +97,6 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
                     {
                         CurveItemUtility.TrimCurve(curve, Length, newLength, mode);
                     }
-                    break;
-
-                // A move only shifts Start. Key times are relative to the item, so nothing needs
-                // to change.
-                case ItemResizeMode.Move:
                     break;
 
                 default:
@@ -354,7 +350,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
             Curve curve = new Curve(name);
 
             curve.DefaultEvaluatorType = typeof(SplineCurveEvaluator);
-            curve.DefaultContinuity = CurveContinuityKind.ContinuityC2;
+            curve.DefaultContinuity = CurveContinuityKind.C2;
 
             int keyIndex = curve.AddKey(0.0, initialValue);
             curve[keyIndex].ControlPoints = new[] { new CurvePosition(-0.05, initialValue), new CurvePosition(0.05, initialValue) };

@@ -22,7 +22,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
 
         public EntityReferenceItem(ITrack track, Entity entity)
             : base(track, entity) {
-            Options = TrackItemOptions.Expandable | TrackItemOptions.Draggable | TrackItemOptions.CanMove;
+            Options = TrackItemOptions.None;
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
     internal sealed class EventItem : ItemBase {        
         public EventItem(ITrack track, Entity entity)
             : base(track, entity) {
-            Options = TrackItemOptions.Draggable;
+            Options = TrackItemOptions.None;
 
             DisplayText = entity.Name;
 

@@ -12,7 +12,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
         public GameAnimationItem(ITrack track, Entity entity)
             : base(track, entity) {
             DisplayText = "Game Animation";
-            Options = TrackItemOptions.Draggable;
+            Options = TrackItemOptions.None;
         }
     }
 

@@ -12,7 +12,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
         public InterpolateFloatToOriginalValueItem(ITrack track, Entity entity)
             : base(track, entity) {
             DisplayText = "Interpolate to Original Value";            
-            Options = TrackItemOptions.Draggable;
+            Options = TrackItemOptions.None;
         }
     }
 

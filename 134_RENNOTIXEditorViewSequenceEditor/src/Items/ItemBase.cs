@@ -158,7 +158,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         public int LoopCount { get{ return loopCount; } protected set { loopCount = value; } }
         
         public virtual string DisplayText { get { return displayText; } protected set { displayText = value; } }
-        public virtual TrackItemDisplayTextTruncate TruncateEnd { get { return TrackItemDisplayTextTruncate.Text; } }
+        public virtual TrackItemDisplayTextTruncate TruncateEnd { get { return TrackItemDisplayTextTruncate.Right; } }
         public TrackItemTextAlignment TextAlignment { get { return TrackItemTextAlignment.Left;  } }
         
         public string Comment

@@ -12,7 +12,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
         public OriginalValueItem(ITrack track, Entity entity)
             : base(track, entity) {
             DisplayText = "Original Value";
-            Options = TrackItemOptions.Draggable;
+            Options = TrackItemOptions.None;
         }
     }
 

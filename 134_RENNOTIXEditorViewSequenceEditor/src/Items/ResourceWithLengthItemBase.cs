@@ -71,7 +71,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 
         public override TrackItemDisplayTextTruncate TruncateEnd{ 
             get{
-                return ResourceID.IsNullOrEmpty(Resource) ? TrackItemDisplayTextTruncate.Edit : TrackItemDisplayTextTruncate.Ellipsis;
+                return ResourceID.IsNullOrEmpty(Resource) ? TrackItemDisplayTextTruncate.Right : TrackItemDisplayTextTruncate.Left;
             }
         }
 
@@ -341,7 +341,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 
             if (answer != 2)
             {
-                ItemResizeMode resizeMode = answer == 0 ? ItemResizeMode.ResizeLeftMasterItem : ItemResizeMode.ResizeRightMasterItem;
+                ItemResizeMode resizeMode = answer == 0 ? ItemResizeMode.TrimLeft : ItemResizeMode.TrimRight;
                 if (seqEntity.RaiseBeginningChanges("Correct master item length"))
                 {
                     seqEntity.MasterItemUtility.ResizeMasterItemAndMoveAllNeighbors( this, ResourceLength, resizeMode );

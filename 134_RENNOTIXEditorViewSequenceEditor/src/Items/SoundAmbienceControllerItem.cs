@@ -1,5 +1,4 @@
 using RENNOTIX.Editor.EntityCommands;
-using RENNOTIX.Editor.SoundServices.plugin;
 
 namespace RENNOTIX.Editor.View.SequenceEditor.Items {
     using JetBrains.Annotations;
@@ -24,7 +23,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
             mEditor = new SoundAmbienceControllerItemEditor(this, mIsFadeDown);
             mEditor.DataChange += OnDataChanged;
 
-            Options = TrackItemOptions.Draggable;
+            Options = TrackItemOptions.None;
         }
 
         /// <summary>
@@ -57,7 +56,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
         {
             get
             {
-                return TrackItemDisplayTextTruncate.None;
+                return TrackItemDisplayTextTruncate.Right;
             }
         }
 

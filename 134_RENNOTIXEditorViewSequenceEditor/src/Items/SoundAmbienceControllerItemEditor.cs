@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 
-using RENNOTIX.Editor.View.SequenceEditor.Handles;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Misc;
 using RENNOTIX.Tools.SequenceEditorControl;

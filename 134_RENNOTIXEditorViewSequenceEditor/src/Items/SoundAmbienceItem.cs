@@ -12,7 +12,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 		{
 			// Marked Fixed in the constructor, so every ambience item gets this option and a
 			// constant label that is never truncated.
-			Options = TrackItemOptions.Fixed;
+			Options = TrackItemOptions.None;
 		}
 
 		public override string DisplayText
@@ -22,7 +22,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 
 		public override TrackItemDisplayTextTruncate TruncateEnd
 		{
-			get { return TrackItemDisplayTextTruncate.None; }
+			get { return TrackItemDisplayTextTruncate.Right; }
 		}
 	}
 }

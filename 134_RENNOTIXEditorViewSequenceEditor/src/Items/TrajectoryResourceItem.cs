@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 
 using RENNOTIX.Editor.EntityCommands;
-using RENNOTIX.Editor.View.SequenceEditor.Handles;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Editor.Model;
@@ -151,7 +150,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 						AddErrorMessage( listm, "Item is set to use sequence origin but the SequenceEntity has none set. Please set it the Sequence Origin property on the SequenceEntity" );
 				}
 
-				if ( AnimationResourceHelper.ContainsTrackData( AnimationResourceHelper.ContentType.CutsceneAnimation ) && AnimationCutsequenceRigResource.IsEmpty )
+				if ( AnimationResourceHelper.ContainsTrackData( AnimationResourceHelper.ContentType.Bones ) && AnimationCutsequenceRigResource.IsEmpty )
 				{
 					AddErrorMessage( listm, "The character animation resource referenced from this item does not contain a cut sequence rig. Please reexport the animation resource with a rig set." );
 				}
@@ -228,7 +227,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
 		private void AddErrorMessage( List<RENNOTIX.Base.Model.Errors.ErrorMessage> messages, string description )
 		{
 			var modelOrigin = new RENNOTIX.Base.Model.Errors.StringOrigin( Name );
-			var severity = RENNOTIX.Base.Model.Errors.Severity.ErrorMedium;
+			var severity = RENNOTIX.Base.Model.Errors.Severity.Error;
 
 			messages.Add( new RENNOTIX.Base.Model.Errors.ErrorMessage( description, modelOrigin, severity ) );
 		}

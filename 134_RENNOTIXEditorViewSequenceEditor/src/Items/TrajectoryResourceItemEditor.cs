@@ -1,4 +1,3 @@
-using RENNOTIX.Editor.View.SequenceEditor.Handles;
 using NotNull = JetBrains.Annotations.NotNullAttribute;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.G2Utility;

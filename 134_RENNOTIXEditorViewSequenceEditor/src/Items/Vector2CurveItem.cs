@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using RENNOTIX.Editor.View.SequenceEditor.Handles;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.SequenceEditorControl;

@@ -224,6 +224,12 @@ namespace RENNOTIX.ToolsBase.Controls.ValueEditor
             }
         }
 
+        /// <summary>
+        /// Cells of this column are drawn as enabled even on disabled nodes.
+        /// </summary>
+        [DefaultValue(false)]
+        public bool AlwaysEnabled { get; set; }
+
         [DefaultValue(false)]
         public bool ShowInfoTips
         {

@@ -3172,13 +3172,14 @@ namespace RENNOTIX.ToolsBase.Controls.ValueEditor
 			}
 
 			Brush textBrush;
+			bool enabled = treeNode.Enabled || column.AlwaysEnabled;
 			if (selectedNode == treeNode)
 			{
-				textBrush = treeNode.Enabled ? selectionForeBrush : selectionDisabledForeBrush;
+				textBrush = enabled ? selectionForeBrush : selectionDisabledForeBrush;
 			}
 			else
 			{
-				if (!treeNode.Enabled)
+				if (!enabled)
 				{
 					nodeTextBrush.Color = Color.FromArgb(disableAlpha,
 														 nodeTextBrush.Color);

@@ -32,7 +32,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.Constraints
       bool propertyIsExposed = entity.Parent.HasExposedPropertyAlias(entity, propertyName);
       if (!propertyIsExposed)
       {
-        result.Disallow(ConstraintCategory.Unspecified, "Property '{0}' on entity '{1}' is not exposed on the parent entity", propertyName, entity.Name);
+        result.Disallow(ConstraintCategory.HARD, "Property '{0}' on entity '{1}' is not exposed on the parent entity", propertyName, entity.Name);
         return result;
       }
       return result;
@@ -59,7 +59,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.Constraints
       var exposedProperty = parent.FindExposedProperty(propertyName);
       if (exposedProperty == null)
       {
-        result.Disallow(ConstraintCategory.Unspecified, "Property '{0}' is not exposed on entity '{1}'", propertyName, parent.Name);
+        result.Disallow(ConstraintCategory.HARD, "Property '{0}' is not exposed on entity '{1}'", propertyName, parent.Name);
         return result;
       }
       else
@@ -70,7 +70,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.Constraints
         var hasParentPropertyAlias = aliases.Any(a => (a.EntityID != propertyReference.EntityID || a.PropertyName != propertyReference.PropertyName));
         if (!hasParentPropertyAlias)
         {
-          result.Disallow(ConstraintCategory.Unspecified, "Can't find property alias for exposed property '{0}'", exposedProperty.Name);
+          result.Disallow(ConstraintCategory.HARD, "Can't find property alias for exposed property '{0}'", exposedProperty.Name);
           return result;
         }
       }

@@ -67,8 +67,8 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.ExposeDialogs {
     /// </summary>
     protected override ConstraintResult CheckOperationAllowed(Entity entity) {
       return exposeToTemplateRootCheckBox.Checked
-               ? entity.CheckExposeEntityToTemplateRootConstraint(nameComboBox.Text)
-               : entity.CheckExposeEntityConstraint(nameComboBox.Text);
+               ? EntityConstraints.CheckExposeEntityToTemplateRootConstraint(entity, nameComboBox.Text)
+               : EntityConstraints.CheckExposeEntityConstraint(entity, nameComboBox.Text);
     }
 
     protected override void PerformExpose(IEnumerable<Entity> targetEntities) {
@@ -109,8 +109,8 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.ExposeDialogs {
 
     private static void ExposeEntityToParent(Entity entity, string existingExposedName, string exposedName, string displayName, string contract, string helpText) {
       // The entry is added on the parent before it is pointed at the child reference.
-      entity.Parent.AddExposedEntity(exposedName, displayName, contract, helpText);
-      entity.Parent.SetExposedEntity(exposedName, new EntityReference(entity.ID, existingExposedName));
+      CoreEntityCommands.AddExposedEntity(entity.Parent, exposedName, displayName, contract, helpText);
+      CoreEntityCommands.SetExposedEntity(entity.Parent, exposedName, new EntityReference(entity.ID, existingExposedName));
     }
     #endregion
 

@@ -18,6 +18,12 @@ namespace Xceed.DockingWindows
 
         public string Key { get; set; }
 
+        /// <summary>
+        /// The bounds the window takes when it floats. This host shows every window as a tab and
+        /// never floats one, so the bounds are only kept.
+        /// </summary>
+        public System.Drawing.Rectangle FloatingWindowBounds { get; set; }
+
         /// <summary>The manager holding this window, set when it is added to DockLayoutManager.ToolWindows.</summary>
         internal DockLayoutManager DockLayoutManager { get; set; }
 
@@ -36,6 +42,12 @@ namespace Xceed.DockingWindows
         public bool Collapsed
         {
             get { return ParentGroup != null && ParentGroup.SelectedToolWindow != this; }
+        }
+
+        /// <summary>Whether this is the active tool window of its manager.</summary>
+        public bool IsActive
+        {
+            get { return DockLayoutManager != null && DockLayoutManager.ActiveToolWindow == this; }
         }
 
         /// <summary>Whether the window is part of the layout.</summary>

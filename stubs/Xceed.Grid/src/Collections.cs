@@ -62,6 +62,10 @@ namespace Xceed.Grid.Collections
 
 	public class RowList : GridElementList<Row>
 	{
+		public new void Clear()
+		{
+			base.Clear();
+		}
 	}
 
 	public class DataRowList : GridElementList<DataRow>
@@ -70,6 +74,18 @@ namespace Xceed.Grid.Collections
 
 	public class CellList : GridElementList<Cell>
 	{
+		/// <summary>
+		/// The cell of the column of the field; null when there is none.
+		/// </summary>
+		public Cell this[string fieldName]
+		{
+			get { return items.FirstOrDefault(cell => cell.FieldName == fieldName); }
+		}
+
+		public int IndexOf(string fieldName)
+		{
+			return items.FindIndex(cell => cell.FieldName == fieldName);
+		}
 	}
 
 	public class DetailGridList : GridElementList<DetailGrid>
@@ -146,6 +162,12 @@ namespace Xceed.Grid.Collections
 				return;
 			items.Add(row);
 			gridControl.SelectionChanged(new CollectionChangeEventArgs(CollectionChangeAction.Add, row));
+		}
+
+		public void AddRange(IEnumerable<Row> rows)
+		{
+			foreach (Row row in rows)
+				Add(row);
 		}
 
 		public void Remove(Row row)

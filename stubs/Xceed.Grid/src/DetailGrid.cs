@@ -47,6 +47,11 @@ namespace Xceed.Grid
 
 		public event AddingDataRowEventHandler AddingDataRow;
 
+		/// <summary>
+		/// Raised when the grid goes away with the row or control holding it.
+		/// </summary>
+		public event EventHandler Disposed;
+
 		public bool AllowCellNavigation { get; set; }
 
 		public Margin TopMargin { get; } = new Margin();
@@ -152,6 +157,39 @@ namespace Xceed.Grid
 			}
 		}
 
+		/// <summary>
+		/// The data rows in the order shown; with recursive set, each row is followed by the rows
+		/// of its expanded detail grids.
+		/// </summary>
+		public DataRow[] GetSortedDataRows(bool recursive)
+		{
+			var result = new System.Collections.Generic.List<DataRow>();
+			foreach (DataRow row in DataRows)
+			{
+				result.Add(row);
+				if (recursive)
+				{
+					foreach (DetailGrid detail in row.DetailGrids)
+					{
+						if (!detail.Collapsed)
+							result.AddRange(detail.GetSortedDataRows(true));
+					}
+				}
+			}
+			return result.ToArray();
+		}
+
+		internal void RaiseDisposed()
+		{
+			foreach (DataRow row in dataRows)
+			{
+				foreach (DetailGrid detail in row.DetailGrids)
+					detail.RaiseDisposed();
+			}
+			if (Disposed != null)
+				Disposed(this, EventArgs.Empty);
+		}
+
 		public void Expand()
 		{
 			Collapsed = false;
@@ -221,6 +259,11 @@ namespace Xceed.Grid
 					hadSelection = true;
 				}
 			}
+			foreach (DataRow old in dataRows)
+			{
+				foreach (DetailGrid detail in old.DetailGrids)
+					detail.RaiseDisposed();
+			}
 			dataRows.Clear();
 			if (list != null)
 			{
@@ -252,7 +295,7 @@ namespace Xceed.Grid
 				}
 				Column sortColumn = columns.InVisibleOrder.FirstOrDefault(column => column.SortDirection != SortDirection.None);
 				if (sortColumn != null)
-					dataRows.Sort((a, b) => (sortColumn.SortDirection == SortDirection.Descending ? -1 : 1) * Comparer.Default.Compare(a.Cells[sortColumn.Index].Value, b.Cells[sortColumn.Index].Value));
+					dataRows.Sort((a, b) => (sortColumn.SortDirection == SortDirection.Descending ? -1 : 1) * (sortColumn.DataComparer ?? Comparer.Default).Compare(a.Cells[sortColumn.Index].Value, b.Cells[sortColumn.Index].Value));
 			}
 			if (gridControl != null)
 			{

@@ -20,6 +20,8 @@ namespace Xceed.Grid
 
 		private readonly DetailGrid rootGrid;
 		private readonly RowList fixedHeaderRows = new RowList();
+		private readonly RowList footerRows = new RowList();
+		private readonly RowList fixedFooterRows = new RowList();
 		private readonly SelectedRowsList selectedRows;
 		private readonly Dictionary<Type, CellViewerManager> cellViewerManagerMapping = new Dictionary<Type, CellViewerManager>();
 		private readonly VScrollBar scrollBar = new VScrollBar { Dock = DockStyle.Right };
@@ -64,6 +66,34 @@ namespace Xceed.Grid
 		public event AddingDataRowEventHandler AddingDataRow;
 
 		public event CollectionChangeEventHandler SelectedRowsChanged;
+
+		public event EventHandler CurrentRowChanged;
+
+		public bool ReadOnly { get; set; }
+
+		/// <summary>
+		/// Rows shown after the data rows.
+		/// </summary>
+		public RowList FooterRows
+		{
+			get { return footerRows; }
+		}
+
+		/// <summary>
+		/// Rows shown after the footer rows, such as totals.
+		/// </summary>
+		public RowList FixedFooterRows
+		{
+			get { return fixedFooterRows; }
+		}
+
+		/// <summary>
+		/// Gives the root grid's data rows the detail grids of its templates.
+		/// </summary>
+		public void UpdateDetailGrids()
+		{
+			rootGrid.UpdateDetailGrids();
+		}
 
 		public Xceed.UI.UIStyle UIStyle { get; set; }
 
@@ -134,11 +164,14 @@ namespace Xceed.Grid
 			get { return currentRow; }
 			set
 			{
+				bool changed = currentRow != value;
 				currentRow = value;
 				if (currentCell != null && currentCell.ParentRow != value)
 					currentCell = null;
 				ScrollIntoView(value);
 				Invalidate();
+				if (changed && CurrentRowChanged != null)
+					CurrentRowChanged(this, EventArgs.Empty);
 			}
 		}
 
@@ -261,6 +294,14 @@ namespace Xceed.Grid
 					foreach (Row header in fixedHeaderRows.Concat(rootGrid.HeaderRows))
 						lines.Add(new Line { grid = rootGrid, row = header, level = 0 });
 					AddLines(rootGrid, 0);
+					foreach (Row footer in footerRows.Concat(fixedFooterRows))
+					{
+						footer.parentGrid = rootGrid;
+						var cellRow = footer as CellRow;
+						if (cellRow != null && !(cellRow is DataRow))
+							cellRow.EnsureCells(rootGrid.Columns);
+						lines.Add(new Line { grid = rootGrid, row = footer, level = 0 });
+					}
 					UpdateScrollBar();
 				}
 				return lines;
@@ -362,9 +403,10 @@ namespace Xceed.Grid
 							DrawText(g, column.Title, Font, SystemColors.ControlText, bounds, format);
 							continue;
 						}
-						if (dataRow == null || column.Index >= dataRow.Cells.Count)
+						var cellRow = line.row as CellRow;
+						Cell cell = cellRow == null ? null : dataRow != null ? (column.Index < dataRow.Cells.Count ? dataRow.Cells[column.Index] : null) : cellRow.GetCell(column);
+						if (cell == null)
 							continue;
-						Cell cell = dataRow.Cells[column.Index];
 						using (var brush = new SolidBrush(back))
 							g.FillRectangle(brush, bounds);
 						g.DrawRectangle(gridPen, bounds);
@@ -373,13 +415,22 @@ namespace Xceed.Grid
 						if (image != null)
 						{
 							Size size = cell.EffectiveViewer.ImageSize;
-							int imageX = cell.EffectiveViewer.ImageArea == ImageArea.Center ? bounds.X + (bounds.Width - size.Width) / 2
+							int imageX = cell.EffectiveViewer.ImageArea == ImageArea.Center || cell.EffectiveViewer.ImageArea == ImageArea.Image ? bounds.X + (bounds.Width - size.Width) / 2
 								: cell.EffectiveViewer.ImageArea == ImageArea.Right ? bounds.Right - size.Width - CELL_PADDING : bounds.X + CELL_PADDING;
 							g.DrawImage(image, new Rectangle(imageX, bounds.Y + (bounds.Height - size.Height) / 2, size.Width, size.Height));
 							if (cell.EffectiveViewer.ImageArea == ImageArea.Left)
 								textBounds = new Rectangle(bounds.X + size.Width + CELL_PADDING, bounds.Y, Math.Max(0, bounds.Width - size.Width - CELL_PADDING), bounds.Height);
 						}
-						DrawText(g, cell.GetText(Font), Font, fore, textBounds, format);
+						Font cellFont = cell.EffectiveFont;
+						string text = cell.EffectiveViewer != null && cell.EffectiveViewer.ImageArea == ImageArea.Image && image != null ? null : cell.GetText(cellFont);
+						Color cellFore = !selected && !cell.ForeColor.IsEmpty ? cell.ForeColor : fore;
+						if (column.HorizontalAlignment == HorizontalAlignment.Right)
+							format.Alignment = StringAlignment.Far;
+						else if (column.HorizontalAlignment == HorizontalAlignment.Center)
+							format.Alignment = StringAlignment.Center;
+						else
+							format.Alignment = StringAlignment.Near;
+						DrawText(g, text, cellFont, cellFore, textBounds, format);
 						if (cell == currentCell && Focused)
 							ControlPaint.DrawFocusRectangle(g, bounds);
 					}
@@ -430,6 +481,8 @@ namespace Xceed.Grid
 				{
 					if (dataRow != null && column.Index < dataRow.Cells.Count)
 						cell = dataRow.Cells[column.Index];
+					else if (dataRow == null && line.row is CellRow)
+						cell = ((CellRow)line.row).GetCell(column);
 					break;
 				}
 				x += column.Width;

@@ -3,6 +3,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
 using Xceed.Grid.Collections;
 using Xceed.Grid.Editors;
 using Xceed.Grid.Viewers;
@@ -15,6 +16,51 @@ namespace Xceed.Grid
 	public abstract class GridElement
 	{
 		public abstract GridControl GridControl { get; }
+
+		/// <summary>
+		/// The text colour of the element; empty for the grid's own.
+		/// </summary>
+		public Color ForeColor { get; set; }
+	}
+
+	/// <summary>
+	/// A grid element drawn on its own: a row or a cell, with its font and mouse events.
+	/// </summary>
+	public abstract class VisualGridElement : GridElement
+	{
+		internal EventHandler mouseEnter;
+		internal EventHandler mouseLeave;
+		internal EventHandler doubleClick;
+
+		/// <summary>
+		/// The font of the element; null for the one of its container.
+		/// </summary>
+		public Font Font { get; set; }
+
+		public event EventHandler MouseEnter
+		{
+			add { mouseEnter += value; }
+			remove { mouseEnter -= value; }
+		}
+
+		public event EventHandler MouseLeave
+		{
+			add { mouseLeave += value; }
+			remove { mouseLeave -= value; }
+		}
+
+		public event EventHandler DoubleClick
+		{
+			add { doubleClick += value; }
+			remove { doubleClick -= value; }
+		}
+	}
+
+	public enum HorizontalAlignment
+	{
+		Left,
+		Center,
+		Right
 	}
 
 	public enum ShowPlusMinus
@@ -22,14 +68,20 @@ namespace Xceed.Grid
 		Show,
 		Hide,
 		NotVisible,
-		NotCollapsedForNewRow
+		NotCollapsedForNewRow,
+		True = Show,
+		False = Hide
 	}
 
 	public enum ImageArea
 	{
 		Left,
 		Right,
-		Center
+		Center,
+		/// <summary>
+		/// The image alone, centred, without the text.
+		/// </summary>
+		Image
 	}
 
 	public enum AutoHeightMode
@@ -71,7 +123,7 @@ namespace Xceed.Grid
 	/// A row of a grid. Rows made by a grid belong to its DetailGrid; header rows added by the user
 	/// get theirs when added.
 	/// </summary>
-	public class Row : GridElement, ISupportInitialize
+	public class Row : VisualGridElement, ISupportInitialize
 	{
 		internal DetailGrid parentGrid;
 
@@ -87,6 +139,16 @@ namespace Xceed.Grid
 
 		public bool Visible { get; set; } = true;
 
+		/// <summary>
+		/// The height of the row in pixels; 0 for the grid's own.
+		/// </summary>
+		public int Height { get; set; }
+
+		public bool IsSelected
+		{
+			get { return GridControl != null && GridControl.SelectedRows.Contains(this); }
+		}
+
 		public void BeginInit()
 		{
 		}
@@ -99,26 +161,102 @@ namespace Xceed.Grid
 		{
 			return (Row)Activator.CreateInstance(GetType());
 		}
+
+		/// <summary>
+		/// A copy of this row for another grid.
+		/// </summary>
+		protected virtual Row CreateInstance()
+		{
+			return CloneForGrid();
+		}
+
+		/// <summary>
+		/// Has the grid showing the row draw it again.
+		/// </summary>
+		public void Invalidate()
+		{
+			if (GridControl != null)
+				GridControl.Invalidate();
+		}
 	}
 
 	/// <summary>
 	/// The row showing the column titles.
 	/// </summary>
-	public class ColumnManagerRow : Row
+	public class ColumnManagerRow : CellRow
 	{
+	}
+
+	/// <summary>
+	/// The settings new groups of rows are made with.
+	/// </summary>
+	public class Group
+	{
+		public bool Collapsed { get; set; }
 	}
 
 	public class GroupByRow : Row
 	{
+		private readonly Group groupTemplate = new Group();
+
+		public Group GroupTemplate
+		{
+			get { return groupTemplate; }
+		}
 	}
 
 	public class CellRow : Row
 	{
 		private readonly CellList cells = new CellList();
 
+		public CellRow()
+		{
+		}
+
+		/// <summary>
+		/// A copy of the template row: the copy makes its own cells.
+		/// </summary>
+		protected CellRow(CellRow template)
+		{
+		}
+
 		public CellList Cells
 		{
 			get { return cells; }
+		}
+
+		/// <summary>
+		/// The type of the cells this row makes for its columns.
+		/// </summary>
+		protected virtual Type CellType
+		{
+			get { return typeof(Cell); }
+		}
+
+		protected virtual Cell CreateCell(Column parentColumn)
+		{
+			return new Cell(parentColumn);
+		}
+
+		/// <summary>
+		/// Gives the row a cell for each column of its grid that has none yet.
+		/// </summary>
+		internal void EnsureCells(ColumnList columns)
+		{
+			foreach (Column column in columns)
+			{
+				if (!cells.Any(cell => cell.ParentColumn == column))
+				{
+					Cell cell = CreateCell(column);
+					cell.parentRow = this;
+					cells.Add(cell);
+				}
+			}
+		}
+
+		internal Cell GetCell(Column column)
+		{
+			return cells.FirstOrDefault(cell => cell.ParentColumn == column);
 		}
 	}
 
@@ -162,47 +300,20 @@ namespace Xceed.Grid
 		}
 
 		public AutoHeightMode AutoHeightMode { get; set; }
-
-		public bool IsSelected
-		{
-			get { return GridControl != null && GridControl.SelectedRows.Contains(this); }
-		}
 	}
 
-	public class Cell : GridElement
+	public class Cell : VisualGridElement
 	{
 		private readonly Column parentColumn;
-		internal Row parentRow;
+		internal CellRow parentRow;
 		private object value;
-
-		internal EventHandler mouseEnter;
-		internal EventHandler mouseLeave;
-		internal EventHandler doubleClick;
 
 		public Cell(Column parentColumn)
 		{
 			this.parentColumn = parentColumn;
 		}
 
-		public event EventHandler MouseEnter
-		{
-			add { mouseEnter += value; }
-			remove { mouseEnter -= value; }
-		}
-
-		public event EventHandler MouseLeave
-		{
-			add { mouseLeave += value; }
-			remove { mouseLeave -= value; }
-		}
-
-		public event EventHandler DoubleClick
-		{
-			add { doubleClick += value; }
-			remove { doubleClick -= value; }
-		}
-
-		public Row ParentRow
+		public CellRow ParentRow
 		{
 			get { return parentRow; }
 		}
@@ -210,6 +321,49 @@ namespace Xceed.Grid
 		public Column ParentColumn
 		{
 			get { return parentColumn; }
+		}
+
+		public string FieldName
+		{
+			get { return parentColumn.FieldName; }
+		}
+
+		/// <summary>
+		/// The text the cell shows.
+		/// </summary>
+		public string GetDisplayText()
+		{
+			return GetText(EffectiveFont);
+		}
+
+		/// <summary>
+		/// The width the cell needs to show its text and image without cutting them off.
+		/// </summary>
+		public int GetFittedWidth()
+		{
+			Font font = EffectiveFont;
+			int width = System.Windows.Forms.TextRenderer.MeasureText(GetText(font), font).Width + 2 * GridControl.CELL_PADDING;
+			CellViewerManager viewer = EffectiveViewer;
+			if (viewer != null && GetImage() != null)
+				width += viewer.ImageSize.Width + GridControl.CELL_PADDING;
+			return width;
+		}
+
+		/// <summary>
+		/// The font of the cell, else of its row, else of its column, else of the grid.
+		/// </summary>
+		internal Font EffectiveFont
+		{
+			get
+			{
+				if (Font != null)
+					return Font;
+				if (parentRow != null && parentRow.Font != null)
+					return parentRow.Font;
+				if (parentColumn.Font != null)
+					return parentColumn.Font;
+				return GridControl != null ? GridControl.Font : SystemFonts.DefaultFont;
+			}
 		}
 
 		public override GridControl GridControl
@@ -224,7 +378,7 @@ namespace Xceed.Grid
 		/// <summary>
 		/// A data row's cell reads and writes the field of its row's item; other cells keep the value.
 		/// </summary>
-		public object Value
+		public virtual object Value
 		{
 			get
 			{
@@ -311,19 +465,6 @@ namespace Xceed.Grid
 		{
 		}
 
-		/// <summary>
-		/// The width the cell needs to show its text and image without cutting them off.
-		/// </summary>
-		public int GetFittedWidth()
-		{
-			GridControl grid = GridControl;
-			Font font = grid != null ? grid.Font : SystemFonts.DefaultFont;
-			int width = System.Windows.Forms.TextRenderer.MeasureText(GetText(font), font).Width + 2 * GridControl.CELL_PADDING;
-			CellViewerManager viewer = EffectiveViewer;
-			if (viewer != null && GetImage() != null)
-				width += viewer.ImageSize.Width + GridControl.CELL_PADDING;
-			return width;
-		}
 	}
 
 	public class Column : GridElement
@@ -379,11 +520,47 @@ namespace Xceed.Grid
 					parentGrid.Columns.SetVisibleIndex(this, value);
 					if (GridControl != null)
 						GridControl.Invalidate();
+					if (VisibleIndexChanged != null)
+						VisibleIndexChanged(this, EventArgs.Empty);
 				}
 			}
 		}
 
 		public event EventHandler WidthChanged;
+
+		public event EventHandler VisibleIndexChanged;
+
+		/// <summary>
+		/// The font of the column's cells; null for the grid's own.
+		/// </summary>
+		public Font Font { get; set; }
+
+		/// <summary>
+		/// Orders the values of the column when sorting; null for their default order.
+		/// </summary>
+		public System.Collections.IComparer DataComparer { get; set; }
+
+		public HorizontalAlignment HorizontalAlignment { get; set; }
+
+		public bool CanBeGrouped { get; set; } = true;
+
+		/// <summary>
+		/// The width the column needs to show its title and the cells of its grid's data rows.
+		/// </summary>
+		public int GetFittedWidth()
+		{
+			Font font = Font ?? (GridControl != null ? GridControl.Font : SystemFonts.DefaultFont);
+			int width = System.Windows.Forms.TextRenderer.MeasureText(Title ?? string.Empty, font).Width + 2 * GridControl.CELL_PADDING;
+			if (parentGrid != null)
+			{
+				foreach (DataRow row in parentGrid.DataRows)
+				{
+					if (Index < row.Cells.Count)
+						width = Math.Max(width, row.Cells[Index].GetFittedWidth());
+				}
+			}
+			return width;
+		}
 
 		public int Width
 		{
@@ -421,6 +598,11 @@ namespace Xceed.Grid
 		{
 			this.grid = grid;
 		}
+
+		/// <summary>
+		/// The user let go of the splitter after moving it.
+		/// </summary>
+		public event System.Windows.Forms.MouseEventHandler MouseUp;
 
 		public int Position
 		{

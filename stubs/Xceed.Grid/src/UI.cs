@@ -4,6 +4,7 @@ namespace Xceed.UI
 	public enum UIStyle
 	{
 		System,
-		Office2007Blue
+		Office2007Blue,
+		WindowsXP
 	}
 }

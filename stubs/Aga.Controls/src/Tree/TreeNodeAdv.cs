@@ -162,6 +162,15 @@ namespace Aga.Controls.Tree
 			Tree.OnExpandedChanged(this, true);
 		}
 
+		/// <summary>Expands this node, and with ignoreChildren false its whole subtree.</summary>
+		public void Expand(bool ignoreChildren)
+		{
+			if (ignoreChildren)
+				Expand();
+			else
+				ExpandAll();
+		}
+
 		public void Collapse()
 		{
 			if (!isExpanded)

@@ -52,7 +52,7 @@ namespace Aga.Controls.Tree
 			SelectionMode = TreeSelectionMode.Single;
 			scrollBar.Dock = DockStyle.Right;
 			scrollBar.Visible = false;
-			scrollBar.ValueChanged += (s, e) => Invalidate();
+			scrollBar.ValueChanged += (s, e) => { Invalidate(); OnDisplayRectangleChanged(); };
 			Controls.Add(scrollBar);
 		}
 
@@ -188,6 +188,9 @@ namespace Aga.Controls.Tree
 		public event ItemDragEventHandler ItemDrag;
 		public event EventHandler<TreeColumnEventArgs> ColumnClicked;
 		public event EventHandler<TreeColumnEventArgs> ColumnWidthChanged;
+
+		/// <summary>Raised when the part of the tree shown changes: scrolled or resized.</summary>
+		public event EventHandler DisplayRectangleChanged;
 
 		#endregion
 
@@ -623,6 +626,14 @@ namespace Aga.Controls.Tree
 		{
 			base.OnResize(e);
 			UpdateScrollBar();
+			OnDisplayRectangleChanged();
+		}
+
+		private void OnDisplayRectangleChanged()
+		{
+			var handler = DisplayRectangleChanged;
+			if (handler != null)
+				handler(this, EventArgs.Empty);
 		}
 
 		#endregion

@@ -280,7 +280,7 @@ namespace RENNOTIX.Editor.SoundServices
 				break;
 			}
 
-			newWavebankResource.DefaultParameters.Format				= compressCheckBox.Checked ? WaveBankFormat.XMA : WaveBankFormat.PCM;
+			newWavebankResource.DefaultParameters.Format				= compressCheckBox.Checked ? WaveBankFormat.WAVEBANK_FORMAT_COMPRESSED : WaveBankFormat.WAVEBANK_FORMAT_PCM;
 			newWavebankResource.DefaultParameters.Files					= new List<ResourceID>();
 
 			return newWavebankResource;

@@ -101,7 +101,7 @@ namespace RENNOTIX.Editor.SoundServices
 						// Do the rest on the main UI thread
 						Invoke
 						(
-							new Action
+							new System.Action
 							(
 								() =>
 								{
@@ -224,7 +224,7 @@ namespace RENNOTIX.Editor.SoundServices
 			{
 				switch (change)
 				{
-					case ResourceChange.Created:
+					case ResourceChange.Added:
 						// The file being edited is never added to or removed from parents, because
 						// it cannot be its own parent.
 						if (id != this.currentID)
@@ -232,7 +232,7 @@ namespace RENNOTIX.Editor.SoundServices
 							this.parents.AddSoundDefinition(id, masters);
 						}
 						break;
-					case ResourceChange.Deleted:
+					case ResourceChange.Removed:
 						if (id != this.currentID)
 						{
 							this.parents.RemoveSoundDefinition(id);
@@ -361,7 +361,7 @@ namespace RENNOTIX.Editor.SoundServices
 			}
 
 			SoundDefinitionEntry entry = defs.Entries.Find((SoundDefinitionEntry e) => e.Key == keyEntry);
-			if (!ResourceIDExtension.IsNullOrEmpty(entry.RalbetroBankID))
+			if (!RENNOTIX.Tools.G2Utility.ResourceIDExtension.IsNullOrEmpty(entry.RalbetroBankID))
 			{
 				ralbetroBankID = entry.RalbetroBankID;
 			}
@@ -518,7 +518,7 @@ namespace RENNOTIX.Editor.SoundServices
 						DisposableSingleton<ErrorManager>.Instance.NonModalEventNotification(Severity.Error, "Resource not checked out", String.Format("Could not check resource {0} out. Check out failed.", currentID));
 						return false;
 					}
-					else if (coState == CheckoutState.Canceled)
+					else if (coState == CheckoutState.Cancelled)
 					{
 						return false;
 					}
@@ -800,7 +800,7 @@ namespace RENNOTIX.Editor.SoundServices
 		{
 			var sourceControlService = ServiceManager.Instance.GetServiceInstance<ISourceControlService>();
 			var coState = sourceControlService.TryEnsureResourceCheckedOut(currentID, "Check sound definition out?", true);
-			if (coState == CheckoutState.Success)
+			if (coState == CheckoutState.CheckedOut)
 			{
 				this.UpdateNameLabel();
 			}

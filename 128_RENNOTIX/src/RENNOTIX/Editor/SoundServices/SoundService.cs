@@ -8,7 +8,6 @@ using RENNOTIX.Editor.Services;
 using RENNOTIX.Editor.SoundControls;
 using RENNOTIX.Editor.SoundServices.PropertyEditors;
 using RENNOTIX.Tools.ActionSystem;
-using RENNOTIX.Tools.Base.Package;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Connection;
 using RENNOTIX.Tools.Editor.Model;
@@ -21,7 +20,6 @@ using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.UserDialog;
-using RENNOTIX.ToolsBase.Controls.ObjectEditor;
 using RENNOTIX.ToolsBase.Docking;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.ToolsBase.Model.PropertyGrid;
@@ -424,7 +422,7 @@ namespace RENNOTIX.Editor.SoundServices
         /// </summary>
         private static ResourceID GetSourceResource(ResourceID resourceID)
         {
-            var first = resourceID.GetFirstType();
+            var first = AspectUtil.GetFirstType(resourceID);
 
             //if it's derived then return the actual source.
             if (first.IsDerived) return first.SourceResourceID;

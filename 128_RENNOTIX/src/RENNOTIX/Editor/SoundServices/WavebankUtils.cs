@@ -21,7 +21,6 @@ using System.Text.RegularExpressions;
 using RENNOTIX.Tools.Moduleinfo;
 using System.IO;
 using RENNOTIX.Base.SourceControl;
-using RENNOTIX.Tools.G2Utility.ResourceAccess;
 using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Editor.SoundServices
@@ -50,7 +49,7 @@ namespace RENNOTIX.Editor.SoundServices
                 // Drops the trailing ", " left by the last AppendFormat, so the notice lists IDs
                 // with no dangling separator.
                 sb.Length -= 2;
-                ErrorManager.Instance.NonModalEventNotification(Severity.Info, "Resources added to source control", sb.ToString());
+                ErrorManager.Instance.NonModalEventNotification(Severity.Information, "Resources added to source control", sb.ToString());
             }
         }
 
@@ -62,7 +61,7 @@ namespace RENNOTIX.Editor.SoundServices
             if (id.Extension == "localized-wavebank") return null;
 
             XmlDocument xmlDocument = new XmlDocument();
-            using (Stream inputStream = Singleton<ResourceDatabase>.Instance.LoadResource(id, G2Resource.Access.LoadTypes.FULL))
+            using (Stream inputStream = Singleton<ResourceDatabase>.Instance.LoadResource(id))
             {
                 if (inputStream != null)
                 {
@@ -186,7 +185,7 @@ namespace RENNOTIX.Editor.SoundServices
         public static WavLayerProperties GetWavResourceProperties(ResourceID id)
         {
             GetWavResourceProperties(id, out int sampleRate, out TimeSpan duration, out int channels);
-            WavLayerProperties res;
+            WavLayerProperties res = new WavLayerProperties();
             res.Channels = channels;
             res.Duration = duration;
             res.Samplerate = sampleRate;
@@ -457,8 +456,8 @@ namespace RENNOTIX.Editor.SoundServices
             if (sourceControlResourceIDs.Count > 0)
             {
 
-                // This Error value is always overwritten, because the list is non-empty here.
-                CheckoutState checkoutState = CheckoutState.Error;
+                // This Failed value is always overwritten, because the list is non-empty here.
+                CheckoutState checkoutState = CheckoutState.Failed;
 
                 if (autoSourceControl)
                 {
@@ -467,10 +466,10 @@ namespace RENNOTIX.Editor.SoundServices
                         foreach (ResourceID resID in sourceControlResourceIDs)
                         {
                             // Checks out one file at a time and stops at the first error. After
-                            // the loop, only the last state is tested, so an Unchanged result on
+                            // the loop, only the last state is tested, so a Cancelled result on
                             // the last file also fails.
                             checkoutState = sourceControl.TryCheckOutResource(resID, true);
-                            if (checkoutState == CheckoutState.Error)
+                            if (checkoutState == CheckoutState.Failed)
                                 break;
                         }
                     }
@@ -480,15 +479,15 @@ namespace RENNOTIX.Editor.SoundServices
                     checkoutState = sourceControl.TryEnsureResourcesCheckedOut(sourceControlResourceIDs, "Checkout resources?", true);
                 }
 
-                if (checkoutState == CheckoutState.Error)
+                if (checkoutState == CheckoutState.Failed)
                 {
                     DialogQuestion question = new DialogQuestion("Check out failed", "Check out failed for one or more resources.", new string[] { DialogQuestion.OK }, DialogQuestion.OK);
                     Dialog.Ask(question);
                     return false;
                 }
-                else if (checkoutState == CheckoutState.Unchanged)
+                else if (checkoutState == CheckoutState.Cancelled)
                 {
-                    // Unchanged counts as failure, but shows no dialog.
+                    // Cancelled counts as failure, but shows no dialog.
                     return false;
                 }
             }

@@ -86,6 +86,9 @@ namespace Aga.Controls.Tree.NodeControls
 
 		public bool EditEnabled { get; set; }
 
+		/// <summary>The editor control while an edit is open, until its changes are applied.</summary>
+		protected Control CurrentEditor { get; private set; }
+
 		public event CancelEventHandler EditorShowing;
 		public event EventHandler EditorHided;
 		public event EventHandler<NodeControlValueEventArgs> IsEditEnabledValueNeeded;
@@ -121,6 +124,7 @@ namespace Aga.Controls.Tree.NodeControls
 			tree.EnsureVisible(node);
 			editNode = node;
 			editor = CreateEditor(node);
+			CurrentEditor = editor;
 			EditorContext context = new EditorContext();
 			context.CurrentNode = node;
 			context.Editor = editor;
@@ -143,6 +147,7 @@ namespace Aga.Controls.Tree.NodeControls
 			editor = null;
 			if (applyChanges)
 				DoApplyChanges(editNode, ed);
+			CurrentEditor = null;
 			if (ed.Parent != null)
 				ed.Parent.Controls.Remove(ed);
 			ed.Dispose();
@@ -370,6 +375,26 @@ namespace Aga.Controls.Tree.NodeControls
 			if (Parent != null)
 				Parent.Invalidate();
 			args.Handled = true;
+		}
+	}
+}
+
+namespace Aga.Controls.Tree.NodeControls
+{
+	/// <summary>
+	/// Shows an animated icon beside a node while its children are loaded in the background.
+	/// This tree view loads children synchronously, so no node is ever expanding and the control
+	/// takes no room.
+	/// </summary>
+	public class ExpandingIcon : NodeControl
+	{
+		public override Size MeasureSize(TreeNodeAdv node, DrawContext context)
+		{
+			return Size.Empty;
+		}
+
+		public override void Draw(TreeNodeAdv node, DrawContext context)
+		{
 		}
 	}
 }

@@ -1,12 +1,7 @@
 using System.Drawing.Design;
 using RENNOTIX;
 using RENNOTIX.Editor.SoundControls;
-using RENNOTIX.Editor.SoundControls.Base;
-using RENNOTIX.Editor.SoundControls.Speakers;
-using RENNOTIX.Editor.SoundControls.Speakers.SpeakerModes;
 using RENNOTIX.Tools.SoundModel;
-using RENNOTIX.Tools.SoundModel.Base;
-using RENNOTIX.Tools.SoundModel.Speakers;
 using RENNOTIX.ToolsBase.Controls;
 
 namespace RENNOTIX.Editor.SoundServices.Speakers

@@ -159,7 +159,7 @@ namespace RENNOTIX.Editor.SoundServices.Speakers
 
                 // Finding any one of the four extra data keys marks the state as restored rather
                 // than new.
-                if (entity.TryGetExtraData("SpeakerEditMode", ref editModeBuffer))
+                if (entity.TryGetExtraData("SpeakerEditMode", out editModeBuffer))
                 {
                     this.isCompletelyNew = false;
                     editMode = (SpeakerEditMode)editModeBuffer;
@@ -178,7 +178,7 @@ namespace RENNOTIX.Editor.SoundServices.Speakers
                     this.EnableBasedOnEditMode(editMode);
                 }
 
-                if (entity.TryGetExtraData("SurroundOutputPreset", ref presetData))
+                if (entity.TryGetExtraData("SurroundOutputPreset", out presetData))
                 {
                     this.isCompletelyNew = false;
 
@@ -202,7 +202,7 @@ namespace RENNOTIX.Editor.SoundServices.Speakers
 
                 float dotX = 0.0f, dotY = 0.0f;
 
-                if (entity.TryGetExtraData("DotPositionX", ref dotXData))
+                if (entity.TryGetExtraData("DotPositionX", out dotXData))
                 {
                     this.isCompletelyNew = false;
                     // Stored as strings by SaveExtraData and parsed back here. A missing key
@@ -210,7 +210,7 @@ namespace RENNOTIX.Editor.SoundServices.Speakers
                     dotX = float.Parse((string)dotXData);
                 }
 
-                if (entity.TryGetExtraData("DotPositionY", ref dotYData))
+                if (entity.TryGetExtraData("DotPositionY", out dotYData))
                 {
                     this.isCompletelyNew = false;
                     dotY = float.Parse((string)dotYData);
