@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Xml;
+using RENNOTIX.Tools.G2Utility;
 
 namespace RENNOTIX.Tools.Exchange
 {
@@ -109,7 +110,8 @@ namespace RENNOTIX.Tools.Exchange
 			}
 			else if (type.IsEnum)
 			{
-				writer.WriteString(value.ToString());
+				FieldInfo member = type.GetField(value.ToString());
+				writer.WriteString(member != null ? G2Name(member) : value.ToString());
 			}
 			else if (type.IsPrimitive || type == typeof(decimal))
 			{
@@ -146,7 +148,7 @@ namespace RENNOTIX.Tools.Exchange
 			{
 				foreach (FieldInfo field in GetFields(type))
 				{
-					SerializeWithName(field.FieldType, field.GetValue(value), field.Name, writer);
+					SerializeWithName(field.FieldType, field.GetValue(value), G2Name(field), writer);
 				}
 			}
 		}
@@ -160,7 +162,8 @@ namespace RENNOTIX.Tools.Exchange
 			}
 			if (type.IsEnum)
 			{
-				return Enum.Parse(type, node.InnerText);
+				FieldInfo member = type.GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(f => G2Name(f) == node.InnerText);
+				return member != null ? member.GetValue(null) : Enum.Parse(type, node.InnerText);
 			}
 			if (type.IsPrimitive || type == typeof(decimal))
 			{
@@ -213,13 +216,22 @@ namespace RENNOTIX.Tools.Exchange
 			object result = FormatterServices.GetUninitializedObject(type);
 			foreach (FieldInfo field in GetFields(type))
 			{
-				XmlElement child = children.FirstOrDefault(element => element.Name == XmlConvert.EncodeLocalName(field.Name));
+				XmlElement child = children.FirstOrDefault(element => element.Name == XmlConvert.EncodeLocalName(G2Name(field)));
 				if (child != null)
 				{
 					field.SetValue(result, DeserializeNode(field.FieldType, child));
 				}
 			}
 			return result;
+		}
+
+		/// <summary>
+		/// The name a field or enum member is written under: its [G2Name], else its own.
+		/// </summary>
+		private static string G2Name(FieldInfo field)
+		{
+			var attribute = (G2NameAttribute)Attribute.GetCustomAttribute(field, typeof(G2NameAttribute));
+			return attribute != null ? attribute.name : field.Name;
 		}
 
 		/// <summary>

@@ -29,6 +29,18 @@ namespace RENNOTIX.Tools.Exchange
 			}
 			// The type name of a null ZVariant (TypeID.VOID_TYPEID).
 			Register(new NamedTypeInfo(typeof(void), "void"));
+			// The engine's names of the primitive types.
+			Register(new NamedTypeInfo(typeof(bool), "bool"));
+			Register(new NamedTypeInfo(typeof(sbyte), "int8"));
+			Register(new NamedTypeInfo(typeof(byte), "uint8"));
+			Register(new NamedTypeInfo(typeof(short), "int16"));
+			Register(new NamedTypeInfo(typeof(ushort), "uint16"));
+			Register(new NamedTypeInfo(typeof(int), "int32"));
+			Register(new NamedTypeInfo(typeof(uint), "uint32"));
+			Register(new NamedTypeInfo(typeof(long), "int64"));
+			Register(new NamedTypeInfo(typeof(ulong), "uint64"));
+			Register(new NamedTypeInfo(typeof(float), "float32"));
+			Register(new NamedTypeInfo(typeof(double), "float64"));
 		}
 
 		public static TypeManager Instance

@@ -29,6 +29,8 @@ namespace Tests.CombatConfigurationEditor
 			var doc = new XmlDocument();
 			using (XmlReader reader = new XmlTextReader(new MemoryStream(stream.ToArray())) { XmlResolver = null })
 				doc.Load(reader);
+			// Fields are written under their G2 names.
+			Assert.AreEqual(6 * 3, doc.GetElementsByTagName("m_sWeapon").Count);
 			var loaded = (CombatConfiguration)G2XmlSerializer.DefaultInstance.DeserializeWithName(typeof(CombatConfiguration), "root", doc);
 
 			Assert.AreEqual("close quarters", loaded.comment);
