@@ -99,13 +99,13 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 						var output = n.GetOutputConnectorFromName(s);
 						output.Name = dlg.RenameName;
 						n.nodeTemplate.GetOutputConnectorFromName(s).Name = dlg.RenameName;
-						Graph.FindElementFromTag(n).GetPinFromDisplayName(Placement.Output , s).Caption = dlg.RenameName;
+						Graph.FindElementFromTag(n).GetPinFromDisplayName(Placement.Right , s).Caption = dlg.RenameName;
 					}
 
 					var input = mouseOverNode.GetInputConnectorFromName(s);
 					input.Name = dlg.RenameName;
 					mouseOverNode.nodeTemplate.GetInputConnectorFromName(s).Name = dlg.RenameName;
-					GraphVS.FindElementFromTag(mouseOverNode).GetPinFromDisplayName(Placement.Input, s).Caption = dlg.RenameName;
+					GraphVS.FindElementFromTag(mouseOverNode).GetPinFromDisplayName(Placement.Left, s).Caption = dlg.RenameName;
 				}
 			}
 		}
@@ -131,13 +131,13 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 				var connTemplateS = new NodeTemplate.Connector(mouseOverNode.nodeTemplate, "Input_" + count, "float4", "0,0,0,0", "", "", "", "Output to pixel shader", "basic", new List<string>());
 				mouseOverNode.nodeTemplate.InputConnectors.Add(connTemplateS);
 				mouseOverNode.inputConnectors.Add(new InputConnector(mouseOverNode as Node, connTemplateS));
-				GraphVS.FindElementFromTag(mouseOverNode).CreatePin(Placement.Input, connTemplateS.Name);
+				GraphVS.FindElementFromTag(mouseOverNode).CreatePin(Placement.Left, connTemplateS.Name);
 
 				// PS IN
 				var connTemplateP = new NodeTemplate.Connector(nodePSIn.nodeTemplate, "Input_" + count, "float4", "0,0,0,0", "", "", "", "Output from vertex shader", "basic", new List<string>());
 				nodePSIn.nodeTemplate.OutputConnectors.Add(connTemplateP);
 				nodePSIn.outputConnectors.Add(new OutputConnector(nodePSIn as Node, connTemplateP));
-				Graph.FindElementFromTag(nodePSIn).CreatePin(Placement.Output, connTemplateP.Name);
+				Graph.FindElementFromTag(nodePSIn).CreatePin(Placement.Right, connTemplateP.Name);
 
 				Document.VertexShaderOutputPinNames.Add("Input_" + count);
 			}
@@ -147,10 +147,10 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		{
 			switch (pinPlacement)
 			{
-				case Placement.Expose:		return IConnector.Type.Exposed;
-				case Placement.Input:		return IConnector.Type.Input;
-				case Placement.Output:		return IConnector.Type.Output;
-				case Placement.Reference:	return IConnector.Type.Reference;
+				case Placement.Top:		return IConnector.Type.Expose;
+				case Placement.Left:		return IConnector.Type.Input;
+				case Placement.Right:		return IConnector.Type.Output;
+				case Placement.Bottom:	return IConnector.Type.Reference;
 				default:					G2Debug.Assert(false); return IConnector.Type.Input;
 			}
 		}
@@ -159,7 +159,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		{
 			switch (type)
 			{
-				case IConnector.Type.Exposed:	return "Exposed";
+				case IConnector.Type.Expose:	return "Exposed";
 				case IConnector.Type.Reference: return "Reference";
 				case IConnector.Type.Input:		return "Input";
 				case IConnector.Type.Output:	return "Output";
@@ -171,11 +171,11 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		{
 			switch (type)
 			{
-				case IConnector.Type.Exposed:	return Placement.Expose;
-				case IConnector.Type.Reference: return Placement.Reference;
-				case IConnector.Type.Input:		return Placement.Input;
-				case IConnector.Type.Output:	return Placement.Output;
-				default:						G2Debug.Assert(false); return Placement.Input;
+				case IConnector.Type.Expose:	return Placement.Top;
+				case IConnector.Type.Reference: return Placement.Bottom;
+				case IConnector.Type.Input:		return Placement.Left;
+				case IConnector.Type.Output:	return Placement.Right;
+				default:						G2Debug.Assert(false); return Placement.Left;
 			}
 		}
 
@@ -194,7 +194,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 					var conn = node.GetConnectorFromName(PinPlacementToConnectorType(pin.Placement), pin.Caption);
 					if (conn != null)
 					{
-						if ((pin.Placement == Placement.Input) || (pin.Placement == Placement.Output)) 
+						if ((pin.Placement == Placement.Left) || (pin.Placement == Placement.Right)) 
 							return conn.ConnectorTemplate.Description;
 						else
 							return conn.ConnectorTemplate.Name;
@@ -381,10 +381,10 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 							OutputConnector	outputConn		= inputNode.GetOutputConnectorFromName(map[conn.GetValue()]);
 							var				elementInput	= Graph.FindElementFromTag(inputNode);
-							var				pinInput		= elementInput.GetPinFromDisplayName(Placement.Output, map[conn.GetValue()] );
+							var				pinInput		= elementInput.GetPinFromDisplayName(Placement.Right, map[conn.GetValue()] );
 
 							var elementShader	= Graph.FindElementFromTag(node);
-							var pinShader		= elementShader.GetPinFromDisplayName(Placement.Input, conn.Name);
+							var pinShader		= elementShader.GetPinFromDisplayName(Placement.Left, conn.Name);
 
 							var nodeConnectionView = Graph.CreatePinConnection(pinInput, pinShader);
 
@@ -417,8 +417,8 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		{
 			switch (shaderType)
 			{
-				case ShaderType.VS: RaiseGraphNodeVSDeleted(); break;
-				case ShaderType.PS: RaiseGraphNodePSDeleted(); break;
+				case ShaderType.VertexShader: RaiseGraphNodeVSDeleted(); break;
+				case ShaderType.PixelShader: RaiseGraphNodePSDeleted(); break;
 			}
 		}
 
@@ -471,7 +471,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			if (specialNode != null)
 			{
-				LoadNode(specialNode, ShaderType.PS);
+				LoadNode(specialNode, ShaderType.PixelShader);
 			}
 		}
 
@@ -525,7 +525,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 				var connTemplateS = new NodeTemplate.Connector(nodeVSOut.nodeTemplate, pinName, type, "", "", "", "", "Output to pixel shader", "basic", new List<string>());
 				nodeVSOut.nodeTemplate.InputConnectors.Add(connTemplateS);
 				nodeVSOut.inputConnectors.Add(new InputConnector(nodeVSOut as Node, connTemplateS));
-				GraphVS.FindElementFromTag(nodeVSOut).CreatePin(Placement.Input, connTemplateS.Name);
+				GraphVS.FindElementFromTag(nodeVSOut).CreatePin(Placement.Left, connTemplateS.Name);
 			}
 
 			// check if PSIn has this connector
@@ -537,7 +537,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 				{
 					nodePSIn.outputConnectors.Add(new OutputConnector(nodePSIn as Node, connTemplateP));
 				}
-				Graph.FindElementFromTag(nodePSIn).CreatePin(Placement.Output, connTemplateP.Name);
+				Graph.FindElementFromTag(nodePSIn).CreatePin(Placement.Right, connTemplateP.Name);
 			}
 
 			if (autoconnect)
@@ -580,10 +580,10 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			if (inputNode != null && inputNodeVS != null)
 			{
-				var ep1 = GraphVS.FindElementFromTag(inputNode).GetPinFromDisplayName(Placement.Output, pinName);
-				var ep2 = GraphVS.FindElementFromTag(inputNodeVS).GetPinFromDisplayName(Placement.Input, pinName);
-				var ep3 = GraphVS.FindElementFromTag(inputNodeVS).GetPinFromDisplayName(Placement.Output, pinName);
-				var ep4 = GraphVS.FindElementFromTag(nodeVSOut).GetPinFromDisplayName(Placement.Input, pinName);
+				var ep1 = GraphVS.FindElementFromTag(inputNode).GetPinFromDisplayName(Placement.Right, pinName);
+				var ep2 = GraphVS.FindElementFromTag(inputNodeVS).GetPinFromDisplayName(Placement.Left, pinName);
+				var ep3 = GraphVS.FindElementFromTag(inputNodeVS).GetPinFromDisplayName(Placement.Right, pinName);
+				var ep4 = GraphVS.FindElementFromTag(nodeVSOut).GetPinFromDisplayName(Placement.Left, pinName);
 
 				if( (ep1 != null) && (ep2 != null) )
 				{
@@ -642,7 +642,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 					MessageBox.Show("The node: " + iNodePS.Name + " references a missing node template: " + nodeTemplateName + " - it has been pruned from the Graph");
 					continue;
 				}
-				var templatePS = iNodePS.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.PS_Rasterizer
+				var templatePS = iNodePS.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.PS_INPUT
 					? doc.NodePSIn : NodeTemplateCollection.Instance.GetNodeTemplate(iNodePS.nodeTemplate.Name);
 				
 				// j is advanced only when nothing is removed, so the item that slides into slot j
@@ -659,7 +659,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 						j++;
 					}
 				}
-				LoadNode(doc.NodeElements[i], ShaderType.PS);
+				LoadNode(doc.NodeElements[i], ShaderType.PixelShader);
 			}
 			// Ownership is rebuilt before connections load, because LoadConnection finds elements
 			// through each connector's Owner.
@@ -669,7 +669,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 			// only when the item is kept.
 			for (int i = 0; i < doc.ConnectionElements.Count; )
 			{
-				if (!LoadConnection(doc.ConnectionElements[i], ShaderType.PS))
+				if (!LoadConnection(doc.ConnectionElements[i], ShaderType.PixelShader))
 				{
 					doc.ConnectionElements.RemoveAt(i);
 				}
@@ -702,7 +702,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 					MessageBox.Show("The node: " + iNodeVS.Name + " references a missing node template: " + nodeTemplateName + " - it has been pruned from the Graph");
 					continue;
 				}
-				var templateVS = iNodeVS.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.VS_Out 
+				var templateVS = iNodeVS.nodeTemplate.NodeType == NodeTemplate.eNODETYPE.VS_OUTPUT 
 					? doc.NodeVSOut : NodeTemplateCollection.Instance.GetNodeTemplate(iNodeVS.nodeTemplate.Name);
 
 				int j;
@@ -732,14 +732,14 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 					}
 				}
 
-				LoadNode(doc.NodeElementsVS[i], ShaderType.VS);
+				LoadNode(doc.NodeElementsVS[i], ShaderType.VertexShader);
 			}
 
 			doc.RebuildConnectionOwnership();
 
 			for (int i = 0; i < doc.ConnectionElementsVS.Count; )
 			{
-				if (!LoadConnection(doc.ConnectionElementsVS[i], ShaderType.VS))
+				if (!LoadConnection(doc.ConnectionElementsVS[i], ShaderType.VertexShader))
 				{
 					doc.ConnectionElementsVS.RemoveAt(i);
 				}
@@ -762,7 +762,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 			var graph = GetGraph(shaderType);
 			node.RebuildConnectorOwnership();
 
-			graph.UpdateLayout();
+			graph.PerformLayout();
 			var element = graph.CreateElement(null);
 			element.EntityTypeHeader = string.Empty; // empty
 			element.Header = node.Caption;
@@ -773,11 +773,11 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 			NodeTemplate nodeTemplate;
 			switch(node.nodeTemplate.NodeType)
 			{
-				case NodeTemplate.eNODETYPE.VS_Out:
+				case NodeTemplate.eNODETYPE.VS_OUTPUT:
 					nodeTemplate = Document.NodeVSOut;	
 					break;
 				
-				case NodeTemplate.eNODETYPE.PS_Rasterizer:	
+				case NodeTemplate.eNODETYPE.PS_INPUT:	
 					nodeTemplate = Document.NodePSIn;	
 					break;
 				
@@ -788,7 +788,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			foreach (NodeTemplate.Connector conn in nodeTemplate.InputConnectors)
 			{
-				IPin pin = element.CreatePin(Placement.Input, conn.Name);
+				IPin pin = element.CreatePin(Placement.Left, conn.Name);
 
 				InputConnector newInputConn = node.GetInputConnectorFromName(conn.Name);
 				if (newInputConn == null)
@@ -812,7 +812,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			foreach (NodeTemplate.Connector conn in nodeTemplate.OutputConnectors)
 			{
-				element.CreatePin(Placement.Output, conn.Name);
+				element.CreatePin(Placement.Right, conn.Name);
 				OutputConnector newOutputConn = node.GetOutputConnectorFromName(conn.Name);
 				if (newOutputConn == null)
 				{
@@ -822,7 +822,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			foreach (NodeTemplate.Connector conn in nodeTemplate.ExposeConnectors)
 			{
-				element.CreatePin(Placement.Expose, conn.Name);
+				element.CreatePin(Placement.Top, conn.Name);
 
 				ExposeConnector newExposeConn = node.GetExposeConnectorFromName(conn.Name);
 				if (newExposeConn == null)
@@ -833,7 +833,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			foreach (NodeTemplate.Connector conn in nodeTemplate.ReferenceConnectors)
 			{
-				element.CreatePin(Placement.Reference, conn.Name);
+				element.CreatePin(Placement.Bottom, conn.Name);
 
 				ReferenceConnector newReferenceConn = node.GetReferenceConnectorFromName(conn.Name);
 				if (newReferenceConn == null)
@@ -869,10 +869,10 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 			{
 				//Could be from VSOUT or PSIN
 
-				pinTo = elementTo.GetPinFromDisplayName(Placement.Input, connectionTo.ConnectorTemplate.Name);
+				pinTo = elementTo.GetPinFromDisplayName(Placement.Left, connectionTo.ConnectorTemplate.Name);
 				if (pinTo == null)
 				{
-					pinTo = elementTo.GetPinFromDisplayName(Placement.Expose, connectionTo.ConnectorTemplate.Name);
+					pinTo = elementTo.GetPinFromDisplayName(Placement.Top, connectionTo.ConnectorTemplate.Name);
 				}
 			}
 
@@ -887,10 +887,10 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 			{
 				//Could be from VSOUT or PSIN
 
-				pinFrom		= elementFrom.GetPinFromDisplayName(Placement.Output, connectionFrom.ConnectorTemplate.Name);
+				pinFrom		= elementFrom.GetPinFromDisplayName(Placement.Right, connectionFrom.ConnectorTemplate.Name);
 				if (pinFrom == null)
 				{
-					pinFrom = elementFrom.GetPinFromDisplayName(Placement.Reference, connectionFrom.ConnectorTemplate.Name);
+					pinFrom = elementFrom.GetPinFromDisplayName(Placement.Bottom, connectionFrom.ConnectorTemplate.Name);
 				}
 			}
 
@@ -904,7 +904,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 				nodeConnectionView.Tag = c;
 			}
 
-			graph.UpdateLayout();
+			graph.PerformLayout();
 
 			return (pinTo != null) && (pinFrom != null);
 		}
@@ -919,7 +919,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		{
 			var graph = GetGraph(shaderType);
 
-			graph.UpdateLayout();
+			graph.PerformLayout();
 			var element = graph.CreateElement(null);
 			element.EntityTypeHeader = string.Empty; // empty
 			element.Header = node.Caption;
@@ -930,19 +930,19 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			foreach (NodeTemplate.Connector conn in nodeTemplate.InputConnectors)
 			{
-				element.CreatePin(Placement.Input, conn.Name);
+				element.CreatePin(Placement.Left, conn.Name);
 			}
 			foreach (NodeTemplate.Connector conn in nodeTemplate.OutputConnectors)
 			{
-				element.CreatePin(Placement.Output, conn.Name);
+				element.CreatePin(Placement.Right, conn.Name);
 			}
 			foreach (NodeTemplate.Connector conn in nodeTemplate.ExposeConnectors)
 			{
-				element.CreatePin(Placement.Expose, conn.Name);
+				element.CreatePin(Placement.Top, conn.Name);
 			}
 			foreach (NodeTemplate.Connector conn in nodeTemplate.ReferenceConnectors)
 			{
-				element.CreatePin(Placement.Reference, conn.Name);
+				element.CreatePin(Placement.Bottom, conn.Name);
 			}
 
 			ColorElementFromType(ref element, nodeTemplate);
@@ -978,9 +978,9 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		/// </summary>
 		private bool theGraph_ValidateConnectionEnd(IPin fromPin, IPin toPin)
 		{
-			if (fromPin.Placement == Placement.Output && toPin.Placement == Placement.Input)
+			if (fromPin.Placement == Placement.Right && toPin.Placement == Placement.Left)
 				return true;
-			else if (fromPin.Placement == Placement.Reference && toPin.Placement == Placement.Expose)
+			else if (fromPin.Placement == Placement.Bottom && toPin.Placement == Placement.Top)
 			{
 				var from = fromPin.Element.Tag as Node;
 				var to = toPin.Element.Tag as Node;
@@ -994,7 +994,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 		private bool theGraph_ValidateConnectionBegin(IPin pin)
 		{
-			return pin.Placement == Placement.Output || pin.Placement == Placement.Reference;
+			return pin.Placement == Placement.Right || pin.Placement == Placement.Bottom;
 		}
 
 		/// <summary>
@@ -1037,8 +1037,8 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		{
 			switch (shaderType)
 			{
-				case ShaderType.VS	: return GraphVS;
-				case ShaderType.PS	: return Graph;
+				case ShaderType.VertexShader	: return GraphVS;
+				case ShaderType.PixelShader	: return Graph;
 				default				: return null;
 			}
 		}
@@ -1137,7 +1137,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			public void theGraph_LeftMouseDoubleClicked(IElement element, IPin pin, IPinConnection conn, IErrorIcon erroricon)
 			{
-				if (Graph.CurrentMouseOverPin != null && Graph.CurrentMouseOverPin.Placement == Placement.Input)
+				if (Graph.CurrentMouseOverPin != null && Graph.CurrentMouseOverPin.Placement == Placement.Left)
 				{
 					CommandManager.ExecuteCommand(new TogglePinExposure(ownerBinder, Graph.CurrentMouseOverPin, Control.ModifierKeys == Keys.Shift));
 				}
@@ -1187,7 +1187,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			public virtual void theGraph_RightMouseClicked()
 			{
-				if (Graph.CurrentMouseOverPin != null && Graph.CurrentMouseOverPin.Placement == Placement.Input)
+				if (Graph.CurrentMouseOverPin != null && Graph.CurrentMouseOverPin.Placement == Placement.Left)
 				{
 					CommandManager.ExecuteCommand(new TogglePinExposure(ownerBinder, Graph.CurrentMouseOverPin, Control.ModifierKeys == Keys.Shift));
 				}
@@ -1265,7 +1265,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 			#region Constructor
 			public VSGraphEventHandler(GraphControl.GraphControl graph, GraphBinder graphBinder) : base(graph, graphBinder)
 			{
-				shaderType = ShaderType.VS;
+				shaderType = ShaderType.VertexShader;
 			}
 			#endregion
 
@@ -1277,7 +1277,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 			/// </summary>
 			public override void theGraph_RightMouseClicked()
 			{
-				if (Graph.CurrentMouseOverPin != null && Graph.CurrentMouseOverPin.Placement == Placement.Input)
+				if (Graph.CurrentMouseOverPin != null && Graph.CurrentMouseOverPin.Placement == Placement.Left)
 				{
 					var node = Graph.CurrentMouseOverPin.Element.Tag as Node;
 					if(node.nodeTemplate.Name != "VSOut")
@@ -1329,7 +1329,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 			#region Constructor
 			public PSGraphEventHandler(GraphControl.GraphControl graph, GraphBinder graphBinder) : base(graph, graphBinder)
 			{
-				shaderType = ShaderType.PS;
+				shaderType = ShaderType.PixelShader;
 			}
 			#endregion
 

@@ -48,14 +48,14 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
             #region Load VS/PS
             graphBinder = new GraphBinder();
          
-            var shaderTabVS = new ShaderTab(MaterialEditorModel.ShaderType.VS, graphBinder, this); 
-            var shaderTabPS = new ShaderTab(MaterialEditorModel.ShaderType.PS, graphBinder, this);
+            var shaderTabVS = new ShaderTab(MaterialEditorModel.ShaderType.VertexShader, graphBinder, this); 
+            var shaderTabPS = new ShaderTab(MaterialEditorModel.ShaderType.PixelShader, graphBinder, this);
 
             // The two graphs are bound before the document is created from the binder. Property
             // grids and actions are wired only after both tabs exist.
             graphBinder.Bind(shaderTabVS.Graph, shaderTabPS.Graph);
-            shaderTabs[(int)MaterialEditorModel.ShaderType.VS] = shaderTabVS;
-            shaderTabs[(int)MaterialEditorModel.ShaderType.PS] = shaderTabPS;
+            shaderTabs[(int)MaterialEditorModel.ShaderType.VertexShader] = shaderTabVS;
+            shaderTabs[(int)MaterialEditorModel.ShaderType.PixelShader] = shaderTabPS;
 
             var tabControl = new TabControl();
             tabControl.TabPages.Add(shaderTabVS.TabPage);
@@ -92,8 +92,8 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		{
 			if (disposing && (components != null))
 			{
-                // Each tab is unhooked by array slot, so this relies on (int)ShaderType.VS being 0
-                // and (int)ShaderType.PS being 1, matching the slots filled in the constructor.
+                // Each tab is unhooked by array slot, so this relies on (int)ShaderType.VertexShader being 0
+                // and (int)ShaderType.PixelShader being 1, matching the slots filled in the constructor.
                 // These lines only run when components is non-null.
                 graphBinder.GraphNodeVSDeleted -= shaderTabs[0].PropertyGrid.GraphNodeDeleted;
                 graphBinder.GraphNodePSDeleted -= shaderTabs[1].PropertyGrid.GraphNodeDeleted;
@@ -111,6 +111,21 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
             return ShaderEditorActions.Actions.HandleShortcut(keys);
 		}
 
+		public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+		{
+			return HandleShortcutKey(keys);
+		}
+
+		public bool HandleShortcutKeyUp(Keys keys)
+		{
+			return false;
+		}
+
+		public KeyboardShortcutScopeEventType SupportedEvents
+		{
+			get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+		}
+
         public MaterialEditorModel.ShaderType GetActivePaneShaderType()
         {
             var tabControl = Controls["TabControlMain"] as TabControl;
@@ -118,12 +133,12 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
             // The panel is identified by its tab caption, so these strings must match the names
             // set in the ShaderTab constructor. Any other caption hits Fail and falls back to PS.
             if (tabControl.SelectedTab.Text == "Pixel Shader")
-                return MaterialEditorModel.ShaderType.PS;
+                return MaterialEditorModel.ShaderType.PixelShader;
             else if (tabControl.SelectedTab.Text == "Vertex Shader")
-                return MaterialEditorModel.ShaderType.VS;
+                return MaterialEditorModel.ShaderType.VertexShader;
 
             G2Debug.Fail("Undefined shader panel");
-            return MaterialEditorModel.ShaderType.PS;
+            return MaterialEditorModel.ShaderType.PixelShader;
         }
 
         private ShaderTab GetShaderTab(MaterialEditorModel.ShaderType shaderType)
@@ -257,8 +272,8 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
             this.Text = this.Text.Substring(lastSlash + 1) + " - Shader Editor";
             // After a new document is bound, both grids are cleared so neither still shows a node
             // from the previous graph.
-            GetShaderTab(MaterialEditorModel.ShaderType.VS).PropertyGrid.SelectionChanged(null);
-            GetShaderTab(MaterialEditorModel.ShaderType.PS).PropertyGrid.SelectionChanged(null);
+            GetShaderTab(MaterialEditorModel.ShaderType.VertexShader).PropertyGrid.SelectionChanged(null);
+            GetShaderTab(MaterialEditorModel.ShaderType.PixelShader).PropertyGrid.SelectionChanged(null);
         }
 
         private void toolStripLabelSaveAs_Click(object sender, EventArgs e)
@@ -291,10 +306,10 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
                 var tabName = "";
                 switch (shaderType)
                 {
-                    case MaterialEditorModel.ShaderType.VS:
+                    case MaterialEditorModel.ShaderType.VertexShader:
                         tabName = "Vertex Shader";
                         break;
-                    case MaterialEditorModel.ShaderType.PS:
+                    case MaterialEditorModel.ShaderType.PixelShader:
                         tabName = "Pixel Shader";
                         break;
                     default:
@@ -461,12 +476,12 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
                 // ToList gives a private copy, so the IO node added below never reaches the shared
                 // template collection.
                 var nodes = NodeTemplateCollection.Instance.NodeTemplates.Values.ToList();
-                if (shaderType == MaterialEditorModel.ShaderType.VS)
+                if (shaderType == MaterialEditorModel.ShaderType.VertexShader)
                 {
                     nodes.Add( new NodeTemplate(
                         /*fileid*/null,
                         /*name*/"VSOut",
-                        /*type*/NodeTemplate.eNODETYPE.VS_OUT,
+                        /*type*/NodeTemplate.eNODETYPE.VS_OUTPUT,
                         /*category*/"IO",
                         /*description*/"Vertex Shader Output"
                     ){
@@ -474,12 +489,12 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
                     });
                     
                 }
-                else if (shaderType == MaterialEditorModel.ShaderType.PS)
+                else if (shaderType == MaterialEditorModel.ShaderType.PixelShader)
                 {
                     nodes.Add(new NodeTemplate(
                         /*fileid*/null,
                         /*name*/"PSIn",
-                        /*type*/NodeTemplate.eNODETYPE.PS_IN,
+                        /*type*/NodeTemplate.eNODETYPE.PS_INPUT,
                         /*category*/"IO",
                         /*description*/"Pixel Shader Input"
                     )
@@ -505,10 +520,10 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
                 propertyGridNodeVS.Binder = graphBinder;
                 switch (shaderType)
                 {
-                    case MaterialEditorModel.ShaderType.VS:
+                    case MaterialEditorModel.ShaderType.VertexShader:
                         graphBinder.GraphNodeVSDeleted += propertyGridNodeVS.GraphNodeDeleted;
                         break;
-                    case MaterialEditorModel.ShaderType.PS:
+                    case MaterialEditorModel.ShaderType.PixelShader:
                         graphBinder.GraphNodePSDeleted += propertyGridNodeVS.GraphNodeDeleted;
                         break;
                     default:

@@ -452,8 +452,8 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
                 }
             );
 
-            bool isOutputNode = (entity.nodeTemplate.NodeType == MaterialEditorModel.NodeTemplate.eNODETYPE.NODE_COLOR_OUTPUT) ||
-                (entity.nodeTemplate.NodeType == MaterialEditorModel.NodeTemplate.eNODETYPE.NODE_VERTEX_OUTPUT);
+            bool isOutputNode = (entity.nodeTemplate.NodeType == MaterialEditorModel.NodeTemplate.eNODETYPE.PS_OUTPUT) ||
+                (entity.nodeTemplate.NodeType == MaterialEditorModel.NodeTemplate.eNODETYPE.VS_OUTPUT);
 
             // The exposed category is created for output nodes even when nothing is exposed,
             // because they always show their own Priority.
@@ -691,12 +691,12 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
                 AddEntityNameProperty(CurrentEntity);
 
-                if (CurrentEntity.nodeTemplate.NodeType == MaterialEditorModel.NodeTemplate.eNODETYPE.NODE_COLOR_OUTPUT)
+                if (CurrentEntity.nodeTemplate.NodeType == MaterialEditorModel.NodeTemplate.eNODETYPE.PS_OUTPUT)
                 {
                     AddTextureProperty(CurrentEntity);
                 }
 
-                if (CurrentEntity.nodeTemplate.NodeType == MaterialEditorModel.NodeTemplate.eNODETYPE.NODE_SAMPLER)
+                if (CurrentEntity.nodeTemplate.NodeType == MaterialEditorModel.NodeTemplate.eNODETYPE.SAMPLER)
                 {
                     AddSamplerProperties(CurrentEntity);
                 }

@@ -44,45 +44,45 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			// Edit operations
 			DelegateAction delete = new DelegateAction("ShaderEditor.Delete", "Delete", Actions,
-											   exec: DeleteActionExecutor);
+											   null, DeleteActionExecutor);
 			delete.Shortcut = Keys.Delete;
 
 			DelegateAction copy = new DelegateAction("ShaderEditor.Copy", "Copy", Actions,
-											   exec: CopyActionExecutor);
+											   null, CopyActionExecutor);
 			copy.Shortcut = Keys.Control | Keys.C;
 
 			DelegateAction paste = new DelegateAction("ShaderEditor.Paste", "Paste", Actions,
-											   exec: PasteActionExecutor);
+											   null, PasteActionExecutor);
 			paste.Shortcut = Keys.Control | Keys.V;
 
 			DelegateAction cut = new DelegateAction("ShaderEditor.Cut", "Cut", Actions,
-											   exec: CutActionExecutor);
+											   null, CutActionExecutor);
 			cut.Shortcut = Keys.Control | Keys.X;
 
 			DelegateAction undo = new DelegateAction("ShaderEditor.Undo", "Undo", Actions,
-											   exec: UndoActionExecutor);
+											   null, UndoActionExecutor);
 			undo.Shortcut = Keys.Control | Keys.Z;
 
 			DelegateAction redo = new DelegateAction("ShaderEditor.Redo", "Redo", Actions,
-											   exec: RedoActionExecutor);
+											   null, RedoActionExecutor);
 			redo.Shortcut = Keys.Control | Keys.Y;
 
 			//File operations
 			DelegateAction newFile = new DelegateAction("ShaderEditor.New", "New", Actions,
-											   exec: NewActionExecutor);
+											   null, NewActionExecutor);
 			newFile.Shortcut = Keys.Control | Keys.N;
 
 			DelegateAction open = new DelegateAction("ShaderEditor.Open", "Open", Actions,
-											   exec: OpenActionExecutor);
+											   null, OpenActionExecutor);
 			open.Shortcut = Keys.Control | Keys.O;
 
 			DelegateAction save = new DelegateAction("ShaderEditor.Save", "Save", Actions,
-											   exec: SaveActionExecutor);
+											   null, SaveActionExecutor);
 			save.Shortcut = Keys.Control | Keys.S;
 
 			// Save As has no shortcut, unlike the other actions.
 			DelegateAction saveAs = new DelegateAction("ShaderEditor.SaveAs", "SaveAs", Actions,
-											   exec: SaveAsActionExecutor);
+											   null, SaveAsActionExecutor);
 			
 		}
 

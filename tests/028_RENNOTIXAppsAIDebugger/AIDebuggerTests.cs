@@ -69,7 +69,7 @@ namespace Tests.AIDebuggerApp
 						form.Close();
 					};
 					Application.Idle += idle;
-					Assembly.LoadFrom(Path.Combine(TestContext.CurrentContext.TestDirectory, "AIDebugger.exe")).EntryPoint.Invoke(null, new object[0]);
+					Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AIDebugger.exe")).EntryPoint.Invoke(null, new object[0]);
 				}
 				catch (Exception x)
 				{

@@ -21,6 +21,13 @@ namespace Tests.EditorModel
 		[Test]
 		public void ClashingNamesGetTheNextFreeNumberIgnoringCase()
 		{
+			// The type's initial name is asked of the resource database: a domain of its own keeps
+			// that database out of this one.
+			ProjectDomain.Run(ClashingNamesBody);
+		}
+
+		static void ClashingNamesBody()
+		{
 			var existing = new HashSet<string> { "Lamp", "lamp01", "Tank7" };
 
 			Assert.AreEqual("Lamp02", EntityNaming.GetUniqueEntityName(ResourceID.Empty, existing, "Lamp"));

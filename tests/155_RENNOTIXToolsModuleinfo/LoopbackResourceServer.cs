@@ -10,7 +10,7 @@ namespace Tests.ResourceLoading
 {
 	// The resource database of this process talks to the port of the build folder's
 	// resource-config.ini; for the tests below this namespace, this answers its LoadResource and
-	// ConvertResourceIDToFilePath calls on 127.0.0.1 from files the tests add.
+	// LoadMonitoredResource and ConvertResourceIDToFilePath calls on 127.0.0.1 from files the tests add.
 	[SetUpFixture]
 	public class LoopbackResourceServer
 	{
@@ -46,6 +46,8 @@ namespace Tests.ResourceLoading
 			RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
 			Manager.RegisterFunction("LoadResource", new GenericDelegates.Func<LoadResourceResult, ResourceID, int, ResourceID>(
 				(id, priority, ancestor) => new LoadResourceResult(PathOf(id), "", "")), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
+			Manager.RegisterFunction("LoadMonitoredResource", new GenericDelegates.Func<LoadResourceResult, ResourceID, int, ResourceID, int>(
+				(id, priority, ancestor, monitorID) => new LoadResourceResult(PathOf(id), "", "")), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
 			Manager.RegisterFunction("ConvertResourceIDToFilePath", new GenericDelegates.Func<string, ResourceID>(PathOf), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
 			// A resource server that a program under an earlier test spawned (SpawnIfNeeded, the
 			// build folder's project) may still hold the port: end it first.
@@ -69,6 +71,7 @@ namespace Tests.ResourceLoading
 		{
 			listener.Stop();
 			Manager.UnregisterFunction("LoadResource", "");
+			Manager.UnregisterFunction("LoadMonitoredResource", "");
 			Manager.UnregisterFunction("ConvertResourceIDToFilePath", "");
 			Directory.Delete(dir, true);
 		}

@@ -11,7 +11,7 @@ using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.ToolsBase.Model.Engine;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 
-namespace Tests.EngineModel
+namespace Tests.ResourceLoading.EngineModel
 {
 	/// <summary>
 	/// The editor's active engine against the engine stand-in (bin/engine.exe, stubs/Engine): the

@@ -12,6 +12,8 @@ using System.Windows.Forms;
 
 namespace RENNOTIX.Tools.Editor.MaterialEditor.GraphCommands
 {
+    using GraphControl = RENNOTIX.Tools.GraphControl.GraphControl;
+
     
     public abstract class GraphCommand : Command
     {
@@ -666,7 +668,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor.GraphCommands
                 }
 
                 // Pins are created in the same placements that connections are later resolved
-                // against: inputs on the left, outputs on the right, exposes at Out and references
+                // against: inputs on the left, outputs on the right, exposes at the top and references
                 // at the bottom.
                 IElement newElement = gc.CreateElement(null);
                 newElement.EntityTypeHeader = string.Empty;
@@ -687,7 +689,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor.GraphCommands
                 }
                 foreach (NodeTemplate.Connector output in nt.ExposeConnectors)
                 {
-                    newElement.CreatePin(Placement.Out, output.Name);
+                    newElement.CreatePin(Placement.Top, output.Name);
                 }
                 foreach (NodeTemplate.Connector b in nt.ReferenceConnectors)
                 {
@@ -713,7 +715,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor.GraphCommands
                     fromPin = gc.FindElementFromTag(nodeConnection.From.Owner).GetPinFromDisplayName(Placement.Bottom, nodeConnection.From.Name);
                 IPin toPin = gc.FindElementFromTag(nodeConnection.To.Owner).GetPinFromDisplayName(Placement.Left, nodeConnection.To.Name);
                 if (toPin == null)
-                    toPin = gc.FindElementFromTag(nodeConnection.To.Owner).GetPinFromDisplayName(Placement.Out, nodeConnection.To.Name);
+                    toPin = gc.FindElementFromTag(nodeConnection.To.Owner).GetPinFromDisplayName(Placement.Top, nodeConnection.To.Name);
                 IPinConnection pinConnection = gc.CreatePinConnection(fromPin, toPin);
                 pinConnection.Tag = nodeConnection;
                 switch (shaderType)

@@ -22,6 +22,7 @@ namespace VisualHint.SmartPropertyGrid
 		}
 
 		public Type ValueType { get; private set; }
+		public PropertyLook Look { get; set; }
 
 		public object GetValue()
 		{
@@ -39,6 +40,7 @@ namespace VisualHint.SmartPropertyGrid
 	{
 		Font font;
 		Color foreColor;
+		PropertyFeel feel;
 
 		internal Property(PropertyGrid grid, int id, string label, bool isCategory, string comment)
 		{
@@ -51,6 +53,14 @@ namespace VisualHint.SmartPropertyGrid
 
 		internal PropertyGrid Grid { get; private set; }
 		internal bool IsCategory { get; private set; }
+		internal Property Parent { get; set; }
+		internal Attribute[] Attributes { get; set; }
+		public PropertyGrid ParentGrid { get { return Grid; } }
+		public PropertyFeel Feel
+		{
+			get { return feel; }
+			set { feel = value; Changed(); }
+		}
 		public int Id { get; private set; }
 		public string Label { get; private set; }
 		public string Comment { get; set; }
@@ -59,7 +69,7 @@ namespace VisualHint.SmartPropertyGrid
 
 		public Font Font
 		{
-			get { return font; }
+			get { return font ?? Grid.Font; }
 			set { font = value; Changed(); }
 		}
 
@@ -118,12 +128,86 @@ namespace VisualHint.SmartPropertyGrid
 		public PropertyEnumerator PropertyEnum { get; private set; }
 	}
 
+	/// <summary>How a value is edited in place, picked by name with PropertyGrid.GetRegisteredFeel.</summary>
+	public class PropertyFeel
+	{
+		internal PropertyFeel(string name)
+		{
+			Name = name;
+		}
+
+		public string Name { get; private set; }
+	}
+
+	/// <summary>How a value is drawn.</summary>
+	public class PropertyLook
+	{
+	}
+
+	public class PropertyCheckboxLook : PropertyLook
+	{
+	}
+
+	/// <summary>Names the control shown as a value's drop-down editor.</summary>
+	[AttributeUsage(AttributeTargets.All)]
+	public class PropertyDropDownContentAttribute : Attribute
+	{
+		public PropertyDropDownContentAttribute(Type type)
+		{
+			Type = type;
+		}
+
+		public Type Type { get; private set; }
+	}
+
+	/// <summary>An in-place editor control; with RealtimeChange set, edits apply as they are made.</summary>
+	public interface IInPlaceControl
+	{
+		bool RealtimeChange { get; set; }
+	}
+
+	public class InPlaceCtrlVisibleEventArgs : EventArgs
+	{
+		public InPlaceCtrlVisibleEventArgs(PropertyEnumerator propertyEnum, Control inPlaceCtrl)
+		{
+			PropertyEnum = propertyEnum;
+			InPlaceCtrl = inPlaceCtrl;
+		}
+
+		public PropertyEnumerator PropertyEnum { get; private set; }
+		public Control InPlaceCtrl { get; private set; }
+	}
+
+	/// <summary>Asks for the choices a "list" row offers; DisplayedValues stays null for the default ones.</summary>
+	public class DisplayedValuesNeededEventArgs : EventArgs
+	{
+		public DisplayedValuesNeededEventArgs(PropertyEnumerator propertyEnum)
+		{
+			PropertyEnum = propertyEnum;
+		}
+
+		public PropertyEnumerator PropertyEnum { get; private set; }
+		public object[] DisplayedValues { get; set; }
+	}
+
+	/// <summary>The button of an "editbutton" row was clicked; set PropertyChanged when the value changed.</summary>
+	public class PropertyButtonClickedEventArgs : EventArgs
+	{
+		public PropertyButtonClickedEventArgs(PropertyEnumerator propertyEnum)
+		{
+			PropertyEnum = propertyEnum;
+		}
+
+		public PropertyEnumerator PropertyEnum { get; private set; }
+		public bool PropertyChanged { get; set; }
+	}
+
 	public class PropertyGrid : UserControl
 	{
 		public enum DisplayModes { Flat, Categorized, FlatSorted, CategorizedSorted }
-		public enum EllipsisModes { None, TrailingText, LeadingText }
-		public enum MultiSelectModes { No, Yes }
-		public enum ReadOnlyVisuals { Disabled, Border, ReadOnlyFeel }
+		public enum EllipsisModes { None, TrailingText, LeadingText, InsideEntryHighlighted }
+		public enum MultiSelectModes { No, Yes, Single }
+		public enum ReadOnlyVisuals { Disabled, Border, ReadOnlyFeel, FullGrey }
 		public enum ToolTipModes { None, ComboHint, Always }
 
 		readonly List<Property> items = new List<Property>();
@@ -149,6 +233,9 @@ namespace VisualHint.SmartPropertyGrid
 			view.Columns[0].ReadOnly = true;
 			view.Columns[1].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
 			view.CellValueChanged += view_CellValueChanged;
+			view.CurrentCellDirtyStateChanged += (s, e) => { if (view.CurrentCell is DataGridViewCheckBoxCell) view.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+			view.EditingControlShowing += (s, e) => OnInPlaceCtrlVisible(new InPlaceCtrlVisibleEventArgs(SelectedPropertyEnumerator, e.Control));
+			view.CellDoubleClick += view_CellDoubleClick;
 			view.SelectionChanged += (s, e) => comments.Text = SelectedProperty == null ? "" : SelectedProperty.Comment;
 			view.MouseUp += (s, e) => OnMouseUp(new MouseEventArgs(e.Button, e.Clicks, e.X + view.Left, e.Y + view.Top, e.Delta));
 			comments.Dock = DockStyle.Bottom;
@@ -232,16 +319,60 @@ namespace VisualHint.SmartPropertyGrid
 		/// <summary>
 		/// Adds a value row as the last child of the given category.
 		/// </summary>
-		public PropertyEnumerator AppendManagedProperty(PropertyEnumerator parent, int id, string label, Type valueType, object value, string comment)
+		public PropertyEnumerator AppendManagedProperty(PropertyEnumerator parent, int id, string label, Type valueType, object value, string comment, params Attribute[] attributes)
 		{
 			Property property = new Property(this, id, label, false, comment);
 			property.Value = new PropertyValue(property, valueType, value);
+			property.Attributes = attributes;
+			return AppendChild(parent, property);
+		}
+
+		public PropertyEnumerator AppendSubCategory(PropertyEnumerator parent, int id, string label)
+		{
+			return AppendChild(parent, new Property(this, id, label, true, ""));
+		}
+
+		PropertyEnumerator AppendChild(PropertyEnumerator parent, Property property)
+		{
+			property.Parent = parent.Property;
 			int index = parent.Index + 1;
-			while (index < items.Count && !items[index].IsCategory)
+			while (index < items.Count && IsBelow(items[index], parent.Property))
 				index++;
 			items.Insert(index, property);
 			RefreshRows();
 			return new PropertyEnumerator(items, index);
+		}
+
+		static bool IsBelow(Property property, Property ancestor)
+		{
+			for (Property p = property.Parent; p != null; p = p.Parent)
+				if (p == ancestor)
+					return true;
+			return false;
+		}
+
+		/// <summary>Feels by name: "list" (drop-down of choices), "checkbox", "editbutton" (double-click clicks the button).</summary>
+		public PropertyFeel GetRegisteredFeel(string name)
+		{
+			return new PropertyFeel(name);
+		}
+
+		protected virtual void OnPropertyChanged(PropertyChangedEventArgs e)
+		{
+			if (PropertyChangedEvent != null)
+				PropertyChangedEvent(this, e);
+		}
+
+		protected virtual void OnInPlaceCtrlVisible(InPlaceCtrlVisibleEventArgs e)
+		{
+		}
+
+		protected virtual void OnDisplayedValuesNeeded(DisplayedValuesNeededEventArgs e)
+		{
+		}
+
+		protected virtual void OnPropertyButtonClicked(PropertyButtonClickedEventArgs e)
+		{
 		}
 
 		public PropertyEnumerator PropertyItemFromPoint(Point point, out Rectangle itemRect)
@@ -292,7 +423,34 @@ namespace VisualHint.SmartPropertyGrid
 		void FillRow(DataGridViewRow row, Property property)
 		{
 			row.Cells[0].Value = property.Label;
-			row.Cells[1].Value = property.Value == null ? null : property.Value.GetValue();
+			string feel = property.Feel == null ? null : property.Feel.Name;
+			object[] choices = null;
+			if (feel == "list")
+			{
+				// Choices come from OnDisplayedValuesNeeded, else from the enum type; a list
+				// without choices is edited as text.
+				DisplayedValuesNeededEventArgs e = new DisplayedValuesNeededEventArgs(new PropertyEnumerator(items, items.IndexOf(property)));
+				OnDisplayedValuesNeeded(e);
+				choices = e.DisplayedValues ?? (property.Value.ValueType.IsEnum ? Enum.GetNames(property.Value.ValueType) : null);
+				if (choices == null)
+					feel = null;
+			}
+			if (feel == "checkbox" && !(row.Cells[1] is DataGridViewCheckBoxCell))
+				row.Cells[1] = new DataGridViewCheckBoxCell();
+			else if (feel == "list")
+			{
+				// The current value is always one of the choices.
+				DataGridViewComboBoxCell combo = row.Cells[1] as DataGridViewComboBoxCell ?? new DataGridViewComboBoxCell();
+				combo.Items.Clear();
+				combo.Items.AddRange(choices);
+				object current = property.Value.GetValue();
+				if (current != null && !combo.Items.Contains(current.ToString()))
+					combo.Items.Add(current.ToString());
+				row.Cells[1] = combo;
+				row.Cells[1].Value = current == null ? null : current.ToString();
+			}
+			if (feel != "list")
+				row.Cells[1].Value = property.Value == null ? null : property.Value.GetValue();
 			row.Cells[1].ReadOnly = property.IsCategory;
 			row.DefaultCellStyle.Font = property.IsCategory ? new Font(Font, FontStyle.Bold) : property.Font;
 			row.DefaultCellStyle.ForeColor = property.ForeColor;
@@ -322,8 +480,20 @@ namespace VisualHint.SmartPropertyGrid
 				return;
 			}
 			property.Value.SetValue(newValue);
-			if (PropertyChangedEvent != null)
-				PropertyChangedEvent(this, new PropertyChangedEventArgs(new PropertyEnumerator(items, e.RowIndex)));
+			OnPropertyChanged(new PropertyChangedEventArgs(new PropertyEnumerator(items, e.RowIndex)));
+		}
+
+		void view_CellDoubleClick(object sender, DataGridViewCellEventArgs e)
+		{
+			if (e.ColumnIndex != 1 || e.RowIndex < 0 || e.RowIndex >= items.Count)
+				return;
+			Property property = items[e.RowIndex];
+			if (property.Feel == null || property.Feel.Name != "editbutton")
+				return;
+			PropertyButtonClickedEventArgs args = new PropertyButtonClickedEventArgs(new PropertyEnumerator(items, e.RowIndex));
+			OnPropertyButtonClicked(args);
+			if (args.PropertyChanged)
+				OnPropertyChanged(new PropertyChangedEventArgs(args.PropertyEnum));
 		}
 	}
 }
