@@ -16,6 +16,21 @@ namespace RENNOTIX.Tools.Editor
       this.actions = actions;
     }
 
+    public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+    {
+        return HandleShortcutKey(keys);
+    }
+
+    public bool HandleShortcutKeyUp(Keys keys)
+    {
+        return false;
+    }
+
+    public KeyboardShortcutScopeEventType SupportedEvents
+    {
+        get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+    }
+
     public bool HandleShortcutKey(Keys keys) => actions.HandleShortcut(keys);
   }
 }

@@ -13,7 +13,7 @@ using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.GraphControl;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.Services;
@@ -99,7 +99,7 @@ namespace RENNOTIX.Tools.Editor
         {
             // The handler is copied to a local first so that an unsubscribe on another thread
             // between the null check and the call cannot cause a NullReferenceException.
-            var handler = ik;
+            var handler = GraphElementsRebuilt;
             if (handler != null)
                 handler();
         }
@@ -326,14 +326,14 @@ namespace RENNOTIX.Tools.Editor
                 return new ElementPinDescription
                     {
                         Element = element,
-                        PinDescription = new PinDescription(Placement.Input, pinConnection.FromPinName),
+                        PinDescription = new PinDescription(Placement.Left, pinConnection.FromPinName),
                         IsValid = fromEntity.HasInputPinInfo(pinConnection.FromPinName)
                     };
             
             return new ElementPinDescription
                 {
                     Element = element,
-                    PinDescription = new PinDescription(Placement.Output, pinConnection.FromPinName),
+                    PinDescription = new PinDescription(Placement.Right, pinConnection.FromPinName),
                     IsValid = fromEntity.HasOutputPinInfo(pinConnection.FromPinName)
                 };
         }
@@ -348,14 +348,14 @@ namespace RENNOTIX.Tools.Editor
                 return new ElementPinDescription
                     {
                         Element = element,
-                        PinDescription = new PinDescription(Placement.Output, pinConnection.ToPinName),
+                        PinDescription = new PinDescription(Placement.Right, pinConnection.ToPinName),
                         IsValid = toEntity.HasOutputPinInfo(pinConnection.ToPinName)
                     };
             
             return new ElementPinDescription
                 {
                     Element = element,
-                    PinDescription = new PinDescription(Placement.Input, pinConnection.ToPinName),
+                    PinDescription = new PinDescription(Placement.Left, pinConnection.ToPinName),
                     IsValid = toEntity.HasInputPinInfo(pinConnection.ToPinName)
                 };
         }
@@ -385,7 +385,7 @@ namespace RENNOTIX.Tools.Editor
             return new ConnectionDescription
                 {
                     From = GetReferencePinDescription(fromEntity, fromPropertyName),
-                    To = new ElementPinDescription(element, new PinDescription(Placement.ExposedEntity, pointsTo.exposedEntity), valid),
+                    To = new ElementPinDescription(element, new PinDescription(Placement.Top, pointsTo.exposedEntity), valid),
                     IsValid = Validator.ValidateEntityReference(fromEntity, fromPropertyName, toEntity, pointsTo.exposedEntity),
                     BaseColor = color,
                 };
@@ -401,7 +401,7 @@ namespace RENNOTIX.Tools.Editor
             var isSquare = valid && IsRefOrRefArrayProperty(propertyInfo);
             var isFilledSquare = IsRefArrayProperty(entity, propertyName);
             
-            return new ElementPinDescription(element, new PinDescription(Placement.Reference, propertyName), isSquare, isFilledSquare);
+            return new ElementPinDescription(element, new PinDescription(Placement.Bottom, propertyName), isSquare, isFilledSquare);
         }
 
         private ConnectionDescription GetEntityEntityRefAliasDescription(Entity compositeEntity, string sCompositePinName, Entity childEntity, string sChildPinName)
@@ -410,8 +410,8 @@ namespace RENNOTIX.Tools.Editor
             var compositeGraphElement = GetGraphElementFromEntity(compositeEntity);
             return new ConnectionDescription
                 {
-                    From = new ElementPinDescription(childGraphElement, new PinDescription(Placement.Reference, sChildPinName), true),
-                    To = new ElementPinDescription(compositeGraphElement, new PinDescription(Placement.Reference, sCompositePinName), true),
+                    From = new ElementPinDescription(childGraphElement, new PinDescription(Placement.Bottom, sChildPinName), true),
+                    To = new ElementPinDescription(compositeGraphElement, new PinDescription(Placement.Bottom, sCompositePinName), true),
                     IsValid = Validator.ValidateEntityReferenceAlias(compositeEntity, sCompositePinName, new PropertyReference(childEntity.ID, sChildPinName)),
                     BaseColor = ENTITY_EXPOSITION_COLOR,
                     ShowArrowHead = false,
@@ -430,8 +430,8 @@ namespace RENNOTIX.Tools.Editor
 
             return new ConnectionDescription
                 {
-                    From = new ElementPinDescription(fromElement, new PinDescription(Placement.ExposedEntity, fromName), true),
-                    To = new ElementPinDescription(toElement, new PinDescription(Placement.ExposedEntity, toName), true),
+                    From = new ElementPinDescription(fromElement, new PinDescription(Placement.Top, fromName), true),
+                    To = new ElementPinDescription(toElement, new PinDescription(Placement.Top, toName), true),
                     IsValid = isValid,
                     BaseColor = ENTITY_EXPOSITION_COLOR,
                     ShowArrowHead = false,
@@ -714,29 +714,19 @@ namespace RENNOTIX.Tools.Editor
             if (propertyValue is EntityReference)
             {
                 var reference = (EntityReference)propertyValue;
-                // An entity ID of -1 is treated as an empty reference and is skipped; a list with
+                // An invalid (empty) entity ID is treated as an empty reference and is skipped; a list with
                 // no valid entries gives nothing at all.
-                if (reference.entityID != -1)
-                    yield return new EntityReferenceInfo
-                        {
-                            FromEntity = entity,
-                            PropertyName = propertyName,
-                            RefPropertyValue = reference
-                        };
+                if (!reference.entityID.IsInvalid)
+                    yield return new EntityReferenceInfo(entity, propertyName, reference);
             }
             else if (propertyValue is List<EntityReference>)
             {
                 var references = (List<EntityReference>)propertyValue;
                 // Empty entries are filtered out, so positions in this list can differ from the
                 // property's own list when empty entries come first.
-                var validReferenceList = references.Where(reference => reference.entityID != -1).ToList();
+                var validReferenceList = references.Where(reference => !reference.entityID.IsInvalid).ToList();
                 if (validReferenceList.Count > 0)
-                    yield return new EntityReferenceInfo
-                        {
-                            FromEntity = entity,
-                            PropertyName = propertyName,
-                            RefListPropertyValue = validReferenceList
-                        };
+                    yield return new EntityReferenceInfo(entity, propertyName, validReferenceList, -1);
             }
         }
 

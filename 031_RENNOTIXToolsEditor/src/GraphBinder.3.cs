@@ -1,4 +1,5 @@
 using System;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
@@ -16,7 +17,7 @@ using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.TypeSystem;
 
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Editor.GraphViewCustomization;
 using RENNOTIX.Editor.EntityCommands;
 using Model = RENNOTIX.Tools.Editor.Model;
@@ -316,12 +317,12 @@ namespace RENNOTIX.Tools.Editor
                 {
                     // This assumes every pin info has a matching pin on the element. A missing pin
                     // would make the assignment below throw.
-                    pin = element.GetPinFromName(RENNOTIX.Tools.GraphControl.Placement.Input, pinInfo.Name);
+                    pin = element.GetPinFromName(RENNOTIX.Tools.GraphControl.Placement.Left, pinInfo.Name);
                     pin.InnerColor = GetSignalPinColor(pinInfo);
                 }
                 foreach (PinInfo pinInfo in Entity.OutputPinInfos)
                 {
-                    pin = element.GetPinFromName(RENNOTIX.Tools.GraphControl.Placement.Output, pinInfo.Name);
+                    pin = element.GetPinFromName(RENNOTIX.Tools.GraphControl.Placement.Right, pinInfo.Name);
                     pin.InnerColor = GetSignalPinColor(pinInfo);
                 }
                 foreach (PropertyInfo propertyInfo in Entity.PropertyInfos)
@@ -434,7 +435,7 @@ namespace RENNOTIX.Tools.Editor
 
         private bool IsGraphPositionInView(KeyValuePair<Entity, PointD> entityWithPosition)
         {
-            return graphControl.ViewRectangle.Contains(GetEstimatedBoundingRectangle(entityWithPosition));
+            return ((RectangleD)graphControl.ViewRectangle).Contains(GetEstimatedBoundingRectangle(entityWithPosition));
         }
 
         /// <summary>
@@ -448,7 +449,8 @@ namespace RENNOTIX.Tools.Editor
             RectangleD inViewBounds = boundingBox;
             // Centre-to-centre offset, e.g. a view centre of (500,300) and a bounding centre of
             // (60,35) give a shift of (440,265).
-            inViewBounds.Offset(graphControl.ViewRectangle.MiddleCenter - boundingBox.MiddleCenter);
+            PointD centerOffset = ((RectangleD)graphControl.ViewRectangle).Center - boundingBox.Center;
+            inViewBounds.Offset(centerOffset.X, centerOffset.Y);
 
             var positionsOffsetByBounds = GetOffsetPositions(GetGraphPositions(entities), inViewBounds.Location - boundingBox.Location);
             return FindUniquePositions(positionsOffsetByBounds);

@@ -13,9 +13,7 @@ using RENNOTIX.Editor.GraphViewCustomization;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.Base;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
-using RENNOTIX.Tools.G2Utility.ExtensionMethods;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.GraphControl;
 using RENNOTIX.Tools.Trace;
 using RENNOTIX.Tools.TypeSystem;
@@ -23,12 +21,8 @@ using RENNOTIX.Tools.UserDialog;
 using RENNOTIX.Apps.Editor.Model.Errors;
 using RENNOTIX.ToolsBase.Model.Engine;
 using RENNOTIX.Tools.Editor.Model;
-using RENNOTIX.Tools.Editor.Model.Commands;
 using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.Editor.Model.Files;
-using RENNOTIX.Tools.Editor.Model.HelperMethods;
-using RENNOTIX.Tools.Editor.Model.Options;
-using RENNOTIX.Tools.Editor.Model.TypeHandlers;
 using RENNOTIX.Tools.Editor.Workspace;
 #endregion
 namespace RENNOTIX.Tools.Editor
@@ -109,7 +103,7 @@ namespace RENNOTIX.Tools.Editor
             public void OnErrorMsgAdded(ErrorMessage errorMsg)
             {
                 // Info messages never produce an error icon.
-                if (errorMsg.Severity == Severity.INFO)
+                if (errorMsg.Severity == Severity.Information)
                     return;
 
                 // Only a strictly more severe message replaces the current one. A lower Severity
@@ -209,7 +203,7 @@ namespace RENNOTIX.Tools.Editor
             private void AddInputSignalPins()
             {
                 foreach (PinInfo pinInfo in entity.InputPinInfos)
-                    AddSignalPin(Placement.WEST, pinInfo);
+                    AddSignalPin(Placement.Left, pinInfo);
             }
 
 
@@ -219,7 +213,7 @@ namespace RENNOTIX.Tools.Editor
             private void AddOutputSignalPins()
             {
                 foreach (PinInfo pinInfo in entity.OutputPinInfos)
-                    AddSignalPin(Placement.EAST, pinInfo);
+                    AddSignalPin(Placement.Right, pinInfo);
             }
 
 
@@ -263,7 +257,7 @@ namespace RENNOTIX.Tools.Editor
             /// </param>
             private void AddReferencePin(PropertyInfo propertyInfo)
             {
-                IPin pin = element.CreatePin(new PinDescription(Placement.SOUTH, propertyInfo.DisplayName));
+                IPin pin = element.CreatePin(new PinDescription(Placement.Bottom, propertyInfo.DisplayName));
                 pin.Tag = propertyInfo.Name;
                 // List-valued reference properties get square pins. The connection check refuses
                 // to mix square and round pins.
@@ -278,7 +272,7 @@ namespace RENNOTIX.Tools.Editor
             {
                 foreach (ExposedEntityInfo exposedEntityInfo in entity.ExposedEntityInfos)
                 {
-                    IPin pin = element.CreatePin(new PinDescription(Placement.NORTH, exposedEntityInfo.DisplayName));
+                    IPin pin = element.CreatePin(new PinDescription(Placement.Top, exposedEntityInfo.DisplayName));
                     pin.Tag = exposedEntityInfo.Name;
                 }
             }
@@ -345,7 +339,7 @@ namespace RENNOTIX.Tools.Editor
                 // A Scene has no this-pin, so thisPin is null for scenes and callers that touch it
                 // must expect that.
                 if (!(entity is Scene))
-                    thisPin = element.CreatePin(new PinDescription(Placement.NORTH, THIS_ENTITY_PIN_CAPTION));
+                    thisPin = element.CreatePin(new PinDescription(Placement.Top, THIS_ENTITY_PIN_CAPTION));
                 else
                     thisPin = null;
                 if (thisPin != null)
@@ -526,7 +520,7 @@ namespace RENNOTIX.Tools.Editor
 
             private void ColorizeExternalReferencePin(string propertyName, bool hasExternalReference, bool bHasStoredPropertyValue)
             {
-                IPin pin = element.GetPinFromName(new PinDescription(Placement.SOUTH, propertyName));
+                IPin pin = element.GetPinFromName(new PinDescription(Placement.Bottom, propertyName));
                 if (pin != null)
                 {
                     // Priority is external reference (green), then stored value (purple), then the
@@ -702,7 +696,7 @@ namespace RENNOTIX.Tools.Editor
             {
                 // A connection ending on a south pin binds a property of a child element to an
                 // exposed property of its direct parent.
-                if (toPin.Placement == Placement.SOUTH)
+                if (toPin.Placement == Placement.Bottom)
                 {
                     // a reference connection needs exactly two elements
                     // which must be in parent child relation
@@ -738,11 +732,11 @@ namespace RENNOTIX.Tools.Editor
                 }
 
                 // check if one of the pins is a signal pin, on which no connections are allowed
-                if (toPin.Placement == Placement.WEST || toPin.Placement == Placement.EAST)
+                if (toPin.Placement == Placement.Left || toPin.Placement == Placement.Right)
                     return false;
 
                 // if this is an exposed entity connection, check if the source property entity reference property is compatible
-                if (toPin.Placement == Placement.NORTH)
+                if (toPin.Placement == Placement.Top)
                 {
                     // The north pin's Tag holds the exposed entity name. Wrapping it in a
                     // reference gives the validator the exposed entity to check against the source
@@ -754,7 +748,7 @@ namespace RENNOTIX.Tools.Editor
                 }
 
                 // validate transform connections
-                if (fromPin.Placement == Placement.SOUTH && toPin.Placement == Placement.NORTH)
+                if (fromPin.Placement == Placement.Bottom && toPin.Placement == Placement.Top)
                 {
                     if (sourceEntity.IsSpatial)
                     {
@@ -842,7 +836,7 @@ namespace RENNOTIX.Tools.Editor
                 }
 
                 // what ends are we tring to connect?
-                if (fromPin.Placement == Placement.EAST && toPin.Placement == Placement.WEST)
+                if (fromPin.Placement == Placement.Right && toPin.Placement == Placement.Left)
                 {
                     // do some more elaborate validation and 
                     // check if this is connection between the same resource types
@@ -861,7 +855,7 @@ namespace RENNOTIX.Tools.Editor
                     if (fromPin.Element.ParentElement != toPin.Element.ParentElement)
                         return false;
                 }
-                else if (fromPin.Placement == Placement.WEST && toPin.Placement == Placement.WEST)
+                else if (fromPin.Placement == Placement.Left && toPin.Placement == Placement.Left)
                 {
                     // do some more elaborate validation and 
                     // check if this is connection between the same resource types
@@ -876,7 +870,7 @@ namespace RENNOTIX.Tools.Editor
                     if (toPin.Element.ParentElement != fromPin.Element)
                         return false;
                 }
-                else if (fromPin.Placement == Placement.EAST && toPin.Placement == Placement.EAST)
+                else if (fromPin.Placement == Placement.Right && toPin.Placement == Placement.Right)
                 {
                     // do some more elaborate validation and 
                     // check if this is connection between the same resource types

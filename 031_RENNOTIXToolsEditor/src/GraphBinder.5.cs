@@ -1,4 +1,5 @@
 using System;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -190,7 +191,7 @@ namespace RENNOTIX.Tools.Editor
                 IEnumerable<ResourceID> resourceIDList = backgroundImages.Select( ( filename ) =>
                     Singleton<Resource.ResourceDatabase>.Instance.ConvertFilePathToResourceID(
                     System.IO.Path.Combine( ElementCommentBox.DefaultImageDirectory, filename ) ) );
-                Services.ISourceControlService ssm = ToolsBase.Model.PluginServices.ServiceManager.Instance.GetServiceInstance<Services.ISourceControlService>();
+                RENNOTIX.Tools.Services.ISourceControlService ssm = ToolsBase.Model.PluginServices.ServiceManager.Instance.GetServiceInstance<RENNOTIX.Tools.Services.ISourceControlService>();
                 bool ssmResults;
                 ssm.TryEnsureResourcesUnderSourceControl( resourceIDList, "Add image files to source control?", out ssmResults );
             }
@@ -241,7 +242,7 @@ namespace RENNOTIX.Tools.Editor
                     // Pin double clicking
                     bool handled = false;
 
-                    if ( pin.Placement == Placement.Inside )
+                    if ( pin.Placement == Placement.Top )
                     {
                         Entity entity = GetEntityFromGraphElement( pin.Element );
 
@@ -338,7 +339,7 @@ namespace RENNOTIX.Tools.Editor
             {
                 switch ( pin.Placement )
                 {
-                    case Placement.Outside:
+                    case Placement.Bottom:
                         // A reference pin with no references yields an empty list, so the lookup
                         // gets an empty input instead of null.
                         IEnumerable<EntityReference> globalReferences = GetGlobalReferencesByPin( pin ) ?? new List<EntityReference>();
@@ -366,7 +367,7 @@ namespace RENNOTIX.Tools.Editor
 
                         return incomingConnectionEntities;
 
-                    case Placement.Inside:
+                    case Placement.Top:
                         // Inside pins list no connected entities here; their double click is
                         // handled by the back-reference branch or ends up with an empty jump list.
                         return Enumerable.Empty<Entity>();
@@ -390,7 +391,7 @@ namespace RENNOTIX.Tools.Editor
                 foreach ( var errorMessage in DisposableSingleton<Apps.Editor.Model.Errors.ErrorManager>.Instance.List )
                 {
                     // Messages of ReadOnlyInformation severity never produce a jump target.
-                    if ( errorMessage.Severity != RENNOTIX.Base.Model.Errors.Severity.ReadOnlyInformation )
+                    if ( errorMessage.Severity != RENNOTIX.Base.Model.Errors.Severity.Information )
                     {
                         foreach ( string entityPath in errorMessage.EntityPaths )
                         {
@@ -420,11 +421,11 @@ namespace RENNOTIX.Tools.Editor
                 Entity startEntity = GetEntityFromGraphElement( connection.From.Element );
                 Entity endEntity = GetEntityFromGraphElement( connection.To.Element );
 
-                if ( connection.From.Placement == Placement.Outside )
+                if ( connection.From.Placement == Placement.Bottom )
                 {
                     string propertyName = GetPropertyName( connection.From );
 
-                    if ( connection.To.Placement == Placement.Outside )
+                    if ( connection.To.Placement == Placement.Bottom )
                     {
                         // Property exposing
                         EntityCommands.CoreEntityCommands.AddExposedPropertyAlias( endEntity, GetPropertyName( connection.To ), new PropertyReference( startEntity.ID, propertyName ) );
@@ -461,7 +462,7 @@ namespace RENNOTIX.Tools.Editor
                         EntityCommands.CoreEntityCommands.SetProperty( startEntity, propertyName, undoRedoObject );
                     }
                 }
-                else if ( connection.From.Placement == Placement.Inside )
+                else if ( connection.From.Placement == Placement.Top )
                 {
                     EntityReference entityReference = new EntityReference( endEntity.ID, GetExposedEntityName( connection.To ) );
 
@@ -482,11 +483,11 @@ namespace RENNOTIX.Tools.Editor
                 Entity startEntity = GetEntityFromGraphElement( connection.From.Element );
                 Entity endEntity = GetEntityFromGraphElement( connection.To.Element );
 
-                if ( connection.From.Placement == Placement.Outside )
+                if ( connection.From.Placement == Placement.Bottom )
                 {
                     string propertyName = GetPropertyName( connection.From );
 
-                    if ( connection.To.Placement == Placement.Outside )
+                    if ( connection.To.Placement == Placement.Bottom )
                     {
                         // Property exposing
                         EntityCommands.CoreEntityCommands.RemoveExposedPropertyAlias( endEntity, GetPropertyName( connection.To ), new PropertyReference( startEntity.ID, propertyName ) );
@@ -524,7 +525,7 @@ namespace RENNOTIX.Tools.Editor
                         }
                     }
                 }
-                else if ( connection.From.Placement == Placement.Inside )
+                else if ( connection.From.Placement == Placement.Top )
                 {
                     // An empty EntityReference clears the exposed entity.
                     EntityCommands.CoreEntityCommands.SetExposedEntity( startEntity, GetExposedEntityName( connection.From ), new EntityReference() );
@@ -545,11 +546,11 @@ namespace RENNOTIX.Tools.Editor
                 Entity endEntity = GetEntityFromGraphElement( connection.To.Element );
                 Entity oldEndEntity = GetEntityFromGraphElement( oldEndPoint.Element );
 
-                if ( connection.From.Placement == Placement.Outside )
+                if ( connection.From.Placement == Placement.Bottom )
                 {
                     string propertyName = GetPropertyName( connection.From );
 
-                    if ( connection.To.Placement == Placement.Outside )
+                    if ( connection.To.Placement == Placement.Bottom )
                     {
                         // Property-exposing connections go from outside pin to outside pin and are
                         // not expected to have their end point moved.
@@ -584,7 +585,7 @@ namespace RENNOTIX.Tools.Editor
                         EntityCommands.CoreEntityCommands.SetProperty( startEntity, propertyName, undoRedoObject );
                     }
                 }
-                else if ( connection.From.Placement == Placement.Inside )
+                else if ( connection.From.Placement == Placement.Top )
                 {
                     EntityReference entityReference = new EntityReference( endEntity.ID, GetExposedEntityName( connection.To ) );
 
@@ -614,7 +615,7 @@ namespace RENNOTIX.Tools.Editor
                         return false;
                     }
                 }
-                else if ( pin.Placement == Placement.Left || pin.Placement == Placement.Inside )
+                else if ( pin.Placement == Placement.Left || pin.Placement == Placement.Top )
                 {
                     return false;
                 }
@@ -648,9 +649,9 @@ namespace RENNOTIX.Tools.Editor
 
                 switch ( fromPin.Placement )
                 {
-                    case Placement.Outside:
+                    case Placement.Bottom:
                         return GraphConnectionValidators.ValidateGraphEntityReferenceConnection( fromPin, toPin, fromPinEntity, toPinEntity );
-                    case Placement.Inside:
+                    case Placement.Top:
                         return GraphConnectionValidators.ValidateGraphExposedEntityConnection( fromPin, toPin, fromPinEntity, toPinEntity );
                     default:
                         return GraphConnectionValidators.ValidateGraphPinConnection( fromPin, toPin, fromPinEntity, toPinEntity );
@@ -689,13 +690,13 @@ namespace RENNOTIX.Tools.Editor
                 {
                     Entity entity = GetEntityFromGraphElement( pin.Element );
 
-                    if ( pin.Placement == Placement.Outside )
+                    if ( pin.Placement == Placement.Bottom )
                     {
                         // Entity reference pins
 
                         return CreateReferencePinToolTip( pin, entity );
                     }
-                    else if ( pin.Placement == Placement.Inside )
+                    else if ( pin.Placement == Placement.Top )
                     {
                         // Inside pins get the this-pin tooltip only for the element's own
                         // this-pin; other inside pins describe the exposed entity.

@@ -13,14 +13,12 @@ using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using static RENNOTIX.Tools.G2Utility.GenericDelegates;
 using RENNOTIX.Tools.GraphControl;
-using RENNOTIX.Tools.Editor.Model.Property;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.TypeSystem;
-using RENNOTIX.Tools.Utility;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.UserDialog;
@@ -28,11 +26,8 @@ using RENNOTIX.Apps.Editor.Model.Errors;
 using RENNOTIX.Apps.Editor.Model.SourceControl;
 using System.Collections;
 using RENNOTIX.Tools.Selection;
-using SearchOption=RENNOTIX.Tools.Editor.Model.Query.SearchOption;
 using RENNOTIX.Tools.Misc;
 using RENNOTIX.Editor.GraphViewCustomization;
-using Path = RENNOTIX.Tools.Editor.PathUtility.Path;
-using PathOption = RENNOTIX.Tools.Editor.PathUtility.PathOption;
 
 namespace RENNOTIX.Tools.Editor
 {
@@ -207,7 +202,7 @@ namespace RENNOTIX.Tools.Editor
                 {
                     // Info-level messages never appear in the error icon tooltip; only warnings
                     // and errors do.
-                    if (error.Severity == Severity.Info) continue;
+                    if (error.Severity == Severity.Information) continue;
 
                     foreach (string path in error.EntityPaths)
                     {

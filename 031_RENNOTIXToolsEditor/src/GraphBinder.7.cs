@@ -3,7 +3,7 @@ using System.Linq;
 using RENNOTIX.Base.Model.Errors;
 using RENNOTIX.Tools.Editor.EntityGraph;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Apps.Editor.Model.Errors;
 using RENNOTIX.Apps.Editor.Model.SourceControl;
 using RENNOTIX.Apps.Editor.Model.UserOptions;
@@ -17,23 +17,14 @@ using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Workspace;
-using RENNOTIX.Tools.EntityModel.CommandSystem;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.GraphControl;
-using RENNOTIX.Tools.GraphControl.AutoLayout;
-using RENNOTIX.Tools.GraphControl.SearchCrumbs;
-using RENNOTIX.Tools.RENNOTIX.Editor.EntityGraph.GraphQuery;
-using RENNOTIX.Tools.RENNOTIX.Editor.EntityGraph.ParameterLinks;
 using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.ToolsBase.Model;
-using RENNOTIX.ToolsBase.Model.Events;
 using RENNOTIX.ToolsBase.Model.LiveDebug;
-using RENNOTIX.Apps.Editor.BugDatabase;
-using RENNOTIX.Apps.Editor.Model.DragDrop;
 using RENNOTIX.Base.Model;
 using RENNOTIX.ToolsBase.Model.PluginServices;
-using RENNOTIX.ToolsBase.Model.SupportedTypes;
 
 namespace RENNOTIX.Tools.Editor
 {
@@ -62,13 +53,13 @@ namespace RENNOTIX.Tools.Editor
             {
                 switch (changeType)
                 {
-                    case EntitySceneData.HierarchyChangeType.EntitiesInserted:
+                    case EntitySceneData.HierarchyChangeType.Add:
                         if (newParent == graphBinder.ContextEntity)
                         {
                             graphBinder.Rebuild();
                         }
                         break;
-                    case EntitySceneData.HierarchyChangeType.EntitiesRemoved:
+                    case EntitySceneData.HierarchyChangeType.Remove:
                         // Redraw if parent is the current graph context entity
                         if (oldParent == graphBinder.ContextEntity)
                         {
@@ -79,12 +70,12 @@ namespace RENNOTIX.Tools.Editor
                             graphBinder.Rebuild();
                         }
                         break;
-                    case EntitySceneData.HierarchyChangeType.EntitiesMoved:
+                    case EntitySceneData.HierarchyChangeType.Move:
                         // A move is handled as a removal from the old parent followed by an
                         // insertion under the new one, so a move within the context entity can
                         // rebuild twice.
-                        OnHierarchyChanged(EntitySceneData.HierarchyChangeType.EntitiesRemoved, oldParent, null, entities);
-                        OnHierarchyChanged(EntitySceneData.HierarchyChangeType.EntitiesInserted, null, newParent, entities);
+                        OnHierarchyChanged(EntitySceneData.HierarchyChangeType.Remove, oldParent, null, entities);
+                        OnHierarchyChanged(EntitySceneData.HierarchyChangeType.Add, null, newParent, entities);
                         break;
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -20,7 +21,7 @@ using RENNOTIX.Tools.Editor.Model.Issues;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using RENNOTIX.Tools.GraphControl;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.Tools.TypeSystem;
@@ -372,10 +373,10 @@ namespace RENNOTIX.Tools.Editor
             {
                 // With no scene, both error flags are reset, so stale error markers do not stay
                 // visible.
-                graphView.SceneHasErrors = (Scene.SceneIssues.GetCount(IssueSeverity.Error) > 0);
+                graphView.SceneHasErrors = (Scene.SceneIssues.GetCount(IssueSeverity.ERROR) > 0);
                 // This only checks whether the context entity itself has an error. Errors in its
                 // children do not set this flag.
-                graphView.ContextEntityHasErrors = Scene.SceneIssues.GetAffectedEntities(IssueSeverity.Error).Contains(ContextEntity);
+                graphView.ContextEntityHasErrors = Scene.SceneIssues.GetAffectedEntities(IssueSeverity.ERROR).Contains(ContextEntity);
             }
             else
             {
@@ -978,7 +979,7 @@ namespace RENNOTIX.Tools.Editor
         {
             // When entering play mode, clear pin signal logging events if enabled.
             if (currentPlayMode == EditorPlayMode.Playing &&
-                oldPlayMode == EditorPlayMode.Edit &&
+                oldPlayMode == EditorPlayMode.Stopped &&
                 graphView.UserOptions.ClearOnPlay)
             {
                 // The action is fetched only when the panel service finishes initializing.

@@ -76,7 +76,7 @@ namespace RENNOTIX.Tools.Editor
 		private GraphBinder graphBinder;
 		private Entity contextMenuEntity;
 		private PointF contextMenuPositionAbsolute;
-		private Services.ISourceControlService sourceControlService;
+		private RENNOTIX.Tools.Services.ISourceControlService sourceControlService;
 		private IPanelService panelService;
 		private IEngineService engineService;
 
@@ -365,6 +365,21 @@ namespace RENNOTIX.Tools.Editor
 			UpdateToolBar();
 		}
 
+		public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+		{
+			return HandleShortcutKey(keys);
+		}
+
+		public bool HandleShortcutKeyUp(Keys keys)
+		{
+			return false;
+		}
+
+		public KeyboardShortcutScopeEventType SupportedEvents
+		{
+			get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+		}
+
 		public bool HandleShortcutKey(Keys keys)
 		{
 			// While an in-place edit is active, returning false leaves the key to the editor. This
@@ -447,7 +462,7 @@ namespace RENNOTIX.Tools.Editor
 				this.graphBinder.EntityCreator = value;
 			}
 		}
-		public Services.ISourceControlService SourceControlService
+		public RENNOTIX.Tools.Services.ISourceControlService SourceControlService
 		{
 			get { return this.sourceControlService; }
 			set { this.sourceControlService = value; }

@@ -1,4 +1,5 @@
 using System.Linq;
+using RENNOTIX.Tools.Base;
 using System.Windows.Forms;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Editor.Conditions;
@@ -134,13 +135,13 @@ namespace RENNOTIX.Tools.Editor
                     // condition, and that state is what the action controls.
                     var clearOnPlay = new DelegateAction(
                         "PinSignalLogging.ToggleClearOnPlay",
-                        property.GetDisplayName(),
+                        ReflectionUtils.GetDisplayName(property),
                         true,
                         Condition.True,
                         null
                     );
                     clearOnPlay.CheckedCondition = graphView.UserOptions.ClearOnPlay;
-                    clearOnPlay.Description = property.GetDescription();
+                    clearOnPlay.Description = ReflectionUtils.GetDescription(property);
                     clearOnPlay.Image = Resources.PinSignalLogging_ClearOnPlay;
                     pinSignalGroup.AddAction(clearOnPlay);
                 }
@@ -159,7 +160,7 @@ namespace RENNOTIX.Tools.Editor
                 {   // <- Hides other variables.
                     var externalReferencingColoring = new DelegateAction(
                         "GraphView.EnableExternalReferenceColoring",
-                        property.GetDisplayName(),
+                        ReflectionUtils.GetDisplayName(property),
                         true,
                         Condition.True,
                         OnEnableReferencedColoring
@@ -167,7 +168,7 @@ namespace RENNOTIX.Tools.Editor
                     // The handler reads this same condition, so the toggle state is expected to be
                     // set before OnEnableReferencedColoring runs.
                     externalReferencingColoring.CheckedCondition = graphView.UserOptions.EnableExternalReferenceColoring;
-                    externalReferencingColoring.Description = property.GetDescription();
+                    externalReferencingColoring.Description = ReflectionUtils.GetDescription(property);
                     externalReferencingColoring.Image = Resources.GraphView_ExternalReferenceColoring;
                     findReferencesGroup.AddAction(externalReferencingColoring);
                 }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using RENNOTIX.Tools.Editor.Model;
-using RENNOTIX.Tools.Editor.Model.Commands;
 using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.Editor.Workspace;

@@ -29,7 +29,6 @@ using RENNOTIX.Apps.Editor.View.ProgressUnlock;
 using RENNOTIX.Apps.Editor.View.ResourceProfiler;
 using RENNOTIX.Apps.Editor.View.SceneIssues;
 using RENNOTIX.Apps.Editor.View.SourceControl;
-using RENNOTIX.Apps.Editor.View.UserOptions;
 using RENNOTIX.Apps.Editor.View.WpfToolWindow;
 using RENNOTIX.Apps.ResourceAnalyzer.Windows;
 using RENNOTIX.Base.CommandLineParser;
@@ -83,6 +82,7 @@ using RENNOTIX.Tools.Editor.Views.SceneTree;
 using RENNOTIX.Tools.Editor.Views.SnapSettings;
 using RENNOTIX.Tools.Editor.Views.SplashScreen;
 using RENNOTIX.Tools.Editor.Workspace;
+using RENNOTIX.Apps.Editor.View.UserOptions;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 using static RENNOTIX.Tools.G2Utility.GenericDelegates;
@@ -749,14 +749,14 @@ namespace RENNOTIX.Tools.Editor
             }
 
             SceneView.LoadSettings("SceneView.", userSettingsService.UserSettings);
-            BrickView.LoadSettings("BrickView.", userSettingsService.UserSettings);
+            BrickView?.LoadSettings("BrickView.", userSettingsService.UserSettings);
             if (AssetBrowser != null)
             {
                 AssetBrowser.LoadSettings("UnifiedAssetView.", userSettingsService.UserSettings);
                 SelectionActions.OnInsertEntity += EntityActions.CreateEntityInActiveScope;
             }
 
-            SceneIssuesView.LoadSettings("SceneIssuesView", userSettingsService.UserSettings);
+            SceneIssuesView?.LoadSettings("SceneIssuesView", userSettingsService.UserSettings);
 
             using (Progress.Start("Loading favorites"))
             {
@@ -771,11 +771,26 @@ namespace RENNOTIX.Tools.Editor
                 }
             }
 
-            var loadoutService = ServiceManager.GetNamedServiceInstance<IUserCustomizable>("LoadoutEditor");
-            loadoutService.LoadSettings("LoadoutEditor", userSettingsService.UserSettings);
+            if (IsServiceLoaded("LoadoutEditor"))
+            {
+                var loadoutService = ServiceManager.GetNamedServiceInstance<IUserCustomizable>("LoadoutEditor");
+                loadoutService.LoadSettings("LoadoutEditor", userSettingsService.UserSettings);
+            }
 
-            var brickgraphService = ServiceManager.GetNamedServiceInstance<IUserCustomizable>("BrickGraphService");
-            brickgraphService.LoadSettings("BrickGraph", userSettingsService.UserSettings);
+            if (IsServiceLoaded("BrickGraphService"))
+            {
+                var brickgraphService = ServiceManager.GetNamedServiceInstance<IUserCustomizable>("BrickGraphService");
+                brickgraphService.LoadSettings("BrickGraph", userSettingsService.UserSettings);
+            }
+        }
+
+        /// <summary>
+        /// Whether a plug-in service of that name was added: the loadout editor is a plug-in
+        /// listed in the editor settings, and the WPF services are left out without WPF.
+        /// </summary>
+        private bool IsServiceLoaded(string serviceName)
+        {
+            return serviceManager.LoadedServices.Any(service => service.ServiceName == serviceName);
         }
 
         // Handles both successful and unsuccessful resource database getresource
@@ -914,8 +929,8 @@ namespace RENNOTIX.Tools.Editor
             }
 
             SceneView.SaveSettings("SceneView.", userSettingsService.UserSettings);
-            BrickView.SaveSettings("BrickView.", userSettingsService.UserSettings);
-            SceneIssuesView.SaveSettings("SceneIssuesView", userSettingsService.UserSettings);
+            BrickView?.SaveSettings("BrickView.", userSettingsService.UserSettings);
+            SceneIssuesView?.SaveSettings("SceneIssuesView", userSettingsService.UserSettings);
 
             if (engineConnectionsView != null)
             {
@@ -927,12 +942,18 @@ namespace RENNOTIX.Tools.Editor
                 DebugViewWindow.SaveSettings("DebugViewWindow.", userSettingsService.UserSettings);
             }
 
-            var loadoutService = ServiceManager.GetNamedServiceInstance<IUserCustomizable>("LoadoutEditor");
+            if (IsServiceLoaded("LoadoutEditor"))
+            {
+                var loadoutService = ServiceManager.GetNamedServiceInstance<IUserCustomizable>("LoadoutEditor");
 
-            loadoutService.SaveSettings("LoadoutEditor", userSettingsService.UserSettings);
+                loadoutService.SaveSettings("LoadoutEditor", userSettingsService.UserSettings);
+            }
 
-            var brickgraphService = ServiceManager.GetNamedServiceInstance<IUserCustomizable>("BrickGraphService");
-            brickgraphService.SaveSettings("BrickGraph", userSettingsService.UserSettings);
+            if (IsServiceLoaded("BrickGraphService"))
+            {
+                var brickgraphService = ServiceManager.GetNamedServiceInstance<IUserCustomizable>("BrickGraphService");
+                brickgraphService.SaveSettings("BrickGraph", userSettingsService.UserSettings);
+            }
         }
 
         private void AddToDockingFrameworkChecked(Xceed.DockingWindows.ToolWindow window)
@@ -949,7 +970,7 @@ namespace RENNOTIX.Tools.Editor
 
         public void StopPlaying()
         {
-            engines.PlayMode = PlayMode.Reset;         
+            engines.PlayMode = PlayMode.Stopped;         
         }
 
 
@@ -1330,7 +1351,6 @@ namespace RENNOTIX.Tools.Editor
             serviceManager.AddService(typeof(ResourceActionsService));
             serviceManager.AddService(typeof(EditorSettingsService));
             serviceManager.AddService(typeof(EntityPropertyGridService));
-            serviceManager.AddService(typeof(RuntimeResourceService));
             serviceManager.AddService(typeof(SourceControlService));
             serviceManager.AddService(typeof(SourceControlUIService));
             serviceManager.AddService(typeof(SequenceEditorService));
@@ -1340,8 +1360,14 @@ namespace RENNOTIX.Tools.Editor
             serviceManager.AddService(typeof(RENNOTIX.Editor.SceneSearchService.SceneSearchService));
             serviceManager.AddService(typeof(RENNOTIX.Editor.CurveEditorServices.CurveEditorService));
             serviceManager.AddService(typeof(EnumEditorService));
-            serviceManager.AddService(typeof(BrickGraphService));
-            serviceManager.AddService(typeof(BrickPropertiesService));
+            if (WpfAvailable)
+            {
+                // These build their WPF windows when they start, or (the resource profiler) its
+                // view holds WPF controls.
+                serviceManager.AddService(typeof(RuntimeResourceService));
+                serviceManager.AddService(typeof(BrickGraphService));
+                serviceManager.AddService(typeof(BrickPropertiesService));
+            }
             serviceManager.AddService(typeof(ProgressUnlockGUIService));
 
             serviceManager.StartAllServices();
@@ -1376,7 +1402,12 @@ namespace RENNOTIX.Tools.Editor
 
             InitEntityCategories();
 
-            SoundActions.Initialize();
+            // The Sound menu works through the sound plug-in; without it listed in the editor
+            // settings the menu is left out.
+            if (IsServiceLoaded(ServiceIdentifier.Of<ISoundService>()))
+            {
+                SoundActions.Initialize();
+            }
         }
 
         private void InitializeEditorActions()
@@ -1421,9 +1452,9 @@ namespace RENNOTIX.Tools.Editor
                 null,
                 action =>
                     {
-                        EngineUserOptions.Instance.CameraControlType.Value = (EngineUserOptions.Instance.CameraControlType.Value == CameraControlType.G2Flythrough)
+                        EngineUserOptions.Instance.CameraControlType.Value = (EngineUserOptions.Instance.CameraControlType.Value == CameraControlType.G2)
                             ? CameraControlType.Legacy
-                            : CameraControlType.G2Flythrough;
+                            : CameraControlType.G2;
                     });
             toggleKeyboardAction.Image = Properties.Resources.g2;
 
@@ -1483,6 +1514,57 @@ namespace RENNOTIX.Tools.Editor
             new EntityCategoryManager();
         }
 
+        /// <summary>
+        /// Whether WPF runs here. Mono has no WPF; there the WPF tool windows and the services
+        /// that build WPF windows are left out.
+        /// </summary>
+        private static bool WpfAvailable
+        {
+            get { return Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null; }
+        }
+
+        /// <summary>
+        /// The WPF tool windows; a method of its own, so CreateViews runs without WPF.
+        /// </summary>
+        private void CreateWpfViews()
+        {
+            AssetBrowser = new AssetBrowserWpfToolWindow(Singleton<FavoritesManager>.Instance);
+            AddToDockingFrameworkChecked(AssetBrowser);
+
+            ResourceAnalyzer = new ResourceAnalyzerWpfToolWindow();
+            AddToDockingFrameworkChecked(ResourceAnalyzer);
+
+            ResourceAnalyzerDetailView = new ResourceDetailListWpfToolWindow();
+            AddToDockingFrameworkChecked(ResourceAnalyzerDetailView);
+
+            ResourceAnalyzerTreeView = new ResourceTreeWpfToolWindow();
+            AddToDockingFrameworkChecked(ResourceAnalyzerTreeView);
+
+            ResourcePreview = new WpfToolWindow<ResourceControl>("DockKey_ResourceControl");
+            AddToDockingFrameworkChecked(ResourcePreview);
+
+            BrickView = new WpfToolWindow<BrickReferenceView>("DockKey_BrickView");
+            AddToDockingFrameworkChecked(BrickView);
+
+            SceneIssuesView = new WpfToolWindow<SceneIssuesView>();
+            AddToDockingFrameworkChecked(SceneIssuesView);
+
+            RecordsOnSceneView = new WpfToolWindow<RepositoryView>();
+            AddToDockingFrameworkChecked(RecordsOnSceneView);
+
+            RepositoryContentView = new WpfToolWindow<RepositoryContentView>();
+            AddToDockingFrameworkChecked(RepositoryContentView);
+
+            RepositoryDetailView = new WpfToolWindow<RepositoryDetailView>();
+            AddToDockingFrameworkChecked(RepositoryDetailView);
+
+            if (G2Application.Instance.GetApplicationOptionBool("enableDeveloperMode", false))
+            {
+                DebugViewWindow = new WpfToolWindow<DebugView>();
+                AddToDockingFrameworkChecked(DebugViewWindow);
+            }
+        }
+
         private void CreateViews()
         {
             IPanelService panelService = serviceManager.GetServiceInstance<IPanelService>();
@@ -1519,48 +1601,17 @@ namespace RENNOTIX.Tools.Editor
                     SceneView = new SceneEntityView();
                     AddToDockingFrameworkChecked(SceneView);
 
-                    AssetBrowser = new AssetBrowserWpfToolWindow(Singleton<FavoritesManager>.Instance);
-                    AddToDockingFrameworkChecked(AssetBrowser);
-
-                    ResourceAnalyzer = new ResourceAnalyzerWpfToolWindow();
-                    AddToDockingFrameworkChecked(ResourceAnalyzer);
-
-                    ResourceAnalyzerDetailView = new ResourceDetailListWpfToolWindow();
-                    AddToDockingFrameworkChecked(ResourceAnalyzerDetailView);
-
-                    ResourceAnalyzerTreeView = new ResourceTreeWpfToolWindow();
-                    AddToDockingFrameworkChecked(ResourceAnalyzerTreeView);
-
-                    ResourcePreview = new WpfToolWindow<ResourceControl>("DockKey_ResourceControl");
-                    AddToDockingFrameworkChecked(ResourcePreview);
-
                     GraphView = new GraphView();
                     AddToDockingFrameworkChecked(GraphView);
 
-                    BrickView = new WpfToolWindow<BrickReferenceView>("DockKey_BrickView");
-                    AddToDockingFrameworkChecked(BrickView);
-
-                    SceneIssuesView = new WpfToolWindow<SceneIssuesView>();
-                    AddToDockingFrameworkChecked(SceneIssuesView);
-
-                    RecordsOnSceneView = new WpfToolWindow<RepositoryView>();
-                    AddToDockingFrameworkChecked(RecordsOnSceneView);
-
-                    RepositoryContentView = new WpfToolWindow<RepositoryContentView>();
-                    AddToDockingFrameworkChecked(RepositoryContentView);
-
-                    RepositoryDetailView = new WpfToolWindow<RepositoryDetailView>();
-                    AddToDockingFrameworkChecked(RepositoryDetailView);
+                    if (WpfAvailable)
+                    {
+                        CreateWpfViews();
+                    }
 
                     AddToDockingFramework(new LazyToolWindow(new DockWindowDefinition("DockKey_CommandHistoryView", () => CommandHistoryView)));
 
                     AddToDockingFramework(new LazyToolWindow(new DockWindowDefinition("DockKey_ViewportSettingsView", () => ViewportSettingsView)));
-
-                    if (G2Application.Instance.GetApplicationOptionBool("enableDeveloperMode", false))
-                    {
-                        DebugViewWindow = new WpfToolWindow<DebugView>();
-                        AddToDockingFrameworkChecked(DebugViewWindow);
-                    }
 
                     using (Progress.Start("Creating plugin windows"))
                     {

@@ -29,15 +29,42 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 
 		/// <summary>
-		/// Puts a typed entry on the clipboard together with its text form; false when the clipboard
-		/// could not be opened.
+		/// Puts a typed entry on the clipboard, under the full name of its type, together with its
+		/// text form if one is given; false when the clipboard could not be opened.
 		/// </summary>
-		public static bool SafeSetData(IWin32Window owner, ClipboardData data, string text, bool copy = true)
+		public static bool SafeSetData(IWin32Window owner, object data, string text, bool copy = true)
 		{
 			DataObject dataObject = new DataObject();
-			dataObject.SetData(typeof(ClipboardData).FullName, data);
-			dataObject.SetData(DataFormats.Text, text);
+			dataObject.SetData(data.GetType().FullName, data);
+			if (text != null)
+			{
+				dataObject.SetData(DataFormats.Text, text);
+			}
 			return SafeSetDataObject(owner, dataObject, copy);
+		}
+
+		/// <summary>
+		/// The typed entry of the clipboard, or null when it holds none of that type.
+		/// </summary>
+		public static T SafeGetData<T>(IWin32Window owner) where T : class
+		{
+			return SafeGetData(owner, typeof(T).FullName) as T;
+		}
+
+		public static bool SafeGetData<T>(IWin32Window owner, out T data) where T : class
+		{
+			data = SafeGetData<T>(owner);
+			return data != null;
+		}
+
+		public static string SafeGetText(IWin32Window owner, string defaultValue)
+		{
+			return SafeGetData(owner, DataFormats.Text) as string ?? defaultValue;
+		}
+
+		public static bool SafeContainsText(IWin32Window owner)
+		{
+			return SafeGetText(owner, null) != null;
 		}
 
 		/// <summary>

@@ -229,7 +229,7 @@ namespace RENNOTIX.Tools.G2Utility
 
         private static string GetHashContent(StackTrace stackTrace)
         {
-            var methodNames = from frame in stackTrace.GetFrames() select frame.GetMethod().Name;
+            var methodNames = from frame in stackTrace.GetFrames() ?? new StackFrame[0] let method = frame.GetMethod() where method != null select method.Name;
             // Names are deduplicated and sorted, so frame order, recursion depth and line numbers
             // do not change the hash. Overloads that share a name count as one.
             return String.Join(",", from name in methodNames.Distinct() orderby name select name);

@@ -24,7 +24,6 @@ using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.ToolsBase.Model.PropertyGrid;
 using RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors;
 using RENNOTIX.ToolsBase.View.CommonPropertyEditors;
-using ClipboardUtil = RENNOTIX.ToolsBase.Controls.ClipboardUtil;
 
 namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
 {

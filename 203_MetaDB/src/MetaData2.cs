@@ -78,7 +78,11 @@ namespace MetaDB
 					if(!waitForConnection)
 						return;
 
-					this.dbReadyEvent.WaitOne();
+					// Mono shares no named events between processes; there the scanner's ready
+					// signal cannot arrive, and an existing database file stands for it.
+					while(!this.dbReadyEvent.WaitOne(1000) && !File.Exists(DbPath))
+					{
+					}
 					this.connection = GetConnection(GetConnectionString(DbPath));
 				});
 		}

@@ -10,11 +10,8 @@ using RENNOTIX.ToolsBase.Model.Engine;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.ActionSystem;
-using RENNOTIX.Tools.Base.Algorithms;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.EntityModel.Base;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.Utility;
 using RENNOTIX.Editor.Services;
 using RENNOTIX.Editor.TreeViewExt;
 using RENNOTIX.Tools.CommandSystem;
@@ -24,7 +21,6 @@ using RENNOTIX.Tools.Resource;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.Editor.Controls;
-using RENNOTIX.Tools.UserOptions;
 using Action = RENNOTIX.Tools.ActionSystem.Action;
 
 namespace RENNOTIX.Tools.Editor.ActionBindings

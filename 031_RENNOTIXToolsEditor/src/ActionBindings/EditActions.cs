@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using ClipboardUtil = RENNOTIX.Tools.G2Utility.ClipboardUtil;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 using RENNOTIX.Editor.EntityCommands;
 using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Selection;
@@ -260,28 +262,28 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 			// Create and Open are re-evaluated when items are added or a single element changes.
 			// Merge uses the remove mask instead, which matches how each check can flip.
 			canCreateIncludeFileAtSelection = new SelectionCondition(
-				"CanCreateIncludeFileAtSelection", "Main", contentChange: SelectionContentChangeMask.OnAddOrSingleElementChange,
-				funcDelegate: scene => IncludeFileActions.CanCreateIncludeFileAtSelection());
+				"CanCreateIncludeFileAtSelection", "Main", SelectionCardinalityConstraint.Multiple, SelectionContentChangeMask.NotifyProperty,
+				scene => IncludeFileActions.CanCreateIncludeFileAtSelection());
 
 			canMergeIncludeFileAtSelection = new SelectionCondition(
-				"CanMergeIncludeFileAtSelection", "Main", contentChange: SelectionContentChangeMask.OnRemoveOrSingleElementChange,
-				funcDelegate: scene => IncludeFileActions.CanMergeIncludeFileAtSelection(Document));
+				"CanMergeIncludeFileAtSelection", "Main", SelectionCardinalityConstraint.Multiple, SelectionContentChangeMask.NotifyProperty,
+				scene => IncludeFileActions.CanMergeIncludeFileAtSelection(Document));
 
 			canOpenIncludeFileAtSelection = new SelectionCondition(
-				"CanOpenIncludeFileAtSelection", "Main", contentChange: SelectionContentChangeMask.OnAddOrSingleElementChange,
-				funcDelegate: scene => IncludeFileActions.CanOpenIncludeFileAtSelection(Document));
+				"CanOpenIncludeFileAtSelection", "Main", SelectionCardinalityConstraint.Multiple, SelectionContentChangeMask.NotifyProperty,
+				scene => IncludeFileActions.CanOpenIncludeFileAtSelection(Document));
 
 			onlySceneNodeSelected = new SimpleCondition("OnlySceneNodeSelected", false);
 
 			canMakeIncludeFileNonStickyAtSelection = new SelectionCondition(
 				"CanMakeIncludeFileNonStickyAtSelection",
 				"Main",
-				funcDelegate: scene => IncludeFileActions.CanMakeIncludeFileNonStickyAtSelection(Document));
+				scene => IncludeFileActions.CanMakeIncludeFileNonStickyAtSelection(Document));
 
 			// Needs a non-empty active selection with no active include file in it, and at least
 			// one entity not yet shown and not forced into the graph.
 			canShowInGraphView = new SelectionCondition("CanShowInGraphView", "Active",
-				SelectionCardinalityConstraint.Any, SelectionContentChangeMask.OnAddChange, 
+				SelectionCardinalityConstraint.Multiple, SelectionContentChangeMask.None, 
 				scene =>
 					{
 						if (Singleton<SelectionManager>.Instance.GetActiveSelection<Entity>().IsNullOrEmpty())
@@ -298,7 +300,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 			// The condition name says "CanRemoveFromGraphView", but the field is
 			// existsInGraphView. Find in Graph View and Remove from Graph View both use it.
 			existsInGraphView = new SelectionCondition("CanRemoveFromGraphView", "Active",
-				SelectionCardinalityConstraint.Any, SelectionContentChangeMask.OnAddChange,
+				SelectionCardinalityConstraint.Multiple, SelectionContentChangeMask.None,
 				scene => 
 					{
 						if (Singleton<SelectionManager>.Instance.GetActiveSelection<Entity>().IsNullOrEmpty())
@@ -313,7 +315,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 					});
 
 			canSetAsContextEntity = new SelectionCondition("CanSetAsContextEntity", "Main",
-				funcDelegate:
+				
 					scene =>
 						{
 							if (Singleton<SelectionManager>.Instance.GetMainSelection<Entity>().IsSingle())
@@ -604,7 +606,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 
 		private static string GetCopyDataFromEntities(IEnumerable<Entity> entities)
 		{
-			return EntityCopyPasteData.Create(entities, CopyMethod.RemappedIDs, true).ToString();
+			return EntityCopyPasteData.Create(entities, CopyMethod.Copy, true).ToString();
 		}
 
 		/// <summary>
@@ -755,7 +757,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 					// parent receives copies of everything pasted so far.
 					if (entityCopyPasteData.CopyMethod == CopyMethod.Cut && !targetParents.IsSingle())
 					{
-						entityCopyPasteData = EntityCopyPasteData.Create(newEntities, CopyMethod.RemappedIDs, true);
+						entityCopyPasteData = EntityCopyPasteData.Create(newEntities, CopyMethod.Copy, true);
 					}
 				}
 			}
@@ -768,7 +770,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 
 		private static bool CanPaste()
 		{
-			if (Document != null && ClipboardUtil.SafeContainsData(panelService.MainForm, DataFormats.Text))
+			if (Document != null && ClipboardUtil.SafeQuietContainsText(panelService.MainForm))
 			{
 				string xmlString = (string)ClipboardUtil.SafeGetData(panelService.MainForm, DataFormats.Text);
 				return EntityCopyPasteData.IsValidCopyPasteData(xmlString);
@@ -782,14 +784,14 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 			// selectedEntitiesAreCopyPasteSource true, unless a selected entity is missing from
 			// the scene.
 			HashSet<Entity> copySelection = Util.CreateDisjointEntitySet(Singleton<SelectionManager>.Instance.GetMainSelection<Entity>());
-			EntityCopyPasteData entityCopyPasteData = EntityCopyPasteData.Create(copySelection, CopyMethod.RemappedIDs, true);
+			EntityCopyPasteData entityCopyPasteData = EntityCopyPasteData.Create(copySelection, CopyMethod.Copy, true);
 			PasteEntityCopyPasteData(entityCopyPasteData);
 		}
 
 		private static void CloneSelectionNoChildren()
 		{
 			HashSet<Entity> copySelection = Util.CreateDisjointEntitySet(Singleton<SelectionManager>.Instance.GetMainSelection<Entity>());
-			EntityCopyPasteData entityCopyPasteData = EntityCopyPasteData.Create(copySelection, CopyMethod.RemappedIDs, false);
+			EntityCopyPasteData entityCopyPasteData = EntityCopyPasteData.Create(copySelection, CopyMethod.Copy, false);
 			PasteEntityCopyPasteData(entityCopyPasteData);
 		}
 
@@ -818,7 +820,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 		{
 			var selection = Singleton<SelectionManager>.Instance.GetActiveSelection<Entity>();
 			ConstraintResult result = EntityConstraints.CheckChangeEntitiesConstraint(selection);
-			result = DisposableSingleton<Workspace>.Instance.CurrentDocument.TryEnsureModifiable(result);
+			result = DisposableSingleton<Workspace.Workspace>.Instance.CurrentDocument.TryEnsureModifiable(result);
 			if (!result.IsAllowed)
 			{
 				Dialog.ShowError(result.ErrorText);
@@ -1125,12 +1127,12 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 		#region Private Evaluation Functions
 		private static EntityDocument Document
 		{
-			get { return DisposableSingleton<Workspace>.Instance.CurrentDocument; }
+			get { return DisposableSingleton<Workspace.Workspace>.Instance.CurrentDocument; }
 		}
 
 		private static Scene Scene
 		{
-			get { return DisposableSingleton<Workspace>.Instance.CurrentDocument.SceneEntity; }
+			get { return DisposableSingleton<Workspace.Workspace>.Instance.CurrentDocument.SceneEntity; }
 		}
 
 		/// <summary>

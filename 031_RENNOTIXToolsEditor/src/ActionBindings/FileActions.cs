@@ -276,11 +276,11 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
         {
             var question = new DialogQuestion("Are you sure you want to clear the backup archive?", "", new string[] { "Yes", "No" }, "No");
             var answer = Dialog.Ask(question);
-            switch ((QuestionAnswer)answer)
+            switch (answer)
             {
                 // Answer0 is "Yes", the first button. Any other answer, including the default
                 // "No", leaves the archive alone.
-                case QuestionAnswer.Answer0:
+                case 0:
                     DisposableSingleton<Workspace>.Instance.FileRecovery.ClearBackupArchive();
                     break;
                 default:

@@ -146,13 +146,13 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 
         private static void ReportGameBug(Action a)
         {
-            ReportBug(BugDatabase.Context.Game);
+            ReportBug(BugDatabase.Context.GAME);
         }
 
 
         private static void ReportTechBug(Action a)
         {
-            ReportBug(BugDatabase.Context.PC);
+            ReportBug(BugDatabase.Context.TECH);
         }
 
 

@@ -1,4 +1,5 @@
 using System;
+using ClipboardUtil = RENNOTIX.Tools.G2Utility.ClipboardUtil;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -92,6 +93,22 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
         private static readonly SimpleCondition singlePrimResourceSelected = new SimpleCondition(null);
         private static readonly SimpleCondition singleTextureResourceSelected = new SimpleCondition(null);
         private static readonly SimpleCondition entityFileResourceSelected = new SimpleCondition(null);
+
+        /// <summary>
+        /// Sets the conditions from the selected resources, matched by the extension of their
+        /// innermost source, as the handlers above match them.
+        /// </summary>
+        private static void resourceActionsService_SelectedResourcesChanged()
+        {
+            List<string> extensions = resourceActionsService.SelectedResources
+                .Select(x => x.InnermostSourceResourceID.Extension.ToLowerInvariant()).ToList();
+            bool single = extensions.Count == 1;
+            resourceSelected.Value = extensions.Count > 0;
+            singleResourceSelected.Value = single;
+            singlePrimResourceSelected.Value = extensions.Count(primExtensions.Contains) == 1;
+            singleTextureResourceSelected.Value = extensions.Count(g2TextureExtensions.Concat(imageExtensions).Contains) == 1;
+            entityFileResourceSelected.Value = extensions.Any(entityFileExtensions.ContainsKey);
+        }
 
 	    private static DelegateAction openScene;
         private static DelegateAction openSceneInNewEditor;

@@ -1,22 +1,11 @@
 namespace RENNOTIX.Tools.Editor.ActionBindings
 {
     using RENNOTIX.Tools.ActionSystem;
-    using RENNOTIX.Tools.Editor.View.AssetBrowser;
-    using RENNOTIX.Tools.Editor.View.EntityTypeBrowser;
-    using RENNOTIX.Tools.Editor.View.GraphView;
-    using RENNOTIX.Tools.Editor.View.ResourceAnalyzer;
     using RENNOTIX.Tools.G2Utility;
     using RENNOTIX.Tools.Services;
     using RENNOTIX.ToolsBase.Model.PluginServices;
     using System.Windows.Forms;
     using System;
-    using RENNOTIX.Editor.Controls.Debug;
-    using RENNOTIX.Tools.Editor.View.Resources;
-    using RENNOTIX.Tools.Editor.View.Scene;
-    using RENNOTIX.Tools.Editor.View.CommandHistory;
-    using RENNOTIX.Tools.Editor.View.ResourceReferences;
-    using RENNOTIX.Tools.Editor.View.Content;
-    using RENNOTIX.Editor.Controls.RepositoryContent;
 
     /// <summary>
     /// Builds the View menu: tool window shortcuts, auxiliary windows and window layout commands.
@@ -107,7 +96,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
                 repositoryFramesGroup.IsSubMenu = true;
 
                 //      Adds sub-menu items to the "Repository" item
-                repositoryFramesGroup.AddActionRange(
+                repositoryFramesGroup.AddActionRange(new[] {
                     new DelegateAction(
                         "View.RepositoryEntities",
                         "Repository Entities on scene",
@@ -120,7 +109,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
                         "All Records/Templates",
                         false,
                         null,
-                        action => MainForm.MainApplicationForm.RepositoryContentView.Activate()));
+                        action => MainForm.MainApplicationForm.RepositoryContentView.Activate()) });
             }
 
             {

@@ -160,7 +160,7 @@ namespace RENNOTIX.Tools.Editor.CommandLineTools
 					if (sourceControlHelper.IsEntityFile(outputResourceID))
 					{
 						var checkoutResult = sourceControlHelper.TryEnsureEntityFileCheckedOut(outputResourceID, "The target resource for this tool needs to be checked out");
-						if (checkoutResult != CheckoutState.SourceControlledAndCheckedOut)
+						if (checkoutResult != CheckoutState.CheckedOut)
 						{
 							succeeded = false;
 							break;
@@ -168,8 +168,8 @@ namespace RENNOTIX.Tools.Editor.CommandLineTools
 					}
 					else
 					{
-						var checkoutResult = sourceControlHelper.TryEnsureResourceCheckedOut(outputResourceID, "The target resource for this tool needs to be checked out");
-						if (checkoutResult != CheckoutState.SourceControlledAndCheckedOut)
+						var checkoutResult = sourceControlHelper.TryEnsureResourceCheckedOut(outputResourceID, "The target resource for this tool needs to be checked out", false);
+						if (checkoutResult != CheckoutState.CheckedOut)
 						{
 							succeeded = false;
 							break;

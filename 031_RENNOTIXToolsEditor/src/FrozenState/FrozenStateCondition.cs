@@ -35,7 +35,7 @@ namespace RENNOTIX.Tools.Editor.FrozenState
         {
             // Only removals trigger a recalc; other hierarchy changes leave the frozen set
             // unchanged.
-            if (changeType != EntitySceneData.HierarchyChangeType.RemoveFromParent)
+            if (changeType != EntitySceneData.HierarchyChangeType.Remove)
                 return;
 
             base.Recalc();

@@ -177,6 +177,21 @@ namespace RENNOTIX.Tools.Editor.Help
       }
     }
 
+    public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+    {
+        return HandleShortcutKey(keys);
+    }
+
+    public bool HandleShortcutKeyUp(Keys keys)
+    {
+        return false;
+    }
+
+    public KeyboardShortcutScopeEventType SupportedEvents
+    {
+        get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+    }
+
     public bool HandleShortcutKey(Keys keys)
     {
       switch (keys)

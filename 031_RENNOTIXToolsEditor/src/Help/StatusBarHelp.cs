@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using RENNOTIX.Tools.Base;
-using RENNOTIX.Tools.Editor.Selection;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.Tools.G2Utility.WikiHelp;

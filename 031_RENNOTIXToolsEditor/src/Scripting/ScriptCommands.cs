@@ -626,7 +626,7 @@ namespace RENNOTIX.Tools.Editor.Scripting
         {
             // The manager is stored first, and this assembly's types are then imported before the
             // static ScriptMethod members are registered as script functions.
-            m_manager = manager.AssignAndThrowIfNull();
+            m_manager = RENNOTIX.Editor.Controls.Helpers.AssignAndThrowIfNull(manager);
             m_manager.ImportAssemblyForType(typeof(ScriptCommands));
             m_manager.RegisterScriptMethodsAsFunctions(this.GetType());
         }

@@ -168,7 +168,7 @@ namespace RENNOTIX.Tools.Editor.Scripting
 
         public ScriptMethodAttribute(string scriptName )
         {
-            m_name = scriptName.AssignAndThrowIfEmpty();
+            m_name = RENNOTIX.Editor.Controls.Helpers.AssignAndThrowIfEmpty(scriptName);
         }
     }
 }

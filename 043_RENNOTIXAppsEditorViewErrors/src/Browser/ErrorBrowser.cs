@@ -183,10 +183,9 @@ namespace RENNOTIX.Apps.Editor.View.Errors.Browser
                     break;
                 case NotifyCollectionChangedAction.Reset:
                     ClearCounts();
-                    // A Reset carries no items, so the counts are rebuilt from the whole list
-                    // passed as sender. Clearing first keeps stale severities from adding to the
-                    // new total.
-                    AddToCounts((System.Collections.IList)sender);
+                    // A Reset carries no items, so the counts are rebuilt from the whole observed
+                    // list. Clearing first keeps stale severities from adding to the new total.
+                    AddToCounts(observableErrorMessageList.ToList());
                     break;
                 default:
                     G2Debug.Fail("Unsupported action {0}", e.Action);

@@ -37,14 +37,14 @@ namespace RENNOTIX.Tools.Editor.EntityGraph.Actions
 			{
 				switch (pin.Placement)
 				{
-					case Placement.Property:
+					case Placement.Bottom:
 						{
 							string propertyName = GraphBinder.GetPropertyName(pin);
 							PropertyInfo propertyInfo = entity.GetPropertyInfo(propertyName);
 							ConstraintResult result = EntityConstraints.CheckExposePropertyConstraint(entity, propertyName, propertyName, propertyInfo.DataTypeID);
 							return result.IsAllowed;
 						}
-					case Placement.Entity:
+					case Placement.Top:
 						{
 							// The entity's own "this" pin is exposed under the entity's name.
 							// Other entity pins use their exposed entity name.
@@ -52,8 +52,8 @@ namespace RENNOTIX.Tools.Editor.EntityGraph.Actions
 							ConstraintResult result = EntityConstraints.CheckExposeEntityConstraint(entity, name);
 							return result.IsAllowed;
 						}
-					case Placement.Top:
 					case Placement.Left:
+					case Placement.Right:
 					{
 							PinInfo pinInfo = GraphBinder.GetPinInfo(entity, pin);
 							// The pin name is passed as both the inner and the exposed name, so
@@ -78,18 +78,18 @@ namespace RENNOTIX.Tools.Editor.EntityGraph.Actions
 		{
 			switch (pin.Placement)
 			{
-				case Placement.Property:
+				case Placement.Bottom:
 					{
 						ExposePropertyOnParent(document, entity, pin);
 						break;
 					}
-				case Placement.Entity:
+				case Placement.Top:
 					{
 						ExposeEntityOnParent(document, entity, pin);
 						break;
 					}
-				case Placement.Top:
 				case Placement.Left:
+				case Placement.Right:
 					{
 						ExposeSignalPinOnParent(document, entity, pin);
 						break;
@@ -119,20 +119,20 @@ namespace RENNOTIX.Tools.Editor.EntityGraph.Actions
 		{
 			switch (pin.Placement)
 			{
-				case Placement.Property:
+				case Placement.Bottom:
 					{
 						Form dialog = new ExposePropertyDialog(new Entity[] { entity }, GraphBinder.GetPropertyName(pin));
 						dialog.ShowDialog();
 						break;
 					}
-				case Placement.Entity:
+				case Placement.Top:
 					{
 						Form dialog = new ExposeEntityDialog(entity, GraphBinder.GetExposedEntityName(pin));
 						dialog.ShowDialog();
 						break;
 					}
-				case Placement.Top:
 				case Placement.Left:
+				case Placement.Right:
 					{
 						Form dialog = new ExposeSignalPinDialog(entity, GraphBinder.IsInputPin(pin), GraphBinder.GetEntityPinName(pin));
 						dialog.ShowDialog();
@@ -163,18 +163,18 @@ namespace RENNOTIX.Tools.Editor.EntityGraph.Actions
 			}
 			switch (pin.Placement)
 			{
-				case Placement.Property:
+				case Placement.Bottom:
 					{
 						CoreEntityCommands.RemoveExposedProperty(entity, GraphBinder.GetPropertyName(pin));
 						break;
 					}
-				case Placement.Entity:
+				case Placement.Top:
 					{
 						CoreEntityCommands.RemoveExposedEntity(entity, GraphBinder.GetExposedEntityName(pin));
 						break;
 					}
-				case Placement.Top:
 				case Placement.Left:
+				case Placement.Right:
 					{
 						CoreEntityCommands.RemoveExposedPin(entity, GraphBinder.GetEntityPinName(pin), GraphBinder.IsInputPin(pin));
 						break;
@@ -198,18 +198,18 @@ namespace RENNOTIX.Tools.Editor.EntityGraph.Actions
 		{
 			switch (pin.Placement)
 			{
-				case Placement.Property:
+				case Placement.Bottom:
 					{
 						EditExposedProperty(document, entity, pin);
 						break;
 					}
-				case Placement.Entity:
+				case Placement.Top:
 					{
 						EditExposedEntity(document, entity, pin);
 						break;
 					}
-				case Placement.Top:
 				case Placement.Left:
+				case Placement.Right:
 					{
 						EditExposedSignalPin(document, entity, pin, GraphBinder.IsInputPin(pin));
 						break;

@@ -11,7 +11,7 @@ namespace RENNOTIX.Tools.Editor.EntityGraph.Constraints
             // exposes it.
             if (GraphBinder.IsThisPin(pin))
             {
-                result.Disallow(ConstraintCategory.PinContext, "The 'this' pin cannot be changed/removed", new object[0]);
+                result.Disallow(ConstraintCategory.HARD, "The 'this' pin cannot be changed/removed", new object[0]);
                 return result;
             }
             // Only exposed pins go on to the entity-level change check, which adds its verdict to
@@ -22,7 +22,7 @@ namespace RENNOTIX.Tools.Editor.EntityGraph.Constraints
             }
             else
             {
-                result.Disallow(ConstraintCategory.PinContext, "Entity '{0}' does not have the pin exposed", new object[] { entity.Name });
+                result.Disallow(ConstraintCategory.HARD, "Entity '{0}' does not have the pin exposed", new object[] { entity.Name });
             }
             return result;
         }

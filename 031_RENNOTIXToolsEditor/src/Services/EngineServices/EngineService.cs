@@ -156,7 +156,7 @@ namespace RENNOTIX.Tools.Editor.Services.EngineServices
 		public bool IsPlaying
 		{
 			// Paused counts as playing: anything other than the editor mode is true.
-			get { return this.engineList.PlayMode != RENNOTIX.ToolsBase.Model.EngineInterface.PlayMode.Editor; }
+			get { return this.engineList.PlayMode != RENNOTIX.ToolsBase.Model.EngineInterface.PlayMode.Stopped; }
 		}
 
 		/// <summary>
@@ -490,7 +490,7 @@ namespace RENNOTIX.Tools.Editor.Services.EngineServices
 		private void OnEnginePlayModeChanged(object sender, PropertyChangedEventArgs e)
 		{
 			RENNOTIX.ToolsBase.Model.EngineInterface.PlayMode newPlayMode = this.engineList.PlayMode;
-			RENNOTIX.Editor.Services.EditorPlayMode convertedNewPlayMode = RENNOTIX.Editor.Services.EditorPlayMode.Edit;
+			RENNOTIX.Editor.Services.EditorPlayMode convertedNewPlayMode = RENNOTIX.Editor.Services.EditorPlayMode.Stopped;
 		
 			// Conversion happens only when a handler is attached. If play mode changes to Game
 			// with no subscriber, oldPlayMode becomes Edit, and the next notified change reports
@@ -539,20 +539,20 @@ namespace RENNOTIX.Tools.Editor.Services.EngineServices
 		{
 			switch (playMode)
 			{
-				case RENNOTIX.ToolsBase.Model.EngineInterface.PlayMode.Game:
-					return RENNOTIX.Editor.Services.EditorPlayMode.Play;
+				case RENNOTIX.ToolsBase.Model.EngineInterface.PlayMode.Playing:
+					return RENNOTIX.Editor.Services.EditorPlayMode.Playing;
 
 				case RENNOTIX.ToolsBase.Model.EngineInterface.PlayMode.Paused:
 					return RENNOTIX.Editor.Services.EditorPlayMode.Paused;
 
-				case RENNOTIX.ToolsBase.Model.EngineInterface.PlayMode.Editor:
-					return RENNOTIX.Editor.Services.EditorPlayMode.Edit;
+				case RENNOTIX.ToolsBase.Model.EngineInterface.PlayMode.Stopped:
+					return RENNOTIX.Editor.Services.EditorPlayMode.Stopped;
 			}
 
 			// An unrecognised value asserts in debug builds and falls back to Edit so callers
 			// still get a valid mode.
 			RENNOTIX.Tools.Base.G2Debug.Fail(string.Format("Unknown play mode '{0}'.", playMode));
-			return RENNOTIX.Editor.Services.EditorPlayMode.Edit;
+			return RENNOTIX.Editor.Services.EditorPlayMode.Stopped;
 		}
 
 		// --------------------------------------------------------------------
@@ -563,7 +563,7 @@ namespace RENNOTIX.Tools.Editor.Services.EngineServices
 		/// Matches the editor mode the engine is assumed to start in, so the first reported
 		/// previous mode is Edit.
 		/// </summary>
-		private EditorPlayMode oldPlayMode = EditorPlayMode.Edit;
+		private EditorPlayMode oldPlayMode = EditorPlayMode.Stopped;
 		private float oldTimeRateMultiplier = 1.0f;
 		private float oldExposureMultiplier = 1.0f;
 		private bool oldOverrideTimeOfDayStatus;

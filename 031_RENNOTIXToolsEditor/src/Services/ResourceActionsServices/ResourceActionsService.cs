@@ -6,7 +6,7 @@ using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.DisposableUtil;
+using static RENNOTIX.Tools.G2Utility.DisposableUtil;
 using JetBrains.Annotations;
 using Action = RENNOTIX.Tools.ActionSystem.Action;
 using IResourceActionsService = RENNOTIX.Editor.Services.IResourceActionsService;

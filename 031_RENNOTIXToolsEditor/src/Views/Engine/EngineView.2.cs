@@ -8,42 +8,25 @@ using System.Collections.Generic;
 using Aga.Controls.Tree.NodeControls;
 
 using RENNOTIX.Base.Model.Progress;
-using RENNOTIX.Tools.Actions;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.CommandSystem;
-using RENNOTIX.Tools.Conditions;
 using RENNOTIX.Tools.Connection;
-using RENNOTIX.Tools.Editor.Controls.Properties;
-using RENNOTIX.Tools.Editor.Documents;
-using RENNOTIX.Tools.Editor.EntityCommands.Entities;
 using RENNOTIX.Tools.Editor.Favorites;
-using RENNOTIX.Tools.Editor.Favorites.Controls;
-using RENNOTIX.Tools.Editor.Favorites.Entities;
-using RENNOTIX.Tools.Editor.Form;
-using RENNOTIX.Tools.Editor.LiveDebug;
 using RENNOTIX.Tools.Editor.Model;
-using RENNOTIX.Tools.Editor.Model.Engine;
-using RENNOTIX.Tools.Editor.Model.Errors;
-using RENNOTIX.Tools.Editor.Model.TraceViewer;
-using RENNOTIX.Tools.Editor.Sequencer.UI;
 using RENNOTIX.Tools.Editor.Services;
 using RENNOTIX.Tools.Editor.Views.Engine;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.EntityModel.DatabaseBridgeAccess;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.UserDialog;
 using RENNOTIX.ToolsBase.BugDatabase;
 using RENNOTIX.ToolsBase.Controls;
-using RENNOTIX.ToolsBase.Controls.PropertySheet;
 using RENNOTIX.ToolsBase.Docking;
 using RENNOTIX.ToolsBase.Model.ConsoleAutomation;
 using RENNOTIX.ToolsBase.Model.Engine;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
-using RENNOTIX.ToolsBase.Model.EngineInterface.Functions;
 
 using TreeNodeAdv = Aga.Controls.Tree.TreeNodeAdv;
-using GroupItemsView = RENNOTIX.Base.Model.Progress.RENNOTIXGroupItemsView<RENNOTIX.Base.Model.Progress.RENNOTIXItemController>;
 
 namespace RENNOTIX.Tools.Editor.Views.Engine
 {
@@ -307,7 +290,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
             get
             {
                 // type-in may only be allowed while engine is in Translate or Rotate mode
-                if (enginesControl.ActiveEngine.EditMode != EditMode.Translate && enginesControl.ActiveEngine.EditMode != EditMode.Rotate) return false;
+                if (enginesControl.ActiveEngine.EditMode != EditMode.Move && enginesControl.ActiveEngine.EditMode != EditMode.Rotate) return false;
                 
                 // type-in may only be possible if entity selected
                 if (Singleton<RENNOTIX.Tools.Selection.SelectionManager>.Instance.GetMainSelection<Entity>().IsNullOrEmpty()) return false;

@@ -312,8 +312,8 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 		Singleton<SelectionManager>.Instance.GetMainSelectionContext().SelectionChanged += OnMainSelectionChanged;
 
 		this.selectionEntityModified = new SelectionCondition(null,
-			"Main", SelectionCardinalityConstraint.AcceptSoleSelected,
-			SelectionContentChangeMask.Modify,
+			"Main", SelectionCardinalityConstraint.Single,
+			SelectionContentChangeMask.NotifyProperty,
 			(scene) =>
 			{
 				EvaluateManipulatorStates();
@@ -639,6 +639,21 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 
 	#endregion
 	#region Editor Action Methods
+
+	public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+	{
+		return HandleShortcutKey(keys);
+	}
+
+	public bool HandleShortcutKeyUp(Keys keys)
+	{
+		return false;
+	}
+
+	public KeyboardShortcutScopeEventType SupportedEvents
+	{
+		get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+	}
 
 	public bool HandleShortcutKey(Keys keys)
 	{
@@ -1393,14 +1408,14 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 	{
 		// Movie capture is turned off whenever a passive engine's connection changes, and when the
 		// active engine disconnects.
-		if (!engine.IsActive || status == EngineConnectionStatus.Disconnected)
+		if (!engine.IsActive || status == EngineConnectionStatus.NotConnected)
 		{
 			DisableMovieCaptureMode();
 		}
 
 		if (engine.IsActive)
 		{
-			if (status == EngineConnectionStatus.Disconnected)
+			if (status == EngineConnectionStatus.NotConnected)
 				UpdateEnginePanelBounds(!this.isReconnecting);
 			else
 				UpdateEnginePanelBounds(false);
@@ -1408,7 +1423,7 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 			UpdateBackColor();
 		}
 
-		if (status == EngineConnectionStatus.Connecting)
+		if (status == EngineConnectionStatus.Connected)
 		{
 			IDisposable disposable = null;
 			// The progress log is shown only when there is a non-empty scene to synchronize.
@@ -1517,7 +1532,7 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 		}
 
 		// The play mode does only make sense if we have a connected engine:
-		ReadOnlyCollection<EngineController> engines = engineControllerList.Engines;
+		IEnumerable<EngineController> engines = engineControllerList.Engines;
 		// With no connected engine, a play mode change triggers no reset.
 		if (!engines.Any(engine => engine.Connection.IsConnected))
 			return;
@@ -1616,7 +1631,7 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 
 		if (CurrentScene != null)
 		{
-			DrawErrorBorder = CurrentScene.SceneIssues.GetCount(IssueSeverity.Error) > 0;
+			DrawErrorBorder = CurrentScene.SceneIssues.GetCount(IssueSeverity.ERROR) > 0;
 		}
 		else
 		{
@@ -1919,7 +1934,7 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 	{
 		// MaximumSize without the reconnect strip is the reference that SetEnginePanelSize
 		// compares fixed targets against.
-		return GetEnginePanelBounds(ViewportSize.MaximumSize, false).Size;
+		return GetEnginePanelBounds(ViewportSize.User, false).Size;
 	}
 
 	private Rectangle GetEnginePanelBounds(ViewportSize newEnginePanelSize, bool allowSpaceForReconnect)
@@ -1929,9 +1944,9 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 
 		switch (newEnginePanelSize)
 		{
-			case ViewportSize.SixteenByNine:
+			case ViewportSize.User_16_9:
 				return GetEnginePanelBounds(null, 16.0 / 9.0, allowSpaceForReconnect);
-			case ViewportSize.MaximumSize:
+			case ViewportSize.User:
 				return GetEnginePanelBounds(null, null, allowSpaceForReconnect);
 			default:
 				G2Debug.Fail("Unknown user size {0}", newEnginePanelSize);
@@ -2265,7 +2280,7 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 		if (CurrentScene == null)
 			return;
 
-		bool editingManipulatorProperties = EditMode == EditMode.EditManipulatorProperties;
+		bool editingManipulatorProperties = EditMode == EditMode.Manipulate;
 
 		// Evaluate standard manipulators:
 		{
@@ -2280,14 +2295,14 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 				// When transform edits stop being allowed, the view falls back to Standard mode,
 				// unless custom manipulator properties are being edited.
 				if (!this.standardManipulatorsEnabled && !editingManipulatorProperties)
-					this.EditMode = EditMode.Standard;
+					this.EditMode = EditMode.Select;
 			}
 		}
 
 		// Evaluate custom manipulators:
 		{
 			var selectedEntities = Singleton<SelectionManager>.Instance.GetMainSelection<Entity>();
-			IEnumerable<ResourceID> entityTypes = ManipulatorUtil.GetManipulatorEntityTypesFromSelection(selectedEntities, EditMode.EditManipulatorProperties);
+			IEnumerable<ResourceID> entityTypes = ManipulatorUtil.GetManipulatorEntityTypesFromSelection(selectedEntities, EditMode.Manipulate);
 			HashSet<string> properties = entityTypes.SelectMany(ManipulatorUtil.GetPropertyNamesFromManipulatorEntityType).ToHashSet();
 			var newConsequences = EntityConstraints.CheckChangePropertiesConstraint(selectedEntities, properties);
 
@@ -2301,7 +2316,7 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 				if (!this.customManipulatorsEnabled)
 				{
 					if (editingManipulatorProperties)
-						this.EditMode = EditMode.Standard;
+						this.EditMode = EditMode.Select;
 				}
 			}
 		}

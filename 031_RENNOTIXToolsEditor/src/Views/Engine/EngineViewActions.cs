@@ -1,4 +1,5 @@
 using System;
+using ClipboardUtil = RENNOTIX.Tools.G2Utility.ClipboardUtil;
 using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
@@ -7,7 +8,7 @@ using System.Windows.Forms;
 using RENNOTIX.Editor.Controls;
 using RENNOTIX.Editor.EntityCommands;
 using RENNOTIX.Editor.Services;
-using RENNOTIX.Editor.View.WpfToolWindow;
+using RENNOTIX.Apps.Editor.View.WpfToolWindow;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.CommandSystem;
@@ -72,13 +73,13 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 		{
 			switch (EngineUserOptions.Instance.CameraControlType.Value)
 			{
-				case CameraControlType.Maya:
+				case CameraControlType.G2:
 					manipulateAction.Shortcut = Keys.B;
 					moveAction.Shortcut = Keys.X;
 					rotateAction.Shortcut = Keys.C;
 					snapToggleAction.Shortcut = Keys.R;
 					break;
-				case CameraControlType.Gmax:
+				case CameraControlType.Legacy:
 					manipulateAction.Shortcut = Keys.Q;
 					moveAction.Shortcut = Keys.W;
 					rotateAction.Shortcut = Keys.R;
@@ -442,7 +443,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 				EditorPlayModeNotStoppedCondition.Instance, engineView.Action_RestartLevel);
 			restartLevel.Shortcut = Keys.F22;
 
-			DelegateAction interceptPinConnons = new DelegateAction("EngineView.InterceptPinConnections", "Enable Signal Log", "", true);
+			DelegateAction interceptPinConnons = new DelegateAction("EngineView.InterceptPinConnections", "Enable Signal Log", "", true, Condition.True, null);
 			interceptPinConnons.Image = EditorActionImages.Log;
 			interceptPinConnons.Description = "Must be enabled to recieve any pin signals in the log.";
 			interceptPinConnons.CheckedCondition = engineView.InterceptPinConnections;
@@ -491,9 +492,9 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 		static void AxisConstraintChanged()
 		{
 			AxisConstraints constrain = AxisConstraints.None;
-			constrain |= AxisXAction.Checked ? AxisConstraints.AxisX : AxisConstraints.None;
-			constrain |= AxisYAction.Checked ? AxisConstraints.AxisY : AxisConstraints.None;
-			constrain |= AxisZAction.Checked ? AxisConstraints.AxisZ : AxisConstraints.None;
+			constrain |= AxisXAction.Checked ? AxisConstraints.X : AxisConstraints.None;
+			constrain |= AxisYAction.Checked ? AxisConstraints.Y : AxisConstraints.None;
+			constrain |= AxisZAction.Checked ? AxisConstraints.Z : AxisConstraints.None;
 			engineView.SetAxisConstraints(constrain);
 		}
 
@@ -554,7 +555,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 		{
 			TypeConverter converter = TypeConverters.GetTypeConverter(typeof(Matrix43));
 
-			string clipboardText = ClipboardUtil.SafeGetText(engineView);
+			string clipboardText = ClipboardUtil.SafeQuietGetText(engineView, null);
 			if (clipboardText == null)
 				return;
 

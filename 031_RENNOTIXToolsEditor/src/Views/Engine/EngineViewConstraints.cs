@@ -16,7 +16,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
             // With no engine connected the entity checks are skipped entirely, leaving only this
             // disallow reason.
             if (!engineConnection.IsConnected)
-                result.Disallow(ConstraintCategory.State, "No active engine connected to the editor");
+                result.Disallow(ConstraintCategory.HARD, "No active engine connected to the editor");
 
             else EntityConstraints.CheckCreateEntityConstraint(parent, result);
 

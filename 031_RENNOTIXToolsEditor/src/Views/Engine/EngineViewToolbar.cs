@@ -260,7 +260,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
       using (updating.Set())
       {
         bool engineConnected = engineView.Engines.ActiveEngine.Connection.IsConnected;
-        bool notStopped = engineView.Engines.PlayMode != PlayMode.Stop;
+        bool notStopped = engineView.Engines.PlayMode != PlayMode.Stopped;
 
         // Play mode.
         toolTogglePlayMode.Enabled = engineConnected;
@@ -274,8 +274,8 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 		      toolTogglePlayMode.Image   = notStopped ? Properties.Resources.control_stop_blue : Properties.Resources.control_play_blue;
 	      }
         
-        toolTogglePause.Enabled = engineView.Engines.PlayMode != PlayMode.Stop && engineConnected;
-        toolTogglePause.Checked = engineView.Engines.PlayMode == PlayMode.Pause && engineConnected;
+        toolTogglePause.Enabled = engineView.Engines.PlayMode != PlayMode.Stopped && engineConnected;
+        toolTogglePause.Checked = engineView.Engines.PlayMode == PlayMode.Paused && engineConnected;
 
         toolGamespeedMultiplier.Enabled = engineConnected;
         toolGamespeedMultiplier.Text = engineView.Engines.EditorGameTimeMultiplier.ToString();
@@ -706,7 +706,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
     /// </summary>
     private void OnGameOutputCheckedChange(object sender, EventArgs e)
     {
-      if (engineView.Engines.PlayMode == PlayMode.Stop)
+      if (engineView.Engines.PlayMode == PlayMode.Stopped)
       {
         engineView.Engines.GameOutputEnabledWhileStopped = toolGameOutput.Checked;
       }
@@ -720,7 +720,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 
     private void OnRoomsEnabledCheckedChange(object sender, EventArgs e)
     {
-      if (engineView.Engines.PlayMode == PlayMode.Stop)
+      if (engineView.Engines.PlayMode == PlayMode.Stopped)
       {
         engineView.Engines.RoomsEnabledWhileStopped = toolRoomsEnabled.Checked;
       }
@@ -734,7 +734,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 
     private void OnCameraProjectionCheckChanged(object sender, EventArgs e)
     {
-      if (engineView.Engines.PlayMode == PlayMode.Stop)
+      if (engineView.Engines.PlayMode == PlayMode.Stopped)
       {
         engineView.Engines.Camera.CameraProjectionTypePerspectiveWhileStopped = !toolCameraProjection.Checked;
       }
@@ -756,7 +756,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
         return;
       }
 
-      if (engines.PlayMode == PlayMode.Stop)
+      if (engines.PlayMode == PlayMode.Stopped)
       {
         engines.Camera.CameraSelectedInDropdownWhileStopped = ((EntityInfo) toolCameraList.Items[toolCameraList.SelectedIndex]).EntityReference;
       }
@@ -802,7 +802,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
         overridePostfilter = false;
       }
 
-      if (engines.PlayMode == PlayMode.Stop)
+      if (engines.PlayMode == PlayMode.Stopped)
       {
         engines.OverridePostfilterWhileStopped = overridePostfilter;
         engines.ActivePostfilterWhileStopped   = entityRef;
@@ -877,7 +877,10 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
     private void toolGamespeedMultiplier_TextChanged(object sender, EventArgs e)
     {
 	    // Convert.ToSingle uses the current culture; the box is read-only and is filled from
-	    // EditorGameTimeMultiplier.ToString() on refresh.
+	    // EditorGameTimeMultiplier.ToString() on refresh. Mono's text box reports an empty text
+	    // first when its text is set; that step carries no value.
+	    if (this.toolGamespeedMultiplier.Text.Length == 0)
+	      return;
 	    this.engineView.Engines.EditorGameTimeMultiplier = Convert.ToSingle(this.toolGamespeedMultiplier.Text);
     }
 
@@ -888,7 +891,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 
       // The design and play-mode viewports are separate; a null selection is passed through as
       // null.
-      if (engineView.Engines.PlayMode == PlayMode.Stop)
+      if (engineView.Engines.PlayMode == PlayMode.Stopped)
 	    {
         engineView.ViewportController.DesignViewport = selectedItem as ViewportSettings;
 	    }

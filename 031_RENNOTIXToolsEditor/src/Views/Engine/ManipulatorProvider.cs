@@ -9,7 +9,6 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
     using RENNOTIX.Tools.G2Utility;
     using RENNOTIX.Tools.Editor.Model;
     using RENNOTIX.Tools.Editor.Model.Constraints;
-    using RENNOTIX.Tools.Editor.Model.Exchange;
     using RENNOTIX.Tools.Editor.Views.Engine.Manipulator;
     using RENNOTIX.ToolsBase.Model.EngineInterface;
 

@@ -4,15 +4,12 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
     using System.Collections.Generic;
     using System.Linq;
 
-    using RENNOTIX.Base.Model.Messages;
     using RENNOTIX.ToolsBase.Model.EngineInterface;
     using RENNOTIX.Tools.Base;
     using RENNOTIX.Tools.EntityModel;
     using RENNOTIX.Tools.Editor.Model;
-    using RENNOTIX.Tools.Engine.Exchange;
     using RENNOTIX.Tools.Exchange;
     using RENNOTIX.Tools.G2Utility;
-    using RENNOTIX.Tools.Editor.Model.Exchange;
     using RENNOTIX.Tools.Trace;
     using RENNOTIX.Tools.TypeSystem;
 
@@ -32,13 +29,13 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
             if (entityType == null)
             {
                 // Types that cannot be loaded or declare no mode default to transform.
-                return EditMode.EM_TRANSFORM;
+                return EditMode.Move;
             }
 
             IList<string> editModeAttribute = entityType.Attributes["MANIPULATOR_EDIT_MODE"];
             if (editModeAttribute.Count == 0)
             {
-                return EditMode.EM_TRANSFORM;
+                return EditMode.Move;
             }
 
             // Only the first value is used; Enum.Parse throws if it names no EditMode member.
@@ -69,7 +66,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 
             // With several entities in transform mode, only manipulators flagged for multiple
             // selection may remain; if none do, the result is the empty ID.
-            if (editMode == EditMode.EM_TRANSFORM && selectedEntities.Count() > 1)
+            if (editMode == EditMode.Move && selectedEntities.Count() > 1)
             {
                 var filteredEntityTypes = manipulatorEntityTypes.Where(
                     (entityType) => SupportsMultiSelection(entityType)).ToList();

@@ -213,7 +213,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
         {
             // A null design or play mode profile leaves the engine settings untouched, because
             // ApplyViewport ignores null.
-            if (engineService.PlayMode == EditorPlayMode.Edit)
+            if (engineService.PlayMode == EditorPlayMode.Stopped)
             {
                 ActiveViewport = DesignViewport;
             }
@@ -331,7 +331,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 
                     String typeConverterTypeName = null;
                     
-                    if (runtimeParamMapping.MappedType == RuntimeParameterType.DynamicEnum)
+                    if (runtimeParamMapping.MappedType == RuntimeParameterType.ECLASS_STRING)
                     {
                         // dynamic enum object uses a PropertyGridTypeConverter to parse the Viewport RuntimeParameterMapping data's object value 
                         // which is an array of possible enum values.
@@ -540,7 +540,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
                 int defaultInt;
                 var parsed = int.TryParse(defaultValue, out defaultInt);
                 G2Debug.Assert(parsed);
-                if (MappedType == RuntimeParameterType.DynamicEnum)
+                if (MappedType == RuntimeParameterType.ECLASS_STRING)
                 {
                     return GetDisplayName(defaultInt);
                 }
@@ -560,11 +560,11 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
             {
                 if (options == null)
                 {
-                    return RuntimeParameterType.Integer;
+                    return RuntimeParameterType.ECLASS_INT;
                 }
                 else
                 {
-                    return RuntimeParameterType.DynamicEnum;
+                    return RuntimeParameterType.ECLASS_STRING;
                 }
             }
         }
@@ -574,9 +574,9 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
             {
                 switch (MappedType)
                 {
-                    case RuntimeParameterType.DynamicEnum:
+                    case RuntimeParameterType.ECLASS_STRING:
                         return typeof(string);
-                    case RuntimeParameterType.Integer:
+                    case RuntimeParameterType.ECLASS_INT:
                         return typeof(int);
                     default:
                         G2Debug.Fail("Unsupported dynamic type.");
@@ -611,11 +611,11 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
         {
             switch (MappedType)
             {
-                case RuntimeParameterType.Integer:
+                case RuntimeParameterType.ECLASS_INT:
                     var intVal = (int)value;
                     return intVal.ToString();
 
-                case RuntimeParameterType.DynamicEnum:
+                case RuntimeParameterType.ECLASS_STRING:
                     return GetValue((string)value).ToString();
 
                 default:
@@ -631,10 +631,10 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
         {
             switch (MappedType)
             {
-                case RuntimeParameterType.Integer:
+                case RuntimeParameterType.ECLASS_INT:
                     return Int32.Parse(stringValue);
 
-                case RuntimeParameterType.DynamicEnum:
+                case RuntimeParameterType.ECLASS_STRING:
                     return GetDisplayName(Int32.Parse(stringValue));
 
                 default:

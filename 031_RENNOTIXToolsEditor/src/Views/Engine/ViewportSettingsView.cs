@@ -152,7 +152,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
             if (!updatingIndex.IsSet)
             {
                 //Playmode is DESIGN
-                if (viewportController.EngineControllerList.PlayMode == PlayMode.Design)
+                if (viewportController.EngineControllerList.PlayMode == PlayMode.Stopped)
                 {
                     viewportController.DesignViewport = selectedSettings;
                 }

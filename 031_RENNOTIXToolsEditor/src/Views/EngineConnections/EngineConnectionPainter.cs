@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Editor.Properties;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.Graphics;
 using RENNOTIX.Tools.G2Utility.WikiHelp;
 using RENNOTIX.Base.Model.Errors;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
@@ -33,10 +32,10 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 
 		static readonly Dictionary<TargetType, Image> targetTypeIcons =
 			new Dictionary<TargetType, Image>() {
-			{ TargetType.Xbox360, Resources.EngineConnectionsView_Xbox360 },
-			{ TargetType.PS3, Resources.EngineConnectionsView_PS3 },
-			{ TargetType.XboxOne, Resources.EngineConnectionsView_XboxOne },
-			{ TargetType.PS4, Resources.EngineConnectionsView_PS4 }
+			{ TargetType.Xbox360, Properties.Resources.EngineConnectionsView_Xbox360 },
+			{ TargetType.PS3, Properties.Resources.EngineConnectionsView_PS3 },
+			{ TargetType.XboxOne, Properties.Resources.EngineConnectionsView_XboxOne },
+			{ TargetType.PS4, Properties.Resources.EngineConnectionsView_PS4 }
 			};
 
 		#endregion.
@@ -260,7 +259,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 				if (entry.Info.autoConnect)
 				{
 					DrawAndMeasureSmallIcon(
-					icon: Resources.EngineConnectionsView_AutoConnect,
+					icon: Properties.Resources.EngineConnectionsView_AutoConnect,
 					text: "Connects on editor start-up.",
 					y: ref y,
 					data: null,
@@ -301,7 +300,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 
 				if (drawing)
 				{
-					var icon = Resources.EngineConnectionsView_Manual;
+					Image icon = Properties.Resources.EngineConnectionsView_Manual;
 					if (entry.Info.targetType.HasValue)
 					{
 						icon = targetTypeIcons[entry.Info.targetType.Value];
@@ -323,7 +322,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 					if (indicatorIcon != null)
 						DrawClickableImage(indicatorIcon, indicatorRect);
 
-					var expandIndicatorImage = this.entry.Expanded ? Resources.EngineConnectionsView_Collapse : Resources.EngineConnectionsView_ExpandOverlay;
+					var expandIndicatorImage = this.entry.Expanded ? Properties.Resources.EngineConnectionsView_Collapse : Properties.Resources.EngineConnectionsView_ExpandOverlay;
 
 					DrawClickableImage(expandIndicatorImage, indicatorRect);
 				}
@@ -342,7 +341,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 					if (drawing)
 					{
 						var heartbeatIcon = entry.IsNotResponding ?
-							Resources.EngineConnectionsView_EngineNotResponding : Resources.EngineConnectionsView_EngineResponding;
+							Properties.Resources.EngineConnectionsView_EngineNotResponding : Properties.Resources.EngineConnectionsView_EngineResponding;
 
 						graphics.DrawImage(heartbeatIcon, heartbeatIconRect);
 					}
@@ -386,7 +385,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 				{
 					var helpIconRect = new Rectangle(maxWidth - (SMALL_ICON_SIZE + ICON_MARGIN), y, SMALL_ICON_SIZE, SMALL_ICON_SIZE);
 					if (drawing)
-						DrawClickableImage(Resources.EngineConnectionsView_Help, helpIconRect);
+						DrawClickableImage(Properties.Resources.EngineConnectionsView_Help, helpIconRect);
 
 					if (helpIconRect.Contains(mousePosition))
 						hoveredData = helpData;
@@ -407,14 +406,14 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 					// The 16-pixel hourglass is two 8-pixel halves (LINE_MARGIN * 2); fill 0 shows
 					// 2 empty rows on top and 6 filled, fill 6 shows 8 empty on top.
 					var topHeight = 2 + fillAmount;
-					graphics.DrawImage(Resources.EngineConnectionsView_WorkingEmpty, x, y, new Rectangle(0, 0, SMALL_ICON_SIZE, topHeight), GraphicsUnit.Pixel);
-					graphics.DrawImage(Resources.EngineConnectionsView_WorkingFull, x, y + topHeight, new Rectangle(0, topHeight, SMALL_ICON_SIZE, LINE_MARGIN * 2 - topHeight), GraphicsUnit.Pixel);
+					graphics.DrawImage(Properties.Resources.EngineConnectionsView_WorkingEmpty, x, y, new Rectangle(0, 0, SMALL_ICON_SIZE, topHeight), GraphicsUnit.Pixel);
+					graphics.DrawImage(Properties.Resources.EngineConnectionsView_WorkingFull, x, y + topHeight, new Rectangle(0, topHeight, SMALL_ICON_SIZE, LINE_MARGIN * 2 - topHeight), GraphicsUnit.Pixel);
 
 					// Bottom half mirrors the top: fill 0 leaves 6 empty rows above 2 filled, fill
 					// 6 leaves all 8 filled.
 					var bottomHeight = 6 - fillAmount;
-					graphics.DrawImage(Resources.EngineConnectionsView_WorkingEmpty, x, y + LINE_MARGIN * 2, new Rectangle(0, LINE_MARGIN * 2, SMALL_ICON_SIZE, bottomHeight), GraphicsUnit.Pixel);
-					graphics.DrawImage(Resources.EngineConnectionsView_WorkingFull, x, y + LINE_MARGIN * 2 + bottomHeight, new Rectangle(0, LINE_MARGIN * 2 + bottomHeight, SMALL_ICON_SIZE, LINE_MARGIN * 2 - bottomHeight), GraphicsUnit.Pixel);
+					graphics.DrawImage(Properties.Resources.EngineConnectionsView_WorkingEmpty, x, y + LINE_MARGIN * 2, new Rectangle(0, LINE_MARGIN * 2, SMALL_ICON_SIZE, bottomHeight), GraphicsUnit.Pixel);
+					graphics.DrawImage(Properties.Resources.EngineConnectionsView_WorkingFull, x, y + LINE_MARGIN * 2 + bottomHeight, new Rectangle(0, LINE_MARGIN * 2 + bottomHeight, SMALL_ICON_SIZE, LINE_MARGIN * 2 - bottomHeight), GraphicsUnit.Pixel);
 				}
 
 				var textHeight = DrawAndMeasureText(text, x + SMALL_ICON_SIZE + 2, y);

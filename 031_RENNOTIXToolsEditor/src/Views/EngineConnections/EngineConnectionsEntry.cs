@@ -68,7 +68,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 		{
 			get
 			{
-				if (ConnectionStatus.State != EngineConnectionState.DISCONNECTED)
+				if (ConnectionStatus.State != EngineConnectionState.Disconnected)
 				{
 					return
 						true;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ClipboardUtil = RENNOTIX.Tools.G2Utility.ClipboardUtil;
 using System.Drawing;
 using System.Linq;
 using System.Text;
@@ -19,7 +20,6 @@ using RENNOTIX.Base.Model.Errors;
 using RENNOTIX.Editor.Services;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.Editor.Properties;
-using RENNOTIX.Tools.G2Utility.PropertyBinding;
 using RENNOTIX.ToolsBase.Controls;
 using RENNOTIX.ToolsBase.Docking;
 using RENNOTIX.ToolsBase.Model.ConsoleAutomation;
@@ -350,7 +350,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 OnConnect)
             {
                 // These resource bitmaps are drawn with magenta as the transparent colour.
-                Image = GetAsTransparent(Resources.EngineConnectionsView_Connect, Color.Magenta)
+                Image = GetAsTransparent(Properties.Resources.EngineConnectionsView_Connect, Color.Magenta)
             };
             currentConnectionGroup.AddAction(connectAction, true);
 
@@ -364,7 +364,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 }),
                 OnDisconnect)
             {
-                Image = Resources.EngineConnectionsView_Disconnect
+                Image = Properties.Resources.EngineConnectionsView_Disconnect
             }, true);
 
             // Reconnect also needs a settled state, either connected or disconnected. OnReconnect
@@ -381,7 +381,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 OnReconnect)
             {
                 Description = "Disconnects and reconnects to the selected engine.",
-                Image = GetAsTransparent(Resources.Refresh, Color.Magenta)
+                Image = GetAsTransparent(Properties.Resources.Refresh, Color.Magenta)
             }, true);
 
             var editConnectionsGroup = new ActionGroup("EngineConnectionsView.EditConnectionsGroup")
@@ -395,7 +395,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 Condition.True,
                 OnAddDebuggingConnection)
             {
-                Image = Resources.EngineConnectionsView_AddDebuggingConnection
+                Image = Properties.Resources.EngineConnectionsView_AddDebuggingConnection
             }, true);
 
             // Remove is refused while a connection is changing state. It follows the same
@@ -412,7 +412,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 }),
                 OnRemoveConnection)
             {
-                Image = GetAsTransparent(Resources.DeleteHS, Color.Magenta)
+                Image = GetAsTransparent(Properties.Resources.DeleteHS, Color.Magenta)
             }, true);
 
             // The edit group has no id. It is added both to the toolbar and, through
@@ -429,7 +429,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 }),
                 OnEditConnection)
             {
-                Image = Resources.EngineConnectionsView_EditConnection
+                Image = Properties.Resources.EngineConnectionsView_EditConnection
             }, true);
 
             copyConnectionToClipboardAction = new DelegateAction(
@@ -438,7 +438,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 hasSelection,
                 OnCopyConnectionToClipboard)
             {
-                Image = Resources.CopyHS
+                Image = Properties.Resources.CopyHS
             };
             editGroup.AddAction(copyConnectionToClipboardAction, true);
 
@@ -458,7 +458,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 Condition.True,
                 null)
             {
-                Image = Resources.EngineConnectionsView_FilterUnavailable,
+                Image = Properties.Resources.EngineConnectionsView_FilterUnavailable,
                 CheckedCondition = binder.FilterUnavailableEntries,
             }, true);
 
@@ -468,7 +468,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 Condition.True,
                 OnExpandAll)
             {
-                Image = Resources.EngineConnectionsView_ExpandAll
+                Image = Properties.Resources.EngineConnectionsView_ExpandAll
             }, true);
 
             filtersGroup.AddAction(new DelegateAction(
@@ -477,7 +477,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
                 Condition.True,
                 OnCollapseAll)
             {
-                Image = Resources.EngineConnectionsView_CollapseAll
+                Image = Properties.Resources.EngineConnectionsView_CollapseAll
             }, true);
 
             var indicatorsGroup = new ActionGroup("EngineConnectionsView.IndicatorsGroup")
@@ -1140,7 +1140,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
             catch (EngineConnectionException e)
             {
                 var message = string.Format("Failed connecting to {1}:\n{0}",
-                    e.GetMessagesAsLines(),
+                    ExceptionFormatter.GetMessagesAsLines(e),
                     info);
                 Dialog.ShowError(message);
             }
@@ -1159,7 +1159,7 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
         {
             var diff = new DiffList<ErrorMessage>(newErrors, list);
             list.AddRange(diff.Added);
-            list.RemoveWhere(diff.Removed.Contains);
+            CollectionUtil.RemoveWhere(list, diff.Removed.Contains);
 
             // hasErrors reflects only the target manager checker's list, whatever list was passed
             // in.

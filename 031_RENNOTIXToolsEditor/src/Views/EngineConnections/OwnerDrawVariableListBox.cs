@@ -7,7 +7,6 @@ using RENNOTIX.Base.Model.Errors;
 using RENNOTIX.Editor.Controls;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
-using RENNOTIX.Tools.G2Utility.Controls;
 using RENNOTIX.ToolsBase.Controls;
 using System.Collections.Generic;
 
@@ -85,6 +84,21 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
 		/// Ctrl+C raises the copy event but still returns false, so the key is never marked as
 		/// handled.
 		/// </summary>
+		public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+		{
+			return HandleShortcutKey(keys);
+		}
+
+		public bool HandleShortcutKeyUp(Keys keys)
+		{
+			return false;
+		}
+
+		public KeyboardShortcutScopeEventType SupportedEvents
+		{
+			get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+		}
+
 		public bool HandleShortcutKey(Keys keys)
 		{
 			if (keys == (Keys.Control | Keys.C) && selectedConnection != null)

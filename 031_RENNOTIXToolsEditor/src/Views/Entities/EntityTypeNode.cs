@@ -201,9 +201,9 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
                 if (!categorySet)
                 {
                     if (resourceId.Extension.Equals("entitytemplate", StringComparison.OrdinalIgnoreCase))
-                        category = DisposableSingleton<EntityCategoryManager>.Instance.FindTemplateCategory(resourceId);
+                        category = DisposableSingleton<EntityCategoryManager>.Instance.GetCategory(resourceId);
                     else if (resourceId.Extension.Equals(".class", StringComparison.OrdinalIgnoreCase))
-                        category = DisposableSingleton<EntityCategoryManager>.Instance.FindTypeNameCategory(resourceId);
+                        category = DisposableSingleton<EntityCategoryManager>.Instance.GetCategory(resourceId);
 
                     categorySet = true;
                 }

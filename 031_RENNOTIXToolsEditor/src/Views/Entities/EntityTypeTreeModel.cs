@@ -1,12 +1,10 @@
+using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RENNOTIX.Tools.GraphControl.Controls;
-using RENNOTIX.Tools.GraphControl.Model;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.Editor.Services;
 using RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors;
-using RENNOTIX.ToolsBase.Controls.PropertyGrid;
 using RENNOTIX.Tools.EntityModel;
 using System.Windows.Forms;
 using RENNOTIX.Editor.Conditions;
@@ -204,6 +202,17 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
 		public bool IsLeaf(Aga.Controls.Tree.TreePath treePath)
 		{
 			return ((Aga.Controls.Tree.Node)treePath.LastNode).IsLeaf;
+		}
+
+		Task Aga.Controls.Tree.ISearchTreeModel.Search(string searchPattern, Aga.Controls.Tree.SearchCallback callback)
+		{
+			Search(searchPattern, new Aga.Controls.Tree.SeachCallback(callback));
+			return Task.FromResult(0);
+		}
+
+		public int GetCustomSortValue(Aga.Controls.Tree.TreePath path)
+		{
+			return 0;
 		}
 
 		public void Search(string searchPattern, Aga.Controls.Tree.SeachCallback callback)
@@ -517,7 +526,7 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
 			return newTypePaths;
 		}
 
-		private Dictionary<RENNOTIX.Tools.G2Utility.ResourceID, string> GetOldTypePaths(System.Collections.Generic.HashSet<RENNOTIX.Tools.G2Utility.ResourceID> removedResourceIDs, RENNOTIX.Tools.G2Utility.Set<RENNOTIX.Tools.G2Utility.ResourceID> modifiedResourceIDs)
+		private Dictionary<RENNOTIX.Tools.G2Utility.ResourceID, string> GetOldTypePaths(System.Collections.Generic.ICollection<RENNOTIX.Tools.G2Utility.ResourceID> removedResourceIDs, RENNOTIX.Tools.G2Utility.Set<RENNOTIX.Tools.G2Utility.ResourceID> modifiedResourceIDs)
 		{
 			Dictionary<RENNOTIX.Tools.G2Utility.ResourceID, string> oldTypePaths = new Dictionary<Tools.G2Utility.ResourceID, string>();
 			if (!RENNOTIX.Tools.G2Utility.EnumerableUtil.IsEmpty(removedResourceIDs) || !modifiedResourceIDs.IsEmpty)

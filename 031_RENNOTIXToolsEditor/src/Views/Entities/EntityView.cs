@@ -209,6 +209,21 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
         /// Регистриране на клавишни команди.
         /// </summary>
         /// <param name="keys"> keys това ще бъде комбинацията от клавиши която трябва да бъде изпълнена в случая ще връши false или true</param>
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
+        }
+
         public bool HandleShortcutKey(Keys keys)
         {
             return EntityViewActions.Actions.HandleShortcut(keys);

@@ -5,7 +5,6 @@ using RENNOTIX.Editor.Controls;
 
 using RENNOTIX.Tools.Editor.Properties;
 using RENNOTIX.Tools.Editor.Model;
-using RENNOTIX.Tools.Editor.Model.Tree;
 using RENNOTIX.Tools.Editor.Favorites;
 using RENNOTIX.Apps.Editor.Favorites;
 
@@ -144,7 +143,7 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
                 OnEntityFiltersChanged)
             {
                 Description = "Use project settings to filter entity list",
-                Image = Resources.Action_ShowTestFolders,
+                Image = Properties.Resources.Action_ShowTestFolders,
                 Tag = EntityFilterEnum.ProjectFilter
             });
 
@@ -155,7 +154,7 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
                 OnEntityFiltersChanged)
             {
                 Description = "Use personal settings to filter entity list",
-                Image = Resources.Action_ShowOwnTestFolders,
+                Image = Properties.Resources.Action_ShowOwnTestFolders,
                 Tag = EntityFilterEnum.PersonalFilter
             });
 
@@ -166,7 +165,7 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
                 OnEntityFiltersChanged)
             {
                 Description = "No filters on the entity list",
-                Image = Resources.Action_HideTestFolders,
+                Image = Properties.Resources.Action_HideTestFolders,
                 Tag = EntityFilterEnum.NoFilter
             });
 

@@ -11,6 +11,15 @@ namespace RENNOTIX.Tools.Editor.Views.FileChangeNotification
   /// </summary>
   internal sealed class FileChangeNotificationDialog : UserDialogForm
   {
+    /// <summary>
+    /// Shows the dialog modally, centered on its owner.
+    /// </summary>
+    public System.Windows.Forms.DialogResult ShowDialogCentered( System.Windows.Forms.IWin32Window owner )
+    {
+      StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+      return ShowDialog( owner );
+    }
+
     #region - Properties -
 
     /// <summary>

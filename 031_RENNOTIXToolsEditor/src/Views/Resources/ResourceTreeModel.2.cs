@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -306,6 +307,17 @@ namespace RENNOTIX.Tools.Editor.Views.Resources
 
 
 
+        Task ISearchTreeModel.Search(string searchPattern, SearchCallback callback)
+        {
+            Search(searchPattern, new SeachCallback(callback));
+            return Task.FromResult(0);
+        }
+
+        public int GetCustomSortValue(TreePath path)
+        {
+            return 0;
+        }
+
         public void Search(string searchPattern, SeachCallback callback)
         {
             DateTime startTime = DateTime.Now;
@@ -541,7 +553,7 @@ namespace RENNOTIX.Tools.Editor.Views.Resources
                                                                                                             PopulateResourceBrowser(
                                                                                                                 newRootChildren,
                                                                                                                 newNodes)
-                                                       ));
+                                                       ), null);
                                                },
                                                null);
         }

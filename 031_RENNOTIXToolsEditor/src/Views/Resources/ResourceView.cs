@@ -31,7 +31,6 @@ using Action = RENNOTIX.Tools.ActionSystem.Action;
 
 using ResourceTreeModel = RENNOTIX.Tools.Editor.Views.Resources.ResourceTreeModel;
 using ResourceNode = RENNOTIX.Tools.Editor.Views.Resources.ResourceNode;
-using ResourceNodeType = RENNOTIX.Tools.Editor.Views.Resources.ResourceNodeType;
 
 namespace RENNOTIX.Tools.Editor.Views.Resources
 {
@@ -215,7 +214,7 @@ namespace RENNOTIX.Tools.Editor.Views.Resources
                         // An extension maps to at most one extra topic, and the final Distinct
                         // removes duplicates. For example, "tex" and "texture" both map to
                         // "Texture", which then appears once.
-                        helpNames = helpNames.Concat(new HelpTopic(wikiTopics[resourceID.Extension]));
+                        helpNames = helpNames.Concat(new[] { new HelpTopic(wikiTopics[resourceID.Extension]) });
                     }
                 }
                 return helpNames.Distinct();
@@ -249,8 +248,8 @@ namespace RENNOTIX.Tools.Editor.Views.Resources
 
         #region Components and Actions
 
-        private readonly SimpleCondition resourceSelected = new SimpleCondition();
-        private readonly SimpleCondition treeNodesSelected = new SimpleCondition();
+        private readonly SimpleCondition resourceSelected = new SimpleCondition(null);
+        private readonly SimpleCondition treeNodesSelected = new SimpleCondition(null);
 
         private readonly ActionGroup contextMenuActions = new ActionGroup("ResourceView.ContextMenuGroup");
 
@@ -258,7 +257,7 @@ namespace RENNOTIX.Tools.Editor.Views.Resources
         /// A radio group, so checking one test filter action unchecks the others and exactly one
         /// stays checked.
         /// </summary>
-        private readonly ActionGroup testFilterGroup = new ActionGroup { IsSeparated = true, IsRadioGroup = true };
+        private readonly ActionGroup testFilterGroup = new ActionGroup("") { IsSeparated = true, IsRadioGroup = true };
         private TreeViewExtend extender;
 
         /// <summary>

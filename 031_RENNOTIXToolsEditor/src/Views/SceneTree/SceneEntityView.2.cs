@@ -6,18 +6,14 @@ using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.Editor.Model.Files;
 using RENNOTIX.Tools.Editor.Workspace;
 using TelmeVex;
-using DockState = RENNOTIX.ToolsBase.Docking.DockState;
-using RENNOTIX.Tools.Editor.Model.Resources;
 using System.Collections.Generic;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.ActionSystem;
 using RENNOTIX.ToolsBase.Model.Engine;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Editor.EntityCommands;
-using RENNOTIX.Editor.EntityCommands.SceneTree;
 using Aga.Controls.Tree;
 using MetaDB;
-using RENNOTIX.Tools.Editor.Workspace.Util;
 using System.Xml.Linq;
 
 namespace RENNOTIX.Tools.Editor.Views.SceneTree

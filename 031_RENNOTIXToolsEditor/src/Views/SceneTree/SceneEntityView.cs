@@ -1,4 +1,5 @@
 using System;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -88,8 +89,8 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
             // the unsorted model underneath it.
             SortedTreeModel sortedModel = new SortedTreeModel(this.model) { Comparer = new EntityComparer() };
             userSettingsService = MainForm.MainApplicationForm.ServiceManager.GetServiceInstance<IUserSettingsService>();
-            userSettingsService.SceneSettingsLoaded += new Action(userSettingsService_SceneSettingsLoaded);
-            userSettingsService.SceneSettingsSaving += new Action(userSettingsService_SceneSettingsSaving);
+            userSettingsService.SceneSettingsLoaded += new System.Action(userSettingsService_SceneSettingsLoaded);
+            userSettingsService.SceneSettingsSaving += new System.Action(userSettingsService_SceneSettingsSaving);
 
             this.treeView.Model = sortedModel;
             this.treeView.EnableIncrementalSearching = false;
@@ -137,8 +138,8 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
                 // removals they would keep calling into a disposed control.
                 Singleton<SelectionManager>.Instance.GetMainSelectionContext().SelectionChanged -= new SelectionChangedHandler(OnSelectionChanged);
                 Singleton<SelectionManager>.Instance.GetMainSelectionContext().GoToSelectionRequested -= new GoToSelectionRequestedHandler(OnGoToSelectionRequested);
-                this.userSettingsService.SceneSettingsSaving -= new Action(userSettingsService_SceneSettingsSaving);
-                this.userSettingsService.SceneSettingsLoaded -= new Action(userSettingsService_SceneSettingsLoaded);
+                this.userSettingsService.SceneSettingsSaving -= new System.Action(userSettingsService_SceneSettingsSaving);
+                this.userSettingsService.SceneSettingsLoaded -= new System.Action(userSettingsService_SceneSettingsLoaded);
                 if (this.components != null)
                 {
                     this.components.Dispose();
@@ -278,6 +279,21 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
         {
             // The custom shortcuts are assigned on Load rather than in the constructor.
             this.treeExtender.CustomShortcuts = SceneTreeActions.Actions;
+        }
+
+        public bool HandleShortcutKeyDown(Keys keys, int repeatCount, bool wasKeyDown)
+        {
+            return HandleShortcutKey(keys);
+        }
+
+        public bool HandleShortcutKeyUp(Keys keys)
+        {
+            return false;
+        }
+
+        public KeyboardShortcutScopeEventType SupportedEvents
+        {
+            get { return KeyboardShortcutScopeEventType.eKEY_DOWN; }
         }
 
         public bool HandleShortcutKey(Keys keys)

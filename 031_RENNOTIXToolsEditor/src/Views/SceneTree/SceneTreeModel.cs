@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using Util = RENNOTIX.Tools.Editor.Model.Util;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -318,7 +320,18 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 			return node.IsLeaf;
 		}
 
-		void ISearchTreeModel.Search(string searchPattern, SeachCallback callback)
+		Task ISearchTreeModel.Search(string searchPattern, SearchCallback callback)
+		{
+			Search(searchPattern, new SeachCallback(callback));
+			return Task.FromResult(0);
+		}
+
+		public int GetCustomSortValue(TreePath path)
+		{
+			return 0;
+		}
+
+		private void Search(string searchPattern, SeachCallback callback)
 		{
 			if (scene == null)
 				return;
@@ -405,7 +418,7 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 		{
 			switch (changeType)
 			{
-				case EntitySceneData.HierarchyChangeType.Inserted:
+				case EntitySceneData.HierarchyChangeType.Add:
 					foreach (Entity entity in entities)
 					{
 						InvalidateEntityVisibilityCache(entity.Parent);
@@ -413,7 +426,7 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 					}
 					break;
 
-				case EntitySceneData.HierarchyChangeType.Removed:
+				case EntitySceneData.HierarchyChangeType.Remove:
 					InvalidateEntityVisibilityCache(oldParent);
 					RaiseStructureChanged(oldParent);
 					// Nodes for the whole removed subtree are dropped so nodeList keeps no node
@@ -432,8 +445,8 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 				// under the new one. Nodes for moved entities are disposed here, and GetNode
 				// recreates them lazily.
 				case EntitySceneData.HierarchyChangeType.Move:
-					OnHierarchyChanged(EntitySceneData.HierarchyChangeType.Removed, oldParent, null, entities);
-					OnHierarchyChanged(EntitySceneData.HierarchyChangeType.Inserted, null, newParent, entities);
+					OnHierarchyChanged(EntitySceneData.HierarchyChangeType.Remove, oldParent, null, entities);
+					OnHierarchyChanged(EntitySceneData.HierarchyChangeType.Add, null, newParent, entities);
 					break;
 			}
 		}

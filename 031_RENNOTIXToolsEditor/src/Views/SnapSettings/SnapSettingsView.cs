@@ -123,8 +123,8 @@ namespace RENNOTIX.Tools.Editor.Views.SnapSettings
 
         public bool TargetGridPlane
         {
-            get { return this.IsSet(targetSnapTypes, ESnapType.GridPlane); }
-            set { this.SetTargetSnapType(ESnapType.GridPlane, value); }
+            get { return this.IsSet(targetSnapTypes, ESnapType.TargetGridPlane); }
+            set { this.SetTargetSnapType(ESnapType.TargetGridPlane, value); }
         }
 
 		public bool UseAxisConstraints
