@@ -94,18 +94,21 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
-		/// Ends the process and the processes it started (the resource server), found through the
-		/// parent ids in /proc before the process goes.
+		/// Ends the process and the processes it started (the resource server and its children),
+		/// found through the parent ids in /proc before the process goes.
 		/// </summary>
 		static void EndWithChildren(Process process)
 		{
-			var children = Directory.GetDirectories("/proc")
+			List<string> pids = Directory.GetDirectories("/proc")
 				.Select(Path.GetFileName)
 				.Where(name => name.All(char.IsDigit))
-				.Where(pid => ParentOf(pid) == process.Id)
-				.Select(int.Parse)
 				.ToList();
-			foreach (int pid in children.Concat(new[] { process.Id }))
+			// The resource server's own children (scanner, packer) go too.
+			var family = new List<int> { process.Id };
+			for (int i = 0; i < family.Count; i++)
+				family.AddRange(pids.Where(pid => ParentOf(pid) == family[i]).Select(int.Parse));
+			family.Reverse();
+			foreach (int pid in family)
 			{
 				try
 				{
