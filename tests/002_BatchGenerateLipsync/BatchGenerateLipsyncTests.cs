@@ -86,5 +86,16 @@ namespace Tests.BatchGenerateLipsync
 			Assert.That(output, Does.Contain("0 animsets requires updating"));
 			Assert.AreEqual(changes, depot.Run("changes").Records.Count());
 		}
+
+		[Test]
+		public void ServerOffThisMachineGivesItsOwnMessage()
+		{
+			string settings = Path.Combine(project, "project-settings.ini");
+			File.WriteAllText(settings, File.ReadAllText(settings).Replace("127.0.0.1:1666", "perforce.example:1668"));
+			string exe = ProgramRunner.CopyProgram("BatchGenerateLipsync.exe", Path.Combine(project, "bin"));
+			string output;
+			Assert.AreEqual(1, ProgramRunner.Run(exe, "-q", environment, out output), output);
+			Assert.That(output, Does.Contain("failed to connect to p4").And.Not.Contain("Unhandled"));
+		}
 	}
 }

@@ -36,7 +36,7 @@ namespace Tests.SweetP4Mgr
 			{
 				string root = Path.Combine(temp, "ws");
 				var fields = mgr.Clientspec.FormatClientData("ws", "tester", "", root, "test", null, null, new List<string> { "//depot/... //ws/..." });
-				Assert.IsTrue(mgr.Clientspec.Create(fields, null, false));
+				Assert.IsTrue(mgr.Clientspec.Create(fields, null, true), "the workspace was made on first use");
 				Assert.IsTrue(mgr.Connect(false, true));
 
 				string file = Path.Combine(root, "a.txt");
@@ -63,6 +63,19 @@ namespace Tests.SweetP4Mgr
 		}
 
 		[Test]
+		public void FreshDepotMakesTheWorkspaceOnFirstUse()
+		{
+			using (var mgr = new P4Mgr("127.0.0.1:1666", "tester", "fresh"))
+			{
+				Assert.IsTrue(mgr.IsConnected);
+				string file = Path.Combine(temp, "ws", "new.txt");
+				File.WriteAllText(file, "new");
+				Assert.IsTrue(mgr.Files.Add(null, file));
+				Assert.IsTrue(mgr.Files.IsOpenForAdd(file));
+			}
+		}
+
+		[Test]
 		public void ConnectToServerOffThisMachineFails()
 		{
 			using (var mgr = new P4Mgr("perforce.example:1668", "tester", "ws"))
@@ -78,7 +91,7 @@ namespace Tests.SweetP4Mgr
 			using (var mgr = new P4Mgr("127.0.0.1:1666", "tester", "ws"))
 			{
 				string root = Path.Combine(temp, "ws");
-				Assert.IsTrue(mgr.Clientspec.Create(mgr.Clientspec.FormatClientData("ws", "tester", "", root, "test", null, null, new List<string>()), null, false));
+				Assert.IsTrue(mgr.Clientspec.Create(mgr.Clientspec.FormatClientData("ws", "tester", "", root, "test", null, null, new List<string>()), null, true));
 				Assert.IsTrue(mgr.Connect(false, true));
 				string file = Path.Combine(root, "b.txt");
 				File.WriteAllText(file, "b");

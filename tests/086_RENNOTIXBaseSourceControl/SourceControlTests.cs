@@ -69,6 +69,20 @@ namespace Tests.SourceControl
 			depotFile = "//depot" + file;
 		}
 
+		/// <summary>Another workspace of the depot submits the next revision of the file.</summary>
+		private P4Depot.Session OtherSubmits(string text)
+		{
+			var other = new P4Depot.Session("127.0.0.1:1666", null, "other");
+			var form = other.FetchForm("client", "other");
+			form.Fields["Root"] = Path.Combine(temp, "other");
+			other.SaveForm(form);
+			other.Run("sync", depotFile);
+			other.Run("edit", depotFile);
+			File.WriteAllText(Path.Combine(temp, "other", depotFile.Substring("//depot/".Length)), text);
+			Submit("other", text);
+			return other;
+		}
+
 		[Test]
 		public void AddCheckOutReadAndRevert()
 		{
@@ -117,15 +131,7 @@ namespace Tests.SourceControl
 			int firstChange = sc.GetStatus(file).headChange;
 
 			// Another workspace submits revision 2 and then opens and locks the file.
-			var other = new P4Depot.Session("127.0.0.1:1666", null, "other");
-			var form = other.FetchForm("client", "other");
-			form.Fields["Root"] = Path.Combine(temp, "other");
-			other.SaveForm(form);
-			string otherFile = Path.Combine(temp, "other", depotFile.Substring("//depot/".Length));
-			other.Run("sync", depotFile);
-			other.Run("edit", depotFile);
-			File.WriteAllText(otherFile, "two");
-			Submit("other", "second");
+			var other = OtherSubmits("two");
 			other.Run("edit", depotFile);
 			other.Run("lock", depotFile);
 
@@ -148,6 +154,45 @@ namespace Tests.SourceControl
 			Assert.IsTrue(sc.GetRevisionInChangeList(new[] { depotFile }, changeLists[depotFile].End, out revisions));
 			Assert.AreEqual(2, revisions[depotFile]);
 			Assert.IsTrue(sc.Revert(new[] { file }));
+		}
+
+		[Test]
+		public void FileOpenedBeforeAnotherSubmitIsResolvedAndSubmitted()
+		{
+			var sc = RENNOTIX.Base.SourceControl.SourceControl.Instance;
+			AddAndSubmit("c.txt", "one");
+			Assert.IsTrue(sc.CheckOut(new[] { file }, GetLatestAction.FailIfNotLatest));
+			File.WriteAllText(file, "mine");
+			OtherSubmits("two");
+
+			var depot = new P4Depot.Session("127.0.0.1:1666", null, "sc");
+			Assert.IsTrue(depot.Run("submit", "-d", "too early").Failed, "must resolve first");
+			Assert.IsTrue(sc.GetLatest(new[] { file }));
+			Assert.AreEqual("mine", File.ReadAllText(file));
+			List<ResolveRevisionTriple> triples;
+			Assert.IsTrue(sc.GetTextFileResolveRevisions(out triples));
+			Assert.AreEqual(1, triples.Count);
+			Assert.IsTrue(sc.MarkAsResolved(new[] { file }));
+			Submit("sc", "mine");
+			byte[] contents;
+			Assert.IsTrue(sc.GetFileContents(depotFile, out contents));
+			Assert.AreEqual("mine", System.Text.Encoding.ASCII.GetString(contents));
+			Assert.AreEqual(3, sc.GetStatus(file).headRevision);
+		}
+
+		[Test]
+		public void WritableFileThatIsNotOpenedIsNotClobbered()
+		{
+			var sc = RENNOTIX.Base.SourceControl.SourceControl.Instance;
+			AddAndSubmit("d.txt", "one");
+			OtherSubmits("two");
+			new FileInfo(file).IsReadOnly = false;
+			File.WriteAllText(file, "local");
+
+			errors.Errors.Clear();
+			Assert.IsFalse(sc.CheckOut(new[] { file }, GetLatestAction.IfNotLockedByMeNoOverwriteIfWriteable, errors));
+			Assert.That(errors.Errors, Has.Some.Contains("Can't clobber writable file"));
+			Assert.AreEqual("local", File.ReadAllText(file));
 		}
 	}
 }

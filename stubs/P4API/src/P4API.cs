@@ -275,6 +275,8 @@ namespace P4API
 				{
 					return true;
 				}
+				// The workspace is made on first use ("info" names its root).
+				s.Run("info");
 				return s.Run("clients").Records.Any(r => string.Equals(r["client"], s.Client, StringComparison.OrdinalIgnoreCase));
 			}
 			catch (P4Depot.DepotException)

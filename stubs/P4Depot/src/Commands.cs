@@ -445,7 +445,7 @@ namespace P4Depot
 					if (!Has("-k") && o.Action != "add" && o.Action != "branch" && o.Action != "move/add")
 					{
 						var file = state.FindFile(o.DepotPath);
-						WriteWorkspaceFile(o.DepotPath, file == null ? null : file.Revisions.FirstOrDefault(r => r.Rev == o.BaseRev));
+						WriteWorkspaceFile(o.DepotPath, file == null ? null : file.Revisions.FirstOrDefault(r => r.Rev == (o.ResolveRev != 0 ? o.ResolveRev : o.BaseRev)));
 					}
 					else if (!Has("-k") && o.Action == "move/add" && File.Exists(local))
 					{
@@ -604,10 +604,23 @@ namespace P4Depot
 					RevisionState target = arg.High == null ? file.Head : Select(file, arg);
 					int targetRev = IsDeleted(target) ? 0 : target.Rev;
 					int have = HaveRev(dp);
-					if (state.FindOpened(Client, dp) != null)
+					OpenedState opened = state.FindOpened(Client, dp);
+					if (opened != null)
 					{
 						changed++;
-						Info("{0} - is opened and not being changed", dp);
+						if (targetRev == 0 || targetRev == have || opened.BaseRev == 0)
+						{
+							Info("{0} - is opened and not being changed", dp);
+							continue;
+						}
+						// The workspace file stays; a resolve against the new revision is scheduled.
+						if (!Has("-n"))
+						{
+							SetHave(dp, targetRev);
+							opened.ResolveRev = targetRev;
+						}
+						Info("{0}#{1} - is opened for {2} - not changed", dp, targetRev, opened.Action);
+						Info("... {0} - must resolve #{1} before submitting", dp, targetRev);
 						continue;
 					}
 					if (have == targetRev && !Has("-f"))
@@ -617,6 +630,12 @@ namespace P4Depot
 					changed++;
 					string action = have == 0 ? "added" : targetRev == 0 ? "deleted" : "updated";
 					string local = LocalOf(dp);
+					if (!Has("-f") && !Has("-k") && File.Exists(local) && !new FileInfo(local).IsReadOnly
+						&& (" " + CurrentClient.Options + " ").Contains(" noclobber "))
+					{
+						Fail("Can't clobber writable file {0}", local);
+						continue;
+					}
 					if (!Has("-n"))
 					{
 						if (!Has("-k"))
@@ -977,11 +996,64 @@ namespace P4Depot
 			}
 		}
 
-		/// <summary>The depot never schedules a resolve (integrate and move copy the source as they
-		/// open), so there is never anything to resolve.</summary>
+		/// <summary>Resolves the opened files whose head a sync moved: -ay keeps the workspace file,
+		/// -at takes the depot's revision, -am and -as take the side that changed and skip a file
+		/// changed on both sides; -n only lists them, -o names the base of a text file.</summary>
 		private void CmdResolve()
 		{
-			Warn(args.Count == 0 ? "No file(s) to resolve." : string.Join(", ", args) + " - no file(s) to resolve.");
+			var pending = OurOpened(true).Where(o => o.ResolveRev != 0).ToList();
+			if (pending.Count == 0)
+			{
+				Warn(args.Count == 0 ? "No file(s) to resolve." : string.Join(", ", args) + " - no file(s) to resolve.");
+				return;
+			}
+			foreach (var o in pending)
+			{
+				string local = LocalOf(o.DepotPath);
+				var file = state.FindFile(o.DepotPath);
+				var theirs = file.Revisions.First(rev => rev.Rev == o.ResolveRev);
+				var baseRev = file.Revisions.FirstOrDefault(rev => rev.Rev == o.BaseRev);
+				var r = Record();
+				r["clientFile"] = local;
+				r["fromFile"] = o.DepotPath;
+				r["startFromRev"] = o.BaseRev.ToString();
+				r["endFromRev"] = o.ResolveRev.ToString();
+				if (Has("-o") && theirs.Type.StartsWith("text"))
+				{
+					r["baseFile"] = o.DepotPath;
+					r["baseRev"] = o.BaseRev.ToString();
+				}
+				Info("{0} - merging {1}#{2},#{3}", local, o.DepotPath, o.BaseRev + 1, o.ResolveRev);
+				if (Has("-n"))
+				{
+					continue;
+				}
+				bool yoursChanged = !IsUnchanged(o);
+				bool theirsChanged = baseRev == null || baseRev.Digest != theirs.Digest;
+				bool takeTheirs;
+				if (Has("-ay") || Has("-at"))
+				{
+					takeTheirs = Has("-at");
+				}
+				else if ((Has("-am") || Has("-as")) && !(yoursChanged && theirsChanged))
+				{
+					takeTheirs = !yoursChanged;
+				}
+				else
+				{
+					Warn("{0} - resolve skipped.", local);
+					continue;
+				}
+				if (takeTheirs && local != null)
+				{
+					SetWritable(local, true);
+					File.WriteAllBytes(local, ReadRevision(o.DepotPath, o.ResolveRev));
+				}
+				o.BaseRev = o.ResolveRev;
+				o.ResolveRev = 0;
+				Modified = true;
+				Info("{0} - {1} {2}", local, takeTheirs ? "copy from" : "ignored", o.DepotPath);
+			}
 		}
 
 		private void CmdDirs()

@@ -48,6 +48,9 @@ namespace P4Depot
 		[XmlAttribute] public int BaseRev;
 		[XmlAttribute] public bool Locked;
 		[XmlAttribute] public string FromFile;
+		/// <summary>The revision a sync moved the file to while it was opened: a resolve is scheduled
+		/// against it (0: none).</summary>
+		[XmlAttribute] public int ResolveRev;
 	}
 
 	public sealed class HaveState

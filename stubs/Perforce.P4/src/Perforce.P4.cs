@@ -433,7 +433,7 @@ namespace Perforce.P4
 			}
 			catch (P4Depot.DepotException e)
 			{
-				Report(new P4Depot.Message { Severity = P4Depot.Severity.Fatal, Text = e.Message });
+				Report(new P4Depot.Message { Severity = P4Depot.Severity.Fatal, Text = e.Message }, false);
 				return false;
 			}
 		}
@@ -444,14 +444,14 @@ namespace Perforce.P4
 			return true;
 		}
 
-		private void Report(P4Depot.Message message)
+		private void Report(P4Depot.Message message, bool mayThrow = true)
 		{
 			var handler = ErrorReceived;
 			if (handler != null)
 			{
 				handler(commandId, (int)message.Severity, 0, message.Text);
 			}
-			if ((int)message.Severity >= (int)P4Exception.MinThrowLevel)
+			if (mayThrow && (int)message.Severity >= (int)P4Exception.MinThrowLevel)
 			{
 				throw new P4Exception((ErrorSeverity)(int)message.Severity, message.Text);
 			}
