@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Threading;
 using NUnit.Framework;
 using RENNOTIX.Tools.Connection;
 using RENNOTIX.Tools.G2Utility;
@@ -17,7 +18,8 @@ namespace Tests.AnimationTool2
     /// The engine view's link to engine_lite.exe (stubs/Engine): EngineView itself is a WPF control
     /// that Mono cannot load, so its start-up (listen on loopback, start the engine with
     /// "-ao CON_PORT", accept, register the "Engine" site) and its transmits are done here with the
-    /// same calls, for the animation player that EngineViewModel creates.
+    /// same calls, for the animation player that EngineViewModel creates, on the main dispatcher
+    /// that AnimationTool2's Main sets.
     /// </summary>
     [TestFixture, Timeout(60000)]
     public class EngineViewEngineTests
@@ -37,18 +39,25 @@ namespace Tests.AnimationTool2
         public void EngineReportsSeekAndPlaybackOfTheAnimationPlayer()
         {
             var manager = RemoteCallManager.Instance;
-            if (RemoteCallManager.GetMainDispatcher() == null)
-                RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
+            IDispatcher previous = RemoteCallManager.GetMainDispatcher();
+            // As AnimationTool2's Main sets it: main-thread remote calls run on this thread's WPF dispatcher.
+            Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
+            RemoteCallManager.SetMainDispatcher(new WpfDispatcher(dispatcher));
             var player = new EngineViewItem(new EntityID("AnimPlayer"), "AnimPlayer", new ResourceID(@"[modules:/runtime.morpheme.moduleinfo?ZAnimPlayerEntity.class].pc_entitytype"));
             var playing = new EngineViewItemProperty(player, "m_bPlaying", false, false);
             var time = new EngineViewItemProperty(player, "m_fAnimTime", 0.0, true);
             player.Properties.Add(playing);
             player.Properties.Add(time);
             var reported = new List<double>();
+            var played = new DispatcherFrame();
+            bool onDispatcherThread = true;
+            // Registered as EngineView registers it.
             manager.RegisterFunction("EntityPropertyChanged", new GenericDelegates.VoidFunc<EntityID, string, object>((id, name, value) =>
             {
-                lock (reported) if (player.Id.Equals(id) && name == "m_fAnimTime") reported.Add((double)value);
-            }), "", RemoteCallManager.CallThreadPolicy.SERIAL);
+                onDispatcherThread &= dispatcher.CheckAccess();
+                if (player.Id.Equals(id) && name == "m_fAnimTime") reported.Add((double)value);
+                played.Continue = reported.Count <= 3;
+            }), "", RemoteCallManager.CallThreadPolicy.MainThread);
 
             var listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             listenSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
@@ -58,8 +67,15 @@ namespace Tests.AnimationTool2
             Connection connection = null;
             try
             {
-                connection = new ServerConnection(listenSocket).Accept();
-                manager.RegisterIncomingRemoteSite(connection, "Engine", TimeSpan.FromSeconds(30));
+                // EngineView accepts and registers the "Engine" site off the UI thread, then connects on it.
+                var connected = new DispatcherFrame();
+                ThreadPool.QueueUserWorkItem(state =>
+                {
+                    connection = new ServerConnection(listenSocket).Accept();
+                    manager.RegisterIncomingRemoteSite(connection, "Engine", TimeSpan.FromSeconds(30));
+                    dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => connected.Continue = false));
+                });
+                Dispatcher.PushFrame(connected);
                 manager.CallNoReturn(connection, "CreateEntity", player.Id, player.Name, player.TypeId, Descs(player.Properties));
 
                 // A seek and then play, as EngineViewModel's CurrentTime and IsPlaying send them.
@@ -67,13 +83,11 @@ namespace Tests.AnimationTool2
                 manager.CallNoReturn(connection, "SetEntityProperties", player.Id, Descs(new[] { time }));
                 playing.InitValue = true;
                 manager.CallNoReturn(connection, "SetEntityProperties", player.Id, Descs(new[] { playing }));
-                for (int i = 0; i < 100; i++) { lock (reported) if (reported.Count > 3) break; Thread.Sleep(50); }
+                Dispatcher.PushFrame(played);
 
-                lock (reported)
-                {
-                    Assert.AreEqual(new[] { 0.0, 1.5 }, reported.Take(2).ToArray());
-                    Assert.Greater(reported.Last(), 1.5);
-                }
+                Assert.AreEqual(new[] { 0.0, 1.5 }, reported.Take(2).ToArray());
+                Assert.Greater(reported.Last(), 1.5);
+                Assert.IsTrue(onDispatcherThread);
             }
             finally
             {
@@ -81,6 +95,7 @@ namespace Tests.AnimationTool2
                     connection.Disconnect();
                 listenSocket.Close();
                 manager.UnregisterFunction("EntityPropertyChanged", "");
+                RemoteCallManager.SetMainDispatcher(previous);
                 if (!engine.WaitForExit(10000))
                     engine.Kill();
             }
