@@ -99,6 +99,44 @@ namespace Tests.Metrics
 			}
 		}
 
+		static bool TableExists(string name)
+		{
+			using (var connection = new SqlConnection(Login + ";Initial Catalog=Metrics"))
+			using (var command = new SqlCommand("SELECT COUNT(*) FROM sys.tables WHERE name = @name", connection))
+			{
+				connection.Open();
+				command.Parameters.AddWithValue("@name", name);
+				return Convert.ToInt64(command.ExecuteScalar()) > 0;
+			}
+		}
+
+		[Test]
+		public void MetricIsAddedRenamedAndRemovedByTheCommitCommands()
+		{
+			AllowReading(true);
+			using (var editor = new MetricsEditor())
+			{
+				const BindingFlags all = BindingFlags.Instance | BindingFlags.NonPublic;
+				Action<string, object> run = (name, argument) => editor.GetType().GetMethod(name, all).Invoke(editor, new[] { argument });
+				editor.GetType().GetMethod("AddMetricButton_Click", all).Invoke(editor, new object[] { null, EventArgs.Empty });
+				object metric = ((IList)Get(editor, "MetricList"))[1];
+				metric.GetType().GetProperty("Template").SetValue(metric, MetricTemplateManager.Instance.GetTemplate("Spatial"));
+				// As the commit button does, on the editor's configured connection.
+				DBConnection.Instance.ConnectionString = MetricsConfig.Instance.GetAppSetting("ConnectionString");
+				DBConnection.Instance.CreateConnection();
+
+				run("AddMetricToDatabase", metric);
+				Assert.IsTrue(TableExists("DefaultMetric_0"));
+				metric.GetType().GetProperty("OldName").SetValue(metric, "DefaultMetric_0");
+				metric.GetType().GetProperty("Name").SetValue(metric, "Shots");
+				run("ChangeMetricInDatabase", metric);
+				Assert.IsTrue(TableExists("Shots") && !TableExists("DefaultMetric_0"));
+				run("RemoveMetricFromDatabase", metric);
+				Assert.IsFalse(TableExists("Shots"));
+				DBConnection.Instance.CloseConnection();
+			}
+		}
+
 		[Test]
 		public void EditorWithoutReadPermissionListsNothing()
 		{

@@ -1,8 +1,8 @@
 // Stands in for Microsoft SQL Server, which the stat server (225) and the metrics editor (204/205)
 // reach through System.Data.SqlClient. It speaks enough TDS for SqlClient to log in (SQL or
 // integrated login, every login accepted) and runs the statements on SQLite (Mono.Data.Sqlite): one
-// file <name>.db a database in the data folder, "master" included. T-SQL it cannot run on SQLite
-// comes back as a plain SQL error.
+// file <name>.db a database in the data folder, "master" included. It runs IF [NOT] EXISTS (...)
+// guards and sp_rename itself; other T-SQL it cannot run on SQLite comes back as a plain SQL error.
 //
 //   mono SqlServer.exe [port=1433] [data folder=SqlServerData beside the exe]
 //
@@ -340,6 +340,7 @@ namespace SqlServerStandIn
 			Pair(@"\bSCOPE_IDENTITY\(\)", "last_insert_rowid()"),
 			Pair(@"\[?\bdbo\]?\.", ""),
 			Pair(@"\)\s*ON\s+\[PRIMARY\]", ")"),
+			Pair(@",\s*\)\s*$", ")"),
 			Pair(@"\(max\)", ""),
 			Pair(@"\[(\w+)\s*\]\s*(\(\w+\))?(?=\s*(NULL|NOT|,|\)))", "$1$2"),
 		};
@@ -352,6 +353,9 @@ namespace SqlServerStandIn
 		static readonly Regex createDatabase = new Regex(@"^\s*CREATE\s+DATABASE\s+\[?(\w+)\]?\s*$", RegexOptions.IgnoreCase);
 		static readonly Regex constraint = new Regex(@"^\s*ALTER\s+TABLE\s+\S+\s+(WITH\s+\w+\s+)?(ADD|DROP)\s+CONSTRAINT\b", RegexOptions.IgnoreCase);
 		static readonly Regex extendedProperty = new Regex(@"^\s*EXEC(UTE)?\s+(sys\.)?sp_(add|update|drop)extendedproperty\b(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+		static readonly Regex ifExists = new Regex(@"^\s*IF\s+(NOT\s+)?EXISTS\s*\(", RegexOptions.IgnoreCase);
+		static readonly Regex rename = new Regex(@"^\s*EXEC(UTE)?\s+(sys\.)?sp_rename\b(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+		static readonly Regex namePart = new Regex(@"\[((?:[^\]]|\]\])*)\]|[^.\[\]\s]+");
 		static readonly Regex argument = new Regex(@"@(\w+)\s*=\s*(?:N?'((?:[^']|'')*)'|(@\w+))", RegexOptions.IgnoreCase);
 
 		bool Execute(string sql, Dictionary<string, object> parameters, Reply r, bool inProc)
@@ -365,6 +369,24 @@ namespace SqlServerStandIn
 				try
 				{
 					Match match;
+					if ((match = ifExists.Match(statement)).Success)
+					{
+						// IF [NOT] EXISTS (query) statement: the statement runs only when the condition holds.
+						int end = match.Length;
+						for (int depth = 1; depth > 0; end++) depth += statement[end] == '(' ? 1 : statement[end] == ')' ? -1 : 0;
+						if (Exists(statement.Substring(match.Length, end - 1 - match.Length)) == match.Groups[1].Success)
+						{
+							r.Done(doneToken, more, 0xC1, 0);
+							continue;
+						}
+						statement = statement.Substring(end);
+					}
+					if ((match = rename.Match(statement)).Success)
+					{
+						Rename(match.Groups[3].Value, parameters);
+						r.Done(doneToken, more, 0xC1, 0);
+						continue;
+					}
 					if ((match = createDatabase.Match(statement)).Success)
 					{
 						string path = server.DatabasePath(match.Groups[1].Value);
@@ -432,6 +454,41 @@ namespace SqlServerStandIn
 			}
 			if (current.ToString().Trim() != "") result.Add(current.ToString());
 			return result;
+		}
+
+		bool Exists(string query)
+		{
+			foreach (var rewrite in rewrites) query = rewrite.Key.Replace(query, rewrite.Value);
+			if (Regex.IsMatch(query, @"\b(sys|information_schema)\.", RegexOptions.IgnoreCase)) RefreshCatalog();
+			using (var command = new SqliteCommand("SELECT EXISTS (" + query + ")", db, transaction))
+				return Convert.ToInt64(command.ExecuteScalar()) != 0;
+		}
+
+		// sp_rename of a table ('dbo.[t]') or, with @objtype = 'COLUMN', of a column ('dbo.[t].[c]');
+		// the extended properties stay with the renamed object.
+		void Rename(string arguments, Dictionary<string, object> parameters)
+		{
+			var args = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+			foreach (Match a in argument.Matches(arguments))
+				args[a.Groups[1].Value] = a.Groups[3].Success ? Convert.ToString(parameters[a.Groups[3].Value]) : a.Groups[2].Value.Replace("''", "'");
+			var parts = namePart.Matches(args["objname"]).Cast<Match>()
+				.Select(m => m.Groups[1].Success ? m.Groups[1].Value.Replace("]]", "]") : m.Value)
+				.Where(part => !part.Equals("dbo", StringComparison.OrdinalIgnoreCase)).ToList();
+			string type;
+			bool column = args.TryGetValue("objtype", out type) && type.Equals("COLUMN", StringComparison.OrdinalIgnoreCase);
+			string table = parts[0], newName = args["newname"];
+			Run("CREATE TABLE IF NOT EXISTS __extended_properties(table_name NVARCHAR(128), column_name NVARCHAR(128), name NVARCHAR(128), value NVARCHAR(4000))");
+			string sql = column ? "ALTER TABLE \"" + table.Replace("\"", "\"\"") + "\" RENAME COLUMN \"" + parts[1].Replace("\"", "\"\"") + "\" TO \"" + newName.Replace("\"", "\"\"") + "\";"
+					+ "UPDATE __extended_properties SET column_name = @n WHERE table_name = @t AND column_name = @c"
+				: "ALTER TABLE \"" + table.Replace("\"", "\"\"") + "\" RENAME TO \"" + newName.Replace("\"", "\"\"") + "\";"
+					+ "UPDATE __extended_properties SET table_name = @n WHERE table_name = @t";
+			using (var command = new SqliteCommand(sql, db, transaction))
+			{
+				command.Parameters.Add(new SqliteParameter("@t", table));
+				command.Parameters.Add(new SqliteParameter("@c", column ? parts[1] : ""));
+				command.Parameters.Add(new SqliteParameter("@n", newName));
+				command.ExecuteNonQuery();
+			}
 		}
 
 		int ExtendedProperty(string verb, string arguments, Dictionary<string, object> parameters)
