@@ -304,6 +304,7 @@ namespace resourceserver
 			throttling.SetNRPPCount(PersistentPackerManager.Instance.NonReentrantPackerCount);
 
 			settings.cacheHostname = iniFile.GetValue("resource-cache", "server");
+			settings.cacheShares = iniFile.GetValue("resource-cache", "shares") ?? "\\\\" + settings.cacheHostname;
 
 			stats = new Stats(settings);
 			stats.InitializeStats();

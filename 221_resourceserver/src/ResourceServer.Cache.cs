@@ -150,7 +150,8 @@ namespace resourceserver
 			long start = Stopwatch.GetTimestamp();
 			try
 			{
-				byte[] bytes = File.ReadAllBytes(request.cacheServerInfo.FilePath);
+				// The cache server names the file relative to its shares, as the upload reaches them.
+				byte[] bytes = File.ReadAllBytes(Path.Combine(settings.cacheShares, request.cacheServerInfo.FilePath));
 				Dictionary<ResourceCacheServerData.ContentType, byte[]> data = ResourceCacheServerData.Deserialize(bytes);
 				File.WriteAllBytes(localFileName, data[ResourceCacheServerData.ContentType.Resource]);
 				File.WriteAllBytes(localBuildInfoFileName, data[ResourceCacheServerData.ContentType.BuildInfo]);

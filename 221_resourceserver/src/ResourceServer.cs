@@ -152,7 +152,7 @@ namespace resourceserver
         // The payload is written to a new GUID-named file in the cache host's upload share, so
         // uploads running at once never share a file name; the proxy call then passes that GUID so
         // the cache server can find the file.
-        File.WriteAllBytes(Path.Combine("\\\\" + settings.cacheHostname, ResourceCacheServerSettings.UploadFolder, uniqueId.ToString()),
+        File.WriteAllBytes(Path.Combine(settings.cacheShares, ResourceCacheServerSettings.UploadFolder, uniqueId.ToString()),
                            bytesToUpload);
         this.resourceCacheServerProxy.ResourceUploaded(this.cacheClientGuid, uniqueId, request.resourceId, request.MD5, buildInfoMD5, deps);
         logger.Log(TraceMessage.TraceLevel.Debug, "[CACHE] Completed upload of {0}", request.resourceId);

@@ -12,6 +12,11 @@ namespace resourceserver
 		public bool breakOnErrors = false;
 		public string cacheHostname = null;
 		/// <summary>
+		/// Where the cache host's shares (its upload and data folders) are reached: \\&lt;cacheHostname&gt;
+		/// unless resource-config.ini's [resource-cache] shares names a folder.
+		/// </summary>
+		public string cacheShares = null;
+		/// <summary>
 		/// Defaults to one per logical processor on the machine running the server.
 		/// </summary>
 		public int maxSimultaneousRequestsBeingPacked = Environment.ProcessorCount;

@@ -56,6 +56,57 @@ namespace Tests.ResourceServer
 			}
 		}
 
+		/// <summary>
+		/// A resource built by one server is uploaded to the resource cache server (on this machine,
+		/// its shares a folder named in resource-config.ini), and a second server on a fresh copy of
+		/// the project downloads it instead of packing it.
+		/// </summary>
+		[Test]
+		public void SecondServerDownloadsTheResourceTheFirstUploaded()
+		{
+			string shares = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(shares);
+			var cache = Process.Start(new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("ResourceCacheServer.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = shares });
+			var histories = new string[2];
+			try
+			{
+				Assert.AreEqual("ResourceCacheServer running...", cache.StandardOutput.ReadLine());
+				for (int i = 0; i < 2; i++)
+				{
+					string project = ResourceProgramRunner.CopyExampleProject();
+					string config = Path.Combine(project, "resource-config.ini");
+					File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15177\nenableCacheUpload=1").Replace("15124", "15178")
+						+ "\n[resource-cache]\nserver=127.0.0.1\nshares=" + shares + "\n");
+					string projectOption = "-ao ProjectPath \"" + project + "\" ";
+					using (Process server = Process.Start(new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption) { UseShellExecute = false, WorkingDirectory = TestContext.CurrentContext.TestDirectory }))
+					{
+						try
+						{
+							WaitForPort(15177);
+							Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource [assembly:/texts/greetings.textlist].pc_textlist", out histories[i]), histories[i]);
+							for (int wait = 0; i == 0 && wait < 100 && Directory.GetFiles(Path.Combine(shares, "ResourceCacheServerData")).Length == 0; wait++)
+								Thread.Sleep(100);
+						}
+						finally
+						{
+							if (!server.HasExited)
+								server.Kill();
+							server.WaitForExit(10000);
+							Directory.Delete(project, true);
+						}
+					}
+				}
+				StringAssert.DoesNotContain("Downloaded", histories[0]);
+				StringAssert.Contains("Downloaded", histories[1]);
+			}
+			finally
+			{
+				cache.Kill();
+				cache.WaitForExit(5000);
+				Directory.Delete(shares, true);
+			}
+		}
+
 		static void WaitForPort(int port)
 		{
 			DateTime end = DateTime.Now.AddSeconds(60);
