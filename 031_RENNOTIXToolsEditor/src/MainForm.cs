@@ -1515,10 +1515,10 @@ namespace RENNOTIX.Tools.Editor
         }
 
         /// <summary>
-        /// Whether WPF runs here. Mono has no WPF; there the WPF tool windows and the services
-        /// that build WPF windows are left out.
+        /// Whether WPF runs here. Mono has no WPF; there the WPF tool windows, their View menu
+        /// entries and the services that build WPF windows are left out.
         /// </summary>
-        private static bool WpfAvailable
+        internal static bool WpfAvailable
         {
             get { return Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null; }
         }

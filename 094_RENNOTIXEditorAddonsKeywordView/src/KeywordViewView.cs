@@ -18,6 +18,7 @@ namespace RENNOTIX.Editor.Addons.KeywordView
 
         public KeywordViewView()
         {
+            Text = "Keyword View";
             keywordList.Dock = DockStyle.Fill;
             keywordList.Sorted = true;
             Controls.Add(keywordList);

@@ -55,8 +55,10 @@ namespace RENNOTIX.Editor.AnimationDebugger
       {
         _animationDebuggerMainWindow = new AnimationDebuggerMainWindow(m_manager, m_model);
         // The process main window is passed as owner, so the debugger window is shown as an owned
-        // window of the editor.
-        _animationDebuggerMainWindow.Show(new Win32Window(System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle));
+        // window of the editor. Mono reports no main window handle (zero); the window then has no
+        // owner.
+        IntPtr mainWindowHandle = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
+        _animationDebuggerMainWindow.Show(mainWindowHandle == IntPtr.Zero ? null : new Win32Window(mainWindowHandle));
       }
       else
       {

@@ -624,6 +624,9 @@ namespace RENNOTIX.Tools.Connection
 					{
 						var dispatcher = new WorkerThreadDispatcher();
 						dispatcher.Start();
+						// Nothing stops this dispatcher: its worker, made a background thread by
+						// its first action, does not keep the process alive once the program ends.
+						dispatcher.BeginInvoke(() => Thread.CurrentThread.IsBackground = true);
 						this.serialDispatcher = dispatcher;
 					}
 					return this.serialDispatcher;

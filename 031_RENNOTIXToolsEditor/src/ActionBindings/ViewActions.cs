@@ -78,12 +78,15 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
                     null, action => MainForm.MainApplicationForm.SceneView.ActivateAndFocus());
                 sceneView.Shortcut = (Keys.Control | Keys.Shift | Keys.S);
             }
+            // The WPF views exist only where WPF runs (see MainForm.CreateViews); so do their entries.
+            if (MainForm.WpfAvailable)
             {
                 // The parent is given by group id, which names the same viewsGroup as the other
                 // entries.
                 var assetBrowser = new DelegateAction("View.AssetBrowser", "Asset Browser", "View.ViewsGroup", null, action => MainForm.MainApplicationForm.AssetBrowser.ActivateAndFocusSearch());
                 assetBrowser.Shortcut = (Keys.Control | Keys.Shift | Keys.Q);
             }
+            if (MainForm.WpfAvailable)
             {
                 var brickView = new DelegateAction("View.BrickView", "Brick View", viewsGroup,
                     null, action => MainForm.MainApplicationForm.BrickView.Activate());
@@ -91,6 +94,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
             }
 
 
+            if (MainForm.WpfAvailable)
             {
                 var repositoryFramesGroup = new ActionGroup("View.RepositoryGroup", "Repository", viewsGroup);
                 repositoryFramesGroup.IsSubMenu = true;
@@ -112,6 +116,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
                         action => MainForm.MainApplicationForm.RepositoryContentView.Activate()) });
             }
 
+            if (MainForm.WpfAvailable)
             {
                 var sceneIssuesView = new DelegateAction("View.SceneIssuesView", "Scene Issues View", viewsGroup,
                     null, action => MainForm.MainApplicationForm.SceneIssuesView.Activate());
@@ -120,7 +125,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
 
             // The Debug View entry and its shortcut exist only when the developer mode option is
             // on. The option defaults to off.
-            if (G2Application.Instance.GetApplicationOptionBool("enableDeveloperMode", false))
+            if (G2Application.Instance.GetApplicationOptionBool("enableDeveloperMode", false) && MainForm.WpfAvailable)
             {
                 var debugViewsAction = new DelegateAction("View.DebugViewWindow", "Debug View", viewsGroup,
                     null, action =>  MainForm.MainApplicationForm.DebugViewWindow.Activate());
@@ -152,6 +157,7 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
             // view layout
             var layoutGroup = new ActionGroup("View.LayoutGroup", string.Empty, viewGroup);
             layoutGroup.IsSeparated = true;
+          if (MainForm.WpfAvailable)
           {
               // Although created after layoutGroup, this item belongs to auxViewsGroup.
               var resourceAnalyserAction = new DelegateAction("View.ResourceAnalyzer", "Resource Analyzer", auxViewsGroup, null,

@@ -340,6 +340,21 @@ namespace Xceed.Grid
 				detailGrid.InitializingDetailGrid = template.InitializingDetailGrid;
 				foreach (Row headerRow in detailGrid.HeaderRows)
 					headerRow.parentGrid = detailGrid;
+				// The detail grid has the columns of its template, announced through the
+				// template's ColumnAdded handlers wired above.
+				foreach (Column column in template.Columns)
+				{
+					detailGrid.Columns.Add(new Column(column.FieldName, column.DataType)
+					{
+						Title = column.Title,
+						Visible = column.Visible,
+						Width = column.Width,
+						Property = column.Property,
+						SortDirection = column.SortDirection,
+						CellViewerManager = column.CellViewerManager,
+						CellEditorManager = column.CellEditorManager
+					});
+				}
 				row.DetailGrids.Add(detailGrid);
 				detailGrid.dataSource = template.DataSource;
 
