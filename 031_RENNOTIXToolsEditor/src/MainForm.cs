@@ -2012,6 +2012,21 @@ namespace RENNOTIX.Tools.Editor
             if (runOptions.ExitAfterRun)
             {
                 askForSaveOnExit = false;
+                // A modal box still up (e.g. one shown at start) leaves this form disabled, and
+                // Mono ignores Close on a disabled form: the boxes are closed, as they go with
+                // their owner on Windows, and the next tick closes the editor, loading and
+                // running nothing again.
+                if (!Enabled)
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+                    {
+                        box.Close();
+                    }
+                    runOptions.LoadScene = null;
+                    runOptions.RunScript = null;
+                    runScriptTrigger.Start();
+                    return;
+                }
                 Close();
             }
         }

@@ -28,6 +28,37 @@ namespace Tests.Editor
 		[Test]
 		public void EditorStartsUpToInitializationDone()
 		{
+			RunEditorUntil("", null, "Initialization done.");
+		}
+
+		/// <summary>
+		/// A favorite whose resource is gone brings up the modal "Favorites Missing" box at start;
+		/// -exit closes the editor all the same: its close disposes the engine resync manager
+		/// ("ResyncManager Reset." after "Initialization done.").
+		/// </summary>
+		[Test]
+		public void ExitClosesTheEditorWhileABoxIsUp()
+		{
+			string config = Path.Combine(Path.GetTempPath(), "editor-exit-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(config, "Editor"));
+			File.WriteAllText(Path.Combine(config, "Editor", "user-settings.config"),
+				"<root><usersettings><settings><settingsnode name=\"FavoriteEntities\"><string>Recently Used;Favorites,modules:/gone.moduleinfo?ZGoneEntity.class;</string></settingsnode></settings><projects /></usersettings></root>");
+			try
+			{
+				RunEditorUntil("-exit ", config, "Initialization done.", "Reset.");
+			}
+			finally
+			{
+				Directory.Delete(config, true);
+			}
+		}
+
+		/// <summary>
+		/// Starts the editor (user settings in configHome when given), waits until its trace holds
+		/// the texts in this order, and ends it with the processes it started.
+		/// </summary>
+		static void RunEditorUntil(string arguments, string configHome, params string[] texts)
+		{
 			var received = new StringBuilder();
 			TcpListener listener = new TcpListener(IPAddress.Loopback, TraceSinkPort);
 			TraceSinkListener viewer = null;
@@ -42,18 +73,31 @@ namespace Tests.Editor
 				Assert.IsTrue(viewer.IsConnected, "a trace sink holds the port but takes no viewers");
 			}
 			string bin = TestContext.CurrentContext.TestDirectory;
-			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "editor64.exe") + "\" -ao NonInteractiveMode 1 -ao donotlaunchengineexecutable 1")
+			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "editor64.exe") + "\" " + arguments + "-ao NonInteractiveMode 1 -ao donotlaunchengineexecutable 1")
 			{
 				UseShellExecute = false,
 				WorkingDirectory = bin,
 			};
+			if (configHome != null)
+				info.EnvironmentVariables["XDG_CONFIG_HOME"] = configHome;
 			Process editor = Process.Start(info);
 			var clients = new List<TcpClient>();
+			Func<bool> seen = () =>
+			{
+				int at = 0;
+				foreach (string text in texts)
+				{
+					at = received.ToString().IndexOf(text, at, StringComparison.Ordinal);
+					if (at < 0)
+						return false;
+				}
+				return true;
+			};
 			try
 			{
 				DateTime deadline = DateTime.Now.AddSeconds(150);
 				var buffer = new byte[65536];
-				while (DateTime.Now < deadline && !received.ToString().Contains("Initialization done.") && !editor.HasExited)
+				while (DateTime.Now < deadline && !seen() && !editor.HasExited)
 				{
 					if (listener != null && listener.Pending())
 						clients.Add(listener.AcceptTcpClient());
@@ -69,7 +113,7 @@ namespace Tests.Editor
 					}
 					System.Threading.Thread.Sleep(100);
 				}
-				StringAssert.Contains("Initialization done.", received.ToString(), editor.HasExited ? "the editor exited with " + editor.ExitCode : "no start within 150 s");
+				Assert.IsTrue(seen(), string.Join(", ", texts) + " not traced: " + (editor.HasExited ? "the editor exited with " + editor.ExitCode : "none within 150 s"));
 			}
 			finally
 			{

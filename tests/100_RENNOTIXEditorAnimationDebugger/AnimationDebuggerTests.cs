@@ -147,5 +147,13 @@ namespace Tests.AnimationDebugger
 			Assert.AreEqual(new RectangleF(100, 100, 10, 10), algorithm.Rectangles["c"]);
 			Assert.AreEqual(new RectangleF(4, 2, 10, 10), rectangles["b"]);
 		}
+
+		[Test]
+		public void GraphView_ReadsItsDesignerResources()
+		{
+			// The graph control's view position comes from the view's resources.
+			using (var view = new RENNOTIX.Editor.AnimationDebugger.View.GraphView())
+				Assert.IsNotNull(view);
+		}
 	}
 }

@@ -16,6 +16,7 @@ namespace Tests.RemoteCalls
 		ConnectionListener listener;
 		Connection client;
 		readonly List<int> serialCalls = new List<int>();
+		bool serialOnForegroundThread;
 
 		static RemoteCallManager Manager { get { return Singleton<RemoteCallManager>.Instance; } }
 
@@ -30,7 +31,7 @@ namespace Tests.RemoteCalls
 			RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
 			Manager.RegisterFunction("Test.Add", new GenericDelegates.Func<int, int, int>((a, b) => a + b), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
 			Manager.RegisterFunction("Test.Join", new GenericDelegates.Func<string, List<string>, string>((parts, separator) => string.Join(separator, parts)), "", RemoteCallManager.CallThreadPolicy.INLINE);
-			Manager.RegisterFunction("Test.Record", new GenericDelegates.VoidFunc<int>(n => { lock (serialCalls) serialCalls.Add(n); }), "", RemoteCallManager.CallThreadPolicy.SERIAL);
+			Manager.RegisterFunction("Test.Record", new GenericDelegates.VoidFunc<int>(n => { lock (serialCalls) { serialCalls.Add(n); serialOnForegroundThread |= !Thread.CurrentThread.IsBackground; } }), "", RemoteCallManager.CallThreadPolicy.SERIAL);
 
 			listener = new ConnectionListener();
 			string error;
@@ -61,6 +62,8 @@ namespace Tests.RemoteCalls
 			Assert.AreEqual(20 * 7, Manager.Call(client, "Test.Add", 20, 120));
 			for (int i = 0; i < 50; i++) { lock (serialCalls) if (serialCalls.Count == 20) break; Thread.Sleep(50); }
 			lock (serialCalls) CollectionAssert.AreEqual(System.Linq.Enumerable.Range(0, 20), serialCalls);
+			// The serial worker is never stopped; a foreground thread would keep the process alive.
+			Assert.IsFalse(serialOnForegroundThread);
 		}
 
 		[Test]

@@ -89,6 +89,7 @@ namespace RENNOTIX.Tools.Editor.Services.EditorSettingsServices
             {
                 this.settingsSources.Add(new SettingsSource(new FileOrigin(new FileInfo(settingsPath)), Load(settingsPath)));
             }
+            string installSettingsPath = Path.GetFullPath(settingsPath);
 
             ResourceID resourceId = "project:/editorsettings.project.xml".AsResourceID();
             settingsPath = Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(resourceId);
@@ -101,7 +102,9 @@ namespace RENNOTIX.Tools.Editor.Services.EditorSettingsServices
                 settingsPath = Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(resourceId);
             }
 
-            if (File.Exists(settingsPath))
+            // Where the project folder is the editor's own folder, the project's file may be the
+            // one read above; it is read once, so its plug-ins are listed once.
+            if (File.Exists(settingsPath) && !string.Equals(Path.GetFullPath(settingsPath), installSettingsPath, StringComparison.OrdinalIgnoreCase))
             {
                 this.settingsSources.Add(new SettingsSource(new ResourceOrigin(resourceId), Load(settingsPath)));
             }
