@@ -54,6 +54,34 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// Mono has no WPF, so the editor makes no WPF views; the View menu then has no entries for
+		/// them, which would end the editor when clicked. Runs in a domain of its own (the action
+		/// manager is per process).
+		/// </summary>
+		[Test]
+		public void ViewMenuLeavesOutTheWpfViews()
+		{
+			var domain = AppDomain.CreateDomain("viewactions", null, new AppDomainSetup { ApplicationBase = TestContext.CurrentContext.TestDirectory });
+			try
+			{
+				domain.DoCallBack(() =>
+				{
+					new G2Application(new string[0], "Tests", false, false, false);
+					new RENNOTIX.Tools.ActionSystem.ActionGroup("MainMenu");
+					RENNOTIX.Tools.Editor.ActionBindings.ViewActions.Initialize();
+					var actions = RENNOTIX.Tools.ActionSystem.ActionManager.Instance;
+					Assert.IsNotNull(actions.FindAction("View.SceneView"));
+					foreach (string wpfView in new[] { "View.AssetBrowser", "View.BrickView", "View.RepositoryGroup", "View.SceneIssuesView", "View.ResourceAnalyzer" })
+						Assert.IsNull(actions.FindAction(wpfView), wpfView);
+				});
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
+
+		/// <summary>
 		/// Starts the editor (user settings in configHome when given), waits until its trace holds
 		/// the texts in this order, and ends it with the processes it started.
 		/// </summary>
