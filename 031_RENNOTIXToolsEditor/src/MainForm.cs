@@ -1515,10 +1515,10 @@ namespace RENNOTIX.Tools.Editor
         }
 
         /// <summary>
-        /// Whether WPF runs here. Mono has no WPF; there the WPF tool windows and the services
-        /// that build WPF windows are left out.
+        /// Whether WPF runs here. Mono has no WPF; there the WPF tool windows, their View menu
+        /// entries and the services that build WPF windows are left out.
         /// </summary>
-        private static bool WpfAvailable
+        internal static bool WpfAvailable
         {
             get { return Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null; }
         }
@@ -2012,6 +2012,21 @@ namespace RENNOTIX.Tools.Editor
             if (runOptions.ExitAfterRun)
             {
                 askForSaveOnExit = false;
+                // A modal box still up (e.g. one shown at start) leaves this form disabled, and
+                // Mono ignores Close on a disabled form: the boxes are closed, as they go with
+                // their owner on Windows, and the next tick closes the editor, loading and
+                // running nothing again.
+                if (!Enabled)
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+                    {
+                        box.Close();
+                    }
+                    runOptions.LoadScene = null;
+                    runOptions.RunScript = null;
+                    runScriptTrigger.Start();
+                    return;
+                }
                 Close();
             }
         }
