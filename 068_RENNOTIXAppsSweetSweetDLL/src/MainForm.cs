@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Drawing;
@@ -7,7 +8,9 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using RENNOTIX.Apps.Sweet.SweetDLL.ConversationScriptWriterView;
 using RENNOTIX.Apps.Sweet.SweetDLL.Core;
+using RENNOTIX.Apps.Sweet.SweetDLL.Exporter;
 using RENNOTIX.Apps.Sweet.SweetDLL.Plugin;
+using RENNOTIX.Apps.Sweet.SweetDLL.SearchView;
 using RENNOTIX.Apps.Sweet.WinFormsUI.Docking;
 
 namespace RENNOTIX.Apps.Sweet.SweetDLL
@@ -48,6 +51,8 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 		readonly ToolStripButton underlineButton = new ToolStripButton("U") { CheckOnClick = true };
 		readonly ToolStripMenuItem pluginsMenu = new ToolStripMenuItem("&Plug-ins");
 		RichTextBox toolBarTextBox;
+		ConversationSearcher searcher;
+		SearchListView findResults;
 
 		public MainForm()
 		{
@@ -83,6 +88,14 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 			var editMenu = new ToolStripMenuItem("&Edit");
 			editMenu.DropDownItems.Add("&Undo", null, (s, e) => { if (ViewManager.ActiveConversation != null) ViewManager.ActiveConversation.Undo(); });
 			editMenu.DropDownItems.Add("&Redo", null, (s, e) => { if (ViewManager.ActiveConversation != null) ViewManager.ActiveConversation.Redo(); });
+			editMenu.DropDownItems.Add("&Find in Conversations...", null, (s, e) => FindInConversations());
+			var toolsMenu = new ToolStripMenuItem("&Tools");
+			toolsMenu.DropDownItems.Add("&Actor Database...", null, (s, e) => ShowActorDatabase());
+			toolsMenu.DropDownItems.Add("Export to &Excel...", null, (s, e) => ShowExportWindow(window => window.InitExcelExport()));
+			toolsMenu.DropDownItems.Add("Export to &Word per Actor...", null, (s, e) => ShowDialogForScript(new WordExportPerActor(this)));
+			toolsMenu.DropDownItems.Add("Export to Word per &Character...", null, (s, e) => ShowDialogForScript(new WordExportPerCharacter(this)));
+			toolsMenu.DropDownItems.Add("&Recording Stats...", null, (s, e) => ShowExportWindow(window => window.InitRecordingStats()));
+			toolsMenu.DropDownItems.Add("Find &Missing Sound Files...", null, (s, e) => ShowExportWindow(window => window.InitReportForAudioFiles(null, null, null)));
 			foreach (var plugin in SweetPluginFactory.Plugins)
 			{
 				var host = plugin;
@@ -90,7 +103,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 				item.ToolTipText = host.Description;
 			}
 			var menu = new MenuStrip();
-			menu.Items.AddRange(new ToolStripItem[] { fileMenu, editMenu, pluginsMenu });
+			menu.Items.AddRange(new ToolStripItem[] { fileMenu, editMenu, toolsMenu, pluginsMenu });
 			MainMenuStrip = menu;
 			Controls.Add(menu);
 
@@ -139,6 +152,75 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 			host.Execute();
 		}
 
+		/// <summary>
+		/// Shows a dialog that works on the loaded script; without a project it is not shown.
+		/// </summary>
+		void ShowDialogForScript(Form dialog)
+		{
+			using (dialog)
+			{
+				if (LoadedScript != null)
+				{
+					dialog.ShowDialog(this);
+				}
+			}
+		}
+
+		void ShowExportWindow(Action<ExportWindow> init)
+		{
+			var window = new ExportWindow(this);
+			init(window);
+			ShowDialogForScript(window);
+		}
+
+		void ShowActorDatabase()
+		{
+			var window = new ActorDatabase.ActorDBWindow();
+			if (LoadedScript != null)
+			{
+				window.Init(LoadedScript);
+			}
+			ShowDialogForScript(window);
+		}
+
+		/// <summary>
+		/// Searches the translations of the conversations chosen in the export window for a text and
+		/// lists the lines found in the "Find Results" tab.
+		/// </summary>
+		void FindInConversations()
+		{
+			var conversations = new List<ConversationModel>();
+			using (var window = new ExportWindow(this))
+			{
+				window.InitSpecificSearchLocation(conversations);
+				if (LoadedScript == null || window.ShowDialog(this) != DialogResult.OK)
+				{
+					return;
+				}
+			}
+			using (var dialog = new NameDialog.NameDialog(new string[0]) { Text = "Find what" })
+			{
+				if (dialog.ShowDialog(this) != DialogResult.OK)
+				{
+					return;
+				}
+				if (findResults == null)
+				{
+					searcher = new ConversationSearcher(this);
+					findResults = new SearchListView(this, searcher);
+				}
+				searcher.SearchString = dialog.NewName;
+				searcher.ConversationType = "Custom selection";
+				searcher.SpecificSearchConversations = conversations;
+				searcher.ColumnsName.Clear();
+				searcher.ColumnsName.AddRange(LoadedScript.SupportedLanguages.Values);
+				findResults.Uninit();
+				findResults.Init();
+				findResults.Show(documentDockPanel);
+				searcher.Search();
+			}
+		}
+
 		public ViewManager.ViewManager ViewManager { get; private set; }
 
 		public SolutionExplorer.SolutionExplorer SolutionExplorer { get; private set; }
@@ -178,6 +260,11 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL
 				return;
 			}
 			ViewManager.CloseAllViews();
+			if (findResults != null)
+			{
+				findResults.Close();
+				findResults = null;
+			}
 			SolutionExplorer.Teardown();
 			foreach (var plugin in SweetPluginFactory.Plugins)
 			{

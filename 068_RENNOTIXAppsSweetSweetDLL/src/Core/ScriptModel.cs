@@ -236,7 +236,9 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
             {
                 foreach (var actor in actors)
                 {
+                    writer.WriteStartElement("Actor");
                     actor.WriteXml(writer);
+                    writer.WriteEndElement();
                 }
             }
             root.Add(actorsElement);

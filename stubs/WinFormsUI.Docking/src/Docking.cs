@@ -83,6 +83,15 @@ namespace RENNOTIX.Apps.Sweet.WinFormsUI.Docking
 			}
 		}
 
+		/// <summary>
+		/// Mono's Form validates every child, hidden ones too, when it closes; like .NET, a
+		/// content validates only its active control.
+		/// </summary>
+		public override bool ValidateChildren()
+		{
+			return Validate();
+		}
+
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
 			base.OnFormClosed(e);
@@ -93,6 +102,12 @@ namespace RENNOTIX.Apps.Sweet.WinFormsUI.Docking
 		{
 			if (m_Page != null && DockPanel != null && DockPanel.Tabs.TabPages.Contains(m_Page))
 			{
+				// Mono's tab control keeps its selected index when its last page goes, and then
+				// paints (or enters) a tab that is gone; so no tab stays selected.
+				if (DockPanel.Tabs.TabCount == 1)
+				{
+					DockPanel.Tabs.SelectedIndex = -1;
+				}
 				DockPanel.Tabs.TabPages.Remove(m_Page);
 			}
 		}
