@@ -83,6 +83,40 @@ namespace Tests.Sweet
 			}
 		}
 
+		[Test, Timeout(60000)]
+		public void ProjectWithActorsIsSavedAndReopenedWhileAViewIsOpen()
+		{
+			var errors = new List<System.Exception>();
+			System.Threading.ThreadExceptionEventHandler onError = (s, e) => errors.Add(e.Exception);
+			System.Windows.Forms.Application.ThreadException += onError;
+			try
+			{
+				using (var form = new MainForm())
+				{
+					form.Show();
+					form.OpenProject(ScriptPath);
+					var conversation = form.LoadedScript.AddNewConversation("Hello", "\\conversations\\Intro", ConversationModel.ConversationTypeEnum.Conversation);
+					conversation.AddNewDialogItem(true).CharacterName = "BOB";
+					var actor = new Actor { Name = "Kim" };
+					actor.Characters.Add("BOB");
+					form.LoadedScript.UpdateActors(new[] { actor });
+					form.LoadedScript.SaveToFile(null, 0);
+					form.ViewManager.CreateNewScriptView(conversation);
+					System.Windows.Forms.Application.DoEvents();
+
+					form.OpenProject(ScriptPath);
+					System.Windows.Forms.Application.DoEvents();
+					CollectionAssert.IsEmpty(errors);
+					Assert.AreEqual("Hello", form.LoadedScript.Conversations.Single().Name);
+					Assert.AreEqual("Kim", form.LoadedScript.FindActorForCharacter("BOB").Name);
+				}
+			}
+			finally
+			{
+				System.Windows.Forms.Application.ThreadException -= onError;
+			}
+		}
+
 		[Test]
 		public void SpeechGenerationWritesAPlaceholderWaveForEachSpokenLine()
 		{

@@ -99,8 +99,38 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
         /// </summary>
         bool AnnotationActorNameFilter(Actor actor) { return actor.Name == focusedActorName; }
 
+        /// <summary>
+        /// Writes the line as a script: the action, the character centred in bold, the
+        /// parenthetical in italics, then the line's text in each exported language, indented.
+        /// </summary>
         protected override void DoExportDialogItem(DialogItemModel di)
         {
+            if (!String.IsNullOrEmpty(di.Action))
+            {
+                wordApp.Selection.TypeText(di.Action);
+                wordApp.Selection.TypeParagraph();
+            }
+            wordApp.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphCenter;
+            wordApp.Selection.Font.Bold = 1;
+            wordApp.Selection.TypeText(di.CharacterName ?? String.Empty);
+            wordApp.Selection.TypeParagraph();
+            wordApp.Selection.Font.Bold = 0;
+            if (!String.IsNullOrEmpty(di.Parenthetical))
+            {
+                wordApp.Selection.Font.Italic = 1;
+                wordApp.Selection.TypeText("(" + di.Parenthetical + ")");
+                wordApp.Selection.TypeParagraph();
+                wordApp.Selection.Font.Italic = 0;
+            }
+            wordApp.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphLeft;
+            wordApp.Selection.ParagraphFormat.LeftIndent = 72F;
+            foreach (string languageCode in dialogLanguageCodes)
+            {
+                wordApp.Selection.TypeText(di.ObtainTranslation(languageCode) ?? String.Empty);
+                wordApp.Selection.TypeParagraph();
+            }
+            wordApp.Selection.ParagraphFormat.LeftIndent = 0F;
+            wordApp.Selection.TypeParagraph();
         }
 
         /// <summary>
