@@ -482,7 +482,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
 			// skipped below. Example: "ab\cd\ef" gives index 2, then "\cd\ef", then "", "cd",
 			// "ef". That yields folder node cd with ef under it.
 			string folders = subFolder.Substring(index);
-			string[] folderList = folders.Split(Path.DirectorySeparatorChar);
+			string[] folderList = folders.Split(pathSeparators);
 
 			foreach (string folder in folderList)
 			{
