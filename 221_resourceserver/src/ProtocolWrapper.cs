@@ -37,14 +37,15 @@ namespace resourceserver
 				return null;
 			if (id.IsDerived)
 			{
-				// One file per derived ID, named by the hash of its lower-case URI.
+				// One file per derived ID, named by the hash of its lower-case URI and its
+				// lower-case extension, whatever case the ID is given in.
 				byte[] hash;
 				using (var md5 = System.Security.Cryptography.MD5.Create())
 					hash = md5.ComputeHash(Encoding.UTF8.GetBytes(id.LowerCaseURI));
 				var name = new StringBuilder();
 				foreach (byte b in hash)
 					name.Append(b.ToString("x2"));
-				return Path.Combine(GetBuildInfoCachePath(), name + "." + id.Extension);
+				return Path.Combine(GetBuildInfoCachePath(), name + "." + id.Extension.ToLowerInvariant());
 			}
 			ProtocolHandler handler;
 			lock (protocols)
