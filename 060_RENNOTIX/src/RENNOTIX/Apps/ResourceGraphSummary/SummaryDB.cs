@@ -227,6 +227,14 @@ namespace RENNOTIX.Apps.ResourceGraphSummary
                         // insert.
                         command.CommandText = String.Format("SELECT * FROM `{0}` WHERE 1=2", tableName);
                         adapter.FillSchema(this.dataSet.Tables[tableName], SchemaType.Source);
+                        // FillSchema numbers the in-memory keys from 0 up, as the server numbers
+                        // its IDs from 1; counting down from -1 keeps the two apart.
+                        foreach (DataColumn column in this.dataSet.Tables[tableName].Columns) {
+                            if (column.AutoIncrement) {
+                                column.AutoIncrementSeed = -1;
+                                column.AutoIncrementStep = -1;
+                            }
+                        }
                     }
                 }
 
@@ -308,11 +316,8 @@ namespace RENNOTIX.Apps.ResourceGraphSummary
                     long id = Convert.ToInt64(lastIDCommand.ExecuteScalar());
 
                     remap.Add((long)row["ID"], id);
-                    // Setting ID here is tricky, because it's a primary key, and if your last insert ID matched any other insert ID after,
-                    // you'll end up with this exception:
-                    //  The column mapping from sourceColumn 'ID' to dataColumn 'ID' failed because two sourceColumn values were mapped
-                    //  to the same DataColumn.
-                    // So we need to catch the exception and translate it into something similarly visible, with a full data dump.
+                    // ID is a primary key: should the new ID ever meet another row's key, the
+                    // exception is shown with a full data dump.
                     try {
                         row["ID"] = id;
                     } catch (ConstraintException e) {
