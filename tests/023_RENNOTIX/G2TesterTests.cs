@@ -71,5 +71,28 @@ namespace Tests.G2Tester
 				}
 			}
 		}
+
+		/// <summary>
+		/// The memory run (in a process of its own) dumps into MemoryTrackerDumps/&lt;scene&gt;-&lt;build&gt;
+		/// of its current folder; the engine stand-in sends no tracking data, so the run then fails
+		/// with the code's message.
+		/// </summary>
+		[Test]
+		public void PcEngineMemoryRunDumpsIntoTheFolderOfItsSceneAndBuild()
+		{
+			string dumps = Tests.Resource.ResourceProgramRunner.BinPath("MemoryTrackerDumps");
+			try
+			{
+				string output;
+				Assert.AreEqual(1, Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=engine executable=engine.exe buildid=1 timeout=2 memorytracker=true scene=assembly:/Scenes/Town/Town_Main.entity", out output, 120000), output);
+				StringAssert.Contains("No data obtained from memory tracker", output);
+				Assert.IsTrue(Directory.Exists(Path.Combine(dumps, "Town-1")), output);
+			}
+			finally
+			{
+				if (Directory.Exists(dumps))
+					Directory.Delete(dumps, true);
+			}
+		}
 	}
 }

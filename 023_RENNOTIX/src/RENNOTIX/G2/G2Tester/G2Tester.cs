@@ -992,8 +992,26 @@ namespace RENNOTIX.G2.G2Tester
         timeout = timeout * 1000;
       }
 
-      // A null scene and a null runtime are passed for the standalone engine test.
-      G2EngineTest test = new G2EngineTest(commandLineArguments, directory, null, null, null, memoryTracker,
+      ResourceID sceneId;
+      var sceneArg = FindValueOfVarInStrArr(args, "scene");
+      if (sceneArg == null)
+      {
+        sceneArg = "";
+        Printer.PrintLine("No scene selected");
+      }
+
+      try
+      {
+        sceneId = new ResourceID(sceneArg);
+      }
+      catch (Exception ex)
+      {
+        Printer.PrintError("Exception when trying to create resourceID from scene argument: {0}", ex.Message);
+        return;
+      }
+
+      // A null runtime is passed for the standalone engine test.
+      G2EngineTest test = new G2EngineTest(commandLineArguments, directory, sceneId, null, buildId, memoryTracker,
                                    shouldCycleCheckpoints, testRendering, timeout);
       test.Start();
     }
