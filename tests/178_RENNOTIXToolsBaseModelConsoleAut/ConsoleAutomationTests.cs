@@ -17,6 +17,7 @@ namespace Tests.ConsoleAutomation
 	public class ConsoleAutomationTests
 	{
 		private const string XDK_KEY = "SOFTWARE\\Wow6432Node\\Microsoft\\Durango XDK";
+		private const string PS4_KEY = "SOFTWARE\\Wow6432Node\\SCE\\ORBIS Target Manager";
 		private static readonly string devkits = Path.Combine(TestContext.CurrentContext.TestDirectory, "devkits");
 
 		[OneTimeSetUp]
@@ -26,17 +27,17 @@ namespace Tests.ConsoleAutomation
 			Environment.SetEnvironmentVariable("DurangoXDK", Path.Combine(devkits, "xdk"));
 		}
 
-		private static bool SetXdkVersion(string version)
+		private static bool SetVersion(string installKey, string version)
 		{
 			try
 			{
 				if (version == null)
 				{
-					Registry.LocalMachine.DeleteSubKeyTree(XDK_KEY, false);
+					Registry.LocalMachine.DeleteSubKeyTree(installKey, false);
 				}
 				else
 				{
-					using (var key = Registry.LocalMachine.CreateSubKey(XDK_KEY))
+					using (var key = Registry.LocalMachine.CreateSubKey(installKey))
 						key.SetValue("InstallVersion", version);
 				}
 				return true;
@@ -50,10 +51,11 @@ namespace Tests.ConsoleAutomation
 		[Test]
 		public void TargetManagerSkipsPlugInsThatFailToLoad()
 		{
-			SetXdkVersion(null);
+			SetVersion(XDK_KEY, null);
+			SetVersion(PS4_KEY, null);
 			using (var manager = new TargetManager())
 			{
-				// No XDK installed, and the PS4 assembly has no ITargetManager: both are skipped.
+				// No XDK and no PS4 Target Manager installed: both are skipped.
 				Assert.IsTrue(manager.GetLoadedTargetManager("RENNOTIX.ToolsBase.Model.XboxOneConsoleAutomation").HasFailed);
 				Assert.IsTrue(manager.GetLoadedTargetManager("RENNOTIX.ToolsBase.Model.PS4ConsoleAutomation").HasFailed);
 				Assert.That(manager.Targets, Is.Empty);
@@ -67,7 +69,7 @@ namespace Tests.ConsoleAutomation
 		[Test]
 		public void XboxOneManagerLoadsWithRequiredXdkAndRunsOnItsKits()
 		{
-			if (!SetXdkVersion("2.5"))
+			if (!SetVersion(XDK_KEY, "2.5"))
 				Assert.Ignore("The registry cannot be written here.");
 			try
 			{
@@ -77,7 +79,7 @@ namespace Tests.ConsoleAutomation
 					Assert.IsTrue(manager.GetLoadedTargetManager("RENNOTIX.ToolsBase.Model.XboxOneConsoleAutomation").HasFailed);
 				}
 
-				SetXdkVersion("1.0");
+				SetVersion(XDK_KEY, "1.0");
 				using (var manager = new TargetManager())
 				{
 					var xbox = manager.GetLoadedTargetManager("RENNOTIX.ToolsBase.Model.XboxOneConsoleAutomation");
@@ -98,7 +100,34 @@ namespace Tests.ConsoleAutomation
 			}
 			finally
 			{
-				SetXdkVersion(null);
+				SetVersion(XDK_KEY, null);
+			}
+		}
+
+		[Test]
+		public void PS4ManagerLoadsWithRequiredVersionAndListsItsKits()
+		{
+			if (!SetVersion(PS4_KEY, "1.0"))
+				Assert.Ignore("The registry cannot be written here.");
+			try
+			{
+				using (var manager = new TargetManager())
+				{
+					var ps4 = manager.GetLoadedTargetManager("RENNOTIX.ToolsBase.Model.PS4ConsoleAutomation");
+					Assert.IsTrue(ps4.HasSucceeded);
+
+					var refreshed = ps4.Payload.RefreshTargets();
+					Assert.IsTrue(refreshed.Payload, string.Join("; ", refreshed.Information.Select(e => e.Description)));
+					var target = manager.Targets.Single();
+					Assert.AreEqual("127.0.0.1", target.ID);
+					Assert.AreEqual("devkit-1", target.CachedTargetInfo.Name);
+					Assert.AreEqual(TargetType.PS4, target.CachedTargetInfo.Type);
+					Assert.IsTrue(target.IsRunable.HasSucceeded);
+				}
+			}
+			finally
+			{
+				SetVersion(PS4_KEY, null);
 			}
 		}
 
