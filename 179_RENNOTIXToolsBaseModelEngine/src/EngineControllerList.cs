@@ -185,15 +185,15 @@ namespace RENNOTIX.ToolsBase.Model.Engine
         internal void UpdatePlayModeDependentProperties()
         {
             EngineInterface.PlayMode currentPlayMode = PlayMode;
-            // Only Paused counts as "stopped" here. Every other play mode, Stopped included, takes
-            // the WhileNotStopped values and the play-mode input settings.
-            if (currentPlayMode == EngineInterface.PlayMode.Paused)
+            // Stopped takes the WhileStopped values; every other play mode takes the
+            // WhileNotStopped values and the play-mode input settings.
+            if (currentPlayMode == EngineInterface.PlayMode.Stopped)
             {
                 this.overridePostfilter.Value = overridePostfilterWhileStopped;
                 // This goes through the ActivePostfilter setter so that the ER64 remote property
                 // is updated together with the cached reference.
                 ActivePostfilter = this.activePostfilterWhileStopped;
-                // While paused, game input is always off, whatever
+                // While stopped, game input is always off, whatever
                 // GameKeyboardInputEnabledInPlayMode and GameMouseInputEnabledInPlayMode hold.
                 this.gameKeyboardInputEnabled.Value = false;
                 this.gameMouseInputEnabled.Value = false;

@@ -36,6 +36,22 @@ namespace Tests.ResourceLoading.EngineModel
 			}
 		}
 
+		/// <summary>
+		/// Stopped, the engines take the "while stopped" settings: no game output, so the main
+		/// active camera is the editor's camera and no engine is asked for it.
+		/// </summary>
+		[Test]
+		public void StoppedEnginesWithoutConnectionGiveTheEditorsCamera()
+		{
+			using (var engines = new EngineControllerList(null))
+			{
+				engines.PlayMode = PlayMode.Stopped;
+				IEngineController engine = engines.ActiveEngine;
+				Assert.IsFalse(engines.GameOutputEnabled);
+				Assert.AreEqual(engine.Camera.DefaultCamera, engine.Camera.MainActiveCamera);
+			}
+		}
+
 		[Test]
 		public void ActiveEngineIsStartedSynchronizedAndQuitOnDisconnect()
 		{
