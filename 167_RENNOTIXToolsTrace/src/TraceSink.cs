@@ -57,11 +57,13 @@ namespace RENNOTIX.Tools.Trace
 
         /// <summary>
         /// Returns at once. Starting the viewer and the retry loop, which has up to nine 1000 ms
-        /// sleeps, run on a thread-pool thread, and messages traced meanwhile are queued.
+        /// sleeps, run on a background thread of their own, and messages traced meanwhile are
+        /// queued. At process exit, queued messages wait for that thread to end and are sent if it
+        /// connected.
         /// </summary>
         public static void Initialize(string binPath, bool nonInteractive)
         {
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate(object _)
+            var connection = new Thread(delegate()
             {
                 try
                 {
@@ -73,7 +75,18 @@ namespace RENNOTIX.Tools.Trace
                     // The process ended while this thread was loading the diagnostics settings for
                     // Debug.Write; Mono reports that abort wrapped, which would fail the exit.
                 }
-            }); 
+            }) { IsBackground = true };
+            AppDomain.CurrentDomain.ProcessExit += delegate
+            {
+                if (!bufferedMessages.IsEmpty)
+                    connection.Join((CONNECTION_ATTEMPTS + 1) * CONNECTION_ATTEMPT_INTERVAL);
+                lock(socketSendBuffer)
+                {
+                    if(connectionState == ConnectionState.Connected)
+                        SendBufferedMessages();
+                }
+            };
+            connection.Start();
         }
 
         /// <summary>
@@ -440,15 +453,23 @@ namespace RENNOTIX.Tools.Trace
                 connectionState = ConnectionState.Connected;
 
                 // Send any queued messages.
-                while (bufferedMessages.TryDequeue(out TraceMessage item))
-                {
-                    length = item.SerializeToBytes(socketSendBuffer, 4, TraceSink.GetContext());
-                    Array.Copy(BitConverter.GetBytes(length), socketSendBuffer, 4);
-                    SendAll(socket, socketSendBuffer, length + 4);
-                }
+                SendBufferedMessages();
             }
 
             LogTraceSinkStart("Connected to tracesink at {0}:{1} (attempt #{2}).", CONNECTION_ADDRESS, CONNECTION_PORT, connectionAttempt);
+        }
+
+        /// <summary>
+        /// Called while holding the socketSendBuffer lock, once connected.
+        /// </summary>
+        static void SendBufferedMessages()
+        {
+            while (bufferedMessages.TryDequeue(out TraceMessage item))
+            {
+                int length = item.SerializeToBytes(socketSendBuffer, 4, TraceSink.GetContext());
+                Array.Copy(BitConverter.GetBytes(length), socketSendBuffer, 4);
+                SendAll(socket, socketSendBuffer, length + 4);
+            }
         }
 
         [StringFormatMethod("format")]

@@ -30,7 +30,7 @@ namespace Tests.CreateSushiBuild
 
         // Every G2Application program starts the trace viewer TraceSink.exe from its own folder;
         // the viewer is not part of this test, so a no-op executable stands in for it.
-        private static void WriteTraceSinkStandIn(string folder)
+        internal static void WriteTraceSinkStandIn(string folder)
         {
             var path = Path.Combine(folder, "TraceSink.exe");
             File.WriteAllText(path, "#!/bin/sh\nexit 0\n");
