@@ -29,6 +29,7 @@ namespace RENNOTIX.ToolsBase.Controls
 			mappedColumnsProvider = new MappedProvider(this);
 			listView.ColumnWidthChanged += listView_ColumnWidthChanged;
 			listView.ColumnReordered += listView_ColumnReordered;
+			listView.ClientSizeChanged += listView_ClientSizeChanged;
 		}
 
 		public IColumnsProvider ColumnsProvider
@@ -186,6 +187,7 @@ namespace RENNOTIX.ToolsBase.Controls
 					var header = new ColumnHeader { Name = name, Text = index < titles.Count ? titles[index] : name, Width = width };
 					listView.Columns.Add(header);
 				}
+				FillPreferredColumns();
 				listView.EndUpdate();
 				listView.Invalidate();
 
@@ -216,6 +218,29 @@ namespace RENNOTIX.ToolsBase.Controls
 			}
 		}
 
+		/// <summary>
+		/// Gives the shown Preferred columns the width the other shown columns leave, shared
+		/// among them, and at least the width of their constraint.
+		/// </summary>
+		private void FillPreferredColumns()
+		{
+			var names = AllNames;
+			var constraints = columnsProvider == null ? new List<ColumnWidthConstraint>() : columnsProvider.GetColumnWidthConstraints().ToList();
+			var headers = listView.Columns.Cast<ColumnHeader>().ToList();
+			var preferred = headers.Where(h => names.IndexOf(h.Name) < constraints.Count
+				&& constraints[names.IndexOf(h.Name)].Mutability == ColumnWidthMutability.Preferred).ToList();
+			if (preferred.Count == 0)
+				return;
+			int left = listView.ClientSize.Width - headers.Except(preferred).Sum(h => h.Width);
+			foreach (var header in preferred)
+				header.Width = Math.Max(constraints[names.IndexOf(header.Name)].GetWidth(listView.Font), left / preferred.Count);
+		}
+
+		private void listView_ClientSizeChanged(object sender, EventArgs e)
+		{
+			FillPreferredColumns();
+		}
+
 		private void listView_ColumnReordered(object sender, ColumnReorderedEventArgs e)
 		{
 			// The new display order is read when it is next asked for.
@@ -226,6 +251,7 @@ namespace RENNOTIX.ToolsBase.Controls
 			ColumnsProvider = null;
 			listView.ColumnWidthChanged -= listView_ColumnWidthChanged;
 			listView.ColumnReordered -= listView_ColumnReordered;
+			listView.ClientSizeChanged -= listView_ClientSizeChanged;
 		}
 
 		/// <summary>
