@@ -20,12 +20,13 @@ namespace Tests.CreateSushiBuild
             "hitman5.dll", "hitman5.pdb", "steam_api64.dll", "sf_license.txt", "sf_video_license.txt", "d3dcompiler_46.dll"
         };
 
-        private static readonly string[] ToolFiles =
+        // The game's own tool files; the others come from the build (the test folder).
+        private static readonly string[] ToolFiles = { "engine-with-log.bat", "gameLauncher.exe", "gamelauncher.exe.config", "tracesink.ini" };
+
+        private static readonly string[] BuiltToolFiles =
         {
-            "engine-with-log.bat", "gameLauncher.exe", "gamelauncher.exe.config", "RENNOTIX.Tools.ActionSystem.dll",
-            "RENNOTIX.Tools.Base.dll", "RENNOTIX.Tools.G2Utility.dll", "RENNOTIX.Tools.ResourceServerServices.dll",
-            "RENNOTIX.Tools.Trace.dll", "RENNOTIX.Tools.TraceViewer.dll", "RENNOTIX.Tools.UserDialog.dll",
-            "RENNOTIX.ToolsBase.Controls.dll", "TraceSink.exe", "tracesink.ini", "traceviewer.exe", "IniFileScrambler.exe"
+            "CreateSushiBuild.exe", "GameInfo.dll", "RENNOTIX.Tools.ActionSystem.dll", "RENNOTIX.Tools.Base.dll", "RENNOTIX.Tools.G2Utility.dll",
+            "RENNOTIX.Tools.Trace.dll", "RENNOTIX.Tools.TraceViewer.dll", "RENNOTIX.ToolsBase.Controls.dll", "traceviewer.exe", "IniFileScrambler.exe"
         };
 
         // Every G2Application program starts the trace viewer TraceSink.exe from its own folder;
@@ -54,8 +55,8 @@ namespace Tests.CreateSushiBuild
             try
             {
                 var testDir = TestContext.CurrentContext.TestDirectory;
-                File.Copy(Path.Combine(testDir, "CreateSushiBuild.exe"), Path.Combine(exeDir, "CreateSushiBuild.exe"));
-                File.Copy(Path.Combine(testDir, "GameInfo.dll"), Path.Combine(exeDir, "GameInfo.dll"));
+                foreach (var file in BuiltToolFiles)
+                    File.Copy(Path.Combine(testDir, file), Path.Combine(exeDir, file));
                 foreach (var file in ToolFiles)
                     File.WriteAllText(Path.Combine(exeDir, file), file);
                 WriteTraceSinkStandIn(exeDir);
