@@ -16,12 +16,15 @@ namespace ResourceGraphInfoViewer
             Width = 1000;
             Height = 700;
 
-            var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 600 };
+            var split = new SplitContainer { Dock = DockStyle.Fill };
             split.Panel1.Controls.Add(CreateTree(new ResourceTreeModel(),
                 new[] { "Resource", "Size", "Pack time" }, new[] { "Text", "Size", "Time" }, new[] { 400, 80, 80 }));
             split.Panel2.Controls.Add(CreateTree(new ResourceTypeTreeModel(),
                 new[] { "Type", "Count", "Size", "Failed" }, new[] { "Type", "Count", "Size", "Failed" }, new[] { 150, 60, 80, 60 }));
             Controls.Add(split);
+            // Set once the split fills the window; before, its default width cuts it down and the
+            // totals pane gets too narrow for its columns.
+            split.SplitterDistance = 600;
         }
 
         /// <summary>

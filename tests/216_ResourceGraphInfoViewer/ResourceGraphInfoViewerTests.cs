@@ -29,6 +29,7 @@ namespace Tests.ResourceGraphInfoViewer
 			string path = Path.Combine(Path.GetTempPath(), "viewer_" + Guid.NewGuid().ToString("N") + ".info.gz");
 			ResourceInfoMap.Save(ResourceGraphFileTests.MakeDocument(), path);
 			string[] resourceRows = null, typeRows = null;
+			int typeColumnsWidth = 0, typeTreeWidth = 0;
 			Exception failure = null;
 			var thread = new Thread(() =>
 			{
@@ -43,6 +44,8 @@ namespace Tests.ResourceGraphInfoViewer
 						trees[0].ExpandAll();
 						resourceRows = trees[0].AllNodes.Where(n => n.Tag != null).Select(n => string.Join("|", Property(n.Tag, "Text"), Property(n.Tag, "Size"), Property(n.Tag, "Time"))).ToArray();
 						typeRows = trees[1].AllNodes.Where(n => n.Tag != null).Select(n => string.Join("|", Property(n.Tag, "Type"), Property(n.Tag, "Count"), Property(n.Tag, "Size"), Property(n.Tag, "Failed"))).OrderBy(row => row).ToArray();
+						typeColumnsWidth = trees[1].Columns.Sum(column => column.Width);
+						typeTreeWidth = trees[1].ClientSize.Width;
 						form.Close();
 					};
 					Application.Idle += idle;
@@ -66,6 +69,7 @@ namespace Tests.ResourceGraphInfoViewer
 				"assembly:/textures/roof.texture|500|1.50s".Replace("assembly:/textures/roof.texture", ResourceGraphFileTests.Roof),
 			}, resourceRows);
 			CollectionAssert.AreEqual(new[] { "pc_entitytemplate|1|2K|0", "pc_tex|2|1K|0" }, typeRows);
+			Assert.LessOrEqual(typeColumnsWidth, typeTreeWidth, "the totals pane shows all its columns");
 		}
 	}
 }
