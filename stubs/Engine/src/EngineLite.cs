@@ -11,12 +11,16 @@
 // entities of the main scope that "CreateEntities" / "SetManyProperties" / "DeleteEntities" /
 // "ResetScene" send, keeps "SetObjectToWorldMatrices" as their m_mTransform values and answers
 // "GetObjectToWorldMatrices" from them, answers
-// "SceneSynchronized" with "SceneSynchronizedComplete" and ends on "Quit". Scopes are not kept
-// apart; every other editor call is left unregistered (141 traces it and drops it).
+// "SceneSynchronized" with "SceneSynchronizedComplete" and ends on "Quit". It answers
+// "GetDebugVariables" and "GetEventHistory" empty and "GetMainActiveCameraObjectToWorldMatrix" with
+// the identity, and writes the other calls the editor makes at connect and from its Engine and
+// Tools menus to the console (EditorCommands). Scopes are not kept apart; every other editor call
+// is left unregistered (141 traces it and drops it).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -112,8 +116,42 @@ namespace EngineStandIn
             manager.RegisterFunction("ResetScene", new GenericDelegates.VoidFunc<bool>(freeResources => editorEntities.Clear()), "", policy);
             manager.RegisterFunction("GetObjectToWorldMatrices", new Func<List<ulong>, List<Matrix43>>(GetObjectToWorldMatrices), "", policy);
             manager.RegisterFunction("SetObjectToWorldMatrices", new GenericDelegates.VoidFunc<List<ulong>, List<Matrix43>>(SetObjectToWorldMatrices), "", policy);
+            // It keeps no runtime variables and no event history.
+            manager.RegisterFunction("GetDebugVariables", new Func<List<string>>(() => new List<string>()), "", policy);
+            manager.RegisterFunction("GetEventHistory", new Func<int, int, string>((start, range) => "{\"events\":[],\"count\":" + start + "}"), "", policy);
+            manager.RegisterFunction("GetMainActiveCameraObjectToWorldMatrix", new Func<Matrix43>(() => Matrix43.Identity), "", policy);
+            foreach (string name in EditorCommands)
+                manager.RegisterDirectHandler(name, call => { Log(call.FunctionName); call.DispatchResult(null); }, policy);
             manager.RegisterFunction("SceneSynchronized", new GenericDelegates.VoidFunc<ResourceID>(scene => RemoteCallManager.Instance.CallNoReturn(connection, "SceneSynchronizedComplete")), "", policy);
         }
+
+        /// <summary>
+        /// What the editor tells the engine at connect and from its Engine and Tools menus, which
+        /// this engine only writes to the console: scene building, selection, the editor's remote
+        /// properties, room/scatter rebuilds, exports and the vertex painting brush.
+        /// </summary>
+        static readonly string[] EditorCommands = (
+            "PrefetchEntityTypes LockEntityInitialization InitEntities SetEntityParents PostInitAndActivateEntity " +
+            "UnlockEntityInitialization BeginReload EndReload SetSelected SetEntityReadOnlyFlag SetCurrentScope " +
+            "UpdateSoundListenerPosition RebuildRooms AutoAssignGates RebuildBoxReflections ForceUpdateScatter " +
+            "SetExportAllCubemaps ExportHighresScreenshot ExportWorldMaps ExportWorldMapsSvg " +
+            "VertexPainting_EnableEditing VertexPainting_Update_PaintMode VertexPainting_Update_PaintFilter " +
+            "VertexPainting_Update_PaintColor VertexPainting_Update_EraseColor VertexPainting_Update_Radius " +
+            "VertexPainting_Update_Strength VertexPainting_Update_Falloff VertexPainting_Update_FlowStrength " +
+            "VertexPainting_Update_FlowEnabled VertexPainting_Update_BackfaceCullingEnabled " +
+            "VertexPainting_Command_Pick VertexPainting_Command_Copy VertexPainting_Command_Paste " +
+            "VertexPainting_Command_Fill VertexPainting_Command_DiscardVertexColor").Split(' ')
+            .Concat((
+            "ActiveEditorFocus ActivePostfilter AngleSnappingEnabled AngleSnappingIncrement CameraProjectionTypePerspective " +
+            "ClothBindPoseEnabled CrossingSelectionEnabled Debug9Enabled DisabledSequenceTracks DismissContextMenuAfterRButtonUp " +
+            "EditorCameraDropdown EditorExposureMultiplier EditorGameTimeMultiplier EditorOverrideTimeOfDay EditorTimeOfDay " +
+            "Focused Fullscreen FullscreenMonitor G2CameraControl G2CameraFlyMode G2CameraSpeed GBufferPickingModeEnabled " +
+            "GameKeyboardInputEnabled GameMouseInputEnabled GameOutputEnabled IsRunningInAnimationTool ManipulatorEntityType " +
+            "MaterialPickingModeEnabled MicroprofileForce MicroprofileToggle OnlineIsConnected OverridePostfilter " +
+            "PendingContractId PendingContractSource PhysicsManipulateModeEnabled PlayMode PositionSnappingEnabled RoomsEnabled " +
+            "SceneResourceID SelectionLocked SourceSnapTypes TargetSnapTypes TransformationMode UseAxisConstraintsForSnapping " +
+            "XAxisEnabled YAxisEnabled ZAxisEnabled ZoomToPivotDistance").Split(' ').Select(property => "OnRemotePropertyChanged_" + property))
+            .ToArray();
 
         void CreateEntities(List<ulong> scopePath, List<ResourceID> types, List<ulong> ids, List<string> names, List<ulong> parents)
         {

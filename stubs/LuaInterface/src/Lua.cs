@@ -1,52 +1,58 @@
-// Stands in for the LuaInterface library (Lua scripting for .NET), which is not served. The
-// editor creates a Lua state only when PROCESSOR_ARCHITECTURE is "x86"; this stand-in keeps the
-// functions and numbers handed to it, but runs no Lua code: DoString and DoFile throw.
+// Stands in for the LuaInterface library (Lua scripting for .NET), which is not served: it hands
+// on to the served NLua (Lua 5.4), keeping only the members the editor calls. The editor creates
+// a Lua state only when PROCESSOR_ARCHITECTURE is "x86".
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Reflection;
 
 namespace LuaInterface
 {
+	/// <summary>A Lua error, or a .NET exception thrown by a function the script called.</summary>
 	public class LuaException : Exception
 	{
-		public LuaException(string message) : base(message)
+		public LuaException(string message, Exception innerException) : base(message, innerException)
 		{
 		}
 	}
 
-	/// <summary>A C# method registered as a global Lua function.</summary>
+	/// <summary>A function registered in Lua.</summary>
 	public class LuaFunction
 	{
-		private readonly object target;
-		private readonly MethodBase method;
+		private readonly NLua.LuaFunction function;
 
-		internal LuaFunction(object target, MethodBase method)
+		internal LuaFunction(NLua.LuaFunction function)
 		{
-			this.target = target;
-			this.method = method;
+			this.function = function;
 		}
 
 		public object[] Call(params object[] args)
 		{
-			return new[] { method.Invoke(target, args) };
+			return function.Call(args);
 		}
 	}
 
 	/// <summary>A Lua table: enumerates its entries as DictionaryEntry (key, value).</summary>
 	public class LuaTable : IEnumerable
 	{
-		private readonly Dictionary<object, object> entries = new Dictionary<object, object>();
+		private readonly NLua.LuaTable table;
+
+		internal LuaTable(NLua.LuaTable table)
+		{
+			this.table = table;
+		}
 
 		public object this[object key]
 		{
-			get { object value; return entries.TryGetValue(key, out value) ? value : null; }
-			set { entries[key] = value; }
+			get { return table[key]; }
+			set { table[key] = value; }
 		}
 
 		public IDictionaryEnumerator GetEnumerator()
 		{
-			return ((IDictionary)entries).GetEnumerator();
+			var entries = new Hashtable();
+			foreach (object key in table.Keys)
+				entries[key] = table[key];
+			return entries.GetEnumerator();
 		}
 
 		IEnumerator IEnumerable.GetEnumerator()
@@ -57,39 +63,86 @@ namespace LuaInterface
 
 	public class Lua : IDisposable
 	{
-		private readonly Dictionary<string, object> globals = new Dictionary<string, object>();
+		private readonly NLua.Lua lua = new NLua.Lua();
 
-		public object this[string fullPath]
+		public Lua()
 		{
-			get { object value; return globals.TryGetValue(fullPath, out value) ? value : null; }
-			set { globals[fullPath] = value; }
+			// luanet.load_assembly and the other luanet functions.
+			lua.LoadCLRPackage();
 		}
 
 		public object[] DoString(string chunk)
 		{
-			throw new LuaException("Lua scripting is not available: no Lua runtime is installed.");
+			return Run(() => lua.DoString(chunk));
 		}
 
 		public object[] DoFile(string fileName)
 		{
-			throw new LuaException("Lua scripting is not available: no Lua runtime is installed.");
+			return Run(() => lua.DoFile(fileName));
 		}
 
+		private static object[] Run(Func<object[]> chunk)
+		{
+			try
+			{
+				return chunk();
+			}
+			catch (NLua.Exceptions.LuaException e)
+			{
+				string message = e.InnerException == null ? e.Message : e.Message + ": " + e.InnerException.Message;
+				throw new LuaException(message, e);
+			}
+		}
+
+		/// <summary>
+		/// Makes the method a global Lua function. NLua hands a table over as its own LuaTable, so a
+		/// method that takes this library's LuaTable is called through a TableForwarder.
+		/// </summary>
 		public LuaFunction RegisterFunction(string path, object target, MethodBase function)
 		{
-			var luaFunction = new LuaFunction(target, function);
-			globals[path] = luaFunction;
-			return luaFunction;
+			if (Array.Exists(function.GetParameters(), p => p.ParameterType == typeof(LuaTable)))
+				return new LuaFunction(lua.RegisterFunction(path, new TableForwarder(target, function), typeof(TableForwarder).GetMethod("Call")));
+			return new LuaFunction(lua.RegisterFunction(path, target, function));
 		}
 
 		public double GetNumber(string fullPath)
 		{
-			return Convert.ToDouble(this[fullPath]);
+			return lua.GetNumber(fullPath);
 		}
 
 		public void Dispose()
 		{
-			globals.Clear();
+			lua.Dispose();
+		}
+
+		private sealed class TableForwarder
+		{
+			private readonly object target;
+			private readonly MethodBase method;
+
+			public TableForwarder(object target, MethodBase method)
+			{
+				this.target = target;
+				this.method = method;
+			}
+
+			/// <summary>Wraps each table and converts each number to the parameter's type.</summary>
+			public object Call(params object[] args)
+			{
+				ParameterInfo[] parameters = method.GetParameters();
+				var values = new object[parameters.Length];
+				for (int i = 0; i < values.Length && i < args.Length; i++)
+				{
+					Type type = parameters[i].ParameterType;
+					if (args[i] is NLua.LuaTable)
+						values[i] = new LuaTable((NLua.LuaTable)args[i]);
+					else if (args[i] is IConvertible && !type.IsInstanceOfType(args[i]))
+						values[i] = Convert.ChangeType(args[i], type);
+					else
+						values[i] = args[i];
+				}
+				return method.Invoke(target, values);
+			}
 		}
 	}
 }
