@@ -15,7 +15,7 @@ using RENNOTIX.Tools.TraceViewer;
 namespace Tests.Editor
 {
 	[TestFixture]
-	public class EditorTests
+	public partial class EditorTests
 	{
 		const int TraceSinkPort = 15200;
 

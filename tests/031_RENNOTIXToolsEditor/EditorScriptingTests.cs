@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using NUnit.Framework;
+
+namespace Tests.Editor
+{
+	public partial class EditorTests
+	{
+		/// <summary>
+		/// "-run" hands the Lua file to the editor's ScriptManager (on x86 only), whose functions are
+		/// the editor's [ScriptMethod]s: here a list from the selection and a line to the console.
+		/// </summary>
+		[Test]
+		public void RunOptionRunsALuaFileCallingTheEditorsScriptMethods()
+		{
+			string output = RunLua("TraceWriteLine('selected ' .. SelectedEntities().Count .. ' of ' .. Entities().Count)", false);
+			StringAssert.Contains("selected 0 of 0", output);
+		}
+
+		/// <summary>
+		/// Started with the engine stand-in, the editor asks it for its state as it connects; its
+		/// UI thread keeps running, so a script still runs and sees the engine connected.
+		/// </summary>
+		[Test]
+		public void EditorStaysResponsiveWhenConnectedToTheEngineStandIn()
+		{
+			string output = RunLua(
+				"for i = 1, 300 do\n" +
+				"  local ok, connected = pcall(IsEngineConnected)\n" +
+				"  if ok and connected then TraceWriteLine('engine connected') break end\n" +
+				"  Wait(100)\n" +
+				"end", true);
+			StringAssert.Contains("engine connected", output);
+		}
+
+		/// <summary>
+		/// The metrics viewer (116), sound services (128) and vertex painting (130) plug-ins, listed in
+		/// editorsettings.xml, start and open their windows from the Tools menu.
+		/// </summary>
+		[Test]
+		public void ListedPluginsOpenTheirWindows()
+		{
+			string output = RunLua(
+				"luanet.load_assembly('RENNOTIX.Tools.G2Utility')\n" +
+				"luanet.load_assembly('RENNOTIX.Tools.ActionSystem')\n" +
+				"local actions = luanet.import_type('RENNOTIX.Tools.G2Utility.Singleton`1[[RENNOTIX.Tools.ActionSystem.ActionManager, RENNOTIX.Tools.ActionSystem]]').Instance\n" +
+				"for _, name in ipairs({'Tools.MetricsViewer', 'SoundServices.SoundDefinitionsEditor', 'Tools.VertexPainting'}) do\n" +
+				"  TraceWriteLine(name .. ' opened ' .. tostring(pcall(function() actions:ClickAction(name) end)))\n" +
+				"end", false);
+			StringAssert.Contains("Tools.MetricsViewer opened true", output);
+			StringAssert.Contains("SoundServices.SoundDefinitionsEditor opened true", output);
+			StringAssert.Contains("Tools.VertexPainting opened true", output);
+		}
+
+		/// <summary>
+		/// Runs the editor on bin with the script given by "-run" and PROCESSOR_ARCHITECTURE=x86,
+		/// and returns its console output once the script has ended (it prints "script done").
+		/// </summary>
+		static string RunLua(string script, bool withEngine)
+		{
+			string bin = TestContext.CurrentContext.TestDirectory;
+			string file = Path.Combine(Path.GetTempPath(), "editor-test-" + Guid.NewGuid() + ".lua");
+			File.WriteAllText(file, script + "\nTraceWriteLine('script done')\n");
+			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "editor64.exe") + "\" -run \"" + file + "\" -ao NonInteractiveMode 1"
+				+ (withEngine ? "" : " -ao donotlaunchengineexecutable 1"))
+			{
+				UseShellExecute = false,
+				WorkingDirectory = bin,
+				RedirectStandardOutput = true,
+			};
+			info.EnvironmentVariables["PROCESSOR_ARCHITECTURE"] = "x86";
+			var output = new StringBuilder();
+			Process editor = Process.Start(info);
+			editor.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+			editor.BeginOutputReadLine();
+			try
+			{
+				DateTime deadline = DateTime.Now.AddSeconds(180);
+				while (DateTime.Now < deadline && !editor.HasExited)
+				{
+					lock (output)
+						if (output.ToString().Contains("script done"))
+							break;
+					System.Threading.Thread.Sleep(200);
+				}
+				lock (output)
+					return output.ToString();
+			}
+			finally
+			{
+				EndWithChildren(editor);
+				File.Delete(file);
+			}
+		}
+	}
+}
