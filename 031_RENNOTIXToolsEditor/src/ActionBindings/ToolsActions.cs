@@ -205,7 +205,10 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
                                  + "Maybe its time to remove that code from toolsactions.cs\n"
                                  + "including the using System.Net and System.Net.Mail");
 
-                    SmtpClient smtpclient = new SmtpClient("mail.studio.example", 25);
+                    // The mail server: the application option "smtpoverride" when given, as for
+                    // the error mails (G2Utility's EMailErrorContext).
+                    string smtpHost = G2Application.Instance.GetApplicationOption("smtpoverride");
+                    SmtpClient smtpclient = new SmtpClient(string.IsNullOrWhiteSpace(smtpHost) ? "mail.studio.example" : smtpHost, 25);
                     smtpclient.Credentials = CredentialCache.DefaultNetworkCredentials;
                     smtpclient.Send(msg);
                 }
