@@ -21,7 +21,8 @@ namespace Tests.Editor
 
 		/// <summary>
 		/// Started with the engine stand-in, the editor asks it for its state as it connects; its
-		/// UI thread keeps running, so a script still runs and sees the engine connected.
+		/// UI thread keeps running, so a script still runs, sees the engine connected and toggles
+		/// play mode on and off (Engine > Toggle Play/Stop Mode), which focuses the engine view.
 		/// </summary>
 		[Test]
 		public void EditorStaysResponsiveWhenConnectedToTheEngineStandIn()
@@ -29,7 +30,7 @@ namespace Tests.Editor
 			string output = RunLua(
 				"for i = 1, 300 do\n" +
 				"  local ok, connected = pcall(IsEngineConnected)\n" +
-				"  if ok and connected then TraceWriteLine('engine connected') break end\n" +
+				"  if ok and connected then TogglePlayMode() TogglePlayMode() TraceWriteLine('engine connected') break end\n" +
 				"  Wait(100)\n" +
 				"end", true);
 			StringAssert.Contains("engine connected", output);

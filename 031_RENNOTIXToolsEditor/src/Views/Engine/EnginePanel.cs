@@ -28,7 +28,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 		/// </summary>
 		public bool EngineWindowHasFocus
 		{
-			get { return Engine != null && Engine.Window.Handle != IntPtr.Zero && GetFocus() == Engine.Window.Handle; }
+			get { return OnWindows && Engine != null && Engine.Window.Handle != IntPtr.Zero && GetFocus() == Engine.Window.Handle; }
 		}
 
 		/// <summary>
@@ -44,7 +44,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 		/// </summary>
 		public void FocusEditorServerWindow()
 		{
-			if (Engine != null && Engine.Window.Handle != IntPtr.Zero)
+			if (OnWindows && Engine != null && Engine.Window.Handle != IntPtr.Zero)
 				SetFocus(Engine.Window.Handle);
 			else
 				Focus();
@@ -63,6 +63,12 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 			if (Engine != null)
 				Engine.HandleDragDropFromEnginePanel(drgevent);
 		}
+
+		/// <summary>
+		/// Whether user32's focus functions exist: elsewhere (Mono) the engine's window belongs to
+		/// another process that this one cannot focus, and the panel takes the focus itself.
+		/// </summary>
+		private static readonly bool OnWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
 		[DllImport("user32.dll")]
 		private static extern IntPtr SetFocus(IntPtr hWnd);
