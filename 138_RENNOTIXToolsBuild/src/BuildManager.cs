@@ -353,6 +353,11 @@ namespace RENNOTIX.Tools.Build
             string fileName = commandEndIndex < 0 ? commandLine : commandLine.Substring(0, commandEndIndex);
             // The argument string keeps its leading space.
             string arguments = commandEndIndex < 0 ? "" : commandLine.Substring(commandEndIndex);
+            // A packer program is looked for beside the tools first, as Windows does for the
+            // running program's folder; other names are left to the search path.
+            string toolsFile = Path.Combine(BuildPath.Path, fileName);
+            if (File.Exists(toolsFile))
+                fileName = toolsFile;
 
             var buildProcess = new System.Diagnostics.Process
             {
@@ -396,7 +401,7 @@ namespace RENNOTIX.Tools.Build
                 //Set the priority of the task to match what the building process is running at
                 buildProcess.PriorityClass = System.Diagnostics.Process.GetCurrentProcess().PriorityClass;
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex) when (ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception)
             {
                 Trace.TraceSink.TraceError("resourceserver", string.Format("Process.Start failed. exception: {0}", ex));
                 errWriter.Write(string.Format("Unable to run packer: {0}\n{1}\n", fileName, ex.Message));

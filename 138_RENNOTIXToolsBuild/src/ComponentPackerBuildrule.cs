@@ -36,8 +36,9 @@ namespace RENNOTIX.Tools.Build
         public override string GetBuildCommandLine(ResourceID id)
         {
             string options2 = BuildOptions(id);
-            // A comma in the component name picks csrunpacker.exe instead of runpacker.exe.
-            string commandline = packerComponent.Contains(",") ? "csrunpacker.exe" : "runpacker.exe";
+            // A comma in the component name picks csrunpacker.exe instead of runpacker.exe; it
+            // works on the server's own project.
+            string commandline = packerComponent.Contains(",") ? "csrunpacker.exe -ao ProjectPath \"" + ProjectPath.Path + "\"" : "runpacker.exe";
             if (ini != "")
             {
                 commandline += " @" + ini;

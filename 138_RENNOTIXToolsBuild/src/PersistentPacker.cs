@@ -58,6 +58,8 @@ namespace RENNOTIX.Tools.Build
 
                 StringBuilder args = new StringBuilder();
                 args.Append("-ao CON_PORT " + thisPort.ToString());
+                // The packer works on this process's project.
+                args.Append(" -ao ProjectPath \"" + ProjectPath.Path + "\"");
                 args.Append(" ");
                 // The child is told whether it runs reentrant or not, matching the isReentrant
                 // attribute read from configuration.

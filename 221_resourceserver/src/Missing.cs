@@ -73,6 +73,9 @@ namespace resourceserver
 		{
 			this.fileName = fileName;
 			MD5 = md5;
+			// A leaf is finalized when made, so it monitors its file from then on; a change to
+			// the file bumps it and the requests built from it.
+			isMonitoring = true;
 		}
 
 		public override bool? Succeeded { get { return !MD5.Equals(MD5.EmptyMD5); } }

@@ -120,6 +120,7 @@ namespace resourceserver
 
             sb.Append("-ao CON_PORT " + port.ToString(CultureInfo.InvariantCulture));
             sb.Append(String.Format(" -ao BUILD_RULES \"{0}\"", BuildRulesFile));
+            sb.Append(String.Format(" -ao ProjectPath \"{0}\"", ProjectPath.Path));
             if (!String.IsNullOrEmpty(discoveryToScanTime))
             {
                 sb.Append(String.Format(" -ao discoveryToScanTime \"{0}\"", discoveryToScanTime));
