@@ -36,10 +36,11 @@ namespace BehaviorTreePacker
                         options["bigendian"] = string.Empty;
                     var context = new ConsoleResourcePackerContext();
                     // The result of PackResource is discarded; the exit code is 0 unless an
-                    // IOException escapes.
+                    // IOException or an ApplicationException (a type info that cannot be loaded)
+                    // escapes.
                     packer.PackResource(context, new ResourceID(application.Args[0]), new ResourceID(application.Args[1]), options);
                 }
-                catch (IOException ex)
+                catch (Exception ex) when (ex is IOException || ex is ApplicationException)
                 {
                     Console.WriteLine("{0}", ex.Message);
                     return 1;

@@ -56,6 +56,55 @@ namespace Tests.ResourceServer
 			}
 		}
 
+		/// <summary>
+		/// On a project of its own (sources that bin/'s project lacks), the server builds a text
+		/// list through cspersistentpacker and a resource list through csrunpacker, keeps the
+		/// scanner's database in that project, and rebuilds after a source edit without ending.
+		/// </summary>
+		[Test]
+		public void BuildsItsOwnProjectThroughBothPackersAndRebuildsAfterAnEdit()
+		{
+			string project = ResourceProgramRunner.CopyExampleProject();
+			string config = Path.Combine(project, "resource-config.ini");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15175").Replace("15124", "15176"));
+			string source = Path.Combine(project, "assembly", "texts", "mine.textlist");
+			File.WriteAllText(source, "<TextList>\n  <Entry name=\"A\">First</Entry>\n</TextList>\n");
+			File.WriteAllText(Path.Combine(project, "assembly", "lists", "mine.resourcelist"), "[assembly:/texts/mine.textlist].pc_textlist\n");
+			string projectOption = "-ao ProjectPath \"" + project + "\" ";
+			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption)
+			{
+				UseShellExecute = false,
+				WorkingDirectory = TestContext.CurrentContext.TestDirectory,
+			};
+			using (Process server = Process.Start(info))
+			{
+				try
+				{
+					WaitForPort(15175);
+					string output;
+					string textList = "[assembly:/texts/mine.textlist].pc_textlist";
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource [assembly:/lists/mine.resourcelist].pc_resourcelist", out output), output);
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource " + textList, out output), output);
+					Assert.IsTrue(File.Exists(Path.Combine(project, "g2metadata2.sdf")), "the scanner's database is not in the project");
+
+					File.WriteAllText(source, "<TextList>\n  <Entry name=\"A\">Second</Entry>\n</TextList>\n");
+					Thread.Sleep(5000);
+					Assert.IsFalse(server.HasExited, "the server ended after a source edit");
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource " + textList, out output), output);
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath " + textList, out output), output);
+					string path = Array.Find(output.Split('\n'), line => line.StartsWith(Path.Combine(project, "Runtime", "Head")));
+					StringAssert.Contains("Second", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path.Trim())));
+					Assert.IsFalse(server.HasExited);
+				}
+				finally
+				{
+					if (!server.HasExited)
+						server.Kill();
+					Directory.Delete(project, true);
+				}
+			}
+		}
+
 		static void WaitForPort(int port)
 		{
 			DateTime end = DateTime.Now.AddSeconds(60);
