@@ -19,6 +19,9 @@ namespace resourceserver
 			Application.SetCompatibleTextRenderingDefault(false);
 
 			G2Application application = new G2Application(args, "Code-Core", false, false);
+			// A relative project folder is found from where the server was started, before the
+			// server moves to its own folder.
+			_ = ProjectPath.Path;
 			Environment.CurrentDirectory = BuildPath.Path;
 			RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
 

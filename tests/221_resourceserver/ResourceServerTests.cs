@@ -57,8 +57,9 @@ namespace Tests.ResourceServer
 		}
 
 		/// <summary>
-		/// On a project of its own (sources that bin/'s project lacks), the server builds a text
-		/// list through cspersistentpacker and a resource list through csrunpacker, keeps the
+		/// On a project of its own (sources that bin/'s project lacks; a path relative to where it
+		/// starts), the server builds a text list through cspersistentpacker and a resource list
+		/// through csrunpacker, keeps the
 		/// scanner's database in that project, and rebuilds after a source edit without ending.
 		/// </summary>
 		[Test]
@@ -71,10 +72,11 @@ namespace Tests.ResourceServer
 			File.WriteAllText(source, "<TextList>\n  <Entry name=\"A\">First</Entry>\n</TextList>\n");
 			File.WriteAllText(Path.Combine(project, "assembly", "lists", "mine.resourcelist"), "[assembly:/texts/mine.textlist].pc_textlist\n");
 			string projectOption = "-ao ProjectPath \"" + project + "\" ";
-			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption)
+			// Started beside the project, which it is given relative to there.
+			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 -ao ProjectPath " + Path.GetFileName(project))
 			{
 				UseShellExecute = false,
-				WorkingDirectory = TestContext.CurrentContext.TestDirectory,
+				WorkingDirectory = Path.GetDirectoryName(project),
 			};
 			using (Process server = Process.Start(info))
 			{
