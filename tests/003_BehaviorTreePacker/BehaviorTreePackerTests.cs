@@ -55,6 +55,18 @@ namespace Tests.Packers
 		}
 
 		[Test]
+		public void TheProgramReportsABaseTypeItCannotLoad()
+		{
+			using (var server = new ResourceServerStandIn())
+			{
+				server.Write("assembly/ai/guard.behaviortree", "Attack($Target)\n");
+				string output;
+				Assert.AreEqual(1, server.Run("BehaviorTreePacker.exe", "assembly:/ai/guard.behaviortree [assembly:/ai/guard.behaviortree].pc_entitytype", out output), output);
+				StringAssert.Contains("Unable to load entity type", output);
+			}
+		}
+
+		[Test]
 		public void InlinesIncludedPackedTreesIntoAnAibtResource()
 		{
 			using (var server = new ResourceServerStandIn())
