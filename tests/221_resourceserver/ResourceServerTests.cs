@@ -71,6 +71,9 @@ namespace Tests.ResourceServer
 			string source = Path.Combine(project, "assembly", "texts", "mine.textlist");
 			File.WriteAllText(source, "<TextList>\n  <Entry name=\"A\">First</Entry>\n</TextList>\n");
 			File.WriteAllText(Path.Combine(project, "assembly", "lists", "mine.resourcelist"), "[assembly:/texts/mine.textlist].pc_textlist\n");
+			// A rule whose packer program does not exist fails its build and leaves the server running.
+			string rules = Path.Combine(project, "buildrules.xml");
+			File.WriteAllText(rules, File.ReadAllText(rules).Replace("<PersistentPacker name=", "<BuildObject type=\"Tool.Build.DerivedResourceIDBuildRule\" name=\"Missing\"><TargetExtension>pc_missing</TargetExtension><SourceExtension>textlist</SourceExtension><CommandLine>nosuchpacker.exe</CommandLine></BuildObject>\n  <PersistentPacker name="));
 			string projectOption = "-ao ProjectPath \"" + project + "\" ";
 			// Started beside the project, which it is given relative to there.
 			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 -ao ProjectPath " + Path.GetFileName(project))
@@ -88,6 +91,8 @@ namespace Tests.ResourceServer
 					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource [assembly:/lists/mine.resourcelist].pc_resourcelist", out output), output);
 					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource " + textList, out output), output);
 					Assert.IsTrue(File.Exists(Path.Combine(project, "g2metadata2.sdf")), "the scanner's database is not in the project");
+					Assert.AreNotEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource [assembly:/texts/mine.textlist].pc_missing", out output), output);
+					Assert.IsFalse(server.HasExited, "the server ended on a packer it could not start");
 
 					File.WriteAllText(source, "<TextList>\n  <Entry name=\"A\">Second</Entry>\n</TextList>\n");
 					Thread.Sleep(5000);
