@@ -41,6 +41,9 @@ namespace Tests.ResourceServer
 					string folder = Path.Combine(project, "Runtime", "Head");
 					string path = Array.Find(output.Split('\n'), line => line.StartsWith(folder));
 					Assert.IsNotNull(path, output);
+					// A packer may name the resource in another case (226's pc_sweetText): the same file.
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath [assembly:/texts/greetings.textlist].PC_TextList", out output), output);
+					StringAssert.Contains(path, output);
 					string packed = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path.Trim()));
 					StringAssert.Contains("Hello", packed);
 					StringAssert.Contains("Good bye", packed);
