@@ -100,13 +100,19 @@ namespace RENNOTIX.Tools.Exchange
 		}
 
 		/// <summary>
-		/// Null when no type is known under the name.
+		/// Null when no type is known under the name, also after the loaded assemblies are scanned.
 		/// </summary>
 		public TypeInfoBase GetTypeInfo(string typeName)
 		{
+			TypeInfoBase result;
 			lock (lockObj)
 			{
-				TypeInfoBase result;
+				if (typeInfosByName.TryGetValue(typeName, out result))
+					return result;
+			}
+			ScanForTypes();
+			lock (lockObj)
+			{
 				return typeInfosByName.TryGetValue(typeName, out result) ? result : null;
 			}
 		}

@@ -1,0 +1,50 @@
+// Stand-in for the game's own type-info tools, which are not in the code base: packs
+// "[modules:/<module>.moduleinfo?<type>.class].pc_typeinfo" from the module info, as the
+// XML form DynamicType.LoadTypeInfo reads. An enum becomes an EnumType, a class that the tools' type
+// manager names the builtin type of that name, any other class a StructureType of its properties.
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using RENNOTIX.Tools.Exchange;
+using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Moduleinfo;
+using RENNOTIX.Tools.Resource;
+using RENNOTIX.Tools.TypeSystem;
+
+namespace GameTypeInfoPacker
+{
+	public class TypeInfoPacker : IResourcePacker
+	{
+		public bool PackResource(IResourcePackerContext context, ResourceID sourceID, ResourceID targetID, Dictionary<string, string> options)
+		{
+			var types = new ModuleInfoTypeCollection(sourceID.Root);
+			TypeInfo info = types[sourceID];
+			string name = sourceID.RootParameters.Substring(0, sourceID.RootParameters.LastIndexOf('.'));
+			DynamicType type;
+			if (info is EnumInfo enumInfo)
+			{
+				type = new EnumType(enumInfo.name, enumInfo.items.Select(i => i.name).ToList(), enumInfo.items.Select(i => i.value).ToList(),
+					enumInfo.items.Select(i => i.displayname ?? i.name).ToList(), enumInfo.taggedForFullParsing);
+			}
+			else if (info is ClassInfo classInfo && classInfo.entity == null)
+			{
+				if (TypeManager.Instance.GetTypeInfo(classInfo.name) != null)
+					type = new BuiltinType(classInfo.name, classInfo.name);
+				else
+					type = new StructureType(classInfo.name, (classInfo.properties ?? new List<RENNOTIX.Tools.Moduleinfo.PropertyInfo>()).ToDictionary(p => p.Name,
+						p => new RENNOTIX.Tools.TypeSystem.PropertyInfo(p.Name, types.GetResourceID(p.Type), new Dictionary<string, string>())), "");
+			}
+			else
+			{
+				context.ReportError(string.Format("{0}: no struct or enum named {1} in the module", sourceID, name));
+				return false;
+			}
+
+			using (var stream = Singleton<ResourceDatabase>.Instance.CreateResource(targetID))
+			using (XmlWriter writer = XmlWriter.Create(stream))
+				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), type, "root", writer);
+			Singleton<ResourceDatabase>.Instance.RegisterDynamicDependencies(types.ModuleInfoList.ToList());
+			return true;
+		}
+	}
+}
