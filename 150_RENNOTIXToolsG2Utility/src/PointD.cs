@@ -1,5 +1,7 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 
 namespace RENNOTIX.Tools.G2Utility
 {
@@ -7,6 +9,7 @@ namespace RENNOTIX.Tools.G2Utility
 	/// A point with double coordinates.
 	/// </summary>
 	[Serializable]
+	[TypeConverter(typeof(PointDConverter))]
 	public struct PointD : IEquatable<PointD>
 	{
 		public static readonly PointD Empty = new PointD();
@@ -134,6 +137,39 @@ namespace RENNOTIX.Tools.G2Utility
 		public override string ToString()
 		{
 			return string.Format("{{X={0}, Y={1}}}", X, Y);
+		}
+	}
+
+	/// <summary>
+	/// Converts a point to and from its text "X, Y" (the culture's list separator), as scene files
+	/// keep it.
+	/// </summary>
+	public class PointDConverter : TypeConverter
+	{
+		public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+		{
+			return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+		}
+
+		public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+		{
+			string text = value as string;
+			if (text == null)
+				return base.ConvertFrom(context, culture, value);
+			culture = culture ?? CultureInfo.CurrentCulture;
+			string[] parts = text.Split(new[] { culture.TextInfo.ListSeparator }, StringSplitOptions.None);
+			if (parts.Length != 2)
+				throw new FormatException(string.Format("'{0}' does not hold the 2 values of a PointD.", text));
+			return new PointD(double.Parse(parts[0], culture), double.Parse(parts[1], culture));
+		}
+
+		public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+		{
+			if (destinationType != typeof(string) || !(value is PointD))
+				return base.ConvertTo(context, culture, value, destinationType);
+			culture = culture ?? CultureInfo.CurrentCulture;
+			var point = (PointD)value;
+			return point.X.ToString("R", culture) + culture.TextInfo.ListSeparator + " " + point.Y.ToString("R", culture);
 		}
 	}
 
