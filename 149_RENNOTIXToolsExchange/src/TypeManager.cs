@@ -139,16 +139,12 @@ namespace RENNOTIX.Tools.Exchange
 		}
 
 		/// <summary>
-		/// Throws for a name that is not known.
+		/// Null for a name that is not known (an engine type the tools have no class for).
 		/// </summary>
 		public Type GetTypeFromName(string typeName)
 		{
 			TypeInfoBase typeInfo = GetTypeInfo(typeName);
-			if (typeInfo == null)
-			{
-				throw new ArgumentException(String.Format("Unknown type name '{0}'", typeName), "typeName");
-			}
-			return typeInfo.Type;
+			return typeInfo != null ? typeInfo.Type : null;
 		}
 
 		private void Register(TypeInfoBase typeInfo)

@@ -93,7 +93,7 @@ namespace Tests.Exchange
 			Assert.AreEqual("ZResourceID", TypeManager.Instance.GetTypeName(typeof(ResourceID)));
 			Assert.AreEqual(typeof(string), TypeManager.Instance.GetTypeFromName("ZString"));
 			Assert.AreEqual("unknown", TypeManager.Instance.GetTypeName(typeof(TestMessage)));
-			Assert.Throws<ArgumentException>(() => TypeManager.Instance.GetTypeFromName("NoSuchType"));
+			Assert.IsNull(TypeManager.Instance.GetTypeFromName("NoSuchType"));
 			TypeManager.Instance.ScanForTypes();
 			Assert.AreEqual(typeof(TestRecord), TypeManager.Instance.GetTypeFromName("STestRecord"));
 		}
