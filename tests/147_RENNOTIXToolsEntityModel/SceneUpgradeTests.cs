@@ -78,6 +78,8 @@ namespace Tests.EntityModel
 			var context = new SceneReadingContext();
 			using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(Version99Scene)))
 				EntityModelSerialization.ReadFromStream(stream, context);
+			// The graph position the editor keeps on each entity it places.
+			context.SceneRoot.Children.Single().Children.Single().SetExtraData("GraphLocalPosition", new PointD(-144.5, 68.25));
 			var writer = new EntityDataXMLWriter();
 			writer.WriteEntities(context.SceneRoot.AllEntitiesRecursive);
 			var written = new MemoryStream();
@@ -88,6 +90,9 @@ namespace Tests.EntityModel
 			EntityData door = again.SceneRoot.Children.Single().Children.Single();
 			Assert.AreEqual(new EntityID(DoorID), door.ID);
 			Assert.AreEqual(new EntityID(RoomID), door.PinConnections.Single().ToEntity);
+			object position;
+			Assert.IsTrue(door.TryGetExtraData("GraphLocalPosition", out position));
+			Assert.AreEqual(new PointD(-144.5, 68.25), position);
 		}
 
 		[Test]
