@@ -35,8 +35,6 @@ namespace Tests.PackResourceGraph
 				string scene = Path.Combine(project, "assembly", "scenes", "town.entity");
 				Directory.CreateDirectory(Path.GetDirectoryName(scene));
 				File.WriteAllText(scene, Scene);
-				Directory.CreateDirectory(Path.Combine(project, "G2Dist"));
-				File.Copy(ResourceProgramRunner.BinPath("G2Dist/EntitySceneVersion123.xsd"), Path.Combine(project, "G2Dist", "EntitySceneVersion123.xsd"));
 				string graph = Path.Combine(project, "town_pc.info.gz");
 				string config = Path.Combine(project, "resource-config.ini");
 				File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15183").Replace("15124", "15184"));

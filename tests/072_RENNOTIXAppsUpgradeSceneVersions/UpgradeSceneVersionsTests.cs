@@ -24,8 +24,6 @@ namespace Tests.UpgradeSceneVersions
 				string scene = Path.Combine(project, "assembly", "scenes", "old.entity");
 				Directory.CreateDirectory(Path.GetDirectoryName(scene));
 				File.WriteAllText(scene, SceneUpgradeTests.Version99Scene);
-				Directory.CreateDirectory(Path.Combine(project, "G2Dist"));
-				File.Copy(ResourceProgramRunner.BinPath("G2Dist/EntitySceneVersion123.xsd"), Path.Combine(project, "G2Dist", "EntitySceneVersion123.xsd"));
 
 				string config = Path.Combine(project, "resource-config.ini");
 				File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15195").Replace("15124", "15196"));

@@ -29,8 +29,6 @@ namespace Tests.Packers
 
 		public ScenePackerProject()
 		{
-			Directory.CreateDirectory(Path.Combine(Server.Project, "G2Dist"));
-			File.Copy(ResourceProgramRunner.BinPath("G2Dist/EntitySceneVersion123.xsd"), Path.Combine(Server.Project, "G2Dist", "EntitySceneVersion123.xsd"));
 			entities.Append(SceneRoot);
 		}
 
