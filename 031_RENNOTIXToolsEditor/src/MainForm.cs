@@ -1360,6 +1360,7 @@ namespace RENNOTIX.Tools.Editor
             serviceManager.AddService(typeof(RENNOTIX.Editor.SceneSearchService.SceneSearchService));
             serviceManager.AddService(typeof(RENNOTIX.Editor.CurveEditorServices.CurveEditorService));
             serviceManager.AddService(typeof(EnumEditorService));
+            serviceManager.AddService(typeof(RENNOTIX.Editor.Services.Repository.Implementation.RepositoryService));
             if (WpfAvailable)
             {
                 // These build their WPF windows when they start, or (the resource profiler) its

@@ -438,7 +438,7 @@ namespace RENNOTIX.Editor.Addons.ContractTargetIDResolver
 						continue;
 					}
 
-					var repositoryIdString = (string)repositoryIdObject;
+					var repositoryIdString = Convert.ToString(repositoryIdObject);
 					Guid repositoryId;
 					if(Guid.TryParse(repositoryIdString, out repositoryId) == false)
 					{

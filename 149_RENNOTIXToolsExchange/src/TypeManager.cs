@@ -41,6 +41,8 @@ namespace RENNOTIX.Tools.Exchange
 			Register(new NamedTypeInfo(typeof(ulong), "uint64"));
 			Register(new NamedTypeInfo(typeof(float), "float32"));
 			Register(new NamedTypeInfo(typeof(double), "float64"));
+			// Repository ids on entities (the properties of RepositoryIdPropertyNames) hold Guids.
+			Register(new NamedTypeInfo(typeof(Guid), "ZGuid"));
 		}
 
 		public static TypeManager Instance

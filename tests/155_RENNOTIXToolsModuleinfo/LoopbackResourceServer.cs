@@ -24,7 +24,8 @@ namespace Tests.ResourceLoading
 		{
 			lock (files)
 			{
-				string path = Path.Combine(dir, files.Count + ".xml");
+				// A name of its own each time: an id added again must not take another id's file.
+				string path = Path.Combine(dir, System.Guid.NewGuid().ToString("N") + ".xml");
 				File.WriteAllText(path, text);
 				files[id] = path;
 			}

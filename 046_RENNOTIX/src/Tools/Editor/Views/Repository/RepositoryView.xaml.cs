@@ -393,7 +393,7 @@ namespace RENNOTIX.Tools.Editor.Views.Repository
                     // Null is a valid value if we're trying to resolve uniqueness
                     assignment.Entity.TryGetPropertyValue(pair.Key, out object existingValue);
                     // Keep the replacement unless the current ID is unique.
-                    if(!Guid.TryParse(existingValue as string, out var guidValue) 
+                    if(!Guid.TryParse(Convert.ToString(existingValue), out var guidValue) 
                         || repository.NumEntitiesPerIdOnCurrentScene(guidValue) >= 2) 
                         continue;
                     

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Xml;
+using NUnit.Framework;
+using RENNOTIX.Apps.Editor.Model.SourceControl;
+using RENNOTIX.Editor.EntityCommands;
+using RENNOTIX.Editor.Services.Repository;
+
+using RENNOTIX.Tools.Connection;
+using RENNOTIX.Tools.Editor.Model;
+using RENNOTIX.Tools.Editor.Services.DOMServices;
+using RENNOTIX.Tools.Editor.Services.EditorSettingsServices;
+using RENNOTIX.Tools.Editor.Services.UserSettingsServices;
+using RENNOTIX.Tools.Editor.Workspace;
+using RENNOTIX.Tools.Exchange;
+using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Repository.Core;
+using RENNOTIX.Tools.Resource;
+using RENNOTIX.Tools.TypeSystem;
+using RENNOTIX.ToolsBase.Model.PluginServices;
+
+namespace Tests.ResourceLoading.Repository
+{
+	using RepositoryServiceType = RENNOTIX.Editor.Services.Repository.Implementation.RepositoryService;
+
+	/// <summary>
+	/// The editor's services joined as its main window joins them (DOM service over the workspace,
+	/// user and editor settings, source control, then the repository service) with a new empty
+	/// scene, in an application domain of its own (workspace and service manager are per process).
+	/// Its resource database talks to LoopbackResourceServer, which serves a copy of the example
+	/// project's Pro.repo and the Guid type that repository-id properties have.
+	/// </summary>
+	internal static class RepositoryEditor
+	{
+		public const string GuidType = "[modules:/base.moduleinfo?ZGuid.class].pc_typeinfo";
+		static readonly ResourceID ItemType = new ResourceID("[modules:/test.moduleinfo?ZRepositoryItem.class].entitytype");
+
+		public static Workspace Workspace;
+		public static IRepositoryService Service;
+
+		public static Scene Scene
+		{
+			get { return Workspace.CurrentDocument.SceneEntity; }
+		}
+
+		public static string RepositoryPath
+		{
+			get { return Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(RepositoryServiceType.REPOSITORY_RESOURCE_ID); }
+		}
+
+		public static void Run(CrossAppDomainDelegate body)
+		{
+			var type = new StringBuilder();
+			using (XmlWriter writer = XmlWriter.Create(type, new XmlWriterSettings { OmitXmlDeclaration = true }))
+				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), new BuiltinType("ZGuid", "ZGuid"), "root", writer);
+			LoopbackResourceServer.Add(new ResourceID(GuidType), type.ToString());
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			Directory.CreateDirectory(Path.Combine(project, "assembly", "scenes"));
+			var domain = AppDomain.CreateDomain("repository", null, new AppDomainSetup { ApplicationBase = TestContext.CurrentContext.TestDirectory });
+			try
+			{
+				domain.SetData("project", project);
+				domain.DoCallBack(Start);
+				domain.DoCallBack(body);
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+				Directory.Delete(project, true);
+			}
+		}
+
+		static void Start()
+		{
+			RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
+			ResourceDatabase.DefaultConnectBehavior = ResourceDatabase.ConnectBehavior.ConnectToExisting;
+			new G2Application(new[] { "-ao", "ProjectPath", (string)AppDomain.CurrentDomain.GetData("project"), "-ao", "NonInteractiveMode", "1" }, "Tests", false, false, false);
+			Workspace = new Workspace();
+			new RENNOTIX.Apps.Editor.Model.UserOptions.UserOptionsManager();
+			var manager = new ServiceManager();
+			manager.AddService(new DOMService(Workspace).GetPluginDescriptor());
+			manager.AddService(typeof(UserSettingsService));
+			manager.AddService(typeof(EditorSettingsService));
+			manager.AddService(typeof(SourceControlService));
+			manager.AddService(typeof(RepositoryServiceType));
+			manager.StartAllServices();
+			Service = manager.GetServiceInstance<IRepositoryService>();
+			Workspace.TryCreateNewDocument();
+		}
+
+		/// <summary>
+		/// An entity on the scene whose type has the repository-item id property; the id, when
+		/// given, is set through the entity commands.
+		/// </summary>
+		public static Entity AddItem(string name, Guid? id, EntityType type = null)
+		{
+			type = type ?? new EntityType("ZRepositoryItem");
+			type.PropertyInfos.Add(new PropertyInfo(RepositoryIdPropertyNames.ON_REPOSITORYITEM_ENTITY, new ResourceID(GuidType), new Dictionary<string, string>()));
+			Entity entity = Entity.CreateEntity(ItemType, type, name);
+			Scene.AddChild(entity);
+			if (id.HasValue)
+				CoreEntityCommands.SetProperty(entity, RepositoryIdPropertyNames.ON_REPOSITORYITEM_ENTITY, id.Value);
+			return entity;
+		}
+	}
+}
