@@ -28,9 +28,9 @@ namespace Tests.ResourceLoading.Repository
 	/// <summary>
 	/// The editor's services joined as its main window joins them (DOM service over the workspace,
 	/// user and editor settings, source control, then the repository service) with a new empty
-	/// scene, in an application domain of its own (workspace and service manager are per process).
-	/// Its resource database talks to LoopbackResourceServer, which serves a copy of the example
-	/// project's Pro.repo and the Guid type that repository-id properties have.
+	/// scene, on a copy of the example project (with its Pro.repo), in an application domain of its
+	/// own (workspace and service manager are per process). Its resource database takes the Guid
+	/// and string types of the entities' properties from LoopbackResourceServer.
 	/// </summary>
 	internal static class RepositoryEditor
 	{
@@ -52,10 +52,13 @@ namespace Tests.ResourceLoading.Repository
 
 		public static void Run(CrossAppDomainDelegate body)
 		{
-			var type = new StringBuilder();
-			using (XmlWriter writer = XmlWriter.Create(type, new XmlWriterSettings { OmitXmlDeclaration = true }))
-				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), new BuiltinType("ZGuid", "ZGuid"), "root", writer);
-			LoopbackResourceServer.Add(new ResourceID(GuidType), type.ToString());
+			foreach (string name in new[] { "ZGuid", "ZString" })
+			{
+				var type = new StringBuilder();
+				using (XmlWriter writer = XmlWriter.Create(type, new XmlWriterSettings { OmitXmlDeclaration = true }))
+					G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), new BuiltinType(name, name), "root", writer);
+				LoopbackResourceServer.Add(new ResourceID("[modules:/base.moduleinfo?" + name + ".class].pc_typeinfo"), type.ToString());
+			}
 			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
 			Directory.CreateDirectory(Path.Combine(project, "assembly", "scenes"));
 			var domain = AppDomain.CreateDomain("repository", null, new AppDomainSetup { ApplicationBase = TestContext.CurrentContext.TestDirectory });
