@@ -39,6 +39,7 @@ namespace Tests.ResourceLoading.Repository
 
 		public static Workspace Workspace;
 		public static IRepositoryService Service;
+		static ServiceManager manager;
 
 		public static Scene Scene
 		{
@@ -70,7 +71,9 @@ namespace Tests.ResourceLoading.Repository
 			}
 			finally
 			{
-				AppDomain.Unload(domain);
+				// The domain's services, files and server connection end; the domain itself stays
+				// loaded, as ProjectDomain's do (Mono 6.8 crashes in a later domain writing a scene).
+				domain.DoCallBack(Stop);
 				Directory.Delete(project, true);
 			}
 		}
@@ -82,7 +85,7 @@ namespace Tests.ResourceLoading.Repository
 			new G2Application(new[] { "-ao", "ProjectPath", (string)AppDomain.CurrentDomain.GetData("project"), "-ao", "NonInteractiveMode", "1" }, "Tests", false, false, false);
 			Workspace = new Workspace();
 			new RENNOTIX.Apps.Editor.Model.UserOptions.UserOptionsManager();
-			var manager = new ServiceManager();
+			manager = new ServiceManager();
 			manager.AddService(new DOMService(Workspace).GetPluginDescriptor());
 			manager.AddService(typeof(UserSettingsService));
 			manager.AddService(typeof(EditorSettingsService));
@@ -91,6 +94,15 @@ namespace Tests.ResourceLoading.Repository
 			manager.StartAllServices();
 			Service = manager.GetServiceInstance<IRepositoryService>();
 			Workspace.TryCreateNewDocument();
+		}
+
+		static void Stop()
+		{
+			if (manager != null)
+				manager.ShutdownAllServices();
+			if (Workspace != null)
+				Workspace.Dispose();
+			ResourceDatabase.Shutdown();
 		}
 
 		/// <summary>

@@ -28,7 +28,8 @@ namespace Tests.EditorModel
 			}
 			finally
 			{
-				AppDomain.Unload(domain);
+				// The domain stays loaded: under Mono 6.8 a domain that writes a scene after another
+				// one that wrote one was unloaded crashes the process (SIGSEGV in NestedDictionary).
 				Directory.Delete(project, true);
 			}
 		}
