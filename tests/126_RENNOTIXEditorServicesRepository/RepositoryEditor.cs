@@ -51,7 +51,7 @@ namespace Tests.ResourceLoading.Repository
 			get { return Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(RepositoryServiceType.REPOSITORY_RESOURCE_ID); }
 		}
 
-		public static void Run(CrossAppDomainDelegate body)
+		public static void Run(CrossAppDomainDelegate body, Action<string> checkProject = null)
 		{
 			foreach (string name in new[] { "ZGuid", "ZString" })
 			{
@@ -68,6 +68,8 @@ namespace Tests.ResourceLoading.Repository
 				domain.SetData("project", project);
 				domain.DoCallBack(Start);
 				domain.DoCallBack(body);
+				if (checkProject != null)
+					checkProject(project);
 			}
 			finally
 			{

@@ -18,6 +18,7 @@ namespace Tests.ResourceLoading.Repository
 		/// <summary>The knife record of the example project's Pro.repo.</summary>
 		internal static readonly Guid Knife = new Guid("3f9a6d2e-8b1c-4e7a-b5d0-2a6c9e4f2001");
 		static readonly ResourceID Scene = new ResourceID("assembly:/scenes/items.entity");
+		static readonly Guid Agent = new Guid("3f9a6d2e-8b1c-4e7a-b5d0-2a6c9e4f2104");
 
 		/// <summary>
 		/// What "Repository Entities on Scene" (046) lists: its rows are the service's entities of
@@ -67,31 +68,25 @@ namespace Tests.ResourceLoading.Repository
 		[Test]
 		public void SavedRepositoryHoldsTheAddedRecord()
 		{
-			RepositoryEditor.Run(AddAndSave);
+			RepositoryEditor.Run(AddAndSave, project =>
+			{
+				// RepositoryMerge runs from this domain: NUnit's context is not at hand in the editor's.
+				string repository = Path.Combine(project, "assembly", "Repository");
+				string output;
+				Assert.AreEqual(1, ProgramRunner.Run(ProgramRunner.BinPath("RepositoryMerge.exe"),
+					string.Format("-ao NonInteractiveMode true -ao smtpoverride 127.0.0.1 \"{0}\" \"{1}\"", Path.Combine(repository, "Before.repo"), Path.Combine(repository, "Pro.repo")), null, out output), output);
+				Assert.That(output, Does.Contain(Agent.ToString()));
+			});
 		}
 
 		static void AddAndSave()
 		{
 			IRepositoryService service = RepositoryEditor.Service;
-			string before = Path.GetTempFileName();
-			File.Copy(RepositoryEditor.RepositoryPath, before, true);
+			File.Copy(RepositoryEditor.RepositoryPath, Path.Combine(Path.GetDirectoryName(RepositoryEditor.RepositoryPath), "Before.repo"));
 			Assert.IsTrue(service.LoadStatus.HasSucceeded, service.LoadStatus.Information.ToString());
-			var agent = Record.Authorized.CreateRecord(Guid.NewGuid(), service.FindTemplate("Actor"), "Agent");
-			try
-			{
-				Assert.IsTrue(service.EnsureSaveable().HasSucceeded);
-				CollectionAssert.IsEmpty(service.Add(new[] { agent }));
-				Assert.IsTrue(service.SaveRepository().HasSucceeded);
-
-				string output;
-				Assert.AreEqual(1, ProgramRunner.Run(ProgramRunner.BinPath("RepositoryMerge.exe"),
-					string.Format("-ao NonInteractiveMode true -ao smtpoverride 127.0.0.1 \"{0}\" \"{1}\"", before, RepositoryEditor.RepositoryPath), null, out output), output);
-				Assert.That(output, Does.Contain(agent.ID_.ToString()));
-			}
-			finally
-			{
-				File.Delete(before);
-			}
+			Assert.IsTrue(service.EnsureSaveable().HasSucceeded);
+			CollectionAssert.IsEmpty(service.Add(new[] { Record.Authorized.CreateRecord(Agent, service.FindTemplate("Actor"), "Agent") }));
+			Assert.IsTrue(service.SaveRepository().HasSucceeded);
 		}
 
 		[Test]
