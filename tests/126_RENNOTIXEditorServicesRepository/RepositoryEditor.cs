@@ -73,9 +73,9 @@ namespace Tests.ResourceLoading.Repository
 			}
 			finally
 			{
-				// The domain's services, files and server connection end; the domain itself stays
-				// loaded, as ProjectDomain's do (Mono 6.8 crashes in a later domain writing a scene).
+				// The domain's services, files and server connection end before it is unloaded.
 				domain.DoCallBack(Stop);
+				AppDomain.Unload(domain);
 				Directory.Delete(project, true);
 			}
 		}
