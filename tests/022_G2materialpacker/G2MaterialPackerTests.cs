@@ -16,21 +16,6 @@ namespace Tests.Packers
 		const string Source = "assembly:/materials/glow.materialclass";
 		const string Target = "[assembly:/materials/glow.materialclass].pc_fx";
 
-		// The node list the material editor model reads: the pixel end node, one HLSL node with a
-		// program, and the vertex input and vertex shader nodes the packer adds when missing.
-		const string NodeList = "<Nodes>"
-			+ "<Node NodeName=\"Rasterizer\"><PSOutput><Inputs>"
-			+ "<Input Name=\"Emissive\" Type=\"float3\" Value=\"0,0,0\"/><Input Name=\"Alpha\" Type=\"float1\" Value=\"1\"/>"
-			+ "<Input Name=\"Discard\" Type=\"float1\" Value=\"1\"/><Input Name=\"AlphaDecalNormal\" Type=\"float1\" Value=\"1\"/>"
-			+ "<Input Name=\"AlphaDecalSpecular\" Type=\"float1\" Value=\"1\"/><Input Name=\"AlphaDecalSpecularPower\" Type=\"float1\" Value=\"1\"/>"
-			+ "<Input Name=\"AlphaDecalEmissive\" Type=\"float1\" Value=\"1\"/><Input Name=\"Lighting\" Type=\"float4\"/>"
-			+ "</Inputs></PSOutput></Node>"
-			+ "<Node NodeName=\"Tint\"><HLSL><Inputs><Input Name=\"Color\" Type=\"float3\" Value=\"1,0.5,0\"/></Inputs>"
-			+ "<Outputs><Output Name=\"Result\" Type=\"float3\"/></Outputs><Programs><Program Platform=\"PC\" File=\"Tint.fx\"/></Programs></HLSL></Node>"
-			+ "<Node NodeName=\"VSInputStandard\"><VSInput><Outputs><Output Name=\"Position\" Type=\"float4\"/></Outputs></VSInput></Node>"
-			+ "<Node NodeName=\"VSStandard\"><HLSL></HLSL></Node>"
-			+ "</Nodes>";
-
 		static Node AddNode(MaterialDocument document, bool vertex, string template, string name)
 		{
 			var node = new Node { Name = name, sNodeTemplate = template, Tag = Guid.NewGuid() };
@@ -49,7 +34,10 @@ namespace Tests.Packers
 			connections.Add(new NodeConnection { Tag = tag });
 		}
 
-		/// <summary>A glowing material: a Tint node into the Emissive input of the end node.</summary>
+		/// <summary>
+		/// Like the example project's glow material (a Tint node into the Emissive input of the end node),
+		/// on its node list and Tint program.
+		/// </summary>
 		static ResourceServerStandIn Project(bool endNode, bool vertexGraph)
 		{
 			var document = new MaterialDocument { DocumentVersion = MaterialDocument.CURRENT_VERSION };
@@ -66,8 +54,6 @@ namespace Tests.Packers
 			new XmlSerializer(typeof(MaterialDocument)).Serialize(xml, document);
 
 			var server = new ResourceServerStandIn();
-			server.Write("assembly/Shaders/Nodes/nodelist.xml", NodeList);
-			server.Write("assembly/Shaders/Nodes/PC/Tint.fx", "void $Function($Input IN, out $Output OUT)\n{\n\tOUT.Result = IN.Color;\n}\n");
 			server.Write("assembly/materials/glow.materialclass", Encoding.UTF8.GetString(xml.ToArray()));
 			return server;
 		}
@@ -75,7 +61,7 @@ namespace Tests.Packers
 		[Test]
 		public void PacksAMaterialIntoAnEffectWithAPassPerVariant()
 		{
-			using (var server = Project(true, true))
+			using (var server = new ResourceServerStandIn()) // the example project's glow material
 			{
 				string output;
 				Assert.AreEqual(0, server.Pack(Packer, Target, Source, "-t:pc", out output), output);

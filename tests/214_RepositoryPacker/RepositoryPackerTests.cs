@@ -1,8 +1,6 @@
 using System.IO;
 using System.Text;
 using NUnit.Framework;
-using RENNOTIX.Tools.Repository.Core;
-using Tests.RepositoryCore;
 
 namespace Tests.Packers
 {
@@ -11,26 +9,18 @@ namespace Tests.Packers
 	{
 		const string Packer = "RepositoryPacker.dll,RepositoryPacker.RepositoryPacker";
 
+		/// <summary>The example project's Pro.repo: its knife is available offline, its coin and guard are not.</summary>
 		[Test]
 		public void PacksTheOfflineRecordsOfARepository()
 		{
 			using (var server = new ResourceServerStandIn())
 			{
-				Record record;
-				var repository = StorageTests.CreateRepository(out record);
-				record.IsAvailableOffline_ = true;
-				var online = new Record(repository.FindMasterRecord("weapon"), "Online sword", "melee");
-				repository.Add(new[] { online });
-				Directory.CreateDirectory(Path.Combine(server.Project, "assembly", "repo"));
-				Assert.IsTrue(Storage.WriteRepository(Path.Combine(server.Project, "assembly", "repo", "items.repo"), repository, Storage.SerializationSettings.STORAGE).HasSucceeded);
-
 				string output;
-				Assert.AreEqual(0, server.Pack(Packer, "assembly:/out/items.pc_repo", "assembly:/repo/items.repo", "-t:pc", out output), output);
-				byte[] packed = server.Packed("assembly/out/items.pc_repo");
-				string text = Encoding.UTF8.GetString(packed);
+				Assert.AreEqual(0, server.Pack(Packer, "[assembly:/Repository/Pro.repo].pc_repo", "assembly:/Repository/Pro.repo", "-t:pc", out output), output);
+				string text = Encoding.UTF8.GetString(server.PackedDerived("[assembly:/Repository/Pro.repo].pc_repo"));
 				Assert.AreEqual("OPER", text.Substring(0, 4)); // "REPO", written as a little-endian int
-				StringAssert.Contains("Rusty knife", text);
-				StringAssert.DoesNotContain("Online sword", text);
+				StringAssert.Contains("Kitchen knife", text);
+				StringAssert.DoesNotContain("Gold coin", text);
 			}
 		}
 

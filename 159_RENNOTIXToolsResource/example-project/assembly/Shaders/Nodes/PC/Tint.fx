@@ -1,0 +1,4 @@
+void $Function($Input IN, out $Output OUT)
+{
+	OUT.Result = IN.Color;
+}
