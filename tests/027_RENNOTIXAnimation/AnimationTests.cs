@@ -144,11 +144,11 @@ namespace Tests.Animation
 		{
 			using (var server = new ResourceServerStandIn())
 			{
-				server.Write("assembly/_PRO/Animation/eventtypes.at2_config", "[{\"Name\":\"Step\",\"EventID\":5,\"HasDuration\":false},{\"Name\":\"NoId\",\"EventID\":0}]");
-				server.Write("assembly/_PRO/Animation/tracktypes.at2_config", "[{\"Name\":\"Steps\",\"RuntimeName\":\"footsteps\",\"IsSyncTrack\":true,\"AllowedEvents\":[\"Step\",\"NoId\"],\"Shortcuts\":[],\"AllowedResources\":[]}]");
-				server.Write("assembly/_PRO/Animation/taketypes.at2_config", "[{\"Name\":\"Default\",\"EventTracks\":[{\"TrackType\":\"Steps\",\"RequiredEvents\":[{\"EventType\":\"Step\",\"DefaultStartFraction\":0.5}]}]}]");
-				server.Write("assembly/anims/hero.xmd", "{\"Takes\":[{\"Name\":\"Walk\",\"TakeType\":\"Default\",\"Properties\":[],\"EventTracks\":[{\"TrackType\":\"Steps\",\"Events\":["
-					+ "{\"EventType\":\"Step\",\"StartFraction\":0.75,\"Duration\":0,\"Properties\":[]},{\"EventType\":\"Step\",\"StartFraction\":0.25,\"Duration\":0,\"Properties\":[]}]}]}],\"ReviewStatusEntries\":[]}");
+				// the example project's configuration and animation, as shipped in bin/example-project
+				string shipped = Tests.Resource.ResourceProgramRunner.BinPath("example-project/assembly/");
+				foreach (string config in new[] { "eventtypes", "tracktypes", "taketypes" })
+					server.Write("assembly/_PRO/Animation/" + config + ".at2_config", File.ReadAllText(shipped + "_pro/Animation/" + config + ".at2_config"));
+				server.Write("assembly/anims/hero.xmd", File.ReadAllText(shipped + "animations/example.xmd"));
 				const string target = "[assembly:/anims/hero.xmd?/walk.atmd].pc_atmd";
 				string output;
 				Assert.AreEqual(0, server.Pack("RENNOTIX.Animation.dll,RENNOTIX.Animation.Packers.AMDPacker", target, "assembly:/anims/hero.xmd?/walk.atmd", "-t:pc", out output), output);
