@@ -133,7 +133,8 @@ namespace RENNOTIX.Tools.Resource
 						// The server was not reachable, so start it and poll until it accepts
 						// connections. With a 15000 ms timeout the loop gives up once TickCount
 						// passes start + 15000, checking about every 100 ms between attempts.
-						Process.Start( ProjectPath.GetExecutableFilePath( "resourceserver.exe" ) );
+						// The server serves this program's project.
+						Process.Start( ProjectPath.GetExecutableFilePath( "resourceserver.exe" ), "-ao ProjectPath \"" + ProjectPath.Path + "\"" );
 						int deadline = Environment.TickCount + Settings.CreationTimeoutMS;
 						do
 						{
