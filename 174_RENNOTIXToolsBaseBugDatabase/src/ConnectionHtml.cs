@@ -83,8 +83,16 @@ namespace RENNOTIX.ToolsBase.BugDatabase
         {
             if (!StringUtil.IsNullOrWhiteSpace(url))
             {
-                // Hands the URL to the shell, which opens it in the default browser.
-                Process.Start(url);
+                // Hands the URL to the shell, which opens it in the default browser; Mono's shell
+                // does not open URLs, so there xdg-open does.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    Process.Start("xdg-open", "\"" + url + "\"");
+                }
+                else
+                {
+                    Process.Start(url);
+                }
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using System.Xml;
 using NUnit.Framework;
 using RENNOTIX.ToolsBase.BugDatabase;
@@ -60,6 +62,41 @@ namespace Tests.BugDatabaseFiling
             BugDatabase.Instance.CreateBug(BugDatabase.Context.GAME, "Falls through floor");
             StringAssert.StartsWith("Reproduction Rate:", connection.description);
             StringAssert.Contains("Additional info:" + Environment.NewLine + Environment.NewLine + "Falls through floor" + Environment.NewLine, connection.description);
+        }
+
+        /// <summary>
+        /// Help > Report Bug as the editor sets it up: the database from the shipped editorsettings'
+        /// /Settings/Help/BugDatabase, a game bug whose create page (with the scene line) goes to
+        /// the browser through xdg-open; a recording xdg-open stands first on PATH here.
+        /// </summary>
+        [Test]
+        public void CreateBug_OpensTheTrackersCreatePageWithTheSceneLine()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "bugdb-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            try
+            {
+                string opener = Path.Combine(folder, "xdg-open");
+                File.WriteAllText(opener, "#!/bin/sh\nprintf '%s' \"$1\" > \"$0.url\"\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + opener).WaitForExit();
+                Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+                var settings = new XmlDocument();
+                settings.Load(Path.Combine(TestContext.CurrentContext.TestDirectory, "editorsettings.xml"));
+                BugDatabase.Instance.Initialize(settings.SelectSingleNode("/Settings/Help/BugDatabase"));
+
+                BugDatabase.Instance.CreateBug(BugDatabase.Context.GAME, "Scene: assembly:/scenes/example.entity");
+                for (int i = 0; i < 100 && !File.Exists(opener + ".url"); i++)
+                    Thread.Sleep(100);
+                string url = File.ReadAllText(opener + ".url");
+                StringAssert.StartsWith("http://127.0.0.1:15811/jira/secure/CreateIssueDetails!init.jspa?pid=10000&components=2&issuetype=1&description=", url);
+                StringAssert.Contains("Scene%3a+assembly%3a%2fscenes%2fexample.entity", url);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(folder, true);
+            }
         }
 
         [TestCase("Bugzilla", "/create")]
