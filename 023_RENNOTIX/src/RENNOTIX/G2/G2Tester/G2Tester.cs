@@ -33,6 +33,30 @@ namespace RENNOTIX.G2.G2Tester
     }
 
     /// <summary>
+    /// Reads the "scene" argument: an absent one is allowed and becomes an empty resource id.
+    /// Returns null, with the error printed, when the value is no valid resource id.
+    /// </summary>
+    private static ResourceID ParseOptionalSceneArgument(string[] args)
+    {
+      var sceneArg = FindValueOfVarInStrArr(args, "scene");
+      if (sceneArg == null)
+      {
+        sceneArg = "";
+        Printer.PrintLine("No scene selected");
+      }
+
+      try
+      {
+        return new ResourceID(sceneArg);
+      }
+      catch (Exception ex)
+      {
+        Printer.PrintError("Exception when trying to create resourceID from scene argument: {0}", ex.Message);
+        return null;
+      }
+    }
+
+    /// <summary>
     /// Validators report problems through Printer.PrintError and return early, leaving their out
     /// values at the defaults set at the top. Callers must check Printer.HasErrors before using any
     /// of the outputs.
@@ -80,22 +104,11 @@ namespace RENNOTIX.G2.G2Tester
       directory = String.Empty;
 
       // We haven't tested with no scene yet, but I think that it's probably working, so I'll allow it.
-      var sceneArg = FindValueOfVarInStrArr(args, "scene");
       // A missing scene is allowed and becomes an empty resource id. An invalid scene is an error,
-      // because the ResourceID constructor throws and that is reported through the catch below.
-      if (sceneArg == null)
+      // because the ResourceID constructor throws and ParseOptionalSceneArgument reports that.
+      sceneId = ParseOptionalSceneArgument(args);
+      if (sceneId == null)
       {
-        sceneArg = "";
-        Printer.PrintLine("No scene selected");
-      }
-
-      try
-      {
-        sceneId = new ResourceID(sceneArg);
-      }
-      catch (Exception ex)
-      {
-        Printer.PrintError("Exception when trying to create resourceID from scene argument: {0}", ex.Message);
         return;
       }
 
@@ -296,21 +309,10 @@ namespace RENNOTIX.G2.G2Tester
       sceneId = null;
 
       // We haven't tested with no scene yet, but I think that it's probably working, so I'll allow it.
-      var sceneArg = FindValueOfVarInStrArr(args, "scene");
       // As on the console, an absent scene becomes an empty resource id rather than an error.
-      if (sceneArg == null)
+      sceneId = ParseOptionalSceneArgument(args);
+      if (sceneId == null)
       {
-        sceneArg = "";
-        Printer.PrintLine("No scene selected");
-      }
-
-      try
-      {
-        sceneId = new ResourceID(sceneArg);
-      }
-      catch (Exception ex)
-      {
-        Printer.PrintError("Exception when trying to create resourceID from scene argument: {0}", ex.Message);
         return;
       }
 
@@ -858,21 +860,9 @@ namespace RENNOTIX.G2.G2Tester
         return;
       }
 
-      ResourceID sceneId;
-      var sceneArg = FindValueOfVarInStrArr(args, "scene");
-      if (sceneArg == null)
+      ResourceID sceneId = ParseOptionalSceneArgument(args);
+      if (sceneId == null)
       {
-        sceneArg = "";
-        Printer.PrintLine("No scene selected");
-      }
-
-      try
-      {
-        sceneId = new ResourceID(sceneArg);
-      }
-      catch (Exception ex)
-      {
-        Printer.PrintError("Exception when trying to create resourceID from scene argument: {0}", ex.Message);
         return;
       }
 
@@ -992,21 +982,9 @@ namespace RENNOTIX.G2.G2Tester
         timeout = timeout * 1000;
       }
 
-      ResourceID sceneId;
-      var sceneArg = FindValueOfVarInStrArr(args, "scene");
-      if (sceneArg == null)
+      ResourceID sceneId = ParseOptionalSceneArgument(args);
+      if (sceneId == null)
       {
-        sceneArg = "";
-        Printer.PrintLine("No scene selected");
-      }
-
-      try
-      {
-        sceneId = new ResourceID(sceneArg);
-      }
-      catch (Exception ex)
-      {
-        Printer.PrintError("Exception when trying to create resourceID from scene argument: {0}", ex.Message);
         return;
       }
 
