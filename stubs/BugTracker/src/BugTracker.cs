@@ -25,37 +25,11 @@ namespace BugTracker
 
 		public static int Main(string[] args)
 		{
-			string prefix = args.Length > 0 ? args[0] : DefaultPrefix;
-			if (!prefix.EndsWith("/"))
-			{
-				prefix += "/";
-			}
-			string dataFolder = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BugTrackerData");
-			Directory.CreateDirectory(dataFolder);
-			var listener = new HttpListener();
-			listener.Prefixes.Add(prefix);
-			listener.Start();
-			Console.WriteLine("Bug tracker listening on {0}, bugs in {1}; press Enter to stop.", prefix, dataFolder);
-			listener.BeginGetContext(OnRequest, Tuple.Create(listener, dataFolder));
-			Console.ReadLine();
-			listener.Close();
-			return 0;
+			return LoopbackHttp.LoopbackHttpServer.Run(args, "Bug tracker", DefaultPrefix, "BugTrackerData", Respond);
 		}
 
-		static void OnRequest(IAsyncResult result)
+		static byte[] Respond(HttpListenerContext context, string[] parts, string dataFolder)
 		{
-			var state = (Tuple<HttpListener, string>)result.AsyncState;
-			HttpListenerContext context;
-			try
-			{
-				context = state.Item1.EndGetContext(result);
-			}
-			catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
-			{
-				return;
-			}
-			state.Item1.BeginGetContext(OnRequest, state);
-
 			var request = context.Request;
 			var response = context.Response;
 			Console.WriteLine("{0} {1}", request.HttpMethod, request.Url.PathAndQuery);
@@ -67,7 +41,7 @@ namespace BugTracker
 				{
 					form = HttpUtility.ParseQueryString(reader.ReadToEnd());
 				}
-				page = "Created " + FileBug(state.Item2, form);
+				page = "Created " + FileBug(dataFolder, form);
 				Console.WriteLine(page);
 			}
 			else
@@ -88,10 +62,7 @@ namespace BugTracker
 					fields, HttpUtility.HtmlEncode(query["pid"]), HttpUtility.HtmlEncode(query["components"]), HttpUtility.HtmlEncode(query["description"]));
 				response.ContentType = "text/html; charset=utf-8";
 			}
-			byte[] body = Encoding.UTF8.GetBytes(page);
-			response.ContentLength64 = body.Length;
-			response.OutputStream.Write(body, 0, body.Length);
-			response.Close();
+			return Encoding.UTF8.GetBytes(page);
 		}
 
 		/// <summary>
@@ -101,6 +72,7 @@ namespace BugTracker
 		{
 			lock (fileLock)
 			{
+				Directory.CreateDirectory(dataFolder);
 				int number = Directory.GetFiles(dataFolder, "BUG-*.txt").Length + 1;
 				string key = "BUG-" + number;
 				var text = new StringBuilder();

@@ -18,44 +18,17 @@ namespace LoganServer
 
 		public static int Main(string[] args)
 		{
-			string prefix = args.Length > 0 ? args[0] : DefaultPrefix;
-			if (!prefix.EndsWith("/"))
-			{
-				prefix += "/";
-			}
-			string dataFolder = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LoganData");
-			var listener = new HttpListener();
-			listener.Prefixes.Add(prefix);
-			listener.Start();
-			Console.WriteLine("Logan server listening on {0}, data in {1}; press Enter to stop.", prefix, dataFolder);
-			listener.BeginGetContext(OnRequest, Tuple.Create(listener, prefix, dataFolder));
-			Console.ReadLine();
-			listener.Close();
-			return 0;
+			return LoopbackHttp.LoopbackHttpServer.Run(args, "Logan server", DefaultPrefix, "LoganData", Respond);
 		}
 
-		static void OnRequest(IAsyncResult result)
+		static byte[] Respond(HttpListenerContext context, string[] parts, string dataFolder)
 		{
-			var state = (Tuple<HttpListener, string, string>)result.AsyncState;
-			HttpListenerContext context;
-			try
-			{
-				context = state.Item1.EndGetContext(result);
-			}
-			catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
-			{
-				return;
-			}
-			state.Item1.BeginGetContext(OnRequest, state);
-
 			var request = context.Request;
 			var response = context.Response;
 			// The path below the prefix is "<database>/batch".
-			string rest = request.Url.AbsolutePath.Substring(Math.Min(request.Url.AbsolutePath.Length, new Uri(state.Item2).AbsolutePath.Length));
-			string[] parts = Uri.UnescapeDataString(rest).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 			string language = request.QueryString["language"];
 			string file = parts.Length == 2 && parts[1] == "batch" && !string.IsNullOrEmpty(language)
-				? Path.Combine(state.Item3, Path.GetFileName(parts[0]), Path.GetFileName(language) + ".xml")
+				? Path.Combine(dataFolder, Path.GetFileName(parts[0]), Path.GetFileName(language) + ".xml")
 				: null;
 			Console.WriteLine("{0} {1} (batch '{2}', user {3})", request.HttpMethod, request.Url.PathAndQuery, request.QueryString["description"], request.QueryString["user"]);
 			byte[] body;
@@ -69,9 +42,7 @@ namespace LoganServer
 				response.StatusCode = 404;
 				body = Encoding.UTF8.GetBytes("No batch for " + request.Url.PathAndQuery);
 			}
-			response.ContentLength64 = body.Length;
-			response.OutputStream.Write(body, 0, body.Length);
-			response.Close();
+			return body;
 		}
 	}
 }

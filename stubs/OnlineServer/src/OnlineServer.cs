@@ -19,40 +19,13 @@ namespace OnlineServer
 
 		public static int Main(string[] args)
 		{
-			string prefix = args.Length > 0 ? args[0] : DefaultPrefix;
-			if (!prefix.EndsWith("/"))
-			{
-				prefix += "/";
-			}
-			string dataFolder = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OnlineServerData");
-			var listener = new HttpListener();
-			listener.Prefixes.Add(prefix);
-			listener.Start();
-			Console.WriteLine("Online server listening on {0}, data in {1}; press Enter to stop.", prefix, dataFolder);
-			listener.BeginGetContext(OnRequest, Tuple.Create(listener, prefix, dataFolder));
-			Console.ReadLine();
-			listener.Close();
-			return 0;
+			return LoopbackHttp.LoopbackHttpServer.Run(args, "Online server", DefaultPrefix, "OnlineServerData", Respond);
 		}
 
-		static void OnRequest(IAsyncResult result)
+		static byte[] Respond(HttpListenerContext context, string[] parts, string dataFolder)
 		{
-			var state = (Tuple<HttpListener, string, string>)result.AsyncState;
-			HttpListenerContext context;
-			try
-			{
-				context = state.Item1.EndGetContext(result);
-			}
-			catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
-			{
-				return;
-			}
-			state.Item1.BeginGetContext(OnRequest, state);
-
 			var request = context.Request;
 			var response = context.Response;
-			string rest = request.Url.AbsolutePath.Substring(Math.Min(request.Url.AbsolutePath.Length, new Uri(state.Item2).AbsolutePath.Length));
-			string[] parts = Uri.UnescapeDataString(rest).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 			string file = null;
 			if (request.HttpMethod == "GET" && parts.Length == 1 && parts[0] == "versions.json")
 			{
@@ -76,9 +49,9 @@ namespace OnlineServer
 			}
 			Console.WriteLine("{0} {1}{2}", request.HttpMethod, request.Url.PathAndQuery, arguments);
 			byte[] body;
-			if (file != null && File.Exists(Path.Combine(state.Item3, file)))
+			if (file != null && File.Exists(Path.Combine(dataFolder, file)))
 			{
-				body = File.ReadAllBytes(Path.Combine(state.Item3, file));
+				body = File.ReadAllBytes(Path.Combine(dataFolder, file));
 				response.ContentType = "application/json; charset=utf-8";
 			}
 			else
@@ -86,9 +59,7 @@ namespace OnlineServer
 				response.StatusCode = 404;
 				body = Encoding.UTF8.GetBytes("Nothing at " + request.Url.PathAndQuery);
 			}
-			response.ContentLength64 = body.Length;
-			response.OutputStream.Write(body, 0, body.Length);
-			response.Close();
+			return body;
 		}
 	}
 }
