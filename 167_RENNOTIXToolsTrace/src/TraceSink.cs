@@ -440,7 +440,8 @@ namespace RENNOTIX.Tools.Trace
             {
                 // BYTE_ORDER_MARK goes first, in machine byte order and without a length prefix.
                 // The framed context message follows it.
-                socket.Send(BitConverter.GetBytes(TraceSinkProtocol.BYTE_ORDER_MARK));
+                byte[] byteOrderMark = BitConverter.GetBytes(TraceSinkProtocol.BYTE_ORDER_MARK);
+                SendAll(socket, byteOrderMark, byteOrderMark.Length);
 
                 // Set up initial connection state message
                 int length = TraceSink.GetContext().ContextMessage.SerializeToBytes(socketSendBuffer, 4);

@@ -28,6 +28,46 @@ namespace Tests.TraceSinkStress
         public void Main_DeliversAllMessagesBeforeTheProcessEnds()
         {
             const int runs = 12;
+            // Each connection carries the byte-order mark, then length-prefixed frames: the
+            // context message and one frame a message, until the program closes it.
+            int frames = 0;
+            var exitCodes = RunStress(runs, client =>
+            {
+                using (var reader = new BinaryReader(client.GetStream()))
+                {
+                    reader.ReadUInt32();
+                    try
+                    {
+                        while (true)
+                        {
+                            reader.ReadBytes(reader.ReadInt32());
+                            Interlocked.Increment(ref frames);
+                        }
+                    }
+                    catch (EndOfStreamException) { }
+                }
+            });
+            CollectionAssert.AreEqual(Enumerable.Repeat(0, runs), exitCodes);
+            Assert.AreEqual(runs * 21, frames);
+        }
+
+        /// <summary>
+        /// A sink that drops each connection as it takes it (as one does that fails right after
+        /// it started listening): the programs still end normally.
+        /// </summary>
+        [Test]
+        public void Main_EndsNormallyWhenTheSinkDropsTheConnection()
+        {
+            var exitCodes = RunStress(3, client => client.Client.LingerState = new LingerOption(true, 0));
+            CollectionAssert.AreEqual(new[] { 0, 0, 0 }, exitCodes);
+        }
+
+        /// <summary>
+        /// Starts the runs, hands each connection taken on the writer port to serve (then closes
+        /// it) and returns the runs' exit codes, -100 for one still running after a minute.
+        /// </summary>
+        static List<int> RunStress(int runs, Action<TcpClient> serve)
+        {
             string testDir = TestContext.CurrentContext.TestDirectory;
             foreach (int pid in Tests.TraceViewerProgram.TraceViewerTests.SinkProcesses().Keys)
             {
@@ -61,40 +101,35 @@ namespace Tests.TraceSinkStress
                     processes.Add(process);
                 }
 
-                // Each connection carries the byte-order mark, then length-prefixed frames: the
-                // context message and one frame a message, until the program closes it.
-                int frames = 0;
+                // Taken as they come (a sink that drops a connection does so at once); the
+                // listener stops once the runs have ended and their connections are taken.
                 var readers = new List<Task>();
+                var accepting = Task.Run(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var client = listener.AcceptTcpClient();
+                            lock (readers)
+                                readers.Add(Task.Run(() =>
+                                {
+                                    using (client)
+                                        serve(client);
+                                }));
+                        }
+                    }
+                    catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                    {
+                    }
+                });
                 var stopwatch = Stopwatch.StartNew();
                 while ((processes.Any(p => !p.HasExited) || listener.Pending()) && stopwatch.Elapsed < TimeSpan.FromSeconds(60))
-                {
-                    if (!listener.Pending())
-                    {
-                        Thread.Sleep(50);
-                        continue;
-                    }
-                    var client = listener.AcceptTcpClient();
-                    readers.Add(Task.Run(() =>
-                    {
-                        using (client)
-                        using (var reader = new BinaryReader(client.GetStream()))
-                        {
-                            reader.ReadUInt32();
-                            try
-                            {
-                                while (true)
-                                {
-                                    reader.ReadBytes(reader.ReadInt32());
-                                    Interlocked.Increment(ref frames);
-                                }
-                            }
-                            catch (EndOfStreamException) { }
-                        }
-                    }));
-                }
+                    Thread.Sleep(50);
+                listener.Stop();
+                accepting.Wait();
                 Task.WaitAll(readers.ToArray());
-                CollectionAssert.AreEqual(Enumerable.Repeat(0, runs), processes.Select(p => p.HasExited ? p.ExitCode : -100));
-                Assert.AreEqual(runs * 21, frames);
+                return processes.Select(p => p.HasExited ? p.ExitCode : -100).ToList();
             }
             finally
             {
