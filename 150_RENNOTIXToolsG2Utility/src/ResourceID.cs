@@ -263,16 +263,17 @@ namespace RENNOTIX.Tools.G2Utility
 		}
 
 		/// <summary>
-		/// The file name of the innermost source's root, "b.texture" for
-		/// "[assembly:/a/b.texture?/c.tex].pc_tex"; null when there is none.
+		/// The name of the innermost source, a sub-resource's own: "c.tex" for
+		/// "[assembly:/a/b.texture?/c.tex].pc_tex", "b.texture" for "assembly:/a/b.texture"; null
+		/// when there is none.
 		/// </summary>
 		public string CharacteristicName
 		{
 			get
 			{
-				string root = SplitRoot(InnermostSourceResourceID.uri)[0];
-				int start = Math.Max(root.LastIndexOf('/'), root.LastIndexOf(':')) + 1;
-				return start >= root.Length ? null : root.Substring(start);
+				string inner = InnermostSourceResourceID.uri;
+				int start = LastNameStart(inner);
+				return start >= inner.Length ? null : inner.Substring(start);
 			}
 		}
 
@@ -343,9 +344,12 @@ namespace RENNOTIX.Tools.G2Utility
 
 		/// <summary>
 		/// Builds "[this](parameters).platform_extension"; empty parameters and platform are left out.
+		/// The extension is taken with or without its dot ("pc_entitytype" or ".pc_entitytype").
 		/// </summary>
 		public ResourceID CreateDerivedResourceID(string extension, string parameters, string platform)
 		{
+			if (extension != null && extension.StartsWith("."))
+				extension = extension.Substring(1);
 			var sb = new StringBuilder();
 			sb.Append('[').Append(uri).Append(']');
 			if (!string.IsNullOrEmpty(parameters))

@@ -23,7 +23,7 @@ namespace Tests.G2Utility
 			Assert.AreEqual("tex", id.PlatformNeutralExtension);
 			Assert.AreEqual("assembly", id.ProtocolName);
 			Assert.AreEqual("c.tex", id.DisplayName);
-			Assert.AreEqual("b.texture", id.CharacteristicName);
+			Assert.AreEqual("c.tex", id.CharacteristicName);
 			Assert.AreEqual("", id.RootParameters);
 
 			var inner = id.SourceResourceID;

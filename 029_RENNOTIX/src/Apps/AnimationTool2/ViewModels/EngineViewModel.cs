@@ -86,7 +86,7 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
 
             _scenes = new List<NamedResource>();
             // Scenes and characters are listed from template sub-resources. The display name is
-            // the file name without extension, and the entity type is derived as ".pc_entitytype".
+            // the entry's own name without extension, and the entity type is derived as ".pc_entitytype".
             ResourceScanData scenesResource = Singleton<ResourceDatabase>.Instance.GetResourceScanData(new ResourceID(@"assembly:/_pro/Animation/at2_scenes.template"));
             foreach (SubResourceScanData subResource in scenesResource.subResources)
             {
