@@ -1516,11 +1516,10 @@ namespace RENNOTIX.Tools.Editor
         }
 
         /// <summary>
-        /// Whether WPF runs here. Mono has no WPF; there the WPF tool windows, their View menu
-        /// entries and the services that build WPF windows are left out.
+        /// Whether WPF runs here. Mono has no WPF (only a stand-in of its type names); there the WPF
+        /// tool windows, their View menu entries and the services that build WPF windows are left out.
         /// </summary>
-        internal static readonly bool WpfAvailable =
-            Type.GetType("System.Windows.Application, PresentationFramework, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35") != null;
+        internal static readonly bool WpfAvailable = Type.GetType("Mono.Runtime") == null;
 
         /// <summary>
         /// The WPF tool windows; a method of its own, so CreateViews runs without WPF.
