@@ -138,6 +138,31 @@ namespace Tests.Metrics
 		}
 
 		[Test]
+		public void StatsOfACommittedMetricKeepTheirTypesAfterTheReload()
+		{
+			AllowReading(true);
+			using (var editor = new MetricsEditor())
+			{
+				const BindingFlags all = BindingFlags.Instance | BindingFlags.NonPublic;
+				editor.GetType().GetMethod("AddMetricButton_Click", all).Invoke(editor, new object[] { null, EventArgs.Empty });
+				object metric = ((IList)Get(editor, "MetricList"))[1];
+				object stat = Activator.CreateInstance(editor.GetType().GetNestedType("Stat", BindingFlags.NonPublic), true);
+				stat.GetType().GetProperty("DataType").SetValue(stat, "int32");
+				((IList)Get(metric, "StatList")).Add(stat);
+				// As the commit button does: the commands on the configured connection, then the reload.
+				DBConnection.Instance.ConnectionString = MetricsConfig.Instance.GetAppSetting("ConnectionString");
+				DBConnection.Instance.CreateConnection();
+				editor.GetType().GetMethod("AddMetricToDatabase", all).Invoke(editor, new[] { metric });
+				DBConnection.Instance.CloseConnection();
+				editor.GetType().GetMethod("LoadMetrics", all).Invoke(editor, null);
+
+				object reloaded = ((IList)Get(editor, "MetricList")).Cast<object>().Single(m => (string)Get(m, "Name") == "DefaultMetric_0");
+				CollectionAssert.Contains(((IEnumerable)Get(reloaded, "StatList")).Cast<object>()
+					.Select(s => Get(s, "Name") + ":" + Get(s, "DataType")).ToArray(), "DefaultStat:int32");
+			}
+		}
+
+		[Test]
 		public void EditorWithoutReadPermissionListsNothing()
 		{
 			AllowReading(false);

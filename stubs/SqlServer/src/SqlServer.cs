@@ -342,7 +342,7 @@ namespace SqlServerStandIn
 			Pair(@"\)\s*ON\s+\[PRIMARY\]", ")"),
 			Pair(@",\s*\)\s*$", ")"),
 			Pair(@"\(max\)", ""),
-			Pair(@"\[(\w+)\s*\]\s*(\(\w+\))?(?=\s*(NULL|NOT|,|\)))", "$1$2"),
+			Pair(@"\[(\w+)\s*\](\s*\(\w+\))?(?=\s*(NULL|NOT|,|\)))", "$1$2"),
 		};
 
 		static KeyValuePair<Regex, string> Pair(string pattern, string replacement)
