@@ -135,5 +135,20 @@ namespace Tests.Resource
 			Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource \"" + resourceID + "\"", out output, 180000), output);
 			StringAssert.Contains("[modules:/runtime.render.moduleinfo?zlightentity.class].pc_entityblueprint", Packed(resourceID));
 		}
+
+		[Test]
+		public void TheRunningServerRebuildsTheEnumWhenAnItemIsAddedToTheModuleInfo()
+		{
+			string output;
+			const string enumID = "[modules:/hitman5.moduleinfo?EExampleColor.class].pc_enum";
+			Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource \"" + enumID + "\"", out output, 180000), output);
+			StringAssert.DoesNotContain("Yellow\0", Packed(enumID));
+
+			string moduleInfo = Path.Combine(project, "modules", "hitman5.moduleinfo");
+			File.WriteAllText(moduleInfo, File.ReadAllText(moduleInfo).Replace("<item name=\"Blue\" value=\"2\" />", "<item name=\"Blue\" value=\"2\" /><item name=\"Yellow\" value=\"3\" />"));
+			Thread.Sleep(3000);
+			Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource \"" + enumID + "\"", out output, 180000), output);
+			StringAssert.Contains("Yellow\0", Packed(enumID));
+		}
 	}
 }
