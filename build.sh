@@ -18,7 +18,6 @@ out=$(mktemp)
 # Output goes to a file, not a pipe: a server a test started (TraceSink) must not hold the run open.
 xvfb-run -a mono "$runner" "${assemblies[@]}" --noresult --labels=Off --workers=1 > "$out" 2>&1
 cat "$out"
-pkill -f 'TraceSink.exe' 2>/dev/null || true
 summary=$(grep -E "^\s*Test Count:" "$out" | tail -1)
 rm -f "$out"
 passed=$(echo "$summary" | sed -nE 's/.*Passed: ([0-9]+).*/\1/p')
