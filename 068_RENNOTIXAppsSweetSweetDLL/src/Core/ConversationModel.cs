@@ -43,7 +43,6 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
         private readonly OptionalRalbetroObject ralbetroPlayEvent = new OptionalRalbetroObject();
         private string name;
         private bool modified;
-        private ConversationParameters parameters;
         private string reasonForLock;
 
         public event EventHandler ConversationChanged;
@@ -118,7 +117,16 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
         /// </summary>
         public string ConversationTypeKey
         {
-            get { return ConversationType.ToString(); }
+            get { return GetConversationTypeKey(ConversationType); }
+        }
+
+        /// <summary>
+        /// The name a type is declared under, as the project tree's "Add New Conversation" menu
+        /// offers it.
+        /// </summary>
+        public static string GetConversationTypeKey(ConversationTypeEnum type)
+        {
+            return type == ConversationTypeEnum.MenuText ? "Menu Text" : type.ToString();
         }
 
         public string FullPath { get; set; }
@@ -144,15 +152,18 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 
         public ScriptModel ParentScript { get; set; }
 
+        /// <summary>
+        /// The parameters declared for the conversation's type, shared by all conversations of it.
+        /// </summary>
         public ConversationParameters Parameters
         {
             get
             {
-                if (parameters == null)
+                if (!ConversationParameters.DeclaredConversationType.ContainsKey(ConversationTypeKey))
                 {
-                    parameters = new ConversationParameters(ConversationTypeKey, ParentScript);
+                    new ConversationParameters(ConversationTypeKey, ParentScript);
                 }
-                return parameters;
+                return ConversationParameters.DeclaredConversationType[ConversationTypeKey];
             }
         }
 

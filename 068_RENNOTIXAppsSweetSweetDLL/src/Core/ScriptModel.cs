@@ -44,6 +44,13 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
             Templates = new List<Template>();
             FileWritesAreInProgress = new ScopeFlag();
             LoadProjectFile(XDocument.Load(ScriptPath).Root);
+            // Each project declares the conversation types afresh: their parameters map this
+            // script's languages and custom columns to columns, and the project tree offers them.
+            ConversationParameters.DeclaredConversationType.Clear();
+            foreach (var type in ConversationModelFactory.FileExtensions.Keys)
+            {
+                new ConversationParameters(ConversationModel.GetConversationTypeKey(type), this);
+            }
             LoadFolderTags();
             LoadFoldersAndConversations(issues);
         }

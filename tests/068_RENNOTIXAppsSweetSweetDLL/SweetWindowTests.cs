@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using NUnit.Framework;
+using RENNOTIX.Apps.Sweet.SweetDLL;
+using RENNOTIX.Apps.Sweet.SweetDLL.Core;
+using RENNOTIX.Tools.Base;
+
+namespace Tests.Sweet
+{
+	/// <summary>
+	/// Sweet's main window on a project of three conversations "\conversations\Intro\{Gate,Hello,Market}":
+	/// BOB (played by Ann) says "Hello there", EVE "Good morning"; the windows it opens are
+	/// answered as a user would.
+	/// </summary>
+	[TestFixture]
+	public class SweetWindowTests
+	{
+		string root;
+
+		string ScriptPath
+		{
+			get { return Path.Combine(root, "Test.sweet"); }
+		}
+
+		[SetUp]
+		public void SetUp()
+		{
+			root = Path.Combine(Path.GetTempPath(), "sweetwindow_" + Guid.NewGuid().ToString("N"));
+			MakeProject(ScriptPath, "<Actors><Actor version=\"1\" name=\"Ann\"><Character name=\"BOB\" /></Actor></Actors>");
+		}
+
+		[TearDown]
+		public void TearDown()
+		{
+			Directory.Delete(root, true);
+		}
+
+		void MakeProject(string path, string actors)
+		{
+			Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(path), "conversations", "Intro"));
+			File.WriteAllText(path, "<SweetProject><DefaultLanguage>en</DefaultLanguage><Languages><Language code=\"en\" name=\"English\" /></Languages>" +
+				"<SoundPath>" + Path.Combine(root, "Sounds") + "</SoundPath>" + actors + "</SweetProject>");
+			var script = new ScriptModel(path, new ErrorList());
+			foreach (var name in new[] { "Gate", "Hello", "Market" })
+			{
+				var conversation = script.AddNewConversation(name, "\\conversations\\Intro", ConversationModel.ConversationTypeEnum.Conversation);
+				var bob = conversation.AddNewDialogItem(true);
+				bob.CharacterName = "BOB";
+				bob.AssignTranslation("en", "Hello there", DialogItemModel.TranslationEditMode.FullChange);
+				var eve = conversation.AddNewDialogItem(true);
+				eve.CharacterName = "EVE";
+				eve.AssignTranslation("en", "Good morning", DialogItemModel.TranslationEditMode.FullChange);
+				conversation.AddNewDialogItem(true);
+			}
+			script.SaveToFile(null, 0);
+		}
+
+		static T Find<T>(Control parent, string name) where T : Control
+		{
+			return (T)parent.Controls.Find(name, true).Single();
+		}
+
+		static void DoubleClick(TreeView tree, TreeNode node)
+		{
+			typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0) });
+		}
+
+		static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
+		{
+			return nodes.Cast<TreeNode>().SelectMany(node => new[] { node }.Concat(AllNodes(node.Nodes)));
+		}
+
+		static IEnumerable<string> Tabs(Control control)
+		{
+			return control.Controls.Cast<Control>().SelectMany(c => (c is TabPage ? new[] { c.Text } : new string[0]).Concat(Tabs(c)));
+		}
+
+		[Test]
+		public void ConversationsOpenByDoubleClickOneAfterAnotherAndInTheNextProject()
+		{
+			string second = Path.Combine(root, "second", "Second.sweet");
+			MakeProject(second, string.Empty);
+			using (var form = new MainForm())
+			{
+				form.Show();
+				foreach (var path in new[] { ScriptPath, second })
+				{
+					form.CloseProject();
+					form.OpenProject(path);
+					var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
+					tree.ExpandAll();
+					foreach (var node in AllNodes(tree.Nodes).Where(n => n.Tag is ConversationModel).ToList())
+					{
+						DoubleClick(tree, node);
+					}
+					CollectionAssert.AreEquivalent(new[] { "Project", "Gate", "Hello", "Market" }, Tabs(form).ToArray());
+				}
+			}
+		}
+	}
+}
