@@ -103,5 +103,46 @@ namespace Tests.Sweet
 				}
 			}
 		}
+
+		[Test, Timeout(60000)]
+		public void ProjectOpensWithSourceControlSet()
+		{
+			var asserts = new List<string>();
+			bool connected = false;
+			EventHandler onConnection = (s, e) => connected = true;
+			var variables = new[] { "P4PORT", "P4ROOT", "P4CLIENT" };
+			var old = variables.Select(Environment.GetEnvironmentVariable).ToArray();
+			Environment.SetEnvironmentVariable("P4PORT", "127.0.0.1:1666");
+			Environment.SetEnvironmentVariable("P4ROOT", Path.Combine(root, "depot"));
+			Environment.SetEnvironmentVariable("P4CLIENT", "sweettest");
+			G2Debug.SetAssertAction(message => { lock (asserts) asserts.Add(message); });
+			FileManager.ConnectionStatusChanged += onConnection;
+			try
+			{
+				using (var form = new MainForm())
+				{
+					form.Show();
+					form.OpenProject(ScriptPath);
+					for (int i = 0; i < 200 && !connected; i++)
+					{
+						Application.DoEvents();
+						Thread.Sleep(20);
+					}
+					Application.DoEvents();
+					Assert.IsTrue(FileManager.IsConnected);
+				}
+			}
+			finally
+			{
+				FileManager.ConnectionStatusChanged -= onConnection;
+				G2Debug.ResetAssertAction();
+				typeof(FileManager).GetField("p4", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+				for (int i = 0; i < variables.Length; i++)
+				{
+					Environment.SetEnvironmentVariable(variables[i], old[i]);
+				}
+			}
+			CollectionAssert.IsEmpty(asserts);
+		}
 	}
 }

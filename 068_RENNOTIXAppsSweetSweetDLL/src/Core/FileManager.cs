@@ -48,8 +48,15 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 				errors.Add("Unable to connect to source control at " + port + ": " + e.Message);
 				p4 = null;
 			}
+			// The handlers refresh the project tree, so they run on the main window's thread; the
+			// first connection may be made on a pool thread (the tree's icon refresh).
 			var handler = ConnectionStatusChanged;
-			if (handler != null)
+			var form = MainForm.mainForm;
+			if (handler != null && form != null && form.InvokeRequired)
+			{
+				form.BeginInvoke(handler, null, EventArgs.Empty);
+			}
+			else if (handler != null)
 			{
 				handler(null, EventArgs.Empty);
 			}
