@@ -60,6 +60,34 @@ namespace Tests.Sweet
 			script.SaveToFile(null, 0);
 		}
 
+		static void Click(MainForm form, string menu, string entry)
+		{
+			var item = form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == menu);
+			item.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == entry).PerformClick();
+		}
+
+		/// <summary>
+		/// Runs the action, answering each window it opens once (the last one open) with the step
+		/// given for the name of the window's type.
+		/// </summary>
+		static void Answering(Action action, Dictionary<string, Action<Form>> steps)
+		{
+			var answered = new HashSet<Form>();
+			using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+			{
+				timer.Tick += (s, e) =>
+				{
+					var top = Application.OpenForms.Cast<Form>().LastOrDefault();
+					if (top != null && top.Visible && steps.ContainsKey(top.GetType().Name) && answered.Add(top))
+					{
+						top.BeginInvoke(steps[top.GetType().Name], top);
+					}
+				};
+				timer.Start();
+				action();
+			}
+		}
+
 		static T Find<T>(Control parent, string name) where T : Control
 		{
 			return (T)parent.Controls.Find(name, true).Single();
@@ -143,6 +171,50 @@ namespace Tests.Sweet
 				}
 			}
 			CollectionAssert.IsEmpty(asserts);
+		}
+
+		[Test, Timeout(60000)]
+		public void WordExportPerActorGreysTheOtherCharactersAndMarksRecordedLines()
+		{
+			Directory.CreateDirectory(Path.Combine(root, "Sounds", "English", "Intro"));
+			File.WriteAllText(Path.Combine(root, "Sounds", "English", "Intro", "Hello_BOB_001.wav"), "RIFF");
+			string document = Path.Combine(root, "ann.doc");
+			using (var form = new MainForm())
+			{
+				form.Show();
+				form.OpenProject(ScriptPath);
+				Answering(() => Click(form, "&Tools", "Export to &Word per Actor..."), new Dictionary<string, Action<Form>>
+				{
+					{ "WordExportPerActor", window =>
+						{
+							var actors = window.Controls.OfType<ListView>().Single();
+							actors.Items["Ann"].Selected = true;
+							window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+						} },
+					{ "ExportWindow", window =>
+						{
+							var tree = Find<TreeView>(window, "ExportTreeView");
+							foreach (var node in AllNodes(tree.Nodes).Where(n => n.Tag is ConversationModel))
+							{
+								node.Checked = node.Text == "Hello";
+							}
+							Find<CheckBox>(window, "highlightRecordedLinesCheckBox").Checked = true;
+							Find<Button>(window, "ExportSelectionButton").PerformClick();
+						} },
+					{ "DialogForm", window =>
+						{
+							window.ActiveControl.Text = document;
+							((Button)window.AcceptButton).PerformClick();
+						} },
+				});
+			}
+			string rtf = File.ReadAllText(document);
+			StringAssert.Contains("\\b\\cf0\\chcbpat0 BOB}", rtf);
+			StringAssert.Contains("\\cf0\\chcbpat1 Hello there}", rtf);
+			StringAssert.Contains("\\cf2\\chcbpat0 EVE}", rtf);
+			StringAssert.Contains("\\cf2\\chcbpat0 Good morning}", rtf);
+			StringAssert.Contains("{\\colortbl ;\\red0\\green255\\blue0;\\red128\\green128\\blue128;}", rtf);
+			StringAssert.DoesNotContain(" }", rtf, "no empty paragraph for the empty last line");
 		}
 	}
 }

@@ -100,21 +100,59 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
         bool AnnotationActorNameFilter(Actor actor) { return actor.Name == focusedActorName; }
 
         /// <summary>
-        /// Writes the line as a script: the action, the character centred in bold, the
-        /// parenthetical in italics, then the line's text in each exported language, indented.
+        /// The characters of the focused actor (or the focused character); null when the export
+        /// has no focus.
+        /// </summary>
+        HashSet<string> FocusedCharacters()
+        {
+            if (!String.IsNullOrEmpty(focusedActorName))
+            {
+                return new HashSet<string>(script.Actors.Where(AnnotationActorNameFilter).SelectMany(actor => actor.Characters));
+            }
+            return String.IsNullOrEmpty(focusedCharacterName) ? null : new HashSet<string>(new[] { focusedCharacterName });
+        }
+
+        /// <summary>
+        /// Lines of the focused characters (every line when there is no focus) are written as
+        /// usual, other characters' lines greyed, lines nobody speaks neither.
+        /// </summary>
+        DialogHighlightStyle GetHighlightStyle(DialogItemModel di)
+        {
+            var focusedCharacters = FocusedCharacters();
+            if (focusedCharacters == null || focusedCharacters.Contains(di.CharacterName))
+            {
+                return DialogHighlightStyle.Normal;
+            }
+            return String.IsNullOrEmpty(di.CharacterName) ? DialogHighlightStyle.Neutral : DialogHighlightStyle.Greyed;
+        }
+
+        /// <summary>
+        /// Writes the line as a script: the action, the character centred (in bold on a line of
+        /// the focus), the parenthetical in italics, then the line's text in each exported
+        /// language, indented and shaded green when the line is recorded in the language chosen
+        /// for marking. A line with nothing in it (as the script page adds at the end) is left out.
         /// </summary>
         protected override void DoExportDialogItem(DialogItemModel di)
         {
+            if (!di.HasText())
+            {
+                return;
+            }
+            var style = GetHighlightStyle(di);
+            wordApp.Selection.Font.Color = style == DialogHighlightStyle.Greyed ? WdColor.wdColorGray50 : WdColor.wdColorAutomatic;
             if (!String.IsNullOrEmpty(di.Action))
             {
                 wordApp.Selection.TypeText(di.Action);
                 wordApp.Selection.TypeParagraph();
             }
-            wordApp.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphCenter;
-            wordApp.Selection.Font.Bold = 1;
-            wordApp.Selection.TypeText(di.CharacterName ?? String.Empty);
-            wordApp.Selection.TypeParagraph();
-            wordApp.Selection.Font.Bold = 0;
+            if (!String.IsNullOrEmpty(di.CharacterName))
+            {
+                wordApp.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphCenter;
+                wordApp.Selection.Font.Bold = style == DialogHighlightStyle.Normal ? 1 : 0;
+                wordApp.Selection.TypeText(di.CharacterName);
+                wordApp.Selection.TypeParagraph();
+                wordApp.Selection.Font.Bold = 0;
+            }
             if (!String.IsNullOrEmpty(di.Parenthetical))
             {
                 wordApp.Selection.Font.Italic = 1;
@@ -123,13 +161,20 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
                 wordApp.Selection.Font.Italic = 0;
             }
             wordApp.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphLeft;
-            wordApp.Selection.ParagraphFormat.LeftIndent = 72F;
-            foreach (string languageCode in dialogLanguageCodes)
+            if (di.HasTranslation())
             {
-                wordApp.Selection.TypeText(di.ObtainTranslation(languageCode) ?? String.Empty);
-                wordApp.Selection.TypeParagraph();
+                bool recorded = !String.IsNullOrEmpty(highlightRecordedLinesLanguageName) && di.IsRecorded(highlightRecordedLinesLanguageName);
+                wordApp.Selection.Font.Shading.BackgroundPatternColor = recorded ? WdColor.wdColorBrightGreen : WdColor.wdColorAutomatic;
+                wordApp.Selection.ParagraphFormat.LeftIndent = 72F;
+                foreach (string languageCode in dialogLanguageCodes)
+                {
+                    wordApp.Selection.TypeText(di.ObtainTranslation(languageCode) ?? String.Empty);
+                    wordApp.Selection.TypeParagraph();
+                }
+                wordApp.Selection.ParagraphFormat.LeftIndent = 0F;
+                wordApp.Selection.Font.Shading.BackgroundPatternColor = WdColor.wdColorAutomatic;
             }
-            wordApp.Selection.ParagraphFormat.LeftIndent = 0F;
+            wordApp.Selection.Font.Color = WdColor.wdColorAutomatic;
             wordApp.Selection.TypeParagraph();
         }
 

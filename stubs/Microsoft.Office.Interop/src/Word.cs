@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Office.Interop.Word: a document typed into through the selection (text,
-// paragraphs, page breaks, font and paragraph settings), saved as RTF.
+// paragraphs, page breaks, font, colour, shading and paragraph settings), saved as RTF.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,6 +12,8 @@ namespace Microsoft.Office.Interop.Word
 	public enum WdLineSpacing { wdLineSpaceSingle = 0 }
 	public enum WdParagraphAlignment { wdAlignParagraphLeft = 0, wdAlignParagraphCenter = 1, wdAlignParagraphRight = 2 }
 	public enum WdBreakType { wdPageBreak = 7 }
+	/// <summary>Colours as Word numbers them (0xBBGGRR); automatic is the document's default colour.</summary>
+	public enum WdColor { wdColorAutomatic = -16777216, wdColorGray50 = 8421504, wdColorBrightGreen = 65280 }
 
 	public interface Application
 	{
@@ -96,6 +98,13 @@ namespace Microsoft.Office.Interop.Word
 		public float Size { get; set; } = 12F;
 		public int Bold { get; set; }
 		public int Italic { get; set; }
+		public WdColor Color { get; set; } = WdColor.wdColorAutomatic;
+		public Shading Shading { get; } = new Shading();
+	}
+
+	public class Shading
+	{
+		public WdColor BackgroundPatternColor { get; set; } = WdColor.wdColorAutomatic;
 	}
 
 	public class ParagraphFormat
@@ -111,10 +120,12 @@ namespace Microsoft.Office.Interop.Word
 	public class Selection
 	{
 		readonly StringBuilder rtf;
+		readonly List<WdColor> colors;
 
-		internal Selection(StringBuilder rtf)
+		internal Selection(StringBuilder rtf, List<WdColor> colors)
 		{
 			this.rtf = rtf;
+			this.colors = colors;
 			Font = new Font();
 			ParagraphFormat = new ParagraphFormat();
 		}
@@ -126,8 +137,9 @@ namespace Microsoft.Office.Interop.Word
 		{
 			string alignment = ParagraphFormat.Alignment == WdParagraphAlignment.wdAlignParagraphCenter ? "\\qc"
 				: ParagraphFormat.Alignment == WdParagraphAlignment.wdAlignParagraphRight ? "\\qr" : "\\ql";
-			rtf.AppendFormat(CultureInfo.InvariantCulture, "{{\\pard{0}\\li{1}\\fs{2}{3}{4} ", alignment, (int)(ParagraphFormat.LeftIndent * 20),
-				(int)(Font.Size * 2), Font.Bold != 0 ? "\\b" : string.Empty, Font.Italic != 0 ? "\\i" : string.Empty);
+			rtf.AppendFormat(CultureInfo.InvariantCulture, "{{\\pard{0}\\li{1}\\fs{2}{3}{4}\\cf{5}\\chcbpat{6} ", alignment, (int)(ParagraphFormat.LeftIndent * 20),
+				(int)(Font.Size * 2), Font.Bold != 0 ? "\\b" : string.Empty, Font.Italic != 0 ? "\\i" : string.Empty,
+				ColorIndex(Font.Color), ColorIndex(Font.Shading.BackgroundPatternColor));
 			foreach (char c in text)
 			{
 				if (c == '\\' || c == '{' || c == '}')
@@ -150,6 +162,20 @@ namespace Microsoft.Office.Interop.Word
 			rtf.Append('}');
 		}
 
+		/// <summary>Index in the document's colour table; 0 is the automatic colour.</summary>
+		int ColorIndex(WdColor color)
+		{
+			if (color == WdColor.wdColorAutomatic)
+			{
+				return 0;
+			}
+			if (!colors.Contains(color))
+			{
+				colors.Add(color);
+			}
+			return colors.IndexOf(color) + 1;
+		}
+
 		public void TypeParagraph()
 		{
 			rtf.Append("\\par\n");
@@ -164,10 +190,11 @@ namespace Microsoft.Office.Interop.Word
 	public class Document
 	{
 		readonly StringBuilder rtf = new StringBuilder();
+		readonly List<WdColor> colors = new List<WdColor>();
 
 		internal Document()
 		{
-			Selection = new Selection(rtf);
+			Selection = new Selection(rtf, colors);
 		}
 
 		internal Selection Selection { get; private set; }
@@ -177,7 +204,12 @@ namespace Microsoft.Office.Interop.Word
 			ref object saveNativePictureFormat, ref object saveFormsData, ref object saveAsAoceLetter, ref object encoding,
 			ref object insertLineBreaks, ref object allowSubstitutions, ref object lineEnding, ref object addBiDiMarks)
 		{
-			File.WriteAllText((string)fileName, "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fmodern Courier New;}}\n" + rtf + "}\n", Encoding.ASCII);
+			var colorTable = new StringBuilder("{\\colortbl ;");
+			foreach (int color in colors)
+			{
+				colorTable.AppendFormat(CultureInfo.InvariantCulture, "\\red{0}\\green{1}\\blue{2};", color & 0xFF, (color >> 8) & 0xFF, (color >> 16) & 0xFF);
+			}
+			File.WriteAllText((string)fileName, "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fmodern Courier New;}}" + colorTable + "}\n" + rtf + "}\n", Encoding.ASCII);
 		}
 
 		public void Close(ref object saveChanges, ref object originalFormat, ref object routeDocument)
