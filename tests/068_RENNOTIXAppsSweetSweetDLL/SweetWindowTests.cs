@@ -99,6 +99,18 @@ namespace Tests.Sweet
 				.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0) });
 		}
 
+		/// <summary>A left click on the item as Mono's list view gets it from the X server.</summary>
+		static void ClickItem(ListView list, string text)
+		{
+			var items = (Control)typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+			var at = list.Items[text].Bounds.Location + new System.Drawing.Size(2, 2);
+			var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (int message in new[] { 0x201, 0x202 })
+			{
+				wndProc.Invoke(items, new object[] { Message.Create(items.Handle, message, (IntPtr)(message == 0x201 ? 1 : 0), (IntPtr)((at.Y << 16) | at.X)) });
+			}
+		}
+
 		static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
 		{
 			return nodes.Cast<TreeNode>().SelectMany(node => new[] { node }.Concat(AllNodes(node.Nodes)));
@@ -215,6 +227,37 @@ namespace Tests.Sweet
 			StringAssert.Contains("\\cf2\\chcbpat0 Good morning}", rtf);
 			StringAssert.Contains("{\\colortbl ;\\red0\\green255\\blue0;\\red128\\green128\\blue128;}", rtf);
 			StringAssert.DoesNotContain(" }", rtf, "no empty paragraph for the empty last line");
+		}
+
+		[Test, Timeout(60000)]
+		public void ActorDatabaseButtonsGiveACharacterToANewActor()
+		{
+			bool renameEnabled = false;
+			using (var form = new MainForm())
+			{
+				form.Show();
+				form.OpenProject(ScriptPath);
+				Answering(() => Click(form, "&Tools", "&Actor Database..."), new Dictionary<string, Action<Form>>
+				{
+					{ "ActorDBWindow", window =>
+						{
+							Find<Button>(window, "addButton").PerformClick();
+							ClickItem(Find<ListView>(window, "ActorListView"), "Kim");
+							renameEnabled = Find<Button>(window, "renameButton").Enabled;
+							ClickItem(Find<ListView>(window, "UnassignedCharactersListView"), "EVE");
+							Find<Button>(window, "AddCharacterMappingbutton").PerformClick();
+							Find<Button>(window, "buttonOK").PerformClick();
+						} },
+					{ "ActorNameWindow", window =>
+						{
+							Find<TextBox>(window, "nameTextBox").Text = "Kim";
+							Find<Button>(window, "buttonOK").PerformClick();
+						} },
+				});
+				form.SaveScriptAsync().Wait();
+			}
+			Assert.IsTrue(renameEnabled, "Rename is offered for the clicked actor");
+			Assert.AreEqual("Kim", new ScriptModel(ScriptPath, new ErrorList()).FindActorForCharacter("EVE").Name);
 		}
 	}
 }

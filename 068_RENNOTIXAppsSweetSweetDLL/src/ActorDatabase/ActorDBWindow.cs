@@ -276,6 +276,13 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ActorDatabase
         {
             InitializeComponent();
             ActorListView.ItemSelectionChanged += ActorListView_ItemSelectionChanged;
+            // The buttons follow the focused list. Mono focuses a clicked control only while its
+            // window holds the focus, which this window does not get back when a dialog shown over
+            // it (actor name, delete question) closes; so a click focuses its list itself.
+            foreach (var listView in new[] { ActorListView, AssignedCharactersListView, UnassignedCharactersListView })
+            {
+                listView.MouseDown += (sender, e) => ((Control)sender).Focus();
+            }
             textToSpeechParametersControl.SpeechParametersChanged += TextToSpeechParamatersControl_TextToSpeechParamatersChanged;
         }
 
