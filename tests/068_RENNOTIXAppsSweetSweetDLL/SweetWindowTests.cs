@@ -156,6 +156,9 @@ namespace Tests.Sweet
 			Environment.SetEnvironmentVariable("P4ROOT", Path.Combine(root, "depot"));
 			Environment.SetEnvironmentVariable("P4CLIENT", "sweettest");
 			G2Debug.SetAssertAction(message => { lock (asserts) asserts.Add(message); });
+			// The project trees of earlier tests' windows are subscribed still; only this window's
+			// is to fetch from the depot (its fetches end with CloseProject).
+			typeof(FileManager).GetField("ConnectionStatusChanged", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			FileManager.ConnectionStatusChanged += onConnection;
 			try
 			{
@@ -170,6 +173,7 @@ namespace Tests.Sweet
 					}
 					Application.DoEvents();
 					Assert.IsTrue(FileManager.IsConnected);
+					form.CloseProject();
 				}
 			}
 			finally
