@@ -1,0 +1,267 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using NUnit.Framework;
+using RENNOTIX.Apps.Sweet.SweetDLL;
+using RENNOTIX.Apps.Sweet.SweetDLL.Core;
+using RENNOTIX.Tools.Base;
+
+namespace Tests.Sweet
+{
+	/// <summary>
+	/// Sweet's main window on a project of three conversations "\conversations\Intro\{Gate,Hello,Market}":
+	/// BOB (played by Ann) says "Hello there", EVE "Good morning"; the windows it opens are
+	/// answered as a user would.
+	/// </summary>
+	[TestFixture]
+	public class SweetWindowTests
+	{
+		string root;
+
+		string ScriptPath
+		{
+			get { return Path.Combine(root, "Test.sweet"); }
+		}
+
+		[SetUp]
+		public void SetUp()
+		{
+			root = Path.Combine(Path.GetTempPath(), "sweetwindow_" + Guid.NewGuid().ToString("N"));
+			MakeProject(ScriptPath, "<Actors><Actor version=\"1\" name=\"Ann\"><Character name=\"BOB\" /></Actor></Actors>");
+		}
+
+		[TearDown]
+		public void TearDown()
+		{
+			Directory.Delete(root, true);
+		}
+
+		void MakeProject(string path, string actors)
+		{
+			Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(path), "conversations", "Intro"));
+			File.WriteAllText(path, "<SweetProject><DefaultLanguage>en</DefaultLanguage><Languages><Language code=\"en\" name=\"English\" /></Languages>" +
+				"<SoundPath>" + Path.Combine(root, "Sounds") + "</SoundPath>" + actors + "</SweetProject>");
+			var script = new ScriptModel(path, new ErrorList());
+			foreach (var name in new[] { "Gate", "Hello", "Market" })
+			{
+				var conversation = script.AddNewConversation(name, "\\conversations\\Intro", ConversationModel.ConversationTypeEnum.Conversation);
+				var bob = conversation.AddNewDialogItem(true);
+				bob.CharacterName = "BOB";
+				bob.AssignTranslation("en", "Hello there", DialogItemModel.TranslationEditMode.FullChange);
+				var eve = conversation.AddNewDialogItem(true);
+				eve.CharacterName = "EVE";
+				eve.AssignTranslation("en", "Good morning", DialogItemModel.TranslationEditMode.FullChange);
+				conversation.AddNewDialogItem(true);
+			}
+			script.SaveToFile(null, 0);
+		}
+
+		static void Click(MainForm form, string menu, string entry)
+		{
+			var item = form.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == menu);
+			item.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == entry).PerformClick();
+		}
+
+		/// <summary>
+		/// Runs the action, answering each window it opens once (the last one open) with the step
+		/// given for the name of the window's type.
+		/// </summary>
+		static void Answering(Action action, Dictionary<string, Action<Form>> steps)
+		{
+			var answered = new HashSet<Form>();
+			using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+			{
+				timer.Tick += (s, e) =>
+				{
+					var top = Application.OpenForms.Cast<Form>().LastOrDefault();
+					if (top != null && top.Visible && steps.ContainsKey(top.GetType().Name) && answered.Add(top))
+					{
+						top.BeginInvoke(steps[top.GetType().Name], top);
+					}
+				};
+				timer.Start();
+				action();
+			}
+		}
+
+		static T Find<T>(Control parent, string name) where T : Control
+		{
+			return (T)parent.Controls.Find(name, true).Single();
+		}
+
+		static void DoubleClick(TreeView tree, TreeNode node)
+		{
+			typeof(TreeView).GetMethod("OnNodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0) });
+		}
+
+		/// <summary>A left click on the item as Mono's list view gets it from the X server.</summary>
+		static void ClickItem(ListView list, string text)
+		{
+			var items = (Control)typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+			var at = list.Items[text].Bounds.Location + new System.Drawing.Size(2, 2);
+			var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (int message in new[] { 0x201, 0x202 })
+			{
+				wndProc.Invoke(items, new object[] { Message.Create(items.Handle, message, (IntPtr)(message == 0x201 ? 1 : 0), (IntPtr)((at.Y << 16) | at.X)) });
+			}
+		}
+
+		static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
+		{
+			return nodes.Cast<TreeNode>().SelectMany(node => new[] { node }.Concat(AllNodes(node.Nodes)));
+		}
+
+		static IEnumerable<string> Tabs(Control control)
+		{
+			return control.Controls.Cast<Control>().SelectMany(c => (c is TabPage ? new[] { c.Text } : new string[0]).Concat(Tabs(c)));
+		}
+
+		[Test]
+		public void ConversationsOpenByDoubleClickOneAfterAnotherAndInTheNextProject()
+		{
+			string second = Path.Combine(root, "second", "Second.sweet");
+			MakeProject(second, string.Empty);
+			using (var form = new MainForm())
+			{
+				form.Show();
+				foreach (var path in new[] { ScriptPath, second })
+				{
+					form.CloseProject();
+					form.OpenProject(path);
+					var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
+					tree.ExpandAll();
+					foreach (var node in AllNodes(tree.Nodes).Where(n => n.Tag is ConversationModel).ToList())
+					{
+						DoubleClick(tree, node);
+					}
+					CollectionAssert.AreEquivalent(new[] { "Project", "Gate", "Hello", "Market" }, Tabs(form).ToArray());
+				}
+			}
+		}
+
+		[Test, Timeout(60000)]
+		public void ProjectOpensWithSourceControlSet()
+		{
+			var asserts = new List<string>();
+			bool connected = false;
+			EventHandler onConnection = (s, e) => connected = true;
+			var variables = new[] { "P4PORT", "P4ROOT", "P4CLIENT" };
+			var old = variables.Select(Environment.GetEnvironmentVariable).ToArray();
+			Environment.SetEnvironmentVariable("P4PORT", "127.0.0.1:1666");
+			Environment.SetEnvironmentVariable("P4ROOT", Path.Combine(root, "depot"));
+			Environment.SetEnvironmentVariable("P4CLIENT", "sweettest");
+			G2Debug.SetAssertAction(message => { lock (asserts) asserts.Add(message); });
+			// The project trees of earlier tests' windows are subscribed still; only this window's
+			// is to fetch from the depot (its fetches end with CloseProject).
+			typeof(FileManager).GetField("ConnectionStatusChanged", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			FileManager.ConnectionStatusChanged += onConnection;
+			try
+			{
+				using (var form = new MainForm())
+				{
+					form.Show();
+					form.OpenProject(ScriptPath);
+					for (int i = 0; i < 200 && !connected; i++)
+					{
+						Application.DoEvents();
+						Thread.Sleep(20);
+					}
+					Application.DoEvents();
+					Assert.IsTrue(FileManager.IsConnected);
+					form.CloseProject();
+				}
+			}
+			finally
+			{
+				FileManager.ConnectionStatusChanged -= onConnection;
+				G2Debug.ResetAssertAction();
+				typeof(FileManager).GetField("p4", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+				for (int i = 0; i < variables.Length; i++)
+				{
+					Environment.SetEnvironmentVariable(variables[i], old[i]);
+				}
+			}
+			CollectionAssert.IsEmpty(asserts);
+		}
+
+		[Test, Timeout(60000)]
+		public void WordExportPerActorGreysTheOtherCharactersAndMarksRecordedLines()
+		{
+			Directory.CreateDirectory(Path.Combine(root, "Sounds", "English", "Intro"));
+			File.WriteAllText(Path.Combine(root, "Sounds", "English", "Intro", "Hello_BOB_001.wav"), "RIFF");
+			string document = Path.Combine(root, "ann.doc");
+			using (var form = new MainForm())
+			{
+				form.Show();
+				form.OpenProject(ScriptPath);
+				Answering(() => Click(form, "&Tools", "Export to &Word per Actor..."), new Dictionary<string, Action<Form>>
+				{
+					{ "WordExportPerActor", window =>
+						{
+							var actors = window.Controls.OfType<ListView>().Single();
+							actors.Items["Ann"].Selected = true;
+							window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+						} },
+					{ "ExportWindow", window =>
+						{
+							var tree = Find<TreeView>(window, "ExportTreeView");
+							foreach (var node in AllNodes(tree.Nodes).Where(n => n.Tag is ConversationModel))
+							{
+								node.Checked = node.Text == "Hello";
+							}
+							Find<CheckBox>(window, "highlightRecordedLinesCheckBox").Checked = true;
+							Find<Button>(window, "ExportSelectionButton").PerformClick();
+						} },
+					{ "DialogForm", window =>
+						{
+							window.ActiveControl.Text = document;
+							((Button)window.AcceptButton).PerformClick();
+						} },
+				});
+			}
+			string rtf = File.ReadAllText(document);
+			StringAssert.Contains("\\b\\cf0\\chcbpat0 BOB}", rtf);
+			StringAssert.Contains("\\cf0\\chcbpat1 Hello there}", rtf);
+			StringAssert.Contains("\\cf2\\chcbpat0 EVE}", rtf);
+			StringAssert.Contains("\\cf2\\chcbpat0 Good morning}", rtf);
+			StringAssert.Contains("{\\colortbl ;\\red0\\green255\\blue0;\\red128\\green128\\blue128;}", rtf);
+			StringAssert.DoesNotContain(" }", rtf, "no empty paragraph for the empty last line");
+		}
+
+		[Test, Timeout(60000)]
+		public void ActorDatabaseButtonsGiveACharacterToANewActor()
+		{
+			bool renameEnabled = false;
+			using (var form = new MainForm())
+			{
+				form.Show();
+				form.OpenProject(ScriptPath);
+				Answering(() => Click(form, "&Tools", "&Actor Database..."), new Dictionary<string, Action<Form>>
+				{
+					{ "ActorDBWindow", window =>
+						{
+							Find<Button>(window, "addButton").PerformClick();
+							ClickItem(Find<ListView>(window, "ActorListView"), "Kim");
+							renameEnabled = Find<Button>(window, "renameButton").Enabled;
+							ClickItem(Find<ListView>(window, "UnassignedCharactersListView"), "EVE");
+							Find<Button>(window, "AddCharacterMappingbutton").PerformClick();
+							Find<Button>(window, "buttonOK").PerformClick();
+						} },
+					{ "ActorNameWindow", window =>
+						{
+							Find<TextBox>(window, "nameTextBox").Text = "Kim";
+							Find<Button>(window, "buttonOK").PerformClick();
+						} },
+				});
+				form.SaveScriptAsync().Wait();
+			}
+			Assert.IsTrue(renameEnabled, "Rename is offered for the clicked actor");
+			Assert.AreEqual("Kim", new ScriptModel(ScriptPath, new ErrorList()).FindActorForCharacter("EVE").Name);
+		}
+	}
+}
