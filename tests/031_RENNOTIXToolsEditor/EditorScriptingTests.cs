@@ -56,6 +56,51 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// Tools > Sound Services > Start, then Stop Recording Output with the engine stand-in: the
+		/// engine writes the recording into the project's assembly:/Sound folder, the editor shows
+		/// that folder through xdg-open (a recording one stands first on PATH here) and runs on.
+		/// </summary>
+		[Test]
+		public void StopRecordingOutputShowsTheRecordingsFolderAndTheEditorRunsOn()
+		{
+			string sound = Path.Combine(TestContext.CurrentContext.TestDirectory, "example-project", "assembly", "Sound");
+			string folder = Path.Combine(Path.GetTempPath(), "editor-test-" + Guid.NewGuid().ToString("N"));
+			string opener = Path.Combine(folder, "xdg-open");
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(opener, "#!/bin/sh\nprintf '%s' \"$1\" > \"$0.path\"\n");
+			Process.Start("chmod", "+x " + opener).WaitForExit();
+			string path = Environment.GetEnvironmentVariable("PATH");
+			try
+			{
+				Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+				string output = RunLua(
+					"luanet.load_assembly('RENNOTIX.Tools.G2Utility')\n" +
+					"luanet.load_assembly('RENNOTIX.Tools.ActionSystem')\n" +
+					"local actions = luanet.import_type('RENNOTIX.Tools.G2Utility.Singleton`1[[RENNOTIX.Tools.ActionSystem.ActionManager, RENNOTIX.Tools.ActionSystem]]').Instance\n" +
+					"for i = 1, 300 do\n" +
+					"  local ok, connected = pcall(IsEngineConnected)\n" +
+					"  if ok and connected then break end\n" +
+					"  Wait(100)\n" +
+					"end\n" +
+					"actions:ClickAction('SoundServices.StartRecordingOutput')\n" +
+					"Wait(1000)\n" +
+					"actions:ClickAction('SoundServices.StopRecordingOutput')\n" +
+					"Wait(2000)\n" +
+					"TraceWriteLine('editor runs on')", true);
+				StringAssert.Contains("editor runs on", output);
+				Assert.AreEqual(sound, Path.GetFullPath(File.ReadAllText(opener + ".path")));
+				Assert.AreEqual(1, Directory.GetFiles(sound, "Recorded-Sound-*.wav").Length);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+				Directory.Delete(folder, true);
+				if (Directory.Exists(sound))
+					Directory.Delete(sound, true);
+			}
+		}
+
+		/// <summary>
 		/// Runs the editor on bin with the script given by "-run" and PROCESSOR_ARCHITECTURE=x86,
 		/// and returns its console output once the script has ended (it prints "script done").
 		/// </summary>

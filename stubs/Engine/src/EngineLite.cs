@@ -13,15 +13,18 @@
 // "GetObjectToWorldMatrices" from them, answers
 // "SceneSynchronized" with "SceneSynchronizedComplete" and ends on "Quit". It answers
 // "GetDebugVariables" and "GetEventHistory" empty and "GetMainActiveCameraObjectToWorldMatrix" with
-// the identity, and writes the other calls the editor makes at connect and from its Engine and
-// Tools menus to the console (EditorCommands). Scopes are not kept apart; every other editor call
-// is left unregistered (141 traces it and drops it).
+// the identity, records its (silent) sound output from "StartSoundRecording" to the WAV file it
+// names until "StopSoundRecording", and writes the other calls the editor makes at connect and
+// from its Engine and Tools menus to the console (EditorCommands). Scopes are not kept apart;
+// every other editor call is left unregistered (141 traces it and drops it).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using RENNOTIX.Tools.Connection;
@@ -43,6 +46,8 @@ namespace EngineStandIn
         bool updating = true;
         bool quit;
         double playSpeed = 1.0;
+        string soundRecordingPath;
+        DateTime soundRecordingStarted;
 
         /// <summary>
         /// Serves the tool listening on the port until the connection drops or the parent ends.
@@ -120,6 +125,8 @@ namespace EngineStandIn
             manager.RegisterFunction("GetDebugVariables", new Func<List<string>>(() => new List<string>()), "", policy);
             manager.RegisterFunction("GetEventHistory", new Func<int, int, string>((start, range) => "{\"events\":[],\"count\":" + start + "}"), "", policy);
             manager.RegisterFunction("GetMainActiveCameraObjectToWorldMatrix", new Func<Matrix43>(() => Matrix43.Identity), "", policy);
+            manager.RegisterFunction("StartSoundRecording", new GenericDelegates.VoidFunc<string>(path => { soundRecordingPath = path; soundRecordingStarted = DateTime.Now; }), "", policy);
+            manager.RegisterFunction("StopSoundRecording", new GenericDelegates.VoidFunc(StopSoundRecording), "", policy);
             foreach (string name in EditorCommands)
                 manager.RegisterDirectHandler(name, call => { Log(call.FunctionName); call.DispatchResult(null); }, policy);
             manager.RegisterFunction("SceneSynchronized", new GenericDelegates.VoidFunc<ResourceID>(scene => RemoteCallManager.Instance.CallNoReturn(connection, "SceneSynchronizedComplete")), "", policy);
@@ -152,6 +159,35 @@ namespace EngineStandIn
             "SceneResourceID SelectionLocked SourceSnapTypes TargetSnapTypes TransformationMode UseAxisConstraintsForSnapping " +
             "XAxisEnabled YAxisEnabled ZAxisEnabled ZoomToPivotDistance").Split(' ').Select(property => "OnRemotePropertyChanged_" + property))
             .ToArray();
+
+        /// <summary>
+        /// Writes the sound output since StartSoundRecording: this engine plays nothing, so the
+        /// file holds that long a silence (16-bit stereo PCM at 48 kHz).
+        /// </summary>
+        void StopSoundRecording()
+        {
+            if (soundRecordingPath == null)
+                return;
+            int bytes = (int)(DateTime.Now - soundRecordingStarted).TotalSeconds * 48000 * 4;
+            Directory.CreateDirectory(Path.GetDirectoryName(soundRecordingPath));
+            using (var writer = new BinaryWriter(File.Create(soundRecordingPath)))
+            {
+                writer.Write(Encoding.ASCII.GetBytes("RIFF"));
+                writer.Write(36 + bytes);
+                writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                writer.Write(16);
+                writer.Write((short)1);
+                writer.Write((short)2);
+                writer.Write(48000);
+                writer.Write(48000 * 4);
+                writer.Write((short)4);
+                writer.Write((short)16);
+                writer.Write(Encoding.ASCII.GetBytes("data"));
+                writer.Write(bytes);
+                writer.Write(new byte[bytes]);
+            }
+            soundRecordingPath = null;
+        }
 
         void CreateEntities(List<ulong> scopePath, List<ResourceID> types, List<ulong> ids, List<string> names, List<ulong> parents)
         {

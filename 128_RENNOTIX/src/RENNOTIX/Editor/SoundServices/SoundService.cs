@@ -20,6 +20,7 @@ using RENNOTIX.Tools.Selection;
 using RENNOTIX.Tools.Services;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.UserDialog;
+using RENNOTIX.ToolsBase.BugDatabase;
 using RENNOTIX.ToolsBase.Docking;
 using RENNOTIX.ToolsBase.Model.PluginServices;
 using RENNOTIX.ToolsBase.Model.PropertyGrid;
@@ -410,9 +411,15 @@ namespace RENNOTIX.Editor.SoundServices
             engineService.StopSoundRecording();
 
             // recordFileName stays null until a recording has been started, so Explorer is not
-            // opened before the first recording.
+            // opened before the first recording. Explorer is Windows' own: elsewhere the
+            // recording's folder opens the way a bug's page does.
             if (!string.IsNullOrEmpty(recordFileName))
-                System.Diagnostics.Process.Start("explorer.exe", string.Format("/select,{0}", recordFileName));
+            {
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    ConnectionHtml.LaunchUrl(Path.GetDirectoryName(recordFileName));
+                else
+                    System.Diagnostics.Process.Start("explorer.exe", string.Format("/select,{0}", recordFileName));
+            }
         }
         #endregion
 
