@@ -349,7 +349,9 @@ namespace RENNOTIX.Tools.Editor
         {
             using (Operation op = Operation.Start("Shutting down the editor"))
             {
-                if (disposing)
+                // Mono's Application.Exit closes the form, which disposes it, and then disposes it
+                // again: the second time finds the services shut down and the members let go.
+                if (disposing && !IsDisposed)
                 {
                     DisposableUtil.DisposeAndNull(ref statusBarHelp);
 

@@ -28,7 +28,7 @@ namespace Tests.Editor
 		[Test]
 		public void EditorStartsUpToInitializationDone()
 		{
-			RunEditorUntil("", null, "Initialization done.");
+			RunEditorUntil("", null, null, "Initialization done.");
 		}
 
 		/// <summary>
@@ -45,7 +45,7 @@ namespace Tests.Editor
 				"<root><usersettings><settings><settingsnode name=\"FavoriteEntities\"><string>Recently Used;Favorites,modules:/gone.moduleinfo?ZGoneEntity.class;</string></settingsnode></settings><projects /></usersettings></root>");
 			try
 			{
-				RunEditorUntil("-exit ", config, "Initialization done.", "Reset.");
+				RunEditorUntil("-exit ", config, null, "Initialization done.", "Reset.");
 			}
 			finally
 			{
@@ -82,10 +82,61 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
-		/// Starts the editor (user settings in configHome when given), waits until its trace holds
-		/// the texts in this order, and ends it with the processes it started.
+		/// The editor's resource server goes away (ended here once the editor is up): the editor
+		/// says so and ends, not through its crash handler, once its box and the shader editor's
+		/// unsaved-changes question are answered (a script of the editor closes them as they come).
+		/// Mono's Application.Exit disposes the main window a second time, which the editor's
+		/// Dispose came through only once.
 		/// </summary>
-		static void RunEditorUntil(string arguments, string configHome, params string[] texts)
+		[Test]
+		public void EditorEndsWhenItsResourceServerGoesAway()
+		{
+			string server = Path.Combine(TestContext.CurrentContext.TestDirectory, "resourceserver.exe");
+			string script = Path.Combine(Path.GetTempPath(), "editor-test-" + Guid.NewGuid() + ".lua");
+			File.WriteAllText(script,
+				"luanet.load_assembly('System.Windows.Forms')\n" +
+				"local Application = luanet.import_type('System.Windows.Forms.Application')\n" +
+				"boxCloser = luanet.import_type('System.Windows.Forms.Timer')()\n" +
+				"boxCloser.Interval = 200\n" +
+				"boxCloser.Tick:Add(function()\n" +
+				"  local forms = Application.OpenForms\n" +
+				"  for i = forms.Count - 1, 0, -1 do\n" +
+				"    if forms[i].Modal then forms[i]:Close() end\n" +
+				"  end\n" +
+				"end)\n" +
+				"boxCloser:Start()\n" +
+				"TraceInfo('Test', 'Boxes are closed as they come.')\n");
+			string architecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+			bool ended = false;
+			try
+			{
+				Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "x86");
+				RunEditorUntil("-run \"" + script + "\" ", null, (editor, trace) =>
+				{
+					if (trace.Contains("Boxes are closed as they come.") && !ended)
+						foreach (string pid in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit)))
+							if (CommandLine(pid).Contains(server))
+								ended = Process.Start("kill", pid).WaitForExit(10000);
+					if (trace.Contains("ResourceDatabase was disconnected"))
+					{
+						Assert.IsTrue(editor.WaitForExit(60000), "the editor runs on after its message");
+						Assert.AreEqual(0, editor.ExitCode, "the editor ended through its crash handler");
+					}
+				}, "Boxes are closed as they come.", "ResourceDatabase was disconnected");
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", architecture);
+				File.Delete(script);
+			}
+		}
+
+		/// <summary>
+		/// Starts the editor (user settings in configHome when given), waits until its trace holds
+		/// the texts in this order (handing each poll the editor and the trace so far), and ends it
+		/// with the processes it started.
+		/// </summary>
+		static void RunEditorUntil(string arguments, string configHome, Action<Process, string> poll, params string[] texts)
 		{
 			var received = new StringBuilder();
 			TcpListener listener = new TcpListener(IPAddress.Loopback, TraceSinkPort);
@@ -139,6 +190,8 @@ namespace Tests.Editor
 						foreach (TraceMessage message in viewer.RetrieveMessages())
 							received.AppendLine(message.Body);
 					}
+					if (poll != null)
+						poll(editor, received.ToString());
 					System.Threading.Thread.Sleep(100);
 				}
 				Assert.IsTrue(seen(), string.Join(", ", texts) + " not traced: " + (editor.HasExited ? "the editor exited with " + editor.ExitCode : "none within 150 s"));
@@ -196,6 +249,18 @@ namespace Tests.Editor
 				catch (InvalidOperationException)
 				{
 				}
+			}
+		}
+
+		static string CommandLine(string pid)
+		{
+			try
+			{
+				return File.ReadAllText("/proc/" + pid + "/cmdline");
+			}
+			catch (IOException)
+			{
+				return "";
 			}
 		}
 
