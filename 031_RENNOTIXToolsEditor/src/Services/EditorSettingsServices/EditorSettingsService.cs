@@ -183,7 +183,9 @@ namespace RENNOTIX.Tools.Editor.Services.EditorSettingsServices
                         enabled = enabledNode.InnerText.Equals("1") || enabledNode.InnerText.Equals("true");
                     }
 
-                    if (enabled)
+                    // A plug-in marked <Wpf /> builds WPF windows; where WPF does not run (Mono)
+                    // it is passed over.
+                    if (enabled && (MainForm.WpfAvailable || node.SelectSingleNode("Wpf") == null))
                         pluginNames.Add(pluginName);
 
                 }
