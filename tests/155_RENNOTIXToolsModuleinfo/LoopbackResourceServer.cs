@@ -51,8 +51,9 @@ namespace Tests.ResourceLoading
 				(id, priority, ancestor, monitorID) => new LoadResourceResult(PathOf(id), "", "")), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
 			Manager.RegisterFunction("ConvertResourceIDToFilePath", new GenericDelegates.Func<string, ResourceID>(PathOf), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
 			// A resource server that a program under an earlier test spawned (SpawnIfNeeded, the
-			// build folder's project) may still hold the port: end it first.
-			using (var pkill = System.Diagnostics.Process.Start("pkill", "-f resourceserver.exe"))
+			// build folder's project) may still hold the port: end it first (this build folder's only).
+			string server = ProjectPath.GetExecutableFilePath("resourceserver.exe");
+			using (var pkill = System.Diagnostics.Process.Start("pkill", "-f \"" + server + "\""))
 				pkill.WaitForExit();
 			listener = new ConnectionListener();
 			string error = null;
