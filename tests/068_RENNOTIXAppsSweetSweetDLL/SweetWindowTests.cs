@@ -147,6 +147,31 @@ namespace Tests.Sweet
 		[Test, Timeout(60000)]
 		public void ProjectOpensWithSourceControlSet()
 		{
+			WithSourceControl(form => { });
+		}
+
+		[Test, Timeout(60000)]
+		public void RightClickOnASubmittedConversationOffersNoAddToPerforce()
+		{
+			bool addOffered = true;
+			WithSourceControl(form =>
+			{
+				var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
+				var node = AllNodes(tree.Nodes).Single(n => n.Text == "Hello");
+				var depot = new P4Depot.Session("127.0.0.1:1666", null, "sweettest");
+				Assert.IsFalse(depot.Run("add", ((ConversationModel)node.Tag).FullPath).Failed);
+				Assert.IsFalse(depot.Run("submit", "-d", "Hello").Failed);
+				typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 0, 0) });
+				addOffered = node.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Add to Perforce").Enabled;
+			});
+			Assert.IsFalse(addOffered);
+		}
+
+		/// <summary>Opens the project in a window with the Perforce stand-in set, runs the step on
+		/// it once the connection is made, and closes the project.</summary>
+		void WithSourceControl(Action<MainForm> step)
+		{
 			var asserts = new List<string>();
 			bool connected = false;
 			EventHandler onConnection = (s, e) => connected = true;
@@ -173,6 +198,7 @@ namespace Tests.Sweet
 					}
 					Application.DoEvents();
 					Assert.IsTrue(FileManager.IsConnected);
+					step(form);
 					form.CloseProject();
 				}
 			}

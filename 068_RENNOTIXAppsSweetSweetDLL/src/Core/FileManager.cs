@@ -221,19 +221,20 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 			return opened == null || opened.Count == 0;
 		}
 
-		// fstat of every file below rootPath, keyed by local path, for the *Batch queries.
+		// fstat of every file below rootPath (or of the file rootPath names), keyed by local path
+		// with backslash separators (as FileStatOnFolder keys it), for the *Batch queries.
 		public static Dictionary<string, Dictionary<string, string>> CollectBatchData(string rootPath)
 		{
 			if (!IsConnected)
 			{
 				return new Dictionary<string, Dictionary<string, string>>();
 			}
-			return p4.Files.FileStatOnFolder(Path.Combine(rootPath, "...")) ?? new Dictionary<string, Dictionary<string, string>>();
+			return p4.Files.FileStatOnFolder(File.Exists(rootPath) ? rootPath + "..." : Path.Combine(rootPath, "...")) ?? new Dictionary<string, Dictionary<string, string>>();
 		}
 
 		public static bool FileExistsInPerforceBatch(string path, Dictionary<string, Dictionary<string, string>> batchData)
 		{
-			return IsConnected && p4.Files.FileExistsInPerforceBatch(path, batchData);
+			return IsConnected && p4.Files.FileExistsInPerforceBatch(path.Replace('/', '\\'), batchData);
 		}
 
 		public static bool IsOpenForEditBatch(string path, Dictionary<string, Dictionary<string, string>> batchData)
@@ -268,7 +269,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
 		static Dictionary<string, string> BatchStats(string path, Dictionary<string, Dictionary<string, string>> batchData)
 		{
 			Dictionary<string, string> stats;
-			if (batchData == null || !batchData.TryGetValue(path, out stats))
+			if (batchData == null || !batchData.TryGetValue(path.Replace('/', '\\'), out stats))
 			{
 				return null;
 			}
