@@ -16,6 +16,10 @@ namespace Metrics
         public MetricsEditor()
         {
             InitializeComponent();
+            // The form's BindingContext, otherwise made on its first read, is made before any edit:
+            // Mono's combo-box cell reads it as its drop-down opens, and a context made then rebinds
+            // the grids, which ends that edit and clears the current cell.
+            BindingContext = new BindingContext();
             // The config file must be set before any setting is read, including the reads in
             // LoadMetrics.
             MetricsConfig.Instance.ConfigFile = "Metrics.config";

@@ -163,6 +163,34 @@ namespace Tests.Metrics
 		}
 
 		[Test]
+		public void StatTypeChosenInTheGridsDropDownIsCommittedAndReloaded()
+		{
+			AllowReading(true);
+			using (var editor = new MetricsEditor())
+			{
+				editor.Show();
+				var view = (DataGridView)Get(editor, "StatView");
+				// As a click on a stat's Type cell does: the cell becomes current and its edit begins.
+				view.CurrentCell = view.Rows[2].Cells[1];
+				view.BeginEdit(true);
+				((ComboBox)view.EditingControl).SelectedItem = "int64";
+				view.EndEdit();
+				// As the commit button does for a changed stat, then the reload.
+				const BindingFlags all = BindingFlags.Instance | BindingFlags.NonPublic;
+				object metric = ((IList)Get(editor, "MetricList"))[0];
+				DBConnection.Instance.ConnectionString = MetricsConfig.Instance.GetAppSetting("ConnectionString");
+				DBConnection.Instance.CreateConnection();
+				editor.GetType().GetMethod("ChangeStatInDatabase", all).Invoke(editor, new[] { metric, ((IList)Get(metric, "StatList"))[2] });
+				DBConnection.Instance.CloseConnection();
+				editor.GetType().GetMethod("LoadMetrics", all).Invoke(editor, null);
+
+				object reloaded = ((IList)Get(editor, "MetricList"))[0];
+				Assert.AreEqual("Damage:int64", ((IEnumerable)Get(reloaded, "StatList")).Cast<object>()
+					.Select(s => Get(s, "Name") + ":" + Get(s, "DataType")).Last());
+			}
+		}
+
+		[Test]
 		public void EditorWithoutReadPermissionListsNothing()
 		{
 			AllowReading(false);

@@ -2,7 +2,8 @@
 // reach through System.Data.SqlClient. It speaks enough TDS for SqlClient to log in (SQL or
 // integrated login, every login accepted) and runs the statements on SQLite (Mono.Data.Sqlite): one
 // file <name>.db a database in the data folder, "master" included. It runs IF [NOT] EXISTS (...)
-// guards and sp_rename itself; other T-SQL it cannot run on SQLite comes back as a plain SQL error.
+// guards, sp_rename and ALTER TABLE ... ALTER COLUMN itself; other T-SQL it cannot run on SQLite
+// comes back as a plain SQL error.
 //
 //   mono SqlServer.exe [port=1433] [data folder=SqlServerData beside the exe]
 //
@@ -357,6 +358,7 @@ namespace SqlServerStandIn
 		static readonly Regex rename = new Regex(@"^\s*EXEC(UTE)?\s+(sys\.)?sp_rename\b(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		static readonly Regex namePart = new Regex(@"\[((?:[^\]]|\]\])*)\]|[^.\[\]\s]+");
 		static readonly Regex argument = new Regex(@"@(\w+)\s*=\s*(?:N?'((?:[^']|'')*)'|(@\w+))", RegexOptions.IgnoreCase);
+		static readonly Regex alterColumn = new Regex(@"^\s*ALTER\s+TABLE\s+(\[(?:[^\]]|\]\])*\]|\w+)\s+ALTER\s+COLUMN\s+(\[(?:[^\]]|\]\])*\]|\w+)\s+(.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
 		bool Execute(string sql, Dictionary<string, object> parameters, Reply r, bool inProc)
 		{
@@ -407,6 +409,12 @@ namespace SqlServerStandIn
 						continue;
 					}
 					foreach (var rewrite in rewrites) statement = rewrite.Key.Replace(statement, rewrite.Value);
+					if ((match = alterColumn.Match(statement)).Success)
+					{
+						AlterColumn(match.Groups[1].Value, match.Groups[2].Value, match.Groups[3].Value.Trim());
+						r.Done(doneToken, more, 0xC1, 0);
+						continue;
+					}
 					if (Regex.IsMatch(statement, @"\b(sys|information_schema)\.", RegexOptions.IgnoreCase)) RefreshCatalog();
 					using (var command = new SqliteCommand(statement, db, transaction))
 					{
@@ -489,6 +497,23 @@ namespace SqlServerStandIn
 				command.Parameters.Add(new SqliteParameter("@n", newName));
 				command.ExecuteNonQuery();
 			}
+		}
+
+		// SQLite changes no column's type: the table is made anew, the column with its new definition,
+		// and its rows are copied over; the other columns keep their types and NOT NULL.
+		void AlterColumn(string table, string column, string definition)
+		{
+			Func<string, string> unbracket = name => name.StartsWith("[") ? name.Substring(1, name.Length - 2).Replace("]]", "]") : name;
+			Func<string, string> quote = name => "\"" + name.Replace("\"", "\"\"") + "\"";
+			table = quote(unbracket(table));
+			var columns = new List<string>();
+			using (var c = new SqliteCommand("PRAGMA main.table_info(" + table + ")", db, transaction))
+			using (var reader = c.ExecuteReader())
+				while (reader.Read())
+					columns.Add(quote(reader.GetString(1)) + " " + (reader.GetString(1).Equals(unbracket(column), StringComparison.OrdinalIgnoreCase) ? definition
+						: reader["type"] + (Convert.ToInt64(reader["notnull"]) != 0 ? " NOT NULL" : "")));
+			Run("CREATE TABLE __altered (" + string.Join(", ", columns) + "); INSERT INTO __altered SELECT * FROM " + table
+				+ "; DROP TABLE " + table + "; ALTER TABLE __altered RENAME TO " + table);
 		}
 
 		int ExtendedProperty(string verb, string arguments, Dictionary<string, object> parameters)
