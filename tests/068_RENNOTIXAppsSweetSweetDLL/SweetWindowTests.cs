@@ -168,6 +168,35 @@ namespace Tests.Sweet
 			Assert.IsFalse(addOffered);
 		}
 
+		[Test, Timeout(60000)]
+		public void RefreshPerforceStatusTellsSubmittedOpenedAndLocalConversationsApart()
+		{
+			var keys = new Dictionary<string, string>();
+			WithSourceControl(form =>
+			{
+				var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
+				var nodes = AllNodes(tree.Nodes).Where(n => n.Tag is ConversationModel).ToDictionary(n => n.Text);
+				var depot = new P4Depot.Session("127.0.0.1:1666", null, "sweettest");
+				Assert.IsFalse(depot.Run("add", ((ConversationModel)nodes["Hello"].Tag).FullPath, ((ConversationModel)nodes["Gate"].Tag).FullPath).Failed);
+				Assert.IsFalse(depot.Run("submit", "-d", "Hello and Gate").Failed);
+				Assert.IsFalse(depot.Run("edit", ((ConversationModel)nodes["Gate"].Tag).FullPath).Failed);
+				tree.Nodes[0].ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Refresh Perforce Status").PerformClick();
+				for (int i = 0; i < 200 && nodes["Gate"].ImageKey != "OpenForEditFile"; i++)
+				{
+					Application.DoEvents();
+					Thread.Sleep(20);
+				}
+				foreach (var node in nodes.Values)
+				{
+					keys[node.Text] = node.ImageKey;
+				}
+			});
+			Assert.AreEqual("OpenForEditFile", keys["Gate"]);
+			Assert.AreEqual("LocalFile", keys["Market"]);
+			Assert.AreNotEqual("LocalFile", keys["Hello"]);
+			Assert.AreNotEqual("OpenForEditFile", keys["Hello"]);
+		}
+
 		/// <summary>Opens the project in a window with the Perforce stand-in set, runs the step on
 		/// it once the connection is made, and closes the project.</summary>
 		void WithSourceControl(Action<MainForm> step)

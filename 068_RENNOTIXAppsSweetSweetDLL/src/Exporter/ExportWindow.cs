@@ -802,7 +802,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
             int cntAddSeeHowManyToIgnore = 0;
             int cntCheckoutToSeeHowManyToIgnore = 0;
 
-            string rootPath = Path.Combine(mainForm.LoadedScript.RootPath, mainForm.LoadedScript.Name, "conversations");
+            string rootPath = mainForm.LoadedScript.ConversationsFolderPath;
             var batchData = FileManager.CollectBatchData(rootPath);
             // Calling FileManager.FileExistsInPerforce and FileManager.IsOpenForEdit etc... for each file is not efficient at all.
             // As it takes a little time each time.

@@ -26,7 +26,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
       }
 
       cancellationTokenSource = new CancellationTokenSource();
-      scriptPath = script.RootPath + @"\" + script.Name;
+      scriptPath = script.RootDataPath;
     }
 
     public void Shutdown()
