@@ -155,7 +155,8 @@ namespace RENNOTIX.Tools.Resource
 					if( connection != null )
 						connection.Disconnected += OnDisconnected;
 
-					RemoteCallManager.Instance.RegisterFunction( "OnResourceChange", new G2Utility.GenericDelegates.VoidFunc<int, int, ResourceID>( OnResourceChanged ), "", RemoteCallManager.CallThreadPolicy.AnyThread );
+					// Change monitors (the editor's browsers) are called on the main thread of a program that has one.
+					RemoteCallManager.Instance.RegisterFunction( "OnResourceChange", new G2Utility.GenericDelegates.VoidFunc<int, int, ResourceID>( OnResourceChanged ), "", RemoteCallManager.GetMainDispatcher() != null ? RemoteCallManager.CallThreadPolicy.MainThread : RemoteCallManager.CallThreadPolicy.AnyThread );
 					RemoteCallManager.Instance.RegisterFunction( "OnResourceNeedsReload", new G2Utility.GenericDelegates.VoidFunc<int, ResourceID>( OnResourceNeedsReloaded ), "", RemoteCallManager.CallThreadPolicy.AnyThread );
 
 					try

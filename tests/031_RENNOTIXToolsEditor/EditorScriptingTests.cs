@@ -102,21 +102,24 @@ namespace Tests.Editor
 
 		/// <summary>
 		/// Runs the editor on bin with the script given by "-run" and PROCESSOR_ARCHITECTURE=x86,
-		/// and returns its console output once the script has ended (it prints "script done").
+		/// and returns its console output once the script has ended (it prints "script done"); a
+		/// project given runs the editor on it (-ao ProjectPath), with user settings of its own.
 		/// </summary>
-		static string RunLua(string script, bool withEngine)
+		static string RunLua(string script, bool withEngine, string project = null)
 		{
 			string bin = TestContext.CurrentContext.TestDirectory;
 			string file = Path.Combine(Path.GetTempPath(), "editor-test-" + Guid.NewGuid() + ".lua");
 			File.WriteAllText(file, script + "\nTraceWriteLine('script done')\n");
 			var info = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "editor64.exe") + "\" -run \"" + file + "\" -ao NonInteractiveMode 1"
-				+ (withEngine ? "" : " -ao donotlaunchengineexecutable 1"))
+				+ (withEngine ? "" : " -ao donotlaunchengineexecutable 1") + (project == null ? "" : " -ao ProjectPath \"" + project + "\""))
 			{
 				UseShellExecute = false,
 				WorkingDirectory = bin,
 				RedirectStandardOutput = true,
 			};
 			info.EnvironmentVariables["PROCESSOR_ARCHITECTURE"] = "x86";
+			if (project != null)
+				info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(project, "settings");
 			var output = new StringBuilder();
 			Process editor = Process.Start(info);
 			editor.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };

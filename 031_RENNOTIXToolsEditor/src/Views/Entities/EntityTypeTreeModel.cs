@@ -492,7 +492,7 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
 
 			foreach (var queuedChange in changes)
 			{
-				if (queuedChange.Change == RENNOTIX.Tools.Resource.ResourceChange.Modified)
+				if (queuedChange.Change == RENNOTIX.Tools.Resource.ResourceChange.Added)
 				{
 					resourceIDDiff.Add(queuedChange.Resource);
 					replacedResourceIDs.Add(queuedChange.Resource);
@@ -503,7 +503,7 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
 					replacedResourceIDs.Add(queuedChange.Resource);
 				}
 			}
-			// The queue is read in arrival order, so for one ID the last Modified or Removed event
+			// The queue is read in arrival order, so for one ID the last Added or Removed event
 			// decides which diff bucket it ends in.
 			replacedResourceIDs.RemoveRange(resourceIDDiff.Changed);
 		}

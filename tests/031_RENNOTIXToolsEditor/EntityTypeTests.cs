@@ -1,0 +1,48 @@
+using System.IO;
+using NUnit.Framework;
+
+namespace Tests.Editor
+{
+	public partial class EditorTests
+	{
+		const string LoadActions =
+			"luanet.load_assembly('RENNOTIX.Tools.G2Utility')\n" +
+			"luanet.load_assembly('RENNOTIX.Tools.ActionSystem')\n" +
+			"luanet.load_assembly('Aga.Controls')\n" +
+			"luanet.load_assembly('editor64')\n" +
+			"local actions = luanet.import_type('RENNOTIX.Tools.G2Utility.Singleton`1[[RENNOTIX.Tools.ActionSystem.ActionManager, RENNOTIX.Tools.ActionSystem]]').Instance\n";
+
+		/// <summary>
+		/// The Entities browser, once filled, takes the types the resource server's scanner reports
+		/// afterwards (as on the first start of a project, where the scan ends after the browser has
+		/// loaded): a template collection added to the project is listed without a restart.
+		/// </summary>
+		[Test]
+		public void EntitiesBrowserListsTheTypesScannedAfterItLoaded()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				string templates = Path.Combine(project, "assembly", "templates").Replace('\\', '/');
+				string output = RunLua(LoadActions +
+					"local browser = luanet.import_type('RENNOTIX.Tools.Editor.Views.Entities.EntityViewActions')\n" +
+					"local TreePath = luanet.import_type('Aga.Controls.Tree.TreePath')\n" +
+					"local function listed(nodes, path)\n" +
+					"  local e = nodes:GetEnumerator()\n" +
+					"  while e:MoveNext() do if e.Current.TypePath == path or listed(e.Current.Children, path) then return true end end\n" +
+					"  return false\n" +
+					"end\n" +
+					"actions:ClickAction('View.EntitiesBrowser')\n" +
+					"for i = 1, 1200 do if browser.Model ~= nil and listed(browser.Model:GetChildren(TreePath.Empty), 'templates.example.Light') then break end Wait(100) end\n" +
+					"luanet.import_type('System.IO.File').Copy('" + templates + "/example.template', '" + templates + "/more.template')\n" +
+					"for i = 1, 1200 do if listed(browser.Model:GetChildren(TreePath.Empty), 'templates.more.Light') then TraceWriteLine('more listed') break end Wait(100) end\n",
+					false, project);
+				StringAssert.Contains("more listed", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+	}
+}
