@@ -84,9 +84,19 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
             get { return propertyInfo.Category; }
         }
 
+        /// <summary>
+        /// A special property without a data type (the attributes; PropertyInfo keeps an empty ID
+        /// for it) has the type of its value.
+        /// </summary>
         public Type PropertyType
         {
-            get { return propertyInfo.DataTypeID == null ? null : TypeInfoManager.GetType(propertyInfo.DataTypeID); }
+            get
+            {
+                if (!propertyInfo.DataTypeID.IsEmpty)
+                    return TypeInfoManager.GetType(propertyInfo.DataTypeID);
+                object value = Get();
+                return value == null ? null : value.GetType();
+            }
         }
 
         public virtual IPropertyEditorFactory PreferredFactory
