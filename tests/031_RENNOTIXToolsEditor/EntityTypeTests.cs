@@ -13,6 +13,34 @@ namespace Tests.Editor
 			"local actions = luanet.import_type('RENNOTIX.Tools.G2Utility.Singleton`1[[RENNOTIX.Tools.ActionSystem.ActionManager, RENNOTIX.Tools.ActionSystem]]').Instance\n";
 
 		/// <summary>
+		/// Two actors of the example project's Character class placed from its template ("Insert in
+		/// Scene") carry the class's CATEGORY from the module info, so Tools > Contract Target ID
+		/// Resolver (092) lists them.
+		/// </summary>
+		[Test]
+		public void ContractTargetIDResolverListsPlacedActors()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				string output = RunLua(LoadActions +
+					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+					"local EntityActions = luanet.import_type('RENNOTIX.Tools.Editor.EntityActions')\n" +
+					"for i = 1, 2 do EntityActions.CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true) end\n" +
+					"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
+					"Wait(1000)\n" +
+					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+					"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n",
+					false, project);
+				StringAssert.Contains("actors listed: 2", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+
+		/// <summary>
 		/// The Entities browser, once filled, takes the types the resource server's scanner reports
 		/// afterwards (as on the first start of a project, where the scan ends after the browser has
 		/// loaded): a template collection added to the project is listed without a restart.

@@ -85,8 +85,19 @@ namespace Xceed.DockingWindows
                 return;
             }
 
-            ToolWindowVisible = true;
+            // A window entering the layout is selected before it hears of it, so that its view,
+            // which refreshes on the change only while it is visible, sees itself visible.
+            bool entering = !toolWindowVisible;
+            if (entering)
+            {
+                toolWindowVisible = true;
+                DockLayoutManager.UpdateLayout();
+            }
             DockLayoutManager.Group.SelectedToolWindow = this;
+            if (entering)
+            {
+                OnToolWindowVisibleChanged();
+            }
             DockLayoutManager.SetActiveToolWindow(this);
             Focus();
         }
