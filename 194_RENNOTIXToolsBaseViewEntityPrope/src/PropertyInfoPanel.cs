@@ -25,7 +25,8 @@ namespace RENNOTIX.ToolsBase.View.EntityPropertyGrid
 				return;
 			}
 			var info = property.PropertyInfo;
-			label.Text = string.Format("{0} ({1} : {2})\n{3}", property.DisplayName, info.Name, TypeInfoManager.GetTypeName(info.DataTypeID), info.HelpText);
+			// The (Attributes) row has no data type to name.
+			label.Text = string.Format("{0} ({1} : {2})\n{3}", property.DisplayName, info.Name, info.DataTypeID.IsEmpty ? "" : TypeInfoManager.GetTypeName(info.DataTypeID), info.HelpText);
 		}
 	}
 }

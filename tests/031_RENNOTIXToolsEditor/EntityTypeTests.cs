@@ -41,6 +41,41 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// View > Properties View on an entity placed from a template: the (Attributes) row, which
+		/// has no data type, shows the entity's attributes in its editor, and selecting the row
+		/// (its info panel names the row's type) leaves the editor running.
+		/// </summary>
+		[Test]
+		public void PropertiesViewShowsTheAttributesOfAPlacedEntity()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				string output = RunLua(LoadActions +
+					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+					"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/light.entitytemplate'), nil, true)\n" +
+					"SelectedEntities()[0].EntityData.AttributeOverrides:Add('Tag', '2')\n" +
+					"actions:ClickAction('View.EntityPropertyEditor')\n" +
+					"Wait(1000)\n" +
+					"local function find(control, test)\n" +
+					"  if test(control) then return control end\n" +
+					"  local e = control.Controls:GetEnumerator()\n" +
+					"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
+					"end\n" +
+					"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+					"find(form, function(c) return c:GetType().Name == 'EntityPropertyGridControl' end):SelectProperty('(Attributes)')\n" +
+					"Wait(500)\n" +
+					"TraceWriteLine('attributes shown: ' .. tostring(find(form, function(c) return c.Text == 'Tag(2)' end) ~= nil))\n",
+					false, project);
+				StringAssert.Contains("attributes shown: true", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+
+		/// <summary>
 		/// The Entities browser, once filled, takes the types the resource server's scanner reports
 		/// afterwards (as on the first start of a project, where the scan ends after the browser has
 		/// loaded): a template collection added to the project is listed without a restart.

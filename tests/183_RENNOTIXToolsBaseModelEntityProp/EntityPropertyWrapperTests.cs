@@ -8,8 +8,6 @@ using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Workspace;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.ToolsBase.Model.EntityPropertyGrid;
-using RENNOTIX.ToolsBase.Model.PropertyGrid;
-using RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors;
 using Tests.EditorModel;
 
 namespace Tests.EntityPropertyGrid
@@ -61,28 +59,6 @@ namespace Tests.EntityPropertyGrid
 				CommandManager.Undo();
 				Assert.AreEqual("A", a.Name);
 				Assert.AreEqual("B", b.Name);
-			}
-		}
-
-		/// <summary>
-		/// The (Attributes) row has no data type; its editor, the one the grid takes from the row,
-		/// shows the entity's attributes instead of "TypeInfo not found!!!".
-		/// </summary>
-		[Test, Timeout(60000)]
-		public void AttributesRowShowsTheAttributesInItsEditor()
-		{
-			CommonEntityPropertyEditorsRegistrar.RegisterCommonEntityPropertyEditors();
-			RENNOTIX.ToolsBase.View.CommonPropertyEditors.EPGFonts.SetBaseFont(System.Drawing.SystemFonts.DefaultFont);
-			Entity lamp = SceneModelTests.AddLamp(Scene.CreateScene(), "Lamp");
-			lamp.EntityData.AttributeOverrides.Add("CATEGORY", "Character");
-
-			using (var manager = new EntityPropertyWrapperManager { Frozen = true })
-			{
-				manager.TargetEntities = new[] { lamp };
-				EntityPropertyWrapper attributes = manager[EntityAttributesPropertyWrapper.SpecialWrapperPropertyName];
-				IPropertyEditorControl editor = attributes.PreferredFactory.CreateInlinePropertyEditor();
-				editor.Target = attributes;
-				Assert.AreEqual("CATEGORY(\"Character\")", editor.Control.Text);
 			}
 		}
 
