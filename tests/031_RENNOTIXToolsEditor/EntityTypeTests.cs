@@ -1,0 +1,111 @@
+using System.IO;
+using NUnit.Framework;
+
+namespace Tests.Editor
+{
+	public partial class EditorTests
+	{
+		const string LoadActions =
+			"luanet.load_assembly('RENNOTIX.Tools.G2Utility')\n" +
+			"luanet.load_assembly('RENNOTIX.Tools.ActionSystem')\n" +
+			"luanet.load_assembly('Aga.Controls')\n" +
+			"luanet.load_assembly('editor64')\n" +
+			"local actions = luanet.import_type('RENNOTIX.Tools.G2Utility.Singleton`1[[RENNOTIX.Tools.ActionSystem.ActionManager, RENNOTIX.Tools.ActionSystem]]').Instance\n";
+
+		/// <summary>
+		/// Two actors of the example project's Character class placed from its template ("Insert in
+		/// Scene") carry the class's CATEGORY from the module info, so Tools > Contract Target ID
+		/// Resolver (092) lists them.
+		/// </summary>
+		[Test]
+		public void ContractTargetIDResolverListsPlacedActors()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				string output = RunLua(LoadActions +
+					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+					"local EntityActions = luanet.import_type('RENNOTIX.Tools.Editor.EntityActions')\n" +
+					"for i = 1, 2 do EntityActions.CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true) end\n" +
+					"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
+					"Wait(1000)\n" +
+					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+					"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n",
+					false, project);
+				StringAssert.Contains("actors listed: 2", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+
+		/// <summary>
+		/// View > Properties View on an entity placed from a template: the (Attributes) row, which
+		/// has no data type, shows the entity's attributes in its editor, and selecting the row
+		/// (its info panel names the row's type) leaves the editor running.
+		/// </summary>
+		[Test]
+		public void PropertiesViewShowsTheAttributesOfAPlacedEntity()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				string output = RunLua(LoadActions +
+					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+					"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/light.entitytemplate'), nil, true)\n" +
+					"SelectedEntities()[0].EntityData.AttributeOverrides:Add('Tag', '2')\n" +
+					"actions:ClickAction('View.EntityPropertyEditor')\n" +
+					"Wait(1000)\n" +
+					"local function find(control, test)\n" +
+					"  if test(control) then return control end\n" +
+					"  local e = control.Controls:GetEnumerator()\n" +
+					"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
+					"end\n" +
+					"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+					"find(form, function(c) return c:GetType().Name == 'EntityPropertyGridControl' end):SelectProperty('(Attributes)')\n" +
+					"Wait(500)\n" +
+					"TraceWriteLine('attributes shown: ' .. tostring(find(form, function(c) return c.Text == 'Tag(2)' end) ~= nil))\n",
+					false, project);
+				StringAssert.Contains("attributes shown: true", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+
+		/// <summary>
+		/// The Entities browser, once filled, takes the types the resource server's scanner reports
+		/// afterwards (as on the first start of a project, where the scan ends after the browser has
+		/// loaded): a template collection added to the project is listed without a restart.
+		/// </summary>
+		[Test]
+		public void EntitiesBrowserListsTheTypesScannedAfterItLoaded()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				string templates = Path.Combine(project, "assembly", "templates").Replace('\\', '/');
+				string output = RunLua(LoadActions +
+					"local browser = luanet.import_type('RENNOTIX.Tools.Editor.Views.Entities.EntityViewActions')\n" +
+					"local TreePath = luanet.import_type('Aga.Controls.Tree.TreePath')\n" +
+					"local function listed(nodes, path)\n" +
+					"  local e = nodes:GetEnumerator()\n" +
+					"  while e:MoveNext() do if e.Current.TypePath == path or listed(e.Current.Children, path) then return true end end\n" +
+					"  return false\n" +
+					"end\n" +
+					"actions:ClickAction('View.EntitiesBrowser')\n" +
+					"for i = 1, 1200 do if browser.Model ~= nil and listed(browser.Model:GetChildren(TreePath.Empty), 'templates.example.Light') then break end Wait(100) end\n" +
+					"luanet.import_type('System.IO.File').Copy('" + templates + "/example.template', '" + templates + "/more.template')\n" +
+					"for i = 1, 1200 do if listed(browser.Model:GetChildren(TreePath.Empty), 'templates.more.Light') then TraceWriteLine('more listed') break end Wait(100) end\n",
+					false, project);
+				StringAssert.Contains("more listed", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+	}
+}
