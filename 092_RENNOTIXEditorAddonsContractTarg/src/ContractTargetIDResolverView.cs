@@ -311,11 +311,15 @@ namespace RENNOTIX.Editor.Addons.ContractTargetIDResolver
 
 			Entity entity = EntityFromRowIndex(e.RowIndex);
 			// Column 1 is the actor name column. Writing it back triggers a property change, and
-			// the grid is rebuilt from the entities afterwards.
+			// the grid is rebuilt from the entities afterwards, once the grid has finished the edit
+			// that raised this event: rebuilding inside it ends the same edit again under Mono.
 			var value = ActorTargets.Rows[e.RowIndex].Cells[1].Value;
 
-			CoreEntityCommands.SetProperty(entity, ACTOR_NAME_PROPERTY_NAME, value);
-			RefreshActors();
+			BeginInvoke((Action)(() =>
+			{
+				CoreEntityCommands.SetProperty(entity, ACTOR_NAME_PROPERTY_NAME, value);
+				RefreshActors();
+			}));
 		}
 
 		private void ConflictToolStripStatusLabel_Click(object sender, EventArgs e)

@@ -41,6 +41,39 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// An actor name typed into the Contract Target ID Resolver's grid and committed by moving
+		/// to another cell is written to the actor, and the grid is rebuilt from it (rebuilt while the
+		/// grid was still ending the edit, Mono ended the same edit again and again until the editor
+		/// died).
+		/// </summary>
+		[Test]
+		public void ContractTargetIDResolverTakesAnActorNameTypedIntoItsGrid()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				string output = RunLua(LoadActions +
+					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+					"for i = 1, 2 do luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true) end\n" +
+					"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
+					"Wait(1000)\n" +
+					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+					"grid.CurrentCell = grid.Rows[0].Cells[1]\n" +
+					"grid:BeginEdit(true)\n" +
+					"grid.EditingControl.Text = 'Guard'\n" +
+					"grid.CurrentCell = grid.Rows[1].Cells[1]\n" +
+					"Wait(1000)\n" +
+					"TraceWriteLine('actor named: ' .. tostring(grid.Rows[0].Cells[1].Value))\n",
+					false, project);
+				StringAssert.Contains("actor named: Guard", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+
+		/// <summary>
 		/// View > Properties View on an entity placed from a template: the (Attributes) row, which
 		/// has no data type, shows the entity's attributes in its editor, and selecting the row
 		/// (its info panel names the row's type) leaves the editor running.
