@@ -506,8 +506,9 @@ namespace Metrics
                     // checked first, so it is still created.
                     stat.Changed = true;
 
-                    UpdateStatView(mMetric.Name);
-                    UpdateMetricsView();
+                    // The rows are rebuilt once the grid has moved on: under Mono this handler runs
+                    // while Tab or an arrow key moves the current cell, which needs the rows as they are.
+                    BeginInvoke((MethodInvoker)delegate { UpdateStatView(mMetric.Name); UpdateMetricsView(); });
                     break;
                 }
             }

@@ -1,10 +1,13 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
+using System.Threading;
 using System.Windows.Forms;
 using Metrics;
 using NUnit.Framework;
@@ -187,6 +190,40 @@ namespace Tests.Metrics
 				object reloaded = ((IList)Get(editor, "MetricList"))[0];
 				Assert.AreEqual("Damage:int64", ((IEnumerable)Get(reloaded, "StatList")).Cast<object>()
 					.Select(s => Get(s, "Name") + ":" + Get(s, "DataType")).Last());
+			}
+		}
+
+		[Test]
+		public void StatTypeChosenInTheGridsDropDownIsKeptWhenTheCellIsLeftWithTab()
+		{
+			AllowReading(true);
+			// Mono hands a grid's error while the window closes to Application.ThreadException, which
+			// without a handler ends the test run.
+			var errors = new List<Exception>();
+			ThreadExceptionEventHandler onError = (s, e) => errors.Add(e.Exception);
+			Application.ThreadException += onError;
+			try
+			{
+				using (var editor = new MetricsEditor())
+				{
+					editor.Show();
+					var view = (DataGridView)Get(editor, "StatView");
+					view.CurrentCell = view.Rows[0].Cells[1];
+					view.BeginEdit(true);
+					((ComboBox)view.EditingControl).SelectedItem = "int64";
+					// Tab in the drop-down, handed on as the window's message loop does.
+					Message tab = Message.Create(view.EditingControl.Handle, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
+					view.EditingControl.PreProcessMessage(ref tab);
+					Application.DoEvents();
+
+					CollectionAssert.IsEmpty(errors);
+					Assert.AreEqual("int64", view.Rows[0].Cells[1].Value);
+					Assert.AreEqual(Color.LightYellow, view.Rows[0].DefaultCellStyle.BackColor);
+				}
+			}
+			finally
+			{
+				Application.ThreadException -= onError;
 			}
 		}
 
