@@ -41,6 +41,36 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// The editor restores a saved layout in which the resolver was the shown tab while its main
+		/// window loads: the resolver is shown again and, told it became visible once the window
+		/// shows, lists the actors placed afterwards.
+		/// </summary>
+		[Test]
+		public void ContractTargetIDResolverRestoredFromTheSavedLayoutListsPlacedActors()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				Directory.CreateDirectory(Path.Combine(project, "settings", "Editor"));
+				File.WriteAllText(Path.Combine(project, "settings", "Editor", "XceedDocking.dockconfig"),
+					"<DockingWindowsLayout><ToolWindows><ToolWindow key=\"DockKey_EngineView\" /><ToolWindow key=\"DockKey_PropertyView\" />" +
+					"<ToolWindow key=\"DockKey_ContractTargetIDResolverView\" selected=\"true\" /></ToolWindows></DockingWindowsLayout>");
+				string output = RunLua(LoadActions +
+					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+					"local EntityActions = luanet.import_type('RENNOTIX.Tools.Editor.EntityActions')\n" +
+					"for i = 1, 2 do EntityActions.CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true) end\n" +
+					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+					"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n",
+					false, project);
+				StringAssert.Contains("actors listed: 2", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+
+		/// <summary>
 		/// View > Properties View on an entity placed from a template: the (Attributes) row, which
 		/// has no data type, shows the entity's attributes in its editor, and selecting the row
 		/// (its info panel names the row's type) leaves the editor running.

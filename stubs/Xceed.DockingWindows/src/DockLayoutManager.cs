@@ -126,12 +126,14 @@ namespace Xceed.DockingWindows
         private List<ToolWindow> order = new List<ToolWindow>();
         private int suspendCount;
         private bool updating;
+        private ToolWindow layoutSelection;
 
         public DockLayoutManager()
         {
             ToolWindows = new ReadOnlyToolWindowCollection(this);
             Group = new ToolWindowGroup(this);
             tabs.SelectedIndexChanged += (sender, e) => OnSelectedTabChanged();
+            tabs.VisibleChanged += (sender, e) => OnTabsVisibleChanged();
         }
 
         public event EventHandler ActiveToolWindowChanged;
@@ -143,6 +145,9 @@ namespace Xceed.DockingWindows
         public ToolWindow ActiveToolWindow { get; private set; }
 
         internal ToolWindowGroup Group { get; private set; }
+
+        /// <summary>Whether the host has been shown: the windows in the layout can be seen from then on.</summary>
+        internal bool HostShown { get; private set; }
 
         internal ToolWindow SelectedToolWindow
         {
@@ -249,15 +254,11 @@ namespace Xceed.DockingWindows
                 }
 
                 order = listed;
+                layoutSelection = selected;
             }
             finally
             {
                 ResumeLayout();
-            }
-
-            if (selected != null)
-            {
-                SelectToolWindow(selected);
             }
         }
 
@@ -301,7 +302,8 @@ namespace Xceed.DockingWindows
                     .Concat(ToolWindows.Except(order))
                     .Where(w => w.ToolWindowVisible)
                     .ToList();
-                var selected = SelectedToolWindow;
+                var selected = layoutSelection ?? SelectedToolWindow;
+                layoutSelection = null;
 
                 foreach (var page in tabs.TabPages.Cast<TabPage>().Where(p => !wanted.Contains((ToolWindow)p.Tag)).ToList())
                 {
@@ -352,6 +354,20 @@ namespace Xceed.DockingWindows
             if (page != null)
             {
                 page.Text = ((ToolWindow)sender).Text;
+            }
+        }
+
+        private void OnTabsVisibleChanged()
+        {
+            if (HostShown || !tabs.Visible)
+            {
+                return;
+            }
+
+            HostShown = true;
+            foreach (var toolWindow in ToolWindows.ToList())
+            {
+                toolWindow.NotifyIfSeen();
             }
         }
 

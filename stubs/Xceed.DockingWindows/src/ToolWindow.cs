@@ -15,6 +15,7 @@ namespace Xceed.DockingWindows
     {
         private bool toolWindowVisible = true;
         private bool clientAreaVisible;
+        private bool enteredUnseen;
 
         public string Key { get; set; }
 
@@ -67,7 +68,7 @@ namespace Xceed.DockingWindows
                     DockLayoutManager.UpdateLayout();
                 }
 
-                OnToolWindowVisibleChanged();
+                NotifyToolWindowVisibleChanged();
             }
         }
 
@@ -96,7 +97,7 @@ namespace Xceed.DockingWindows
             DockLayoutManager.Group.SelectedToolWindow = this;
             if (entering)
             {
-                OnToolWindowVisibleChanged();
+                NotifyToolWindowVisibleChanged();
             }
             DockLayoutManager.SetActiveToolWindow(this);
             Focus();
@@ -111,6 +112,33 @@ namespace Xceed.DockingWindows
 
             clientAreaVisible = value;
             OnToolWindowClientAreaVisibleChanged();
+            NotifyIfSeen();
+        }
+
+        /// <summary>
+        /// Tells the window that it left the layout, or that it entered it once it can be seen: the
+        /// host shown (the editor restores its layout while its main window loads, which Mono shows
+        /// only afterwards) and its tab selected, as the window would be in a layout of its own pane.
+        /// </summary>
+        internal void NotifyToolWindowVisibleChanged()
+        {
+            enteredUnseen = toolWindowVisible && DockLayoutManager != null;
+            if (!enteredUnseen)
+            {
+                OnToolWindowVisibleChanged();
+            }
+
+            NotifyIfSeen();
+        }
+
+        /// <summary>Tells a window that entered the layout unseen, once it can be seen.</summary>
+        internal void NotifyIfSeen()
+        {
+            if (enteredUnseen && clientAreaVisible && DockLayoutManager != null && DockLayoutManager.HostShown)
+            {
+                enteredUnseen = false;
+                OnToolWindowVisibleChanged();
+            }
         }
 
         internal void Close()
