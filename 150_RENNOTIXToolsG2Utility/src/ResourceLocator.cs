@@ -53,6 +53,9 @@ namespace RENNOTIX.Tools.G2Utility
                 }
                 path = path.Substring(p);
                 path = path.Replace('|', ':');
+                // The empty base names the file system's root, which is "/" where that separates folders.
+                if (Path.DirectorySeparatorChar == '/')
+                    path = "/" + path;
             }
             
             

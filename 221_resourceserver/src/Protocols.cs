@@ -30,7 +30,8 @@ namespace resourceserver
 
 		/// <summary>
 		/// The ID of a file under one of the protocols' folders: under desiredProtocol when given,
-		/// else under the protocol with the longest matching folder; null when none holds it.
+		/// else under the protocol with the longest matching folder, the file protocol (the file
+		/// system's root) when no other holds it; null when none holds it.
 		/// </summary>
 		public ResourceID ConvertFilePathToResourceID(string filePath, string desiredProtocol)
 		{
@@ -42,7 +43,7 @@ namespace resourceserver
 				{
 					if (!string.IsNullOrEmpty(desiredProtocol) && !string.Equals(handler.Name, desiredProtocol, StringComparison.OrdinalIgnoreCase))
 						continue;
-					if (handler.BasePath.Length > 0 && fullPath.StartsWith(handler.BasePath, StringComparison.OrdinalIgnoreCase)
+					if (fullPath.StartsWith(handler.BasePath, StringComparison.OrdinalIgnoreCase)
 						&& (best == null || handler.BasePath.Length > best.BasePath.Length))
 						best = handler;
 				}
