@@ -89,8 +89,8 @@ namespace RENNOTIX.Tools.Editor.Workspace
 			string currentFolder = recoveryData.RecoveryPath;
 			// Strips the last path segment, then keeps only the folder name above it. For
 			// base\1234_0\Latest this yields "1234_0", which becomes the zip name prefix.
-			string zipFileTempPath = currentFolder.Substring(0, currentFolder.LastIndexOf('\\'));
-			zipFileTempPath = zipFileTempPath.Substring(zipFileTempPath.LastIndexOf('\\') + 1);
+			string zipFileTempPath = currentFolder.Substring(0, currentFolder.LastIndexOf(Path.DirectorySeparatorChar));
+			zipFileTempPath = zipFileTempPath.Substring(zipFileTempPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 			CompressRecoveryToBackupPathAsync(currentFolder, archivePath, zipFileTempPath);
 			// The parent is the session folder that held "Latest". Deleting it removes the whole
 			// session after its contents were moved to the archive.

@@ -46,5 +46,38 @@ namespace Tests.Editor
 					Directory.Delete(data, true);
 			}
 		}
+
+		/// <summary>
+		/// The editor starts on the recovery folder a crashed editor left (a scene with a placed
+		/// light): it offers to recover it, recovers it (-exit answers the offer with its default,
+		/// Yes), moves the folder to the archive and runs up to the end of its initialization.
+		/// </summary>
+		[Test]
+		public void EditorRecoversWhatACrashedEditorLeftAndArchivesIt()
+		{
+			string data = Path.Combine(Path.GetTempPath(), "editor-test-" + Guid.NewGuid().ToString("N"));
+			string latest = Path.Combine(data, "G2_Recover", "1_0", "Latest");
+			Directory.CreateDirectory(latest);
+			string scene = Path.Combine(latest, "scene.unsaved");
+			File.WriteAllText(scene, "<EntityGraphData><Version>127</Version><Content>"
+				+ "<Entity Name=\"Scene\" Type=\"$Scene\" ID=\"SCENE\" Parent=\"\" />"
+				+ "<Entity Name=\"Light\" Type=\"[assembly:/templates/example.template?/light.entitytemplate].entitytype\" ID=\"0fd7afd1587742939dbeb7cf05272255\" Parent=\"SCENE\" />"
+				+ "</Content></EntityGraphData>");
+			File.WriteAllText(Path.Combine(latest, "recovery.xml"), "<Files MainFile=\"assembly:/scene.unsaved\" FinishedSaving=\"True\">"
+				+ "<File ResourceID=\"assembly:/scene.unsaved\">file:" + scene + "</File></Files>");
+			string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+			try
+			{
+				Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+				RunEditorUntil("-exit ", null, null, "Initialization done.", "Reset.");
+				Assert.IsFalse(Directory.Exists(Path.GetDirectoryName(latest)), "the recovered folder is left");
+				Assert.IsTrue(Directory.Exists(Path.Combine(data, "G2_Recover", "Archive")), "the recovered folder is not archived");
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+				Directory.Delete(data, true);
+			}
+		}
 	}
 }
