@@ -141,12 +141,14 @@ namespace RENNOTIX.Tools.Exchange
 		}
 
 		/// <summary>
-		/// Null for a name that is not known (an engine type the tools have no class for).
+		/// A G2 type name, else a .NET type name (the List`1[[...]] editor type a template class
+		/// instance is named by, ModuleInfo's ClassInfo.Instantiate); null for a name that is not
+		/// known (an engine type the tools have no class for).
 		/// </summary>
 		public Type GetTypeFromName(string typeName)
 		{
 			TypeInfoBase typeInfo = GetTypeInfo(typeName);
-			return typeInfo != null ? typeInfo.Type : null;
+			return typeInfo != null ? typeInfo.Type : Type.GetType(typeName);
 		}
 
 		private void Register(TypeInfoBase typeInfo)

@@ -139,6 +139,39 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// View > Properties View on an entity placed from a template: the (Aspects) row, of the
+		/// array type TArray<ZResourceID> that the type-info packer instantiates from the base
+		/// module's TArray, shows the entity's types instead of "TypeInfo not found!!!".
+		/// </summary>
+		[Test]
+		public void PropertiesViewShowsTheAspectsOfAPlacedEntity()
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				string output = RunLua(LoadActions +
+					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+					"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/light.entitytemplate'), nil, true)\n" +
+					"actions:ClickAction('View.EntityPropertyEditor')\n" +
+					"Wait(1000)\n" +
+					"local aspects = luanet.import_type('RENNOTIX.Tools.G2Utility.AspectUtil').GetAspectsDisplayString(SelectedEntities()[0].TypeResource)\n" +
+					"local function find(control, test)\n" +
+					"  if test(control) then return control end\n" +
+					"  local e = control.Controls:GetEnumerator()\n" +
+					"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
+					"end\n" +
+					"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+					"TraceWriteLine('aspects shown: ' .. tostring(find(form, function(c) return c.Text == aspects and c.Enabled end) ~= nil))\n",
+					false, project);
+				StringAssert.Contains("aspects shown: true", output);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+
+		/// <summary>
 		/// The Entities browser, once filled, takes the types the resource server's scanner reports
 		/// afterwards (as on the first start of a project, where the scan ends after the browser has
 		/// loaded): a template collection added to the project is listed without a restart.

@@ -1,7 +1,10 @@
 // Stand-in for the game's own type-info tools, which are not in the code base: packs
 // "[modules:/<module>.moduleinfo?<type>.class].pc_typeinfo" from the module info, as the
 // XML form DynamicType.LoadTypeInfo reads. An enum becomes an EnumType, a class that the tools' type
-// manager names the builtin type of that name, any other class a StructureType of its properties.
+// manager names the builtin type of that name, any other class a StructureType of its properties. An
+// instance of a template class ("tarray<zresourceid >.class", its parameters the type-info IDs that
+// TypeCollection.GetResourceID derives the target with) is the builtin type of the editor type
+// ClassInfo.Instantiate makes (List<T> of a builtin element), else a VariableSizeArrayType.
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
@@ -20,8 +23,18 @@ namespace GameTypeInfoPacker
 			var types = new ModuleInfoTypeCollection(sourceID.Root);
 			TypeInfo info = types[sourceID];
 			string name = sourceID.RootParameters.Substring(0, sourceID.RootParameters.LastIndexOf('.'));
+			string baseName = TypeCollection.DecomposeTypeName(name, out List<string> parameterNames);
 			DynamicType type;
-			if (info is EnumInfo enumInfo)
+			if (info == null && parameterNames.Count > 0 && types.FindClassInfo(baseName) != null)
+			{
+				var parameters = targetID.Parameters.Select(p => new ResourceID(p.Trim())).ToList();
+				var instance = (ClassInfo)types.FindClassInfo(baseName).Instantiate(parameters, new Set<ResourceID>());
+				if (instance != null)
+					type = new BuiltinType(name, instance.editortype, new[] { types.GetResourceID(baseName) }.Concat(parameters).ToList());
+				else
+					type = new VariableSizeArrayType(name, parameters[0]);
+			}
+			else if (info is EnumInfo enumInfo)
 			{
 				type = new EnumType(enumInfo.name, enumInfo.items.Select(i => i.name).ToList(), enumInfo.items.Select(i => i.value).ToList(),
 					enumInfo.items.Select(i => i.displayname ?? i.name).ToList(), enumInfo.taggedForFullParsing);
