@@ -102,8 +102,12 @@ namespace RENNOTIX.Tools.Repository.Core
         public override String ToString()
         {
             var valueStr = String.Empty;
+            // The value of a set property (a record's Tags_, a set of numbers) is its collection;
+            // its values are written, not the collection's type name.
             if (IsReferringToProperty(this))
-                valueStr = PropertyValue == NIL ? "NIL" : PropertyValue.ToString();
+                valueStr = PropertyValue == NIL ? "NIL"
+                         : PropertyValue is System.Collections.IEnumerable && !(PropertyValue is String) ? String.Join(", ", ((System.Collections.IEnumerable) PropertyValue).Cast<Object>())
+                         : PropertyValue.ToString();
 
             // Fixed column widths line up operations when they are printed as a list; 36
             // characters is the width of a GUID in its default format.

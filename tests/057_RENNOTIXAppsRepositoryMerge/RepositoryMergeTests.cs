@@ -75,6 +75,24 @@ namespace Tests.RepositoryMerge
 		}
 
 		/// <summary>
+		/// The delta of a repository that has a record more lists that record's tags, not the type
+		/// name of the set that holds them.
+		/// </summary>
+		[Test]
+		public void DiffPrintsTheTagsOfAnAddedRecord()
+		{
+			Record record;
+			var repository = StorageTests.CreateRepository(out record);
+			string basePath = Write("BaseRepo", repository);
+			repository.Add(new[] { new Record(repository.FindMasterRecord("Weapon"), "Axe", "melee", "two-handed") });
+			string changedPath = Write("ChangedRepo", repository);
+
+			string output;
+			Assert.AreEqual(1, Run(string.Format("\"{0}\" \"{1}\"", basePath, changedPath), out output), output);
+			Assert.That(output, Does.Match(@"Tags_ +(melee, two-handed|two-handed, melee)"));
+		}
+
+		/// <summary>
 		/// Receives one mail on 127.0.0.1:25 with plain SMTP and gives back what the client sent.
 		/// </summary>
 		private static Task<string> ReceiveOneMail(TcpListener listener)
