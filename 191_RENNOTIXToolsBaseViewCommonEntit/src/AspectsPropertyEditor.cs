@@ -20,10 +20,11 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
         /// Default constructor.
         /// </summary>
         public AspectsPropertyEditor()
-            : base(Editing.Writable, TextualPropertyEditor.Alignment.Left, null, null)
+            : base(Editing.Readonly, TextualPropertyEditor.Alignment.Left, null, null)
         {
             // The text is display only; aspects change through drag and drop or the external
-            // dialog, so ConvertStringToValue is never reached.
+            // dialog, so ConvertStringToValue is never reached. The base class sets the box's
+            // ReadOnly from the editing mode on every update from the target.
             TextBox.ReadOnly = true;
         }
 

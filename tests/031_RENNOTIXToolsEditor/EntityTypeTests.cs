@@ -141,7 +141,8 @@ namespace Tests.Editor
 		/// <summary>
 		/// View > Properties View on an entity placed from a template: the (Aspects) row, of the
 		/// array type TArray<ZResourceID> that the type-info packer instantiates from the base
-		/// module's TArray, shows the entity's types instead of "TypeInfo not found!!!".
+		/// module's TArray, shows the entity's types instead of "TypeInfo not found!!!", and a key
+		/// typed into it (WM_CHAR 'x' to the box) leaves its text and the editor as they were.
 		/// </summary>
 		[Test]
 		public void PropertiesViewShowsTheAspectsOfAPlacedEntity()
@@ -161,7 +162,13 @@ namespace Tests.Editor
 					"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
 					"end\n" +
 					"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
-					"TraceWriteLine('aspects shown: ' .. tostring(find(form, function(c) return c.Text == aspects and c.Enabled end) ~= nil))\n",
+					"local box = find(form, function(c) return c.Text == aspects and c.Enabled end)\n" +
+					"box:Focus()\n" +
+					"luanet.load_assembly('System.Windows.Forms')\n" +
+					"local IntPtr, typed = luanet.import_type('System.IntPtr'), luanet.import_type('System.Array').CreateInstance(luanet.ctype(luanet.import_type('System.Object')), 1)\n" +
+					"typed[0] = luanet.import_type('System.Windows.Forms.Message').Create(box.Handle, 0x0102, IntPtr(120), IntPtr.Zero)\n" +
+					"box:GetType():GetMethod('WndProc', luanet.enum(luanet.import_type('System.Reflection.BindingFlags'), 'NonPublic, Instance')):Invoke(box, typed)\n" +
+					"TraceWriteLine('aspects shown: ' .. tostring(box.Text == aspects))\n",
 					false, project);
 				StringAssert.Contains("aspects shown: true", output);
 			}
