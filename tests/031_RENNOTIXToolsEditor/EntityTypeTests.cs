@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using NUnit.Framework;
 
@@ -12,6 +13,36 @@ namespace Tests.Editor
 			"luanet.load_assembly('editor64')\n" +
 			"local actions = luanet.import_type('RENNOTIX.Tools.G2Utility.Singleton`1[[RENNOTIX.Tools.ActionSystem.ActionManager, RENNOTIX.Tools.ActionSystem]]').Instance\n";
 
+		/// <summary>Places two actors of the example project's Character class from its template.</summary>
+		const string PlaceTwoActors =
+			"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+			"for i = 1, 2 do luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true) end\n";
+
+		/// <summary>find(control, test): the first control under control, itself included, that passes test.</summary>
+		const string FindControl =
+			"local function find(control, test)\n" +
+			"  if test(control) then return control end\n" +
+			"  local e = control.Controls:GetEnumerator()\n" +
+			"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
+			"end\n";
+
+		/// <summary>
+		/// Runs the script, after LoadActions, on a copy of the example project (the script is made
+		/// for the copy's folder, which it may prepare), and deletes the copy.
+		/// </summary>
+		static string RunLuaOnExampleCopy(Func<string, string> scriptFor)
+		{
+			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
+			try
+			{
+				return RunLua(LoadActions + scriptFor(project), false, project);
+			}
+			finally
+			{
+				Directory.Delete(project, true);
+			}
+		}
+
 		/// <summary>
 		/// Two actors of the example project's Character class placed from its template ("Insert in
 		/// Scene") carry the class's CATEGORY from the module info, so Tools > Contract Target ID
@@ -20,24 +51,13 @@ namespace Tests.Editor
 		[Test]
 		public void ContractTargetIDResolverListsPlacedActors()
 		{
-			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
-			try
-			{
-				string output = RunLua(LoadActions +
-					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
-					"local EntityActions = luanet.import_type('RENNOTIX.Tools.Editor.EntityActions')\n" +
-					"for i = 1, 2 do EntityActions.CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true) end\n" +
-					"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
-					"Wait(1000)\n" +
-					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
-					"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n",
-					false, project);
-				StringAssert.Contains("actors listed: 2", output);
-			}
-			finally
-			{
-				Directory.Delete(project, true);
-			}
+			string output = RunLuaOnExampleCopy(project =>
+				PlaceTwoActors +
+				"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
+				"Wait(1000)\n" +
+				"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+				"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n");
+			StringAssert.Contains("actors listed: 2", output);
 		}
 
 		/// <summary>
@@ -49,28 +69,18 @@ namespace Tests.Editor
 		[Test]
 		public void ContractTargetIDResolverTakesAnActorNameTypedIntoItsGrid()
 		{
-			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
-			try
-			{
-				string output = RunLua(LoadActions +
-					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
-					"for i = 1, 2 do luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true) end\n" +
-					"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
-					"Wait(1000)\n" +
-					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
-					"grid.CurrentCell = grid.Rows[0].Cells[1]\n" +
-					"grid:BeginEdit(true)\n" +
-					"grid.EditingControl.Text = 'Guard'\n" +
-					"grid.CurrentCell = grid.Rows[1].Cells[1]\n" +
-					"Wait(1000)\n" +
-					"TraceWriteLine('actor named: ' .. tostring(grid.Rows[0].Cells[1].Value))\n",
-					false, project);
-				StringAssert.Contains("actor named: Guard", output);
-			}
-			finally
-			{
-				Directory.Delete(project, true);
-			}
+			string output = RunLuaOnExampleCopy(project =>
+				PlaceTwoActors +
+				"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
+				"Wait(1000)\n" +
+				"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+				"grid.CurrentCell = grid.Rows[0].Cells[1]\n" +
+				"grid:BeginEdit(true)\n" +
+				"grid.EditingControl.Text = 'Guard'\n" +
+				"grid.CurrentCell = grid.Rows[1].Cells[1]\n" +
+				"Wait(1000)\n" +
+				"TraceWriteLine('actor named: ' .. tostring(grid.Rows[0].Cells[1].Value))\n");
+			StringAssert.Contains("actor named: Guard", output);
 		}
 
 		/// <summary>
@@ -81,26 +91,18 @@ namespace Tests.Editor
 		[Test]
 		public void ContractTargetIDResolverRestoredFromTheSavedLayoutListsPlacedActors()
 		{
-			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
-			try
+			string output = RunLuaOnExampleCopy(project =>
 			{
 				Directory.CreateDirectory(Path.Combine(project, "settings", "Editor"));
 				File.WriteAllText(Path.Combine(project, "settings", "Editor", "XceedDocking.dockconfig"),
 					"<DockingWindowsLayout><ToolWindows><ToolWindow key=\"DockKey_EngineView\" /><ToolWindow key=\"DockKey_PropertyView\" />" +
 					"<ToolWindow key=\"DockKey_ContractTargetIDResolverView\" selected=\"true\" /></ToolWindows></DockingWindowsLayout>");
-				string output = RunLua(LoadActions +
-					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
-					"local EntityActions = luanet.import_type('RENNOTIX.Tools.Editor.EntityActions')\n" +
-					"for i = 1, 2 do EntityActions.CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true) end\n" +
+				return
+					PlaceTwoActors +
 					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
-					"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n",
-					false, project);
-				StringAssert.Contains("actors listed: 2", output);
-			}
-			finally
-			{
-				Directory.Delete(project, true);
-			}
+					"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n";
+			});
+			StringAssert.Contains("actors listed: 2", output);
 		}
 
 		/// <summary>
@@ -111,31 +113,18 @@ namespace Tests.Editor
 		[Test]
 		public void PropertiesViewShowsTheAttributesOfAPlacedEntity()
 		{
-			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
-			try
-			{
-				string output = RunLua(LoadActions +
-					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
-					"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/light.entitytemplate'), nil, true)\n" +
-					"SelectedEntities()[0].EntityData.AttributeOverrides:Add('Tag', '2')\n" +
-					"actions:ClickAction('View.EntityPropertyEditor')\n" +
-					"Wait(1000)\n" +
-					"local function find(control, test)\n" +
-					"  if test(control) then return control end\n" +
-					"  local e = control.Controls:GetEnumerator()\n" +
-					"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
-					"end\n" +
-					"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
-					"find(form, function(c) return c:GetType().Name == 'EntityPropertyGridControl' end):SelectProperty('(Attributes)')\n" +
-					"Wait(500)\n" +
-					"TraceWriteLine('attributes shown: ' .. tostring(find(form, function(c) return c.Text == 'Tag(2)' end) ~= nil))\n",
-					false, project);
-				StringAssert.Contains("attributes shown: true", output);
-			}
-			finally
-			{
-				Directory.Delete(project, true);
-			}
+			string output = RunLuaOnExampleCopy(project =>
+				"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+				"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/light.entitytemplate'), nil, true)\n" +
+				"SelectedEntities()[0].EntityData.AttributeOverrides:Add('Tag', '2')\n" +
+				"actions:ClickAction('View.EntityPropertyEditor')\n" +
+				"Wait(1000)\n" +
+				FindControl +
+				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+				"find(form, function(c) return c:GetType().Name == 'EntityPropertyGridControl' end):SelectProperty('(Attributes)')\n" +
+				"Wait(500)\n" +
+				"TraceWriteLine('attributes shown: ' .. tostring(find(form, function(c) return c.Text == 'Tag(2)' end) ~= nil))\n");
+			StringAssert.Contains("attributes shown: true", output);
 		}
 
 		/// <summary>
@@ -147,35 +136,22 @@ namespace Tests.Editor
 		[Test]
 		public void PropertiesViewShowsTheAspectsOfAPlacedEntity()
 		{
-			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
-			try
-			{
-				string output = RunLua(LoadActions +
-					"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
-					"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/light.entitytemplate'), nil, true)\n" +
-					"actions:ClickAction('View.EntityPropertyEditor')\n" +
-					"Wait(1000)\n" +
-					"local aspects = luanet.import_type('RENNOTIX.Tools.G2Utility.AspectUtil').GetAspectsDisplayString(SelectedEntities()[0].TypeResource)\n" +
-					"local function find(control, test)\n" +
-					"  if test(control) then return control end\n" +
-					"  local e = control.Controls:GetEnumerator()\n" +
-					"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
-					"end\n" +
-					"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
-					"local box = find(form, function(c) return c.Text == aspects and c.Enabled end)\n" +
-					"box:Focus()\n" +
-					"luanet.load_assembly('System.Windows.Forms')\n" +
-					"local IntPtr, typed = luanet.import_type('System.IntPtr'), luanet.import_type('System.Array').CreateInstance(luanet.ctype(luanet.import_type('System.Object')), 1)\n" +
-					"typed[0] = luanet.import_type('System.Windows.Forms.Message').Create(box.Handle, 0x0102, IntPtr(120), IntPtr.Zero)\n" +
-					"box:GetType():GetMethod('WndProc', luanet.enum(luanet.import_type('System.Reflection.BindingFlags'), 'NonPublic, Instance')):Invoke(box, typed)\n" +
-					"TraceWriteLine('aspects shown: ' .. tostring(box.Text == aspects))\n",
-					false, project);
-				StringAssert.Contains("aspects shown: true", output);
-			}
-			finally
-			{
-				Directory.Delete(project, true);
-			}
+			string output = RunLuaOnExampleCopy(project =>
+				"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+				"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/light.entitytemplate'), nil, true)\n" +
+				"actions:ClickAction('View.EntityPropertyEditor')\n" +
+				"Wait(1000)\n" +
+				"local aspects = luanet.import_type('RENNOTIX.Tools.G2Utility.AspectUtil').GetAspectsDisplayString(SelectedEntities()[0].TypeResource)\n" +
+				FindControl +
+				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+				"local box = find(form, function(c) return c.Text == aspects and c.Enabled end)\n" +
+				"box:Focus()\n" +
+				"luanet.load_assembly('System.Windows.Forms')\n" +
+				"local IntPtr, typed = luanet.import_type('System.IntPtr'), luanet.import_type('System.Array').CreateInstance(luanet.ctype(luanet.import_type('System.Object')), 1)\n" +
+				"typed[0] = luanet.import_type('System.Windows.Forms.Message').Create(box.Handle, 0x0102, IntPtr(120), IntPtr.Zero)\n" +
+				"box:GetType():GetMethod('WndProc', luanet.enum(luanet.import_type('System.Reflection.BindingFlags'), 'NonPublic, Instance')):Invoke(box, typed)\n" +
+				"TraceWriteLine('aspects shown: ' .. tostring(box.Text == aspects))\n");
+			StringAssert.Contains("aspects shown: true", output);
 		}
 
 		/// <summary>
@@ -186,29 +162,19 @@ namespace Tests.Editor
 		[Test]
 		public void EntitiesBrowserListsTheTypesScannedAfterItLoaded()
 		{
-			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
-			try
-			{
-				string templates = Path.Combine(project, "assembly", "templates").Replace('\\', '/');
-				string output = RunLua(LoadActions +
-					"local browser = luanet.import_type('RENNOTIX.Tools.Editor.Views.Entities.EntityViewActions')\n" +
-					"local TreePath = luanet.import_type('Aga.Controls.Tree.TreePath')\n" +
-					"local function listed(nodes, path)\n" +
-					"  local e = nodes:GetEnumerator()\n" +
-					"  while e:MoveNext() do if e.Current.TypePath == path or listed(e.Current.Children, path) then return true end end\n" +
-					"  return false\n" +
-					"end\n" +
-					"actions:ClickAction('View.EntitiesBrowser')\n" +
-					"for i = 1, 1200 do if browser.Model ~= nil and listed(browser.Model:GetChildren(TreePath.Empty), 'templates.example.Light') then break end Wait(100) end\n" +
-					"luanet.import_type('System.IO.File').Copy('" + templates + "/example.template', '" + templates + "/more.template')\n" +
-					"for i = 1, 1200 do if listed(browser.Model:GetChildren(TreePath.Empty), 'templates.more.Light') then TraceWriteLine('more listed') break end Wait(100) end\n",
-					false, project);
-				StringAssert.Contains("more listed", output);
-			}
-			finally
-			{
-				Directory.Delete(project, true);
-			}
+			string output = RunLuaOnExampleCopy(project =>
+				"local browser = luanet.import_type('RENNOTIX.Tools.Editor.Views.Entities.EntityViewActions')\n" +
+				"local TreePath = luanet.import_type('Aga.Controls.Tree.TreePath')\n" +
+				"local function listed(nodes, path)\n" +
+				"  local e = nodes:GetEnumerator()\n" +
+				"  while e:MoveNext() do if e.Current.TypePath == path or listed(e.Current.Children, path) then return true end end\n" +
+				"  return false\n" +
+				"end\n" +
+				"actions:ClickAction('View.EntitiesBrowser')\n" +
+				"for i = 1, 1200 do if browser.Model ~= nil and listed(browser.Model:GetChildren(TreePath.Empty), 'templates.example.Light') then break end Wait(100) end\n" +
+				"luanet.import_type('System.IO.File').Copy('" + project + "/assembly/templates/example.template', '" + project + "/assembly/templates/more.template')\n" +
+				"for i = 1, 1200 do if listed(browser.Model:GetChildren(TreePath.Empty), 'templates.more.Light') then TraceWriteLine('more listed') break end Wait(100) end\n");
+			StringAssert.Contains("more listed", output);
 		}
 	}
 }
