@@ -16,8 +16,14 @@ mapfile -t assemblies < <(ls bin/*Tests.dll)
 
 out=$(mktemp)
 # Output goes to a file, not a pipe: a server a test started (TraceSink) must not hold the run open.
-xvfb-run -a mono "$runner" "${assemblies[@]}" --noresult --labels=Off --workers=1 > "$out" 2>&1
+# The assemblies run one after another (the stress test of 172 keeps a processor busy for minutes),
+# with no input, and a run that has not ended within an hour is stopped, naming the test it was at.
+timeout -k 60 3600 xvfb-run -a mono "$runner" "${assemblies[@]}" --noresult --labels=Before --workers=1 --agents=1 < /dev/null > "$out" 2>&1
+status=$?
 cat "$out"
+if [ "$status" -eq 124 ]; then
+    echo "The test run was stopped after an hour, at: $(grep '^=>' "$out" | tail -1)"
+fi
 summary=$(grep -E "^\s*Test Count:" "$out" | tail -1)
 rm -f "$out"
 passed=$(echo "$summary" | sed -nE 's/.*Passed: ([0-9]+).*/\1/p')

@@ -313,7 +313,7 @@ namespace Tests.Sweet
 							Find<Button>(window, "buttonOK").PerformClick();
 						} },
 				});
-				form.SaveScriptAsync().Wait();
+				Assert.IsTrue(form.SaveScriptAsync().Wait(60000), "the project was not saved within a minute");
 			}
 			Assert.IsTrue(renameEnabled, "Rename is offered for the clicked actor");
 			Assert.AreEqual("Kim", new ScriptModel(ScriptPath, new ErrorList()).FindActorForCharacter("EVE").Name);

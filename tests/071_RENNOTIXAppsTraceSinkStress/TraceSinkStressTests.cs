@@ -127,8 +127,8 @@ namespace Tests.TraceSinkStress
                 while ((processes.Any(p => !p.HasExited) || listener.Pending()) && stopwatch.Elapsed < TimeSpan.FromSeconds(60))
                     Thread.Sleep(50);
                 listener.Stop();
-                accepting.Wait();
-                Task.WaitAll(readers.ToArray());
+                Assert.IsTrue(accepting.Wait(TimeSpan.FromSeconds(60)), "the listener did not stop taking connections");
+                Assert.IsTrue(Task.WaitAll(readers.ToArray(), TimeSpan.FromSeconds(60)), "a connection was still being read after a minute");
                 return processes.Select(p => p.HasExited ? p.ExitCode : -100).ToList();
             }
             finally

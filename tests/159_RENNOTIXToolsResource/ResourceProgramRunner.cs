@@ -42,13 +42,13 @@ namespace Tests.Resource
 			{
 				process.StandardInput.Close();
 				var error = process.StandardError.ReadToEndAsync();
-				output = process.StandardOutput.ReadToEnd();
+				var read = process.StandardOutput.ReadToEndAsync();
 				if (!process.WaitForExit(timeoutMs))
 				{
 					process.Kill();
-					Assert.Fail("{0} did not end within {1} ms:\n{2}", exeName, timeoutMs, output);
+					Assert.Fail("{0} did not end within {1} ms:\n{2}", exeName, timeoutMs, read.Wait(5000) ? read.Result : "");
 				}
-				output += error.Result;
+				output = read.Result + error.Result;
 				return unchecked((sbyte)process.ExitCode);
 			}
 		}
