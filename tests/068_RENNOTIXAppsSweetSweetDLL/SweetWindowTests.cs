@@ -67,8 +67,9 @@ namespace Tests.Sweet
 		}
 
 		/// <summary>
-		/// Runs the action, answering each window it opens once (the last one open) with the step
-		/// given for the name of the window's type.
+		/// Runs the action, answering each window it opens once with the step given for the name of
+		/// the window's type; a window of another type (a box that a background task of an earlier
+		/// test put up in this process) does not hold the answers back.
 		/// </summary>
 		static void Answering(Action action, Dictionary<string, Action<Form>> steps)
 		{
@@ -77,10 +78,22 @@ namespace Tests.Sweet
 			{
 				timer.Tick += (s, e) =>
 				{
-					var top = Application.OpenForms.Cast<Form>().LastOrDefault();
-					if (top != null && top.Visible && steps.ContainsKey(top.GetType().Name) && answered.Add(top))
+					List<Form> windows;
+					try
 					{
-						top.BeginInvoke(steps[top.GetType().Name], top);
+						windows = Application.OpenForms.Cast<Form>().ToList();
+					}
+					catch (InvalidOperationException)
+					{
+						// The other thread's box came or went while the list was read; the next tick reads it again.
+						return;
+					}
+					foreach (var window in windows)
+					{
+						if (window.Visible && steps.ContainsKey(window.GetType().Name) && answered.Add(window))
+						{
+							window.BeginInvoke(steps[window.GetType().Name], window);
+						}
 					}
 				};
 				timer.Start();
@@ -250,6 +263,8 @@ namespace Tests.Sweet
 			Directory.CreateDirectory(Path.Combine(root, "Sounds", "English", "Intro"));
 			File.WriteAllText(Path.Combine(root, "Sounds", "English", "Intro", "Hello_BOB_001.wav"), "RIFF");
 			string document = Path.Combine(root, "ann.doc");
+			// Mono's file dialog opens on the desktop folder, and where there is none it stops at a box.
+			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
 			using (var form = new MainForm())
 			{
 				form.Show();
