@@ -47,11 +47,13 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 			sourceControlService = manager.GetServiceInstance<ISourceControlService>();
 			LoadRepository();
 			domService.CurrentDocumentChanged += OnCurrentDocumentChanged;
+			domService.MainSceneLoaded += OnMainSceneLoaded;
 			OnCurrentDocumentChanged(domService.CurrentDocument);
 		}
 
 		[PluginShutdown]
 		public void Shutdown() {
+			domService.MainSceneLoaded -= OnMainSceneLoaded;
 			domService.CurrentDocumentChanged -= OnCurrentDocumentChanged;
 			SetCurrentScene(null);
 		}
@@ -194,6 +196,15 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 			SetCurrentScene(domService.CurrentScene);
 		}
 
+		/// <summary>
+		/// The views that follow the current document (092) take a new one in their own handlers of
+		/// the document change, after this service's; they are asked to evaluate the ids once the
+		/// loaded scene is current everywhere.
+		/// </summary>
+		private void OnMainSceneLoaded(string fileName, bool inRecoveryMode) {
+			DuplicateIdEvaluationRequired?.Invoke(NumEntitiesPerIdOnCurrentScene);
+		}
+
 		private void SetCurrentScene(Scene scene) {
 			if (currentScene != null) {
 				currentScene.HierarchyChanged -= OnHierarchyChanged;
@@ -204,7 +215,7 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 				currentScene.HierarchyChanged += OnHierarchyChanged;
 				currentScene.EntityPropertyValueChanged += OnEntityPropertyValueChanged;
 			}
-			UpdateRepositoryEntities();
+			UpdateRepositoryEntities(false);
 		}
 
 		private void OnHierarchyChanged(EntitySceneData.HierarchyChangeType changeType, Entity oldParent, Entity newParent, IEnumerable<Entity> entities) {
@@ -222,7 +233,7 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 		/// <summary>
 		/// Brings the set in line with the scene, adding and removing only what changed.
 		/// </summary>
-		private void UpdateRepositoryEntities() {
+		private void UpdateRepositoryEntities(bool evaluateIds = true) {
 			List<Entity> entities = currentScene == null
 				? new List<Entity>()
 				: FindEntitiesWithRepositoryIdProperty(currentScene.FindEntities(entity => true)).ToList();
@@ -232,15 +243,17 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 			foreach (Entity entity in entities.Where(entity => !repositoryEntitiesOnCurrentScene.Contains(entity))) {
 				repositoryEntitiesOnCurrentScene.Add(entity);
 			}
-			UpdateIdCounts();
+			UpdateIdCounts(evaluateIds);
 		}
 
-		private void UpdateIdCounts() {
+		private void UpdateIdCounts(bool evaluateIds = true) {
 			numEntitiesPerId.Clear();
 			foreach (Guid id in repositoryEntitiesOnCurrentScene.SelectMany(FindUniqueRepositoryIds)) {
 				numEntitiesPerId[id] = NumEntitiesPerIdOnCurrentScene(id) + 1;
 			}
-			DuplicateIdEvaluationRequired?.Invoke(NumEntitiesPerIdOnCurrentScene);
+			if (evaluateIds) {
+				DuplicateIdEvaluationRequired?.Invoke(NumEntitiesPerIdOnCurrentScene);
+			}
 		}
 
 		private void RaisePropertyChanged(string propertyName) {

@@ -130,7 +130,9 @@ namespace Tests.AnimationTool2
 
         /// <summary>
         /// The engine window that the main window opens on the view model (its compiled XAML, as
-        /// InitializeComponent loads it) binds the settings a user chooses there and every command.
+        /// InitializeComponent loads it) binds the settings a user chooses there and every command;
+        /// its Manual Engine Connect check box binds the main window's view model (the window's
+        /// DataContext), which keeps the choice in the user settings and hands it on to this one.
         /// </summary>
         [Test]
         public void TheEngineWindowBindsTheSettingsAndCommands()
@@ -141,6 +143,7 @@ namespace Tests.AnimationTool2
             // A "{Binding Name ...}" keeps its path as the markup extension's parameter, which ends with a '+' record.
             foreach (string name in names)
                 Assert.IsTrue(engineWindow.Contains(name + "+"), name + " is not bound");
+            Assert.IsTrue(engineWindow.Contains("DataContext.ManualEngineConnect+"), "the check box does not reach the main window's view model");
         }
     }
 }

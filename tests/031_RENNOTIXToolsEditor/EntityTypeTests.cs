@@ -106,6 +106,34 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// With the resolver the shown tab of the saved layout, scenes opened one after another as
+		/// File > Open opens them (the workspace closes the current document first) are each listed;
+		/// the repository service used to ask the resolver to evaluate the ids while it still held
+		/// the closed document, which ended the editor.
+		/// </summary>
+		[Test]
+		public void ContractTargetIDResolverShownListsTheActorsOfEachOpenedScene()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+			{
+				Directory.CreateDirectory(Path.Combine(project, "settings", "Editor"));
+				File.WriteAllText(Path.Combine(project, "settings", "Editor", "XceedDocking.dockconfig"),
+					"<DockingWindowsLayout><ToolWindows><ToolWindow key=\"DockKey_ContractTargetIDResolverView\" selected=\"true\" /></ToolWindows></DockingWindowsLayout>");
+				string scenes = Path.Combine(project, "assembly", "scenes");
+				File.WriteAllText(Path.Combine(scenes, "other.entity"), File.ReadAllText(Path.Combine(scenes, "example.entity")).Replace(">Guard<", ">Sentry<"));
+				return
+					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+					"for _, scene in ipairs({ 'example', 'other' }) do\n" +
+					"  luanet.import_type('RENNOTIX.Tools.G2Utility.DisposableSingleton`1[[RENNOTIX.Tools.Editor.Workspace.Workspace, RENNOTIX.Tools.Editor.Workspace]]').Instance:OpenDocument('" + scenes + "/' .. scene .. '.entity', false)\n" +
+					"  Wait(500)\n" +
+					"  TraceWriteLine('listed: ' .. tostring(grid.Rows[0].Cells[1].Value))\n" +
+					"end\n";
+			});
+			StringAssert.Contains("listed: Guard", output);
+			StringAssert.Contains("listed: Sentry", output);
+		}
+
+		/// <summary>
 		/// View > Properties View on an entity placed from a template: the (Attributes) row, which
 		/// has no data type, shows the entity's attributes in its editor, and selecting the row
 		/// (its info panel names the row's type) leaves the editor running.
