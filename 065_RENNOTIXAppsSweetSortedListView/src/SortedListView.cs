@@ -547,6 +547,11 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 		{
 			// Validation fires when focus leaves the editor, which is how Enter, Escape and row
 			// selection changes end an edit; all of them apply the value, Escape included.
+			// Closing the form validates the hidden editors too; only the shown one is applied.
+			if (sender != m_displayedEditor)
+			{
+				return;
+			}
 			ApplyEditor();
 			CloseEditor();
 		}

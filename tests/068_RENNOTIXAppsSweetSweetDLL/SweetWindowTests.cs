@@ -158,6 +158,33 @@ namespace Tests.Sweet
 		}
 
 		[Test, Timeout(60000)]
+		public void ExitWithAListViewOpenClosesTheWindowWithoutAnAssert()
+		{
+			var asserts = new List<string>();
+			G2Debug.SetAssertAction(message => asserts.Add(message));
+			try
+			{
+				using (var form = new MainForm())
+				{
+					form.Show();
+					form.OpenProject(ScriptPath);
+					var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
+					var node = AllNodes(tree.Nodes).Single(n => n.Text == "Hello");
+					typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+						.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 0, 0) });
+					node.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "New List View").PerformClick();
+					Click(form, "&File", "E&xit");
+					Assert.IsTrue(form.IsDisposed, "the window closed");
+				}
+			}
+			finally
+			{
+				G2Debug.ResetAssertAction();
+			}
+			CollectionAssert.IsEmpty(asserts);
+		}
+
+		[Test, Timeout(60000)]
 		public void ProjectOpensWithSourceControlSet()
 		{
 			WithSourceControl(form => { });
