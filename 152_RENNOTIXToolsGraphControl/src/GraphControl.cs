@@ -754,12 +754,15 @@ namespace RENNOTIX.Tools.GraphControl
 
 		public bool UserCanCreateConnections { get; set; }
 
+		/// <summary>
+		/// Sets the selection without reporting it: SelectionChanged tells of the user's changes.
+		/// </summary>
 		public void SetSelection(IEnumerable<IElement> newSelection)
 		{
 			ClearSelectionInternal();
 			foreach (GVElement element in newSelection.Cast<GVElement>())
 				SelectElement(element, true, false);
-			HandleSelectionChanged();
+			RequestInvalidate();
 		}
 
 		public void ClearSelection()

@@ -176,5 +176,53 @@ namespace Tests.Editor
 				"for i = 1, 1200 do if listed(browser.Model:GetChildren(TreePath.Empty), 'templates.more.Light') then TraceWriteLine('more listed') break end Wait(100) end\n");
 			StringAssert.Contains("more listed", output);
 		}
+
+		/// <summary>
+		/// Entities tab > Insert in Scene of Light and then of Room, the Scene view being the active
+		/// window, puts Room under the selected Light; Edit > Undo twice and Redo twice step the
+		/// scene tree and the selection back and forth (the graph, which does not show Room,
+		/// answered the selection it was given with a selection command of its own, selecting
+		/// nothing, inside the insert and again while the insert was undone; that command's undo
+		/// brought the removed Room back into the selection and ended the editor).
+		/// </summary>
+		[Test]
+		public void UndoAndRedoOfAnEntityInsertedUnderTheSelectedOne()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				FindControl +
+				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+				"actions:ClickAction('View.SceneView')\n" +
+				"local page = find(form, function(c) return c:GetType().Name == 'TabPage' and c.Text == 'Entities' end)\n" +
+				"page.Parent.SelectedTab = page\n" +
+				"local types = find(page, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
+				"local scene = find(form.SceneView, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
+				"local function walk(node, visit)\n" +
+				"  local e = node.Children:GetEnumerator()\n" +
+				"  while e:MoveNext() do local found = visit(e.Current) or walk(e.Current, visit) if found then return found end end\n" +
+				"end\n" +
+				"local steps = ''\n" +
+				"local function step(name)\n" +
+				"  steps = steps .. name .. ':'\n" +
+				"  walk(scene.Root, function(n) steps = steps .. ' ' .. string.rep('.', n.Level - 1) .. n.Tag.Entity.Name .. (n.IsSelected and '*' or '') end)\n" +
+				"  local e = SelectedEntities():GetEnumerator()\n" +
+				"  steps = steps .. ', selected'\n" +
+				"  while e:MoveNext() do steps = steps .. ' ' .. e.Current.Name end\n" +
+				"  steps = steps .. '; '\n" +
+				"end\n" +
+				"for _, name in ipairs({ 'Light', 'Room' }) do\n" +
+				"  local node\n" +
+				"  for i = 1, 600 do\n" +
+				"    node = walk(types.Root, function(n) n:Expand() return n.Tag.TypePath == 'templates.example.' .. name and n end)\n" +
+				"    if node then break end Wait(100)\n" +
+				"  end\n" +
+				"  types.SelectedNode = node\n" +
+				"  actions:ClickAction('EntityViewActions.InsertSelected')\n" +
+				"  step('insert ' .. name)\n" +
+				"end\n" +
+				"for _, name in ipairs({ 'Undo', 'Undo', 'Redo', 'Redo' }) do actions:ClickAction('Edit.' .. name) step(name) end\n" +
+				"TraceWriteLine('steps: ' .. steps)\n");
+			StringAssert.Contains("steps: insert Light: Scene .Light*, selected Light; insert Room: Scene .Light ..Room*, selected Room; " +
+				"Undo: Scene .Light, selected; Undo: Scene, selected; Redo: Scene .Light, selected; Redo: Scene .Light ..Room*, selected Room; ", output);
+		}
 	}
 }
