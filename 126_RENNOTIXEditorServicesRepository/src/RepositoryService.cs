@@ -202,7 +202,7 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 		/// loaded scene is current everywhere.
 		/// </summary>
 		private void OnMainSceneLoaded(string fileName, bool inRecoveryMode) {
-			DuplicateIdEvaluationRequired?.Invoke(NumEntitiesPerIdOnCurrentScene);
+			RaiseDuplicateIdEvaluationRequired();
 		}
 
 		private void SetCurrentScene(Scene scene) {
@@ -215,11 +215,12 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 				currentScene.HierarchyChanged += OnHierarchyChanged;
 				currentScene.EntityPropertyValueChanged += OnEntityPropertyValueChanged;
 			}
-			UpdateRepositoryEntities(false);
+			UpdateRepositoryEntities();
 		}
 
 		private void OnHierarchyChanged(EntitySceneData.HierarchyChangeType changeType, Entity oldParent, Entity newParent, IEnumerable<Entity> entities) {
 			UpdateRepositoryEntities();
+			RaiseDuplicateIdEvaluationRequired();
 		}
 
 		private void OnEntityPropertyValueChanged(Entity entity, string propertyName, object previousValue) {
@@ -233,7 +234,7 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 		/// <summary>
 		/// Brings the set in line with the scene, adding and removing only what changed.
 		/// </summary>
-		private void UpdateRepositoryEntities(bool evaluateIds = true) {
+		private void UpdateRepositoryEntities() {
 			List<Entity> entities = currentScene == null
 				? new List<Entity>()
 				: FindEntitiesWithRepositoryIdProperty(currentScene.FindEntities(entity => true)).ToList();
@@ -243,17 +244,23 @@ namespace RENNOTIX.Editor.Services.Repository.Implementation {
 			foreach (Entity entity in entities.Where(entity => !repositoryEntitiesOnCurrentScene.Contains(entity))) {
 				repositoryEntitiesOnCurrentScene.Add(entity);
 			}
-			UpdateIdCounts(evaluateIds);
+			CountIds();
 		}
 
-		private void UpdateIdCounts(bool evaluateIds = true) {
+		private void UpdateIdCounts() {
+			CountIds();
+			RaiseDuplicateIdEvaluationRequired();
+		}
+
+		private void CountIds() {
 			numEntitiesPerId.Clear();
 			foreach (Guid id in repositoryEntitiesOnCurrentScene.SelectMany(FindUniqueRepositoryIds)) {
 				numEntitiesPerId[id] = NumEntitiesPerIdOnCurrentScene(id) + 1;
 			}
-			if (evaluateIds) {
-				DuplicateIdEvaluationRequired?.Invoke(NumEntitiesPerIdOnCurrentScene);
-			}
+		}
+
+		private void RaiseDuplicateIdEvaluationRequired() {
+			DuplicateIdEvaluationRequired?.Invoke(NumEntitiesPerIdOnCurrentScene);
 		}
 
 		private void RaisePropertyChanged(string propertyName) {

@@ -26,6 +26,19 @@ namespace Tests.Editor
 			"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
 			"end\n";
 
+		/// <summary>The Contract Target ID Resolver's (092) grid, as `grid`.</summary>
+		const string ResolverGrid =
+			"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n";
+
+		/// <summary>Saves the copy's window layout with the resolver as the shown tab.</summary>
+		static void SaveLayoutShowingTheResolver(string project)
+		{
+			Directory.CreateDirectory(Path.Combine(project, "settings", "Editor"));
+			File.WriteAllText(Path.Combine(project, "settings", "Editor", "XceedDocking.dockconfig"),
+				"<DockingWindowsLayout><ToolWindows><ToolWindow key=\"DockKey_EngineView\" /><ToolWindow key=\"DockKey_PropertyView\" />" +
+				"<ToolWindow key=\"DockKey_ContractTargetIDResolverView\" selected=\"true\" /></ToolWindows></DockingWindowsLayout>");
+		}
+
 		/// <summary>
 		/// Runs the script, after LoadActions, on a copy of the example project (the script is made
 		/// for the copy's folder, which it may prepare), and deletes the copy.
@@ -55,7 +68,7 @@ namespace Tests.Editor
 				PlaceTwoActors +
 				"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
 				"Wait(1000)\n" +
-				"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+				ResolverGrid +
 				"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n");
 			StringAssert.Contains("actors listed: 2", output);
 		}
@@ -73,7 +86,7 @@ namespace Tests.Editor
 				PlaceTwoActors +
 				"actions:ClickAction('Tools.ContractTargetIDResolver')\n" +
 				"Wait(1000)\n" +
-				"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+				ResolverGrid +
 				"grid.CurrentCell = grid.Rows[0].Cells[1]\n" +
 				"grid:BeginEdit(true)\n" +
 				"grid.EditingControl.Text = 'Guard'\n" +
@@ -93,13 +106,10 @@ namespace Tests.Editor
 		{
 			string output = RunLuaOnExampleCopy(project =>
 			{
-				Directory.CreateDirectory(Path.Combine(project, "settings", "Editor"));
-				File.WriteAllText(Path.Combine(project, "settings", "Editor", "XceedDocking.dockconfig"),
-					"<DockingWindowsLayout><ToolWindows><ToolWindow key=\"DockKey_EngineView\" /><ToolWindow key=\"DockKey_PropertyView\" />" +
-					"<ToolWindow key=\"DockKey_ContractTargetIDResolverView\" selected=\"true\" /></ToolWindows></DockingWindowsLayout>");
+				SaveLayoutShowingTheResolver(project);
 				return
 					PlaceTwoActors +
-					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+					ResolverGrid +
 					"TraceWriteLine('actors listed: ' .. grid.Rows.Count)\n";
 			});
 			StringAssert.Contains("actors listed: 2", output);
@@ -116,13 +126,11 @@ namespace Tests.Editor
 		{
 			string output = RunLuaOnExampleCopy(project =>
 			{
-				Directory.CreateDirectory(Path.Combine(project, "settings", "Editor"));
-				File.WriteAllText(Path.Combine(project, "settings", "Editor", "XceedDocking.dockconfig"),
-					"<DockingWindowsLayout><ToolWindows><ToolWindow key=\"DockKey_ContractTargetIDResolverView\" selected=\"true\" /></ToolWindows></DockingWindowsLayout>");
+				SaveLayoutShowingTheResolver(project);
 				string scenes = Path.Combine(project, "assembly", "scenes");
 				File.WriteAllText(Path.Combine(scenes, "other.entity"), File.ReadAllText(Path.Combine(scenes, "example.entity")).Replace(">Guard<", ">Sentry<"));
 				return
-					"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n" +
+					ResolverGrid +
 					"for _, scene in ipairs({ 'example', 'other' }) do\n" +
 					"  luanet.import_type('RENNOTIX.Tools.G2Utility.DisposableSingleton`1[[RENNOTIX.Tools.Editor.Workspace.Workspace, RENNOTIX.Tools.Editor.Workspace]]').Instance:OpenDocument('" + scenes + "/' .. scene .. '.entity', false)\n" +
 					"  Wait(500)\n" +

@@ -112,6 +112,12 @@ namespace Tests.Sweet
 				.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Left, 2, 0, 0) });
 		}
 
+		static void RightClick(TreeView tree, TreeNode node)
+		{
+			typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+				.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 0, 0) });
+		}
+
 		/// <summary>A left click on the item as Mono's list view gets it from the X server.</summary>
 		static void ClickItem(ListView list, string text)
 		{
@@ -170,8 +176,7 @@ namespace Tests.Sweet
 					form.OpenProject(ScriptPath);
 					var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
 					var node = AllNodes(tree.Nodes).Single(n => n.Text == "Hello");
-					typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-						.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 0, 0) });
+					RightClick(tree, node);
 					node.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "New List View").PerformClick();
 					Click(form, "&File", "E&xit");
 					Assert.IsTrue(form.IsDisposed, "the window closed");
@@ -201,8 +206,7 @@ namespace Tests.Sweet
 				var depot = new P4Depot.Session("127.0.0.1:1666", null, "sweettest");
 				Assert.IsFalse(depot.Run("add", ((ConversationModel)node.Tag).FullPath).Failed);
 				Assert.IsFalse(depot.Run("submit", "-d", "Hello").Failed);
-				typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-					.Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 0, 0) });
+				RightClick(tree, node);
 				addOffered = node.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Add to Perforce").Enabled;
 			});
 			Assert.IsFalse(addOffered);
