@@ -574,8 +574,12 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 		}
 		void EditorCheckBox_CheckedChanged(object sender, EventArgs e)
 		{
-			// Checkbox edits apply at once on every toggle, also when ShowEditor sets Checked from
-			// the subitem text.
+			// Checkbox edits apply at once on every toggle of the shown editor; ShowEditor sets
+			// Checked from the subitem text before it records the editor as shown.
+			if (sender != m_displayedEditor)
+			{
+				return;
+			}
 			ApplyEditor();
 		}
 		public void RegisterEditorValues<T>(string columnName, ICollection<T> values)
@@ -660,6 +664,11 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 
 			control.Show();
 			control.BringToFront();
+			// Mono's BringToFront stacks a list's child under the list's own item area; the layout
+			// that EndUpdate makes stacks the shown children over it.
+			BeginUpdate();
+			EndUpdate();
+			control.Focus();
 
 			// Drop down a listbox
 			if (control is ComboBox)
@@ -703,7 +712,16 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 			lParam.cbSize = Marshal.SizeOf(lParam);
 			// The horizontal scroll position is in pixels for a details-view list, so it is
 			// subtracted straight from the summed widths.
-			GetScrollInfo(Handle, SBS_HORZ, ref lParam);
+			try
+			{
+				GetScrollInfo(Handle, SBS_HORZ, ref lParam);
+			}
+			catch (EntryPointNotFoundException)
+			{
+				// No user32 on this platform (Mono on X11): the rows' bounds start left of the list by
+				// the scroll position.
+				lParam.nPos = Items.Count > 0 ? -Items[0].Bounds.Left : 0;
+			}
 
 			// Take scrollbar positition into account - but only if we are scrolled away from the
 			// top left

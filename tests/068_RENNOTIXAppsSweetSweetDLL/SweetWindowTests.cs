@@ -121,13 +121,59 @@ namespace Tests.Sweet
 		/// <summary>A left click on the item as Mono's list view gets it from the X server.</summary>
 		static void ClickItem(ListView list, string text)
 		{
-			var items = (Control)typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
-			var at = list.Items[text].Bounds.Location + new System.Drawing.Size(2, 2);
+			Mouse(list, list.Items[text].Bounds, 0x201, 0x202);
+		}
+
+		/// <summary>A double click on the cell as Mono's list view gets it from the X server.</summary>
+		static void DoubleClick(ListView list, ListViewItem.ListViewSubItem cell)
+		{
+			Mouse(list, cell.Bounds, 0x201, 0x202, 0x203, 0x202);
+		}
+
+		/// <summary>Left button messages with the pointer near the top left of the bounds, to a list view's item area or to another control.</summary>
+		static void Mouse(Control control, System.Drawing.Rectangle bounds, params int[] messages)
+		{
+			var target = control is ListView ? (Control)typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control) : control;
+			var at = bounds.Location + new System.Drawing.Size(2, 2);
+			Cursor.Position = target.PointToScreen(at);
 			var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
-			foreach (int message in new[] { 0x201, 0x202 })
+			foreach (int message in messages)
 			{
-				wndProc.Invoke(items, new object[] { Message.Create(items.Handle, message, (IntPtr)(message == 0x201 ? 1 : 0), (IntPtr)((at.Y << 16) | at.X)) });
+				wndProc.Invoke(target, new object[] { Message.Create(target.Handle, message, (IntPtr)(message == 0x202 ? 0 : 1), (IntPtr)((at.Y << 16) | at.X)) });
 			}
+		}
+
+		/// <summary>Types the text and Enter into the control that has the keyboard focus, where Mono's X11 driver hands the keys.</summary>
+		static void Type(string text)
+		{
+			var focus = (IntPtr)typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethod("GetFocus", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			var control = Control.FromHandle(focus);
+			var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+			foreach (char c in text)
+			{
+				wndProc.Invoke(control, new object[] { Message.Create(focus, 0x102, (IntPtr)c, IntPtr.Zero) });
+			}
+			wndProc.Invoke(control, new object[] { Message.Create(focus, 0x100, (IntPtr)Keys.Return, IntPtr.Zero) });
+		}
+
+		/// <summary>Right click on the conversation in the project tree > New List View.</summary>
+		static ListView NewListView(MainForm form, string conversation)
+		{
+			var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
+			var node = AllNodes(tree.Nodes).Single(n => n.Text == conversation);
+			RightClick(tree, node);
+			node.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "New List View").PerformClick();
+			return AllControls(form).OfType<ListView>().Single();
+		}
+
+		static ListViewItem.ListViewSubItem Cell(ListView list, string line, string column)
+		{
+			return list.Items.Cast<ListViewItem>().Single(i => i.Text == line).SubItems[list.Columns.Cast<ColumnHeader>().Single(c => c.Text == column).Index];
+		}
+
+		static IEnumerable<Control> AllControls(Control control)
+		{
+			return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
 		}
 
 		static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
@@ -187,6 +233,53 @@ namespace Tests.Sweet
 				G2Debug.ResetAssertAction();
 			}
 			CollectionAssert.IsEmpty(asserts);
+		}
+
+		[Test, Timeout(60000)]
+		public void DoubleClickOnADialogCellTypingAndEnterChangeTheLine()
+		{
+			using (var form = new MainForm())
+			{
+				form.Show();
+				form.OpenProject(ScriptPath);
+				var list = NewListView(form, "Hello");
+				DoubleClick(list, Cell(list, "Hello there", "Dialog (English)"));
+				Type("Hi Bob");
+				Assert.AreEqual("Hi Bob", Cell(list, "Hi Bob", "Dialog (English)").Text);
+				Assert.AreEqual("Hi Bob", form.LoadedScript.Conversations.Single(c => c.Name == "Hello")[0].ObtainTranslation("en"));
+			}
+		}
+
+		[Test, Timeout(60000)]
+		public void CustomColumnEditorsOfferTheScriptsValuesAndTheirChoicesAreSaved()
+		{
+			File.WriteAllText(ScriptPath, File.ReadAllText(ScriptPath).Replace("</SweetProject>", "<CustomColumns><CustomColumn name=\"Loud\" type=\"CheckBox\" />" +
+				"<CustomColumn name=\"mood\" displayName=\"Mood\" type=\"ComboBox\"><Value>Happy</Value><Value>Sad</Value></CustomColumn></CustomColumns></SweetProject>"));
+			object[] moods;
+			using (var form = new MainForm())
+			{
+				form.Show();
+				form.OpenProject(ScriptPath);
+				form.LoadedScript.Conversations.Single(c => c.Name == "Hello")[0].AssignCustomColumnValue("Loud", "True");
+				var list = NewListView(form, "Hello");
+				DoubleClick(list, Cell(list, "Hello there", "Mood"));
+				var mood = AllControls(list).OfType<ComboBox>().Single(c => c.Visible);
+				moods = mood.Items.Cast<object>().ToArray();
+				mood.SelectedItem = "Sad";
+				DoubleClick(list, Cell(list, "Hello there", "Loud"));
+				var loud = AllControls(list).OfType<CheckBox>().Single(c => c.Visible);
+				Mouse(loud, loud.ClientRectangle, 0x201, 0x202);
+				// The save hands the open view's tab text to this thread.
+				var saving = form.SaveScriptAsync();
+				while (!saving.IsCompleted)
+				{
+					Application.DoEvents();
+				}
+			}
+			CollectionAssert.AreEqual(new[] { "Happy", "Sad" }, moods);
+			var bob = new ScriptModel(ScriptPath, new ErrorList()).Conversations.Single(c => c.Name == "Hello")[0];
+			Assert.AreEqual("Sad", bob.ObtainCustomColumnValue("mood"));
+			Assert.AreEqual("False", bob.ObtainCustomColumnValue("Loud"));
 		}
 
 		[Test, Timeout(60000)]

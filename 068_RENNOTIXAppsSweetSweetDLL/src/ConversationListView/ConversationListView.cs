@@ -559,16 +559,16 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
                     break;
                 case "ComboBox":
                     editorType = SortedListView.SortedListView.EditorType.List;
-                    List<string> enumValues;
-                    // Choice values are registered only when the script defines a list for this
-                    // column.
-                    if (conversationModel.ParentScript.CustomColumnsEnums.TryGetValue(kvp.Key, out enumValues)) {
-                        listView.RegisterEditorValues(kvp.Key, enumValues);
-                    }
                     break;
             }
 
             listView.SetEditorForColumn(kvp.Value, editorType);
+            List<string> enumValues;
+            // Choice values go to the column's new combo box (another editor takes none), only when
+            // the script defines a list for this column.
+            if (conversationModel.ParentScript.CustomColumnsEnums.TryGetValue(kvp.Key, out enumValues)) {
+                listView.RegisterEditorValues(kvp.Value, enumValues);
+            }
         }
 
         private void AddCustomValueSubItem(DialogItemModel dialogItemModel, KeyValuePair<string, string> kvp, ListViewItem item) {
