@@ -219,7 +219,12 @@ namespace Tests.Editor
 		/// scene tree and the selection back and forth (the graph, which does not show Room,
 		/// answered the selection it was given with a selection command of its own, selecting
 		/// nothing, inside the insert and again while the insert was undone; that command's undo
-		/// brought the removed Room back into the selection and ended the editor).
+		/// brought the removed Room back into the selection and ended the editor). Then Actor from
+		/// View > Entities Browser (at the top level), a click on Room in the scene tree and Composite
+		/// under it undo five times and redo five times, adding no command (the tree, reloaded for a
+		/// redone entity, reported its kept selection as changed, and the scene view answered with a
+		/// Select entities command, which cleared the rest of the redo list); a redone insert selects
+		/// its entity beside the selection, as 108's restore data does.
 		/// </summary>
 		[Test]
 		public void UndoAndRedoOfAnEntityInsertedUnderTheSelectedOne()
@@ -245,7 +250,7 @@ namespace Tests.Editor
 				"  while e:MoveNext() do steps = steps .. ' ' .. e.Current.Name end\n" +
 				"  steps = steps .. '; '\n" +
 				"end\n" +
-				"for _, name in ipairs({ 'Light', 'Room' }) do\n" +
+				"local function insert(name)\n" +
 				"  local node\n" +
 				"  for i = 1, 600 do\n" +
 				"    node = walk(types.Root, function(n) n:Expand() return n.Tag.TypePath == 'templates.example.' .. name and n end)\n" +
@@ -255,10 +260,27 @@ namespace Tests.Editor
 				"  actions:ClickAction('EntityViewActions.InsertSelected')\n" +
 				"  step('insert ' .. name)\n" +
 				"end\n" +
+				"insert('Light') insert('Room')\n" +
 				"for _, name in ipairs({ 'Undo', 'Undo', 'Redo', 'Redo' }) do actions:ClickAction('Edit.' .. name) step(name) end\n" +
-				"TraceWriteLine('steps: ' .. steps)\n");
+				"actions:ClickAction('View.EntitiesBrowser') insert('Actor') actions:ClickAction('View.SceneView')\n" +
+				"scene.SelectedNode = walk(scene.Root, function(n) return n.Tag.Entity.Name == 'Room' and n end)\n" +
+				"step('click Room')\n" +
+				"page.Parent.SelectedTab = page insert('Composite')\n" +
+				"for i = 1, 10 do actions:ClickAction(i > 5 and 'Edit.Redo' or 'Edit.Undo') step(i > 5 and 'Redo' or 'Undo') end\n" +
+				"TraceWriteLine('steps: ' .. steps)\n" +
+				"luanet.load_assembly('RENNOTIX.Tools.CommandSystem')\n" +
+				"local history = luanet.import_type('RENNOTIX.Tools.CommandSystem.CommandManager').GetCommandContext().UndoStack:GetEnumerator()\n" +
+				"steps = 'history:'\n" +
+				"while history:MoveNext() do steps = steps .. ' ' .. history.Current.CommandName end\n" +
+				"TraceWriteLine(steps .. ';')\n");
 			StringAssert.Contains("steps: insert Light: Scene .Light*, selected Light; insert Room: Scene .Light ..Room*, selected Room; " +
-				"Undo: Scene .Light, selected; Undo: Scene, selected; Redo: Scene .Light, selected; Redo: Scene .Light ..Room*, selected Room; ", output);
+				"Undo: Scene .Light, selected; Undo: Scene, selected; Redo: Scene .Light, selected; Redo: Scene .Light ..Room*, selected Room; " +
+				"insert Actor: Scene .Actor* .Light ..Room, selected Actor; click Room: Scene .Actor .Light ..Room*, selected Room; " +
+				"insert Composite: Scene .Actor .Light ..Room ...Composite*, selected Composite; Undo: Scene .Actor .Light ..Room, selected; " +
+				"Undo: Scene .Actor* .Light ..Room, selected Actor; Undo: Scene .Light ..Room, selected; Undo: Scene .Light, selected; Undo: Scene, selected; " +
+				"Redo: Scene .Light, selected; Redo: Scene .Light ..Room*, selected Room; Redo: Scene .Actor* .Light ..Room*, selected Room Actor; " +
+				"Redo: Scene .Actor .Light ..Room*, selected Room; Redo: Scene .Actor .Light ..Room* ...Composite*, selected Room Composite; ", output);
+			StringAssert.Contains("history: Insert Selected Entity Select entities Insert Selected Entity Insert Selected Entity Insert Selected Entity;", output);
 		}
 	}
 }

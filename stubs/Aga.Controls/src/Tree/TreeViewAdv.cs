@@ -527,7 +527,7 @@ namespace Aga.Controls.Tree
 
 		/// <summary>
 		/// Reads the children below the path again, keeping the expansion and selection of nodes
-		/// that are still there.
+		/// that are still there; the selection changed only where a selected node is gone.
 		/// </summary>
 		private void ModelStructureChanged(object sender, TreePathEventArgs e)
 		{
@@ -544,26 +544,22 @@ namespace Aga.Controls.Tree
 			HashSet<TreePathKey> expanded = new HashSet<TreePathKey>(Descendants(node).Where(n => n.IsExpanded).Select(n => new TreePathKey(GetPath(n))));
 			HashSet<TreePathKey> selected = new HashSet<TreePathKey>(Descendants(node).Where(n => n.IsSelected).Select(n => new TreePathKey(GetPath(n))));
 			TreePathKey current = currentNode != null ? new TreePathKey(GetPath(currentNode)) : null;
-			bool selectionLost = false;
 			foreach (TreeNodeAdv old in Descendants(node).ToList())
 			{
 				if (selection.Remove(old))
-				{
 					old.SetSelectedSilently(false);
-					selectionLost = true;
-				}
 				if (old == currentNode)
 					currentNode = null;
 			}
 			node.IsLoaded = false;
 			LoadChildren(node);
-			Restore(node, expanded, selected, current, ref selectionLost);
+			Restore(node, expanded, selected, current);
 			FullUpdate();
-			if (selectionLost)
+			if (selected.Count > 0)
 				OnSelectionChanged();
 		}
 
-		private void Restore(TreeNodeAdv parent, HashSet<TreePathKey> expanded, HashSet<TreePathKey> selected, TreePathKey current, ref bool selectionChanged)
+		private void Restore(TreeNodeAdv parent, HashSet<TreePathKey> expanded, HashSet<TreePathKey> selected, TreePathKey current)
 		{
 			foreach (TreeNodeAdv child in parent.children)
 			{
@@ -579,10 +575,9 @@ namespace Aga.Controls.Tree
 				{
 					LoadChildren(child);
 					child.SetExpandedSilently();
-					Restore(child, expanded, selected, current, ref selectionChanged);
+					Restore(child, expanded, selected, current);
 				}
 			}
-			selectionChanged |= selected.Count > 0 && parent == root;
 		}
 
 		private sealed class TreePathKey
