@@ -947,8 +947,10 @@ namespace RENNOTIX.Tools.GraphControl
 			get { return mouseOverObject as GVPin; }
 		}
 
-		public bool AllowElementDrop { get; set; }
-		public bool AllowPinDrop { get; set; }
+		// Allowing element or pin drops lets drops reach OnDragDrop; clearing them leaves AllowDrop as the caller set it.
+		bool allowElementDrop, allowPinDrop;
+		public bool AllowElementDrop { get { return allowElementDrop; } set { allowElementDrop = value; AllowDrop |= value; } }
+		public bool AllowPinDrop { get { return allowPinDrop; } set { allowPinDrop = value; AllowDrop |= value; } }
 
 		/// <summary>Finds the object under the mouse and marks it hovered; the comment box under the mouse is found when nothing else is.</summary>
 		internal void UpdateHovering()

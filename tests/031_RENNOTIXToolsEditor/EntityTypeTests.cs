@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using NUnit.Framework;
 
 namespace Tests.Editor
@@ -259,6 +263,66 @@ namespace Tests.Editor
 				"TraceWriteLine('steps: ' .. steps)\n");
 			StringAssert.Contains("steps: insert Light: Scene .Light*, selected Light; insert Room: Scene .Light ..Room*, selected Room; " +
 				"Undo: Scene .Light, selected; Undo: Scene, selected; Redo: Scene .Light, selected; Redo: Scene .Light ..Room*, selected Room; ", output);
+		}
+
+		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
+		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
+		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+		[DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
+		[DllImport("libXtst.so.6")] static extern int XTestFakeButtonEvent(IntPtr display, uint button, bool press, UIntPtr delay);
+
+		/// <summary>
+		/// Tools > Shader Editor: a node dragged with the mouse (XTest) from the palette onto the
+		/// pixel shader graph is added to the document and the graph at the drop point (the graph
+		/// control left its AllowDrop off, so Mono's drag and drop never delivered the drop).
+		/// </summary>
+		[Test]
+		public void ShaderEditorAddsANodeDraggedFromThePaletteOntoTheGraph()
+		{
+			string points = Path.Combine(Path.GetTempPath(), "editor-drag-" + Guid.NewGuid().ToString("N"));
+			Task<string> editor = Task.Run(() => RunLuaOnExampleCopy(project =>
+				FindControl +
+				"luanet.load_assembly('System.Drawing')\n" +
+				"local Point, PointF = luanet.import_type('System.Drawing.Point'), luanet.import_type('System.Drawing.PointF')\n" +
+				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+				"form:BringToFront()\n" +
+				"actions:ClickAction('MaterialEditor.ShaderEditor')\n" +
+				"Wait(1000)\n" +
+				"local editor = find(form, function(c) return c:GetType().Name == 'MaterialClassEditor' end)\n" +
+				"local graph = find(editor, function(c) return c:GetType().Name == 'GraphControl' and c.Visible end)\n" +
+				"local palette = find(editor, function(c) return c:GetType().Name == 'TreeViewAdv' and c.Visible end)\n" +
+				"palette:ExpandAll()\n" +
+				"local y = 1 while palette:GetNodeAt(Point(5, y)).Tag.Text ~= 'Tint' do y = y + 4 end y = y + 6\n" +
+				"local from, to = palette:PointToScreen(Point(60, y)), graph:PointToScreen(Point(math.floor(graph.Width / 2), math.floor(graph.Height / 2)))\n" +
+				"Wait(1000)\n" +
+				"luanet.import_type('System.IO.File').WriteAllText('" + points + ".tmp', from.X .. ' ' .. from.Y .. ' ' .. to.X .. ' ' .. to.Y)\n" +
+				"luanet.import_type('System.IO.File').Move('" + points + ".tmp', '" + points + "')\n" +
+				"local nodes = editor.Document.NodeElements\n" +
+				"local count = nodes.Count\n" +
+				"for i = 1, 300 do if nodes.Count > count then break end Wait(100) end\n" +
+				"local node, at = nodes[nodes.Count - 1], graph:ConvertViewToAbs(PointF(math.floor(graph.Width / 2), math.floor(graph.Height / 2)))\n" +
+				"TraceWriteLine(string.format('dropped %s at %.0f,%.0f of %.0f,%.0f, shown %s', node.Name, node.Position.X, node.Position.Y, at.X, at.Y, tostring(graph:FindElementFromTag(node) ~= nil)))\n"));
+			try
+			{
+				for (int i = 0; i < 1800 && !File.Exists(points) && !editor.IsCompleted; i++)
+					Thread.Sleep(100);
+				Assert.IsTrue(File.Exists(points), "the shader editor was not shown: " + (editor.IsCompleted ? editor.Result : ""));
+				int[] p = File.ReadAllText(points).Split(' ').Select(int.Parse).ToArray();
+				IntPtr display = XOpenDisplay(null);
+				Action<int, int> move = (x, y) => { XTestFakeMotionEvent(display, -1, x, y, UIntPtr.Zero); XFlush(display); Thread.Sleep(150); };
+				Action<bool> button = press => { XTestFakeButtonEvent(display, 1, press, UIntPtr.Zero); XFlush(display); Thread.Sleep(300); };
+				move(p[0], p[1]);
+				button(true);
+				for (int i = 1; i <= 10; i++)
+					move(p[0] + (p[2] - p[0]) * i / 10, p[1] + (p[3] - p[1]) * i / 10);
+				button(false);
+				XCloseDisplay(display);
+				StringAssert.IsMatch(@"dropped Tint_01 at (\S+) of \1, shown true", editor.Result);
+			}
+			finally
+			{
+				File.Delete(points);
+			}
 		}
 	}
 }
