@@ -40,6 +40,7 @@ namespace resourceserver
 				new Gui(server).Run();
 			}
 			server.Stop();
+			server.JoinWorkerThreads();
 			return 0;
 		}
 	}

@@ -85,8 +85,7 @@ namespace Tests.CreateModelViewer
 					}
 					finally
 					{
-						if (!server.HasExited)
-							server.Kill();
+						ResourceProgramRunner.EndServer(server, project);
 					}
 				}
 

@@ -57,8 +57,7 @@ namespace Tests.AnimationTool2
             finally
             {
                 AppDomain.Unload(domain);
-                if (!server.HasExited)
-                    server.Kill();
+                ResourceProgramRunner.EndServer(server, project);
                 Directory.Delete(project, true);
             }
         }

@@ -56,8 +56,7 @@ namespace Tests.PackResourceGraph
 					}
 					finally
 					{
-						if (!server.HasExited)
-							server.Kill();
+						ResourceProgramRunner.EndServer(server, project);
 					}
 				}
 

@@ -41,8 +41,7 @@ namespace Tests.UpgradeSceneVersions
 					}
 					finally
 					{
-						if (!server.HasExited)
-							server.Kill();
+						ResourceProgramRunner.EndServer(server, project);
 					}
 				}
 				Assert.AreEqual(0, exitCode, output);

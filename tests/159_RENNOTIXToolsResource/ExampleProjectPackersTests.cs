@@ -53,8 +53,7 @@ namespace Tests.Resource
 		[OneTimeTearDown]
 		public void StopServer()
 		{
-			if (!server.HasExited)
-				server.Kill();
+			ResourceProgramRunner.EndServer(server, project);
 			Directory.Delete(project, true);
 		}
 

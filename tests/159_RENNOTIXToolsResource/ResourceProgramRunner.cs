@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using NUnit.Framework;
 
 namespace Tests.Resource
@@ -25,6 +27,53 @@ namespace Tests.Resource
 				File.Copy(file, copy);
 			}
 			return target;
+		}
+
+		/// <summary>
+		/// Ends a resource server that a test started on a project copy, then, by their ids, what it
+		/// started for the project (its scanner, persistent packers): they would write into the copy
+		/// while it is deleted, and a scanner that has not connected yet runs on.
+		/// </summary>
+		public static void EndServer(Process server, string project)
+		{
+			if (!server.HasExited)
+				server.Kill();
+			server.WaitForExit();
+			// Mono waits for its own children alone: these are ended until none names the project (a
+			// dead one has no command line).
+			int[] started;
+			for (int attempt = 0; attempt < 100 && (started = Started(project)).Length > 0; attempt++, Thread.Sleep(100))
+			{
+				foreach (int pid in started)
+				{
+					try
+					{
+						using (Process process = Process.GetProcessById(pid))
+							process.Kill();
+					}
+					catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
+					{
+					}
+				}
+			}
+		}
+
+		/// <summary>The running processes that name the project on their command line.</summary>
+		public static int[] Started(string project)
+		{
+			return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit) && CommandLine(name).Contains(Path.GetFileName(project))).Select(int.Parse).ToArray();
+		}
+
+		static string CommandLine(string pid)
+		{
+			try
+			{
+				return File.ReadAllText("/proc/" + pid + "/cmdline");
+			}
+			catch (IOException)
+			{
+				return "";
+			}
 		}
 
 		public static int Run(string exeName, string arguments, out string output, int timeoutMs = 60000)

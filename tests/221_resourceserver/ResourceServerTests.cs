@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using NUnit.Framework;
 using Tests.Resource;
@@ -52,8 +54,7 @@ namespace Tests.ResourceServer
 				}
 				finally
 				{
-					if (!server.HasExited)
-						server.Kill();
+					ResourceProgramRunner.EndServer(server, project);
 					Directory.Delete(project, true);
 				}
 			}
@@ -92,9 +93,7 @@ namespace Tests.ResourceServer
 						}
 						finally
 						{
-							if (!server.HasExited)
-								server.Kill();
-							server.WaitForExit(10000);
+							ResourceProgramRunner.EndServer(server, project);
 							Directory.Delete(project, true);
 						}
 					}
@@ -159,11 +158,77 @@ namespace Tests.ResourceServer
 				}
 				finally
 				{
-					if (!server.HasExited)
-						server.Kill();
+					ResourceProgramRunner.EndServer(server, project);
 					Directory.Delete(project, true);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Closing the server's window (its close box) ends the server, and with it the scanner,
+		/// which runs until its connection drops.
+		/// </summary>
+		[Test]
+		public void ClosingItsWindowEndsTheServerAndItsScanner()
+		{
+			string project = ResourceProgramRunner.CopyExampleProject();
+			string config = Path.Combine(project, "resource-config.ini");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15171").Replace("15124", "15172"));
+			using (Process server = Process.Start(new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao ProjectPath \"" + project + "\"") { UseShellExecute = false }))
+			{
+				try
+				{
+					for (int attempt = 0; attempt < 240 && !CloseWindow("Resource Server"); attempt++)
+						Thread.Sleep(250);
+					Assert.IsTrue(server.WaitForExit(30000), "the server runs on after its window closed");
+					Assert.AreEqual(0, server.ExitCode);
+					for (int attempt = 0; attempt < 120 && ResourceProgramRunner.Started(project).Any(); attempt++)
+						Thread.Sleep(250);
+					CollectionAssert.IsEmpty(ResourceProgramRunner.Started(project), "the scanner runs on");
+				}
+				finally
+				{
+					ResourceProgramRunner.EndServer(server, project);
+					Directory.Delete(project, true);
+				}
+			}
+		}
+
+		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+		[DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr display);
+		[DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+		[DllImport("libX11.so.6")] static extern int XFetchName(IntPtr display, IntPtr window, out IntPtr name);
+		[DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+		[DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, IntPtr[] clientMessage);
+		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+		/// <summary>
+		/// Asks the top-level window of the display whose title starts with the text to close, as a
+		/// window manager's close box does (WM_DELETE_WINDOW); false when there is none.
+		/// </summary>
+		static bool CloseWindow(string title)
+		{
+			IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children, name;
+			int count;
+			bool found = false;
+			XQueryTree(display, XDefaultRootWindow(display), out root, out parent, out children, out count);
+			for (int i = 0; i < count; i++)
+			{
+				IntPtr window = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+				if (XFetchName(display, window, out name) == 0 || !Marshal.PtrToStringAnsi(name).StartsWith(title))
+					continue;
+				// An XClientMessageEvent: type, serial, send_event, display, window, message_type, format, data.
+				var message = new IntPtr[24];
+				message[0] = (IntPtr)33;
+				message[3] = display;
+				message[4] = window;
+				message[5] = XInternAtom(display, "WM_PROTOCOLS", false);
+				message[6] = (IntPtr)32;
+				message[7] = XInternAtom(display, "WM_DELETE_WINDOW", false);
+				found = XSendEvent(display, window, false, IntPtr.Zero, message) != 0;
+			}
+			XCloseDisplay(display);
+			return found;
 		}
 
 		static void WaitForPort(int port)

@@ -66,8 +66,7 @@ namespace Tests.ResourceServerCLI
 				}
 				finally
 				{
-					if (!server.HasExited)
-						server.Kill();
+					ResourceProgramRunner.EndServer(server, project);
 					Directory.Delete(project, true);
 				}
 			}
