@@ -70,10 +70,11 @@ namespace RENNOTIX.Tools.Trace
                     StartTraceSink(binPath);
                     ConnectToTraceSink();
                 }
-                catch (System.Reflection.TargetInvocationException e) when (e.InnerException is System.Threading.ThreadAbortException)
+                catch (Exception e) when (e.GetBaseException() is System.Threading.ThreadAbortException)
                 {
                     // The process ended while this thread was loading the diagnostics settings for
-                    // Debug.Write; Mono reports that abort wrapped, which would fail the exit.
+                    // Debug.Write; Mono reports that abort wrapped (in a TargetInvocationException or
+                    // a ConfigurationErrorsException), which would fail the exit.
                 }
             }) { IsBackground = true };
             AppDomain.CurrentDomain.ProcessExit += delegate
