@@ -11,6 +11,7 @@ using RENNOTIX.Tools.Editor.CommandLineTools;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Trace;
 using RENNOTIX.Tools.TraceViewer;
+using Tests.Resource;
 
 namespace Tests.Editor
 {
@@ -115,7 +116,7 @@ namespace Tests.Editor
 				{
 					if (trace.Contains("Boxes are closed as they come.") && !ended)
 						foreach (string pid in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit)))
-							if (CommandLine(pid).Contains(server))
+							if (ResourceProgramRunner.CommandLine(pid).Contains(server))
 								ended = Process.Start("kill", pid).WaitForExit(10000);
 					if (trace.Contains("ResourceDatabase was disconnected"))
 					{
@@ -249,18 +250,6 @@ namespace Tests.Editor
 				catch (InvalidOperationException)
 				{
 				}
-			}
-		}
-
-		static string CommandLine(string pid)
-		{
-			try
-			{
-				return File.ReadAllText("/proc/" + pid + "/cmdline");
-			}
-			catch (IOException)
-			{
-				return "";
 			}
 		}
 

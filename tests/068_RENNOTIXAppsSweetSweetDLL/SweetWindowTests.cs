@@ -183,7 +183,7 @@ namespace Tests.Sweet
 
 		static IEnumerable<string> Tabs(Control control)
 		{
-			return control.Controls.Cast<Control>().SelectMany(c => (c is TabPage ? new[] { c.Text } : new string[0]).Concat(Tabs(c)));
+			return AllControls(control).OfType<TabPage>().Select(page => page.Text);
 		}
 
 		[Test]
@@ -220,10 +220,7 @@ namespace Tests.Sweet
 				{
 					form.Show();
 					form.OpenProject(ScriptPath);
-					var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
-					var node = AllNodes(tree.Nodes).Single(n => n.Text == "Hello");
-					RightClick(tree, node);
-					node.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "New List View").PerformClick();
+					NewListView(form, "Hello");
 					Click(form, "&File", "E&xit");
 					Assert.IsTrue(form.IsDisposed, "the window closed");
 				}

@@ -64,7 +64,8 @@ namespace Tests.Resource
 			return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit) && CommandLine(name).Contains(Path.GetFileName(project))).Select(int.Parse).ToArray();
 		}
 
-		static string CommandLine(string pid)
+		/// <summary>The process's command line, empty when it has ended.</summary>
+		public static string CommandLine(string pid)
 		{
 			try
 			{
