@@ -41,6 +41,10 @@ namespace resourceserver
 			}
 			server.Stop();
 			server.JoinWorkerThreads();
+			// Mono's WCF listener, closed by Stop, still waits for a pipe client on a pool thread;
+			// returning from Main aborts that thread, which can crash the runtime (exit 134 or 139).
+			// Environment.Exit ends the process without that abort.
+			Environment.Exit(0);
 			return 0;
 		}
 	}
