@@ -230,7 +230,8 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 				return;
 			}
 			ListViewItem.ListViewSubItem subItem = hitTestInfo.SubItem;
-			if (subItem == null)
+			// A subitem without a SubItemInfo tag (a row its owner filled itself) has no editor.
+			if (subItem == null || subItem.Tag == null)
 			{
 				return;
 			}

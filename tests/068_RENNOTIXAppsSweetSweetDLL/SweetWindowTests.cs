@@ -130,7 +130,7 @@ namespace Tests.Sweet
 			Mouse(list, cell.Bounds, 0x201, 0x202, 0x203, 0x202);
 		}
 
-		/// <summary>Left button messages with the pointer near the top left of the bounds, to a list view's item area or to another control.</summary>
+		/// <summary>Left or right button messages with the pointer near the top left of the bounds, to a list view's item area or to another control.</summary>
 		static void Mouse(Control control, System.Drawing.Rectangle bounds, params int[] messages)
 		{
 			var target = control is ListView ? (Control)typeof(ListView).GetField("item_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control) : control;
@@ -139,7 +139,7 @@ namespace Tests.Sweet
 			var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
 			foreach (int message in messages)
 			{
-				wndProc.Invoke(target, new object[] { Message.Create(target.Handle, message, (IntPtr)(message == 0x202 ? 0 : 1), (IntPtr)((at.Y << 16) | at.X)) });
+				wndProc.Invoke(target, new object[] { Message.Create(target.Handle, message, (IntPtr)(message == 0x204 ? 2 : message == 0x202 || message == 0x205 ? 0 : 1), (IntPtr)((at.Y << 16) | at.X)) });
 			}
 		}
 
@@ -245,6 +245,66 @@ namespace Tests.Sweet
 				Assert.AreEqual("Hi Bob", Cell(list, "Hi Bob", "Dialog (English)").Text);
 				Assert.AreEqual("Hi Bob", form.LoadedScript.Conversations.Single(c => c.Name == "Hello")[0].ObtainTranslation("en"));
 			}
+		}
+
+		[Test, Timeout(60000)]
+		public void NewLineAboveASelectedLineTakesItsPlaceInTheListView()
+		{
+			using (var form = new MainForm())
+			{
+				form.Show();
+				form.OpenProject(ScriptPath);
+				var list = NewListView(form, "Hello");
+				var line = list.Items.Cast<ListViewItem>().Single(i => i.Text == "Good morning");
+				Mouse(list, line.Bounds, 0x201, 0x202);
+				Mouse(list, line.Bounds, 0x204, 0x205);
+				var menu = (ContextMenuStrip)list.Parent.GetType().GetField("cmsOptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list.Parent);
+				menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "New Line").PerformClick();
+				int id = list.Columns["Unique ID"].Index;
+				CollectionAssert.AreEqual(new[] { "Hello there Hello_BOB_001", " Hello_002", "Good morning Hello_EVE_003", " Hello_004" },
+					list.Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[id].Text).ToArray());
+			}
+		}
+
+		[Test, Timeout(60000)]
+		public void DoubleClickOnAFindResultOpensItsLine()
+		{
+			var asserts = new List<string>();
+			G2Debug.SetAssertAction(message => asserts.Add(message));
+			try
+			{
+				using (var form = new MainForm())
+				{
+					form.Show();
+					form.OpenProject(ScriptPath);
+					Answering(() => Click(form, "&Edit", "&Find in Conversations..."), new Dictionary<string, Action<Form>>
+					{
+						{ "ExportWindow", window =>
+							{
+								foreach (var node in AllNodes(Find<TreeView>(window, "ExportTreeView").Nodes).Where(n => n.Tag is ConversationModel))
+								{
+									node.Checked = node.Text == "Hello";
+								}
+								Find<Button>(window, "ExportSelectionButton").PerformClick();
+							} },
+						{ "NameDialog", window =>
+							{
+								window.Controls.OfType<TextBox>().Single().Text = "Good morning";
+								((Button)window.AcceptButton).PerformClick();
+							} },
+					});
+					var results = AllControls(form).OfType<ListView>().Single();
+					DoubleClick(results, results.Items[0].SubItems[0]);
+					CollectionAssert.Contains(Tabs(form).ToArray(), "Hello");
+					var hello = form.LoadedScript.Conversations.Single(c => c.Name == "Hello");
+					CollectionAssert.AreEqual(new[] { false, true, false }, hello.DialogItems.Select(i => i.IsSelected).ToArray());
+				}
+			}
+			finally
+			{
+				G2Debug.ResetAssertAction();
+			}
+			CollectionAssert.IsEmpty(asserts);
 		}
 
 		[Test, Timeout(60000)]

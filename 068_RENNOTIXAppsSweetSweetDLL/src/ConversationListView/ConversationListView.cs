@@ -453,9 +453,9 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
             //Begin/EndUpdate is used to avoid multiple updates and
             //multiple horizontal scrollbar recalculations when lots of SubItems are added
             listView.BeginUpdate();
-            // With no index the row goes to position 0. Rows added after that position get their
-            // index-based properties refreshed further down.
-            int realIndex = index.GetValueOrDefault(0);
+            // With no index the row goes after the last one, as the model's lines are read in order.
+            // Rows after a given index get their index-based properties refreshed further down.
+            int realIndex = index.GetValueOrDefault(listView.Items.Count);
 
             var item = new ListViewItem {UseItemStyleForSubItems = false};
             if (conversationModel.ConversationType == ConversationModel.ConversationTypeEnum.Script) {
@@ -517,14 +517,14 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
                     listView.SetEditorForColumn(ActionColumnName, SortedListView.SortedListView.EditorType.Text);
                     listView.SetEditorForColumn(CharacterNameColumnName, SortedListView.SortedListView.EditorType.Text);
                     listView.SetEditorForColumn(ParentheticalColumnName, SortedListView.SortedListView.EditorType.Text);
-                    listView.SetEditorForColumn(SoundFileColumnName, SortedListView.SortedListView.EditorType.List);
+                    listView.SetEditorForColumn(SoundFileColumnName, SortedListView.SortedListView.EditorType.Text);
                 }
 
                 foreach (KeyValuePair<string, string> kvp in conversationModel.ParentScript.SupportedLanguages) {
                     listView.SetEditorForColumn("Dialog (" + kvp.Value + ")", SortedListView.SortedListView.EditorType.Text);
                 }
 
-                var editorType = SortedListView.SortedListView.EditorType.List;
+                var editorType = SortedListView.SortedListView.EditorType.Text;
                 if (conversationModel.ConversationType == ConversationModel.ConversationTypeEnum.MenuText) {
                     editorType = SortedListView.SortedListView.EditorType.Text;
                 }

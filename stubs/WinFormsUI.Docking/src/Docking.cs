@@ -70,6 +70,9 @@ namespace RENNOTIX.Apps.Sweet.WinFormsUI.Docking
 			}
 			dockPanel.Tabs.SelectedTab = m_Page;
 			Show();
+			// A content shown in the panel becomes its active content, as in the docking library;
+			// Mono raises Activated only for top-level forms.
+			OnActivated(EventArgs.Empty);
 		}
 
 		protected override void OnFormClosing(FormClosingEventArgs e)
