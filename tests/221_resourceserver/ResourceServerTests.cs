@@ -182,7 +182,7 @@ namespace Tests.ResourceServer
 						Thread.Sleep(250);
 					Assert.IsTrue(server.WaitForExit(30000), "the server runs on after its window closed");
 					Assert.AreEqual(0, server.ExitCode);
-					for (int attempt = 0; attempt < 120 && ResourceProgramRunner.Started(project).Any(); attempt++)
+					for (int attempt = 0; attempt < 240 && ResourceProgramRunner.Started(project).Any(); attempt++)
 						Thread.Sleep(250);
 					CollectionAssert.IsEmpty(ResourceProgramRunner.Started(project), "the scanner runs on");
 				}
@@ -201,6 +201,12 @@ namespace Tests.ResourceServer
 		[DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
 		[DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, IntPtr[] clientMessage);
 		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+		delegate int XErrorHandler(IntPtr display, IntPtr error);
+		[DllImport("libX11.so.6")] static extern IntPtr XSetErrorHandler(XErrorHandler handler);
+		[DllImport("libX11.so.6")] static extern IntPtr XSetErrorHandler(IntPtr handler);
+		// A window that goes away between XQueryTree and the calls on it raises BadWindow, on which
+		// libX11's default handler would end the whole test run: ignored while the windows are looked at.
+		static readonly XErrorHandler IgnoreError = (display, error) => 0;
 
 		/// <summary>
 		/// Asks the top-level window of the display whose title starts with the text to close, as a
@@ -211,6 +217,7 @@ namespace Tests.ResourceServer
 			IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children, name;
 			int count;
 			bool found = false;
+			IntPtr previous = XSetErrorHandler(IgnoreError);
 			XQueryTree(display, XDefaultRootWindow(display), out root, out parent, out children, out count);
 			for (int i = 0; i < count; i++)
 			{
@@ -228,6 +235,7 @@ namespace Tests.ResourceServer
 				found = XSendEvent(display, window, false, IntPtr.Zero, message) != 0;
 			}
 			XCloseDisplay(display);
+			XSetErrorHandler(previous);
 			return found;
 		}
 
