@@ -109,11 +109,11 @@ namespace RENNOTIX.ToolsBase.Controls
 
 		public static void SetWindowPos(this Control control, Point? location, Size? size, bool redraw = true)
 		{
-			// If we don't have a handle, we should be able to set the properties ourselves.
-			if (!control.IsHandleCreated)
+			// If we don't have a handle, we should be able to set the properties ourselves; under
+			// Mono too, whose user32 SetWindowPos moves nothing.
+			if (!control.IsHandleCreated || Type.GetType("Mono.Runtime") != null)
 			{
-				// Without a handle the properties are set directly, so the redraw flag has no
-				// effect on this path.
+				// Set directly, the properties take no redraw flag.
 				if (location != null && size != null)
 				{
 					control.Bounds = new Rectangle(location.Value, size.Value);

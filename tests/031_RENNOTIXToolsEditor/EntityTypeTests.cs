@@ -30,6 +30,33 @@ namespace Tests.Editor
 			"  while e:MoveNext() do local found = find(e.Current, test) if found then return found end end\n" +
 			"end\n";
 
+		/// <summary>
+		/// View > Scene View's Entities tab, shown (`form`, `page`; its types tree `types`, the scene
+		/// tree `scene`); walk(node, visit) gives the first visit result under node, and
+		/// insert(name) clicks Insert in Scene on the example template's root of that name.
+		/// </summary>
+		const string EntitiesTab =
+			FindControl +
+			"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+			"actions:ClickAction('View.SceneView')\n" +
+			"local page = find(form, function(c) return c:GetType().Name == 'TabPage' and c.Text == 'Entities' end)\n" +
+			"page.Parent.SelectedTab = page\n" +
+			"local types = find(page, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
+			"local scene = find(form.SceneView, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
+			"local function walk(node, visit)\n" +
+			"  local e = node.Children:GetEnumerator()\n" +
+			"  while e:MoveNext() do local found = visit(e.Current) or walk(e.Current, visit) if found then return found end end\n" +
+			"end\n" +
+			"local function insert(name)\n" +
+			"  local node\n" +
+			"  for i = 1, 600 do\n" +
+			"    node = walk(types.Root, function(n) n:Expand() return n.Tag.TypePath == 'templates.example.' .. name and n end)\n" +
+			"    if node then break end Wait(100)\n" +
+			"  end\n" +
+			"  types.SelectedNode = node\n" +
+			"  actions:ClickAction('EntityViewActions.InsertSelected')\n" +
+			"end\n";
+
 		/// <summary>The Contract Target ID Resolver's (092) grid, as `grid`.</summary>
 		const string ResolverGrid =
 			"local grid = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.Controls:Find('ActorTargets', true)[0]\n";
@@ -234,17 +261,7 @@ namespace Tests.Editor
 		public void UndoAndRedoOfAnEntityInsertedUnderTheSelectedOne()
 		{
 			string output = RunLuaOnExampleCopy(project =>
-				FindControl +
-				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
-				"actions:ClickAction('View.SceneView')\n" +
-				"local page = find(form, function(c) return c:GetType().Name == 'TabPage' and c.Text == 'Entities' end)\n" +
-				"page.Parent.SelectedTab = page\n" +
-				"local types = find(page, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
-				"local scene = find(form.SceneView, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
-				"local function walk(node, visit)\n" +
-				"  local e = node.Children:GetEnumerator()\n" +
-				"  while e:MoveNext() do local found = visit(e.Current) or walk(e.Current, visit) if found then return found end end\n" +
-				"end\n" +
+				EntitiesTab +
 				"local steps = ''\n" +
 				"local function step(name)\n" +
 				"  steps = steps .. name .. ':'\n" +
@@ -254,22 +271,13 @@ namespace Tests.Editor
 				"  while e:MoveNext() do steps = steps .. ' ' .. e.Current.Name end\n" +
 				"  steps = steps .. '; '\n" +
 				"end\n" +
-				"local function insert(name)\n" +
-				"  local node\n" +
-				"  for i = 1, 600 do\n" +
-				"    node = walk(types.Root, function(n) n:Expand() return n.Tag.TypePath == 'templates.example.' .. name and n end)\n" +
-				"    if node then break end Wait(100)\n" +
-				"  end\n" +
-				"  types.SelectedNode = node\n" +
-				"  actions:ClickAction('EntityViewActions.InsertSelected')\n" +
-				"  step('insert ' .. name)\n" +
-				"end\n" +
-				"insert('Light') insert('Room')\n" +
+				"local function place(name) insert(name) step('insert ' .. name) end\n" +
+				"place('Light') place('Room')\n" +
 				"for _, name in ipairs({ 'Undo', 'Undo', 'Redo', 'Redo' }) do actions:ClickAction('Edit.' .. name) step(name) end\n" +
-				"actions:ClickAction('View.EntitiesBrowser') insert('Actor') actions:ClickAction('View.SceneView')\n" +
+				"actions:ClickAction('View.EntitiesBrowser') place('Actor') actions:ClickAction('View.SceneView')\n" +
 				"scene.SelectedNode = walk(scene.Root, function(n) return n.Tag.Entity.Name == 'Room' and n end)\n" +
 				"step('click Room')\n" +
-				"page.Parent.SelectedTab = page insert('Composite')\n" +
+				"page.Parent.SelectedTab = page place('Composite')\n" +
 				"for i = 1, 10 do actions:ClickAction(i > 5 and 'Edit.Redo' or 'Edit.Undo') step(i > 5 and 'Redo' or 'Undo') end\n" +
 				"TraceWriteLine('steps: ' .. steps)\n" +
 				"luanet.load_assembly('RENNOTIX.Tools.CommandSystem')\n" +
@@ -285,6 +293,41 @@ namespace Tests.Editor
 				"Redo: Scene .Light, selected; Redo: Scene .Light ..Room*, selected Room; Redo: Scene .Actor* .Light ..Room*, selected Room Actor; " +
 				"Redo: Scene .Actor .Light ..Room*, selected Room; Redo: Scene .Actor .Light ..Room* ...Composite*, selected Room Composite; ", output);
 			StringAssert.Contains("history: Insert Selected Entity Select entities Insert Selected Entity Insert Selected Entity Insert Selected Entity;", output);
+		}
+
+		/// <summary>
+		/// View > Properties View with Crowd and then Composite inserted from the Entities tab and
+		/// selected in turn in the scene tree: each row's value editor lies in the Value column of
+		/// its own row, as the grid lays out its rows and columns (175's ControlUtil.SetWindowPos
+		/// moved an editor with a handle through user32, which moves nothing under Mono, so the
+		/// editors kept their first places and pooled ones those of the earlier entity's rows).
+		/// </summary>
+		[Test]
+		public void PropertiesViewPlacesTheEditorsOfEachSelectedEntityInTheirRows()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				EntitiesTab +
+				"actions:ClickAction('View.EntityPropertyEditor')\n" +
+				"insert('Crowd') insert('Composite')\n" +
+				"local grid = find(form, function(c) return c:GetType().Name == 'EntityPropertyGridControlValueEditorControl' end)\n" +
+				"local flags = luanet.enum(luanet.import_type('System.Reflection.BindingFlags'), 'NonPublic, Instance')\n" +
+				"for _, name in ipairs({ 'Crowd', 'Composite' }) do\n" +
+				"  scene.SelectedNode = walk(scene.Root, function(n) return n.Tag.Entity.Name == name and n end)\n" +
+				"  Wait(1000)\n" +
+				"  local column = grid:GetType().BaseType:GetProperty('EditColumnRect', flags):GetValue(grid)\n" +
+				"  local rows = grid:GetType().BaseType:GetField('visibleRows', flags):GetValue(grid):GetEnumerator()\n" +
+				"  local placed, misplaced = 0, ''\n" +
+				"  while rows:MoveNext() do\n" +
+				"    local row = rows.Current\n" +
+				"    if row.IsNode and row.Node.EditControl ~= nil and row.Node.EditControl.Visible then\n" +
+				"      local b = row.Node.EditControl.Bounds\n" +
+				"      if b.X == column.X and b.Y == column.Y + row.Y - grid.ScrollPos.Y and b.Width == column.Width - 1 and b.Height == row.Node.Height - 1 then placed = placed + 1 else misplaced = misplaced .. ' ' .. row.Node.Data.Name end\n" +
+				"    end\n" +
+				"  end\n" +
+				"  TraceWriteLine(name .. ': ' .. placed .. ' placed, misplaced' .. misplaced .. ';')\n" +
+				"end\n");
+			StringAssert.Contains("Crowd: 9 placed, misplaced;", output);
+			StringAssert.Contains("Composite: 5 placed, misplaced;", output);
 		}
 
 		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
