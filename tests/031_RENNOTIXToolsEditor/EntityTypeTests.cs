@@ -218,6 +218,52 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// View > Scene View with its Entities tab shown (`page`, its tree `types`), the scene tree as
+		/// `scene`; walk(node, visit) visits the nodes below node until visit returns something;
+		/// step(name) adds the scene tree (selected nodes marked *) and the selected entities to
+		/// `steps`; insert(name) selects the template root in the Entities tab and inserts it.
+		/// </summary>
+		const string SceneViewSteps =
+			FindControl +
+			"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+			"actions:ClickAction('View.SceneView')\n" +
+			"local page = find(form, function(c) return c:GetType().Name == 'TabPage' and c.Text == 'Entities' end)\n" +
+			"page.Parent.SelectedTab = page\n" +
+			"local types = find(page, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
+			"local scene = find(form.SceneView, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
+			"local function walk(node, visit)\n" +
+			"  local e = node.Children:GetEnumerator()\n" +
+			"  while e:MoveNext() do local found = visit(e.Current) or walk(e.Current, visit) if found then return found end end\n" +
+			"end\n" +
+			"local steps = ''\n" +
+			"local function step(name)\n" +
+			"  steps = steps .. name .. ':'\n" +
+			"  walk(scene.Root, function(n) steps = steps .. ' ' .. string.rep('.', n.Level - 1) .. n.Tag.Entity.Name .. (n.IsSelected and '*' or '') end)\n" +
+			"  local e = SelectedEntities():GetEnumerator()\n" +
+			"  steps = steps .. ', selected'\n" +
+			"  while e:MoveNext() do steps = steps .. ' ' .. e.Current.Name end\n" +
+			"  steps = steps .. '; '\n" +
+			"end\n" +
+			"local function insert(name)\n" +
+			"  local node\n" +
+			"  for i = 1, 600 do\n" +
+			"    node = walk(types.Root, function(n) n:Expand() return n.Tag.TypePath == 'templates.example.' .. name and n end)\n" +
+			"    if node then break end Wait(100)\n" +
+			"  end\n" +
+			"  types.SelectedNode = node\n" +
+			"  actions:ClickAction('EntityViewActions.InsertSelected')\n" +
+			"  step('insert ' .. name)\n" +
+			"end\n";
+
+		/// <summary>Prints the command history, newest first, as `history: <names>;`.</summary>
+		const string PrintHistory =
+			"luanet.load_assembly('RENNOTIX.Tools.CommandSystem')\n" +
+			"local history = luanet.import_type('RENNOTIX.Tools.CommandSystem.CommandManager').GetCommandContext().UndoStack:GetEnumerator()\n" +
+			"steps = 'history:'\n" +
+			"while history:MoveNext() do steps = steps .. ' ' .. history.Current.CommandName end\n" +
+			"TraceWriteLine(steps .. ';')\n";
+
+		/// <summary>
 		/// Entities tab > Insert in Scene of Light and then of Room, the Scene view being the active
 		/// window, puts Room under the selected Light; Edit > Undo twice and Redo twice step the
 		/// scene tree and the selection back and forth (the graph, which does not show Room,
@@ -234,36 +280,7 @@ namespace Tests.Editor
 		public void UndoAndRedoOfAnEntityInsertedUnderTheSelectedOne()
 		{
 			string output = RunLuaOnExampleCopy(project =>
-				FindControl +
-				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
-				"actions:ClickAction('View.SceneView')\n" +
-				"local page = find(form, function(c) return c:GetType().Name == 'TabPage' and c.Text == 'Entities' end)\n" +
-				"page.Parent.SelectedTab = page\n" +
-				"local types = find(page, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
-				"local scene = find(form.SceneView, function(c) return c:GetType().Name == 'TreeViewAdv' end)\n" +
-				"local function walk(node, visit)\n" +
-				"  local e = node.Children:GetEnumerator()\n" +
-				"  while e:MoveNext() do local found = visit(e.Current) or walk(e.Current, visit) if found then return found end end\n" +
-				"end\n" +
-				"local steps = ''\n" +
-				"local function step(name)\n" +
-				"  steps = steps .. name .. ':'\n" +
-				"  walk(scene.Root, function(n) steps = steps .. ' ' .. string.rep('.', n.Level - 1) .. n.Tag.Entity.Name .. (n.IsSelected and '*' or '') end)\n" +
-				"  local e = SelectedEntities():GetEnumerator()\n" +
-				"  steps = steps .. ', selected'\n" +
-				"  while e:MoveNext() do steps = steps .. ' ' .. e.Current.Name end\n" +
-				"  steps = steps .. '; '\n" +
-				"end\n" +
-				"local function insert(name)\n" +
-				"  local node\n" +
-				"  for i = 1, 600 do\n" +
-				"    node = walk(types.Root, function(n) n:Expand() return n.Tag.TypePath == 'templates.example.' .. name and n end)\n" +
-				"    if node then break end Wait(100)\n" +
-				"  end\n" +
-				"  types.SelectedNode = node\n" +
-				"  actions:ClickAction('EntityViewActions.InsertSelected')\n" +
-				"  step('insert ' .. name)\n" +
-				"end\n" +
+				SceneViewSteps +
 				"insert('Light') insert('Room')\n" +
 				"for _, name in ipairs({ 'Undo', 'Undo', 'Redo', 'Redo' }) do actions:ClickAction('Edit.' .. name) step(name) end\n" +
 				"actions:ClickAction('View.EntitiesBrowser') insert('Actor') actions:ClickAction('View.SceneView')\n" +
@@ -272,11 +289,7 @@ namespace Tests.Editor
 				"page.Parent.SelectedTab = page insert('Composite')\n" +
 				"for i = 1, 10 do actions:ClickAction(i > 5 and 'Edit.Redo' or 'Edit.Undo') step(i > 5 and 'Redo' or 'Undo') end\n" +
 				"TraceWriteLine('steps: ' .. steps)\n" +
-				"luanet.load_assembly('RENNOTIX.Tools.CommandSystem')\n" +
-				"local history = luanet.import_type('RENNOTIX.Tools.CommandSystem.CommandManager').GetCommandContext().UndoStack:GetEnumerator()\n" +
-				"steps = 'history:'\n" +
-				"while history:MoveNext() do steps = steps .. ' ' .. history.Current.CommandName end\n" +
-				"TraceWriteLine(steps .. ';')\n");
+				PrintHistory);
 			StringAssert.Contains("steps: insert Light: Scene .Light*, selected Light; insert Room: Scene .Light ..Room*, selected Room; " +
 				"Undo: Scene .Light, selected; Undo: Scene, selected; Redo: Scene .Light, selected; Redo: Scene .Light ..Room*, selected Room; " +
 				"insert Actor: Scene .Actor* .Light ..Room, selected Actor; click Room: Scene .Actor .Light ..Room*, selected Room; " +
@@ -285,6 +298,32 @@ namespace Tests.Editor
 				"Redo: Scene .Light, selected; Redo: Scene .Light ..Room*, selected Room; Redo: Scene .Actor* .Light ..Room*, selected Room Actor; " +
 				"Redo: Scene .Actor .Light ..Room*, selected Room; Redo: Scene .Actor .Light ..Room* ...Composite*, selected Room Composite; ", output);
 			StringAssert.Contains("history: Insert Selected Entity Select entities Insert Selected Entity Insert Selected Entity Insert Selected Entity;", output);
+		}
+
+		/// <summary>
+		/// Light, Room under it, a click on Room, Actor from View > Entities Browser (at the top
+		/// level) and Crowd under it; Edit > Undo five times, Redo three times (Room selected),
+		/// Light collapsed as its [-] does, and Redo twice bring Actor and Crowd back, adding no
+		/// command (the tree, reloaded for the redone Actor, restored the selected nodes under
+		/// expanded ones only and reported Room's loss; the scene view answered with a Select
+		/// entities command, which cleared the rest of the redo list).
+		/// </summary>
+		[Test]
+		public void RedoWithTheSelectedEntityUnderACollapsedOne()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				SceneViewSteps +
+				"insert('Light') insert('Room')\n" +
+				"scene.SelectedNode = walk(scene.Root, function(n) return n.Tag.Entity.Name == 'Room' and n end)\n" +
+				"actions:ClickAction('View.EntitiesBrowser') insert('Actor') actions:ClickAction('View.SceneView')\n" +
+				"page.Parent.SelectedTab = page insert('Crowd')\n" +
+				"for i = 1, 8 do actions:ClickAction(i > 5 and 'Edit.Redo' or 'Edit.Undo') end\n" +
+				"walk(scene.Root, function(n) return n.Tag.Entity.Name == 'Light' and n end).IsExpanded = false\n" +
+				"actions:ClickAction('Edit.Redo') actions:ClickAction('Edit.Redo') step('Redo')\n" +
+				"TraceWriteLine('steps: ' .. steps)\n" +
+				PrintHistory);
+			StringAssert.Contains("insert Crowd: Scene .Actor ..Crowd* .Light ..Room, selected Crowd; Redo: Scene .Actor ..Crowd* .Light ..Room*, selected Room Crowd; ", output);
+			StringAssert.Contains("history: Insert Selected Entity Insert Selected Entity Select entities Insert Selected Entity Insert Selected Entity;", output);
 		}
 
 		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);

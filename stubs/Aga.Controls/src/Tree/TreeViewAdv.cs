@@ -571,10 +571,11 @@ namespace Aga.Controls.Tree
 				}
 				if (current != null && current.Equals(key))
 					currentNode = child;
-				if (expanded.Contains(key))
+				if (expanded.Contains(key) || selected.Any(path => path.IsBelow(key)))
 				{
 					LoadChildren(child);
-					child.SetExpandedSilently();
+					if (expanded.Contains(key))
+						child.SetExpandedSilently();
 					Restore(child, expanded, selected, current);
 				}
 			}
@@ -587,6 +588,11 @@ namespace Aga.Controls.Tree
 			public TreePathKey(TreePath path)
 			{
 				this.path = path.FullPath;
+			}
+
+			public bool IsBelow(TreePathKey ancestor)
+			{
+				return path.Length > ancestor.path.Length && path.Take(ancestor.path.Length).SequenceEqual(ancestor.path);
 			}
 
 			public override bool Equals(object obj)
