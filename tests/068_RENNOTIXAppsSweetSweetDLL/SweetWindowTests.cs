@@ -156,6 +156,27 @@ namespace Tests.Sweet
 			wndProc.Invoke(control, new object[] { Message.Create(focus, 0x100, (IntPtr)Keys.Return, IntPtr.Zero) });
 		}
 
+		/// <summary>Runs the steps on a shown window with the example script open, and checks that no assert was raised.</summary>
+		void OnTheProjectWithoutAnAssert(Action<MainForm> steps)
+		{
+			var asserts = new List<string>();
+			G2Debug.SetAssertAction(message => asserts.Add(message));
+			try
+			{
+				using (var form = new MainForm())
+				{
+					form.Show();
+					form.OpenProject(ScriptPath);
+					steps(form);
+				}
+			}
+			finally
+			{
+				G2Debug.ResetAssertAction();
+			}
+			CollectionAssert.IsEmpty(asserts);
+		}
+
 		/// <summary>Right click on the conversation in the project tree > New List View.</summary>
 		static ListView NewListView(MainForm form, string conversation)
 		{
@@ -212,24 +233,12 @@ namespace Tests.Sweet
 		[Test, Timeout(60000)]
 		public void ExitWithAListViewOpenClosesTheWindowWithoutAnAssert()
 		{
-			var asserts = new List<string>();
-			G2Debug.SetAssertAction(message => asserts.Add(message));
-			try
+			OnTheProjectWithoutAnAssert(form =>
 			{
-				using (var form = new MainForm())
-				{
-					form.Show();
-					form.OpenProject(ScriptPath);
-					NewListView(form, "Hello");
-					Click(form, "&File", "E&xit");
-					Assert.IsTrue(form.IsDisposed, "the window closed");
-				}
-			}
-			finally
-			{
-				G2Debug.ResetAssertAction();
-			}
-			CollectionAssert.IsEmpty(asserts);
+				NewListView(form, "Hello");
+				Click(form, "&File", "E&xit");
+				Assert.IsTrue(form.IsDisposed, "the window closed");
+			});
 		}
 
 		[Test, Timeout(60000)]
@@ -269,42 +278,30 @@ namespace Tests.Sweet
 		[Test, Timeout(60000)]
 		public void DoubleClickOnAFindResultOpensItsLine()
 		{
-			var asserts = new List<string>();
-			G2Debug.SetAssertAction(message => asserts.Add(message));
-			try
+			OnTheProjectWithoutAnAssert(form =>
 			{
-				using (var form = new MainForm())
+				Answering(() => Click(form, "&Edit", "&Find in Conversations..."), new Dictionary<string, Action<Form>>
 				{
-					form.Show();
-					form.OpenProject(ScriptPath);
-					Answering(() => Click(form, "&Edit", "&Find in Conversations..."), new Dictionary<string, Action<Form>>
-					{
-						{ "ExportWindow", window =>
+					{ "ExportWindow", window =>
+						{
+							foreach (var node in AllNodes(Find<TreeView>(window, "ExportTreeView").Nodes).Where(n => n.Tag is ConversationModel))
 							{
-								foreach (var node in AllNodes(Find<TreeView>(window, "ExportTreeView").Nodes).Where(n => n.Tag is ConversationModel))
-								{
-									node.Checked = node.Text == "Hello";
-								}
-								Find<Button>(window, "ExportSelectionButton").PerformClick();
-							} },
-						{ "NameDialog", window =>
-							{
-								window.Controls.OfType<TextBox>().Single().Text = "Good morning";
-								((Button)window.AcceptButton).PerformClick();
-							} },
-					});
-					var results = AllControls(form).OfType<ListView>().Single();
-					DoubleClick(results, results.Items[0].SubItems[0]);
-					CollectionAssert.Contains(Tabs(form).ToArray(), "Hello");
-					var hello = form.LoadedScript.Conversations.Single(c => c.Name == "Hello");
-					CollectionAssert.AreEqual(new[] { false, true, false }, hello.DialogItems.Select(i => i.IsSelected).ToArray());
-				}
-			}
-			finally
-			{
-				G2Debug.ResetAssertAction();
-			}
-			CollectionAssert.IsEmpty(asserts);
+								node.Checked = node.Text == "Hello";
+							}
+							Find<Button>(window, "ExportSelectionButton").PerformClick();
+						} },
+					{ "NameDialog", window =>
+						{
+							window.Controls.OfType<TextBox>().Single().Text = "Good morning";
+							((Button)window.AcceptButton).PerformClick();
+						} },
+				});
+				var results = AllControls(form).OfType<ListView>().Single();
+				DoubleClick(results, results.Items[0].SubItems[0]);
+				CollectionAssert.Contains(Tabs(form).ToArray(), "Hello");
+				var hello = form.LoadedScript.Conversations.Single(c => c.Name == "Hello");
+				CollectionAssert.AreEqual(new[] { false, true, false }, hello.DialogItems.Select(i => i.IsSelected).ToArray());
+			});
 		}
 
 		[Test, Timeout(60000)]
