@@ -15,6 +15,9 @@ namespace RENNOTIX.ToolsBase.Controls
 
 		private static readonly FieldInfo listViewVirtualListSizeField;
 
+		// Mono's user32 SetWindowPos moves nothing.
+		private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
 		#endregion
 
 		#region Constructor
@@ -110,8 +113,8 @@ namespace RENNOTIX.ToolsBase.Controls
 		public static void SetWindowPos(this Control control, Point? location, Size? size, bool redraw = true)
 		{
 			// If we don't have a handle, we should be able to set the properties ourselves; under
-			// Mono too, whose user32 SetWindowPos moves nothing.
-			if (!control.IsHandleCreated || Type.GetType("Mono.Runtime") != null)
+			// Mono too.
+			if (!control.IsHandleCreated || OnMono)
 			{
 				// Set directly, the properties take no redraw flag.
 				if (location != null && size != null)

@@ -524,11 +524,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
                     listView.SetEditorForColumn("Dialog (" + kvp.Value + ")", SortedListView.SortedListView.EditorType.Text);
                 }
 
-                var editorType = SortedListView.SortedListView.EditorType.Text;
-                if (conversationModel.ConversationType == ConversationModel.ConversationTypeEnum.MenuText) {
-                    editorType = SortedListView.SortedListView.EditorType.Text;
-                }
-                listView.SetEditorForColumn(UniqueIdColumnName, editorType);
+                listView.SetEditorForColumn(UniqueIdColumnName, SortedListView.SortedListView.EditorType.Text);
 
                 // The row and its DialogItemListView are inserted at the same index, so both lists
                 // stay in step with the model's item order.

@@ -571,10 +571,11 @@ namespace Aga.Controls.Tree
 				}
 				if (current != null && current.Equals(key))
 					currentNode = child;
-				if (expanded.Contains(key) || selected.Any(path => path.IsBelow(key)))
+				bool isExpanded = expanded.Contains(key);
+				if (isExpanded || selected.Any(path => path.IsBelow(key)))
 				{
 					LoadChildren(child);
-					if (expanded.Contains(key))
+					if (isExpanded)
 						child.SetExpandedSilently();
 					Restore(child, expanded, selected, current);
 				}
