@@ -177,14 +177,34 @@ namespace Tests.Sweet
 			CollectionAssert.IsEmpty(asserts);
 		}
 
-		/// <summary>Right click on the conversation in the project tree > New List View.</summary>
-		static ListView NewListView(MainForm form, string conversation)
+		/// <summary>Right click on the conversation in the project tree > the entry.</summary>
+		static void RightClick(MainForm form, string conversation, string entry)
 		{
 			var tree = Find<TreeView>(form.SolutionExplorer, "treeView");
 			var node = AllNodes(tree.Nodes).Single(n => n.Text == conversation);
 			RightClick(tree, node);
-			node.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "New List View").PerformClick();
+			node.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == entry).PerformClick();
+		}
+
+		/// <summary>Right click on the conversation in the project tree > New List View.</summary>
+		static ListView NewListView(MainForm form, string conversation)
+		{
+			RightClick(form, conversation, "New List View");
 			return AllControls(form).OfType<ListView>().Single();
+		}
+
+		/// <summary>A right click on the list's line, then the entry of the menu it opens.</summary>
+		static void RightClick(ListView list, string line, string entry)
+		{
+			Mouse(list, list.Items.Cast<ListViewItem>().Single(i => i.Text == line).Bounds, 0x204, 0x205);
+			var menu = (ContextMenuStrip)list.Parent.GetType().GetField("cmsOptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list.Parent);
+			menu.Items.Cast<ToolStripItem>().Single(i => i.Text == entry).PerformClick();
+		}
+
+		/// <summary>The script view's lines from the top.</summary>
+		static List<RENNOTIX.Apps.Sweet.SweetDLL.ConversationScriptWriterView.DialogItemScriptWriterView> ScriptLines(MainForm form)
+		{
+			return AllControls(form).OfType<RENNOTIX.Apps.Sweet.SweetDLL.ConversationScriptWriterView.DialogItemScriptWriterView>().OrderBy(v => v.Top).ToList();
 		}
 
 		static ListViewItem.ListViewSubItem Cell(ListView list, string line, string column)
@@ -273,6 +293,35 @@ namespace Tests.Sweet
 				CollectionAssert.AreEqual(new[] { "Hello there Hello_BOB_001", " Hello_002", "Good morning Hello_EVE_003", " Hello_004" },
 					list.Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[id].Text).ToArray());
 			}
+		}
+
+		[Test, Timeout(60000)]
+		public void PasteInAListViewOpenedAfterALineWasSelectedInTheScriptViewGoesAboveTheClickedRow()
+		{
+			OnTheProjectWithoutAnAssert(form =>
+			{
+				RightClick(form, "Hello", "New Script View");
+				var eve = ScriptLines(form)[1].Controls.OfType<RichTextBox>().First();
+				Mouse(eve, eve.ClientRectangle, 0x201, 0x202);
+				var list = NewListView(form, "Hello");
+				Mouse(list, list.Items[0].Bounds, 0x201, 0x202);
+				RightClick(list, "Hello there", "Copy");
+				RightClick(list, "", "Paste");
+				CollectionAssert.AreEqual(new[] { "Hello there", "Good morning", "Hello there", "" }, list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+			});
+		}
+
+		[Test, Timeout(60000)]
+		public void AfterANewLineTheScriptViewShowsTheLaterLinesNewSoundFileNames()
+		{
+			OnTheProjectWithoutAnAssert(form =>
+			{
+				RightClick(form, "Hello", "New Script View");
+				var list = NewListView(form, "Hello");
+				RightClick(list, "Good morning", "New Line");
+				CollectionAssert.AreEqual(new[] { "Hello_BOB_001.wav", "", "Hello_EVE_003.wav", "" },
+					ScriptLines(form).Select(v => v.Controls.OfType<RichTextBox>().Single(b => b.ReadOnly).Text).ToArray());
+			});
 		}
 
 		[Test, Timeout(60000)]

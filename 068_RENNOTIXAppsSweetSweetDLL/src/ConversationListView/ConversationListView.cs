@@ -529,6 +529,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
                 // The row and its DialogItemListView are inserted at the same index, so both lists
                 // stay in step with the model's item order.
                 listView.Items.Insert(realIndex, item);
+                item.Selected = dialogItemModel.IsSelected;
                 dialogItemViews.Insert(realIndex, new DialogItemListView(listView, item, conversationModel, dialogItemModel));
 
                 dialogItemModel.DialogItemChanged += (s, e) => UpdateLanguageBackColors(dialogItemModel, item);

@@ -192,6 +192,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationScriptWriterView
 		public void RefreshPropertiesThatDependOnDialogItemIndex()
 		{
 			indexLabel.Text = (conversationModel.GetIndexOfDialogItem(DialogItemModel) + 1).ToString();
+			soundFileTextBox.Text = DialogItemModel.SoundFile ?? string.Empty;
 		}
 
 		public void DetachEventObserver()
