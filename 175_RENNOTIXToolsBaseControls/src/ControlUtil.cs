@@ -15,7 +15,7 @@ namespace RENNOTIX.ToolsBase.Controls
 
 		private static readonly FieldInfo listViewVirtualListSizeField;
 
-		// Mono's user32 SetWindowPos moves nothing.
+		// Mono's user32 SetWindowPos moves nothing, and its SendMessage finds no list-view header.
 		private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
 
 		#endregion
@@ -258,6 +258,12 @@ namespace RENNOTIX.ToolsBase.Controls
 		[SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope", Justification = "Rectangle is not disposable.")]
 		public static Rectangle GetHeaderRect(this ListView listView, Rectangle clientRect)
 		{
+			if (OnMono)
+			{
+				// Mono's header spans the client width, a line of the list's font (plus 5) high.
+				return new Rectangle(clientRect.X, clientRect.Y, clientRect.Width, listView.HeaderStyle == ColumnHeaderStyle.None ? 0 : listView.Font.Height + 5);
+			}
+
 			IntPtr header = NativeMethods.SendMessage(listView.Handle, WindowsMessage.LVM_GETHEADER, 0, 0);
 			G2Debug.Assert(header != IntPtr.Zero, "LVM_GETHEADER call failed.");
 
