@@ -283,15 +283,15 @@ namespace RENNOTIX.Tools.Editor
         /// <summary>
         /// Get the name of the property based on the model entity portrayed by the
         /// visual pin. This method requires the pin to be based on a model entity
-        /// (thus it must be a top pin).
+        /// (thus it must be a bottom pin).
         /// </summary>
         /// <param name="pin">The visual pin based on a model entity.</param>
         /// <returns>THe name of the model entity pin.</returns>
         public static string GetPropertyName(IPin pin)
         {
             G2Debug.Assert(
-                pin.Placement == Placement.Top,
-                "Only top pins are based on entity properties.");
+                pin.Placement == Placement.Bottom,
+                "Only bottom pins are based on entity properties.");
             return pin.Tag.ToString();
         }
 
@@ -301,15 +301,15 @@ namespace RENNOTIX.Tools.Editor
         /// <summary>
         /// Get the name of the exposed entity based on the model entity portrayed by the
         /// visual pin. This method requires the pin to be based on a model entity
-        /// (thus it must be a bottom pin).
+        /// (thus it must be a top pin).
         /// </summary>
         /// <param name="pin">The visual pin based on a model entity.</param>
         /// <returns>The name of the model entity pin.</returns>
         public static string GetExposedEntityName(IPin pin)
         {
             G2Debug.Assert(
-                pin.Placement == Placement.Bottom,
-                "Only bottom pins are based on exposed entities.");
+                pin.Placement == Placement.Top,
+                "Only top pins are based on exposed entities.");
             return pin.Tag.ToString();
         }
 
@@ -340,11 +340,11 @@ namespace RENNOTIX.Tools.Editor
         /// <returns><c>true</c> if the pin is exposed, <c>false</c> if not.</returns>
         public static bool IsExposed(Entity entity, IPin pin)
         {
-            // Top pins refer to properties, left and right pins to entity pins, and bottom pins to
+            // Bottom pins refer to properties, left and right pins to entity pins, and top pins to
             // exposed entities. Each kind is looked up by its own Tag name.
             switch (pin.Placement)
             {
-                case Placement.Top:
+                case Placement.Bottom:
                     var property = entity.FindExposedProperty(GetPropertyName(pin));
                     return property != null;
 
@@ -353,8 +353,8 @@ namespace RENNOTIX.Tools.Editor
                     var pinInfo = FindExposedPinInfo(entity, pin);
                     return pinInfo.HasValue;
 
-                case Placement.Bottom:
-                    // For bottom pins, only exposed entity info stored locally on this entity
+                case Placement.Top:
+                    // For top pins, only exposed entity info stored locally on this entity
                     // counts.
                     return entity.HasLocalExposedEntityInfo(GetExposedEntityName(pin));
 
