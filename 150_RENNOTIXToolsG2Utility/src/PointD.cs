@@ -174,9 +174,27 @@ namespace RENNOTIX.Tools.G2Utility
 	}
 
 	/// <summary>
+	/// Converts a size to and from its text "Width, Height", as PointDConverter does a point.
+	/// </summary>
+	public class SizeDConverter : PointDConverter
+	{
+		public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+		{
+			object point = base.ConvertFrom(context, culture, value);
+			return point is PointD ? new SizeD(((PointD)point).X, ((PointD)point).Y) : point;
+		}
+
+		public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+		{
+			return base.ConvertTo(context, culture, value is SizeD ? (object)(PointD)(SizeD)value : value, destinationType);
+		}
+	}
+
+	/// <summary>
 	/// A size with double width and height.
 	/// </summary>
 	[Serializable]
+	[TypeConverter(typeof(SizeDConverter))]
 	public struct SizeD : IEquatable<SizeD>
 	{
 		public static readonly SizeD Empty = new SizeD();
