@@ -11,6 +11,7 @@ namespace RENNOTIX.Tools.EntityModel
 	/// An empty ID is the null reference. Text form (scene files): "ID/exposedEntity".
 	/// </summary>
 	[Serializable]
+	[G2Type("ZEntityRef")]
 	[TypeConverter(typeof(EntityReferenceConverter))]
 	public sealed class EntityReference : IEquatable<EntityReference>
 	{

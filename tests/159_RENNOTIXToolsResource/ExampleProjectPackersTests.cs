@@ -119,6 +119,19 @@ namespace Tests.Resource
 			StringAssert.Contains("Triggers when the index 2 is sent to the input pin", text);
 		}
 
+		/// <summary>
+		/// The type-info rule's packer, alone in its process (147 not loaded), packs ZEntityRef as the
+		/// builtin type of 147's EntityReference, not as a structure (into a target of its own, which
+		/// the server's builds for the scene leave alone).
+		/// </summary>
+		[Test]
+		public void TypeInfoPackerPacksZEntityRefAsEntityReference()
+		{
+			const string target = "assembly:/out/zentityref.pc_typeinfo";
+			string text = Pack("csrunpacker.exe", "GameTypeInfoPacker.dll,GameTypeInfoPacker.TypeInfoPacker " + target + " modules:/runtime.entity.moduleinfo?ZEntityRef.class -t:pc", target);
+			StringAssert.Contains("<typeName>ZEntityRef</typeName>", text);
+		}
+
 		[Test]
 		public void TheServerBuildsTheEnumAndTheEntityResourceWithItsBlueprint()
 		{

@@ -8,6 +8,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Moduleinfo;
@@ -18,6 +19,13 @@ namespace GameTypeInfoPacker
 {
 	public class TypeInfoPacker : IResourcePacker
 	{
+		// The type manager knows the [G2Type] types of the loaded assemblies only; 147's EntityReference
+		// (ZEntityRef) is named before any type is packed, whether or not 147 is loaded yet.
+		static TypeInfoPacker()
+		{
+			TypeManager.Instance.RegisterRuntimeGeneratedType(typeof(EntityReference));
+		}
+
 		public bool PackResource(IResourcePackerContext context, ResourceID sourceID, ResourceID targetID, Dictionary<string, string> options)
 		{
 			var types = new ModuleInfoTypeCollection(sourceID.Root);
