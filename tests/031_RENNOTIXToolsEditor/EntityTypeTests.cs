@@ -420,5 +420,68 @@ namespace Tests.Editor
 				File.Delete(points);
 			}
 		}
+
+		/// <summary>
+		/// An Actor whose m_rTarget refers to a placed Room, View > Graph View: the reference is a
+		/// link from the Actor's bottom pin; the pointer (XTest) on that pin gives its tooltip and a
+		/// right click its menu with "Edit Reference..." (GraphBinder took top pins for properties,
+		/// so the tooltip and the menu asserted "Only top pins are based on entity properties.").
+		/// </summary>
+		[Test]
+		public void GraphViewShowsAReferencePinsTooltipAndMenu()
+		{
+			string point = Path.Combine(Path.GetTempPath(), "editor-pin-" + Guid.NewGuid().ToString("N"));
+			Task<string> editor = Task.Run(() => RunLuaOnExampleCopy(project =>
+				FindControl +
+				"luanet.load_assembly('System.Drawing') luanet.load_assembly('RENNOTIX.Editor.EntityCommands') luanet.load_assembly('RENNOTIX.Tools.EntityModel')\n" +
+				"local ResourceID, Point = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID'), luanet.import_type('System.Drawing.Point')\n" +
+				"local function place(name) luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/' .. name .. '.entitytemplate'), nil, true) return SelectedEntities()[0] end\n" +
+				"local room, actor = place('room'), place('actor')\n" +
+				"luanet.import_type('RENNOTIX.Editor.EntityCommands.CoreEntityCommands').SetProperty(actor, 'm_rTarget', luanet.import_type('RENNOTIX.Tools.EntityModel.EntityReference')(room.ID))\n" +
+				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+				"form:BringToFront()\n" +
+				"actions:ClickAction('View.GraphView')\n" +
+				"Wait(1000)\n" +
+				"local flags = luanet.enum(luanet.import_type('System.Reflection.BindingFlags'), 'NonPublic, Instance')\n" +
+				"local graph = find(form.GraphView, function(c) return c:GetType().Name == 'GraphControl' end)\n" +
+				"local args = luanet.import_type('System.Array').CreateInstance(luanet.ctype(luanet.import_type('System.Object')), 1)\n" +
+				"args[0] = form.GraphView:GetType():GetField('graphBinder', flags):GetValue(form.GraphView):GetGraphElementFromEntity(actor)\n" +
+				"local gadget = graph:GetType():GetMethod('GetElementGadget', flags):Invoke(graph, args)\n" +
+				"local pins, pin = gadget:GetType():GetField('pinGadgets', flags):GetValue(gadget):GetEnumerator()\n" +
+				"while pins:MoveNext() do if pins.Current.Pin.Tag == 'm_rTarget' then pin = pins.Current end end\n" +
+				"TraceWriteLine('m_rTarget pin linked ' .. tostring(pin.Pin.IsConnected))\n" +
+				"local at = graph:PointToScreen(Point(math.floor((pin.MidPoint.X - graph.TopLeftViewPos.X) * graph.ViewScale), math.floor((pin.MidPoint.Y - graph.TopLeftViewPos.Y) * graph.ViewScale)))\n" +
+				"luanet.import_type('System.IO.File').WriteAllText('" + point + ".tmp', at.X .. ' ' .. at.Y)\n" +
+				"luanet.import_type('System.IO.File').Move('" + point + ".tmp', '" + point + "')\n" +
+				"local tip for i = 1, 300 do tip = graph:GetType():GetField('shownToolTip', flags):GetValue(graph) if tip then break end Wait(100) end\n" +
+				"TraceWriteLine('tooltip: ' .. tostring(tip))\n" +
+				"local menu = form.GraphView:GetType():GetField('pinContextMenuStrip', flags):GetValue(form.GraphView)\n" +
+				"for i = 1, 300 do if menu.Visible then break end Wait(100) end\n" +
+				"local items, shown = menu.Items:GetEnumerator(), 'menu:'\n" +
+				"while items:MoveNext() do if items.Current.Visible then shown = shown .. ' ' .. items.Current.Text end end\n" +
+				"TraceWriteLine(shown)\n"));
+			try
+			{
+				for (int i = 0; i < 1800 && !File.Exists(point) && !editor.IsCompleted; i++)
+					Thread.Sleep(100);
+				Assert.IsTrue(File.Exists(point), "the graph view was not shown: " + (editor.IsCompleted ? editor.Result : ""));
+				int[] p = File.ReadAllText(point).Split(' ').Select(int.Parse).ToArray();
+				IntPtr display = XOpenDisplay(null);
+				XTestFakeMotionEvent(display, -1, p[0], p[1], UIntPtr.Zero);
+				XFlush(display);
+				Thread.Sleep(2000);
+				XTestFakeButtonEvent(display, 3, true, UIntPtr.Zero);
+				XTestFakeButtonEvent(display, 3, false, UIntPtr.Zero);
+				XCloseDisplay(display);
+				StringAssert.Contains("m_rTarget pin linked true", editor.Result);
+				StringAssert.Contains("tooltip: m_rTarget: ", editor.Result);
+				StringAssert.Contains("CONNECTED TO: Room", editor.Result);
+				StringAssert.Contains(" Edit Reference...", editor.Result);
+			}
+			finally
+			{
+				File.Delete(point);
+			}
+		}
 	}
 }
