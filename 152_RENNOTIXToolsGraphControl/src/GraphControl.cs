@@ -1013,7 +1013,7 @@ namespace RENNOTIX.Tools.GraphControl
 			if (shownToolTip != null)
 			{
 				shownToolTip = null;
-				toolTip.SetToolTip(this, null);
+				toolTip.Hide(this);
 			}
 		}
 
@@ -1032,7 +1032,11 @@ namespace RENNOTIX.Tools.GraphControl
 			if (text != shownToolTip)
 			{
 				shownToolTip = text;
-				toolTip.SetToolTip(this, text);
+				// Shown below the pointer at once: Mono pops a control's tooltip up only as the pointer enters the control.
+				if (text == null)
+					toolTip.Hide(this);
+				else
+					toolTip.Show(text, this, MouseLocation.X, MouseLocation.Y + 20);
 			}
 		}
 

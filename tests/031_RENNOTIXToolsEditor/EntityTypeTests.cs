@@ -454,7 +454,9 @@ namespace Tests.Editor
 				"luanet.import_type('System.IO.File').WriteAllText('" + point + ".tmp', at.X .. ' ' .. at.Y)\n" +
 				"luanet.import_type('System.IO.File').Move('" + point + ".tmp', '" + point + "')\n" +
 				"local tip for i = 1, 300 do tip = graph:GetType():GetField('shownToolTip', flags):GetValue(graph) if tip then break end Wait(100) end\n" +
-				"TraceWriteLine('tooltip: ' .. tostring(tip))\n" +
+				"local toolTip = graph:GetType():GetField('toolTip', flags):GetValue(graph)\n" +
+				"local window = toolTip:GetType():GetField('tooltip_window', flags):GetValue(toolTip)\n" +
+				"TraceWriteLine('tooltip: ' .. tostring(window.Visible and window.Text))\n" +
 				"local menu = form.GraphView:GetType():GetField('pinContextMenuStrip', flags):GetValue(form.GraphView)\n" +
 				"for i = 1, 300 do if menu.Visible then break end Wait(100) end\n" +
 				"local items, shown = menu.Items:GetEnumerator(), 'menu:'\n" +
