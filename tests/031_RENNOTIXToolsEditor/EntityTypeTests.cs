@@ -361,6 +361,45 @@ namespace Tests.Editor
 			StringAssert.Contains("Composite: 5 placed, misplaced;", output);
 		}
 
+		/// <summary>
+		/// View > Properties View on Actor, inserted after Room from the Entities tab: "..." of its
+		/// m_rTarget row (ZEntityRef, 147's EntityReference) opens the reference view, Room picked
+		/// there with Add and Close shows in the row, and File > Save As Scene... (its dialog given a
+		/// file of the copy) writes it. The row had no "...", the view ended the editor without its
+		/// resources, and its column fit asserted under Mono.
+		/// </summary>
+		[Test]
+		public void PropertiesViewPicksAReferenceThatTheSavedSceneHolds()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				SceneViewSteps +
+				"actions:ClickAction('View.EntityPropertyEditor')\n" +
+				"insert('Room') insert('Actor')\n" +
+				"Wait(1000)\n" +
+				"local row = find(form, function(c) return c:GetType().Name == 'InlinePropertyEditorPanel' and c.Target ~= nil and c.Target.Name == 'm_rTarget' end)\n" +
+				"row.Controls:Find('externalEditorButton', true)[0]:PerformClick()\n" +
+				"luanet.load_assembly('System.Windows.Forms')\n" +
+				"local forms = luanet.import_type('System.Windows.Forms.Application').OpenForms\n" +
+				"local view = forms[forms.Count - 1]\n" +
+				"local tree = view.Controls:Find('treeView', true)[0]\n" +
+				"tree.SelectedNode = walk(tree.Root, function(n) return n.Tag.Text == 'Room' and n end)\n" +
+				"for _, name in ipairs({ 'buttonAdd', 'btnClose' }) do view.Controls:Find(name, true)[0]:PerformClick() end\n" +
+				"TraceWriteLine('row shows: ' .. find(row, function(c) return c:GetType().Name == 'TextBox' end).Text)\n" +
+				"local saved = '" + project + "/assembly/scenes/picked.entity'\n" +
+				"answer = luanet.import_type('System.Windows.Forms.Timer')()\n" +
+				"answer.Tick:Add(function()\n" +
+				"  local dialog = forms[forms.Count - 1]\n" +
+				"  local name = dialog.Modal and find(dialog, function(c) return c.Text == 'Untitled' end)\n" +
+				"  if name then answer:Stop() name.Text = saved find(dialog, function(c) return c.Text == 'Save' end):PerformClick() end\n" +
+				"end)\n" +
+				"answer:Start()\n" +
+				"actions:ClickAction('File.SaveAsScene')\n" +
+				"local room = walk(scene.Root, function(n) return n.Tag.Entity.Name == 'Room' and n end).Tag.Entity.ID:ToString()\n" +
+				"TraceWriteLine('saved: ' .. (luanet.import_type('System.IO.File').ReadAllText(saved):match('<Property Name=\"m_rTarget\"[^\\n]*'):gsub(room, 'Room')))\n");
+			StringAssert.Contains("row shows: Room", output);
+			StringAssert.Contains("saved: <Property Name=\"m_rTarget\" Type=\"RENNOTIX.Tools.EntityModel.EntityReference\">Room/</Property>", output);
+		}
+
 		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
 		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
 		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
