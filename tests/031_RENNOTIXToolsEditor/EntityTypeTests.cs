@@ -361,6 +361,35 @@ namespace Tests.Editor
 			StringAssert.Contains("Composite: 5 placed, misplaced;", output);
 		}
 
+		/// <summary>
+		/// An Actor placed in the opened example scene gets an item in m_aColors (an array of an
+		/// enum, held as 149's SerializedValue) from its add button in View > Properties View; after
+		/// File > Save All the scene opens again with that item in the Actor's m_aColors (the value
+		/// was written as its class name, and the scene then failed to open: "Failed to load
+		/// document. TypeConverter cannot convert from System.String.").
+		/// </summary>
+		[Test]
+		public void ArrayOfEnumSetInThePropertiesViewIsSavedAndOpenedAgain()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				"local workspace = luanet.import_type('RENNOTIX.Tools.G2Utility.DisposableSingleton`1[[RENNOTIX.Tools.Editor.Workspace.Workspace, RENNOTIX.Tools.Editor.Workspace]]').Instance\n" +
+				"workspace:OpenDocument('" + project + "/assembly/scenes/example.entity', false)\n" +
+				"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
+				"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true)\n" +
+				"actions:ClickAction('View.EntityPropertyEditor')\n" +
+				"Wait(1000)\n" +
+				FindControl +
+				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+				"find(find(form, function(c) return c:GetType().Name == 'ArrayEditorControl' end), function(c) return c.Name == 'addButton' end):PerformClick()\n" +
+				"local saved = SelectedEntities()[0].EntityData:GetPropertyValue('m_aColors')\n" +
+				"actions:ClickAction('File.Save')\n" +
+				"TraceWriteLine('opened again: ' .. tostring(workspace:OpenDocument('" + project + "/assembly/scenes/example.entity', false)))\n" +
+				"local e = Entities():GetEnumerator()\n" +
+				"while e:MoveNext() do local v = e.Current.EntityData:GetPropertyValue('m_aColors') if v then TraceWriteLine('m_aColors: ' .. v.Content .. ', as saved: ' .. tostring(v:Equals(saved))) end end\n");
+			StringAssert.Contains("opened again: true", output);
+			StringAssert.Contains("m_aColors: <i>Red</i>, as saved: true", output);
+		}
+
 		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
 		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
 		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
