@@ -401,7 +401,8 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
-		/// An Actor placed in the opened example scene gets an item in m_aColors (an array of an
+		/// An Actor placed in the opened example scene, resized as the graph view does (its
+		/// GraphExpandedSize, 150's SizeD), gets an item in m_aColors (an array of an
 		/// enum, held as 149's SerializedValue) from its add button in View > Properties View; after
 		/// File > Save All the scene opens again with that item in the Actor's m_aColors (the value
 		/// was written as its class name, and the scene then failed to open: "Failed to load
@@ -415,6 +416,8 @@ namespace Tests.Editor
 				"workspace:OpenDocument('" + project + "/assembly/scenes/example.entity', false)\n" +
 				"local ResourceID = luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')\n" +
 				"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', ResourceID('assembly:/templates/example.template?/actor.entitytemplate'), nil, true)\n" +
+				"luanet.load_assembly('RENNOTIX.Editor.EntityCommands')\n" +
+				"luanet.import_type('RENNOTIX.Editor.EntityCommands.CoreEntityCommands').SetExtraData('Resized entity in graph', SelectedEntities()[0], 'GraphExpandedSize', luanet.import_type('RENNOTIX.Tools.G2Utility.SizeD')(324, 224))\n" +
 				"actions:ClickAction('View.EntityPropertyEditor')\n" +
 				"Wait(1000)\n" +
 				FindControl +
