@@ -1029,14 +1029,13 @@ namespace RENNOTIX.Tools.GraphControl
 				owner.ElementGadgetCustomization.RequestTooltip(out text, ConvertViewToAbs(MouseLocation));
 			if (text == null && mouseOverObject != null && ToolTipRequested != null)
 				text = ToolTipRequested(element, null, pin, connection, errorIcon);
-			if (text != shownToolTip)
+			if (text == null)
+				HideTooltip();
+			else if (text != shownToolTip)
 			{
 				shownToolTip = text;
 				// Shown below the pointer at once: Mono pops a control's tooltip up only as the pointer enters the control.
-				if (text == null)
-					toolTip.Hide(this);
-				else
-					toolTip.Show(text, this, MouseLocation.X, MouseLocation.Y + 20);
+				toolTip.Show(text, this, MouseLocation.X, MouseLocation.Y + 20);
 			}
 		}
 
