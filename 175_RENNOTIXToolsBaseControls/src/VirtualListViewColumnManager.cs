@@ -219,8 +219,9 @@ namespace RENNOTIX.ToolsBase.Controls
 		}
 
 		/// <summary>
-		/// Gives the shown Preferred columns the width the other shown columns leave, shared
-		/// among them, and at least the width of their constraint.
+		/// Gives the shown Preferred columns, and the shown resizable columns whose width is a
+		/// minimum, the width the other shown columns leave, shared among them, and at least the
+		/// width of their constraint.
 		/// </summary>
 		private void FillPreferredColumns()
 		{
@@ -228,7 +229,8 @@ namespace RENNOTIX.ToolsBase.Controls
 			var constraints = columnsProvider == null ? new List<ColumnWidthConstraint>() : columnsProvider.GetColumnWidthConstraints().ToList();
 			var headers = listView.Columns.Cast<ColumnHeader>().ToList();
 			var preferred = headers.Where(h => names.IndexOf(h.Name) < constraints.Count
-				&& constraints[names.IndexOf(h.Name)].Mutability == ColumnWidthMutability.Preferred).ToList();
+				&& (constraints[names.IndexOf(h.Name)].Mutability == ColumnWidthMutability.Preferred
+				|| constraints[names.IndexOf(h.Name)].IsMinimum && constraints[names.IndexOf(h.Name)].Mutability != ColumnWidthMutability.Fixed)).ToList();
 			if (preferred.Count == 0)
 				return;
 			int left = listView.ClientSize.Width - headers.Except(preferred).Sum(h => h.Width);

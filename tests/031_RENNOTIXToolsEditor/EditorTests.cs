@@ -208,6 +208,31 @@ namespace Tests.Editor
 			}
 		}
 
+		/// <summary>
+		/// The help topic chooser (F1, Help.ShowHelpTopicChooser) shows its Topic column, a
+		/// minimum width of 1, as wide as its list (it stayed 1 px wide, the topics unseen).
+		/// </summary>
+		[Test]
+		public void HelpTopicChooserColumnFillsItsList()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				FindControl +
+				"luanet.load_assembly('System.Windows.Forms')\n" +
+				"local forms = luanet.import_type('System.Windows.Forms.Application').OpenForms\n" +
+				"chooser = luanet.import_type('System.Windows.Forms.Timer')()\n" +
+				"chooser.Tick:Add(function()\n" +
+				"  local dialog = forms[forms.Count - 1]\n" +
+				"  if dialog:GetType().Name ~= 'HelpTopicChooserDialog' then return end\n" +
+				"  chooser:Stop()\n" +
+				"  local list = find(dialog, function(c) return c:GetType().Name == 'ListViewEx' end)\n" +
+				"  TraceWriteLine('topic column ' .. list.Columns[0].Width .. ' of ' .. list.ClientSize.Width)\n" +
+				"  dialog:Close()\n" +
+				"end)\n" +
+				"chooser:Start()\n" +
+				"actions:ClickAction('Help.ShowHelpTopicChooser')\n");
+			StringAssert.IsMatch(@"topic column ([1-9]\d+) of \1\b", output);
+		}
+
 		[Test]
 		public void ToolContainsMacroFindsMacrosInFileNameAndArguments()
 		{
