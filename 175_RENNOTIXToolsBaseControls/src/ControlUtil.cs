@@ -243,6 +243,11 @@ namespace RENNOTIX.ToolsBase.Controls
 
 		public static bool IsPointInHeader(this ListView listView, Point point)
 		{
+			if (OnMono)
+			{
+				return listView.GetHeaderRect(listView.ClientRectangle).Contains(point);
+			}
+
 			IntPtr header = NativeMethods.SendMessage(listView.Handle, WindowsMessage.LVM_GETHEADER, 0, 0);
 			G2Debug.Assert(header != IntPtr.Zero, "LVM_GETHEADER call failed.");
 
