@@ -1,18 +1,28 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
+using RENNOTIX.Tools.Editor.Model;
+using RENNOTIX.Tools.TypeSystem;
+using RENNOTIX.ToolsBase.Model.EntityPropertyGrid;
 using RENNOTIX.ToolsBase.Model.PropertyGrid;
 
 namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
 {
     /// <summary>
-    /// All list behaviour comes from ChoosablePropertyEditor; this type only gives enum editing its
-    /// own factory.
+    /// Lists the items of the target's EnumType under their display names; the rest of the list
+    /// behaviour comes from ChoosablePropertyEditor.
     /// </summary>
     sealed class EnumPropertyEditor
         : ChoosablePropertyEditor
     {
         public EnumPropertyEditor() { }
+
+        protected override List<ComboItem> CreateItems()
+        {
+            EnumType type = (EnumType)TypeInfoManager.GetDynamicType(((EntityPropertyWrapper)Target).PropertyInfo.DataTypeID);
+            return type.Items.Select((item, i) => new ComboItem(item, type.ItemDisplayNames[i])).ToList();
+        }
     }
 
     public sealed class EnumPropertyEditorFactory

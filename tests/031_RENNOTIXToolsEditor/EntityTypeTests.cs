@@ -432,6 +432,29 @@ namespace Tests.Editor
 			StringAssert.Contains("m_aColors: <i>Red</i>, as saved: true", output);
 		}
 
+		/// <summary>
+		/// Actor placed in the opened example scene: Green picked in the combo of the item that its
+		/// m_aColors' add button gives in View > Properties View shows in the row, and File > Save
+		/// writes it (192's EnumPropertyEditor listed no items).
+		/// </summary>
+		[Test]
+		public void EnumItemPickedInThePropertiesViewIsSaved()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				"luanet.import_type('RENNOTIX.Tools.G2Utility.DisposableSingleton`1[[RENNOTIX.Tools.Editor.Workspace.Workspace, RENNOTIX.Tools.Editor.Workspace]]').Instance:OpenDocument('" + project + "/assembly/scenes/example.entity', false)\n" +
+				"luanet.import_type('RENNOTIX.Tools.Editor.EntityActions').CreateEntityInActiveScope('Insert Selected Entity', luanet.import_type('RENNOTIX.Tools.G2Utility.ResourceID')('assembly:/templates/example.template?/actor.entitytemplate'), nil, true)\n" +
+				"actions:ClickAction('View.EntityPropertyEditor')\n" +
+				"Wait(1000)\n" +
+				FindControl +
+				"local form = luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm\n" +
+				"find(find(form, function(c) return c:GetType().Name == 'ArrayEditorControl' end), function(c) return c.Name == 'addButton' end):PerformClick()\n" +
+				"local combo = find(form, function(c) return c:GetType().Name == 'NoWheelComboBox' end)\n" +
+				"combo.SelectedIndex = 1\n" +
+				"actions:ClickAction('File.Save')\n" +
+				"TraceWriteLine('row shows ' .. combo.Text .. ', saved: ' .. luanet.import_type('System.IO.File').ReadAllText('" + project + "/assembly/scenes/example.entity'):match('<Property Name=\"m_aColors\"[^\\n]*'))\n");
+			StringAssert.Contains("row shows Green, saved: <Property Name=\"m_aColors\" Type=\"RENNOTIX.Tools.Exchange.SerializedValue\">tarray&lt;eexamplecolor&gt;|&lt;i&gt;Green&lt;/i&gt;</Property>", output);
+		}
+
 		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
 		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
 		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
