@@ -15,6 +15,7 @@ namespace RENNOTIX.Tools.Exchange
 	public sealed class TypeManager
 	{
 		private static readonly TypeManager instance = new TypeManager();
+		private const string TArrayPrefix = "TArray<";
 
 		private readonly object lockObj = new object();
 		private readonly Dictionary<string, TypeInfoBase> typeInfosByName = new Dictionary<string, TypeInfoBase>();
@@ -132,22 +133,30 @@ namespace RENNOTIX.Tools.Exchange
 		}
 
 		/// <summary>
-		/// The G2 type name, or "unknown".
+		/// The G2 type name, or "unknown". A List&lt;T&gt; (the editor type of the game's TArray&lt;T&gt;)
+		/// is named TArray&lt;name of T&gt;.
 		/// </summary>
 		public string GetTypeName(Type type)
 		{
 			TypeInfoBase typeInfo = GetTypeInfo(type);
+			if (typeInfo == null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && GetTypeName(type.GetGenericArguments()[0]) != "unknown")
+				return TArrayPrefix + GetTypeName(type.GetGenericArguments()[0]) + ">";
 			return typeInfo != null ? typeInfo.TypeName : "unknown";
 		}
 
 		/// <summary>
-		/// A G2 type name, else a .NET type name (the List`1[[...]] editor type a template class
-		/// instance is named by, ModuleInfo's ClassInfo.Instantiate); null for a name that is not
-		/// known (an engine type the tools have no class for).
+		/// A G2 type name (TArray&lt;T&gt; gives List&lt;T&gt;), else a .NET type name (the List`1[[...]]
+		/// editor type a template class instance is named by, ModuleInfo's ClassInfo.Instantiate); null
+		/// for a name that is not known (an engine type the tools have no class for).
 		/// </summary>
 		public Type GetTypeFromName(string typeName)
 		{
 			TypeInfoBase typeInfo = GetTypeInfo(typeName);
+			if (typeInfo == null && typeName.StartsWith(TArrayPrefix) && typeName.EndsWith(">"))
+			{
+				Type elementType = GetTypeFromName(typeName.Substring(TArrayPrefix.Length, typeName.Length - TArrayPrefix.Length - 1).Trim());
+				return elementType != null ? typeof(List<>).MakeGenericType(elementType) : null;
+			}
 			return typeInfo != null ? typeInfo.Type : Type.GetType(typeName);
 		}
 

@@ -148,6 +148,16 @@ namespace Tests.Resource
 			StringAssert.Contains("[modules:/runtime.render.moduleinfo?zlightentity.class].pc_entityblueprint", Packed(resourceID));
 		}
 
+		/// <summary>ZActor's m_aTargets default, an empty List of EntityReference, is a ZVariant named TArray&lt;ZEntityRef&gt;.</summary>
+		[Test]
+		public void TheServerPacksTheEntityTypeOfZActorWithItsTargetList()
+		{
+			string output;
+			const string typeID = "[modules:/hitman5.moduleinfo?ZActor.class].pc_entitytype";
+			Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource \"" + typeID + "\"", out output, 180000), output);
+			StringAssert.Contains("TArray<ZEntityRef>\0", Packed(typeID));
+		}
+
 		[Test]
 		public void TheRunningServerRebuildsTheEnumWhenAnItemIsAddedToTheModuleInfo()
 		{
