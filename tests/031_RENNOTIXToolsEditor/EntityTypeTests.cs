@@ -455,11 +455,11 @@ namespace Tests.Editor
 			StringAssert.Contains("row shows Green, saved: <Property Name=\"m_aColors\" Type=\"RENNOTIX.Tools.Exchange.SerializedValue\">tarray&lt;eexamplecolor&gt;|&lt;i&gt;Green&lt;/i&gt;</Property>", output);
 		}
 
-		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
-		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
-		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
-		[DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
-		[DllImport("libXtst.so.6")] static extern int XTestFakeButtonEvent(IntPtr display, uint button, bool press, UIntPtr delay);
+		[DllImport("libX11.so.6")] internal static extern IntPtr XOpenDisplay(string name);
+		[DllImport("libX11.so.6")] internal static extern int XFlush(IntPtr display);
+		[DllImport("libX11.so.6")] internal static extern int XCloseDisplay(IntPtr display);
+		[DllImport("libXtst.so.6")] internal static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
+		[DllImport("libXtst.so.6")] internal static extern int XTestFakeButtonEvent(IntPtr display, uint button, bool press, UIntPtr delay);
 
 		/// <summary>
 		/// Tools > Shader Editor: a node dragged with the mouse (XTest) from the palette onto the
