@@ -139,9 +139,15 @@ namespace RENNOTIX.Tools.Exchange
 		public string GetTypeName(Type type)
 		{
 			TypeInfoBase typeInfo = GetTypeInfo(type);
-			if (typeInfo == null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && GetTypeName(type.GetGenericArguments()[0]) != "unknown")
-				return TArrayPrefix + GetTypeName(type.GetGenericArguments()[0]) + ">";
-			return typeInfo != null ? typeInfo.TypeName : "unknown";
+			if (typeInfo != null)
+				return typeInfo.TypeName;
+			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+			{
+				string elementName = GetTypeName(type.GetGenericArguments()[0]);
+				if (elementName != "unknown")
+					return TArrayPrefix + elementName + ">";
+			}
+			return "unknown";
 		}
 
 		/// <summary>

@@ -228,9 +228,15 @@ namespace RENNOTIX.ToolsBase.Controls
 			var names = AllNames;
 			var constraints = columnsProvider == null ? new List<ColumnWidthConstraint>() : columnsProvider.GetColumnWidthConstraints().ToList();
 			var headers = listView.Columns.Cast<ColumnHeader>().ToList();
-			var preferred = headers.Where(h => names.IndexOf(h.Name) < constraints.Count
-				&& (constraints[names.IndexOf(h.Name)].Mutability == ColumnWidthMutability.Preferred
-				|| constraints[names.IndexOf(h.Name)].IsMinimum && constraints[names.IndexOf(h.Name)].Mutability != ColumnWidthMutability.Fixed)).ToList();
+			var preferred = headers.Where(h =>
+			{
+				int index = names.IndexOf(h.Name);
+				if (index >= constraints.Count)
+					return false;
+				var constraint = constraints[index];
+				return constraint.Mutability == ColumnWidthMutability.Preferred
+					|| constraint.IsMinimum && constraint.Mutability != ColumnWidthMutability.Fixed;
+			}).ToList();
 			if (preferred.Count == 0)
 				return;
 			int left = listView.ClientSize.Width - headers.Except(preferred).Sum(h => h.Width);
