@@ -455,6 +455,27 @@ namespace Tests.Editor
 			StringAssert.Contains("row shows Green, saved: <Property Name=\"m_aColors\" Type=\"RENNOTIX.Tools.Exchange.SerializedValue\">tarray&lt;eexamplecolor&gt;|&lt;i&gt;Green&lt;/i&gt;</Property>", output);
 		}
 
+		/// <summary>
+		/// The Scene view's search box with "gu" on the example scene: the list's Path column shows
+		/// each found entity's path from the scene's top (it showed the type name of TreePath).
+		/// </summary>
+		[Test]
+		public void SceneViewSearchListShowsThePathsOfTheFoundEntities()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				"LoadScene('scenes/example.entity')\n" +
+				FindControl +
+				"actions:ClickAction('View.SceneView')\n" +
+				"local extend = find(luanet.import_type('RENNOTIX.Tools.Editor.MainForm').MainApplicationForm.SceneView, function(c) return c:GetType().Name == 'TreeViewExtend' end)\n" +
+				"extend.Controls:Find('menuStrip', true)[0].Items:Find('searchCombo', true)[0].Text = 'gu'\n" +
+				"extend:UpdateSearch()\n" +
+				"local list, paths = extend.Controls:Find('resultListView', true)[0], 'paths:'\n" +
+				"local e = list.DataSource:GetEnumerator()\n" +
+				"while e:MoveNext() do paths = paths .. ' ' .. list.ColumnsProvider:GetColumns(e.Current)[1] end\n" +
+				"TraceWriteLine(paths)\n");
+			StringAssert.Contains("paths: Scene/Config Scene/Guard Scene/Guide", output);
+		}
+
 		[DllImport("libX11.so.6")] internal static extern IntPtr XOpenDisplay(string name);
 		[DllImport("libX11.so.6")] internal static extern int XFlush(IntPtr display);
 		[DllImport("libX11.so.6")] internal static extern int XCloseDisplay(IntPtr display);

@@ -52,5 +52,11 @@ namespace Aga.Controls.Tree
 		{
 			return path.Length == 0;
 		}
+
+		/// <summary>The nodes from the top down, parted by "/": a Node by its Text, any other by its ToString.</summary>
+		public override string ToString()
+		{
+			return string.Join("/", path.Select(n => n is Node node ? node.Text : n.ToString()));
+		}
 	}
 }
