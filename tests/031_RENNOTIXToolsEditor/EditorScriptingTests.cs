@@ -20,6 +20,26 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// A -run script sets m_fIntensity of the example scene's Lamp to 2.5 and of a placed Light
+		/// to the whole number 2 and saves: the file holds both (the 2 came as a long, and
+		/// SetFloatProperty's cast to double ended the editor).
+		/// </summary>
+		[Test]
+		public void RunScriptSetsAWholeNumberAsAFloatProperty()
+		{
+			string output = RunLuaOnExampleCopy(project =>
+				"LoadScene('scenes/example.entity')\n" +
+				"CreateEntitiesInScene({ 'assembly:/templates/example.template?/light.entitytemplate' })\n" +
+				"SetFloatProperty(GetSceneEntityByName('Lamp'), 'm_fIntensity', 2.5)\n" +
+				"SetFloatProperty(GetSceneEntityByName('Light'), 'm_fIntensity', 2)\n" +
+				"actions:ClickAction('File.Save')\n" +
+				"local saved = 'saved:'\n" +
+				"for v in luanet.import_type('System.IO.File').ReadAllText('" + project + "/assembly/scenes/example.entity'):gmatch('m_fIntensity\" Type=\"System.Single\">([^<]*)') do saved = saved .. ' ' .. v end\n" +
+				"TraceWriteLine(saved)\n");
+			StringAssert.Contains("saved: 2.5 2\n", output);
+		}
+
+		/// <summary>
 		/// Started with the engine stand-in, the editor asks it for its state as it connects; its
 		/// UI thread keeps running, so a script still runs, sees the engine connected and toggles
 		/// play mode on and off (Engine > Toggle Play/Stop Mode), which focuses the engine view.

@@ -95,12 +95,13 @@ namespace LuaInterface
 		}
 
 		/// <summary>
-		/// Makes the method a global Lua function. NLua hands a table over as its own LuaTable, so a
-		/// method that takes this library's LuaTable is called through a TableForwarder.
+		/// Makes the method a global Lua function. NLua hands a table over as its own LuaTable and a
+		/// whole number as a long, so a method that takes this library's LuaTable or an object (which
+		/// gets every number as a double here) is called through a TableForwarder.
 		/// </summary>
 		public LuaFunction RegisterFunction(string path, object target, MethodBase function)
 		{
-			if (Array.Exists(function.GetParameters(), p => p.ParameterType == typeof(LuaTable)))
+			if (Array.Exists(function.GetParameters(), p => p.ParameterType == typeof(LuaTable) || p.ParameterType == typeof(object)))
 				return new LuaFunction(lua.RegisterFunction(path, new TableForwarder(target, function), typeof(TableForwarder).GetMethod("Call")));
 			return new LuaFunction(lua.RegisterFunction(path, target, function));
 		}
@@ -126,14 +127,14 @@ namespace LuaInterface
 				this.method = method;
 			}
 
-			/// <summary>Wraps each table and converts each number to the parameter's type.</summary>
+			/// <summary>Wraps each table and converts each number to the parameter's type (a double for an object).</summary>
 			public object Call(params object[] args)
 			{
 				ParameterInfo[] parameters = method.GetParameters();
 				var values = new object[parameters.Length];
 				for (int i = 0; i < values.Length && i < args.Length; i++)
 				{
-					Type type = parameters[i].ParameterType;
+					Type type = args[i] is long && parameters[i].ParameterType == typeof(object) ? typeof(double) : parameters[i].ParameterType;
 					if (args[i] is NLua.LuaTable)
 						values[i] = new LuaTable((NLua.LuaTable)args[i]);
 					else if (args[i] is IConvertible && !type.IsInstanceOfType(args[i]))
