@@ -99,7 +99,8 @@ namespace RENNOTIX.Tools.Exchange
 
 		public void RegisterRuntimeGeneratedType(Type type)
 		{
-			Register(new NamedTypeInfo(type, GetG2TypeName(type) ?? type.Name));
+			string typeName = GetG2TypeName(type) ?? GetTypeName(type);
+			Register(new NamedTypeInfo(type, typeName != "unknown" ? typeName : type.Name));
 		}
 
 		/// <summary>

@@ -148,14 +148,18 @@ namespace Tests.Resource
 			StringAssert.Contains("[modules:/runtime.render.moduleinfo?zlightentity.class].pc_entityblueprint", Packed(resourceID));
 		}
 
-		/// <summary>ZActor's m_aTargets default, an empty List of EntityReference, is a ZVariant named TArray&lt;ZEntityRef&gt;.</summary>
+		/// <summary>ZActor's m_aTargets default, an empty List of EntityReference, is a ZVariant named TArray&lt;ZEntityRef&gt;,
+		/// and m_aColors, a generated list of the enum, one named TArray&lt;EExampleColor&gt;.</summary>
 		[Test]
 		public void TheServerPacksTheEntityTypeOfZActorWithItsTargetList()
 		{
 			string output;
 			const string typeID = "[modules:/hitman5.moduleinfo?ZActor.class].pc_entitytype";
 			Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource \"" + typeID + "\"", out output, 180000), output);
-			StringAssert.Contains("TArray<ZEntityRef>\0", Packed(typeID));
+			string text = Packed(typeID);
+			StringAssert.Contains("TArray<ZEntityRef>\0", text);
+			StringAssert.Contains("TArray<EExampleColor>\0", text);
+			StringAssert.DoesNotContain("List`1", text);
 		}
 
 		[Test]
