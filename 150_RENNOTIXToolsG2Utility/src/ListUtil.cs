@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 
 namespace RENNOTIX.Tools.G2Utility
 {
@@ -41,6 +42,22 @@ namespace RENNOTIX.Tools.G2Utility
 		public static void RemoveRange(IList list, IEnumerable items)
 		{
 			foreach (object item in items.Cast<object>().ToList())
+				list.Remove(item);
+		}
+
+		/// <summary>
+		/// Through the list view's own Add(int)/Remove(int); Mono's SelectedIndexCollection refuses
+		/// IList.Add/Remove(object).
+		/// </summary>
+		public static void AddRange(ListView.SelectedIndexCollection list, IEnumerable<int> items)
+		{
+			foreach (int item in items.ToList())
+				list.Add(item);
+		}
+
+		public static void RemoveRange(ListView.SelectedIndexCollection list, IEnumerable<int> items)
+		{
+			foreach (int item in items.ToList())
 				list.Remove(item);
 		}
 

@@ -156,7 +156,9 @@ namespace RENNOTIX.ToolsBase.Controls
 			bool isSelectedItemsChanged;
 			// Update the selected indices and count the added and removed items.
 			var selectedDiffs = ListItemTracker.Update(selectedIndices, selectedItems, dataBinding.DataSource, e, out isSelectedItemsChanged);
-			if (!selectedDiffs.IsEmpty)
+			// Mono's ListView drops its whole selection when its row count changes (Windows keeps
+			// it), so every tracked row is selected again.
+			if (!selectedDiffs.IsEmpty || listView.SelectedIndices.Count != selectedIndices.Count)
 			{
 				// Suppress any internal updates while changing selection.
 				using (ignoreFocusChange.Set())
@@ -165,7 +167,7 @@ namespace RENNOTIX.ToolsBase.Controls
 					// Update the list view selection.
 					ListUtil.RemoveRange(listView.SelectedIndices,
 						selectedDiffs.Removed.Where(index => index < listView.Items.Count));
-					ListUtil.AddRange(listView.SelectedIndices, selectedDiffs.Added);
+					ListUtil.AddRange(listView.SelectedIndices, selectedIndices.Keys);
 				}
 			}
 

@@ -345,7 +345,7 @@ namespace TraceSink {
 					contextMessage != null ? contextMessage.HostName : "N/A",
 					null, // file name
 					-1, // line number
-					TraceMessage.TraceLevel.Debug,
+					TraceMessage.TraceLevel.Information,
 					"TCPTraceReceiver",
 					body);
 		}
