@@ -70,11 +70,13 @@ namespace RENNOTIX.Tools.Trace
                     StartTraceSink(binPath);
                     ConnectToTraceSink();
                 }
-                catch (Exception e) when (e.GetBaseException() is System.Threading.ThreadAbortException)
+                catch (Exception e) when (Environment.HasShutdownStarted || e.GetBaseException() is System.Threading.ThreadAbortException)
                 {
-                    // The process ended while this thread was loading the diagnostics settings for
-                    // Debug.Write; Mono reports that abort wrapped (in a TargetInvocationException or
-                    // a ConfigurationErrorsException), which would fail the exit.
+                    // The process ended while this thread was still starting the sink, connecting
+                    // or loading the diagnostics settings for Debug.Write; Mono aborts it and may
+                    // report that abort wrapped (in a TargetInvocationException or a
+                    // ConfigurationErrorsException) or as the failure of the call it cut short,
+                    // which would fail the exit.
                 }
             }) { IsBackground = true };
             AppDomain.CurrentDomain.ProcessExit += delegate

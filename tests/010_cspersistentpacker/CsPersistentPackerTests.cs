@@ -81,9 +81,9 @@ namespace Tests.CsPersistentPacker
 		public void RefusesABadPortOrMode()
 		{
 			string output;
-			Assert.AreEqual(-1, ResourceProgramRunner.Run("cspersistentpacker.exe", "-ao CON_PORT none Reentrant", out output));
+			Assert.AreEqual(-1, ResourceProgramRunner.Run("cspersistentpacker.exe", "-ao CON_PORT none Reentrant", out output), output);
 			StringAssert.Contains("A CON_PORT command-line argument was missing", output);
-			Assert.AreEqual(-1, ResourceProgramRunner.Run("cspersistentpacker.exe", "-ao CON_PORT 1 Sometimes", out output));
+			Assert.AreEqual(-1, ResourceProgramRunner.Run("cspersistentpacker.exe", "-ao CON_PORT 1 Sometimes", out output), output);
 			StringAssert.Contains("\"Reentrant\" or \"NonReentrant\" must be specified", output);
 		}
 	}

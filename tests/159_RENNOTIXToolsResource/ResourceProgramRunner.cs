@@ -95,8 +95,12 @@ namespace Tests.Resource
 				var read = process.StandardOutput.ReadToEndAsync();
 				if (!process.WaitForExit(timeoutMs))
 				{
-					process.Kill();
-					Assert.Fail("{0} did not end within {1} ms:\n{2}", exeName, timeoutMs, read.Wait(5000) ? read.Result : "");
+					// Mono writes the stacks of every thread to the output on SIGQUIT, to show where it stands.
+					Process.Start("kill", "-QUIT " + process.Id).WaitForExit();
+					process.WaitForExit(3000);
+					if (!process.HasExited)
+						process.Kill();
+					Assert.Fail("{0} did not end within {1} ms:\n{2}\n{3}", exeName, timeoutMs, read.Wait(5000) ? read.Result : "", error.Wait(5000) ? error.Result : "");
 				}
 				output = read.Result + error.Result;
 				return unchecked((sbyte)process.ExitCode);
