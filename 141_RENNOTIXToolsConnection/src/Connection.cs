@@ -224,6 +224,7 @@ namespace RENNOTIX.Tools.Connection
                     if (disconnected != null)
                         disconnected();
                 }
+                receiveThreadEnded.Set();
             }
         }
 
@@ -254,6 +255,7 @@ namespace RENNOTIX.Tools.Connection
                     break;
                 }
             }
+            sendThreadEnded.Set();
         }
 
         /// <summary>Reads an integer from the socket.</summary>
@@ -336,7 +338,7 @@ namespace RENNOTIX.Tools.Connection
 
                 try
                 {
-                    if (receiveThread != null && !receiveThread.Join(TimeSpan.FromSeconds(1)))
+                    if (receiveThread != null && !receiveThreadEnded.WaitOne(TimeSpan.FromSeconds(1)))
                     {
                         PrintWarning(string.Format("Unable to close connection receiver thread"));
                     }
@@ -348,7 +350,7 @@ namespace RENNOTIX.Tools.Connection
 
                 try
                 {
-                    if (sendThread != null && !sendThread.Join(TimeSpan.FromSeconds(1)))
+                    if (sendThread != null && !sendThreadEnded.WaitOne(TimeSpan.FromSeconds(1)))
                     {
                         PrintWarning(string.Format("Unable to close connection send thread"));
                     }
@@ -396,6 +398,13 @@ namespace RENNOTIX.Tools.Connection
         private readonly Queue<byte[]> sendQueue = new Queue<byte[]>();
         private readonly Semaphore sendQueueSemaphore = new Semaphore(0, int.MaxValue);
         private readonly ManualResetEvent sendStopEvent = new ManualResetEvent(false);
+
+        /// <summary>
+        /// Set as each thread function ends; Cleanup waits for these rather than joining the
+        /// threads, as Mono can crash (SIGSEGV) joining a thread that is ending at that moment.
+        /// </summary>
+        private readonly ManualResetEvent receiveThreadEnded = new ManualResetEvent(false);
+        private readonly ManualResetEvent sendThreadEnded = new ManualResetEvent(false);
 
         #endregion
     }

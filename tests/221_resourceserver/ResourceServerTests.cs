@@ -61,6 +61,53 @@ namespace Tests.ResourceServer
 		}
 
 		/// <summary>
+		/// The resource server stays up while clients connect and leave, ten at a time (under Mono
+		/// 141's Connection crashed the server, SIGSEGV in Thread.Join, after a few hundred), and
+		/// then still answers.
+		/// </summary>
+		[Test]
+		public void ServerOutlivesClientsThatConnectAndLeave()
+		{
+			string project = ResourceProgramRunner.CopyExampleProject();
+			string config = Path.Combine(project, "resource-config.ini");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15177").Replace("15124", "15178"));
+			string projectOption = "-ao ProjectPath \"" + project + "\" ";
+			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption)
+			{
+				UseShellExecute = false,
+				WorkingDirectory = TestContext.CurrentContext.TestDirectory,
+			};
+			using (Process server = Process.Start(info))
+			{
+				try
+				{
+					WaitForPort(15177);
+					int left = 1500;
+					var clients = Enumerable.Range(0, 10).Select(i => new Thread(() =>
+					{
+						while (Interlocked.Decrement(ref left) >= 0 && !server.HasExited)
+						{
+							try { new TcpClient("127.0.0.1", 15177).Close(); }
+							catch (SocketException) { }
+							Thread.Sleep(10);
+						}
+					})).ToList();
+					clients.ForEach(client => client.Start());
+					clients.ForEach(client => client.Join());
+					Thread.Sleep(1000);
+					Assert.IsFalse(server.HasExited, "the server ended");
+					string output;
+					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath assembly:/texts/greetings.textlist", out output), output);
+				}
+				finally
+				{
+					ResourceProgramRunner.EndServer(server, project);
+					Directory.Delete(project, true);
+				}
+			}
+		}
+
+		/// <summary>
 		/// A resource built by one server is uploaded to the resource cache server (on this machine,
 		/// its shares a folder named in resource-config.ini), and a second server on a fresh copy of
 		/// the project downloads it instead of packing it.
