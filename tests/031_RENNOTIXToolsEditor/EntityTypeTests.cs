@@ -481,6 +481,8 @@ namespace Tests.Editor
 		[DllImport("libX11.so.6")] internal static extern int XCloseDisplay(IntPtr display);
 		[DllImport("libXtst.so.6")] internal static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, UIntPtr delay);
 		[DllImport("libXtst.so.6")] internal static extern int XTestFakeButtonEvent(IntPtr display, uint button, bool press, UIntPtr delay);
+		[DllImport("libXtst.so.6")] internal static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool press, UIntPtr delay);
+		[DllImport("libX11.so.6")] internal static extern byte XKeysymToKeycode(IntPtr display, UIntPtr keysym);
 
 		/// <summary>
 		/// Tools > Shader Editor: a node dragged with the mouse (XTest) from the palette onto the
