@@ -31,8 +31,10 @@ namespace TraceSink
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 // Blocks until the application context exits; the mutex stays held for the whole
-                // run.
-                Application.Run(new TraceSinkApplicationContext());
+                // run. Disposing the context stops its receivers and loggers, whose threads would
+                // keep the process up after Exit (Mono's Application.Run does not dispose it).
+                using (var context = new TraceSinkApplicationContext())
+                    Application.Run(context);
             }
 
             return RESULT_SUCCESS;

@@ -107,6 +107,9 @@ namespace TraceSink {
 				// The log manager was started in the constructor, so it is stopped before the tray
 				// components are released.
 				logManager.Stop();
+				// Mono's NotifyIcon(IContainer) does not add itself to the container; left to its
+				// finalizer, it fails the process's exit.
+				notifyIcon.Dispose();
 				if (components != null) components.Dispose();
 			}
 		}

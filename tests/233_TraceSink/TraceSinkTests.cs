@@ -197,6 +197,61 @@ namespace Tests.TraceSinkProgram
             }, bodies);
         }
 
+        /// <summary>
+        /// The tray menu's Exit (a right-click on the icon in a system tray, trayer's, then Up and
+        /// Return for the menu's last item) ends the sink with exit code 0 and frees its ports, the
+        /// messages received before it in the log. The context, never disposed, left the receivers'
+        /// threads running, and its NotifyIcon's finalizer failed the exit.
+        /// </summary>
+        [Test]
+        public void TrayMenuExit_EndsTheSinkAndFreesItsPorts()
+        {
+            foreach (int pid in TraceViewerProgram.TraceViewerTests.SinkProcesses().Keys)
+            {
+                try { Process.GetProcessById(pid).Kill(); }
+                catch (ArgumentException) { }
+            }
+            WaitUntil(() => !IsListening(TraceSinkProtocol.WRITER_PORT) && !IsListening(TraceSinkProtocol.READER_PORT), TimeSpan.FromSeconds(10));
+            using (Process tray = Process.Start("trayer", "--edge top --align left --widthtype pixel --width 100 --heighttype pixel --height 30"))
+            {
+                try
+                {
+                    Thread.Sleep(1000);
+                    sink = StartMono("TraceSink.exe", "", false);
+                    WaitUntil(() => IsListening(TraceSinkProtocol.READER_PORT), TimeSpan.FromSeconds(30));
+                    string output;
+                    int processId;
+                    Assert.AreEqual(0, RunStress("5", out output, out processId), output);
+                    // The sinks that TraceSinkStress started find the ports taken and end.
+                    Thread.Sleep(3000);
+
+                    IntPtr display = Editor.EditorTests.XOpenDisplay(null);
+                    Editor.EditorTests.XTestFakeMotionEvent(display, -1, 12, 15, UIntPtr.Zero);
+                    Editor.EditorTests.XTestFakeButtonEvent(display, 3, true, UIntPtr.Zero);
+                    Editor.EditorTests.XTestFakeButtonEvent(display, 3, false, UIntPtr.Zero);
+                    Editor.EditorTests.XFlush(display);
+                    Thread.Sleep(1500);
+                    foreach (uint keysym in new uint[] { 0xff52, 0xff0d })
+                    {
+                        uint keycode = Editor.EditorTests.XKeysymToKeycode(display, (UIntPtr)keysym);
+                        Editor.EditorTests.XTestFakeKeyEvent(display, keycode, true, UIntPtr.Zero);
+                        Editor.EditorTests.XTestFakeKeyEvent(display, keycode, false, UIntPtr.Zero);
+                    }
+                    Editor.EditorTests.XCloseDisplay(display);
+
+                    Assert.IsTrue(sink.WaitForExit(10000), "The sink did not end after Exit");
+                    Assert.AreEqual(0, sink.ExitCode);
+                    Assert.IsFalse(IsListening(TraceSinkProtocol.WRITER_PORT) || IsListening(TraceSinkProtocol.READER_PORT), "A port is still open");
+                    Assert.AreEqual(5, FileTraceLogger.LoadLogFiles(BinFolder).Count(m => m.ProcessID == processId && m.Body.StartsWith("Stress test message ")));
+                }
+                finally
+                {
+                    tray.Kill();
+                    StartSink();
+                }
+            }
+        }
+
         [TestCase(new string[0], -1, "Stress testing TraceSink FAILED: Usage: TraceSinkStress.exe <numMessagesToSend>")]
         [TestCase(new[] { "many" }, -2, "Stress testing TraceSink FAILED: The first argument must be convertible to an integral number")]
         public void StressWithoutACount_FailsWithItsExitCode(string[] args, int exitCode, string message)
