@@ -55,5 +55,33 @@ namespace Tests.MemoryTrackerGui
 				}
 			}
 		}
+
+		[Test]
+		public void SecondGameAgainstTheOpenTrackerWindowGetsAWholeSnapshotOfItsOwn()
+		{
+			string snapshot = Path.Combine(Path.GetTempPath(), "memorytrackergui-" + Guid.NewGuid().ToString("N"));
+			using (Process tracker = Start("memorytrackerguipart.exe", "-p " + PORT))
+			{
+				try
+				{
+					// The window's "Allow reset" is ticked as it starts: the second game resets the state.
+					foreach (int allocations in new[] { 150, 240 })
+						using (Process game = Start("game.exe", "-port " + PORT + " -allocations " + allocations + " -snapshot \"" + snapshot + allocations + "\""))
+							Assert.IsTrue(game.WaitForExit(60000) && game.ExitCode == 0, "The game stand-in failed.");
+					for (int i = 0; i < 300 && !File.Exists(snapshot + "240.mtsnapshot.gz"); ++i)
+						Thread.Sleep(100);
+					Thread.Sleep(1000);
+					Assert.IsFalse(tracker.HasExited, "The tracker window closed.");
+					Assert.AreEqual(160, DiskStorage.LoadProcessStateFrom(snapshot + "240.mtsnapshot.gz").AllocationMap.Count);
+				}
+				finally
+				{
+					if (!tracker.HasExited)
+						tracker.Kill();
+					File.Delete(snapshot + "150.mtsnapshot.gz");
+					File.Delete(snapshot + "240.mtsnapshot.gz");
+				}
+			}
+		}
 	}
 }

@@ -429,6 +429,10 @@ namespace memorytracker
             if (!Options.TrackAllocationState)
                 return false;
 
+            // Interned here, in the state that keeps the allocation: a reset queued before it
+            // replaces the state that the receive thread interned the stack into.
+            allocation.stack = GetCanonicalStackInstance(allocation.stack.Frames);
+
             Stack<uint> scopes;
             if (state.scopeStacks.TryGetValue(allocation.threadID, out scopes) && scopes.Count > 0)
                 allocation.scopeID = scopes.Peek();
@@ -451,9 +455,8 @@ namespace memorytracker
             if (!Options.TrackAllocationState)
                 return false;
 
-            // Plain free packets carry no stack.
-            if (deallocation.stack == null)
-                deallocation.stack = GetCanonicalStackInstance(new ulong[0]);
+            // Plain free packets carry no stack; interned here as an allocation's is.
+            deallocation.stack = GetCanonicalStackInstance(deallocation.stack == null ? new ulong[0] : deallocation.stack.Frames);
 
             AllocationEvent allocation;
             if (state.AllocationMap.TryGetValue(deallocation.address, out allocation))
