@@ -256,9 +256,12 @@ namespace RENNOTIX.ToolsBase.Controls
 			else
 			{
 				// This full-range test uses dataBinding.Count while the select branch uses
-				// VirtualListSize. The two must agree for the clear-all shortcut to apply.
+				// VirtualListSize. The two must agree for the clear-all shortcut to apply. Mono
+				// raises a full range after it selects a clicked row, so rows the list view still
+				// holds stay tracked.
 				if (e.StartIndex == 0 &&
-				    e.EndIndex == dataBinding.Count - 1)
+				    e.EndIndex == dataBinding.Count - 1 &&
+				    listView.SelectedIndices.Count == 0)
 				{
 					ClearSelection();
 				}
@@ -266,9 +269,9 @@ namespace RENNOTIX.ToolsBase.Controls
 				{
 					for (var i = e.StartIndex; i <= e.EndIndex; ++i)
 					{
-						// Only rows whose item is tracked are removed, and one count is taken per
-						// row. Nothing is raised from this branch.
-						if (selectedItems.GetCount(dataBinding[i]) > 0)
+						// Only rows whose item is tracked and that the list view no longer holds are
+						// removed, and one count is taken per row. Nothing is raised from this branch.
+						if (selectedItems.GetCount(dataBinding[i]) > 0 && !listView.SelectedIndices.Contains(i))
 						{
 							selectedItems.Remove(dataBinding[i]);
 							selectedIndices.Remove(i);
