@@ -563,7 +563,8 @@ namespace memorytracker
         }
 
         /// <summary>
-        /// Builds the tree again from the live allocations, with another categorizer if given.
+        /// Builds the tree again from the live allocations, with another categorizer if given. The
+        /// tree control is updated on the window's thread by the OnDataChange that Run calls next.
         /// </summary>
         private void RebuildModel(IAllocationCategorizer categorizer)
         {
@@ -572,7 +573,6 @@ namespace memorytracker
             else
                 model.Clear();
             model.RegisterAllocationEvents(state.Allocations.Cast<object>().ToList());
-            model.UpdateData();
         }
 
         private void RaiseHistoryChanged(int poolIndex)
