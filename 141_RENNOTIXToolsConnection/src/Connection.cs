@@ -336,28 +336,14 @@ namespace RENNOTIX.Tools.Connection
                     PrintWarning(string.Format("Shutdown of socket failed: {0}", e));
                 }
 
-                try
+                if (receiveThread != null && !receiveThreadEnded.WaitOne(TimeSpan.FromSeconds(1)))
                 {
-                    if (receiveThread != null && !receiveThreadEnded.WaitOne(TimeSpan.FromSeconds(1)))
-                    {
-                        PrintWarning(string.Format("Unable to close connection receiver thread"));
-                    }
-                }
-                catch (ThreadStateException)
-                {
-                    PrintWarning("Unable to join: Receive thread has not yet been started");
+                    PrintWarning(string.Format("Unable to close connection receiver thread"));
                 }
 
-                try
+                if (sendThread != null && !sendThreadEnded.WaitOne(TimeSpan.FromSeconds(1)))
                 {
-                    if (sendThread != null && !sendThreadEnded.WaitOne(TimeSpan.FromSeconds(1)))
-                    {
-                        PrintWarning(string.Format("Unable to close connection send thread"));
-                    }
-                }
-                catch (ThreadStateException)
-                {
-                    PrintWarning("Unable to join: Send thread has not yet been started");
+                    PrintWarning(string.Format("Unable to close connection send thread"));
                 }
 
                 try
