@@ -14,16 +14,14 @@ namespace Tests.ResourceServer
 	public class ResourceServerTests
 	{
 		/// <summary>
-		/// The resource server, started on a copy of the example project (its own ports), builds a
-		/// derived resource through its build rule and cspersistentpacker, answers where it lies,
-		/// and fails a derived resource whose source does not exist.
+		/// Runs the resource server on a copy of the example project with its ports moved to port
+		/// and port + 1, hands the steps the project and its -ao ProjectPath option, then ends it.
 		/// </summary>
-		[Test]
-		public void BuildsDerivedResourcesThroughThePersistentPacker()
+		static void RunServerOnExampleCopy(int port, Action<string, string, Process> steps)
 		{
 			string project = ResourceProgramRunner.CopyExampleProject();
 			string config = Path.Combine(project, "resource-config.ini");
-			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15173").Replace("15124", "15174"));
+			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", port.ToString()).Replace("15124", (port + 1).ToString()));
 			string projectOption = "-ao ProjectPath \"" + project + "\" ";
 			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption)
 			{
@@ -34,23 +32,8 @@ namespace Tests.ResourceServer
 			{
 				try
 				{
-					WaitForPort(15173);
-					string output;
-					string id = "[assembly:/texts/greetings.textlist].pc_textlist";
-					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource " + id, out output), output);
-
-					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath " + id, out output), output);
-					string folder = Path.Combine(project, "Runtime", "Head");
-					string path = Array.Find(output.Split('\n'), line => line.StartsWith(folder));
-					Assert.IsNotNull(path, output);
-					// A packer may name the resource in another case (226's pc_sweetText): the same file.
-					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath [assembly:/texts/greetings.textlist].PC_TextList", out output), output);
-					StringAssert.Contains(path, output);
-					string packed = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path.Trim()));
-					StringAssert.Contains("Hello", packed);
-					StringAssert.Contains("Good bye", packed);
-
-					Assert.AreNotEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource [assembly:/texts/missing.textlist].pc_textlist", out output), output);
+					WaitForPort(port);
+					steps(project, projectOption, server);
 				}
 				finally
 				{
@@ -61,6 +44,35 @@ namespace Tests.ResourceServer
 		}
 
 		/// <summary>
+		/// The resource server, started on a copy of the example project (its own ports), builds a
+		/// derived resource through its build rule and cspersistentpacker, answers where it lies,
+		/// and fails a derived resource whose source does not exist.
+		/// </summary>
+		[Test]
+		public void BuildsDerivedResourcesThroughThePersistentPacker()
+		{
+			RunServerOnExampleCopy(15173, (project, projectOption, server) =>
+			{
+				string output;
+				string id = "[assembly:/texts/greetings.textlist].pc_textlist";
+				Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource " + id, out output), output);
+
+				Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath " + id, out output), output);
+				string folder = Path.Combine(project, "Runtime", "Head");
+				string path = Array.Find(output.Split('\n'), line => line.StartsWith(folder));
+				Assert.IsNotNull(path, output);
+				// A packer may name the resource in another case (226's pc_sweetText): the same file.
+				Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath [assembly:/texts/greetings.textlist].PC_TextList", out output), output);
+				StringAssert.Contains(path, output);
+				string packed = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path.Trim()));
+				StringAssert.Contains("Hello", packed);
+				StringAssert.Contains("Good bye", packed);
+
+				Assert.AreNotEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "LoadResource [assembly:/texts/missing.textlist].pc_textlist", out output), output);
+			});
+		}
+
+		/// <summary>
 		/// The resource server stays up while clients connect and leave, ten at a time (under Mono
 		/// 141's Connection crashed the server, SIGSEGV in Thread.Join, after a few hundred), and
 		/// then still answers.
@@ -68,43 +80,25 @@ namespace Tests.ResourceServer
 		[Test]
 		public void ServerOutlivesClientsThatConnectAndLeave()
 		{
-			string project = ResourceProgramRunner.CopyExampleProject();
-			string config = Path.Combine(project, "resource-config.ini");
-			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15177").Replace("15124", "15178"));
-			string projectOption = "-ao ProjectPath \"" + project + "\" ";
-			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption)
+			RunServerOnExampleCopy(15177, (project, projectOption, server) =>
 			{
-				UseShellExecute = false,
-				WorkingDirectory = TestContext.CurrentContext.TestDirectory,
-			};
-			using (Process server = Process.Start(info))
-			{
-				try
+				int left = 1500;
+				var clients = Enumerable.Range(0, 10).Select(i => new Thread(() =>
 				{
-					WaitForPort(15177);
-					int left = 1500;
-					var clients = Enumerable.Range(0, 10).Select(i => new Thread(() =>
+					while (Interlocked.Decrement(ref left) >= 0 && !server.HasExited)
 					{
-						while (Interlocked.Decrement(ref left) >= 0 && !server.HasExited)
-						{
-							try { new TcpClient("127.0.0.1", 15177).Close(); }
-							catch (SocketException) { }
-							Thread.Sleep(10);
-						}
-					})).ToList();
-					clients.ForEach(client => client.Start());
-					clients.ForEach(client => client.Join());
-					Thread.Sleep(1000);
-					Assert.IsFalse(server.HasExited, "the server ended");
-					string output;
-					Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath assembly:/texts/greetings.textlist", out output), output);
-				}
-				finally
-				{
-					ResourceProgramRunner.EndServer(server, project);
-					Directory.Delete(project, true);
-				}
-			}
+						try { new TcpClient("127.0.0.1", 15177).Close(); }
+						catch (SocketException) { }
+						Thread.Sleep(10);
+					}
+				})).ToList();
+				clients.ForEach(client => client.Start());
+				clients.ForEach(client => client.Join());
+				Thread.Sleep(1000);
+				Assert.IsFalse(server.HasExited, "the server ended");
+				string output;
+				Assert.AreEqual(0, ResourceProgramRunner.Run("ResourceServerCLI.exe", projectOption + "ConvertResourceIDToFilePath assembly:/texts/greetings.textlist", out output), output);
+			});
 		}
 
 		/// <summary>
