@@ -112,12 +112,14 @@ namespace memorytracker
         public FrameList GetCanonicalStackInstance(ulong[] frames)
         {
             var stack = new FrameList(frames);
-            lock (state.allUniqueStacks)
+            // Read once: a reset on the processor thread may replace the state meanwhile.
+            var stacks = state.allUniqueStacks;
+            lock (stacks)
             {
                 FrameList canonical;
-                if (state.allUniqueStacks.TryGetValue(stack, out canonical))
+                if (stacks.TryGetValue(stack, out canonical))
                     return canonical;
-                state.allUniqueStacks.Add(stack, stack);
+                stacks.Add(stack, stack);
                 return stack;
             }
         }
