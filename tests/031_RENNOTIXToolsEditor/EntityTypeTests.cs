@@ -484,6 +484,15 @@ namespace Tests.Editor
 		[DllImport("libXtst.so.6")] internal static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool press, UIntPtr delay);
 		[DllImport("libX11.so.6")] internal static extern byte XKeysymToKeycode(IntPtr display, UIntPtr keysym);
 
+		/// <summary>Moves the pointer to the screen point and clicks the button there (XTest).</summary>
+		internal static void ClickAt(IntPtr display, int x, int y, uint button)
+		{
+			XTestFakeMotionEvent(display, -1, x, y, UIntPtr.Zero);
+			XTestFakeButtonEvent(display, button, true, UIntPtr.Zero);
+			XTestFakeButtonEvent(display, button, false, UIntPtr.Zero);
+			XFlush(display);
+		}
+
 		/// <summary>
 		/// Tools > Shader Editor: a node dragged with the mouse (XTest) from the palette onto the
 		/// pixel shader graph is added to the document and the graph at the drop point (the graph

@@ -7,6 +7,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using NUnit.Framework;
 using RENNOTIX.Tools.Trace;
+using Tests.Editor;
+using Tests.TraceViewerProgram;
 
 namespace Tests.TraceSinkProgram
 {
@@ -206,7 +208,7 @@ namespace Tests.TraceSinkProgram
         [Test]
         public void TrayMenuExit_EndsTheSinkAndFreesItsPorts()
         {
-            foreach (int pid in TraceViewerProgram.TraceViewerTests.SinkProcesses().Keys)
+            foreach (int pid in TraceViewerTests.SinkProcesses().Keys)
             {
                 try { Process.GetProcessById(pid).Kill(); }
                 catch (ArgumentException) { }
@@ -225,19 +227,16 @@ namespace Tests.TraceSinkProgram
                     // The sinks that TraceSinkStress started find the ports taken and end.
                     Thread.Sleep(3000);
 
-                    IntPtr display = Editor.EditorTests.XOpenDisplay(null);
-                    Editor.EditorTests.XTestFakeMotionEvent(display, -1, 12, 15, UIntPtr.Zero);
-                    Editor.EditorTests.XTestFakeButtonEvent(display, 3, true, UIntPtr.Zero);
-                    Editor.EditorTests.XTestFakeButtonEvent(display, 3, false, UIntPtr.Zero);
-                    Editor.EditorTests.XFlush(display);
+                    IntPtr display = EditorTests.XOpenDisplay(null);
+                    EditorTests.ClickAt(display, 12, 15, 3);
                     Thread.Sleep(1500);
                     foreach (uint keysym in new uint[] { 0xff52, 0xff0d })
                     {
-                        uint keycode = Editor.EditorTests.XKeysymToKeycode(display, (UIntPtr)keysym);
-                        Editor.EditorTests.XTestFakeKeyEvent(display, keycode, true, UIntPtr.Zero);
-                        Editor.EditorTests.XTestFakeKeyEvent(display, keycode, false, UIntPtr.Zero);
+                        uint keycode = EditorTests.XKeysymToKeycode(display, (UIntPtr)keysym);
+                        EditorTests.XTestFakeKeyEvent(display, keycode, true, UIntPtr.Zero);
+                        EditorTests.XTestFakeKeyEvent(display, keycode, false, UIntPtr.Zero);
                     }
-                    Editor.EditorTests.XCloseDisplay(display);
+                    EditorTests.XCloseDisplay(display);
 
                     Assert.IsTrue(sink.WaitForExit(10000), "The sink did not end after Exit");
                     Assert.AreEqual(0, sink.ExitCode);
