@@ -94,10 +94,10 @@ namespace Tests.MemoryTracker
 				Assert.AreEqual("Main Thread", state.ThreadName(1));
 				Assert.AreEqual(1, state.loadedResources.Count);
 
-				// Loading the snapshot back gives the same tree.
+				// Loading the snapshot back gives the same tree, its "All" row counting only the loaded allocations.
 				ulong size = root.Size;
 				processor.LoadSnapshot(dump);
-				WaitFor(() => processor.Model.Root.Count == 200 && processor.Model.Root.Size == size);
+				WaitFor(() => processor.Model.Root.Count == 200 && processor.Model.Root.Size == size && processor.Model.Root.TotalCount == 200);
 			}
 			finally
 			{

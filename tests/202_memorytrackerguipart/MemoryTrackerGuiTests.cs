@@ -1,10 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
 using memorytracker;
 using NUnit.Framework;
+using Tests.Editor;
 
 namespace Tests.MemoryTrackerGui
 {
@@ -23,26 +29,47 @@ namespace Tests.MemoryTrackerGui
 			return Process.Start(start);
 		}
 
+		/// <summary>
+		/// Runs the game stand-in against the window on PORT and, when it asks for a snapshot,
+		/// loads the snapshot the window writes.
+		/// </summary>
+		private static ProcessState RunGame(int allocations, string snapshot)
+		{
+			using (Process game = Start("game.exe", "-port " + PORT + " -allocations " + allocations + (snapshot == null ? "" : " -snapshot \"" + snapshot + "\"")))
+				Assert.IsTrue(game.WaitForExit(60000) && game.ExitCode == 0, "The game stand-in failed.");
+			if (snapshot == null)
+				return null;
+			for (int i = 0; i < 300 && !File.Exists(snapshot + ".mtsnapshot.gz"); ++i)
+				Thread.Sleep(100);
+			Thread.Sleep(1000);
+			return DiskStorage.LoadProcessStateFrom(snapshot + ".mtsnapshot.gz");
+		}
+
+		[DllImport("libX11.so.6")] private static extern UIntPtr XStringToKeysym(string name);
+
+		/// <summary>Presses and releases each key, named as X names its keysyms (XTest).</summary>
+		private static void PressKeys(IntPtr display, IEnumerable<string> keys)
+		{
+			foreach (string key in keys)
+			{
+				uint keycode = EditorTests.XKeysymToKeycode(display, XStringToKeysym(key));
+				EditorTests.XTestFakeKeyEvent(display, keycode, true, UIntPtr.Zero);
+				EditorTests.XTestFakeKeyEvent(display, keycode, false, UIntPtr.Zero);
+				EditorTests.XFlush(display);
+				Thread.Sleep(30);
+			}
+		}
+
 		[Test]
 		public void TrackerWindowReceivesTheGameStreamAndSavesTheRequestedSnapshot()
 		{
 			string snapshot = Path.Combine(Path.GetTempPath(), "memorytrackergui-" + Guid.NewGuid().ToString("N"));
-			string savedSnapshot = snapshot + ".mtsnapshot.gz";
 			using (Process tracker = Start("memorytrackerguipart.exe", "-p " + PORT))
 			{
 				try
 				{
-					using (Process game = Start("game.exe", "-port " + PORT + " -allocations 150 -snapshot \"" + snapshot + "\""))
-					{
-						Assert.IsTrue(game.WaitForExit(60000), "The game stand-in did not finish.");
-						Assert.AreEqual(0, game.ExitCode, "The game found no tracker.");
-					}
-					for (int i = 0; i < 300 && !File.Exists(savedSnapshot); ++i)
-						Thread.Sleep(100);
-					Thread.Sleep(1000);
+					ProcessState state = RunGame(150, snapshot);
 					Assert.IsFalse(tracker.HasExited, "The tracker window closed.");
-
-					ProcessState state = DiskStorage.LoadProcessStateFrom(savedSnapshot);
 					Assert.AreEqual(100, state.AllocationMap.Count);
 					Assert.AreEqual("System", state.Pools.Single().Name);
 					Assert.AreEqual("Loaded", state.AppState["StreamingState"]);
@@ -51,7 +78,7 @@ namespace Tests.MemoryTrackerGui
 				{
 					if (!tracker.HasExited)
 						tracker.Kill();
-					File.Delete(savedSnapshot);
+					File.Delete(snapshot + ".mtsnapshot.gz");
 				}
 			}
 		}
@@ -65,14 +92,10 @@ namespace Tests.MemoryTrackerGui
 				try
 				{
 					// The window's "Allow reset" is ticked as it starts: the second game resets the state.
-					foreach (int allocations in new[] { 150, 240 })
-						using (Process game = Start("game.exe", "-port " + PORT + " -allocations " + allocations + " -snapshot \"" + snapshot + allocations + "\""))
-							Assert.IsTrue(game.WaitForExit(60000) && game.ExitCode == 0, "The game stand-in failed.");
-					for (int i = 0; i < 300 && !File.Exists(snapshot + "240.mtsnapshot.gz"); ++i)
-						Thread.Sleep(100);
-					Thread.Sleep(1000);
+					RunGame(150, snapshot + "150");
+					ProcessState second = RunGame(240, snapshot + "240");
 					Assert.IsFalse(tracker.HasExited, "The tracker window closed.");
-					Assert.AreEqual(160, DiskStorage.LoadProcessStateFrom(snapshot + "240.mtsnapshot.gz").AllocationMap.Count);
+					Assert.AreEqual(160, second.AllocationMap.Count);
 				}
 				finally
 				{
@@ -82,6 +105,160 @@ namespace Tests.MemoryTrackerGui
 					File.Delete(snapshot + "240.mtsnapshot.gz");
 				}
 			}
+		}
+
+		/// <summary>
+		/// A game against a window started with a snapshot (README's start) has the window to
+		/// itself, as a second game has: the game's events went into the loaded snapshot's pool,
+		/// whose history has no pool info, and the window ended at the game's first commit.
+		/// </summary>
+		[Test]
+		public void GameAgainstAWindowOpenedOnASnapshotGetsAWholeSnapshotOfItsOwn()
+		{
+			string snapshot = Path.Combine(Path.GetTempPath(), "memorytrackergui-" + Guid.NewGuid().ToString("N"));
+			try
+			{
+				using (Process tracker = Start("memorytrackerguipart.exe", "-p " + PORT))
+				{
+					RunGame(120, snapshot + "120");
+					if (!tracker.HasExited)
+						tracker.Kill();
+				}
+				using (Process tracker = Start("memorytrackerguipart.exe", "-p " + PORT + " \"" + snapshot + "120.mtsnapshot.gz\""))
+				{
+					Thread.Sleep(3000);
+					ProcessState state = RunGame(45, snapshot + "45");
+					bool closed = tracker.HasExited;
+					if (!closed)
+						tracker.Kill();
+					Assert.IsFalse(closed, "The tracker window closed.");
+					Assert.AreEqual(30, state.AllocationMap.Count);
+				}
+			}
+			finally
+			{
+				File.Delete(snapshot + "120.mtsnapshot.gz");
+				File.Delete(snapshot + "45.mtsnapshot.gz");
+			}
+		}
+
+		/// <summary>
+		/// Commands > Save Snapshot with Allocation History... after a game (XTest: a click on the
+		/// menu, the file name typed in the dialog) writes a snapshot that a window started with it
+		/// opens (plain frees were saved with an empty stack that loading could not find). The
+		/// window opens at (22, 22) on Xvfb with no window manager, so Commands is at (80, 36).
+		/// </summary>
+		[Test]
+		public void SnapshotSavedWithAllocationHistoryOpensInAWindowStartedWithIt()
+		{
+			string snapshot = "/tmp/mthistory" + Guid.NewGuid().ToString("N");
+			try
+			{
+				using (Process tracker = Start("memorytrackerguipart.exe", "-p " + PORT))
+				{
+					RunGame(150, null);
+					Thread.Sleep(2000);
+					IntPtr display = EditorTests.XOpenDisplay(null);
+					EditorTests.ClickAt(display, 80, 36, 1);
+					Thread.Sleep(1000);
+					PressKeys(display, new[] { "Down", "Down", "Return" });
+					Thread.Sleep(2000);
+					var names = new Dictionary<char, string> { { '/', "slash" } };
+					PressKeys(display, snapshot.Select(c => names.ContainsKey(c) ? names[c] : c.ToString()).Concat(new[] { "Return" }));
+					EditorTests.XCloseDisplay(display);
+					for (int i = 0; i < 100 && !File.Exists(snapshot + ".mtsnapshot.gz"); ++i)
+						Thread.Sleep(100);
+					Thread.Sleep(1000);
+					if (!tracker.HasExited)
+						tracker.Kill();
+				}
+				using (Process tracker = Start("memorytrackerguipart.exe", "-p " + PORT + " " + snapshot + ".mtsnapshot.gz"))
+				{
+					Thread.Sleep(4000);
+					bool closed = tracker.HasExited;
+					if (!closed)
+						tracker.Kill();
+					Assert.IsFalse(closed, "The window started with the snapshot closed.");
+				}
+				ProcessState state = DiskStorage.LoadProcessStateFrom(snapshot + ".mtsnapshot.gz");
+				Assert.AreEqual(100, state.AllocationMap.Count);
+				Assert.AreEqual(2, state.PoolAllocationHistories.Single().NamedMarkerCount);
+			}
+			finally
+			{
+				File.Delete(snapshot + ".mtsnapshot.gz");
+			}
+		}
+
+		/// <summary>
+		/// Alt+click (XTest) on a named marker of the Allocation History tab makes the Memory tree
+		/// show the allocations live at that marker, and on the last marker those live at the end:
+		/// 1500 allocations, every third freed, "Half loaded" after 750 of them. The window is
+		/// memorytrackerguipart.exe's Main run here; the time line shows 16 events a column from
+		/// its left border (50) and has the marker labels between 15 and 30.
+		/// </summary>
+		[Test, Apartment(ApartmentState.STA)]
+		public void AltClickOnAMarkerShowsTheAllocationsLiveThereInTheMemoryTree()
+		{
+			Assembly program = Assembly.LoadFrom(Path.Combine(TestContext.CurrentContext.TestDirectory, "memorytrackerguipart.exe"));
+			IntPtr display = EditorTests.XOpenDisplay(null);
+			Process game = null;
+			int step = 0;
+			Point marker = Point.Empty;
+			uint alt = EditorTests.XKeysymToKeycode(display, XStringToKeysym("Alt_L"));
+			var stopwatch = Stopwatch.StartNew();
+			Func<Control, IEnumerable<Control>> descendants = null;
+			descendants = parent => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(descendants(child)));
+			using (var timer = new System.Windows.Forms.Timer { Interval = 500 })
+			{
+				timer.Tick += (sender, e) =>
+				{
+					Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "MemoryTracker");
+					if (form == null)
+						return;
+					IProcessor processor = ((Server)form.GetType().GetField("server", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Processor;
+					if (step == 4 || step == 6)
+						EditorTests.XTestFakeKeyEvent(display, alt, false, UIntPtr.Zero);
+					if (step == 0)
+					{
+						game = Start("game.exe", "-port " + PORT + " -allocations 1500");
+						step = 1;
+					}
+					else if (step == 1 && game.HasExited && processor.Pools.Count == 1 && processor.GetHistory(0).NamedMarkerCount == 2)
+					{
+						TabControl tabs = descendants(form).OfType<TabControl>().First();
+						Rectangle tab = tabs.GetTabRect(tabs.TabPages.IndexOfKey("tabAllocHistory"));
+						Point at = tabs.PointToScreen(new Point(tab.X + tab.Width / 2, tab.Y + tab.Height / 2));
+						EditorTests.ClickAt(display, at.X, at.Y, 1);
+						step = 2;
+					}
+					else if (step == 2 || (step == 4 && processor.Model.Root.Count == 500))
+					{
+						// The pointer first, so the time line has the focus when Alt is pressed.
+						Control timeLine = descendants(form).Single(c => c.GetType().Name == "TimeLine");
+						marker = timeLine.PointToScreen(new Point(50 + processor.GetHistory(0).GetNamedMarker(step / 4).Key / 16 + 3, 22));
+						EditorTests.XTestFakeMotionEvent(display, -1, marker.X, marker.Y, UIntPtr.Zero);
+						EditorTests.XFlush(display);
+						step++;
+					}
+					else if (step == 3 || step == 5)
+					{
+						// Alt is let go a tick later (above): the window reads it as it handles the click.
+						EditorTests.XTestFakeKeyEvent(display, alt, true, UIntPtr.Zero);
+						EditorTests.ClickAt(display, marker.X, marker.Y, 1);
+						step++;
+					}
+					else if (step == 6 && processor.Model.Root.Count == 1000)
+						step = 7;
+					if (step == 7 || stopwatch.Elapsed > TimeSpan.FromSeconds(60))
+						form.Close();
+				};
+				timer.Start();
+				program.EntryPoint.Invoke(null, new object[] { new[] { "-p", PORT.ToString() } });
+			}
+			EditorTests.XCloseDisplay(display);
+			Assert.Greater(step, 4, "The tree did not show the 500 allocations live at \"Half loaded\"");
+			Assert.AreEqual(7, step, "The tree did not show the 1000 allocations live at \"Scene loaded\"");
 		}
 	}
 }

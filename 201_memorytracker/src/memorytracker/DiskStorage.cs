@@ -365,7 +365,8 @@ namespace memorytracker
                 foreach (FreeInfo freeInfo in freeInfos)
                 {
                     this.threadIDs[index] = freeInfo.threadID;
-                    this.stackIndices[index] = stackToIndexMap[new FrameList(freeInfo.stack)];
+                    // A free recorded without a stack keeps no stack index.
+                    this.stackIndices[index] = freeInfo.stack == null ? uint.MaxValue : stackToIndexMap[new FrameList(freeInfo.stack)];
 
                     ++index;
                 }
@@ -378,7 +379,7 @@ namespace memorytracker
                     yield return new FreeInfo
                                  {
                                      threadID = this.threadIDs[i],
-                                     stack = indexToStackMap[this.stackIndices[i]]
+                                     stack = this.stackIndices[i] == uint.MaxValue ? null : indexToStackMap[this.stackIndices[i]]
                                  };
                 }
             }

@@ -120,6 +120,8 @@ namespace memorytracker
             Count = 0;
             DeltaSize = 0;
             DeltaCount = 0;
+            MaxDeltaCount = 0;
+            TotalCount = 0;
         }
 
         public override string ToString()

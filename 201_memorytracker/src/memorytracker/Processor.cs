@@ -32,6 +32,7 @@ namespace memorytracker
         private ProcessState state = new ProcessState();
         private Thread thread;
         private volatile bool stop;
+        private bool snapshotLoaded;
         private int processedEvents;
 
         public Processor(Server server, Parser parser, ProcessorStartupOptions options, DomainStatistics domainStatistics, IAllocationCategorizer categorizer, IMemoryTrackerContext context)
@@ -250,6 +251,10 @@ namespace memorytracker
             var processInfo = event_ as ProcessInfoEvent;
             if (processInfo != null)
             {
+                // A game's events go into a state of their own, not into a snapshot loaded before it
+                // connected: the Server queues a ResetEvent only for a connection after its first.
+                if (snapshotLoaded)
+                    Reset(new ProcessState());
                 state.ProcessID = processInfo.processId;
                 state.TicksPerSecond = processInfo.ticksPerSecond;
                 state.Platform = processInfo.platform;
@@ -372,6 +377,7 @@ namespace memorytracker
             if (load != null)
             {
                 Reset(DiskStorage.LoadProcessStateFrom(load.filename));
+                snapshotLoaded = true;
                 return true;
             }
 
@@ -418,7 +424,10 @@ namespace memorytracker
             var sync = event_ as SyncTreeViewEvent;
             if (sync != null)
             {
-                model.UpdateData();
+                // The tree control is updated on the window's thread by the OnDataChange that Run
+                // calls next.
+                model.Clear();
+                model.RegisterAllocationEvents(AllocationsAtMarker(sync.markerIndex).Cast<object>().ToList());
                 return true;
             }
 
@@ -457,8 +466,10 @@ namespace memorytracker
             if (!Options.TrackAllocationState)
                 return false;
 
-            // Plain free packets carry no stack; interned here as an allocation's is.
-            deallocation.stack = GetCanonicalStackInstance(deallocation.stack == null ? new ulong[0] : deallocation.stack.Frames);
+            // Interned here as an allocation's is. Plain free packets carry no stack and keep none:
+            // the history shows such a free with its allocation's stack.
+            if (deallocation.stack != null)
+                deallocation.stack = GetCanonicalStackInstance(deallocation.stack.Frames);
 
             AllocationEvent allocation;
             if (state.AllocationMap.TryGetValue(deallocation.address, out allocation))
@@ -549,6 +560,7 @@ namespace memorytracker
         private void Reset(ProcessState newState)
         {
             state = newState;
+            snapshotLoaded = false;
             CurrentPlatform = newState.Platform;
             model.Clear();
             context.Reset();
@@ -575,6 +587,27 @@ namespace memorytracker
             else
                 model.Clear();
             model.RegisterAllocationEvents(state.Allocations.Cast<object>().ToList());
+        }
+
+        /// <summary>
+        /// The allocations that each pool's history holds live at its named marker markerIndex.
+        /// </summary>
+        private IEnumerable<AllocationEvent> AllocationsAtMarker(int markerIndex)
+        {
+            for (int i = 0; i < state.Pools.Count; ++i)
+            {
+                AllocationHistory history = state.GetPoolAllocationHistory(i);
+                if (markerIndex >= history.NamedMarkerCount)
+                    continue;
+                var memoryState = new MemoryState(history);
+                memoryState.MoveTo(history.GetNamedMarker(markerIndex).Key);
+                foreach (var allocation in memoryState.Allocations)
+                {
+                    // The history keeps header addresses and sizes that include the overhead.
+                    AllocationInfo info = history.GetMemoryEvent(allocation.Value).AllocationInfo;
+                    yield return new AllocationEvent { address = allocation.Key, size = info.size, alignment = info.alignment, threadID = info.threadID, stack = info.stack };
+                }
+            }
         }
 
         private void RaiseHistoryChanged(int poolIndex)

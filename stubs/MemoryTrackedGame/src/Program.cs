@@ -93,6 +93,9 @@ namespace MemoryTrackedGame
 				ulong address = POOL_START;
 				for (int i = 0; i < allocations; ++i)
 				{
+					// A named marker part way through, so the tracker's history has one before the end.
+					if (i == allocations / 2)
+						NamedMarker(writer, "Half loaded");
 					ulong size = 64ul << (i % 5);
 					writer.Write(address | ALLOCATION);
 					writer.Write(MAIN_THREAD);
@@ -117,8 +120,7 @@ namespace MemoryTrackedGame
 				Command(writer, POP_SCOPE, 0);
 				writer.Write(MAIN_THREAD);
 
-				Command(writer, NAMED_MARKER, 0);
-				writer.Write(Encoding.ASCII.GetBytes("Scene loaded\0"));
+				NamedMarker(writer, "Scene loaded");
 
 				AppState(writer, "StreamingState", streamingState);
 
@@ -144,6 +146,12 @@ namespace MemoryTrackedGame
 		private static void Command(BinaryWriter writer, ulong command, long payload)
 		{
 			writer.Write(COMMAND | (command << 2) | ((ulong)payload << 8));
+		}
+
+		private static void NamedMarker(BinaryWriter writer, string name)
+		{
+			Command(writer, NAMED_MARKER, 0);
+			writer.Write(Encoding.ASCII.GetBytes(name + "\0"));
 		}
 
 		private static void AppState(BinaryWriter writer, string key, string value)
