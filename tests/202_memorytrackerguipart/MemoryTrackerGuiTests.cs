@@ -206,6 +206,7 @@ namespace Tests.MemoryTrackerGui
 			int step = 0;
 			Point marker = Point.Empty;
 			uint alt = EditorTests.XKeysymToKeycode(display, XStringToKeysym("Alt_L"));
+			bool altHeld = false;
 			var stopwatch = Stopwatch.StartNew();
 			Func<Control, IEnumerable<Control>> descendants = null;
 			descendants = parent => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(descendants(child)));
@@ -217,9 +218,15 @@ namespace Tests.MemoryTrackerGui
 					if (form == null)
 						return;
 					IProcessor processor = ((Server)form.GetType().GetField("server", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Processor;
-					if (step == 4 || step == 6)
+					if (altHeld)
+					{
+						// Let go in a tick of its own, while the window is open to take it: Mono
+						// keeps the key down for every later window of this process otherwise.
 						EditorTests.XTestFakeKeyEvent(display, alt, false, UIntPtr.Zero);
-					if (step == 0)
+						EditorTests.XFlush(display);
+						altHeld = false;
+					}
+					else if (step == 0)
 					{
 						game = Start("game.exe", "-port " + PORT + " -allocations 1500");
 						step = 1;
@@ -246,11 +253,12 @@ namespace Tests.MemoryTrackerGui
 						// Alt is let go a tick later (above): the window reads it as it handles the click.
 						EditorTests.XTestFakeKeyEvent(display, alt, true, UIntPtr.Zero);
 						EditorTests.ClickAt(display, marker.X, marker.Y, 1);
+						altHeld = true;
 						step++;
 					}
 					else if (step == 6 && processor.Model.Root.Count == 1000)
 						step = 7;
-					if (step == 7 || stopwatch.Elapsed > TimeSpan.FromSeconds(60))
+					if (!altHeld && (step == 7 || stopwatch.Elapsed > TimeSpan.FromSeconds(60)))
 						form.Close();
 				};
 				timer.Start();
