@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -483,6 +484,7 @@ namespace Tests.Editor
 		[DllImport("libXtst.so.6")] internal static extern int XTestFakeButtonEvent(IntPtr display, uint button, bool press, UIntPtr delay);
 		[DllImport("libXtst.so.6")] internal static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool press, UIntPtr delay);
 		[DllImport("libX11.so.6")] internal static extern byte XKeysymToKeycode(IntPtr display, UIntPtr keysym);
+		[DllImport("libX11.so.6")] internal static extern UIntPtr XStringToKeysym(string name);
 
 		/// <summary>Moves the pointer to the screen point and clicks the button there (XTest).</summary>
 		internal static void ClickAt(IntPtr display, int x, int y, uint button)
@@ -491,6 +493,19 @@ namespace Tests.Editor
 			XTestFakeButtonEvent(display, button, true, UIntPtr.Zero);
 			XTestFakeButtonEvent(display, button, false, UIntPtr.Zero);
 			XFlush(display);
+		}
+
+		/// <summary>Presses and releases each key, named as X names its keysyms (XTest).</summary>
+		internal static void PressKeys(IntPtr display, IEnumerable<string> keys)
+		{
+			foreach (string key in keys)
+			{
+				uint keycode = XKeysymToKeycode(display, XStringToKeysym(key));
+				XTestFakeKeyEvent(display, keycode, true, UIntPtr.Zero);
+				XTestFakeKeyEvent(display, keycode, false, UIntPtr.Zero);
+				XFlush(display);
+				Thread.Sleep(30);
+			}
 		}
 
 		/// <summary>

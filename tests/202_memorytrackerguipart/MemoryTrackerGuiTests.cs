@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using memorytracker;
@@ -43,21 +42,6 @@ namespace Tests.MemoryTrackerGui
 				Thread.Sleep(100);
 			Thread.Sleep(1000);
 			return DiskStorage.LoadProcessStateFrom(snapshot + ".mtsnapshot.gz");
-		}
-
-		[DllImport("libX11.so.6")] private static extern UIntPtr XStringToKeysym(string name);
-
-		/// <summary>Presses and releases each key, named as X names its keysyms (XTest).</summary>
-		private static void PressKeys(IntPtr display, IEnumerable<string> keys)
-		{
-			foreach (string key in keys)
-			{
-				uint keycode = EditorTests.XKeysymToKeycode(display, XStringToKeysym(key));
-				EditorTests.XTestFakeKeyEvent(display, keycode, true, UIntPtr.Zero);
-				EditorTests.XTestFakeKeyEvent(display, keycode, false, UIntPtr.Zero);
-				EditorTests.XFlush(display);
-				Thread.Sleep(30);
-			}
 		}
 
 		[Test]
@@ -161,10 +145,10 @@ namespace Tests.MemoryTrackerGui
 					IntPtr display = EditorTests.XOpenDisplay(null);
 					EditorTests.ClickAt(display, 80, 36, 1);
 					Thread.Sleep(1000);
-					PressKeys(display, new[] { "Down", "Down", "Return" });
+					EditorTests.PressKeys(display, new[] { "Down", "Down", "Return" });
 					Thread.Sleep(2000);
 					var names = new Dictionary<char, string> { { '/', "slash" } };
-					PressKeys(display, snapshot.Select(c => names.ContainsKey(c) ? names[c] : c.ToString()).Concat(new[] { "Return" }));
+					EditorTests.PressKeys(display, snapshot.Select(c => names.ContainsKey(c) ? names[c] : c.ToString()).Concat(new[] { "Return" }));
 					EditorTests.XCloseDisplay(display);
 					for (int i = 0; i < 100 && !File.Exists(snapshot + ".mtsnapshot.gz"); ++i)
 						Thread.Sleep(100);
@@ -205,7 +189,7 @@ namespace Tests.MemoryTrackerGui
 			Process game = null;
 			int step = 0;
 			Point marker = Point.Empty;
-			uint alt = EditorTests.XKeysymToKeycode(display, XStringToKeysym("Alt_L"));
+			uint alt = EditorTests.XKeysymToKeycode(display, EditorTests.XStringToKeysym("Alt_L"));
 			bool altHeld = false;
 			var stopwatch = Stopwatch.StartNew();
 			Func<Control, IEnumerable<Control>> descendants = null;

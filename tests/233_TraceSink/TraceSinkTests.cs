@@ -230,12 +230,7 @@ namespace Tests.TraceSinkProgram
                     IntPtr display = EditorTests.XOpenDisplay(null);
                     EditorTests.ClickAt(display, 12, 15, 3);
                     Thread.Sleep(1500);
-                    foreach (uint keysym in new uint[] { 0xff52, 0xff0d })
-                    {
-                        uint keycode = EditorTests.XKeysymToKeycode(display, (UIntPtr)keysym);
-                        EditorTests.XTestFakeKeyEvent(display, keycode, true, UIntPtr.Zero);
-                        EditorTests.XTestFakeKeyEvent(display, keycode, false, UIntPtr.Zero);
-                    }
+                    EditorTests.PressKeys(display, new[] { "Up", "Return" });
                     EditorTests.XCloseDisplay(display);
 
                     Assert.IsTrue(sink.WaitForExit(10000), "The sink did not end after Exit");
