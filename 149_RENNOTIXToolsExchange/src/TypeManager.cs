@@ -57,7 +57,10 @@ namespace RENNOTIX.Tools.Exchange
 			{
 				lock (lockObj)
 				{
-					if (assembly.IsDynamic || !scannedAssemblies.Add(assembly))
+					// An assembly that another thread was defining by Reflection.Emit while Mono's
+					// GetAssemblies ran can come back from it from then on as a plain one (IsDynamic
+					// false) with no Location, and GetTypes on it aborts the process.
+					if (assembly.IsDynamic || assembly.Location.Length == 0 || !scannedAssemblies.Add(assembly))
 					{
 						continue;
 					}

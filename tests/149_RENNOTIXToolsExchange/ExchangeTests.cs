@@ -97,5 +97,49 @@ namespace Tests.Exchange
 			TypeManager.Instance.ScanForTypes();
 			Assert.AreEqual(typeof(TestRecord), TypeManager.Instance.GetTypeFromName("STestRecord"));
 		}
+
+		/// <summary>
+		/// While one thread defines an assembly by Reflection.Emit (the editor's window thread, in
+		/// SerializedValueConverter), Mono's GetAssemblies on another (the editor's receive thread,
+		/// looking up the G2 type of a remote call) can hand it back as a plain assembly, whose GetTypes
+		/// aborts the process (the whole test run, without the mend). A domain of its own keeps those
+		/// assemblies.
+		/// </summary>
+		[Test]
+		public void TypeLookupAfterAnotherThreadDefinedADynamicAssembly()
+		{
+			var domain = AppDomain.CreateDomain("dynamic", null, new AppDomainSetup { ApplicationBase = TestContext.CurrentContext.TestDirectory });
+			try
+			{
+				domain.DoCallBack(() =>
+				{
+					// Many threads defining at once make the window between Mono's listing of a new
+					// assembly and its registration wide enough to be hit within milliseconds.
+					bool stop = false;
+					var definers = new List<System.Threading.Thread>();
+					for (int t = 0; t < 16; t++)
+					{
+						definers.Add(new System.Threading.Thread(() =>
+						{
+							while (!stop)
+								AppDomain.CurrentDomain.DefineDynamicAssembly(new System.Reflection.AssemblyName("Generated"), System.Reflection.Emit.AssemblyBuilderAccess.RunAndSave);
+						}));
+						definers[t].Start();
+					}
+					var watch = System.Diagnostics.Stopwatch.StartNew();
+					System.Reflection.Assembly plain = null;
+					while (plain == null && watch.Elapsed.TotalSeconds < 60)
+						plain = Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => !a.IsDynamic && a.GetName().Name == "Generated");
+					stop = true;
+					definers.ForEach(definer => definer.Join());
+					Assert.IsNotNull(plain, "Mono handed back no dynamic assembly as a plain one in a minute");
+					Assert.IsNull(TypeManager.Instance.GetTypeInfo("NoSuchType"));
+				});
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
 	}
 }
