@@ -105,5 +105,46 @@ namespace Tests.MemoryTracker
 				Directory.Delete(dumps, true);
 			}
 		}
+
+		private static string Counts(IMemoryTreeNode node)
+		{
+			return node.Name + " " + node.Count + " (" + string.Join(", ", node.Children.Select(Counts).OrderBy(text => text)) + ")";
+		}
+
+		[Test]
+		public void AllocationsSentWithoutAStackLoadBackFromTheSnapshotInTheirOwnPlaces()
+		{
+			string dumps = Path.Combine(Path.GetTempPath(), "memorytracker-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dumps);
+			var context = new Context();
+			var domains = new DomainStatistics();
+			domains.ParseConfiguration(Path.Combine(TestContext.CurrentContext.TestDirectory, "DomainMemoryConfig.txt"));
+			var server = new Server(context, domains, PORT,
+				new ProcessorStartupOptions { EnableDumpOnStreamingStateChange = true, AutoDumpPath = dumps });
+			try
+			{
+				server.Start();
+				// Allocations 0, 100, 200 and 300 without a stack (100 is freed again), then a game that sends no stacks.
+				foreach (var game in new[] { new { Arguments = "-allocations 301 -nostack 100", Live = 201ul, Stackless = 3 }, new { Arguments = "-allocations 30 -nostack 1", Live = 20ul, Stackless = 20 } })
+				{
+					context.Status = string.Empty;
+					string state = game.Live.ToString();
+					RunGame(game.Arguments + " -state " + state);
+					string dump = Path.Combine(dumps, "state-" + state + "-PC.mtsnapshot.gz");
+					WaitFor(() => File.Exists(dump) && server.Processor.Model.Root.Count == game.Live && context.Status == "client disconnected");
+					string live = Counts(server.Processor.Model.Root);
+					StringAssert.Contains("Other " + game.Stackless + " (", live);
+
+					server.Processor.LoadSnapshot(dump);
+					WaitFor(() => server.Processor.Model.Root.TotalCount == game.Live);
+					Assert.AreEqual(live, Counts(server.Processor.Model.Root), game.Arguments);
+				}
+			}
+			finally
+			{
+				server.Stop();
+				Directory.Delete(dumps, true);
+			}
+		}
 	}
 }

@@ -174,17 +174,57 @@ namespace Tests.MemoryTrackerGui
 			}
 		}
 
+		private static IEnumerable<Control> Descendants(Control parent)
+		{
+			return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
+		}
+
+		/// <summary>
+		/// Runs memorytrackerguipart.exe's Main here (on PORT) and calls <paramref name="tick"/>
+		/// every half second with its window and processor until the window is closed.
+		/// </summary>
+		private static void RunWindow(Action<Form, IProcessor> tick)
+		{
+			Assembly program = Assembly.LoadFrom(Path.Combine(TestContext.CurrentContext.TestDirectory, "memorytrackerguipart.exe"));
+			using (var timer = new System.Windows.Forms.Timer { Interval = 500 })
+			{
+				timer.Tick += (sender, e) =>
+				{
+					Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "MemoryTracker");
+					if (form != null)
+						tick(form, ((Server)form.GetType().GetField("server", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Processor);
+				};
+				timer.Start();
+				program.EntryPoint.Invoke(null, new object[] { new[] { "-p", PORT.ToString() } });
+			}
+		}
+
+		private static void ClickOnTab(IntPtr display, Form form, string name)
+		{
+			TabControl tabs = Descendants(form).OfType<TabControl>().First();
+			Rectangle tab = tabs.GetTabRect(tabs.TabPages.IndexOfKey(name));
+			Point at = tabs.PointToScreen(new Point(tab.X + tab.Width / 2, tab.Y + tab.Height / 2));
+			EditorTests.ClickAt(display, at.X, at.Y, 1);
+		}
+
+		/// <summary>
+		/// The point of named marker <paramref name="index"/>'s label on the time line, which shows
+		/// 16 events a column from its left border (50) and has the marker labels between 15 and 30.
+		/// </summary>
+		private static Point MarkerLabel(Form form, IProcessor processor, int index)
+		{
+			Control timeLine = Descendants(form).Single(c => c.GetType().Name == "TimeLine");
+			return timeLine.PointToScreen(new Point(50 + processor.GetHistory(0).GetNamedMarker(index).Key / 16 + 3, 22));
+		}
+
 		/// <summary>
 		/// Alt+click (XTest) on a named marker of the Allocation History tab makes the Memory tree
 		/// show the allocations live at that marker, and on the last marker those live at the end:
-		/// 1500 allocations, every third freed, "Half loaded" after 750 of them. The window is
-		/// memorytrackerguipart.exe's Main run here; the time line shows 16 events a column from
-		/// its left border (50) and has the marker labels between 15 and 30.
+		/// 1500 allocations, every third freed, "Half loaded" after 750 of them.
 		/// </summary>
 		[Test, Apartment(ApartmentState.STA)]
 		public void AltClickOnAMarkerShowsTheAllocationsLiveThereInTheMemoryTree()
 		{
-			Assembly program = Assembly.LoadFrom(Path.Combine(TestContext.CurrentContext.TestDirectory, "memorytrackerguipart.exe"));
 			IntPtr display = EditorTests.XOpenDisplay(null);
 			Process game = null;
 			int step = 0;
@@ -192,65 +232,106 @@ namespace Tests.MemoryTrackerGui
 			uint alt = EditorTests.XKeysymToKeycode(display, EditorTests.XStringToKeysym("Alt_L"));
 			bool altHeld = false;
 			var stopwatch = Stopwatch.StartNew();
-			Func<Control, IEnumerable<Control>> descendants = null;
-			descendants = parent => parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(descendants(child)));
-			using (var timer = new System.Windows.Forms.Timer { Interval = 500 })
+			RunWindow((form, processor) =>
 			{
-				timer.Tick += (sender, e) =>
+				if (altHeld)
 				{
-					Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "MemoryTracker");
-					if (form == null)
-						return;
-					IProcessor processor = ((Server)form.GetType().GetField("server", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Processor;
-					if (altHeld)
-					{
-						// Let go in a tick of its own, while the window is open to take it: Mono
-						// keeps the key down for every later window of this process otherwise.
-						EditorTests.XTestFakeKeyEvent(display, alt, false, UIntPtr.Zero);
-						EditorTests.XFlush(display);
-						altHeld = false;
-					}
-					else if (step == 0)
-					{
-						game = Start("game.exe", "-port " + PORT + " -allocations 1500");
-						step = 1;
-					}
-					else if (step == 1 && game.HasExited && processor.Pools.Count == 1 && processor.GetHistory(0).NamedMarkerCount == 2)
-					{
-						TabControl tabs = descendants(form).OfType<TabControl>().First();
-						Rectangle tab = tabs.GetTabRect(tabs.TabPages.IndexOfKey("tabAllocHistory"));
-						Point at = tabs.PointToScreen(new Point(tab.X + tab.Width / 2, tab.Y + tab.Height / 2));
-						EditorTests.ClickAt(display, at.X, at.Y, 1);
-						step = 2;
-					}
-					else if (step == 2 || (step == 4 && processor.Model.Root.Count == 500))
-					{
-						// The pointer first, so the time line has the focus when Alt is pressed.
-						Control timeLine = descendants(form).Single(c => c.GetType().Name == "TimeLine");
-						marker = timeLine.PointToScreen(new Point(50 + processor.GetHistory(0).GetNamedMarker(step / 4).Key / 16 + 3, 22));
-						EditorTests.XTestFakeMotionEvent(display, -1, marker.X, marker.Y, UIntPtr.Zero);
-						EditorTests.XFlush(display);
-						step++;
-					}
-					else if (step == 3 || step == 5)
-					{
-						// Alt is let go a tick later (above): the window reads it as it handles the click.
-						EditorTests.XTestFakeKeyEvent(display, alt, true, UIntPtr.Zero);
-						EditorTests.ClickAt(display, marker.X, marker.Y, 1);
-						altHeld = true;
-						step++;
-					}
-					else if (step == 6 && processor.Model.Root.Count == 1000)
-						step = 7;
-					if (!altHeld && (step == 7 || stopwatch.Elapsed > TimeSpan.FromSeconds(60)))
-						form.Close();
-				};
-				timer.Start();
-				program.EntryPoint.Invoke(null, new object[] { new[] { "-p", PORT.ToString() } });
-			}
+					// Let go in a tick of its own, while the window is open to take it: Mono
+					// keeps the key down for every later window of this process otherwise.
+					EditorTests.XTestFakeKeyEvent(display, alt, false, UIntPtr.Zero);
+					EditorTests.XFlush(display);
+					altHeld = false;
+				}
+				else if (step == 0)
+				{
+					game = Start("game.exe", "-port " + PORT + " -allocations 1500");
+					step = 1;
+				}
+				else if (step == 1 && game.HasExited && processor.Pools.Count == 1 && processor.GetHistory(0).NamedMarkerCount == 2)
+				{
+					ClickOnTab(display, form, "tabAllocHistory");
+					step = 2;
+				}
+				else if (step == 2 || (step == 4 && processor.Model.Root.Count == 500))
+				{
+					// The pointer first, so the time line has the focus when Alt is pressed.
+					marker = MarkerLabel(form, processor, step / 4);
+					EditorTests.XTestFakeMotionEvent(display, -1, marker.X, marker.Y, UIntPtr.Zero);
+					EditorTests.XFlush(display);
+					step++;
+				}
+				else if (step == 3 || step == 5)
+				{
+					// Alt is let go a tick later (above): the window reads it as it handles the click.
+					EditorTests.XTestFakeKeyEvent(display, alt, true, UIntPtr.Zero);
+					EditorTests.ClickAt(display, marker.X, marker.Y, 1);
+					altHeld = true;
+					step++;
+				}
+				else if (step == 6 && processor.Model.Root.Count == 1000)
+					step = 7;
+				if (!altHeld && (step == 7 || stopwatch.Elapsed > TimeSpan.FromSeconds(60)))
+					form.Close();
+			});
 			EditorTests.XCloseDisplay(display);
 			Assert.Greater(step, 4, "The tree did not show the 500 allocations live at \"Half loaded\"");
 			Assert.AreEqual(7, step, "The tree did not show the 1000 allocations live at \"Scene loaded\"");
+		}
+
+		/// <summary>
+		/// A filter typed in the Allocation History tab before any game (Max size 256, Return) holds
+		/// for the game that comes after it: a click on "Half loaded" lists the 30 allocations of at
+		/// most 256 bytes live there (of 50; 150 allocations of 64..1024 bytes, every third freed).
+		/// The filter's re-selection ran on the empty time line and ended the window.
+		/// </summary>
+		[Test, Apartment(ApartmentState.STA)]
+		public void FilterSetBeforeAnyGameHoldsForTheGameThatComesAfterIt()
+		{
+			IntPtr display = EditorTests.XOpenDisplay(null);
+			Process game = null;
+			int step = 0;
+			var stopwatch = Stopwatch.StartNew();
+			RunWindow((form, processor) =>
+			{
+				if (step == 0)
+				{
+					ClickOnTab(display, form, "tabAllocHistory");
+					step = 1;
+				}
+				else if (step == 1)
+				{
+					// The box lies beyond a 640x480 screen (xvfb-run's), so it gets the focus here.
+					Descendants(form).Single(c => c.Name == "textBoxMaxSize").Focus();
+					step = 2;
+				}
+				else if (step == 2)
+				{
+					EditorTests.PressKeys(display, new[] { "End", "BackSpace", "2", "5", "6", "Return" });
+					step = 3;
+				}
+				else if (step == 3)
+				{
+					game = Start("game.exe", "-port " + PORT + " -allocations 150");
+					step = 4;
+				}
+				else if (step == 4 && game.HasExited && processor.Pools.Count == 1 && processor.GetHistory(0).NamedMarkerCount == 2)
+				{
+					Point marker = MarkerLabel(form, processor, 0);
+					EditorTests.ClickAt(display, marker.X, marker.Y, 1);
+					step = 5;
+				}
+				else if (step == 5)
+				{
+					object view = form.GetType().GetField("memoryStateView", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+					var listed = (IEnumerable<KeyValuePair<ulong, int>>)view.GetType().GetField("eventIndices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(view);
+					if (listed != null && listed.Count() == 30)
+						step = 6;
+				}
+				if (step == 6 || stopwatch.Elapsed > TimeSpan.FromSeconds(60))
+					form.Close();
+			});
+			EditorTests.XCloseDisplay(display);
+			Assert.AreEqual(6, step, "The Allocation History did not list the 30 allocations of at most 256 bytes live at \"Half loaded\"");
 		}
 	}
 }

@@ -191,7 +191,9 @@ namespace memorytracker
 
                 this.stackLengths = new byte[stacks.Count];
                 int index = 0;
-                foreach (FrameList stack in stacks)
+                // The empty stack (at most one, as the stacks are unique) goes last: its index is the
+                // count of all frames, where no other stack starts.
+                foreach (FrameList stack in stacks.OrderBy(each => each.Frames.Length == 0))
                 {
                     this.stackToIndexMap[stack] = (uint)concatenatedStackFrames.Count;
                     concatenatedStackFrames.AddRange(stack.Frames);
@@ -228,6 +230,8 @@ namespace memorytracker
 
                         startIndex += stackLength;
                     }
+                    else
+                        result[(uint)this.concatenatedStackFrames.Length] = new FrameList(new ulong[0]);
                 }
 
                 return result;

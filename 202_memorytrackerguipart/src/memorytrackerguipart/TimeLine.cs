@@ -1106,6 +1106,9 @@ namespace memorytrackerguipart
 			{
 				allocFilter = value;
 				perColumnDataDirty = true;
+				// With no history shown there is nothing to select; the filter applies to the next one.
+				if (history == null)
+					return;
 				// Re-runs the current kind of selection with the new filter so listeners get
 				// refreshed lists.
 				if (selectPos2 == -1)

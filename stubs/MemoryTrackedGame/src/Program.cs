@@ -4,7 +4,8 @@
 // 0xDEADBEEF, process id, ticks per second, platform, module list), then packets of a 64-bit header
 // (2-bit packet type, 6-bit command, payload) with their data, little-endian.
 //   game.exe [-host 127.0.0.1] [-port 15400] [-allocations 1000] [-scene <resource id>]
-//            [-state <streaming state>] [-snapshot <file>]
+//            [-state <streaming state>] [-snapshot <file>] [-nostack <n>]
+// -nostack n: every n-th allocation, from the first, is sent without a stack (1: none has one).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,6 +33,7 @@ namespace MemoryTrackedGame
 			string scene = Option(args, "-scene", "assembly:/Scenes/Level1/level1.entity");
 			string streamingState = Option(args, "-state", "Loaded");
 			string snapshot = Option(args, "-snapshot", null);
+			int noStack = int.Parse(Option(args, "-nostack", "0"));
 
 			TcpClient client = null;
 			for (int attempt = 0; client == null; ++attempt)
@@ -100,7 +102,8 @@ namespace MemoryTrackedGame
 					writer.Write(address | ALLOCATION);
 					writer.Write(MAIN_THREAD);
 					writer.Write(size);
-					ulong[] stack = i % 2 == 0
+					ulong[] stack = noStack > 0 && i % noStack == 0 ? new ulong[0]
+						: i % 2 == 0
 						? new[] { ENGINE_BASE + 0x110, ENGINE_BASE + 0x210 }
 						: new[] { ENGINE_BASE + 0x310, ENGINE_BASE + 0x210 };
 					writer.Write((ulong)stack.Length << 57);
