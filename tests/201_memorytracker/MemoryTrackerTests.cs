@@ -53,17 +53,34 @@ namespace Tests.MemoryTracker
 			Assert.IsTrue(condition(), "The tracker did not get there in time.");
 		}
 
-		[Test]
-		public void ServerTracksTheGameStreamAndDumpsSnapshotsOnStreamingStateChange()
+		/// <summary>
+		/// Runs <paramref name="test"/> with a started Server on PORT that dumps a snapshot into a
+		/// folder of its own on every streaming state change.
+		/// </summary>
+		private static void RunServer(DomainStatistics domains, Action<Server, Context, string> test)
 		{
 			string dumps = Path.Combine(Path.GetTempPath(), "memorytracker-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dumps);
 			var context = new Context();
-			var server = new Server(context, new DomainStatistics(), PORT,
+			var server = new Server(context, domains, PORT,
 				new ProcessorStartupOptions { EnableDumpOnStreamingStateChange = true, AutoDumpPath = dumps });
 			try
 			{
 				server.Start();
+				test(server, context, dumps);
+			}
+			finally
+			{
+				server.Stop();
+				Directory.Delete(dumps, true);
+			}
+		}
+
+		[Test]
+		public void ServerTracksTheGameStreamAndDumpsSnapshotsOnStreamingStateChange()
+		{
+			RunServer(new DomainStatistics(), (server, context, dumps) =>
+			{
 				RunGame("-allocations 300 -state Loaded");
 
 				// 300 allocations of 64..1024 bytes, every third one freed again.
@@ -98,12 +115,7 @@ namespace Tests.MemoryTracker
 				ulong size = root.Size;
 				processor.LoadSnapshot(dump);
 				WaitFor(() => processor.Model.Root.Count == 200 && processor.Model.Root.Size == size && processor.Model.Root.TotalCount == 200);
-			}
-			finally
-			{
-				server.Stop();
-				Directory.Delete(dumps, true);
-			}
+			});
 		}
 
 		private static string Counts(IMemoryTreeNode node)
@@ -114,16 +126,10 @@ namespace Tests.MemoryTracker
 		[Test]
 		public void AllocationsSentWithoutAStackLoadBackFromTheSnapshotInTheirOwnPlaces()
 		{
-			string dumps = Path.Combine(Path.GetTempPath(), "memorytracker-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dumps);
-			var context = new Context();
 			var domains = new DomainStatistics();
 			domains.ParseConfiguration(Path.Combine(TestContext.CurrentContext.TestDirectory, "DomainMemoryConfig.txt"));
-			var server = new Server(context, domains, PORT,
-				new ProcessorStartupOptions { EnableDumpOnStreamingStateChange = true, AutoDumpPath = dumps });
-			try
+			RunServer(domains, (server, context, dumps) =>
 			{
-				server.Start();
 				// Allocations 0, 100, 200 and 300 without a stack (100 is freed again), then a game that sends no stacks.
 				foreach (var game in new[] { new { Arguments = "-allocations 301 -nostack 100", Live = 201ul, Stackless = 3 }, new { Arguments = "-allocations 30 -nostack 1", Live = 20ul, Stackless = 20 } })
 				{
@@ -139,12 +145,7 @@ namespace Tests.MemoryTracker
 					WaitFor(() => server.Processor.Model.Root.TotalCount == game.Live);
 					Assert.AreEqual(live, Counts(server.Processor.Model.Root), game.Arguments);
 				}
-			}
-			finally
-			{
-				server.Stop();
-				Directory.Delete(dumps, true);
-			}
+			});
 		}
 	}
 }

@@ -174,11 +174,6 @@ namespace Tests.MemoryTrackerGui
 			}
 		}
 
-		private static IEnumerable<Control> Descendants(Control parent)
-		{
-			return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
-		}
-
 		/// <summary>
 		/// Runs memorytrackerguipart.exe's Main here (on PORT) and calls <paramref name="tick"/>
 		/// every half second with its window and processor until the window is closed.
@@ -201,7 +196,7 @@ namespace Tests.MemoryTrackerGui
 
 		private static void ClickOnTab(IntPtr display, Form form, string name)
 		{
-			TabControl tabs = Descendants(form).OfType<TabControl>().First();
+			var tabs = (TabControl)form.Controls.Find("tabControl1", true).Single();
 			Rectangle tab = tabs.GetTabRect(tabs.TabPages.IndexOfKey(name));
 			Point at = tabs.PointToScreen(new Point(tab.X + tab.Width / 2, tab.Y + tab.Height / 2));
 			EditorTests.ClickAt(display, at.X, at.Y, 1);
@@ -213,7 +208,7 @@ namespace Tests.MemoryTrackerGui
 		/// </summary>
 		private static Point MarkerLabel(Form form, IProcessor processor, int index)
 		{
-			Control timeLine = Descendants(form).Single(c => c.GetType().Name == "TimeLine");
+			Control timeLine = form.Controls.Find("timeLine", true).Single();
 			return timeLine.PointToScreen(new Point(50 + processor.GetHistory(0).GetNamedMarker(index).Key / 16 + 3, 22));
 		}
 
@@ -301,7 +296,7 @@ namespace Tests.MemoryTrackerGui
 				else if (step == 1)
 				{
 					// The box lies beyond a 640x480 screen (xvfb-run's), so it gets the focus here.
-					Descendants(form).Single(c => c.Name == "textBoxMaxSize").Focus();
+					form.Controls.Find("textBoxMaxSize", true).Single().Focus();
 					step = 2;
 				}
 				else if (step == 2)
