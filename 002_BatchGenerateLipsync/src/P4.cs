@@ -130,15 +130,15 @@ namespace BatchGenerateLipsync
                         result = p4Connection.Client.AddFiles(specs, options);
                         // Counts as success only when the server returns as many specs as were
                         // requested.
-                        return result.Count == specs.Count;
+                        return result != null && result.Count == specs.Count;
                     case FileAction.Edit:
                         options = new EditCmdOptions(EditFilesCmdFlags.None, changelist, null);
                         result = p4Connection.Client.EditFiles(specs, options);
-                        return result.Count == specs.Count;
+                        return result != null && result.Count == specs.Count;
                     case FileAction.Delete:
                         options = new DeleteFilesCmdOptions(DeleteFilesCmdFlags.None, changelist);
                         result = p4Connection.Client.DeleteFiles(specs, options);
-                        return result.Count == specs.Count;
+                        return result != null && result.Count == specs.Count;
                 }
             }
             catch (P4Exception e)
@@ -154,9 +154,11 @@ namespace BatchGenerateLipsync
         {
             var specs = GenerateDepotFileSpecs(depotPath);
             var options = new Options();
+            options["-c"] = changelist.ToString();
             // Returns the number of files reopened, which can be zero when none under the path are
             // open.
-            return p4Connection.Client.ReopenFiles(specs, options).Count;
+            var result = p4Connection.Client.ReopenFiles(specs, options);
+            return result != null ? result.Count : 0;
         }
 
         public static bool Submit(int changelist, bool submitUnchanged=false)
