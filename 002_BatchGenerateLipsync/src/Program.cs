@@ -273,8 +273,8 @@ namespace BatchGenerateLipsync
 			Console.WriteLine("  Indexing: " + searchp4Path);
 			Console.WriteLine("    running p4 command...");
 			var fstats = P4.GetDepotFiles(searchp4Path);
-			// ToDictionary throws if two animset depot paths differ only in case.
-			var animsetPerforceLookup = fstats.ToDictionary(fstat => KeyFromFStat(fstat), fstat => fstat, StringComparer.InvariantCultureIgnoreCase);
+			// Animset depot paths that differ only in case collapse into one entry.
+			var animsetPerforceLookup = fstats.GroupBy(fstat => KeyFromFStat(fstat), StringComparer.InvariantCultureIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.InvariantCultureIgnoreCase);
 
 			// filter on extant animsets - include missing files but exclude extant and Ignore'd files
 			int dirtyCount = 0;
@@ -421,7 +421,8 @@ namespace BatchGenerateLipsync
 				// so Count() and Take rerun the whole filter chain every loop.
 				while (updateVar.Count() > 0)
 				{
-					UpdateAnimationSetPartition(audioBaseFolder, updateVar.Take(jobsPerChangelist));
+					if (UpdateAnimationSetPartition(audioBaseFolder, updateVar.Take(jobsPerChangelist)) != 0)
+						return 1;
 					updateVar = updateVar.Skip(jobsPerChangelist);
 				}
 			}
@@ -429,7 +430,7 @@ namespace BatchGenerateLipsync
 			{
 				// Without auto-submit, everything goes into one changelist that is left open for
 				// manual submit.
-				UpdateAnimationSetPartition(audioBaseFolder, updateVar);
+				return UpdateAnimationSetPartition(audioBaseFolder, updateVar);
 			}
 			return 0;
 		}
@@ -566,8 +567,9 @@ namespace BatchGenerateLipsync
 				}
 
 				// execute command and redirect console output so we wait for it to run to completion
+				var errorsTask = process.StandardError.ReadToEndAsync();
 				string output = process.StandardOutput.ReadToEnd();
-				string errors = process.StandardError.ReadToEnd();
+				string errors = errorsTask.Result;
 				process.WaitForExit();
 
 				if (!string.IsNullOrEmpty(errors))
