@@ -1280,9 +1280,9 @@ namespace CrashReport.CrashReporter
                     }
 
                     // An empty Version means crash.json carried none, so this tool's own version
-                    // details are used instead. IsOfficial is derived from the data before this
-                    // fallback is applied, because the setter runs only when CrashData is assigned
-                    // below.
+                    // details are used instead. IsOfficial is taken from the data before this
+                    // fallback is applied.
+                    bool isOfficial = !string.IsNullOrEmpty(data.Version);
                     if (string.IsNullOrEmpty(data.Version))
                     {
                         data.Version = VersionHelper.GetFullVersionString();
@@ -1296,6 +1296,7 @@ namespace CrashReport.CrashReporter
                     // Message, Callstack and CrashLog. Those values come from the data as it
                     // stands at this moment.
                     CrashData = data;
+                    IsOfficial = isOfficial;
                     // A null user name in the crash data falls back to the account running this
                     // tool.
                     CrashRepositoryDirInfo = CreateRepositoryDirectory(CrashData.VersionKey, CrashData.VersionChangelist, CrashData.UserName ?? Environment.UserName);
