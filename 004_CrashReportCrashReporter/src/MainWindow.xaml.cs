@@ -259,7 +259,7 @@ namespace CrashReport.CrashReporter
 
         private bool CanContactHotline()
         {
-            return (!string.IsNullOrEmpty(Properties.Settings.Default.CrashHotlineAddress));
+            return (App.Model != null && !string.IsNullOrEmpty(Properties.Settings.Default.CrashHotlineAddress));
         }
 
         private void OnContactHotline()
