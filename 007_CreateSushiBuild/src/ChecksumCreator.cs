@@ -126,6 +126,10 @@ namespace CreateSushiBuild
             {
                 Console.WriteLine("{0}: Failed to calculate MD5:\n{1}", filename, ioe.ToString());
             }
+            catch (UnauthorizedAccessException uae)
+            {
+                Console.WriteLine("{0}: Failed to calculate MD5:\n{1}", filename, uae.ToString());
+            }
 
             return null;
         }
