@@ -608,12 +608,11 @@ namespace CreateSushiBuild
                         if(linesWithQuadBrackets.Count(x => x.text.ToLower().Equals("[application]")) >= 1)
                         {
                             _line = linesWithQuadBrackets.First(x => x.text.ToLower().Equals("[application]")).pos;
-                            // The distance from the line after "[application]" to the first other
-                            // header decides how far the insert is pushed down. The code takes the
-                            // first other header in file order, even when that header comes before
-                            // "[application]". In that case the difference is negative, and the
-                            // insert lands before the application section.
-                            _deltaLine = linesWithQuadBrackets.First(x => !x.text.ToLower().Equals("[application]")).pos - (_line + 1);
+                            // The distance from the line after "[application]" to the next header
+                            // after it decides how far the insert is pushed down. When no header
+                            // follows "[application]", the insert goes to the end of the file.
+                            var nextHeader = linesWithQuadBrackets.FirstOrDefault(x => x.pos > _line);
+                            _deltaLine = (nextHeader != null ? nextHeader.pos : engineIniLines.Count) - (_line + 1);
                         }
                     }
 
@@ -633,12 +632,16 @@ namespace CreateSushiBuild
                         // The match is case sensitive, while the header search above lowercases.
                         engineIniFile = engineIniFile.Replace(@"[application]", string.Empty);
                     }
+                    else
+                    {
+                        _line = engineIniLines.Count;
+                    }
 
                     // Worked example: with "[application]" at index 2 and the next section header
                     // at index 6, _line is 2 and _deltaLine is 3. The banner therefore goes in at
                     // index 5, just before the next header, which keeps the inserted lines inside
-                    // the application section. When no position is found, _line stays -1 and the
-                    // banner is inserted at index 0 with _deltaLine 0.
+                    // the application section. When no position is found, the banner and the
+                    // template are appended at the end of the base file with _deltaLine 0.
                     engineIniLines.Insert(_line++ + _deltaLine, "\r\n\r\n# -------------------------------------------------------\r\n# -- Inserted by CreateSushiBuild: ----------------------\r\n# -------------------------------------------------------\r\n");
                     // Each template line is inserted at the running position and the position then
                     // advances, so the template keeps its own order and sits directly after the
