@@ -458,6 +458,14 @@ namespace CreateSushiBuildUI
             {
                 return false;
             }
+            catch (IOException)
+            {
+                return false;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
+            }
         }
 
         private void checkConfigs()
