@@ -330,8 +330,8 @@ namespace RENNOTIX.Tools.ActionSystem
                 return false;
             }
             ExecuteInternal();
-            // Returns the failed flag, so true means Execute reported failure, not success.
-            return failed;
+            // Returns the inverse of the failed flag, so true means Execute succeeded.
+            return !failed;
         }
 
         public void Click()
