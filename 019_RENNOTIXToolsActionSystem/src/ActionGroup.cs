@@ -345,6 +345,7 @@ namespace RENNOTIX.Tools.ActionSystem
             int i = (before == null) ? 0 : actions.IndexOf(before);
             G2Debug.Assert(i >= 0);
             actions.Insert(i, action);
+            if (action is ActionGroup) ((ActionGroup)action).GroupChanged += ChildGroup_GroupChanged;
 
             if (isRadioGroup)
             {
@@ -380,6 +381,7 @@ namespace RENNOTIX.Tools.ActionSystem
             // The new action lands directly after 'after'. For example, if 'after' is at index 2,
             // the new action goes to index 3 and later items shift down by one.
             actions.Insert(i + 1, action);
+            if (action is ActionGroup) ((ActionGroup)action).GroupChanged += ChildGroup_GroupChanged;
 
             if (isRadioGroup)
             {
