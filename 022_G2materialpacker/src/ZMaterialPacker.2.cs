@@ -457,7 +457,7 @@ namespace G2materialpacker
 		/// </summary>
 		string FloatToAlphaNumeric(float x)
 		{
-			return x.ToString().Replace('.', '_').Replace('-', 'm').Replace('#', 'h').Replace('+', 'p');
+			return x.ToString(System.Globalization.CultureInfo.InvariantCulture).Replace('.', '_').Replace('-', 'm').Replace('#', 'h').Replace('+', 'p');
 		}
 
 
