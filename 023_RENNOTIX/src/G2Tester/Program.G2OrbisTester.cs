@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Reflection;
@@ -256,10 +257,24 @@ namespace G2Tester
         {
             string hostname = Dns.GetHostName();
             IPHostEntry IPs = Dns.GetHostEntry(hostname);
-            // The first address of this host is passed as both the TraceSink host and the
-            // ResourceServer host; on a multi-homed machine that may not be the interface the kit
-            // can reach. Double backslashes in the path are collapsed to single ones.
-            string runCmd = string.Format("/console:process /t:{0} /spawn /forceConnect /noDisconnect /elf {1}\\engine.elf -ao TRACE_SINK {2} -ao RESOURCE_SERVER {2} {3}", orbisIp, ApplicationPath.Replace("\\\\", "\\"), IPs.AddressList[0], CommandLineArguments ?? string.Empty);
+            // The local address of the interface that routes to the kit is passed as both the
+            // TraceSink host and the ResourceServer host; if the route cannot be found, the first
+            // IPv4 address of this host is used. Double backslashes in the path are collapsed to
+            // single ones.
+            IPAddress hostIp = IPs.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)) ?? IPs.AddressList[0];
+            try
+            {
+                using (var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    // A UDP connect only selects the route; no packet is sent.
+                    probe.Connect(orbisIp, 1);
+                    hostIp = ((IPEndPoint)probe.LocalEndPoint).Address;
+                }
+            }
+            catch (SocketException)
+            {
+            }
+            string runCmd = string.Format("/console:process /t:{0} /spawn /forceConnect /noDisconnect /elf {1}\\engine.elf -ao TRACE_SINK {2} -ao RESOURCE_SERVER {2} {3}", orbisIp, ApplicationPath.Replace("\\\\", "\\"), hostIp, CommandLineArguments ?? string.Empty);
             Printer.PrintLine(runCmd);
             kitRunner = new Runner(ORBIS_SDK_PATH + "orbis-run.exe", runCmd, "engine.elf:");
             // A non-zero exit of orbis-run is printed as an error, which fails the test.
