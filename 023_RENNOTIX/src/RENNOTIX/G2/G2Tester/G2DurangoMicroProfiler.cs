@@ -45,9 +45,20 @@ namespace RENNOTIX.G2.G2Tester
             : base(commandLineArguments, appPath, sceneId, TargetPlatformID.Durango, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             IPAddress[] addresses = Dns.GetHostAddresses(Dns.GetHostName());
-            // The first address returned for the host is passed as the TRACE_SINK target; its
-            // family and order come from DNS.
-            var localIP = addresses[0].ToString();
+            // The TRACE_SINK target is the local IPv4 address the system routes through to reach
+            // the kit; if the route cannot be found, the first IPv4 address of this host is used.
+            string localIP = (addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0]).ToString();
+            try
+            {
+                using (var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    probe.Connect(XBoneIP, 9);
+                    localIP = ((IPEndPoint)probe.LocalEndPoint).Address.ToString();
+                }
+            }
+            catch (SocketException)
+            {
+            }
             // The commandLineArguments passed in are replaced entirely by this string, so they
             // have no effect in this test.
             CommandLineArguments = string.Format("-ao TRACE_SINK {1} -ao CapWorkerThreads 1 -ao SCENE_FILE \"{0}\" ConsoleCmd PerformanceProfile_Enabled 1 ConsoleCmd PerformanceProfile_AutoStart 1 ConsoleCmd debug_DisableTracePrint 0", SceneId, localIP);
@@ -165,6 +176,11 @@ namespace RENNOTIX.G2.G2Tester
                     }
                     Application.DoEvents();
                     Thread.Sleep(1000);
+                }
+
+                if (!sceneReadyForGameStart)
+                {
+                    Printer.PrintError("\nMicroprofile did not complete before the time limit.");
                 }
 
                 // Publishes the collected profile paths and aaumid as TeamCity parameters for
