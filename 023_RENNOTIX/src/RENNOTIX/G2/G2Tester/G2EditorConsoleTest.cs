@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -199,10 +200,10 @@ namespace RENNOTIX.G2.G2Tester
 		{
 			var hostName = Dns.GetHostName();
 			var host = Dns.GetHostEntry(hostName);
-			// Tells the engine to use this machine's first resolved address as resource server,
-			// trace sink and editor. If the first entry is not reachable from the kit, connection
+			// Tells the engine to use this machine's first resolved IPv4 address as resource server,
+			// trace sink and editor. If that entry is not reachable from the kit, connection
 			// fails.
-			var args = string.Format("-ao RUNTIME_PATH \"\" -ao PROJECT_PATH \"E:\\p4\\PRJ_PRO\\main\" -ao CycleCheckPoints \"0\" -ao NO_RESOURCEDB \"0\" -ao PASSIVE \"1\" -ao RESOURCE_SERVER \"{0}\" -ao TRACE_SINK \"{0}\" -ao EDITOR \"{0}\"", host.AddressList[0]);
+			var args = string.Format("-ao RUNTIME_PATH \"\" -ao PROJECT_PATH \"E:\\p4\\PRJ_PRO\\main\" -ao CycleCheckPoints \"0\" -ao NO_RESOURCEDB \"0\" -ao PASSIVE \"1\" -ao RESOURCE_SERVER \"{0}\" -ao TRACE_SINK \"{0}\" -ao EDITOR \"{0}\"", host.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? host.AddressList[0]);
 			var runner = new Runner(DURANGO_XDK_PATH + "xbapp", string.Format("launch /x:{1} {0} {2}", aaumid, consoleIp, args), "(Starting engine) :");
 			runner.OutputReceived += HandleRemoteLaunch;
 			runner.SuppressOutput = true;
@@ -342,6 +343,8 @@ namespace RENNOTIX.G2.G2Tester
 			// not reported as an unexpected termination.
 			rs.ExitedReceived -= resourceDead;
 			editor.ExitedReceived -= resourceDead;
+			if (kitRunner != null)
+				kitRunner.ExitedReceived -= processExited;
 			Directory.SetCurrentDirectory(current);
 		}
 
@@ -381,7 +384,7 @@ namespace RENNOTIX.G2.G2Tester
 			} while (!launchSuccessful && retriesLeft < 5);
 			if (!launchSuccessful)
 			{
-				Printer.PrintLine("I'm giving up!");
+				Printer.PrintError("I'm giving up!");
 				errorMessage = "Failed to start the engine";
 				return;
 			}
@@ -423,7 +426,7 @@ namespace RENNOTIX.G2.G2Tester
 		{
 			var hostName = Dns.GetHostName();
 			var host = Dns.GetHostEntry(hostName);
-			var args = string.Format("-ao RUNTIME_PATH \"\" -ao PROJECT_PATH \"E:\\p4\\PRJ_PRO\\main\" -ao CycleCheckPoints \"0\" -ao NO_RESOURCEDB \"0\" -ao PASSIVE \"1\" -ao RESOURCE_SERVER \"{0}\" -ao TRACE_SINK \"{0}\" -ao EDITOR \"{0}\"", host.AddressList[0]);
+			var args = string.Format("-ao RUNTIME_PATH \"\" -ao PROJECT_PATH \"E:\\p4\\PRJ_PRO\\main\" -ao CycleCheckPoints \"0\" -ao NO_RESOURCEDB \"0\" -ao PASSIVE \"1\" -ao RESOURCE_SERVER \"{0}\" -ao TRACE_SINK \"{0}\" -ao EDITOR \"{0}\"", host.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? host.AddressList[0]);
 			// Collapses doubled backslashes in the build path before appending engine.elf.
 			var arguments = string.Format(@"/p /console:process /t {0} /da /k /w {1}\engine.elf {2}", consoleIp, consoleBuildPath.Replace(@"\\", @"\"), args);
 			Printer.PrintLine(arguments);
