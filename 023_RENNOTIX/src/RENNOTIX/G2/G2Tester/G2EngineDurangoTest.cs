@@ -46,8 +46,8 @@ namespace RENNOTIX.G2.G2Tester
             : base(commandLineArguments, appPath, sceneId, TargetPlatformID.Durango, buildId, doMemTracking, runtimeFolder, doCheckpointCycle, timeOut)
         {
             this.doTestRendering = doTestRendering;
-            // The flags are appended to the caller's arguments, but StartEngine launches with only
-            // the aaumid, so this string is never sent to the console.
+            // The flags are appended to the caller's arguments, and StartEngine passes this string
+            // to the title at launch.
             CommandLineArguments = string.Format(CommandLineArguments + " -ao MEMDEBUG {0} -ao CycleCheckPoints {1} -ao TEST_RENDERING {2} -ao QUICK_EXIT false", doMemTracking, DoCheckpointCycle, doTestRendering).Trim();
 
             xBoneIp = XBoneIP;
@@ -221,7 +221,7 @@ namespace RENNOTIX.G2.G2Tester
         {
             var launchTask = new Runner(
                 DURANGO_XDK_PATH + "xbapp",
-                string.Format("/x:{1} launch {0}", aaumid, xBoneIp),
+                string.Format("/x:{1} launch {0} {2}", aaumid, xBoneIp, CommandLineArguments),
                 "(Starting engine) :");
             launchTask.OutputReceived += HandleRemoteLaunch;
             launchTask.SuppressOutput = true;
