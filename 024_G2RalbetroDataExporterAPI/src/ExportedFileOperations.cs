@@ -44,7 +44,7 @@ namespace G2RalbetroDataExporterAPI
             unchangedFiles = new List<string>();
 
             // enumerate all existing exported data files (e.g.: physically files that are in the exported data folder).
-            var paths = Directory.EnumerateFiles(ralbetroProject.OutputPath, "*.*", SearchOption.AllDirectories);
+            var paths = Directory.Exists(ralbetroProject.OutputPath) ? Directory.EnumerateFiles(ralbetroProject.OutputPath, "*.*", SearchOption.AllDirectories) : new string[0];
             foreach (var path in paths)
             {
                 CheckExportedFileStatus(path, filesToModify, filesToDelete, unchangedFiles);
