@@ -15,14 +15,15 @@ namespace G2RalbetroDataExporterAPI
                 return false;
             }
 
-            // Equality compares path, streaming and conversion reference, but the hash does not
-            // follow these fields.
+            // Equality compares path, streaming and conversion reference; the hash follows
+            // path and streaming.
             return other.path == this.path && other.isStreamed == this.isStreamed && other.conversionRef == this.conversionRef;
         }
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            int hash = path == null ? 0 : path.GetHashCode();
+            return hash * 31 + (isStreamed ? 1 : 0);
         }
 
         public string path;
