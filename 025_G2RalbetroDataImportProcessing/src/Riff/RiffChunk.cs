@@ -79,11 +79,17 @@ namespace G2RalbetroDataImportProcessing.Riff
                 var dataAsBytes = RiffUtil.GetBytes(value);
 
                 var sizeDiff = dataAsBytes.Length - this.Data.Length;
+                var newSize = (uint)(this.Size + sizeDiff);
+                uint padDiff = (newSize % 2) - (this.Size % 2);
 
                 this.Data = dataAsBytes;
-                // The size moves by the byte difference of the new text, so this chunk and every
-                // ancestor stay consistent with the data.
-                this.UpdateSize((uint)(this.Size + sizeDiff));
+                // The size moves by the byte difference of the new text, and ancestors also follow
+                // the change of the pad byte, so this chunk and every ancestor stay consistent.
+                this.UpdateSize(newSize);
+                foreach (var item in this.AllParents)
+                {
+                    item.Size += padDiff;
+                }
             }
         }
     }
