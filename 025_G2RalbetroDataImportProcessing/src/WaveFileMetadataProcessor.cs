@@ -126,6 +126,8 @@ namespace G2RalbetroDataImportProcessing
             form.AllowInput(false);
             form.Clear();
 
+            // The handle must exist before gathering starts, so that Invoke can marshal to it.
+            var formHandle = form.Handle;
             AddWaveFileEntriesToFormAsync(waveFilePaths, form);
 
             return form.ShowDialog(OwnerWindow);
