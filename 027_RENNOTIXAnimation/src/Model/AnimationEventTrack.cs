@@ -62,8 +62,8 @@ namespace RENNOTIX.Animation.Model
 
         public bool CanAddEvent(AnimationEventType type)
         {
-            // Requires TrackType, which is only set by the constructor with a non-null definition
-            // or after deserialization.
+            // Requires TrackType, which is only set by the constructor with a non-null definition,
+            // by UpdateDefinition or after deserialization.
             return TrackType.AllowedEventTypes.Contains(type);
         }
 
@@ -133,6 +133,7 @@ namespace RENNOTIX.Animation.Model
         internal void UpdateDefinition(AnimationEventTrackDefinition def)
         {
             _def = def;
+            _type = def.TrackType;
             UpdateModel();
         }
 
@@ -143,8 +144,8 @@ namespace RENNOTIX.Animation.Model
         /// </summary>
         private void UpdateModel()
         {
-            // This uses the new definition's track type, not _type, which UpdateDefinition leaves
-            // unchanged.
+            // This uses the new definition's track type, which UpdateDefinition also stores in
+            // _type.
             var invalid_events_now_fit_the_track = _invalidEvents.Where(e => _def.TrackType.AllowedEventTypes.Contains(e.EventType)).ToList();
             _invalidEvents = _invalidEvents.Except(invalid_events_now_fit_the_track).ToList();
             _events.AddRange(invalid_events_now_fit_the_track);
