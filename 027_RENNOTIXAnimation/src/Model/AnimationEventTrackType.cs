@@ -127,7 +127,7 @@ namespace RENNOTIX.Animation.Model
             AnimationEventType type;
 
             // If the file has no AllowedEvents entry, _serializedEventTypes is null here.
-            foreach (var eventTypeName in _serializedEventTypes)
+            foreach (var eventTypeName in _serializedEventTypes ?? Enumerable.Empty<String>())
             {
                 type = _modelService.AnimationEventTypes.FirstOrDefault(et => et.Name == eventTypeName);
 
