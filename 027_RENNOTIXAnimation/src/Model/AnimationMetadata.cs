@@ -108,7 +108,7 @@ namespace RENNOTIX.Animation.Model
 
             // Takes no longer in the scan are parked here rather than lost; this must run before
             // the removal below, which needs the old contents of _takes.
-            _invalidTakes = _takes.Except(validTakes).ToList();
+            _invalidTakes = _invalidTakes.Union(_takes).Except(validTakes).ToList();
 
             ListUtil.RemoveWhere(_takes, t => !validTakes.Contains(t));
         }
