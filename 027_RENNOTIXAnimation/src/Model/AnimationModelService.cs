@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -639,15 +640,15 @@ namespace RENNOTIX.Animation.Model
                     string durationProperty = "DurationSeconds";
                     string fpsProperty = "FPS";
 
-                    // double.TryParse uses the current culture, so a value written with a
-                    // different decimal separator fails to parse.
-                    if (!d.properties.ContainsKey(durationProperty) || !double.TryParse(d.properties[durationProperty], out duration))
+                    // Values are parsed with the invariant culture, which matches the dot decimal
+                    // separator used in the scan data.
+                    if (!d.properties.ContainsKey(durationProperty) || !double.TryParse(d.properties[durationProperty], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out duration))
                     {
                         _logService.LogMessage("ANIMATION TAKE SCANDATA DOESN'T CONTAIN DURATION!");
                         continue;
                     }
 
-                    if (!d.properties.ContainsKey(fpsProperty) || !double.TryParse(d.properties[fpsProperty], out fps))
+                    if (!d.properties.ContainsKey(fpsProperty) || !double.TryParse(d.properties[fpsProperty], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fps))
                     {
                         _logService.LogMessage("ANIMATION TAKE SCANDATA DOESN'T CONTAIN FPS!");
                         continue;
@@ -671,7 +672,7 @@ namespace RENNOTIX.Animation.Model
 
             string rootParameters = resourceID.RootParameters;
             // The name is the text between the first character and ".xmdtake". For example, a
-            // RootParameters value of "(walk).xmdtake" gives "walk".
+            // RootParameters value of "/walk.xmdtake" gives "walk".
             int index = rootParameters.IndexOf(".xmdtake");
 
             if (index != -1)
