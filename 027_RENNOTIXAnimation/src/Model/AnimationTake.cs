@@ -299,8 +299,10 @@ namespace RENNOTIX.Animation.Model
             }
 
 
-            // _properties is still empty here, since the constructor ran UpdateModel before fields
-            // were filled. Only valid, convertible values are added. Others are logged and lost.
+            // _properties holds the empty defaults the constructor created before fields were
+            // filled, so it is cleared first. Only valid, convertible values are added. Others are
+            // logged and lost.
+            _properties.Clear();
             foreach(var def in _takeType.PropertyDefinitions)
             {
                 // Assumes the Properties key was present; if it is missing, _serializedProperties
