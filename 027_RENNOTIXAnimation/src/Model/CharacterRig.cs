@@ -16,9 +16,9 @@ namespace RENNOTIX.Animation.Model
         public static CharacterRigBone Load(XmlNode node)
         {
             XmlAttributeCollection attr = node.Attributes;
-            // A node must have exactly four attributes. Any other count returns null, and that
-            // null still goes into the bone list.
-            if (attr.Count != 4)
+            // A node must have index, name and parent; visible is optional. A node lacking one
+            // returns null, and that null is left out of the bone list.
+            if (attr["index"] == null || attr["name"] == null || attr["parent"] == null)
             {
                 return null;
             }
@@ -65,7 +65,8 @@ namespace RENNOTIX.Animation.Model
             foreach (XmlNode bone in doc.SelectNodes("Rig/Joint"))
             {
                 CharacterRigBone newBone = CharacterRigBone.Load(bone);
-                boneList.Add(newBone);
+                if (newBone != null)
+                    boneList.Add(newBone);
             }
 
             CharacterRig result = new CharacterRig(boneList);
