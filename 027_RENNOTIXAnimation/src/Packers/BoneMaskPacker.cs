@@ -37,7 +37,7 @@ namespace RENNOTIX.Animation.Packers
                 }
                 catch (Exception ex)
                 {
-                    PackerContext.ReportError("Could not deserialize animation bone mask: " + ex.InnerException.Message);
+                    PackerContext.ReportError("Could not deserialize animation bone mask: " + (ex.InnerException ?? ex).Message);
                     return null;
                 }
             }
