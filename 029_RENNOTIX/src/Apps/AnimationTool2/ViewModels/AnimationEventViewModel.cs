@@ -44,7 +44,7 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
                 {
                     var eventIDProperty = _model.Properties.FirstOrDefault(p => p.Name == "m_nEventID");
 
-                    return (eventIDProperty.Value != null) ? eventIDProperty.Value.ToString() : "0";
+                    return (eventIDProperty != null && eventIDProperty.Value != null) ? eventIDProperty.Value.ToString() : "0";
                 }
 
                 if (!_applicationService.UserSettings.PropertyEventNames)
