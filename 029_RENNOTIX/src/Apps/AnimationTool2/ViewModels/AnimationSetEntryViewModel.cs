@@ -33,6 +33,8 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
             _definition.PropertyChanged += OnDefinitionPropertyChanged;
 
             _model = model;
+            if (_model != null)
+                _model.PropertyChanged += OnModelPropertyChanged;
             ((INotifyCollectionChanged)owner.Model.Entries).CollectionChanged += OnEntriesCollectionChanged;
 
             this.OpenAnimationCommand = new DelegateCommand(OpenAnimation);
@@ -273,8 +275,9 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
                 List<ResourceID> resArray = null;
                 if (value != this.BoneMask)
                 {
-                    // If we don't have a local array for animation, copy it from above
-                    if (_model.Animations == null)
+                    // If we don't have a local animation, copy it from above; clearing the mask
+                    // copies nothing, so a cleared entry goes back to inheriting
+                    if ((_model.Animations == null || _model.Animations.Count == 0) && value != ResourceID.Empty)
                     {
                         resArray = new List<ResourceID>();
 
@@ -404,14 +407,18 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
 
         private void OnModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Only Animations changes alter the inherited or overridden state, so other model
-            // properties are not forwarded.
+            // Only Animations changes alter the inherited or overridden state; BoneMask changes
+            // are forwarded on their own.
             if (e.PropertyName == "Animations")
             {
                 RaisePropertyChanged("IsInherited");
                 RaisePropertyChanged("IsOverridden");
                 RaisePropertyChanged("SingleAnimation");
                 RaisePropertyChanged("Animations");
+            }
+            else if (e.PropertyName == "BoneMask")
+            {
+                RaisePropertyChanged("BoneMask");
             }
         }
 
