@@ -740,7 +740,7 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
         {
             var oldEvent = _selectedEvents[0];
             _selectedEvents[0].Track.DeleteEvent(_selectedEvents[0]);
-            UndoContext.AddOperation(new UndoDeleteEventOperation(_selectedTracks[0], oldEvent));
+            UndoContext.AddOperation(new UndoDeleteEventOperation(oldEvent.Track, oldEvent));
         }
 
         #endregion
