@@ -87,7 +87,7 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
             _documentService = documentService;
 
             TogglePlayCommand = new DelegateCommand(ExecuteTogglePlay);
-            TogglePlayPauseCommand = new DelegateCommand(ExecuteTogglePlay);
+            TogglePlayPauseCommand = new DelegateCommand(ExecuteTogglePlayPause);
             ToggleLoopCommand = new DelegateCommand(ExecuteToggleLoop);
             
             NewAnimationSetCommand = new DelegateCommand(ExecuteNewAnimationSet);
