@@ -404,8 +404,8 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
                 {
                     // Creates missing ancestors up the chain. For example, adding a/b/c.xmd when
                     // only "a" is known maps a/b to c.xmd and a to a/b, and stops at "a". The loop
-                    // ends at the first parent already in the map, which is then not given the new
-                    // child.
+                    // ends at the first parent already in the map, which is then given the new
+                    // chain.
                     while (!_childMap.Keys.Contains(parentResource))
                     {
                         List<ResourceID> children = new List<ResourceID>();
@@ -416,6 +416,9 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
                         added = parentResource;
                         parentResource = added.GetParentResourceID();
                     }
+
+                    _childMap[parentResource].Add(added);
+                    GetViewModel(parentResource).UpdateChildren();
                 }
                 else
                 {
@@ -671,8 +674,8 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
                     // whether or not it matched.
                     if (ContainsWord(child.CharacteristicName, searchWords))
                     {
-                        // Runs on a worker thread, yet can create and insert into _viewModels,
-                        // which the UI thread also uses.
+                        // Runs on a worker thread; GetViewModel locks _viewModels, which the UI
+                        // thread also uses.
                         ResourceViewModel vm = GetViewModel(child);
 
                         // Do not add directories to the search results. We just need them for navigation.
@@ -725,24 +728,27 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
 
         ResourceViewModel GetViewModel(ResourceID id)
         {
-            ResourceViewModel vm;
-            if (_viewModels.TryGetValue(id, out vm))
+            lock (_viewModels)
             {
+                ResourceViewModel vm;
+                if (_viewModels.TryGetValue(id, out vm))
+                {
+                    return vm;
+                }
+
+                // Creates all missing ancestors recursively, so every view model has its parent set.
+                ResourceID parentResource = id.GetParentResourceID();
+                ResourceViewModel parent = GetViewModel(parentResource);
+
+                string path = Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(id);
+                // A resource is a folder only if its mapped file path exists on disk as a directory.
+                bool isFolder = System.IO.Directory.Exists(path);
+
+                vm = new ResourceViewModel(this, id, parent, isFolder);
+                vm.PropertyChanged += OnResourcePropertyChanged;
+                _viewModels[id] = vm;
                 return vm;
             }
-
-            // Creates all missing ancestors recursively, so every view model has its parent set.
-            ResourceID parentResource = id.GetParentResourceID();
-            ResourceViewModel parent = GetViewModel(parentResource);
-
-            string path = Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(id);
-            // A resource is a folder only if its mapped file path exists on disk as a directory.
-            bool isFolder = System.IO.Directory.Exists(path);
-
-            vm = new ResourceViewModel(this, id, parent, isFolder);
-            vm.PropertyChanged += OnResourcePropertyChanged;
-            _viewModels[id] = vm;
-            return vm;
         }
 
         void OnResourcePropertyChanged(object sender, PropertyChangedEventArgs e)
