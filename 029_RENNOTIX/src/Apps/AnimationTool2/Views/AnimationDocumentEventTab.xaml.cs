@@ -89,7 +89,7 @@ namespace RENNOTIX.Apps.AnimationTool2.Views
         {
             AnimationTakeViewModel tvm = GetSelectedTake();
 
-            if (tvm.PreviewEventCommand.CanExecute(sender))
+            if (tvm != null && tvm.PreviewEventCommand.CanExecute(sender))
             {
                 e.Handled = true;
 
