@@ -130,7 +130,10 @@ namespace RENNOTIX.Apps.AnimationTool2.Views
             {
                 // The state ignores changes it made itself while capturing.
                 DockSiteBehaviorState state = dockSite.GetValue(StateProperty) as DockSiteBehaviorState;
-                state.OnLayoutChanged();
+                if (state != null)
+                {
+                    state.OnLayoutChanged();
+                }
             }
         }
     }
@@ -300,7 +303,7 @@ namespace RENNOTIX.Apps.AnimationTool2.Views
             string layout = DockSiteBehavior.GetLayout(_site);
             // Deserialization errors are logged and swallowed, so a bad saved layout does not stop
             // the window from loading.
-            if (layout.Length > 0)
+            if (!string.IsNullOrEmpty(layout))
             {
                 try
                 {
