@@ -24,8 +24,14 @@ namespace RENNOTIX.Windows.ActiveproSoftware
             {
                 UndoTransaction transaction = new UndoTransaction("Changing " + ValueNameInternal + " on multiple to " + value);
                 _undoContext.BeginTransaction(transaction);
-                base.ValueInternal = value;
-                _undoContext.EndTransaction(transaction);
+                try
+                {
+                    base.ValueInternal = value;
+                }
+                finally
+                {
+                    _undoContext.EndTransaction(transaction);
+                }
             }
         }
     }
