@@ -18,7 +18,7 @@ namespace RENNOTIX.Windows.Controls
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            return (Visibility)value == Visibility.Visible ? true : false;
+            return (Visibility)value == Visibility.Visible ? false : true;
         }
     }
 }
