@@ -586,7 +586,9 @@ namespace RENNOTIX.Windows.Controls
                     OnItemsRemoved(e.OldItems);
                     break;
                 case NotifyCollectionChangedAction.Reset:
-                    OnItemsRemoved(e.OldItems);
+                    if (e.OldItems != null) {
+                        OnItemsRemoved(e.OldItems);
+                    }
                     break;
                 default:
                     throw new Exception("Not implemented!");
@@ -752,8 +754,10 @@ namespace RENNOTIX.Windows.Controls
                 // in the active TCP connection list, e.g. 42000 and 42001 taken gives 42002.
                 _port = 42000;
                 TcpConnectionInformation[] connections = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections();
+                IPEndPoint[] listeners = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners();
                 // look for ports already used and increment port number if so
-                while (connections.FirstOrDefault(i => i.LocalEndPoint.Port == _port) != null) {
+                while (connections.FirstOrDefault(i => i.LocalEndPoint.Port == _port) != null
+                       || listeners.Any(l => l.Port == _port)) {
                     _port++;
                 }
                 // Binding to loopback only means just a process on this machine can connect. The
@@ -843,6 +847,7 @@ namespace RENNOTIX.Windows.Controls
             try {
                 _engineProcess = Process.Start(startInfo);
                 _engineProcess.Exited += OnEngineProcessExit;
+                _engineProcess.EnableRaisingEvents = true;
             }
             catch (Exception e) {
                 _engineProcess = null;
@@ -855,11 +860,17 @@ namespace RENNOTIX.Windows.Controls
 
         private void OnEngineProcessExit(object sender, EventArgs e)
         {
+            if (!Dispatcher.CheckAccess()) {
+                Dispatcher.BeginInvoke(new EventHandler(OnEngineProcessExit), sender, e);
+                return;
+            }
+            // If the connection is still up, the restart is left to OnEngineDisconnect, which
+            // needs _engineProcess.
+            if (sender != _engineProcess || _connected) return;
             _engineProcess.Exited -= OnEngineProcessExit;
             _engineProcess = null;
 
-            // If the connection is still up, the restart is left to OnEngineDisconnect.
-            if (!_connected && !ManualEngineConnect) {
+            if (!ManualEngineConnect) {
                 StartEngineProcess();
             }
         }
