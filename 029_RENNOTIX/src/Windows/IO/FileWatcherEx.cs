@@ -72,8 +72,9 @@ namespace RENNOTIX.Windows.IO
             // Waiting 500 ms lets a burst of events settle into a single report.
             await Task.Delay(500);
 
-            if (_fileChanged != null)
-                _dispatcher.BeginInvoke(new Action(() => { _fileChanged(this); }));
+            var handler = _fileChanged;
+            if (handler != null)
+                _dispatcher.BeginInvoke(new Action(() => { handler(this); }));
 
             _signalQueued = false;
         }
