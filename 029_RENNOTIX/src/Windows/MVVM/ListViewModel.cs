@@ -310,6 +310,20 @@ namespace RENNOTIX.Windows.MVVM
 
         private void OnModelCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            //Rebuild all view models when the model collection is reset.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                foreach (ListItemViewModel<T> itemVM in _items.ToList())
+                {
+                    itemVM.IsSelected = false;
+                    RemoveItemVM(itemVM);
+                }
+
+                foreach (T item in (IEnumerable)sender)
+                    AddItemVM(item);
+
+                return;
+            }
             //Create view model for added model.
             if (e.NewItems != null)
             {
