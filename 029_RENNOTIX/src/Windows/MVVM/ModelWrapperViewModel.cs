@@ -114,7 +114,7 @@ namespace RENNOTIX.Windows.MVVM
             if (modelProp != null && modelProp.CanWrite)
             {
                 object oldValue = modelProp.GetValue(_model);
-                if (oldValue != value)
+                if (!object.Equals(oldValue, value))
                 {
                     // The model is set before the undo operation is recorded, so a throwing setter
                     // records nothing. No undo/redo callback is passed for these operations.
