@@ -113,6 +113,19 @@ namespace RENNOTIX.Windows.MVVM
 
         private void OnModelChildrenCollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset && _children != null)
+            {
+                foreach (var child in _children)
+                    child.Cleanup();
+                _children.Clear();
+                var modelChildren = Owner.GetChildrenInternal(Model);
+                if (modelChildren != null)
+                {
+                    foreach (var child in modelChildren)
+                        AddChildVM(child);
+                }
+            }
+
             if (e.NewItems != null)
             {
                 // If the children were never built, EnsureChildren already creates view models for
