@@ -73,9 +73,8 @@ namespace RENNOTIX.Windows.MVVM
                 return; // No handlers
 
             // Handlers run in registration order; a handler that registers or unregisters for the
-            // same message during the call changes the list being enumerated and makes the loop
-            // throw.
-            foreach (var action in list)
+            // same message during the call does not change the snapshot being enumerated.
+            foreach (var action in list.ToArray())
                 action(message, data);
         }
     }
