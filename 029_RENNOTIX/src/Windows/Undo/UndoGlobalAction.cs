@@ -39,9 +39,10 @@ namespace RENNOTIX.Windows.Undo
         /// </summary>
         internal void Undo()
         {
-            // Undo operations not on top doesn't make sense, so undo in order.
-            foreach(var op in _operations)
+            // Undo operations not on top doesn't make sense, so undo in reverse order.
+            for (int i = _operations.Count - 1; i >= 0; i--)
             {
+                var op = _operations[i];
                 if(op.GlobalAction != this)
                     throw new InvalidOperationException("GlobalAction doesn't match!");
                 if(op.Context.UndoTop != op)
@@ -51,7 +52,7 @@ namespace RENNOTIX.Windows.Undo
         }
 
         /// <summary>
-        /// Redo runs in the same list order as undo, and each operation must be on top of its
+        /// Redo runs in list order, the reverse of undo, and each operation must be on top of its
         /// context's redo stack.
         /// </summary>
         internal void Redo()
