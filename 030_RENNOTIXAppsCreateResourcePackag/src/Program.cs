@@ -147,6 +147,8 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 			// The semaphore has one slot, so package writes and file copies reach the disk one at
 			// a time.
 			await diskWriteThrottle.WaitAsync();
+			try
+			{
 
             await WriteMD5FileAsync(resources, Path.ChangeExtension(filePath, "md5")).ConfigureAwait(false);
 
@@ -205,7 +207,11 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 				}
 			}
 
-			diskWriteThrottle.Release();
+			}
+			finally
+			{
+				diskWriteThrottle.Release();
+			}
 		}
 
 		/// <summary>
@@ -314,6 +320,8 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 		async Task CopyFileAsync(string srcPath, string dstPath)
 		{
 			await diskWriteThrottle.WaitAsync().ConfigureAwait(false);
+			try
+			{
 
 			var srcFileInfo	= new FileInfo(srcPath);
 			G2Debug.Assert(srcFileInfo.Exists);
@@ -322,7 +330,11 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 			using (var output = File.Create(dstPath))
 				await input.CopyToAsync(output).ConfigureAwait(false);
 
-			diskWriteThrottle.Release();
+			}
+			finally
+			{
+				diskWriteThrottle.Release();
+			}
 		}
 
 		/// <summary>
@@ -439,10 +451,14 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 					// Only nodes without a loaded header are listed, each at most once. Their
 					// failed install-time references are still queued so the walk reaches the
 					// leaves.
-					if (node.ResourceHeader == null && !visitedNodes.Contains(node))
+					if (visitedNodes.Contains(node))
+					{
+						continue;
+					}
+					visitedNodes.Add(node);
+					if (node.ResourceHeader == null)
 					{
 						Console.WriteLine("\t{0}", node.ResourceID);
-						visitedNodes.Add(node);
 					}
 					queue.EnqueueRange(node.InstallTimeReferences.Where(n=>!n.IsSuccessful));
 				}
