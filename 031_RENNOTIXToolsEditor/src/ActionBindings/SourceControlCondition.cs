@@ -24,12 +24,16 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
             // Every file change in the workspace triggers a recalculation, so source control
             // buttons follow the new file status.
             DisposableSingleton<Workspace>.Instance.
+                FileChanged -= OnFileChanged;
+            DisposableSingleton<Workspace>.Instance.
                 FileChanged += OnFileChanged;
         }
 
         protected override void UnBind(RENNOTIX.Tools.Editor.Model.Scene scene)
         {
             base.UnBind(scene);
+            DisposableSingleton<Workspace>.Instance.
+                FileChanged -= OnFileChanged;
         }
 
         private void OnFileChanged(
