@@ -210,7 +210,14 @@ namespace RENNOTIX.Tools.Editor.ActionBindings
                     string smtpHost = G2Application.Instance.GetApplicationOption("smtpoverride");
                     SmtpClient smtpclient = new SmtpClient(string.IsNullOrWhiteSpace(smtpHost) ? "mail.studio.example" : smtpHost, 25);
                     smtpclient.Credentials = CredentialCache.DefaultNetworkCredentials;
-                    smtpclient.Send(msg);
+                    try
+                    {
+                        smtpclient.Send(msg);
+                    }
+                    catch (SmtpException smtpEx)
+                    {
+                        TraceSink.TraceError("Editor", smtpEx.Message);
+                    }
                 }
                 catch (LuaInterface.LuaException lex)
                 {
