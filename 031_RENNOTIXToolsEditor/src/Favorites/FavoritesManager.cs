@@ -146,6 +146,13 @@ namespace RENNOTIX.Tools.Editor.Favorites
             {
                 // Just reinsert, to move it to the top.
                 this.ReinsertFavorite(resourceID, RECENTLY_USED_GROUP_NAME);
+                int existingIndex = recentList.FindIndex(a => (ResourceID)a.Tag == resourceID);
+                if (existingIndex >= 0)
+                {
+                    Action existing = recentList[existingIndex];
+                    recentList.RemoveAt(existingIndex);
+                    recentList.Add(existing);  // Newest at end.
+                }
             }
             else
             {
@@ -345,12 +352,13 @@ namespace RENNOTIX.Tools.Editor.Favorites
         }
 
         /// <summary>
-        /// Removes from allFavorites even when group is the recently used group, which never added
-        /// it there.
+        /// Removes from allFavorites only when group is not the recently used group, which never
+        /// added it there.
         /// </summary>
         public void RemoveFavorite(RENNOTIX.Tools.G2Utility.ResourceID resourceID, string group, bool rebuildGui)
         {
-            allFavorites.Remove(resourceID);
+            if (group != RECENTLY_USED_GROUP_NAME)
+                allFavorites.Remove(resourceID);
 
             favoritesList[group].Items.Remove(resourceID);
 
@@ -512,8 +520,8 @@ namespace RENNOTIX.Tools.Editor.Favorites
 
                             foreach (var id in pair.Value)
                             {
-                                // Returns null for duplicates, so a null action may reach
-                                // recentList here.
+                                // Returns null for duplicates, which are kept out of
+                                // recentList below.
                                 Action action = this.AddFavorite(id.Key, groupName, id.Value);
 
                                 // If this is the recently used group, save the actions...
@@ -523,6 +531,9 @@ namespace RENNOTIX.Tools.Editor.Favorites
                                     // entries, which are the oldest.
                                     if (count == MAX_RECENT_COUNT)
                                         break; // It's too big, so just ignore the rest...
+
+                                    if (action == null)
+                                        continue;
 
                                     recentList.Add(action);
                                     count++;
@@ -578,7 +589,7 @@ namespace RENNOTIX.Tools.Editor.Favorites
                 {
                     new DelegateAction(MakeActionGroupName(group.Name) + "." + entityTypeResourceID.ToString().ToLowerInvariant(),
                         entityTypeResourceID.ToString(),
-                        ActionManager.Instance.GetGroup(INSERT_FAVORITES_ACTION_GROUP_NAME), null,
+                        ActionManager.Instance.GetGroup(MakeActionGroupName(group.Name)), null,
                         act => InsertFavorite(entityTypeResourceID)
                         );
                 }
