@@ -692,7 +692,11 @@ namespace RENNOTIX.Tools.Editor
 
         private void RemoveExposedEntityAlias(Entity fromEntity, string fromName, Entity toEntity, string toName)
         {
-            // Only the colouring is refreshed here; the drawn alias connection is not removed.
+            // The drawn alias connection is removed, then the colouring is refreshed.
+            // toEntity is null when loading from a raw graph (without entities).
+            if (toEntity != null)
+                RemoveGraphConnection(GetEntityExposedEntityAliasDescription(toEntity, fromEntity, fromName, toName));
+
             if (graphView.UserOptions.EnableExternalReferenceColoring && !rebuildingGraph.IsSet)
             {
                 var binder = GetBinderFromEntity(toEntity);
