@@ -49,8 +49,8 @@ namespace RENNOTIX.Tools.Editor.HideState
             else if(context.DrawSelection == DrawSelectionMode.Inactive)
             {
                 context.Graphics.FillRectangle(SystemBrushes.InactiveBorder, rect);
-                // An inactive selection uses a lighter fill but the same highlight text colour.
-                color = SystemColors.HighlightText;
+                // An inactive selection uses a lighter fill with the normal control text colour.
+                color = SystemColors.ControlText;
             }
 
             // Draw focus
