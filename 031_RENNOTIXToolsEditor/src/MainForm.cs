@@ -1740,6 +1740,16 @@ namespace RENNOTIX.Tools.Editor
                     ResetWindowLayout();
                 }
             }
+            catch (XmlException e)
+            {
+                TraceSink.TraceWarning("Editor", "Unable to load docking layout: {0}", e);
+                Dialog.ShowError("Unable to load layout. For detailed error message check the TraceViewer.");
+                // go back to default
+                if (loadDefaultOnFail)
+                {
+                    ResetWindowLayout();
+                }
+            }
         }
 
         private static void StripEmptyToolWindowsFromLayout(string fileName)
