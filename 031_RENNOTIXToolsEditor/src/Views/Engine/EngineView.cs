@@ -468,7 +468,7 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 	public IEnumerable<Entity> AddEntities(IDataObject data, Entity parent, bool exposeInGraph)
 	{
 		var ids = ResourceClipboardUtil.GetResourceIDsFromDataObject(data);
-		if (!ValidateEntityTypeProtocols(ids))
+		if (ids.IsEmpty() || !ValidateEntityTypeProtocols(ids))
 		{
 			return new Entity[] { };
 		}
@@ -677,8 +677,12 @@ internal class EngineView : ToolWindow, IEntityCreator, IUserCustomizable, IKeyb
 
 		// If a setting is missing, the existing field values of 5 degrees and 15 FPS are expected
 		// to remain.
-		userSettings.TryGetSetting(prefix + SNAP_ANGLE_INCREMENT_SETTING_ID, out snapAngleIncrement);
-		userSettings.TryGetSetting(prefix + MOVIE_CAPTURE_DESIRED_FPS_SETTING_ID, out movieCpatureDesiredFPS);
+		float loadedSnapAngleIncrement;
+		if (userSettings.TryGetSetting(prefix + SNAP_ANGLE_INCREMENT_SETTING_ID, out loadedSnapAngleIncrement))
+			snapAngleIncrement = loadedSnapAngleIncrement;
+		int loadedMovieCaptureDesiredFPS;
+		if (userSettings.TryGetSetting(prefix + MOVIE_CAPTURE_DESIRED_FPS_SETTING_ID, out loadedMovieCaptureDesiredFPS))
+			movieCpatureDesiredFPS = loadedMovieCaptureDesiredFPS;
 
 		userSettings.TryGetSetting(prefix + ROOM_TRAVERSAL_WHILE_STOPPED_SETTING_ID,
 			(bool value) =>
