@@ -587,7 +587,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
 			}
 
 			IEngineService es = ServiceManager.Instance.GetServiceInstance<IEngineService>();
-			es.Master.Camera.MainActiveCameraWorldTransform = xAxis;
+			es.ActiveEngine.Camera.MainActiveCameraWorldTransform = xAxis;
 		}
 
 		static void ToggleMovieCaptureMode(Action a)
