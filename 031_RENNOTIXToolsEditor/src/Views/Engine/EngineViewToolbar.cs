@@ -590,6 +590,20 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
       toolPostfilterList.Items.Add(new EntityInfo(new EntityModel.EntityReference(), "<none>"));
       indexOfUseCameraSetup = toolPostfilterList.Items.Add(new EntityInfo(new EntityModel.EntityReference(), "<use camera setup>"));
 
+      foreach (var entityRef in postfilterControllerFilter.Entities)
+      {
+        var entity = scene.FindEntity(entityRef.entityID);
+        if (entity != null)
+        {
+          var entityName = entity.Name;
+          if (!string.IsNullOrEmpty(entityRef.exposedEntity))
+          {
+            entityName = entityName + "." + entityRef.exposedEntity;
+          }
+          toolPostfilterList.Items.Add(new EntityInfo(entityRef, entityName));
+        }
+      }
+
       ResizeComboBox(toolPostfilterList);
 
       postfilterListUpdater.Synchronize();
