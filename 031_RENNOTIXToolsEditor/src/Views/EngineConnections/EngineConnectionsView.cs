@@ -1120,6 +1120,9 @@ namespace RENNOTIX.Tools.Editor.Views.EngineConnections
         /// </summary>
         void AddConnection(PassiveEngineInfo newInfo)
         {
+            if (PassiveEngineInfos == null)
+                return;
+
             PassiveEngineInfos.Add(newInfo);
             binder.UpdateListFromSettings(PassiveEngineInfos);
             binder.FilterUnavailableEntries.Value = false;
