@@ -202,7 +202,7 @@ namespace RENNOTIX.Tools.Editor.Views.Entities
                 {
                     if (resourceId.Extension.Equals("entitytemplate", StringComparison.OrdinalIgnoreCase))
                         category = DisposableSingleton<EntityCategoryManager>.Instance.GetCategory(resourceId);
-                    else if (resourceId.Extension.Equals(".class", StringComparison.OrdinalIgnoreCase))
+                    else if (resourceId.Extension.Equals("class", StringComparison.OrdinalIgnoreCase))
                         category = DisposableSingleton<EntityCategoryManager>.Instance.GetCategory(resourceId);
 
                     categorySet = true;
