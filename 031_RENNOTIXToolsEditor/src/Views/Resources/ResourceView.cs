@@ -400,6 +400,7 @@ namespace RENNOTIX.Tools.Editor.Views.Resources
                     // from calling into it after disposal.
                     resourceActionsService.SelectedResourcesChanged -= resourceActionsService_SelectedResourcesChanged;
                     resourceActionsService = null;
+                    resourceSelected.Value = false;
                 }
 
                 if (components != null)
@@ -432,6 +433,10 @@ namespace RENNOTIX.Tools.Editor.Views.Resources
 
         private void OnSelectInResourcesBrowser(Action a)
         {
+            if (resourceActionsService == null)
+            {
+                return;
+            }
             ServiceManager.Instance.GetServiceInstance<IPanelService>().ActivateDockWindow("DockKey_ResourceView");
             SelectedResources = resourceActionsService.SelectedResources;
             // Reads the tree's actual selection back. If none of the requested resources exist in
