@@ -648,6 +648,10 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 
                         this.onlySceneNodeSelected.Value = (entity is Scene);
                     }
+                    else if (this.onlySceneNodeSelected != null)
+                    {
+                        this.onlySceneNodeSelected.Value = false;
+                    }
 
                     // Update the selection manager with the entities that are selected in the tree view.
                     if (this.document != null)
