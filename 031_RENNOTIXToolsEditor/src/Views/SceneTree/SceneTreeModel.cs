@@ -28,6 +28,7 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 		{
 			if (disposing)
 			{
+				domService.EntityVisibilityChanged -= OnEntityVisibilityChanged;
 				foreach (SceneEntityNode node in nodeList.Values)
 				{
 					node.Dispose();
@@ -483,7 +484,9 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 			if (key == "ExposeInGraph" ||
 				key == RENNOTIX.Tools.EntityModel.EntityData.StickyIncludeRootExtraDataKey)
 			{
-				RaiseNodeChanged(FindNode(entity));
+				SceneNode node = FindNode(entity);
+				if (node != null)
+					RaiseNodeChanged(node);
 			}
 			else if (key == "SystemEntityExtraData")
 			{
