@@ -460,8 +460,9 @@ namespace RENNOTIX.Apps.Editor.Model.SourceControl
 						}
 						break;
 					// TryCheckOutResourceInternal can also return Cancelled when it finds unsaved
-					// edits; that falls into this branch, so the loop goes on and the method can
-					// still report AllReadyChecked.
+					// edits; that stops the loop and is reported to the caller.
+					case CheckoutState.Cancelled:
+						return CheckoutState.Cancelled;
 					default:
 						G2Debug.Fail( "Unknown CheckoutState value {0}", checkoutState );
 						break;
@@ -544,7 +545,7 @@ namespace RENNOTIX.Apps.Editor.Model.SourceControl
 				// So we disallow this.
 				// Workflow should be...
 				// (version in editor) -> get latest -> use updated version -> ...
-				if ( modifiedResources.Contains( resourceID ) && getLatestAction != GetLatestAction.IfNotLockedByMeNoOverwriteIfWriteable )
+				if ( modifiedResources.Contains( resourceID ) && getLatestAction != GetLatestAction.None )
 				{
 					Dialog.ShowError( string.Format( "The version of '{0}' in the editor is not the same as on disk. Checking out can, and will probably, result in overwriting newer data. This operation is not allowed from the editor.", resourceID ) );
 					return CheckoutState.Cancelled;
