@@ -17,6 +17,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Actions
         readonly AssetBrowserView treeView;
         readonly AssetBrowserSelectionCondition treeSelectionNotEmpty;
         readonly IResourceActionsService resourceActionsService;
+        readonly DelegateAction selectInBrowserAction;
 
         #region Properties
 
@@ -41,7 +42,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Actions
 
             // resourceSelected is a field initializer, so it already exists here although it is
             // declared further down.
-            var selectInBrowserAction = new DelegateAction(QualifiedName + ".SelectInAssetBrowser",
+            selectInBrowserAction = new DelegateAction(QualifiedName + ".SelectInAssetBrowser",
                 "Select in Asset Browser", resourceSelected, OnSelectInAssetBrowser)
             {
                 HideWhenDisabled = true
@@ -60,6 +61,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Actions
         {
             treeSelectionNotEmpty.Dispose();
             resourceActionsService.SelectedResourcesChanged -= resourceActionsService_SelectedResourcesChanged;
+            resourceActionsService.NavigationResourceActions.RemoveAction(selectInBrowserAction);
         }
 
         void resourceActionsService_SelectedResourcesChanged()
