@@ -92,7 +92,9 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser
                 var skipCandidates = searchCandidates.TakeWhile(x => x != firstSelected).ToList();
                 // Example: candidates [a1, sel, a2, a3] give skip [a1] and result [a2, a3, a1]. A
                 // selection not among the visible nodes leaves the order unchanged.
-                searchCandidates = searchCandidates.Skip(skipCandidates.Count+1).Concat(skipCandidates).ToList();
+                // When the prefix is being extended and the selection still matches it, the selection stays first.
+                bool keepSelected = searchString.Length > 1 && firstSelected.DisplayName.StartsWith(searchString, STRING_COMPARER);
+                searchCandidates = searchCandidates.Skip(skipCandidates.Count + (keepSelected ? 0 : 1)).Concat(skipCandidates).ToList();
             }
 
             var matchingItem = searchCandidates.FirstOrDefault();
