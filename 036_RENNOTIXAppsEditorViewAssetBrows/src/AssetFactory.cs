@@ -228,7 +228,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser
         private void GetFileSystemMetadata(Asset asset)
         {
             string filePath;
-            // Polls every 100 ms with no retry limit until the file can be opened for reading. The
+            // Polls every 100 ms with no retry limit while the file is held locked. The
             // caller holds the asset's lock the whole time, so other loads of this ID wait too.
             while (!AssetReadyForReading(asset.ID, out filePath))
             {
@@ -328,7 +328,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser
             // the file was found but couldn't be accessed
             catch (UnauthorizedAccessException)
             {
-                return false;
+                return true;
             }
             return true;
         }
