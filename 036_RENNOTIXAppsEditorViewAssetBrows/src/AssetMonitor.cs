@@ -179,9 +179,9 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser
       if (DateTime.Now < earliestScanTime)
         Task.Delay(earliestScanTime - now).Wait();
 
-      // Select is deferred, so assetFactory.LoadAsset runs for each ID when the result is
-      // enumerated, not when this method returns.
-      return assets.Select(assetFactory.LoadAsset);
+      // The result is materialised, so assetFactory.LoadAsset runs for each ID once, before
+      // this method returns.
+      return assets.Select(assetFactory.LoadAsset).ToList();
     }
 
     protected override void DisposeManagedResources()
