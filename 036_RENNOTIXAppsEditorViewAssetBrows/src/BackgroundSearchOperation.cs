@@ -136,7 +136,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser
             // lowercased, and matching ignores case.
             string[] terms =
                 matchMultipleSpaces.Replace(searchTerm, " ").ToLowerInvariant()
-                    .Split(new[] { ' ' });
+                    .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // The query "foo  -bar .cs" builds (?=.*foo)(?!.*bar)(?=.*\.cs$).*. Each term is a
             // lookahead, so the terms may appear in any order in the path.
             string expression = "";
