@@ -66,7 +66,8 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Business
 
 			Asset asset = await this.scheduler.EnqueueTask(() => this.assetFactory.LoadAsset(resourceID), default(CancellationToken));
 
-			this.Add(asset);
+			if (asset != null)
+				this.Add(asset);
 			return asset;
 		}
 
@@ -119,7 +120,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Business
 		public void AddRange(IEnumerable<Asset> assets)
 		{
 			var foundAssets = assets
-				.Where(asset => asset.LogicalPath != null)
+				.Where(asset => asset != null && asset.LogicalPath != null)
 				.ToDictionary(x => x.ID, x => x);
 
 			// New entries are added through the throttled batches, while entries already present
