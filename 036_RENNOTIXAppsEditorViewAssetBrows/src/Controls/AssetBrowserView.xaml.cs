@@ -621,9 +621,13 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
 		{
 			ServiceManager.Instance.GetServiceInstance<IPanelService>().ActivateDockWindow(DOCKKEY);
 
-			// Derived resources are replaced by their source resource. First() throws
-			// InvalidOperationException when nothing is selected in the editor.
+			// Derived resources are replaced by their source resource. With nothing selected in the
+			// editor there is nothing to select here.
 			var resources = resourceActionsService.SelectedResources.Select(x => x.IsDerived ? x.SourceResourceID : x).ToList();
+			if (resources.Count == 0)
+			{
+				return;
+			}
 			LoadAndSelectResourcesAsync(resources, resources.First());
 
 			TreeView.Focus();
@@ -644,7 +648,10 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
 				if (allAssets.Contains(TreeView.ForceVisibleItem) && allAssets.IsShown(TreeView.ForceVisibleItem))
 				{
 					var item = GetTreeViewItem(TreeView.ForceVisibleItem);
-					item.BringIntoView();
+					if (item != null)
+					{
+						item.BringIntoView();
+					}
 					return;
 				}
 
