@@ -327,13 +327,19 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
             DetailList.ItemsSource = resources;
             var defaultView = CollectionViewSource.GetDefaultView(resources);
             // Groups by ParentPath ignoring case, so "Assets/A" and "assets/a" form one group.
-            defaultView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(ResourceViewModel.ParentPath), null,
-                                                                           StringComparison.InvariantCultureIgnoreCase));
+            if (defaultView.GroupDescriptions.Count == 0)
+            {
+                defaultView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(ResourceViewModel.ParentPath), null,
+                                                                               StringComparison.InvariantCultureIgnoreCase));
+            }
 
             // With the default 200 this gives 10 elements per 100 ms tick. Integer division gives
             // 0 for settings below 20.
-            uiThrottler = new UIUpdateThrottler<ObservableCollectionViewList<ResourceViewModel>, ResourceViewModel>(
-                resources, updateIntervalMs, updatesPerTick / 20);
+            if (uiThrottler == null)
+            {
+                uiThrottler = new UIUpdateThrottler<ObservableCollectionViewList<ResourceViewModel>, ResourceViewModel>(
+                    resources, updateIntervalMs, updatesPerTick / 20);
+            }
 
             resourceActionsService = ServiceManager.Instance.GetServiceInstance<IResourceActionsService>();
         }
