@@ -306,6 +306,11 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
     /// </summary>
     private void StartNextSearch()
     {
+      if (searchOp != null && searchQueue.Any())
+      {
+        searchOp.Stop();
+        searchOp = null;
+      }
       while (searchQueue.Any())
       {
         searchOp = searchQueue.Dequeue();
