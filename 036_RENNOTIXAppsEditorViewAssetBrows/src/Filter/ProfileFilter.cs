@@ -177,7 +177,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Filter
 			var includedPaths = new HashSet<string>();
 			// Nodes without attributes, such as text or comments, are skipped, and so are entries
 			// with an empty value.
-			foreach (var nodeInfo in profileNode.ChildNodes.OfType<XmlNode>().Where(node => node.Attributes != null).Select(node => new {node.Name, Value = node.Attributes[ATTRIBUTE_KEY].Value}).Where(nodeInfo => !nodeInfo.Value.IsNullOrEmpty()))
+			foreach (var nodeInfo in profileNode.ChildNodes.OfType<XmlNode>().Where(node => node.Attributes != null).Select(node => new {node.Name, Value = node.Attributes[ATTRIBUTE_KEY]?.Value}).Where(nodeInfo => !string.IsNullOrEmpty(nodeInfo.Value)))
 			{
 				if (nodeInfo.Name.Equals(EXCLUDE_PATH_KEY, StringComparison.InvariantCultureIgnoreCase))
 				{
