@@ -124,7 +124,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel
 				Remove( assetsToRemove );
 				break;
 			case System.Collections.Specialized.NotifyCollectionChangedAction.Replace:
-				IEnumerable<Asset> assetsToReplace = notifyCollectionChangedEventArgs.OldItems.Cast<object>().Select( item => item as Asset );
+				IEnumerable<Asset> assetsToReplace = notifyCollectionChangedEventArgs.NewItems.Cast<object>().Select( item => item as Asset );
 				Replace( assetsToReplace );
 				break;
 			// Moves change neither the set of view models nor their paths, so nothing is done.
