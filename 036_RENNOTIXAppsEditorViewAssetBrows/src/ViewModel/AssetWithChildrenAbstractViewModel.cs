@@ -155,9 +155,13 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel
             // base.SetAsset runs. Child view models with an empty ID are not counted as loaded.
             IEnumerable<ResourceID> invisibleChildren = newAsset.Children.Except(visibleChildren);
 
+            bool wasEmpty = isEmpty;
             if (newAsset.HasChildren)
             if (invisibleChildren.Any())
                 AddPlaceholderChild();
+
+            // Restored so RaiseRecursivePropertiesChanged compares against the value held before.
+            isEmpty = wasEmpty;
 
             bool result = base.SetAsset(newAsset);            
 
