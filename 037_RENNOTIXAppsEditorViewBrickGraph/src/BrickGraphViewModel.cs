@@ -36,7 +36,7 @@ namespace RENNOTIX.Apps.Editor.View.BrickGraph
 
             Positions = new Dictionary<ResourceID, PointD>();
 
-            searchUpdate = new DelayedUpdate(delegate { DoSearch(); }, TimeSpan.FromMilliseconds(100));
+            searchUpdate = new DelayedUpdate(delegate { if (graphControl != null) DoSearch(); }, TimeSpan.FromMilliseconds(100));
 
             BrickBackgroundColor = System.Drawing.Color.Gold;
             BrickConnectionColor = ColorTranslator.FromHtml("#0E769C");
