@@ -76,6 +76,7 @@ namespace RENNOTIX.Apps.Editor.View.EntityPropertyGrid {
                 DisposableUtil.DisposeAndNull(ref inlinePropertyEditorPanelPool);
                 DisposableUtil.DisposeAndNull(ref gridFont);
             }
+            base.Dispose(disposing);
         }
 
         protected override void OnVisibleChanged(EventArgs e) {
