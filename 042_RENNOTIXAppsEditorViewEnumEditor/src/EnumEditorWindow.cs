@@ -569,6 +569,7 @@ namespace RENNOTIX.Apps.Editor.View.EnumEditor
                 MoveListItem(listviewItems.Items, currIndex, targetIndex);
                 MoveListItem(currentInstance.ItemNames, currIndex, targetIndex);
                 MoveListItem(currentInstance.ItemDisplayNames, currIndex, targetIndex);
+                MoveListItem(currentInstance.ItemValues, currIndex, targetIndex);
  
                 dirty = true;
             }
