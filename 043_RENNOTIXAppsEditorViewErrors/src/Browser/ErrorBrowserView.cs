@@ -91,6 +91,8 @@ namespace RENNOTIX.Apps.Editor.View.Errors.Browser
 				// Detaches from the shared ErrorManager list, which outlives this view and would
 				// otherwise keep it alive and call into a disposed control.
 				DisposableSingleton<ErrorManager>.Instance.List.ListChanged -= OnListChanged;
+				((ISupportFullInitializeNotification)DisposableSingleton<ErrorManager>.Instance.List).Initializing -= errorManager_Instance_List_Initializing;
+				((ISupportInitializeNotification)DisposableSingleton<ErrorManager>.Instance.List).Initialized -= errorManager_Instance_List_Initialized;
 				errorBrowser = null;
 				if (components != null)
 				{
