@@ -73,6 +73,7 @@ namespace RENNOTIX.Apps.Editor.View.Errors.Dialogs
                 m_notificationList.RemoveAt(0);
             }
             UpdateSize();
+            Invalidate();
         }
 
         protected override void OnClosing(CancelEventArgs e)
