@@ -153,7 +153,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
 				if (watcher == null) {
 					return;
 				}
-				if (e.Cancelled) {
+				if (e.Cancelled || this.IsDisposed) {
 					DisposableUtil.DisposeAndNull(ref watcher);
 					return;
 				}
@@ -196,7 +196,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
 		/// </summary>
 		private void loadMasterWorker_RunWorkerCompleted(Object sender, RunWorkerCompletedEventArgs e) {
 			this.aop.Post(_ => {
-				if (!e.Cancelled) {
+				if (!e.Cancelled && e.Error == null) {
 					this.masterList.Clear();
 					// A cancelled load leaves the previous list in place; a load stopped by an
 					// IOException still delivers the builds read so far.
