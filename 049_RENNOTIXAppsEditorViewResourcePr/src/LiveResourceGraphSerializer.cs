@@ -113,10 +113,14 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 
             entityNodes.Add( entityNode.ID, node );
 
-            // Throws KeyNotFoundException if the state entity is not among the collected users or
-            // lacks the StreamingState contract.
+            // States whose entity is not among the collected users, or lacks the StreamingState
+            // contract, are skipped.
             foreach( EntityID stateRef in entityNode.StreamingStates.Keys )
-                streamingStateInfos[ stateRef ].Members.Add( entityNode.ID );
+            {
+                StreamingStateInfo stateInfo;
+                if( streamingStateInfos.TryGetValue( stateRef, out stateInfo ) )
+                    stateInfo.Members.Add( entityNode.ID );
+            }
         }
 
         private void AddStreamingState( LiveEntityNode streamingStateNode )
