@@ -187,6 +187,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
                                 item.ResourceReload -= new ResourceReloadHandler(this.OnResourceReload);
                                 base.List.Remove(item);
                                 this.queue.Remove(item);
+                                itemsToAdd.Remove(item);
                                 foreach (LiveResourceReference reference in item.References)
                                 {
                                     modifiedReferrers.GetValueOrAddNew<ResourceID, DiffList<TemporaryResourceReference>>(reference.Target.ID).Remove(new TemporaryResourceReference(reference));
@@ -200,7 +201,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
             if (itemsToAdd.Count > 0)
             {
                 // Queued only after the whole diff is applied, so nodes created and removed in the
-                // same pass were already taken out of the queue.
+                // same pass were already taken out of itemsToAdd.
                 this.queue.AddRange(itemsToAdd);
             }
             if (modifiedReferrers.Count > 0)
