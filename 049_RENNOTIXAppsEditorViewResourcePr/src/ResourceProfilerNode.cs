@@ -710,11 +710,12 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			// still present in the other version stays.
 			foreach (ResourceProfilerNode item in removedItems)
 			{
+				RuntimeResourceGraphNodeID itemID = item.NodeID;
 				item.SetVersionContents(version, null);
 				if (item.IsEmpty)
 				{
 					children.Remove(item);
-					childPrototypeMap.Remove(item.NodeID);
+					childPrototypeMap.Remove(itemID);
 					item.Dispose();
 				}
 			}
