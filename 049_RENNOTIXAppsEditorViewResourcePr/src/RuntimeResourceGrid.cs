@@ -1047,7 +1047,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
             bool filtersActive = filterBinding.SmallFilesThresholdActive
                 || filterBinding.SubstringFilterActive
                 || filterBinding.FilterModuleOnlyFiles
-                || filterBinding.FilterGlobalFiles != !service.LiveManager.Budget.IncludeGlobalResources
+                || filterBinding.FilterGlobalFiles != (service.LiveManager.Budget != null && !service.LiveManager.Budget.IncludeGlobalResources)
                 || filterBinding.FilterLoadedFiles
                 || filterBinding.PartitionFilter.ContainsWildcards;
 
