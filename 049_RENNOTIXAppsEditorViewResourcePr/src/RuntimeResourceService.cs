@@ -188,7 +188,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 					var messageList = new List<ErrorMessage>();
 					IErrorMessageContext errorMessageContext = new CollectionErrorMessageContext(messageList, new StringOrigin("Resource profiler"));
 
-					Validate(sceneBinding.Scene, etu, streamingStateNameToIDMap, targetPlatform, errorMessageContext);
+					Validate(docService.CurrentScene, etu, streamingStateNameToIDMap, targetPlatform, errorMessageContext);
 
 					if (messageList.Count > 0)
 					{
@@ -576,7 +576,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			{
 				if (InfoFileSelector.IsLiveSnapshotSelection(snapshotSelection))
 				{
-					EntityNode liveEntityNode = sceneBinding.FindEntityNode(id);
+					EntityNode liveEntityNode = sceneBinding != null ? sceneBinding.FindEntityNode(id) : null;
 					if (liveEntityNode != null)
 					{
 						return liveEntityNode;
