@@ -95,6 +95,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 		readonly SimpleCondition resourceSelected = new SimpleCondition(null);
 		readonly ActionGroup contextMenuGroup = new ActionGroup("RuntimeResourceView.ContextMenu");
 		readonly ActionGroup toolBarGroup = new ActionGroup("RuntimeResourceView.ToolBar");
+		readonly DelegateAction selectInResourceProfilerAction;
 
 		/// <summary>
 		/// Creates userinterface actions.
@@ -160,7 +161,8 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 
 			Bitmap selectInResourceProfilerImage = Resources.Action_SelectInResourceProfiler;
 			selectInResourceProfilerImage.MakeTransparent(Color.Magenta);
-			resourceActionsService.NavigationResourceActions.AddAction(new DelegateAction("RuntimeResourceView.SelectInResourceProfiler", "Select in Resource Profiler", resourceSelected, this.OnSelectInResourceProfiler) { HideWhenDisabled = true });
+			selectInResourceProfilerAction = new DelegateAction("RuntimeResourceView.SelectInResourceProfiler", "Select in Resource Profiler", resourceSelected, this.OnSelectInResourceProfiler) { HideWhenDisabled = true };
+			resourceActionsService.NavigationResourceActions.AddAction(selectInResourceProfilerAction);
 
 			ActionGroup resourceActions = new ActionGroup(null);
 			resourceActions.IsSeparated = true;
@@ -209,6 +211,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			if (disposing)
 			{
 				resourceActionsService.SelectedResourcesChanged -= resourceActionsService_SelectedResourcesChanged;
+				resourceActionsService.NavigationResourceActions.RemoveAction(selectInResourceProfilerAction);
 
 				service = null; // Better not reference this after the strategy has been disposed.
 			}
