@@ -76,6 +76,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 			if (disposing && !IsDisposed)
 			{
 				// Eliminate references.
+				domService.CurrentDocumentChanged -= domService_CurrentDocumentChanged;
 				Document = null;
 
 				// Unbind rather than Dispose because Grid will be re-created when this object is used again.
@@ -344,11 +345,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 
 			domService = ServiceManager.Instance.GetServiceInstance<IDOMService>();
 
-			domService.CurrentDocumentChanged +=
-			newCurrentDocument =>
-			{
-				Document = newCurrentDocument;
-			};
+			domService.CurrentDocumentChanged += domService_CurrentDocumentChanged;
 
 			// The event only reports later changes, so the document that is already open is
 			// applied here.
@@ -625,6 +622,11 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
 				resourceActionsService.SelectedResources = new[]{resourceIDToExamine};
 				viewAction.ExecuteOnly();
 			}
+		}
+
+		void domService_CurrentDocumentChanged(IEntityDocument newCurrentDocument)
+		{
+			Document = newCurrentDocument;
 		}
 
 		void scene_EntityRenamed(Entity entity, string name, string oldName)
