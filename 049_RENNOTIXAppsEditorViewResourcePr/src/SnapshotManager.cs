@@ -99,7 +99,10 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
                     oldLists[version] = service.DiffManager.GetVersionContents(version);
                     // Selections are compared by reference, so an equal but separate selection
                     // object still causes a reload.
-                    if (snapshotSelections[version] != snapshotSelection[version])
+                    if (snapshotSelections[version] != snapshotSelection[version] ||
+                        (version == DataVersion.Old &&
+                         RequiresStreamingStateNames(snapshotSelection[DataVersion.New]) &&
+                         snapshotSelections[DataVersion.New] != snapshotSelection[DataVersion.New]))
                     {
                         newLists[version] = GetListForBuild(snapshotSelection[version], scene, ref cachedStreamingStateNames);
                         snapshotSelections[version] = snapshotSelection[version];
