@@ -135,8 +135,11 @@ namespace RENNOTIX.Apps.Editor.View.SceneIssues
 					document.EntityFileRemoved -= DocumentOnEntityFileRemoved;
 					// The old scene's events are unhooked here, before Scene is set to null below.
 					// Clearing Scene first would make these lines throw.
-					Scene.PropertyOverrideChanged -= SceneOnPropertyOverrideChanged;
-					Scene.EntityOverrideDeleteChanged -= SceneOnEntityOverrideDeleteChanged;
+					if (Scene != null)
+					{
+						Scene.PropertyOverrideChanged -= SceneOnPropertyOverrideChanged;
+						Scene.EntityOverrideDeleteChanged -= SceneOnEntityOverrideDeleteChanged;
+					}
 				}
 
 				// remove the references to the scene
@@ -161,8 +164,11 @@ namespace RENNOTIX.Apps.Editor.View.SceneIssues
 					document.EntityFileChanged += DocumentOnEntityFileChanged;
 					document.EntityFileAdded += DocumentOnEntityFileAdded;
 					document.EntityFileRemoved += DocumentOnEntityFileRemoved;
-					Scene.PropertyOverrideChanged += SceneOnPropertyOverrideChanged;
-					Scene.EntityOverrideDeleteChanged += SceneOnEntityOverrideDeleteChanged;
+					if (Scene != null)
+					{
+						Scene.PropertyOverrideChanged += SceneOnPropertyOverrideChanged;
+						Scene.EntityOverrideDeleteChanged += SceneOnEntityOverrideDeleteChanged;
+					}
 
 					// hook the grid to the issues
 					SceneIssuesGrid.ItemsSource = sceneIssuesViewModel.SceneIssueViewModels;
