@@ -33,6 +33,7 @@ namespace RENNOTIX.Apps.Editor.View.SceneIssues
       {
          observableResetThreshold = observableResetThreshold_;
          sceneIssues = issues;
+         issueViewModels.AddRange( sceneIssues.Issues.OfType<SceneIssue>().Select( i => new SceneIssueViewModel( i ) ) );
          sceneIssues.Issues.CollectionChanged += IssuesOnCollectionChanged;
       }
 
@@ -85,8 +86,8 @@ namespace RENNOTIX.Apps.Editor.View.SceneIssues
                break;
             case NotifyCollectionChangedAction.Replace:
                var removed = args.OldItems.OfType<SceneIssue>().ToHashSet();
-               issueViewModels.AddRange( args.NewItems.OfType<SceneIssue>().Select( i => new SceneIssueViewModel( i ) ) );
                ObservableRemoveWhere( removed );
+               issueViewModels.AddRange( args.NewItems.OfType<SceneIssue>().Select( i => new SceneIssueViewModel( i ) ) );
                break;
          }
 
