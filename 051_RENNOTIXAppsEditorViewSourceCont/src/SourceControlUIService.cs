@@ -199,7 +199,7 @@ namespace RENNOTIX.Apps.Editor.View.SourceControl
             // Resources locked by others are removed from the "will be locked" list, so only IDs
             // that can really be locked are shown there. Select runs on notLockableByYouResources
             // even when it is empty.
-            IEnumerable<ResourceID> unlockableResourceIDs = notLockableByYouResources.Select(resource => resource.ResourceID);
+            IEnumerable<ResourceID> unlockableResourceIDs = notLockableByYouResources == null ? Enumerable.Empty<ResourceID>() : notLockableByYouResources.Select(resource => resource.ResourceID);
             AppendItems(buf, "Resources that will be locked", unlockedResourceIDs.Except(unlockableResourceIDs));
 
             return buf.ToString();
