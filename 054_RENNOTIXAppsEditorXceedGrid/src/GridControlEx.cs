@@ -384,10 +384,16 @@ namespace RENNOTIX.Apps.Editor.XceedGrid
                     }
                     break;
                 case CollectionChangeAction.Add:
-                    UpdateSelectedRowDetailGridCounts( (DataRow)args.Element, 1 );
+                    if( args.Element is DataRow )
+                    {
+                        UpdateSelectedRowDetailGridCounts( (DataRow)args.Element, 1 );
+                    }
                     break;
                 case CollectionChangeAction.Remove:
-                    UpdateSelectedRowDetailGridCounts( (DataRow)args.Element, -1 );
+                    if( args.Element is DataRow )
+                    {
+                        UpdateSelectedRowDetailGridCounts( (DataRow)args.Element, -1 );
+                    }
                     break;
             }
 
