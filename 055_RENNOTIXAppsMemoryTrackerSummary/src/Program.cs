@@ -366,9 +366,8 @@ namespace RENNOTIX.Apps.MemoryTrackerSummary
 
                     // Store lookup in map.
                     uint scopeId = allocation.Value.scopeID;
-                    // A scope ID with no entry in ScopeIDs is never added here, so the
-                    // scopes[scopeId] lookup below would throw KeyNotFoundException. Only ID 0 is
-                    // safe without a match, because it is seeded as "Unknown".
+                    // A scope ID with no entry in ScopeIDs is never added here, so the lookup
+                    // below falls back to the name seeded for ID 0, "Unknown".
                     if (!scopes.ContainsKey(scopeId))
                     {
                         foreach (KeyValuePair<string, uint> scopeKey in state.ScopeIDs)
@@ -388,7 +387,10 @@ namespace RENNOTIX.Apps.MemoryTrackerSummary
                     // Allocations are grouped by the exact stack string, pool name and scope name
                     // together. Two allocations land in the same call site only if all three
                     // match. A pool that is not found is grouped under "Unknown".
-                    MemoryTrackerDB.CallSite callSite = new MemoryTrackerDB.CallSite(CompressStack(allocation.Value.stack.Frames), pool != null ? pool.Name : "Unknown", scopes[scopeId]);
+                    string scopeName;
+                    if (!scopes.TryGetValue(scopeId, out scopeName))
+                        scopeName = scopes[0];
+                    MemoryTrackerDB.CallSite callSite = new MemoryTrackerDB.CallSite(CompressStack(allocation.Value.stack.Frames), pool != null ? pool.Name : "Unknown", scopeName);
 
                     MemoryTrackerDB.CallSiteData dataSet;
                     if (!allocations.TryGetValue(callSite, out dataSet))
