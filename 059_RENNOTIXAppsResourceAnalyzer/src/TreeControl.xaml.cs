@@ -147,6 +147,7 @@ namespace RENNOTIX.Apps.ResourceAnalyzer
         private void CreateViewForChildren(ResourceNode sourceObject)
         {
             Title = $"Resource Tree - Children for {sourceObject.ResourceID}";
+            treeExpandDirection = TreeExpandDirection.Children;
 
             //create root item
             var root = TreeListViewItem.Create(sourceObject);
