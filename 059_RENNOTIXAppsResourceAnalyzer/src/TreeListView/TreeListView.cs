@@ -69,6 +69,16 @@ namespace RENNOTIX.Apps.ResourceAnalyzer.TreeListView
 			}
 		}
 
+		protected override DependencyObject GetContainerForItemOverride()
+		{
+			return new TreeListViewItem();
+		}
+
+		protected override bool IsItemItsOwnContainerOverride(object item)
+		{
+			return item is TreeListViewItem;
+		}
+
 		public static TreeListViewItem Create(object Header)
 		{
             return new TreeListViewItem() { Header = Header };
