@@ -93,7 +93,7 @@ namespace RENNOTIX.Apps.RepositoryItemImport {
         {
             foreach (dynamic lockable in json["unlockables"])
             {
-                var configID = lockable["Id"].ToString();
+                var configID = lockable["Id"] != null ? lockable["Id"].ToString() : null;
                 if (configID != null)
                 {
                     if (tokenMapping.ContainsKey(configID))
