@@ -105,12 +105,14 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
             form[kP4FIELD_HOST]        = (string)clientFields[kP4FIELD_HOST];
             form[kP4FIELD_OWNER]       = (string)clientFields[kP4FIELD_OWNER];
             form[kP4FIELD_ROOT]        = (string)clientFields[kP4FIELD_ROOT];
-            // Options and SubmitOptions are only overwritten when there is no template, so they
-            // are kept from the template otherwise. SubmitOptions is set only if the server form
-            // has that field.
+            // Options, SubmitOptions and a non-empty View are only overwritten when there is no
+            // template, so they are kept from the template otherwise; an empty View keeps the
+            // server's default mapping. SubmitOptions is set only if the server form has that field.
             if (template == null || template == "")
             {
                 form[kP4FIELD_OPTIONS]        = (string)clientFields[kP4FIELD_OPTIONS];
+                if (((List<string>)clientFields[kP4FIELD_VIEW]).Count > 0)
+                    form.ArrayFields[kP4FIELD_VIEW] = ((List<string>)clientFields[kP4FIELD_VIEW]).ToArray();
                 if (form.Fields.ContainsKey(kP4FIELD_SUBMITOPTIONS))
                     form[kP4FIELD_SUBMITOPTIONS]  = (string)clientFields[kP4FIELD_SUBMITOPTIONS];
             }
@@ -190,11 +192,11 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
 		/// <!-- Clientspec::GetOwner -->
 		public string GetOwner(string clientName, bool ignoreClientNameCase)
 		{
-			// The existence check can ignore case, but the form is then requested with the name
-			// exactly as passed.
+			// The existence check can ignore case; the form is then requested with the name
+			// stored on the server.
 			if (Exists(clientName, ignoreClientNameCase))
 			{
-				P4Form p4frm = m_p4Mgr.RunForm(kP4FIELD_CLIENTNAME, new[] { clientName });
+				P4Form p4frm = m_p4Mgr.RunForm(kP4FIELD_CLIENTNAME, new[] { ignoreClientNameCase ? GetExactClientName(clientName) : clientName });
 				if (p4frm[kP4FIELD_OWNER] != null && p4frm[kP4FIELD_OWNER] != "")
 					return (p4frm[kP4FIELD_OWNER]);
 			}
@@ -216,7 +218,7 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
         {
             if (Exists(clientName, ignoreClientNameCase))
             {
-                P4Form p4frm = m_p4Mgr.RunForm(kP4FIELD_CLIENTNAME, new[] { clientName });
+                P4Form p4frm = m_p4Mgr.RunForm(kP4FIELD_CLIENTNAME, new[] { ignoreClientNameCase ? GetExactClientName(clientName) : clientName });
                 if (p4frm[kP4FIELD_ROOT] != null && p4frm[kP4FIELD_ROOT] != "")
                     return (p4frm[kP4FIELD_ROOT]);
             }
@@ -226,6 +228,21 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
         public string GetRoot(bool ignoreClientNameCase)
         {
             return this.GetRoot(m_p4Mgr.P4ClientName, ignoreClientNameCase);
+        }
+
+        private string GetExactClientName(string clientName)
+        {
+            string match = clientName;
+            P4RecordSet rs = m_p4Mgr.Run("clients", new string[] { });
+            foreach (P4Record record in rs.Records)
+            {
+                string name = record[kP4FIELD_CLIENTNAME];
+                if (string.Compare(name, clientName, false) == 0)
+                    return name;
+                if (match == clientName && string.Compare(name, clientName, true) == 0)
+                    match = name;
+            }
+            return match;
         }
 		#endregion
 	}

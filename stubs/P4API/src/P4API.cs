@@ -58,6 +58,7 @@ namespace P4API
 				string[] value;
 				return values.TryGetValue(key, out value) ? value : null;
 			}
+			set { values[key] = value; }
 		}
 
 		public ICollection<string> Keys
