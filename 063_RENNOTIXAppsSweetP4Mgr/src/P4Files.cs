@@ -159,7 +159,7 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
 				{
 					localClientRoot += @"\";
 				}
-				string result = clientPath.Replace("//" + m_p4Mgr.P4ClientName + "/", localClientRoot);
+				string result = clientPath.Replace("//" + clientName + "/", localClientRoot);
 				// Remaining forward slashes become backslashes so that the result is a local
 				// Windows path.
 				return result.Replace("/", @"\");
@@ -575,8 +575,9 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
 				return false;
 
 			// if Exclusive Edit, then check fstat's otherOpen[0] to see
-			// if it's 1 (file is opened by a different user)
-			if (stats.ContainsKey("otherOpen") && stats["otherOpen"] == "1")
+			// if it's at least 1 (file is opened by a different user)
+			int otherOpenCount;
+			if (stats.ContainsKey("otherOpen") && int.TryParse(stats["otherOpen"], out otherOpenCount) && otherOpenCount > 0)
 			{
 				return true;
 			}
@@ -924,6 +925,8 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
 			flags.Add(file);
 
 			P4RecordSet result = m_p4Mgr.Run("changes", flags.ToArray());
+			if (result == null)
+				return null;
 
 			// number the changes so that the first (most recent) record gets the record count, and the following ones count down to 1.
 			Dictionary<int, Dictionary<string, string>> descendingRevisions = new Dictionary<int, Dictionary<string, string>>();
