@@ -119,6 +119,10 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr {
 
 			lock( m_p4ApiLock ) {
 
+                if (m_p4api == null)
+                {
+                    Initialize();
+                }
                 // Empty or null settings leave the connection's current value in place rather than
                 // clearing it.
                 if (!String.IsNullOrEmpty(P4Port))
@@ -193,7 +197,7 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr {
 				if( m_p4api != null ) {
 					m_p4api.Disconnect();
 					// Dropping the connection and the error list means later calls see a null
-					// Errors list until a new Connect.
+					// Errors list until a new Connect or Run.
 					m_p4api = null;
 					m_errorsList = null;
 					m_p4Changelist = null;
@@ -260,6 +264,9 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr {
 
 			lock( m_p4ApiLock ) {
 				records = null;
+				if( m_errorsList == null ) {
+					m_errorsList = new List<string>();
+				}
 				try {
 					// On any exception the message is added to Errors and null is returned, so
 					// callers must check for null.
@@ -425,7 +432,7 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr {
             // Sync counts as failed on any error, or when it returned no records and some warning
             // is not the up-to-date message. A sync with no records whose only warnings end in "-
             // file(s) up-to-date." counts as success.
-            if ((syncResults.Errors.GetLength(0) != 0) || ((syncResults.Records.GetLength(0) == 0) && IsUpToDate(syncResults) == false))
+            if ((syncResults == null) || (syncResults.Errors.GetLength(0) != 0) || ((syncResults.Records.GetLength(0) == 0) && IsUpToDate(syncResults) == false))
 			{
 				return (false);
 			}
@@ -442,7 +449,7 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr {
 			P4RecordSet syncResults = m_p4Mgr.Run(P4Mgr.kP4CMD_SYNC, files.ToArray());
             // Same success rule as ToChangelist. With no revision given, the server syncs the path
             // to head.
-            if ((syncResults.Errors.GetLength(0) != 0) || ((syncResults.Records.GetLength(0) == 0) && IsUpToDate(syncResults) == false))
+            if ((syncResults == null) || (syncResults.Errors.GetLength(0) != 0) || ((syncResults.Records.GetLength(0) == 0) && IsUpToDate(syncResults) == false))
 			{
 				return (false);
 			}
