@@ -418,6 +418,11 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ActorDatabase
         {
             Actor actor = SelectedActor;
 
+            if (actor == null)
+            {
+                return;
+            }
+
             // With no voice chosen, the actor keeps its existing voice name. The speed is always
             // copied.
             if (textToSpeechParametersControl.Voice != null)
@@ -580,8 +585,8 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ActorDatabase
                 ActorListView.SelectedIndices.Clear();
 
                 string selectedCharacter = (string) selectByCharacterComboBox.SelectedItem;
-                // The actor is looked up in the script, then matched to a list item by name.
-                Actor actor = script.FindActorForCharacter(selectedCharacter);
+                // The actor is looked up in the working list, then matched to a list item by name.
+                Actor actor = actors.FirstOrDefault(a => a.Characters.Contains(selectedCharacter));
 
                 if (actor != null)
                 {
