@@ -243,27 +243,27 @@ public class ConversationScriptWriterView : System.Windows.Forms.Control
 			return;
 
 		int replacements = 0;
+		var comparison = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
 		
 		for (int index = 0; index < conversationModel.DialogItemCount; index++)
 		{
-			// Matching honours matchCase, but replacement always ignores case, so "Bob" with case
-			// matching can also rewrite "bob" in the same field. Only the active language's
+			// Both matching and replacement honour matchCase. Only the active language's
 			// translation is searched. The count is per field, not per line.
 			if (Core.Utilities.CompareString(conversationModel[index].Action, findValue, matchCase, matchWholeValue))
 			{
-				conversationModel[index].Action = Core.Utilities.Replace(conversationModel[index].Action, findValue, replaceValue, StringComparison.OrdinalIgnoreCase);
+				conversationModel[index].Action = Core.Utilities.Replace(conversationModel[index].Action, findValue, replaceValue, comparison);
 				replacements++;
 			}
 			if (Core.Utilities.CompareString(conversationModel[index].CharacterName, findValue, matchCase, matchWholeValue))
 			{
-				conversationModel[index].CharacterName = Core.Utilities.Replace(conversationModel[index].CharacterName, findValue, replaceValue, StringComparison.OrdinalIgnoreCase);
+				conversationModel[index].CharacterName = Core.Utilities.Replace(conversationModel[index].CharacterName, findValue, replaceValue, comparison);
 				// Character names are always stored in upper case after a replacement.
 				conversationModel[index].CharacterName = conversationModel[index].CharacterName.ToUpperInvariant();
 				replacements++;
 			}
 			if (Core.Utilities.CompareString(conversationModel[index].Parenthetical, findValue, matchCase, matchWholeValue))
 			{
-				conversationModel[index].Parenthetical = Core.Utilities.Replace(conversationModel[index].Parenthetical, findValue, replaceValue, StringComparison.OrdinalIgnoreCase);
+				conversationModel[index].Parenthetical = Core.Utilities.Replace(conversationModel[index].Parenthetical, findValue, replaceValue, comparison);
 				replacements++;
 			}
 			
@@ -279,7 +279,7 @@ public class ConversationScriptWriterView : System.Windows.Forms.Control
 			{
 				conversationModel[index].AssignTranslation(
 					Core.Settings.ActiveLanguageCode,
-					Core.Utilities.Replace(translation, findValue, replaceValue, StringComparison.OrdinalIgnoreCase),
+					Core.Utilities.Replace(translation, findValue, replaceValue, comparison),
 					Core.DialogItemModel.TranslationEditMode.FullChange
 				);
 				replacements++;
