@@ -85,10 +85,9 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
             ConversationModel.ConversationTypeEnum type, ErrorList issues)
         {
             RENNOTIX.Tools.Base.G2Debug.Assert(Path.IsPathRooted(fileName), "Path must be absolute");
-            // Dereferences script, so despite the parameter note a null script fails here before
-            // the later null check is reached.
+            // Only checked when a script is given, since the script is allowed to be null.
             RENNOTIX.Tools.Base.G2Debug.Assert(
-                fileName.StartsWith(script.RootDataPath),
+                script == null || fileName.StartsWith(script.RootDataPath),
                 "Conversation is not in the right place, must be under the script's data hierarchy"
             );
 
@@ -97,14 +96,19 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
                 using (var fs = new FileStream(fileName, FileMode.Open,
                     FileAccess.Read, FileShare.Read))
                 {
-                    // The trailing separator keeps a folder such as "conversationsOld" from
-                    // matching the prefix, and turns the real folder into the logical
-                    // "\conversations\" root the script lookup expects.
-                    string conversationsFolderPath = script.ConversationsFolderPath + "\\";
-                    string subfolder = PathUtil.GetDirectoryNameFast(fileName)
-                            .Replace(conversationsFolderPath, "\\conversations\\");
+                    string subfolder = null;
+                    Folder scriptFolder = null;
+                    if (script != null)
+                    {
+                        // The trailing separator keeps a folder such as "conversationsOld" from
+                        // matching the prefix, and turns the real folder into the logical
+                        // "\conversations\" root the script lookup expects.
+                        string conversationsFolderPath = script.ConversationsFolderPath + "\\";
+                        subfolder = (PathUtil.GetDirectoryNameFast(fileName) + "\\")
+                                .Replace(conversationsFolderPath, "\\conversations\\").TrimEnd('\\');
 
-                    Folder scriptFolder = script.GetFolderByLogicalPath(subfolder);
+                        scriptFolder = script.GetFolderByLogicalPath(subfolder);
+                    }
                     Type interfaceType = null;
                     // Files under a template folder load as template models; files under a target
                     // folder load as target models only when the template claims this conversation
