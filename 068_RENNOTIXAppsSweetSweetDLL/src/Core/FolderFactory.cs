@@ -31,7 +31,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
                     return new TemplateRootFolder(folderPath, issues);
                 }
                 //If it belongs to a template root, it's a TemplateSubFolder
-                TemplateRootFolder rootFolder = script.TemplateRootFolders.FirstOrDefault(folder => folderPath.StartsWith(folder.FolderPath));
+                TemplateRootFolder rootFolder = script.TemplateRootFolders.FirstOrDefault(folder => folderPath == folder.FolderPath || folderPath.StartsWith(folder.FolderPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
                 // Template targets are matched on the logical path, unlike template roots, which
                 // are matched on the disk path.
                 Template template = script.Templates.FirstOrDefault(t => t.TargetPaths.Any(path => logicalFolderPath.StartsWith(path)));
