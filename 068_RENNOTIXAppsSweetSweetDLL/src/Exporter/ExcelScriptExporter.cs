@@ -392,8 +392,8 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
             int column = newRow.Count;
 
             string[] codes = ownerConversation.ParentScript.SupportedLanguageCodes.ToArray();
-            // With no languages a single empty cell is still written, so custom columns shift one
-            // place to the right of the header; with languages present, one cell per code.
+            // With no languages an empty cell is written without advancing the column, so custom
+            // columns stay under their headers; with languages present, one cell per code.
             if (codes.Any())
             {
                 foreach (string code in codes)
@@ -403,7 +403,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
             }
             else
             {
-                newRow[column++] = string.Empty;
+                newRow[column] = string.Empty;
             }
 
             // Custom columns are walked in the same dictionary order as their header titles, and
