@@ -779,7 +779,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Exporter
             }
             else
             {
-                conversationsDict = conversations.Where(c => c.DialogItems.Any(dial => dial.UniqueId == Constants.InvalidId))
+                conversationsDict = conversations.Where(c => c.UniqueId == Constants.InvalidId || c.DialogItems.Any(dial => dial.UniqueId == Constants.InvalidId))
                                                     .ToDictionary(c => c.FullPath, c => c);
                 dialogCnt = conversations.SelectMany(c => c.DialogItems.Where(dial => dial.UniqueId == Constants.InvalidId)).Count();
                 convCnt = conversationsDict.Count();
