@@ -64,7 +64,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
         {
             get
             {
-                return ralbetroTemplates.Children.OfType<Sound>();
+                return ralbetroTemplates == null ? Enumerable.Empty<Sound>() : ralbetroTemplates.Children.OfType<Sound>();
             }
         }
 
@@ -83,7 +83,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
             LoadMasterMixerDefaultWorkUnit(MasterMixerHierarchyFullPath);
             ralbetroTemplates = ActorMixerHierarchy.GetItem<WorkUnit>(SweetTemplatesWorkUnitName);
             // A missing or empty templates work unit is reported as an issue rather than thrown,
-            // so TagTemplates would then throw a null reference.
+            // so TagTemplates then yields no templates.
             if (ralbetroTemplates == null || !ralbetroTemplates.Children.Any())
             {
                 issues.Add("Unable to load sound tag templates from Work Unit 'Sweet_Templates'");
