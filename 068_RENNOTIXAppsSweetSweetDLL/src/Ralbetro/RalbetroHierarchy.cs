@@ -154,7 +154,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
                     break;
                 }
             }
-            return item;
+            return pathComponents.Any() ? null : item;
         }
 
         public string Dump()
