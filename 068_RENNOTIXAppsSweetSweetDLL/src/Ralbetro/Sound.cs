@@ -22,12 +22,20 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
                 SoundType type;
                 // The TryParse result is ignored, so unknown or unparsable text reads as Voice,
                 // the enum's first value (0).
-                Enum.TryParse(rootElementTypeAttribute.Value, out type);
+                var typeAttribute = rootElementTypeAttribute ?? LocalRootElement.Attribute("Type");
+                Enum.TryParse(typeAttribute != null ? typeAttribute.Value : null, out type);
                 return type;
             }
             set
             {
-                rootElementTypeAttribute.SetValue(value.ToString());
+                if (rootElementTypeAttribute != null)
+                {
+                    rootElementTypeAttribute.SetValue(value.ToString());
+                }
+                else
+                {
+                    LocalRootElement.SetAttributeValue("Type", value.ToString());
+                }
             }
         }
 
