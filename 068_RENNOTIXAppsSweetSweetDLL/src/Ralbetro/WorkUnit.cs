@@ -87,9 +87,10 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Ralbetro
             : base(localRootElement)
         {
             var persistModeAttribute = localRootElement.Attribute("PersistMode");
-            // A missing PersistMode attribute throws here. An unparsable value is ignored and
+            // A missing PersistMode attribute or an unparsable value is ignored and
             // leaves the default, Standalone.
-            System.Enum.TryParse(persistModeAttribute.Value, true, out persistMode);
+            if (persistModeAttribute != null)
+                System.Enum.TryParse(persistModeAttribute.Value, true, out persistMode);
             var ownerIdAttribute = localRootElement.Attribute("OwnerID");
             // An OwnerID that is present but malformed makes Guid.Parse throw.
             ownerId = ownerIdAttribute != null ? System.Guid.Parse(ownerIdAttribute.Value) : System.Guid.Empty;
