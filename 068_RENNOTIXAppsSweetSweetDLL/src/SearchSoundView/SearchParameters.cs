@@ -81,7 +81,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchSoundView
                 string filePath = dialogItem.GetSoundFileFullPath(s);
                 var filePathCorrectCasing = FileManager.GetFilePathWithCorrectCasing(filePath);
                 string filePathFilter =
-                    RootFolder.ToLowerInvariant().Replace("\\" + conversation.ParentScript.SupportedLanguages[selectedLanguageCode].ToLowerInvariant() + "\\", s.ToLowerInvariant());
+                    RootFolder.ToLowerInvariant().Replace("\\" + conversation.ParentScript.SupportedLanguages[selectedLanguageCode].ToLowerInvariant() + "\\", "\\" + s.ToLowerInvariant() + "\\");
 
                 // The file is returned only if its path lies under the filter built from
                 // RootFolder and it exists on disk.
