@@ -180,9 +180,9 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
             int affectedFileCount = 0;
             for (int i = 0; i < this.mainForm.LoadedScript.ConversationCount; i++)
             {
-                // Unlike Search, this ignores "Custom selection", so a replace with that type
-                // selected only touches conversations whose type key is literally that string.
-                if (this.conversationType == "All" || this.mainForm.LoadedScript[i].ConversationTypeKey == this.conversationType)
+                // As in Search, "Custom selection" matches only conversations in SpecificSearchConversations.
+                if (this.conversationType == "All" || this.mainForm.LoadedScript[i].ConversationTypeKey == this.conversationType ||
+                    (this.conversationType == "Custom selection" && this.SpecificSearchConversations.Contains(this.mainForm.LoadedScript[i])))
                 {
                     for (int j = 0; j < this.mainForm.LoadedScript[i].DialogItemCount; j++)
                     {
@@ -346,9 +346,8 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
 
         /// <summary>
         /// Returns true if at least one selected column was changed. The match test honours
-        /// matchCase and matchWholeValue, but the replacement is always ordinal and ignores case.
-        /// For example, with matchCase on, a search for "Bob" also rewrites "bob" elsewhere in the
-        /// same value. SoundFile and Actor are searchable but never replaced.
+        /// matchCase and matchWholeValue, and the ordinal replacement honours matchCase.
+        /// SoundFile and Actor are searchable but never replaced.
         /// </summary>
         private bool ReplaceAllOnItem(DialogItemModel di)
         {
@@ -361,7 +360,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                     if (di.Action != null &&
                         Utilities.CompareString(di.Action, this.searchString, this.matchCase, this.matchWholeValue))
                     {
-                        di.Action = Utilities.Replace(di.Action, this.searchString, this.replaceString, StringComparison.OrdinalIgnoreCase);
+                        di.Action = Utilities.Replace(di.Action, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
                         result = true;
                     }
                 }
@@ -370,7 +369,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                     if (di.CharacterName != null &&
                         Utilities.CompareString(di.CharacterName, this.searchString, this.matchCase, this.matchWholeValue))
                     {
-                        di.CharacterName = Utilities.Replace(di.CharacterName, this.searchString, this.replaceString, StringComparison.OrdinalIgnoreCase);
+                        di.CharacterName = Utilities.Replace(di.CharacterName, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
                         // Enforce character names uppercase
                         di.CharacterName = di.CharacterName.ToUpperInvariant();
 
@@ -382,7 +381,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                     if (di.Parenthetical != null &&
                         Utilities.CompareString(di.Parenthetical, this.searchString, this.matchCase, this.matchWholeValue))
                     {
-                        di.Parenthetical = Utilities.Replace(di.Parenthetical, this.searchString, this.replaceString, StringComparison.OrdinalIgnoreCase);
+                        di.Parenthetical = Utilities.Replace(di.Parenthetical, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
                         result = true;
                     }
                 }
@@ -394,7 +393,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                             Utilities.CompareString(di.ObtainTranslation(language.Key), this.searchString, this.matchCase, this.matchWholeValue))
                         {
                             string newTranslation = di.ObtainTranslation(language.Key);
-                            newTranslation = Utilities.Replace(newTranslation, this.searchString, this.replaceString, StringComparison.OrdinalIgnoreCase);
+                            newTranslation = Utilities.Replace(newTranslation, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
                             // FullChange is passed because the whole translation string is
                             // rewritten rather than edited in place.
                             di.AssignTranslation(language.Key, newTranslation, DialogItemModel.TranslationEditMode.FullChange);
@@ -411,7 +410,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                             Utilities.CompareString(di.ObtainCustomColumnValue(column_itor.Key), this.searchString, this.matchCase, this.matchWholeValue))
                         {
                             string newTranslation = di.ObtainCustomColumnValue(column_itor.Key);
-                            newTranslation = Utilities.Replace(newTranslation, this.searchString, this.replaceString, StringComparison.OrdinalIgnoreCase);
+                            newTranslation = Utilities.Replace(newTranslation, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
                             di.AssignCustomColumnValue(column_itor.Key, newTranslation);
                             result = true;
                         }
