@@ -109,7 +109,10 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
 
         void ApplyProperties()
         {
-            conversation.RalbetroActorMixerContainerType = GetSelectedContainerType();
+            if (ralbetroObjectTypeComboBox.SelectedItem != null)
+            {
+                conversation.RalbetroActorMixerContainerType = GetSelectedContainerType();
+            }
             conversation.RalbetroPlayEvent.ShouldExist = playEventCheckBox.Checked;
 
             if (conversation is TemplateConversationModel)
@@ -144,6 +147,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
                 // Reassigning re-enters this handler with the conversation's current type. The
                 // check runs after selection rather than blocking it.
                 ralbetroObjectTypeComboBox.SelectedItem = conversation.RalbetroActorMixerContainerType.ToString();
+                type = conversation.RalbetroActorMixerContainerType;
             }
 
             if(CanAttachEventToObjectType(type))
