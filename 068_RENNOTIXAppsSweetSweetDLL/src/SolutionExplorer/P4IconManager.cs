@@ -43,7 +43,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
         cancellationTokenSource.Cancel();
         // Blocks the UI thread until every pending fetch ends; tasks still in the list after
         // Cancel run on, and a task that has not reached its start check returns null.
-        Task.WaitAll(runningTasks.Cast<Task>().ToArray());
+        Task.WaitAll(runningTasks.Select(t => (Task)Task.WhenAny(t)).ToArray());
         // Clearing the source makes a later Init legal; RefreshIcons before the next Init would
         // fail on the null source.
         cancellationTokenSource = null;
@@ -87,11 +87,11 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
       var task = new Task<Dictionary<string, Dictionary<string, string>>>(batchDataTask);
       runningTasks.Add(task);
       task.Start();
-      await task;
+      await Task.WhenAny(task);
       // Runs on the UI thread after the await, so the list is only changed from that thread.
       runningTasks.Remove(task);
 
-      // Normally unreachable: awaiting a faulted task rethrows before this line.
+      // A faulted fetch is logged here; awaiting through WhenAny does not rethrow.
       if (task.Exception != null)
       {
         TraceSink.TraceError("sweet", $"Couldn't get batch data on '{fullPath}':\n{task.Exception}");
@@ -157,7 +157,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
       var task = new Task<Dictionary<string, Dictionary<string, string>>>(batchDataTask);
       runningTasks.Add(task);
       task.Start();
-      await task;
+      await Task.WhenAny(task);
       runningTasks.Remove(task);
 
       if (task.Exception != null)
