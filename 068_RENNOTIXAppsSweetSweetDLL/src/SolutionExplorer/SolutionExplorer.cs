@@ -954,6 +954,8 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
 			{
 				var newConv = AddNewConversation(intoFolder, conversationName,
 					ScriptModel.ConvInClipBoard.ConversationType, createView, ensureVisible);
+				if (newConv == null)
+					return;
 				// The clipboard contents are copied into the new conversation, which then gets new
 				// GUIDs so it shares no identifiers with the source. The copy is saved
 				// immediately.
@@ -1290,7 +1292,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
 					// Contains matches anywhere in the key, so keys of subfolders below the
 					// renamed folder are rewritten too. Example: "Data\conversations\Old\Sub"
 					// becomes "Data\conversations\New\Sub".
-					if(kvp.Key.Contains(relativePath))
+					if((kvp.Key + Path.DirectorySeparatorChar).Contains(relativePath + Path.DirectorySeparatorChar))
 					{
 						string updatedKey = kvp.Key.Replace(relativePath, Path.GetDirectoryName(relativePath) + "\\" + newName);
 						updatedFolderTags[updatedKey] = kvp.Value;
@@ -1801,17 +1803,22 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SolutionExplorer
 			// disable the main form while synchronizing
 			MainForm.mainForm.Enabled = false;
 
-			// Only template conversations are counted, because SyncTemplateItem advances the
-			// counter for conversations and not for folders. The current count is passed by
-			// reference through the whole recursion.
-			int totalConversationCount = LoadedScript.GetChildConversationsRecursive(templateFolder).Count();
-			int currentConversationCount = 0;
+			try
+			{
+				// Only template conversations are counted, because SyncTemplateItem advances the
+				// counter for conversations and not for folders. The current count is passed by
+				// reference through the whole recursion.
+				int totalConversationCount = LoadedScript.GetChildConversationsRecursive(templateFolder).Count();
+				int currentConversationCount = 0;
 
-			SyncTemplateItemRecursive(templateFolder, targetFolder, targetRootFolder,
-				issues, journalOrNull, progress, progressIndex, totalConversationCount, ref currentConversationCount);
-
-			MainForm.mainForm.Enabled = true;
-			progressBar.Hide();
+				SyncTemplateItemRecursive(templateFolder, targetFolder, targetRootFolder,
+					issues, journalOrNull, progress, progressIndex, totalConversationCount, ref currentConversationCount);
+			}
+			finally
+			{
+				MainForm.mainForm.Enabled = true;
+				progressBar.Hide();
+			}
 		}
 
 		/// <summary>
