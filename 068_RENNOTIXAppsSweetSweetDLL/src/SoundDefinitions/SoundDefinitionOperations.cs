@@ -119,9 +119,9 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SoundDefinitions
             var thisFolder = script.GetParentFolder(conversation);
             var objectName = conversation.Name;
             {
-                // Picks the first ancestor whose name ends the conversation name, e.g.
-                // "Intro_Town" under folder "Town" gives the name with that suffix removed.
-                var startFolder = script.GetParentFoldersRecursive(conversation).FirstOrDefault(f => conversation.Name.EndsWith(f.Name));
+                // Strips the suffix of the nearest sound-definition root folder, as the folder
+                // overload does.
+                var startFolder = FindSoundDefinitionRootFolder(script, conversation);
                 if(startFolder != null)
                 {
                     objectName = startFolder.GetChildObjectNameWithFolderSuffixRemoved(conversation.Name);
