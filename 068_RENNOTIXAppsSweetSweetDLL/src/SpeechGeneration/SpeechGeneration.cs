@@ -46,9 +46,14 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SpeechGeneration {
                     using (var synth = new SpeechSynthesizer()) {
                         try {
                             var character = line.CharacterName;
-                            // A character without an entry in voiceSettingsPerCharacter throws
-                            // KeyNotFoundException, which is not caught here.
-                            var desiredVoiceName = voiceSettingsPerCharacter[character].Voice;
+                            // A character without an entry in voiceSettingsPerCharacter is reported
+                            // as an issue for this line, and the line is skipped.
+                            VoiceSettings characterSettings;
+                            if (!voiceSettingsPerCharacter.TryGetValue(character, out characterSettings)) {
+                                issues.Add(string.Format("No voice settings are defined for '{0}'.", character));
+                                continue;
+                            }
+                            var desiredVoiceName = characterSettings.Voice;
                             // Checking first turns a missing voice into an issue for this line and
                             // skips it, so the remaining lines are still generated.
                             if (GetVoices().Any(info => info.Name == desiredVoiceName) == false) {
