@@ -289,6 +289,10 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ViewManager
         private void ConversationScriptViewDisposed(object sender, EventArgs e)
         {
             var dockedView = sender as ConversationScriptWriterDockedView;
+            if (activeScriptWriterView == dockedView)
+            {
+                activeScriptWriterView = null;
+            }
             // After RemoveAt the loop does not step back, so the element that shifts into index i
             // is skipped. This only matters if the same view appears in the list twice.
             for (int i = 0; i < conversationsScriptViews.Count; ++i)
@@ -307,6 +311,10 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ViewManager
         private void ConversationListViewDisposed(object sender, EventArgs e)
         {
             var listView = sender as ConversationListView.ConversationListView;
+            if (activeListView == listView)
+            {
+                activeListView = null;
+            }
             for (int i = 0; i < conversationsListViews.Count; ++i)
             {
                 if (conversationsListViews[i] == listView)
