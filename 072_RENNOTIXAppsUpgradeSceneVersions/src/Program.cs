@@ -364,10 +364,17 @@ namespace RENNOTIX.Apps.UpgradeSceneVersions
 			if (ResourceSourceControl.IsUnderSourceControl(SourceControl.Instance, resourceId))
 			{
 				// Checkout forces the latest revision. The upgraded copy was made from the local
-				// file, so a newer depot revision would then be replaced by it.
+				// file, so it is dropped when checkout changes that file.
+				byte[] contentBeforeCheckout = File.ReadAllBytes(filePath);
 				if (!ResourceSourceControl.CheckOut(SourceControl.Instance, resourceId, GetLatestAction.ForceGetLatestRevision))
 				{
 					Console.WriteLine("Unable to checkout original file, skipping upgrade: {0}", filePath);
+					return;
+				}
+				if (!contentBeforeCheckout.SequenceEqual(File.ReadAllBytes(filePath)))
+				{
+					Console.WriteLine("Original file changed on checkout, canceling upgrade: {0}", upgradedFilePath);
+					upgradedFileInfo.Delete();
 					return;
 				}
 				// If checkout succeeds but locking fails, the file stays checked out and its
