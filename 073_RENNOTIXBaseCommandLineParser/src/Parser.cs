@@ -89,13 +89,19 @@ namespace RENNOTIX.Base.CommandLineParser
             // For reference types, default(T) is null, so a new instance is created. For value
             // types, default(T) is already a usable instance.
             destination = default(T) == null ? new T() : default(T);
-            return TryParse(destination, out items, context);
+            object boxed = destination;
+            var result = TryParse(boxed, out items, context);
+            destination = (T)boxed;
+            return result;
         }
 
         public bool TryParse<T>(out T destination, IErrorContext context) where T : new()
         {
             destination = default(T) == null ? new T() : default(T);
-            return TryParse(destination, context);
+            object boxed = destination;
+            var result = TryParse(boxed, context);
+            destination = (T)boxed;
+            return result;
         }
 
         public bool TryParse(object destination, out List<string> items, IErrorContext context)
@@ -122,17 +128,17 @@ namespace RENNOTIX.Base.CommandLineParser
         [PublicAPI]
         public T Parse<T>(out List<string> items) where T : new()
         {
-            var destination = default(T) == null ? new T() : default(T);
+            object destination = default(T) == null ? new T() : default(T);
             Parse(destination, out items);
-            return destination;
+            return (T)destination;
         }
 
         [PublicAPI]
         public T Parse<T>() where T : new()
         {
-            var destination = default(T) == null ? new T() : default(T);
+            object destination = default(T) == null ? new T() : default(T);
             Parse(destination);
-            return destination;
+            return (T)destination;
         }
 
         /// <summary>
