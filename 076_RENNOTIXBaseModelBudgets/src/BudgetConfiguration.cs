@@ -143,6 +143,9 @@ namespace RENNOTIX.Base.Model.Budgets
             // Schema problems can throw while loading because no ValidationEventHandler is
             // attached; a warning-level finding then stops the load as well.
             settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
+            var siblingSchemaPath = Path.Combine(Path.GetDirectoryName(settingsPath), Path.GetFileNameWithoutExtension(settingsPath) + ".xsd");
+            if (File.Exists(siblingSchemaPath))
+                settings.Schemas.Add(null, siblingSchemaPath);
 
             XmlDocument doc;
             using (Stream streamReader = new FileStream(settingsPath, FileMode.Open, FileAccess.Read))
