@@ -61,8 +61,8 @@ namespace RENNOTIX.Base.Model.Budgets
 
             foreach (Override overrideConfig in overrides)
             {
-                // Matching compares string prefixes ignoring case, not path segments. A scope
-                // "a/b" also matches the root "a/bc".
+                // Matching compares string prefixes ignoring case, on whole path segments. A scope
+                // "a/b" matches the root "a/b/c" but not "a/bc".
                 if (!StartsWith(root, overrideConfig.Scope))
                 {
                     continue;
@@ -115,7 +115,14 @@ namespace RENNOTIX.Base.Model.Budgets
 
         private static bool StartsWith(ResourceID resourceID, ResourceID prefixResourceID)
         {
-            return resourceID.ToString().StartsWith(prefixResourceID.ToString(), StringComparison.OrdinalIgnoreCase);
+            string id = resourceID.ToString();
+            string prefix = prefixResourceID.ToString();
+            if (!id.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            return prefix.Length == 0 || id.Length == prefix.Length || prefix.EndsWith("/") || id[prefix.Length] == '/';
         }
     }
 }
