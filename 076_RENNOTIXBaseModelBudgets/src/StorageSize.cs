@@ -73,9 +73,9 @@ namespace RENNOTIX.Base.Model.Budgets
 			if(bytes != 0)
 			{
 				// Picks the largest binary unit not exceeding the value, capped at PB: 1536 bytes
-				// gives unit 1, shown as "1.50 KB". Math.Log of a negative value is NaN, which
-				// casts to an undefined int.
-				var unit = (int)Math.Min(Math.Log(bytes, 2) / 10, 5); // 0-MULTIPLIER_NAMES.Length
+				// gives unit 1, shown as "1.50 KB". Negative values use their magnitude to pick
+				// the unit and keep their sign in the number.
+				var unit = (int)Math.Min(Math.Log(Math.Abs((double)bytes), 2) / 10, 5); // 0-MULTIPLIER_NAMES.Length
 				G2Debug.Assert(unit >= 0 && unit <= MULTIPLIER_NAMES.Length);
 				number = bytes / Math.Pow(2, unit * 10);
 				fixedDigits = unit == 0;
