@@ -52,7 +52,10 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
     private static void GetAncestors(IRuntimeResourceGraphNode node,
                                      Dictionary<RuntimeResourceGraphNodeID,
                                      IRuntimeResourceGraphNode> ancestors) {
-      // The ID is stored before recursing, but the walk does not skip IDs it has already seen.
+      // The ID is stored before recursing, and the walk skips IDs it has already seen.
+      if (ancestors.ContainsKey(node.NodeID)) {
+        return;
+      }
       ancestors[node.NodeID] = node;
       var runtimeNode = node as IRuntimeResourceNode;
       if (runtimeNode == null) {
