@@ -277,7 +277,7 @@ namespace RENNOTIX.Base.Model.EngineResourceGraph {
             }
 
             // Any other case.
-            return !IsStateStreamable || StreamingStates.Keys.Contains(streamingStateID);
+            return IsStateStreamable && StreamingStates.Keys.Contains(streamingStateID);
         }
 
 
