@@ -54,7 +54,7 @@ namespace RENNOTIX.Base.Model.EntityDataAccess
 			var parentEntityID = (EntityID) value;
 
 			// A null ID resolves to no parent, which detaches the entity below.
-			EntityData parent = GetEntityData(findEntity ?? new Func<EntityID, EntityData>(entityData.Scene.FindEntity), parentEntityID);
+			EntityData parent = GetEntityData(findEntity ?? new Func<EntityID, EntityData>(id => entityData.Scene.FindEntity(id)), parentEntityID);
 			EntityData oldParent = entityData.Parent;
 
 			if (parent != null)
