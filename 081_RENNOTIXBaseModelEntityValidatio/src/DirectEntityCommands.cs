@@ -41,6 +41,10 @@ namespace RENNOTIX.Base.Model.EntityValidation
 
             // Remove exposed entites
             EntityData parentEntity = targetEntity.Parent;
+            if (parentEntity == null)
+            {
+                return;
+            }
 
             // The collection is copied with ToList because entries are removed from it inside the
             // loop.
