@@ -77,6 +77,11 @@ namespace RENNOTIX.Base.Model.EntityValidation
                 }
             }
 
+            if (!isValid)
+            {
+                fix = new LocalizedWavebankFix(issues);
+            }
+
             // False if any property on this entity was reported. Each offending property gets its
             // own error.
             return isValid;
