@@ -123,6 +123,11 @@ namespace RENNOTIX.Base.Model.GlobalResources
                         moduleNode.Success = false;
                         moduleNode.ErrorMessage = String.Format("Unable to read {0}:\n{1}", result.filePath, e);
                     }
+                    catch (InvalidOperationException e)
+                    {
+                        moduleNode.Success = false;
+                        moduleNode.ErrorMessage = String.Format("Unable to read {0}:\n{1}", result.filePath, e);
+                    }
 
                     yield return moduleNode;
                 }
