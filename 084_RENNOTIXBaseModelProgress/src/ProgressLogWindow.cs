@@ -68,6 +68,11 @@ namespace RENNOTIX.Base.Model.Progress
 			if (disposing)
 			{
 				DisposableUtil.DisposeAndNull(ref waitCursorScope);
+				Progress.LoadStarted -= ProgressContext_LoadStarted;
+				Progress.CounterChanged -= ProgressContext_CounterChanged;
+				Progress.OperationStarted -= ProgressContext_OperationStarted;
+				Progress.OperationFinished -= ProgressContext_OperationFinished;
+				Progress.LoadFinished -= ProgressContext_LoadFinished;
 				if (components != null)
 					components.Dispose();
 			}
