@@ -225,7 +225,7 @@ namespace RENNOTIX.Editor.Addons.CharsetEditor
                         foreach (var var in variations)
                         {
                             var entity = domService.CurrentScene.FindEntity(var.entityID);
-                            var res = entity.GetPropertyValue("m_Outfit") as ResourceID;
+                            var res = entity != null ? entity.GetPropertyValue("m_Outfit") as ResourceID : null;
                             var localname = res != null ? res.DisplayName : "none";
                             // The resource extension is stripped so the text matches the scene
                             // entity name used when assigning and selecting outfits.
@@ -462,7 +462,7 @@ namespace RENNOTIX.Editor.Addons.CharsetEditor
                 var res = variation.GetPropertyValue("m_Outfit") as ResourceID;
                 // Clicking a cell without a Tag (character names, padding cells) passes null and
                 // is ignored here.
-                if (res.IsValid)
+                if (res != null && res.IsValid)
                 {
                     string name = res.DisplayName.Replace(".entitytemplate", "");
                     var outfitEntity = domService.CurrentScene.FindEntityByName(name);
