@@ -192,6 +192,7 @@ namespace RENNOTIX.Editor.Addons.ContractDebugger
     }
 
 		private void StartRefreshTask() {
+			CancellationTokenSource source;
 			lock (this.ctsLock) {
 				// A second start while a loop is already running does nothing, so at most one
 				// polling loop exists at a time.
@@ -200,15 +201,15 @@ namespace RENNOTIX.Editor.Addons.ContractDebugger
 				}
 
 				this.cts = new CancellationTokenSource();
+				source = this.cts;
 			}
 
 			Task.Run(() => {
 				while (true) {
-					// The loop itself disposes and clears the token source after cancellation,
-					// which lets a later StartRefreshTask begin a new loop.
-					if (this.cts.IsCancellationRequested) {
-						this.cts.Dispose();
-						this.cts = null;
+					// The loop itself disposes its own token source after cancellation; the field is
+					// cleared on cancel, which lets a later StartRefreshTask begin a new loop.
+					if (source.IsCancellationRequested) {
+						source.Dispose();
 						return;
 					}
 
@@ -221,8 +222,11 @@ namespace RENNOTIX.Editor.Addons.ContractDebugger
 		}
 
 		private void CancelRefreshTask() {
-			if (this.cts != null) {
-				this.cts.Cancel();
+			lock (this.ctsLock) {
+				if (this.cts != null) {
+					this.cts.Cancel();
+					this.cts = null;
+				}
 			}
 		}
 
