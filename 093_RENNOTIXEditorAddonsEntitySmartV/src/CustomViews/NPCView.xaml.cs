@@ -413,6 +413,7 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView.CustomViews
             SetAvailableWeapons(outfit);
             SetCharsets(outfit);
             SetInventoryItems(actor);
+            RefreshControlsWriteable();
         }
 
         private void SubscribeActorEvents(Entity actor)
