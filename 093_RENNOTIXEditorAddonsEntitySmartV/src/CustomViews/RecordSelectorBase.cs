@@ -101,7 +101,9 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView.CustomViews
     private void BindRecords()
     {
       this.DataContext = (object) this;
+      this.domService.CurrentDocumentChanged -= OnCurrentDocumentChanged;
       this.domService.CurrentDocumentChanged += OnCurrentDocumentChanged;
+      this.repository.RepositoryReloaded -= OnRepositoryReloaded;
       this.repository.RepositoryReloaded += OnRepositoryReloaded;
       // Asynchronous processing is switched off while Source is replaced, so the collection is
       // refilled before SelectCurrentRecord searches it.
