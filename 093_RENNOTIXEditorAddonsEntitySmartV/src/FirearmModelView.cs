@@ -242,7 +242,9 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView
       this.scene = scene;
       this.entity = entity;
       // Takes the text from the second character up to the first "?", so "Xabc?def" gives "abc".
-      string firearmName = template.Substring(1, template.IndexOf("?", StringComparison.InvariantCultureIgnoreCase) - 1);
+      // Without a "?" it takes the text up to the end.
+      int queryStart = template.IndexOf("?", StringComparison.InvariantCultureIgnoreCase);
+      string firearmName = template.Substring(1, (queryStart >= 0 ? queryStart : template.Length) - 1);
       string resourceNameQuery = "%" + firearmName + "%";
       List<string> typeQuery = new List<string>() { "entitytemplate", "template", "entitytype" };
       // Cleared before the query so slots from an earlier entity don't stay in the grid.
