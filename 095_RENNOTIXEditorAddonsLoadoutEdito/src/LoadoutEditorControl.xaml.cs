@@ -631,8 +631,11 @@ namespace RENNOTIX.Editor.Addons.LoadoutEditor
             }
 
 
-            // This assumes a selected item exists; a null SelectedItem would throw here.
-            selectedValues[stashpoint.Name] = stashpoint.SelectedItem.ID_.ToString();
+            // The remembered value is updated only when a selected item exists.
+            if (stashpoint.SelectedItem != null)
+            {
+                selectedValues[stashpoint.Name] = stashpoint.SelectedItem.ID_.ToString();
+            }
 
             SendStashpoints();
 
