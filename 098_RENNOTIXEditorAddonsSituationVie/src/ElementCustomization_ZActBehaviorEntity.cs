@@ -193,6 +193,7 @@ namespace RENNOTIX.Editor.Addons.SituationView {
             if (this.data.GraphControl.CurrentMouseOverElement != this.data.Element) { this.mouseOverHarvestIcon = false; }
             if (this.harvestingSituations.Count > 0) {
                 RectangleF? rf = this.data.GraphControl.GetElementFrameBounds(this.data.Element);
+                if (!rf.HasValue) { return; }
                 RectangleF rfimg = new RectangleF();
                 rfimg.Height = this.data.GraphControl.HeaderHeight;
                 rfimg.Width = this.data.GraphControl.HeaderHeight;
