@@ -419,7 +419,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
           // Get the names of situations whose exclusion layer is too high
           obj = engineService.ActiveEngine.Connection.CallIgnoreErrors("DramaSituationGetExclusionLayerNames");
 
-          List<string> LayerNames = obj as List<string>;
+          List<string> LayerNames = obj as List<string> ?? new List<string>();
 
           // at 0 we have the board. it is useless to show
           bool foundActor = false;
@@ -498,7 +498,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
                         // An actor that is bound but the role still fails means that actor is
                         // unavailable. An unbound actor means casting failed, which is reported
                         // per role below.
-                        bool isLive = ((string)liveObj != "[None]");
+                        bool isLive = (liveObj != null && (string)liveObj != "[None]");
                         if (isLive)
                         {
                           strTooltipString += string.Format("\n    Actor \"{0}\" for \"{1}\" is not available.", (string)liveObj, role.Name);
@@ -574,7 +574,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
           // Get the name of the highest situation jumped
           obj = engineService.ActiveEngine.Connection.CallIgnoreErrors("DramaSituationGetExclusionLayerNames");
 
-          List<string> LayerNames = obj as List<string>;
+          List<string> LayerNames = obj as List<string> ?? new List<string>();
 
           List<EntityReference> foundEntities = new List<EntityReference>();
 
@@ -648,7 +648,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
                       if (role != null)
                       {
                         object liveObj = LiveDebugManager.Instance.GetPropertyLiveValue(role, "m_rActor");
-                        bool isLive = ((string)liveObj != "[None]");
+                        bool isLive = (liveObj != null && (string)liveObj != "[None]");
                         if (isLive)
                         {
                           // Get the name of the highest situation jumped
