@@ -220,11 +220,14 @@ namespace RENNOTIX.Editor.AIServices
             EntityReference enRef = engineService.ActiveEngine.MapEntityReference64(domService.CurrentScopePath, Actor);
             if (!enRef.IsNull)
             {
-                // Unlike the other select handlers, the found entity is not checked for null
+                // As in the other select handlers, the found entity is checked for null
                 // before it is selected and zoomed to.
                 Entity entity = scene.FindEntity(enRef);
-                Singleton<SelectionManager>.Instance.SetMainSelection(new Entity[] { entity });
-                domService.ZoomToSelected();
+                if (entity != null)
+                {
+                    Singleton<SelectionManager>.Instance.SetMainSelection(new Entity[] { entity });
+                    domService.ZoomToSelected();
+                }
             }
         }
 
@@ -544,9 +547,9 @@ namespace RENNOTIX.Editor.AIServices
 
             EventSequence.InstanceCharacters.EndActorItem(actor, track, gameTimeDouble, true, ConvertGameTimeToString(gameTime));
 
-            // PlayLength only ever shrinks here, to the earliest end time reported so far; a later
-            // end time never extends it.
-            EventSequence.InstanceCharacters.PlayLength = Math.Min(EventSequence.InstanceCharacters.PlayLength, gameTimeDouble);
+            // PlayLength only ever grows here, to the latest end time reported so far; an earlier
+            // end time never shortens it.
+            EventSequence.InstanceCharacters.PlayLength = Math.Max(EventSequence.InstanceCharacters.PlayLength, gameTimeDouble);
         }
 
 
@@ -765,7 +768,10 @@ namespace RENNOTIX.Editor.AIServices
 
                 IEnumerable<BehaviorTreeMap> behaviorTreeMaps = behaviorTreeMapStreams.Select(x =>
                     {
-                        return serializer.Deserialize(typeof(BehaviorTreeMap), x) as BehaviorTreeMap;
+                        using (x)
+                        {
+                            return serializer.Deserialize(typeof(BehaviorTreeMap), x) as BehaviorTreeMap;
+                        }
                     });
 
                 foreach (BehaviorTreeMap treeMap in behaviorTreeMaps)
