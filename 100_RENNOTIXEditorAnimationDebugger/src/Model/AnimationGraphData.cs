@@ -34,8 +34,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.Model
 		public string AccumulatedDataBase64;
 
 		/// <summary>
-		/// Each string field on this instance must be non-null, because Equals is called on it. The
-		/// other instance's fields may be null.
+		/// String fields on either instance may be null; null fields compare equal to each other.
 		/// </summary>
 		public bool Equals( AnimationGraphData other )
 		{
@@ -47,10 +46,10 @@ namespace RENNOTIX.Editor.AnimationDebugger.Model
 
 			return
 				EntityReference.Equals( other.EntityReference ) &&
-				SignatureBase64.Equals( other.SignatureBase64 ) &&
-				ActiveNodesBase64.Equals( other.ActiveNodesBase64 ) &&
-				PlayingAnimationsBase64.Equals( other.PlayingAnimationsBase64 ) &&
-				AccumulatedDataBase64.Equals( other.AccumulatedDataBase64 );
+				string.Equals( SignatureBase64, other.SignatureBase64 ) &&
+				string.Equals( ActiveNodesBase64, other.ActiveNodesBase64 ) &&
+				string.Equals( PlayingAnimationsBase64, other.PlayingAnimationsBase64 ) &&
+				string.Equals( AccumulatedDataBase64, other.AccumulatedDataBase64 );
 		}
 
 		/// <summary>
