@@ -580,6 +580,11 @@ namespace RENNOTIX.Editor.CombatConfigurationEditor
 
 		public void pbWeaponParameters_Paint(object sender, PaintEventArgs e)
 		{
+			if (selectedWeaponIndex < 0)
+			{
+				return;
+			}
+
 			e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
 			// Pens and brushes are created on every paint.
@@ -819,7 +824,7 @@ namespace RENNOTIX.Editor.CombatConfigurationEditor
 
 				// The index into the pen arrays is the weapon index, so only six configurations
 				// can get a colour; the pens are built in the same order as the grids.
-				for (i = 0; i < combatConfiguration.weaponConfigurations.Count; i++)
+				for (i = 0; i < Math.Min(combatConfiguration.weaponConfigurations.Count, HighlightedWeaponPens.Length); i++)
 				{
 					float y1min = combatConfiguration.weaponConfigurations[i].weaponDataLow.GetParameterByIndex(selectedWeaponParameterIndex).min;
 					float y2min = combatConfiguration.weaponConfigurations[i].weaponDataMedium.GetParameterByIndex(selectedWeaponParameterIndex).min;
@@ -845,7 +850,7 @@ namespace RENNOTIX.Editor.CombatConfigurationEditor
 
 			// Legend entries take the weapon name from the low-level data, the same field
 			// WeaponClicked matches against.
-			for (j1 = 0; j1 < combatConfiguration.weaponConfigurations.Count; j1++)
+			for (j1 = 0; j1 < Math.Min(combatConfiguration.weaponConfigurations.Count, LegendWeaponPens.Length); j1++)
 			{
 				e.Graphics.DrawLine(LegendWeaponPens[j1], x3 + 20, yMax + 20 * j1 + 10, x3 + 35, yMax + 20 * j1 + 10);
 				e.Graphics.DrawString(combatConfiguration.weaponConfigurations[j1].weaponDataLow.Weapon, axisFont, axisBrush, x3 + 40, yMax + 20 * j1 + 10 - e.Graphics.MeasureString(combatConfiguration.weaponConfigurations[j1].weaponDataLow.Weapon, axisFont).Height / 2);
