@@ -28,9 +28,9 @@ namespace RENNOTIX.Editor.CombatConfigurationEditorUI
         {
             weapon = "HandGun";
             burstBulletCount = NRange.ParseFromString("1");
-            shootTime = FRange.ParseFromString("3.0");
-            timeBetweenBursts = FRange.ParseFromString("1.0");
-            shootCooldown = FRange.ParseFromString("1.0");
+            shootTime = FRange.ParseFromString("3");
+            timeBetweenBursts = FRange.ParseFromString("1");
+            shootCooldown = FRange.ParseFromString("1");
         }
 
         /// <summary>
