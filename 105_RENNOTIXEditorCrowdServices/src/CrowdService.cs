@@ -52,6 +52,11 @@ namespace RENNOTIX.Editor.CrowdServices
 			bool addedToSourceControl = false;
 			TraceSink.TracePrint("ExportCrowdGrid", "Start");
 
+			if (scene == null)
+			{
+				Dialog.ShowError("No scene is open.");
+				return;
+			}
 			ResourceID sceneResource = scene.StoredInResource;
 			// The resource is null until the scene has been saved, and map names depend on its
 			// path.
