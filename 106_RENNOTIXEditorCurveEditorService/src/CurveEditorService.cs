@@ -127,15 +127,14 @@ namespace RENNOTIX.Editor.CurveEditorServices
 
 		public void EditCurve(IEnumerable<Entity> entities, string propertyName)
 		{
-			// The view field is set only by the dock window factory, so that window must already
-			// exist.
-			curveEditorView.EditCurve(entities, propertyName);
+			// The view is created through the dock window factory if it does not exist yet.
+			GetCurveEditorViewInstance().EditCurve(entities, propertyName);
 			ServiceManager.Instance.GetServiceInstance<IPanelService>().ActivateDockWindow("DockKey_CurveEditorView");
 		}
 
 		public void EditCurve(Entity entity, string propertyName)
 		{
-			curveEditorView.EditCurve(new Entity[] { entity }, propertyName);
+			GetCurveEditorViewInstance().EditCurve(new Entity[] { entity }, propertyName);
 			ServiceManager.Instance.GetServiceInstance<IPanelService>().ActivateDockWindow("DockKey_CurveEditorView");
 		}
 
@@ -143,9 +142,9 @@ namespace RENNOTIX.Editor.CurveEditorServices
 		{
 			// Uses the same type test as the selection condition.
 			G2Debug.Assert(entity != null && entity.EntityType != null && entity.EntityType.TypeName.Equals("Runtime.Curve.ColorCorrectionCurves"));
-			// The view field is set only by the dock window factory, so the colour-correction
-			// window must already exist.
-			colorCorrectionEditorView.EditEntity(entity);
+			// The colour-correction view is created through the dock window factory if it does
+			// not exist yet.
+			GetColorCorrectionEditorViewInstance().EditEntity(entity);
 
 			ServiceManager.Instance.GetServiceInstance<IPanelService>().ActivateDockWindow("DockKey_ColorCorrectionEditorView");
 		}
