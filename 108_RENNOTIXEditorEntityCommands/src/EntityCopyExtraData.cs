@@ -57,7 +57,7 @@ namespace RENNOTIX.Editor.EntityCommands
     /// Struct containing information about a reference with list value.
     /// </summary>
     [Serializable]
-    [G2Type("CopyDataEntityReference")]
+    [G2Type("CopyDataEntityReferenceList")]
     public struct CopyDataEntityReferenceList
     {
         public readonly EntityID fromEntityID;
