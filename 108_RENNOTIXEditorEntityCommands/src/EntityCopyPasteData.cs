@@ -135,9 +135,9 @@ namespace RENNOTIX.Editor.EntityCommands
             switch (copyMethod)
             {
                 case CopyMethod.Copy:
-                    // Without copyChildren, the raw input list is serialized rather than the
-                    // disjoint roots, so overlapping selections are written as given.
-                    IEnumerable<Entity> serializedEntities = copyChildren ? Util.GetEntitiesAndDescendants(originalEntityRoots) : entities;
+                    // Without copyChildren, the disjoint roots are serialized, so overlapping
+                    // selections are written once.
+                    IEnumerable<Entity> serializedEntities = copyChildren ? Util.GetEntitiesAndDescendants(originalEntityRoots) : originalEntityRoots;
                     data.serializedEntityGraph = SerializeEntities(serializedEntities);
 
                     // pack entity references
@@ -418,11 +418,11 @@ namespace RENNOTIX.Editor.EntityCommands
                 // all entities being pasted are matched with their parent so that they can retain their original parents.
                 foreach (Entity entity in createdEntities)
                 {
-                    // Without a paste target each entity returns to its original parent, which
-                    // must still be in the scene; a deleted original makes oldEntity null here.
+                    // Without a paste target each entity returns to its original parent; if the
+                    // original is no longer in the scene, the parent recorded at copy time is used.
                     EntityID oldEntityID = newToOldIDMap[entity.ID];
                     Entity oldEntity = scene.FindEntity (oldEntityID);
-                    Entity parentEntity = oldEntity.Parent;
+                    Entity parentEntity = oldEntity != null ? oldEntity.Parent : scene.FindEntity(extraData.ParentEntityIDs[oldEntityID]);
                  
                     // group all the entities we're pasting into sets organized as child sets of their parents
                     selectedParentsToChildren.GetValueOrAddNew(parentEntity).Add(entity);
