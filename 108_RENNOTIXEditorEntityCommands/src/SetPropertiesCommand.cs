@@ -127,8 +127,8 @@ namespace RENNOTIX.Editor.EntityCommands
         public string VerifyTransform()
         {
             string errorMessage = null;
-            // Only the first transform-parent property found in the whole command is checked,
-            // because ApplyOnTransformProperty returns after one match.
+            // The first transform-parent property of each entity is checked, stopping at the
+            // first one that fails.
             ApplyOnTransformProperty(
                 (entity, value) =>
                 {
@@ -209,8 +209,8 @@ namespace RENNOTIX.Editor.EntityCommands
         }
 
         /// <summary>
-        /// Returns the delegate's result for the first transform-parent property in dictionary
-        /// order and stops there; with no such property it returns defaultReturnValue.
+        /// Applies the delegate to the first transform-parent property of each entity and returns
+        /// the first result that differs from defaultReturnValue; otherwise returns defaultReturnValue.
         /// </summary>
         private bool ApplyOnTransformProperty(Func<Entity, object, bool> apply, bool defaultReturnValue)
         {
@@ -222,7 +222,8 @@ namespace RENNOTIX.Editor.EntityCommands
                     var propertyName = propertyKeyValuePair.Key;
                     if (IsTransformParentProperty(entity, propertyName))
                     {
-                        return apply(entity, propertyKeyValuePair.Value);
+                        if (apply(entity, propertyKeyValuePair.Value) != defaultReturnValue) return !defaultReturnValue;
+                        break;
                     }
                 }
             }
