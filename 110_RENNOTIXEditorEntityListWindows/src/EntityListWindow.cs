@@ -1467,7 +1467,7 @@ namespace RENNOTIX.Editor.EntityListWindows
 
         private void itemListView_KeyDown(object sender, KeyEventArgs e)
         {
-            if (EntityListWindowActions.Actions.HandleShortcut(e.KeyCode))
+            if (EntityListWindowActions.Actions.HandleShortcut(e.KeyData))
             {
                 // Marks the key as handled so it does not also make the default beep.
                 e.SuppressKeyPress = true; // Disable sounds
