@@ -188,7 +188,7 @@ namespace RENNOTIX.Editor.EntityListWindows
 			selectedTarget = ( ( TargetWrapper )replaceComboBox.SelectedItem ).Target;
 			paramValues.Clear();
 			GenerateGUI();
-			startButton.Enabled = false;
+			ValidateParams();
 		}
 
 		private void GenerateGUI()
@@ -221,7 +221,7 @@ namespace RENNOTIX.Editor.EntityListWindows
 						comboBox.SelectedItem = parameter.DefaultValue;
 					}
 					// The handler is attached after the default is set, so the default alone does
-					// not run validation and Start stays disabled until a value changes.
+					// not run validation; validation runs once the whole GUI has been generated.
 					comboBox.SelectedIndexChanged += combo_SelectedIndexChanged;
 
 					editControl = comboBox;
