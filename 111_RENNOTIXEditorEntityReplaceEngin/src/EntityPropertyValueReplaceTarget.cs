@@ -216,7 +216,7 @@ namespace RENNOTIX.Editor.EntityReplaceEngine
 
         /// <summary>
         /// Accepts a letter followed by letters, digits or underscores. Because of the length check
-        /// a name must have at least two characters, so "a" is rejected but "a1" is accepted.
+        /// a name must have at least one character, so "a" and "a1" are both accepted.
         /// </summary>
         private static bool ValidatePropertyName(
             string value,
@@ -225,7 +225,7 @@ namespace RENNOTIX.Editor.EntityReplaceEngine
             // The error message is set before any check, so every path that returns false already
             // has it.
             errorMessage = "Invalid property name";
-            if (value.Length > 1)
+            if (value.Length > 0)
             {
                 if (!char.IsLetter(value[0]))
                 {
