@@ -109,7 +109,7 @@ namespace RENNOTIX.Editor.GraphViewCustomization
         {
             // A null reference leaves the node unconnected, which shows the orange brushes.
             EntityReference stateEntityReference = (EntityReference)data.Entity.GetPropertyValue("m_rState");
-            if (stateEntityReference != null)
+            if (stateEntityReference != null && data.Entity.Scene != null)
             {
                 // The lookup runs through the scene of this node's entity, so the state has to
                 // live in the same scene to be found.
