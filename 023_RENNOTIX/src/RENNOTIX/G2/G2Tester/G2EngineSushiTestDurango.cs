@@ -3,7 +3,9 @@ namespace RENNOTIX.G2.G2Tester
     #region Using
 
     using System;
+    using System.Linq;
     using System.Net;
+    using System.Net.Sockets;
     using System.Windows.Forms;
 
     using RENNOTIX.Tools.G2Utility;
@@ -37,10 +39,9 @@ namespace RENNOTIX.G2.G2Tester
             : base(commandLineArguments, appPath, sceneId, TargetPlatformID.PC, buildId, doMemTracking, runtimeFolder,
                 doCheckpointCycle, timeOut)
         {
-            // The first address of this host is passed as TRACE_SINK, so the order
-            // GetHostAddresses returns decides which one is used.
+            // The first IPv4 address of this host is passed as TRACE_SINK.
             IPAddress[] ipAddresses = Dns.GetHostAddresses(Dns.GetHostName());
-            string myCurrentIpAddress = ipAddresses[0].ToString();
+            string myCurrentIpAddress = (ipAddresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? ipAddresses[0]).ToString();
 
             CommandLineArguments = string.Format(@"{0} -ao SCENE_FILE ""{1}"" " +
                                                  @"-ao TRACE_SINK ""{2}""",
