@@ -88,6 +88,22 @@ namespace Tests.BatchGenerateLipsync
 		}
 
 		[Test]
+		public void AnimsetsWhosePathsDifferOnlyInCaseAreIndexedOnce()
+		{
+			Directory.CreateDirectory(Path.Combine(project, "Animation/Lipsync/intro"));
+			File.WriteAllText(Path.Combine(project, "Animation/Lipsync/intro/line1.animset"), "old");
+			File.WriteAllText(Path.Combine(project, "Animation/Lipsync/intro/LINE1.animset"), "old");
+			var depot = new P4Depot.Session("127.0.0.1:1666", null, null);
+			Assert.IsFalse(depot.Run("add", project + "/Animation/...").Failed);
+			Assert.IsFalse(depot.Run("submit", "-d", "animsets").Failed);
+
+			string exe = ProgramRunner.CopyProgram("BatchGenerateLipsync.exe", Path.Combine(project, "bin"));
+			string output;
+			Assert.AreEqual(0, ProgramRunner.Run(exe, "-q -revision:0 intro", environment, out output), output);
+			Assert.That(output, Does.Not.Contain("Unhandled"));
+		}
+
+		[Test]
 		public void ServerOffThisMachineGivesItsOwnMessage()
 		{
 			string settings = Path.Combine(project, "project-settings.ini");
