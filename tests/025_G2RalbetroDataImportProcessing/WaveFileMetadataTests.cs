@@ -65,6 +65,18 @@ namespace Tests.WaveFileMetadata
 		}
 
 		[Test]
+		public void ATagOfOddLengthKeepsTheRiffSizeOfTheFile()
+		{
+			string path = WriteWave("line.wav");
+			WaveFileTagger.SetTag(path, "ab", "LIST", "note");
+			WaveFileTagger.SetTag(path, "abc", "LIST", "note");
+
+			byte[] bytes = File.ReadAllBytes(path);
+			Assert.AreEqual(bytes.Length - 8, BitConverter.ToInt32(bytes, 4), "RIFF size");
+			Assert.AreEqual("abc", WaveFileTagger.GetTag(path, "LIST", "note"));
+		}
+
+		[Test]
 		public void ShowsNoWindowWhenNoFileIsAVoiceFile()
 		{
 			string path = WriteWave("music.wav");
