@@ -50,9 +50,9 @@ namespace RENNOTIX.Animation.Packers
                 }
                 catch (Exception ex)
                 {
-                    // Only the inner exception message is reported, so the deserializer is
-                    // expected to wrap its failures.
-                    PackerContext.ReportError("Could not deserialize animation: " + ex.InnerException.Message);
+                    // The inner exception message is reported where the deserializer wrapped
+                    // its failure.
+                    PackerContext.ReportError("Could not deserialize animation: " + (ex.InnerException ?? ex).Message);
                     return null;
                 }
                 // Take names match case-insensitively; no match leaves take null and an empty take
