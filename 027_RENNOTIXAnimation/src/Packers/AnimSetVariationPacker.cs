@@ -50,7 +50,7 @@ namespace RENNOTIX.Animation.Packers
                 }
                 catch (Exception ex)
                 {
-                    PackerContext.ReportError("Could not deserialize animation set: " + ex.InnerException.Message);
+                    PackerContext.ReportError("Could not deserialize animation set: " + (ex.InnerException ?? ex).Message);
                     return null;
                 }
                 animVariation = animSet.FindVariation(variationName);
