@@ -36,7 +36,7 @@ namespace RENNOTIX.Animation.Packers
                 }
                 catch (Exception ex)
                 {
-                    context.ReportError("Could not deserialize animation set: " + ex.InnerException.Message);
+                    context.ReportError("Could not deserialize animation set: " + (ex.InnerException ?? ex).Message);
                     return false;
                 }
             }
