@@ -531,11 +531,11 @@ namespace RENNOTIX.Apps.AnimationTool2.ViewModels
             pevt.ConsumerId = (evt.EventType.ConsumerId != null ? evt.EventType.ConsumerId : track.TrackType.Name);
 
             // Legacy events take their id from the m_nEventID property and fall back to 0 when it
-            // has no value.
+            // is missing or has no value.
             if (evt.EventType.Name.StartsWith("_Legacy"))
             {
                 var prop = evt.Properties.FirstOrDefault(p => p.Name == "m_nEventID");
-                if (prop.Value != null)
+                if (prop != null && prop.Value != null)
                     pevt.EventId = (int)prop.Value;
                 else
                     pevt.EventId = 0;
