@@ -140,6 +140,23 @@ namespace Tests.Animation
 		}
 
 		[Test]
+		public void TheBoneMaskPackerTakesRigJointsWithoutAVisibleAttribute()
+		{
+			using (var server = new ResourceServerStandIn())
+			{
+				server.Write("assembly/rigs/hero.rig", "<Rig><Joint index=\"0\" name=\"root\" parent=\"4294967295\"/><Joint index=\"1\" name=\"spine\" parent=\"0\"/><Joint index=\"2\" name=\"arm\" parent=\"1\"/></Rig>");
+				server.Write("assembly/anims/upper.bonemask", "{\"BoneWeights\":{\"spine\":1}}");
+				const string target = "[assembly:/anims/upper.bonemask](assembly:/rigs/hero.rig).pc_bonemask";
+				string output;
+				Assert.AreEqual(0, server.Pack("RENNOTIX.Animation.dll,RENNOTIX.Animation.Packers.BoneMaskPacker", target, "assembly:/anims/upper.bonemask", "-t:pc", out output), output);
+
+				var weights = new byte[12];
+				System.Buffer.BlockCopy(new[] { 0f, 1f, 1f }, 0, weights, 0, 12);
+				StringAssert.Contains(System.BitConverter.ToString(weights), System.BitConverter.ToString(server.PackedDerived(target)));
+			}
+		}
+
+		[Test]
 		public void TheMetadataPackerWritesTheTakesEventsSortedByStart()
 		{
 			using (var server = new ResourceServerStandIn())
