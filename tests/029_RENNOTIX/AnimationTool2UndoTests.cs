@@ -13,6 +13,7 @@ namespace Tests.AnimationTool2
         public class Target
         {
             public string Name { get; set; }
+            public int Count { get; set; }
         }
 
         private class Detachable : IDetachable
@@ -87,6 +88,16 @@ namespace Tests.AnimationTool2
             Assert.AreEqual("old", model.Name);
 
             Assert.Throws<InvalidOperationException>(() => { var x = wrapper.Missing; });
+        }
+
+        [Test]
+        public void ModelWrapperRecordsNoUndoForAValueSetToItsCurrentValue()
+        {
+            var owner = new BaseViewModel(null, new UndoContext());
+            dynamic wrapper = new ModelWrapperViewModel<Target>(owner, new Target { Count = 3 });
+
+            wrapper.Count = 3;
+            Assert.IsFalse(owner.UndoContext.CanUndo);
         }
     }
 }
