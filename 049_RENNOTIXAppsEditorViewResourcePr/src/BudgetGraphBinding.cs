@@ -137,7 +137,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
 		/// Recomputes every platform graph and tooltip from the current totals, budget and filters.
 		/// </summary>
 		private void UpdateGraphs() {
-			bool includeGlobals = this.service.LiveManager.Budget.IncludeGlobalResources;
+			bool includeGlobals = this.service.LiveManager.Budget == null || this.service.LiveManager.Budget.IncludeGlobalResources;
 			// False asks the totals for rows without global resources; null applies no
 			// restriction, which is used when globals are included.
 			Nullable<bool> includeGlobalResources = !includeGlobals ? (bool?)false : null;
@@ -152,7 +152,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler {
 				// Fetch budget sizes.
 				Dictionary<PoolID, StorageSize> budget = new Dictionary<PoolID, StorageSize>();
 				foreach (PoolID p in platform.Pools) {
-					budget[p] = this.service.LiveManager.Budget.GetAmount(platform.ID, p, ownerID);
+					budget[p] = this.service.LiveManager.Budget != null ? this.service.LiveManager.Budget.GetAmount(platform.ID, p, ownerID) : default(StorageSize);
 				}
 
 				// Add up aggregate pool sizes.
