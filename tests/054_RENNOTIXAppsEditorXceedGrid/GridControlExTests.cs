@@ -123,6 +123,23 @@ namespace Tests.XceedGridControls
         }
 
         [Test]
+        public void SelectingAHeaderRow_KeepsTheExpandCollapseState()
+        {
+            var a = new Node { Name = "a" };
+            a.children.Add(new Node { Name = "b" });
+            BindTree(new List<Node> { a });
+            var header = new GroupByRow();
+            grid.FixedHeaderRows.Add(header);
+            grid.CurrentRow = grid.DataRows.First();
+
+            grid.SelectedRows.Add(header);
+            grid.SelectedRows.Remove(header);
+
+            Assert.IsTrue(grid.CollapsedRowsSelected.Value);
+            Assert.IsFalse(grid.ExpandedRowsSelected.Value);
+        }
+
+        [Test]
         public void GridUserSettings_RestoreWidthsOrderAndFixedColumnsThroughXml()
         {
             BindTree(new List<Node> { new Node { Name = "a", Size = 3 } });
