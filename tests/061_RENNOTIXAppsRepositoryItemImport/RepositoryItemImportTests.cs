@@ -49,7 +49,7 @@ namespace Tests.RepositoryItemImport
 
 				string seed = Path.Combine(project, "seed.json");
 				string output = Path.Combine(project, "out.json");
-				File.WriteAllText(seed, "{ \"unlockables\": [ { \"Id\": \"HAT\", \"Extra\": 5, \"Properties\": { \"GameAssets\": [ \"COAT\", \"NONE\" ] } }, { \"Id\": \"NONE\", \"Properties\": {} } ] }");
+				File.WriteAllText(seed, "{ \"unlockables\": [ { \"Id\": \"HAT\", \"Extra\": 5, \"Properties\": { \"GameAssets\": [ \"COAT\", \"NONE\" ] } }, { \"Id\": \"NONE\", \"Properties\": {} }, { \"Properties\": { \"GameAssets\": [ \"HAT\" ] } } ] }");
 
 				string log;
 				string projectOption = "-ao ProjectPath \"" + project + "\" ";
@@ -62,6 +62,7 @@ namespace Tests.RepositoryItemImport
 				CollectionAssert.AreEqual(new[] { coat.ID_.ToString() }, ((JArray)first["Properties"]["RepositoryAssets"]).ToObject<string[]>());
 				Assert.AreEqual(5, (int)first["Extra"]);
 				Assert.IsNull(result["unlockables"][1]["Properties"]["RepositoryId"]);
+				Assert.IsNull(result["unlockables"][2]["Properties"]["RepositoryAssets"]);
 
 				File.Delete(Path.Combine(project, "assembly", "Repository", "Pro.repo"));
 				Assert.AreEqual(-1, ResourceProgramRunner.Run("RepositoryItemImport.exe", projectOption + "\"" + seed + "\"", out log), log);
