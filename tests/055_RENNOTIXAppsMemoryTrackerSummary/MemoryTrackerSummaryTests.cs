@@ -110,5 +110,45 @@ namespace Tests.MemoryTrackerSummary
 				}
 			}
 		}
+
+		[Test]
+		public void ImportsASnapshotWhoseScopeTableLacksTheAllocationsScope()
+		{
+			string root = Path.Combine(Path.GetTempPath(), "memorytrackerdumps-" + Guid.NewGuid().ToString("N"));
+			string dumps = Path.Combine(root, "Level1-1234");
+			Directory.CreateDirectory(dumps);
+			string dump = Path.Combine(dumps, "state-Loaded-PC.mtsnapshot.gz");
+			var server = new Server(new Context(), new DomainStatistics(), PORT,
+				new ProcessorStartupOptions { EnableDumpOnStreamingStateChange = true, AutoDumpPath = dumps });
+			try
+			{
+				server.Start();
+				Assert.AreEqual(0, Run("game.exe", "-port " + PORT + " -allocations 90 -state Loaded", null));
+				for (int i = 0; i < 300 && !File.Exists(dump); ++i)
+					Thread.Sleep(100);
+				Thread.Sleep(500);
+			}
+			finally
+			{
+				server.Stop();
+			}
+			ProcessState state = DiskStorage.LoadProcessStateFrom(dump);
+			state.ScopeIDs.Clear();
+			DiskStorage.SaveProcessStateTo(state, dump, true);
+
+			using (new StatisticsDatabase())
+			{
+				try
+				{
+					Assert.AreEqual(0, Run("MemoryTrackerSummary.exe", "-ao NonInteractiveMode true \"" + root + "\" \"*-*/state-*.mtsnapshot.gz\"", null));
+					Assert.AreEqual(1, Count("memtracker_data_set"));
+					Assert.AreEqual(2, Count("memtracker_callsites"));
+				}
+				finally
+				{
+					Directory.Delete(root, true);
+				}
+			}
+		}
 	}
 }
