@@ -338,7 +338,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
 
                     var oldText = subItem.Text;
                     subItem.Text = Utilities.Replace(subItem.Text, findValue, replaceValue,
-                        StringComparison.OrdinalIgnoreCase); //always case insensitive
+                        matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
                     var newText = subItem.Text;
 
                     //manually call into all the dialog item views to update the model
@@ -376,7 +376,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.ConversationListView {
                     if (Utilities.CompareString(subItem.Text, findValue, matchCase, matchWholeValue) &&
                         (index < listView.Columns.Count) && listView.IsColumnEditable(listView.Columns[index].Text)) {
                         subItem.Text = Utilities.Replace(subItem.Text, findValue, replaceValue,
-                            StringComparison.OrdinalIgnoreCase); //always case insensitive
+                            matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
                         // This counts cells, not lines, so two matches on one line add two.
                         ++affectedValues;
 
