@@ -86,6 +86,29 @@ namespace Tests.SweetP4Mgr
 		}
 
 		[Test]
+		public void ClientIsCreatedWithTheSuppliedView()
+		{
+			using (var mgr = new P4Mgr("127.0.0.1:1666", "tester", "ws"))
+			{
+				string root = Path.Combine(temp, "ws");
+				Assert.IsTrue(mgr.Clientspec.Create(mgr.Clientspec.FormatClientData("ws", "tester", "", root, "test", null, null, new List<string> { "//depot/game/... //ws/..." }), null, true));
+				Assert.IsTrue(mgr.Connect(false, true));
+				Assert.AreEqual("//depot/game/a.txt", mgr.Files.ConvertLocalToP4Path(Path.Combine(root, "a.txt")));
+			}
+		}
+
+		[Test]
+		public void ConnectAfterDisconnectConnectsAgain()
+		{
+			using (var mgr = new P4Mgr("127.0.0.1:1666", "tester", "ws"))
+			{
+				mgr.Disconnect();
+				Assert.IsTrue(mgr.Connect(false, true));
+				Assert.IsTrue(mgr.IsConnected);
+			}
+		}
+
+		[Test]
 		public void EditOfFileNotInDepotFailsAndRevertedChangeCanBeDeleted()
 		{
 			using (var mgr = new P4Mgr("127.0.0.1:1666", "tester", "ws"))
