@@ -132,6 +132,39 @@ namespace Tests.Sweet
 		}
 
 		[Test]
+		public void SpeechGenerationGoesOnPastACharacterWithoutVoiceSettings()
+		{
+			var script = new ScriptModel(ScriptPath, new ErrorList());
+			var conversation = script.AddNewConversation("Hello", "\\conversations\\Intro", ConversationModel.ConversationTypeEnum.Dialog);
+			foreach (var character in new[] { "EVE", "BOB" })
+			{
+				var line = conversation.AddNewDialogItem(true);
+				line.CharacterName = character;
+				line.AssignTranslation("en", "Hello there", DialogItemModel.TranslationEditMode.FullChange);
+			}
+			var voices = new Dictionary<string, Speech.VoiceSettings> { { "BOB", new Speech.VoiceSettings(Speech.GetVoices().First().Name) } };
+			var issues = new ErrorList();
+			Assert.IsFalse(Speech.GenerateSpeech(script, conversation, voices, root, issues));
+			Assert.IsTrue(File.Exists(Path.Combine(root, conversation[1].SoundFile)));
+		}
+
+		[Test]
+		public void ReplaceWithMatchCaseKeepsOtherCasings()
+		{
+			using (var form = new MainForm())
+			{
+				form.OpenProject(ScriptPath);
+				var conversation = form.LoadedScript.AddNewConversation("Hello", "\\conversations\\Intro", ConversationModel.ConversationTypeEnum.Conversation);
+				var item = conversation.AddNewDialogItem(true);
+				item.AssignTranslation("en", "There and there", DialogItemModel.TranslationEditMode.FullChange);
+				var searcher = new ConversationSearcher(form) { SearchString = "there", ReplaceString = "here", MatchCase = true, ConversationType = "All" };
+				searcher.ColumnsName.Add("English");
+				searcher.ReplaceOneItem(conversation.FullPath, 0);
+				Assert.AreEqual("There and here", item.ObtainTranslation("en"));
+			}
+		}
+
+		[Test]
 		public void FolderTreeAndTemplatesFollowTheDisk()
 		{
 			Directory.CreateDirectory(Path.Combine(root, "conversations", "Intro", "Town"));
