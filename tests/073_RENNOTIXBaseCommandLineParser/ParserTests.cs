@@ -36,6 +36,12 @@ namespace Tests.CommandLineParser
             public int Level { get; set; }
         }
 
+        public struct Size
+        {
+            [CommandLineSwitch("width")]
+            public int Width { get; set; }
+        }
+
         [SetUp]
         public void Application()
         {
@@ -56,6 +62,12 @@ namespace Tests.CommandLineParser
             Assert.AreEqual(new[] { "x", "y", "z" }, settings.Tags);
             Assert.AreEqual(3, settings.Level);
             Assert.AreEqual(new[] { "first", "last" }, items);
+        }
+
+        [Test]
+        public void Parse_FillsAStruct()
+        {
+            Assert.AreEqual(7, new Parser(new[] { "-width", "7" }).Parse<Size>().Width);
         }
 
         [TestCase(new[] { "-count", "1" }, "Error: Missing required switch 'out'")]
