@@ -48,6 +48,14 @@ namespace Tests.Budgets
 		}
 
 		[Test]
+		public void OverrideDoesNotApplyToASiblingWhoseNameItPrefixes()
+		{
+			var config = Load(CONFIG, new List<ErrorMessage>());
+			var sibling = new Budget(config, new ResourceID("assembly:/Scenes/Level10/level10.entity"));
+			Assert.AreEqual(12L << 20, sibling.GetAmount(TargetPlatformID.PC, PoolID.System, RuntimeResourceOwnerID.Core).Bytes);
+		}
+
+		[Test]
 		public void MissingOrBrokenBudgetGivesWarningAndEmptyConfiguration()
 		{
 			var errors = new List<ErrorMessage>();
@@ -76,6 +84,12 @@ namespace Tests.Budgets
 			StorageSize size;
 			Assert.IsFalse(StorageSize.TryParse("twelve", out size));
 			Assert.Throws<FormatException>(() => StorageSize.Parse("1.5"));
+		}
+
+		[Test]
+		public void StorageSizePrintsNegativeSizes()
+		{
+			Assert.AreEqual("-1.50 KB", new StorageSize(-1536).ToString());
 		}
 	}
 }
