@@ -59,5 +59,19 @@ namespace Tests.ResourceLoading.GlobalResources
 			Assert.AreEqual("modules:/gone.moduleinfo".AsResourceID(), modules[1].ID);
 			Assert.IsFalse(modules[1].Success);
 		}
+
+		[Test]
+		public void GetGameModules_MarksAModuleWithBrokenMarkupFailedAndListsTheNext()
+		{
+			LoopbackResourceServer.Add("modules:/moduleinfolist.ini".AsResourceID(), "[game]\nmodules = broken.moduleinfo, game.moduleinfo\n");
+			LoopbackResourceServer.Add("modules:/broken.moduleinfo".AsResourceID(), "<moduleinfo name=\"broken\"><runtimeresourcedeclarations>");
+			LoopbackResourceServer.Add("modules:/game.moduleinfo".AsResourceID(),
+				"<moduleinfo name=\"game\"><runtimeresourcedeclarations><resource name=\"hud\" id=\"[assembly:/ui/hud.swf].swfmovie\" /></runtimeresourcedeclarations></moduleinfo>");
+
+			var modules = ModulesUtil.GetGameModules("pc").ToList();
+
+			Assert.IsFalse(modules[0].Success);
+			Assert.IsTrue(modules[1].Success);
+		}
 	}
 }
