@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -55,6 +56,57 @@ namespace Tests.UpgradeSceneVersions
 			finally
 			{
 				Directory.Delete(project, true);
+			}
+		}
+
+		[Test]
+		public void CreateChangelistKeepsANewerDepotRevision()
+		{
+			Assume.That(File.Exists(ResourceProgramRunner.BinPath("resourceserver.exe")), "resourceserver.exe is not built");
+			string project = ResourceProgramRunner.CopyExampleProject();
+			Environment.SetEnvironmentVariable("P4ROOT", project + "-depot");
+			Environment.SetEnvironmentVariable("P4CLIENT", "upgrader");
+			try
+			{
+				// The local file stays at revision 1 while the depot holds a newer revision 2.
+				string scene = Path.Combine(project, "assembly", "scenes", "old.entity");
+				Directory.CreateDirectory(Path.GetDirectoryName(scene));
+				File.WriteAllText(scene, SceneUpgradeTests.Version99Scene);
+				var depot = new P4Depot.Session("127.0.0.1:1666", null, "upgrader");
+				depot.Run("add", scene);
+				depot.Run("submit", "-d", "first");
+				depot.Run("edit", scene);
+				File.WriteAllText(scene, SceneUpgradeTests.Version99Scene.Replace(">True<", ">False<"));
+				depot.Run("submit", "-d", "second");
+				depot.Run("sync", scene + "#1");
+
+				string config = Path.Combine(project, "resource-config.ini");
+				File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15193").Replace("15124", "15194"));
+				string projectOption = "-ao ProjectPath \"" + project + "\" ";
+				string output;
+				var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption) { UseShellExecute = false };
+				using (Process server = Process.Start(info))
+				{
+					try
+					{
+						for (int attempt = 0; attempt < 240 && !Listening(15193); attempt++)
+							Thread.Sleep(250);
+						Assert.AreEqual(0, ResourceProgramRunner.Run("UpgradeSceneVersions.exe", projectOption + "upgrade", out output), output);
+						Assert.AreEqual(0, ResourceProgramRunner.Run("UpgradeSceneVersions.exe", projectOption + "createChangelist", out output), output);
+					}
+					finally
+					{
+						ResourceProgramRunner.EndServer(server, project);
+					}
+				}
+				StringAssert.Contains(">False<", File.ReadAllText(scene), output);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("P4ROOT", null);
+				Environment.SetEnvironmentVariable("P4CLIENT", null);
+				Directory.Delete(project, true);
+				Directory.Delete(project + "-depot", true);
 			}
 		}
 
