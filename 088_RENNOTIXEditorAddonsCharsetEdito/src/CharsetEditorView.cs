@@ -390,7 +390,8 @@ namespace RENNOTIX.Editor.Addons.CharsetEditor
                    if (match != null)
                    {
                        var variation = domService.CurrentScene.FindEntity(variations[j].entityID);
-                       SetOutfitResourceFromLocalName(variation, name);
+                       if (variation != null)
+                           SetOutfitResourceFromLocalName(variation, name);
                    }
                 }
             }
