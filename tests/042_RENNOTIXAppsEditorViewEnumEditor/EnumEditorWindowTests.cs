@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using NUnit.Framework;
 using RENNOTIX.Apps.Editor.View.EnumEditor;
+using RENNOTIX.Tools.TypeSystem;
 
 namespace Tests.EnumEditor
 {
@@ -39,6 +40,9 @@ namespace Tests.EnumEditor
 				list.Items[1].Selected = true;
 				Find<Button>(window, "buttonUp").PerformClick();
 				CollectionAssert.AreEqual(new[] { "Run", "Walk" }, list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+				var enumType = (EnumType)typeof(EnumEditorWindow).GetField("currentInstance", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+				Assert.AreEqual(0u, enumType.ValueForName("Walk"));
+				Assert.AreEqual(1u, enumType.ValueForName("Run"));
 
 				var deprecate = Find<Button>(window, "buttonDeprecate");
 				deprecate.PerformClick();
