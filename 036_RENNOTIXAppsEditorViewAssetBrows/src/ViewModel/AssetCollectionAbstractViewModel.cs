@@ -227,6 +227,8 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel
 		public async Task<AssetAbstractViewModel> SelectAsync( ResourceID resourceID )
 		{
 			var asset = await collection.GetAssetAsync( resourceID );
+			if ( asset == null )
+				return null;
 			// Throws if the asset has no view model in the lookup.
 			var selectedItem = assetViewModels[asset.FullPath];
 			selectedItem.IsSelected = true;
