@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using NUnit.Framework;
+using RENNOTIX.Apps.Editor.View.AssetBrowser;
 using RENNOTIX.Apps.Editor.View.AssetBrowser.Business;
 using RENNOTIX.Tools.G2Utility;
 
@@ -52,6 +53,16 @@ namespace Tests.AssetBrowser
             Assert.AreEqual("Concat.entitytype", asset.Name);
             Assert.AreEqual("Foundations/String/Concat.entitytype", asset.FullPath);
             Assert.AreEqual("Foundations.String.Concat", asset.DetailString);
+        }
+
+        [Test]
+        public void GetAssetAsync_GivesNullForAnAssetThatCannotBeLoaded()
+        {
+            using (var scheduler = new AssetTaskScheduler(1))
+            {
+                var collection = new AssetCollection(new AssetFactory(), scheduler, 100, 10);
+                Assert.IsNull(collection.GetAssetAsync(new ResourceID("assembly:/a/b.png")).Result);
+            }
         }
     }
 }
