@@ -685,7 +685,7 @@ namespace RENNOTIX.Apps.AIDebugger
             {
                 double time = ConvertGameTimeToDouble(gameTime);
                 EventSequence.InstanceCharacters.EndActorItem(actor, track, time, true, ConvertGameTimeToString(gameTime));
-                EventSequence.InstanceCharacters.PlayLength = Math.Min(EventSequence.InstanceCharacters.PlayLength, time);
+                EventSequence.InstanceCharacters.PlayLength = Math.Max(EventSequence.InstanceCharacters.PlayLength, time);
             });
         }
 
