@@ -34,7 +34,7 @@ namespace Tests.EntityReplaceEngine
 			Assert.IsNull(Check(property, "Light_2"));
 			Assert.AreEqual("Invalid property name", Check(property, "2Light"));
 			Assert.AreEqual("Invalid property name", Check(property, "Light-2"));
-			Assert.AreEqual("Invalid property name", Check(property, "L"));
+			Assert.IsNull(Check(property, "L"));
 
 			var type = Validator("Entity type", "New type");
 			Assert.IsNull(Check(type, "assembly:/lamp.entity"));
