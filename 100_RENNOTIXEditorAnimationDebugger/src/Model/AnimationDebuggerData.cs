@@ -32,7 +32,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.Model
 
 		/// <summary>
 		/// Graphs are compared element by element and in order through AnimationGraphData.Equals.
-		/// Both lists and this instance's string table must be non-null.
+		/// Both lists must be non-null; a null string table equals only another null one.
 		/// </summary>
 		public bool Equals( AnimationDebuggerData other )
 		{
@@ -46,7 +46,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.Model
 				AnimationGraphs.SequenceEqual( other.AnimationGraphs ) &&
 				CaptureWindowStart == other.CaptureWindowStart &&
 				CaptureWindowEnd == other.CaptureWindowEnd &&
-				EventTrackStringTableBase64.Equals( other.EventTrackStringTableBase64 );
+				string.Equals( EventTrackStringTableBase64, other.EventTrackStringTableBase64 );
 		}
 
 		public override int GetHashCode()
