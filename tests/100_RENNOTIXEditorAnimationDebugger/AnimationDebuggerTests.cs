@@ -114,6 +114,14 @@ namespace Tests.AnimationDebugger
 		}
 
 		[Test]
+		public void Equals_ComparesSnapshotsWhoseOtherFieldsAreUnset()
+		{
+			var walking = new AnimationGraphData { ActiveNodesBase64 = ActiveNodes(State(3, 0.25f)) };
+			Assert.IsTrue(walking.Equals(new AnimationGraphData { ActiveNodesBase64 = ActiveNodes(State(3, 0.25f)) }));
+			Assert.IsFalse(walking.Equals(new AnimationGraphData { ActiveNodesBase64 = ActiveNodes(State(2, 0.5f)) }));
+		}
+
+		[Test]
 		public void Recorder_ReturnsTheLatestSnapshotAtOrBeforeTheTime()
 		{
 			var recorder = new Recorder();
