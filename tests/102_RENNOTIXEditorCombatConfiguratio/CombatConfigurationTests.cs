@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
 using RENNOTIX.Editor.CombatConfigurationEditorUI;
@@ -66,6 +68,23 @@ namespace Tests.CombatConfiguration
 			Assert.AreEqual("1 .. 9", data.BurstBulletCount);
 			Assert.AreSame(data.shootTime, data.GetParameterByIndex(2));
 			Assert.AreEqual(0f, data.GetParameterByIndex(7).max);
+		}
+
+		[Test]
+		public void WeaponData_DefaultsAreTheSameUnderACommaDecimalCulture()
+		{
+			var culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var data = new WeaponData();
+				Assert.AreEqual(3f, data.shootTime.min);
+				Assert.AreEqual(1f, data.shootCooldown.max);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 	}
 }
