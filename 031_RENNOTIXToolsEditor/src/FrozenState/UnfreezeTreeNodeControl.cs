@@ -42,7 +42,7 @@ namespace RENNOTIX.Tools.Editor.FrozenState
       else if (context.DrawSelection == Aga.Controls.Tree.DrawSelectionMode.Inactive)
       {
         context.Graphics.FillRectangle(SystemBrushes.InactiveBorder, r);
-        color = SystemColors.HighlightText;
+        color = SystemColors.ControlText;
       }
 
       if (context.DrawFocus)
