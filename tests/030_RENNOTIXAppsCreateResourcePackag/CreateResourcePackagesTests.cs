@@ -109,6 +109,27 @@ namespace Tests.CreateResourcePackages
 			Assert.That(patched[0], Does.StartWith(child));
 		}
 
+		/// <summary>
+		/// The resource can no longer be loaded when its package is written: the run ends with an
+		/// error instead of leaving the later disk writes waiting.
+		/// </summary>
+		[Test]
+		public void EndsWhenAPackageWriteFails()
+		{
+			string root = "[assembly:/lists/example.resourcelist].pc_resourcelist";
+			var files = new Dictionary<ResourceID, string>();
+			var md5s = new Dictionary<ResourceID, MD5>();
+			Pack(files, md5s, root, "RESL", new byte[] { 4, 5 }, null);
+			int loads = 0;
+			Singleton<RemoteCallManager>.Instance.RegisterFunction("LoadResource", new GenericDelegates.Func<LoadResourceResult, ResourceID, int, ResourceID>((id, priority, ancestor) =>
+				new LoadResourceResult { filePath = System.Threading.Interlocked.Increment(ref loads) == 1 ? files[id] : "[invalid-path]" }), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
+			Singleton<RemoteCallManager>.Instance.RegisterFunction("GetResourceMD5s", new GenericDelegates.Func<List<MD5>, List<ResourceID>>(ids =>
+				ids.Select(id => md5s[id]).ToList()), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
+
+			string log;
+			Assert.AreNotEqual(0, Run(project, "-ao ProjectPath \"" + project + "\" /destpath=\"" + Path.Combine(project, "full") + "\" /platform=pc ", "[patchlevel=-1]\n[chunk]\n" + root + "\n", out log), log);
+		}
+
 		private void Pack(Dictionary<ResourceID, string> files, Dictionary<ResourceID, MD5> md5s, string id, string type, byte[] data, string reference)
 		{
 			var header = new ResourceHeader(type, "pc") { DataSize = data.Length };
