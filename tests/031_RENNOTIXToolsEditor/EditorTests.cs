@@ -55,6 +55,26 @@ namespace Tests.Editor
 		}
 
 		/// <summary>
+		/// A saved startup layout that is not valid XML: the editor says it cannot load it and
+		/// goes back to the default layout, rather than crashing.
+		/// </summary>
+		[Test]
+		public void CorruptLayoutFileFallsBackToTheDefaultLayout()
+		{
+			string config = Path.Combine(Path.GetTempPath(), "editor-layout-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(config, "Editor"));
+			File.WriteAllText(Path.Combine(config, "Editor", "XceedDocking.dockconfig"), "<Layout>");
+			try
+			{
+				RunEditorUntil("", config, null, "Unable to load docking layout");
+			}
+			finally
+			{
+				Directory.Delete(config, true);
+			}
+		}
+
+		/// <summary>
 		/// Mono has no WPF, so the editor makes no WPF views; the View menu then has no entries for
 		/// them, which would end the editor when clicked. Runs in a domain of its own (the action
 		/// manager is per process).
