@@ -20,8 +20,15 @@ namespace Tests.Sweet
 			};
 			using (var process = Process.Start(info))
 			{
-				process.StandardInput.Write("x"); // the key it waits for at the end
-				process.StandardInput.Close();
+				try
+				{
+					process.StandardInput.Write("x"); // the key it waits for at the end
+					process.StandardInput.Close();
+				}
+				catch (IOException)
+				{
+					// the usage run ends without waiting for a key, and may be gone already
+				}
 				output = process.StandardOutput.ReadToEnd();
 				Assert.IsTrue(process.WaitForExit(60000), output);
 				return process.ExitCode;
