@@ -549,9 +549,21 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
       toolCameraList.Items.Clear();
       toolCameraList.Items.Add(new EntityInfo(EngineHelpers.DefaultCameraRef, "Default Camera"));
 
-      // Entities no longer found in the scene are left out. Exposed entities are shown as
-      // "Owner.Exposed".
-      foreach (var entityRef in cameraFilter.Entities)
+      AddSceneEntities(toolCameraList, cameraFilter);
+      
+      ResizeComboBox(toolCameraList);
+      
+      cameraListUpdater.Synchronize();
+    }
+
+
+    /// <summary>
+    /// Adds the filter's entities to the list. Entities no longer found in the scene are left out.
+    /// Exposed entities are shown as "Owner.Exposed".
+    /// </summary>
+    private void AddSceneEntities(ToolStripComboBox list, ContractEntityFilter filter)
+    {
+      foreach (var entityRef in filter.Entities)
       {
         var entity = scene.FindEntity(entityRef.entityID);
         if (entity != null)
@@ -561,13 +573,9 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
           {
             entityName = entityName + "." + entityRef.exposedEntity;
           }
-          toolCameraList.Items.Add(new EntityInfo(entityRef, entityName));
+          list.Items.Add(new EntityInfo(entityRef, entityName));
         }
       }
-      
-      ResizeComboBox(toolCameraList);
-      
-      cameraListUpdater.Synchronize();
     }
 
 
@@ -590,19 +598,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
       toolPostfilterList.Items.Add(new EntityInfo(new EntityModel.EntityReference(), "<none>"));
       indexOfUseCameraSetup = toolPostfilterList.Items.Add(new EntityInfo(new EntityModel.EntityReference(), "<use camera setup>"));
 
-      foreach (var entityRef in postfilterControllerFilter.Entities)
-      {
-        var entity = scene.FindEntity(entityRef.entityID);
-        if (entity != null)
-        {
-          var entityName = entity.Name;
-          if (!string.IsNullOrEmpty(entityRef.exposedEntity))
-          {
-            entityName = entityName + "." + entityRef.exposedEntity;
-          }
-          toolPostfilterList.Items.Add(new EntityInfo(entityRef, entityName));
-        }
-      }
+      AddSceneEntities(toolPostfilterList, postfilterControllerFilter);
 
       ResizeComboBox(toolPostfilterList);
 
@@ -629,19 +625,7 @@ namespace RENNOTIX.Tools.Editor.Views.Engine
       toolEditorFocusList.Items.Clear();
       toolEditorFocusList.Items.Add(new EntityInfo(new EntityModel.EntityReference(), "<none>"));
 
-      foreach (var entityRef in editorFocusFilter.Entities)
-      {
-        var entity = scene.FindEntity(entityRef.entityID);
-        if (entity != null)
-        {
-          var entityName = entity.Name;
-          if (!string.IsNullOrEmpty(entityRef.exposedEntity))
-          {
-            entityName = entityName + "." + entityRef.exposedEntity;
-          }
-          toolEditorFocusList.Items.Add(new EntityInfo(entityRef, entityName));
-        }
-      }
+      AddSceneEntities(toolEditorFocusList, editorFocusFilter);
 
       ResizeComboBox(toolEditorFocusList);
 
