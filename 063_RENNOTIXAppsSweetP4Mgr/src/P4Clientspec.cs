@@ -151,11 +151,7 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
 		{
 			// All clients are listed and compared by name, so the cost grows with the number of
 			// clients on the server.
-			P4RecordSet rs = m_p4Mgr.Run("clients", new string[] { });
-			foreach (P4Record record in rs.Records)
-				if( string.Compare(record[kP4FIELD_CLIENTNAME], clientName, ignoreCase) == 0 )
-					return (true);
-			return (false);
+			return FindClientName(clientName, ignoreCase) != null;
 		}
 
         /// <summary>
@@ -194,9 +190,10 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
 		{
 			// The existence check can ignore case; the form is then requested with the name
 			// stored on the server.
-			if (Exists(clientName, ignoreClientNameCase))
+			string storedName = FindClientName(clientName, ignoreClientNameCase);
+			if (storedName != null)
 			{
-				P4Form p4frm = m_p4Mgr.RunForm(kP4FIELD_CLIENTNAME, new[] { ignoreClientNameCase ? GetExactClientName(clientName) : clientName });
+				P4Form p4frm = m_p4Mgr.RunForm(kP4FIELD_CLIENTNAME, new[] { storedName });
 				if (p4frm[kP4FIELD_OWNER] != null && p4frm[kP4FIELD_OWNER] != "")
 					return (p4frm[kP4FIELD_OWNER]);
 			}
@@ -216,9 +213,10 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
         /// <returns>The root of the client, null if not found.</returns>
         public string GetRoot(string clientName, bool ignoreClientNameCase)
         {
-            if (Exists(clientName, ignoreClientNameCase))
+            string storedName = FindClientName(clientName, ignoreClientNameCase);
+            if (storedName != null)
             {
-                P4Form p4frm = m_p4Mgr.RunForm(kP4FIELD_CLIENTNAME, new[] { ignoreClientNameCase ? GetExactClientName(clientName) : clientName });
+                P4Form p4frm = m_p4Mgr.RunForm(kP4FIELD_CLIENTNAME, new[] { storedName });
                 if (p4frm[kP4FIELD_ROOT] != null && p4frm[kP4FIELD_ROOT] != "")
                     return (p4frm[kP4FIELD_ROOT]);
             }
@@ -230,16 +228,20 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
             return this.GetRoot(m_p4Mgr.P4ClientName, ignoreClientNameCase);
         }
 
-        private string GetExactClientName(string clientName)
+        /// <summary>
+        /// The client's name as stored on the server: the exact match, else with ignoreCase the
+        /// first match ignoring case; null if there is none.
+        /// </summary>
+        private string FindClientName(string clientName, bool ignoreCase)
         {
-            string match = clientName;
+            string match = null;
             P4RecordSet rs = m_p4Mgr.Run("clients", new string[] { });
             foreach (P4Record record in rs.Records)
             {
                 string name = record[kP4FIELD_CLIENTNAME];
                 if (string.Compare(name, clientName, false) == 0)
                     return name;
-                if (match == clientName && string.Compare(name, clientName, true) == 0)
+                if (ignoreCase && match == null && string.Compare(name, clientName, true) == 0)
                     match = name;
             }
             return match;
