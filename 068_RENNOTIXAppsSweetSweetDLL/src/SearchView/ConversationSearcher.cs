@@ -352,6 +352,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
         private bool ReplaceAllOnItem(DialogItemModel di)
         {
             bool result = false;
+            var comparison = this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
 
             foreach (string column in this.columnsName)
             {
@@ -360,7 +361,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                     if (di.Action != null &&
                         Utilities.CompareString(di.Action, this.searchString, this.matchCase, this.matchWholeValue))
                     {
-                        di.Action = Utilities.Replace(di.Action, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+                        di.Action = Utilities.Replace(di.Action, this.searchString, this.replaceString, comparison);
                         result = true;
                     }
                 }
@@ -369,7 +370,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                     if (di.CharacterName != null &&
                         Utilities.CompareString(di.CharacterName, this.searchString, this.matchCase, this.matchWholeValue))
                     {
-                        di.CharacterName = Utilities.Replace(di.CharacterName, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+                        di.CharacterName = Utilities.Replace(di.CharacterName, this.searchString, this.replaceString, comparison);
                         // Enforce character names uppercase
                         di.CharacterName = di.CharacterName.ToUpperInvariant();
 
@@ -381,7 +382,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                     if (di.Parenthetical != null &&
                         Utilities.CompareString(di.Parenthetical, this.searchString, this.matchCase, this.matchWholeValue))
                     {
-                        di.Parenthetical = Utilities.Replace(di.Parenthetical, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+                        di.Parenthetical = Utilities.Replace(di.Parenthetical, this.searchString, this.replaceString, comparison);
                         result = true;
                     }
                 }
@@ -393,7 +394,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                             Utilities.CompareString(di.ObtainTranslation(language.Key), this.searchString, this.matchCase, this.matchWholeValue))
                         {
                             string newTranslation = di.ObtainTranslation(language.Key);
-                            newTranslation = Utilities.Replace(newTranslation, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+                            newTranslation = Utilities.Replace(newTranslation, this.searchString, this.replaceString, comparison);
                             // FullChange is passed because the whole translation string is
                             // rewritten rather than edited in place.
                             di.AssignTranslation(language.Key, newTranslation, DialogItemModel.TranslationEditMode.FullChange);
@@ -410,7 +411,7 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.SearchView
                             Utilities.CompareString(di.ObtainCustomColumnValue(column_itor.Key), this.searchString, this.matchCase, this.matchWholeValue))
                         {
                             string newTranslation = di.ObtainCustomColumnValue(column_itor.Key);
-                            newTranslation = Utilities.Replace(newTranslation, this.searchString, this.replaceString, this.matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+                            newTranslation = Utilities.Replace(newTranslation, this.searchString, this.replaceString, comparison);
                             di.AssignCustomColumnValue(column_itor.Key, newTranslation);
                             result = true;
                         }
