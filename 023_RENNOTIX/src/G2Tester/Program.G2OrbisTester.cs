@@ -261,19 +261,7 @@ namespace G2Tester
             // TraceSink host and the ResourceServer host; if the route cannot be found, the first
             // IPv4 address of this host is used. Double backslashes in the path are collapsed to
             // single ones.
-            IPAddress hostIp = IPs.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)) ?? IPs.AddressList[0];
-            try
-            {
-                using (var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-                {
-                    // A UDP connect only selects the route; no packet is sent.
-                    probe.Connect(orbisIp, 1);
-                    hostIp = ((IPEndPoint)probe.LocalEndPoint).Address;
-                }
-            }
-            catch (SocketException)
-            {
-            }
+            IPAddress hostIp = NetworkUtil.FindHostAddressTowards(orbisIp) ?? IPs.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)) ?? IPs.AddressList[0];
             string runCmd = string.Format("/console:process /t:{0} /spawn /forceConnect /noDisconnect /elf {1}\\engine.elf -ao TRACE_SINK {2} -ao RESOURCE_SERVER {2} {3}", orbisIp, ApplicationPath.Replace("\\\\", "\\"), hostIp, CommandLineArguments ?? string.Empty);
             Printer.PrintLine(runCmd);
             kitRunner = new Runner(ORBIS_SDK_PATH + "orbis-run.exe", runCmd, "engine.elf:");

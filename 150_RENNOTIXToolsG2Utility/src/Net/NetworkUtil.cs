@@ -77,5 +77,25 @@ namespace RENNOTIX.Tools.G2Utility
 			}
 			return GetLocalHostIPv4Addresses().FirstOrDefault();
 		}
+
+		/// <summary>
+		/// This machine's address on the route to a host; null when no route is found. A UDP connect
+		/// only selects the route; no packet is sent.
+		/// </summary>
+		public static IPAddress FindHostAddressTowards(string remoteHost)
+		{
+			try
+			{
+				using (var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+				{
+					probe.Connect(remoteHost, 9);
+					return ((IPEndPoint)probe.LocalEndPoint).Address;
+				}
+			}
+			catch (SocketException)
+			{
+				return null;
+			}
+		}
 	}
 }

@@ -47,18 +47,7 @@ namespace RENNOTIX.G2.G2Tester
             IPAddress[] addresses = Dns.GetHostAddresses(Dns.GetHostName());
             // The TRACE_SINK target is the local IPv4 address the system routes through to reach
             // the kit; if the route cannot be found, the first IPv4 address of this host is used.
-            string localIP = (addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0]).ToString();
-            try
-            {
-                using (var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-                {
-                    probe.Connect(XBoneIP, 9);
-                    localIP = ((IPEndPoint)probe.LocalEndPoint).Address.ToString();
-                }
-            }
-            catch (SocketException)
-            {
-            }
+            string localIP = (NetworkUtil.FindHostAddressTowards(XBoneIP) ?? addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0]).ToString();
             // The commandLineArguments passed in are replaced entirely by this string, so they
             // have no effect in this test.
             CommandLineArguments = string.Format("-ao TRACE_SINK {1} -ao CapWorkerThreads 1 -ao SCENE_FILE \"{0}\" ConsoleCmd PerformanceProfile_Enabled 1 ConsoleCmd PerformanceProfile_AutoStart 1 ConsoleCmd debug_DisableTracePrint 0", SceneId, localIP);
