@@ -16,8 +16,6 @@ namespace Tests.UpgradeSceneVersions
 		[Test]
 		public void UpgradeWritesTheCurrentVersionBesideAnOldScene()
 		{
-			// The program talks to a resource server (part 221) of the project; one it spawned itself
-			// would keep the output pipe open, so the test starts it on a port of its own.
 			Assume.That(File.Exists(ResourceProgramRunner.BinPath("resourceserver.exe")), "resourceserver.exe is not built");
 			string project = ResourceProgramRunner.CopyExampleProject();
 			try
@@ -26,26 +24,7 @@ namespace Tests.UpgradeSceneVersions
 				Directory.CreateDirectory(Path.GetDirectoryName(scene));
 				File.WriteAllText(scene, SceneUpgradeTests.Version99Scene);
 
-				string config = Path.Combine(project, "resource-config.ini");
-				File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15195").Replace("15124", "15196"));
-				string projectOption = "-ao ProjectPath \"" + project + "\" ";
-				string output;
-				int exitCode;
-				var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption) { UseShellExecute = false };
-				using (Process server = Process.Start(info))
-				{
-					try
-					{
-						for (int attempt = 0; attempt < 240 && !Listening(15195); attempt++)
-							Thread.Sleep(250);
-						exitCode = ResourceProgramRunner.Run("UpgradeSceneVersions.exe", projectOption + "findlowestversion upgrade", out output);
-					}
-					finally
-					{
-						ResourceProgramRunner.EndServer(server, project);
-					}
-				}
-				Assert.AreEqual(0, exitCode, output);
+				string output = RunAgainstServer(project, 15195, "findlowestversion upgrade");
 				StringAssert.Contains("Lowest file version of entity files is 99", output);
 
 				var upgraded = new XmlDocument();
@@ -80,25 +59,7 @@ namespace Tests.UpgradeSceneVersions
 				depot.Run("submit", "-d", "second");
 				depot.Run("sync", scene + "#1");
 
-				string config = Path.Combine(project, "resource-config.ini");
-				File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15193").Replace("15124", "15194"));
-				string projectOption = "-ao ProjectPath \"" + project + "\" ";
-				string output;
-				var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption) { UseShellExecute = false };
-				using (Process server = Process.Start(info))
-				{
-					try
-					{
-						for (int attempt = 0; attempt < 240 && !Listening(15193); attempt++)
-							Thread.Sleep(250);
-						Assert.AreEqual(0, ResourceProgramRunner.Run("UpgradeSceneVersions.exe", projectOption + "upgrade", out output), output);
-						Assert.AreEqual(0, ResourceProgramRunner.Run("UpgradeSceneVersions.exe", projectOption + "createChangelist", out output), output);
-					}
-					finally
-					{
-						ResourceProgramRunner.EndServer(server, project);
-					}
-				}
+				string output = RunAgainstServer(project, 15193, "upgrade", "createChangelist");
 				StringAssert.Contains(">False<", File.ReadAllText(scene), output);
 			}
 			finally
@@ -108,6 +69,36 @@ namespace Tests.UpgradeSceneVersions
 				Directory.Delete(project, true);
 				Directory.Delete(project + "-depot", true);
 			}
+		}
+
+		/// <summary>
+		/// Runs UpgradeSceneVersions with each command, each expected to exit with 0, and gives the
+		/// last output. The program talks to a resource server (part 221) of the project; one it
+		/// spawned itself would keep the output pipe open, so the server is started here on a port of
+		/// its own.
+		/// </summary>
+		static string RunAgainstServer(string project, int port, params string[] commands)
+		{
+			string config = Path.Combine(project, "resource-config.ini");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", port.ToString()).Replace("15124", (port + 1).ToString()));
+			string projectOption = "-ao ProjectPath \"" + project + "\" ";
+			string output = null;
+			var info = new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao NonInteractiveMode 1 " + projectOption) { UseShellExecute = false };
+			using (Process server = Process.Start(info))
+			{
+				try
+				{
+					for (int attempt = 0; attempt < 240 && !Listening(port); attempt++)
+						Thread.Sleep(250);
+					foreach (string command in commands)
+						Assert.AreEqual(0, ResourceProgramRunner.Run("UpgradeSceneVersions.exe", projectOption + command, out output), output);
+				}
+				finally
+				{
+					ResourceProgramRunner.EndServer(server, project);
+				}
+			}
+			return output;
 		}
 
 		static bool Listening(int port)
