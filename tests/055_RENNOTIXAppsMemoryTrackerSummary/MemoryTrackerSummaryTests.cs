@@ -63,19 +63,20 @@ namespace Tests.MemoryTrackerSummary
 			}
 		}
 
-		[Test]
-		public void ImportsDumpedSnapshotsAndPurgesOnlyAfterTypedConfirmation()
+		/// <summary>
+		/// A game of 90 allocations against a tracker that dumps on the Loaded state into the
+		/// folder; gives the snapshot's path.
+		/// </summary>
+		private static string DumpSnapshot(string dumps)
 		{
-			string root = Path.Combine(Path.GetTempPath(), "memorytrackerdumps-" + Guid.NewGuid().ToString("N"));
-			string dumps = Path.Combine(root, "Level1-1234");
 			Directory.CreateDirectory(dumps);
+			string dump = Path.Combine(dumps, "state-Loaded-PC.mtsnapshot.gz");
 			var server = new Server(new Context(), new DomainStatistics(), PORT,
 				new ProcessorStartupOptions { EnableDumpOnStreamingStateChange = true, AutoDumpPath = dumps });
 			try
 			{
 				server.Start();
 				Assert.AreEqual(0, Run("game.exe", "-port " + PORT + " -allocations 90 -state Loaded", null));
-				string dump = Path.Combine(dumps, "state-Loaded-PC.mtsnapshot.gz");
 				for (int i = 0; i < 300 && !File.Exists(dump); ++i)
 					Thread.Sleep(100);
 				Thread.Sleep(500);
@@ -84,6 +85,15 @@ namespace Tests.MemoryTrackerSummary
 			{
 				server.Stop();
 			}
+			return dump;
+		}
+
+		[Test]
+		public void ImportsDumpedSnapshotsAndPurgesOnlyAfterTypedConfirmation()
+		{
+			string root = Path.Combine(Path.GetTempPath(), "memorytrackerdumps-" + Guid.NewGuid().ToString("N"));
+			string dumps = Path.Combine(root, "Level1-1234");
+			DumpSnapshot(dumps);
 
 			using (new StatisticsDatabase())
 			{
@@ -116,22 +126,7 @@ namespace Tests.MemoryTrackerSummary
 		{
 			string root = Path.Combine(Path.GetTempPath(), "memorytrackerdumps-" + Guid.NewGuid().ToString("N"));
 			string dumps = Path.Combine(root, "Level1-1234");
-			Directory.CreateDirectory(dumps);
-			string dump = Path.Combine(dumps, "state-Loaded-PC.mtsnapshot.gz");
-			var server = new Server(new Context(), new DomainStatistics(), PORT,
-				new ProcessorStartupOptions { EnableDumpOnStreamingStateChange = true, AutoDumpPath = dumps });
-			try
-			{
-				server.Start();
-				Assert.AreEqual(0, Run("game.exe", "-port " + PORT + " -allocations 90 -state Loaded", null));
-				for (int i = 0; i < 300 && !File.Exists(dump); ++i)
-					Thread.Sleep(100);
-				Thread.Sleep(500);
-			}
-			finally
-			{
-				server.Stop();
-			}
+			string dump = DumpSnapshot(dumps);
 			ProcessState state = DiskStorage.LoadProcessStateFrom(dump);
 			state.ScopeIDs.Clear();
 			DiskStorage.SaveProcessStateTo(state, dump, true);
