@@ -47,6 +47,8 @@ namespace RENNOTIX.Editor.MetricsViewerServices
             {
                 return new List<Cluster>();
             }
+            clusters = new List<Cluster>();
+            hasConverged = false;
             Random r = new Random();
             for (int i = 0; i < NrOfClusters; i++)
             {
