@@ -143,6 +143,12 @@ namespace RENNOTIX.Editor.MetricsViewerServices
             if (metric.GroupSpatial)
             {
                 List<string> groupedSpatialData = GroupSpatialData(metric);
+                if (groupedSpatialData == null)
+                {
+                    metric.GroupSpatial = false;
+                    UpdateMetricsList();
+                    return;
+                }
 
                 // The grouped view swaps the metric's columns for four fixed ones: group number,
                 // room, record count and positions. Later code reads the count at Values[2] and
@@ -391,6 +397,10 @@ namespace RENNOTIX.Editor.MetricsViewerServices
         {
             Metric metric;
             metric = GetSelectedMetric();
+            if (e.ColumnIndex >= StatList.Columns.Count - 1)
+            {
+                return;
+            }
             if (sortAscending)
             {
                 // Values are compared as strings, so numbers sort as text: "10" comes before "9".
@@ -742,7 +752,7 @@ namespace RENNOTIX.Editor.MetricsViewerServices
             if (metricSpatialDataIndex == -1)
             {
                 MessageBox.Show("You haven't selected what part of the metric contains the spatial data!\n\nAborting spatial grouping", "Metric Viewer Warning");
-                return new List<string>();
+                return null;
             }
 
             // group by roomID
@@ -754,7 +764,7 @@ namespace RENNOTIX.Editor.MetricsViewerServices
                 if (vectorSplit.Length != 3) // check for invalid data
                 {
                     MessageBox.Show("You have selected invalid spatial data!\n\nAborting spatial grouping", "Metrics Viewer Warning");
-                    return new List<string>();
+                    return null;
                 }
 
                 // set data
@@ -825,16 +835,16 @@ namespace RENNOTIX.Editor.MetricsViewerServices
                 if (metricSpatialDataIndex == -1)
                 {
                     MessageBox.Show("You haven't selected what part of the metric contains the spatial data!\n\nAborting draw", "Metric Viewer Warning");
-                    // Draw is set to true even though nothing was drawn, so the record counts as
-                    // drawn and DrawID keeps its earlier value.
-                    data.Draw = true;
+                    // Draw is set to false because nothing was drawn, so the record does not count
+                    // as drawn and DrawID keeps its earlier value.
+                    data.Draw = false;
                     return;
                 }
                 string[] vector = data.Values[metricSpatialDataIndex].Split(',');
                 if (vector.Length != 3)
                 {
                     MessageBox.Show("You have selected data which isn't a vector. Please select something different\n\nAborting draw", "Metric Viewer Warning");
-                    data.Draw = true;
+                    data.Draw = false;
                     return;
                 }
                 Vector3 pos = new Vector3((float)Convert.ToDouble(vector[0]), (float)Convert.ToDouble(vector[1]), (float)Convert.ToDouble(vector[2]));
