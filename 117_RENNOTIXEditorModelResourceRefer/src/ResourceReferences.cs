@@ -57,8 +57,8 @@ namespace RENNOTIX.Editor.Model.ResourceReferences {
 
         public ResourceReferenceTree(ResourceID id, ReferenceDirection direction) {
             root = new ReferenceNode(id, direction);
-            // Only the root is loaded here; deeper nodes report themselves as leaves until
-            // something calls FetchChildren on them.
+            // Only the root is loaded here; deeper nodes load their children when the tree first
+            // asks for them or whether they are leaves.
             root.FetchChildren();
         }
 
@@ -72,6 +72,7 @@ namespace RENNOTIX.Editor.Model.ResourceReferences {
             } else {
                 var resourceNodeParent = treePath.LastNode as ReferenceNode;
                 G2Debug.Assert(resourceNodeParent != null);
+                resourceNodeParent.FetchChildren();
                 return resourceNodeParent.Children;
             }
         }
@@ -81,6 +82,7 @@ namespace RENNOTIX.Editor.Model.ResourceReferences {
             if (treePath.IsEmpty()) { return false; }
             var node = treePath.LastNode as ReferenceNode;
             G2Debug.Assert(node != null);
+            node.FetchChildren();
             return node.Children.Count == 0;
         }
 
