@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Editor.Model.RuntimeParameters
@@ -121,10 +122,10 @@ namespace RENNOTIX.Editor.Model.RuntimeParameters
             // Assign default value to subtype
             switch (type)
             {
-                // float.Parse and int.Parse use the current culture, so the decimal separator the
-                // engine sends must match it or parsing throws.
+                // float.Parse uses the invariant culture to match the period decimals the engine
+                // sends; int.Parse uses the current culture.
                 case RuntimeParameterType.ECLASS_FLOAT:
-                    value = float.Parse(tokens[2]);
+                    value = float.Parse(tokens[2], CultureInfo.InvariantCulture);
                     break;
 
                 case RuntimeParameterType.ECLASS_INT:
