@@ -32,12 +32,11 @@ namespace RENNOTIX.Editor.RepositoryMigration
                     // When we change the template id, we force the outfit-repositoryId property to
                     // be reevaluated against the new template entity schema.
                     entity.TryGetPropertyValue(OUTFIT_PROPERTY, out var outfitRepoId);
-                    // Casts the read value to Guid, so the property must be present and hold a
-                    // Guid, or the fix throws.
-                    var outfitRepoIdGuid = (Guid)outfitRepoId;
                     // Writing the same value back is done before the type replacement so the
-                    // command sequence carries the outfit ID into the new schema.
-                    CoreEntityCommands.SetProperty(entity, OUTFIT_PROPERTY, outfitRepoIdGuid);
+                    // command sequence carries the outfit ID into the new schema. When the property
+                    // is absent or holds no Guid, no outfit ID is carried over.
+                    if (outfitRepoId is Guid outfitRepoIdGuid)
+                        CoreEntityCommands.SetProperty(entity, OUTFIT_PROPERTY, outfitRepoIdGuid);
 
                     // Perform the template change
                     CoreEntityCommands.ReplaceEntityType(entity, NPC_ACTOR_RESOURCE);
