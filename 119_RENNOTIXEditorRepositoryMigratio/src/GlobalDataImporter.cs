@@ -46,7 +46,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                            new ValueSyncer<Guid>("m_SupportItemID", "SupportItem", "m_rConfig"),
                            new ValueSyncer<float>("m_fUnconsciousTimeOnThrow", "UnconsciousTimeOnThrow", "m_rConfig"),
                            new ValueSyncer<float>("m_fRagdollImpactForce", "RagdollImpactForce", "m_rConfig"),
-                           new ValueSyncer<float>("m_fRagdollImpactForce", "RagdollImpactUpkick", "m_rConfig"),
+                           new ValueSyncer<float>("m_fRagdollImpactUpKick", "RagdollImpactUpkick", "m_rConfig"),
                            new ValueSyncer<float>("m_fItemImpactForce", "ItemImpactForce", "m_rConfig"),
                            new ValueSyncer<float>("m_fItemImpactUpKick", "ItemImpactUpkick", "m_rConfig"),
                            new EnumSyncer("m_ePlaceable", "PlaceableType", "m_rConfig"),
