@@ -51,6 +51,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                 issueFactory.Create(IssueType.TokenForEntityNeverSpawned, IssueSeverity.INFO, 
                     entity, null, entity.ContainingBrickFile, null, NoFix.Instance, TOKEN_PROPERTY, ITEM_DISPLAY_NAME,
                     $"{ITEMGRABBER_TYPE} exposes token but not repository ID ");
+                return;
             }
             
             // Each step of the chain below bails out silently, so a grabber with a broken or
