@@ -234,7 +234,13 @@ namespace RENNOTIX.Editor.RepositoryMigration
 		private void OnImportGlobalDataButtonClick(object sender, RoutedEventArgs e)
 		{
 			// Re-evaluates right after the import so the task count and grids show what is left.
-			GlobalDataImporter.SynchRepositoryWithGlobalDataBrick(domService.CurrentDocument as EntityDocument, repository);
+			var document = domService.CurrentDocument as EntityDocument;
+			if (null == document)
+			{
+				return;
+			}
+
+			GlobalDataImporter.SynchRepositoryWithGlobalDataBrick(document, repository);
 			EvaluateMigrationTasks();
 		}
 
