@@ -241,7 +241,8 @@ namespace RENNOTIX.Editor.SceneSearchService
                 DialogQuestion.Yes);
             if (dialog.Buttons[Dialog.Ask(dialog)] != DialogQuestion.Yes) return;
 
-            searchSetups.Remove(setupName);
+            string storedName = searchSetups.Keys.FirstOrDefault(key => key.Equals(setupName, StringComparison.InvariantCultureIgnoreCase)) ?? setupName;
+            searchSetups.Remove(storedName);
 
             // Found without regard to case, because the typed name may differ in case from the
             // stored item.
@@ -646,6 +647,7 @@ namespace RENNOTIX.Editor.SceneSearchService
                 }
                 reader.ReadEndElement();
                 locationsListView.EndUpdate();
+                UpdateLocationListViewItems();
 
                 // SelectPane goes through SetActivePane, which may first copy the previous pane's
                 // expression across. The saved logic read below then replaces it.
