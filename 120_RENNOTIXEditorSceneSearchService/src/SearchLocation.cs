@@ -94,9 +94,10 @@ namespace RENNOTIX.Editor.SceneSearchService
         {
             List<string> refs = new List<string>();
             // Breadth-first walk: each include found is queued and read in turn, so references of
-            // references are also collected. Nothing tracks visited paths, so two includes that
-            // reference each other would keep the loop running.
+            // references are also collected. Each path is read only once, so includes that
+            // reference each other are not read again.
             List<string> pathsToProcess = new List<string>() { FilePath };
+            HashSet<string> visitedPaths = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
             bool isFirstDoc = true;
             bool firstStickyIsSticky = false;
             string firstStickyInsertedInto = "";
@@ -105,6 +106,8 @@ namespace RENNOTIX.Editor.SceneSearchService
             {
                 string path = pathsToProcess[0];
                 pathsToProcess.RemoveAt(0);
+                if (!visitedPaths.Add(path))
+                    continue;
 
                 string insertedInto;
                 bool isSticky;
@@ -128,7 +131,7 @@ namespace RENNOTIX.Editor.SceneSearchService
 
             // If we're indexing a sticky include, find all included files in the chain too.
             // Remember that they'll already be referenced through the includes of the files the stickies are referenced by.
-            if (!firstStickyIsSticky && IsInclude)
+            if (firstStickyIsSticky && IsInclude)
                 FindStickyIncludes(firstStickyInsertedInto, refs);
 
             // Paths are lowercased as they are found, so callers must compare against lowercased
