@@ -93,8 +93,18 @@ namespace RENNOTIX.Editor.SceneSearchService
             return Items.Any
             ( 
                 item => item != location && item.IsFolder && 
-                location.FilePath.StartsWith(item.FilePath, System.StringComparison.InvariantCultureIgnoreCase)
+                location.FilePath.StartsWith(item.FilePath, System.StringComparison.InvariantCultureIgnoreCase) &&
+                (location.FilePath.Length == item.FilePath.Length
+                    ? Items.IndexOf(item) < Items.IndexOf(location)
+                    : IsSeparatorAt(item.FilePath, item.FilePath.Length - 1) || IsSeparatorAt(location.FilePath, item.FilePath.Length))
             );
+        }
+
+
+        private static bool IsSeparatorAt(string path, int index)
+        {
+            return index >= 0 && index < path.Length &&
+                (path[index] == System.IO.Path.DirectorySeparatorChar || path[index] == System.IO.Path.AltDirectorySeparatorChar);
         }
 
 
