@@ -91,7 +91,8 @@ namespace RENNOTIX.Editor.SelectionSetServices
 
         public override bool OnEntitiesAddedToScene(IEnumerable<Entity> entities)
         {
-            IEnumerable<Entity> matchingEntities = entities.Where(entity => ShouldBeInSet(entity));
+            IEnumerable<Entity> sceneEntities = selectionSetManager.Scene != null ? selectionSetManager.Scene.AllEntitiesRecursive : Enumerable.Empty<Entity>();
+            IEnumerable<Entity> matchingEntities = entities.Concat(sceneEntities).Where(entity => ShouldBeInSet(entity) && !setDictionary.ContainsKey(entity.ID)).ToList();
             // The false return tells the caller nothing in this set changed.
             if (matchingEntities.IsEmpty())
             {
@@ -100,7 +101,10 @@ namespace RENNOTIX.Editor.SelectionSetServices
 
             foreach (Entity entity in matchingEntities)
             {
-                setDictionary.Add(entity.ID, entity);
+                if (!setDictionary.ContainsKey(entity.ID))
+                {
+                    setDictionary.Add(entity.ID, entity);
+                }
             }
 
             return true;
@@ -110,7 +114,10 @@ namespace RENNOTIX.Editor.SelectionSetServices
         public override bool OnEntitiesRemovedFromScene(IEnumerable<Entity> entities)
         {
             IEnumerable<Entity> matchingEntities = entities.Where(entity => ShouldBeInSet(entity));
-            if (matchingEntities.IsEmpty())
+            IEnumerable<Entity> sceneEntities = selectionSetManager.Scene != null ? selectionSetManager.Scene.AllEntitiesRecursive : Enumerable.Empty<Entity>();
+            HashSet<EntityID> sceneIDs = new HashSet<EntityID>(sceneEntities.Select(entity => entity.ID));
+            List<EntityID> staleIDs = setDictionary.Keys.Where(id => !sceneIDs.Contains(id)).ToList();
+            if (matchingEntities.IsEmpty() && staleIDs.Count == 0)
             {
                 return false;
             }
@@ -120,6 +127,11 @@ namespace RENNOTIX.Editor.SelectionSetServices
             foreach (Entity e in entities)
             {
                 setDictionary.Remove(e.ID);
+            }
+
+            foreach (EntityID staleID in staleIDs)
+            {
+                setDictionary.Remove(staleID);
             }
 
             return true;
