@@ -35,11 +35,12 @@ namespace RENNOTIX.Editor.SelectionSetServices
 			XmlDeserializationHelper reader_helper = new XmlDeserializationHelper( reader );
 			
 			// Consumes the wrapper element; an empty one (<X/>) has no children or end tag, so the
-			// method returns before reading further.
+			// method steps past it and returns.
 			reader_helper.ReadStartElement();
 			
 			if( reader.IsEmptyElement )
 			{
+				reader_helper.Read();
 				return;
 			}
 			
@@ -92,6 +93,7 @@ namespace RENNOTIX.Editor.SelectionSetServices
 			}
 			
 			reader_helper.ReadEndElement();
+			reader_helper.Read();
 		}
 		
 		public void WriteXml( XmlWriter writer )
