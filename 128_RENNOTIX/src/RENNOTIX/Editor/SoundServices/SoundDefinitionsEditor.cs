@@ -114,14 +114,17 @@ namespace RENNOTIX.Editor.SoundServices
 									this.pleaseWaitLabel.Visible = false;
 									this.wwisebankList.Visible = true;
 
-									if (this.masterList.Items.Count > 0)
+									if ((this.masterList.Items.Count > 0) && (this.masterList.SelectedIndex < 0))
 									{
 										this.masterList.SelectedIndex = 0;
 									}
 
 									RebindParentList();
 
-									this.changeMonitorID = RENNOTIX.Tools.G2Utility.Singleton<RENNOTIX.Tools.Resource.ResourceDatabase>.Instance.AddChangeMonitor(new RENNOTIX.Tools.Resource.ResourceChangedHandler(this.OnResourcesChanged));
+									if (this.changeMonitorID == -1)
+									{
+										this.changeMonitorID = RENNOTIX.Tools.G2Utility.Singleton<RENNOTIX.Tools.Resource.ResourceDatabase>.Instance.AddChangeMonitor(new RENNOTIX.Tools.Resource.ResourceChangedHandler(this.OnResourcesChanged));
+									}
 
 									// Selection changes above can set isChanged, so it is reset
 									// after the rebinding.
@@ -413,7 +416,7 @@ namespace RENNOTIX.Editor.SoundServices
 
 			if (masterList.Items.Count > 0)
 			{
-				var currentMaster = masters.Find((m) => m.Name == currentDefs.MasterName);
+				currentMaster = masters.Find((m) => m.Name == currentDefs.MasterName);
 				masterList.SelectedItem = currentMaster;
 			}
 
@@ -678,6 +681,11 @@ namespace RENNOTIX.Editor.SoundServices
 			{
 				UpdateMasterList(newMaster);
 				currentMaster = newMaster;
+				if (newMaster != null)
+				{
+					currentDefs.MasterName = newMaster.Name;
+					SoundDefinitions.ReconcileEntriesWithMasterKeys(currentDefs, masters);
+				}
 
 				RebindParentList();
 
