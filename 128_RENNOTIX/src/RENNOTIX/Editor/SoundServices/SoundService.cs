@@ -341,6 +341,7 @@ namespace RENNOTIX.Editor.SoundServices
         {
             // While the window is hidden, only bOpenNewWindow makes it visible. Otherwise the
             // entity is not applied.
+            EnsureSoundPhysicsImpactMatrixWindowIsCreated();
             if (!soundPhysicsImpactMatrixWindow.Visible)
             {
                 if (bOpenNewWindow)
