@@ -532,7 +532,7 @@ namespace RENNOTIX.Editor.SoundServices.Speakers
                 // preset's levels while propagation is on.
                 if (this.isCompletelyNew)
                 {
-                    this.comboBoxPresets.SelectedItem = this.sourceType == SoundSourceType.Mono ? SurroundOutputPreset.ToneTest : SurroundOutputPreset.Mono_C25;
+                    this.comboBoxPresets.SelectedItem = this.sourceType == SoundSourceType.Mono ? SurroundOutputPreset.ToneTest : SurroundOutputPreset.Stereo_C25;
                 }
                 else
                 {
