@@ -96,6 +96,7 @@ namespace RENNOTIX.Editor.SoundServices
                 base.ForeColor = m_foreColor;
                 base.Text = string.Empty;
             }
+            base.OnEnter(e);
         }
 
         protected override void OnLeave(EventArgs e)
@@ -110,6 +111,7 @@ namespace RENNOTIX.Editor.SoundServices
             {
                 m_empty = false;
             }
+            base.OnLeave(e);
         }
 
         private string m_watermarkText;
