@@ -357,6 +357,20 @@ namespace SoundMatrixEditor
       }
       return;
     }
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing)
+      {
+        if (dom != null)
+          dom.CurrentDocumentChanged -= OnCurrentDocumentChanged;
+        if (currentScene != null)
+        {
+          currentScene.HierarchyChanged -= OnHierarchyChanged;
+          currentScene = null;
+        }
+      }
+      base.Dispose(disposing);
+    }
     #region ***** Event Handling *****
     /// <summary>
     /// The old scene's handler is removed before the new one is added, so events never arrive
