@@ -911,7 +911,7 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 			// is synchronised.
 			m_bEditingEnabled = newValue;
 
-			// This is the only sender in the panel that checks for a missing engine.
+			// Sends only when an engine is connected.
 			if (service.ActiveEngine != null) {
 				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_EnableEditing", m_bEditingEnabled);
 				}
@@ -1003,6 +1003,9 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 		void commandButton_Click(object sender, EventArgs e)
 			{
 			var service = ServiceManager.Instance.GetServiceInstance<IEngineService>();
+			if (service.ActiveEngine == null) {
+				return;
+				}
 
 			// All five command buttons share this handler and are told apart by reference.
 			if (sender.Equals(colorPickerButton)) {
@@ -1034,7 +1037,9 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 			m_nPaintMode = (uint)blendModeComboBox.SelectedIndex;
 
 			var service = ServiceManager.Instance.GetServiceInstance<IEngineService>();
-			service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_PaintMode", m_nPaintMode);
+			if (service.ActiveEngine != null) {
+				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_PaintMode", m_nPaintMode);
+				}
 			}
 
 		private void paintColorPicker_Click(object sender, System.EventArgs e)
@@ -1137,7 +1142,9 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 				);
 
 			var service = ServiceManager.Instance.GetServiceInstance<IEngineService>();
-			service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_PaintFilter", filter);
+			if (service.ActiveEngine != null) {
+				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_PaintFilter", filter);
+				}
 			}
 
 		private void numericUpDown_MouseUp(object sender, MouseEventArgs e)
@@ -1221,12 +1228,14 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 		private void UpdatePaintColor()
 			{
 			var service = ServiceManager.Instance.GetServiceInstance<IEngineService>();
+			if (service.ActiveEngine != null) {
 						service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_PaintColor",
 							m_nPaintRed,
 							m_nPaintGreen,
 							m_nPaintBlue,
 							m_nPaintAlpha
 							);
+				}
 
 			// The three-argument FromArgb gives an opaque swatch, and alpha is shown separately as
 			// a grey level (alpha 128 gives mid-grey). A component above 255 makes FromArgb throw
@@ -1238,12 +1247,14 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 		private void UpdateEraseColor()
 			{
 			var service = ServiceManager.Instance.GetServiceInstance<IEngineService>();
-			service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_EraseColor",
-				m_nEraseRed,
-				m_nEraseGreen,
-				m_nEraseBlue,
-				m_nEraseAlpha
-				);
+			if (service.ActiveEngine != null) {
+				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_EraseColor",
+					m_nEraseRed,
+					m_nEraseGreen,
+					m_nEraseBlue,
+					m_nEraseAlpha
+					);
+				}
 
 			EraseRGBColorPicture.BackColor = System.Drawing.Color.FromArgb((int)m_nEraseRed, (int)m_nEraseGreen, (int)m_nEraseBlue);
 			EraseAlphaColorPicture.BackColor = System.Drawing.Color.FromArgb((int)m_nEraseAlpha, (int)m_nEraseAlpha, (int)m_nEraseAlpha);
@@ -1353,24 +1364,32 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 				// rounded.
 				radiusText.Text = m_nRadius.ClampedValue.ToString("0.00");
 				UpdateSlider(radiusButton);
-				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_Radius", (float)m_nRadius.ClampedValue);
+				if (service.ActiveEngine != null) {
+					service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_Radius", (float)m_nRadius.ClampedValue);
+					}
 				}
 
 			else if (sender.Equals(strengthBox)) {
 				strengthBox.Text = m_nStrength.ClampedValue.ToString("0.00");
 				UpdateSlider(strengthButton);
-				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_Strength", (float)m_nStrength.ClampedValue);
+				if (service.ActiveEngine != null) {
+					service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_Strength", (float)m_nStrength.ClampedValue);
+					}
 				}
 
 			else if (sender.Equals(falloffBox)) {
 				falloffBox.Text = m_nFalloff.ClampedValue.ToString("0.00");
 				UpdateSlider(falloffButton);
-				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_Falloff", (float)m_nFalloff.ClampedValue);
+				if (service.ActiveEngine != null) {
+					service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_Falloff", (float)m_nFalloff.ClampedValue);
+					}
 				}
 			else if (sender.Equals(flowBox)) {
 				flowBox.Text = m_nFlowStrength.ClampedValue.ToString("0.00");
 				UpdateSlider(flowButton);
-				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_FlowStrength", (float)m_nFlowStrength.ClampedValue);
+				if (service.ActiveEngine != null) {
+					service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_FlowStrength", (float)m_nFlowStrength.ClampedValue);
+					}
 				}
 			}
 
@@ -1404,7 +1423,9 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 			m_bFlowEnabled = flowCheckbox.Checked;
 
 			var service = ServiceManager.Instance.GetServiceInstance<IEngineService>();
-			service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_FlowEnabled", m_bFlowEnabled);
+			if (service.ActiveEngine != null) {
+				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_FlowEnabled", m_bFlowEnabled);
+				}
 			}
 
 		private void backfaceCulling_CheckedChanged(object sender, EventArgs e)
@@ -1412,7 +1433,9 @@ namespace RENNOTIX.Editor.VertexPaintingServices
 			m_bBackfaceCullingEnabled = backfaceCullingCheckbox.Checked;
 
 			var service = ServiceManager.Instance.GetServiceInstance<IEngineService>();
-			service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_BackfaceCullingEnabled", m_bBackfaceCullingEnabled);
+			if (service.ActiveEngine != null) {
+				service.ActiveEngine.Connection.CallNoReturn("VertexPainting_Update_BackfaceCullingEnabled", m_bBackfaceCullingEnabled);
+				}
 			}
 
 		private Bitmap DrawSliderBitmap(Size bitmapSize, decimal fraction)
