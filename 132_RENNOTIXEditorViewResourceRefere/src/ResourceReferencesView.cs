@@ -100,7 +100,7 @@ namespace RENNOTIX.Editor.View.ResourceReferences
 			// backButton
 			// 
 			this.backButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
-			this.backButton.Image = global::RENNOTIX.Editor.View.ResourceReferences.Properties.Resources.bullet_go;
+			this.backButton.Image = global::RENNOTIX.Editor.View.ResourceReferences.Properties.Resources.bullet_go_back;
 			this.backButton.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.backButton.Name = "backButton";
 			this.backButton.Size = new System.Drawing.Size(23, 22);
@@ -110,7 +110,7 @@ namespace RENNOTIX.Editor.View.ResourceReferences
 			// forwardButton
 			// 
 			this.forwardButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
-			this.forwardButton.Image = global::RENNOTIX.Editor.View.ResourceReferences.Properties.Resources.bullet_go_back;
+			this.forwardButton.Image = global::RENNOTIX.Editor.View.ResourceReferences.Properties.Resources.bullet_go;
 			this.forwardButton.ImageTransparentColor = System.Drawing.Color.Magenta;
 			this.forwardButton.Name = "forwardButton";
 			this.forwardButton.Size = new System.Drawing.Size(23, 22);
