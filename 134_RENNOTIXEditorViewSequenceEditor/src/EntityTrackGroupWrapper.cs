@@ -174,7 +174,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
                 IEnumerator<PropertyInfo> targetPropertyInfos = GetTargetPropertyInfoEnumerator();
                 List<string> supportedPropertyTypes = SequenceEditorService.Instance.Bindings.GetSupportedPropertyTypes();
-                while (targetPropertyInfos.MoveNext())
+                while (targetPropertyInfos != null && targetPropertyInfos.MoveNext())
 				{
 					PropertyInfo candidateInfo = targetPropertyInfos.Current;
 
@@ -369,7 +369,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 		private bool TargetEntitySupports(string contractName)
 		{
 			IDOMService domService = ServiceManager.Instance.GetServiceInstance<IDOMService>();
-			Entity targetEntity = domService.CurrentScene.FindEntity(TargetEntityRef.entityID);
+			Entity targetEntity = TargetEntityRef != null ? domService.CurrentScene.FindEntity(TargetEntityRef.entityID) : null;
 
 			if (targetEntity == null)
 			{
