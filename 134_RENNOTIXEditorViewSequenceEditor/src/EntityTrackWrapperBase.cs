@@ -359,6 +359,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 								this.AddItem( newItem );
 								this.UpdateEntityItemsProperty();
 								CommandManager.EndCommand();
+								return newItem;
 							}
 							else
 							{
