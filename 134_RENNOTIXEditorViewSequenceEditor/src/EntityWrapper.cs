@@ -417,12 +417,12 @@ namespace RENNOTIX.Editor.View.SequenceEditor
                 return new ISequenceNode[0];
 
             // EntityRef to Entity.
-            var entityDict = entityList.ToDictionary(scene.FindEntity);
+            var entityDict = entityList.Select(r => new { Entity = scene.FindEntity(r), Ref = r }).Where(p => p.Entity != null).GroupBy(p => p.Entity).ToDictionary(g => g.Key, g => g.First().Ref);
 
             var ctx = SequenceEntityWrapper.EntityInstance;
             // Checked against the root sequence entity, while the drag test checks this node's own
-            // entity.
-            var constraintResult = SequenceEditorConstraints.CheckCreateEntityTracksConstraint(ctx, entityDict.Keys);
+            // entity. An unresolved reference is passed on as null, which refuses the whole drop.
+            var constraintResult = SequenceEditorConstraints.CheckCreateEntityTracksConstraint(ctx, entityList.Select(scene.FindEntity));
 
             // May show a dialog and can turn the result into a refusal.
             constraintResult = Workspace.Instance.CurrentDocument.TryEnsureModifiableWithDialogOnError(constraintResult);
@@ -539,7 +539,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
                     for (var j = 0; j < children.Count; ++j)
                     {
-                        if (sequenceBindings.GetEntityFromNode(children[j]).Ref == tracks[i])
+                        var childEntity = sequenceBindings.GetEntityFromNode(children[j]);
+                        if (childEntity != null && childEntity.Ref == tracks[i])
                         {
                             node = children[j];
                             children.RemoveAt(j);
