@@ -181,7 +181,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
             // suggested, requests above the resource length are clamped to it.
             if (wantedSize > 0 && wantedSize <= ResourceLength)
                 return true;
-            if (!suggestSize)
+            if (!suggestSize || wantedSize <= 0)
                 return false;
             wantedSize = wantedSize > ResourceLength ? ResourceLength : wantedSize;
             return true;
