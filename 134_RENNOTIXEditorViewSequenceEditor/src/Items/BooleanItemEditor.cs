@@ -316,8 +316,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
                 }
             }
 
-            // The sequence always ends with a null entry, so consumers must tolerate null handles.
-            yield return null;
+            // The sequence holds only the handles that were hit.
+            yield break;
         }
 
         /// <summary>
@@ -426,10 +426,10 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
                 {
                     int index = splitterHandles.IndexOf( splitter );
 
-                    if( index != -1 )
+                    if( index > 0 )
                     {
-                        // The handle index equals the keyframe index; the splitter at index 0 can
-                        // remove the first key.
+                        // The handle index equals the keyframe index; the splitter at index 0 never
+                        // removes the first key.
                         frameList.Add( keyFrameData[index] );
                     }
                 }
