@@ -259,7 +259,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
                           DisplayName = "Select color"
                       };
             
-            Color result = startvalue;
+            // Cancel gives an empty colour.
+            Color result = Color.Empty;
             if (dlg.ShowDialog(SequenceEditorService.Instance.MainForm) == DialogResult.OK)
             {
                 result = dlg.Color;

@@ -151,9 +151,9 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         {
             ColorKey key = this.mCurve[this.controlPointIndex];
             var picked = this.Editor.PopupColorDialog(key.Color);
-            // A cancelled dialog returns the same colour, so it ends here without creating an undo
-            // step.
-            if (picked == key.Color)
+            // A cancelled dialog returns an empty colour, and an unchanged one the same colour, so
+            // either ends here without creating an undo step.
+            if (picked.IsEmpty || picked == key.Color)
             {
                 return;
             }
