@@ -543,6 +543,10 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items
         {
             // Determine level of detail
 
+            // An empty display range has no values to label.
+            if ( maxDisplayValue <= minDisplayValue )
+                return;
+
             double stepSize = 1;
             // Chooses a power of two between 20 and 50 pixels per step for the value grid.
             while ( stepSize < this.ValuePerPixel * 20 )
