@@ -30,7 +30,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
         public CurveTrajectoryItem(ITrack track, Entity entity)
             : base(track, entity) {
             // The curves must be loaded before missing keys are filled in.
-            // CreatingMissingControlPoints walks all six curves and would fail on a null.
+            // CreatingMissingControlPoints walks all six curves and skips the pass while any is null.
             UpdateCurvesFromProperty();
             CreatingMissingControlPoints();
 
@@ -419,6 +419,10 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Items {
             for (int i = 0; i < NUM_AXES; ++i) {
                 curves[i] = positionCurves[i];
                 curves[i + NUM_AXES] = rotationCurves[i];
+            }
+
+            if (curves.Any(c => c == null)) {
+                return;
             }
 
             for (int curvenum = 0; curvenum < curves.Length; ++curvenum) {
