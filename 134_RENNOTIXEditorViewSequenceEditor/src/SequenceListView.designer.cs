@@ -372,6 +372,10 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
 				errorString = "Error in Sequence Wrapper: " + sequenceWrapper.Name;
 				this.AddEntityErrorMessage(entity, errorString, new StringOrigin(entity.Path), Severity.Error);
+				if (sequenceWrapper != currentSequenceEntityWrapper)
+				{
+					sequenceWrapper.Dispose();
+				}
 				return ErrorType.Error;
 			}
 
