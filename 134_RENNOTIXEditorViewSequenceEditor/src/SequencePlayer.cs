@@ -441,6 +441,10 @@ namespace RENNOTIX.Editor.View.SequenceEditor
                     previewTimer.Dispose();
                     previewTimer = null;
                 }
+
+                IEngineService engineService = ServiceManager.Instance.GetServiceInstance<IEngineService>();
+                engineService.SceneResetComplete -= OnSceneResetComplete;
+                engineService.SceneSynchronizedComplete -= OnSceneSynchronizedCompleted;
             }
         }
 
