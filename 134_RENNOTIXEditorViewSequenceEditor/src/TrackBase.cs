@@ -527,9 +527,12 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             try
             {
                 newItem = (ItemBase)SequenceEditorService.Instance.Bindings.CreateItemFromEntity(e, this);
-                mItems.Add(newItem);
-                mItems.Sort(CompareTrackItems);
-                UpdateEntityItemsProperty();
+                if (newItem != null)
+                {
+                    mItems.Add(newItem);
+                    mItems.Sort(CompareTrackItems);
+                    UpdateEntityItemsProperty();
+                }
             }
             finally
             {
@@ -791,9 +794,10 @@ namespace RENNOTIX.Editor.View.SequenceEditor
                     ITrackItem existingItem = null;
                     foreach (ITrackItem item in mItems)
                     {
-                        // GetEntityFromItem is dereferenced here without a null test, unlike the
-                        // check in step 2 below.
-                        if (bindings.GetEntityFromItem(item).Ref == entityRef)
+                        // GetEntityFromItem can return null for an item without a backing entity,
+                        // as in the check in step 2 below.
+                        Entity itemEntity = bindings.GetEntityFromItem(item);
+                        if (itemEntity != null && itemEntity.Ref == entityRef)
                         {
                             existingItem = item;
                             break;
