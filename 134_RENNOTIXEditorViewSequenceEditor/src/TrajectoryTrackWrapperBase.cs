@@ -205,6 +205,13 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 
         private void OnGetFirstTransformOfTrajectoryItemCompletedMainThread(object returnValue)
         {
+            if (!(returnValue is Matrix43))
+            {
+                busyDialog.Hide();
+                busyDialog.Dispose();
+                busyDialog = null;
+                return;
+            }
             var matrix = (Matrix43)returnValue;
             string transformText = matrix.ToEulerFormat(true);
 
