@@ -201,8 +201,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor
 						}
 
 						// A type outside the supported list stays enabled when it resolves to
-						// EntityReference.
-						if (!supportedPropertyTypes.Contains(candidateInfo.DataTypeID.ToString()))
+						// EntityReference. The list holds lower-cased types.
+						if (!supportedPropertyTypes.Contains(candidateInfo.DataTypeID.ToString().ToLowerInvariant()))
 						{
 							// Check if the type is an entity reference.
 							bool isEntityReference = TypeInfoManager.GetType(candidateInfo.DataTypeID) == typeof(EntityReference);

@@ -119,8 +119,8 @@ namespace RENNOTIX.Editor.View.SequenceEditor
         ///
         public bool IsPropertyTypeSupported( ResourceID typeID )
         {
-            // Stored types are never lower-cased here, so a type only matches if it was added in
-            // lower case; a mixed-case entry is never found.
+            // Create lower-cases the stored types, so entries added through it match regardless
+            // of their original case.
             string typeIDString = typeID.ToString().ToLowerInvariant();
             return supportedPropertyTypes.Contains( typeIDString );
         }
@@ -260,7 +260,10 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             {
                 // Items are copied into the binding's own list, so later changes to the caller's
                 // collection have no effect here.
-                vsw.supportedPropertyTypes.AddRange( supportedPropertyTypes );
+                foreach( string propertyType in supportedPropertyTypes )
+                {
+                    vsw.supportedPropertyTypes.Add( propertyType == null ? null : propertyType.ToLowerInvariant() );
+                }
             }
 
             if( supportedTrackTypes != null )
