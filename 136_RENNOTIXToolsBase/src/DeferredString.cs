@@ -17,7 +17,7 @@ namespace RENNOTIX.Tools.Base
 
         public static implicit operator DeferredString( string content )
         {
-            return Format( content );
+            return Format( content?.Replace( "{", "{{" ).Replace( "}", "}}" ) );
         }
 
         public override string ToString()
