@@ -142,10 +142,10 @@ namespace RENNOTIX.Tools.Base
             // Then search all the assemblies loaded in the current domain
             if (type == null)
             {
-                // GetTypes throws when an assembly cannot load all of its types, and that stops
-                // the whole search.
+                // Types that an assembly cannot load are skipped, and the search goes on with
+                // the rest.
                 type = AppDomain.CurrentDomain.GetAssemblies()
-                    .SelectMany(x => x.GetTypes())
+                    .SelectMany(x => GetLoadableTypes(x))
                     .FirstOrDefault(x => x.FullName == typeName);
             }
 
@@ -156,7 +156,7 @@ namespace RENNOTIX.Tools.Base
                 // reference is missing.
                 type = Assembly.GetExecutingAssembly().GetReferencedAssemblies()
                     .Select(x => Assembly.Load(x))
-                    .SelectMany(x => x.GetTypes())
+                    .SelectMany(x => GetLoadableTypes(x))
                     .FirstOrDefault(x => x.FullName == typeName);
             }
 
@@ -167,13 +167,25 @@ namespace RENNOTIX.Tools.Base
                 // backtick that follows it.
                 type = Assembly.GetExecutingAssembly().GetReferencedAssemblies()
                     .Select(x => Assembly.Load(x))
-                    .SelectMany(x => x.GetTypes())
+                    .SelectMany(x => GetLoadableTypes(x))
                     .FirstOrDefault(x => x.FullName.StartsWith(typeName)
                                          && x.FullName.Length > typeName.Length + 1
                                          && x.FullName[typeName.Length] == '`');
             }
 
             return type;
+        }
+
+        private static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
         }
 
         public static object GetDefaultValue(Type type)
