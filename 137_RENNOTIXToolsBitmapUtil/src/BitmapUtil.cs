@@ -74,9 +74,8 @@ namespace RENNOTIX.Tools.BitmapUtil
 
             if (exportType == TYPE_RGBA16)
             {
-                // 0.0077819824 is close to 255/32767 rather than 255/65535. A full-scale 65535
-                // therefore gives about 510, and the byte cast keeps only its low bits instead of
-                // clamping to 255.
+                // 0.0077819824 is close to 255/32767 rather than 255/65535, so values from about
+                // half of full scale up are clamped to 255.
                 float convert_to_uint8 = 0.0077819824f;
                 for (uint row = 0; row < height; row++)
                 {
@@ -93,22 +92,21 @@ namespace RENNOTIX.Tools.BitmapUtil
                         // BitConverter follows the machine's endianness, which is little-endian on
                         // the usual .NET Framework targets.
                         ushort val16 = BitConverter.ToUInt16(new[] { rawData[cur_blue], rawData[cur_blue + 1] }, 0);
-                        byte val8 = (byte)(val16 * convert_to_uint8);
+                        byte val8 = (byte)Math.Min(val16 * convert_to_uint8, 255f);
                         rgbData[cur * 4 + 0] = val8;
 
                         val16 = BitConverter.ToUInt16(new[] { rawData[cur_green], rawData[cur_green + 1] }, 0);
-                        val8 = (byte)(val16 * convert_to_uint8);
+                        val8 = (byte)Math.Min(val16 * convert_to_uint8, 255f);
                         rgbData[cur * 4 + 1] = val8;
 
                         val16 = BitConverter.ToUInt16(new[] { rawData[cur_red], rawData[cur_red + 1] }, 0);
-                        val8 = (byte)(val16 * convert_to_uint8);
+                        val8 = (byte)Math.Min(val16 * convert_to_uint8, 255f);
                         rgbData[cur * 4 + 2] = val8;
 
                         val16 = BitConverter.ToUInt16(new[] { rawData[cur_alpha], rawData[cur_alpha + 1] }, 0);
-                        val8 = (byte)(val16 * convert_to_uint8);
-                        // In this branch hasAlpha is set by any non-zero alpha, which is the
-                        // opposite test from the 8-bit branch.
-                        if (!hasAlpha && val8 > 0)
+                        val8 = (byte)Math.Min(val16 * convert_to_uint8, 255f);
+                        // As in the 8-bit branch, a pixel counts as transparent once alpha drops below 255.
+                        if (!hasAlpha && val8 < 255)
                         {
                             hasAlpha = true;
                         }
