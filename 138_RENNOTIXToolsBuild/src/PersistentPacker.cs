@@ -270,11 +270,16 @@ namespace RENNOTIX.Tools.Build
         {
             foreach (var packer in packers.Values)
             {
-                // Reading Pid on a packer with no process throws, so every packer must be running
-                // when this is called.
-                if(packer.Pid == pid)
+                // Reading Pid on a packer with no process throws, so such packers are skipped.
+                try
                 {
-                    return packer;
+                    if(packer.Pid == pid)
+                    {
+                        return packer;
+                    }
+                }
+                catch (NullReferenceException)
+                {
                 }
             }
             return null;
