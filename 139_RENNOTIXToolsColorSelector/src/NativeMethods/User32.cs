@@ -12,7 +12,7 @@ namespace RENNOTIX.Tools.ColorSelector.NativeMethods
    {
       SW_HIDE = 0,
       SW_SHOWNORMAL = 1,
-      SW_NORMAL = 2,
+      SW_NORMAL = 1,
       SW_SHOWMINIMIZED = 2,
       SW_SHOWMAXIMIZED = 3,
       SW_MAXIMIZE = 3,
