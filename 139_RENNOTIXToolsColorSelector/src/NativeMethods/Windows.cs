@@ -10,8 +10,8 @@ namespace RENNOTIX.Tools.ColorSelector.NativeMethods
    internal enum WindowsMessages
    {
       WM_NCHITTEST = 0x0084,
-      WM_KEYDOWN = 0x01FF,
-      WM_KEYUP = 0x02FF,
+      WM_KEYDOWN = 0x0100,
+      WM_KEYUP = 0x0101,
    } ;
 
    [SuppressMessage("Microsoft.Interoperability", "CA1401:PInvokesShouldNotBeVisible")]
