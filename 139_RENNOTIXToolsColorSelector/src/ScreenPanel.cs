@@ -61,8 +61,8 @@ namespace RENNOTIX.Tools.ColorSelector
          base.OnPaint(e);
 
          using (Brush screenImageBrush = new SolidBrush(Color.FromArgb(100, 255, 0, 0)))
-         using (Graphics g = e.Graphics)
          {
+            Graphics g = e.Graphics;
             ControlPaint.DrawBorder3D(g, this.m_screenImageOuterRegion);
             ControlPaint.DrawBorder3D(g, this.m_zoomedImageOuterRegion);
          }
