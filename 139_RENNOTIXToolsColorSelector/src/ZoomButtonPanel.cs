@@ -83,7 +83,8 @@ namespace MagnifierControl
          this.m_zoomPowerImage = (Bitmap)Image.FromStream(zoomPowerStream);
 
          System.IO.Stream zoomerStream = controlAssembly.GetManifestResourceStream("RENNOTIX.Tools.ColorSelector.Images.magnifier.png");
-         this.m_magnifierImage = (Bitmap)Image.FromStream(zoomerStream);
+         using (Image zoomerImage = Image.FromStream(zoomerStream))
+            this.m_magnifierImage = new Bitmap(zoomerImage);
 
          this.m_zoomPowerImageRect = new Rectangle(new Point(0, 0), new Size(this.m_zoomPowerImage.Width, this.m_zoomPowerImage.Height));
          // The zoom-power image is drawn at the origin and the magnifier image from x = 31.
@@ -107,7 +108,7 @@ namespace MagnifierControl
       {
          base.OnPaint(e);
 
-         using (Graphics g = e.Graphics)
+         Graphics g = e.Graphics;
          {
             g.DrawImage(this.m_zoomPowerImage, this.m_zoomPowerImageRect);
             g.DrawImage(this.m_magnifierImage, this.m_magnifierImageRect);
