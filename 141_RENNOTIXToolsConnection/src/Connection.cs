@@ -329,7 +329,8 @@ namespace RENNOTIX.Tools.Connection
 
                 try
                 {
-                    socket.Shutdown(SocketShutdown.Both);
+                    if (socket != null)
+                        socket.Shutdown(SocketShutdown.Both);
                 }
                 catch (SocketException e)
                 {
@@ -348,7 +349,8 @@ namespace RENNOTIX.Tools.Connection
 
                 try
                 {
-                    socket.Close();
+                    if (socket != null)
+                        socket.Close();
                 }
                 catch (SocketException e)
                 {
