@@ -42,6 +42,7 @@ namespace RENNOTIX.Tools.Connection
 
             updateThread = new Thread(Update) { Name = "ConnectionListener", CurrentCulture = System.Globalization.CultureInfo.InvariantCulture, CurrentUICulture = System.Globalization.CultureInfo.InvariantCulture, IsBackground = true };
 
+            hasPendingStop = false;
             isRunning = true;
             updateThread.Start();
 
@@ -87,9 +88,10 @@ namespace RENNOTIX.Tools.Connection
                 }
             }
 
-            if(serverConnection != null)
+            var server = serverConnection;
+            if(server != null)
             {
-                var isRunning = serverConnection.AcceptAsync(OnIncomingConnection);
+                var isRunning = server.AcceptAsync(OnIncomingConnection);
                 G2Debug.Assert(isRunning || hasPendingStop, "Unexpected network error");
             }
         }
