@@ -522,6 +522,8 @@ namespace RENNOTIX.Tools.Connection
 			// Connected tells the two apart.
 			if (!site.registeredEvent.WaitOne(timeOut))
 			{
+				connection.Disconnect();
+				DeleteSite(site);
 				throw new RemoteCallException("Registration timeout");
 			}
 
@@ -547,6 +549,8 @@ namespace RENNOTIX.Tools.Connection
 
 			if (!site.registeredEvent.WaitOne(timeOut))
 			{
+				connection.Disconnect();
+				DeleteSite(site);
 				throw new RemoteCallException("Registration timeout");
 			}
 
@@ -1497,7 +1501,7 @@ namespace RENNOTIX.Tools.Connection
 			{
 				string serializedData = G2XmlSerializer.DefaultInstance.SerializeToString<T>(data);
 
-				byte[] bytes = Encoding.ASCII.GetBytes(serializedData);
+				byte[] bytes = Encoding.UTF8.GetBytes(serializedData);
 				return bytes;
 			}
 
@@ -1508,7 +1512,7 @@ namespace RENNOTIX.Tools.Connection
 					// The length passed in is the end position in the buffer, not a byte count, so
 					// offset is taken off it. For example, offset 1 and length 40 decode the 39
 					// bytes after the message type byte.
-					return (T)G2XmlSerializer.DefaultInstance.DeserializeFromString<T>(Encoding.ASCII.GetString(bytes, offset, length - offset));
+					return (T)G2XmlSerializer.DefaultInstance.DeserializeFromString<T>(Encoding.UTF8.GetString(bytes, offset, length - offset));
 				}
 				catch (XmlException ex)
 				{
