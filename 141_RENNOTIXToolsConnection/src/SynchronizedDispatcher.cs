@@ -97,12 +97,15 @@ namespace RENNOTIX.Tools.Connection
             }
             finally
             {
-                invokeInProgress = false;
-
-                if (stalledInvoke)
+                lock (lockObj)
                 {
-                    stalledInvoke = false;
-                    Dispatch();
+                    invokeInProgress = false;
+
+                    if (stalledInvoke)
+                    {
+                        stalledInvoke = false;
+                        Dispatch();
+                    }
                 }
             }
         }
