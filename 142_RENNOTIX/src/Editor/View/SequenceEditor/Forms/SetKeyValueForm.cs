@@ -159,7 +159,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Forms
                 if (keys.Length == 1)
                 {
                     double value;
-                    if (double.TryParse(timeBox.Text, out time) && double.TryParse(valueBox.Text, out value))
+                    if (double.TryParse(timeBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out time) && double.TryParse(valueBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     {
                         keys[0].Value = Clamp(value, curve.MinValue, curve.MaxValue);
                         // Time is limited to the curve's StartTime..EndTime.
@@ -203,7 +203,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor.Forms
         {
             double temp;
             if (keys.Length == 1)
-                OK_button.Enabled = double.TryParse(timeBox.Text, out temp) && double.TryParse(valueBox.Text, out temp);
+                OK_button.Enabled = double.TryParse(timeBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out temp) && double.TryParse(valueBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out temp);
             else if (keys.Length > 1)
                 OK_button.Enabled = double.TryParse(valueBox.Text, out temp);
         }
