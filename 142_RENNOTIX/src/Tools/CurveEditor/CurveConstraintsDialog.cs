@@ -100,7 +100,7 @@ namespace RENNOTIX.Tools.CurveEditor
 			decimal upperRange;
 			bool upperRangeOk;
 			var upperRangeInRange = ParseNumericText(edUpperRange, out upperRangeOk, out upperRange);
-			if (!upperRangeInRange)
+			if (!upperRangeInRange || !upperRangeOk)
 			{				
 				edUpperRange.ForeColor = Color.Red;
 				return false;
