@@ -31,9 +31,9 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 		}
 		public NodeCopyPasteData(string s) {
 			try {
-				// Text is read as ASCII, so any non-ASCII characters in the pasted text are
-				// replaced before parsing.
-				var stringStream = new MemoryStream(Encoding.ASCII.GetBytes(s));
+				// Text is read directly as characters, so non-ASCII characters in the pasted
+				// text are kept when parsing.
+				var stringStream = new StringReader(s);
 				var reader = XmlReader.Create(stringStream);
 				reader.ReadStartElement("CopyData");
 				var remapping = new Dictionary<Guid, Guid>();
