@@ -465,11 +465,11 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
             if (isOutputNode)
             {
                 string strSelectedNodeCategory = "Node";
-                AppendSubCategory(exposedCategory, 1, strSelectedNodeCategory);
+                PropertyEnumerator nodeCategory = AppendSubCategory(exposedCategory, 1, strSelectedNodeCategory);
                 {
                     // Priority is a float; the grid value is cast back to float when the edit is
                     // applied.
-                    PropertyEnumerator propEnumPriority = AppendManagedProperty(exposedCategory, 1, "Priority", typeof(float), entity.UserInterfacePriority, "");
+                    PropertyEnumerator propEnumPriority = AppendManagedProperty(nodeCategory, 1, "Priority", typeof(float), entity.UserInterfacePriority, "");
 
                     IPropertyWrapper wrapper = new GeneralPropertyWrapper(propEnumPriority,
                         delegate()
@@ -487,9 +487,9 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
             foreach (MaterialEditorModel.InputConnector inputConnector in exposed)
             {
                 string strSelectedNodeCategory = ((MaterialEditorModel.IConnector)inputConnector).Name;
-                AppendSubCategory(exposedCategory, 1, strSelectedNodeCategory);
+                PropertyEnumerator connectorCategory = AppendSubCategory(exposedCategory, 1, strSelectedNodeCategory);
                 {
-                    PropertyEnumerator propEnumName = AppendManagedProperty(exposedCategory, 1, "Name", typeof(string), inputConnector.UserInterfaceName, "");
+                    PropertyEnumerator propEnumName = AppendManagedProperty(connectorCategory, 1, "Name", typeof(string), inputConnector.UserInterfaceName, "");
 
                     IPropertyWrapper wrapper = new GeneralPropertyWrapper(propEnumName,
                         delegate()
@@ -504,7 +504,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
                 }
 
                 {
-                    PropertyEnumerator propEnumPriority = AppendManagedProperty(exposedCategory, 1, "Priority", typeof(float), inputConnector.UserInterfacePriority, "");
+                    PropertyEnumerator propEnumPriority = AppendManagedProperty(connectorCategory, 1, "Priority", typeof(float), inputConnector.UserInterfacePriority, "");
 
                     IPropertyWrapper wrapper = new GeneralPropertyWrapper(propEnumPriority, 
                         delegate()
