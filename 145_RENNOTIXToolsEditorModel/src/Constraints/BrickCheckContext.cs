@@ -100,6 +100,9 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints {
             }
 
             BrickFile toBrick = MapEntityBrick(toEntity);
+            if (toBrick == null) {
+                return true;
+            }
 
             // BrickGraph must be set before this is called. Reachability is answered by the graph
             // and not by the bricks, so hypothetical removals made on the graph are taken into
