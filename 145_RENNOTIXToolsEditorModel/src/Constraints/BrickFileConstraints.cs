@@ -57,9 +57,9 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints {
             var sb = sourceEntity.ContainingBrickFile;
             var tb = targetEntity.ContainingBrickFile;
 
-            // Either brick may be null here. IsBrickReachable treats two nulls as equal, and
-            // otherwise calls HasBrickReferenceTo on the source.
-            return IsBrickReachable(sb, tb);
+            // Either brick may be null here. A source without a brick belongs to the scene itself and
+            // reaches every target; otherwise IsBrickReachable calls HasBrickReferenceTo on the source.
+            return sb == null || IsBrickReachable(sb, tb);
 
         }
 
@@ -72,6 +72,11 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints {
             // Any entity that is a Scene counts as reachable, including a different scene.
             if (entity is Scene) {
                 return true;
+            }
+
+            // A scene-less entity has no active brick to be reached from.
+            if (entity.Scene == null) {
+                return false;
             }
 
             var ab = entity.Scene.ActiveBrick;
@@ -202,6 +207,12 @@ namespace RENNOTIX.Tools.Editor.Model.Constraints {
                                                                                  ConstraintResult previousResult = null) {
 
             var result = ConstraintResult.Initialize(previousResult);
+
+            if (entity.Scene == null && !(entity is Scene)) {
+                result.Disallow(ConstraintCategory.HARD, "Entity {0} is not in scene.",
+                                new object[] { entity.Name });
+                return result;
+            }
 
             if(!IsReachableFromActiveBrick(entity)) {
                     result.Disallow(ConstraintCategory.SOFT,
