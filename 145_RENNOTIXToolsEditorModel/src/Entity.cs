@@ -560,9 +560,9 @@ namespace RENNOTIX.Tools.Editor.Model
             if (type != null)
                 type_type = type.CLRType;
 
-            // The stored value is kept only when its runtime type is assignable from the declared
-            // CLR type. Otherwise it is treated as absent and the default below applies.
-            if (value != null && value.GetType().IsAssignableFrom(type_type))
+            // The stored value is kept only when the declared CLR type is assignable from its
+            // runtime type. Otherwise it is treated as absent and the default below applies.
+            if (value != null && type_type != null && type_type.IsAssignableFrom(value.GetType()))
             {
                 state = PropertyState.KNOWN_EXISTS_HAS_NONDEFAULT_VALUE;
                 return value;
@@ -1134,7 +1134,7 @@ namespace RENNOTIX.Tools.Editor.Model
         {
             // True only for a direct child of the scene, and only when the scene's own file is a
             // template.
-            get { return Parent == Scene && Scene.StorageManagerLocal.IsTemplate; }
+            get { return Parent != null && Parent == Scene && Scene.StorageManagerLocal.IsTemplate; }
         }
 
         public bool IsReadOnly
