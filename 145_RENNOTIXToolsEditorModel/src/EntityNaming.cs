@@ -347,7 +347,13 @@ namespace RENNOTIX.Tools.Editor.Model
 
             // A2. There is a number at the end
             digits = (name.Length - startNumber);
-            index = int.Parse(name.Substring(startNumber, digits));
+            if (!int.TryParse(name.Substring(startNumber, digits), out index))
+            {
+                // The trailing digits cannot be read as a number, so treat the whole name as the base.
+                index = 1;
+                digits = 2;
+                return name;
+            }
 
             return name.Substring(0, startNumber);
         }
