@@ -34,10 +34,11 @@ namespace RENNOTIX.Tools.Editor.Model
 
         public bool Equals(EntityReferenceInfo other)
         {
-            // The list field is compared with Equals, which for List is reference equality of the
-            // copied lists.
+            // The list field is compared element by element.
             return Equals(other.fromEntity, fromEntity) && Equals(other.propertyName, propertyName) &&
-                   Equals(other.refPropertyValue, refPropertyValue) && Equals(other.refListPropertyValue, refListPropertyValue);
+                   Equals(other.refPropertyValue, refPropertyValue) &&
+                   (other.refListPropertyValue == null ? refListPropertyValue == null
+                       : refListPropertyValue != null && other.refListPropertyValue.SequenceEqual(refListPropertyValue));
         }
 
         public override bool Equals(object obj)
@@ -53,7 +54,9 @@ namespace RENNOTIX.Tools.Editor.Model
             hasher.AppendObject(fromEntity);
             hasher.Append(propertyName);
             hasher.AppendObject(refPropertyValue);
-            hasher.AppendObject(refListPropertyValue);
+            if (refListPropertyValue != null)
+                foreach (var r in refListPropertyValue)
+                    hasher.AppendObject(r);
             return hasher.Value;
         }
 
@@ -99,9 +102,8 @@ namespace RENNOTIX.Tools.Editor.Model
                 return null;
 
             var result = new List<EntityReference>(refPropertyValue.Count - 1);
-            // Except drops every occurrence of the reference. Because it returns distinct
-            // elements, repeated remaining references also collapse to one.
-            result.AddRange(refPropertyValue.Except(this.refPropertyValue));
+            // Every occurrence of the reference is dropped. Repeated remaining references are kept.
+            result.AddRange(refPropertyValue.Where(r => !Equals(r, this.refPropertyValue)));
             return result;
         }
 
