@@ -92,12 +92,20 @@ namespace RENNOTIX.Tools.Editor.Model.Files {
 
             // Entities parented to the unresolved folder are saved with an empty parent, so the
             // file never refers to that folder.
+            List<EntityData> reparented = new List<EntityData>();
             foreach(EntityData ed in entities) {
-                if(ed.ParentId == EntitySceneData.UNRESOLVED_FOLDER_ENTITY_ID)
+                if(ed.ParentId == EntitySceneData.UNRESOLVED_FOLDER_ENTITY_ID) {
                     ed.ParentId = EntityID.Empty;
+                    reparented.Add(ed);
+                }
             }
 
-            writer.WriteEntities(entities);
+            try {
+                writer.WriteEntities(entities);
+            } finally {
+                foreach(EntityData ed in reparented)
+                    ed.ParentId = EntitySceneData.UNRESOLVED_FOLDER_ENTITY_ID;
+            }
 
             foreach(IncludeFile ir in this.IncludeReferences) {
                 // The reference is recorded against the parent of the include's root entity, so
