@@ -115,10 +115,10 @@ namespace RENNOTIX.Tools.Editor.Model
 		/// <returns>true if an ancestor of the entity is in the set; false otherwise.</returns>
 		public static bool HasParentInSameBrickInSet(this Entity entity, ISet<Entity> set)
 		{
-			// The IsBrickRoot check is on the starting entity and never changes, so a brick root
-			// stops the loop at once. For any other entity the walk goes all the way up, past any
-			// brick roots above it.
-			for (Entity parent = entity.Parent; parent != null && !entity.IsBrickRoot; parent = parent.Parent)
+			// The IsBrickRoot check is on the entity below the current parent, so a brick root
+			// stops the loop at once, and for any other entity the walk stops after testing the
+			// root of its own brick.
+			for (Entity child = entity, parent = entity.Parent; parent != null && !child.IsBrickRoot; child = parent, parent = parent.Parent)
 			{
 				if (set.Contains(parent)) return true;
 			}
