@@ -25,7 +25,7 @@ namespace RENNOTIX.Tools.Editor.Model
 		/// <param name="isPlaceholder">Whether one of the endpoints of the connection is placeholder, determinant of late-linking.</param>
 		public static bool ValidatePinConnection(PinConnection pinConnection, Scene scene, out bool isPlaceholder)
 		{
-			// Stays true on every early false return. It is only set from the to pin once
+			// Stays true on every early false return. It is only set from the two pins once
 			// validation succeeds.
 			isPlaceholder = true;
 			Entity fromEntity = scene.FindEntity(pinConnection.FromEntity);
@@ -68,7 +68,7 @@ namespace RENNOTIX.Tools.Editor.Model
 				if (fromPin.DataTypeID == voidTypeID || toPin.DataTypeID != intTypeID) return false;
 			}
 
-			isPlaceholder = toPin.IsPlaceholder;
+			isPlaceholder = fromPin.IsPlaceholder || toPin.IsPlaceholder;
 			
 			return true;
 		}
@@ -306,9 +306,9 @@ namespace RENNOTIX.Tools.Editor.Model
 					var exposedCppTypes = EntityContracts.TypesSupportedByContract(exposedEntityInfo.UpheldContract);
 					foreach (var cppType in contractTypes)
 					{
-						// Unlike the whole-entity branch, these names are not trimmed before the
+						// As in the whole-entity branch, these names are trimmed before the
 						// lookup.
-						if (!exposedCppTypes.Contains(cppType))
+						if (!exposedCppTypes.Contains(cppType.Trim()))
 							return false;
 					}
 				}
