@@ -16,10 +16,6 @@ namespace RENNOTIX.Tools.Editor.Workspace
 
     public static void RemoveIncludes( EntityDocument document, IEnumerable<Model.Entity> includeRoots )
     {
-      // Nothing is removed while the document has unsaved changes, so with pending edits the call
-      // leaves the includes in place.
-      if ( document.IsUnsaved ) return;
-
       // All removals share one composite scope, so a single undo restores every merged include; a
       // scope that ran no command commits nothing.
       using ( var command_scope = new CompositeCommandScope( "Remove include files" ) )
