@@ -489,6 +489,15 @@ namespace RENNOTIX.Tools.Editor.Workspace
                 return false;
             }
 
+            // Only entity and template resources can become the main storage. Include was turned
+            // away above with a more specific message.
+            string[] entityExtensions = new[] { "entity", "template" };
+            if (!entityExtensions.Contains(newStorageResource.Extension))
+            {
+                Dialog.ShowError("Unknown file extension, unable to change storage");
+                return false;
+            }
+
             // Save the brick references before disposing all files
             IEnumerable<BrickFile> brickReferences = null;
             // The brick is unregistered while MainFile still points at it. DisposeAllFiles below
@@ -501,9 +510,6 @@ namespace RENNOTIX.Tools.Editor.Workspace
 
             fileManager.DisposeAllFiles(false, false);
 
-            // Only entity and template resources can become the main storage. Include was turned
-            // away above with a more specific message.
-            string[] entityExtensions = new[] { "entity", "template" };
             if (entityExtensions.Contains(newStorageResource.Extension))
             {
                 MainFile = fileManager.AttachFileTo(SceneEntity, newStorageResource);
