@@ -156,8 +156,11 @@ namespace RENNOTIX.Tools.EntityModel
 
         protected override void CopyTo(EntitySceneData sceneDestination, EntityData parentDestination, EntityData destination)
         {
-            ((EntitySceneData)destination).entityDictionary = new Dictionary<EntityID, EntityData>(entityDictionary);
+            ((EntitySceneData)destination).entityDictionary = new Dictionary<EntityID, EntityData> { { EntityID.SCENE_ENTITY_ID, destination } };
             base.CopyTo(sceneDestination, parentDestination, destination);
+            // The copies are not registered by the base copy, so the clone's lookup is filled here.
+            foreach (EntityData entity in destination.ChildrenRecursive)
+                ((EntitySceneData)destination).AddEntityToScene(entity);
         }
         #endregion
 
