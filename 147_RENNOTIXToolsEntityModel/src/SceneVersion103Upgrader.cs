@@ -25,6 +25,9 @@ namespace RENNOTIX.Tools.EntityModel
                 if (content == null)
                     return version;
 
+                // Copy of the untouched document, put back if the step stops at 102.
+                XmlNode original = doc.DocumentElement.CloneNode(true);
+
                 XmlNodeList entityNodes = doc.SelectNodes("//g2:Entity", nsm);
                 if (entityNodes != null)
                 {
@@ -33,12 +36,14 @@ namespace RENNOTIX.Tools.EntityModel
                     {
                         var entityId = entity.GetAttribute("ID");
                         // Only a top-level entity may lack an ID; it becomes SCENE. Any other one
-                        // makes the step return early at 102, even though earlier entities were
-                        // already moved.
+                        // makes the step put back the original document and return at 102.
                         if (entityId == "")
                         {
                             if (entity.ParentNode != content) // Not actually a top level entity
+                            {
+                                doc.ReplaceChild(original, doc.DocumentElement);
                                 return version;
+                            }
 
                             entity.SetAttribute("ID", "SCENE");
                         }
@@ -64,7 +69,10 @@ namespace RENNOTIX.Tools.EntityModel
                                     // loop, where it gets SCENE, so its children record SCENE here
                                     // too.
                                     if (entityParent.ParentNode != content) // Assume Entity is not top level entity and fail
+                                    {
+                                        doc.ReplaceChild(original, doc.DocumentElement);
                                         return version;
+                                    }
                                     entityParentId = "SCENE";
                                 }
                             }
