@@ -75,6 +75,8 @@ namespace RENNOTIX.Tools.EntityModel.Serialization {
 		// -------------------------------------------------------------------------------	
 		public void ApplyOverrideDeletes( EntitySceneData scene ) {
 			// IDs that no longer match any entity in the scene are dropped, not treated as errors.
+			if( OverrideDeletes == null )
+				return;
 			var entities = OverrideDeletes.Select( scene.FindEntity ).ExceptNull();
 			foreach( var entity in entities ) {
 				// Assumes each entity found still has a parent.
@@ -100,9 +102,10 @@ namespace RENNOTIX.Tools.EntityModel.Serialization {
 
 		// -------------------------------------------------------------------------------	
 		public override void SetData( ResourceID resource, EntityData entityData ) {
-			// OverrideDeletes is not set here, so it stays null for data that was set
+			// OverrideDeletes is cleared here, so it is null for data that was set
 			// programmatically.
 			base.SetData( resource, entityData );
+			OverrideDeletes = null;
 			BrickReferences = new ResourceID[ 0 ];
 			PropertyOverrides = new PropertyOverrides();
 		}
