@@ -170,8 +170,22 @@ namespace RENNOTIX.Tools.EntityModel.Serialization
 		/// </summary>
 		private static void DeserializeIncludeFilesRecursive(ReadingContext parentContext)
 		{
+			DeserializeIncludeFilesRecursive(parentContext, new HashSet<ResourceID> { parentContext.Resource });
+		}
+
+		/// <summary>
+		/// Deserializes include files, tracking the chain of include files currently being read.
+		/// </summary>
+		private static void DeserializeIncludeFilesRecursive(ReadingContext parentContext, HashSet<ResourceID> includeChain)
+		{
 			foreach (var includeReference in parentContext.IncludeReferences)
 			{
+				if (!includeChain.Add(includeReference.includeResource))
+				{
+					string cycleError = string.Format("Include file '{0}' includes itself through '{1}'.",
+					                                  includeReference.includeResource, parentContext.Resource);
+					throw new SerializationException(cycleError);
+				}
 				// Read include file and recurse.
 				var includeContext = parentContext.ReadInclude(includeReference.includeResource);
 				// An empty ID means the include may be inserted anywhere; otherwise it must name
@@ -193,8 +207,9 @@ namespace RENNOTIX.Tools.EntityModel.Serialization
 				includeContext.UnresolvedEntities.Remove(includeContext.IncludeRoot);
 
 				// Depth-first: nested includes attach under entities of this include file, and
-				// there is no guard against a file including itself.
-				DeserializeIncludeFilesRecursive(includeContext);
+				// a file that includes itself, directly or through other includes, is rejected.
+				DeserializeIncludeFilesRecursive(includeContext, includeChain);
+				includeChain.Remove(includeReference.includeResource);
 			}
 		}
 
