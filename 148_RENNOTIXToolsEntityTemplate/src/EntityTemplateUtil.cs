@@ -412,9 +412,10 @@ namespace RENNOTIX.Tools.EntityTemplate {
       if (entity == null) return false;
       if (exposedFromEntity.exposedEntity.IsNullOrWhiteSpace())
         return EntitySupportsInterface(entity, interfaceName);
-      if (!IsValidEntityExposing(exposedFromEntity, exposedFromEntity.exposedEntity))
+      ExposedEntityInfo exposedEntityInfo;
+      if (!TryGetExposedEntityInfo(entity, exposedFromEntity.exposedEntity, out exposedEntityInfo))
         return false;
-      string contract = entity.GetExposedEntityInfo(exposedFromEntity.exposedEntity).UpheldContract;
+      string contract = exposedEntityInfo.UpheldContract;
       return contractUtil.ContractSupportsInterface(contract, interfaceName);
     }
 
