@@ -540,10 +540,13 @@ namespace RENNOTIX.Tools.EntityTemplate
 			// Expand all entities that have a type.
 			int typeCount = 0;
 			// Each pass merges one level of the type chain: the template root may itself have a
-			// type, which is merged in turn. The loop ends only when LoadSubTemplate returns null,
-			// meaning no type, an empty source template, the scene pseudo-type, or a load failure.
+			// type, which is merged in turn. The loop ends when the entity has no type, or when
+			// LoadSubTemplate returns null, meaning an empty source template, the scene pseudo-type,
+			// or a load failure.
 			while (true)
 			{
+				if (expandedEntity.TypeResource == null)
+					break;
 				// Pushed before loading so GetTypeError can see the type, and counted so exactly
 				// as many entries are popped after the loop, including the pass that breaks out.
 				currentEntityPath.Push(expandedEntity.TypeResource);
