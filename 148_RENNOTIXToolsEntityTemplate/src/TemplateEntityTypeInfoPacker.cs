@@ -74,10 +74,12 @@ namespace RENNOTIX.Tools.EntityTemplate
 			// Strips the root prefix and the extension, e.g. "assembly:/a/b/c.entitytemplate"
 			// becomes "a/b/c". The prefix check ignores case but the extension check does not.
 			sourceIDString = sourceIDString.Substring(sourceIDRoot.Length, sourceIDString.Length - sourceIDRoot.Length - extension.Length);
-			// Drops everything from the last '?' on; if there is no '?', LastIndexOf returns -1
-			// and Substring throws ArgumentOutOfRangeException, which is not one of the exception
-			// types caught in PackResource.
-			sourceIDString = sourceIDString.Substring(0, sourceIDString.LastIndexOf('?'));
+			// Drops everything from the last '?' on; if there is no '?', the string is kept as is.
+			int queryIndex = sourceIDString.LastIndexOf('?');
+			if (queryIndex >= 0)
+			{
+				sourceIDString = sourceIDString.Substring(0, queryIndex);
+			}
 
 			// Path separators become dots, so "a/b/c" turns into the type name "a.b.c".
 			sourceIDString = sourceIDString.Replace('/', '.');
