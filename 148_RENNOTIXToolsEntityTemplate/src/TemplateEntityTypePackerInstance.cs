@@ -667,10 +667,10 @@ namespace RENNOTIX.Tools.EntityTemplate
 		{
 			EntityTemplatePropertyAlias alias = new EntityTemplatePropertyAlias();
 
-			alias.aliasName = kv.Value.propertyName;
+			alias.aliasName = kv.Key;
 			alias.entityID = GetEntityIndex(kv.Value.entityID);
 			G2Debug.Assert(alias.entityID != -1);
-			alias.propertyName = kv.Key;
+			alias.propertyName = kv.Value.propertyName;
 
 			return alias;
 		}
