@@ -217,7 +217,14 @@ namespace RENNOTIX.Tools.Exchange
       var length = (int)inputStream.Length;
       var buffer = new byte[length];
 
-      inputStream.Read( buffer, 0, length );
+      var read = 0;
+      while ( read < length )
+      {
+        var count = inputStream.Read( buffer, read, length - read );
+        if ( count == 0 )
+          throw new EndOfStreamException();
+        read += count;
+      }
 
       return Deserialize( type, buffer );
     }
@@ -230,9 +237,9 @@ namespace RENNOTIX.Tools.Exchange
         ClearCaches();
       }
 
-      if ( newSettings.targetCharset != settings.targetCharset ) // only strings and chars depend on the charset
+      if ( newSettings.targetCharset != settings.targetCharset ) // strings, chars and types containing them depend on the charset
       {
-        EvictTypesFromCaches( typeof( string ), typeof( char ) );
+        ClearCaches();
       }
 
       settings = newSettings;
@@ -346,6 +353,9 @@ namespace RENNOTIX.Tools.Exchange
       {
         offset = ReserveLayout( xtype.size, xtype.alignment, bytesForHeader: 0 );
 
+        if ( settings.avoidDuplicates && !ignoreCustomSerializers )
+          objectToOffsetMap[reference] = offset;
+
         OnSerializeRoot( reference, xtype, offset ); // notify listeners
 
         CsInjectAt( reference, null, offset ); // null: no field info for roots
@@ -353,7 +363,7 @@ namespace RENNOTIX.Tools.Exchange
 
       if ( settings.avoidDuplicates && !ignoreCustomSerializers )
       {
-        objectToOffsetMap.Add( reference, offset );
+        objectToOffsetMap[reference] = offset;
       }
 
       return offset;
@@ -405,6 +415,9 @@ namespace RENNOTIX.Tools.Exchange
                        bytesForHeader: bytes_holding_array_length );
 
       FastWriteInt( array_length, offset - bytes_holding_array_length );
+
+      if ( settings.avoidDuplicates && !ignoreCustomSerializers )
+        objectToOffsetMap[array] = offset;
 
       OnSerializeRoot( array, xtype, offset ); // notify listeners
 
@@ -1134,7 +1147,7 @@ namespace RENNOTIX.Tools.Exchange
                       : CharSet.Ansi;
         if ( settings.targetCharset != charset )
         {
-          EvictTypesFromCaches( typeof( string ), typeof( char ) );
+          ClearCaches();
 
           settings.targetCharset = charset;
         }
@@ -2109,12 +2122,6 @@ namespace RENNOTIX.Tools.Exchange
       nonOverriddenTypesCache = new Dictionary<Type, ExtendedType>();
 
       extendedTypesCache = ignoreCustomSerializers ? nonOverriddenTypesCache : overriddenTypesCache;
-    }
-
-    void EvictTypesFromCaches( params Type[] types )
-    {
-      overriddenTypesCache.RemoveRange( types );
-      nonOverriddenTypesCache.RemoveRange( types );
     }
     #endregion
   }
