@@ -49,7 +49,7 @@ namespace RENNOTIX.Tools.Exchange
 			// a null object gets an empty typename and no data
 			if ( reference == null )
 			{
-				// A null value is stored as an empty type name with an offset of -1.
+				// A null value is stored as the void type name with an offset of -1.
 				return InjectAt( new ZVariant( ( string )new TypeName(), UNDETERMINED ), offset );
 			}
 
@@ -90,6 +90,11 @@ namespace RENNOTIX.Tools.Exchange
 		protected internal override object CustomExtractFrom( Type type, int offset )
 		{
 			ZVariant zvar		=	ExtractFrom<ZVariant>( offset );
+			// A null value was stored with the void (or an empty) type name and no data.
+			if ( String.IsNullOrEmpty( (string)zvar.m_TypeID ) || zvar.Data == UNDETERMINED )
+			{
+				return null;
+			}
 			// Only names known to TypeManager can be resolved; any other name throws.
 			Type type2	=	TypeManager.Instance.GetTypeFromName( (string)zvar.m_TypeID );
 			
