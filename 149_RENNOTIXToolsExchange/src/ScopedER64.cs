@@ -43,7 +43,7 @@ namespace RENNOTIX.Tools.Exchange {
 			var hasher = new Hasher();
 			hasher.Append(this.er64.GetHashCode());
 			// Appended in path order, matching the order-sensitive comparison in ==.
-			foreach (var scopeValue in this.scopePath) {
+			foreach (var scopeValue in this.scopePath ?? Enumerable.Empty<UInt64>()) {
 				hasher.Append(scopeValue);
 			}
 			return hasher.Value;
@@ -52,7 +52,7 @@ namespace RENNOTIX.Tools.Exchange {
 		#region Operators
 		public static bool operator ==(ScopedER64 ref1, ScopedER64 ref2) {
 			return ref1.er64 == ref2.er64 &&
-			       ref1.scopePath.SequenceEqual(ref2.scopePath);
+			       (ref1.scopePath ?? Enumerable.Empty<UInt64>()).SequenceEqual(ref2.scopePath ?? Enumerable.Empty<UInt64>());
 		}
 
 		public static bool operator !=(ScopedER64 ref1, ScopedER64 ref2)
