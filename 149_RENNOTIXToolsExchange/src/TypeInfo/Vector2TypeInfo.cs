@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.Globalization;
 using System.Xml;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
@@ -28,16 +29,16 @@ namespace RENNOTIX.Tools.Exchange.TypeInfo {
             var split = node.InnerText.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
             G2Debug.Assert(split.Length == 2);
             Vector2 result;
-            result.x = Convert.ToSingle(split[0]);
-            result.y = Convert.ToSingle(split[1]);
+            result.x = Convert.ToSingle(split[0], CultureInfo.InvariantCulture);
+            result.y = Convert.ToSingle(split[1], CultureInfo.InvariantCulture);
             return result;
         }
 
         public override void SerializeXml(object o, Type type, XmlWriter writer, G2XmlSerializer serializer) {
             var data = (Vector2) o;
-            // Current-culture formatting must match the culture used by Convert.ToSingle when
+            // Invariant-culture formatting must match the culture used by Convert.ToSingle when
             // reading back.
-            var temp = string.Format("{0},{1}", data.x, data.y);
+            var temp = string.Format(CultureInfo.InvariantCulture, "{0},{1}", data.x, data.y);
             writer.WriteString(temp);
         }
     }
