@@ -1,6 +1,7 @@
 #region
 
 using System;
+using System.Globalization;
 using System.Xml;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
@@ -28,17 +29,17 @@ namespace RENNOTIX.Tools.Exchange.TypeInfo {
             var split = node.InnerText.Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
             G2Debug.Assert(split.Length == 3);
             Vector3 result;
-            result.x = Convert.ToSingle(split[0]);
-            result.y = Convert.ToSingle(split[1]);
-            result.z = Convert.ToSingle(split[2]);
+            result.x = Convert.ToSingle(split[0], CultureInfo.InvariantCulture);
+            result.y = Convert.ToSingle(split[1], CultureInfo.InvariantCulture);
+            result.z = Convert.ToSingle(split[2], CultureInfo.InvariantCulture);
             return result;
         }
 
         public override void SerializeXml(object o, Type type, XmlWriter writer, G2XmlSerializer serializer) {
             var data = (Vector3) o;
-            // Formatting uses the current culture; a comma decimal separator would produce extra
+            // Formatting uses the invariant culture, so a comma decimal separator cannot produce extra
             // split parts on reading.
-            var temp = string.Format("{0},{1},{2}", data.x, data.y, data.z);
+            var temp = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", data.x, data.y, data.z);
             writer.WriteString(temp);
         }
     }
