@@ -143,8 +143,8 @@ namespace RENNOTIX.Tools.Exchange
 				{
 					int	size		=	-1;
 
-					// Ids are handed out in insertion order: the first name gets 0, the next 1.
-					ti				=	new TypeInfo(){ id = nameToTypeInfo.Count, name = name, size = size };
+					// Ids are handed out in insertion order: the first name gets 0, the next 2, skipping the void id.
+					ti				=	new TypeInfo(){ id = NextTypeID(), name = name, size = size };
 					nameToTypeInfo.Add( name, ti );
 
 					newTypesUsedDuringSession.Add( ti );
@@ -168,9 +168,28 @@ namespace RENNOTIX.Tools.Exchange
 		protected internal override object CustomExtractFrom( Type type, int offset )
 		{
 			TypeID typeid		=	ExtractFrom<TypeID>( offset );
-			// The id must be loaded from a custom section first; an id that isn't there makes this
-			// throw KeyNotFoundException.
+			// The id must be loaded from a custom section first; an id that isn't there, other than
+			// the void id, makes this throw KeyNotFoundException.
+			TypeInfo info;
+			if ( !idToTypeInfo.TryGetValue( typeid.ID, out info ) && typeid.ID == VoidTypeID )
+			{
+				return new TypeName( String.Empty );
+			}
 			return new TypeName( idToTypeInfo[ typeid.ID ].name );
+		}
+
+		/// <summary>
+		/// The id written for an empty type name.
+		/// </summary>
+		private const int VoidTypeID = 1;
+
+		/// <summary>
+		/// Returns the next id in insertion order, skipping the void id.
+		/// </summary>
+		private int NextTypeID()
+		{
+			int id = nameToTypeInfo.Count;
+			return id < VoidTypeID ? id : id + 1;
 		}
 
 		/// <summary>
@@ -197,7 +216,7 @@ namespace RENNOTIX.Tools.Exchange
 				// real size.
 				int size_of		=	type != null ? SizeOf( type ) : UNDETERMINED;
 
-				TypeInfo ti		=	new TypeInfo(){ id = nameToTypeInfo.Count, name = typename, size = size_of };
+				TypeInfo ti		=	new TypeInfo(){ id = NextTypeID(), name = typename, size = size_of };
 				nameToTypeInfo.Add( typename, ti );
 				
 				newTypesUsedDuringSession.Add( ti );
