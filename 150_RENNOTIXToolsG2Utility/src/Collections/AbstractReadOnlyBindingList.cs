@@ -395,12 +395,12 @@ namespace RENNOTIX.Tools.G2Utility.Collections
         public void EndInit()
         {
             --this.initializationDepth;
-            // The suppressed-event Reset is inside this check, so it is raised only when an
-            // Initialized handler exists. Without one, the dropped notifications are never
-            // replaced and the count keeps growing.
-            if (this.initializationDepth == 0 && this.initializedEventHandler != null)
+            // The suppressed-event Reset is raised whenever the outermost EndInit completes,
+            // whether or not an Initialized handler exists.
+            if (this.initializationDepth == 0)
             {
-                this.initializedEventHandler.Invoke(this, EventArgs.Empty);
+                if (this.initializedEventHandler != null)
+                    this.initializedEventHandler.Invoke(this, EventArgs.Empty);
 
                 // reset listeners if any notifications have been supressed
                 if (this.supressedEvents > 0)
