@@ -285,11 +285,14 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 			initializationDepth--;
 			EventHandler initialized = this.Initialized;
 
-			// Held notices are flushed only when an Initialized handler is attached; with none,
-			// the count stays until a later EndInit.
-			if (initializationDepth == 0 && initialized != null)
+			// Held notices are flushed when the outermost EndInit completes, whether or not an
+			// Initialized handler is attached.
+			if (initializationDepth == 0)
 			{
-				initialized(this, EventArgs.Empty);
+				if (initialized != null)
+				{
+					initialized(this, EventArgs.Empty);
+				}
 
 				if (supressedEvents > 0)
 				{
