@@ -268,9 +268,15 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 					break;
 
 
+				case ListChangedType.ItemChanged:
+					int changedBaseIndex;
+					IndexOfList( list, out changedBaseIndex );
+					args = new ListChangedEventArgs( ListChangedType.ItemChanged, changedBaseIndex + e.NewIndex, e.PropertyDescriptor );
+					break;
+
 				default:
 					G2Debug.Fail( "Unexpected list change type {0}", e.ListChangedType );
-					// Other change types, such as ItemChanged or ItemMoved, are not forwarded at
+					// Other change types, such as ItemMoved, are not forwarded at
 					// all.
 					return;
 				}
