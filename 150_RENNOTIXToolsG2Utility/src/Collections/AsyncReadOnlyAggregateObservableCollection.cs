@@ -187,6 +187,7 @@ namespace RENNOTIX.Tools.G2Utility.Collections
         /// </summary>
         public void EndInit()
         {
+            bool raiseReset = false;
             lock (this)
             {
                 if (--_initializationDepth == 0)
@@ -196,10 +197,12 @@ namespace RENNOTIX.Tools.G2Utility.Collections
                     if (_hasSuppressedEvents)
                     {
                         _hasSuppressedEvents = false;
-                        RaiseCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+                        raiseReset = true;
                     }
                 }
             }
+            if (raiseReset)
+                OnCollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         public event NotifyCollectionChangedEventHandler CollectionChanged;
