@@ -27,6 +27,8 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 
         private readonly List<T_ELEMENT> filteredCollection = new List<T_ELEMENT>();
 
+        private readonly List<T_ELEMENT> subscribedElements = new List<T_ELEMENT>();
+
         public LiveFilteringObservableCollectionWrapper(ObservableCollectionWrapper<T_ELEMENT> collection,
             Func<T_ELEMENT, bool> filter, IEnumerable<string> filterPropertyNames)
         {
@@ -42,6 +44,7 @@ namespace RENNOTIX.Tools.G2Utility.Collections
             foreach (var element in unfilteredCollection)
             {
                 element.PropertyChanged += OnElementPropertyChanged;
+                subscribedElements.Add(element);
             }
 
             this.filter = filter;
@@ -111,7 +114,7 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 
         /// <summary>
         /// Handlers are detached before clearing because the source's Reset notification carries no
-        /// old items, so OnCollectionChanged has no list of elements to unsubscribe.
+        /// old items.
         /// </summary>
         public void Clear()
         {
@@ -277,6 +280,7 @@ namespace RENNOTIX.Tools.G2Utility.Collections
             foreach (var element in elementsToAddValues)
             {
                 element.PropertyChanged += OnElementPropertyChanged;
+                subscribedElements.Add(element);
             }
 
             // Only the matching elements go into the view. The non-matching ones stay subscribed
@@ -294,6 +298,7 @@ namespace RENNOTIX.Tools.G2Utility.Collections
             foreach (var element in elementsToRemoveValues)
             {
                 element.PropertyChanged -= OnElementPropertyChanged;
+                subscribedElements.Remove(element);
             }
 
             // Elements are re-tested against the filter as it stands now. An element that left the
@@ -325,12 +330,25 @@ namespace RENNOTIX.Tools.G2Utility.Collections
                     break;
 
                 case NotifyCollectionChangedAction.Reset:
+                    foreach (var element in subscribedElements)
+                    {
+                        element.PropertyChanged -= OnElementPropertyChanged;
+                    }
+                    subscribedElements.Clear();
+                    foreach (var element in unfilteredCollection)
+                    {
+                        element.PropertyChanged += OnElementPropertyChanged;
+                        subscribedElements.Add(element);
+                    }
                     Reset();
                     break;
 
-                // Replace and Move are ignored. New items from a Replace are not subscribed or
-                // filtered until the next Reset.
                 case NotifyCollectionChangedAction.Replace:
+                    OnCollectionChangedRemove(e.OldItems.OfType<T_ELEMENT>());
+                    OnCollectionChangedAdd(e.NewItems.OfType<T_ELEMENT>());
+                    break;
+
+                // Move is ignored.
                 case NotifyCollectionChangedAction.Move:
                 default:
                     break;
