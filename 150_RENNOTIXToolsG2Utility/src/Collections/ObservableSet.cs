@@ -123,11 +123,11 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 			// The old contents are copied before Clear so they can be reported as the replaced
 			// items.
 			var old = this.items.ToList();
+			var added = newItems.ToList();
 			this.items.Clear();
-			CollectionUtil.AddRange(this.items, newItems);
-			// Listeners receive the argument itself as the new items; a sequence that is not an
-			// IList fails this cast after the set has already been changed.
-			RaiseCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, (System.Collections.IList)newItems, (System.Collections.IList)old));
+			CollectionUtil.AddRange(this.items, added);
+			// Listeners receive the argument, materialised once as a list, as the new items.
+			RaiseCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, (System.Collections.IList)added, (System.Collections.IList)old));
 		}
 
 		/// <summary>
@@ -149,9 +149,11 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 		/// </summary>
 		public void Add(T item)
 		{
-			this.items.Add(item);
-			// The Add event is raised even when the item was already present and the set did not
-			// change.
+			if (!this.items.Add(item))
+			{
+				return;
+			}
+			// The Add event is raised only when the set actually changed.
 			RaiseCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item));
 		}
 
