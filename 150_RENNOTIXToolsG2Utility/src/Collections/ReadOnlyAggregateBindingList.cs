@@ -210,6 +210,14 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 
                     break;
 
+                case ListChangedType.ItemChanged:
+                    int changedBaseIndex;
+                    IndexOfList(list, out changedBaseIndex);
+
+                    RaiseListChanged(new ListChangedEventArgs(ListChangedType.ItemChanged, changedBaseIndex + e.NewIndex, e.PropertyDescriptor));
+
+                    break;
+
                 case ListChangedType.Reset:
                     int newCount = 0;
                     foreach (BindingList<T> currentList in lists)
