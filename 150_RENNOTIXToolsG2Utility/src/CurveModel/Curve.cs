@@ -244,8 +244,8 @@ namespace RENNOTIX.Tools.G2Utility.CurveModel
 					distances.Add(key.ControlPoints[i].Time - key.Time); // start from the center
 				}
 				// The key position is read and written through mPosition rather than MoveKey. That
-				// bypasses snapping, the neighbour limits and OnKeyChanged, so the key order and
-				// links are not refreshed here.
+				// bypasses snapping and the neighbour limits, so the keys are re-sorted and their
+				// links refreshed after the loop.
 				PointD pt = (PointD)key.mPosition;
 				pt.X = pt.X * rescale + moveDistance;
 				// Only the key time is clamped to the time range. Control points are placed from
@@ -258,6 +258,10 @@ namespace RENNOTIX.Tools.G2Utility.CurveModel
 					key.ControlPoints[i].Time = newtime;
 				}
 			}
+			mKeys.Sort(delegate(CurveKey k1, CurveKey k2)
+			{
+					return k1.mPosition.Time.CompareTo(k2.mPosition.Time);});
+			OnKeyChanged(-1, true);
 		}
 
 		/// <summary>
@@ -952,6 +956,8 @@ namespace RENNOTIX.Tools.G2Utility.CurveModel
 		{
 			value = null;
 			double t1, t2;
+			if (items.Length < 11)
+				return false;
 			if (!G2Math.TryParseNonNaN(items[2], out t1) || !G2Math.TryParseNonNaN(items[3], out t2))
 				return false;
 			Curve curve = new Curve(items[1], new RangeD(t1, t2))
@@ -984,7 +990,7 @@ namespace RENNOTIX.Tools.G2Utility.CurveModel
 			for (int i = 0; i < count; ++i)
 			{
 				CurveKey newkey;
-				if (!CurveKey.TryParseV01(curve, items[idx++], out newkey))
+				if (idx >= items.Length || !CurveKey.TryParseV01(curve, items[idx++], out newkey))
 					return false;
 				curve.mKeys.Add(newkey);
 			}
@@ -1103,8 +1109,18 @@ namespace RENNOTIX.Tools.G2Utility.CurveModel
 			Curve result;
 			if (!TryParse(reader.ReadString(), out result))
 				throw new FormatException("Unable to parse curve data.");
-			// Only the keys are copied into this instance. SetKeys filters them against this
-			// curve's current range, units and value limits, not the parsed ones.
+			// The parsed settings are copied first, so SetKeys filters the keys against the
+			// parsed range, units and value limits.
+			mName = result.mName;
+			version = result.version;
+			mTimeRange = result.mTimeRange;
+			mMinValue = result.mMinValue;
+			mMaxValue = result.mMaxValue;
+			mTimeUnit = result.mTimeUnit;
+			mValueUnit = result.mValueUnit;
+			mDefaultEvaluatorType = result.mDefaultEvaluatorType;
+			mDefaultContinuity = result.mDefaultContinuity;
+			mEditColor = result.mEditColor;
 			this.SetKeys(result);
 		}
 
