@@ -155,8 +155,8 @@ namespace RENNOTIX.Tools.G2Utility.CurveModel
 		{
 			StringBuilder sb = new StringBuilder();
 			// Layout is position;continuity;evaluatorId;count followed by ;cp for each control
-			// point. TryParseV01 reads this same layout. Only the position uses the invariant
-			// culture.
+			// point. TryParseV01 reads this same layout. The position and control points use the
+			// invariant culture.
 			sb.AppendFormat( CultureInfo.InvariantCulture, "{0};", mPosition );
 			sb.AppendFormat( "{0};", mContinuity );
 			sb.AppendFormat( "{0};", Curve.GetEvaluatorId( mEvaluator.GetType() ) );
@@ -164,7 +164,7 @@ namespace RENNOTIX.Tools.G2Utility.CurveModel
 			sb.AppendFormat( "{0}", cpArr.Length );
 			for ( int i = 0; i != cpArr.Length; ++i )
 			{
-				sb.AppendFormat( ";{0}", cpArr[i] );
+				sb.AppendFormat( CultureInfo.InvariantCulture, ";{0}", cpArr[i] );
 			}
 			return sb.ToString();
 		}
