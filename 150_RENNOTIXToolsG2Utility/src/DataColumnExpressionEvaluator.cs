@@ -72,7 +72,10 @@ namespace RENNOTIX.Tools.G2Utility
                 // map and drops the cached order.
                 if (this[columnName] != value)
                 {
-                    expressions[columnName] = value;
+                    if (value == null)
+                        expressions.Remove(columnName);
+                    else
+                        expressions[columnName] = value;
 
                     UpdateArgumentMap();
 
@@ -107,6 +110,7 @@ namespace RENNOTIX.Tools.G2Utility
             {
                 table.Columns.CollectionChanged -= table_Columns_CollectionChanged;
                 table.RowChanged -= table_RowChanged;
+                table.Initialized -= table_Initialized;
             }
         }
 
