@@ -272,20 +272,23 @@ namespace RENNOTIX.Tools.G2Utility
 			var retryCount = 0;
 			var fiSource = new FileInfo(source);					
 			var fiTarget = new FileInfo(target);
+			string backup = null;
 
             try
             {
-                // The target is removed first because MoveTo fails when the destination exists.
+                // The target is moved aside first because MoveTo fails when the destination exists.
                 if (fiTarget.Exists)
                 {
                     fiTarget.IsReadOnly = false;
-                    fiTarget.Delete();
+                    var backupPath = GetTempFileName(fiTarget.DirectoryName);
+                    fiTarget.MoveTo(backupPath);
+                    backup = backupPath;
                 }
             }
             catch (IOException e)
             {
                 TraceSink.TraceInfo("FileUtil", "Fail to delete: {0}\n{1}", target, e);
-                // If the target cannot be deleted, the method returns at once without moving the
+                // If the target cannot be moved aside, the method returns at once without moving the
                 // source.
                 return;
             }      
@@ -312,6 +315,12 @@ namespace RENNOTIX.Tools.G2Utility
 		    if (retryCount == MaxRetryCount)
 		    {
                 TraceSink.TraceInfo("FileUtil", "Fail to Replace: {0}\n{1}", source, ioException);                
+                if (backup != null)
+                    File.Move(backup, target);
+		    }
+		    else if (backup != null)
+		    {
+		        File.Delete(backup);
 		    }
 		}
 
