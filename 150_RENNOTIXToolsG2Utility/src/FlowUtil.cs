@@ -32,7 +32,7 @@ namespace RENNOTIX.Tools.G2Utility
 
                     Type type = e.GetType();
 
-                    if (!catchExceptions.Any(type.IsAssignableFrom))
+                    if (!catchExceptions.Any(t => t.IsAssignableFrom(type)))
                     {
                         throw;
                     }
