@@ -78,7 +78,10 @@ namespace RENNOTIX.Tools.G2Utility
                         if (i == searchPattern.Length || searchPattern[i] == ' ')
                         {
                             searchPart = Regex.Escape(searchPart).Replace(Regex.Escape("*"), ".*");
-                            excludePatterns.Add(searchPart);
+                            if (searchPart.Length > 0)
+                            {
+                                excludePatterns.Add(searchPart);
+                            }
                             searchPart = "";
                             mode = Mode.NoMode;
                         }
