@@ -54,6 +54,7 @@ namespace RENNOTIX.Tools.G2Utility {
 		// Copies a specified number of bytes from one stream to another, resolving the results via the passed-in callback
 		public static void CopyAsync(Stream input, Stream output, long numBytes, Action<bool> onCompletion) {
 		  if (numBytes == 0) {
+				onCompletion(true);
 				return;
 			}
 
