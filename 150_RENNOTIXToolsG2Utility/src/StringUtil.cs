@@ -204,11 +204,14 @@ namespace RENNOTIX.Tools.G2Utility
             {
                 if(str[i] == '$')
                 {
-                    // A '$' as the last character makes str[i] read past the end and throw
-                    // IndexOutOfRangeException.
+                    // A '$' as the last character is kept literally.
                     i++;
 
-                    if(str[i] == '$')
+                    if(i >= c)
+                    {
+                        builder.Append('$');
+                    }
+                    else if(str[i] == '$')
                     {
                         builder.Append('$');
                     }
