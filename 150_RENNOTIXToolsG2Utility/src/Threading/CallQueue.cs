@@ -152,6 +152,10 @@ namespace RENNOTIX.Tools.G2Utility.Threading
                 {
                     exception = ex.InnerException;
                 }
+                catch (Exception ex)
+                {
+                    exception = ex;
+                }
 
                 completedEvent.Set();
             }
