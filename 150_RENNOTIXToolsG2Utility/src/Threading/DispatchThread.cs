@@ -58,7 +58,8 @@ namespace RENNOTIX.Tools.G2Utility.Threading
             if (thread != null)
             {
                 callQueue.CancelDispatch();
-                thread.Join();
+                if ((thread.ThreadState & ThreadState.Unstarted) == 0)
+                    thread.Join();
                 thread = null;
             }
         }
