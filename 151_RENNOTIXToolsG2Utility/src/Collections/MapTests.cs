@@ -155,7 +155,8 @@ namespace RENNOTIX.Tools.G2Utility.Collections {
 			K previous = first.Key;
 
 			foreach (K key in map.Keys.Skip(1)) {
-				Assert.That(key.CompareTo(previous), Is.LessThanOrEqualTo(0), String.Format("Invalid key ordering: {0}, {1}", previous, key));
+				Assert.That(key.CompareTo(previous), Is.GreaterThan(0), String.Format("Invalid key ordering: {0}, {1}", previous, key));
+				previous = key;
 			}
 		}
 
