@@ -74,10 +74,9 @@ namespace RENNOTIX.Tools.GraphControl.ActiveStates
 				// update bounds in internal logical commentbox list. 
 				CommentBoxes[draggedCmtBoxIndices[i]] = gadgetCmtBox;
 				
-				// The context is notified with the hovered box each iteration, not with the box at
-				// index i.
+				// The context is notified with the box at index i.
 				if(GraphControl.ContextElementGadget != null)
-					if(GraphControl.ContextElementGadget.NotifyCommentBoxChanged(draggedCommentBox))
+					if(GraphControl.ContextElementGadget.NotifyCommentBoxChanged(gadgetCmtBox))
 						contextResizedByMove = true;
 			}
 			
