@@ -83,7 +83,7 @@ namespace RENNOTIX.Tools.GraphControl.ActiveStates
 				// is origin also moving?
 				if(canResizeLeft || canResizeTop)
 				{
-					newBounds.Location += delta;
+					newBounds.Location += new SizeF(canResizeLeft ? delta.Width : 0, canResizeTop ? delta.Height : 0);
 					
 					// The union with the children's bounds keeps the frame from shrinking over any
 					// child.
