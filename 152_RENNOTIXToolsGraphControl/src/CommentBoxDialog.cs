@@ -410,12 +410,19 @@ namespace RENNOTIX.Tools.GraphControl
 
 		/// <summary>
 		/// Shows bad text in red, and allows OK only while both title and text are valid.
-		/// Color.Empty puts the default fore colour back.
+		/// The fore colour in use before the red is kept in Tag and put back once the text is valid.
 		/// </summary>
 		private void HandleTextBoxChange (TextBox textBox)
 		{
 			var validString = ElementCommentBox.IsStringValid (textBox.Text);
-			textBox.ForeColor = !validString ? Color.Red : Color.Empty;;
+			if (!validString)
+			{
+				if (textBox.ForeColor != Color.Red)
+					textBox.Tag = textBox.ForeColor;
+				textBox.ForeColor = Color.Red;
+			}
+			else if (textBox.ForeColor == Color.Red && textBox.Tag is Color)
+				textBox.ForeColor = (Color)textBox.Tag;
 			btnOK.Enabled = ElementCommentBox.IsStringValid (edTitle.Text) && ElementCommentBox.IsStringValid (edText.Text);
 			textBox.Refresh ();
 		}
