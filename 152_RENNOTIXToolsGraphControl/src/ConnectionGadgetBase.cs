@@ -355,7 +355,10 @@ namespace RENNOTIX.Tools.GraphControl
             }
 
             g.DrawPath(pen, linePathHighlight);
-            g.DrawPath(pen, arrowHeadPathHighlight);
+            if (arrowHeadPathHighlight != null)
+            {
+                g.DrawPath(pen, arrowHeadPathHighlight);
+            }
         }
 
         private void PaintArrowHead(Graphics g)
