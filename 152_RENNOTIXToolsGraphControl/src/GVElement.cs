@@ -175,11 +175,11 @@ namespace RENNOTIX.Tools.GraphControl
                 // A top-level element has no external connections.
                 if (Parent == null)
                     yield break;
-                foreach (GVConnectionBase connection in GraphControl.GVConnections)
+                foreach (GVPinConnection connection in GraphControl.GVPinConnections)
                 {
-                    // Every connection in GVConnections is cast to a pin connection; an element
-                    // connection in that list would throw here.
-                    var conn = (GVPinConnection) connection;
+                    // Only pin connections are enumerated; element connections are not part of
+                    // GVPinConnections.
+                    var conn = connection;
                     if (!conn.ConnectsToFrom(this)) continue;
                     // Keeps connections to this element's parent, or between siblings under a
                     // common parent.
