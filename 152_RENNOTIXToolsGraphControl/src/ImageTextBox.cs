@@ -86,7 +86,10 @@ namespace RENNOTIX.Tools.GraphControl
             base.WndProc(ref m);
             if (m.Msg == WM_PAINT)
             {
-                this.OnPaint(new PaintEventArgs(Graphics.FromHwnd(m.HWnd), ClientRectangle));
+                using (var g = Graphics.FromHwnd(m.HWnd))
+                {
+                    this.OnPaint(new PaintEventArgs(g, ClientRectangle));
+                }
             }
         }
 
