@@ -73,7 +73,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
                     {
                         mcd.GuiRollUps.Remove(elem as MaterialGuiGroup);
                     }
-                    // Elements not found in the specification, or found at its top level, go to
+                    // Groups not found in the specification, or found at its top level, go to
                     // the root list.
                     if (entry == m_RootDummy)
                     {
@@ -149,9 +149,11 @@ namespace RENNOTIX.Tools.MaterialEditorModel
         private void ApplyImpl(MaterialGuiElement elem, MaterialGuiGroup oldParent)
         {
             // A top-level entry has a null Parent, so it also ends up under the root dummy.
+            // Attributes that are not groups and not found in the specification stay where they are.
             Entry entryParent = FindParent(elem);
             if (entryParent == null)
             {
+                if (!(elem is MaterialGuiGroup)) return;
                 entryParent = m_RootDummy;
             }
             if (!m_TempReassignment.ContainsKey(entryParent))
