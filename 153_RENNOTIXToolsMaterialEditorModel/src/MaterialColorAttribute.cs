@@ -90,9 +90,9 @@ namespace RENNOTIX.Tools.MaterialEditorModel
         {
             get
             {
-                // Round-trip format keeps the exact float value, e.g. "1 0.5 0.25"; the separator
-                // follows the current culture, while parsing uses the invariant one.
-                return string.Format("{0:R} {1:R} {2:R}", Red, Green, Blue);
+                // Round-trip format keeps the exact float value, e.g. "1 0.5 0.25"; formatting
+                // and parsing both use the invariant culture.
+                return string.Format(CultureInfo.InvariantCulture, "{0:R} {1:R} {2:R}", Red, Green, Blue);
             }
         }
 		public override void InitializeFromDefinition(MaterialCommonDefinitions.AttributeDefinition attrDef)
@@ -188,7 +188,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
         {
             get
             {
-                return String.Format("{0:R} {1:R} {2:R} {3:R}", Red, Green, Blue, Alpha);
+                return String.Format(CultureInfo.InvariantCulture, "{0:R} {1:R} {2:R} {3:R}", Red, Green, Blue, Alpha);
             }
         }
 		public override void InitializeFromDefinition(MaterialCommonDefinitions.AttributeDefinition attrDef)
@@ -196,16 +196,36 @@ namespace RENNOTIX.Tools.MaterialEditorModel
             base.InitializeFromDefinition(attrDef);
             InitializeFromString(attrDef.Value);
         }
+        public override void SetValueFromString(string strValue)
+        {
+            // Anything other than four parseable numbers is ignored silently and the old colour
+            // is kept.
+            string[] words = strValue.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 4)
+            {
+                float red, green, blue, alpha;
+                if (float.TryParse(words[0], NumberStyles.Float, CultureInfo.InvariantCulture, out red) &&
+                    float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out green) &&
+                    float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out blue) &&
+                    float.TryParse(words[3], NumberStyles.Float, CultureInfo.InvariantCulture, out alpha))
+                {
+                    Red = red;
+                    Green = green;
+                    Blue = blue;
+                    Alpha = alpha;
+                }
+            }
+        }
         public override void InitializeFromString(string colorString)
         {
-            // Unlike the RGB version this parses with the current culture and throws on bad input;
+            // Unlike the RGB version this throws on bad input;
             // fewer than four words throws once past the assert.
             string[] words = colorString.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             RENNOTIX.Tools.Base.G2Debug.Assert(words.Length == 4);
-            Red = Convert.ToSingle(words[0]);
-            Green = Convert.ToSingle(words[1]);
-            Blue = Convert.ToSingle(words[2]);
-            Alpha = Convert.ToSingle(words[3]);
+            Red = Convert.ToSingle(words[0], CultureInfo.InvariantCulture);
+            Green = Convert.ToSingle(words[1], CultureInfo.InvariantCulture);
+            Blue = Convert.ToSingle(words[2], CultureInfo.InvariantCulture);
+            Alpha = Convert.ToSingle(words[3], CultureInfo.InvariantCulture);
         }
 
         protected override void CloneDataTo(MaterialAttribute attr) {
