@@ -232,6 +232,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
                                         Title = title,
 										AttributeName = attributeName,
 										HasFrame = hasFrame,
+										RemoveIfUnused = removeIfUnused,
 										Description = description,
 										GroupType = MaterialGuiGroup.GetGroupType(value),
 										ColumnCount = node.GetAttributeInt("ColumnCount", 1),
