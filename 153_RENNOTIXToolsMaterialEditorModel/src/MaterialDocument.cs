@@ -1196,7 +1196,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
                                     newInConnector.Value = inConnector.Value;
 
                                     // find any connections to the old input and rewire them to the new input
-                                    List<NodeConnection> connections = new List<NodeConnection>(connectionElements);
+                                    List<NodeConnection> connections = new List<NodeConnection>(GetConnectionElements(shaderType));
                                     foreach (NodeConnection oldCon in connections)
                                     {
                                         // Each rewired link gets a new GUID. RemoveConnection also
@@ -1216,7 +1216,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
                                     newOutConnector.Value = outConnector.Value;
 
                                     // find any connections from the old output and rewire them to the new output
-                                    List<NodeConnection> connections = new List<NodeConnection>(connectionElements);
+                                    List<NodeConnection> connections = new List<NodeConnection>(GetConnectionElements(shaderType));
                                     foreach (NodeConnection oldCon in connections)
                                     {
                                         if (oldCon.From == outConnector && oldCon.To != null )
