@@ -65,16 +65,16 @@ namespace RENNOTIX.Tools.MaterialEditorModel
 		public override string ValueAsString
 		{
 			// "R" round-trip format, so parsing the written text gives back the same float.
-			get { return Value.ToString("R"); }
+			get { return Value.ToString("R", CultureInfo.InvariantCulture); }
 		}
 
 		public override void InitializeFromDefinition(MaterialCommonDefinitions.AttributeDefinition attrDef)
 		{
 			base.InitializeFromDefinition(attrDef);
 
-			// Parsed with the current culture and no style, unlike the limit parsing below, and
+			// Parsed with the invariant culture, like the limit parsing below, and
 			// throws on bad text.
-			Value = float.Parse(attrDef.Value);
+			Value = float.Parse(attrDef.Value, NumberStyles.Float, CultureInfo.InvariantCulture);
 
 			if( attrDef.Params.ContainsKey( "MinValue" ) )
 			{
