@@ -205,11 +205,17 @@ namespace RENNOTIX.Tools.MaterialEditorModel
                                         // Reads forward through the nested PossibleValues list so
                                         // its Elements are not treated as depth-3 attributes by
                                         // the outer loop. It stops at the closing PossibleValues
-                                        // tag.
-                                        while (instanceReader.Read())
+                                        // tag, or at the end of the attribute's own Element.
+                                        var enumDepth = instanceReader.Depth;
+                                        var enumIsEmpty = instanceReader.IsEmptyElement;
+                                        while (!enumIsEmpty && instanceReader.Read())
                                         {
                                             if (instanceReader.NodeType == XmlNodeType.EndElement &&
                                                 instanceReader.Name == "PossibleValues")
+                                                break;
+
+                                            if (instanceReader.NodeType == XmlNodeType.EndElement &&
+                                                instanceReader.Depth <= enumDepth)
                                                 break;
 
                                             if (instanceReader.Name == "Element")
