@@ -87,6 +87,9 @@ namespace RENNOTIX.Tools.MaterialEditorModel
             {
                 // The attribute doesn't exist
                 var missingAttribute = !attributes.ContainsKey(definition.Name);
+                // Already stored as a child of its DependsOn parent
+                if (missingAttribute && HasChildAttribute(definition.Name))
+                    continue;
                 // The attribute types differ
                 var incompatibleTypes = false;
                 // There is a different selection of values
@@ -175,6 +178,16 @@ namespace RENNOTIX.Tools.MaterialEditorModel
                             materialInstance.ResourceID, materialClass.ResourceID);
                     }
                 }
+        }
+
+        private bool HasChildAttribute(string attributeName)
+        {
+            foreach (var attr in attributes.Values)
+                if (attr.ChildAttributes != null)
+                    foreach (var child in attr.ChildAttributes)
+                        if (child.Name == attributeName)
+                            return true;
+            return false;
         }
 
         /// <summary>
