@@ -648,12 +648,14 @@ namespace RENNOTIX.Tools.MaterialEditorModel
                             }
                         }
 
-                        // Enters the typed element. Its children are parsed, then two end elements
-                        // close the typed element and then Node.
+                        // Enters the typed element. Its children are parsed, then end elements
+                        // close the typed element (unless it was self-closing) and then Node.
+                        bool typedElementIsEmpty = xmlReader.IsEmptyElement;
                         xmlReader.ReadStartElement(xmlReader.Name);
                         ParseTemplate(xmlReader, nodeTemplate);
                         nodeTemplates.Add(sNodeName, nodeTemplate);
-                        xmlReader.ReadEndElement();
+                        if (!typedElementIsEmpty)
+                            xmlReader.ReadEndElement();
                         xmlReader.ReadEndElement();
                     }
                 }
