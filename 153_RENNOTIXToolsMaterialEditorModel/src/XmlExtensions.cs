@@ -50,7 +50,7 @@ namespace RENNOTIX.Tools.MaterialEditorModel
             var value = node.Attributes[attributeName];
             if (value != null)
             {
-                if (Single.TryParse(value.Value, out float valueFloat))
+                if (Single.TryParse(value.Value, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out float valueFloat))
                 {
                     return valueFloat;
                 }
