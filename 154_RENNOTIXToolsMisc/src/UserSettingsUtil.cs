@@ -71,7 +71,12 @@ namespace RENNOTIX.Tools.Misc {
 
 
         private static bool CallbackSetFromJsonString<T>(string jsonString, SetValueCallback<T> callback) {
-            object obj = ConvertFromJson<T>(jsonString);
+            object obj;
+            try {
+                obj = ConvertFromJson<T>(jsonString);
+            } catch (JsonException) {
+                return false;
+            }
             // Rejects JSON that deserializes to null or to an unexpected type, so the callback
             // never receives null.
             if (!(obj is T)) return false;
