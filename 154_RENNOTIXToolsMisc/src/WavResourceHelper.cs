@@ -15,8 +15,8 @@ namespace RENNOTIX.Tools.Misc {
                 // apart.
                 if (dur == "") return -1;
 
-                // Parses with the current culture.
-                return Double.Parse(dur);
+                // Parses with the invariant culture.
+                return Double.Parse(dur, System.Globalization.CultureInfo.InvariantCulture);
             }
         }
     
