@@ -78,7 +78,9 @@ namespace RENNOTIX.Tools.Packers.Utility
       lock( mutex )
       {
         // Repeated requests for one ID each overwrite info; a waiter only needs it to be non-null.
-        results[ info.id ].info = info;
+        ResourceRequest request;
+        if( results.TryGetValue( info.id, out request ) )
+          request.info = info;
         Monitor.PulseAll( mutex );
       }
     }
