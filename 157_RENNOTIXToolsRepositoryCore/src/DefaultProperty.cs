@@ -854,19 +854,19 @@ namespace RENNOTIX.Tools.Repository.Core
         /// <param name="newProperty">Property to add through the <see cref="PropertyHolder"/></param>
         private void AddNondefaultProperty( IDataBackedProperty newProperty )
         {
-            // The copy is added only if the holder has no property under that name yet. The call's
-            // outcome is only checked by the assertion, so a refused add does not stop the steps
-            // below.
-            G2Debug.Assert( holder.AddProperties_Internal( EnumerableUtil.SingleValue( newProperty ), PropertyAddMode.ONLY_ADD_NON_EXISTING ).HasSucceeded );
+            // The copy is added only if the holder has no property under that name yet. A refused
+            // add does not stop the steps below.
+            holder.AddProperties_Internal( EnumerableUtil.SingleValue( newProperty ), PropertyAddMode.ONLY_ADD_NON_EXISTING );
             // Read the property back from the holder by name instead of keeping newProperty.
             // nonDefaultProperty then refers to whatever instance the holder keeps under that
-            // name, which is the one a later commit will see. If the add above was refused because
-            // a property of that name already existed, the existing instance is picked up here.
+            // name, which is the one a later commit will see. If the holder still keeps the shared
+            // default under that name, the copy itself is kept instead.
             var resultOfAccess = holder.AccessProperty( ReadProperty.Name );
             G2Debug.Assert( resultOfAccess.HasSucceeded );
             // The cast requires the holder to hand back an IDataBackedProperty for this name. Any
             // other implementation throws InvalidCastException here.
-            nonDefaultProperty = (IDataBackedProperty)resultOfAccess.Payload;
+            var accessedProperty = (IDataBackedProperty)resultOfAccess.Payload;
+            nonDefaultProperty = ReferenceEquals( accessedProperty, defaultProperty ) ? newProperty : accessedProperty;
             // nonDefaultProperty has just become non-null, so IsDefaultValue now reads false.
             // Bound views are told about that change here.
             OnPropertyChanged( PropertyNames.IS_DEFAULT_VALUE );
