@@ -101,12 +101,12 @@ namespace RENNOTIX.Tools.Repository.Core
         {
             Object oldValue = getter();
 
-            // A null newValue throws here, since GetType is called on it.
-            Type type = newValue.GetType();
+            // A null newValue is accepted only when U can hold null; otherwise it fails as an object.
+            Type type = newValue != null ? newValue.GetType() : (default(U) == null ? typeof (U) : typeof (object));
             if (!typeof (U).IsAssignableFrom(type))
                 return Result.Failure(FAILURE, "Setting", Name, ValueType, type);
 
-            setter(BoxCast.To<U>(newValue));
+            setter(newValue == null ? default(U) : BoxCast.To<U>(newValue));
 
             // This compares object references of boxed values, so a boxed value type counts as
             // changed even when equal, and the event is raised on every such set.
