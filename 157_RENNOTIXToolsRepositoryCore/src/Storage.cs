@@ -118,11 +118,11 @@ namespace RENNOTIX.Tools.Repository.Core
 						Templates = templatesToSerialize,
 						Records = recordsToSerialize
 					};
-					Serialize( streamWriter, settings, storageRepository, Failures.WRITE_REPO );
+					return Serialize( streamWriter, settings, storageRepository, Failures.WRITE_REPO );
 				}
 				else
 				{
-					Serialize( streamWriter, settings, recordsToSerialize, Failures.WRITE_RECORDS );
+					return Serialize( streamWriter, settings, recordsToSerialize, Failures.WRITE_RECORDS );
 				}
 			}
 			catch ( Exception e )
@@ -131,8 +131,6 @@ namespace RENNOTIX.Tools.Repository.Core
 				// slot in the message.
 				return Result.Failure( Failures.WRITE_REPO, e.ToString(), "Stream" );
 			}
-
-			return Result.VoidSuccess();
 		}
 		/// <summary>
 		/// Writes records sorted by id without appending orphaned or duplicate lists, unlike the
