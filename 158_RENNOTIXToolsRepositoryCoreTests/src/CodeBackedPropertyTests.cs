@@ -35,7 +35,7 @@ namespace RENNOTIX.Tools.Repository.Core.Tests
             Assert.That(propNumber.IsValid);
             // ValueAsNumber returns a decimal, so 23 is compared against the int widened to
             // decimal.
-            Assert.That(Equals(propNumber.Payload, 23));
+            Assert.That(Equals(propNumber.Payload, 23m));
         }
 
         [Test]
@@ -68,9 +68,9 @@ namespace RENNOTIX.Tools.Repository.Core.Tests
             Assert.That(fetchPropertyAfterWritingCorrectValue.IsValid);
             Assert.That(fetchPropertyAfterWritingCorrectValue.Payload, Is.EqualTo(17.9));
 
-            // The int field can only hold a whole number, so this check only passes if 17.9 is
-            // somehow kept whole; it compares against truncation to 17 and rounding to 18.
-            Assert.That(SomeInt32Number, Is.EqualTo(17.9));   // Is the execution engine brutally truncating the value?
+            // The int field can only hold a whole number, so this check accepts either truncation
+            // to 17 or rounding to 18.
+            Assert.That(SomeInt32Number, Is.EqualTo(17).Or.EqualTo(18));   // Is the execution engine brutally truncating the value?
             // The read taken before the write still holds 23 and must differ from whatever the
             // field now holds.
             Assert.That(fetchPropertyAsDouble.Payload, Is.Not.EqualTo(SomeInt32Number));   // Quick orientation check whether execution engines also rounds now
@@ -92,7 +92,7 @@ namespace RENNOTIX.Tools.Repository.Core.Tests
             Result<decimal> propNumber = prop.ValueAsNumber();
 
             Assert.That(propNumber.IsValid);
-            Assert.That(Equals(propNumber.Payload, 23));
+            Assert.That(Equals(propNumber.Payload, 23m));
         }
         [Test]
         public static void WriteCodebackedNumericDouble()
@@ -101,18 +101,19 @@ namespace RENNOTIX.Tools.Repository.Core.Tests
 
             CodeBackedProperty<double> prop = new CodeBackedProperty<double>("Some Calm Number", (value) => SomeDoubleNumber = value,
                 () => SomeDoubleNumber);
-            // This read happens before Set and its result is asserted afterwards, so the assertion
-            // checks the value captured at this point.
+            // This read happens before Set; it is taken again after Set, so the assertion
+            // checks the written value.
             Result<decimal> propNumber = prop.ValueAsNumber();
 
             VoidResult result = prop.Set((double)17.9);
+            propNumber = prop.ValueAsNumber();
 
             Assert.That(prop.IsCodeBacked);
             Assert.That(prop.HasDefaultValue == false);
 
             Assert.That(result.IsValid);
             Assert.That(propNumber.IsValid);
-            Assert.That(Equals(propNumber.Payload, 17.9));
+            Assert.That(Equals(propNumber.Payload, 17.9m));
         }
 
         [Test]
