@@ -127,6 +127,8 @@ namespace RENNOTIX.Tools.Resource
 						if( DefaultConnectBehavior == ConnectBehavior.ConnectToExisting )
 						{
 							OnDisconnected();
+							connectionCompleteEvent.Set();
+							queuedCallsSentEvent.Set();
 							return;
 						}
 
@@ -142,6 +144,8 @@ namespace RENNOTIX.Tools.Resource
 							if( connection == null && Environment.TickCount > deadline )
 							{
 								OnDisconnected();
+								connectionCompleteEvent.Set();
+								queuedCallsSentEvent.Set();
 								return;
 							}
 
@@ -312,7 +316,7 @@ namespace RENNOTIX.Tools.Resource
 					var lrr = (LoadResourceResult)returnValue;
 
 					if( observerCallbackCopy != null )
-						observerCallbackCopy( id, lrr.Succeded );
+						observerCallbackCopy( id, !failed && lrr.Succeded );
 
 					if( callback == null )
 						return;
@@ -448,6 +452,7 @@ namespace RENNOTIX.Tools.Resource
 				if( this.reloadMonitors.ContainsKey( monitorID ) )
 					this.reloadMonitors.Remove( monitorID );
 				this.reloadCallMutex.WaitOne();
+				this.reloadCallMutex.ReleaseMutex();
 			}
 			using( new G2Utility.MutexLocker( this.reloadCallMutex ) )
 			{
