@@ -499,10 +499,11 @@ namespace RENNOTIX.Tools.Resource
 
 					Write(s, referenceStringTable);
 				}
+			}
 
 				// write streaming state info
 
-				if (referenceListEntryCount > 0 && stateListEntryCount > 0)
+				if (stateListEntryCount > 0)
 				{
 					// write streaming state info
 
@@ -526,7 +527,6 @@ namespace RENNOTIX.Tools.Resource
 
 					Write(s, stateStringTable);
 				}
-			}
 		}
 
 		/// <summary>
@@ -927,6 +927,7 @@ namespace RENNOTIX.Tools.Resource
 			// State and media streaming survive only when both sides have them.
 			newFlags |= (a & b) & EResourceReferenceFlags.StateStreamed;
 			newFlags |= (a & b) & EResourceReferenceFlags.MediaStreamed;
+			newFlags |= (a & b) & EResourceReferenceFlags.WeakReference;
 
 			if ((((uint) a | (uint) b) &
 			    (uint) EResourceReferenceFlags.TypeOfStreamingEntity) != 0)
