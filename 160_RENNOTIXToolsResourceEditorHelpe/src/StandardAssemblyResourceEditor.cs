@@ -150,8 +150,7 @@ namespace RENNOTIX.Tools.ResourceEditorHelpers
 			{
 				if (ResourceSourceControl.IsUnderSourceControl(SourceControl.Instance, currentID))
 				{
-					// On a successful check-out this method returns true without saving; the
-					// caller has to call Save again to write the file.
+					// A successful check-out makes the file writable, and it is then saved below.
 					if (!ResourceSourceControl.CheckOut(SourceControl.Instance, currentID, GetLatestAction.AllowNotLatest))
 					{
 						SaveAsQuestionDialog dialog = new SaveAsQuestionDialog("Checkout failed", "This checkout operation for this resource failed.", currentID);
@@ -176,7 +175,7 @@ namespace RENNOTIX.Tools.ResourceEditorHelpers
 					return SaveAs();
 				}
 			}
-			else
+
 			{
 				// Read before saving, because the save itself creates the file.
 				bool existedBeforeSave = ResourceDatabase.Instance.IsExistingFile(currentID);
@@ -263,10 +262,11 @@ namespace RENNOTIX.Tools.ResourceEditorHelpers
 				specification.UpdateSourceControlStatus(
 					ResourceSourceControl.IsUnderSourceControl(SourceControl.Instance, currentID),
 					ResourceDatabase.Instance.IsReadOnly(currentID));
+				return true;
 			}
 
-			// Cancelling the dialog also returns true, so callers cannot tell it from a save.
-			return true;
+			// Cancelling the dialog returns false, so callers can tell it from a save.
+			return false;
 		}
 
 		/// <summary>
