@@ -475,7 +475,7 @@ namespace RENNOTIX.Tools.SceneSearchEngine
             // add source entity data...
             toCheckData.Push(sourceEntityData);
             // if source entity data is an instance we'll add the template entity data...
-            if (IsTemplate(sourceEntityData.TypeResource))
+            if (sourceEntityData.TypeResource != null && IsTemplate(sourceEntityData.TypeResource))
             {
                 EntityData templateEntityDataRoot = GetTemplateEntityDataRoot(documentStore, sourceEntityData.TypeResource);
                 if (templateEntityDataRoot != null)
