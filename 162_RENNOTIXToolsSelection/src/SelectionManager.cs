@@ -54,6 +54,7 @@ namespace RENNOTIX.Tools.Selection
             G2Debug.Assert(name != null);
 
             IEnumerable<Type> previousContextTypes = null;
+            SelectionContext newContext = selectionContexts[name];
 
             // disconnect our event handler
             if (activeSelectionContext != null)
@@ -66,9 +67,9 @@ namespace RENNOTIX.Tools.Selection
 
             // switch to the specified selection context
             activeSelectionContext = name;
-            // Throws KeyNotFoundException if no context of that name was added, after
-            // activeSelectionContext has already been changed and the old handler detached.
-            selectionContexts[activeSelectionContext].SelectionChanged += RaiseActiveSelectionChanged;
+            // A name that was never added has already thrown KeyNotFoundException above, before
+            // activeSelectionContext was changed or the old handler detached.
+            newContext.SelectionChanged += RaiseActiveSelectionChanged;
 
             activeView = view;
             // raise the changed event for the previous and new selection contexts
