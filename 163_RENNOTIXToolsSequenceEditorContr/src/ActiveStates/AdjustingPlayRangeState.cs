@@ -198,7 +198,8 @@ namespace RENNOTIX.Tools.SequenceEditorControl.ActiveStates
 
 			// The player time is pulled back into the new range so it never sits outside what can
 			// be played.
-			editor.SequencePlayer.Time = editor.Sequence.ClamptTimeToPlayTime(editor.SequencePlayer.Time);
+			if (editor.SequencePlayer != null)
+				editor.SequencePlayer.Time = editor.Sequence.ClamptTimeToPlayTime(editor.SequencePlayer.Time);
 
 			editor.Invalidate(editor.TrackLayout.TimeLineRect);
 			editor.Update();
