@@ -112,6 +112,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl.ActiveStates
 			}
 
 			editor.Time.CurrentTime = currentTime;
+			moveActualTimeDT = editor.Time.ClientPixelXToSeconds(trackRect.Left + delta) - editor.Time.ClientPixelXToSeconds(trackRect.Left);
 
 			// The scroll direction is the opposite sign of delta.
 			editor.DragScrolling.StartDragScrolling(-delta, 0, MoveActualTime_Tick);
