@@ -117,6 +117,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl.ActiveStates
 			int x1 = this.editor.Time.SecondsToClientPixelXFloor(selRectT1);
 			int x2 = this.editor.Time.SecondsToClientPixelXFloor(selRectT1 + selRectLength);
 			Rectangle selectionRect = new Rectangle(x1, y1, x2 - x1, selRectHeight);
+			y1 = System.Math.Max(y1, 0);
 
 			while (y1 < selectionRect.Bottom)
 			{
