@@ -268,6 +268,10 @@ namespace RENNOTIX.Tools.SequenceEditorControl
             /// </summary>
             protected void OnExit()
             {
+                if (mCancelled || mAccepted)
+                {
+                    return;
+                }
                 if (IsValid)
                 {
                     if (!mAccepted)
