@@ -103,14 +103,14 @@ namespace RENNOTIX.Tools.SequenceEditorControl
 		}
 
 		/// <summary>
-		/// On leaving, valid text is accepted unless already accepted; invalid text is cancelled
+		/// On leaving, valid text is accepted unless already accepted or cancelled; invalid text is cancelled
 		/// unless already cancelled.
 		/// </summary>
 		protected void OnExit()
 		{
 			if (this.IsValid)
 			{
-				if (!this.mAccepted)
+				if (!this.mAccepted && !this.mCancelled)
 				{
 					this.Accept();
 				}
