@@ -485,12 +485,9 @@ namespace RENNOTIX.Tools.SequenceEditorControl
                     break;
             }
 
-            if (RaiseBeginningChanges(activeState.CommandName))
+            if (!RaiseBeginningChanges(activeState.CommandName) || !Capture)
             {
-                if (!Capture)
-                {
-                    ReturnToIdleState();
-                }
+                ReturnToIdleState();
             }
             Invalidate();
         }
@@ -740,9 +737,12 @@ namespace RENNOTIX.Tools.SequenceEditorControl
                         // Ctrl+wheel over an item runs a whole one-step zoom gesture, entered and
                         // left inside this call; a delta of 120 gives a zoom amount of -30.
                         EnterActiveState(SequenceControlState.ZoomingItemEditor, e.Location);
-                        ActiveStateIsExecuting = true;
-                        ((ActiveStates.ZoomingItemEditorState)ActiveState).ZoomItemEditor(-e.Delta * .25);
-                        ActiveStateIsExecuting = false;
+                        if (ActiveState != null)
+                        {
+                            ActiveStateIsExecuting = true;
+                            ((ActiveStates.ZoomingItemEditorState)ActiveState).ZoomItemEditor(-e.Delta * .25);
+                            ActiveStateIsExecuting = false;
+                        }
                         ReturnToIdleState();
                     }
                 }
@@ -753,9 +753,12 @@ namespace RENNOTIX.Tools.SequenceEditorControl
                         // Alt+wheel pans the item editor in a single step in the same way; a delta
                         // of 120 gives 30.
                         EnterActiveState(SequenceControlState.PanningItemEditor, e.Location);
-                        ActiveStateIsExecuting = true;
-                        ((ActiveStates.PanningItemEditorState)ActiveState).PanItemEditor(e.Delta * .25);
-                        ActiveStateIsExecuting = false;
+                        if (ActiveState != null)
+                        {
+                            ActiveStateIsExecuting = true;
+                            ((ActiveStates.PanningItemEditorState)ActiveState).PanItemEditor(e.Delta * .25);
+                            ActiveStateIsExecuting = false;
+                        }
                         ReturnToIdleState();
                     }
                 }
