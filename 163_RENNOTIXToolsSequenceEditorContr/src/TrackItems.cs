@@ -365,14 +365,12 @@ namespace RENNOTIX.Tools.SequenceEditorControl
 
     public bool MoveItem(ITrackItem trackItem, double time)
     {
-      // Only the dragged item has an original time here; if other items are selected, looking up
-      // their times throws KeyNotFoundException.
-      var originalItemTimes = new Dictionary<ITrackItem, double> {{trackItem, trackItem.Start}};
-      bool canMove = CanMoveItemsBy(time - trackItem.Start, originalItemTimes, false);
+      // Only this item moves, so it alone is checked, whether selected or not.
+      bool canMove = CanMoveItemTo(trackItem, time, false);
 
       if (canMove)
       {
-        // CanMoveItemsBy refuses negative times, so the clamp at 0 is only a guard.
+        // CanMoveItemTo refuses negative times, so the clamp at 0 is only a guard.
         trackItem.Track.MoveItemTo(trackItem, Math.Max(0, time));
         editor.Invalidate();
         editor.OnItemsMoved(new List<ITrackItem> {trackItem});
@@ -421,7 +419,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
         {
           // Selected items move together, so they are left out of the overlap test; only
           // unselected items on the same track block a move.
-          if (!editor.Selection.Contains(itemI))
+          if (itemI != item && !editor.Selection.Contains(itemI))
           {
             double iStart = itemI.Start;
             double iEnd = CalcItemEndTime(itemI);
