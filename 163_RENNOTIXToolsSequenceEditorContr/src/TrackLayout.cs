@@ -779,6 +779,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
       // Editors of one type on a track share a single range per area, taken as the union over all
       // its items.
       List<ITrackItem> leftItems = new List<ITrackItem>(track.Items);
+      var updatedTypes = new HashSet<Type>();
 
       for (int i = 0; i < leftItems.Count; i++)
       {
@@ -792,7 +793,7 @@ namespace RENNOTIX.Tools.SequenceEditorControl
 
         // Each editor type is computed once, from its first item; later items of the same type
         // only contribute to that range.
-        if (!hnd.ZoomInfos.ContainsKey(leftType) || forceUpdate)
+        if ((!hnd.ZoomInfos.ContainsKey(leftType) || forceUpdate) && updatedTypes.Add(leftType))
         {
           List<ZoomInfo> infos = new List<ZoomInfo>();
 
@@ -846,9 +847,8 @@ namespace RENNOTIX.Tools.SequenceEditorControl
             }
           }
 
-          // On a forced update the existing list is kept, so its stored values are not replaced.
-          if (!hnd.ZoomInfos.ContainsKey(leftType))
-            hnd.ZoomInfos.Add(leftType, infos);
+          // On a forced update the existing list is replaced with the new values.
+          hnd.ZoomInfos[leftType] = infos;
         }
       }
     }
