@@ -54,7 +54,7 @@ namespace RENNOTIX.Tools.SoundModel {
         private static string GetNameFromEnumTypeName(string enumTypeName) {
             int periodIndex = enumTypeName.IndexOf(".EDefinition");
             // Drops the first character and the one before ".EDefinition". For example,
-            // "XFooSoundDefs.EDefinition" gives "FooSoundDefs".
+            // "XFooSoundDefs.EDefinition" gives "FooSoundDef".
             return enumTypeName.Substring(1, periodIndex - 2);
         }
 
