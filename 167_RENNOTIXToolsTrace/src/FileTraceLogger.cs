@@ -35,6 +35,7 @@ namespace RENNOTIX.Tools.Trace
 		private readonly StreamWriter currentLogFile;
 		private readonly Thread messageDispatcherThread;
 		private readonly bool hasBeenInitializedSuccessfully = false;
+		private int isDisposed = 0;
 		private DateTime mostRecentlyWrittenLog = DateTime.Today;
 
 
@@ -75,6 +76,7 @@ namespace RENNOTIX.Tools.Trace
 
 
 				messageDispatcherThread = new Thread(PersistMessages);
+				messageDispatcherThread.IsBackground = true;
 				messageDispatcherThread.Start();
 
 				// This is set only after every step above succeeded. On any failure it stays false
@@ -109,6 +111,11 @@ namespace RENNOTIX.Tools.Trace
 		/// </summary>
 		private void Dispose(bool isCalledExplicitly)
 		{
+			if(Interlocked.Exchange(ref isDisposed, 1) == 1)
+			{
+				return;
+			}
+
 			// close collection and wait for dispatcher to finish
 			messageQueue.CompleteAdding();
 			if(messageDispatcherThread != null)
@@ -152,7 +159,14 @@ namespace RENNOTIX.Tools.Trace
 				return;
 			}
 
-			messageQueue.Add(message);
+			try
+			{
+				messageQueue.Add(message);
+			}
+			catch(InvalidOperationException)
+			{
+				// the logger has been disposed, so the message is dropped
+			}
 		}
 		#endregion ITraceLogger
 
