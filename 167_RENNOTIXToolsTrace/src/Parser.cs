@@ -25,7 +25,7 @@ namespace RENNOTIX.Tools.Trace
             if (startIndex == -1)
                 return "";
 
-            int endIndex = input.IndexOf(END_TAG);
+            int endIndex = input.IndexOf(END_TAG, startIndex);
             if (endIndex == -1)
                 return "";
             return input.Substring(startIndex, endIndex - startIndex + END_TAG.Length);
