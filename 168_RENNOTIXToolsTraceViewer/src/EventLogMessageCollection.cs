@@ -115,6 +115,19 @@ namespace RENNOTIX.Tools.TraceViewer
                 }
             }
 
+            while (!this.quit)
+            {
+                lock (this.bufferMutex)
+                {
+                    if (this.buffer.Count == 0)
+                    {
+                        break;
+                    }
+                }
+
+                this.bufferEmptyOrQuitEvent.WaitOne();
+            }
+
             lock (this.bufferMutex)
             {
                 this.buffer = null;
