@@ -133,6 +133,8 @@ namespace RENNOTIX.Tools.TypeSystem
 				}
 				else
 				{
+					try
+					{
 					using (Stream stream = File.Open (info.path, FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
 						// Make sure we actually got it.
@@ -147,6 +149,12 @@ namespace RENNOTIX.Tools.TypeSystem
 							// Keep the loaded entity type.
 							entityType = EntityType.Deserialize (stream);
 						}
+					}
+					}
+					catch (Exception e)
+					{
+						// The type is left out of the result with a warning, as for a failed load.
+						PrintWarning (string.Format ("Unable to load entity type : {0} - {1}", info.id, e.Message));
 					}
 				}
 
