@@ -269,7 +269,7 @@ namespace RENNOTIX.Tools.TypeSystem
 				return DictionaryUtil.IsPermutationOf (aDict, bDict, PropertyValueUtil.DeserializedPropertyValueEqualityComparer);
 			}
 			
-			return a.Equals (b);
+			return aDeserialized.Equals (bDeserialized);
 		}
 
 		/// Compares a = (x, y, z) with b = (x, y, z) without being fooled by
