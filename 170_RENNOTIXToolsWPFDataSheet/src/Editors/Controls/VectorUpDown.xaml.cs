@@ -66,8 +66,12 @@ namespace RENNOTIX.Tools.WPF.DataSheet.Editors.Controls
                 RoutedPropertyChangedEventHandler<object> handler = (sender, args) => {
                     // A cloned vector is assigned instead of changing the current one in place, so
                     // Value really changes and OnValueChanged runs.
+                    if (!(args.NewValue is float newComponent))
+                    {
+                        return;
+                    }
                     var v = VectorUtil.SafeClone(Value);
-                    v[curCount] = (float)args.NewValue;
+                    v[curCount] = newComponent;
                     Value = v;
                 };
                 control.ValueChanged += handler;
