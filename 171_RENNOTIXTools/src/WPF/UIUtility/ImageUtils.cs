@@ -58,9 +58,9 @@ namespace RENNOTIX.Tools.WPF.UIUtility
         /// </summary>
         public static BitmapSource ClampToMaxSize(BitmapSource img, int maxSize)
         {
-            // Width and Height are in device-independent units; the scale factors below use
-            // PixelWidth and PixelHeight, so at a DPI other than 96 the result is sized by pixels.
-            if(img.Width <= maxSize && img.Height <= maxSize)
+            // The check and the scale factors below use PixelWidth and PixelHeight, so the result
+            // is sized by pixels whatever the DPI.
+            if(img.PixelWidth <= maxSize && img.PixelHeight <= maxSize)
             {
                 return img;
             }
