@@ -20,9 +20,9 @@ namespace RENNOTIX.Tools.WPF.UIUtility
 
         public event EventHandler CanExecuteChanged
         {
-            // Subscribing throws because executability never changes; WPF command sources that
-            // subscribe will fail on binding.
-            add    { throw new NotSupportedException(); }
+            // Subscribing is ignored because executability never changes; WPF command sources that
+            // subscribe will never be notified.
+            add    {}
             remove {}
         }
 
@@ -47,7 +47,7 @@ namespace RENNOTIX.Tools.WPF.UIUtility
 
         public event EventHandler CanExecuteChanged
         {
-            add    { throw new NotSupportedException(); }
+            add    {}
             remove {}
         }
 
