@@ -202,12 +202,14 @@ namespace RENNOTIX.Tools.WPF.UIUtility
             }
             else
             {
-                // A blocking call first waits for queued asynchronous work so it cannot be
-                // overwritten by an older result applied later. Waiting on the GUI thread
-                // deadlocks if that work still needs the GUI scheduler.
+                // A blocking call is queued on the GUI scheduler behind any pending asynchronous
+                // work so it cannot be overwritten by an older result applied later.
                 if (this.pendingRefreshTask != null && this.pendingRefreshTask.IsCompleted == false)
                 {
-                    this.pendingRefreshTask.Wait();
+                    this.pendingRefreshTask = this.pendingRefreshTask.ContinueWith(
+                        (_) => { continuation(process()); },
+                        this.guiThreadSynchronizationContext);
+                    return;
                 }
 
                 continuation(process());
