@@ -36,6 +36,9 @@ namespace RENNOTIX.ToolsBase.Controls
 		[System.Runtime.InteropServices.DllImport("user32.dll")]
 		private static extern IntPtr SendMessage(IntPtr hWnd, WindowsMessage Msg, IntPtr wParam, IntPtr lParam);
 		
+		[System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+		private static extern IntPtr FindWindowEx(IntPtr hwndParent, IntPtr hwndChildAfter, string lpszClass, string lpszWindow);
+		
 		[System.Runtime.InteropServices.DllImport("shlwapi.dll")]
 		private static extern int SHAutoComplete(IntPtr hwndEdit, AutoCompleteFlags dwFlags);
         
@@ -50,6 +53,8 @@ namespace RENNOTIX.ToolsBase.Controls
 			// The shell call works on an edit control, so the combo box's inner edit window is
 			// fetched first.
 			IntPtr textBoxHandle = SendMessage(source.Handle, WindowsMessage.CBEM_GETEDITCONTROL, IntPtr.Zero, IntPtr.Zero);
+			if (textBoxHandle == IntPtr.Zero)
+				textBoxHandle = FindWindowEx(source.Handle, IntPtr.Zero, "Edit", null);
 			G2Debug.Assert(textBoxHandle != IntPtr.Zero);
 			SetShellAutoCompletion(textBoxHandle, mode);
 		}
