@@ -115,7 +115,7 @@ namespace RENNOTIX.ToolsBase.Controls
 				InsertChildren(cachedChildren, e.Path, e.Children);
 			}
 			else // swallow inserts when the children have not yet been cached
-			     if (e.Children.Length == GetInnerChildren(e.Path, NOT_EXPANDING).Cast<object>().TakeAtMost(e.Children.Length).Count())
+			     if (e.Children.Length == GetInnerChildren(e.Path, NOT_EXPANDING).Cast<object>().TakeAtMost(e.Children.Length + 1).Count())
 			{
 				cachedChildren = GetSortedChildrenAsList(e.Children);
 				cachedNodes.Add(e.Path, cachedChildren);
