@@ -94,13 +94,13 @@ namespace RENNOTIX.ToolsBase.Controls
 			{
 				// Shifts up by the overhang: bottom 820 against an area bottom of 768 moves Y up
 				// by 52.
-				bounds.Y -= bounds.Bottom - workingArea.Bottom;
+				bounds.Y = Math.Max(workingArea.Top, bounds.Y - (bounds.Bottom - workingArea.Bottom));
 			}
 
 			// Check right and left, and push window left or right.
 			if (bounds.Right > workingArea.Right)
 			{
-				bounds.X -= bounds.Right - workingArea.Right;
+				bounds.X = Math.Max(workingArea.Left, bounds.X - (bounds.Right - workingArea.Right));
 			}
 			else if (bounds.Left < workingArea.Left)
 			{
@@ -356,8 +356,8 @@ namespace RENNOTIX.ToolsBase.Controls
 
 			if (!control.MaximumSize.IsEmpty)
 			{
-				size.Width = Math.Min(size.Width, control.MaximumSize.Width);
-				size.Height = Math.Min(size.Height, control.MaximumSize.Height);
+				size.Width = control.MaximumSize.Width > 0 ? Math.Min(size.Width, control.MaximumSize.Width) : size.Width;
+				size.Height = control.MaximumSize.Height > 0 ? Math.Min(size.Height, control.MaximumSize.Height) : size.Height;
 			}
 
 			control.Size = size;
