@@ -71,7 +71,14 @@ namespace RENNOTIX.ToolsBase.Controls
 		    string path;
 		    // SIGDN_FILESYSPATH gives a file-system path; items without one, such as virtual
 		    // folders, can make this call fail.
-		    psiFolder.GetDisplayName(FileDialogInternal.SIGDN.SIGDN_FILESYSPATH, out path);
+		    try
+		    {
+		        psiFolder.GetDisplayName(FileDialogInternal.SIGDN.SIGDN_FILESYSPATH, out path);
+		    }
+		    catch (Exception)
+		    {
+		        path = null;
+		    }
 
 		    var e = new FolderChangingEventArgs(path);
 		    handler(this, e);
@@ -90,10 +97,18 @@ namespace RENNOTIX.ToolsBase.Controls
 		    FileDialogInternal.IShellItem item;
             // Folder is only updated when someone subscribes; with no handler the owning dialog's
             // Folder stays unchanged.
-            this.dialogInterface.GetResult(out item);
+            this.dialogInterface.GetFolder(out item);
 
 		    string path;
-		    item.GetDisplayName(FileDialogInternal.SIGDN.SIGDN_FILESYSPATH, out path);
+		    // A virtual folder has no file-system path; Folder is then cleared.
+		    try
+		    {
+		        item.GetDisplayName(FileDialogInternal.SIGDN.SIGDN_FILESYSPATH, out path);
+		    }
+		    catch (Exception)
+		    {
+		        path = null;
+		    }
 
 		    this.dialog.Folder = path;
 
@@ -111,11 +126,14 @@ namespace RENNOTIX.ToolsBase.Controls
             // The selection may be empty, so item can be null here.
             this.dialogInterface.GetCurrentSelection(out item);
 
-		    string path;
-		    item.GetDisplayName(FileDialogInternal.SIGDN.SIGDN_FILESYSPATH, out path);
+		    if (item != null)
+		    {
+		        string path;
+		        item.GetDisplayName(FileDialogInternal.SIGDN.SIGDN_FILESYSPATH, out path);
 
-            // FileName is only kept current while a selectionChanged handler is attached.
-            this.dialog.FileName = path; 
+                // FileName is only kept current while a selectionChanged handler is attached.
+                this.dialog.FileName = path;
+		    }
             handler(this, EventArgs.Empty);
 		}
 
