@@ -52,6 +52,8 @@ namespace RENNOTIX.ToolsBase.Controls
 		}
 		protected override void OnControlRemoved(ControlEventArgs e)
 		{
+			Size = Size;
+			UpdateLayout();
 			base.OnControlRemoved(e);
 		}
 		protected override void OnSizeChanged(EventArgs e)
