@@ -58,7 +58,7 @@ namespace RENNOTIX.ToolsBase.Controls
 		/// </summary>
 		public bool ShouldSerializeFrameColor()
 		{
-			return frameStyle != LabelFrameStyle.NoFrame;
+			return frameStyle != LabelFrameStyle.None;
 		}
 
 		[DefaultValue(true)]
@@ -135,7 +135,7 @@ namespace RENNOTIX.ToolsBase.Controls
 				}
 			}
 
-			if (frameStyle != LabelFrameStyle.NoFrame)
+			if (frameStyle != LabelFrameStyle.None)
 			{
 				using (Pen pen = new Pen(frameColor))
 				{
@@ -267,13 +267,14 @@ namespace RENNOTIX.ToolsBase.Controls
 					int width = Width
 						- Padding.Horizontal
 						- (
-							frameStyle != LabelFrameStyle.NoFrame ? 2 : 0
+							frameStyle != LabelFrameStyle.None ? 2 : 0
 						);
 					neededSize = Size.Ceiling(GraphicsUtil.SafeMeasureString(graphics, text, Font, width))
 						+ Padding.Size;
 				}
 				// The extra pixel keeps the text clear of the right and bottom frame lines.
-				if (frameStyle != LabelFrameStyle.NoFrame) { neededSize += new Size(1, 1); }
+				if (frameStyle != LabelFrameStyle.None) { neededSize += new Size(1, 1); }
+				graphics.Dispose();
 				UpdateSize();
 			}
 			Invalidate();
