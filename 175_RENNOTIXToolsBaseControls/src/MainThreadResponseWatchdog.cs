@@ -29,6 +29,7 @@ namespace RENNOTIX.ToolsBase.Controls
       private NotifyIcon trayIcon;
       private ContextMenuStrip contextMenu;
       private ToolStripMenuItem showBalloonTipMenuItem;
+      private bool stopRequested = false;
 
       public MainThreadMonitor(MainThreadResponseWatchdog owner)
       {
@@ -59,9 +60,10 @@ namespace RENNOTIX.ToolsBase.Controls
       public void Stop()
       {
          // The lock keeps Run from clearing the context between the null check and the Post.
-         // Before Run has published a context, this does nothing.
+         // Before Run has published a context, the request is remembered and Run returns at once.
          lock (monitorThreadSynchronizationContextMutex)
          {
+            stopRequested = true;
             if (monitorThreadSynchronizationContext != null)
                monitorThreadSynchronizationContext.Post(dummy => Application.ExitThread(), null);
          }
@@ -74,7 +76,11 @@ namespace RENNOTIX.ToolsBase.Controls
          using (WindowsFormsSynchronizationContext sc = new WindowsFormsSynchronizationContext())
          {
             lock (monitorThreadSynchronizationContextMutex)
+            {
+               if (stopRequested)
+                  return;
                monitorThreadSynchronizationContext = sc;
+            }
 
             try
             {
@@ -241,6 +247,7 @@ namespace RENNOTIX.ToolsBase.Controls
       private readonly Icon icon;
       private readonly Icon busyIcon;
       private MainThreadMonitor runningMainThreadMonitor;
+      private bool stopRequested = false;
 
       public MainThreadResponseWatchdog(string title, Icon icon, Icon busyIcon)
       {
@@ -271,6 +278,9 @@ namespace RENNOTIX.ToolsBase.Controls
          if (watchdogThread != null)
             return;
 
+         lock (runningMainThreadMonitorMutex)
+            stopRequested = false;
+
          // Invariant culture applies to formatting on the monitor thread, including the balloon
          // text and the QueryBalloonTip handlers.
          watchdogThread = new Thread(MonitorMainThread)
@@ -294,6 +304,7 @@ namespace RENNOTIX.ToolsBase.Controls
          // a disposed monitor.
          lock (runningMainThreadMonitorMutex)
          {
+            stopRequested = true;
             if (runningMainThreadMonitor != null)
                runningMainThreadMonitor.Stop();
          }
@@ -361,7 +372,11 @@ namespace RENNOTIX.ToolsBase.Controls
          using (MainThreadMonitor monitor = new MainThreadMonitor(this))
          {
             lock (runningMainThreadMonitorMutex)
+            {
+               if (stopRequested)
+                  return;
                runningMainThreadMonitor = monitor;
+            }
 
             try
             {
