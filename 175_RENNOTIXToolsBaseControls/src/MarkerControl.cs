@@ -97,7 +97,7 @@ namespace RENNOTIX.ToolsBase.Controls
                   break;
             }
 
-            if (stepInFrames >= FramesPerSecond)
+            if (stepInFrames >= (int)FramesPerSecond)
             {
                stepInFrames = (int)FramesPerSecond;
                break;
