@@ -288,7 +288,8 @@ namespace RENNOTIX.ToolsBase.Controls
             // The stream is null if the named resource is not embedded, and Image.FromStream then
             // throws.
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("RENNOTIX.ToolsBase.Controls.G2Logo.bmp"))
-                logoPictureBox.Image = Image.FromStream(stream);
+            using (Image image = Image.FromStream(stream))
+                logoPictureBox.Image = new Bitmap(image);
             titleLabel.Text = title;
             messageLabel.Text = message;
         }
