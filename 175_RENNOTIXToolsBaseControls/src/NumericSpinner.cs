@@ -529,11 +529,12 @@ namespace RENNOTIX.ToolsBase.Controls
 
             // strip off extra trailing 0's
             string result = number.ToString("F" + MAX_DECIMAL_PLACES);
-            int dotPos = result.IndexOf('.');
+            string separator = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+            int dotPos = result.IndexOf(separator, StringComparison.Ordinal);
             G2Debug.Assert((dotPos != -1), "G2Debug.Assert(dotPos != -1);");
 
             // Digits before rightPos are kept even if zero. trimPos starts at the last of them.
-            int rightPos = dotPos + 1 + decimalPlaces;
+            int rightPos = dotPos + separator.Length + decimalPlaces;
             int trimPos = rightPos - 1;
 
             for (int pos = result.Length - 1; pos >= rightPos; pos--)
@@ -545,9 +546,9 @@ namespace RENNOTIX.ToolsBase.Controls
                 }
             }
             // No fractional digit is left, so the separator is dropped too.
-            if (result[trimPos] == '.')
+            if (trimPos == dotPos + separator.Length - 1)
             {
-                trimPos--;
+                trimPos = dotPos - 1;
             }
 
             return result.Substring(0, trimPos + 1);
