@@ -111,7 +111,13 @@ namespace RENNOTIX.ToolsBase.Controls
 
             // Removed buttons are replaced by new ones from BuildPath. Controls[0] is the first
             // path item.
+            Control[] oldItems = new Control[this.Controls.Count];
+            this.Controls.CopyTo(oldItems, 0);
             this.Controls.Clear();
+            foreach (Control oldItem in oldItems)
+            {
+                oldItem.Dispose();
+            }
 
             // add one button for each item in the path
             BuildPath();
