@@ -142,6 +142,11 @@ namespace RENNOTIX.Editor.View.SequenceEditor
                         else
                         {
                             ItemBase newItem = targetTrack.InsertNewItemFromEntity( newEntity );
+                            // The bindings may make no item for the entity.
+                            if( newItem == null )
+                            {
+                                continue;
+                            }
                             targetTrack.MoveItemTo( newItem, pasteStart );
                             // Pasted copies are detached from any master/follow pairing carried
                             // over from their source.
