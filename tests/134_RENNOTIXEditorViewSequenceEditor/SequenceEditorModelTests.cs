@@ -1,5 +1,7 @@
 using System.Drawing;
 using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using NUnit.Framework;
 using RENNOTIX.Editor.View.SequenceEditor.Items;
 using RENNOTIX.Tools.SequenceEditorControl;
@@ -52,6 +54,34 @@ namespace Tests.SequenceEditor
 			CollectionAssert.AreEqual(new[] { 0.0, 0.5, 1.0 }, curve.Select(key => key.Time).ToArray());
 			Assert.AreEqual(Color.Blue.ToArgb(), curve[1].Color.ToArgb());
 			Assert.AreEqual(End.ToArgb(), curve[2].Color.ToArgb());
+		}
+
+		/// <summary>An item from 0 to 1 s on no track: only what the curve editor reads.</summary>
+		private sealed class OneSecondItem : RealProxy
+		{
+			public OneSecondItem() : base(typeof(ITrackItem)) { }
+
+			public override IMessage Invoke(IMessage msg)
+			{
+				var call = (IMethodCallMessage)msg;
+				object result = call.MethodName == "get_Length" ? 1.0 : call.MethodName == "get_Start" ? (object)0.0 : null;
+				return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+			}
+		}
+
+		[Test, Timeout(30000)]
+		public void CurveAreaWithoutCurvesPaints()
+		{
+			var editor = new CurveItemEditor((ITrackItem)new OneSecondItem().GetTransparentProxy(), false);
+			editor.AddArea(new CurveItemEditorArea("Position"));
+			using (var control = new RENNOTIX.Tools.SequenceEditorControl.SequenceEditorControl())
+			using (var bitmap = new Bitmap(200, 100))
+			using (Graphics g = Graphics.FromImage(bitmap))
+			{
+				editor.Init(control, null);
+				editor.Size = bitmap.Size;
+				editor.Paint(g, false);
+			}
 		}
 	}
 }
