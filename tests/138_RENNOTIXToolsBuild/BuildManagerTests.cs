@@ -67,5 +67,16 @@ namespace Tests.Build
 			Assert.IsTrue(succeeded.Value, output);
 			Assert.AreEqual("built assembly:/notes/a.txt(x,y)", output.Trim());
 		}
+
+		[Test]
+		public void UnknownPidIsNoNonReentrantPackerWhileAPackerIsNotStarted()
+		{
+			var doc = new System.Xml.XmlDocument();
+			doc.LoadXml("<PersistentPacker name='Test138Idle' isReentrant='true'><Exe>cspersistentpacker.exe</Exe></PersistentPacker>");
+			var packer = new PersistentPacker();
+			packer.Read(doc.DocumentElement);
+			PersistentPackerManager.Instance.AddPacker(packer);
+			Assert.IsFalse(BuildManager.Instance.IsNonReentrantPersistentPacker(System.Diagnostics.Process.GetCurrentProcess().Id));
+		}
 	}
 }
