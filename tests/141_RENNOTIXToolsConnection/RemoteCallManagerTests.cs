@@ -72,5 +72,27 @@ namespace Tests.RemoteCalls
 			Assert.Throws<RemoteCallException>(() => Manager.Call("NoSuchSite", "Test.Add", 1, 2));
 			Assert.Throws<RemoteCallException>(() => Manager.CallWithTimeout(client, "Test.Missing", TimeSpan.FromSeconds(2), 1));
 		}
+
+		[Test]
+		public void SiteNameIsFreeAgainAfterARegistrationTimeout()
+		{
+			// This peer accepts the connection but never answers the registration.
+			var silent = new TcpListener(IPAddress.Loopback, 0);
+			silent.Start();
+			try
+			{
+				int port = ((IPEndPoint)silent.LocalEndpoint).Port;
+				for (int i = 0; i < 2; i++)
+				{
+					Connection connection = Singleton<ConnectionManager>.Instance.CreateConnection("127.0.0.1", port, 5000);
+					Assert.IsNotNull(connection);
+					Assert.Throws<RemoteCallException>(() => Manager.RegisterOutgoingRemoteSite(connection, "SilentPeer", TimeSpan.FromSeconds(1)));
+				}
+			}
+			finally
+			{
+				silent.Stop();
+			}
+		}
 	}
 }
