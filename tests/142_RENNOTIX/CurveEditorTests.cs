@@ -179,5 +179,29 @@ namespace Tests.CurveEditorKit
 				Assert.AreEqual(0.5, curve[1].Time, 1e-9);
 			}
 		}
+
+		[Test]
+		public void SetKeyValueFormKeepsTheKeyWhenOkIsPressedUnderACommaCulture()
+		{
+			var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				int index = curve.AddKey(0.5, 0.25);
+				using (var f = new SetKeyValueForm())
+				{
+					f.KeyValueSet += () => { };
+					f.SetValues(curve, new[] { curve[index] });
+					f.Show();
+					((Button)f.Controls["OK_button"]).PerformClick();
+					Assert.AreEqual(0.5, curve[index].Time, 1e-9);
+					Assert.AreEqual(0.25, curve[index].Value, 1e-9);
+				}
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
 	}
 }
