@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using NUnit.Framework;
 using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
@@ -26,6 +28,42 @@ namespace Tests.Exchange
 		public object nothing;
 	}
 
+	[Serializable]
+	public class TestVariantHolder
+	{
+		public object value;
+		public List<object> values;
+	}
+
+	[Serializable]
+	public class TestTypeNames
+	{
+		public TypeName first;
+		public TypeName second;
+		public TypeName none;
+	}
+
+	[Serializable]
+	public class TestChars
+	{
+		public char c;
+		public char d;
+		public byte after;
+	}
+
+	[Serializable]
+	public class TestNode
+	{
+		public int value;
+		[BinarySerializer.Pointer] public TestNode next;
+	}
+
+	[Serializable]
+	public class TestPlacement
+	{
+		public Vector3 position;
+	}
+
 	[TestFixture]
 	public class ExchangeTests
 	{
@@ -50,6 +88,57 @@ namespace Tests.Exchange
 				Assert.AreEqual(record.flags, back.flags);
 			}
 			Assert.IsFalse(BinarySerializer.DataIsInBinaryFormat(new byte[20]));
+		}
+
+		/// <summary>The custom serializers that a native engine connection registers (RemoteCallManager).</summary>
+		static BinarySerializer EngineSerializer()
+		{
+			var serializer = new BinarySerializer(new BinarySerializer.Settings { targetEndianness = Endianness.Big });
+			serializer.RegisterCustomSerializer(new ListToTArrayCustomSerializer());
+			serializer.RegisterCustomSerializer(new StringToZStringCustomSerializer());
+			serializer.RegisterCustomSerializer(new ObjectToZVariantCustomSerializer());
+			serializer.RegisterCustomSerializer(new TypenameToTypeIDCustomSerializer());
+			return serializer;
+		}
+
+		[Test]
+		public void BinarySerializerReadsBackNullVariants()
+		{
+			var serializer = EngineSerializer();
+			var back = serializer.Deserialize<TestVariantHolder>(serializer.Serialize(new TestVariantHolder { value = null, values = new List<object> { 5, null } }));
+			Assert.IsNull(back.value);
+			CollectionAssert.AreEqual(new object[] { 5, null }, back.values);
+		}
+
+		[Test]
+		public void BinarySerializerKeepsAnEmptyTypeNameApartFromTheSecondName()
+		{
+			var serializer = EngineSerializer();
+			var back = serializer.Deserialize<TestTypeNames>(serializer.Serialize(new TestTypeNames { first = "int32", second = "float32", none = "" }));
+			Assert.AreEqual("float32", (string)back.second);
+			Assert.AreEqual("", (string)back.none);
+		}
+
+		[Test]
+		public void BinarySerializerLaysOutCharsForTheCharsetInUse()
+		{
+			var serializer = new BinarySerializer(new BinarySerializer.Settings());
+			var record = new TestChars { c = 'x', d = 'y', after = 7 };
+			byte[] ansi = serializer.Serialize(record);
+			var unicode = new BinarySerializer.Settings { targetCharset = System.Runtime.InteropServices.CharSet.Unicode };
+			serializer.ChangeSettings(unicode);
+			CollectionAssert.AreEqual(new BinarySerializer(unicode).Serialize(record), serializer.Serialize(record));
+			var back = serializer.Deserialize<TestChars>(ansi);
+			Assert.AreEqual('y', back.d);
+			Assert.AreEqual(7, back.after);
+		}
+
+		[Test]
+		public void BinarySerializerWritesAGraphWithABackReference()
+		{
+			var root = new TestNode { value = 1 };
+			root.next = new TestNode { value = 2, next = root };
+			Assert.IsTrue(BinarySerializer.DataIsInBinaryFormat(EngineSerializer().Serialize(root)));
 		}
 
 		static bool Contains(byte[] data, byte[] part)
@@ -85,6 +174,23 @@ namespace Tests.Exchange
 			Assert.AreEqual(message.hash, back.hash);
 			Assert.IsNull(back.nothing);
 			Assert.AreEqual(new SerializedValue("EType", "eValue"), G2XmlSerializer.DefaultInstance.DeserializeFromString<object>(G2XmlSerializer.DefaultInstance.SerializeToString<object>(new SerializedValue("EType", "eValue"))));
+		}
+
+		[Test]
+		public void XmlSerializerWritesVectorsTheSameInACommaDecimalCulture()
+		{
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				string xml = G2XmlSerializer.DefaultInstance.SerializeToString(new TestPlacement { position = new Vector3(1.5f, -2f, 3f) });
+				StringAssert.Contains("<position>1.5,-2,3</position>", xml);
+				Assert.AreEqual(new Vector3(1.5f, -2f, 3f), G2XmlSerializer.DefaultInstance.DeserializeFromString<TestPlacement>(xml).position);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 
 		[Test]
