@@ -228,6 +228,43 @@ namespace Tests.GraphControlKit
 		}
 
 		[Test]
+		public void ExternalConnectionsOfANestedElementSkipElementConnections()
+		{
+			IPinConnection connection = graph.CreatePinConnection(aOut, bIn);
+			graph.CreateElementConnection(a, b);
+			CollectionAssert.AreEqual(new[] { connection }, a.ExternalConnections.ToList());
+		}
+
+		[Test]
+		public void AHighlightedConnectionWithoutArrowHeadIsPainted()
+		{
+			IPinConnection connection = graph.CreatePinConnection(aOut, bIn);
+			connection.ShowArrowHead = false;
+			connection.IsHighlighted = true;
+			using (var bitmap = new Bitmap(graph.Width, graph.Height))
+				graph.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+		}
+
+		[Test]
+		public void EditingTheTextOfACommentBoxKeepsItsForeColour()
+		{
+			var box = new ElementCommentBox(new RectangleF(120, 250, 100, 60), "T", "text", Color.Khaki, Color.Blue);
+			EventHandler type = null;
+			type = (s, e) =>
+			{
+				Form dialog = Application.OpenForms.OfType<CommentBoxDialog>().FirstOrDefault();
+				if (dialog == null) return;
+				Application.Idle -= type;
+				dialog.Controls.Find("edText", false)[0].Text += " more";
+				((Button)dialog.Controls.Find("btnOK", false)[0]).PerformClick();
+			};
+			Application.Idle += type;
+			Assert.IsTrue(CommentBoxDialog.EditCommentBox(ref box));
+			Assert.AreEqual("text more", box.Text);
+			Assert.AreEqual(Color.Blue, box.ForeColor);
+		}
+
+		[Test]
 		public void CommentBoxesMoveWithTheMouseAndEscapeRestoresAResize()
 		{
 			var box = new ElementCommentBox(new RectangleF(120, 250, 100, 60), "T", "text", Color.Khaki, Color.Black);
