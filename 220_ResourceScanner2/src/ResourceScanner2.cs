@@ -238,8 +238,8 @@ namespace ResourceScanner2
 			string macroName;
 
 			// In this syntax, "$$" gives "$", "$(name)" gives the application option, and "$x"
-			// stays "$x". A trailing "$" makes sString[i] read past the end. An unclosed "$("
-			// takes the rest of the string as the name.
+			// stays "$x". A trailing "$" is kept. An unclosed "$(" takes the rest of the string
+			// as the name.
 			iLength = sString.Length;
 
 			for (i=0; i<iLength; i++)
@@ -248,7 +248,7 @@ namespace ResourceScanner2
 				{
 					// Escape char
 					i++;
-					if (sString[i] == '$')
+					if (i >= iLength || sString[i] == '$')
 						sResult += "$";
 					else if (sString[i] == '(')
 					{
