@@ -190,7 +190,7 @@ namespace resourceserver
                 if (sString[i] == '$')
                 {
                     i++;
-                    if (sString[i] == '$')
+                    if (i >= c || sString[i] == '$')
                     {
                         sResoved += "$";
                     }
