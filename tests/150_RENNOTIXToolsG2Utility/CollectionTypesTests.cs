@@ -123,5 +123,16 @@ namespace Tests.G2Utility
 			all.RemoveProperties(second);
 			Assert.That(all.Value, Is.True);
 		}
+
+		[Test]
+		public void ObservableSet_ReplaceWithQueryReportsNewItems()
+		{
+			var set = new ObservableSet<int>(new[] { 1, 2 });
+			System.Collections.IList reported = null;
+			set.CollectionChanged += (sender, e) => reported = e.NewItems;
+			set.Replace(new[] { 3, 4, 5 }.Where(i => i > 3));
+			Assert.That(reported, Is.EquivalentTo(new[] { 4, 5 }));
+			Assert.That(set, Is.EquivalentTo(new[] { 4, 5 }));
+		}
 	}
 }
