@@ -33,6 +33,19 @@ namespace Tests.Resource
 		}
 
 		[Test]
+		public void StreamingStatesWithoutReferencesReadBack()
+		{
+			var header = new ResourceHeader("RESC", "pc");
+			header.AddStreamingStateName("Intro");
+			byte[] bytes = header.GetBytes(true, false);
+			var stream = new MemoryStream(bytes);
+			var read = new ResourceHeader(stream, true);
+
+			Assert.AreEqual("Intro", read.GetStreamingStateName(0));
+			Assert.AreEqual(bytes.Length, stream.Position);
+		}
+
+		[Test]
 		public void AddingAReferenceAgainCombinesItsFlags()
 		{
 			var header = new ResourceHeader("RESC", "pc");
