@@ -58,5 +58,19 @@ namespace Tests.ResourceLoading.MaterialEditorModel
 			loaded.Save();
 			Assert.IsFalse(loaded.Modified);
 		}
+
+		[Test]
+		public void AnEnumAttributeWithoutValuesKeepsTheAttributesAfterIt()
+		{
+			var id = new ResourceID("[assembly:/materials/novalues.materialinstance].pc_mi");
+			LoopbackResourceServer.Add(id, "<Instance><Platforms><Element _class=\"ZMaterialPlatform\" Name=\"PS4\" ClassName=\"x\"><Attributes>" +
+				"<Element _id=\"2\" Name=\"Mode\" _class=\"ZMaterialEnumAttribute\" Value=\"\"><PossibleValues /></Element>" +
+				"<Element _id=\"3\" Name=\"Scale\" _class=\"ZMaterialFloatAttribute\" Value=\"2\" />" +
+				"</Attributes></Element></Platforms></Instance>");
+
+			MaterialInstance instance = MaterialInstance.Load(id);
+
+			CollectionAssert.AreEquivalent(new[] { "Mode", "Scale" }, instance.Platforms["PS4"].Attributes.Keys);
+		}
 	}
 }
