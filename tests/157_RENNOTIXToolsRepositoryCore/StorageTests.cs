@@ -78,5 +78,17 @@ namespace Tests.RepositoryCore
 			File.WriteAllText(Path.Combine(temp, "BrokenRepo"), "{ \"Info\": { \"Name\": \"x\" } }");
 			Assert.IsTrue(Storage.ReadRepository(Path.Combine(temp, "BrokenRepo")).HasFailed);
 		}
+
+		[Test]
+		public void ClearedHintIsWrittenWithoutIt()
+		{
+			Record record;
+			var repository = CreateRepository(out record);
+			Assert.IsTrue(record.AccessProperty("Hint_").Payload.Set((string)null).HasSucceeded);
+
+			var writer = new StringWriter();
+			Assert.IsTrue(Storage.WriteRepository(writer, repository, Storage.SerializationSettings.STORAGE).HasSucceeded);
+			Assert.That(writer.ToString(), Does.Not.Contain("Rusty knife"));
+		}
 	}
 }
