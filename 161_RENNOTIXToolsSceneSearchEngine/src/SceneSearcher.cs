@@ -324,6 +324,9 @@ namespace RENNOTIX.Tools.SceneSearchEngine
         /// <returns></returns>
         private static bool IsTemplate(ResourceID resourceID)
         {
+            // Entity data without a type resource is not a template.
+            if (resourceID == null)
+                return false;
             var templateResource = resourceID.InnermostSourceResourceID.Root;
             // Comparison is case-insensitive, so ".Template" also counts; a .brick resource is not
             // matched by this check.
