@@ -51,6 +51,15 @@ namespace Tests.SceneSearchEngine
 		}
 
 		[Test]
+		public void FieldSearchMatchesEntityDataWithoutAType()
+		{
+			EntityData group = EntityData.CreateEntity(null, "Group");
+			group.SetPropertyValue("m_bOpen", true);
+
+			Assert.IsTrue(Check(new SimpleEntitySearchLogic("", "", "open", "true"), group));
+		}
+
+		[Test]
 		public void ValueComparisonsFollowTheirOperator()
 		{
 			Assert.IsTrue(new ComparisonValueExpression("fr?nt*", EntitySearchOperator.Equals).Check("FrontDoor"));
