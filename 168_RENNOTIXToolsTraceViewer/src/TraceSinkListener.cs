@@ -173,7 +173,7 @@ namespace RENNOTIX.Tools.TraceViewer
       {
         ParsePacket( packet );
 
-        input = input.Remove( 0, packet.Length );
+        input = input.Remove( 0, input.IndexOf( packet ) + packet.Length );
         packet = Parser.ExtractFirstPacket( input );
       }
 
