@@ -93,3 +93,24 @@ namespace Tests.TypeSystem
 		}
 	}
 }
+
+namespace Tests.ResourceLoading.TypeSystem
+{
+	// Type infos load through the resource database (LoopbackResourceServer).
+	[TestFixture, Timeout(60000)]
+	public class TypeInfoLoadingTests
+	{
+		[Test]
+		public void AnUnreadableTypeInfoIsLeftOutWithAWarning()
+		{
+			// A type info file that is not a packed entity type: its first string length reads as negative.
+			LoopbackResourceServer.Add(new ResourceID("[assembly:/templates/door.template].pc_entitytypeinfo"), "\u00ff\u00ff\u00ff\u00ff");
+			var context = new StringErrorContext();
+
+			Dictionary<ResourceID, EntityType> types = PackerUtility.LoadEntityTypes(new[] { new ResourceID("[assembly:/templates/door.template].pc_entitytype") }, context);
+
+			Assert.AreEqual(0, types.Count);
+			StringAssert.Contains("Unable to load entity type", context.Text);
+		}
+	}
+}
