@@ -45,6 +45,33 @@ namespace RENNOTIX.Tools.WPF.UIUtility.Tests
         }
 
 
+        [Test, Timeout(60000)]
+        public static void BlockingRefreshBehindPendingAsynchronousWorkDoesNotHangTheGuiThread()
+        {
+            // A GUI thread: results of asynchronous work are applied only when it pumps messages.
+            SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+            ObservableCollection<Model> models = new ObservableCollection<Model>();
+            for (int i = 0; i < 400; i++)
+            {
+                models.Add(new Model() {Name = string.Format("A Model {0}", i)});
+            }
+            var filtering = new ManualResetEventSlim();
+            var collectionGroup = new SynchronizedObservableCollection<ObservableCollection<Model>, Model, ViewModel >(new ViewModelMapper(), new FilterSetup<Model, ViewModel>() { ModelFilter = model => filtering.Wait(5000)});
+            collectionGroup.IsAsynchronousProcessingEnabled = true;
+
+            // 400 models are filtered asynchronously; the blocking refresh comes while that is still running.
+            collectionGroup.Source = models;
+            System.Threading.Tasks.Task.Delay(200).ContinueWith(_ => filtering.Set());
+            collectionGroup.RefreshFilters(RefreshHint.MODEL_FILTER_CHANGED, RefreshMode.FORCE_SYNCHRONOUS);
+
+            for (int i = 0; i < 250 && collectionGroup.Count != 400; i++)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.AreEqual(400, collectionGroup.Count);
+        }
+
         class Model
         {
             public string Name { get; set; }
