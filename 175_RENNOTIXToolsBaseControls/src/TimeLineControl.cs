@@ -305,7 +305,7 @@ namespace RENNOTIX.ToolsBase.Controls
 						break;
 					}
 				}
-				if (framesPerMark >= FramesPerSecond)
+				if (framesPerMark >= (int)FramesPerSecond)
 				{
 					framesPerMark = (int)FramesPerSecond;
 					break;
