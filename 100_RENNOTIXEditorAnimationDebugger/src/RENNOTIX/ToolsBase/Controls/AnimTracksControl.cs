@@ -209,7 +209,7 @@ namespace RENNOTIX.ToolsBase.Controls
         }
         while (((int)FramesPerSecond % timeFactorMS) != 0);
 
-        if (timeFactorMS >= FramesPerSecond)
+        if (timeFactorMS >= (int)FramesPerSecond)
         {
           timeFactorMS = (int)FramesPerSecond;
           break;
