@@ -47,12 +47,16 @@ namespace Tests.ResourceReferences
 				var texture = new ResourceID("assembly:/a/y.texture");
 				var fileId = db.AddResourceFile(file, dir, 3, DateTime.UtcNow);
 				db.AddResource(file, dir, fileId, "entity", new List<ResourceID> { texture }, null);
+				var image = new ResourceID("assembly:/a/z.image");
+				db.AddResource(texture, dir, db.AddResourceFile(texture, dir, 3, DateTime.UtcNow), "texture", new List<ResourceID> { image }, null);
 
 				var from = new ResourceReferenceTree(file, ReferenceDirection.From);
 				var root = (ReferenceNode)from.GetChildren(TreePath.Empty).Cast<object>().Single();
 				Assert.IsFalse(from.IsLeaf(TreePath.Empty));
 				CollectionAssert.AreEqual(new[] { texture }, root.Children.Select(c => c.ID).ToList());
-				Assert.IsTrue(from.IsLeaf(new TreePath(new object[] { root, root.Children[0] })), "deeper nodes stay unloaded");
+				var child = new TreePath(new object[] { root, root.Children[0] });
+				Assert.IsFalse(from.IsLeaf(child), "a child with references of its own can be expanded");
+				CollectionAssert.AreEqual(new[] { image }, from.GetChildren(child).Cast<ReferenceNode>().Select(c => c.ID).ToList());
 
 				var to = new ResourceReferenceTree(texture, ReferenceDirection.To);
 				var target = (ReferenceNode)to.GetChildren(TreePath.Empty).Cast<object>().Single();
