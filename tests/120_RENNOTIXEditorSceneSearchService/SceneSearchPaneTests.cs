@@ -157,5 +157,36 @@ namespace Tests.SceneSearchService
 				Assert.IsNotNull(Validate(pane));
 			}
 		}
+
+		/// <summary>
+		/// A search location on an include that reaches itself again (a.include includes b.include,
+		/// which includes a.include) is made, with each include referenced once (the walk went on
+		/// without end).
+		/// </summary>
+		[Test]
+		public void ALocationOnIncludesThatIncludeEachOtherIsMade()
+		{
+			Tests.EditorModel.ProjectDomain.Run(MakeLocationOnIncludesThatIncludeEachOther);
+		}
+
+		static void MakeLocationOnIncludesThatIncludeEachOther()
+		{
+			string assembly = Path.Combine(Tests.EditorModel.ProjectDomain.Project, "assembly");
+			foreach (var include in new[] { new[] { "a", "b" }, new[] { "b", "a" } })
+				File.WriteAllText(Path.Combine(assembly, include[0] + ".include"), "<?xml version=\"1.0\"?>\n" +
+					"<EntityGraphData xmlns=\"http://entityscene.example/EntitySceneVersion123.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
+					"xsi:schemaLocation=\"http://entityscene.example/EntitySceneVersion123.xsd EntitySceneVersion123.xsd\"><Version>127</Version><Content>" +
+					"<Entity Name=\"Scene\" Type=\"$Scene\" ID=\"SCENE\" Parent=\"\"><Include>assembly:/" + include[1] + ".include</Include></Entity></Content></EntityGraphData>");
+			var type = typeof(SceneSearchWindow).Assembly.GetType("RENNOTIX.Editor.SceneSearchService.SearchLocation");
+			object location = null;
+			var thread = new System.Threading.Thread(() => location = System.Activator.CreateInstance(type, Path.Combine(assembly, "a.include")));
+			thread.Start();
+			bool made = thread.Join(20000);
+			if (!made)
+				thread.Abort();
+			Assert.IsTrue(made, "the location was not made within 20 s");
+			CollectionAssert.AreEqual(new[] { "b", "a" }.Select(name => Path.Combine(assembly, name + ".include").ToLowerInvariant()),
+				(IList<string>)type.GetProperty("ReferencedDocuments").GetValue(location));
+		}
 	}
 }
