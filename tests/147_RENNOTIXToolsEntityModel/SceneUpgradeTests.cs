@@ -96,6 +96,19 @@ namespace Tests.EntityModel
 		}
 
 		[Test]
+		public void AClonedSceneFindsItsOwnEntities()
+		{
+			var context = new SceneReadingContext();
+			using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(Version99Scene)))
+				EntityModelSerialization.ReadFromStream(stream, context);
+
+			EntitySceneData clone = context.SceneRoot.Clone();
+
+			Assert.AreSame(clone, clone.FindEntity(EntityID.SCENE_ENTITY_ID));
+			Assert.AreSame(clone.Children.Single().Children.Single(), clone.FindEntity(new EntityID(DoorID)));
+		}
+
+		[Test]
 		public void AFileNewerThanTheChainIsRefused()
 		{
 			var context = new SceneReadingContext();
