@@ -43,6 +43,25 @@ namespace Tests.EditorModel
 		}
 
 		[Test]
+		public void WritingAFileKeepsEntitiesInTheUnresolvedFolder()
+		{
+			ProjectDomain.Run(UnresolvedBody);
+		}
+
+		static void UnresolvedBody()
+		{
+			Scene scene = Scene.CreateScene();
+			Entity lost = SceneModelTests.AddLamp(scene, "Lost");
+			// As for an entity whose parent was not found on loading.
+			lost.EntityData.ParentId = EntitySceneData.UNRESOLVED_FOLDER_ENTITY_ID;
+			BrickFile brick = EntityFile.CreateNewBrickFile(new ResourceID("assembly:/lost.brick"));
+			brick.AddRootEntities(new[] { lost });
+
+			StringAssert.DoesNotContain("UNRESOLVED_FOLDER", brick.XmlText);
+			Assert.AreEqual(EntitySceneData.UNRESOLVED_FOLDER_ENTITY_ID, lost.EntityData.ParentId);
+		}
+
+		[Test]
 		public void MissingOrUnknownFilesFailWithTheirResource()
 		{
 			ProjectDomain.Run(FailuresBody);
