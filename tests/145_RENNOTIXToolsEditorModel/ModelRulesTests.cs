@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NUnit.Framework;
 using RENNOTIX.Tools.Editor.Model;
+using RENNOTIX.Tools.EntityModel;
 using RENNOTIX.Tools.G2Utility;
 
 namespace Tests.EditorModel
@@ -53,6 +54,17 @@ namespace Tests.EditorModel
 			Assert.AreEqual("ZObjectRef", HelpTopicUtils.GetEntityWikiName("ZObjectRef<CTransformAspect>"));
 			Assert.AreEqual("Value", HelpTopicUtils.GetEntityWikiName("Value_FLOAT"));
 			Assert.AreEqual("Door_Left", HelpTopicUtils.GetEntityWikiName("Door_Left"));
+		}
+
+		[Test]
+		public void RemovingAReferenceFromAListKeepsTheRepeatsOfTheOthers()
+		{
+			var door = new EntityReference(new EntityID("Door"));
+			var lamp = new EntityReference(new EntityID("Lamp"));
+			var targets = new List<EntityReference> { door, lamp, lamp };
+			var info = new EntityReferenceInfo(null, "Targets", targets, 0);
+
+			CollectionAssert.AreEqual(new[] { lamp, lamp }, (List<EntityReference>)info.GetValueWithoutReferences(targets));
 		}
 
 		[Test]
