@@ -174,8 +174,9 @@ namespace RENNOTIX.Tools.Resource
 					}
 
 					// Set before the queues are flushed so that synchronous Call callers can
-					// proceed. Asynchronous calls still go through the lock below.
-					connectionCompleteEvent.Set();
+					// proceed. Asynchronous calls still go through the lock below. Shutdown may
+					// already have disposed the event when the program ended during the connect.
+					connectionCompleteEvent?.Set();
 
 					// The flush happens under the same lock that BeginCall and CallNoReturn take.
 					// A call arriving during the flush therefore either lands in the queue before
