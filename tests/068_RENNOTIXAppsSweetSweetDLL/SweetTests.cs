@@ -29,7 +29,20 @@ namespace Tests.Sweet
 		[TearDown]
 		public void TearDown()
 		{
-			Directory.Delete(root, true);
+			// A replace saves the script in the background (SaveScriptAsync); a delete that meets
+			// its writes is tried again once they are done.
+			for (int attempt = 0; ; attempt++)
+			{
+				try
+				{
+					Directory.Delete(root, true);
+					return;
+				}
+				catch (IOException) when (attempt < 50)
+				{
+					System.Threading.Thread.Sleep(100);
+				}
+			}
 		}
 
 		string ScriptPath
