@@ -41,9 +41,9 @@ namespace RENNOTIX.Tools.G2Utility
         private static bool hasCrashed;
         /// <summary>
         /// Set just before Environment.Exit, so handlers raised during shutdown return without
-        /// reporting.
+        /// reporting. Read outside the lock too, as Terminate runs while holding it.
         /// </summary>
-        private static bool isTerminating;
+        private static volatile bool isTerminating;
 
         /// <summary>
         /// In non-interactive mode, asserts go straight to Crash, which mails and exits without
@@ -129,6 +129,9 @@ namespace RENNOTIX.Tools.G2Utility
         [DebuggerHidden]
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
+            // A thread failing while another one terminates joins that exit: under Mono, one
+            // waiting here for the lock keeps Environment.Exit from ending the process.
+            if (isTerminating) { Terminate(); }
             lock (lockObject)
             {
                 if (isTerminating || hasCrashed) { return; }

@@ -1,6 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using NUnit.Framework;
+using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.Resource;
 using Tests.Resource;
 
 namespace Tests.CSRunpacker
@@ -42,6 +47,28 @@ namespace Tests.CSRunpacker
 
 			Assert.AreEqual(1, ResourceProgramRunner.Run("csrunpacker.exe", "TextListPacker.dll,TextListPacker.NoSuchPacker assembly:/a.x assembly:/b.y", out output));
 			StringAssert.Contains("Packer not found: TextListPacker.dll,TextListPacker.NoSuchPacker", output);
+		}
+
+		[Test]
+		public void APackerThatFailsEndsWithOneWhenAnotherThreadFailsDuringTheExit()
+		{
+			string output;
+			Assert.AreEqual(1, ResourceProgramRunner.Run("csrunpacker.exe", "Tests.dll," + typeof(FailingWhileExitingPacker).FullName + " assembly:/a.x assembly:/b.y", out output), output);
+		}
+	}
+
+	/// <summary>
+	/// Fails on csrunpacker's main thread; as the program exits, a pool thread fails too (as the
+	/// resource database's connect does when the program ends while it runs).
+	/// </summary>
+	public class FailingWhileExitingPacker : IResourcePacker
+	{
+		public bool PackResource(IResourcePackerContext context, ResourceID source, ResourceID target, Dictionary<string, string> options)
+		{
+			var exiting = new ManualResetEvent(false);
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) => { exiting.Set(); Thread.Sleep(1000); };
+			ThreadPool.QueueUserWorkItem(_ => { exiting.WaitOne(); throw new InvalidOperationException("Failed while the program exits"); });
+			throw new InvalidOperationException("The packer failed");
 		}
 	}
 }
