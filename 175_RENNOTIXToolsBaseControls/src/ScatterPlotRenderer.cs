@@ -408,7 +408,7 @@ namespace RENNOTIX.ToolsBase.Controls
 					this.yAxis.AxisLabel,
 					this.font,
 					this.brushes[BrushKey.AxisLabel],
-					this.graphArea.Left - this.maxYTickLabelWidth - this.verticalAxisLabelSize.Width * 2,
+					this.graphArea.Left - this.maxYTickLabelWidth - this.verticalAxisLabelSize.Width,
 					this.graphArea.Top + (this.graphArea.Height - this.verticalAxisLabelSize.Height) / 2.0f,
 					this.verticalTextFormat);
 
