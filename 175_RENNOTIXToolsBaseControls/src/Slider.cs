@@ -228,6 +228,7 @@ namespace RENNOTIX.ToolsBase.Controls
 			set
 			{
 				trackHeight = Math.Max(1, Math.Min(8, value));
+				UpdateRects();
 				Invalidate();
 			}
 		}
