@@ -314,8 +314,9 @@ namespace RENNOTIX.ToolsBase.Controls
 
 			// The counter is rounded down to a multiple of framesPerMark, then moved on one mark.
 			// With framesPerMark 5, a value of 12 becomes 15.
-			currentSecond = (currentSecond / framesPerMark) * framesPerMark + framesPerMark;
-			x += PixelsPerFrame * framesPerMark;
+			int nextMarkFrame = (currentSecond / framesPerMark) * framesPerMark + framesPerMark;
+			x += PixelsPerFrame * (nextMarkFrame - currentSecond);
+			currentSecond = nextMarkFrame;
 			// Ticks continue 20 pixels past the right edge, so a label centred just outside still
 			// shows its visible half.
 			while (x < TimeLineRect.Right + 20)
