@@ -137,7 +137,7 @@ namespace RENNOTIX.ToolsBase.Controls.ValueEditor
 
 		public void ResetHeaderFont()
 		{
-			HeaderFont = defaultHeaderFont;
+			HeaderFont = (Font)defaultHeaderFont.Clone();
 		}
 
 		[DefaultValue(typeof(SystemColors), "ControlLightLight")]
@@ -451,7 +451,7 @@ namespace RENNOTIX.ToolsBase.Controls.ValueEditor
 
 		public void ResetGroupFont()
 		{
-			GroupFont = defaultGroupFont;
+			GroupFont = (Font)defaultGroupFont.Clone();
 		}
 
 		[Category("Appearance")]
@@ -1184,6 +1184,15 @@ namespace RENNOTIX.ToolsBase.Controls.ValueEditor
 		{
 			if (disposing)
 			{
+				var collectionChanged = dataSource as INotifyCollectionChanged;
+				if (collectionChanged != null)
+				{
+					collectionChanged.CollectionChanged -= dataSource_CollectionChanged;
+				}
+				foreach (TreeNode treeNode in rootNodes.SelectMany(node => node.SubTree).ToList())
+				{
+					treeNode.DisposeResources();
+				}
 				DisposableUtil.DisposeAndNull(ref tooltipWindow);
 				DisposableUtil.DisposeAndNull(ref infotipWindow);
 			}
@@ -1564,7 +1573,7 @@ namespace RENNOTIX.ToolsBase.Controls.ValueEditor
 				g.DrawLine(po.FramePen, rect.Left, rect.Bottom, rect.Right - 1, rect.Bottom);
 				g.DrawLine(po.FramePen, rect.Right, rect.Top, rect.Right, rect.Bottom);
 
-				if (column == owner.Columns.VisibleColumns.First())
+				if (column != null && column == owner.Columns.VisibleColumns.FirstOrDefault())
 				{
 					g.DrawLine(po.FramePen, rect.Left, rect.Top + 1, rect.Left, rect.Bottom - 1);
 				}
