@@ -460,14 +460,14 @@ namespace RENNOTIX.ToolsBase.Controls
 				// Compute the new sort order.
 				ListSortDirection? newSortOrder;
 				// Clicking a column steps through its sort states. A new column starts ascending,
-				// ascending turns to descending, and descending clears the sort. The order passed
-				// when clearing does not matter because the column is null.
+				// ascending turns to descending, and descending clears the sort. Clearing passes
+				// a null column and a null order.
 				if (sortColumn != newSortColumn) newSortOrder = ListSortDirection.Ascending;
 				else if (!sortOrder.HasValue) newSortOrder = ListSortDirection.Ascending;
 				else if (sortOrder.Value == ListSortDirection.Ascending) newSortOrder = ListSortDirection.Descending;
 				else if (sortOrder.Value == ListSortDirection.Descending)
 				{
-					newSortOrder = ListSortDirection.Ascending;
+					newSortOrder = null;
 					newSortColumn = null;
 				}
 				else
