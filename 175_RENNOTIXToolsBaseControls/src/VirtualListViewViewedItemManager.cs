@@ -26,6 +26,10 @@ namespace RENNOTIX.ToolsBase.Controls
         /// Row offset of the viewed item from the top of the page; -1 when the list is empty.
         /// </summary>
         private int indexInView;
+        /// <summary>
+        /// True while this manager scrolls the list itself.
+        /// </summary>
+        private bool scrollingFromViewedItem;
         ////////////////////////////////////////////////////////////////////////
 
         public VirtualListViewViewedItemManager(ListViewEx listView, IVirtualListViewSelectionManager selectionManager, IVirtualListViewDataBinding dataBinding)
@@ -156,9 +160,12 @@ namespace RENNOTIX.ToolsBase.Controls
 
         private void listView_TopItemChanged(int newTopItemIndex)
         {
-            // Any scroll of the top item releases the lock, including scrolls started by
+            // Any scroll of the top item releases the lock, except scrolls started by
             // UpdateViewFromViewedItem itself.
-            scrollLocked.Value = false;
+            if (!scrollingFromViewedItem)
+            {
+                scrollLocked.Value = false;
+            }
             UpdateViewedItemFromView("User scroll");
         }
 
@@ -221,11 +228,18 @@ namespace RENNOTIX.ToolsBase.Controls
             // The top row is kept between 0 and Count minus one page so no scroll runs past the
             // end; a list shorter than a page stays at 0.
             verticalOffset = RENNOTIX.Tools.G2Utility.G2Math.Clamp(verticalOffset, 0, Math.Max(dataBinding.Count - itemsPerPage, 0));
-            // Scrolling only on a real change avoids a TopItemChanged event that would release the
-            // lock.
+            // Scrolling only on a real change avoids a needless TopItemChanged event.
             if (verticalOffset != GetVerticalOffset())
             {
-                listView.ScrollToIndex(verticalOffset);
+                scrollingFromViewedItem = true;
+                try
+                {
+                    listView.ScrollToIndex(verticalOffset);
+                }
+                finally
+                {
+                    scrollingFromViewedItem = false;
+                }
             }
         }
 
