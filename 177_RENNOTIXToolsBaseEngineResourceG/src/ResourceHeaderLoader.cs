@@ -160,6 +160,12 @@ namespace RENNOTIX.ToolsBase.EngineResourceGraph.RuntimeResourceIO
 					RaiseResourceHeaderLoaded(info, null, null, null);
 					continue;
 				}
+				catch (Exception e)
+				{
+					info.errorMessage = string.Format("Unable to load resource header: {0}", e.Message);
+					RaiseResourceHeaderLoaded(info, null, null, null);
+					continue;
+				}
 			}
 		}
 
