@@ -135,7 +135,7 @@ namespace RENNOTIX.ToolsBase.Model.ConsoleAutomation
                 return Result.Success<ITargetManager, IEnumerable<ErrorMessage>>(targetManager.Payload);
             }
 
-            return Result.Failure<IEnumerable<ErrorMessage>>(new ErrorMessage[0]);
+            return Result.Failure<IEnumerable<ErrorMessage>>(new[] { new ErrorMessage(targetManager.Information.ToString(), new TargetManagerOrigin(this.TargetType), Severity.Error) });
         }
 
         private void CheckStatus()
@@ -203,7 +203,7 @@ namespace RENNOTIX.ToolsBase.Model.ConsoleAutomation
 
                 this.UpdateErrors(newErrors);
                 this.UpdateTargets(haveTargetsChanged, resultIsComplete);
-            } while ((targetManagerImpl == null || targetManagerImpl.Targets.Any()) || this.Wait(this.targetManagerCheckInterval));
+            } while ((targetManagerImpl != null && targetManagerImpl.Targets.Any()) || this.Wait(this.targetManagerCheckInterval));
         }
 
         /// <summary>
