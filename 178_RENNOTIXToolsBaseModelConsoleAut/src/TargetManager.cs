@@ -316,6 +316,12 @@ namespace RENNOTIX.ToolsBase.Model.ConsoleAutomation
 
       G2Debug.Assert(dllPath != null, string.Format("Target manager assembly '{0}' not found.", filename));
 
+      if (dllPath == null)
+      {
+        throw new TargetConfigurationException(
+          string.Format("Target manager assembly '{0}' not found.", filename));
+      }
+
       Assembly assembly;
       AssemblyName assemblyName;
 
