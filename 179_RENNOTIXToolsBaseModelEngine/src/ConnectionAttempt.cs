@@ -284,7 +284,11 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 
 			RaiseConnectionStatusDetailChanged("Looking up IP address");
 			// Only the first IPv4 address of the name is tried.
-			IPAddress newEngineAddress = NetworkUtil.GetIPv4Addresses(newEngineInfo.addr).First();
+			IPAddress newEngineAddress = NetworkUtil.GetIPv4Addresses(newEngineInfo.addr).FirstOrDefault();
+			if (newEngineAddress == null)
+			{
+				throw new EngineConnectionException(string.Format("No IPv4 address found for '{0}'.", newEngineInfo.addr));
+			}
 
             RaiseConnectionStatusDetailChanged("Connecting to ready engine");
             TraceSink.TraceInfo("EngineConnect", "Connecting to ready engine {0}...", newEngineInfo);
@@ -388,7 +392,13 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 			}
 			catch (RemoteCallException e)
 			{
+				newConnection.Disconnect();
 				throw new EngineConnectionException(string.Format("Connection to engine failed : {0}", e.Message), e);
+			}
+			catch
+			{
+				newConnection.Disconnect();
+				throw;
 			}
 
 			// Signal to application that it may take focus (this is needed because the engine has potentially been opening keyboard devices).
