@@ -195,9 +195,10 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 
         private EntityReference GetMainActiveCamera()
         {
-            // Errors are ignored here, so a failed call is only caught at the cast below, not
-            // reported as a remote error.
+            // Errors are ignored here, so a failed call gives null, which yields the null
+            // reference instead of being reported as a remote error.
             object result = engine.Connection.CallIgnoreErrors("GetMainActiveCamera");
+            if (result == null) return EntityReference.Null;
             return engine.MapEntityReference64((ScopedER64)result);
         }
 
