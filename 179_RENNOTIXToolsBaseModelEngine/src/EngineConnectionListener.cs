@@ -64,7 +64,12 @@ namespace RENNOTIX.ToolsBase.Model.Engine {
         // Dispose nulls the field under the same lock, so a late callback after shutdown stops
         // here instead of calling EndAccept on a closed socket.
         if (listeningSocket == null) return;
-        acceptedSocket = listeningSocket.EndAccept(ar);
+        try {
+          acceptedSocket = listeningSocket.EndAccept(ar);
+        } catch (SocketException) {
+          listeningSocket.BeginAccept(SocketAccepted, null);
+          return;
+        }
         // Handlers run on the tools' main thread; the next accept is queued without waiting for
         // them.
         SafeAsyncOperationManager.Synchronizer.BeginInvoke((Action<Socket>) RaiseEngineConnectionIncoming, new object[] { acceptedSocket });
