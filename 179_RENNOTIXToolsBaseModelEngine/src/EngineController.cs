@@ -399,9 +399,9 @@ namespace RENNOTIX.ToolsBase.Model.Engine
         {
             if (Connection.IsConnected)
             {
-                // The result is cast to int directly. If CallIgnoreErrors yields no value on
-                // failure, this cast throws even though errors are meant to be ignored.
-                return (int)Connection.CallIgnoreErrors("AddMetricDrawCall", pos, size, color, text);
+                // The result is read as an int. If CallIgnoreErrors yields no value on
+                // failure, -1 is returned, as when not connected.
+                return Connection.CallIgnoreErrors("AddMetricDrawCall", pos, size, color, text) as int? ?? -1;
             }
             return -1;
         }
