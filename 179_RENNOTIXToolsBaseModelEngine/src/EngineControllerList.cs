@@ -223,7 +223,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
         {
             //  Forcibly update the postfilter property even if it is marked up-to-date
             this.activePostfilterAsER64.ForceValue = this.activePostfilterAsER64.Value;
-            this.overridePostfilter.ForceValue = this.overridePostfilterWhileStopped;
+            this.overridePostfilter.ForceValue = this.overridePostfilter.Value;
         }
         #endregion
 
@@ -1157,8 +1157,8 @@ namespace RENNOTIX.ToolsBase.Model.Engine
             //  Disable all game input during the disconnect process.  Don't check the input
             //  settings - this method should take place of the calls to SelectPrescribedActiveEngine(...)
             //  as well.
-            this.gameMouseInputEnabled.TransmitNewValue(engine, true);
-            this.gameKeyboardInputEnabled.TransmitNewValue(engine, true);
+            this.gameMouseInputEnabled.TransmitNewValue(engine, false);
+            this.gameKeyboardInputEnabled.TransmitNewValue(engine, false);
             // The Stopped play mode goes only to this engine, and before the disconnect, while the
             // connection is still up. The shared PlayMode value is left unchanged.
             this.playMode.TransmitNewValue(engine, EngineInterface.PlayMode.Stopped);
