@@ -89,9 +89,9 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 
 			set
 			{
-				// Dereferences the current value, so for reference types a null value throws here;
+				// Compares with the default equality comparer, so a null current value is handled;
 				// ForceValue sets it anyway.
-				if (propertyValue.Equals(value) == false)
+				if (EqualityComparer<T>.Default.Equals(propertyValue, value) == false)
 				{
 					ForceValue = value;
 				}
