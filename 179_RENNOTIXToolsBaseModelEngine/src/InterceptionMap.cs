@@ -66,7 +66,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
                 {
                     // IDs are given out in a row from the seed, so a batch of 3 starting at seed
                     // 10 asks for 10, 11 and 12. Connections that are already registered are
-                    // skipped and do not move the seed.
+                    // skipped; the seed moves past the last ID registered.
                     Register(batch.SourceEntities[n], batch.SourcePinNames[n], batch.DestinationEntities[n], batch.DestinationPinNames[n], firstInterceptionId + (uint)n);
                 }
 
@@ -74,8 +74,8 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 
                 if (firstInterceptionId != interceptionIDSeed)
                 {
-                    // Only holds if no connection was skipped and the seed did not wrap; a skipped
-                    // connection leaves the requested IDs out of step with the real ones.
+                    // Only holds if the last connection was not skipped and the seed did not
+                    // wrap.
                     G2Debug.Assert(((interceptionIDSeed - firstInterceptionId) == num_connections));
                     return true;
                 }
@@ -216,7 +216,7 @@ namespace RENNOTIX.ToolsBase.Model.Engine
                 interceptionIDToConnectionMap.Add(interceptionID, pinConnection);
             }
 
-            interceptionIDSeed += 1;
+            interceptionIDSeed = interceptionID + 1;
 
             // The reserved not-intercepted ID is never handed out; the seed wraps to 0 instead.
             // After a wrap, an ID still in use would make the Add above throw.
