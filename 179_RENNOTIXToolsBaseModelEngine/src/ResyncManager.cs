@@ -1977,7 +1977,9 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 								{
 									List<EntityReference> entRefs = (List<EntityReference>)value;
 
-									var engineRefs = new List<EngineEntity.RTERef>(entRefs.Select(eRef => new EngineEntity.RTERef(engineEntities[Scene.FindEntity(eRef.entityID)], eRef.exposedEntity)));
+									var engineRefs = new List<EngineEntity.RTERef>(entRefs
+										.Where(eRef => { Entity t = Scene.FindEntity(eRef.entityID); return t != null && engineEntities.ContainsKey(t); })
+										.Select(eRef => new EngineEntity.RTERef(engineEntities[Scene.FindEntity(eRef.entityID)], eRef.exposedEntity)));
 									if(!engineEntity.CompareRTERefArrayProp(propInfo.Name, engineRefs))
 									{
 										engineEntity.SetRTERefArrayProp(propInfo.Name, engineRefs);
