@@ -560,6 +560,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
             // count holds 0 until the first list is seen, the shared length after that, and -1
             // once two lengths differ.
             int count = 0;
+            bool seenList = false;
             values.Clear();
             foreach (var entity in TargetEntities)
             {
@@ -568,13 +569,14 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                 {
                     values.Add(entity, list);
 
-                    // An empty list leaves count at 0, so a later non-empty list sets the length
-                    // instead of counting as mixed.
-                    if (count == 0)
+                    // The first list sets the length; a later list of another length, empty or
+                    // not, counts as mixed.
+                    if (!seenList)
                     {
                         count = list.Count;
+                        seenList = true;
                     }
-                    else if (count > 0 && count != list.Count)
+                    else if (count >= 0 && count != list.Count)
                     {
                         count = -1;
                     }
