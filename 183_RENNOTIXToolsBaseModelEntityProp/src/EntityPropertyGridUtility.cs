@@ -426,7 +426,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                 // If any value differs from the running merged value, the merge collapses to the
                 // type's default and is marked unknown. For example, values 3, 3, 5 give the
                 // default and unknown. Later entries are then compared against that default.
-                if (!valueInfo.value.Equals(mergedInfo.value))
+                if (!object.Equals(valueInfo.value, mergedInfo.value))
                 {
                     mergedInfo.value = defaultValue;
                     mergedInfo.isUnknown = true;
