@@ -543,10 +543,10 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
             EntityPropertyWrapper wrapper;
             if (wrappers.TryGetValue(propertyOverride.PropertyName, out wrapper))
             {
-                // Uses the entity named by the override, which need not be a current target, and
+                // Uses the entity named by the override only when it is a current target, and
                 // skips overrides whose entity is not in the scene.
                 Entity entity = scene.FindEntity(propertyOverride.EntityId);
-                if (entity != null)
+                if (entity != null && targetEntities.Contains(entity))
                     wrapper.ReadOnlyState = GetReadOnlyStateForPropertyOnEntity(entity, wrapper.PropertyInfo);
             }
         }
@@ -613,11 +613,9 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
 
                 case EntitySceneData.HierarchyChangeType.Add:
                 {
-                    // Remove runs inside the lazy Where, so it takes effect when the sequence is
-                    // enumerated; Any stops at the first match and AddRange then enumerates again,
-                    // so the first re-added entity is removed from removedTargetEntities during
-                    // Any and is not yielded again by AddRange.
-                    var targetsToAdd = entities.Where(entity => removedTargetEntities.Remove(entity.ID));
+                    // The filter is evaluated once into a list, so each re-added entity is removed
+                    // from removedTargetEntities exactly once and is kept for AddRange.
+                    var targetsToAdd = entities.Where(entity => removedTargetEntities.Remove(entity.ID)).ToList();
                     if (targetsToAdd.Any())
                     {
                         // Make sure not to modify "targetEntities" because the selection normally tells
