@@ -41,8 +41,13 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
             public void ReadXml(XmlReader reader)
             {
                 this.data.Clear();
+                bool isEmptyWrapper = reader.IsEmptyElement;
                 // Moves past the wrapper element so the loop starts at the first "Item".
                 reader.Read();
+                if (isEmptyWrapper)
+                {
+                    return;
+                }
                 while (reader.IsStartElement("Item"))
                 {
                     string fromResourceIDString = reader.GetAttribute("Key");
@@ -62,6 +67,7 @@ namespace RENNOTIX.ToolsBase.Model.EntityPropertyGrid
                     }
                     reader.ReadEndElement();
                 }
+                reader.ReadEndElement();
             }
 
             public void WriteXml(XmlWriter writer)
