@@ -67,7 +67,7 @@ namespace RENNOTIX.ToolsBase.Model.LiveDebug
 			// Stored before the remote call so that an update arriving right after subscribing
 			// already finds its entity. Subscribing the same entity again just overwrites the
 			// entry.
-			subscribedEntityMap[entityER] = entity;
+			lock (subscribedEntityMap) { subscribedEntityMap[entityER] = entity; }
 			// The engine takes the interval in seconds as a double, e.g. 0.2 s for the default
 			// rate.
 			Connection.CallNoReturn(SUBSCRIBE_ENTITY_COMMAND, entityER, propertyNames, updateInterval.TotalSeconds);
@@ -82,7 +82,7 @@ namespace RENNOTIX.ToolsBase.Model.LiveDebug
 			ScopedER64 entityER = Engine.CalculateScopedER64(entity);
 			// Removed locally first, so any update still in flight for this entity is dropped with
 			// a warning instead of being forwarded.
-			subscribedEntityMap.Remove(entityER);
+			lock (subscribedEntityMap) { subscribedEntityMap.Remove(entityER); }
 			Connection.CallNoReturn(UNSUBSCRIBE_ENTITY_COMMAND, entityER);
 		}
 
@@ -92,7 +92,7 @@ namespace RENNOTIX.ToolsBase.Model.LiveDebug
 		public void UnsubscribeAll()
 		{
 			Connection.CallNoReturn(UNSUBSCRIBE_ALL_COMMAND);
-			subscribedEntityMap.Clear();
+			lock (subscribedEntityMap) { subscribedEntityMap.Clear(); }
 		}
 
 		/// <summary>
@@ -118,7 +118,9 @@ namespace RENNOTIX.ToolsBase.Model.LiveDebug
 			// Runs on a background thread, per the registration policy, so the update action is
 			// called off the caller's thread.
 			Entity entity;
-			if (subscribedEntityMap.TryGetValue(er, out entity))
+			bool found;
+			lock (subscribedEntityMap) { found = subscribedEntityMap.TryGetValue(er, out entity); }
+			if (found)
 			{
 				EntityPropertiesUpdateAction(entity, names, values);
 			}
