@@ -18,8 +18,7 @@ namespace RENNOTIX.ToolsBase.Model.LiveDebug
 
 		/// <summary>
 		/// Handlers are keyed by their delegate's target object, so each object can hold one
-		/// handler per subscription. For a static method the target is null, which the dictionary
-		/// cannot use as a key.
+		/// handler per subscription. A static method has no target and is keyed by the method.
 		/// </summary>
 		private readonly Dictionary<object, Event> events = new Dictionary<object, Event>();
 
@@ -67,7 +66,7 @@ namespace RENNOTIX.ToolsBase.Model.LiveDebug
 		{
 			// A second handler from the same target object is ignored, and its interval is not
 			// recorded.
-			if (events.ContainsKey(handler.Target))
+			if (events.ContainsKey(KeyOf(handler)))
 			{
 				return false;
 			}
@@ -79,9 +78,17 @@ namespace RENNOTIX.ToolsBase.Model.LiveDebug
 			intervalAndEvent.eventHandler += handler;
 			intervalAndEvent.updateInterval = updateInterval;
 
-			events[handler.Target] = intervalAndEvent;
+			events[KeyOf(handler)] = intervalAndEvent;
 
 			return startUpdate;
+		}
+
+		/// <summary>
+		/// Dictionary key for a handler: its target object, or its method when the handler is static.
+		/// </summary>
+		private static object KeyOf(LiveDebugManager.UpdateEntityEventHandler handler)
+		{
+			return handler.Target ?? handler.Method;
 		}
 
 		/// <summary>
@@ -96,7 +103,7 @@ namespace RENNOTIX.ToolsBase.Model.LiveDebug
 		{
 			// Removes whichever handler is registered for this target, even if it is a different
 			// method.
-			events.Remove(handler.Target);
+			events.Remove(KeyOf(handler));
 			return EnumerableUtil.IsEmpty(events);
 		}
 
