@@ -159,10 +159,10 @@ namespace RENNOTIX.ToolsBase.Model.PluginServices
 		/// </summary>
 		public void Shutdown()
 		{
-			if (m_shutdownMethod != null)
+			if (m_shutdownMethod != null && (m_instance != null || m_shutdownMethod.IsStatic))
 			{
-				// A null instance is passed if the service was never started, so the shutdown
-				// method is invoked on null.
+				// An instance shutdown method is only invoked if the service was started; a static
+				// one is invoked regardless.
 				m_shutdownMethod.Invoke(m_instance, null);
 			}
 
