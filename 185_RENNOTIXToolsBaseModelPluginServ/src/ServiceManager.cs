@@ -436,7 +436,10 @@ namespace RENNOTIX.ToolsBase.Model.PluginServices
 		/// <param name="name">The name of the plug-in service.</param>
 		public void StartupService(string name)
 		{
-			StartupService(GetDescriptorForService(name));
+			var descriptor = GetDescriptorForService(name);
+			// Ordering detects cycles, so a circular dependency throws before any service starts.
+			this.GetDependencyOrderedList(new[] { descriptor });
+			StartupService(descriptor);
 		}
 
 		private void StartupService(PluginServiceDescriptor descriptor)
