@@ -23,7 +23,7 @@ public sealed class BuildDataCache : DataCacheBase
         @"^(?<year>\d\d\d\d)[.-](?<month>\d\d)[.-](?<day>\d\d)\.(?<CL>\d+)$");
     private static readonly Regex taskNamePattern = new Regex(@"^PackResourceGraph_(?<scene>.+)_(?<platform>[^_]+)_(?<branch>[^_]+)$");
     private static readonly Regex messageLinePattern = new Regex("^(?<severity>Error|Warning): (?<text>.*)\\r?\\n(\\t?(?<continuation>\\[.*)\\r?\\n)*", RegexOptions.Multiline);
-    private static readonly Regex sceneResourceIDPattern = new Regex("^Loading (?<sceneResourceID>.*)\\.\\.\\.$", RegexOptions.Multiline);
+    private static readonly Regex sceneResourceIDPattern = new Regex("^Loading (?<sceneResourceID>.*)\\.\\.\\.\\r?$", RegexOptions.Multiline);
 
     List<string> buildLabels = new List<string>();
 
@@ -256,9 +256,13 @@ public sealed class BuildDataCache : DataCacheBase
         {
             OdbcCommand command = connection.CreateCommand();
             command.CommandText = string.Format("SELECT `xValue` FROM rp_config WHERE `xKey` = '{0}'", EDITORSETTINGS_PROJECT_XML_KEY);
-            // A missing key makes ExecuteScalar return null, which GetBytes rejects with an
-            // exception that is not an OdbcException.
-            projectXMLBuffer = Encoding.UTF8.GetBytes((string)command.ExecuteScalar());
+            // A missing key or a null value yields no string, and an empty configuration is used.
+            var projectXML = command.ExecuteScalar() as string;
+            if (projectXML == null)
+            {
+                return new BudgetConfiguration();
+            }
+            projectXMLBuffer = Encoding.UTF8.GetBytes(projectXML);
         }
         catch (OdbcException e)
         {
