@@ -369,7 +369,7 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger
         {
             if( btnToolToggleLog.Checked )
             {
-                lastMessageUpdateTime = stopWatch.ElapsedMilliseconds;
+                lastMessageUpdateTime = 0;
                 lastTime = 0;
                 timer.Start();
                 // lastTime is zeroed above because the stopwatch restarts from zero here. A stale
@@ -1534,7 +1534,7 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger
                     cmbShowTree.Items.AddRange(keys.Select(x => new BehaviorTreeResourceView(x, x == log.m_BehaviorTrees.First())));
                     // Setting the index again repaints the source through
                     // cmbShowTree_SelectedIndexChanged.
-                    cmbShowTree.SelectedIndex = oldIndex < 0 ? 0 : oldIndex;
+                    cmbShowTree.SelectedIndex = cmbShowTree.Items.Count == 0 ? -1 : Math.Min(oldIndex < 0 ? 0 : oldIndex, cmbShowTree.Items.Count - 1);
                 }
             }
         }
