@@ -18,8 +18,8 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger {
   public class EventSequence : SequenceNodeBase, ISequence
   {
     /// <summary>
-    /// Created lazily on first access. Reset drops both instances, so the next access builds a
-    /// fresh one.
+    /// Created lazily on first access. Reset drops the instance it is called on, so the next access
+    /// builds a fresh one.
     /// </summary>
     public static EventSequence InstanceSituations
     {
@@ -113,16 +113,19 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger {
     }
 
     /// <summary>
-    /// Breakpoints are read from the live tracks before the singleton references are dropped. They
-    /// are kept in this instance's map so they can be reattached by key when tracks are recreated.
+    /// Breakpoints are read from the live tracks before the singleton reference is dropped. They
+    /// are kept in the new instance's map so they can be reattached by key when tracks are recreated.
     /// </summary>
     public void Reset() {
       MultiMap<string,TrackBreakpoint> breaks = FindBreakpoints();
 
-      InternalInstanceCharacters = null;
-      InternalInstanceSituations = null;
+      if (eventtype == 0)
+        InternalInstanceSituations = null;
+      else
+        InternalInstanceCharacters = null;
 
-      breakpoints = breaks;
+      EventSequence fresh = eventtype == 0 ? InstanceSituations : InstanceCharacters;
+      fresh.breakpoints = breaks;
     }
 
     double playStart = 0.0;
@@ -426,11 +429,11 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger {
 
     public void TrackGroupEnd(string name) {
       
-      // Only the first top-level group with this name is ended. Later item lookups skip inactive
+      // Only the first active top-level group with this name is ended. Later item lookups skip inactive
       // groups, so a new group is created for the next situation.
       foreach (TrackGroup group in this.SubNodes) {
         
-        if (group.Name == name) {
+        if (group.Name == name && group.Active) {
           group.Active = false;
           foreach (EventTrackGroup child in group.SubNodes) {
             child.IndentAreaIsActive = false;
