@@ -4,6 +4,7 @@ using RENNOTIX.Tools.SequenceEditorControl;
 using RENNOTIX.ToolsBase.Controls;
 using System.Drawing;
 using System.Xml;
+using System.Globalization;
 using RENNOTIX.ToolsBase.View.AIDebugger;
 using RENNOTIX.Tools.Exchange;
 using System.Windows.Forms;
@@ -404,11 +405,10 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger
             track.OwnerSequence.CreateXmlAttribute(node, "name").Value = DisplayText;
             track.OwnerSequence.CreateXmlAttribute(node, "tooltip").Value = Tooltip;
             track.OwnerSequence.CreateXmlAttribute(node, "log").Value = Log;
-            // ToString and the double.Parse in LoadXmlNode both use the current culture. A value
-            // like 1.5 written as "1,5" under one culture will not read back correctly under
-            // another.
-            track.OwnerSequence.CreateXmlAttribute(node, "start").Value = Start.ToString();
-            track.OwnerSequence.CreateXmlAttribute(node, "length").Value = Length.ToString();
+            // Numbers are written with the invariant culture. LoadXmlNode reads them the same way,
+            // falling back to the current culture for values that do not parse as invariant.
+            track.OwnerSequence.CreateXmlAttribute(node, "start").Value = Start.ToString(CultureInfo.InvariantCulture);
+            track.OwnerSequence.CreateXmlAttribute(node, "length").Value = Length.ToString(CultureInfo.InvariantCulture);
             // Booleans are written as lowercase "true"/"false" because LoadXmlNode compares
             // against "true" exactly.
             track.OwnerSequence.CreateXmlAttribute(node, "error").Value = ErrorItem ? "true" : "false";
@@ -435,14 +435,24 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger
             this.Log = node.Attributes["log"].Value;
             // Start uses the internal setter here. A non-numeric value throws FormatException and
             // leaves the fields above already overwritten.
-            this.Start = double.Parse(node.Attributes["start"].Value);
-            this.Length = double.Parse(node.Attributes["length"].Value);
+            this.Start = ParseDouble(node.Attributes["start"].Value);
+            this.Length = ParseDouble(node.Attributes["length"].Value);
             // Any value other than exactly "true", including "True", reads as false.
             this.ErrorItem = node.Attributes["error"].Value == "true";
             this.Active = node.Attributes["active"].Value == "true";
             // Entity is not part of the node, so a loaded item keeps whatever Entity it had,
             // ER64.Null for a new one.
             this.CompositeItem = node.Attributes["compositeitem"].Value == "true";
+        }
+
+        internal static double ParseDouble(string value)
+        {
+            double result;
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+            {
+                return result;
+            }
+            return double.Parse(value);
         }
 
         public TrackItemRangePaintInfo RangePaintInfo
