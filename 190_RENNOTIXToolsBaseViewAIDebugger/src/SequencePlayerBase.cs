@@ -69,6 +69,7 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger
       previousTick = DateTime.Now;
       previewStartPos = startTime;
       previewEndPos = endTime;
+      Time = startTime;
 
       if (!previewTimer.Enabled)
       {
@@ -191,18 +192,23 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger
 
     private void OnPreviewTick(object sender, EventArgs e)
     {
+      if (sequence == null)
+      {
+        Stop();
+        return;
+      }
       DateTime cur = DateTime.Now;
       TimeSpan span = cur - previousTick;
       // Elapsed time since the last tick or the last Time assignment, in seconds. At the 50 ms
       // interval this adds about 0.05 per tick.
       double seconds = span.Ticks / (double)TimeSpan.TicksPerSecond;
       Time += seconds;
-      if (sequence.IsTimePastPlayEnd(Time))
+      if (sequence.IsTimePastPlayEnd(Time) || Time >= previewEndPos)
       {
         if (loopingPreview)
         {
           previewStart = cur;
-          Time = 0.0d;
+          Time = previewStartPos;
         }
         else
         {
