@@ -132,13 +132,19 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
         /// <param name="value">The new value. Must not be  <see cref="AttributesPropertyWrapper.ValuePartiallySet"/>.</param>
         public void SetValue(MultiMap<string, string> attributeOverrides, object value)
         {
-            // Setting the inheritance marker deletes every form of the key so the value falls back
+            // Setting the inheritance marker deletes this attribute's entries so the value falls back
             // to inheritance. For string types that marker is a sentinel rather than null.
             if (value == InheritanceMarker)
             {
-                attributeOverrides.Remove("+" + strippedName);
-                attributeOverrides.Remove("-" + strippedName);
-                attributeOverrides.Remove(strippedName);
+                if (IsMultiValue)
+                {
+                    attributeOverrides.Remove("+" + strippedName, (string)defaultValue);
+                    attributeOverrides.Remove("-" + strippedName, (string)defaultValue);
+                }
+                else
+                {
+                    attributeOverrides.Remove(strippedName);
+                }
                 return;
             }
 
