@@ -226,7 +226,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
 			{
 				// Shift or Control appends the dropped references to each target entity's own list
 				// instead of replacing the value. A plain drop replaces it.
-				if ((ControlUtil.GetKeyStateAsKeys(e) & (Keys.Shift|Keys.Control)) != 0)
+				if ((ControlUtil.GetKeyStateAsKeys(e) & (Keys.Shift|Keys.Control)) != 0 && target.Get(target.FirstTargetEntity) is List<EntityReference>)
 				{
 					// With a "Unique" constraint, references the entity already holds are dropped
 					// from the incoming set. Duplicates inside the dropped list itself are still
