@@ -228,7 +228,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
 
       foreach (Entity entity in entities)
       {
-        ExposedPropertyInfo info = new ExposedPropertyInfo(dialog.NameField, dialog.DisplayNameField, dialog.DescriptionField);
+        ExposedPropertyInfo info = new ExposedPropertyInfo(dialog.NameField, dialog.DisplayNameField, helpTextAgree ? dialog.DescriptionField : entity.GetPropertyInfo(propertyName).HelpText);
         CoreEntityCommands.ModifyExposedProperty(entity, propertyName, info);
 
         //Should never fail
