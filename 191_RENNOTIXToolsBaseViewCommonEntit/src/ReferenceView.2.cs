@@ -510,7 +510,7 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
                 Entity p = parent;
                 do
                 {
-                    tobeCreatedEntities.Add( p );
+                    tobeCreatedEntities.Insert( 0, p );
                     p = p.Parent;
                     parentNode = FindNode( p );
                 } while ( parentNode == null && p.Parent != scene );
