@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 using RENNOTIX.ToolsBase.Model.PropertyGrid;
@@ -133,9 +134,9 @@ namespace RENNOTIX.ToolsBase.View.CommonPropertyEditors
 		{
 			try
 			{
-				// Paste parses with Convert.ToDecimal, which follows the current culture, unlike
+				// Paste parses with Convert.ToDecimal using the invariant culture, matching
 				// the invariant conversion used by CanPasteFrom and Copy.
-				decimal data = Convert.ToDecimal( text );
+				decimal data = Convert.ToDecimal( text, CultureInfo.InvariantCulture );
 				// Clamping only applies when the control is constrained; with min and max both
 				// left at 0 the value passes through unchanged.
 				if( control.IsConstrained )
