@@ -103,7 +103,12 @@ namespace RENNOTIX.ToolsBase.View.EntityModelFixing
         private void RaiseNodesChanged(EntityID entityID)
         {
             if (NodesChanged != null)
-                NodesChanged(this, new TreeModelEventArgs(new TreePath(entityID), fix.DuplicateEntityIDs[entityID].ToArray()));
+            {
+                var group = fix.DuplicateEntityIDs[entityID];
+                NodesChanged(this, new TreeModelEventArgs(new TreePath(entityID),
+                    Enumerable.Range(0, group.Count()).ToArray(),
+                    group.Select(entityData => (object) new EntityDataNode(this, entityData)).ToArray()));
+            }
         }
 
 
