@@ -64,8 +64,8 @@ namespace RENNOTIX.ToolsBase.VSUtils
               return;
             }
             // XPath cannot match elements in a default namespace without a prefix, so the root's
-            // xmlns value is bound to "msbuild". The prefix name is local to this query.
-            nsmgr.AddNamespace("msbuild", document.DocumentElement.Attributes["xmlns"].Value);
+            // namespace URI (empty when there is none) is bound to "msbuild". The prefix name is local to this query.
+            nsmgr.AddNamespace("msbuild", document.DocumentElement.NamespaceURI);
             var projectReferences = document.SelectNodes("/msbuild:Project/msbuild:ItemGroup/msbuild:ProjectReference/msbuild:Project", nsmgr);
             if (projectReferences == null)
             {
