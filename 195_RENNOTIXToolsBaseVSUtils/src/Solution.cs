@@ -8,8 +8,9 @@ using RENNOTIX.Tools.G2Utility;
 namespace RENNOTIX.ToolsBase.VSUtils
 {
   /// <summary>
-  /// At end of stream ReadLineSkipEmpty returns the empty string. That string matches none of the
-  /// patterns, so a truncated file ends in an "Unexpected line" error instead of a null reference.
+  /// At end of stream ReadLineSkipEmpty returns the empty string. Between blocks it ends the read;
+  /// inside a block it matches none of the patterns, so a truncated file ends in an "Unexpected
+  /// line" error instead of a null reference.
   /// </summary>
   static class MyExtensions
   {
@@ -90,11 +91,15 @@ namespace RENNOTIX.ToolsBase.VSUtils
         while (true)
         {
           var line = reader.ReadLineSkipEmpty();
+          if (line.IsEmpty())
+          {
+            break;
+          }
 
           System.Text.RegularExpressions.Match match;
 
-          // Every top-level entry must be either a Project block or the Global block. Anything
-          // else throws.
+          // Every top-level entry must be either a Project block or the Global block, apart from
+          // key/value header lines before the first project. Anything else throws.
           if (TryMatch(line, projectRegex1, out match))
           {
             var projectType = match.Groups["projectType"].ToString();
@@ -307,6 +312,12 @@ namespace RENNOTIX.ToolsBase.VSUtils
           }
           else
           {
+            string key;
+            string value;
+            if (projects.Count == 0 && MatchKeyValue(line, out key, out value))
+            {
+              continue;
+            }
             throw new ApplicationException(String.Format("Unexpected line: {0}", line));
           }
 
