@@ -127,6 +127,8 @@ namespace RENNOTIX.ToolsBase.WebControls {
 									if(rowSpan == 0)
 										rowSpan = 1;
 									row.Cells[i - 1].ColumnSpan = rowSpan + 1;
+								} else {
+									i++;
 								}
 
 								break;
