@@ -58,6 +58,11 @@ namespace RENNOTIX.ToolsBase.WpfControls
         public void Clear()
         {
             HasValidFormat = false;
+            if (cancellationTokenSource != null)
+            {
+                cancellationTokenSource.Cancel();
+                cancellationTokenSource = null;
+            }
             histogramUpdate.Stop();
             hasAlpha = false;
             colorBitmapSource = null;
@@ -162,15 +167,16 @@ namespace RENNOTIX.ToolsBase.WpfControls
             CancellationToken cancelToken = tokenSource.Token;
 
             Tuple<BitmapSource, BitmapSource> result;
+            bool newHasAlpha = hasAlpha;
             try
             {
                 result = await Task.Run(() =>
                 {
                     cancelToken.ThrowIfCancellationRequested();
 
-                    // hasAlpha is written by reference on the worker thread. It is read on the UI
-                    // thread only after the await.
-                    BitmapUtil.ConvertAndSplitRawToBGR_A(data, color, alpha, format, width, height, ref hasAlpha);
+                    // newHasAlpha is written by reference on the worker thread. It is copied into
+                    // hasAlpha on the UI thread only after the await.
+                    BitmapUtil.ConvertAndSplitRawToBGR_A(data, color, alpha, format, width, height, ref newHasAlpha);
 
                     cancelToken.ThrowIfCancellationRequested();
 
@@ -203,6 +209,12 @@ namespace RENNOTIX.ToolsBase.WpfControls
                     cancellationTokenSource = null;
                 }
             }
+
+            if (cancelToken.IsCancellationRequested)
+            {
+                return;
+            }
+            hasAlpha = newHasAlpha;
 
             colorBitmapSource = result.Item1;
             alphaBitmapSource = result.Item2;
