@@ -78,9 +78,9 @@ namespace memorytracker
         }
 
         /// <summary>
-        /// The end passed is address + size + 1. Example: address 100 and size 4 give (100, 105).
+        /// The end passed is address + size. Example: address 100 and size 4 give (100, 104).
         /// </summary>
-        public MemoryInterval Interval { get { return new MemoryInterval(address, address + size + 1); } }
+        public MemoryInterval Interval { get { return new MemoryInterval(address, address + size); } }
     }
 
 
