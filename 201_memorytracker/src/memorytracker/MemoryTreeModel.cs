@@ -48,6 +48,8 @@ namespace memorytracker
 
         readonly Dictionary<ulong, List<LoggedMemoryCall>> freed = new Dictionary<ulong, List<LoggedMemoryCall>>();
 
+        readonly HashSet<FrameList> cachedStacks = new HashSet<FrameList>();
+
         readonly MemoryTreeRoot root;
         readonly IProcessor processor;
         uint currentUpdateNumber;
@@ -146,6 +148,12 @@ namespace memorytracker
         public void Clear(IAllocationCategorizer newAllocationCategorizer)
         {
             this.allocationCategorizer = newAllocationCategorizer;
+
+            foreach (FrameList cachedStack in this.cachedStacks)
+            {
+                cachedStack.CachedDomainName = null;
+            }
+            this.cachedStacks.Clear();
 
             this.root.Clear();
             this.outstanding.Clear();
@@ -351,7 +359,7 @@ namespace memorytracker
             DomainName result = stack.CachedDomainName;
 
             // The result is cached on the shared frame list and reused only while the pool and
-            // scope match. A changed categorizer does not clear this cache.
+            // scope match. Clear drops this cache on every frame list it was set on.
             if (result != null && stack.CachedPoolIndex == poolIndex && stack.CachedScopeID == entry.ScopeID)
                 return result;
 
@@ -365,6 +373,7 @@ namespace memorytracker
             stack.CachedScopeID = entry.ScopeID;
             stack.CachedPoolIndex = poolIndex;
             stack.CachedDomainName = result;
+            cachedStacks.Add(stack);
 
             return result;
         }
