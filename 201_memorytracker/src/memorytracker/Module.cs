@@ -66,9 +66,9 @@ namespace memorytracker
             // placeholders.
             int idx = this.symbols.BinarySearch(new Symbol(offset, 0, null));
 
-            // An exact hit at index 0 fails this test and falls to the scan below, which still
-            // finds it: ~0 - 1 wraps back to 0, and offset - 0 is less than any nonzero size.
-            if (idx > 0)
+            // An exact hit, including one at index 0, is taken directly; a miss falls to the scan
+            // below.
+            if (idx >= 0)
             {
                 result = this.symbols[idx];
             }
