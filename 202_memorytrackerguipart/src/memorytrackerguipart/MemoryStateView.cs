@@ -197,7 +197,7 @@ namespace memorytrackerguipart
         {
             base.OnMouseMove(e);
 
-            if (bitmap == null)
+            if (bitmap == null || history == null)
                 return;
 
             lock (history)
