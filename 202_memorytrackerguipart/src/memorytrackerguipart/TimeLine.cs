@@ -505,10 +505,10 @@ namespace memorytrackerguipart
 
 					if (history.HasPageData)
 					{
-						// Committed bytes are the page count times the page size, computed in uint
-						// before widening.
-						perColumnData[column].minCommited = Math.Min(perColumnData[column].minCommited, it.NumCommitedPages * (uint)history.Info.PageSize);
-						perColumnData[column].maxCommited = Math.Max(perColumnData[column].maxCommited, it.NumCommitedPages * (uint)history.Info.PageSize);
+						// Committed bytes are the page count times the page size, computed in
+						// ulong.
+						perColumnData[column].minCommited = Math.Min(perColumnData[column].minCommited, it.NumCommitedPages * (ulong)history.Info.PageSize);
+						perColumnData[column].maxCommited = Math.Max(perColumnData[column].maxCommited, it.NumCommitedPages * (ulong)history.Info.PageSize);
 					}
 
 
