@@ -876,7 +876,7 @@ namespace MetaDB
 			// 1.) get a collection of all invalid resource-ids
 			// 2.) get a collection of all resource-files tied to invalid resources
 			// 3.) delete each resource-file from the DB
-			foreach(var id in GetContainingResourceFiles(GetInvalidResourceIDs()).Select(ResourceIDFromIDInternal))
+			foreach(var id in GetContainingResourceFiles(GetInvalidResourceIDs()).Select(fileId => RunTask(() => ResourceIDFromIDInternal(fileId))))
 			{
 				G2Debug.Assert(id != null);
 
@@ -1064,24 +1064,31 @@ namespace MetaDB
 		{
 			G2Debug.Assert(this.scheduler.IsCurrentThread);
 			
-			using(var command = CreateCommand(
-				@"
-					SELECT self_ids.resource_id
-					FROM resources 
-					INNER JOIN resource_ids AS self_ids ON resources.id = self_ids.id 
-					INNER JOIN resource_ids AS parent_ids ON resources.parent_id = parent_ids.id 
-					WHERE parent_ids.resource_id = @id
-				"))
+			try
 			{
-				command.Parameters.AddWithValue("@id", id.ToString());
-
-				using(var reader = command.ExecuteReader())
+				using(var command = CreateCommand(
+					@"
+						SELECT self_ids.resource_id
+						FROM resources 
+						INNER JOIN resource_ids AS self_ids ON resources.id = self_ids.id 
+						INNER JOIN resource_ids AS parent_ids ON resources.parent_id = parent_ids.id 
+						WHERE parent_ids.resource_id = @id
+					"))
 				{
-					while(reader.Read())
-						collection.Add(new ResourceID(reader.GetString(0)));
+					command.Parameters.AddWithValue("@id", id.ToString());
 
-					collection.CompleteAdding();
+					using(var reader = command.ExecuteReader())
+					{
+						while(reader.Read())
+							collection.Add(new ResourceID(reader.GetString(0)));
+
+						collection.CompleteAdding();
+					}
 				}
+			}
+			finally
+			{
+				collection.CompleteAdding();
 			}
 		}
 
@@ -1718,8 +1725,8 @@ namespace MetaDB
 				resourceIDsCmdInner.CommandType = CommandType.TableDirect;
 				resourceIDsCmdInner.IndexName = "PK_id";
 
-				// Same lower-bound-only range as in FindResourcesInternal. Nothing here stops at
-				// the end of rootPath's subtree.
+				// Same lower-bound-only range as in FindResourcesInternal. Paths outside
+				// rootPath's subtree are skipped by a prefix check in the loop.
 				resourceIDsCmdOuter.SetRange(DbRangeOptions.ExcludeNulls, new object[] { rootPath.ToString() }, null);
 
 				using(var resourcesRS = resourcesCmd.ExecuteResultSet(ResultSetOptions.None))
@@ -1732,6 +1739,8 @@ namespace MetaDB
 							break;
 						
 						var idAsStr				= resourceIDsOuterRS.GetString(1);
+						if(!idAsStr.StartsWith(rootPath.ToString(), StringComparison.OrdinalIgnoreCase))
+							continue;
 						var resourceIDAsString	= resourceIDsOuterRS.GetInt32(0);
 						if(!resourcesRS.Seek(DbSeekOptions.FirstEqual, resourceIDAsString))
 							continue;
@@ -1747,27 +1756,31 @@ namespace MetaDB
 						
 						string parentStr;
 						// Parent paths are cached by id, so the inner seek runs once per distinct
-						// parent.
+						// parent. A parent id without a resource_ids row is cached as null.
 						if(!resourceMap.TryGetValue(parent, out parentStr))
 						{
-							resourceIDsInnerRS.Seek(DbSeekOptions.FirstEqual, parent);
-							resourceIDsInnerRS.Read();
-							
-							parentStr = resourceIDsInnerRS.GetString(1);
+							if(resourceIDsInnerRS.Seek(DbSeekOptions.FirstEqual, parent))
+							{
+								resourceIDsInnerRS.Read();
+								parentStr = resourceIDsInnerRS.GetString(1);
+							}
 							resourceMap.Add(parent, parentStr);
 						}
 						
-						var parentResourceID		= new ResourceID(parentStr);
 						var resourceID				= new ResourceID(idAsStr);
 
 						ResourceInformation instance;
-						if(!instanceMap.TryGetValue(parentResourceID, out instance))
+						if(parentStr != null)
 						{
-							instance = new ResourceInformation();
-							instanceMap.Add(parentResourceID, instance);
-						}
+							var parentResourceID	= new ResourceID(parentStr);
+							if(!instanceMap.TryGetValue(parentResourceID, out instance))
+							{
+								instance = new ResourceInformation();
+								instanceMap.Add(parentResourceID, instance);
+							}
 		
-						instance.Children.Add(resourceID);
+							instance.Children.Add(resourceID);
+						}
 
 						if(!instanceMap.TryGetValue(resourceID, out instance))
 						{
