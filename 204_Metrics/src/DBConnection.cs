@@ -117,21 +117,28 @@ namespace Metrics
       cmd.Parameters.AddRange(parameters);
 
       //cmd is ready to go
-      dataReader = cmd.ExecuteReader();
-
-      while (dataReader.Read())
+      try
       {
-        for (int index = 0; index < dataReader.FieldCount; ++index)
+        dataReader = cmd.ExecuteReader();
+
+        while (dataReader.Read())
         {
-          // DBNull becomes the empty string through ToString, so a missing description reads as ""
-          // and not as null.
-          cmdResults.Add(dataReader[index].ToString());
+          for (int index = 0; index < dataReader.FieldCount; ++index)
+          {
+            // DBNull becomes the empty string through ToString, so a missing description reads as ""
+            // and not as null.
+            cmdResults.Add(dataReader[index].ToString());
+          }
         }
       }
-
-      // The reader is not in a using block, so an exception from Read leaves it open and the
-      // shared connection cannot run another command.
-      dataReader.Close();
+      finally
+      {
+        // The reader is closed here even when Read throws, so the shared connection can run
+        // another command.
+        if (dataReader != null)
+          dataReader.Close();
+        cmd.Dispose();
+      }
       return cmdResults;
     }
 
