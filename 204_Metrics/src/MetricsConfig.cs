@@ -64,9 +64,13 @@ namespace Metrics
       configMap.ExeConfigFilename = ConfigFile;
       Configuration config = ConfigurationManager.OpenMappedExeConfiguration(configMap, ConfigurationUserLevel.None);
 
-      // A key absent from appSettings yields a null entry, so reading Value throws
-      // NullReferenceException.
-      return config.AppSettings.Settings[key].Value; 
+      // A key absent from appSettings yields a null entry, so an empty string is returned.
+      KeyValueConfigurationElement setting = config.AppSettings.Settings[key];
+      if (setting == null)
+      {
+        return "";
+      }
+      return setting.Value; 
     }
 
     /// <summary>
