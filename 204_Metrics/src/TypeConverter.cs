@@ -40,7 +40,7 @@ namespace Metrics
       // "smallint" gives int16 and never uint16.
       AddType( "uint16", "smallint", "int", true );
       AddType( "uint32", "int", "int", true );
-      AddType( "uint64", "bigint", "int", false );
+      AddType( "uint64", "bigint", "int", true );
       AddType( "float32", "float", "float", false );
       // SVector3 shares "varchar" with ZString, so a varchar column always converts to ZString.
       AddType( "SVector3", "varchar", "string", true );
