@@ -263,6 +263,10 @@ namespace Metrics
                 }
             }
 
+            while (MetricList.Any(x => x.Name == metric.Name + "_" + metricCount))
+            {
+                metricCount++;
+            }
             metric.Name = metric.Name + "_" + metricCount;
 
             MetricList.Add(metric);
@@ -754,7 +758,7 @@ namespace Metrics
                 DBConnection.Instance.RunCommand(description);
             }
             DBConnection.Instance.RunCommand(keytable);
-            DBConnection.Instance.AddTemplate(metric.Name, metric.Template.Name);
+            DBConnection.Instance.AddTemplate(metric.Name, metric.Template != null ? metric.Template.Name : null);
             // done!
             Output.AppendText("Done!\n");
         }
