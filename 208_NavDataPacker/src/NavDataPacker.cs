@@ -374,10 +374,9 @@ namespace NavDataPacker
                             m_navdata.staticGeometry.Add(new NavPrimitive(wl2resource.SourceResourceID, trans, disablePhysics));
                         }
 
-                        // The exposing is recorded even when no primitive was added just above. In
-                        // that case Count - 1 points at an earlier primitive, or is -1 when the
-                        // list is empty.
-                        if(exposedReferenceMapping.ContainsKey(physicsEntity.ID))
+                        // The exposing is recorded only when a primitive was added just above, so
+                        // Count - 1 always points at that primitive.
+                        if(exposedReferenceMapping.ContainsKey(physicsEntity.ID) && !wl2resource.IsEmpty && wl2resource.IsDerived)
                         {
                             foreach (var exposing in exposedReferenceMapping[physicsEntity.ID])
                             {
@@ -491,17 +490,21 @@ namespace NavDataPacker
         private void ProcessReferencedTemplates()
         {
             // The countdown is sized to the number of distinct templates. Each load callback
-            // signals once, and Wait blocks until all of them have finished. If a callback throws
-            // before Signal, Wait never returns.
+            // signals once, even when it throws, and Wait blocks until all of them have finished.
             using (CountdownEvent countdown = new CountdownEvent(referencedTemplates.Keys.Count))
             {
                 foreach(var templateDep in referencedTemplates.Keys)
                 {
                     Singleton<ResourceDatabase>.Instance.BeginLoadResource(templateDep, delegate(ResourceLoadedCallbackInfo info)
                     {
-                        OnTemplateNavdataResourceLoaded(info);
-
-                        countdown.Signal();
+                        try
+                        {
+                            OnTemplateNavdataResourceLoaded(info);
+                        }
+                        finally
+                        {
+                            countdown.Signal();
+                        }
                     });
                 }
 
