@@ -613,7 +613,7 @@ namespace TelmeVex.ContextTools
 
             // The dialog gets the item's bounds in toolbar client coordinates so it can be placed
             // next to it.
-            var col = ContextToolbar.ChooseColor(mValue, mToolbar.RectangleToClient(this.mBounds));
+            var col = ContextToolbar.ChooseColor(mValue, this.mBounds);
             // Nothing is written when the colour is unchanged or the result is Empty, so an empty
             // result leaves the targets untouched.
             if(col != mValue && !col.IsEmpty)
