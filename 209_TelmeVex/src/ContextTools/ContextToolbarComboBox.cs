@@ -34,6 +34,7 @@ namespace TelmeVex.ContextTools
         {
             if (mDropDown != null)
             {
+                mDropDown.Close();
                 mDropDown.Dispose();
                 mDropDown = null;
             }
