@@ -40,6 +40,8 @@ namespace TelmeVex.ContextTools
             mProperty = prop;
             var wAttr = NxCommon.GetPropAttribute<ContextPropertyEditorWidthAttribute>(mProperty);
             mEdWidth = wAttr == null ? 50 : wAttr.Width;
+            if (mProperty.PropertyType == typeof(FramedTime))
+                mFPS = 30;
             
             ContextPropertyUpDownEditAttribute updownAttribute = NxCommon.GetPropAttribute<ContextPropertyUpDownEditAttribute>(mProperty);
             if (updownAttribute != null)
@@ -227,7 +229,7 @@ namespace TelmeVex.ContextTools
 
         /// <summary>
         /// A null value makes the text box show the mixed marker; targets are compared with Equals,
-        /// and a null property value on a later target throws.
+        /// and null property values are compared safely.
         /// </summary>
         public override void Update(IEnumerable targets)
         {
@@ -256,7 +258,7 @@ namespace TelmeVex.ContextTools
                         val = v;
                         first = false;
                     }
-                    else if (!v.Equals(val))
+                    else if (!Equals(v, val))
                     {
                         val = null;
                         break;
