@@ -506,7 +506,7 @@ namespace TelmeVex
 		{
 			// A mouse release ends only a press the mouse started; a key press is left alone.
 			if ( e.Button == MouseButtons.Left && mPressMode == PressMode.Mouse )
-				EndPress();
+				EndPress( ClientRectangle.Contains( e.Location ) );
 			base.OnMouseUp( e );
 		}
 
