@@ -93,7 +93,7 @@ namespace TelmeVex
             Bitmap tResult = new Bitmap( src.Width, src.Height, PixelFormat.Format32bppArgb );
             using ( Graphics g = Graphics.FromImage( tResult ) )
             {
-                g.DrawImageUnscaled( src, 0, 0 );
+                g.DrawImage( src, new Rectangle( 0, 0, src.Width, src.Height ) );
             }
             return tResult;
         }
