@@ -44,7 +44,7 @@ private NxMixedColor mBackColor = new NxMixedColor(SystemColors.Control);
 private HorizontalAlignment mTitleAlign = HorizontalAlignment.Center;
 private Side mTitleSide = Side.Top;
 private string mTitle = "";
-private NxMixedColor mTitleBackColor = new NxMixedColor(Color.Black);
+private NxMixedColor mTitleBackColor = new NxMixedColor(Color.Transparent);
 private NxMixedColor mTitleColor   = new NxMixedColor(SystemColors.ControlText);
 private Font mTitleFont = DefaultFont;
 
