@@ -913,9 +913,9 @@ namespace TelmeVex
 
 			mSliderPos = CalcSliderPos();
 
-			// The event fires only when the thumb pixel moves too. A small page change that maps
-			// to the same pixel raises no event.
-			if (oldSliderPos != mSliderPos)
+			// The event fires whenever the position changes, even when a small page change maps
+			// to the same thumb pixel.
+			if (oldSliderPos != mSliderPos || oldPosition != mPosition)
 			{
 				Invalidate();
 				if (oldPosition != mPosition)
