@@ -61,8 +61,8 @@ namespace TelmeVex
 
         /// <summary>
         /// Recomputes layout only when asked, then clamps the selection into the current tab range.
-        /// When tabs are added to an empty bar, the selection falls on index 1 if there are more
-        /// than two tabs, otherwise on index 0. With no tabs it stays at -1.
+        /// When tabs are added to an empty bar, the selection falls on index 0. With no tabs it
+        /// stays at -1.
         /// </summary>
         internal void OnTabsChanged(bool needresize)
         {
@@ -82,7 +82,7 @@ namespace TelmeVex
             {
                 if (mTabs.Count > 2)
                 {
-                    mSelectedIndex = 1;
+                    mSelectedIndex = 0;
                 }
                 else
                 {
