@@ -89,7 +89,7 @@ namespace TelmeVex.TestControls
 			g.Transform = mTrans;
 			var pen = new Pen(Color.Maroon, 2);
 			
-			// The connector curve is built and coloured but not drawn.
+			// The connector curve is built, coloured and drawn.
 			for (int n = 0; n < mBoxes.Length; n += 2)
 			{
 				var r1 = mBoxes[n];
@@ -105,6 +105,7 @@ namespace TelmeVex.TestControls
 
 				var bez = new Math2D.NxBezier(pt1, pt3, pt4, pt2);
 				pen.Color = (mOverConnector == n) ? Color.Yellow : Color.Maroon;
+				g.DrawBezier(pen, pt1, pt3, pt4, pt2);
 			}
 
 			//draw the boxes in reverse order
@@ -173,8 +174,8 @@ namespace TelmeVex.TestControls
 				mOverConnector = -1;
 				for (int n = 0; n < mBoxes.Length; n += 2)
 				{
-					var r1 = Box(n);
-					var r2 = Box(n + 1);
+					var r1 = mBoxes[n];
+					var r2 = mBoxes[n + 1];
 					var pt1 = new Math2D.NxVector2F(r1.Right, r1.Y + r1.Height / 2);
 					var pt2 = new Math2D.NxVector2F(r2.Left, r2.Y + r2.Height / 2);
 
@@ -182,7 +183,7 @@ namespace TelmeVex.TestControls
 					pt3.X += 60;
 					var pt4 = pt2;
 					pt4.X -= 60;
-					// Box already gives screen coordinates, so this scales a second time whenever
+					// The points are in model space, so they are scaled to screen coordinates whenever
 					// zoom is not 1.
 					if (mScale != 1.0f)
 					{
