@@ -173,9 +173,10 @@ namespace TextureMonger
         public void Write(XmlWriter writer)
         {
             writer.WriteStartElement("packsettings");
-            // The parent is always written as an assembly:/Textures/ resource ID built from the
-            // stored file name.
-            writer.WriteAttributeString("parent", new ResourceID("assembly:/Textures/" + parentFilename).ToString());
+            // The parent is written as a resource ID: a stored name that is already a resource ID
+            // is kept, otherwise one is built under assembly:/Textures/ from the stored file name.
+            string parentID = (parentFilename != null && parentFilename.Contains("assembly")) ? parentFilename : "assembly:/Textures/" + parentFilename;
+            writer.WriteAttributeString("parent", new ResourceID(parentID).ToString());
             if (hierarchy != null)
                 hierarchy.Write(writer);
             writer.WriteEndElement();
