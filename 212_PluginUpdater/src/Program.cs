@@ -118,9 +118,9 @@ namespace PluginUpdater
 
                         if (!File.Exists(filename))
                         {
-                            // Written straight to the error console, so in dialog mode this
-                            // message is not shown.
-                            Console.Error.WriteLine("Could not find config file " + filename);
+                            // Reported through the printer, so in dialog mode this
+                            // message is shown too.
+                            printer.PrintError("Could not find config file " + filename);
                             Environment.Exit(1);
                         }
 
@@ -142,7 +142,7 @@ namespace PluginUpdater
 
         /// <summary>
         /// Every plugin is attempted even after one fails; the process exits with 1 afterwards,
-        /// which skips Flush.
+        /// after flushing the output.
         /// </summary>
         static void UpdateAllPlugins()
         {
@@ -154,7 +154,10 @@ namespace PluginUpdater
             }
 
             if (!success)
+            {
+                printer.Flush();
                 Environment.Exit(1);
+            }
         }
 
         static void UpdatePlugin(string applicationName)
@@ -166,7 +169,10 @@ namespace PluginUpdater
                 if (pluginInfo.ApplicationName == applicationName)
                 {
                     if (!pluginInfo.PerformUpdate())
+                    {
+                        printer.Flush();
                         Environment.Exit(1);
+                    }
 
                     return;
                 }
