@@ -439,7 +439,7 @@ namespace reasoninggridinfopacker
 					etu.TryGetPropertyValue(entity, "m_nPriority", out priority);
 
 					string matrixString = TypeDescriptor.GetConverter(typeof(Matrix43)).ConvertToString(null, Culture.NeutralCulture, worldMat);
-					writer.WriteLine("GridGuide, {0}, {1}, {2}, {3}", matrixString, length, intersectMargin, priority);
+					writer.WriteLine(string.Format(Culture.NeutralCulture, "GridGuide, {0}, {1}, {2}, {3}", matrixString, length, intersectMargin, priority));
 				}
 
 				// Pathfinder resource entities in the room
