@@ -200,11 +200,14 @@ namespace ResourceScanner2
 		public void Stop()
 		{
 			// This waits for the scanner's worker to finish before the protocols are disposed.
-			scanner.Stop();
-			
-			while(scanner.IsRunning())
+			if(scanner != null)
 			{
-				System.Threading.Thread.Sleep(1);
+				scanner.Stop();
+				
+				while(scanner.IsRunning())
+				{
+					System.Threading.Thread.Sleep(1);
+				}
 			}
 
 			// Set the scanner to null. This both ensures that the next call to IsRunning will
