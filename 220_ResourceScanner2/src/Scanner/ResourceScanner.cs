@@ -234,14 +234,21 @@ namespace ResourceScanner2.Scanner
             }
 
             NotificationWindow notificationWindow = null;
+            ManualResetEvent windowReady = null;
             // Application.Run blocks, so the migration notice runs its message loop on its own
             // thread while the database upgrade runs here.
             if (DisposableSingleton<MetaData2>.Instance.GetCreateMethod() == MetaData2.CreateMethod.Upgrade)
             {
+                windowReady = new ManualResetEvent(false);
                 Thread notificationWindowThread = new Thread(
                     delegate ()
                     {
                         notificationWindow = new NotificationWindow("ResourceScanner", "Upgrading meta-database.\nPlease do not close resourseserver before completion");
+                        notificationWindow.HandleCreated += delegate { windowReady.Set(); };
+                        if (notificationWindow.IsHandleCreated)
+                        {
+                            windowReady.Set();
+                        }
                         Application.Run(notificationWindow);
                     }
                                     );
@@ -249,11 +256,13 @@ namespace ResourceScanner2.Scanner
             }
             DisposableSingleton<MetaData2>.Instance.CreateOrUpgradeDB();
 
-            if (notificationWindow != null)
+            if (windowReady != null)
             {
+                windowReady.WaitOne();
                 // The window belongs to the other thread, so closing it has to be marshalled there
                 // with BeginInvoke.
                 notificationWindow.BeginInvoke((Action)delegate () { notificationWindow.Close(); });
+                windowReady.Close();
             }
 
             // Only directories registered through AddDirectory before Start get a monitor and an
