@@ -132,6 +132,7 @@ namespace resourceserver
             {
                 return this.state != State.WaitingStaticDependencies
                     && this.state != State.WaitingExistingDependencies
+                    && this.state != State.WaitingCacheDependencies
                     && this.state != State.QueryingCache
                     && this.state != State.BeingDownloaded
                     && this.state != State.BeingPacked
