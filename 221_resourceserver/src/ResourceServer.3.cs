@@ -110,7 +110,7 @@ namespace resourceserver
             Socket listenSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             // Port 0 lets the OS pick a free port. It is passed to the scanner as CON_PORT so the
             // scanner can connect back.
-            listenSocket.Bind(new System.Net.IPEndPoint(IPAddress.Any, 0));
+            listenSocket.Bind(new System.Net.IPEndPoint(IPAddress.Loopback, 0));
             // The backlog is 1 because only the single spawned scanner is expected to connect.
             listenSocket.Listen(1);
             int port = ((IPEndPoint)listenSocket.LocalEndPoint).Port;
