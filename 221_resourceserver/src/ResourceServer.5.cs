@@ -349,8 +349,8 @@ namespace resourceserver
                 return false;
             }
 
-            // Each ID is reduced to its Root before the duplicate and derived checks.
-            var cleanedupDependencies = dependencies.Select(id => id.Root).ToList();
+            // Non-derived IDs are reduced to their Root before the duplicate and derived checks.
+            var cleanedupDependencies = dependencies.Select(id => id.IsDerived ? id : id.Root).ToList();
 
             bool lockTaken = false;
             try
