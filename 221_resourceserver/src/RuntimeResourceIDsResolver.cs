@@ -72,7 +72,7 @@ namespace resourceserver
 					
 					// every 2 minutes -> save timer
 					int autoSaveIntervalMillis = 2 * 60 * 1000;
-					autoSaveTimer = new Timer( dummy => { SaveIfNeeded(); }, null, autoSaveIntervalMillis, autoSaveIntervalMillis );
+					autoSaveTimer = new Timer( dummy => { lazyThread.Queue( SaveIfNeeded ); }, null, autoSaveIntervalMillis, autoSaveIntervalMillis );
 				}
 			);
 			
@@ -101,9 +101,9 @@ namespace resourceserver
 				finally{ host = null; }
 			}
 
-			// If Shutdown runs before the load task has created the timer, autoSaveTimer is still
-			// null here.
-			autoSaveTimer.Dispose();
+			// The timer is disposed on the lazy thread, so this runs after the load task that
+			// creates it.
+			lazyThread.Queue( () => { if( autoSaveTimer != null ) autoSaveTimer.Dispose(); } );
 			
 			
 			// The final save is queued after all pending adds, so it includes them.
