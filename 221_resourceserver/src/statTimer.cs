@@ -166,7 +166,7 @@ namespace resourceserver
 		public static int StatCount {
 			get {
 				// Valid indices in GetStatName and GetStat run from 0 to 20.
-				return 20;
+				return 21;
 			}
 		}
 		public static string GetStatName(int index)
