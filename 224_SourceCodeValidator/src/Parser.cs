@@ -280,6 +280,15 @@ namespace SourceCodeValidator
             {
                 bValid = false;
             }
+            finally
+            {
+                if (dte != null)
+                {
+                    dte.Quit();
+                    dte = null;
+                    MessageFilter.Revoke();
+                }
+            }
         }
 
         private bool ConfigExists(ConfigurationDescription desiredConfigDesc)
