@@ -231,24 +231,24 @@ namespace StatServer
                             command.CommandText = "INSERT INTO Sessions (connect_time, machine_name, user_name, graphics_card, processor_name, physical_processor_count, core_count, logical_core_count, operating_system, bits, total_physical_memory, project_path, build_path, max_simultaneous_requests_being_packed_setting, number_of_worker_threads_setting, enable_cache_upload_setting, enable_cache_download_setting, cache_hostname_setting, use_distributed_cache_setting) VALUES (@connect_time, @machine_name, @user_name, @graphics_card, @processor_name, @physical_processor_count, @core_count, @logical_core_count, @operating_system, @bits, @total_physical_memory, @project_path, @build_path, @max_simultaneous_requests_being_packed_setting, @number_of_worker_threads_setting, @enable_cache_upload_setting, @enable_cache_download_setting, @cache_hostname_setting, @use_distributed_cache_setting); SELECT SCOPE_IDENTITY()";
                             // Local time in 100-nanosecond ticks, stored as BIGINT.
                             command.Parameters.AddWithValue("connect_time", DateTime.Now.Ticks);
-                            command.Parameters.AddWithValue("machine_name", clientInfo.MachineName);
-                            command.Parameters.AddWithValue("user_name", clientInfo.UserName);
-                            command.Parameters.AddWithValue("graphics_card", clientInfo.GraphicsCard);
-                            command.Parameters.AddWithValue("processor_name", clientInfo.ProcessorName);
+                            command.Parameters.AddWithValue("machine_name", (object)clientInfo.MachineName ?? DBNull.Value);
+                            command.Parameters.AddWithValue("user_name", (object)clientInfo.UserName ?? DBNull.Value);
+                            command.Parameters.AddWithValue("graphics_card", (object)clientInfo.GraphicsCard ?? DBNull.Value);
+                            command.Parameters.AddWithValue("processor_name", (object)clientInfo.ProcessorName ?? DBNull.Value);
                             command.Parameters.AddWithValue("physical_processor_count", clientInfo.PhysicalProcessorCount);
                             command.Parameters.AddWithValue("core_count", clientInfo.CoreCount);
                             command.Parameters.AddWithValue("logical_core_count", clientInfo.LogicalCoreCount);
-                            command.Parameters.AddWithValue("operating_system", clientInfo.OperatingSystem);
+                            command.Parameters.AddWithValue("operating_system", (object)clientInfo.OperatingSystem ?? DBNull.Value);
                             command.Parameters.AddWithValue("bits", clientInfo.Bits);
                             // BIGINT is a signed 64-bit column, so the value is passed as long.
                             command.Parameters.AddWithValue("total_physical_memory", (long)clientInfo.TotalPhysicalMemory);
-                            command.Parameters.AddWithValue("project_path", clientInfo.ProjectPath);
-                            command.Parameters.AddWithValue("build_path", clientInfo.BuildPath);
+                            command.Parameters.AddWithValue("project_path", (object)clientInfo.ProjectPath ?? DBNull.Value);
+                            command.Parameters.AddWithValue("build_path", (object)clientInfo.BuildPath ?? DBNull.Value);
                             command.Parameters.AddWithValue("max_simultaneous_requests_being_packed_setting", clientInfo.MaxSimultaneousRequestsBeingPackedSetting);
                             command.Parameters.AddWithValue("number_of_worker_threads_setting", clientInfo.NumberOfWorkerThreadsSetting);
                             command.Parameters.AddWithValue("enable_cache_upload_setting", clientInfo.EnableCacheUploadSetting);
                             command.Parameters.AddWithValue("enable_cache_download_setting", clientInfo.EnableCacheDownloadSetting);
-                            command.Parameters.AddWithValue("cache_hostname_setting", clientInfo.CacheHostnameSetting);
+                            command.Parameters.AddWithValue("cache_hostname_setting", (object)clientInfo.CacheHostnameSetting ?? DBNull.Value);
                             command.Parameters.AddWithValue("use_distributed_cache_setting", clientInfo.UseDistributedCacheSetting);
                             // SCOPE_IDENTITY() returns a decimal value, so the result is unboxed
                             // as decimal first and then narrowed to int. Unboxing straight to int
