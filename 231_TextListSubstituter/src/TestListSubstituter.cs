@@ -159,9 +159,9 @@ namespace TextListSubstituter
 
 			parsedFiles++;
 
-			// Only the root's direct children are walked. A first child that is a comment or
-			// whitespace node makes the cast throw InvalidCastException.
-			return ParseTree((XmlElement)rootNode.FirstChild, match.Groups[1].ToString());
+			// Only the root's direct children are walked. Children that are not elements, such as
+			// comments, are skipped.
+			return ParseTree(NextElement(rootNode.FirstChild), match.Groups[1].ToString());
 		}
 
 		private bool ParseTree(XmlElement elem, String lang)
@@ -178,7 +178,14 @@ namespace TextListSubstituter
 
 			// Recursion depth equals the number of siblings, so a very long list can overflow the
 			// stack.
-			return ParseTree((XmlElement)elem.NextSibling, lang);
+			return ParseTree(NextElement(elem.NextSibling), lang);
+		}
+
+		private static XmlElement NextElement(XmlNode node)
+		{
+			while (node != null && !(node is XmlElement))
+				node = node.NextSibling;
+			return (XmlElement)node;
 		}
 
 
