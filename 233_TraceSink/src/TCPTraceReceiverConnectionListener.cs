@@ -22,6 +22,9 @@ namespace TraceSink
 
         public void Start()
         {
+            TcpListener listener = new TcpListener( new IPEndPoint( IPAddress.Any, listeningPort ) );
+            listener.Start();
+            tcpListener = listener;
             thread.Start();
         }
 
@@ -29,16 +32,18 @@ namespace TraceSink
         {
             // Stopping the listener makes the blocked AcceptSocket fail, which ends the thread so
             // Join returns.
+            if ( null == tcpListener )
+            {
+                return;
+            }
             tcpListener.Stop();
             thread.Join();
         }
 
         private void ListenForIncomingConnections()
         {
-            // Created on the listener thread, so Stop before the thread has run would find
-            // tcpListener null.
-            tcpListener = new TcpListener( new IPEndPoint( IPAddress.Any, listeningPort ) );
-            tcpListener.Start();
+            // Created and started in Start, so Stop never finds tcpListener null once Start
+            // has succeeded.
             try
             {
                 while (true)
