@@ -243,7 +243,17 @@ namespace TraceSink {
 		}
 
 		private void ReceiveContextMessage(TCPTraceReceiverSession session, string packet) {
-			var context = Parser.ParseContextMessage(packet);
+			TraceContextMessage context;
+			try {
+				context = Parser.ParseContextMessage(packet);
+			} catch (RENNOTIX.Tools.Trace.PacketSyntaxException e) {
+				SessionState state;
+				if (!this.sessions.TryGetValue(session.ID, out state)) {
+					state = new SessionState();
+				}
+				this.traceMessageReceived(CreateBrokenPacketMessage(session, state, e, packet));
+				return;
+			}
 			var newState = new SessionState();
 			// A context message always starts fresh state, discarding the previous ID and
 			// timestamps of this session.
@@ -270,7 +280,7 @@ namespace TraceSink {
 					if (message == null) return;
 				}
 				this.traceMessageReceived(message);
-			} catch (PacketSyntaxException e) {
+			} catch (RENNOTIX.Tools.Trace.PacketSyntaxException e) {
 				this.traceMessageReceived(CreateBrokenPacketMessage(session, state, e, packet));
 				return;
 			}
@@ -320,7 +330,7 @@ namespace TraceSink {
 			return CreateContextBasedMessage(sessionState.ConverterContext.ContextMessage, id, timeStamp, body);
 		}
 
-		private static TraceMessage CreateBrokenPacketMessage(TCPTraceReceiverSession session, SessionState sessionState, PacketSyntaxException e, string packetContents) {
+		private static TraceMessage CreateBrokenPacketMessage(TCPTraceReceiverSession session, SessionState sessionState, RENNOTIX.Tools.Trace.PacketSyntaxException e, string packetContents) {
 			var bodyBuilder = new StringBuilder();
 			bodyBuilder.AppendLine(string.Format("Broken packet received in session {0}. Error message:", session.ID));
 			bodyBuilder.Append(e);
