@@ -48,7 +48,11 @@ namespace TraceSink
             socketData.socketAsyncEventArgs.SetBuffer(socketData.socketReceiveBuffer, 0,
                 socketData.socketReceiveBuffer.Length);
             socketData.socketAsyncEventArgs.Completed += OnSocketReceiveCompleted;
-            socket.ReceiveAsync(socketData.socketAsyncEventArgs);
+            if (!socket.ReceiveAsync(socketData.socketAsyncEventArgs))
+            {
+                SocketAsyncEventArgs firstArgs = socketData.socketAsyncEventArgs;
+                System.Threading.ThreadPool.QueueUserWorkItem(state => OnSocketReceiveCompleted(socket, firstArgs));
+            }
         }
 
         public int ID { get { return id; } }
@@ -160,7 +164,10 @@ namespace TraceSink
                 }
 
                 // tell it to receive more data into the buffer
-                socketData.socket.ReceiveAsync(e);
+                if (!socketData.socket.ReceiveAsync(e))
+                {
+                    System.Threading.ThreadPool.QueueUserWorkItem(state => OnSocketReceiveCompleted(sender, e));
+                }
             }
         }
 
