@@ -50,9 +50,12 @@ namespace RalbetroDataPacker
 
 				// actually pack it!
 				ConsoleResourcePackerContext context = new ConsoleResourcePackerContext();
-				// The returned bool is ignored, so a failed pack still exits with 0. Fewer than
+				// A failed pack exits with 1. Fewer than
 				// two args throws IndexOutOfRangeException, which is not caught.
-				packer.PackResource( context, new ResourceID( application.Args[ 0 ] ), new ResourceID( application.Args[ 1 ] ), options );
+				if ( !packer.PackResource( context, new ResourceID( application.Args[ 0 ] ), new ResourceID( application.Args[ 1 ] ), options ) )
+				{
+					return ( 1 );
+				}
 			}
 			catch ( System.IO.IOException exception )
 			{
