@@ -65,9 +65,9 @@ namespace RalbetroDataPacker
 				ExternalSourcesListSource source = new ExternalSourcesListSource();
 				source.Path = wavFile.path;
 				source.Conversion = wavFile.conversionSettings;
-				// The destination is only the file name, so two inputs with the same name in
-				// different folders collide in the output.
-				source.Destination = Path.GetFileName( source.Path );
+				// The destination is prefixed with the source index, so two inputs with the same
+				// name in different folders get distinct outputs.
+				source.Destination = sourceIndex.ToString() + "_" + Path.GetFileName( source.Path );
 
 				sourcesList.Source[ sourceIndex++ ] = source;
 			}
@@ -106,15 +106,17 @@ namespace RalbetroDataPacker
 					{
 						throw new InvalidOperationException( string.Format( "Could not start RalbetroCLI tool from {0} with args \"{1}\"", ralbetroCLIPath, argumentsBuilder ) );
 					}
-					// Output is read only after exit, so a child that fills a redirected pipe
-					// buffer could block before exiting.
+					// Output is drained while the child runs, so a full redirected pipe buffer
+					// cannot block it before exiting.
+					var stdErrTask = process.StandardError.ReadToEndAsync();
+					var stdOutTask = process.StandardOutput.ReadToEndAsync();
 					process.WaitForExit();
 
 					if ( process.ExitCode != 0 )
 					{
 						string message =
-							"StdError: " + process.StandardError.ReadToEnd() + "\n" +
-							"StdOut: " + process.StandardOutput.ReadToEnd() + "\n" +
+							"StdError: " + stdErrTask.Result + "\n" +
+							"StdOut: " + stdOutTask.Result + "\n" +
 							"Arguments: " + argumentsBuilder + "\n" +
 							"Wave files:\n";
 						foreach ( var wavFile in wavFiles )
@@ -146,9 +148,9 @@ namespace RalbetroDataPacker
 		{
 			for( int index = 0; index < wavFiles.Length; ++index )
 			{
-				// Expects each output at <temp>/<wav name without extension>.wem. For example,
-				// "a/b/hit.wav" maps to "hit.wem". A missing file throws.
-				string wemPath =  Path.Combine( outputPath, Path.GetFileNameWithoutExtension( wavFiles[ index ].path ) ) + ".wem";
+				// Expects each output at <temp>/<index>_<wav name without extension>.wem. For example,
+				// "a/b/hit.wav" at index 0 maps to "0_hit.wem". A missing file throws.
+				string wemPath =  Path.Combine( outputPath, index.ToString() + "_" + Path.GetFileNameWithoutExtension( wavFiles[ index ].path ) ) + ".wem";
 				wavFiles[ index ].convertedData = File.ReadAllBytes( wemPath );
 			}
 		}
