@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -870,11 +871,11 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger {
     public XmlNode CreateXmlNode(XmlNode parentNode) {
       XmlNode animationTrackGroup = CreateXmlNode(parentNode, "ActorEventAnimation");
       XmlAttribute attr1 = CreateXmlAttribute(animationTrackGroup, "length");
-      // Values are written with the current culture. Load parses with the current culture too, so
-      // a file round-trips only between machines that format numbers the same way.
-      attr1.Value = PlayLength + "";
+      // Values are written with the invariant culture. Load reads them the same way, falling back
+      // to the current culture for values that do not parse as invariant.
+      attr1.Value = PlayLength.ToString(CultureInfo.InvariantCulture);
       XmlAttribute attr2 = CreateXmlAttribute(animationTrackGroup, "start");
-      attr2.Value = PlayStart + "";
+      attr2.Value = PlayStart.ToString(CultureInfo.InvariantCulture);
 
       foreach (TrackGroup subnode in this.SubNodes) {
         subnode.CreateXmlNode(animationTrackGroup);
@@ -886,8 +887,8 @@ namespace RENNOTIX.ToolsBase.View.AIDebugger {
     public void LoadXmlNode(XmlNode node) {
       if (node != null) {
         // Both attributes must exist, otherwise this throws.
-        PlayLength = double.Parse(node.Attributes["length"].Value);
-        PlayStart = double.Parse(node.Attributes["start"].Value);
+        PlayLength = EventTrackItem.ParseDouble(node.Attributes["length"].Value);
+        PlayStart = EventTrackItem.ParseDouble(node.Attributes["start"].Value);
         // Loaded groups are appended after any groups already present. Existing content is not
         // cleared.
         foreach (XmlNode subnode in node.ChildNodes) {
