@@ -58,6 +58,7 @@ namespace RENNOTIX.Editor.View.SequenceEditor
             // Resetting the reference tick keeps the first tick from adding the time spent
             // stopped.
             previousTick = DateTime.Now;
+            Time = startTime;
             previewTimer.Start();
 
             playState = PreviewState.PLAYING;
