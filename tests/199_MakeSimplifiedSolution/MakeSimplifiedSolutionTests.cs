@@ -146,5 +146,48 @@ namespace Tests.MakeSimplifiedSolution
 
 			CollectionAssert.AreEquivalent(new[] { B, C }, project.Dependencies);
 		}
+
+		[Test]
+		public void Project_ReadsReferencesOfAProjectFileWithoutNamespace()
+		{
+			File.WriteAllText(Path.Combine(dir, "N.csproj"),
+				"<Project Sdk=\"Microsoft.NET.Sdk\"><ItemGroup><ProjectReference Include=\"B.csproj\"><Project>" + B + "</Project></ProjectReference></ItemGroup></Project>");
+			var project = new Project(CS, "N", "N.csproj", A);
+
+			project.ReadDependencies(dir);
+
+			CollectionAssert.AreEquivalent(new[] { B }, project.Dependencies);
+		}
+
+		[Test]
+		public void Solution_ReadsTheVersionLinesOfANewerHeader()
+		{
+			string sln = Path.Combine(dir, "New.sln");
+			File.WriteAllText(sln,
+				"Microsoft Visual Studio Solution File, Format Version 12.00\n# Visual Studio 14\n" +
+				"VisualStudioVersion = 14.0.25420.1\nMinimumVisualStudioVersion = 10.0.40219.1\n" +
+				ProjectLine(CS, "B", "B.csproj", B) + "EndProject\n" +
+				"Global\n\tGlobalSection(SolutionConfigurationPlatforms) = preSolution\n\t\tDebug|x86 = Debug|x86\n\tEndGlobalSection\nEndGlobal\n");
+
+			var solution = new Solution();
+			solution.Read(sln);
+
+			Assert.IsNotNull(solution.GetProjectByName("B"));
+		}
+
+		[Test]
+		public void Solution_ReadsAFileEndingInBlankLines()
+		{
+			string sln = Path.Combine(dir, "Blank.sln");
+			File.WriteAllText(sln,
+				"Microsoft Visual Studio Solution File, Format Version 12.00\n# Visual Studio 2012\n" +
+				ProjectLine(CS, "B", "B.csproj", B) + "EndProject\n" +
+				"Global\n\tGlobalSection(SolutionConfigurationPlatforms) = preSolution\n\t\tDebug|x86 = Debug|x86\n\tEndGlobalSection\nEndGlobal\n\n\n");
+
+			var solution = new Solution();
+			solution.Read(sln);
+
+			Assert.IsNotNull(solution.GetProjectByName("B"));
+		}
 	}
 }
