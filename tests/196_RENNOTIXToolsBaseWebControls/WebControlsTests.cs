@@ -57,6 +57,21 @@ namespace Tests.WebControls
 		}
 
 		[Test]
+		public void BindGridData_KeepsAFirstCellMarkedForHorizontalExtension()
+		{
+			var table = new DataTable();
+			table.Columns.Add("Name");
+			table.Columns.Add("Q1");
+			table.Columns.Add("Q2");
+			table.Rows.Add(GridViewUtil.HORIZONTAL_EXTEND, "1", "2");
+
+			GridView grid = Bind(table);
+
+			Assert.AreEqual(3, grid.Rows[0].Cells.Count);
+			Assert.AreEqual("2", grid.Rows[0].Cells[2].Text);
+		}
+
+		[Test]
 		public void RowAndColumnClassesAlternate()
 		{
 			Assert.AreEqual("even", GridViewUtil.GetRowClassName(0));
