@@ -147,5 +147,31 @@ namespace Tests.MemoryTracker
 				}
 			});
 		}
+
+		[Test]
+		public void TheTreeFollowsEachScopeModeChosenAfterTheStream()
+		{
+			RunServer(new DomainStatistics(), (server, context, dumps) =>
+			{
+				RunGame("-allocations 30");
+				WaitFor(() => server.Processor.Model.Root.Count == 20 && context.Status == "client disconnected");
+
+				// The allocations, made in the scope of the game's scene, come first under "Resource", then
+				// their pool; back without scopes, the pool comes first again.
+				server.Processor.SetCategorization(ScopeMode.Raw);
+				WaitFor(() => server.Processor.Model.Root.Children.Single().Name == "Resource");
+				server.Processor.SetCategorization(ScopeMode.None);
+				WaitFor(() => server.Processor.Model.Root.Children.Single().Name == "System");
+			});
+		}
+
+		[Test]
+		public void TheFirstSymbolOfAModuleIsFoundAtItsStart()
+		{
+			var first = new Symbol(0, 0x10, "first");
+			var module = new Module(0x1000, 0x100, "game.exe", null, new System.Collections.Generic.List<Symbol> { first, new Symbol(0x20, 0x10, "second") });
+
+			Assert.AreSame(first, module.FindSymbolByAddress(0x1000));
+		}
 	}
 }
