@@ -90,6 +90,26 @@ namespace Tests.MetaDB
 		}
 
 		[Test]
+		public void ResourceMap_HoldsOnlyTheSubtreeOfTheRoot()
+		{
+			RunInProject(() =>
+			{
+				using(var db = Open())
+				{
+					Fill(db);
+					var other = new ResourceID("assembly:/b/z.entity");
+					db.AddResource(other, new ResourceID("assembly:/b"), db.AddResourceFile(other, new ResourceID("assembly:/b"), 1, DateTime.UtcNow), "entity", null, null);
+
+					var map = db.GetResourceMap(new ResourceID("assembly:/a"), new[] { "entity" }).ToDictionary(kv => kv.Key, kv => kv.Value);
+
+					Assert.IsTrue(map.ContainsKey(new ResourceID("assembly:/a/x.entity")));
+					Assert.IsFalse(map.ContainsKey(other));
+					Assert.IsFalse(map.ContainsKey(new ResourceID("assembly:/b")));
+				}
+			});
+		}
+
+		[Test]
 		public void DeletingAFile_RemovesItsResourcesAndKeepsTheDirectory()
 		{
 			RunInProject(() =>
