@@ -141,6 +141,25 @@ namespace Tests.Metrics
 		}
 
 		[Test]
+		public void AMetricAddedAfterARenameGetsANameOfItsOwn()
+		{
+			AllowReading(true);
+			using (var editor = new MetricsEditor())
+			{
+				const BindingFlags all = BindingFlags.Instance | BindingFlags.NonPublic;
+				Action add = () => editor.GetType().GetMethod("AddMetricButton_Click", all).Invoke(editor, new object[] { null, EventArgs.Empty });
+				var metrics = (IList)Get(editor, "MetricList");
+				add();
+				add();
+				// As a new name typed into the grid does.
+				metrics[1].GetType().GetProperty("Name").SetValue(metrics[1], "Shots");
+				add();
+
+				CollectionAssert.AllItemsAreUnique(metrics.Cast<object>().Select(m => (string)Get(m, "Name")).ToArray());
+			}
+		}
+
+		[Test]
 		public void StatsOfACommittedMetricKeepTheirTypesAfterTheReload()
 		{
 			AllowReading(true);
