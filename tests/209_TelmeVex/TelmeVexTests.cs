@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using NUnit.Framework;
 using TelmeVex;
@@ -77,6 +78,26 @@ namespace Tests.TelmeVexKit
 		}
 
 		[Test]
+		public void PressReleasedOutsideTheButtonRaisesNoClick()
+		{
+			var b = new NxButton { Text = "Press", Bounds = new Rectangle(5, 5, 80, 24) };
+			int clicks = 0;
+			b.Click += (s, e) => clicks++;
+			form.Controls.Add(b);
+			ShowAndPaint();
+			MethodInfo down = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+			MethodInfo up = typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance);
+
+			down.Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0) });
+			up.Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 200, 10, 0) });
+			Assert.AreEqual(0, clicks, "a press released outside the button is cancelled");
+
+			down.Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0) });
+			up.Invoke(b, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 12, 10, 0) });
+			Assert.AreEqual(1, clicks);
+		}
+
+		[Test]
 		public void ScrollbarPositionStaysInRange()
 		{
 			var sb = new NxVScrollbar { Bounds = new Rectangle(0, 0, 15, 200) };
@@ -139,6 +160,29 @@ namespace Tests.TelmeVexKit
 				Assert.AreEqual(5f, mid.X, 1e-4);
 				Assert.AreEqual(7.5f, mid.Y, 1e-4);
 				Assert.AreEqual(new PointF(10, 0), bez.CalcAt(2f));
+			}
+		}
+	}
+
+	[TestFixture]
+	public class ContextToolbarEditorTests
+	{
+		public class Target
+		{
+			public string Name { get; set; }
+		}
+
+		[Test]
+		public void TargetsWithANullValueShowTheMixedMarker()
+		{
+			using (var toolbar = new TelmeVex.ContextTools.ContextToolbar())
+			{
+				Type type = typeof(TelmeVex.ContextTools.ContextToolbar).Assembly.GetType("TelmeVex.ContextTools.ContextToolbarEditor");
+				object editor = Activator.CreateInstance(type, BindingFlags.Public | BindingFlags.Instance, null, new object[] { typeof(Target).GetProperty("Name") }, null);
+				type.GetMethod("Initialize").Invoke(editor, new object[] { toolbar });
+
+				type.GetMethod("Update").Invoke(editor, new object[] { new[] { new Target { Name = "a" }, new Target() } });
+				Assert.AreEqual("<mixed>", ((Control)type.GetProperty("ContainedControl").GetValue(editor, null)).Text);
 			}
 		}
 	}
