@@ -1,3 +1,4 @@
+using System;
 using NUnit.Framework;
 using P = Tests.Packers.ScenePackerProject;
 
@@ -57,6 +58,35 @@ namespace Tests.Packers
 					"GridGuide, 1,0,0,0,1,0,0,0,1,0,0,0, 5, 0.5, 2",
 					"PFResource, assembly:/nav/level.navmesh",
 				}, project.PackedLines(target));
+			}
+		}
+
+		[Test]
+		public void GridGuideNumbersKeepTheirPointUnderACommaLocale()
+		{
+			string lang = Environment.GetEnvironmentVariable("LANG");
+			string all = Environment.GetEnvironmentVariable("LC_ALL");
+			using (var project = new P())
+			{
+				project.Type(GridGuide, "ZSpatialEntity", "m_eidParent", "m_mTransform", "m_fLength", "m_fCellIntersectMargin", "m_nPriority");
+				project.Entity("Guide", GridGuide, null, "m_fLength", P.Float, "5", "m_fCellIntersectMargin", P.Float, "0.5", "m_nPriority", "System.Int32", "2");
+				project.WriteScene("assembly:/scenes/guide.entity");
+
+				const string target = "[assembly:/scenes/guide.entity].pc_reasoninggrid";
+				string output;
+				try
+				{
+					// The packer takes its culture from the locale of its process.
+					Environment.SetEnvironmentVariable("LANG", "de_DE.UTF-8");
+					Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+					Assert.AreEqual(0, project.Server.Run("reasoninggridinfopacker.exe", "assembly:/scenes/guide.entity \"" + target + "\"", out output), output);
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("LANG", lang);
+					Environment.SetEnvironmentVariable("LC_ALL", all);
+				}
+				CollectionAssert.AreEqual(new[] { "GridGuide, 1,0,0,0,1,0,0,0,1,0,0,0, 5, 0.5, 2" }, project.PackedLines(target));
 			}
 		}
 
