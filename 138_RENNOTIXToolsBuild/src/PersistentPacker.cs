@@ -49,7 +49,7 @@ namespace RENNOTIX.Tools.Build
                 // on its command line so it can connect back here.
                 Socket acceptSocket =
                     new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                acceptSocket.Bind(new IPEndPoint(IPAddress.Any, 0));
+                acceptSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 // A backlog of one suffices because only the spawned packer is expected to
                 // connect.
                 acceptSocket.Listen(1);
