@@ -235,6 +235,37 @@ namespace Tests.ResourceServer
 			}
 		}
 
+		/// <summary>
+		/// Closing the window while the server still loads a large runtime-ID map (it loads in the
+		/// background) ends the server normally once the map is read.
+		/// </summary>
+		[Test]
+		public void ClosingItsWindowWhileItLoadsTheRuntimeIDMapEndsTheServer()
+		{
+			string project = ResourceProgramRunner.CopyExampleProject();
+			string config = Path.Combine(project, "resource-config.ini");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("15123", "15181").Replace("15124", "15182"));
+			Directory.CreateDirectory(Path.Combine(project, "Runtime"));
+			using (var map = new StreamWriter(new System.IO.Compression.GZipStream(File.Create(Path.Combine(project, "Runtime", "runtimeresourceids.gz")), System.IO.Compression.CompressionMode.Compress)))
+				for (int i = 0; i < 1000000; i++)
+					map.WriteLine("|{0:X16}| assembly:/map/{0}.entity", i);
+			using (Process server = Process.Start(new ProcessStartInfo("mono", "\"" + ResourceProgramRunner.BinPath("resourceserver.exe") + "\" -ao ProjectPath \"" + project + "\"") { UseShellExecute = false }))
+			{
+				try
+				{
+					for (int attempt = 0; attempt < 240 && !CloseWindow("Resource Server"); attempt++)
+						Thread.Sleep(250);
+					Assert.IsTrue(server.WaitForExit(120000), "the server runs on after its window closed");
+					Assert.AreEqual(0, server.ExitCode);
+				}
+				finally
+				{
+					ResourceProgramRunner.EndServer(server, project);
+					Directory.Delete(project, true);
+				}
+			}
+		}
+
 		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
 		[DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr display);
 		[DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
