@@ -50,6 +50,21 @@ namespace Tests.TextListSubstituter
 		}
 
 		[Test]
+		public void Main_ReadsEveryEntryOfATextListWithComments()
+		{
+			File.WriteAllText(Path.Combine(dir, "lists", "menu_fr.textlist"),
+				"<TextList><!-- menu --><Entry name=\"Start\">Appuyez</Entry><!-- end of menu --><Entry name=\"Quit\">Quitter</Entry></TextList>");
+			string template = Path.Combine(dir, "game.template");
+			string output = Path.Combine(dir, "game.out");
+			File.WriteAllText(template, "a={loc:fr,Start}\nb={loc:fr,Quit}\n", Encoding.UTF8);
+
+			int exit = RunMain("/templatefile=" + template, "/outputfile=" + output, "/encoding=utf8", Path.Combine(dir, "lists"));
+
+			Assert.AreEqual(0, exit);
+			CollectionAssert.AreEqual(new[] { "a=Appuyez", "b=Quitter" }, File.ReadAllLines(output, Encoding.UTF8));
+		}
+
+		[Test]
 		public void Main_RejectsMissingSwitchesAndUnknownEncoding()
 		{
 			Assert.AreEqual(1, RunMain("/outputfile=x", "/encoding=utf8"));
