@@ -199,6 +199,39 @@ namespace Tests.TraceSinkProgram
             }, bodies);
         }
 
+        [Test]
+        public void BrokenPackets_AreLoggedAndTheSessionGoesOn()
+        {
+            Assert.IsTrue(IsListening(TraceSinkProtocol.WRITER_PORT), "No trace sink listens on port {0}", TraceSinkProtocol.WRITER_PORT);
+            var context = RENNOTIX.Tools.Trace.TraceSink.GetContext();
+            var info = context.ContextMessage;
+            string channel = "BrokenContextTest" + Guid.NewGuid().ToString("N");
+
+            var buffer = new byte[TraceSinkProtocol.MAXIMUM_PACKET_SIZE];
+            using (var client = new TcpClient("127.0.0.1", TraceSinkProtocol.WRITER_PORT))
+            {
+                var stream = client.GetStream();
+                stream.Write(BitConverter.GetBytes(TraceSinkProtocol.BYTE_ORDER_MARK), 0, 4);
+                string broken = "[CONTEXT_MESSAGE]\n" + channel + "\n[END]";
+                SendFramed(stream, buffer, System.Text.Encoding.ASCII.GetBytes(broken, 0, broken.Length, buffer, 4));
+                SendFramed(stream, buffer, info.SerializeToBytes(buffer, 4));
+                broken = "[MESSAGE]\n" + channel + "\n[END]";
+                SendFramed(stream, buffer, System.Text.Encoding.ASCII.GetBytes(broken, 0, broken.Length, buffer, 4));
+                SendFramed(stream, buffer, new TraceMessage(DateTime.UtcNow, 1, uint.MaxValue, "", info.ProcessID, info.ProcessName, info.PlatformName, info.HostName,
+                    "test", 0, TraceMessage.TraceLevel.Information, channel, "after the broken packet").SerializeToBytes(buffer, 4, context));
+            }
+
+            TraceMessage[] messages = new TraceMessage[0];
+            WaitUntil(() =>
+            {
+                messages = FileTraceLogger.LoadLogFiles(BinFolder).Where(m => m.Channel == channel || (m.Body ?? "").Contains(channel)).ToArray();
+                return messages.Any(m => m.Channel == channel);
+            }, TimeSpan.FromSeconds(30));
+
+            Assert.AreEqual(new[] { "after the broken packet" }, messages.Where(m => m.Channel == channel).Select(m => m.Body).ToArray());
+            Assert.AreEqual(2, messages.Count(m => m.Channel == "TCPTraceReceiver" && m.Body.StartsWith("Broken packet received in session ")));
+        }
+
         /// <summary>
         /// The tray menu's Exit (a right-click on the icon in a system tray, trayer's, then Up and
         /// Return for the menu's last item) ends the sink with exit code 0 and frees its ports, the
