@@ -167,11 +167,12 @@ namespace Metrics
       startProcess.StartInfo.UseShellExecute = false;
       startProcess.StartInfo.RedirectStandardOutput = true;
       startProcess.Start();
-      // Output is read only after exit; a child writing more than the pipe buffer holds will block
-      // and WaitForExit never returns.
+      // Output is read before waiting for exit, so a child writing more than the pipe buffer holds
+      // cannot block.
+      string output = startProcess.StandardOutput.ReadToEnd();
       startProcess.WaitForExit(); //wait until process is completed
 
-      return startProcess.StandardOutput.ReadToEnd(); //returns the output
+      return output; //returns the output
     }
 
     /// <summary>
