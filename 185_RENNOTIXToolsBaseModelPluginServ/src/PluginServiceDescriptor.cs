@@ -177,9 +177,9 @@ namespace RENNOTIX.ToolsBase.Model.PluginServices
 		/// <returns>True if the plugin service can be shutdown, false otherwise.</returns>
 		public bool CanClose()
 		{
-			// A missing method means closing is allowed; otherwise the method's result is cast to
-			// bool and must be one.
-			return (m_canCloseMethod == null || (bool)m_canCloseMethod.Invoke(m_instance, null));
+			// A missing method or a service never started means closing is allowed; otherwise the
+			// method's result is cast to bool and must be one.
+			return (m_canCloseMethod == null || m_instance == null || (bool)m_canCloseMethod.Invoke(m_instance, null));
 		}
 	}
 }
