@@ -50,6 +50,24 @@ namespace Tests.LiveDebug
 			Assert.IsFalse(manager.Unsubscribe(trigger, second.OnUpdate));
 		}
 
+		private static void OnStaticUpdate(Entity entity)
+		{
+		}
+
+		[Test]
+		public void AStaticHandlerSubscribesAndUnsubscribes()
+		{
+			LiveDebugManager manager = LiveDebugManager.Instance;
+			Entity trigger = CreateTrigger();
+
+			manager.Subscribe(trigger, OnStaticUpdate);
+			manager.SetPropertyLiveValue(trigger, "m_bEnabled", true);
+
+			Assert.AreEqual(true, manager.GetPropertyLiveValue(trigger, "m_bEnabled"));
+			Assert.IsTrue(manager.Unsubscribe(trigger, OnStaticUpdate));
+			Assert.IsNull(manager.GetPropertyLiveValue(trigger, "m_bEnabled"));
+		}
+
 		[Test]
 		public void DisconnectingTheEngineClearsTheValuesBeforeTellingTheHandlers()
 		{
