@@ -165,6 +165,49 @@ namespace SamplePlugin
             Assert.IsFalse(manager.IsServiceRunning("B"));
         }
 
+        [Test]
+        public void StartingOneServiceOfACircle_ThrowsInsteadOfRecursing()
+        {
+            var manager = new ServiceManager();
+            manager.AddService(typeof(CircularA));
+            manager.AddService(typeof(CircularB));
+
+            var e = Assert.Throws<ServiceException>(() => manager.StartupService("A"));
+            StringAssert.Contains("Circular", e.Message);
+            Assert.IsFalse(manager.IsServiceRunning("B"));
+        }
+
+        [PluginService(Name = "Hooked")]
+        public class HookedService : IPlugin
+        {
+            [PluginStartup]
+            public HookedService(IServiceManager manager)
+            {
+            }
+
+            [PluginShutdown]
+            public void Shutdown()
+            {
+            }
+
+            [PluginCanClose]
+            public bool CanClose()
+            {
+                return false;
+            }
+        }
+
+        [Test]
+        public void ServiceNeverStarted_LetsTheEditorCloseAndShutDown()
+        {
+            var manager = new ServiceManager();
+            manager.AddService(typeof(HookedService));
+
+            Assert.IsTrue(manager.CanClose());
+            manager.ShutdownAllServices();
+            Assert.IsFalse(manager.IsServiceRunning("Hooked"));
+        }
+
         [PluginService]
         public class NoStartupService : IPlugin
         {
