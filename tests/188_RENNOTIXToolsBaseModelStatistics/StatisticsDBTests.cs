@@ -63,6 +63,17 @@ namespace Tests.StatisticsDB
 		}
 
 		[Test]
+		public void BuildDataCacheWithoutStoredProjectSettingsGivesBudgetsOfAnEmptyConfiguration()
+		{
+			using (var cache = new BuildDataCache())
+			{
+				var budget = cache.GetBudget(new ResourceID("assembly:/Scenes/Level1/level1.entity"));
+				Assert.IsNotNull(budget);
+				Assert.That(cache.Errors, Is.Empty, string.Join("; ", cache.Errors.Select(e => e.Description)));
+			}
+		}
+
+		[Test]
 		public void BuildDataCacheReadsLabelsMetricsAndBuildMessages()
 		{
 			const string label = "2026.12.01.123456";
