@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
 using RENNOTIX.ToolsBase.Controls;
+using RENNOTIX.ToolsBase.Controls.ValueEditor;
 
 namespace Tests.BaseControls
 {
@@ -139,6 +141,43 @@ namespace Tests.BaseControls
 			CollectionAssert.AreEqual(new[] { "Name", "Size" }, list.ColumnOrder);
 			Assert.AreEqual(60, list.ColumnWidths["Size"]);
 			form.Refresh();
+		}
+
+		/// <summary>
+		/// Mono hands an error raised while painting to Application.ThreadException.
+		/// </summary>
+		private static List<Exception> ErrorsWhile(Action action)
+		{
+			var errors = new List<Exception>();
+			ThreadExceptionEventHandler onError = (s, e) => errors.Add(e.Exception);
+			Application.ThreadException += onError;
+			try
+			{
+				action();
+				Application.DoEvents();
+			}
+			finally
+			{
+				Application.ThreadException -= onError;
+			}
+			return errors;
+		}
+
+		[Test]
+		public void ValueEditorWithoutColumnsPaints()
+		{
+			CollectionAssert.IsEmpty(ErrorsWhile(() => Show(new ValueEditorControl { Dock = DockStyle.Fill })));
+		}
+
+		[Test]
+		public void ValueEditorPaintsAfterItsHeaderFontIsResetTwice()
+		{
+			var editor = new ValueEditorControl { Dock = DockStyle.Fill };
+			editor.Columns.Add(new ValueColumn("Name", "Name"));
+			editor.ResetHeaderFont();
+			editor.HeaderFont = new Font("Arial", 12.0f);
+			editor.ResetHeaderFont();
+			CollectionAssert.IsEmpty(ErrorsWhile(() => Show(editor)));
 		}
 	}
 }
