@@ -65,5 +65,26 @@ namespace Tests.RuntimeResourceIO
 			Assert.IsNull(loaded.Metrics);
 			StringAssert.StartsWith("Unable to read resource stream", loaded.Info.errorMessage);
 		}
+
+		[Test]
+		public void ReportsAResourceOfAnUnknownPlatformAndGoesOn()
+		{
+			string path = Path.GetTempFileName();
+			var loaded = new System.Collections.Generic.List<ResourceHeaderLoadedEventArgs>();
+			using (var done = new Semaphore(0, 2))
+			using (var loader = new ResourceHeaderLoader())
+			{
+				loader.ResourceHeaderLoaded += args => { loaded.Add(args); done.Release(); };
+				loader.ResourceLoadedCallBack(new ResourceLoadedCallbackInfo("[assembly:/textures/wall.texture](AsColorMap).xbox_tex".AsResourceID(), path, 0, null, null));
+				loader.ResourceLoadedCallBack(new ResourceLoadedCallbackInfo("[assembly:/textures/wall.texture](AsColorMap).pc_tex".AsResourceID(), Path.Combine(Path.GetTempPath(), "no-such-resource.pc_tex"), 0, null, null));
+				Assert.IsTrue(done.WaitOne(30000));
+				Assert.IsTrue(done.WaitOne(30000), "the load after it is still processed");
+			}
+			File.Delete(path);
+
+			Assert.IsNull(loaded[0].Metrics);
+			StringAssert.StartsWith("Unable to load resource header", loaded[0].Info.errorMessage);
+			StringAssert.StartsWith("Unable to read resource stream", loaded[1].Info.errorMessage);
+		}
 	}
 }
