@@ -67,6 +67,22 @@ namespace Tests.ConsoleAutomation
 		}
 
 		[Test]
+		public void StatusCheckerReportsEachPlugInThatIsNotLoaded()
+		{
+			SetVersion(XDK_KEY, null);
+			SetVersion(PS4_KEY, null);
+			using (new TargetManager())
+			using (var checker = new TargetManagerStatusChecker())
+			{
+				// No thread polls a platform that did not load; its error is the only sign of it.
+				var errors = checker.Errors.ToList();
+				Assert.AreEqual(2, errors.Count);
+				Assert.IsTrue(errors.All(e => e.Subject is TargetManagerOrigin));
+				CollectionAssert.AreEquivalent(new[] { "Xbox One Manager", "PS4 Manager" }, errors.Select(e => e.Subject.Name));
+			}
+		}
+
+		[Test]
 		public void XboxOneManagerLoadsWithRequiredXdkAndRunsOnItsKits()
 		{
 			if (!SetVersion(XDK_KEY, "2.5"))
