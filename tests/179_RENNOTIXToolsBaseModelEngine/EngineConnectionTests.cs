@@ -10,6 +10,7 @@ using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.ToolsBase.Model.Engine;
 using RENNOTIX.ToolsBase.Model.EngineInterface;
+using RENNOTIX.ToolsBase.Model.EngineInterface.BatchCalls;
 
 namespace Tests.ResourceLoading.EngineModel
 {
@@ -49,6 +50,56 @@ namespace Tests.ResourceLoading.EngineModel
 				IEngineController engine = engines.ActiveEngine;
 				Assert.IsFalse(engines.GameOutputEnabled);
 				Assert.AreEqual(engine.Camera.DefaultCamera, engine.Camera.MainActiveCamera);
+			}
+		}
+
+		/// <summary>
+		/// Playing, game output is on, so the engine is asked for its camera; one that does not
+		/// answer (here: not connected) gives the null reference.
+		/// </summary>
+		[Test]
+		public void PlayingEngineThatDoesNotAnswerGivesTheNullCamera()
+		{
+			using (var engines = new EngineControllerList(null))
+			{
+				engines.PlayMode = PlayMode.Playing;
+				Assert.IsTrue(engines.GameOutputEnabled);
+				Assert.IsTrue(((IEngineController)engines.ActiveEngine).Camera.MainActiveCamera.IsNull);
+			}
+		}
+
+		[Test]
+		public void RefreshedPostfilterOverrideFollowsThePlayMode()
+		{
+			using (var engines = new EngineControllerList(null))
+			{
+				engines.OverridePostfilterWhileNotStopped = false;
+				engines.PlayMode = PlayMode.Playing;
+				engines.RefreshActivePostfilter();
+				Assert.IsFalse(engines.OverridePostfilter);
+			}
+		}
+
+		/// <summary>
+		/// The engine numbers the connections of a batch from the first interception ID it is
+		/// given; a connection already intercepted still takes its place in that row.
+		/// </summary>
+		[Test]
+		public void InterceptedBatchesAfterAnAlreadyInterceptedConnectionAreTaken()
+		{
+			using (var engines = new EngineControllerList(null))
+			{
+				var scene = engines.ActiveEngine.Scene;
+				var first = new CreateConnectionBatch(new List<ulong>());
+				first.CreateConnection(new EntityID("a"), "Out", new EntityID("b"), "In");
+				scene.CommitBatch(first, true);
+				var second = new CreateConnectionBatch(new List<ulong>());
+				second.CreateConnection(new EntityID("a"), "Out", new EntityID("b"), "In");
+				second.CreateConnection(new EntityID("c"), "Out", new EntityID("d"), "In");
+				scene.CommitBatch(second, true);
+				var third = new CreateConnectionBatch(new List<ulong>());
+				third.CreateConnection(new EntityID("e"), "Out", new EntityID("f"), "In");
+				Assert.DoesNotThrow(() => scene.CommitBatch(third, true));
 			}
 		}
 
