@@ -91,7 +91,7 @@ namespace RENNOTIX.Tools.Build
                 catch (RemoteCallException rce)
                 {
                     packerProcess = null;
-                    connection = null;
+                    DisposableUtil.DisposeAndNull(ref connection);
                     throw new ApplicationException(
                         string.Format("Failed to connect to persistent-packer {0} : {1}", name ?? "anon", rce.Message), rce);
                 }
