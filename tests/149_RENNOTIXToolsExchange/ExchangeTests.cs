@@ -209,7 +209,8 @@ namespace Tests.Exchange
 		/// SerializedValueConverter), Mono's GetAssemblies on another (the editor's receive thread,
 		/// looking up the G2 type of a remote call) can hand it back as a plain assembly, whose GetTypes
 		/// aborts the process (the whole test run, without the mend). A domain of its own keeps those
-		/// assemblies.
+		/// assemblies. Where Mono hands back none within a minute (most runs on x86-64), the test cannot
+		/// show the fault and ends inconclusive.
 		/// </summary>
 		[Test]
 		public void TypeLookupAfterAnotherThreadDefinedADynamicAssembly()
@@ -238,7 +239,7 @@ namespace Tests.Exchange
 						plain = Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => !a.IsDynamic && a.GetName().Name == "Generated");
 					stop = true;
 					definers.ForEach(definer => definer.Join());
-					Assert.IsNotNull(plain, "Mono handed back no dynamic assembly as a plain one in a minute");
+					Assume.That(plain, Is.Not.Null, "Mono handed back no dynamic assembly as a plain one in a minute");
 					Assert.IsNull(TypeManager.Instance.GetTypeInfo("NoSuchType"));
 				});
 			}
