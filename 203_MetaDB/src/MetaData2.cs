@@ -1081,8 +1081,6 @@ namespace MetaDB
 					{
 						while(reader.Read())
 							collection.Add(new ResourceID(reader.GetString(0)));
-
-						collection.CompleteAdding();
 					}
 				}
 			}

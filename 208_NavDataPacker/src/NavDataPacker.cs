@@ -369,14 +369,15 @@ namespace NavDataPacker
 
                         // Only a derived collision resource is recorded, and it is stored by its
                         // source ID. An empty or non-derived ID adds no primitive.
-                        if(!wl2resource.IsEmpty && wl2resource.IsDerived)
+                        bool primitiveAdded = !wl2resource.IsEmpty && wl2resource.IsDerived;
+                        if(primitiveAdded)
                         {
                             m_navdata.staticGeometry.Add(new NavPrimitive(wl2resource.SourceResourceID, trans, disablePhysics));
                         }
 
                         // The exposing is recorded only when a primitive was added just above, so
                         // Count - 1 always points at that primitive.
-                        if(exposedReferenceMapping.ContainsKey(physicsEntity.ID) && !wl2resource.IsEmpty && wl2resource.IsDerived)
+                        if(primitiveAdded && exposedReferenceMapping.ContainsKey(physicsEntity.ID))
                         {
                             foreach (var exposing in exposedReferenceMapping[physicsEntity.ID])
                             {
