@@ -14,7 +14,7 @@ using ResourceScanner2;
 namespace resourceserver
 {
 	/// <summary>
-	/// The state of the ResourceServer that its other parts use; set up in the constructor (ResourceServer.2.cs).
+	/// The state of the ResourceServer that its other parts use; set up in the constructor (ResourceServer.Constructor.cs).
 	/// </summary>
 	internal sealed partial class ResourceServer
 	{
