@@ -266,30 +266,28 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 			int offsetX = infos.Sum((i) => (i.Bounds.Width + 1));
 
 			{
-				System.Drawing.Rectangle bounds = context.Bounds;
-				System.Drawing.Rectangle rectangle = new System.Drawing.Rectangle(bounds.Left + offsetX, context.Bounds.Top, context.Bounds.Width - offsetX, context.Bounds.Height);
+				System.Drawing.Rectangle textBounds = new System.Drawing.Rectangle(context.Bounds.Left + offsetX, context.Bounds.Top, context.Bounds.Width - offsetX, context.Bounds.Height);
 				if (isFrozen)
 				{
 					// Subtracts the same marker slots that MeasureSize added, so the text does not
 					// run under the markers.
-					rectangle.Width -= (1 + imageWidth + 1 + imageWidth + 1);
+					textBounds.Width -= (1 + imageWidth + 1 + imageWidth + 1);
 				}
 				else if (isHidden)
 				{
-					rectangle.Width -= (1 + imageWidth + 1);
+					textBounds.Width -= (1 + imageWidth + 1);
 				}
 				
 				if (context.DrawSelection == DrawSelectionMode.Active || context.DrawSelection == DrawSelectionMode.Inactive)
 				{
-					System.Drawing.Rectangle rectangle1 = context.Bounds;
 					// The selection highlight covers only the icons, the text and 8 pixels of
 					// padding, not the full row width.
-					System.Drawing.Rectangle rectangle2 = new System.Drawing.Rectangle(rectangle1.Left, context.Bounds.Top, offsetX + GetTextSize(context, node, font).Width + 8, context.Bounds.Height);
+					System.Drawing.Rectangle selectionBounds = new System.Drawing.Rectangle(context.Bounds.Left, context.Bounds.Top, offsetX + GetTextSize(context, node, font).Width + 8, context.Bounds.Height);
 					System.Drawing.Brush selectionBrush = GetSelectedNodeBackgroundBrush(context, parameters);
-					context.Graphics.FillRectangle(selectionBrush, rectangle2);
+					context.Graphics.FillRectangle(selectionBrush, selectionBounds);
 					if (context.DrawFocus)
 					{
-						System.Drawing.Rectangle focusRect = rectangle2;
+						System.Drawing.Rectangle focusRect = selectionBounds;
 						// Shrinks the rectangle by one pixel so the focus outline's right and
 						// bottom edges stay inside the filled area.
 						focusRect.Height = focusRect.Height - 1;
@@ -306,7 +304,7 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 				System.Drawing.Color textColor = GetTextColor(treeNode, context, parameters, isHidden, isUnreachable);
 				using (var nodeBrush = new System.Drawing.SolidBrush(textColor))
 				{
-					context.Graphics.DrawString(node.Text, font, nodeBrush, rectangle, parameters.StringFormat);
+					context.Graphics.DrawString(node.Text, font, nodeBrush, textBounds, parameters.StringFormat);
 				}
 				if (fontCreated)
 				{
@@ -326,17 +324,15 @@ namespace RENNOTIX.Tools.Editor.Views.SceneTree
 					{
 						imageAttrForFrozenNode = (isUnreachable) ? parameters.GrayAndAlphaScaleImageAttributes :  parameters.AlphaScaleImageAttributes;
 					}
-					System.Drawing.Rectangle bounds1 = context.Bounds;
-					System.Drawing.Rectangle rectangle3 = new System.Drawing.Rectangle(bounds1.Right - imageWidth - 1 - imageWidth - 1, context.Bounds.Top, 16, 16);
-					context.Graphics.DrawImage(parameters.GetImage(8), rectangle3, 0, 0, 16, 16, System.Drawing.GraphicsUnit.Pixel, imageAttrForFrozenNode);
+					System.Drawing.Rectangle frozenIconBounds = new System.Drawing.Rectangle(context.Bounds.Right - imageWidth - 1 - imageWidth - 1, context.Bounds.Top, 16, 16);
+					context.Graphics.DrawImage(parameters.GetImage(FROZEN_ICON_INDEX), frozenIconBounds, 0, 0, 16, 16, System.Drawing.GraphicsUnit.Pixel, imageAttrForFrozenNode);
 				}
 				if (isHidden)
 				{
 					System.Drawing.Imaging.ImageAttributes imageAttrForHiddenNode = (isUnreachable) ? parameters.GrayScaleImageAttributes :  parameters.DefaultImageAttributes;
 
-					System.Drawing.Rectangle bounds2 = context.Bounds;
-					System.Drawing.Rectangle rectangle4 = new System.Drawing.Rectangle(bounds2.Right - imageWidth - 1, context.Bounds.Top, 16, 16);
-					context.Graphics.DrawImage(parameters.GetImage(9), rectangle4, 0, 0, 16, 16, System.Drawing.GraphicsUnit.Pixel, imageAttrForHiddenNode);
+					System.Drawing.Rectangle hiddenIconBounds = new System.Drawing.Rectangle(context.Bounds.Right - imageWidth - 1, context.Bounds.Top, 16, 16);
+					context.Graphics.DrawImage(parameters.GetImage(HIDDEN_ICON_INDEX), hiddenIconBounds, 0, 0, 16, 16, System.Drawing.GraphicsUnit.Pixel, imageAttrForHiddenNode);
 				}
 
 
