@@ -563,7 +563,7 @@ namespace memorytrackerguipart
 
 		private void DrawMarker(Graphics g, Font font, SolidBrush brushText, string text, int pos, int length, int eventPos, int markerIndex)
 		{
-			using (Pen pen = new Pen(Color.FromArgb(0x80, 200, 100, borderLeft)))
+			using (Pen pen = new Pen(Color.FromArgb(0x80, 200, 100, 50)))
 			using (Pen penSelect = new Pen(Color.FromArgb(128, 255, 0, 0)))
 			{
 				// A marker left of the view draws no line but still draws its label, clipped to
@@ -582,13 +582,13 @@ namespace memorytrackerguipart
 					markerData.Add(new MarkerData { text = text, graphPos = pos, length = length, eventPos = eventPos, markerIndex = markerIndex });
 					using (Brush brush = new System.Drawing.Drawing2D.LinearGradientBrush(
 							new Point(borderLeft + pos, 0), new Point(borderLeft + pos + width, 0),
-							Color.FromArgb(0x80, 200, 100, borderLeft),
-							Color.FromArgb(0x96, 200, 100, borderLeft)))
+							Color.FromArgb(0x80, 200, 100, 50),
+							Color.FromArgb(0x96, 200, 100, 50)))
 					{
 						using (Brush selectBrush = new SolidBrush(Color.FromArgb(128, 255, 0, 0)))
 						{
 							if (pos < 0)
-								g.SetClip(new RectangleF(50, 15, length + pos, 15));
+								g.SetClip(new RectangleF(borderLeft, 15, length + pos, 15));
 							else
 								g.SetClip(new RectangleF(borderLeft + pos + 1, 15, length - 1, 15));
 
