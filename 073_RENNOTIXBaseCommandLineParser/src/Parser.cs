@@ -165,8 +165,8 @@ namespace RENNOTIX.Base.CommandLineParser
 
         public string GetDocumentation<T>(Expression<Func<T>> propertyExpression)
         {
-            object obj;
-            var property = propertyExpression.Property(out obj);
+            object defaultSource;
+            var property = propertyExpression.Property(out defaultSource);
             var type = property.DeclaringType;
             var allDescriptors = SwitchDescriptor.GetSwitchesFromType(type).Cast<IConfigPropertyDescriptor>()
                 .Concat(OptionDescriptor.GetOptionsFromType(type));
@@ -174,7 +174,7 @@ namespace RENNOTIX.Base.CommandLineParser
             {
                 foreach (var descriptor in allDescriptors.Where(d => d.Property == property))
                 {
-                    WriteDocumentation(writer, descriptor, type, obj, allDescriptors);
+                    WriteDocumentation(writer, descriptor, type, defaultSource, allDescriptors);
                 }
                 return writer.ToString();
             }
@@ -300,10 +300,10 @@ namespace RENNOTIX.Base.CommandLineParser
                 // property are set afterwards, so they override the option value.
                 foreach (var d in OptionDescriptor.GetOptionsFromType(type))
                 {
-                    var str = G2Application.Instance.GetOption(d.Section, d.Name);
+                    var optionText = G2Application.Instance.GetOption(d.Section, d.Name);
                     // An empty string from GetOption is treated as "not configured". An option can
                     // therefore never be set to an empty value this way.
-                    if (str == string.Empty)
+                    if (optionText == string.Empty)
                     {
                         if (!d.Required)
                         {
@@ -312,26 +312,26 @@ namespace RENNOTIX.Base.CommandLineParser
                         context.ReportError("Error: Missing required option '{0}'", d.NameForDocumentation);
                         return false;
                     }
-                    var text = GetValueTexts(str, d);
-                    var objArray = new object[text.Length];
-                    for (var j = 0; j < text.Length; j++)
+                    var valueTexts = GetValueTexts(optionText, d);
+                    var convertedValues = new object[valueTexts.Length];
+                    for (var j = 0; j < valueTexts.Length; j++)
                     {
-                        var text2 = text[j];
-                        object obj;
-                        if (!TryConvertValue(GetElementType(d.Property.PropertyType), text2, out obj, d, context))
+                        var valueText = valueTexts[j];
+                        object convertedValue;
+                        if (!TryConvertValue(GetElementType(d.Property.PropertyType), valueText, out convertedValue, d, context))
                         {
                             return false;
                         }
-                        objArray[j] = obj;
+                        convertedValues[j] = convertedValue;
                     }
                     // Options and switches are recorded by property name. Dependency rules later
                     // check this map, so a property counts as given whether it came from an option
                     // or a switch.
                     matchedProperties[d.Property.Name] = d;
-                    SetValue(destination, d, objArray);
+                    SetValue(destination, d, convertedValues);
                 }
 
-                var multiMap = new MultiMap<PropertyInfo, object>();
+                var valuesByProperty = new MultiMap<PropertyInfo, object>();
                 var i = 0;
                 // Each argument is tried against every switch pattern at the current position. On
                 // a match, the matched arguments are removed from the list and the same index is
@@ -339,7 +339,7 @@ namespace RENNOTIX.Base.CommandLineParser
                 // the result as a non-switch item.
                 while (i < availableArgs.Count)
                 {
-                    var num2 = 0;
+                    var consumedArgCount = 0;
                     foreach (var descriptor in SwitchDescriptor.GetSwitchesFromType(type))
                     {
                         var all = descriptor.MakePatterns(ignoreCase);
@@ -347,24 +347,24 @@ namespace RENNOTIX.Base.CommandLineParser
                         // wins over a one-argument form that would match only '--x'. Otherwise the
                         // value would be left behind as an item.
                         all.Sort((a, b) => -a.Length.CompareTo(b.Length));
-                        foreach (var numArray in all)
+                        foreach (var argPatterns in all)
                         {
                             // A pattern longer than the remaining arguments cannot match. Skipping
                             // it keeps the matching from indexing past the end of the list.
-                            if (i + numArray.Length > availableArgs.Count)
+                            if (i + argPatterns.Length > availableArgs.Count)
                             {
                                 continue;
                             }
-                            var matches = new Match[numArray.Length];
-                            for (var m = 0; m < numArray.Length; m++)
+                            var matches = new Match[argPatterns.Length];
+                            for (var m = 0; m < argPatterns.Length; m++)
                             {
-                                matches[m] = numArray[m].Match(availableArgs[i + m]);
+                                matches[m] = argPatterns[m].Match(availableArgs[i + m]);
                             }
                             if (!matches.All(m => m.Success))
                             {
                                 continue;
                             }
-                            num2 = numArray.Length;
+                            consumedArgCount = argPatterns.Length;
                             IConfigPropertyDescriptor overridden;
                             if (matchedProperties.TryGetValue(descriptor.Property.Name, out overridden))
                             {
@@ -379,10 +379,10 @@ namespace RENNOTIX.Base.CommandLineParser
                                 lastMatch.Groups["fromFile"].Captures.Cast<Capture>().ToArray();
                             for (var k = 0; k < values.Length; k++)
                             {
-                                var text3 = values[k].Value;
+                                var valueText = values[k].Value;
                                 // With CommaSeparatedStripEmpty, empty elements such as the middle
                                 // of "a,,b" are dropped rather than converted.
-                                if (descriptor.Split == StringSplitBehavior.CommaSeparatedStripEmpty && text3.Length == 0)
+                                if (descriptor.Split == StringSplitBehavior.CommaSeparatedStripEmpty && valueText.Length == 0)
                                 {
                                     continue;
                                 }
@@ -395,19 +395,19 @@ namespace RENNOTIX.Base.CommandLineParser
                                     // other text goes through Convert.ChangeType, so "true" and
                                     // "False" are also accepted.
                                     var value = true;
-                                    if (!string.IsNullOrEmpty(text3))
+                                    if (!string.IsNullOrEmpty(valueText))
                                     {
-                                        if (text3 == "-" || text3 == "0")
+                                        if (valueText == "-" || valueText == "0")
                                         {
                                             value = false;
                                         }
-                                        else if (text3 == "+" || text3 == "1")
+                                        else if (valueText == "+" || valueText == "1")
                                         {
                                             value = true;
                                         }
                                         else
                                         {
-                                            if (!TryConvertValue(elementType, text3, out convertedValue, descriptor, context))
+                                            if (!TryConvertValue(elementType, valueText, out convertedValue, descriptor, context))
                                             {
                                                 return false;
                                             }
@@ -424,7 +424,7 @@ namespace RENNOTIX.Base.CommandLineParser
                                     var readFromFile = fromFile[k].Length > 0;
                                     if (!readFromFile)
                                     {
-                                        if (!TryConvertValue(elementType, text3, out convertedValue, descriptor, context))
+                                        if (!TryConvertValue(elementType, valueText, out convertedValue, descriptor, context))
                                         {
                                             return false;
                                         }
@@ -433,69 +433,69 @@ namespace RENNOTIX.Base.CommandLineParser
                                     {
                                         try
                                         {
-                                            convertedValue = File.ReadAllText(text3);
+                                            convertedValue = File.ReadAllText(valueText);
                                         }
                                         catch (IOException ex)
                                         {
-                                            context.ReportError("Unable to read value of '{0}' from '{1}': {2}", descriptor.Name, text3, ex.Message);
+                                            context.ReportError("Unable to read value of '{0}' from '{1}': {2}", descriptor.Name, valueText, ex.Message);
                                             return false;
                                         }
                                         catch (UnauthorizedAccessException ex)
                                         {
-                                            context.ReportError("Unable to read value of '{0}' from '{1}': {2}", descriptor.Name, text3, ex.Message);
+                                            context.ReportError("Unable to read value of '{0}' from '{1}': {2}", descriptor.Name, valueText, ex.Message);
                                             return false;
                                         }
                                     }
                                 }
-                                else if (!TryConvertValue(elementType, text3, out convertedValue, descriptor, context))
+                                else if (!TryConvertValue(elementType, valueText, out convertedValue, descriptor, context))
                                 {
                                     return false;
                                 }
-                                multiMap.Add(descriptor.Property, convertedValue);
+                                valuesByProperty.Add(descriptor.Property, convertedValue);
                             }
                             // Only the first matching pattern of a switch is used. The outer break
                             // then stops trying other switches for this position.
                             break;
                         }
-                        if (num2 > 0)
+                        if (consumedArgCount > 0)
                         {
                             break;
                         }
                     }
-                    if (num2 > 0)
+                    if (consumedArgCount > 0)
                     {
                         // Matched arguments are consumed, so a later destination in the same call
                         // never sees them. Only arguments left unmatched by every destination end
                         // up in items.
-                        availableArgs.RemoveRange(i, num2);
+                        availableArgs.RemoveRange(i, consumedArgCount);
                         continue;
                     }
                     i++;
                 }
-                foreach (var d2 in SwitchDescriptor.GetSwitchesFromType(type))
+                foreach (var descriptor in SwitchDescriptor.GetSwitchesFromType(type))
                 {
                     // Values for one property accumulate across repeated switches. For example,
                     // '/x 1 /x 2' yields two entries, which only list, set or array properties
                     // accept.
-                    var enumerable = multiMap[d2.Property];
-                    if (enumerable.IsEmpty())
+                    var propertyValues = valuesByProperty[descriptor.Property];
+                    if (propertyValues.IsEmpty())
                     {
-                        if (!d2.Required)
+                        if (!descriptor.Required)
                         {
                             continue;
                         }
-                        context.ReportError("Error: Missing required switch '{0}'", d2.Name);
+                        context.ReportError("Error: Missing required switch '{0}'", descriptor.Name);
                         return false;
                     }
                     // A scalar property given more than one value is an error rather than
                     // last-one-wins. For example, '/n 1 /n 2' fails.
-                    if (!IsListAssignable(d2.Property.PropertyType) && !enumerable.IsSingleOrEmpty())
+                    if (!IsListAssignable(descriptor.Property.PropertyType) && !propertyValues.IsSingleOrEmpty())
                     {
-                        context.ReportError("Error: Switch '{0}' accepts only one value.", d2.Name);
+                        context.ReportError("Error: Switch '{0}' accepts only one value.", descriptor.Name);
                         return false;
                     }
-                    SetValue(destination, d2, enumerable);
-                    matchedProperties[d2.Property.Name] = d2;
+                    SetValue(destination, descriptor, propertyValues);
+                    matchedProperties[descriptor.Property.Name] = descriptor;
                 }
                 propertiesThatMatchedFound[destination] = matchedProperties;
             }
