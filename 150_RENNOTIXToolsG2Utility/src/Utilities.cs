@@ -10,10 +10,10 @@ namespace RENNOTIX.Tools.G2Utility
         /// </summary>
         internal static int GetBits(byte b, int offset, int count)
         {
-            int num = b >> offset;
-            int num2 = 1 << count;
-            int num3 = num2 - 1;
-            return num & num3;
+            int shifted = b >> offset;
+            int countBit = 1 << count;
+            int mask = countBit - 1;
+            return shifted & mask;
         }
 
         /// <summary>
@@ -21,59 +21,59 @@ namespace RENNOTIX.Tools.G2Utility
         /// </summary>
         internal static Color GetColorFrom2Bytes(byte one, byte two)
         {
-            int a = GetBits(one, 2, 5) << 3;
+            int r = GetBits(one, 2, 5) << 3;
             // Green is split across both bytes, with the low two bits of one as its top bits and
             // the top three bits of two below them.
-            int num = GetBits(one, 0, 2) << 6;
-            int num2 = GetBits(two, 5, 3) << 3;
-            int num3 = num + num2;
+            int greenHigh = GetBits(one, 0, 2) << 6;
+            int greenLow = GetBits(two, 5, 3) << 3;
+            int g = greenHigh + greenLow;
             int b = GetBits(two, 0, 5) << 3;
-            return Color.FromArgb(GetBits(one, 7, 1) * 255, a, num3, b);
+            return Color.FromArgb(GetBits(one, 7, 1) * 255, r, g, b);
         }
 
         internal static string GetIntBinaryString(int n)
         {
-            char[] array = new char[32];
-            int num = 31;
+            char[] digits = new char[32];
+            int digitIndex = 31;
             for (int i = 0; i < 32; i++)
             {
                 // Bit i goes to index 31 - i, so the most significant bit comes first.
                 if ((n & (1 << i)) != 0)
                 {
-                    array[num] = '1';
+                    digits[digitIndex] = '1';
                 }
                 else
                 {
-                    array[num] = '0';
+                    digits[digitIndex] = '0';
                 }
 
-                num--;
+                digitIndex--;
             }
 
-            return new string(array);
+            return new string(digits);
         }
 
         internal static string GetInt16BinaryString(short n)
         {
-            char[] array = new char[16];
-            int num = 15;
+            char[] digits = new char[16];
+            int digitIndex = 15;
             for (int i = 0; i < 16; i++)
             {
                 // n widens to int with sign extension, but only bits 0 to 15 are read, so negative
                 // values still give 16 characters.
                 if ((n & (1 << i)) != 0)
                 {
-                    array[num] = '1';
+                    digits[digitIndex] = '1';
                 }
                 else
                 {
-                    array[num] = '0';
+                    digits[digitIndex] = '0';
                 }
 
-                num--;
+                digitIndex--;
             }
 
-            return new string(array);
+            return new string(digits);
         }
     }
 }
