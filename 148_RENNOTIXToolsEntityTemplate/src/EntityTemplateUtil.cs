@@ -463,13 +463,13 @@ namespace RENNOTIX.Tools.EntityTemplate {
         if (!this.entityDataToInfoMap[entity].properties.ContainsKey(propertyAlias.Key))
           continue;
 
-        object obj = this.entityDataToInfoMap[entity].properties[propertyAlias.Key].value;
-        if (obj == null)
+        object exposedValue = this.entityDataToInfoMap[entity].properties[propertyAlias.Key].value;
+        if (exposedValue == null)
           continue;
 
         EntityData child = entity.FindChild(propertyAlias.Value.entityID);
         if (this.entityDataToInfoMap[child].properties.ContainsKey(propertyAlias.Value.propertyName))
-          this.SetPropertyValue(child, propertyAlias.Value.propertyName, obj);
+          this.SetPropertyValue(child, propertyAlias.Value.propertyName, exposedValue);
       }
       foreach (EntityData child in entity.Children)
         RecursivelyApplyPropertyExposings(child);
@@ -553,11 +553,11 @@ namespace RENNOTIX.Tools.EntityTemplate {
     private bool RecursivelyVisitNode(GraphNode node, IDictionary<GraphNode, GraphEdge> path, ICollection<GraphNode> visitedNodes) {
       if (path.ContainsKey(node)) {
         context.ReportError("Cyclic reference found:");
-        bool flag = false;
-        foreach (var keyValuePair in path) {
-          if (flag || keyValuePair.Key == node) {
-            flag = true;
-            context.ReportError(keyValuePair.Value.name);
+        bool inCycle = false;
+        foreach (var pathEntry in path) {
+          if (inCycle || pathEntry.Key == node) {
+            inCycle = true;
+            context.ReportError(pathEntry.Value.name);
           }
         }
         return true;
@@ -569,13 +569,13 @@ namespace RENNOTIX.Tools.EntityTemplate {
         return false;
 
       visitedNodes.Add(node);
-      bool flag1 = false;
+      bool foundCycle = false;
       foreach (GraphEdge outgoing in node.outgoing) {
-        Dictionary<GraphNode, GraphEdge> path1 = new Dictionary<GraphNode, GraphEdge>(path) { { node, outgoing } };
+        Dictionary<GraphNode, GraphEdge> childPath = new Dictionary<GraphNode, GraphEdge>(path) { { node, outgoing } };
         GraphNode to = outgoing.to;
-        flag1 |= RecursivelyVisitNode(to, path1, visitedNodes);
+        foundCycle |= RecursivelyVisitNode(to, childPath, visitedNodes);
       }
-      return flag1;
+      return foundCycle;
     }
 
     /// <summary>
@@ -840,9 +840,9 @@ namespace RENNOTIX.Tools.EntityTemplate {
     }
 
     public static string GetTemplateSubPath(ResourceID e) {
-      string str = e.InnermostSourceResourceID.RootParameters;
-      if (str == "") return "";
-      return str.Substring(1, str.LastIndexOf('.') - 1);
+      string rootParameters = e.InnermostSourceResourceID.RootParameters;
+      if (rootParameters == "") return "";
+      return rootParameters.Substring(1, rootParameters.LastIndexOf('.') - 1);
     }
 
     public static bool ValidateConnection(PinInfo? from, PinInfo? to, out bool isPlaceholder) {
