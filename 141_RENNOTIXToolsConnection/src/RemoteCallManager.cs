@@ -43,27 +43,27 @@ namespace RENNOTIX.Tools.Connection
 			{
 				// Lock-free add: the combined delegate is swapped in only if the field is
 				// unchanged, and otherwise the loop retries with the newer value.
-				RemoteCallManager.SiteRegistrationHandler siteRegistrationHandler = this.siteRegistered;
-				RemoteCallManager.SiteRegistrationHandler siteRegistrationHandler2;
+				RemoteCallManager.SiteRegistrationHandler observed = this.siteRegistered;
+				RemoteCallManager.SiteRegistrationHandler expected;
 				do
 				{
-					siteRegistrationHandler2 = siteRegistrationHandler;
-					RemoteCallManager.SiteRegistrationHandler value2 = (RemoteCallManager.SiteRegistrationHandler)Delegate.Combine(siteRegistrationHandler2, value);
-					siteRegistrationHandler = Interlocked.CompareExchange<RemoteCallManager.SiteRegistrationHandler>(ref this.siteRegistered, value2, siteRegistrationHandler2);
+					expected = observed;
+					RemoteCallManager.SiteRegistrationHandler updated = (RemoteCallManager.SiteRegistrationHandler)Delegate.Combine(expected, value);
+					observed = Interlocked.CompareExchange<RemoteCallManager.SiteRegistrationHandler>(ref this.siteRegistered, updated, expected);
 				}
-				while (siteRegistrationHandler != siteRegistrationHandler2);
+				while (observed != expected);
 			}
 			remove
 			{
-				RemoteCallManager.SiteRegistrationHandler siteRegistrationHandler = this.siteRegistered;
-				RemoteCallManager.SiteRegistrationHandler siteRegistrationHandler2;
+				RemoteCallManager.SiteRegistrationHandler observed = this.siteRegistered;
+				RemoteCallManager.SiteRegistrationHandler expected;
 				do
 				{
-					siteRegistrationHandler2 = siteRegistrationHandler;
-					RemoteCallManager.SiteRegistrationHandler value2 = (RemoteCallManager.SiteRegistrationHandler)Delegate.Remove(siteRegistrationHandler2, value);
-					siteRegistrationHandler = Interlocked.CompareExchange<RemoteCallManager.SiteRegistrationHandler>(ref this.siteRegistered, value2, siteRegistrationHandler2);
+					expected = observed;
+					RemoteCallManager.SiteRegistrationHandler updated = (RemoteCallManager.SiteRegistrationHandler)Delegate.Remove(expected, value);
+					observed = Interlocked.CompareExchange<RemoteCallManager.SiteRegistrationHandler>(ref this.siteRegistered, updated, expected);
 				}
-				while (siteRegistrationHandler != siteRegistrationHandler2);
+				while (observed != expected);
 			}
 		}
 
@@ -71,27 +71,27 @@ namespace RENNOTIX.Tools.Connection
 		{
 			add
 			{
-				RemoteCallManager.SiteRegistrationHandler siteRegistrationHandler = this.siteUnregistered;
-				RemoteCallManager.SiteRegistrationHandler siteRegistrationHandler2;
+				RemoteCallManager.SiteRegistrationHandler observed = this.siteUnregistered;
+				RemoteCallManager.SiteRegistrationHandler expected;
 				do
 				{
-					siteRegistrationHandler2 = siteRegistrationHandler;
-					RemoteCallManager.SiteRegistrationHandler value2 = (RemoteCallManager.SiteRegistrationHandler)Delegate.Combine(siteRegistrationHandler2, value);
-					siteRegistrationHandler = Interlocked.CompareExchange<RemoteCallManager.SiteRegistrationHandler>(ref this.siteUnregistered, value2, siteRegistrationHandler2);
+					expected = observed;
+					RemoteCallManager.SiteRegistrationHandler updated = (RemoteCallManager.SiteRegistrationHandler)Delegate.Combine(expected, value);
+					observed = Interlocked.CompareExchange<RemoteCallManager.SiteRegistrationHandler>(ref this.siteUnregistered, updated, expected);
 				}
-				while (siteRegistrationHandler != siteRegistrationHandler2);
+				while (observed != expected);
 			}
 			remove
 			{
-				RemoteCallManager.SiteRegistrationHandler siteRegistrationHandler = this.siteUnregistered;
-				RemoteCallManager.SiteRegistrationHandler siteRegistrationHandler2;
+				RemoteCallManager.SiteRegistrationHandler observed = this.siteUnregistered;
+				RemoteCallManager.SiteRegistrationHandler expected;
 				do
 				{
-					siteRegistrationHandler2 = siteRegistrationHandler;
-					RemoteCallManager.SiteRegistrationHandler value2 = (RemoteCallManager.SiteRegistrationHandler)Delegate.Remove(siteRegistrationHandler2, value);
-					siteRegistrationHandler = Interlocked.CompareExchange<RemoteCallManager.SiteRegistrationHandler>(ref this.siteUnregistered, value2, siteRegistrationHandler2);
+					expected = observed;
+					RemoteCallManager.SiteRegistrationHandler updated = (RemoteCallManager.SiteRegistrationHandler)Delegate.Remove(expected, value);
+					observed = Interlocked.CompareExchange<RemoteCallManager.SiteRegistrationHandler>(ref this.siteUnregistered, updated, expected);
 				}
-				while (siteRegistrationHandler != siteRegistrationHandler2);
+				while (observed != expected);
 			}
 		}
 
