@@ -79,12 +79,12 @@ namespace RENNOTIX.ToolsBase.Controls
                         while (enumerator.MoveNext())
                         {
                             int index = enumerator.Current.Key;
-                            int index2 = index + offset;
+                            int newIndex = index + offset;
                             diff.Remove(index);
-                            diff.Add(index2);
+                            diff.Add(newIndex);
                             // Keys are rewritten through the live enumerator rather than removed
                             // and re-added, so iteration continues over the same range.
-                            trackedIndices.SetKey(enumerator, index2);
+                            trackedIndices.SetKey(enumerator, newIndex);
                         }
                     }
 

@@ -19,11 +19,11 @@ namespace RENNOTIX.ToolsBase.Controls
             IntPtr hwnd = new WindowInteropHelper(window).Handle;
             // The 32-bit style is read into a long so the negative masks can be applied without
             // sign trouble and then cast back.
-            long value2 = GetWindowLong(hwnd, -16);
+            long style = GetWindowLong(hwnd, -16);
             // Clears two style bits in the window style slot and keeps every other bit; the handle
             // is only non-zero once the window has been created, so this belongs after the source
             // is initialized.
-            SetWindowLong(hwnd, -16, (int)(value2 & -131073L & -65537L));
+            SetWindowLong(hwnd, -16, (int)(style & -131073L & -65537L));
         }
     }
 }
