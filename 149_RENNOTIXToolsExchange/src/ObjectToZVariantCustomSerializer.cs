@@ -96,15 +96,15 @@ namespace RENNOTIX.Tools.Exchange
 				return null;
 			}
 			// Only names known to TypeManager can be resolved; any other name throws.
-			Type type2	=	TypeManager.Instance.GetTypeFromName( (string)zvar.m_TypeID );
+			Type storedType	=	TypeManager.Instance.GetTypeFromName( (string)zvar.m_TypeID );
 			
-			if ( type2 == null )
+			if ( storedType == null )
 			{
 				throw new SerializationException( String.Format( "failed to find type for:{0}. does data contains identities table?", zvar.m_TypeID ) );
 			}
 
 			// The value is extracted as the stored type, not the declared field type.
-			return ExtractFrom( type2, zvar.Data );
+			return ExtractFrom( storedType, zvar.Data );
 		}
 		#endregion
 
