@@ -61,7 +61,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
                 // the name column, because column 0 is the drawn run-state column and has no
                 // useful text.
                 int iColumn = ((item0.ListView.Tag == null) ? 1 : (int)item0.ListView.Tag);
-                int num = -1;
+                int comparison = -1;
                 if (iColumn == 0)
                 {
                     var entity0 = item0.Tag as Entity;
@@ -69,7 +69,7 @@ namespace RENNOTIX.Editor.Addons.SituationView
                     // Sorts by run state. The difference runs y minus x, so the default order puts
                     // higher run states first. This column is read from live values, not from item
                     // text, so every item in this list must be keyed in situationDataMap.
-                    num = (m_view.situationDataMap[entity1.ID].livevalues.GetStateAsInt()) - (m_view.situationDataMap[entity0.ID].livevalues.GetStateAsInt());
+                    comparison = (m_view.situationDataMap[entity1.ID].livevalues.GetStateAsInt()) - (m_view.situationDataMap[entity0.ID].livevalues.GetStateAsInt());
                 }
                 else
                 {
@@ -82,11 +82,11 @@ namespace RENNOTIX.Editor.Addons.SituationView
 						// The subtraction assumes the values are small counts, priorities or
 						// levels. Values near int.MinValue or int.MaxValue would overflow and flip
 						// the sign.
-						num = testA - testB;
+						comparison = testA - testB;
 					}
 					else
 					{
-						num = string.Compare(item0.SubItems[iColumn].Text, item1.SubItems[iColumn].Text);
+						comparison = string.Compare(item0.SubItems[iColumn].Text, item1.SubItems[iColumn].Text);
 					}
                 }
 
@@ -94,10 +94,10 @@ namespace RENNOTIX.Editor.Addons.SituationView
                 // result.
                 if (item0.ListView.Sorting == SortOrder.Descending)
                 {
-                    num *= -1;
+                    comparison *= -1;
                 }
 
-                return num;
+                return comparison;
             }
         }
 
@@ -112,24 +112,24 @@ namespace RENNOTIX.Editor.Addons.SituationView
                 var item0 = x as ListViewItem;
                 var item1 = y as ListViewItem;
                 int iColumn = ((item0.ListView.Tag == null) ? 0 : (int)item0.ListView.Tag);
-                int num = -1;
+                int comparison = -1;
 				int testA, testB;
 				if (int.TryParse(item0.SubItems[iColumn].Text, out testA) && int.TryParse(item1.SubItems[iColumn].Text, out testB))
 				{
-					num = testA - testB;
+					comparison = testA - testB;
 				}
 				else
 				{
-					num = string.Compare(item0.SubItems[iColumn].Text, item1.SubItems[iColumn].Text);
+					comparison = string.Compare(item0.SubItems[iColumn].Text, item1.SubItems[iColumn].Text);
 
 				}
                 
                 if (item0.ListView.Sorting == SortOrder.Descending)
                 {
-                    num *= -1;
+                    comparison *= -1;
                 }
 
-                return num;
+                return comparison;
             }
         }
 
