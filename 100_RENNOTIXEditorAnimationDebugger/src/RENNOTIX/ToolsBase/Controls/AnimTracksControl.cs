@@ -542,9 +542,9 @@ namespace RENNOTIX.ToolsBase.Controls
         // The prefixes are stripped in this order, each only if it leads the remaining string, to
         // shorten labels.
         var prefixes = new string[] { @"Assembly:/", @"Animations/", @"Hitman01/" };
-        foreach (var str2 in prefixes)
-          if (str.StartsWith(str2, StringComparison.OrdinalIgnoreCase))
-            str = str.Substring(str2.Length);
+        foreach (var prefix in prefixes)
+          if (str.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            str = str.Substring(prefix.Length);
         
         session = new AnimNodeSession();
         session.ParentChildNetworkNodeID  = parentChildNetworkNodeID;
