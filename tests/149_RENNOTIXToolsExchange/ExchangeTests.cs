@@ -208,7 +208,7 @@ namespace Tests.Exchange
 		/// While one thread defines an assembly by Reflection.Emit (the editor's window thread, in
 		/// SerializedValueConverter), Mono's GetAssemblies on another (the editor's receive thread,
 		/// looking up the G2 type of a remote call) can hand it back as a plain assembly, whose GetTypes
-		/// aborts the process (the whole test run, without the mend). A domain of its own keeps those
+		/// aborts the process (the whole test run, unless TypeManager skips an assembly with no Location). A domain of its own keeps those
 		/// assemblies. Where Mono hands back none within a minute (most runs on x86-64), the test cannot
 		/// show the fault and ends inconclusive.
 		/// </summary>
