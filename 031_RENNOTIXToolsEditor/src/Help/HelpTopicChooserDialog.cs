@@ -249,7 +249,7 @@ namespace RENNOTIX.Tools.Editor.Help
       // Enter with nothing focused does nothing and leaves the dialog open.
       if (null != listView.FocusedItem)
       {
-        OpenTopic(((HelpTopicWrapper)(object)listView.FocusedItem).HelpTopic);
+        OpenTopic(((HelpTopicWrapper)listView.FocusedItem).HelpTopic);
       }
     }
 

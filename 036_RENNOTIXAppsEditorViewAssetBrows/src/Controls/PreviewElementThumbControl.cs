@@ -15,7 +15,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
         /// </summary>
         public static readonly System.Windows.DependencyProperty NamesVisibleProperty = System.Windows.DependencyProperty.Register(
 
-            "NamesVisible", typeof(bool), typeof(PreviewElementThumbControl),  new System.Windows.FrameworkPropertyMetadata((bool)(false)) );
+            "NamesVisible", typeof(bool), typeof(PreviewElementThumbControl),  new System.Windows.FrameworkPropertyMetadata(false) );
 
         public bool NamesVisible
         {
@@ -31,7 +31,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Controls
         /// </summary>
         public static readonly System.Windows.DependencyProperty DetailsVisibleProperty = System.Windows.DependencyProperty.Register(
 
-            "DetailsVisible", typeof(bool), typeof(PreviewElementThumbControl), new System.Windows.FrameworkPropertyMetadata((bool)(false)));
+            "DetailsVisible", typeof(bool), typeof(PreviewElementThumbControl), new System.Windows.FrameworkPropertyMetadata(false));
 
         public bool DetailsVisible
         {

@@ -56,7 +56,7 @@ namespace RENNOTIX.Apps.AnimationTool2.Views
 
         public static object GetPrimaryDocument(DockSite obj)
         {
-            return (object)obj.GetValue(PrimaryDocumentProperty);
+            return obj.GetValue(PrimaryDocumentProperty);
         }
 
         public static void SetPrimaryDocument(DockSite obj, object value)
