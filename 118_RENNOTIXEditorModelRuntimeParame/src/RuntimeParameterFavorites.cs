@@ -61,7 +61,7 @@ namespace RENNOTIX.Editor.Model.RuntimeParameters
             }
 
             var userSettingsService = ServiceManager.Instance.GetServiceInstance<IUserSettingsService>();
-            userSettingsService.UserSettings.SetUserSetting(FAVORITE_RUNTIME_PARAMETERS_SETTING, (object)strBuilder.ToString());
+            userSettingsService.UserSettings.SetUserSetting(FAVORITE_RUNTIME_PARAMETERS_SETTING, strBuilder.ToString());
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.Filter
 			// Example: "x:Folder?/Sub?File" becomes "Folder/Sub/File". "?/" is replaced before '?'
 			// so that it turns into one slash, not two. With no ':', IndexOf gives -1 and the
 			// whole string is kept.
-			var str = ((object)resourceID.InnermostSourceResourceID).ToString();
+			var str = resourceID.InnermostSourceResourceID.ToString();
 			return str.Substring(str.IndexOf(':') + 1).Replace("?/", "/").Replace('?', '/');
 		}
 

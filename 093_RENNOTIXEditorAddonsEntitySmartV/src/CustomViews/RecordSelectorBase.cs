@@ -100,7 +100,7 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView.CustomViews
     /// </summary>
     private void BindRecords()
     {
-      this.DataContext = (object) this;
+      this.DataContext = this;
       this.domService.CurrentDocumentChanged -= OnCurrentDocumentChanged;
       this.domService.CurrentDocumentChanged += OnCurrentDocumentChanged;
       this.repository.RepositoryReloaded -= OnRepositoryReloaded;
@@ -119,7 +119,7 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView.CustomViews
     /// </summary>
     private void UnbindRecords()
     {
-      this.DataContext = (object) null;
+      this.DataContext = null;
       this.domService.CurrentDocumentChanged -= OnCurrentDocumentChanged;
       this.repository.RepositoryReloaded -= OnRepositoryReloaded;
       this.records.IsAsynchronousProcessingEnabled = false;
@@ -296,13 +296,13 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView.CustomViews
     {
       if (value == RepositoryRecordSelectorBase.INVALID_Record)
       {
-        this.selectedRecordDetails.DataContext = (object) null;
+        this.selectedRecordDetails.DataContext = null;
         this.selectedRecordDetails.Visibility = Visibility.Collapsed;
         this.invalidSelectionDetails.Visibility = Visibility.Visible;
       }
       else
       {
-        this.selectedRecordDetails.DataContext = (object) value;
+        this.selectedRecordDetails.DataContext = value;
         this.selectedRecordDetails.Visibility = Visibility.Visible;
         this.invalidSelectionDetails.Visibility = Visibility.Collapsed;
       }
@@ -328,14 +328,14 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView.CustomViews
       if (this.selectedEntity == null || this.DataContext == null)
         return;
       Guid guid = (Guid) this.selectedEntity.GetPropertyValue(this.repositoryIdProperty);
-      this.recordsGrid.SelectedItem = (object) null;
+      this.recordsGrid.SelectedItem = null;
       foreach (RepositoryRecordViewModel record in (IEnumerable) this.recordsGrid.ItemsSource)
       {
         Guid id = record.Id;
         if (!(id != guid))
         {
-          this.recordsGrid.SelectedItem = (object) record;
-          this.recordsGrid.ScrollIntoView((object) record);
+          this.recordsGrid.SelectedItem = record;
+          this.recordsGrid.ScrollIntoView(record);
           break;
         }
       }

@@ -165,7 +165,7 @@ namespace RENNOTIX.Tools.CurveEditor
     {
       if (this.ColorCorrectionChanged != null)
       {
-        this.ColorCorrectionChanged((object)this, (ColorCorrectionChannel)index);
+        this.ColorCorrectionChanged(this, (ColorCorrectionChannel)index);
       }
     }
 
@@ -173,7 +173,7 @@ namespace RENNOTIX.Tools.CurveEditor
     {
       if (this.BeginChanges != null)
       {
-        this.BeginChanges((object)this, description);
+        this.BeginChanges(this, description);
       }
     }
 
@@ -181,7 +181,7 @@ namespace RENNOTIX.Tools.CurveEditor
     {
       if (this.EndChanges != null)
       {
-        this.EndChanges((object)this, cancelChanges);
+        this.EndChanges(this, cancelChanges);
       }
     }
 
