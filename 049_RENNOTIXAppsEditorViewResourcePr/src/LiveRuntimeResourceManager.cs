@@ -154,7 +154,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
                     {
                         if ((sourceRuntimeID.PlatformFromExtension == string.Empty) || (sourceRuntimeID.PlatformFromExtension == current.Name))
                         {
-                            bool flag;
+                            bool removeNode;
                             ResourceID key = sourceRuntimeID.ReplacePlatform(current.Name);
                             LiveRuntimeResourceNode item = (LiveRuntimeResourceNode) base.List[key];
                             if (item == null)
@@ -174,15 +174,15 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
                             {
                                 DiffList<ResourceReference> references = new DiffList<ResourceReference>(MapReferences(pair.Value.Added, item), MapReferences(pair.Value.Removed, item));
                                 this.UpdateUserReferences(references);
-                                flag = item.UpdateUsers(references);
+                                removeNode = item.UpdateUsers(references);
                             }
                             else
                             {
                                 // A root has no user list to keep, so any removed reference drops
                                 // it.
-                                flag = pair.Value.Removed.Count > 0;
+                                removeNode = pair.Value.Removed.Count > 0;
                             }
-                            if (flag)
+                            if (removeNode)
                             {
                                 item.ResourceReload -= new ResourceReloadHandler(this.OnResourceReload);
                                 base.List.Remove(item);
@@ -283,8 +283,8 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
                     }
                     // The scene's own entity template is cut down to just its entity blueprint on
                     // the same platform, so the scene does not pull in every template reference.
-                    bool flag = (node.ID.SourceResourceID.Root == this.SceneResourceID) && node.ID.PlatformNeutralExtension.Equals("entitytemplate", StringComparison.OrdinalIgnoreCase);
-                    if (flag)
+                    bool isSceneTemplate = (node.ID.SourceResourceID.Root == this.SceneResourceID) && node.ID.PlatformNeutralExtension.Equals("entitytemplate", StringComparison.OrdinalIgnoreCase);
+                    if (isSceneTemplate)
                     {
                         ResourceID sceneBlueprintResourceID = node.ID.SourceResourceID.CreateDerivedResourceID("entityblueprint", null, node.ID.PlatformFromExtension);
                         references.RemoveAll(id => id != sceneBlueprintResourceID);

@@ -169,8 +169,7 @@ namespace RENNOTIX.Apps.Editor.View.ResourceProfiler
             {
                 if (this.packStart.HasValue)
                 {
-                    bool flag = this.packEndTime.HasValue && this.success;
-                    return (flag ? LoadState.Updating : LoadState.Loading);
+                    return (this.packEndTime.HasValue && this.success ? LoadState.Updating : LoadState.Loading);
                 }
                 if (this.packEndTime.HasValue)
                 {
