@@ -48,10 +48,18 @@ namespace TraceSink
             socketData.socketAsyncEventArgs.SetBuffer(socketData.socketReceiveBuffer, 0,
                 socketData.socketReceiveBuffer.Length);
             socketData.socketAsyncEventArgs.Completed += OnSocketReceiveCompleted;
-            if (!socket.ReceiveAsync(socketData.socketAsyncEventArgs))
+            ReceiveNext(socketData.socketAsyncEventArgs);
+        }
+
+        /// <summary>
+        /// Starts the next receive into args. A receive that completes at once raises no Completed
+        /// event, so its data is handed to the completion handler on the thread pool instead.
+        /// </summary>
+        private void ReceiveNext(SocketAsyncEventArgs args)
+        {
+            if (!socketData.socket.ReceiveAsync(args))
             {
-                SocketAsyncEventArgs firstArgs = socketData.socketAsyncEventArgs;
-                System.Threading.ThreadPool.QueueUserWorkItem(state => OnSocketReceiveCompleted(socket, firstArgs));
+                System.Threading.ThreadPool.QueueUserWorkItem(state => OnSocketReceiveCompleted(socketData.socket, args));
             }
         }
 
@@ -164,10 +172,7 @@ namespace TraceSink
                 }
 
                 // tell it to receive more data into the buffer
-                if (!socketData.socket.ReceiveAsync(e))
-                {
-                    System.Threading.ThreadPool.QueueUserWorkItem(state => OnSocketReceiveCompleted(sender, e));
-                }
+                ReceiveNext(e);
             }
         }
 
