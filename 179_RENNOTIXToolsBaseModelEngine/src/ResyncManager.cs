@@ -1978,8 +1978,9 @@ namespace RENNOTIX.ToolsBase.Model.Engine
 									List<EntityReference> entRefs = (List<EntityReference>)value;
 
 									var engineRefs = new List<EngineEntity.RTERef>(entRefs
-										.Where(eRef => { Entity t = Scene.FindEntity(eRef.entityID); return t != null && engineEntities.ContainsKey(t); })
-										.Select(eRef => new EngineEntity.RTERef(engineEntities[Scene.FindEntity(eRef.entityID)], eRef.exposedEntity)));
+										.Select(eRef => new { eRef, target = Scene.FindEntity(eRef.entityID) })
+										.Where(x => x.target != null && engineEntities.ContainsKey(x.target))
+										.Select(x => new EngineEntity.RTERef(engineEntities[x.target], x.eRef.exposedEntity)));
 									if(!engineEntity.CompareRTERefArrayProp(propInfo.Name, engineRefs))
 									{
 										engineEntity.SetRTERefArrayProp(propInfo.Name, engineRefs);
