@@ -205,6 +205,19 @@ namespace Tests.Sweet
 		}
 
 		[Test]
+		public void ALineOutsideAConversationIsNotRecorded()
+		{
+			var script = new ScriptModel(ScriptPath, new ErrorList());
+			var conversation = script.AddNewConversation("Hello", "\\conversations\\Intro", ConversationModel.ConversationTypeEnum.Conversation);
+			var item = conversation.AddNewDialogItem(true);
+			item.CharacterName = "BOB";
+			item.AssignTranslation("en", "Hello there", DialogItemModel.TranslationEditMode.FullChange);
+			conversation.DeleteDialogItem(0);
+			Assert.IsFalse(item.IsRecorded("English"));
+			Assert.IsFalse(new DialogItemModel().IsRecorded("English"));
+		}
+
+		[Test]
 		public void FileOperationJournalDropsDeletionsOfSavedFilesAndKnowsMoveTargets()
 		{
 			var journal = new FileOperationJournal();

@@ -287,12 +287,12 @@ namespace RENNOTIX.Apps.Sweet.SweetDLL.Core
     /// <returns>True if the dialog item is recorded for the specified language</returns>
     public bool IsRecorded( string languageName )
     {
-      if ( !ShouldHaveSoundFile )
+      if ( ParentConversationModel == null )
       {
         return false;
       }
 
-      if ( ParentConversationModel == null )
+      if ( !ShouldHaveSoundFile )
       {
         return false;
       }
