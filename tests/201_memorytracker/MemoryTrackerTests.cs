@@ -2,12 +2,26 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using memorytracker;
 using NUnit.Framework;
 
 namespace Tests.MemoryTracker
 {
+	/// <summary>An object of a type that is no part of a saved state; it notes when it is made.</summary>
+	[Serializable]
+	public sealed class NotAProcessState : IDeserializationCallback
+	{
+		public static bool Made;
+
+		public void OnDeserialization(object sender)
+		{
+			Made = true;
+		}
+	}
+
 	/// <summary>
 	/// The tracker's Server and Processor receiving the stream of the game stand-in
 	/// (stubs/MemoryTrackedGame, bin/game.exe).
@@ -172,6 +186,24 @@ namespace Tests.MemoryTracker
 			var module = new Module(0x1000, 0x100, "game.exe", null, new System.Collections.Generic.List<Symbol> { first, new Symbol(0x20, 0x10, "second") });
 
 			Assert.AreSame(first, module.FindSymbolByAddress(0x1000));
+		}
+
+		[Test]
+		public void AStateFileHoldingAnotherTypeIsRefusedBeforeThatTypeIsMade()
+		{
+			string file = Path.Combine(Path.GetTempPath(), "memorytracker-" + Guid.NewGuid().ToString("N") + ".mtsnapshot");
+			using (var stream = File.Create(file))
+				new BinaryFormatter().Serialize(stream, new NotAProcessState());
+			try
+			{
+				NotAProcessState.Made = false;
+				Assert.Throws<SerializationException>(() => DiskStorage.LoadProcessStateFrom(file));
+				Assert.IsFalse(NotAProcessState.Made);
+			}
+			finally
+			{
+				File.Delete(file);
+			}
 		}
 	}
 }

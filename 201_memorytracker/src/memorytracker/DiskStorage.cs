@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
@@ -26,7 +27,7 @@ namespace memorytracker
             ProcessState processState;
             using (Stream stream = OpenRead(filename))
             {
-                object onDiskState = new BinaryFormatter().Deserialize(stream);
+                object onDiskState = new BinaryFormatter { Binder = new OnDiskTypesBinder() }.Deserialize(stream);
                 processState = ((IOnDiskProcessState)onDiskState).ToProcessState();
                 stream.Close();
             }
@@ -69,6 +70,38 @@ namespace memorytracker
         private interface IOnDiskProcessState
         {
             ProcessState ToProcessState();
+        }
+
+        /// <summary>
+        /// Lets the formatter make only the types that the saved state is made of, so a state file
+        /// naming any other type is refused before that type is made.
+        /// </summary>
+        private sealed class OnDiskTypesBinder : SerializationBinder
+        {
+            private static readonly HashSet<Type> onDiskTypes = new HashSet<Type>
+            {
+                typeof(OnDiskProcessState), typeof(Stacks), typeof(Allocations), typeof(AllocationInfos),
+                typeof(FreeInfos), typeof(AllocationHistories), typeof(LoadedResources),
+                typeof(Module), typeof(List<Module>), typeof(Symbol), typeof(List<Symbol>),
+                typeof(PoolInfo), typeof(List<PoolInfo>),
+                typeof(Dictionary<ulong, string>), typeof(KeyValuePair<ulong, string>),
+                typeof(Dictionary<string, uint>), typeof(KeyValuePair<string, uint>),
+                typeof(Dictionary<ulong, Stack<uint>>), typeof(KeyValuePair<ulong, Stack<uint>>), typeof(Stack<uint>),
+                typeof(Dictionary<string, string>), typeof(KeyValuePair<string, string>),
+                typeof(List<KeyValuePair<int, string>>), typeof(KeyValuePair<int, string>),
+                EqualityComparer<ulong>.Default.GetType(), EqualityComparer<string>.Default.GetType()
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !onDiskTypes.Contains(type))
+                {
+                    throw new SerializationException("unrecognized disk format: " + typeName);
+                }
+
+                return type;
+            }
         }
 
         [Serializable, UsedImplicitly]
