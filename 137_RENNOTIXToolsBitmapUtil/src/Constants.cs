@@ -17,16 +17,15 @@ namespace RENNOTIX.Tools.BitmapUtil
         /// <summary>
         /// GDI+ multiplies a row vector (R, G, B, A, 1) by this matrix. Row i gives the weights of
         /// input channel i, and column j is output channel j. Every colour output gets the same
-        /// weighted sum, which yields gray, while alpha passes through unchanged. Because of how
-        /// the rows are ordered, input G is weighted 0.0722 and input B 0.7152.
+        /// weighted sum, which yields gray, while alpha passes through unchanged.
         /// </summary>
         static ColorMatrix CreateLuminanceMatrix()
         {
             float[][] matrix =
             {
                 new[] {RED_LUMINANCE_CONTRIBUTION, RED_LUMINANCE_CONTRIBUTION, RED_LUMINANCE_CONTRIBUTION, 0f, 0f},
-                new[] {BLUE_LUMINANCE_CONTRIBUTION, BLUE_LUMINANCE_CONTRIBUTION, BLUE_LUMINANCE_CONTRIBUTION, 0f, 0f},
                 new[] {GREEN_LUMINANCE_CONTRIBUTION, GREEN_LUMINANCE_CONTRIBUTION, GREEN_LUMINANCE_CONTRIBUTION, 0f, 0f},
+                new[] {BLUE_LUMINANCE_CONTRIBUTION, BLUE_LUMINANCE_CONTRIBUTION, BLUE_LUMINANCE_CONTRIBUTION, 0f, 0f},
                 new[] {0f,                           0f,                           0f,                           1, 0f},
                 new[] {0f,                           0f,                           0f,                           0f, 1f},
             };

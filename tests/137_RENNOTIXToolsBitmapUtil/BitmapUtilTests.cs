@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Drawing.Imaging;
 using NUnit.Framework;
 using RENNOTIX.Tools.BitmapUtil;
 
@@ -74,5 +76,34 @@ namespace Tests.BitmapUtil
 		{
 			Assert.AreEqual(new long[] { 32, 1, 0, 16 }, Histogram.Scale(new long[] { 1000, 1, 0, 500 }, 32));
 		}
+
+		static Color DrawThrough(ColorMatrix matrix, Color source)
+		{
+			using (var image = new Bitmap(1, 1, PixelFormat.Format32bppArgb))
+			using (var target = new Bitmap(1, 1, PixelFormat.Format32bppArgb))
+			{
+				image.SetPixel(0, 0, source);
+				using (var graphics = Graphics.FromImage(target))
+				using (var attributes = new ImageAttributes())
+				{
+					graphics.Clear(Color.White);
+					attributes.SetColorMatrix(matrix);
+					graphics.DrawImage(image, new Rectangle(0, 0, 1, 1), 0, 0, 1, 1, GraphicsUnit.Pixel, attributes);
+				}
+				return target.GetPixel(0, 0);
+			}
+		}
+
+		[Test]
+		public void LuminanceMatrixWeighsGreenAndBlueByRec709()
+		{
+			Color green = DrawThrough(Constants.LUMINANCE_MATRIX, Color.FromArgb(255, 0, 255, 0));
+			Assert.AreEqual(182, green.R, 1, "pure green");
+			Assert.AreEqual(green.R, green.B);
+
+			Color blue = DrawThrough(Constants.LUMINANCE_MATRIX, Color.FromArgb(255, 0, 0, 255));
+			Assert.AreEqual(18, blue.G, 1, "pure blue");
+		}
+
 	}
 }
