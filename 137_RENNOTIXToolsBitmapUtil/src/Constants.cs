@@ -34,8 +34,7 @@ namespace RENNOTIX.Tools.BitmapUtil
 
         /// <summary>
         /// Only the alpha row feeds the colour columns, so R, G and B each become the source alpha.
-        /// The output alpha column is all zeros apart from the constant row, whose entry there is
-        /// also 0, so the result alpha is 0.
+        /// The output alpha column takes only the constant row's 1, so the result is opaque.
         /// </summary>
         static ColorMatrix CreateCopyAlphaToColorMatrix() 
         {
@@ -45,7 +44,7 @@ namespace RENNOTIX.Tools.BitmapUtil
                 new[] {0f,                           0f,                           0f,                           0f, 0f},
                 new[] {0f,                           0f,                           0f,                           0f, 0f},
                 new[] {1f,                           1f,                           1f,                           0f, 0f},
-                new[] {0f,                           0f,                           0f,                           0f, 1f},
+                new[] {0f,                           0f,                           0f,                           1f, 1f},
             };
             return new ColorMatrix(matrix);
         }

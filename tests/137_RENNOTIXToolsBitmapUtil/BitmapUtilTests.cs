@@ -105,5 +105,13 @@ namespace Tests.BitmapUtil
 			Assert.AreEqual(18, blue.G, 1, "pure blue");
 		}
 
+		[Test]
+		public void CopyAlphaToColorMatrixShowsTheAlphaAsOpaqueGray()
+		{
+			Color shown = DrawThrough(Constants.COPY_ALPHA_TO_COLOR_MATRIX, Color.FromArgb(128, 255, 0, 0));
+			Assert.AreEqual(255, shown.A);
+			Assert.AreEqual(128, shown.R, 1, "half transparent red");
+			Assert.AreEqual(shown.R, shown.G);
+		}
 	}
 }
