@@ -316,12 +316,12 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 				break;
 			}
 
-			foreach ( var node in Document.NodeElements.Where(node => node.nodeTemplate.Name == "PSIn"))
+			foreach ( var node in Document.NodeElements.Where(node => node.nodeTemplate != null && node.nodeTemplate.Name == "PSIn"))
 			{
 				nodePSIn = node;
 				break;
 			}
-			foreach ( var node in Document.NodeElementsVS.Where(node => node.nodeTemplate.Name == "VSOut"))
+			foreach ( var node in Document.NodeElementsVS.Where(node => node.nodeTemplate != null && node.nodeTemplate.Name == "VSOut"))
 			{
 				nodeVSOut = node;
 				break;
@@ -339,11 +339,11 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
 			// PSIn and VSOut are skipped because their connectors come from the document's own
 			// templates, which the checks above have just extended.
-			foreach ( var node in Document.NodeElements.Where(node => node.nodeTemplate.Name != "PSIn") )
+			foreach ( var node in Document.NodeElements.Where(node => node.nodeTemplate != null && node.nodeTemplate.Name != "PSIn") )
 			{
 				AutoUpdateNode(node);
 			}
-			foreach ( var node in Document.NodeElementsVS.Where(node => node.nodeTemplate.Name != "VSOut") )
+			foreach ( var node in Document.NodeElementsVS.Where(node => node.nodeTemplate != null && node.nodeTemplate.Name != "VSOut") )
 			{
 				AutoUpdateNode(node);
 			}

@@ -1,0 +1,66 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using NUnit.Framework;
+using RENNOTIX.Tools.CommandSystem;
+using RENNOTIX.Tools.Editor.MaterialEditor;
+using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.MaterialEditorModel;
+
+namespace Tests.ResourceLoading.MaterialEditor
+{
+	[TestFixture]
+	public class MaterialClassEditorTests
+	{
+		/// <summary>
+		/// A shader document with a node whose template the node list no longer has opens: the
+		/// node is reported and left out of the graph (the PSIn/VSOut lookups read the missing
+		/// template's name and threw a NullReferenceException first).
+		/// </summary>
+		[Test]
+		public void OpeningADocumentWithANodeOfAMissingTemplateReportsItAndOpens()
+		{
+			NodeTemplateCollection.ClearInstance();
+			var source = new MaterialDocument { DocumentVersion = MaterialDocument.CURRENT_VERSION };
+			var gone = new Node { Name = "Gone1", sNodeTemplate = "Gone" };
+			gone.inputConnectors.Add(new InputConnector { Name = "a", Value = "1" });
+			source.AddPSNodeToDocument(gone);
+			source.AddVSNodeToDocument(new Node { Name = "GoneVS1", sNodeTemplate = "GoneVS" });
+			var stream = new MemoryStream();
+			new XmlSerializer(typeof(MaterialDocument)).Serialize(stream, source);
+			var id = new ResourceID("[assembly:/materials/gone.materialclass].pc_material");
+			LoopbackResourceServer.Add(id, Encoding.UTF8.GetString(stream.ToArray()));
+
+			int boxes = 0;
+			CommandManager.SetCommandContext(new CommandContext());
+			try
+			{
+				using (var editor = new MaterialClassEditor())
+				using (var timer = new Timer { Interval = 200 })
+				{
+					// The editor reports the pruned nodes in message boxes; this closes them.
+					timer.Tick += (s, e) =>
+					{
+						foreach (Form form in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+						{
+							form.Close();
+							boxes++;
+						}
+					};
+					timer.Start();
+					editor.OpenDocument(id);
+
+					Assert.AreEqual("gone.materialclass].pc_material - Shader Editor", editor.Text);
+					Assert.AreEqual(id, editor.Document.FileID);
+					Assert.AreEqual(2, boxes);
+				}
+			}
+			finally
+			{
+				CommandManager.DestroyCommandContext();
+			}
+		}
+	}
+}
