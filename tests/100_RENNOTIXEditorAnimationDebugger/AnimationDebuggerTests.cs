@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml;
 using NUnit.Framework;
 using RENNOTIX.Editor.AnimationDebugger.Layout;
@@ -154,6 +155,42 @@ namespace Tests.AnimationDebugger
 			Assert.IsFalse(algorithm.Rectangles["a"].IntersectsWith(algorithm.Rectangles["b"]));
 			Assert.AreEqual(new RectangleF(100, 100, 10, 10), algorithm.Rectangles["c"]);
 			Assert.AreEqual(new RectangleF(4, 2, 10, 10), rectangles["b"]);
+		}
+
+		[Test]
+		public void GraphView_PlacesBlendNodesThatFeedEachOtherBesideTheLaidOutTree()
+		{
+			// A blend tree: 1 blends animation 2; 3 and 4 take each other as input, so no root
+			// reaches them.
+			const string xml =
+				"<Root Hash='000102030405060708090a0b0c0d0e0f'>" +
+				"<Node TypeName='NODE_BLEND_2_ID' ID='1' Name='Out'><Input ID='2' Type='Animation'/></Node>" +
+				"<Node TypeName='NODE_ANIMIOI_ID' ID='2' Name='Idle'/>" +
+				"<Node TypeName='NODE_BLEND_2_ID' ID='3' Name='Left'><Input ID='4' Type='Animation'/></Node>" +
+				"<Node TypeName='NODE_BLEND_2_ID' ID='4' Name='Right'><Input ID='3' Type='Animation'/></Node>" +
+				"</Root>";
+			var doc = new XmlDocument();
+			doc.LoadXml(xml);
+			var model = new AnimationDebuggerModel(null);
+			typeof(AnimationDebuggerModel).GetProperty("AnimationGraph").SetValue(model, AnimationGraph.Create(doc));
+
+			using (var view = new RENNOTIX.Editor.AnimationDebugger.View.GraphView())
+			{
+				var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+				typeof(RENNOTIX.Editor.AnimationDebugger.View.GraphView).GetProperty("Model", flags).SetValue(view, model);
+				// What the main window does when the model reports a new graph.
+				view.OnModelChanged(EventArgs.Empty);
+
+				var viewModel = (RENNOTIX.Editor.AnimationDebugger.GraphView.GraphViewModel)typeof(RENNOTIX.Editor.AnimationDebugger.View.GraphView).GetField("_model", flags).GetValue(view);
+				var bounds = viewModel.Nodes.ToDictionary(pair => pair.Key, pair => new RectangleF(
+					(float)pair.Value.GraphElement.LocalPosition.X, (float)pair.Value.GraphElement.LocalPosition.Y,
+					(float)pair.Value.GraphElement.Size.Width, (float)pair.Value.GraphElement.Size.Height));
+				Assert.AreEqual(4, bounds.Count);
+				// The nodes in the cycle keep their place beside the laid-out tree, not on it.
+				foreach (uint placed in new uint[] { 1, 2 })
+					foreach (uint cyclic in new uint[] { 3, 4 })
+						Assert.IsFalse(bounds[placed].IntersectsWith(bounds[cyclic]), "node {0} {1} overlaps node {2} {3}", placed, bounds[placed], cyclic, bounds[cyclic]);
+			}
 		}
 
 		[Test]

@@ -36,7 +36,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.Layout
 		#region Constructors
 
 		public TreeLayoutAlgorithm(BidirectionalGraph<TVertex> visitedGraph, IDictionary<TVertex, PointF> vertexPositions, IDictionary<TVertex, SizeF> vertexSizes)
-			: base(visitedGraph)
+			: base(visitedGraph, vertexPositions)
 		{
 			// Every vertex reached from a root needs an entry here, or sizes[v] throws
 			// KeyNotFoundException.
@@ -54,7 +54,7 @@ namespace RENNOTIX.Editor.AnimationDebugger.Layout
 			// Step 1: Recursively prebuild positions of nodes.
 			foreach (var vertex in this.VisitedGraph.Vertices.Where(v => this.VisitedGraph.InDegree(v) == 0))
 			{
-				// Vertices reachable from no in-degree-0 vertex get no position.
+				// Vertices reachable from no in-degree-0 vertex keep the position passed in.
 				this.CalculatePosition(vertex, null, 0);
 			}
 
