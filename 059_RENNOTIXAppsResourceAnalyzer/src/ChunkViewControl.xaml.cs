@@ -371,7 +371,7 @@ namespace RENNOTIX.Apps.ResourceAnalyzer
         }
 
         /// <summary>
-        /// This is a depth-first walk. A node is added after its descendants have been visited, and
+        /// This is a depth-first walk. A node is added before its descendants are visited, and
         /// it is skipped if it is already in addTo or notContaints. That stops shared children from
         /// being visited twice and keeps cycles in the graph from recursing forever. The recursion
         /// depth grows with the depth of the graph.
@@ -385,17 +385,16 @@ namespace RENNOTIX.Apps.ResourceAnalyzer
 
             foreach (ResourceNode references in node.AllReferences)
             {
-                // Without this check, a cycle would recurse without end, because a node enters
-                // addTo only after its subtree has been walked. The check relies on the fact that
-                // a cyclic node cannot be re-entered through its own descendants before it is
-                // added.
+                // Without this check, a cycle would recurse without end. A node enters addTo
+                // before its subtree is walked, so a cyclic node reached again through its own
+                // descendants is skipped here.
                 if (addTo.Contains(references) || notContaints.Contains(references))
                 {
                     continue;
                 }
 
-                this.GetNodeReferences(references, addTo, notContaints);
                 addTo.Add(references);
+                this.GetNodeReferences(references, addTo, notContaints);
             }
         }
 
