@@ -225,10 +225,10 @@ namespace RENNOTIX.Tools.Editor.Views.Repository
         void BindRecords()
         {
             recordsOnCurrentScene.Source = repository.RepositoryEntitiesOnCurrentScene;
+            EntitiesGrid.SelectionChanged += SelectedEntitiesChanged;
             // A one-element sequence containing Entity passes the type check, so the grid picks up
             // the current repository selection on bind.
             OnRepositorySelectionChanged(typeof(Entity).SingleValue());
-            EntitiesGrid.SelectionChanged += SelectedEntitiesChanged;
             // The XAML bindings resolve against this control.
             DataContext = this;
         }
