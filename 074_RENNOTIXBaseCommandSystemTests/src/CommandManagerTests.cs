@@ -49,7 +49,7 @@ namespace RENNOTIX.Base.CommandSystem.Tests
 			}
 
 			CommandManager.Undo();
-			log.AssertContents(Prepare("1"), Execute("1"), Prepare("2"), Execute("2"), Prepare("!2"), Execute("!2"), Prepare("!1"), Execute("!1"));
+			log.AssertContents(Prepare("1"), Execute("1"), Prepare("2"), Execute("2"), Prepare("!2"), Prepare("!1"), Execute("!2"), Execute("!1"));
 		}
 
 		[Test]
@@ -68,7 +68,7 @@ namespace RENNOTIX.Base.CommandSystem.Tests
 			}
 
 			CommandManager.Undo();
-			log.AssertContents(Prepare("1"), Execute("1"), Prepare("2"), Execute("2"), Prepare("!2"), Execute("!2"), Prepare("!1"), Execute("!1"));
+			log.AssertContents(Prepare("1"), Execute("1"), Prepare("2"), Execute("2"), Prepare("!2"), Prepare("!1"), Execute("!2"), Execute("!1"));
 		}
 
 		[Test, Sequential]
@@ -108,18 +108,18 @@ namespace RENNOTIX.Base.CommandSystem.Tests
 					Prepare("2"), Execute("2"),
 					Prepare("3"), Execute("3"),
 					Prepare("4"), Execute("4"),
-					Prepare("!4"), Execute("!4"),
-					Prepare("!3"), Execute("!3"),
-					Prepare("!2"), Execute("!2"),
-					Prepare("!1"), Execute("!1"),
+					Prepare("!4"), Prepare("!3"),
+					Prepare("!2"), Prepare("!1"),
+					Execute("!4"), Execute("!3"),
+					Execute("!2"), Execute("!1"),
 				};
 				if (cancelScope == 0)
 					allLogs.AddRange(new[]
 					{
-						Prepare("1"), Execute("1"),
-						Prepare("2"), Execute("2"),
-						Prepare("3"), Execute("3"),
-						Prepare("4"), Execute("4")
+						Prepare("1"), Prepare("2"),
+						Prepare("3"), Prepare("4"),
+						Execute("1"), Execute("2"),
+						Execute("3"), Execute("4")
 					});
 				log.AssertContents(allLogs.ToArray());
 			}
@@ -131,13 +131,13 @@ namespace RENNOTIX.Base.CommandSystem.Tests
 					Prepare("1"), Execute("1"),
 					Prepare("2"), Execute("2"),
 					Prepare("3"), Execute("3"),
-					Prepare("!3"), Execute("!3"),
-					Prepare("!2"), Execute("!2"),
+					Prepare("!3"), Prepare("!2"),
+					Execute("!3"), Execute("!2"),
 					Prepare("4"), Execute("4"),
-					Prepare("!4"), Execute("!4"),
-					Prepare("!1"), Execute("!1"),
-					Prepare("1"), Execute("1"),
-					Prepare("4"), Execute("4")
+					Prepare("!4"), Prepare("!1"),
+					Execute("!4"), Execute("!1"),
+					Prepare("1"), Prepare("4"),
+					Execute("1"), Execute("4")
 				);
 			}
 		}
@@ -294,8 +294,8 @@ namespace RENNOTIX.Base.CommandSystem.Tests
 			log.AssertContents(
 				Prepare("1"), Execute("1"),
 				Prepare("2"), Execute("2"),
-				Prepare("!2"), Execute("!2"),
-				Prepare("!1"), Execute("!1"),
+				Prepare("!2"), Prepare("!1"),
+				Execute("!2"), Execute("!1"),
 				Prepare("1")
 			);
 		}
@@ -319,8 +319,8 @@ namespace RENNOTIX.Base.CommandSystem.Tests
 			log.AssertContents(
 				Prepare("1"), Execute("1"),
 				Prepare("2"), Execute("2"),
-				Prepare("!2"), Execute("!2"),
-				Prepare("!1"), Execute("!1"),
+				Prepare("!2"), Prepare("!1"),
+				Execute("!2"), Execute("!1"),
 				Prepare("1"), Prepare("2")
 			);
 		}
@@ -416,9 +416,9 @@ namespace RENNOTIX.Base.CommandSystem.Tests
 
 			public void AssertContents(params string[] lines)
 			{
-				// Is.EquivalentTo ignores order, so this checks which entries occur and how often,
-				// not the sequence they were written in.
-				Assert.That(log, Is.EquivalentTo(lines));
+				// Is.EqualTo compares in order, so this checks the sequence the entries were written
+				// in as well as which entries occur and how often.
+				Assert.That(log, Is.EqualTo(lines));
 			}
 
 			private readonly List<string> log = new List<string>();
