@@ -30,14 +30,14 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView
 
 		public static Entity FindState(Scene scene, Entity stateController, string stateName)
 		{
-			// Assumes m_States is non-null and that every reference resolves; a missing state
-			// entity ends in a NullReferenceException.
+			// Assumes m_States is non-null; a reference whose state entity is no longer in the
+			// scene is skipped.
 			List<EntityReference> states = (List<EntityReference>)stateController.EntityData.GetPropertyValue("m_States");
 			foreach (EntityReference stateReference in states)
 			{
 				Entity state = scene.FindEntity(stateReference.entityID);
 				// Name matching is ordinal and case-sensitive; the first match wins.
-				if (state.Name.Equals(stateName))
+				if (state != null && state.Name.Equals(stateName))
 				{
 					return state;
 				}
@@ -109,11 +109,11 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView
 			IEnumerable<EntityReference> states = GetStateReferences(stateController);
 			if (states != null)
 			{
-				// An empty list makes First throw; the exception is swallowed and the method
-				// returns null.
+				// References whose state entity is no longer in the scene are skipped. When none is
+				// left, First throws; the exception is swallowed and the method returns null.
 				try
 				{
-					EntityReference stateReference = states.First();
+					EntityReference stateReference = states.First(reference => scene.FindEntity(reference.entityID) != null);
 					return scene.FindEntity(stateReference.entityID);
 				}
 				catch
