@@ -505,12 +505,12 @@ namespace SoundMatrixEditor
                     && (currentCursorCol != dragXAxisIndex || currentCursorRow != dragYAxisIndex)
                     )
                 {
-                    // Creation and deletion run inside one command so a move or copy undoes as a
-                    // single step.
-                    CommandManager.BeginCommand("Move/copy cells");
                     Entity cell = GetCellFromGrid(dragXAxisIndex, dragYAxisIndex);
                     if (cell != null)
                     {
+                        // Creation and deletion run inside one command so a move or copy undoes as a
+                        // single step.
+                        CommandManager.BeginCommand("Move/copy cells");
                         // Occupants of the target are collected before the new cell is created, so
                         // the new cell never ends up in the delete list. The source's values are
                         // also read before the source itself may be added to it.
