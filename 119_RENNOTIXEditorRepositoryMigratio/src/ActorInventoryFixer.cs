@@ -62,7 +62,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
         {
             string tokenValue = TokenFixerHelpers.ExtractTokenString(tokenEntity);
             Record itemRecord = null;
-            if (tokenRepositoryIdMapping.ContainsKey(tokenValue))
+            if (tokenValue != null && tokenRepositoryIdMapping.ContainsKey(tokenValue))
             {
                 itemRecord = tokenRepositoryIdMapping[tokenValue];
             }
@@ -85,14 +85,15 @@ namespace RENNOTIX.Editor.RepositoryMigration
                     inventoryTokens = inventoryTokens.Where(inventoryToken => !inventoryToken.IsNull).ToList();
                     foreach (var tokenReference in inventoryTokens)
                     {
-                        // Token references that do not resolve in the scene are left out of the
-                        // new key list, not carried over.
+                        // Token references that do not resolve in the scene, or whose token has no
+                        // repository record or item key, are left out of the new key list, not
+                        // carried over, as the other token fixers drop unmapped tokens.
                         var tokenEntity = actorEntity.Scene.FindEntity(tokenReference.entityID);
                         if (tokenEntity != null)
                         {
                             var keyEntity = FindKeyForTokenEntity(tokenEntity, tokenRepositoryIdMapping);
-                            G2Debug.Assert(keyEntity != null);
-                            newInventoryTokenRefs.Add(new EntityReference(keyEntity.ID));
+                            if (keyEntity != null)
+                                newInventoryTokenRefs.Add(new EntityReference(keyEntity.ID));
                         }
                     }
                     // The token list is cleared and the key list replaced in full, so any keys the
@@ -108,18 +109,18 @@ namespace RENNOTIX.Editor.RepositoryMigration
                     // This hand slot has no scene lookup check, unlike the inventory loop above.
                     var tokenEntity = actorEntity.Scene.FindEntity(leftHandTokenReference.entityID);
                     var keyEntity = FindKeyForTokenEntity(tokenEntity, tokenRepositoryIdMapping);
-                    G2Debug.Assert(keyEntity != null);
                     CoreEntityCommands.SetProperty(actorEntity, LEFT_HAND_TOKEN_PROPERTY_NAME, null);
-                    CoreEntityCommands.SetProperty(actorEntity, LEFT_HAND_INVENTORY_KEY_PROPERTY_NAME, new EntityReference(keyEntity.ID));
+                    if (keyEntity != null)
+                        CoreEntityCommands.SetProperty(actorEntity, LEFT_HAND_INVENTORY_KEY_PROPERTY_NAME, new EntityReference(keyEntity.ID));
                 }
                 EntityReference rightHandTokenReference = actorEntity.GetPropertyValue(RIGHT_HAND_TOKEN_PROPERTY_NAME) as EntityReference;
                 if (rightHandTokenReference != null && !rightHandTokenReference.IsNull)
                 {
                     var tokenEntity = actorEntity.Scene.FindEntity(rightHandTokenReference.entityID);
                     var keyEntity = FindKeyForTokenEntity(tokenEntity, tokenRepositoryIdMapping);
-                    G2Debug.Assert(keyEntity != null);
                     CoreEntityCommands.SetProperty(actorEntity, RIGHT_HAND_TOKEN_PROPERTY_NAME, null);
-                    CoreEntityCommands.SetProperty(actorEntity, RIGHT_HAND_INVENTORY_KEY_PROPERTY_NAME, new EntityReference(keyEntity.ID));
+                    if (keyEntity != null)
+                        CoreEntityCommands.SetProperty(actorEntity, RIGHT_HAND_INVENTORY_KEY_PROPERTY_NAME, new EntityReference(keyEntity.ID));
                 }
             }
         }

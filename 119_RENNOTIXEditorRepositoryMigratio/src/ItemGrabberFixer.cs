@@ -64,9 +64,9 @@ namespace RENNOTIX.Editor.RepositoryMigration
                 
                 var tokenString = TokenFixerHelpers.ExtractTokenString(entity);
                 
-                // Relies on the mapping having gained an entry for every token during key
-                // creation.
-                G2Debug.Assert(tokenRepositoryIdMapping.ContainsKey(tokenString));
+                // A token with no repository record got no key during key creation, so its
+                // grabber is left as it is.
+                if (tokenString == null || !tokenRepositoryIdMapping.ContainsKey(tokenString)) continue;
                 var itemKeyEntity = TokenFixerHelpers.FindItemKeySibling(entity, tokenRepositoryIdMapping[tokenString]);
                 G2Debug.Assert(itemKeyEntity != null);
                 
