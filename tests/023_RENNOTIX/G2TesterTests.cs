@@ -94,5 +94,33 @@ namespace Tests.G2Tester
 					Directory.Delete(dumps, true);
 			}
 		}
+
+		/// <summary>
+		/// The remote tests without credentials (implicit authentication) ask psexec (a script
+		/// standing in for it) for the current user's session and place the engine in it.
+		/// </summary>
+		[Test]
+		public void RemoteEngineTestsWithoutCredentialsUseTheCurrentUsersSession()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "g2tester-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			try
+			{
+				string psexec = Path.Combine(folder, "psexec.exe");
+				File.WriteAllText(psexec, "#!/bin/sh\necho \"$*\" >> \"" + folder + "/args\"\ncase \"$*\" in *\"query session\"*) echo SID:2;; esac\n");
+				Process.Start("chmod", "+x \"" + psexec + "\"").WaitForExit();
+				foreach (string testType in new[] { "remoteengine", "remoteengineperformance" })
+				{
+					string output;
+					Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=" + testType + " remote-executable=C:/game remote-host=testhost psexecpath=" + folder + " args=-x buildid=1 timeout=1", out output, 120000);
+					StringAssert.Contains(" -i 2 ", output, testType);
+				}
+				StringAssert.Contains(Environment.UserName + "\\s+(\\d+)", File.ReadAllText(Path.Combine(folder, "args")));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
 	}
 }

@@ -54,9 +54,10 @@ namespace G2Tester
 
             // Builds a pattern of the escaped user name followed by whitespace and a number,
             // matched against "query session" output on the remote host. Single quotes are doubled
-            // because the pattern is embedded in a single-quoted PowerShell string.
+            // because the pattern is embedded in a single-quoted PowerShell string. Without a user
+            // name the implicit authentication logs in as the current user, whose session is used.
             sessionIdRx = string.Format(@"{0}\s+(\d+)",
-                                        Regex.Escape(username.Replace(@"CYLAFEN.COM\", string.Empty)).Replace("'", "''"));
+                                        Regex.Escape((username.IsNullOrEmpty() ? System.Environment.UserName : username).Replace(@"CYLAFEN.COM\", string.Empty)).Replace("'", "''"));
             // Without a session ID the engine cannot be placed in the interactive session, so the
             // whole process exits with code 1.
             if (!GetSessionId())

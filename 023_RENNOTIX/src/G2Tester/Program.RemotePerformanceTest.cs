@@ -74,9 +74,9 @@ namespace G2Tester
                 pskillArgs += temp;
             }
 
-            // Username must not be null here even when no credentials are given. Only the given
-            // domain prefix is stripped before matching.
-            sessionIdRx = string.Format(@"{0}\s+(\d+)", username.Replace(@"CYLAFEN.COM\", string.Empty));
+            // Without a user name the implicit authentication logs in as the current user, whose
+            // session is used. Only the given domain prefix is stripped before matching.
+            sessionIdRx = string.Format(@"{0}\s+(\d+)", (username.IsNullOrEmpty() ? Environment.UserName : username).Replace(@"CYLAFEN.COM\", string.Empty));
             // The session id must be known before the -i argument is built below. Without it the
             // process exits.
             if (!GetSessionId())
