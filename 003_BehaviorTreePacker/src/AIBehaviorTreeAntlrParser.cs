@@ -350,7 +350,7 @@ public class AIBehaviorTreeAntlrParser : Parser
                 case 20:
                     {
                     	dval = (IToken)Match(input, NUMBER, FOLLOW_NUMBER_in_constant875); 
-                    	result = float.Parse(dval.Text);
+                    	result = float.Parse(dval.Text, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     break;
                 case 21:

@@ -166,6 +166,40 @@ namespace Tests.Packers
 		}
 
 		[Test]
+		public void ANumberArgumentPacksTheSameFloatUnderACommaDecimalLocale()
+		{
+			string oldLocale = System.Environment.GetEnvironmentVariable("LC_ALL");
+			System.Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+			try
+			{
+				using (var server = new ResourceServerStandIn())
+				{
+					WriteTreeTypes(server);
+					string module = Regex.Match(Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(TestContext.CurrentContext.TestDirectory, "BehaviorTreePacker.exe"))), @"\[modules:/(\w+\.moduleinfo)\?zbehaviortreeentity\.class\]").Groups[1].Value;
+					WriteType(server, module, new BuiltinType("float32", "float32"));
+					WriteType(server, module, Enum("ECompiledBehaviorType", "BT_Idle", "BT_Attack", "BT_Wait"));
+					var time = new PropertyInfo("m_fTime", new ResourceID("[modules:/" + module + "?float32.class].pc_typeinfo"), new Dictionary<string, string>());
+					WriteType(server, module, new StructureType("SBehavior_Wait", new Dictionary<string, PropertyInfo> { { "m_fTime", time } }, ""));
+					server.Write("assembly/ai/guard.behaviortree", "Wait(2.5)\n");
+
+					const string target = "[assembly:/ai/guard.behaviortree].pc_aibx";
+					string output;
+					Assert.AreEqual(0, server.Pack("BehaviorTreePacker.exe,BehaviorTreePacker.BehaviorTreeAndMapPacker", target, "assembly:/ai/guard.behaviortree", "-t:pc", out output), output);
+					var packer = System.Reflection.Assembly.LoadFrom(Path.Combine(TestContext.CurrentContext.TestDirectory, "BehaviorTreePacker.exe"));
+					var serializer = new BinarySerializer();
+					serializer.RegisterCustomSerializer(new ListToArrayCustomSerializer());
+					object container = serializer.Deserialize(packer.GetType("BehaviorTreePacker.SerializedBehaviorTreeContainer"), server.PackedDerived(target));
+					string tree = System.BitConverter.ToString((byte[])container.GetType().GetField("SerializedBehaviorTree").GetValue(container));
+					StringAssert.Contains(System.BitConverter.ToString(System.BitConverter.GetBytes(2.5f)), tree);
+				}
+			}
+			finally
+			{
+				System.Environment.SetEnvironmentVariable("LC_ALL", oldLocale);
+			}
+		}
+
+		[Test]
 		public void ABehaviourTheModuleLacksFailsTheAibxPackAndIsNamed()
 		{
 			using (var server = new ResourceServerStandIn())
