@@ -271,8 +271,8 @@ namespace RENNOTIX.Apps.Sweet.P4Mgr
 		public bool Exists(string changelist)
 		{
             ChangelistDef descChangelist = DescribeChangelist(changelist);
-            // A pending changelist counts as not existing here; only a submitted one returns true.
-            if (descChangelist == null || descChangelist.Submitted == false)
+            // A pending changelist exists as well as a submitted one.
+            if (descChangelist == null)
                 return false;
 
             return true;

@@ -128,5 +128,26 @@ namespace Tests.SweetP4Mgr
 				Assert.IsNull(mgr.Changelists.DescribeChangelist(change.ToString()));
 			}
 		}
+
+		[Test]
+		public void PendingAndSubmittedChangelistsExist()
+		{
+			using (var mgr = new P4Mgr("127.0.0.1:1666", "tester", "ws"))
+			{
+				string root = Path.Combine(temp, "ws");
+				Assert.IsTrue(mgr.Clientspec.Create(mgr.Clientspec.FormatClientData("ws", "tester", "", root, "test", null, null, new List<string> { "//depot/... //ws/..." }), null, true));
+				Assert.IsTrue(mgr.Connect(false, true));
+				string file = Path.Combine(root, "c.txt");
+				File.WriteAllText(file, "c");
+				int submitted = mgr.Changelists.CreatePendingChangelist("submitted");
+				Assert.IsTrue(mgr.Files.Add(submitted.ToString(), file));
+				Assert.IsTrue(mgr.Changelists.Submit(submitted.ToString(), true));
+				int pending = mgr.Changelists.CreatePendingChangelist("pending");
+
+				Assert.IsTrue(mgr.Changelists.Exists(submitted.ToString()), "submitted changelist");
+				Assert.IsTrue(mgr.Changelists.Exists(pending.ToString()), "pending changelist");
+				Assert.IsFalse(mgr.Changelists.Exists((pending + 1).ToString()), "unknown changelist");
+			}
+		}
 	}
 }
