@@ -122,5 +122,32 @@ namespace Tests.G2Tester
 				Directory.Delete(folder, true);
 			}
 		}
+
+		/// <summary>
+		/// The remote tests start the engine without extra arguments when the optional args= is
+		/// left out.
+		/// </summary>
+		[Test]
+		public void RemoteEngineTestsWithoutExtraArgumentsStartTheEngine()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "g2tester-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			try
+			{
+				string psexec = Path.Combine(folder, "psexec.exe");
+				File.WriteAllText(psexec, "#!/bin/sh\ncase \"$*\" in *\"query session\"*) echo SID:2;; esac\n");
+				Process.Start("chmod", "+x \"" + psexec + "\"").WaitForExit();
+				foreach (string testType in new[] { "remoteengine", "remoteengineperformance" })
+				{
+					string output;
+					Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=" + testType + " remote-executable=C:/game remote-host=testhost psexecpath=" + folder + " username=tester password=secret buildid=1 timeout=1", out output, 120000);
+					StringAssert.Contains("Starting remote engine test", output, testType);
+				}
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
 	}
 }

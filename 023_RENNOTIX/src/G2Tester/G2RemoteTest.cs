@@ -69,7 +69,7 @@ namespace G2Tester
             // The session ID goes to -i so the engine runs in the user's interactive session
             // rather than session 0; this needs GetSessionId to have succeeded first.
             psexecArgs += string.Format(@" -i {0} ""{1}"" {2}", sessionId, appPath + @"\engine.exe",
-                                                         commandLineArguments.TrimStart().TrimEnd());
+                                                         (commandLineArguments ?? string.Empty).TrimStart().TrimEnd());
 
             // The password is masked before the command line is logged.
             Printer.PrintLine(string.IsNullOrEmpty(password)

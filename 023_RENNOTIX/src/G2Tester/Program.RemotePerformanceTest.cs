@@ -88,7 +88,7 @@ namespace G2Tester
             // Add specific args
             psexecArgs += string.Format(" -i {0} \"{1}\" {3} {2} ", sessionId, appPath + "\\engine.exe", 
                      "-ao CapWorkerThreads 1 ConsoleCmd PerformanceProfile_Enabled 1 ConsoleCmd PerformanceProfile_AutoStart 1 ConsoleCmd debug_DisableTracePrint 0",
-                     commandLineArguments.TrimStart().TrimEnd());
+                     (commandLineArguments ?? string.Empty).TrimStart().TrimEnd());
             // The password is masked before the arguments are logged.
             Printer.PrintLine(string.IsNullOrEmpty(password) ? psexecArgs : psexecArgs.Replace(password, "********"));
         }
