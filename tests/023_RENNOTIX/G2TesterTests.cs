@@ -107,7 +107,7 @@ namespace Tests.G2Tester
 			try
 			{
 				string psexec = Path.Combine(folder, "psexec.exe");
-				File.WriteAllText(psexec, "#!/bin/sh\necho \"$*\" >> \"" + folder + "/args\"\ncase \"$*\" in *\"query session\"*) echo SID:2;; esac\n");
+				File.WriteAllText(psexec, "#!/bin/sh\necho \"$*\" >> \"" + folder + "/args\"\ncase \"$*\" in *\"query session\"*) echo SID:2; sleep 1;; esac\n");
 				Process.Start("chmod", "+x \"" + psexec + "\"").WaitForExit();
 				foreach (string testType in new[] { "remoteengine", "remoteengineperformance" })
 				{
@@ -135,13 +135,40 @@ namespace Tests.G2Tester
 			try
 			{
 				string psexec = Path.Combine(folder, "psexec.exe");
-				File.WriteAllText(psexec, "#!/bin/sh\ncase \"$*\" in *\"query session\"*) echo SID:2;; esac\n");
+				File.WriteAllText(psexec, "#!/bin/sh\ncase \"$*\" in *\"query session\"*) echo SID:2; sleep 1;; esac\n");
 				Process.Start("chmod", "+x \"" + psexec + "\"").WaitForExit();
 				foreach (string testType in new[] { "remoteengine", "remoteengineperformance" })
 				{
 					string output;
 					Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=" + testType + " remote-executable=C:/game remote-host=testhost psexecpath=" + folder + " username=tester password=secret buildid=1 timeout=1", out output, 120000);
 					StringAssert.Contains("Starting remote engine test", output, testType);
+				}
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
+		/// <summary>
+		/// A remote test whose psexec (a script standing in for it) does not start the engine ends
+		/// with exit code 1.
+		/// </summary>
+		[Test]
+		public void RemoteEngineTestsThatCannotStartTheEngineFail()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "g2tester-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			try
+			{
+				string psexec = Path.Combine(folder, "psexec.exe");
+				File.WriteAllText(psexec, "#!/bin/sh\ncase \"$*\" in *\"query session\"*) echo SID:2; sleep 1;; esac\n");
+				Process.Start("chmod", "+x \"" + psexec + "\"").WaitForExit();
+				foreach (string testType in new[] { "remoteengine", "remoteengineperformance" })
+				{
+					string output;
+					Assert.AreEqual(1, Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=" + testType + " remote-executable=C:/game remote-host=testhost psexecpath=" + folder + " username=tester password=secret args=-x buildid=1 timeout=1", out output, 120000), testType + ":\n" + output);
+					StringAssert.Contains("Failed to launch engine.", output, testType);
 				}
 			}
 			finally

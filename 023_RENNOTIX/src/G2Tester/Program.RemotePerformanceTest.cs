@@ -102,7 +102,7 @@ namespace G2Tester
             {
                 errorMessage = "Failed to start engine";
                 errorDetails = "Failed to start remote engine - please see log for details";
-                Printer.PrintLine("Failed to launch engine.");
+                Printer.PrintError("Failed to launch engine.");
                 return false;
             }
             Printer.PrintLine("Successfully started engine with PID {0} on remote host {1}\nAwaiting trace sink messages", pid, remoteHost);
