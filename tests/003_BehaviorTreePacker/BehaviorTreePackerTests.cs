@@ -148,25 +148,7 @@ namespace Tests.Packers
 		}
 
 		[Test]
-		public void ANumberArgumentPacksIntoAFloat32Member()
-		{
-			using (var server = new ResourceServerStandIn())
-			{
-				WriteTreeTypes(server);
-				string module = Regex.Match(Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(TestContext.CurrentContext.TestDirectory, "BehaviorTreePacker.exe"))), @"\[modules:/(\w+\.moduleinfo)\?zbehaviortreeentity\.class\]").Groups[1].Value;
-				WriteType(server, module, new BuiltinType("float32", "float32"));
-				WriteType(server, module, Enum("ECompiledBehaviorType", "BT_Idle", "BT_Attack", "BT_Wait"));
-				var time = new PropertyInfo("m_fTime", new ResourceID("[modules:/" + module + "?float32.class].pc_typeinfo"), new Dictionary<string, string>());
-				WriteType(server, module, new StructureType("SBehavior_Wait", new Dictionary<string, PropertyInfo> { { "m_fTime", time } }, ""));
-				server.Write("assembly/ai/guard.behaviortree", "Wait(2.5)\n");
-
-				string output;
-				Assert.AreEqual(0, server.Pack("BehaviorTreePacker.exe,BehaviorTreePacker.BehaviorTreeAndMapPacker", "[assembly:/ai/guard.behaviortree].pc_aibx", "assembly:/ai/guard.behaviortree", "-t:pc", out output), output);
-			}
-		}
-
-		[Test]
-		public void ANumberArgumentPacksTheSameFloatUnderACommaDecimalLocale()
+		public void ANumberArgumentPacksIntoAFloat32MemberAlsoUnderACommaDecimalLocale()
 		{
 			string oldLocale = System.Environment.GetEnvironmentVariable("LC_ALL");
 			System.Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");

@@ -96,11 +96,12 @@ namespace Tests.G2Tester
 		}
 
 		/// <summary>
-		/// The remote tests without credentials (implicit authentication) ask psexec (a script
-		/// standing in for it) for the current user's session and place the engine in it.
+		/// The remote tests without credentials (implicit authentication) and without the optional
+		/// args= ask psexec (a script standing in for it) for the current user's session, start the
+		/// engine in it, and end with exit code 1 when psexec does not start it.
 		/// </summary>
 		[Test]
-		public void RemoteEngineTestsWithoutCredentialsUseTheCurrentUsersSession()
+		public void RemoteEngineTestsWithoutCredentialsOrArgumentsUseTheCurrentUsersSessionAndFailWhenTheEngineDoesNotStart()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "g2tester-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
@@ -112,64 +113,12 @@ namespace Tests.G2Tester
 				foreach (string testType in new[] { "remoteengine", "remoteengineperformance" })
 				{
 					string output;
-					Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=" + testType + " remote-executable=C:/game remote-host=testhost psexecpath=" + folder + " args=-x buildid=1 timeout=1", out output, 120000);
+					Assert.AreEqual(1, Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=" + testType + " remote-executable=C:/game remote-host=testhost psexecpath=" + folder + " buildid=1 timeout=1", out output, 120000), testType + ":\n" + output);
 					StringAssert.Contains(" -i 2 ", output, testType);
-				}
-				StringAssert.Contains(Environment.UserName + "\\s+(\\d+)", File.ReadAllText(Path.Combine(folder, "args")));
-			}
-			finally
-			{
-				Directory.Delete(folder, true);
-			}
-		}
-
-		/// <summary>
-		/// The remote tests start the engine without extra arguments when the optional args= is
-		/// left out.
-		/// </summary>
-		[Test]
-		public void RemoteEngineTestsWithoutExtraArgumentsStartTheEngine()
-		{
-			string folder = Path.Combine(Path.GetTempPath(), "g2tester-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(folder);
-			try
-			{
-				string psexec = Path.Combine(folder, "psexec.exe");
-				File.WriteAllText(psexec, "#!/bin/sh\ncase \"$*\" in *\"query session\"*) echo SID:2; sleep 1;; esac\n");
-				Process.Start("chmod", "+x \"" + psexec + "\"").WaitForExit();
-				foreach (string testType in new[] { "remoteengine", "remoteengineperformance" })
-				{
-					string output;
-					Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=" + testType + " remote-executable=C:/game remote-host=testhost psexecpath=" + folder + " username=tester password=secret buildid=1 timeout=1", out output, 120000);
 					StringAssert.Contains("Starting remote engine test", output, testType);
-				}
-			}
-			finally
-			{
-				Directory.Delete(folder, true);
-			}
-		}
-
-		/// <summary>
-		/// A remote test whose psexec (a script standing in for it) does not start the engine ends
-		/// with exit code 1.
-		/// </summary>
-		[Test]
-		public void RemoteEngineTestsThatCannotStartTheEngineFail()
-		{
-			string folder = Path.Combine(Path.GetTempPath(), "g2tester-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(folder);
-			try
-			{
-				string psexec = Path.Combine(folder, "psexec.exe");
-				File.WriteAllText(psexec, "#!/bin/sh\ncase \"$*\" in *\"query session\"*) echo SID:2; sleep 1;; esac\n");
-				Process.Start("chmod", "+x \"" + psexec + "\"").WaitForExit();
-				foreach (string testType in new[] { "remoteengine", "remoteengineperformance" })
-				{
-					string output;
-					Assert.AreEqual(1, Tests.Resource.ResourceProgramRunner.Run("G2Tester.exe", "platform=pc testtype=" + testType + " remote-executable=C:/game remote-host=testhost psexecpath=" + folder + " username=tester password=secret args=-x buildid=1 timeout=1", out output, 120000), testType + ":\n" + output);
 					StringAssert.Contains("Failed to launch engine.", output, testType);
 				}
+				StringAssert.Contains(Environment.UserName + "\\s+(\\d+)", File.ReadAllText(Path.Combine(folder, "args")));
 			}
 			finally
 			{

@@ -25,54 +25,21 @@ namespace Tests.EntitySmartView
 		}
 
 		/// <summary>
-		/// A controller whose state list still refers to a state removed from the scene: the view
-		/// lists the states that are there, and picking one after the removed entry sets it.
+		/// A controller whose state list still refers to a state removed from the scene: picking it
+		/// sets the first of its states that is there, the view lists the states that are there,
+		/// and picking one after the removed entry sets it.
 		/// </summary>
 		[Test]
-		public void PickingAStateListedAfterARemovedOneSetsIt()
-		{
-			Scene scene = Scene.CreateScene();
-			Entity controller = Add(scene, "ZStateControllerEntity", "Door");
-			Entity open = Add(scene, "ZStateEntity", "Open");
-			Entity removed = Add(scene, "ZStateEntity", "Ajar");
-			Entity closed = Add(scene, "ZStateEntity", "Closed");
-			controller.EntityData.SetPropertyValue("m_States", new List<EntityReference> { new EntityReference(open.ID), new EntityReference(removed.ID), new EntityReference(closed.ID) });
-			scene.RemoveChild(removed);
-			Entity proxy = Add(scene, "ZStateProxyEntity", "DoorState");
-			proxy.EntityData.SetPropertyValue("m_rState", new EntityReference(open.ID));
-
-			using (var form = new Form())
-			{
-				var view = new StateProxyEntityView { Dock = DockStyle.Fill };
-				form.Controls.Add(view);
-				form.Show();
-				Assert.IsTrue(view.SetupView(scene, proxy));
-				var states = (ComboBox)view.Controls.Find("stateComboBox", true).Single();
-				CollectionAssert.AreEqual(new[] { "Open", "Closed" }, states.Items.Cast<string>().ToList());
-
-				// The user picks "Closed" in the state list.
-				states.SelectedIndex = 1;
-				typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic)
-					.Invoke(states, new object[] { EventArgs.Empty });
-
-				Assert.AreSame(closed, StateProxyEntityView.GetTargetState(scene, proxy));
-			}
-		}
-
-		/// <summary>
-		/// Picking a controller whose first listed state was removed from the scene sets the first
-		/// of its states that is there.
-		/// </summary>
-		[Test]
-		public void PickingAControllerWhoseFirstStateWasRemovedSetsItsFirstRemainingState()
+		public void PickingAControllerAndAStateSkipsAStateRemovedFromTheScene()
 		{
 			Scene scene = Scene.CreateScene();
 			Entity door = Add(scene, "ZStateControllerEntity", "Door");
 			Entity lift = Add(scene, "ZStateControllerEntity", "Lift");
 			Entity removed = Add(scene, "ZStateEntity", "Ajar");
 			Entity open = Add(scene, "ZStateEntity", "Open");
+			Entity closed = Add(scene, "ZStateEntity", "Closed");
 			Entity up = Add(scene, "ZStateEntity", "Up");
-			door.EntityData.SetPropertyValue("m_States", new List<EntityReference> { new EntityReference(removed.ID), new EntityReference(open.ID) });
+			door.EntityData.SetPropertyValue("m_States", new List<EntityReference> { new EntityReference(removed.ID), new EntityReference(open.ID), new EntityReference(closed.ID) });
 			lift.EntityData.SetPropertyValue("m_States", new List<EntityReference> { new EntityReference(up.ID) });
 			scene.RemoveChild(removed);
 			Entity proxy = Add(scene, "ZStateProxyEntity", "LiftState");
@@ -91,8 +58,16 @@ namespace Tests.EntitySmartView
 				controllers.SelectedIndex = 1;
 				typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic)
 					.Invoke(controllers, new object[] { EventArgs.Empty });
-
 				Assert.AreSame(open, StateProxyEntityView.GetTargetState(scene, proxy));
+
+				var states = (ComboBox)view.Controls.Find("stateComboBox", true).Single();
+				CollectionAssert.AreEqual(new[] { "Open", "Closed" }, states.Items.Cast<string>().ToList());
+
+				// The user picks "Closed" in the state list.
+				states.SelectedIndex = 1;
+				typeof(ComboBox).GetMethod("OnSelectionChangeCommitted", BindingFlags.Instance | BindingFlags.NonPublic)
+					.Invoke(states, new object[] { EventArgs.Empty });
+				Assert.AreSame(closed, StateProxyEntityView.GetTargetState(scene, proxy));
 			}
 		}
 	}
