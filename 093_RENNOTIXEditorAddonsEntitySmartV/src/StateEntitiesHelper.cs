@@ -113,8 +113,7 @@ namespace RENNOTIX.Editor.Addons.EntitySmartView
 				// left, First throws; the exception is swallowed and the method returns null.
 				try
 				{
-					EntityReference stateReference = states.First(reference => scene.FindEntity(reference.entityID) != null);
-					return scene.FindEntity(stateReference.entityID);
+					return states.Select(reference => scene.FindEntity(reference.entityID)).First(state => state != null);
 				}
 				catch
 				{
