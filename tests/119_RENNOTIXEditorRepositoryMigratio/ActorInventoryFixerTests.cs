@@ -1,14 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
-using System.Xml;
 using NUnit.Framework;
 using RENNOTIX.Editor.RepositoryMigration;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.Editor.Model.Issues;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.TypeSystem;
 using Tests.ResourceLoading.Repository;
@@ -28,17 +25,9 @@ namespace Tests.ResourceLoading.RepositoryMigration
 		[Test]
 		public void TokenWithoutRepositoryRecordIsDroppedByTheFix()
 		{
-			AddType(EntityReference.resourceID, "ZEntityRef");
-			AddType(EntityRefArrayType, "TArray<ZEntityRef>");
+			RepositoryEditor.AddType(EntityReference.resourceID, new BuiltinType("ZEntityRef", "ZEntityRef"));
+			RepositoryEditor.AddType(EntityRefArrayType, new BuiltinType("TArray<ZEntityRef>", "TArray<ZEntityRef>"));
 			RepositoryEditor.Run(FixActorWithUnknownToken);
-		}
-
-		static void AddType(ResourceID id, string name)
-		{
-			var type = new StringBuilder();
-			using (XmlWriter writer = XmlWriter.Create(type, new XmlWriterSettings { OmitXmlDeclaration = true }))
-				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), new BuiltinType(name, name), "root", writer);
-			LoopbackResourceServer.Add(id, type.ToString());
 		}
 
 		static void FixActorWithUnknownToken()

@@ -54,12 +54,7 @@ namespace Tests.ResourceLoading.Repository
 		public static void Run(CrossAppDomainDelegate body, Action<string> checkProject = null)
 		{
 			foreach (string name in new[] { "ZGuid", "ZString" })
-			{
-				var type = new StringBuilder();
-				using (XmlWriter writer = XmlWriter.Create(type, new XmlWriterSettings { OmitXmlDeclaration = true }))
-					G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), new BuiltinType(name, name), "root", writer);
-				LoopbackResourceServer.Add(new ResourceID("[modules:/base.moduleinfo?" + name + ".class].pc_typeinfo"), type.ToString());
-			}
+				AddType(new ResourceID("[modules:/base.moduleinfo?" + name + ".class].pc_typeinfo"), new BuiltinType(name, name));
 			string project = Tests.Resource.ResourceProgramRunner.CopyExampleProject();
 			Directory.CreateDirectory(Path.Combine(project, "assembly", "scenes"));
 			var domain = AppDomain.CreateDomain("repository", null, new AppDomainSetup { ApplicationBase = TestContext.CurrentContext.TestDirectory });
@@ -78,6 +73,15 @@ namespace Tests.ResourceLoading.Repository
 				AppDomain.Unload(domain);
 				Directory.Delete(project, true);
 			}
+		}
+
+		/// <summary>Serves the type under the id from LoopbackResourceServer.</summary>
+		public static void AddType(ResourceID id, DynamicType type)
+		{
+			var text = new StringBuilder();
+			using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), type, "root", writer);
+			LoopbackResourceServer.Add(id, text.ToString());
 		}
 
 		static void Start()

@@ -1,15 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Windows.Forms;
-using System.Xml;
 using NUnit.Framework;
 using RENNOTIX.Editor.EntityCommands;
 using RENNOTIX.Editor.SoundServices;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
-using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.TypeSystem;
 using Tests.ResourceLoading.Repository;
@@ -33,11 +30,8 @@ namespace Tests.ResourceLoading.SoundServices
 
 		static void AddEnum(string name, params string[] items)
 		{
-			var type = new StringBuilder();
-			using (XmlWriter writer = XmlWriter.Create(type, new XmlWriterSettings { OmitXmlDeclaration = true }))
-				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object),
-					new EnumType(name, items.ToList(), items.Select((item, i) => (uint)i).ToList(), items.ToList(), false), "root", writer);
-			LoopbackResourceServer.Add(new ResourceID("[modules:/hitman5.moduleinfo?" + name + ".class].pc_typeinfo"), type.ToString());
+			RepositoryEditor.AddType(new ResourceID("[modules:/hitman5.moduleinfo?" + name + ".class].pc_typeinfo"),
+				new EnumType(name, items.ToList(), items.Select((item, i) => (uint)i).ToList(), items.ToList(), false));
 		}
 
 		static void DragFromAnEmptyCell()
