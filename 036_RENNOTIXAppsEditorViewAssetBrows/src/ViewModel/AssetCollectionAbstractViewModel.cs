@@ -212,11 +212,10 @@ namespace RENNOTIX.Apps.Editor.View.AssetBrowser.ViewModel
 		public bool IsVisible( IEnumerable<string> pathToItem  )
 		{
 			var pathArray = pathToItem as IList<string> ?? pathToItem.ToList();
-			// Skips the last two entries, the item and its direct parent, and needs every other
-			// ancestor expanded. Example: a, a/b, a/b/c checks only a. With fewer than three
-			// entries nothing is checked and the result is true. An ancestor path missing from
-			// assetViewModels throws.
-			return pathArray.Take( pathArray.Count() - 2 ).All( x => assetViewModels[x].IsExpanded );
+			// Skips the last entry, the item itself, and needs every ancestor expanded. Example:
+			// a, a/b, a/b/c checks a and a/b. With fewer than two entries nothing is checked and
+			// the result is true. An ancestor path missing from assetViewModels throws.
+			return pathArray.Take( pathArray.Count() - 1 ).All( x => assetViewModels[x].IsExpanded );
 		}
 
 		public bool IsShown( AssetAbstractViewModel item )
