@@ -185,8 +185,10 @@ namespace RENNOTIX.Tools.G2Utility
 					normalized[i] = this[i] * (1.0f / length);
 				}
 				// Only the X direction is kept; Z is rebuilt from X and Y, and Y from Z and X, so
-				// the three axes come out at right angles.
+				// the three axes come out at right angles. Z is normalized, as the cross product of
+				// unit axes that are not at right angles is shorter than unit length.
 				normalized[2] = normalized[0].CrossProduct(normalized[1]);
+				normalized[2].Normalize();
 				normalized[1] = normalized[2].CrossProduct(normalized[0]);
                 return new Matrix43(normalized[0], normalized[1], normalized[2], this.Trans);			
 			}

@@ -1,0 +1,29 @@
+using NUnit.Framework;
+using RENNOTIX.Tools.G2Utility;
+
+namespace Tests.G2Utility
+{
+	[TestFixture]
+	public class Matrix43Tests
+	{
+		static void AssertAxis(Vector3 axis, float x, float y, float z, string name)
+		{
+			Assert.That(axis.x, Is.EqualTo(x).Within(1e-5), name + ".x");
+			Assert.That(axis.y, Is.EqualTo(y).Within(1e-5), name + ".y");
+			Assert.That(axis.z, Is.EqualTo(z).Within(1e-5), name + ".z");
+		}
+
+		[Test]
+		public void OrthonormalizingASkewedMatrixGivesUnitAxesAtRightAngles()
+		{
+			var skewed = new Matrix43(new Vector3(2, 0, 0), new Vector3(1, 1, 0), new Vector3(0, 0, 3), new Vector3(5, 6, 7));
+
+			Matrix43 m = skewed.Orthonormalized;
+
+			AssertAxis(m.XAxis, 1, 0, 0, "XAxis");
+			AssertAxis(m.YAxis, 0, 1, 0, "YAxis");
+			AssertAxis(m.ZAxis, 0, 0, 1, "ZAxis");
+			AssertAxis(m.Trans, 5, 6, 7, "Trans");
+		}
+	}
+}
