@@ -297,8 +297,9 @@ namespace RENNOTIX.Tools.G2Utility
 			}
 			this.ZAxis = zAxis;
 			// Cross products of unit vectors that are not perpendicular are not unit length, so
-			// XAxis and YAxis are not normalized here.
+			// XAxis is normalized; YAxis, built from the perpendicular unit Z and X, is unit length.
 			this.XAxis = yAxis.CrossProduct(this.ZAxis);
+			this.XAxis.Normalize();
 			this.YAxis = this.ZAxis.CrossProduct(this.XAxis);
 		}
 

@@ -25,5 +25,17 @@ namespace Tests.G2Utility
 			AssertAxis(m.ZAxis, 0, 0, 1, "ZAxis");
 			AssertAxis(m.Trans, 5, 6, 7, "Trans");
 		}
+
+		[Test]
+		public void AligningZWithAYHintAtAnAngleToItGivesUnitAxes()
+		{
+			Matrix43 m = Matrix43.Identity;
+
+			m.AlignZ(new Vector3(0, 0, 2), new Vector3(0, 1, 1));
+
+			AssertAxis(m.XAxis, 1, 0, 0, "XAxis");
+			AssertAxis(m.YAxis, 0, 1, 0, "YAxis");
+			AssertAxis(m.ZAxis, 0, 0, 1, "ZAxis");
+		}
 	}
 }
