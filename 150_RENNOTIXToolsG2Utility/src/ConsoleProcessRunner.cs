@@ -123,14 +123,15 @@ namespace RENNOTIX.Tools.G2Utility
         {
             G2Debug.Assert(process != null, "Process not started");
 
-            // Only a running process is killed and released. An exited process stays assigned.
+            // Only a running process is killed; an exited one is released all the same, so Start
+            // can run it again.
             if (process.HasExited == false)
             {
                 process.CancelOutputRead();
                 process.Kill();
-                process.Dispose();
-                process = null;
             }
+            process.Dispose();
+            process = null;
         }
 
 
