@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Linq;
 using System.ComponentModel;
+using System.Globalization;
 using System.Text;
 using RENNOTIX.Tools.Base;
 using RENNOTIX.Tools.G2Utility;
@@ -608,12 +609,12 @@ namespace RENNOTIX.ToolsBase.Controls
 					{
 						text.Append(", ");
 					}
-					text.AppendFormat(format, spinners[i].Value);
+					text.AppendFormat(CultureInfo.InvariantCulture, format, spinners[i].Value);
 				}
 			}
 			else
 			{
-				text.AppendFormat(format, spinner.Value);
+				text.AppendFormat(CultureInfo.InvariantCulture, format, spinner.Value);
 			}
 			Clipboard.SetText(text.ToString());
 		}
@@ -688,7 +689,7 @@ namespace RENNOTIX.ToolsBase.Controls
 
 			for (int i = 0; i < tokens.Length; i++)
 			{
-				if (!decimal.TryParse(tokens[i], out value[i]))
+				if (!decimal.TryParse(tokens[i], NumberStyles.Number, CultureInfo.InvariantCulture, out value[i]))
 				{
 					return false;
 				}

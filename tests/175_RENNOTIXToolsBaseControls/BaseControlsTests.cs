@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -87,6 +88,28 @@ namespace Tests.BaseControls
 			vector.Value = new decimal[] { 1, 20, 3 };
 			CollectionAssert.AreEqual(new decimal[] { 1, 10, 3 }, vector.Value);
 			CollectionAssert.AreEqual(new[] { 0, 1, 2 }, changed);
+		}
+
+		[Test]
+		public void CopyAllThenPasteUnderACommaCultureGivesBackTheVector()
+		{
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var vector = Show(new VectorSpinners { Bounds = new Rectangle(5, 60, 300, 20), SpinnerCount = 3, DecimalPlaces = 3 });
+				vector.Value = new[] { 1.5m, 2.25m, 3m };
+				ContextMenuStrip menu = vector.Controls[0].ContextMenuStrip;
+				menu.Items["Copy All"].PerformClick();
+
+				vector.Value = new decimal[] { 0, 0, 0 };
+				menu.Items["Paste"].PerformClick();
+				CollectionAssert.AreEqual(new[] { 1.5m, 2.25m, 3m }, vector.Value);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 
 		[Test]
