@@ -395,7 +395,11 @@ namespace RENNOTIX.ToolsBase.Controls
 
 		protected override void OnEnter(EventArgs e)
 		{
-			spinners[0].Focus();
+			// Focus that entered through a box, e.g. a click into it, stays in that box.
+			if (!spinners.Any(spinner => spinner.ContainsFocus))
+			{
+				spinners[0].Focus();
+			}
 			base.OnEnter(e);
 		}
 
