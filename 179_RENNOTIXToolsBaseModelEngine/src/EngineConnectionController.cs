@@ -488,13 +488,14 @@ namespace RENNOTIX.ToolsBase.Model.Engine
                 this.engine.Owner.PlayMode = PlayMode.Stopped;
             }
 
+            // Setting Target to null releases the kit claim and the target event handler. This
+            // comes first, so a Connect started from the NotConnected event keeps its own.
+            this.Target = null;
+
             // The status reaches disconnected before NotConnected is raised, so a handler can
             // start a new Connect from that event.
             this.DetailedConnectionStatus = DetailedConnectionStatus.disconnectedState;
             this.RaiseEngineConnectionChanged(EngineConnectionStatus.NotConnected);
-
-            // Setting Target to null releases the kit claim and the target event handler.
-            this.Target = null;
 
             // These are reset to the same values they hold before any connection.
             this.processID = -1;
