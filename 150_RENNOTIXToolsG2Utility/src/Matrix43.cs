@@ -309,12 +309,12 @@ namespace RENNOTIX.Tools.G2Utility
 
 		private static void ParseImpl(string[] array, out Matrix43 matrix)
 		{
-			// The caller must pass at least twelve items; float.Parse uses the current culture
-			// even though Parse is documented as culture invariant.
-			Vector3 xAxis = new Vector3(float.Parse(array[0]), float.Parse(array[1]), float.Parse(array[2]));
-			Vector3 yAxis = new Vector3(float.Parse(array[3]), float.Parse(array[4]), float.Parse(array[5]));
-			Vector3 zAxis = new Vector3(float.Parse(array[6]), float.Parse(array[7]), float.Parse(array[8]));
-			Vector3 trans = new Vector3(float.Parse(array[9]), float.Parse(array[10]), float.Parse(array[11]));
+			// The caller must pass at least twelve items, read with the invariant culture as
+			// ToString writes them.
+			Vector3 xAxis = new Vector3(float.Parse(array[0], CultureInfo.InvariantCulture), float.Parse(array[1], CultureInfo.InvariantCulture), float.Parse(array[2], CultureInfo.InvariantCulture));
+			Vector3 yAxis = new Vector3(float.Parse(array[3], CultureInfo.InvariantCulture), float.Parse(array[4], CultureInfo.InvariantCulture), float.Parse(array[5], CultureInfo.InvariantCulture));
+			Vector3 zAxis = new Vector3(float.Parse(array[6], CultureInfo.InvariantCulture), float.Parse(array[7], CultureInfo.InvariantCulture), float.Parse(array[8], CultureInfo.InvariantCulture));
+			Vector3 trans = new Vector3(float.Parse(array[9], CultureInfo.InvariantCulture), float.Parse(array[10], CultureInfo.InvariantCulture), float.Parse(array[11], CultureInfo.InvariantCulture));
 
 			matrix = new Matrix43(xAxis, yAxis, zAxis, trans);
 		}
@@ -346,15 +346,15 @@ namespace RENNOTIX.Tools.G2Utility
 		{
 			result = Vector3.Zero;
 			float fx;
-			if (!float.TryParse(x, out fx))
+			if (!float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out fx))
 				return false;
 
 			float fy;
-			if (!float.TryParse(y, out fy))
+			if (!float.TryParse(y, NumberStyles.Float, CultureInfo.InvariantCulture, out fy))
 				return false;
 
 			float fz;
-			if (!float.TryParse(z, out fz))
+			if (!float.TryParse(z, NumberStyles.Float, CultureInfo.InvariantCulture, out fz))
 				return false;
 
 			result = new Vector3(fx, fy, fz);

@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Globalization;
+using System.Threading;
 using NUnit.Framework;
 using RENNOTIX.Tools.G2Utility;
 
@@ -36,6 +39,27 @@ namespace Tests.G2Utility
 			AssertAxis(m.XAxis, 1, 0, 0, "XAxis");
 			AssertAxis(m.YAxis, 0, 1, 0, "YAxis");
 			AssertAxis(m.ZAxis, 0, 0, 1, "ZAxis");
+		}
+
+		[Test]
+		public void AMatrixWrittenAsTextReadsBackUnderACommaDecimalCulture()
+		{
+			var m = new Matrix43(new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1), new Vector3(0.5f, -2.25f, 1000));
+			string text = m.ToString();
+			CultureInfo before = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var read = (Matrix43)TypeDescriptor.GetConverter(typeof(Matrix43)).ConvertFromInvariantString(text);
+				AssertAxis(read.Trans, 0.5f, -2.25f, 1000, "converter Trans");
+				Matrix43 tried;
+				Assert.IsTrue(Matrix43.TryParse(text, out tried), text);
+				AssertAxis(tried.Trans, 0.5f, -2.25f, 1000, "TryParse Trans");
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = before;
+			}
 		}
 	}
 }
