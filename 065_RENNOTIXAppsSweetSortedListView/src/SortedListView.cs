@@ -138,8 +138,8 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 
 		void m_MagnifyGlassButton_Click(object sender, EventArgs e)
 		{
-			// Uses the subitem last hovered in MouseMove, which only shows the button for selected
-			// rows with a text or rich-text editor.
+			// Uses the subitem that MouseMove last showed the button for, which it does only for
+			// selected rows with a text or rich-text editor.
 			int columnIndex = (currentSubItem.Tag as SubItemInfo).ColumnIndex;
 			m_currentlyEditedColumn = Columns[columnIndex];
 			foreach (ListViewItem item in SelectedItems)
@@ -181,7 +181,6 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 				m_MagnifyGlassButton.Hide();
 				return;
 			}
-			currentSubItem = subItem;
 
 			// each subitem stores a tag
 			if (subItem.Tag == null)
@@ -209,6 +208,7 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 			}
 
 			// The button is placed on the parent so it can float over the list's cells.
+			currentSubItem = subItem;
 			m_MagnifyGlassButton.Parent = Parent;
 			m_MagnifyGlassButton.Show();
 			m_MagnifyGlassButton.Top = subItem.Bounds.Top + 2;

@@ -1,4 +1,6 @@
+using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using NUnit.Framework;
 using RENNOTIX.Apps.Sweet.SortedListView;
@@ -43,6 +45,71 @@ namespace Tests.SortedListView
 			Assert.Less(comparer.Compare(new ListViewItem("a"), new ListViewItem("a1")), 0);
 			// A missing column sorts as empty text.
 			Assert.Less(new AlphaNumericComparer(3) { Ascending = true }.Compare(new ListViewItem("z"), new ListViewItem(new[] { "a", "b", "c", "d" })), 0);
+		}
+
+		/// <summary>
+		/// The magnifier button shown over an editable cell stays there while the mouse crosses a
+		/// checkbox cell, a cell without an editor and a cell without a tag; a click on it edits
+		/// the cell it was shown for (it edited the checkbox or other cell, and threw
+		/// NullReferenceException after the one without a tag).
+		/// </summary>
+		[Test]
+		public void TheMagnifierButtonEditsTheCellItWasShownForAfterTheMouseCrossesOtherCells()
+		{
+			using (var form = new Form { Width = 600, Height = 200 })
+			using (var timer = new Timer { Interval = 100 })
+			{
+				var list = new RENNOTIX.Apps.Sweet.SortedListView.SortedListView { Dock = DockStyle.Fill };
+				form.Controls.Add(list);
+				foreach (string name in new[] { "Id", "Line", "Done", "Note" })
+					list.Columns.Add(name, name, 120);
+				list.SetEditorForColumn("Line", RENNOTIX.Apps.Sweet.SortedListView.SortedListView.EditorType.Text);
+				list.SetEditorForColumn("Done", RENNOTIX.Apps.Sweet.SortedListView.SortedListView.EditorType.Checkbox);
+				// The row's own text, its Id cell, has no tag.
+				var item = new ListViewItem("1");
+				list.AddSubItem(item, "Line", "Hello");
+				list.AddSubItem(item, "Done", "False");
+				list.AddSubItem(item, "Note", "n");
+				list.Items.Add(item);
+				item.Selected = true;
+				form.Show();
+				Application.DoEvents();
+
+				// Adds "!" in the multi-line editor and closes it with OK.
+				string edited = null;
+				timer.Tick += (s, e) =>
+				{
+					foreach (var editor in Application.OpenForms.OfType<MultiLineEditor>().Where(f => f.Visible).ToList())
+					{
+						RichTextBox box = editor.Controls.OfType<RichTextBox>().Single();
+						edited = box.Text;
+						box.Text += "!";
+						editor.DialogResult = DialogResult.OK;
+					}
+				};
+				timer.Start();
+				foreach (var crossed in new[] { item.SubItems["Done"], item.SubItems["Note"], item.SubItems[0] })
+				{
+					string line = item.SubItems["Line"].Text;
+					Hover(list, item.SubItems["Line"]);
+					Button magnifier = form.Controls.OfType<Button>().Single();
+					Assert.IsTrue(magnifier.Visible);
+					Hover(list, crossed);
+					magnifier.PerformClick();
+					Assert.AreEqual(line, edited);
+					Assert.AreEqual(line + "!", item.SubItems["Line"].Text);
+				}
+				Assert.AreEqual("False", item.SubItems["Done"].Text);
+				Assert.AreEqual("n", item.SubItems["Note"].Text);
+				Assert.AreEqual("1", item.SubItems[0].Text);
+			}
+		}
+
+		static void Hover(ListView list, ListViewItem.ListViewSubItem subItem)
+		{
+			Rectangle bounds = subItem.Bounds;
+			typeof(Control).GetMethod("OnMouseMove", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list,
+				new object[] { new MouseEventArgs(MouseButtons.None, 0, bounds.Left + 5, bounds.Top + bounds.Height / 2, 0) });
 		}
 	}
 }
