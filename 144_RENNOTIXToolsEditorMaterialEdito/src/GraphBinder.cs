@@ -537,7 +537,13 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 				{
 					nodePSIn.outputConnectors.Add(new OutputConnector(nodePSIn as Node, connTemplateP));
 				}
-				Graph.FindElementFromTag(nodePSIn).CreatePin(Placement.Right, connTemplateP.Name);
+				// A PSIn node that CreateMissingSpecialNodesInExistingDocument has just made has no
+				// element yet; it gets this pin from the template when it is loaded.
+				var elementPSIn = Graph.FindElementFromTag(nodePSIn);
+				if (elementPSIn != null)
+				{
+					elementPSIn.CreatePin(Placement.Right, connTemplateP.Name);
+				}
 			}
 
 			if (autoconnect)

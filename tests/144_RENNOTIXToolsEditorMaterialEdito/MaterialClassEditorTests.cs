@@ -7,6 +7,7 @@ using NUnit.Framework;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.MaterialEditor;
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.GraphControl;
 using RENNOTIX.Tools.MaterialEditorModel;
 
 namespace Tests.ResourceLoading.MaterialEditor
@@ -56,6 +57,42 @@ namespace Tests.ResourceLoading.MaterialEditor
 					Assert.AreEqual(id, editor.Document.FileID);
 					Assert.AreEqual(2, boxes);
 				}
+			}
+			finally
+			{
+				CommandManager.DestroyCommandContext();
+			}
+		}
+
+		/// <summary>
+		/// A shader document with a vertex-shader output node but no pixel-shader input node opens
+		/// with a new input node carrying the vertex outputs as pins (the required pins were put
+		/// on the new node's graph element before it was loaded, a NullReferenceException).
+		/// </summary>
+		[Test]
+		public void OpeningADocumentWithoutAPixelShaderInputAddsOneWithTheVertexOutputs()
+		{
+			NodeTemplateCollection.ClearInstance();
+			var source = new MaterialDocument { DocumentVersion = MaterialDocument.CURRENT_VERSION };
+			source.AddVSNodeToDocument(new Node { Name = "Output", sNodeTemplate = "VSOut" });
+			var stream = new MemoryStream();
+			new XmlSerializer(typeof(MaterialDocument)).Serialize(stream, source);
+			var id = new ResourceID("[assembly:/materials/noinput.materialclass].pc_material");
+			LoopbackResourceServer.Add(id, Encoding.UTF8.GetString(stream.ToArray()));
+
+			CommandManager.SetCommandContext(new CommandContext());
+			try
+			{
+				// The steps of the shader editor's OpenDocument; a second editor window cannot start in
+				// one process, as its actions are registered once.
+				var binder = new GraphBinder();
+				binder.Bind(new GraphControl(), new GraphControl());
+				binder.SetDocument(MaterialDocument.Load(id));
+
+				INode input = binder.Document.NodeElements.Single(node => node.nodeTemplate.Name == "PSIn");
+				IElement element = binder.Graph.FindElementFromTag(input);
+				foreach (string pin in new[] { "Position", "VertexColor", "Normal", "Binormal", "Tangent", "TexCoords0", "TexBlendFactor" })
+					Assert.IsNotNull(element.GetPinFromDisplayName(Placement.Right, pin), pin);
 			}
 			finally
 			{
