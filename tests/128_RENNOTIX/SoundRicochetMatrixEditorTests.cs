@@ -7,15 +7,19 @@ using RENNOTIX.Editor.EntityCommands;
 using RENNOTIX.Editor.SoundServices;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
+using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.TypeSystem;
 using Tests.ResourceLoading.Repository;
+using PropertyInfo = RENNOTIX.Tools.TypeSystem.PropertyInfo;
 
 namespace Tests.ResourceLoading.SoundServices
 {
 	[TestFixture, Timeout(120000)]
 	public class SoundRicochetMatrixEditorTests
 	{
+		static readonly ResourceID ResourceIDType = new ResourceID("[modules:/base.moduleinfo?ZResourceID.class].pc_typeinfo");
+
 		/// <summary>
 		/// A press on an empty cell and a release on another cell of the ricochet matrix moves
 		/// nothing; the edit made next is undone on its own.
@@ -60,6 +64,57 @@ namespace Tests.ResourceLoading.SoundServices
 			CoreEntityCommands.RenameEntity(matrix, "Bullets");
 			CommandManager.Undo();
 			Assert.AreEqual("Ricochets", matrix.Name);
+		}
+
+		/// <summary>
+		/// Moving the mouse from a cell with a wavebank to one whose wavebank reference has no
+		/// source (a cell the grid does not draw) hides the first cell's tooltip; it threw
+		/// NullReferenceException.
+		/// </summary>
+		[Test]
+		public void HoveringACellWhoseWavebankHasNoSourceAfterAWavebankCellHidesTheTooltip()
+		{
+			AddEnum("EHM5SoundBulletType", "Pistol", "Rifle");
+			AddEnum("EHM5SoundRicochetType", "Metal", "Wood");
+			RepositoryEditor.AddType(ResourceIDType, new BuiltinType("ZResourceID", "ZResourceID"));
+			RepositoryEditor.Run(HoverCells);
+		}
+
+		static void HoverCells()
+		{
+			Entity matrix = Entity.CreateEntity(new ResourceID("[modules:/hitman5.moduleinfo?ZHM5SoundRicochetMatrix.class].entitytype"), new EntityType("ZHM5SoundRicochetMatrix"), "Ricochets");
+			RepositoryEditor.Scene.AddChild(matrix);
+			var cellType = new EntityType("ZHM5SoundRicochetMatrixCell");
+			cellType.PropertyInfos.Add(new PropertyInfo("m_WaveBankResourceID", ResourceIDType, new Dictionary<string, string>()));
+			cellType.PropertyInfos.Add(new PropertyInfo("m_eBulletType", new ResourceID("[modules:/hitman5.moduleinfo?EHM5SoundBulletType.class].pc_typeinfo"), new Dictionary<string, string>()));
+			cellType.PropertyInfos.Add(new PropertyInfo("m_eRicochetType", new ResourceID("[modules:/hitman5.moduleinfo?EHM5SoundRicochetType.class].pc_typeinfo"), new Dictionary<string, string>()));
+			// Pistol/Metal holds a bank as a dropped one is kept; Rifle/Metal a bank without a source.
+			foreach (var bank in new[] { new[] { "Pistol", "[assembly:/sound/shots.wavebank].wavebank" }, new[] { "Rifle", "assembly:/sound/shots.wavebank" } })
+			{
+				Entity cell = Entity.CreateEntity(new ResourceID("[modules:/hitman5.moduleinfo?ZHM5SoundRicochetMatrixCell.class].entitytype"), cellType, "Cell");
+				matrix.AddChild(cell);
+				cell.EntityData.SetPropertyValue("m_eBulletType", new SerializedValue("EHM5SoundBulletType", bank[0]));
+				cell.EntityData.SetPropertyValue("m_eRicochetType", new SerializedValue("EHM5SoundRicochetType", "Metal"));
+				cell.EntityData.SetPropertyValue("m_WaveBankResourceID", new ResourceID(bank[1]));
+			}
+
+			using (var form = new Form())
+			{
+				var editor = new SoundRicochetMatrixEditor { Dock = DockStyle.Fill };
+				form.Controls.Add(editor);
+				form.Show();
+				editor.SetEntity(matrix);
+				Control grid = editor.Controls.Find("soundRicochetMatrixControl", true).Single();
+				var fields = BindingFlags.Instance | BindingFlags.NonPublic;
+				int width = (int)grid.GetType().BaseType.BaseType.GetField("cellWidth", fields).GetValue(grid);
+				int height = (int)grid.GetType().BaseType.BaseType.GetField("cellHeight", fields).GetValue(grid);
+				var tooltip = (ToolTip)grid.GetType().BaseType.GetField("cellTooltip", fields).GetValue(grid);
+
+				typeof(Control).GetMethod("OnMouseMove", fields).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.None, 0, width + 2, height + 2, 0) });
+				Assert.AreEqual("assembly:/sound/shots.wavebank", tooltip.GetToolTip(grid));
+				typeof(Control).GetMethod("OnMouseMove", fields).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.None, 0, 2 * width + 2, height + 2, 0) });
+				Assert.AreEqual("", tooltip.GetToolTip(grid));
+			}
 		}
 	}
 }

@@ -218,7 +218,8 @@ namespace SoundMatrixEditor
                 if (cell2.TryGetPropertyValue(GetCellWavebankPropertyName(), out value))
                 {
                     ResourceID id = value as ResourceID;
-                    if (id != null)
+                    // Like drawing, the tooltip passes over a reference without a source.
+                    if (id != null && id.SourceResourceID != null)
                     {
                         hasTooltip = true;
                         ShowCellTooltip(id.SourceResourceID);
