@@ -74,7 +74,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                                 var tokenstr = TokenFixerHelpers.ExtractTokenString(weaponEntity);
                                 // Tokens with no repository mapping are dropped rather than
                                 // failing the fix.
-                                if(tokenmapping.ContainsKey(tokenstr))
+                                if(tokenstr != null && tokenmapping.ContainsKey(tokenstr))
                                 {
                                     var keyEntity = TokenFixerHelpers.CreateItemKeyEntity(tokenmapping[tokenstr], weaponEntity);
                                     newEntityReferences.Add(new EntityReference(keyEntity.ID));

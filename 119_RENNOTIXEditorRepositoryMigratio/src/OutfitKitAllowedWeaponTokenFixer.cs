@@ -86,7 +86,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
 
 						// Tokens with no repository record are dropped, so the keys list can end
 						// up shorter than the token list; the assert below flags that case.
-						if (tokenToRecordMap.ContainsKey(tokenName))
+						if (tokenName != null && tokenToRecordMap.ContainsKey(tokenName))
 						{
 							var itemKey = CreateItemKeyEntity(tokenToRecordMap[tokenName], referencedTokenEntity);
 							itemKeyRefs.Add(new EntityReference(itemKey.ID));
