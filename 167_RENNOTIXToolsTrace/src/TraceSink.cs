@@ -373,8 +373,17 @@ namespace RENNOTIX.Tools.Trace
                     RedirectStandardError = true
                 };
 
-                // Only the Process handle is disposed, and the started viewer keeps running.
-                using (Process tracesinkProc = Process.Start(startInfo)) { };
+                // Only the Process handle is disposed, and the started viewer keeps running. A
+                // viewer that is missing or cannot be started is reported, and the connection is
+                // still tried, as for a viewer that started and failed.
+                try
+                {
+                    using (Process tracesinkProc = Process.Start(startInfo)) { };
+                }
+                catch (System.ComponentModel.Win32Exception e)
+                {
+                    System.Console.Error.WriteLine("Failed to start tracesink {0}: {1}", tracesinkPath, e.Message);
+                }
             }
         }
 

@@ -63,10 +63,39 @@ namespace Tests.TraceSinkStress
         }
 
         /// <summary>
+        /// A run from a folder without the viewer TraceSink.exe, which it cannot start, still
+        /// connects to the sink that listens, delivers its messages and ends normally.
+        /// </summary>
+        [Test]
+        public void Main_DeliversAllMessagesWhenTheViewerCannotBeStarted()
+        {
+            int frames = 0;
+            var exitCodes = RunStress(1, client =>
+            {
+                using (var reader = new BinaryReader(client.GetStream()))
+                {
+                    reader.ReadUInt32();
+                    try
+                    {
+                        while (true)
+                        {
+                            reader.ReadBytes(reader.ReadInt32());
+                            frames++;
+                        }
+                    }
+                    catch (EndOfStreamException) { }
+                }
+            }, false);
+            CollectionAssert.AreEqual(new[] { 0 }, exitCodes);
+            Assert.AreEqual(21, frames);
+        }
+
+        /// <summary>
         /// Starts the runs, hands each connection taken on the writer port to serve (then closes
         /// it) and returns the runs' exit codes, -100 for one still running after a minute.
+        /// Without withViewer, the folder holds no TraceSink.exe.
         /// </summary>
-        static List<int> RunStress(int runs, Action<TcpClient> serve)
+        static List<int> RunStress(int runs, Action<TcpClient> serve, bool withViewer = true)
         {
             string testDir = TestContext.CurrentContext.TestDirectory;
             foreach (int pid in Tests.TraceViewerProgram.TraceViewerTests.SinkProcesses().Keys)
@@ -81,7 +110,8 @@ namespace Tests.TraceSinkStress
             try
             {
                 File.Copy(Path.Combine(testDir, "TraceSinkStress.exe"), Path.Combine(folder, "TraceSinkStress.exe"));
-                Tests.CreateSushiBuild.CreateSushiBuildTests.WriteTraceSinkStandIn(folder);
+                if (withViewer)
+                    Tests.CreateSushiBuild.CreateSushiBuildTests.WriteTraceSinkStandIn(folder);
                 var info = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "TraceSinkStress.exe") + "\" 20")
                 {
                     UseShellExecute = false,
