@@ -305,10 +305,13 @@ namespace RENNOTIX.Tools.Repository.Core
 
             foreach (var itemWithoutDeferee in itemsWithoutDeferees)
             {
+                // A duplicate that was never added stays only in the duplicate-id list: removing
+                // it would take the stored entry with its id out of the main set.
+                if (unadded.Any(item => ReferenceEquals(item, itemWithoutDeferee)))
+                    continue;
                 orphanedItems.Add(itemWithoutDeferee);
                 // An entry whose parent cannot be resolved is taken back out of the main set and
-                // kept only in the orphan list. A duplicate that was never added still lands in
-                // the orphan list when its parent is missing, so it can appear in both side lists.
+                // kept only in the orphan list.
                 itemDestination.Remove(itemWithoutDeferee);
             }
 

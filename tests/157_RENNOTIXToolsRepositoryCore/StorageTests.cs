@@ -66,6 +66,24 @@ namespace Tests.RepositoryCore
 		}
 
 		[Test]
+		public void ADuplicateWhoseTemplateIsMissingKeepsTheStoredRecordAndIsWrittenOnce()
+		{
+			Record record;
+			var repository = CreateRepository(out record);
+			var duplicate = new Record(record.ID_) { DefersTo_ = Guid.NewGuid(), Hint_ = "Copied knife" };
+			CollectionAssert.AreEqual(new[] { duplicate }, repository.Add(new[] { duplicate }));
+			Assert.AreSame(record, repository.FindRecord(record.ID_));
+
+			string path = Path.Combine(temp, "ItemsRepo");
+			Assert.IsTrue(Storage.WriteRepository(path, repository, Storage.SerializationSettings.STORAGE).HasSucceeded);
+			string json = File.ReadAllText(path);
+			Assert.AreEqual(json.IndexOf("Copied knife"), json.LastIndexOf("Copied knife"));
+			var read = Storage.ReadRepository(path);
+			Assert.IsTrue(read.HasSucceeded, read.Information.ToString());
+			Assert.AreEqual("Rusty knife", read.Payload.FindRecord(record.ID_).Hint_);
+		}
+
+		[Test]
 		public void PackerSettingsInlineDefaultsAndMissingFilesFail()
 		{
 			Record record;
