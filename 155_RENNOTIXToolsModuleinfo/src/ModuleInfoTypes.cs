@@ -538,17 +538,16 @@ namespace RENNOTIX.Tools.Moduleinfo
                 // than the cached one.
                 if (resourceTimestamp > moduleInfoCache[moduleInfoID].timeStamp)
                 {
-                    // The timestamp is stored before parsing. If deserialization throws, the entry
-                    // keeps the new timestamp and the old (or null) moduleInfo, and the file is
-                    // not reparsed until it changes again.
-                    moduleInfoCache[moduleInfoID].timeStamp = resourceTimestamp;
-
+                    // The timestamp is stored after parsing. If opening or deserialization throws,
+                    // the entry keeps the old timestamp and moduleInfo, and the next call parses
+                    // the file again.
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(ModuleInfo));
 	                Stream moduleInfoStream = new FileStream(moduleInfoLocatorName,FileMode.Open,FileAccess.Read);
 	                try
 	                {		
                         XmlReaderSettings readerSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
                         moduleInfoCache[moduleInfoID].moduleInfo = xmlSerializer.Deserialize(XmlReader.Create(moduleInfoStream, readerSettings)) as ModuleInfo;
+                        moduleInfoCache[moduleInfoID].timeStamp = resourceTimestamp;
 	                }
 	                finally
 	                {

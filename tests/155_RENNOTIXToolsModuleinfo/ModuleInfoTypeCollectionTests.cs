@@ -1,6 +1,9 @@
+using System;
+using System.IO;
 using NUnit.Framework;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.Moduleinfo;
+using RENNOTIX.Tools.Resource;
 
 namespace Tests.ResourceLoading.Moduleinfo
 {
@@ -24,6 +27,20 @@ namespace Tests.ResourceLoading.Moduleinfo
 			Assert.IsTrue(types.ContainsType("ecolor"));
 			Assert.AreEqual("engine", types.FindModuleName(engine));
 			Assert.IsFalse(types.ContainsType("ZCore"));
+		}
+
+		[Test]
+		public void AModuleThatFailedToParseIsParsedAgainWhenItsWriterFinishesWithinTheSameTimestamp()
+		{
+			var module = new ResourceID("[assembly:/modules/unfinished.moduleinfo].pc_test");
+			LoopbackResourceServer.Add(module, "<moduleinfo name=\"unfinished\"><classes><class name=\"ZHalf");
+			string path = Singleton<ResourceDatabase>.Instance.ConvertResourceIDToFilePath(module);
+			DateTime written = File.GetLastWriteTime(path);
+			Assert.Throws<InvalidOperationException>(() => new ModuleInfoTypeCollection(module));
+
+			File.WriteAllText(path, "<moduleinfo name=\"unfinished\"><classes><class name=\"ZHalf\" /></classes></moduleinfo>");
+			File.SetLastWriteTime(path, written);
+			Assert.IsTrue(new ModuleInfoTypeCollection(module).ContainsType("ZHalf"));
 		}
 	}
 }
