@@ -207,13 +207,28 @@ namespace RENNOTIX.Tools.G2Utility.Threading
         {
             lock (queueMutex)
             {
+                Exception exception = null;
+
                 foreach (Call call in queue)
                 {
-                    object result = call.Method.DynamicInvoke(call.Args);
+                    object result = null;
+                    try
+                    {
+                        result = call.Method.DynamicInvoke(call.Args);
+                    }
+                    catch (Exception e)
+                    {
+                        // The first failure is rethrown once every call has run and completed.
+                        if (exception == null)
+                            exception = e;
+                    }
                     call.SetResult(result);
                 }
 
                 queue.Clear();
+
+                if (exception != null)
+                    throw exception;
             }
         }
 
