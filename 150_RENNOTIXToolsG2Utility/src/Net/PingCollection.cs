@@ -144,10 +144,11 @@ namespace RENNOTIX.Tools.G2Utility.Net
                 // The key can be added again from here on, possibly before its handler has run on
                 // the main thread.
                 outstandingPings.Remove(key);
-            }
 
-            // Set after the removal, so the re-check in Dispose sees the key gone.
-            pingCompletedEvent.Set();
+                // Set after the removal, so the re-check in Dispose sees the key gone, and under
+                // the lock, so Dispose cannot free the event before it is set.
+                pingCompletedEvent.Set();
+            }
         }
 
         #endregion
