@@ -45,18 +45,20 @@ namespace RENNOTIX.Tools.G2Utility.Threading
             {
                 // try to marshal to the inner sync
 
-                if (innerSynchronizer == null || !innerSynchronizer.IsHandleCreated)
+                // Checked under the lock, so a flush on handle creation cannot run between the
+                // check and the enqueue and miss the call.
+                lock (queueMutex)
                 {
-                    // The deferred Call is itself the IAsyncResult. It completes only when
-                    // FlushQueue runs it.
-                    Call deferredCall = new Call(method, args);
-
-                    lock (queueMutex)
+                    if (innerSynchronizer == null || !innerSynchronizer.IsHandleCreated)
                     {
-                        queue.Add(deferredCall);
-                    }
+                        // The deferred Call is itself the IAsyncResult. It completes only when
+                        // FlushQueue runs it.
+                        Call deferredCall = new Call(method, args);
 
-                    return deferredCall;
+                        queue.Add(deferredCall);
+
+                        return deferredCall;
+                    }
                 }
 
                 // retry if the handle went away in the meantime
