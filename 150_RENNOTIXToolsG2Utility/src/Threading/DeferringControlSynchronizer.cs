@@ -161,7 +161,7 @@ namespace RENNOTIX.Tools.G2Utility.Threading
 
             // clear queue, but complain if it wasn't empty
 
-            lock (queue)
+            lock (queueMutex)
             {
                 // Pending calls are listed in the warning and then still run, on the disposing
                 // thread, so anything waiting on them completes.
