@@ -31,22 +31,7 @@ namespace Tests.TraceSinkStress
             // Each connection carries the byte-order mark, then length-prefixed frames: the
             // context message and one frame a message, until the program closes it.
             int frames = 0;
-            var exitCodes = RunStress(runs, client =>
-            {
-                using (var reader = new BinaryReader(client.GetStream()))
-                {
-                    reader.ReadUInt32();
-                    try
-                    {
-                        while (true)
-                        {
-                            reader.ReadBytes(reader.ReadInt32());
-                            Interlocked.Increment(ref frames);
-                        }
-                    }
-                    catch (EndOfStreamException) { }
-                }
-            });
+            var exitCodes = RunStress(runs, client => Interlocked.Add(ref frames, ReadFrames(client)));
             CollectionAssert.AreEqual(Enumerable.Repeat(0, runs), exitCodes);
             Assert.AreEqual(runs * 21, frames);
         }
@@ -70,24 +55,32 @@ namespace Tests.TraceSinkStress
         public void Main_DeliversAllMessagesWhenTheViewerCannotBeStarted()
         {
             int frames = 0;
-            var exitCodes = RunStress(1, client =>
-            {
-                using (var reader = new BinaryReader(client.GetStream()))
-                {
-                    reader.ReadUInt32();
-                    try
-                    {
-                        while (true)
-                        {
-                            reader.ReadBytes(reader.ReadInt32());
-                            frames++;
-                        }
-                    }
-                    catch (EndOfStreamException) { }
-                }
-            }, false);
+            var exitCodes = RunStress(1, client => frames += ReadFrames(client), false);
             CollectionAssert.AreEqual(new[] { 0 }, exitCodes);
             Assert.AreEqual(21, frames);
+        }
+
+        /// <summary>
+        /// Reads a connection to its end: the byte-order mark, then length-prefixed frames.
+        /// Returns the number of frames.
+        /// </summary>
+        static int ReadFrames(TcpClient client)
+        {
+            int frames = 0;
+            using (var reader = new BinaryReader(client.GetStream()))
+            {
+                reader.ReadUInt32();
+                try
+                {
+                    while (true)
+                    {
+                        reader.ReadBytes(reader.ReadInt32());
+                        frames++;
+                    }
+                }
+                catch (EndOfStreamException) { }
+            }
+            return frames;
         }
 
         /// <summary>

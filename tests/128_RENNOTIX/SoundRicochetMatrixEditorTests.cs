@@ -38,6 +38,23 @@ namespace Tests.ResourceLoading.SoundServices
 				new EnumType(name, items.ToList(), items.Select((item, i) => (uint)i).ToList(), items.ToList(), false));
 		}
 
+		/// <summary>
+		/// Shows the matrix in the ricochet matrix editor on the form; returns its grid and the
+		/// size of a cell.
+		/// </summary>
+		static Control ShowMatrixGrid(Form form, Entity matrix, out int width, out int height)
+		{
+			var editor = new SoundRicochetMatrixEditor { Dock = DockStyle.Fill };
+			form.Controls.Add(editor);
+			form.Show();
+			editor.SetEntity(matrix);
+			Control grid = editor.Controls.Find("soundRicochetMatrixControl", true).Single();
+			var fields = BindingFlags.Instance | BindingFlags.NonPublic;
+			width = (int)grid.GetType().BaseType.BaseType.GetField("cellWidth", fields).GetValue(grid);
+			height = (int)grid.GetType().BaseType.BaseType.GetField("cellHeight", fields).GetValue(grid);
+			return grid;
+		}
+
 		static void DragFromAnEmptyCell()
 		{
 			Entity matrix = Entity.CreateEntity(new ResourceID("[modules:/hitman5.moduleinfo?ZHM5SoundRicochetMatrix.class].entitytype"), new EntityType("ZHM5SoundRicochetMatrix"), "Ricochets");
@@ -45,14 +62,9 @@ namespace Tests.ResourceLoading.SoundServices
 
 			using (var form = new Form())
 			{
-				var editor = new SoundRicochetMatrixEditor { Dock = DockStyle.Fill };
-				form.Controls.Add(editor);
-				form.Show();
-				editor.SetEntity(matrix);
-				Control grid = editor.Controls.Find("soundRicochetMatrixControl", true).Single();
+				int width, height;
+				Control grid = ShowMatrixGrid(form, matrix, out width, out height);
 				var fields = BindingFlags.Instance | BindingFlags.NonPublic;
-				int width = (int)grid.GetType().BaseType.BaseType.GetField("cellWidth", fields).GetValue(grid);
-				int height = (int)grid.GetType().BaseType.BaseType.GetField("cellHeight", fields).GetValue(grid);
 				Assert.Greater(width, 0, "the bullet and ricochet types are not loaded");
 
 				// Press on the empty cell Pistol/Metal, release on Rifle/Metal.
@@ -100,14 +112,9 @@ namespace Tests.ResourceLoading.SoundServices
 
 			using (var form = new Form())
 			{
-				var editor = new SoundRicochetMatrixEditor { Dock = DockStyle.Fill };
-				form.Controls.Add(editor);
-				form.Show();
-				editor.SetEntity(matrix);
-				Control grid = editor.Controls.Find("soundRicochetMatrixControl", true).Single();
+				int width, height;
+				Control grid = ShowMatrixGrid(form, matrix, out width, out height);
 				var fields = BindingFlags.Instance | BindingFlags.NonPublic;
-				int width = (int)grid.GetType().BaseType.BaseType.GetField("cellWidth", fields).GetValue(grid);
-				int height = (int)grid.GetType().BaseType.BaseType.GetField("cellHeight", fields).GetValue(grid);
 				var tooltip = (ToolTip)grid.GetType().BaseType.GetField("cellTooltip", fields).GetValue(grid);
 
 				typeof(Control).GetMethod("OnMouseMove", fields).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.None, 0, width + 2, height + 2, 0) });
