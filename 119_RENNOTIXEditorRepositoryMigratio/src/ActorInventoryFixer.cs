@@ -81,7 +81,7 @@ namespace RENNOTIX.Editor.RepositoryMigration
                 var inventoryTokens = actorEntity.GetPropertyValue(INVENTORY_TOKENS_PROPERTY_NAME) as List<EntityReference>;
                 if (inventoryTokens != null)
                 {
-                    List<EntityReference> newInventoryTokenRefs = new List<EntityReference>();
+                    List<EntityReference> newInventoryTokenRefs = new List<EntityReference>(actorEntity.GetPropertyValue(INVENTORY_KEYS_PROPERTY_NAME) as List<EntityReference> ?? new List<EntityReference>());
                     inventoryTokens = inventoryTokens.Where(inventoryToken => !inventoryToken.IsNull).ToList();
                     foreach (var tokenReference in inventoryTokens)
                     {
@@ -96,8 +96,8 @@ namespace RENNOTIX.Editor.RepositoryMigration
                                 newInventoryTokenRefs.Add(new EntityReference(keyEntity.ID));
                         }
                     }
-                    // The token list is cleared and the key list replaced in full, so any keys the
-                    // actor already had in that list are overwritten.
+                    // The token list is cleared and the key list set to the earlier keys followed by
+                    // the keys of the tokens.
                     CoreEntityCommands.SetProperty(actorEntity, INVENTORY_TOKENS_PROPERTY_NAME, null);
                     CoreEntityCommands.SetProperty(actorEntity, INVENTORY_KEYS_PROPERTY_NAME, newInventoryTokenRefs);
 
