@@ -691,18 +691,16 @@ namespace RENNOTIX.Apps.Sweet.SortedListView
 		{
 			// Calculate editor left to match header left
 			int left = 0;
-			// GetColumnOrder maps column index to display position, but this loop treats order[i]
-			// as the column shown at position i. The two agree only when the mapping is its own
-			// inverse, such as with no reordering.
+			// GetColumnOrder maps column index to display position; the columns shown left of
+			// this one add up to its left edge.
 			int[] order = GetColumnOrder();
 			int i;
 			for (i = 0; i < Columns.Count; ++i)
 			{
-				if (order[i] == index)
+				if (order[i] < order[index])
 				{
-					break;
+					left += Columns[i].Width;
 				}
-				left += Columns[order[i]].Width;
 			}
 
 			var lParam = new ScrollInfoStruct();

@@ -105,6 +105,42 @@ namespace Tests.SortedListView
 			}
 		}
 
+		/// <summary>
+		/// With the columns shown in another order than they were added, a double-click on a cell
+		/// opens its editor over that cell (the editor's left edge was summed from the wrong
+		/// columns, so it appeared over another column).
+		/// </summary>
+		[Test]
+		public void TheEditorOfAReorderedColumnOpensOverItsCell()
+		{
+			using (var form = new Form { Width = 600, Height = 200 })
+			{
+				var list = new RENNOTIX.Apps.Sweet.SortedListView.SortedListView { Dock = DockStyle.Fill };
+				form.Controls.Add(list);
+				list.Columns.Add("Id", "Id", 100);
+				list.Columns.Add("Line", "Line", 150);
+				list.Columns.Add("Note", "Note", 200);
+				list.SetEditorForColumn("Note", RENNOTIX.Apps.Sweet.SortedListView.SortedListView.EditorType.Text);
+				var item = new ListViewItem("1");
+				list.AddSubItem(item, "Line", "Hello");
+				list.AddSubItem(item, "Note", "n");
+				list.Items.Add(item);
+				item.Selected = true;
+				// Note, Id, Line from left to right.
+				list.SetColumnOrder(new[] { 2, 0, 1 });
+				form.Show();
+				Application.DoEvents();
+
+				Rectangle bounds = item.SubItems["Note"].Bounds;
+				typeof(Control).GetMethod("OnMouseDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list,
+					new object[] { new MouseEventArgs(MouseButtons.Left, 2, bounds.Left + 5, bounds.Top + bounds.Height / 2, 0) });
+				TextBox editor = list.Controls.OfType<TextBox>().Single();
+				Assert.IsTrue(editor.Visible);
+				Assert.AreEqual("n", editor.Text);
+				Assert.AreEqual(bounds.Left, editor.Left);
+			}
+		}
+
 		static void Hover(ListView list, ListViewItem.ListViewSubItem subItem)
 		{
 			Rectangle bounds = subItem.Bounds;
