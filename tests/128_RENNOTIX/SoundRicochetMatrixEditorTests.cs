@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -19,6 +20,7 @@ namespace Tests.ResourceLoading.SoundServices
 	public class SoundRicochetMatrixEditorTests
 	{
 		static readonly ResourceID ResourceIDType = new ResourceID("[modules:/base.moduleinfo?ZResourceID.class].pc_typeinfo");
+		static readonly ResourceID FloatListType = new ResourceID("[modules:/base.moduleinfo?TArray<float32>.class].pc_typeinfo");
 
 		/// <summary>
 		/// A press on an empty cell and a release on another cell of the ricochet matrix moves
@@ -122,6 +124,63 @@ namespace Tests.ResourceLoading.SoundServices
 				typeof(Control).GetMethod("OnMouseMove", fields).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.None, 0, 2 * width + 2, height + 2, 0) });
 				Assert.AreEqual("", tooltip.GetToolTip(grid));
 			}
+		}
+
+		/// <summary>
+		/// A ricochet grid whose ricochet types (its rows) carry only a pitch, fewer parameters
+		/// than its bullet types (its columns).
+		/// </summary>
+		class PitchOnlyRowsControl : SoundMatrixEditor.SoundRicochetMatrixControl
+		{
+			public override string[] EntityRowParameterName
+			{
+				get { return new[] { "m_aRicochetTypePitch" }; }
+			}
+
+			public int CellHeight
+			{
+				get { return cellHeight; }
+			}
+		}
+
+		/// <summary>
+		/// In a grid whose rows carry fewer parameters than its columns, dragging a row's label in
+		/// the left header column up raises that row's value (the label was counted among the
+		/// column parameters, so the drag read past the row parameters and threw
+		/// IndexOutOfRangeException).
+		/// </summary>
+		[Test]
+		public void DraggingARowLabelUpRaisesThatRowsValueWhenRowsHaveFewerParametersThanColumns()
+		{
+			AddEnum("EHM5SoundBulletType", "Pistol", "Rifle");
+			AddEnum("EHM5SoundRicochetType", "Metal", "Wood");
+			RepositoryEditor.AddType(FloatListType, new BuiltinType("TArray<float32>", "TArray<float32>"));
+			RepositoryEditor.Run(DragRowLabel);
+		}
+
+		static void DragRowLabel()
+		{
+			var type = new EntityType("ZHM5SoundRicochetMatrix");
+			type.PropertyInfos.Add(new PropertyInfo("m_aRicochetTypePitch", FloatListType, new Dictionary<string, string>()));
+			Entity matrix = Entity.CreateEntity(new ResourceID("[modules:/hitman5.moduleinfo?ZHM5SoundRicochetMatrix.class].entitytype"), type, "Ricochets");
+			RepositoryEditor.Scene.AddChild(matrix);
+			matrix.EntityData.SetPropertyValue("m_aRicochetTypePitch", new List<float> { 0f, 0f });
+
+			using (var form = new Form())
+			{
+				var grid = new PitchOnlyRowsControl { Size = new Size(783, 1056) };
+				form.Controls.Add(grid);
+				form.Show();
+				grid.SetEntity(matrix);
+				var fields = BindingFlags.Instance | BindingFlags.NonPublic;
+				// The pitch label sits at the bottom of the Wood row's header cell; 10 pixels up adds 1.
+				int y = 3 * grid.CellHeight - 2;
+				typeof(Control).GetMethod("OnMouseDown", fields).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 2, y, 0) });
+				typeof(Control).GetMethod("OnMouseMove", fields).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.Left, 0, 2, y - 10, 0) });
+				typeof(Control).GetMethod("OnMouseUp", fields).Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 2, y - 10, 0) });
+			}
+
+			Assert.AreEqual("0 1", string.Join(" ", (List<float>)matrix.GetPropertyValue("m_aRicochetTypePitch")));
 		}
 	}
 }

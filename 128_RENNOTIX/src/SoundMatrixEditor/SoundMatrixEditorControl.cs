@@ -632,12 +632,12 @@ namespace SoundMatrixEditor
                     if (currentCursorCol == -1)
                     {
                         // it is a row
-                        numParams = EntityColParameterName.Length;
+                        numParams = EntityRowParameterName.Length;
                     }
                     else if (currentCursorRow == -1)
                     {
                         // it is a column
-                        numParams = EntityRowParameterName.Length;
+                        numParams = EntityColParameterName.Length;
                     }
                     else if (GetCellFromGrid(currentCursorCol, currentCursorRow) != null)
                     {
@@ -684,12 +684,12 @@ namespace SoundMatrixEditor
                 if (currentCursorCol == -1)
                 {
                     // it is a row
-                    numParams = EntityColParameterName.Length;
+                    numParams = EntityRowParameterName.Length;
                 }
                 else if (currentCursorRow == -1)
                 {
                     // it is a column
-                    numParams = EntityRowParameterName.Length;
+                    numParams = EntityColParameterName.Length;
                 }
                 else if (GetCellFromGrid(currentCursorCol, currentCursorRow) != null)
                 {
