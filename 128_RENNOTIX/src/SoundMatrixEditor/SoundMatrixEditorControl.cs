@@ -55,14 +55,14 @@ namespace SoundMatrixEditor
         {
             get
             {
-                return EntityColParameterName.Length;
+                return EntityRowParameterName.Length;
             }
         }
         protected override int NumTopRowParams
         {
             get
             {
-                return EntityRowParameterName.Length;
+                return EntityColParameterName.Length;
             }
         }   
 
