@@ -244,10 +244,8 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
         public void OpenDocument(ResourceID id)
         {
-            // Both graphs are cleared before loading starts.
-            graphBinder.ClearAll();
-            // Both exception types get the same message and return before the document is bound to
-            // the graphs.
+            // Both exception types get the same message and return before the graphs are cleared,
+            // so the current document stays in view.
             try
             {
                 Document = MaterialEditorModel.MaterialDocument.Load(id);
@@ -263,6 +261,7 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
                 return;
             }
 
+            graphBinder.ClearAll();
             graphBinder.SetDocument(Document);
             // The title is cut to the part after the last '/', plus a suffix. For example,
             // "assembly:/materials/foo.mat" becomes "foo.mat - Shader Editor". If there is no

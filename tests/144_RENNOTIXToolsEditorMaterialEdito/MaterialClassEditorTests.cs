@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -18,7 +19,9 @@ namespace Tests.ResourceLoading.MaterialEditor
 		/// <summary>
 		/// A shader document with a node whose template the node list no longer has opens: the
 		/// node is reported and left out of the graph (the PSIn/VSOut lookups read the missing
-		/// template's name and threw a NullReferenceException first).
+		/// template's name and threw a NullReferenceException first). A file opened next that is no
+		/// material file is reported and leaves that document in view (its graphs were emptied
+		/// while it stayed the editor's document).
 		/// </summary>
 		[Test]
 		public void OpeningADocumentWithANodeOfAMissingTemplateReportsItAndOpens()
@@ -56,6 +59,15 @@ namespace Tests.ResourceLoading.MaterialEditor
 					Assert.AreEqual("gone.materialclass].pc_material - Shader Editor", editor.Text);
 					Assert.AreEqual(id, editor.Document.FileID);
 					Assert.AreEqual(2, boxes);
+
+					var instance = new ResourceID("[assembly:/materials/gone.mi].pc_material");
+					LoopbackResourceServer.Add(instance, "<MaterialInstance />");
+					MaterialDocument opened = editor.Document;
+					editor.OpenDocument(instance);
+					Assert.AreEqual(3, boxes);
+					Assert.AreSame(opened, editor.Document);
+					var binder = (GraphBinder)typeof(MaterialClassEditor).GetField("graphBinder", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(editor);
+					Assert.IsNotNull(binder.Graph.FindElementFromTag(opened.NodeElements.Single(node => node.nodeTemplate != null && node.nodeTemplate.Name == "PSIn")));
 				}
 			}
 			finally
