@@ -163,6 +163,27 @@ namespace Tests.MemoryTracker
 		}
 
 		[Test]
+		public void ASnapshotSavedOverALargerOneHoldsOnlyTheNewState()
+		{
+			RunServer(new DomainStatistics(), (server, context, dumps) =>
+			{
+				// Two games save their snapshot under one name, the second with fewer allocations.
+				string snapshot = Path.Combine(dumps, "snapshot");
+				foreach (string arguments in new[] { "-allocations 300 -state Big", "-allocations 30 -state Small" })
+				{
+					context.Status = string.Empty;
+					RunGame(arguments + " -snapshot " + snapshot);
+					WaitFor(() => context.Status == "client disconnected");
+				}
+
+				// The load comes after the saves; the snapshot is then the same as the second game's state dump.
+				server.Processor.LoadSnapshot(snapshot + ".mtsnapshot.gz");
+				WaitFor(() => server.Processor.Model.Root.TotalCount == 20);
+				CollectionAssert.AreEqual(File.ReadAllBytes(Path.Combine(dumps, "state-Small-PC.mtsnapshot.gz")), File.ReadAllBytes(snapshot + ".mtsnapshot.gz"));
+			});
+		}
+
+		[Test]
 		public void TheTreeFollowsEachScopeModeChosenAfterTheStream()
 		{
 			RunServer(new DomainStatistics(), (server, context, dumps) =>

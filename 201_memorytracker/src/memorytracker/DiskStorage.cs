@@ -42,7 +42,7 @@ namespace memorytracker
 
         private static Stream OpenWrite(string filename)
         {
-            FileStream fileStream = File.OpenWrite(filename);
+            FileStream fileStream = File.Create(filename);
             if (IsGZipFile(filename))
             {
                 return new GZipStream(fileStream, CompressionMode.Compress);
