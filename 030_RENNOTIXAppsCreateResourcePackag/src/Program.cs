@@ -240,6 +240,11 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 				for (var patchLevel = 0; patchLevel < packageDefinition.PatchLevel; patchLevel++)
 				{
 					var md5path = Path.Combine(patchBaseDir, GetPatchMD5FileName(patchLevel));
+					// A patch level in which no resource changed wrote no patch.
+					if (!File.Exists(md5path))
+					{
+						continue;
+					}
 					foreach (var pair in await ReadMD5FileAsync(md5path).ConfigureAwait(false))
 					{
 						contents[pair.Key] = pair.Value;
@@ -530,6 +535,10 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 			}
 			for (var patchLevel = 0; patchLevel < packageDefinition.PatchLevel; patchLevel++)
 			{
+				if (!File.Exists(Path.Combine(arguments.PatchBase, GetPatchPackageFileName(patchLevel))))
+				{
+					continue;
+				}
 				copyTasks.Add(CopyFileAsync(
 					Path.Combine(arguments.PatchBase, GetPatchPackageFileName(patchLevel)),
 					Path.Combine(arguments.DestinationPath, GetPatchPackageFileName(patchLevel))));
@@ -540,8 +549,8 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 
 			if (!updateResources.IsEmpty())
 			{
-				// Patches 0 through PatchLevel-1 are copied from the base, and this one takes the
-				// current level's number. It is written only when at least one resource changed.
+				// The patches of levels 0 through PatchLevel-1 that exist are copied from the base,
+				// and this one takes the current level's number. It is written only when at least one resource changed.
 				var patchFileName = GetPatchPackageFileName(packageDefinition.PatchLevel);
 				tasks.Add(WriteResourcePackageAsync(Path.Combine(arguments.DestinationPath, patchFileName), updateResources, arguments.Platform));
 			}

@@ -107,6 +107,16 @@ namespace Tests.CreateResourcePackages
 			var patched = File.ReadAllLines(Path.Combine(patch, "patch0.md5"));
 			Assert.AreEqual(1, patched.Length, log);
 			Assert.That(patched[0], Does.StartWith(child));
+
+			// Patch level 1 changes nothing, so it writes no patch1; level 2 builds on it.
+			string patch1 = Path.Combine(project, "patch1");
+			Assert.AreEqual(0, Run(project, "-ao ProjectPath \"" + project + "\" /destpath=\"" + patch1 + "\" /platform=pc /patchbase=\"" + patch + "\" ", "[patchlevel=1]\n[chunk]\n" + root + "\n", out log), log);
+			Assert.IsFalse(File.Exists(Path.Combine(patch1, "patch1.rpkg")));
+			Pack(files, md5s, child, "TELI", new byte[] { 7, 7 }, null);
+			string patch2 = Path.Combine(project, "patch2");
+			Assert.AreEqual(0, Run(project, "-ao ProjectPath \"" + project + "\" /destpath=\"" + patch2 + "\" /platform=pc /patchbase=\"" + patch1 + "\" ", "[patchlevel=2]\n[chunk]\n" + root + "\n", out log), log);
+			Assert.IsTrue(File.Exists(Path.Combine(patch2, "patch0.rpkg")));
+			Assert.That(File.ReadAllLines(Path.Combine(patch2, "patch2.md5")).Single(), Does.StartWith(child));
 		}
 
 		/// <summary>
