@@ -281,11 +281,11 @@ namespace RENNOTIX.Tools.G2Utility
 			G2Debug.Assert(yAxis.Length > .00001, "G2Debug.Assert(yAxis.Length > 0.00001);");
 			zAxis.Normalize();
 			yAxis.Normalize();
-			// When the requested Y is nearly parallel to Z the cross product is unreliable, so the
-			// current YAxis or XAxis is used as the hint instead.
-			if (zAxis.DotProduct(yAxis) > 0.9999)
+			// When the requested Y is nearly parallel or opposite to Z the cross product is
+			// unreliable, so the current YAxis or XAxis is used as the hint instead.
+			if (Math.Abs(zAxis.DotProduct(yAxis)) > 0.9999)
 			{
-				if (zAxis.DotProduct(this.YAxis) > 0.999)
+				if (Math.Abs(zAxis.DotProduct(this.YAxis)) > 0.999)
 				{
 					AlignZ(zAxis, this.XAxis);
 				}

@@ -42,6 +42,19 @@ namespace Tests.G2Utility
 		}
 
 		[Test]
+		public void AligningZWithAYHintOppositeToItKeepsUnitAxes()
+		{
+			// a turned matrix whose Y axis also points against the new Z, so the fallback takes X
+			var m = new Matrix43(new Vector3(1, 0, 0), new Vector3(0, 0, -1), new Vector3(0, 1, 0), Vector3.Zero);
+
+			m.AlignZ(new Vector3(0, 0, 1), new Vector3(0, 0, -1));
+
+			AssertAxis(m.XAxis, 0, -1, 0, "XAxis");
+			AssertAxis(m.YAxis, 1, 0, 0, "YAxis");
+			AssertAxis(m.ZAxis, 0, 0, 1, "ZAxis");
+		}
+
+		[Test]
 		public void AMatrixWrittenAsTextReadsBackUnderACommaDecimalCulture()
 		{
 			var m = new Matrix43(new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1), new Vector3(0.5f, -2.25f, 1000));
