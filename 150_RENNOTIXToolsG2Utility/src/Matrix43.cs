@@ -442,11 +442,11 @@ namespace RENNOTIX.Tools.G2Utility
 		/// <returns>The euler angle representation of the orientation of this transform.</returns>
 		public Vector3 GetToEulerAngles()
 		{
-			// Rounding can push this component just past ±1, where Asin returns NaN; the clamp
-			// changes only this copy of the struct.
-			this.YAxis.z = G2Math.Clamp(this.YAxis.z, -1.0f, 1.0f);
+			// Rounding or scale can push this component past ±1, where Asin returns NaN; it is
+			// clamped in a local, so the matrix itself is left unchanged.
+			float yAxisZ = G2Math.Clamp(this.YAxis.z, -1.0f, 1.0f);
 
-			float rX = (float)Math.Asin(-this.YAxis.z);
+			float rX = (float)Math.Asin(-yAxisZ);
 			float rY;
 			float rZ;
 

@@ -55,6 +55,17 @@ namespace Tests.G2Utility
 		}
 
 		[Test]
+		public void ReadingTheEulerAnglesOfAScaledMatrixLeavesItUnchanged()
+		{
+			// turned 90 degrees about X and scaled by 2, so the Y axis's z component is 2
+			var m = new Matrix43(new Vector3(2, 0, 0), new Vector3(0, 0, 2), new Vector3(0, -2, 0), Vector3.Zero);
+
+			m.ToEulerFormat();
+
+			AssertAxis(m.YAxis, 0, 0, 2, "YAxis");
+		}
+
+		[Test]
 		public void AMatrixWrittenAsTextReadsBackUnderACommaDecimalCulture()
 		{
 			var m = new Matrix43(new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1), new Vector3(0.5f, -2.25f, 1000));
