@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
 using RENNOTIX.Tools.G2Utility.Threading;
@@ -31,6 +32,27 @@ namespace Tests.G2Utility
 				// disposing flushes what is still queued: nothing runs again
 				synchronizer.Dispose();
 				Assert.AreEqual(1, runs);
+			}
+		}
+
+		[Test]
+		public void EndingADeferredCallFromAWorkerWaitsForItsResult()
+		{
+			var synchronizer = new DeferringControlSynchronizer();
+			using (var control = new Control())
+			{
+				object result = null;
+				var worker = new Thread(() => result = synchronizer.EndInvoke(synchronizer.BeginInvoke(new Func<int>(() => 42), new object[0]))) { IsBackground = true };
+				worker.Start();
+				worker.Join(500);
+
+				// the window gets its handle while the worker is ending the deferred call
+				control.CreateControl();
+				synchronizer.InnerSynchronizer = control;
+
+				Assert.IsTrue(worker.Join(5000), "EndInvoke did not return once the call ran");
+				Assert.AreEqual(42, result);
+				synchronizer.Dispose();
 			}
 		}
 	}

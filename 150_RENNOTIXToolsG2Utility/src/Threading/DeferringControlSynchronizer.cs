@@ -77,9 +77,9 @@ namespace RENNOTIX.Tools.G2Utility.Threading
 
             if (asyncResult is Call call)
             {
-                // No wait here: a Call that has not run yet gives null. Callers wait on
-                // AsyncWaitHandle first, as Invoke does. The Call's wait handle is released after
-                // the result is read.
+                // Waits until the call has run, as EndInvoke does for any IAsyncResult; the Call's
+                // wait handle is released only after the result is read.
+                call.AsyncWaitHandle.WaitOne();
                 object result = call.Result;
                 call.Dispose();
                 return result;
