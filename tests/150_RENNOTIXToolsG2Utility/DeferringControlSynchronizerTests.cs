@@ -55,5 +55,20 @@ namespace Tests.G2Utility
 				synchronizer.Dispose();
 			}
 		}
+
+		[Test]
+		public void InvokeOnTheThreadThatMadeTheSynchronizerRunsTheCallThere()
+		{
+			object result = null;
+			var ui = new Thread(() =>
+			{
+				using (var synchronizer = new DeferringControlSynchronizer())
+					result = synchronizer.Invoke(new Func<int>(() => 42), new object[0]);
+			}) { IsBackground = true };
+			ui.Start();
+
+			Assert.IsTrue(ui.Join(5000), "Invoke on the synchronizer's own thread did not return");
+			Assert.AreEqual(42, result);
+		}
 	}
 }

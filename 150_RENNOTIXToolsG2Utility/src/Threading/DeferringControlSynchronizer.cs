@@ -98,6 +98,11 @@ namespace RENNOTIX.Tools.G2Utility.Threading
          */
         public object Invoke(Delegate method, object[] args)
         {
+            // On the main thread the call runs at once, as Control.Invoke does on its own thread;
+            // waiting there for a flush or a posted message that needs this thread never ends.
+            if (!InvokeRequired)
+                return method.DynamicInvoke(args);
+
             IAsyncResult result = BeginInvoke(method, args);
             result.AsyncWaitHandle.WaitOne();
             return EndInvoke(result);
