@@ -1,8 +1,12 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using NUnit.Framework;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.G2Utility.Collections;
+using RENNOTIX.Tools.G2Utility.Threading;
 
 namespace Tests.G2Utility
 {
@@ -133,6 +137,36 @@ namespace Tests.G2Utility
 			set.Replace(new[] { 3, 4, 5 }.Where(i => i > 3));
 			Assert.That(reported, Is.EquivalentTo(new[] { 4, 5 }));
 			Assert.That(set, Is.EquivalentTo(new[] { 4, 5 }));
+		}
+
+		[Test]
+		public void AsyncAggregateBindingList_ListAddedAndRemovedOffTheUIThreadReachesAHandlerReadingTheItems()
+		{
+			ISynchronizeInvoke previous = SafeAsyncOperationManager.Synchronizer;
+			var seen = new List<string>();
+			var ui = new Thread(() =>
+			{
+				using (var synchronizer = new DeferringControlSynchronizer())
+				using (var control = new Control())
+				{
+					control.CreateControl();
+					synchronizer.InnerSynchronizer = control;
+					SafeAsyncOperationManager.Synchronizer = synchronizer;
+					var aggregate = new AsyncReadOnlyAggregateBindingList<string>(false);
+					aggregate.ListChanged += (sender, e) => seen.Add(e.ListChangedType + ":" + string.Join(",", aggregate));
+					var list = new BindingList<string> { "a", "b" };
+					var worker = new Thread(() => { aggregate.AddList(list); aggregate.RemoveList(list); }) { IsBackground = true };
+					worker.Start();
+					while (!worker.Join(10))
+						Application.DoEvents();
+				}
+			}) { IsBackground = true };
+			ui.Start();
+			bool ended = ui.Join(10000);
+			SafeAsyncOperationManager.Synchronizer = previous;
+
+			Assert.IsTrue(ended, "the worker and the UI thread's change handler deadlocked");
+			Assert.That(seen, Is.EqualTo(new[] { "ItemAdded:a", "ItemAdded:a,b", "ItemDeleted:a", "ItemDeleted:" }));
 		}
 	}
 }

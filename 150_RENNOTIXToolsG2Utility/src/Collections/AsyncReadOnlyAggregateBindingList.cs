@@ -3,6 +3,7 @@ using System.Collections;
 using System.ComponentModel;
 using System;
 using System.Linq;
+using System.Threading;
 using RENNOTIX.Tools.Base;
 
 namespace RENNOTIX.Tools.G2Utility.Collections
@@ -76,7 +77,17 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 						// Advances the partial count so GetCount on the new list agrees with the
 						// event just raised.
 						modification.Step();
-						RaiseListChanged( new ListChangedEventArgs( ListChangedType.ItemAdded, initialCount + i ) );
+						// The lock is let go while the notice is raised: off the UI thread this thread
+						// waits for the UI thread's handlers, which read the items under the lock.
+						Monitor.Exit( lists );
+						try
+						{
+							RaiseListChanged( new ListChangedEventArgs( ListChangedType.ItemAdded, initialCount + i ) );
+						}
+						finally
+						{
+							Monitor.Enter( lists );
+						}
 					}
 				}
 				finally
@@ -117,7 +128,16 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 					{
 						this.count--;
 						modification.Step();
-						RaiseListChanged( new ListChangedEventArgs( ListChangedType.ItemDeleted, baseIndex + i ) );
+						// Let go while the notice is raised, as in AddList.
+						Monitor.Exit( lists );
+						try
+						{
+							RaiseListChanged( new ListChangedEventArgs( ListChangedType.ItemDeleted, baseIndex + i ) );
+						}
+						finally
+						{
+							Monitor.Enter( lists );
+						}
 					}
 				}
 				finally
