@@ -112,9 +112,9 @@ namespace RENNOTIX.Tools.SceneSearchEngine
 
         private static EntitySearchResultItem CreateCustomLocationSearchResult(EntityData entityData, ReadingContext context, ISearchContext ctx, string pathprefix = "")
         {
-            // Custom-location results carry no scene or storage resource, and the path gets no
-            // prefix.
-            return new EntitySearchResultItem(entityData.ID, pathprefix + entityData.Path, entityData.TypeResource, ResourceID.Empty, ResourceID.Empty, ctx.ExtractedValues, ctx.Errors);
+            // Like template results, the searched file serves as both the scene and the storage
+            // resource; the path gets no prefix.
+            return new EntitySearchResultItem(entityData.ID, pathprefix + entityData.Path, entityData.TypeResource, context.Resource, context.Resource, ctx.ExtractedValues, ctx.Errors);
         }
 
         /// <summary>

@@ -59,6 +59,31 @@ namespace Tests.SceneSearchEngine
 			Assert.IsTrue(Check(new SimpleEntitySearchLogic("", "", "open", "true"), group));
 		}
 
+		/// <summary>A hit in a file searched as a custom location names that file as its scene and storage.</summary>
+		[Test]
+		public void AHitInACustomLocationFileNamesThatFile()
+		{
+			Tests.EditorModel.ProjectDomain.Run(SearchACustomLocationFile);
+		}
+
+		static void SearchACustomLocationFile()
+		{
+			string file = Path.Combine(Tests.EditorModel.ProjectDomain.Project, "assembly", "doors.entity");
+			File.WriteAllText(file, "<?xml version=\"1.0\"?>\n" +
+				"<EntityGraphData xmlns=\"http://entityscene.example/EntitySceneVersion123.xsd\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" " +
+				"xsi:schemaLocation=\"http://entityscene.example/EntitySceneVersion123.xsd EntitySceneVersion123.xsd\"><Version>127</Version><Content>" +
+				"<Entity Name=\"Scene\" Type=\"$Scene\" ID=\"SCENE\" Parent=\"\" />" +
+				"<Entity Name=\"FrontDoor\" Type=\"assembly:/props/door.prim\" ID=\"0000000000000000000000000000a001\" Parent=\"SCENE\" /></Content></EntityGraphData>");
+			var operation = new SceneSearchOperation { Locations = new[] { file }, SearchLogic = new SimpleEntitySearchLogic("FrontDoor", "", "", "") };
+			EntitySearchResult result;
+			using (var store = new DocumentStore())
+				result = SceneSearcher.Search(operation, store);
+
+			var hit = result.Items.Single();
+			Assert.AreEqual(new ResourceID("assembly:/doors.entity"), hit.StoredInResourceID);
+			Assert.AreEqual(new ResourceID("assembly:/doors.entity"), hit.SceneResourceID);
+		}
+
 		[Test]
 		public void ValueComparisonsFollowTheirOperator()
 		{
