@@ -419,10 +419,11 @@ namespace RENNOTIX.Tools.Resource
 			return monitorID;
 		}
 
-		public void BeginLoadMonitoredResource( ResourceID id, ResourceLoadedCallback callback, int priority )
+		public int BeginLoadMonitoredResource( ResourceID id, ResourceLoadedCallback callback, int priority )
 		{
 			int monitorID = GetNewMonitorID();
 			BeginLoadResourceInternal( id, callback, priority, monitorID );
+			return monitorID;
 		}
 
 		/// <summary>
