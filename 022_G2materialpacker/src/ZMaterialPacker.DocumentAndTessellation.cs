@@ -726,7 +726,7 @@ namespace G2materialpacker
                 }
                 else
                 {
-                    if (to != null && to.ConnectorType == IConnector.Type.Input &&
+                    if (to != null && from != null && to.ConnectorType == IConnector.Type.Input &&
                         to.Owner == node)
                     {
                         PruneUnusedRecursive(connectionElements, from.Owner, ref newElements, traverseLeftToRight);

@@ -38,12 +38,14 @@ namespace Tests.Packers
 		/// Like the example project's glow material (a Tint node into the Emissive input of the end node),
 		/// on its node list and Tint program.
 		/// </summary>
-		static ResourceServerStandIn Project(bool endNode, bool vertexGraph)
+		static ResourceServerStandIn Project(bool endNode, bool vertexGraph, bool tintNode = true)
 		{
 			var document = new MaterialDocument { DocumentVersion = MaterialDocument.CURRENT_VERSION };
 			Node tint = AddNode(document, false, "Tint", "Tint_01");
 			if (endNode)
 				Connect(document.ConnectionElements, tint, "Result", AddNode(document, false, "Rasterizer", "Rasterizer"), "Emissive");
+			if (!tintNode) // taken out of the file by hand, its connection into the end node left
+				document.NodeElements.Remove(tint);
 			if (vertexGraph)
 			{
 				document.VertexShaderOutputPinNames.Add("Position");
@@ -96,6 +98,20 @@ namespace Tests.Packers
 				StringAssert.Contains("PIXEL_SHADER(EmissiveDither_PS)", fx);
 				StringAssert.DoesNotContain("VERTEX_SHADER(", fx);
 				StringAssert.DoesNotContain("TECHNIQUE(WireFrame", fx);
+			}
+		}
+
+		[Test]
+		public void AConnectionWhoseSourceNodeIsGoneLeavesTheInputUnconnected()
+		{
+			using (var server = Project(true, true, false))
+			{
+				string output;
+				Assert.AreEqual(0, server.Pack(Packer, Target, Source, "-t:pc", out output), output);
+
+				string fx = Encoding.UTF8.GetString(server.PackedDerived(Target));
+				StringAssert.Contains("TECHNIQUE(ZPassStandard)", fx);
+				StringAssert.DoesNotContain("Tint_01", fx);
 			}
 		}
 
