@@ -98,10 +98,7 @@ namespace NavDataPacker
         [DataContract]
         class NavConfig
         {
-            /// <summary>
-            /// This field has no DataMember attribute, so the navmesh resource is not written to
-            /// the JSON output.
-            /// </summary>
+            [DataMember]
             private ResourceID navmeshResource;
 
             public NavConfig()

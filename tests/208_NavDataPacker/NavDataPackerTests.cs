@@ -14,6 +14,7 @@ namespace Tests.Packers
 		const string Seed = "modules:/runtime.pathfinder.moduleinfo?ZPFSeedPoint.class";
 		const string Wall = "modules:/game.moduleinfo?ZWallEntity.class";
 		const string Crate = "assembly:/templates/crate.entitytemplate";
+		const string Config = "modules:/runtime.pathfinder.moduleinfo?ZPathfinderConfiguration.class";
 
 		static string Json(P project, string target)
 		{
@@ -61,6 +62,22 @@ namespace Tests.Packers
 				// The crate's wall, moved to where the scene places the crate.
 				StringAssert.IsMatch("\\{\"disablePhysics\":true,\"transform\":\\{\"Trans\":\\{\"x\":10,\"y\":20,\"z\":30\\}[^]]*crate\\.prim", json);
 				CollectionAssert.IsSupersetOf(project.Server.Dependencies, new[] { "applications:/EntityContracts.xml", "[" + Crate + "].pc_navdata", "[" + Box + "].pc_entitytypeinfo" });
+			}
+		}
+
+		[Test]
+		public void WritesTheNavmeshOfThePathfinderConfiguration()
+		{
+			using (var project = new P())
+			{
+				project.Type(Config, "m_NavmeshResourceID");
+				project.Entity("Config", Config, null, "m_NavmeshResourceID", P.ResourceID, "[assembly:/nav/level.navmesh].pc_navmesh");
+				project.Server.Files["assembly:/scenes/level.entity"] = project.WriteScene("assembly:/scenes/level.entity");
+				const string target = "[assembly:/scenes/level.entity].pc_navdata";
+				string output;
+				Assert.AreEqual(0, project.Server.Pack(Packer, "\"" + target + "\"", "assembly:/scenes/level.entity", "-t:pc", out output), output);
+
+				StringAssert.IsMatch("\"config\":\\{\"navmeshResource\":\\{[^}]*\"uri\":\"\\[assembly:\\\\/nav\\\\/level\\.navmesh\\]\\.pc_navmesh\"", Json(project, target));
 			}
 		}
 
