@@ -281,11 +281,11 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
 
     public void ResetReferences()
     {
-      // The original lists are put back by reference, so later edits change the snapshot too; a
-      // second reset returns the edited state, not the first.
+      // Copies of the original lists are put back, so later edits leave the snapshot intact and a
+      // second reset again returns the first state.
       foreach (var kvp in originalReferences)
       {
-        references[kvp.Key] = kvp.Value;
+        references[kvp.Key] = kvp.Value.ToList();
       }
 
       SetProperty();

@@ -1,12 +1,18 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml;
 using NUnit.Framework;
 using RENNOTIX.Editor.EntityCommands;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.EntityModel;
+using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
+using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.ToolsBase.Model.EntityPropertyGrid;
 using RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors;
 using RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.Constraints;
@@ -95,6 +101,80 @@ namespace Tests.CommonEntityPropertyEditors
 			Entity door = Entity.CreateEntity(new ResourceID("[modules:/test.moduleinfo?ZDoorEntity.class].entitytype"), TypeSystemTests.MakeType(), name);
 			parent.AddChild(door);
 			return door;
+		}
+	}
+}
+
+namespace Tests.ResourceLoading.CommonEntityPropertyEditors
+{
+	// The reference list's type info loads through the resource database (LoopbackResourceServer).
+	[TestFixture, Timeout(60000)]
+	public class ReferenceListTests
+	{
+		static readonly ResourceID EntityRefArrayType = new ResourceID("[modules:/test.moduleinfo?ZEntityRefArray.class].pc_typeinfo");
+
+		[OneTimeSetUp]
+		public void Start()
+		{
+			var text = new StringBuilder();
+			using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), new BuiltinType("TArray<ZEntityRef>", "TArray<ZEntityRef>"), "root", writer);
+			LoopbackResourceServer.Add(EntityRefArrayType, text.ToString());
+		}
+
+		[SetUp]
+		public void SetUp()
+		{
+			// These scenes have no bricks, so the soft "not in active brick" check is off.
+			CommandManager.SetCommandContext(new CommandContext());
+			ConstraintResult.DisableSoftConstraints = true;
+		}
+
+		[TearDown]
+		public void TearDown()
+		{
+			ConstraintResult.DisableSoftConstraints = false;
+			CommandManager.DestroyCommandContext();
+		}
+
+		[Test]
+		public void ASecondResetAfterAnAddRestoresTheFirstReferences()
+		{
+			Scene scene = Scene.CreateScene();
+			Entity first = SceneModelTests.AddLamp(scene, "First");
+			Entity second = SceneModelTests.AddLamp(scene, "Second");
+			Entity holder = AddHolder(scene, first);
+			object references = NewReferenceCollection(scene, holder);
+
+			Call(references, "ResetReferences");
+			Call(references, "AddReference", second.Ref);
+			Call(references, "ResetReferences");
+
+			CollectionAssert.AreEqual(new[] { first.Ref }, (List<EntityReference>)holder.GetPropertyValue("m_aRefs"));
+		}
+
+		static Entity AddHolder(Entity parent, Entity referenced)
+		{
+			var type = new EntityType("ZHolder");
+			type.PropertyInfos.Add(new PropertyInfo("m_aRefs", EntityRefArrayType, new Dictionary<string, string>()));
+			Entity holder = Entity.CreateEntity(new ResourceID("[modules:/test.moduleinfo?ZHolder.class].entitytype"), type, "Holder");
+			parent.AddChild(holder);
+			holder.EntityData.SetPropertyValue("m_aRefs", new List<EntityReference> { referenced.Ref });
+			return holder;
+		}
+
+		// The reference view's list model as its Edit builds it for one entity: a copy of the
+		// entity's list.
+		static object NewReferenceCollection(Scene scene, Entity holder)
+		{
+			Type type = typeof(ReferenceView).Assembly.GetType("RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.ReferenceCollection");
+			var lists = new Dictionary<Entity, List<EntityReference>> { { holder, new List<EntityReference>((List<EntityReference>)holder.GetPropertyValue("m_aRefs")) } };
+			return Activator.CreateInstance(type, scene, "m_aRefs", new[] { holder }, lists, new ListView());
+		}
+
+		static void Call(object target, string method, params object[] args)
+		{
+			target.GetType().GetMethod(method, args.Select(a => a.GetType()).ToArray()).Invoke(target, args);
 		}
 	}
 }
