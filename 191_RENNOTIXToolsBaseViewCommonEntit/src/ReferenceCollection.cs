@@ -47,9 +47,9 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
       if (!references.ContainsKey(entity))
       {
         references.Add(entity, erefs);
-        // The same list instance goes into both maps here, unlike the constructor, which copies
-        // it.
-        originalReferences.Add(entity, erefs);
+        // The snapshot is a copy, as in the constructor, so edits to the working list leave it
+        // intact.
+        originalReferences.Add(entity, erefs.ToList());
       }
       BuildList();
     }

@@ -153,6 +153,22 @@ namespace Tests.ResourceLoading.CommonEntityPropertyEditors
 			CollectionAssert.AreEqual(new[] { first.Ref }, (List<EntityReference>)holder.GetPropertyValue("m_aRefs"));
 		}
 
+		[Test]
+		public void ResetAfterAnAddToAnAddedEntityListRestoresItsFirstReferences()
+		{
+			Scene scene = Scene.CreateScene();
+			Entity first = SceneModelTests.AddLamp(scene, "First");
+			Entity second = SceneModelTests.AddLamp(scene, "Second");
+			Entity holder = AddHolder(scene, first);
+			object references = NewReferenceCollection(scene, holder, new Dictionary<Entity, List<EntityReference>>());
+
+			Call(references, "AddTargetEntityCollection", holder, new List<EntityReference> { first.Ref });
+			Call(references, "AddReference", second.Ref);
+			Call(references, "ResetReferences");
+
+			CollectionAssert.AreEqual(new[] { first.Ref }, (List<EntityReference>)holder.GetPropertyValue("m_aRefs"));
+		}
+
 		static Entity AddHolder(Entity parent, Entity referenced)
 		{
 			var type = new EntityType("ZHolder");
@@ -165,10 +181,10 @@ namespace Tests.ResourceLoading.CommonEntityPropertyEditors
 
 		// The reference view's list model as its Edit builds it for one entity: a copy of the
 		// entity's list.
-		static object NewReferenceCollection(Scene scene, Entity holder)
+		static object NewReferenceCollection(Scene scene, Entity holder, Dictionary<Entity, List<EntityReference>> lists = null)
 		{
 			Type type = typeof(ReferenceView).Assembly.GetType("RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors.ReferenceCollection");
-			var lists = new Dictionary<Entity, List<EntityReference>> { { holder, new List<EntityReference>((List<EntityReference>)holder.GetPropertyValue("m_aRefs")) } };
+			lists = lists ?? new Dictionary<Entity, List<EntityReference>> { { holder, new List<EntityReference>((List<EntityReference>)holder.GetPropertyValue("m_aRefs")) } };
 			return Activator.CreateInstance(type, scene, "m_aRefs", new[] { holder }, lists, new ListView());
 		}
 
