@@ -7,7 +7,7 @@ using RENNOTIX.ToolsBase.Model.PropertyGrid;
 namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
 {
   /// <summary>
-  /// Property editor factory for strings.
+  /// Property editor factory for entity attributes, a <see cref="MultiMap{TKey,TValue}"/> of strings.
   /// </summary>
   public sealed class AttributesPropertyEditorFactory : Singleton<AttributesPropertyEditorFactory>, IPropertyEditorFactory
   {
@@ -17,9 +17,8 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
 
     public IEnumerable<Type> SupportedTypes
     {
-      // The editor edits the attribute text as a string, although its value conversion works on a
-      // MultiMap.
-      get { return new[] { typeof(string) }; }
+      // The editors convert the value to and from a MultiMap of strings, so that is the type served.
+      get { return new[] { typeof(MultiMap<string, string>) }; }
     }
 
     #region IPropertyEditorFactory close implementation
