@@ -177,14 +177,13 @@ namespace RENNOTIX.ToolsBase.View.CommonEntityPropertyEditors
       foreach (List<EntityReference> erefs in references.Values)
       {
         var refs = new HashSet<EntityReference>();
-        // Iterating a copy allows removal while scanning; List.Remove drops the first match, which
-        // is the kept first occurrence, so later copies shift forward but the count still ends
-        // unique.
+        // Iterating a copy allows removal while scanning; the last match is removed, which is a
+        // later copy while more than one is left, so the first occurrences keep their order.
         foreach (EntityReference entityReference in erefs.ToList())
         {
           if (refs.Contains(entityReference))
           {
-            erefs.Remove(entityReference);
+            erefs.RemoveAt(erefs.LastIndexOf(entityReference));
             retVal = true;
           }
           else

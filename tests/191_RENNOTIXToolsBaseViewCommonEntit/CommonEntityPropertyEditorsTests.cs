@@ -169,6 +169,20 @@ namespace Tests.ResourceLoading.CommonEntityPropertyEditors
 			CollectionAssert.AreEqual(new[] { first.Ref }, (List<EntityReference>)holder.GetPropertyValue("m_aRefs"));
 		}
 
+		[Test]
+		public void RemoveDuplicatesKeepsTheFirstOccurrencesInOrder()
+		{
+			Scene scene = Scene.CreateScene();
+			Entity first = SceneModelTests.AddLamp(scene, "First");
+			Entity second = SceneModelTests.AddLamp(scene, "Second");
+			Entity holder = AddHolder(scene, first);
+			holder.EntityData.SetPropertyValue("m_aRefs", new List<EntityReference> { first.Ref, second.Ref, first.Ref });
+
+			Call(NewReferenceCollection(scene, holder), "RemoveDuplicates");
+
+			CollectionAssert.AreEqual(new[] { first.Ref, second.Ref }, (List<EntityReference>)holder.GetPropertyValue("m_aRefs"));
+		}
+
 		static Entity AddHolder(Entity parent, Entity referenced)
 		{
 			var type = new EntityType("ZHolder");
