@@ -105,7 +105,7 @@ namespace RENNOTIX.Tools.Connection
 			internal readonly RemoteCallManager.Function function;
 			private readonly List<object> args;
 			private readonly bool expectResult;
-			private int dispatchCount;
+			internal int dispatchCount;
 
 			internal RemoteCall(uint callID, RemoteCallManager.RemoteSite site, string functionName, RemoteCallManager.Function function, List<object> args, bool expectResult)
 			{
@@ -1001,9 +1001,11 @@ namespace RENNOTIX.Tools.Connection
 						}
 
 						// The result is stored before completedEvent is set, so the waiting thread
-						// in CallInternal sees it once it wakes.
+						// in CallInternal sees it once it wakes. A RemoteCallException is the
+						// callee's report that the function failed.
 						pending.result = result.result;
-						pending.failed = false;
+						pending.failReason = (result.result as RemoteCallException)?.Message;
+						pending.failed = pending.failReason != null;
 						pending.pending = false;
 						pending.completedEvent.Set();
 
@@ -1332,6 +1334,12 @@ namespace RENNOTIX.Tools.Connection
 						ex.Message,
 						call.SiteName
 					});
+				// A caller waiting for a result gets the failure as its result, and its call fails
+				// with this message.
+				if (call.dispatchCount == 0)
+				{
+					call.DispatchResult(new RemoteCallException(ex.GetBaseException().Message));
+				}
 			}
 			finally
 			{

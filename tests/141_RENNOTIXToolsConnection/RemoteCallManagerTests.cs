@@ -31,6 +31,7 @@ namespace Tests.RemoteCalls
 			RemoteCallManager.SetMainDispatcher(new ThreadPoolDispatcher());
 			Manager.RegisterFunction("Test.Add", new GenericDelegates.Func<int, int, int>((a, b) => a + b), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
 			Manager.RegisterFunction("Test.Join", new GenericDelegates.Func<string, List<string>, string>((parts, separator) => string.Join(separator, parts)), "", RemoteCallManager.CallThreadPolicy.INLINE);
+			Manager.RegisterFunction("Test.Find", new GenericDelegates.Func<string, int>(n => { throw new KeyNotFoundException("no item " + n); }), "", RemoteCallManager.CallThreadPolicy.ThreadPool);
 			Manager.RegisterFunction("Test.Record", new GenericDelegates.VoidFunc<int>(n => { lock (serialCalls) { serialCalls.Add(n); serialOnForegroundThread |= !Thread.CurrentThread.IsBackground; } }), "", RemoteCallManager.CallThreadPolicy.SERIAL);
 
 			listener = new ConnectionListener();
@@ -71,6 +72,13 @@ namespace Tests.RemoteCalls
 		{
 			Assert.Throws<RemoteCallException>(() => Manager.Call("NoSuchSite", "Test.Add", 1, 2));
 			Assert.Throws<RemoteCallException>(() => Manager.CallWithTimeout(client, "Test.Missing", TimeSpan.FromSeconds(2), 1));
+		}
+
+		[Test]
+		public void CallsToAFunctionThatThrowsFailWithItsMessage()
+		{
+			var e = Assert.Throws<RemoteCallException>(() => Manager.CallWithTimeout(client, "Test.Find", TimeSpan.FromSeconds(20), 7));
+			StringAssert.Contains("no item 7", e.Message);
 		}
 
 		[Test]
