@@ -948,6 +948,12 @@ namespace RENNOTIX.Tools.Connection
 						else
 						{
 							TraceSink.TraceWarning("RemoteCallManager", string.Format("Call to unregistered function {0}", data.functionName));
+							// A caller waiting for a result gets the failure as its result, posted from
+							// the thread pool as this is the receive thread.
+							if (data.expectResult)
+							{
+								ThreadPoolHelper.QueueUserWorkItem(() => PostResult(site, data.callID, new RemoteCallException(string.Format("Call to unregistered function {0}", data.functionName))));
+							}
 						}
 					}
 					break;

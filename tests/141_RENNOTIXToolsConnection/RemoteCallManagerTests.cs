@@ -71,7 +71,8 @@ namespace Tests.RemoteCalls
 		public void CallsToUnknownSitesOrFunctionsFail()
 		{
 			Assert.Throws<RemoteCallException>(() => Manager.Call("NoSuchSite", "Test.Add", 1, 2));
-			Assert.Throws<RemoteCallException>(() => Manager.CallWithTimeout(client, "Test.Missing", TimeSpan.FromSeconds(2), 1));
+			var e = Assert.Throws<RemoteCallException>(() => Manager.CallWithTimeout(client, "Test.Missing", TimeSpan.FromSeconds(2), 1));
+			StringAssert.Contains("unregistered function Test.Missing", e.Message);
 		}
 
 		[Test]
