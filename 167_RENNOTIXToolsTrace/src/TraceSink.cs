@@ -323,11 +323,14 @@ namespace RENNOTIX.Tools.Trace
 
         static void SendMessage(TraceMessage m)
         {
-            // Checked without the lock. While the socket is unconnected, messages go straight to
-            // the queue.
+            // Checked without the lock. While the socket is unconnected and the connection is still
+            // being made, messages go straight to the queue. Once the connection has failed or
+            // dropped, nothing drains the queue, so they are dropped, as the locked branch below
+            // drops them once the connection has failed.
             if (socket == null || !socket.Connected)
             {
-                bufferedMessages.Enqueue(m);
+                if (connectionState == ConnectionState.Connecting)
+                    bufferedMessages.Enqueue(m);
                 return;
             }
 

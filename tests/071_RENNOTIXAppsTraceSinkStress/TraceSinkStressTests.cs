@@ -48,6 +48,27 @@ namespace Tests.TraceSinkStress
         }
 
         /// <summary>
+        /// A sink that drops the connection right after the context message while the program
+        /// keeps tracing: the later messages are not kept (each kept one is tried again at exit,
+        /// failing to send).
+        /// </summary>
+        [Test]
+        public void Main_KeepsNoMessagesAfterTheSinkDropsTheConnection()
+        {
+            const int messages = 200000;
+            int failedSends = 0;
+            var exitCodes = RunStress(1, client =>
+            {
+                var reader = new BinaryReader(client.GetStream());
+                reader.ReadUInt32();
+                reader.ReadBytes(reader.ReadInt32());
+                client.Client.LingerState = new LingerOption(true, 0);
+            }, messages: messages, error: line => { if (line != null && line.StartsWith("Failed sending data")) Interlocked.Increment(ref failedSends); });
+            CollectionAssert.AreEqual(new[] { 0 }, exitCodes);
+            Assert.Less(failedSends, messages / 2);
+        }
+
+        /// <summary>
         /// A run from a folder without the viewer TraceSink.exe, which it cannot start, still
         /// connects to the sink that listens, delivers its messages and ends normally.
         /// </summary>
@@ -86,9 +107,10 @@ namespace Tests.TraceSinkStress
         /// <summary>
         /// Starts the runs, hands each connection taken on the writer port to serve (then closes
         /// it) and returns the runs' exit codes, -100 for one still running after a minute.
-        /// Without withViewer, the folder holds no TraceSink.exe.
+        /// Without withViewer, the folder holds no TraceSink.exe. Each run traces the given number of
+        /// messages and hands its error output lines to error.
         /// </summary>
-        static List<int> RunStress(int runs, Action<TcpClient> serve, bool withViewer = true)
+        static List<int> RunStress(int runs, Action<TcpClient> serve, bool withViewer = true, int messages = 20, Action<string> error = null)
         {
             string testDir = TestContext.CurrentContext.TestDirectory;
             foreach (int pid in Tests.TraceViewerProgram.TraceViewerTests.SinkProcesses().Keys)
@@ -105,7 +127,7 @@ namespace Tests.TraceSinkStress
                 File.Copy(Path.Combine(testDir, "TraceSinkStress.exe"), Path.Combine(folder, "TraceSinkStress.exe"));
                 if (withViewer)
                     Tests.CreateSushiBuild.CreateSushiBuildTests.WriteTraceSinkStandIn(folder);
-                var info = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "TraceSinkStress.exe") + "\" 20")
+                var info = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "TraceSinkStress.exe") + "\" " + messages)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
@@ -118,7 +140,7 @@ namespace Tests.TraceSinkStress
                 {
                     var process = Process.Start(info);
                     process.OutputDataReceived += (sender, e) => { };
-                    process.ErrorDataReceived += (sender, e) => { };
+                    process.ErrorDataReceived += (sender, e) => error?.Invoke(e.Data);
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
                     processes.Add(process);
