@@ -244,8 +244,8 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
 
         public void OpenDocument(ResourceID id)
         {
-            // Both exception types get the same message and return before the graphs are cleared,
-            // so the current document stays in view.
+            // The three exception types get the same message and return before the graphs are
+            // cleared, so the current document stays in view.
             try
             {
                 Document = MaterialEditorModel.MaterialDocument.Load(id);
@@ -256,6 +256,11 @@ namespace RENNOTIX.Tools.Editor.MaterialEditor
                 return;
             }
             catch (InvalidOperationException)
+            {
+                MessageBox.Show("File is not a valid material file, did you try to load a .mi file?");
+                return;
+            }
+            catch (System.Xml.XmlException)
             {
                 MessageBox.Show("File is not a valid material file, did you try to load a .mi file?");
                 return;

@@ -68,6 +68,12 @@ namespace Tests.ResourceLoading.MaterialEditor
 					Assert.AreSame(opened, editor.Document);
 					var binder = (GraphBinder)typeof(MaterialClassEditor).GetField("graphBinder", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(editor);
 					Assert.IsNotNull(binder.Graph.FindElementFromTag(opened.NodeElements.Single(node => node.nodeTemplate != null && node.nodeTemplate.Name == "PSIn")));
+
+					var text = new ResourceID("[assembly:/materials/notes.materialclass].pc_material");
+					LoopbackResourceServer.Add(text, "not a material");
+					editor.OpenDocument(text);
+					Assert.AreEqual(4, boxes);
+					Assert.AreSame(opened, editor.Document);
 				}
 			}
 			finally
