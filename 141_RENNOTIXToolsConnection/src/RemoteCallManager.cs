@@ -1008,10 +1008,11 @@ namespace RENNOTIX.Tools.Connection
 
 						// The result is stored before completedEvent is set, so the waiting thread
 						// in CallInternal sees it once it wakes. A RemoteCallException is the
-						// callee's report that the function failed.
-						pending.result = result.result;
+						// callee's report that the function failed; the call then has no result, as
+						// on the other failures.
 						pending.failReason = (result.result as RemoteCallException)?.Message;
 						pending.failed = pending.failReason != null;
+						pending.result = pending.failed ? null : result.result;
 						pending.pending = false;
 						pending.completedEvent.Set();
 
