@@ -535,12 +535,13 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 			}
 			for (var patchLevel = 0; patchLevel < packageDefinition.PatchLevel; patchLevel++)
 			{
-				if (!File.Exists(Path.Combine(arguments.PatchBase, GetPatchPackageFileName(patchLevel))))
+				var patchPath = Path.Combine(arguments.PatchBase, GetPatchPackageFileName(patchLevel));
+				if (!File.Exists(patchPath))
 				{
 					continue;
 				}
 				copyTasks.Add(CopyFileAsync(
-					Path.Combine(arguments.PatchBase, GetPatchPackageFileName(patchLevel)),
+					patchPath,
 					Path.Combine(arguments.DestinationPath, GetPatchPackageFileName(patchLevel))));
 				copyTasks.Add(CopyFileAsync(
 					Path.Combine(arguments.PatchBase, GetPatchMD5FileName(patchLevel)),
@@ -550,7 +551,8 @@ namespace RENNOTIX.Apps.CreateResourcePackages
 			if (!updateResources.IsEmpty())
 			{
 				// The patches of levels 0 through PatchLevel-1 that exist are copied from the base,
-				// and this one takes the current level's number. It is written only when at least one resource changed.
+				// and this one takes the current level's number. It is written only when at least
+				// one resource changed.
 				var patchFileName = GetPatchPackageFileName(packageDefinition.PatchLevel);
 				tasks.Add(WriteResourcePackageAsync(Path.Combine(arguments.DestinationPath, patchFileName), updateResources, arguments.Platform));
 			}

@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Windows.Forms;
-using System.Xml;
 using NUnit.Framework;
 using RENNOTIX.Editor.EntityCommands;
 using RENNOTIX.Tools.CommandSystem;
 using RENNOTIX.Tools.Editor.Model;
 using RENNOTIX.Tools.Editor.Model.Constraints;
 using RENNOTIX.Tools.EntityModel;
-using RENNOTIX.Tools.Exchange;
 using RENNOTIX.Tools.G2Utility;
 using RENNOTIX.Tools.TypeSystem;
 using RENNOTIX.ToolsBase.Model.EntityPropertyGrid;
@@ -116,10 +113,7 @@ namespace Tests.ResourceLoading.CommonEntityPropertyEditors
 		[OneTimeSetUp]
 		public void Start()
 		{
-			var text = new StringBuilder();
-			using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
-				G2XmlSerializer.DefaultInstance.SerializeWithName(typeof(object), new BuiltinType("TArray<ZEntityRef>", "TArray<ZEntityRef>"), "root", writer);
-			LoopbackResourceServer.Add(EntityRefArrayType, text.ToString());
+			Tests.ResourceLoading.Repository.RepositoryEditor.AddType(EntityRefArrayType, new BuiltinType("TArray<ZEntityRef>", "TArray<ZEntityRef>"));
 		}
 
 		[SetUp]

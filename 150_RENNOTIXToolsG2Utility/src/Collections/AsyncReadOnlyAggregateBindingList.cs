@@ -77,17 +77,7 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 						// Advances the partial count so GetCount on the new list agrees with the
 						// event just raised.
 						modification.Step();
-						// The lock is let go while the notice is raised: off the UI thread this thread
-						// waits for the UI thread's handlers, which read the items under the lock.
-						Monitor.Exit( lists );
-						try
-						{
-							RaiseListChanged( new ListChangedEventArgs( ListChangedType.ItemAdded, initialCount + i ) );
-						}
-						finally
-						{
-							Monitor.Enter( lists );
-						}
+						RaiseListChangedOutsideLock( new ListChangedEventArgs( ListChangedType.ItemAdded, initialCount + i ) );
 					}
 				}
 				finally
@@ -128,16 +118,7 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 					{
 						this.count--;
 						modification.Step();
-						// Let go while the notice is raised, as in AddList.
-						Monitor.Exit( lists );
-						try
-						{
-							RaiseListChanged( new ListChangedEventArgs( ListChangedType.ItemDeleted, baseIndex + i ) );
-						}
-						finally
-						{
-							Monitor.Enter( lists );
-						}
+						RaiseListChangedOutsideLock( new ListChangedEventArgs( ListChangedType.ItemDeleted, baseIndex + i ) );
 					}
 				}
 				finally
@@ -304,6 +285,23 @@ namespace RENNOTIX.Tools.G2Utility.Collections
 
 			G2Debug.Assert( args != null );
 			RaiseListChanged( args );
+		}
+
+		/// <summary>
+		/// Raises a notice from AddList or RemoveList with the lists lock let go: off the UI thread
+		/// this thread waits for the UI thread's handlers, which read the items under the lock.
+		/// </summary>
+		private void RaiseListChangedOutsideLock( ListChangedEventArgs e )
+		{
+			Monitor.Exit( lists );
+			try
+			{
+				RaiseListChanged( e );
+			}
+			finally
+			{
+				Monitor.Enter( lists );
+			}
 		}
 
 		private int IndexOfList( BindingList<T> list, out int baseIndex )
